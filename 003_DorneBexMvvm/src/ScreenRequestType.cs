@@ -1,0 +1,13 @@
+namespace DorneBex.Mvvm;
+
+/// <summary>
+/// How a screen request is presented.
+/// </summary>
+public enum ScreenRequestType
+{
+	/// <summary>
+	/// Screen is 0, so an unset request type is a full screen and not a dialog.
+	/// </summary>
+	Screen,
+	Dialog,
+}

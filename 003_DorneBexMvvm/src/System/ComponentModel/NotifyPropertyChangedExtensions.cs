@@ -1,0 +1,24 @@
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+
+namespace System.ComponentModel;
+
+public static class NotifyPropertyChangedExtensions
+{
+	/// <summary>
+	/// The observable is cold: each subscription attaches its own handler, and disposing that
+	/// subscription detaches only that handler.
+	/// </summary>
+	public static IObservable<PropertyChangedEventArgs> ObservePropertyChanged(this INotifyPropertyChanged notifyPropertyChanged)
+	{
+		return Observable.Create<PropertyChangedEventArgs>(o =>
+		{
+			void AnonymousDelegate(object? sender, PropertyChangedEventArgs args) => o.OnNext(args);
+			notifyPropertyChanged.PropertyChanged += AnonymousDelegate;
+
+			// The same local function instance is removed here, so the unsubscribe matches the
+			// subscribe.
+			return Disposable.Create(() => notifyPropertyChanged.PropertyChanged -= AnonymousDelegate);
+		});
+	}
+}

@@ -1,0 +1,19 @@
+namespace DorneBex.Gis.Nmea;
+
+public enum SignalChannelQzss
+{
+    /// <summary>
+    /// Zero means all signals; each channel value follows on from 1.
+    /// </summary>
+    AllSignals = 0x00,
+    L1_CA = 0x01,
+    L1C_D,
+    L1C_P,
+    LIS,
+    L2C_M,
+    L2C_L,
+    L5_I,
+    L5_Q,
+    L6D,
+    L6E
+}

@@ -1,0 +1,7 @@
+namespace ELBELIA.Alta.Cloud
+{
+    /// <summary>
+    /// Options for synchronize.
+    /// </summary>
+    public record SynchronizeOptions(bool Push, bool Pull, bool PushAttachments);
+}

@@ -1,0 +1,6 @@
+namespace ELBELIA.Alta.Licensing;
+
+/// <summary>
+/// Represents a user from the cloud service.
+/// </summary>
+public record CloudUser(string? DisplayName, string? Email);

@@ -1,0 +1,8 @@
+using DorneBex.Mvvm.Notification;
+
+namespace ELBELIA.Alta;
+
+public class ShutdownMessage : AsyncMessage
+{
+
+}

@@ -1,0 +1,40 @@
+namespace ELBELIA.Alta.Spatial;
+
+/// <summary>
+/// Colours markers over nine equal bands between the minimum and maximum.
+/// </summary>
+public class HeatMapSpatialStyleMaker
+{
+  private const double COLOR_RANGES = 9.0;
+
+  public HeatMapSpatialStyleMaker(double min, double max)
+  {
+    Minimum = min;
+    Maximum = max;
+    ColorDictionary = HeatMapColorProvider.ToColorDictionary(HeatMapColorProvider.CreateColors(min, max, 9), false);
+    RangeIncrement = HeatMapColorProvider.GetIncrement(min, max, 9);
+  }
+
+  public HeatMapColorProvider.ColorDictionary ColorDictionary { get; }
+
+  public double Maximum { get; }
+
+  public double Minimum { get; }
+
+  public double RangeIncrement { get; }
+
+  /// <summary>
+  /// Black text only on the middle bands; e.g. min 0, max 90 gives bands of 10, so values strictly
+  /// between 30 and 70 are black and the rest white.
+  /// </summary>
+  public static Brush GetTextBrush(double value, double min, double max)
+  {
+    var num = (max - min) / 9.0;
+    return value > min + 3.0 * num && value < max - 2.0 * num ? Brushes.Black : Brushes.White;
+  }
+
+  public SpatialStyle GetSpatialStyle(double value)
+  {
+    return new SpatialStyle(GetTextBrush(value, Minimum, Maximum), new Color[] { ColorDictionary[value] });
+  }
+}

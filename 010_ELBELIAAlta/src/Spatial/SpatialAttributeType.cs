@@ -1,0 +1,12 @@
+using DorneBex.Wpf.ViewModels;
+
+namespace ELBELIA.Alta.Spatial
+{
+    public enum SpatialAttributeType
+    {
+        Identifier,
+        Trait,
+        Statistic,
+        Unknown
+    }
+}

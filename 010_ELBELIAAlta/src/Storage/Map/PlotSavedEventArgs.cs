@@ -1,0 +1,17 @@
+namespace ELBELIA.Alta.Storage.Map;
+
+using ELBELIA.Alta.Map;
+using DorneBex.Mvvm;
+
+/// <summary>
+/// Carries the plot as it was saved.
+/// </summary>
+public class PlotSavedEventArgs : AsyncEventArgs
+{
+    public PlotSavedEventArgs( Plot p )
+    {
+        Plot = p;
+    }
+
+    public Plot Plot { get; }
+}

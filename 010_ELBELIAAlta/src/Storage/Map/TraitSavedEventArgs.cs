@@ -1,0 +1,17 @@
+namespace ELBELIA.Alta.Storage.Map;
+
+using ELBELIA.Alta.Map;
+using DorneBex.Mvvm;
+
+/// <summary>
+/// Carries the trait as it was saved.
+/// </summary>
+public class TraitSavedEventArgs : AsyncEventArgs
+{
+    public TraitSavedEventArgs( Trait t )
+    {
+        Trait = t;
+    }
+
+    public Trait Trait { get; }
+}

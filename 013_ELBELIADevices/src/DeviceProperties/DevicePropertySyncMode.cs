@@ -1,0 +1,10 @@
+namespace ELBELIA.Devices.DeviceProperties;
+
+/// <summary>
+/// Direction in which a device property value is kept in sync.
+/// </summary>
+public enum DevicePropertySyncMode
+{
+    OneWay,
+    TwoWay
+}

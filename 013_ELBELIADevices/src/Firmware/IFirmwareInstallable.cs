@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace ELBELIA.Devices.Firmware;
+
+public interface IFirmwareInstallable
+{
+    IList<IFirmwareInstaller> FirmwareInstallers { get; }
+
+    void AddFirmwareSearchPath(string path);
+}

@@ -1,0 +1,242 @@
+namespace DorneBex.IconFont
+{
+  /// <summary>
+  /// Holds one constant per glyph of the icon font, named for what the glyph shows. A screen
+  /// displays an icon by rendering the constant in the icon font. Each value means something only
+  /// with that font, so any other font shows a missing-glyph box or nothing. Because these are
+  /// const fields, the compiler copies each value into every assembly that uses it. If a value
+  /// changes, the library's callers keep the old character until they are rebuilt against the new
+  /// build.
+  /// </summary>
+  public static class Eltavex
+  {
+    public const string Accessories = "\udb80\udc01";
+    public const string Accuracy = "\udb80\udc02";
+    public const string Actuator = "\udb80\udc03";
+    public const string Additional = "\udb80\udc04";
+    public const string Allegro = "\udb80\udc05";
+    public const string Allegro3 = "\udb80\udc06";
+    public const string Alvo = "\udb80\udc07";
+    public const string AlvoLogo = "\udb80\udc08";
+    public const string AlvoPlus = "\udb80\udc09";
+    public const string Archer = "\udb80\udc0a";
+    public const string Archer3 = "\udb80\udc0b";
+    public const string Archer4 = "\udb80\udc0c";
+    public const string ArcherGNSS = "\udb80\udc0d";
+    public const string Archive = "\udb80\udc0e";
+    public const string Back = "\udb80\udc0f";
+    public const string Barcode = "\udb80\udc10";
+    public const string BatteryCharging = "\udb80\udc11";
+    public const string BatteryEmpty = "\udb80\udc12";
+    public const string BatteryFull = "\udb80\udc13";
+    public const string BatteryLow = "\udb80\udc14";
+    public const string BatteryMed = "\udb80\udc15";
+    public const string Beta = "\udb80\udc16";
+    public const string Bluetooth = "\udb80\udc17";
+    public const string BoreHole = "\udb80\udc18";
+    public const string CP3 = "\udb80\udc19";
+    public const string CT8X2 = "\udb80\udc1a";
+    public const string Cache = "\udb80\udc1b";
+    public const string Calendar = "\udb80\udc1c";
+    public const string Camera = "\udb80\udc1d";
+    /// <summary>
+    /// This value is not the next one after its neighbours. Each name is tied to its code point in
+    /// the font, not to its place in this list. Moving or sorting the lines changes nothing, but
+    /// editing a value points the name at a different glyph.
+    /// </summary>
+    public const string CanD = "\udb80\udc84";
+    public const string CanDPlus = "\udb80\udc1f";
+    public const string Casma = "\udb80\udc20";
+    public const string Caution = "\udb80\udc21";
+    public const string CautionLaser = "\udb80\udc22";
+    public const string ChartInfo = "\udb80\udc23";
+    public const string Chat = "\udb80\udc24";
+    public const string Check = "\udb80\udc25";
+    public const string Clock = "\udb80\udc26";
+    public const string Close = "\udb80\udc27";
+    public const string Cloud = "\udb80\udc28";
+    public const string CloudDisabled = "\udb80\udc29";
+    public const string CloudDownload = "\udb80\udc2a";
+    public const string CloudSync = "\udb80\udc2b";
+    public const string CloudUpload = "\udb80\udc2c";
+    public const string Columns = "\udb80\udc2d";
+    public const string ComboAlvo = "\udb80\udc2e";
+    public const string ComboArcher3 = "\udb80\udc2f";
+    public const string ComboArcher4 = "\udb80\udc30";
+    public const string ComboGeode = "\udb80\udc31";
+    public const string ComboGrainGages = "\udb80\udc32";
+    public const string ComboMirus = "\udb80\udc33";
+    public const string ComboPlugins = "\udb80\udc34";
+    public const string ComboSpargo = "\udb80\udc35";
+    public const string ComboStrawWeight = "\udb80\udc36";
+    public const string ComboUinta = "\udb80\udc37";
+    public const string Contact = "\udb80\udc38";
+    public const string Contract = "\udb80\udc39";
+    public const string Cycle = "\udb80\udc3a";
+    public const string Device = "\udb80\udc3b";
+    public const string DeviceBrightness = "\udb80\udc3c";
+    public const string DeviceCombo = "\udb80\udc3d";
+    public const string DeviceComboHard = "\udb80\udc3e";
+    public const string DeviceConnect = "\udb80\udc3f";
+    public const string DeviceESC = "\udb80\udc40";
+    public const string DeviceF2 = "\udb80\udc41";
+    public const string DeviceF21 = "\udb80\udc42";
+    public const string DeviceGlove = "\udb80\udc43";
+    public const string DeviceInfo = "\udb80\udc44";
+    public const string DeviceLocked = "\udb80\udc45";
+    public const string DeviceMobile = "\udb80\udc46";
+    public const string DeviceNetwork = "\udb80\udc47";
+    public const string DeviceNetwork4G = "\udb80\udc48";
+    public const string DeviceP1 = "\udb80\udc49";
+    public const string DeviceP2 = "\udb80\udc4a";
+    public const string DeviceP3 = "\udb80\udc4b";
+    public const string DeviceP4 = "\udb80\udc4c";
+    public const string DeviceP5 = "\udb80\udc4d";
+    public const string DeviceP6 = "\udb80\udc4e";
+    public const string DeviceP7 = "\udb80\udc4f";
+    public const string DeviceP8 = "\udb80\udc50";
+    public const string DeviceRFID = "\udb80\udc51";
+    public const string DeviceRS232 = "\udb80\udc52";
+    public const string DeviceStylus = "\udb80\udc53";
+    public const string DeviceStylusHard = "\udb80\udc54";
+    public const string DeviceTouch = "\udb80\udc55";
+    public const string DeviceUSBC = "\udb80\udc56";
+    public const string DeviceUnLocked = "\udb80\udc57";
+    public const string DeviceWIN = "\udb80\udc58";
+    public const string DeviceWet = "\udb80\udc59";
+    public const string DeviceWetStylus = "\udb80\udc5a";
+    public const string DeviceWetTouch = "\udb80\udc5b";
+    public const string Devices = "\udb80\udc5c";
+    public const string Diagnostic = "\udb80\udc5d";
+    public const string Doc = "\udb80\udc5e";
+    public const string DocDownload = "\udb80\udc5f";
+    public const string DocPrint = "\udb80\udc60";
+    public const string DocUpload = "\udb80\udc61";
+    public const string Environmental = "\udb80\udc62";
+    public const string Expand = "\udb80\udc63";
+    public const string Eye = "\udb80\udc64";
+    public const string FAQ = "\udb80\udc65";
+    public const string FieldMap = "\udb80\udc66";
+    public const string Filter = "\udb80\udc67";
+    public const string FilterClear = "\udb80\udc68";
+    public const string Finger = "\udb80\udc69";
+    public const string Fish = "\udb80\udc6a";
+    public const string Folders = "\udb80\udc6b";
+    public const string Forward = "\udb80\udc6c";
+    public const string FrameContract = "\udb80\udc6d";
+    public const string FrameExpand = "\udb80\udc6e";
+    public const string GameFish = "\udb80\udc6f";
+    public const string Gear = "\udb80\udc70";
+    public const string GenericAttachment = "\udb80\udc71";
+    public const string GenericHarvest = "\udb80\udc72";
+    public const string Geode = "\udb80\udc73";
+    public const string GeodeConnect = "\udb80\udc74";
+    public const string GeodeConnectInset = "\udb80\udc75";
+    public const string GeodeLogo = "\udb80\udc76";
+    public const string Globe = "\udb80\udc77";
+    public const string GrainGage = "\udb80\udc78";
+    public const string GrainGageH3Logo = "\udb80\udc79";
+    public const string GrainGagePlus = "\udb80\udc7a";
+    public const string GrainGages = "\udb80\udc7b";
+    public const string Hamburger = "\udb80\udc7c";
+    public const string Handhelds = "\udb80\udc7d";
+    public const string Harvest = "\udb80\udc7e";
+    public const string AllaLix = "\udb80\udc7f";
+    public const string AllaLixLogoH = "\udb80\udc80";
+    public const string AllaLixLogoV = "\udb80\udc81";
+    public const string Home = "\udb80\udc82";
+    public const string Hydrant = "\udb80\udc83";
+    /// <summary>
+    /// Names here follow the glyph, not the code point order. Two names must not share a value
+    /// unless both are meant to show the same glyph.
+    /// </summary>
+    public const string DorneBex = "\udb80\udc85";
+    public const string DorneBexCircle = "\udb80\udc86";
+    public const string DorneBexLogoH = "\udb80\udc87";
+    public const string DorneBexLogoV = "\udb80\udc88";
+    public const string Key = "\udb80\udc89";
+    public const string Knowledge = "\udb80\udc8a";
+    public const string Language = "\udb80\udc8b";
+    public const string Laptop = "\udb80\udc8c";
+    public const string LaptopDeveloper = "\udb80\udc8d";
+    public const string Laser = "\udb80\udc8e";
+    public const string Law = "\udb80\udc8f";
+    public const string LayersPin = "\udb80\udc90";
+    public const string LayersTri = "\udb80\udc91";
+    public const string LevelDetect = "\udb80\udc92";
+    public const string Manual = "\udb80\udc93";
+    public const string MapLayer = "\udb80\udc94";
+    public const string MapNavigationCircular = "\udb80\udc95";
+    public const string MapNavigationSequential = "\udb80\udc96";
+    public const string MapNavigationSerpentine = "\udb80\udc97";
+    public const string MapPin = "\udb80\udc98";
+    public const string Mesa = "\udb80\udc99";
+    public const string Mesa2 = "\udb80\udc9a";
+    public const string Mesa3 = "\udb80\udc9b";
+    public const string Mesa4 = "\udb80\udc9c";
+    public const string MesaPro = "\udb80\udc9d";
+    public const string MesaUpdate = "\udb80\udc9e";
+    public const string Minimize = "\udb80\udc9f";
+    public const string Mirus = "\udb80\udca0";
+    public const string MirusInset = "\udb80\udca1";
+    public const string MirusLogo = "\udb80\udca2";
+    public const string MirusPlugin = "\udb80\udca3";
+    public const string Moisture = "\udb80\udca4";
+    public const string NoTouch = "\udb80\udca5";
+    public const string Notetaking = "\udb80\udca6";
+    public const string Plugins = "\udb80\udca7";
+    public const string Position = "\udb80\udca8";
+    public const string Power = "\udb80\udca9";
+    public const string PowerOn = "\udb80\udcaa";
+    public const string Protection = "\udb80\udcab";
+    public const string Recycle = "\udb80\udcac";
+    public const string Reload = "\udb80\udcad";
+    public const string Repair = "\udb80\udcae";
+    public const string Revert = "\udb80\udcaf";
+    public const string Satellite = "\udb80\udcb0";
+    public const string ScrewHeadTorx = "\udb80\udcb1";
+    public const string Search = "\udb80\udcb2";
+    public const string SelectMulti = "\udb80\udcb3";
+    public const string Settings = "\udb80\udcb4";
+    public const string Solutions = "\udb80\udcb5";
+    public const string Sort = "\udb80\udcb6";
+    public const string Spargo = "\udb80\udcb7";
+    public const string SpargoLogo = "\udb80\udcb8";
+    public const string Specifications = "\udb80\udcb9";
+    public const string Spire = "\udb80\udcba";
+    public const string Spreadsheet = "\udb80\udcbb";
+    public const string StrawWeight = "\udb80\udcbc";
+    public const string Subscription = "\udb80\udcbd";
+    public const string Summit = "\udb80\udcbe";
+    public const string Sync = "\udb80\udcbf";
+    public const string Target = "\udb80\udcc0";
+    public const string Template = "\udb80\udcc1";
+    public const string TenKey = "\udb80\udcc2";
+    public const string TestWeight = "\udb80\udcc3";
+    public const string Testimonial = "\udb80\udcc4";
+    public const string Timber = "\udb80\udcc5";
+    public const string TimberConifer = "\udb80\udcc6";
+    public const string TimberDeciduous = "\udb80\udcc7";
+    public const string Trait = "\udb80\udcc8";
+    public const string Uinta = "\udb80\udcc9";
+    public const string UintaInset = "\udb80\udcca";
+    public const string UintaLogo = "\udb80\udccb";
+    public const string UintaLogoV = "\udb80\udccc";
+    public const string Update = "\udb80\udccd";
+    public const string User = "\udb80\udcce";
+    public const string UserAdd = "\udb80\udccf";
+    public const string UserKey = "\udb80\udcd0";
+    public const string UserRemove = "\udb80\udcd1";
+    public const string UserSettings = "\udb80\udcd2";
+    public const string Video = "\udb80\udcd3";
+    public const string WaterTreatment = "\udb80\udcd4";
+    public const string Waypoint = "\udb80\udcd5";
+    public const string Waypoints = "\udb80\udcd6";
+    public const string Weight = "\udb80\udcd7";
+    public const string Wifi = "\udb80\udcd8";
+    public const string Wildlife = "\udb80\udcd9";
+    public const string Window = "\udb80\udcda";
+    public const string ZoomExtent = "\udb80\udcdb";
+    public const string ZoomPoint = "\udb80\udcdc";
+  }
+}

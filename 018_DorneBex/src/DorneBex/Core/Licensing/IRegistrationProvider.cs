@@ -1,0 +1,12 @@
+namespace DorneBex.Core.Licensing;
+
+/// <summary>
+/// Supplies machine identity and registration data used to check a licence's unlock code.
+/// </summary>
+public interface IRegistrationProvider
+{
+	string GetMachineId();
+	string GetMachineName();
+	string GetRegistrationNumber();
+	bool IsUnlockCodeValid(ILicense license);
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ELBELIA.Devices.HSeriesGG.Views;
+
+public partial class RealTimeDatasourceView : UserControl
+{
+	/// <summary>
+	/// Layout is defined in XAML only; no code-behind logic.
+	/// </summary>
+	public RealTimeDatasourceView()
+	{
+		InitializeComponent();
+	}
+}

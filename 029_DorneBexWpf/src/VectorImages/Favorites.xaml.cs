@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace DorneBex.Wpf.VectorImages;
+public partial class Favorites : UserControl
+{
+    /// <summary>
+    /// Parameterless constructor, so the icon can be created from XAML.
+    /// </summary>
+    public Favorites() => InitializeComponent();
+}

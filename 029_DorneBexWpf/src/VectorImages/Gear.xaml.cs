@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+namespace DorneBex.Wpf.VectorImages;
+public partial class Gear : UserControl
+{
+    /// <summary>
+    /// Parameterless constructor, so the icon can be created from XAML.
+    /// </summary>
+    public Gear() => InitializeComponent();
+}

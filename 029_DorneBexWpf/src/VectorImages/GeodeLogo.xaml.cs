@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DorneBex.Wpf.VectorImages;
+
+public partial class GeodeLogo : UserControl
+{
+    /// <summary>
+    /// Builds the vector content declared in the paired XAML; no settable properties.
+    /// </summary>
+    public GeodeLogo() => InitializeComponent();
+}

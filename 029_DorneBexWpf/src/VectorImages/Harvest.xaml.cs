@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DorneBex.Wpf.VectorImages;
+
+public partial class Harvest : UserControl
+{
+    /// <summary>
+    /// Builds the vector content declared in the paired XAML; no settable properties.
+    /// </summary>
+    public Harvest() => InitializeComponent();
+}

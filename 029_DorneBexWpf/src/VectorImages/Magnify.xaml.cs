@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DorneBex.Wpf.VectorImages;
+
+public partial class Magnify : UserControl
+{
+    /// <summary>
+    /// Builds the vector content declared in the paired XAML; no settable properties.
+    /// </summary>
+    public Magnify() => InitializeComponent();
+}

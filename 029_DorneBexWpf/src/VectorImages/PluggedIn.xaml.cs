@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace DorneBex.Wpf.VectorImages;
+
+public partial class PluggedIn : UserControl
+{
+    /// <summary>
+    /// Drawing is defined entirely in the XAML; no state of its own.
+    /// </summary>
+    public PluggedIn()
+    {
+        InitializeComponent();
+    }
+}

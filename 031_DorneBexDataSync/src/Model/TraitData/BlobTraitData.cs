@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Text;
+using DorneBex.DataSync.Model.Entity;
+using DorneBex.DataSync.Model.TraitValueTypes;
+using Newtonsoft.Json;
+
+namespace DorneBex.DataSync.Model.TraitData
+{
+    /// <summary>
+    /// Trait data holding a list of byte arrays, one per value.
+    /// </summary>
+    public record BlobTraitData : TraitData<byte[]>
+    {
+        protected override Type EqualityContract => typeof(BlobTraitData);
+
+        /// <summary>
+        /// Passes a null id, so the id is left to TraitDataEntity.Create.
+        /// </summary>
+        public BlobTraitData(Trait trait, string? displayText = null, params byte[][] value)
+            : this(trait, null, displayText, value)
+        {
+        }
+
+        /// <summary>
+        /// Entity is created with the current time and last of 0.
+        /// </summary>
+        public BlobTraitData(Trait trait, string? id = null, string? displayText = null, params byte[][] value)
+            : base(
+                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, last: 0, trait.DataType, value, displayText, id),
+                    trait)
+        {
+        }
+
+        internal BlobTraitData(TraitDataEntity traitData, Trait trait, ICachedDataStorage? storage)
+            : base(traitData, trait, storage)
+        {
+        }
+
+        public BlobValueTypes? ValueType => (BlobValueTypes?)Trait.ValueType;
+
+        public override string ToString()
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.Append("BlobTraitData");
+            stringBuilder.Append(" { ");
+            if (PrintMembers(stringBuilder))
+            {
+                stringBuilder.Append(' ');
+            }
+            stringBuilder.Append('}');
+            return stringBuilder.ToString();
+        }
+
+        /// <summary>
+        /// Adds ValueType after the base members, with a comma only when the base printed any.
+        /// </summary>
+        protected override bool PrintMembers(StringBuilder builder)
+        {
+            if (base.PrintMembers(builder))
+            {
+                builder.Append(", ");
+            }
+            builder.Append("ValueType = ");
+            builder.Append((object?)ValueType);
+            return true;
+        }
+
+        public override int GetHashCode() => base.GetHashCode();
+
+        /// <summary>
+        /// Equality falls to the base record comparison after a reference check.
+        /// </summary>
+        public virtual bool Equals(BlobTraitData? other) => ReferenceEquals(this, other) || base.Equals(other);
+    }
+}
