@@ -43,7 +43,13 @@ namespace DorneBex.Core
 	public enum Endianness
 	{
 		Big,
-		Little
+		Little,
+		// The names the device code reads; CAN/CANopen data and the hosts are little-endian.
+		BigEndian = Big,
+		LittleEndian = Little,
+		Forward = Little,
+		Native = Little,
+		DeviceOrder = Little
 	}
 
 	/// <summary>

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using DorneBex.Core.Communication;
 
 namespace DorneBex.Core.Csv
 {

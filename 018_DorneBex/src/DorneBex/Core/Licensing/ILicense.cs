@@ -32,6 +32,12 @@ namespace DorneBex.Core.Licensing
 		[JsonProperty("regnum", NullValueHandling = NullValueHandling.Ignore)]
 		string RegistrationNumber { get; set; }
 
+		/// <summary>
+		/// The plain registration number sent to the server beside the stored one.
+		/// </summary>
+		[JsonProperty("unencryptedregnum", NullValueHandling = NullValueHandling.Ignore)]
+		string UnencryptedRegistrationNumber { get; set; }
+
 		[JsonProperty("softwarekey", NullValueHandling = NullValueHandling.Ignore)]
 		string SoftwareKey { get; set; }
 

@@ -10,6 +10,12 @@ namespace DorneBex.Core.Licensing
 
 		T GetStoredLicense();
 
+		/// <summary>
+		/// Loads the stored licence of the registration number, decrypted with the key; null when none
+		/// is stored.
+		/// </summary>
+		T Load(string registrationNumber, string encryptionKey);
+
 		void SaveLicense(T license);
 	}
 }

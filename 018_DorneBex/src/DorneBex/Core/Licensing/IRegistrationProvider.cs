@@ -8,5 +8,9 @@ public interface IRegistrationProvider
 	string GetMachineId();
 	string GetMachineName();
 	string GetRegistrationNumber();
+	/// <summary>
+	/// The key the stored licence is encrypted with for this registration number.
+	/// </summary>
+	string GetRegistrationNumberEncryptionKey();
 	bool IsUnlockCodeValid(ILicense license);
 }

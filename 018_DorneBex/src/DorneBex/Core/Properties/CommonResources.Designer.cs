@@ -956,6 +956,17 @@ public class CommonResources
     }
 
     /// <summary>
+    ///   Looks up a localized string similar to Error while deserializing the license server response.
+    /// </summary>
+    public static string License_ErrorWhileDeserializingResponse
+    {
+        get
+        {
+            return ResourceManager.GetString("License_ErrorWhileDeserializingResponse", resourceCulture);
+        }
+    }
+
+    /// <summary>
     ///   Looks up a localized string similar to Liters/Hectare.
     /// </summary>
     public static string LitersPerHectare_LongString

@@ -42,6 +42,54 @@ public partial class OneShotTimer : IOneShotTimer
 
     public bool IsRunning { get; private set; }
 
+    /// <summary>
+    /// (Re)arms the timer to fire once after dueTime; returns true when it was not running before.
+    /// </summary>
+    public bool Start(TimeSpan dueTime)
+    {
+        ObjectDisposedException.ThrowIf(_isDisposed, this);
+
+        var wasRunning = IsRunning;
+        ElapsedEvent.Reset();
+        IsRunning = true;
+        _timer.Change(dueTime, System.Threading.Timeout.InfiniteTimeSpan);
+        return !wasRunning;
+    }
+
+    /// <summary>
+    /// Disarms the timer; returns true when it was running.
+    /// </summary>
+    public bool Stop()
+    {
+        if (!IsRunning || _isDisposed)
+        {
+            return false;
+        }
+
+        IsRunning = false;
+        _timer.Change(System.Threading.Timeout.InfiniteTimeSpan, System.Threading.Timeout.InfiniteTimeSpan);
+        return true;
+    }
+
+    /// <summary>
+    /// Runs on the timer thread: marks the timer stopped, signals ElapsedEvent, then calls the
+    /// callback; a callback exception is logged, not thrown.
+    /// </summary>
+    private void CallbackWrapper()
+    {
+        IsRunning = false;
+        ElapsedEvent.Set();
+
+        try
+        {
+            _callback?.Invoke(new TimerEventArgs(System.Threading.Timeout.InfiniteTimeSpan));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "One-shot timer callback failed");
+        }
+    }
+
     private readonly TimerCallback _callback;
     private readonly ILogger _logger;
 

@@ -179,7 +179,7 @@ namespace DorneBex.Core.Timers
             {
                 try
                 {
-                    await _callback(new TimerEventArgs(Period));
+                    _callback(new TimerEventArgs(Period));
                 }
                 catch (Exception ex)
                 {

@@ -40,6 +40,42 @@ namespace DorneBex.Core.Timers
         {
         }
 
+        /// <summary>
+        /// Schedules the callback dueTime from now; the provider's loop fires it.
+        /// </summary>
+        public void Start(TimeSpan dueTime)
+        {
+            IsRunning = true;
+            DueTime = _timerProvider.Now + dueTime;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+            DueTime = null;
+        }
+
+        /// <summary>
+        /// Called by the provider after ResetIfElapsed returned true; a callback exception is logged.
+        /// </summary>
+        public void Callback()
+        {
+            if (!IsRunning)
+            {
+                return;
+            }
+
+            IsRunning = false;
+            try
+            {
+                _callback(new TimerEventArgs(Timeout.InfiniteTimeSpan));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Precise one-shot timer callback failed");
+            }
+        }
+
         public bool ResetIfElapsed()
         {
             // A null due time compares false, so an unscheduled timer never reports elapsed.

@@ -47,6 +47,41 @@ namespace DorneBex.Core.Timers
             }
         }
 
+        public void Start()
+        {
+            IsRunning = true;
+            DueTime = _timerProvider.Now + Period;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+            _nextDueTime = null;
+            DueTime = null;
+        }
+
+        /// <summary>
+        /// Called by the provider after ResetIfElapsed returned true: schedules the next due time
+        /// that ResetIfElapsed computed, then runs the callback; a callback exception is logged.
+        /// </summary>
+        public void Callback()
+        {
+            if (!IsRunning)
+            {
+                return;
+            }
+
+            DueTime = _nextDueTime;
+            try
+            {
+                _callback(new TimerEventArgs(Period));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Precise periodic timer callback failed");
+            }
+        }
+
         public bool ResetIfElapsed()
         {
             // A null due time compares false, so nothing happens when no due time is set.

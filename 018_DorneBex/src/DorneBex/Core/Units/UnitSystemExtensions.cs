@@ -6,14 +6,14 @@ namespace DorneBex.Core.Units
     {
         public static Unit GetLengthUnit(this UnitSystem unitSystem)
         {
-            // Anything other than US falls back to metric.
-            return unitSystem == UnitSystem.US ? Unit.Feet : Unit.Meter;
+            // Anything other than Imperial (US) falls back to metric.
+            return unitSystem == UnitSystem.Imperial ? Unit.Feet : Unit.Meter;
         }
 
         public static Unit GetSpeedUnit(this UnitSystem unitSystem)
         {
-            // Anything other than US falls back to metric.
-            return unitSystem == UnitSystem.US ? Unit.FeetPerSecond : Unit.MetersPerSecond;
+            // Anything other than Imperial (US) falls back to metric.
+            return unitSystem == UnitSystem.Imperial ? Unit.FeetPerSecond : Unit.MetersPerSecond;
         }
     }
 }

@@ -42,13 +42,13 @@ public abstract class PermissionsService : IPermissionsService
             (bluetoothRadio.State is RadioState.On || !_triedToEnableBluetooth)) {
             RadioAccessStatus state = await bluetoothRadio.SetStateAsync(RadioState.On);
             _triedToEnableBluetooth = true;
-            // Every path returns Granted, including a denied attempt, a repeat call with the radio
+            // Every path returns Allowed, including a denied attempt, a repeat call with the radio
             // off, or no Bluetooth radio.
             if (state == RadioAccessStatus.Allowed) {
-                return BluetoothPermission.Granted;
+                return BluetoothPermission.Allowed;
             }
         }
 
-        return BluetoothPermission.Granted;
+        return BluetoothPermission.Allowed;
     }
 }

@@ -187,6 +187,14 @@ public static class EnumerableExtensions {
 
 
     /// <summary>
+    /// Performs the action on each item of the sequence, in order.
+    /// </summary>
+    public static void ForEach<T>(this IEnumerable<T> source, Action<T> action) {
+        foreach (var item in source)
+            action(item);
+    }
+
+    /// <summary>
     /// Perform the async 'body' function on each item in the seqence.
     /// </summary>
     /// <exception cref="AggregateException" />

@@ -449,7 +449,7 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
             IsOpen = false;
             // The change event is raised after the handle is closed, so handlers never see a
             // closed port whose handle is still open.
-            PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, value: false));
+            PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, isUnexpected: false));
 
             // cancel and dispose each, if not already
             if (_writeRequests != null)
@@ -517,7 +517,7 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
             }
 
             IsOpen = false;
-            PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, value: false));
+            PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, isUnexpected: false));
 
             // cancel and dispose each, if not already
             if (_writeRequests != null)
@@ -701,7 +701,7 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
                     // none of them set counts as no error.
                     var error = (SerialError)(lsrStatus & 0x0E); // Bits 1,2,3: OE, PE, FE
 
-                    if (error != SerialError.None)
+                    if (error != 0)
                     {
                         metrics.RecordReadError(error);
 

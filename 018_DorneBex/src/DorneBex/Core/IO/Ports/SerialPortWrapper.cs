@@ -276,13 +276,22 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
 
         if (_dataReceiver != null && b > 0)
         {
-            _dataReceiver.ReceiveData(new ReadOnlySpan<byte>(_buffer, 0, b));
+            _dataReceiver.ReceiveData(new Span<byte>(_buffer, 0, b));
         }
     }
 
     private void WhenErrorReceived(object sender, SerialErrorReceivedEventArgs e)
     {
         RaiseErrorReceived(new SerialPortErrorReceivedEventArgs(ConvertErrorType(e.EventType)));
+    }
+
+    /// <summary>
+    /// SerialPinChange shares its values with the System.IO.Ports enum; the pin states are read
+    /// from the port as the event is handled.
+    /// </summary>
+    private void WhenPinChanges(object sender, SerialPinChangedEventArgs e)
+    {
+        RaisePinChanged(new SerialPortPinChangedEventArgs((SerialPinChange)e.EventType, CDHolding, CtsHolding, DsrHolding));
     }
 
 

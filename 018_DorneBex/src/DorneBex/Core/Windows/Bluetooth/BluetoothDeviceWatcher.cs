@@ -143,9 +143,9 @@ public sealed class BluetoothDeviceWatcher
     /// <param name="token">The <see cref="CancellationToken" /> to watch.</param>
     public async Task DiscoverBluetoothDevicesAsync(CancellationToken token, TimeSpan timeout)
     {
-        // Without granted permission the method returns at once without starting the watcher.
-        var permissionStatus = await _permissionsService.GetBluetoothPermissionStatusAsync().ConfigureAwait(false);
-        if (permissionStatus != BluetoothPermission.Granted)
+        // Without allowed permission the method returns at once without starting the watcher.
+        var permissionStatus = await _permissionsService.RequestBluetoothPermission().ConfigureAwait(false);
+        if (permissionStatus != BluetoothPermission.Allowed)
         {
             _logger.LogTrace("No value printers were found, check Bluetooth permissions and restart app");
             return;

@@ -123,6 +123,30 @@ public partial class NativeSerialPort
 		throw new InvalidOperationException("The write request could not be queued");
 	}
 
+	/// <summary>
+	/// Cancels a write still pending on the port and waits for it, so the kernel stops using the
+	/// overlapped struct on the writer's stack; failures are logged like the reader's drains.
+	/// </summary>
+	private unsafe void DrainPendingWrite(HANDLE portHandle, SafeFileHandle handle, NativeOverlapped* writeOverlapped, ref bool writeInProgress)
+	{
+		if (!writeInProgress)
+			return;
+
+		try
+		{
+			_ = CancelIoEx(portHandle, writeOverlapped);
+			_ = GetOverlappedResult(handle, *writeOverlapped, out _, true);
+		}
+		catch (Exception ex)
+		{
+			Log.OverlappedDrainError(Logger, ex, "WriteFile");
+		}
+		finally
+		{
+			writeInProgress = false;
+		}
+	}
+
 	private unsafe void WriteContinuously(
 		BlockingCollection<WriteRequest> writeRequests,
 		SafeFileHandle handle,

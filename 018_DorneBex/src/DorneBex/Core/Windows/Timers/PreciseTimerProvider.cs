@@ -8,6 +8,8 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 
+using TimerCallback = DorneBex.Core.Timers.TimerCallback;
+
 namespace DorneBex.Core.Windows.Timers;
 
 [Injectable<IPreciseTimerProvider>(InjectAs.Singleton)] public partial class PreciseTimerProvider : TimerProvider, IPreciseTimerProvider
@@ -92,6 +94,57 @@ namespace DorneBex.Core.Windows.Timers;
     {
         _threadStopEvent.Reset();
         _timerThread.Start();
+    }
+
+    /// <summary>
+    /// Asks the loop to quit and waits until the timer thread has ended.
+    /// </summary>
+    public void Stop()
+    {
+        lock (_cancelLock)
+        {
+            _cancelProcess = true;
+            _cancellationEvent.Set();
+        }
+
+        if (_timerThread.IsAlive)
+        {
+            _threadStopEvent.WaitOne();
+        }
+    }
+
+    /// <summary>
+    /// The thread raises its scheduling and timer precision for the loop and reverts both on exit;
+    /// where precision cannot be raised the loop still runs at normal precision.
+    /// </summary>
+    private void TimerThreadProcess()
+    {
+        try
+        {
+            try
+            {
+                _threadTaskHandle = PrecisionTimerPinvoke.SetPrecision(_logger);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Precise timing is not available; timers run at normal precision");
+            }
+
+            TimerThreadProcessCore();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "The precise timer thread failed");
+        }
+        finally
+        {
+            if (_threadTaskHandle is not null)
+            {
+                PrecisionTimerPinvoke.RevertPrecision(_threadTaskHandle, _logger);
+            }
+
+            _threadStopEvent.Set();
+        }
     }
 
     private void TimerThreadProcessCore()
