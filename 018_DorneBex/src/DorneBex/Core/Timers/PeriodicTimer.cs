@@ -168,8 +168,16 @@ namespace DorneBex.Core.Timers
 
         private async ValueTask<bool> WaitForTick(CancellationToken token)
         {
-            var returnValue = await _timer.WaitForNextTickAsync(token);
-            return returnValue;
+            try
+            {
+                var returnValue = await _timer.WaitForNextTickAsync(token);
+                return returnValue;
+            }
+            catch (OperationCanceledException)
+            {
+                // Stop cancels the token: the loop ends instead of faulting the awaited task.
+                return false;
+            }
         }
 
         private async Task RunTimer()
