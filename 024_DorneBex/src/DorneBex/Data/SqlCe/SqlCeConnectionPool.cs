@@ -158,6 +158,29 @@ namespace DorneBex.Data.SqlCe
         }
 
         /// <summary>
+        /// Rolls back and forgets the current thread's transaction; if the thread has none, this
+        /// does nothing.
+        /// </summary>
+        public void RollbackTransaction()
+        {
+            SqlCeTransaction tempTransaction;
+
+            lock (_connectionsPadlock)
+            {
+                if (!_transactions.ContainsKey(Thread.CurrentThread.ManagedThreadId))
+                {
+                    return;
+                }
+
+                tempTransaction = _transactions[Thread.CurrentThread.ManagedThreadId];
+
+                _transactions.Remove(Thread.CurrentThread.ManagedThreadId);
+            }
+
+            tempTransaction.Rollback();
+        }
+
+        /// <summary>
         /// Only the connections are disposed here; open transactions are dropped without a commit.
         /// </summary>
         protected void Dispose(bool disposing)

@@ -1,6 +1,6 @@
 namespace DorneBex.Data.SQLite;
 
-internal interface ISavepoint : IAsyncDisposable
+public interface ISavepoint : IAsyncDisposable
 {
     string Name { get; }
 
