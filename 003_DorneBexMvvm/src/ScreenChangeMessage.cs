@@ -6,7 +6,6 @@ using DorneBex.Mvvm.ViewModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Web;
 using System.ComponentModel;
-using DorneBex.Mvvm.Services;
 
 namespace DorneBex.Mvvm;
 

@@ -427,6 +427,93 @@ public partial class ViewHost : IViewHost, IViewNavigation
 		return false;
 	}
 
+	/// <summary>
+	/// Shows a screen or a dialog between its appearing and appeared hooks. isReshow is true when a
+	/// queued screen comes back because the one above it was hidden.
+	/// </summary>
+	private async Task InternalShowView(ScreenRequest request, bool isReshow)
+	{
+		_logger.LogInformation("Show requested for {0}", request.Message.GetType().Name);
+
+		var viewModel = request.ViewModel;
+		await request.OnAppearing(this, viewModel, isReshow);
+
+		bool shown;
+		try
+		{
+			if (request.Type == ScreenRequestType.Dialog)
+			{
+				await ShowDialog(request);
+				// A dialog of lower priority than the visible one only waits in its queue.
+				shown = ReferenceEquals(_currentDialog, request);
+			}
+			else
+			{
+				shown = await ShowScreen(request);
+			}
+		}
+		finally
+		{
+			InvalidateCommands();
+			RaiseScreenChanged();
+		}
+
+		if (shown)
+		{
+			await request.OnAppeared(this, viewModel, isReshow);
+			_logger.LogInformation("{0} shown", request.Message.GetType().Name);
+		}
+	}
+
+	private async Task<bool> ShowScreen(ScreenRequest request)
+	{
+		var viewModel = request.ViewModel;
+		// A message shown again is taken out of the back stack so it is never queued twice.
+		foreach (var messages in _messages)
+			messages.Value.Remove(request);
+
+		if (Current != null && !ReferenceEquals(Current.Message, request.Message))
+		{
+			// As with dialogs, an equal or higher-priority screen covers the shown one, which goes
+			// to the front of its queue so back navigation returns to it.
+			if (request.Message.Priority <= Current.Message.Priority)
+			{
+				_messages[Current.Message.Priority].Insert(0, Current);
+			}
+			else
+			{
+				_logger.LogInformation("The current screen {CurrentViewModel} has a higher priority than {ViewModel}",
+					Current.ViewModel, viewModel);
+				_messages[request.Message.Priority].Add(request);
+				return false;
+			}
+		}
+
+		IView view;
+		if (!_views.TryGetValue(request.Message, out var reference) || !reference.TryGetTarget(out view))
+		{
+			view = null!;
+		}
+
+		if (view == null)
+		{
+			view = _factory.GetViewForViewModel(request.Message.GetViewModelType());
+			if (reference != null)
+				reference.SetTarget(view);
+			else
+				_views[request.Message] = new WeakReference<IView>(view);
+		}
+		else
+			request.IsReshow = true;
+
+		_presenter.Dispatcher.Invoke(() => view.BindViewModel(viewModel));
+		object screen = view is ViewWrapper wrapper ? wrapper.View : view;
+		await _presenter.ShowView(screen, request);
+
+		Current = request;
+		return true;
+	}
+
 	private async Task ShowDialog(ScreenRequest request)
 	{
 		var viewModel = request.ViewModel;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Windows.Input;
 using System.Threading.Tasks;
 
 namespace DorneBex.Mvvm;

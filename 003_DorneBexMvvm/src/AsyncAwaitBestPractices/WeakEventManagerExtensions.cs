@@ -22,7 +22,7 @@ public static class WeakEventManagerExtensions
 		weakEventManager.RaiseEvent(sender, args, eventName);
 		// The returned task finishes only once every handler has completed its registered work, so
 		// any await placed after it runs after all the handlers.
-		return args.WaitForHandlers();
+		return AsyncEvent.WaitForHandlers(args);
 	}
 	/// <summary>
 	/// Raises the event and returns a <see cref="ValueTask"/> that can be awaited to ensure all handlers have completed execution.
@@ -36,7 +36,7 @@ public static class WeakEventManagerExtensions
 		// The caller's args instance is passed through unchanged, so handlers see its data and the
 		// same instance is awaited.
 		weakEventManager.RaiseEvent(sender, args, eventName);
-		return args.WaitForHandlers();
+		return AsyncEvent.WaitForHandlers(args);
 	}
 	/// <summary>
 	/// Raises the event and returns a <see cref="ValueTask"/> that can be awaited to ensure all handlers have completed execution.
@@ -48,7 +48,7 @@ public static class WeakEventManagerExtensions
 	{
 		args ??= new AsyncEventArgs();
 		weakEventManager.RaiseEvent(sender, args, eventName);
-		return args.WaitForHandlers();
+		return AsyncEvent.WaitForHandlers(args);
 	}
 	/// <summary>
 	/// Raises the event and returns a <see cref="ValueTask"/> that can be awaited to ensure all handlers have completed execution.
@@ -61,6 +61,6 @@ public static class WeakEventManagerExtensions
 	{
 		// The manager is typed to T, so the handlers receive the caller's args without a cast.
 		weakEventManager.RaiseEvent(sender, args, eventName);
-		return args.WaitForHandlers();
+		return AsyncEvent.WaitForHandlers(args);
 	}
 }

@@ -1,4 +1,4 @@
-namespace DorneBex.Mvvm.Components;
+namespace DorneBex.Mvvm;
 
 /// <summary>
 /// Event arguments for back navigation.

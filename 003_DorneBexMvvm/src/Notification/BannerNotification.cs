@@ -14,6 +14,48 @@ public partial class BannerNotification : ToastNotification
   private NotificationAction _dismissCommand;
 
   /// <summary>
+  /// Creates a banner; it has no caption and no timeout, so it stays until dismissed.
+  /// </summary>
+  public BannerNotification
+  (
+    string message,
+    NotificationSeverity severity,
+    NotificationAction action,
+    NotificationAction action2 = null,
+    NotificationAction action3 = null,
+    NotificationPriority priority = NotificationPriority.Normal,
+    bool showDismiss = false
+  ) : base(message, string.Empty, severity, action, null, priority)
+  {
+    Action2 = action2;
+    Action3 = action3;
+    ShowDismiss = showDismiss;
+
+    // Like the first action, the others are linked back so auto-dismiss closes this banner.
+    if (action2 != null)
+    {
+      action2.Notification = this;
+    }
+
+    if (action3 != null)
+    {
+      action3.Notification = this;
+    }
+  }
+
+  /// <summary>
+  /// Creates a banner with up to two actions and the given priority.
+  /// </summary>
+  public BannerNotification
+  (
+    string message,
+    NotificationSeverity severity,
+    NotificationAction action,
+    NotificationAction action2,
+    NotificationPriority priority
+  ) : this(message, severity, action, action2, null, priority) { }
+
+  /// <summary>
   /// Creates a new <see cref="BannerNotification"/> instance and displays it immediately.
   /// </summary>
   public static async Task<BannerNotification> Show

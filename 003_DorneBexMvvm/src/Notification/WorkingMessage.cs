@@ -105,7 +105,7 @@ public class WorkingMessage : IEquatable<WorkingMessage>
         }
         catch (ObjectDisposedException ex)
         {
-            Logger?.LogWarning(ex);
+            Logger?.LogWarning(ex, ex.Message);
             // Retries after a disposed-object failure; if the failure keeps recurring, this
             // recursion does not end.
             Cleanup();
