@@ -291,10 +291,10 @@ public class CanData
     /// <returns>CanData.</returns>
     public static CanData CreateSdoRequest(bool isWriteRequest, short index, byte subIndex, byte receiver, byte[] data = null)
     {
-        // A write uses InitDomainDownload and a read uses InitiateDomainUpload. Sender and
+        // A write uses WriteRequest and a read uses ReadRequest. Sender and
         // Receiver are both the target node, so GetSlaveCanAddress returns that node in every
         // case.
-        return new CanData(isWriteRequest ? CanOpenSdoCommandSpecifiers.InitDomainDownload : CanOpenSdoCommandSpecifiers.InitiateDomainUpload,
+        return new CanData(isWriteRequest ? CanOpenSdoCommandSpecifiers.WriteRequest : CanOpenSdoCommandSpecifiers.ReadRequest,
                            index, subIndex, receiver, receiver, data, PacketType.SdoRequest);
     }
 
@@ -400,7 +400,7 @@ public class CanData
         // The index argument only picks the TPDO packet type. Index is taken from the first data
         // byte, or 0 when that yields null. GetCommandId then adds it for TPDO2-4: sender 0x05
         // with first byte 0x01 as TPDO2 gives 0x280 + 0x05 + 0x01 = 0x286.
-        return new CanData(data.NullableFlatMap2(d => (byte?)d[0]) ?? default,
+        return new CanData(ObjectExtensions.NullableFlatMap2(data, d => (byte?)d[0]) ?? default,
                            sender, 0, data, CanOpen.GetTpdoPacketTypeFromIndex(index));
     }
 

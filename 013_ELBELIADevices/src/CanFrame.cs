@@ -53,7 +53,7 @@ namespace ELBELIA.Devices
 				return EndianAwareBitConverter.ToUInt16(
 					EscapedPacket,
 					EscapedPacket.Length - CrcLength,
-					Endianness.LittleEndian);
+					Endianness.Little);
 			}
 		}
 
@@ -229,7 +229,7 @@ namespace ELBELIA.Devices
 			if (canPacket.Length >= EscapedFrameSize && canPacket[1] == 0)
 			{
 				// Packet must contain a non-zero identifier
-				int id = EndianAwareBitConverter.ToUInt16(canPacket, 3, Endianness.LittleEndian) >> 3;
+				int id = EndianAwareBitConverter.ToUInt16(canPacket, 3, Endianness.Little) >> 3;
 				if (id > 0)
 					return true;
 			}
@@ -296,7 +296,7 @@ namespace ELBELIA.Devices
 
 			// The CRC bytes are escaped too, so the terminator value can never appear unescaped
 			// before the ETX.
-			var crcBytes = EndianAwareBitConverter.GetBytes(crc, Endianness.LittleEndian);
+			var crcBytes = EndianAwareBitConverter.GetBytes(crc, Endianness.Little);
 			var escapedCrcBytes = new List<byte>();
 			foreach (var crcByte in crcBytes)
 			{
@@ -329,6 +329,11 @@ namespace ELBELIA.Devices
 		private string _stringPacket;
 		
 		private readonly Timestamp _timer = new();
+
+		/// <summary>
+		/// Gets the time since the frame was created.
+		/// </summary>
+		public TimeSpan Elapsed => _timer.Elapsed;
 
 		public override bool Equals(object obj)
 		{
@@ -441,7 +446,7 @@ namespace ELBELIA.Devices
 			ushort calculatedCrc = EndianAwareBitConverter.ToUInt16(
 				EscapedPacket,
 				EscapedPacket.Length - CrcLength,
-				Endianness.LittleEndian);
+				Endianness.Little);
 			
 			if (crc == calculatedCrc)
 				return true;
@@ -449,7 +454,7 @@ namespace ELBELIA.Devices
 			calculatedCrc = EndianAwareBitConverter.ToUInt16(
 				EscapedPacket,
 				EscapedPacket.Length - CrcLength,
-				Endianness.BigEndian);
+				Endianness.Big);
 			if (crc == calculatedCrc)
 				return true;
 

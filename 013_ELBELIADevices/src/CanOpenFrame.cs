@@ -14,7 +14,7 @@ namespace ELBELIA.Devices
 		{
 			// The identifier is read from unescaped offset 2 and shifted right by three to drop
 			// the flag bits below it.
-			Id = EndianAwareBitConverter.ToUInt16(EscapedPacket, 2, Endianness.LittleEndian) >> 3;
+			Id = EndianAwareBitConverter.ToUInt16(EscapedPacket, 2, Endianness.Little) >> 3;
 			// Flags are read from the raw packet, so an escaped identifier byte moves this offset.
 			byte flags = rawPacket[6];
 			IsRemoteTransmissionRequest = (flags & RTR) != 0;
@@ -165,7 +165,7 @@ namespace ELBELIA.Devices
 
 			// The identifier is shifted left by three to match the layout the parser shifts back;
 			// for example 0x605 becomes 0x3028.
-			var frameIdBytes = EndianAwareBitConverter.GetBytes((short)(frameId << 3), Endianness.LittleEndian);
+			var frameIdBytes = EndianAwareBitConverter.GetBytes((short)(frameId << 3), Endianness.Little);
 			// After STX come two zero bytes, the second of which IsCanOpenPacket relies on to spot
 			// CANopen frames.
 			var packetBytes = new List<byte> { Stx, 0, 0 };
@@ -186,7 +186,7 @@ namespace ELBELIA.Devices
 				packetBytes.AddRange(EscapeDataByte((byte)data.CommandSpecifier));
 
 				// Index
-				byte[] indexBytes = EndianAwareBitConverter.GetBytes(data.Index, Endianness.BigEndian);
+				byte[] indexBytes = EndianAwareBitConverter.GetBytes(data.Index, Endianness.Big);
 				foreach (byte indexByte in indexBytes)
 					packetBytes.AddRange(EscapeDataByte(indexByte));
 
@@ -272,7 +272,7 @@ namespace ELBELIA.Devices
 				return new CanData
 					(
 					 (CanOpenSdoCommandSpecifiers)Data[0],
-					 EndianAwareBitConverter.ToInt16(Data, 1, Endianness.BigEndian),
+					 EndianAwareBitConverter.ToInt16(Data, 1, Endianness.Big),
 					 Data[3],
 					 Sender,
 					 Receiver,

@@ -838,10 +838,9 @@ public abstract class ComponentContainer : IComponentContainer, ISettingsProvide
 		var formatter = GetFormatter( propertyValueMetadata );
 		var queryFunc = GetQueryFunc( propertyValueMetadata );
 		var unit = GetUnit( propertyValueMetadata );
-		// minModifiedValue is passed as the default of its parameter type.
-		var property = new DeviceProperty<T>( propertyName, propertyMetadata.DisplayName, propertyMetadata.Description, false, queryFunc, validator, formatter: formatter, unit: unit, minModifiedValue: default )
+		var property = new DeviceProperty<T>( propertyName, propertyMetadata.DisplayName, queryFunc, validator, formatter, unit )
 		{
-			Advanced = propertyMetadata.Advanced, Container = parent
+			Description = propertyMetadata.Description, Advanced = propertyMetadata.Advanced, Container = parent
 		};
 
 		// If the default value is not the default for the type of T set it
@@ -1221,12 +1220,12 @@ public abstract class ComponentContainer : IComponentContainer, ISettingsProvide
 			return;
 
 		var doLog = false;
-		// When enabled, the styles Always and EnabledOnly log. When disabled, Always and
+		// When enabled, the styles Always and DiagnosticsModeOnly log. When disabled, Always and
 		// DataCollectionModeOnly log. Any other style never logs.
 		if ( IsDiagnosticsEnabled )
 		{
 			if ( DiagnosticLogger.Style == DiagnosticLoggerStyle.Always ||
-				 DiagnosticLogger.Style == DiagnosticLoggerStyle.EnabledOnly )
+				 DiagnosticLogger.Style == DiagnosticLoggerStyle.DiagnosticsModeOnly )
 				doLog = true;
 		}
 		else

@@ -6,7 +6,7 @@ using ELBELIA.Devices.DeviceProperties;
 
 namespace ELBELIA.Devices;
 
-public partial class DataSourcePlotValue : PlotValue, IEquatable<DataSourcePlotValue>
+public partial record DataSourcePlotValue : PlotValue, IEquatable<DataSourcePlotValue>
 {
     /// <summary>
     /// Equality includes this type, so a DataSourcePlotValue never equals a base PlotValue or
@@ -15,6 +15,15 @@ public partial class DataSourcePlotValue : PlotValue, IEquatable<DataSourcePlotV
     protected override Type EqualityContract => typeof(DataSourcePlotValue);
 
     public DevicePropertyValueCapture Capture { get; init; }
+
+    /// <summary>
+    /// Value and units come from the capture itself.
+    /// </summary>
+    public DataSourcePlotValue(DevicePropertyValueCapture Capture, IReadOnlyDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture> DependencyValues)
+        : base(Capture.Value, Capture.Units, DependencyValues)
+    {
+        this.Capture = Capture;
+    }
 
     /// <summary>
     /// Each factory gives an empty dependency map, so the value carries only its own capture.
@@ -56,27 +65,13 @@ public partial class DataSourcePlotValue : PlotValue, IEquatable<DataSourcePlotV
         return true;
     }
 
-    public static bool operator !=(DataSourcePlotValue? left, DataSourcePlotValue? right) => !(left == right);
-
-    public static bool operator ==(DataSourcePlotValue? left, DataSourcePlotValue? right) => ReferenceEquals(left, right) || left is not null && left.Equals(right);
-
     /// <summary>
     /// The base hash is combined with the capture hash, so values equal under Equals get equal
     /// hashes.
     /// </summary>
     public override int GetHashCode() => base.GetHashCode() * -1521134295 + EqualityComparer<DevicePropertyValueCapture>.Default.GetHashCode(Capture);
 
-    public override bool Equals(object? obj) => Equals(obj as DataSourcePlotValue);
-
-    /// <summary>
-    /// Sealed so every PlotValue comparison goes through the object overload and the type check
-    /// there.
-    /// </summary>
-    public sealed override bool Equals(PlotValue? other) => Equals((object?)other);
-
     public virtual bool Equals(DataSourcePlotValue? other) => ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<DevicePropertyValueCapture>.Default.Equals(Capture, other.Capture));
-
-    public override DataSourcePlotValue Clone() => new(this);
 
     protected DataSourcePlotValue(DataSourcePlotValue original) : base(original)
     {

@@ -4,6 +4,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using ELBELIA.Devices.DeviceProperties;
 
 namespace ELBELIA.Devices;
 

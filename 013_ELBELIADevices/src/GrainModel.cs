@@ -9,6 +9,11 @@ namespace ELBELIA.Devices;
 public enum GrainModel
 {
 	/// <summary>
+	/// A value that names no grain model.
+	/// </summary>
+	Unknown = -1,
+
+	/// <summary>
 	/// Indicates no grain model selected
 	/// </summary>
 	[Display(ResourceType = typeof(Properties.Resource), Description = nameof(Properties.Resource.None))]

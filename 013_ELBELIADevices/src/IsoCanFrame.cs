@@ -285,7 +285,7 @@ namespace ELBELIA.Devices
         /// <param name="receiverAddress">The receiver address.</param>
         /// <param name="dataBytes">The data bytes.</param>
         /// <returns></returns>
-        public static CanFrame Create(byte pduFormat, byte receiverAddress, byte[] dataBytes)
+        public static CanFrame Create(byte pduFormat, byte receiverAddress, params byte[] dataBytes)
         {
             return Create(pduFormat, receiverAddress, 0, dataBytes);
         }

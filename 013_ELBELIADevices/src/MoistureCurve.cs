@@ -136,9 +136,9 @@ public class MoistureCurve
         }
         set
         {
-            // Unparsable text becomes GrainModel.Invalid rather than throwing while a file is
+            // Unparsable text becomes GrainModel.Unknown rather than throwing while a file is
             // read.
-            M2GrainModel = Enum.TryParse(value, out GrainModel result) ? result : GrainModel.Invalid;
+            M2GrainModel = Enum.TryParse(value, out GrainModel result) ? result : GrainModel.Unknown;
         }
     }
 

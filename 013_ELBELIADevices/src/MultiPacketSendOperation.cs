@@ -253,7 +253,7 @@ internal class MultiPacketSendOperation
     {
         // The total length is cast to ushort and sent low byte first, so a message longer than
         // 65535 bytes wraps around.
-        var bytes = EndianAwareBitConverter.GetBytes((ushort)_totalLength, Endianness.LittleEndian);
+        var bytes = EndianAwareBitConverter.GetBytes((ushort)_totalLength, Endianness.Little);
         return IsoCanFrame.Create(0xEC, ModuleId, 0x10, bytes[0], bytes[1], (byte)_totalToSend, 0xFF, 0xFE, 0xEF);
     }
 

@@ -9,7 +9,7 @@ using SerialError = DorneBex.Core.IO.Ports.SerialError;
 
 namespace ELBELIA.Devices;
 
-public partial class SerialCanPort : IInterceptableCanPort
+public partial class SerialCanPort : IInterceptableCanPort, ICanFrameHandler
 {
     public static int ReadTimeout = 1250;
 
@@ -1192,6 +1192,11 @@ public partial class SerialCanPort : IInterceptableCanPort
         }
 
         public CanFrame CanFrame { get; }
+
+        /// <summary>
+        /// Counts the frame as completed with the time it was pending.
+        /// </summary>
+        public void Dispose() => _metrics.RecordCompletedFrame(_timestamp.ElapsedMilliseconds);
     }
 
 }

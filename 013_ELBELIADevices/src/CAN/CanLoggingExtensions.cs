@@ -1,5 +1,4 @@
 using System.Diagnostics.Metrics;
-using DorneBex.Common;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Devices.CAN;

@@ -50,9 +50,9 @@ public partial class VcgSerialPortProvider : INamedSerialPortProvider
         IReadOnlyList<(string portName, string identifier)> wmiData =
             Array.Empty<(string portName, string identifier)>();
 
-        // D2XX enumeration runs only for AutoDetect or D2xx; a failure is logged and leaves the
+        // D2XX enumeration runs only for Auto or D2xx; a failure is logged and leaves the
         // D2XX list empty so the other sources still count.
-        if (PreferredTransport is CanCommunicationTransport.AutoDetect or CanCommunicationTransport.D2xx)
+        if (PreferredTransport is CanCommunicationTransport.Auto or CanCommunicationTransport.D2xx)
         {
             if (!FtdiD2xxPort.IsFtdiD2xxAvailable)
             {
@@ -79,9 +79,9 @@ public partial class VcgSerialPortProvider : INamedSerialPortProvider
             }
         }
 
-        // The system port list is read only for AutoDetect or WindowsSystem, so with D2xx alone
+        // The system port list is read only for Auto or SerialPort, so with D2xx alone
         // only D2XX ports are returned.
-        if (PreferredTransport is CanCommunicationTransport.AutoDetect or CanCommunicationTransport.WindowsSystem)
+        if (PreferredTransport is CanCommunicationTransport.Auto or CanCommunicationTransport.SerialPort)
         {
             wmiData = EnumerateFtdiPortsViaWmi(_logger).ToList();
             innerPortNames = ((ISerialPortProvider) _innerProvider).GetPortNames().ToList();

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.EventHandling;
 
 namespace ELBELIA.Devices.Commands;
 

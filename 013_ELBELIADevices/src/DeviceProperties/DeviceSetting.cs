@@ -8,6 +8,35 @@ using ELBELIA.Devices;
 /// <typeparam name="T">The data type of the setting value.</typeparam>
 public class DeviceSetting<T> : DeviceProperty<T>, IDevicePropertySetting
 {
+    /// <summary> Initializes a new instance of the <see cref="DeviceSetting{T}"/> class. </summary>
+    /// <remarks> Without a validator the default validator of <typeparamref name="T"/> is used; a default value other than
+    /// the default of <typeparamref name="T"/> becomes the default and the current value. </remarks>
+    public DeviceSetting(
+        string name,
+        string? displayName,
+        string? description,
+        DevicePropertyGrouping? propertyGroup,
+        Func<Task>? queryFunc,
+        Func<Task>? storeFunc,
+        bool advanced = false,
+        DevicePropertyValueValidator? validator = null,
+        IDevicePropertyValueFormatter? formatter = null,
+        DevicePropertyUnits? units = null,
+        T defaultValue = default)
+        : base(name, displayName ?? name, queryFunc, validator ?? new DefaultPropertyValueValidator(typeof(T)), formatter ?? ComponentContainer.GetFormatter(validator), units)
+    {
+        Description = description;
+        PropertyGroup = propertyGroup;
+        StoreFunc = storeFunc;
+        Advanced = advanced;
+
+        if (defaultValue is not null && !defaultValue.Equals(default(T)))
+        {
+            SetDefault(defaultValue);
+            SetValue(defaultValue);
+        }
+    }
+
     /// <summary> Gets the function invoked to store the setting value to the device. </summary>
     protected Func<Task>? StoreFunc { get; private set; }
 

@@ -26,7 +26,7 @@ public static class GrainGageDataUnits
 
     /// <summary> Gets the moisture data source backup log formatter. </summary>
     public static IDevicePropertyValueFormatter MoistureDataSourceBackupLogFormatter =>
-        _moistureBackupLogFormatter ??= new DecimalValueFormatter(minDecimals: 3, maxDecimals: 3) { ShowTrailingZeroes = true };
+        _moistureBackupLogFormatter ??= new DecimalValueFormatter(significantFigures: 3, precision: 3) { ShowTrailingZeroes = true };
 
     /// <summary> Gets the moisture data source formatter. </summary>
     public static IDevicePropertyValueFormatter MoistureDataSourceFormatter => _moistureFormatter ??= new DecimalValueFormatter(3, 2)
@@ -43,7 +43,7 @@ public static class GrainGageDataUnits
 
     /// <summary> Gets the test weight data source backup log formatter. </summary>
     public static IDevicePropertyValueFormatter TestWeightDataSourceBackupLogFormatter =>
-        _testWeightBackupLogFormatter ??= new DecimalValueFormatter(minDecimals: 3, maxDecimals: 3) { ShowTrailingZeroes = true };
+        _testWeightBackupLogFormatter ??= new DecimalValueFormatter(significantFigures: 3, precision: 3) { ShowTrailingZeroes = true };
 
     /// <summary>
     /// GetFormatter Gets the formatter for writing and reading test weight values.
@@ -74,7 +74,7 @@ public static class GrainGageDataUnits
 
     /// <summary> Gets the weight data source backup log formatter. </summary>
     public static IDevicePropertyValueFormatter WeightDataSourceBackupLogFormatter =>
-        _weightBackupLogFormatter ??= new DecimalValueFormatter(minDecimals: 4, maxDecimals: 4) { ShowTrailingZeroes = true };
+        _weightBackupLogFormatter ??= new DecimalValueFormatter(significantFigures: 4, precision: 4) { ShowTrailingZeroes = true };
 
     /// <summary> Gets the weight data source formatter. </summary>
     public static IDevicePropertyValueFormatter WeightDataSourceFormatter =>

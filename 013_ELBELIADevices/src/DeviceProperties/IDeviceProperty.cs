@@ -20,7 +20,7 @@ public interface IDeviceProperty
     string DisplayName { get; }
     IDevicePropertyValueFormatter Formatter { get; }
     string Name { get; }
-    UnitValue? UnitValue { get; }
+    UnitValue UnitValue { get; }
     DevicePropertyValueValidator Validator { get; }
     object? Value { get; }
     event EventHandler<ExceptionEventArgs> QueryError;

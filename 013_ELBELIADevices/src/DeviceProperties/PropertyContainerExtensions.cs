@@ -1,4 +1,3 @@
-using ELBELIA.Devices.Contracts;
 
 namespace ELBELIA.Devices.DeviceProperties;
 

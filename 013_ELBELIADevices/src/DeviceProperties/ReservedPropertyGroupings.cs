@@ -128,7 +128,7 @@ public static class ReservedPropertyGroupings
         };
 
     public static readonly DevicePropertyGrouping GatewayInfoGrouping
-        = new(InfoGroupingKey, nameof(VirtualGatewayModule), 0, 1)
+        = new(InfoGroupingKey, "VirtualGatewayModule", 0, 1)
         {
             CategoryDisplayName = Resource.Info,
             GroupDisplayName = Resource.Module_Info

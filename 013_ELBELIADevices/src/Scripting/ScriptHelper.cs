@@ -1,5 +1,4 @@
 using ELBELIA.Devices.Properties;
-using DorneBex.Common;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Globalization;

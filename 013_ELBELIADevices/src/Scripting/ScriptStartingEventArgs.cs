@@ -1,5 +1,4 @@
 using ELBELIA.Devices.Scripting;
-using ELBELIA.Devices.Scripting.DeviceCommands;
 
 namespace ELBELIA.Devices.Scripting
 {

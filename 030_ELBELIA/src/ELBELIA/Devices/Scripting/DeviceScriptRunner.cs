@@ -847,7 +847,7 @@ namespace ELBELIA.Devices.Scripting
                 try
                 {
                     // Handlers may set Cancel to skip the script. That path is reported as
-                    // Cancelled through the same catch as a token cancellation.
+                    // Aborted through the same catch as a token cancellation.
                     var cycleArgs = await Runner.RaiseCycleScriptStarting(_scriptKey.CycleScriptType, _scriptKey.Observer).ConfigureAwait(false);
                     if (cycleArgs is not null && cycleArgs.Cancel)
                     {
@@ -868,19 +868,19 @@ namespace ELBELIA.Devices.Scripting
                     // The compiled code runs against the inner scope that holds the combined
                     // variables.
                     _compiledScript.Execute(scriptScope.InnerScope);
-                    await Runner.OnCycleScriptCompleted(_scriptKey.CycleScriptType, _scriptKey.Observer, DeviceScriptStatus.Completed).ConfigureAwait(false);
+                    await Runner.OnCycleScriptCompleted(_scriptKey.CycleScriptType, _scriptKey.Observer, DeviceScriptStatus.Successful).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException oce)
                 {
-                    await Runner.OnCycleScriptCompleted(_scriptKey.CycleScriptType, _scriptKey.Observer, DeviceScriptStatus.Cancelled, oce).ConfigureAwait(false);
+                    await Runner.OnCycleScriptCompleted(_scriptKey.CycleScriptType, _scriptKey.Observer, DeviceScriptStatus.Aborted, oce).ConfigureAwait(false);
                     throw;
                 }
                 catch (SystemExitException see)
                 {
-                    // A script that calls sys.exit is reported as Cancelled, with its exit code,
+                    // A script that calls sys.exit is reported as Aborted, with its exit code,
                     // not as Failed.
                     var exitCode = see.GetExitCode(out _);
-                    await Runner.OnCycleScriptCompleted(_scriptKey.CycleScriptType, _scriptKey.Observer, DeviceScriptStatus.Cancelled, exitCode).ConfigureAwait(false);
+                    await Runner.OnCycleScriptCompleted(_scriptKey.CycleScriptType, _scriptKey.Observer, DeviceScriptStatus.Aborted, exitCode).ConfigureAwait(false);
                     throw;
                 }
                 catch (Exception ex)
@@ -967,18 +967,18 @@ namespace ELBELIA.Devices.Scripting
                     Runner._scriptHeader.Value?.Execute(scriptScope);
                     cancellationToken.ThrowIfCancellationRequested();
                     _compiledScript.Execute(scriptScope.InnerScope);
-                    await Runner.OnDeviceScriptCompleted(_deviceScriptType, DeviceScriptStatus.Completed).ConfigureAwait(false);
+                    await Runner.OnDeviceScriptCompleted(_deviceScriptType, DeviceScriptStatus.Successful).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException oce)
                 {
-                    await Runner.OnDeviceScriptCompleted(_deviceScriptType, DeviceScriptStatus.Cancelled, oce).ConfigureAwait(false);
+                    await Runner.OnDeviceScriptCompleted(_deviceScriptType, DeviceScriptStatus.Aborted, oce).ConfigureAwait(false);
                     throw;
                 }
                 catch (SystemExitException see)
                 {
-                    // Here too sys.exit is reported as Cancelled with its exit code.
+                    // Here too sys.exit is reported as Aborted with its exit code.
                     var exitCode = see.GetExitCode(out _);
-                    await Runner.OnDeviceScriptCompleted(_deviceScriptType, DeviceScriptStatus.Cancelled, exitCode).ConfigureAwait(false);
+                    await Runner.OnDeviceScriptCompleted(_deviceScriptType, DeviceScriptStatus.Aborted, exitCode).ConfigureAwait(false);
                     throw;
                 }
                 catch (Exception ex)
@@ -1025,18 +1025,18 @@ namespace ELBELIA.Devices.Scripting
                     Runner._scriptHeader.Value?.Execute(_scriptScope);
                     cancellationToken.ThrowIfCancellationRequested();
                     _scriptSource.Execute(_scriptScope);
-                    await Runner.OnCustomScriptCompleted(DeviceScriptStatus.Completed).ConfigureAwait(false);
+                    await Runner.OnCustomScriptCompleted(DeviceScriptStatus.Successful).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException oce)
                 {
-                    await Runner.OnCustomScriptCompleted(DeviceScriptStatus.Cancelled, oce).ConfigureAwait(false);
+                    await Runner.OnCustomScriptCompleted(DeviceScriptStatus.Aborted, oce).ConfigureAwait(false);
                     throw;
                 }
                 catch (SystemExitException see)
                 {
-                    // sys.exit in a custom script is reported as Cancelled with the exit code.
+                    // sys.exit in a custom script is reported as Aborted with the exit code.
                     var exitCode = see.GetExitCode(out _);
-                    await Runner.OnCustomScriptCompleted(DeviceScriptStatus.Cancelled, exitCode).ConfigureAwait(false);
+                    await Runner.OnCustomScriptCompleted(DeviceScriptStatus.Aborted, exitCode).ConfigureAwait(false);
                     throw;
                 }
                 catch (Exception ex)

@@ -1,0 +1,43 @@
+using ELBELIA.Devices;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace ELBELIA.Devices.Tests;
+
+public class CanFrameTests
+{
+    private sealed class FrameCollector : ICanFrameHandler
+    {
+        public List<CanFrame> Frames { get; } = new();
+        public TaskCompletionSource<CanFrame> First { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public void ReceiveCanFrame(CanFrame? frame)
+        {
+            lock (Frames)
+                Frames.Add(frame!);
+            First.TrySetResult(frame!);
+        }
+    }
+
+    [Fact]
+    public async Task SdoRequestIsEncodedAndParsedBackFromSerialBytes()
+    {
+        var data = CanData.CreateSdoRequest(true, 0x2001, 3, 0x05, new byte[] { 0x11, 0x22, 0x33, 0x44 });
+        var frame = CanFrame.CreateDataFrames(data).Single();
+        var collector = new FrameCollector();
+        await using var parser = new SerializedCanPacketParser(collector, NullLogger<SerializedCanPacketParser>.Instance);
+
+        // Split in two writes, as a serial port delivers bytes in pieces.
+        var bytes = frame.ToPacket();
+        parser.ReceiveData(bytes.AsSpan(0, 5).ToArray());
+        parser.ReceiveData(bytes.AsSpan(5).ToArray());
+
+        var parsed = await collector.First.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(parsed.IsValid);
+        Assert.IsType<CanOpenFrame>(parsed);
+        var back = parsed.ToCanData();
+        Assert.Equal(PacketType.SdoRequest, back.PacketType);
+        Assert.Equal(data.Index, back.Index);
+        Assert.Equal(data.SubIndex, back.SubIndex);
+        Assert.Equal(data.Data, back.Data);
+    }
+}
