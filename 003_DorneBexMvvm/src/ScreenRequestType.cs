@@ -10,4 +10,8 @@ public enum ScreenRequestType
 	/// </summary>
 	Screen,
 	Dialog,
+	/// <summary>
+	/// The first screen shown: the WPF view host drops any views left from before it.
+	/// </summary>
+	First,
 }

@@ -119,7 +119,7 @@ public static class ColorExtensions
     /// </summary>
     /// <param name="hexString">The hexadecimal string to convert.</param>
     /// <returns>The <see cref="Color"/> represented by the hexadecimal string.</returns>
-    public static Color GetColorFromHexString([Localizable(false)]string hexString)
+    public static Color GetColorFromHexString([Localizable(false)]this string hexString)
     {
         // Only the first six hex digits are read as RRGGBB, so an eight-digit #AARRGGBB value is
         // misread as its first three bytes; alpha is always 255.

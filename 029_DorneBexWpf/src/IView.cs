@@ -1,4 +1,5 @@
 using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
 using System;
 using System.Windows;
 using System.Windows.Input;
@@ -174,5 +175,12 @@ namespace DorneBex.Wpf
         event RoutedEventHandler Loaded;
 
         #endregion Public Events
+    }
+
+    /// <summary>
+    /// A Win View bound to a view model of type T.
+    /// </summary>
+    public interface IWinView<T> : IWinView, IView<T> where T : IViewModel
+    {
     }
 }

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.ComponentModel;
 
 namespace DorneBex.Wpf;

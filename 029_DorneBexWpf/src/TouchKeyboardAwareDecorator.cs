@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using AsyncAwaitBestPractices;
 using Windows.Devices.Input;
 
@@ -268,7 +271,7 @@ public partial class TouchKeyboardAwareDecorator : Decorator
     {
         base.OnInitialized(e);
         // With no window at this point, visibility and focus handlers are never attached.
-        var parentWindow = GetWindow(this);
+        var parentWindow = Window.GetWindow(this);
         if(parentWindow is null)
         {
             return;
@@ -370,6 +373,14 @@ public partial class TouchKeyboardAwareDecorator : Decorator
     interface ITipInvocation
     {
         void Toggle(IntPtr hwnd);
+    }
+
+    /// <summary>
+    /// The touch keyboard host's COM class; it implements ITipInvocation.
+    /// </summary>
+    [ComImport, Guid("4ce576fa-83dc-4f88-951c-9d0782b4e376")]
+    class UIHostNoLaunch
+    {
     }
 
     [DllImport("user32.dll", EntryPoint = "GetDesktopWindow")]

@@ -81,7 +81,7 @@ public sealed class WinViewBuilder
             {
                 // Appearing starts on the thread pool before getView runs, so it overlaps view
                 // creation and must not touch UI objects.
-                onAppearing = Task.Run(() => navigationControl.OnAppearing(viewNavigation ?? LazyNoOpNavigation.Value, viewModel));
+                onAppearing = Task.Run(() => navigationControl.OnAppearing(viewNavigation ?? LazyNoOpNavigation.Value, viewModel, message.IsReshow));
             }
             else
             {
@@ -111,7 +111,7 @@ public sealed class WinViewBuilder
                             await onAppearing;
 
                             if (message is IViewNavigationControl navigationControl)
-                                await navigationControl.OnAppeared(viewNavigation, winView.ViewModel);
+                                await navigationControl.OnAppeared(viewNavigation, winView.ViewModel, message.IsReshow);
                             else
                                 await screenViewModel.OnAppeared(message);
                         }
@@ -185,7 +185,7 @@ public sealed class WinViewBuilder
             await onAppearing;
 
             if (message is IViewNavigationControl navControl)
-                return (view, navControl.OnAppeared(viewNavigation ?? LazyNoOpNavigation.Value, viewModel));
+                return (view, navControl.OnAppeared(viewNavigation ?? LazyNoOpNavigation.Value, viewModel, message.IsReshow));
 
             return (view, screenViewModel.OnAppeared(message));
         }

@@ -56,6 +56,14 @@ public abstract class FloatingPointOperationsBase<TFloatingPoint> : INumericFiel
     public abstract object Convert(object value);
     public abstract object ConvertNullable(object value);
 
+    /// <summary>
+    /// Both operands go through Convert first, so a step of another numeric type (such as the
+    /// boxed byte Next) adds as a TFloatingPoint.
+    /// </summary>
+    public object Add(object value1, object value2) => (TFloatingPoint)Convert(value1) + (TFloatingPoint)Convert(value2);
+
+    public object Subtract(object value1, object value2) => (TFloatingPoint)Convert(value1) - (TFloatingPoint)Convert(value2);
+
     public abstract object ConvertValueToInput(object value);
 
     public abstract string FormatToInput(TFloatingPoint input, CultureInfo cultureFormat, uint? precision);

@@ -1,4 +1,3 @@
-using DorneBex.Wpf.Controls.NumericFieldOperations;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -349,10 +348,10 @@ namespace DorneBex.Wpf.Controls
                     ? null
                     : MinimumLimitMode switch
                     {
-                        LimitMode.Inclusive => _operations.Convert(InternalMinimum),
+                        LimitMode.Inclusive => (IComparable)_operations.Convert(InternalMinimum),
                         LimitMode.Exclusive => InternalMinimum == null
                             ? null
-                            : _operations.Convert(_operations.Add(InternalMinimum, _operations.Next)),
+                            : (IComparable)_operations.Convert(_operations.Add(InternalMinimum, _operations.Next)),
                         _ => throw new InvalidEnumArgumentException(
                             nameof(MinimumLimitMode),
                             (int)MinimumLimitMode,
@@ -394,10 +393,10 @@ namespace DorneBex.Wpf.Controls
                     ? null
                     : MaximumLimitMode switch
                     {
-                        LimitMode.Inclusive => _operations.Convert(InternalMaximum),
+                        LimitMode.Inclusive => (IComparable)_operations.Convert(InternalMaximum),
                         LimitMode.Exclusive => InternalMaximum == null
                             ? null
-                            : _operations.Convert(_operations.Subtract(InternalMaximum, _operations.Next)),
+                            : (IComparable)_operations.Convert(_operations.Subtract(InternalMaximum, _operations.Next)),
                         _ => throw new InvalidEnumArgumentException(
                             nameof(MaximumLimitMode),
                             (int)MaximumLimitMode,

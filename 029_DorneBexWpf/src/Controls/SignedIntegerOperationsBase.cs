@@ -49,6 +49,14 @@ public abstract class SignedIntegerOperationsBase<TInteger> : INumericFieldOpera
     public abstract object Convert(object value);
     public abstract object ConvertNullable(object value);
 
+    /// <summary>
+    /// Both operands go through Convert first, so a step of another numeric type (such as the
+    /// boxed byte Next) adds as a TInteger.
+    /// </summary>
+    public object Add(object value1, object value2) => (TInteger)Convert(value1) + (TInteger)Convert(value2);
+
+    public object Subtract(object value1, object value2) => (TInteger)Convert(value1) - (TInteger)Convert(value2);
+
     public virtual object ConvertValueToInput(object value) => value;
 
     /// <summary>

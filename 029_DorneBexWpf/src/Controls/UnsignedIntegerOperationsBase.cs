@@ -48,6 +48,14 @@ public abstract class UnsignedIntegerOperationsBase<TInteger> : INumericFieldOpe
     public abstract object ConvertNullable(object value);
 
     /// <summary>
+    /// Both operands go through Convert first, so a step of another numeric type (such as the
+    /// boxed byte Next) adds as a TInteger.
+    /// </summary>
+    public object Add(object value1, object value2) => (TInteger)Convert(value1) + (TInteger)Convert(value2);
+
+    public object Subtract(object value1, object value2) => (TInteger)Convert(value1) - (TInteger)Convert(value2);
+
+    /// <summary>
     /// Returns text here, while the signed base passes the value through unchanged.
     /// </summary>
     public virtual object ConvertValueToInput(object value) => value.ToString();

@@ -66,47 +66,47 @@ public class ButtonIconConverter : IValueConverter
         {
             case ButtonIcons.About:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Information };
+                    iconElement = new AppIconView() { Icon = AppIcon.Info };
                     break;
                 }
             case ButtonIcons.Accept:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.CheckMark };
+                    iconElement = new AppIconView() { Icon = AppIcon.Check };
                     break;
                 }
             case ButtonIcons.AddUser:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.AccountAdd };
+                    iconElement = new AppIconView() { Icon = AppIcon.AccountPlus };
                     break;
                 }
             case ButtonIcons.ApplicationMenu:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ApplicationMenu };
+                    iconElement = new AppIconView() { Icon = AppIcon.Menu };
                     break;
                 }
             case ButtonIcons.Back:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ArrowBack };
+                    iconElement = new AppIconView() { Icon = AppIcon.Back };
                     break;
                 }
             case ButtonIcons.BackToTop:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ArrowUp };
+                    iconElement = new AppIconView() { Icon = AppIcon.UpArrow };
                     break;
                 }
             case ButtonIcons.Logo:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Logo };
+                    iconElement = new AppIconView() { Icon = AppIcon.DorneBex };
                     break;
                 }
             case ButtonIcons.Battery:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Battery };
+                    iconElement = new AppIconView() { Icon = AppIcon.CarBattery };
                     break;
                 }
             case ButtonIcons.BatteryCharging:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.BatteryCharging };
+                    iconElement = new AppIconView() { Icon = AppIcon.BatteryChargingOutline };
                     break;
                 }
             case ButtonIcons.Bluetooth:
@@ -121,12 +121,12 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Clear:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Backspace };
+                    iconElement = new AppIconView() { Icon = AppIcon.BackSpace };
                     break;
                 }
             case ButtonIcons.ClearFilter:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.FilterRemove };
+                    iconElement = new AppIconView() { Icon = AppIcon.FilterOff };
                     break;
                 }
             case ButtonIcons.Close:
@@ -136,22 +136,22 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Add:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Add };
+                    iconElement = new AppIconView() { Icon = AppIcon.Plus };
                     break;
                 }
             case ButtonIcons.Delete:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Delete };
+                    iconElement = new AppIconView() { Icon = AppIcon.Trash };
                     break;
                 }
             case ButtonIcons.DownArrow:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ChevronDown };
+                    iconElement = new AppIconView() { Icon = AppIcon.DownArrow };
                     break;
                 }
             case ButtonIcons.UpArrow:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ChevronUp };
+                    iconElement = new AppIconView() { Icon = AppIcon.UpArrow };
                     break;
                 }
             case ButtonIcons.Email:
@@ -161,20 +161,20 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.GeneralCancel:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Cancel };
+                    iconElement = new AppIconView() { Icon = AppIcon.CloseCircle };
                     break;
                 }
-            // GeneralCancel and Cancel both map to AppIcon.Cancel; several other pairs also share
+            // GeneralCancel and Cancel both map to AppIcon.CloseCircle; several other pairs also share
             // one AppIcon (Add and Insert, Email and Mail, Play and Start, Search and Zoom, Help
             // and Question, About and Info, Refresh and Restart, Done and Mark, User and Users).
             case ButtonIcons.Cancel:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Cancel };
+                    iconElement = new AppIconView() { Icon = AppIcon.CloseCircle };
                     break;
                 }
             case ButtonIcons.Export:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Export };
+                    iconElement = new AppIconView() { Icon = AppIcon.ExportIcon };
                     break;
                 }
             case ButtonIcons.Import:
@@ -194,7 +194,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Insert:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Add };
+                    iconElement = new AppIconView() { Icon = AppIcon.Plus };
                     break;
                 }
             case ButtonIcons.User:
@@ -204,7 +204,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Help:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Help };
+                    iconElement = new AppIconView() { Icon = AppIcon.Question };
                     break;
                 }
             case ButtonIcons.Refresh:
@@ -229,32 +229,32 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.ProgressFirst:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ProgressClock };
+                    iconElement = new AppIconView() { Icon = AppIcon.Timer };
                     break;
                 }
             case ButtonIcons.ProgressSecond:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ProgressWrench };
+                    iconElement = new AppIconView() { Icon = AppIcon.Wrench };
                     break;
                 }
             case ButtonIcons.ProgressThird:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ProgressUpload };
+                    iconElement = new AppIconView() { Icon = AppIcon.CloudUpload };
                     break;
                 }
             case ButtonIcons.ProgressFourth:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ProgressCheck };
+                    iconElement = new AppIconView() { Icon = AppIcon.CheckCircle };
                     break;
                 }
             case ButtonIcons.ProgressFifth:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ProgressDownload };
+                    iconElement = new AppIconView() { Icon = AppIcon.CloudDownload };
                     break;
                 }
             case ButtonIcons.ProgressSixth:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ProgressAlert };
+                    iconElement = new AppIconView() { Icon = AppIcon.AlertCircle };
                     break;
                 }
             case ButtonIcons.Restart:
@@ -269,32 +269,32 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Save:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ContentSave };
+                    iconElement = new AppIconView() { Icon = AppIcon.Save };
                     break;
                 }
             case ButtonIcons.SaveAll:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Database };
+                    iconElement = new AppIconView() { Icon = AppIcon.DatabaseMarker };
                     break;
                 }
             case ButtonIcons.SortAZ:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.SortAlphabeticalAscending };
+                    iconElement = new AppIconView() { Icon = AppIcon.Sort };
                     break;
                 }
             case ButtonIcons.SortZA:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.SortAlphabeticalDescending };
+                    iconElement = new AppIconView() { Icon = AppIcon.Sort };
                     break;
                 }
             case ButtonIcons.Settings:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Settings };
+                    iconElement = new AppIconView() { Icon = AppIcon.Cog };
                     break;
                 }
             case ButtonIcons.Scan:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Focus };
+                    iconElement = new AppIconView() { Icon = AppIcon.CrossHairs };
                     break;
                 }
             case ButtonIcons.Edit:
@@ -309,17 +309,17 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.FirstPage:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.PageFirst };
+                    iconElement = new AppIconView() { Icon = AppIcon.ChevronTripleLeft };
                     break;
                 }
             case ButtonIcons.LastPage:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.PageLast };
+                    iconElement = new AppIconView() { Icon = AppIcon.ChevronTripleRight };
                     break;
                 }
             case ButtonIcons.Filter:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.FilterOutline };
+                    iconElement = new AppIconView() { Icon = AppIcon.Filter };
                     break;
                 }
             case ButtonIcons.Stop:
@@ -329,12 +329,12 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Sort:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.SwapVertical };
+                    iconElement = new AppIconView() { Icon = AppIcon.SwapVerticalVariant };
                     break;
                 }
             case ButtonIcons.Open:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.FolderOpen };
+                    iconElement = new AppIconView() { Icon = AppIcon.Folder };
                     break;
                 }
             case ButtonIcons.Mail:
@@ -344,7 +344,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Note:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.NoteText };
+                    iconElement = new AppIconView() { Icon = AppIcon.QuickNote };
                     break;
                 }
             case ButtonIcons.Start:
@@ -359,7 +359,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.SortRevert:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.RestoreAlert };
+                    iconElement = new AppIconView() { Icon = AppIcon.ResetArrows };
                     break;
                 }
             case ButtonIcons.Lock:
@@ -395,7 +395,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.TrialLogo:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.TrialLogo };
+                    iconElement = new AppIconView() { Icon = AppIcon.DorneBexCircle };
                     break;
                 }
             case ButtonIcons.Unlock:
@@ -415,22 +415,22 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Question:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Help };
+                    iconElement = new AppIconView() { Icon = AppIcon.Question };
                     break;
                 }
             case ButtonIcons.Remove:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.RemoveCircle };
+                    iconElement = new AppIconView() { Icon = AppIcon.MinusCircle };
                     break;
                 }
             case ButtonIcons.View:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Eye };
+                    iconElement = new AppIconView() { Icon = AppIcon.Show };
                     break;
                 }
             case ButtonIcons.Forward:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.ArrowRight };
+                    iconElement = new AppIconView() { Icon = AppIcon.RightArrow };
                     break;
                 }
             case ButtonIcons.MoreVertical:
@@ -440,7 +440,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.MoreHorizontal:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.DotsHorizontal };
+                    iconElement = new AppIconView() { Icon = AppIcon.DotsVertical };
                     break;
                 }
             case ButtonIcons.Menu:
@@ -450,7 +450,7 @@ public class ButtonIconConverter : IValueConverter
                 }
             case ButtonIcons.Info:
                 {
-                    iconElement = new AppIconView() { Icon = AppIcon.Information };
+                    iconElement = new AppIconView() { Icon = AppIcon.Info };
                     break;
                 }
             // Values without a built-in icon are offered to FindCustomIcon subscribers. If none is

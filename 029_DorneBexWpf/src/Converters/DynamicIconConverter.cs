@@ -234,7 +234,7 @@ namespace DorneBex.Wpf.Converters
 
         #region Private
 
-        private static readonly AppIconSpecifier NoneAppIconSpecifier = new(AppIcon.None);
+        private static readonly AppIconSpecifier NoneAppIconSpecifier = new(AppIcon.None, null, null);
 
         /// <summary>
         /// Static, so one handler serves every converter instance; it is raised with a null sender.
@@ -249,7 +249,7 @@ namespace DorneBex.Wpf.Converters
         {
             if (value is AppIcon appIcon)
             {
-                iconSpecifier = new AppIconSpecifier(appIcon);
+                iconSpecifier = new AppIconSpecifier(appIcon, null, null);
                 return true;
             }
             else if (value is string appIconStr)
@@ -266,7 +266,7 @@ namespace DorneBex.Wpf.Converters
             }
             else if (value is IconButtonViewModel buttonVm && buttonVm.CustomContent is AppIcon vmAppIcon)
             {
-                iconSpecifier = new AppIconSpecifier(vmAppIcon);
+                iconSpecifier = new AppIconSpecifier(vmAppIcon, null, null);
                 return true;
             }
             else if (value is IconButtonViewModel vmstr2 && vmstr2.CustomContent is string iconstr)

@@ -25,21 +25,21 @@ namespace DorneBex.Wpf.Converters
             AppIcon retVal = fileExtension switch
             {
                 "bmp" or "jpg" or "gif" or "png"
-                    or "svg" or "jpeg" or "wbmp" => AppIcon.DocumentGenericImage,
-                "csv" => AppIcon.DocumentGenericCsv,
-                "pdf" => AppIcon.DocumentGenericPdf,
-                "doc" or "docx" => AppIcon.DocumentGenericDocument,
-                "xls" or "xlsx" => AppIcon.DocumentGenericSpreadsheet,
-                "ppt" or "pptx" => AppIcon.DocumentGenericPresentation,
-                "rtf" or "txt" => AppIcon.DocumentGenericText,
-                "json" => AppIcon.DocumentGenericJson,
-                "xml" => AppIcon.DocumentGenericXml,
-                "kml" => AppIcon.DocumentGenericKml,
-                "kmz" => AppIcon.DocumentGenericKmz,
-                "mkv" or "mp4" or "mpg" or "mpeg" => AppIcon.DocumentGenericVideo,
-                "mp3" or "wav" => AppIcon.DocumentGenericMusic,
-                "rar" or "zip" => AppIcon.DocumentGenericArchive,
-                _ => AppIcon.DocumentGenericFile
+                    or "svg" or "jpeg" or "wbmp" => AppIcon.ImageFile,
+                "csv" => AppIcon.DelimitedFile,
+                "pdf" => AppIcon.PdfFile,
+                "doc" or "docx" => AppIcon.WordFile,
+                "xls" or "xlsx" => AppIcon.ExcelFile,
+                "ppt" or "pptx" => AppIcon.PowerPointFile,
+                "rtf" or "txt" => AppIcon.TextFile,
+                "json" => AppIcon.JsonFile,
+                "xml" => AppIcon.XmlFile,
+                "kml" => AppIcon.Kml,
+                "kmz" => AppIcon.GeoArchive,
+                "mkv" or "mp4" or "mpg" or "mpeg" => AppIcon.VideoFile,
+                "mp3" or "wav" => AppIcon.AudioFile,
+                "rar" or "zip" => AppIcon.ZipFile,
+                _ => AppIcon.GenericFile
             };
 
             return retVal;

@@ -4,7 +4,7 @@ using DorneBex.Mvvm;
 namespace DorneBex.Wpf.Views;
 
 /// <summary>
-/// Attached icon settings; an element with none set reads AppIcon.Empty at size 20.
+/// Attached icon settings; an element with none set reads AppIcon.None at size 20.
 /// </summary>
 public static class AppIconElement
 {
@@ -12,7 +12,7 @@ public static class AppIconElement
         DependencyProperty.RegisterAttached("Icon",
             typeof(AppIcon),
             typeof(AppIconElement),
-            new PropertyMetadata(AppIcon.Empty));
+            new PropertyMetadata(AppIcon.None));
 
     /// <summary>
     /// Defaults to 20, the same size that AppIconControlConverter uses.

@@ -34,7 +34,7 @@ public class AppIconView : ContentControl, IView
 		EltavexFontFamily = new FontFamily(new Uri("pack://application:,,,/DorneBex.Wpf;component/"), "./Resources/#Eltavex");
 		SegoMdlFontFamily = new FontFamily("Segoe MDL2 Assets");
 		WingDingsFontFamily = new FontFamily("WingDings");
-		IconProperty = DependencyProperty.Register("Icon", typeof(AppIcon), typeof(AppIconView), new PropertyMetadata((object)AppIcon.AppIconNone, OnDependencyPropertyChanged));
+		IconProperty = DependencyProperty.Register("Icon", typeof(AppIcon), typeof(AppIconView), new PropertyMetadata((object)AppIcon.None, OnDependencyPropertyChanged));
 		IconColorProperty = DependencyProperty.Register("IconColor", typeof(Brush), typeof(AppIconView), new PropertyMetadata((object)null, OnDependencyPropertyChanged));
 		ShowBackgroundEllipseProperty = DependencyProperty.Register("ShowBackgroundEllipse", typeof(bool), typeof(AppIconView), new PropertyMetadata((object)false, OnDependencyPropertyChanged));
 		// Every property shares one change callback, which dispatches on the property name.

@@ -35,9 +35,9 @@ public partial class MessageLightbox : UserControl, IWinView
     public static DependencyProperty Button2CommandProperty = DependencyProperty.Register("Button2Command", typeof(ICommand), typeof(MessageLightbox), new PropertyMetadata(null));
     public static DependencyProperty Button3CommandProperty = DependencyProperty.Register("Button3Command", typeof(ICommand), typeof(MessageLightbox), new PropertyMetadata(null));
     /// <summary>
-    /// With no value supplied, the message is treated as Alert severity.
+    /// With no value supplied, the message is treated as Warning severity.
     /// </summary>
-    public static DependencyProperty SeverityProperty = DependencyProperty.Register("Severity", typeof(NotificationSeverity), typeof(MessageLightbox), new PropertyMetadata(NotificationSeverity.Alert));
+    public static DependencyProperty SeverityProperty = DependencyProperty.Register("Severity", typeof(NotificationSeverity), typeof(MessageLightbox), new PropertyMetadata(NotificationSeverity.Warning));
     public static DependencyProperty TitleBarBorderBrushProperty = DependencyProperty.Register("TitleBarBorderBrush", typeof(Brush), typeof(MessageLightbox), new PropertyMetadata(null));
     public static DependencyProperty TitleBarBackgroundProperty = DependencyProperty.Register("TitleBarBackground", typeof(Brush), typeof(MessageLightbox), new PropertyMetadata(null));
     public static readonly DependencyProperty CheckBoxMessageProperty = DependencyProperty.Register("CheckBoxMessage", typeof(string), typeof(MessageLightbox), new PropertyMetadata(null));

@@ -61,7 +61,7 @@ public class ShapeIconView : ContentControl
     /// Read only when a Dot is first created, so changing Scale later does not resize a cached Dot.
     /// </summary>
     public static readonly DependencyProperty ScaleProperty = DependencyProperty.Register(
-        nameof(Scale), typeof(ScaleSize), typeof(ShapeIconView), new FrameworkPropertyMetadata(ScaleSize.None, FrameworkPropertyMetadataOptions.AffectsRender));
+        nameof(Scale), typeof(ScaleSize), typeof(ShapeIconView), new FrameworkPropertyMetadata(ScaleSize.Normal, FrameworkPropertyMetadataOptions.AffectsRender));
 
     public ShapeIconView()
     {
@@ -177,7 +177,7 @@ public class ShapeIconView : ContentControl
             case SimpleShapeType.Octagon:
                 return true;
 
-            case SimpleShapeType.Rhoumbus:
+            case SimpleShapeType.Rhombus:
                 return true;
 
             case SimpleShapeType.Star4:
@@ -294,7 +294,7 @@ public class ShapeIconView : ContentControl
                     CurrentShape = _octagon ??= CreatePathShape(Geometry.Parse("M15.73,3H8.27L3,8.27V15.73L8.27,21H15.73L21,15.73V8.27"));
                     break;
 
-                case SimpleShapeType.Rhoumbus:
+                case SimpleShapeType.Rhombus:
                     CurrentShape = _rhoumbus ??= CreatePathShape(Geometry.Parse("M12 2C11.5 2 11 2.19 10.59 2.59L2.59 10.59C1.8 11.37 1.8 12.63 2.59 13.41L10.59 21.41C11.37 22.2 12.63 22.2 13.41 21.41L21.41 13.41C22.2 12.63 22.2 11.37 21.41 10.59L13.41 2.59C13 2.19 12.5 2 12 2Z"));
                     break;
 
@@ -482,11 +482,11 @@ public class ShapeIconView : ContentControl
         // other than these five throws.
         switch (Scale)
         {
-            case ScaleSize.None:
+            case ScaleSize.Normal:
                 dot.Width = 10;
                 dot.Height = 10;
                 break;
-            case ScaleSize.Tiny:
+            case ScaleSize.ExtraSmall:
                 dot.Width = 6;
                 dot.Height = 6;
                 break;
@@ -496,12 +496,12 @@ public class ShapeIconView : ContentControl
                 dot.Height = 8;
                 break;
 
-            case ScaleSize.Medium:
+            case ScaleSize.Large:
                 dot.Width = 15;
                 dot.Height = 15;
                 break;
 
-            case ScaleSize.Large:
+            case ScaleSize.ExtraLarge:
                 dot.Width = 20;
                 dot.Height = 20;
                 break;

@@ -147,15 +147,15 @@ public class WpfViewHost : ContentControl
 
             switch (request.Message?.Animation)
             {
-                case AnimationType.Right:
+                case AnimationType.SlideIn:
                     transformPropertyToBeAnimated = TranslateTransform.XProperty;
                     da = new(MainGrid.ActualWidth, TimeSpan.FromSeconds(.33));
                     break;
-                case AnimationType.Down:
+                case AnimationType.SlideUp:
                     transformPropertyToBeAnimated = TranslateTransform.YProperty;
                     da = new(MainGrid.ActualHeight, TimeSpan.FromSeconds(.33));
                     break;
-                case AnimationType.Fade:
+                case AnimationType.FadeIn:
                     da = new(0, TimeSpan.FromSeconds(.05));
                     transformPropertyToBeAnimated = OpacityProperty;
                     useOpacityFade = false;
@@ -165,7 +165,7 @@ public class WpfViewHost : ContentControl
                     // with.
                     if (request.Type == ScreenRequestType.Dialog && request.Message?.IsBackPrevented == false)
                     {
-                        goto case AnimationType.Fade;
+                        goto case AnimationType.FadeIn;
                     }
 
                     da = new()
@@ -291,15 +291,15 @@ public class WpfViewHost : ContentControl
 
         switch (request.Message?.Animation)
         {
-            case AnimationType.Right:
+            case AnimationType.SlideIn:
                 transformPropertyToBeAnimated = TranslateTransform.XProperty;
                 fromPos = MainGrid.ActualWidth;
                 break;
-            case AnimationType.Down:
+            case AnimationType.SlideUp:
                 transformPropertyToBeAnimated = TranslateTransform.YProperty;
                 fromPos = MainGrid.ActualHeight;
                 break;
-            case AnimationType.Fade:
+            case AnimationType.FadeIn:
                 goto fade;
             default:
                 if (request.Type == ScreenRequestType.Dialog && request.Message?.IsBackPrevented == false)

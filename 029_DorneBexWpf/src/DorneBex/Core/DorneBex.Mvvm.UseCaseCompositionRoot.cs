@@ -65,6 +65,20 @@ sealed class CompositionRootAttribute : Attribute
 }
 
 /// <summary>
+/// Marks a type for registration in the composition root as the named service type.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = true, Inherited = false)]
+sealed class InjectableAttribute<TService> : Attribute
+{
+	public InjectableAttribute(InjectAs injectionType)
+	{
+		InjectionType = injectionType;
+	}
+
+	public InjectAs InjectionType { get; }
+}
+
+/// <summary>
 /// Injectable with a dependency named with the [a-zA-Z][a-zA-Z0-9] convention to recieve
 /// multiple instances of injectables that share a common interface
 /// </summary>

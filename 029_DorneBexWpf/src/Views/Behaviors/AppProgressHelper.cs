@@ -117,8 +117,8 @@ public sealed class AppProgressHelper
             }
 
             // Appearing then Appeared must run in this order before any Disappeared below.
-            await e.Request.OnAppearing(null, viewModel).ConfigureAwait(false);
-            await e.Request.OnAppeared(null, viewModel).ConfigureAwait(false);
+            await e.Request.OnAppearing(null, viewModel, e.Request.IsReshow).ConfigureAwait(false);
+            await e.Request.OnAppeared(null, viewModel, e.Request.IsReshow).ConfigureAwait(false);
 
             // A hide that arrived while the view was still appearing is honoured here, after the
             // appear callbacks finish.
