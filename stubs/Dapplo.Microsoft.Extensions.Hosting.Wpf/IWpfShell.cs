@@ -1,0 +1,6 @@
+// Stand-in for Dapplo.Microsoft.Extensions.Hosting.Wpf's IWpfShell: marks a window as the application's shell.
+namespace Dapplo.Microsoft.Extensions.Hosting.Wpf;
+
+public interface IWpfShell
+{
+}
