@@ -19,9 +19,9 @@ public static class GeoJson
     /// </summary>
     public static JsonSerializer CreateSerializer(int srid) => GeoJsonSerializer.Create(NtsGeometryServices.Instance.CreateGeometryFactory(srid), 3);
 
-    public static string ToGeoJson(this Geometry geometry) => ToGeoJson(geometry, Serializer);
+    public static string ToGeoJson(this NetTopologySuite.Geometries.Geometry geometry) => ToGeoJson(geometry, Serializer);
 
-    public static string ToGeoJson(this Geometry geometry, JsonSerializer serializer)
+    public static string ToGeoJson(this NetTopologySuite.Geometries.Geometry geometry, JsonSerializer serializer)
     {
         using var stringWriter = new StringWriter();
         using var jsonWriter = new JsonTextWriter(stringWriter);
@@ -32,16 +32,16 @@ public static class GeoJson
         return stringWriter.ToString();
     }
 
-    public static Geometry FromGeoJson(string geoJson)
+    public static NetTopologySuite.Geometries.Geometry FromGeoJson(string geoJson)
     {
         using var stringReader = new StringReader(geoJson);
         using var jsonReader = new JsonTextReader(stringReader);
         // Always reads through the shared SRID 4326 serializer, whatever CRS the text declares.
-        return Serializer.Deserialize<Geometry>(jsonReader);
+        return Serializer.Deserialize<NetTopologySuite.Geometries.Geometry>(jsonReader);
     }
 
     /// <summary>
     /// Throws InvalidCastException when the parsed geometry is not a T.
     /// </summary>
-    public static T FromGeoJson<T>(string geoJson) where T : Geometry => (T)FromGeoJson(geoJson);
+    public static T FromGeoJson<T>(string geoJson) where T : NetTopologySuite.Geometries.Geometry => (T)FromGeoJson(geoJson);
 }

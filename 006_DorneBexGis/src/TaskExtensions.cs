@@ -24,6 +24,14 @@ internal static class TaskExtensions
     }
 
     /// <summary>
+    /// Completes, by throwing OperationCanceledException, once the token is cancelled.
+    /// </summary>
+    internal static Task AwaitCancelled(this System.Threading.CancellationToken token)
+    {
+        return Task.Delay(System.Threading.Timeout.Infinite, token);
+    }
+
+    /// <summary>
     /// Same as the logging overload, but with no handler a failure is swallowed silently.
     /// </summary>
     internal static async void SafeFireAndForget(this Task task, Action<Exception> onException = null)

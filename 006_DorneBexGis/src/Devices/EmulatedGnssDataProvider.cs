@@ -140,8 +140,8 @@ public sealed class EmulatedGnssDataProvider : ISerialGnssDataProvider
 				longitude: lon,
 				Math.Sqrt(_random.NextDouble()) * _radiusMeters,
 				utcTime: DateTime.UtcNow,
-				fixQuality: 9,
-				horizontalDilutionOfPrecision: 1.01);
+				satellites: 9,
+				hdop: 1.01);
 
 			FireSentences(sentences);
 

@@ -24,7 +24,7 @@ public class EmulatedNmeaGnssReceiver : NmeaGnssReceiver, ICorrectedReceiver
 		{
 			DisplayName = Resources.UpdateRate;
 			Description = Resources.UpdateRateDescription;
-			Parameter = new SpireReceiverUpdateRateParameter(this);
+			Parameter = new ReceiverUpdateRateParameter(this);
 			Parameters.Add(Parameter);
 		}
 

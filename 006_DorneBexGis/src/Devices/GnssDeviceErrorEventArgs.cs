@@ -7,7 +7,7 @@ namespace DorneBex.Gis.Devices
 		/// <summary>
 		/// Fatal marks an error after which the device can no longer be used.
 		/// </summary>
-		public GnssDeviceErrorEventArgs(Exception exception, bool fatal)
+		public GnssDeviceErrorEventArgs(Exception exception, bool fatal = false)
 		{
 			Exception = exception;
 			Fatal = fatal;

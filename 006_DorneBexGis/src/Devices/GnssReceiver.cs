@@ -311,7 +311,7 @@ namespace DorneBex.Gis.Devices
                 // ErrorCount 2 gives Timeout, and zero errors with zero data gives NoData.
                 if (!result.HasValue || this.ErrorCount >= this.MaxDetectionErrorCount)
                 {
-                    result = (this.ErrorCount < this.MaxDetectionErrorCount) ? DetectionResult.Timeout : DetectionResult.Error;
+                    result = (this.ErrorCount < this.MaxDetectionErrorCount) ? DetectionResult.Timeout : DetectionResult.ErrorOut;
                     if (this.ErrorCount == 0 && this.DetectionDataReceived == 0)
                     {
                         result = DetectionResult.NoData;

@@ -36,7 +36,7 @@ public static class GnssReceiverExtensions
     public static async Task SendCommandWithRetry(
         this IGnssReceiver receiver,
         ReceiverCommand command,
-        int retries,
+        int retries = 2,
         Func<ReceiverCommand, Exception, Exception> exceptionBuilder = default
         )
     {

@@ -213,9 +213,7 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
 
     private void WhenPositionReceived(object? sender, GnssPositionReceivedEventArgs e)
     {
-        // The returned task is discarded so this event handler does not block. Its result and any
-        // failure are not observed here.
-        _ = SetCurrentPosition(e);
+        SetCurrentPosition(e);
     }
 
     #endregion Private Methods

@@ -1,5 +1,4 @@
 using DorneBex.Gis.Devices.Commands;
-using DorneBex.Gis.Devices.SentenceProcessors;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Buffers;

@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.IO.Pipelines;
 using System.Runtime.CompilerServices;
 using AsyncAwaitBestPractices;
-using DorneBex.Common;
 using DorneBex.Core;
 using DorneBex.Gis.Nmea;
 using DorneBex.Gis.Positioning;
@@ -40,7 +39,7 @@ public partial class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IGg
         // tolerates ObjectDisposedException on Cancel.
         _rawDataPipe = new Pipe(new PipeOptions(useSynchronizationContext: false));
         _rawDataPipeCancellationTokenSource = new CancellationTokenSource();
-        _ = Task.Run(() => ProcessRawNmeaFromPipe(_rawDataPipe.Reader, _rawDataPipeCancellationTokenSource.Token), _rawDataPipeCancellationTokenSource.Token)
+        Task.Run(() => ProcessRawNmeaFromPipe(_rawDataPipe.Reader, _rawDataPipeCancellationTokenSource.Token), _rawDataPipeCancellationTokenSource.Token)
             .ContinueWith(t =>
                 {
                     _rawDataPipeCancellationTokenSource.Dispose();
@@ -638,7 +637,7 @@ public partial class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IGg
     {
         // Until the sentence timestamps give an update rate, the rate is estimated from the gap in
         // local receive time between consecutive sets.
-        if (EstimatedUpdateRate == ReceiverUpdateRates.Unknown || LastTimeStamp == null)
+        if (EstimatedUpdateRate == ReceiverUpdateRates.Zero || LastTimeStamp == null)
         {
             if (stringSet.ReceiveTime != null && _lastStringSet.ReceiveTime != null && stringSet.ReceiveTime != _lastStringSet.ReceiveTime)
             {
@@ -854,6 +853,24 @@ public partial class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IGg
         }
 
         return nmeaPosition;
+    }
+
+    /// <summary>
+    /// Turns a finished sentence set into a position: it becomes <see cref="Position"/>, the
+    /// status becomes Ready and GnssPositionReceived is raised. A set that gives no position only
+    /// updates the satellite info (in ProcessStringSet).
+    /// </summary>
+    protected void ProcessPosition(NmeaStringSet stringSet)
+    {
+        var position = ProcessStringSet(stringSet);
+        if (position is null)
+        {
+            return;
+        }
+
+        Position = position;
+        Status = GnssPositionStatus.Ready;
+        RaiseGnssPositionReceived(new GnssPositionReceivedEventArgs(position));
     }
 
     private void LogNmeaSetChanged(NmeaStringSet stringSet)

@@ -85,7 +85,7 @@ public static class ReceiverUpdateRateExtensions
     /// Rounds a hertz value down to a listed rate. Four and FiveSeconds are never produced: 4 Hz
     /// gives Two, and 0.2 Hz gives One. Below 0.1 gives Zero.
     /// </summary>
-    public static ReceiverUpdateRates ToUpdateRate(double updateRate)
+    public static ReceiverUpdateRates ToUpdateRate(this double updateRate)
     {
         return updateRate switch
         {

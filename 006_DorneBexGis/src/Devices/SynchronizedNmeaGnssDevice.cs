@@ -15,7 +15,7 @@ public class SynchronizedNmeaGnssDevice : NmeaGnssDevice
 {
 	private const int DefaultTimeout = 10_000;
 	private readonly List<Double> _clockOffsetAverage = [];
-	private readonly NmeaStringSet _nmeaSet = [];
+	private readonly NmeaStringSet _nmeaSet = new();
 	private readonly Stopwatch _pulseStopwatch = new();
 	private readonly Stopwatch _referenceAge = new();
 	private System.Threading.Timer? _dataWatchdog;
@@ -223,7 +223,7 @@ public class SynchronizedNmeaGnssDevice : NmeaGnssDevice
 
 	protected void RaiseInformationalLog(String message)
 	{
-		using var args = new NmeaEventArgs(DateTime.UtcNow)
+		using var args = new NmeaEventArgs(DateTime.UtcNow, null)
 		{
 			Message = message,
 		};

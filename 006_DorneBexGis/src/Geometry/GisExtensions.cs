@@ -154,7 +154,7 @@ public static class GisExtensions
 
         // Decimal format stays on one line. Other formats put latitude and longitude on separate
         // lines.
-        var spacer = positionFormat == GeographicPositionFormat.Decimal ? ", " : Environment.NewLine;
+        var spacer = positionFormat == GeographicPositionFormat.DecimalDegrees ? ", " : Environment.NewLine;
         return position.ToLatitudeDisplayString( positionFormat ) + spacer + position.ToLongitudeDisplayString( positionFormat );
     }
 
@@ -194,15 +194,15 @@ public static class GisExtensions
         var unit = units.GetSpeedUnit();
         // US units display feet per second to two decimals. Other systems use metres per second to
         // three decimals. The "#" digits drop trailing zeros, so 1.50 shows as "1.5".
-        var value = units == UnitSystem.us ? s.FeetPerSecond : s.MetersPerSecond;
+        var value = units == UnitSystem.Imperial ? s.FeetPerSecond : s.MetersPerSecond;
         if ( includeUnits )
         {
-            return units != UnitSystem.us
+            return units != UnitSystem.Imperial
                 ? $"{value:0.###} {unit.ToShortString()}"
                 : $"{value:0.##} {unit.ToShortString()}";
         }
 
-        return units != UnitSystem.us
+        return units != UnitSystem.Imperial
             ? $"{value:0.###}"
             : $"{value:0.##}";
     }
@@ -220,15 +220,15 @@ public static class GisExtensions
 
         var unit = units.GetSpeedUnit();
         var s = new Speed( val );
-        var value = units == UnitSystem.us ? s.FeetPerSecond : s.MetersPerSecond;
+        var value = units == UnitSystem.Imperial ? s.FeetPerSecond : s.MetersPerSecond;
         if ( includeUnits )
         {
-            return units != UnitSystem.us
+            return units != UnitSystem.Imperial
                 ? $"{value:0.###} {unit.ToShortString()}"
                 : $"{value:0.##} {unit.ToShortString()}";
         }
 
-        return units != UnitSystem.us
+        return units != UnitSystem.Imperial
             ? $"{value:0.###}"
             : $"{value:0.##}";
     }
@@ -246,12 +246,12 @@ public static class GisExtensions
         var value = UnitConverter.ConvertValue( val.Value, Unit.Meter, unit );
         if ( includeUnits )
         {
-            return units != UnitSystem.us
+            return units != UnitSystem.Imperial
                 ? $"{value:0.###} {unit.ToShortString()}"
                 : $"{value:0.##} {unit.ToShortString()}";
         }
 
-        return units != UnitSystem.us
+        return units != UnitSystem.Imperial
             ? $"{value:0.###}"
             : $"{value:0.##}";
     }
@@ -269,12 +269,12 @@ public static class GisExtensions
         var value = UnitConverter.ConvertValue( val, Unit.Meter, unit );
         if ( includeUnits )
         {
-            return units != UnitSystem.us
+            return units != UnitSystem.Imperial
                 ? $"{value:0.###} {unit.ToShortString()}"
                 : $"{value:0.##} {unit.ToShortString()}";
         }
 
-        return units != UnitSystem.us
+        return units != UnitSystem.Imperial
             ? $"{value:0.###}"
             : $"{value:0.##}";
     }
@@ -310,7 +310,7 @@ public static class GisExtensions
         var unit = units.GetLengthUnit();
         var elevation = UnitConverter.ConvertValue( val, Unit.Meter, unit );
         // A caller-supplied format overrides the unit-dependent default.
-        format ??= units == UnitSystem.us ? "0.##" : "0.###";
+        format ??= units == UnitSystem.Imperial ? "0.##" : "0.###";
         return elevation.ToString( format ) + " " + unit.ToShortString();
     }
 
@@ -333,7 +333,7 @@ public static class GisExtensions
         }
 
         var unit = units.GetLengthUnit();
-        if ( units == UnitSystem.us )
+        if ( units == UnitSystem.Imperial )
         {
             stringBuilder.AppendFormat( "{0:0.##} {1}", UnitConverter.ConvertValue( val, Unit.Meter, unit ), unit.ToShortString() );
         }

@@ -34,4 +34,9 @@ public class Polyline3D : IGeometry {
     {
         return WkbFactory.GetWkbFromLine3D(this);
     }
+
+    public virtual string ToWKt()
+    {
+        return "LINESTRING Z (" + string.Join(", ", Points.Select(p => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{p.X} {p.Y} {p.Z}"))) + ")";
+    }
 }

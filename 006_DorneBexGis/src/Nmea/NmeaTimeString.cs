@@ -1,4 +1,3 @@
-using DorneBex.Gis.ValueObjects;
 
 namespace DorneBex.Gis.Nmea;
 

@@ -1,6 +1,5 @@
 using DorneBex.Gis.Devices;
 using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Configurations.DataTemplates;
 using DorneBex.Gis.Properties;
 using System.Threading.Tasks;
 

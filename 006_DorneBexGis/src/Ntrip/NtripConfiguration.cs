@@ -1,7 +1,6 @@
 using DorneBex.Core.IO;
 using DorneBex.Gis.Devices;
 using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.Devices.Configurations.DataTemplates;
 using DorneBex.Gis.Properties;
 using Microsoft.Extensions.Logging;
 using System;

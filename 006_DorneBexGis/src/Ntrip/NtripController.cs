@@ -639,7 +639,7 @@ public class NtripController : IDisposable
             {
                 State = NtripState.CorrectionsApplied;
             }
-            else if (e.GgaString.FixQuality is FixQuality.NA or FixQuality.GPS)
+            else if (e.GgaString.FixQuality is FixQuality.Invalid or FixQuality.GPS)
             {
                 State = NtripState.Connecting;
             }
@@ -653,7 +653,7 @@ public class NtripController : IDisposable
 
     private void OnGnssStatusChanged(object sender, GnssPositionStatusChangedEventArgs e)
     {
-        if (e.Status == GnssPositionStatuses.Disabled)
+        if (e.Status == GnssPositionStatus.Disabled)
         {
             if (Connected)
             {

@@ -11,31 +11,28 @@ public class NtripProxyServerConfiguration : ReceiverConfiguration, IPersistable
     public const string ProxyHostNameSetting = "ntrip_proxyhostname";
     public const string ProxyPortSetting = "ntrip_proxyport";
 
-    public NtripProxyServerConfiguration() : base(ConfigurationCategories.Ntrip)
+    public NtripProxyServerConfiguration() : base((int)NtripConfigurationKeys.ProxyServerKey)
     {
         DisplayName = Resources.Configuration_NtripProxyServerCategoryName;
 
         ProxyEnabledParameter = new CheckboxConfigurationParameter(
-            name: Resources.Configuration_NtripProxyServerEnabledParameterName,
-            compareStringValues: false,
-            trueValue: "ON",
-            falseValue: "OFF")
+            displayName: Resources.Configuration_NtripProxyServerEnabledParameterName,
+            checkedName: "ON",
+            uncheckedName: "OFF")
         {
             IsChecked = false
         };
 
         ProxyHostNameParameter = new StringConfigurationParameter(
-            name: Resources.Configuration_NtripProxyServerHostParameterName,
-            validation: arg => string.IsNullOrEmpty(arg) || NtripConfiguration.ValidateCasterAddress(arg),
-            isOptional: true)
+            displayName: Resources.Configuration_NtripProxyServerHostParameterName,
+            validator: arg => string.IsNullOrEmpty(arg) || NtripConfiguration.ValidateCasterAddress(arg))
         {
             InputScope = InputScope.Url
         };
 
         ProxyPortParameter = new StringConfigurationParameter(
-            name: Resources.Configuration_NtripProxyServerPortParameterName,
-            validation: arg => string.IsNullOrEmpty(arg) || NtripConfiguration.ValidateIntValue(arg),
-            isOptional: false)
+            displayName: Resources.Configuration_NtripProxyServerPortParameterName,
+            validator: arg => string.IsNullOrEmpty(arg) || NtripConfiguration.ValidateIntValue(arg))
         {
             InputScope = InputScope.NumberPad
         };

@@ -23,8 +23,6 @@ namespace DorneBex.Gis.Ntrip
         private readonly NtripProxyServerConfiguration _proxyConfig;
         private readonly RtkProtocolConfiguration _rtkProtocolConfig;
         private readonly DirectIpConfiguration _directIpConfig;
-        private EventHandler<RtcmDataAvailableEventArgs>? _rtcmDataLineHandler;
-        private EventHandler<RtcmDataAvailableEventArgs>? _rtcmDirectIpHandler;
         #endregion
 
         #region events
@@ -52,7 +50,7 @@ namespace DorneBex.Gis.Ntrip
             RtkProtocolConfiguration rtkProtocolConfig,
             DirectIpConfiguration directIpConfig,
             ILogger<NtripStartConfig> logger)
-            : base(RECEIVER_MENU)
+            : base((int)NtripConfigurationKeys.NtripStartKey)
         {
             // Controller, NTRIP configuration and logger are required; the TLS, proxy, protocol
             // and direct IP configurations are stored without a null check and are dereferenced
@@ -127,67 +125,41 @@ namespace DorneBex.Gis.Ntrip
             if (_controller.State != NtripState.Disconnected)
             {
                 // Close and reset state
-                _controller.Close();
-
-                // Handlers are removed before being cleared so a later start cannot attach a
-                // second copy and write each block twice.
-                _controller.RtcmDataReceived -= _rtcmDataLineHandler;
-                _controller.RtcmDataReceived -= _rtcmDirectIpHandler;
-                _rtcmDataLineHandler = null;
-                _rtcmDirectIpHandler = null;
-
-                if (_ntripConfig.BackingIConfigService is DirectIpConfiguration)
-                {
-                    _directIpConfig.Close();
-                }
-
+                _controller.Disconnect();
                 return;
             }
 
-            #region Set up event handler Data Line
-            // RTK Protocol view must be set to data line!
-            if (_rtkProtocolConfig.BackingProtocol is DataLine)
-            {
-                _rtcmDataLineHandler = (_, outEventArgs) =>
-                    {
-                        _rtkProtocolConfig.Write(outEventArgs.Data);
-                    };
-                _controller.RtcmDataReceived += _rtcmDataLineHandler;
-            }
-            #endregion
-            #region set up event handler Direct IP
-
-            if (_ntripConfig.BackingIConfigService is DirectIpConfiguration)
-            {
-                _rtcmDirectIpHandler = (_, outEventArgs) =>
-                {
-                    _directIpConfig.Write(outEventArgs.Data);
-                };
-
-                _controller.RtcmDataReceived += _rtcmDirectIpHandler;
-            }
-            #endregion
+            // The controller itself writes the corrections it receives to the receiver's data
+            // provider, for NTRIP and Direct IP alike.
             #region Preview button interaction
             var eventArgs = new AsyncHandledEventArgs();
-            PreviewButtonClick?.Invoke(this, eventArgs);
+            await PreviewButtonClick.InvokeAsync(this, eventArgs);
 
-            // The handlers are already attached when the user backs out here, and they stay
-            // attached until the next stop.
-            var backPressed = await eventArgs.GetMergeDeferralsAsTask();
+            var backPressed = eventArgs.Handled;
             if (backPressed)
             {
                 return;
             }
             #endregion
 
-            // Only an NtripConfiguration backing service can open a caster connection; any other
-            // type is logged and nothing is opened.
-            if (_ntripConfig?.BackingIConfigService is not NtripConfiguration service)
+            var useTlsSsl = _tlsConfig.UseTlsSslParameter.IsChecked;
+            var proxyCredentials = _proxyConfig.GetProxyCredentials();
+
+            // The RTK protocol selection decides between a Direct IP stream and a caster mount
+            // point.
+            if (_rtkProtocolConfig.Parameter.SelectedRtkProtocol is RtkProtocol.DirectIp)
             {
-                _logger.LogError("Invalid service type: {TYPE}", _ntripConfig?.BackingIConfigService?.GetType());
+                await _controller.Connect(_directIpConfig.HostNameParameter.Value, int.Parse(_directIpConfig.PortParameter.Value),
+                    string.Empty, NTripAuthenticationType.None, null, false, useTlsSsl, proxyCredentials, useDirectIp: true);
                 return;
             }
-            await _controller.OpenAsync(service);
+
+            var authenticationType = string.IsNullOrWhiteSpace(_ntripConfig.UsernameParameter.Value) && string.IsNullOrWhiteSpace(_ntripConfig.PasswordParameter.Value)
+                ? NTripAuthenticationType.None
+                : NTripAuthenticationType.Basic;
+            var credentials = new System.Net.NetworkCredential(_ntripConfig.UsernameParameter.Value ?? string.Empty, _ntripConfig.PasswordParameter.Value ?? string.Empty);
+            await _controller.Connect(_ntripConfig.HostName, _ntripConfig.Port, _ntripConfig.SelectedMountPoint, authenticationType,
+                credentials, _ntripConfig.SendGgaParameter.IsChecked, useTlsSsl, proxyCredentials, useDirectIp: false);
         }
         #endregion
 

@@ -197,7 +197,7 @@ namespace DorneBex.Gis.Ntrip
 
             // Direct IP sends no request and gets no caster reply, so the parser starts with
             // containsNtripData false and no handshake is validated.
-            _streamParser = new NtripStreamParser(containsNtripData: false, _loggerFactory.CreateLogger<NtripStreamParser>());
+            _streamParser = new NtripStreamParser(useChunkedEncoding: false, _loggerFactory.CreateLogger<NtripStreamParser>());
             _streamParser.RtcmDataAvailable += (sender, args) => RtcmDataAvailable?.Invoke(sender, args);
             InitializeReadTask();
         }
@@ -338,7 +338,7 @@ namespace DorneBex.Gis.Ntrip
         private void OnGgaStringReceived(object? sender, NmeaGgaStringEventArgs e)
         {
             //do not clobber a good quality location
-            if (e.GgaString.FixQuality == NMEAGGAStringFixQuality.Invalid)
+            if (e.GgaString.FixQuality == Positioning.FixQuality.Invalid)
             {
                 _logger.LogTrace("Invalid fix in GGA string");
                 return;
@@ -373,12 +373,12 @@ namespace DorneBex.Gis.Ntrip
                     if (String.Compare(Encoding.UTF8.GetString(_recieveBuffer!, 0, ICYResponses.Response200.Length), ICYResponses.Response200) == 0) // servers return 200 OK for correction stream
                     {
                         await Task.Delay(Icy200WaitTime, _token);
-                        _streamParser = new NtripStreamParser(containsNtripData: true, _loggerFactory.CreateLogger<NtripStreamParser>()); // we must declare a new Stream Parser to make sure it has parsed this essage correctly
+                        _streamParser = new NtripStreamParser(useChunkedEncoding: false, _loggerFactory.CreateLogger<NtripStreamParser>()); // we must declare a new Stream Parser to make sure it has parsed this essage correctly
                         _streamParser.RtcmDataAvailable += (sender, args) => RtcmDataAvailable?.Invoke(sender, args);
                     }
                     else
                     {
-                        _streamParser!.AddData(_recieveBuffer!, 0, bytesRead);
+                        await _streamParser!.ProcessNtripData(_recieveBuffer!.AsSpan(0, bytesRead).ToArray());
                     }
 
                     // The stopwatch restarts after every read, so this fires only when one read
@@ -444,14 +444,16 @@ namespace DorneBex.Gis.Ntrip
                 ThrowExceptionForInvalidServerReply(response);
             }
 
-            _streamParser = new NtripStreamParser();
+            // NTRIP 2 casters send the corrections in HTTP chunks.
+            _streamParser = new NtripStreamParser(response.Contains("Transfer-Encoding: chunked", StringComparison.OrdinalIgnoreCase),
+                _loggerFactory.CreateLogger<NtripStreamParser>());
             _streamParser.RtcmDataAvailable += (sender, args) => RtcmDataAvailable?.Invoke(sender, args);
 
             if (response.Length > 0)
             {
-                // The whole buffer is passed on, so correction data that came in the same read as
+                // The bytes read are passed on, so correction data that came in the same read as
                 // the header is not lost.
-                _streamParser.AddData(dataCheckBuffer);
+                await _streamParser.ProcessNtripData(dataCheckBuffer.AsSpan(0, bytesRead).ToArray());
             }
         }
 

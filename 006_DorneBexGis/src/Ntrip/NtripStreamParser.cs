@@ -45,7 +45,7 @@ namespace DorneBex.Gis.Ntrip
                 _pipe = new Pipe(new PipeOptions(useSynchronizationContext: false));
                 // Only chunked mode runs a background reader loop; in plain mode data is passed
                 // straight through and no pipe or token source exists.
-                _ = Task.Run(() => ProcessChunkedNtripDataFromPipe(_pipe.Reader, _pipeCancellationTokenSource.Token),
+                Task.Run(() => ProcessChunkedNtripDataFromPipe(_pipe.Reader, _pipeCancellationTokenSource.Token),
                         _pipeCancellationTokenSource.Token)
                     .ContinueWith(t =>
                         {

@@ -133,5 +133,33 @@ namespace DorneBex.Gis.Ntrip
 
             return value == 0 ? NTripStreamSolution.SingleBase : NTripStreamSolution.Network;
         }
+
+        /// <summary>
+        /// Decodes <paramref name="count"/> bytes from <paramref name="offset"/> (the rest of the
+        /// buffer when count is negative) as ASCII text.
+        /// </summary>
+        public static string ExtractString(byte[] buffer, int offset = 0, int count = -1)
+        {
+            return Encoding.ASCII.GetString(buffer, offset, count < 0 ? buffer.Length - offset : count);
+        }
+
+        /// <summary>
+        /// True for a caster's success reply: "ICY 200 OK" (NTRIP 1) or an HTTP 200 status line
+        /// (NTRIP 2).
+        /// </summary>
+        public static bool HasValidResponse(string response)
+        {
+            return response.StartsWith(ICYResponses.Response200, StringComparison.Ordinal)
+                   || response.StartsWith("HTTP/1.1 200", StringComparison.Ordinal)
+                   || response.StartsWith("HTTP/1.0 200", StringComparison.Ordinal);
+        }
+    }
+
+    /// <summary>
+    /// Status lines of NTRIP 1 casters.
+    /// </summary>
+    public static class ICYResponses
+    {
+        public const string Response200 = "ICY 200 OK";
     }
 }

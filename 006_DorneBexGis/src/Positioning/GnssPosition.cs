@@ -6,12 +6,9 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using DorneBex.Common;
-using DorneBex.Gis.Extensions;
 using DorneBex.Gis.Geometry;
 using DorneBex.Gis.Properties;
 using DorneBex.Gis.Units;
-using DorneBex.Gis.Serialization;
 
 
 namespace DorneBex.Gis.Positioning;
@@ -842,8 +839,8 @@ namespace DorneBex.Gis.Positioning;
 		private static (double latitude, double longitude) AverageGeocentric(ICollection<GnssPosition> positions)
 		{
 			// Use standard WGS84 ellipsoid parameters for the geocentric calculation
-			double a = Geodesy.Ellipsoid.WGS84.SemiMajorAxis;
-			double f = Geodesy.Ellipsoid.WGS84.InverseFlattening;
+			double a = ProjNet.CoordinateSystems.Ellipsoid.WGS84.SemiMajorAxis;
+			double f = ProjNet.CoordinateSystems.Ellipsoid.WGS84.InverseFlattening;
 
 			double sumX = 0.0;
 			double sumY = 0.0;

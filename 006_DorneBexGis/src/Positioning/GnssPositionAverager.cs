@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
-using DorneBex.Common;
 using DorneBex.Gis.Devices;
 
 namespace DorneBex.Gis.Positioning

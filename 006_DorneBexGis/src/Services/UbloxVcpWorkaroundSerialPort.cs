@@ -116,7 +116,7 @@ namespace DorneBex.Gis.Services
 				_thread = new Thread(ReadThread);
 				_thread.Start();
 
-				PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.Opened, false));
+				PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, false));
 			}
 
 			return Task.CompletedTask;

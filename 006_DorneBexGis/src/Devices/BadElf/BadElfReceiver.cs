@@ -1,6 +1,5 @@
 using DorneBex;
 using DorneBex.Core;
-using DorneBex.Core.Injection;
 using DorneBex.Core.IO;
 using DorneBex.Gis.Devices.Commands;
 using DorneBex.Gis.Positioning;
@@ -74,7 +73,7 @@ public class BadElfReceiver : NmeaGnssReceiver, ICorrectedReceiver
 		=> FixQuality switch
 		{
 			FixQuality.DGPS => CorrectionSourceType.SBAS,
-			FixQuality.ADV_DGPS_RTK or FixQuality.ADV_DGPS_FLOAT => CorrectionSourceType.RTCM3,
+			FixQuality.RTK or FixQuality.RTKFloat => CorrectionSourceType.RTCM3,
 			_ => CorrectionSourceType.None,
 		};
 

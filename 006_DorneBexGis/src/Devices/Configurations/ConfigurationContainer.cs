@@ -191,7 +191,7 @@ namespace DorneBex.Gis.Devices.Configurations
             return manager.Container.HasConfigurationGroup(groupKey);
         }
 
-        public static void Register(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey) {
+        public static void Register(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey = ConfigurationContainer.RootGroup) {
             manager.Container.Register(configuration, groupKey);
         }
 
@@ -199,7 +199,7 @@ namespace DorneBex.Gis.Devices.Configurations
             manager.Container.RegisterConfigurationGroup(groupKey, displayName, parentKey, sortOrder);
         }
 
-        public static bool RemoveConfiguration(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey) {
+        public static bool RemoveConfiguration(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey = ConfigurationContainer.RootGroup) {
             return manager.Container.RemoveConfiguration(configuration, groupKey);
         }
 

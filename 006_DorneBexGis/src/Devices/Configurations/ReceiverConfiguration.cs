@@ -12,7 +12,7 @@ namespace DorneBex.Gis.Devices.Configurations
     public abstract class ReceiverConfiguration
     {
         #region Constructors
-        protected ReceiverConfiguration(int key) : this(key, null) { }
+        protected ReceiverConfiguration(int key) : this(key, (ReceiverCommand[])null) { }
         protected ReceiverConfiguration(int key, params ReceiverCommand[] commands) : this(key, null, commands) { }
         protected ReceiverConfiguration(int key, IList<ConfigurationParameter> parameters, params ReceiverCommand[] commands) {
             Key = key;

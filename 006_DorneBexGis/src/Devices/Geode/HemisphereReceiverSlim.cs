@@ -2,8 +2,6 @@ using System.Threading.Tasks;
 using DorneBex.Core.IO;
 using DorneBex.Gis.Devices.Hemisphere;
 using DorneBex.Gis.Devices.Hemisphere.JSI;
-using DorneBex.Gis.Navigation;
-using DorneBex.Gis.Serialization;
 using Microsoft.Extensions.Logging;
 
 namespace DorneBex.Gis.Devices.Geode;

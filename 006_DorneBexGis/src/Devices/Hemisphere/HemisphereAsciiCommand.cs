@@ -12,6 +12,11 @@ namespace DorneBex.Gis.Devices.Hemisphere;
 /// </summary>
 public abstract class HemisphereAsciiCommand : ReceiverCommand
 {
+	/// <summary>
+	/// The line end that closes every command sent to the receiver.
+	/// </summary>
+	public const string EndOfMessage = "\r\n";
+
 	#region Constants
 
 	protected internal enum ParseState

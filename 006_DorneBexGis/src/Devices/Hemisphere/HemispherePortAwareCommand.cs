@@ -1,4 +1,3 @@
-using DorneBex.Gis.Events;
 using DorneBex.Gis.Properties;
 using DorneBex.Gis.Devices.Commands;
 using JetBrains.Annotations;
@@ -52,7 +51,7 @@ public abstract class HemispherePortAwareCommand : HemisphereAsciiCommand
 	[MustUseReturnValue("Use the return value.")]
 	public abstract Dictionary<Port, string> PopulateAlternateAsciiCommands(string commandId, string command);
 
-	public string AppendPortToCommand(string command, Port? port, bool appendSaveAfterPort)
+	public string AppendPortToCommand(string command, Port? port, bool appendSaveAfterPort = false)
 	{
 		// remove the line end, this way we don't entertain adding a separator
 		// and don't have to save off the line end from the original command.

@@ -18,9 +18,6 @@ using DorneBex.Gis.Nmea;
 using DorneBex.Gis.Ntrip;
 using DorneBex.Gis.Positioning;
 using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Devices.Negotiation;
-using DorneBex.Gis.Devices.GnssParsers;
-using DorneBex.Gis.Devices.GnssParsers.Hemisphere;
 using DorneBex.Gis.Properties;
 
 namespace DorneBex.Gis.Devices.Hemisphere
@@ -1008,7 +1005,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
                     EnsureBaudRateConfigurationRemoved();
                     break;
                 case Port.PORTB:
-                    if (!HasConfiguration(ConfigurationIDs.HEMI_BaudRate))
+                    if (!HasConfiguration(HemisphereConfigurations.BaudRate))
                     {
                         this.Register(new BuadRateConfiguration(LoggerFactory));
                     }
@@ -1298,7 +1295,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
         protected override void RaiseGnssPositionReceived(GnssPositionReceivedEventArgs e)
         {
             var position = e?.Position;
-            if (position != null && ActiveCorrectionSource != CorrectionSourceType.NONE)
+            if (position != null && ActiveCorrectionSource != CorrectionSourceType.None)
             {
                 // Ensure CorrectionSource property on position used when present
                 position.CorrectionSource ??= ActiveCorrectionSource.ToString();
@@ -1398,9 +1395,9 @@ namespace DorneBex.Gis.Devices.Hemisphere
         private void EnsureBaudRateConfigurationRemoved()
         {
             // remove the baudrate configuration if present since it not used with Port A
-            if (HasConfiguration(ConfigurationIDs.HEMI_BaudRate))
+            if (HasConfiguration(HemisphereConfigurations.BaudRate))
             {
-                var brConfig = GetConfiguration(ConfigurationIDs.HEMI_BaudRate);
+                var brConfig = GetConfiguration(HemisphereConfigurations.BaudRate);
                 this.RemoveConfiguration(brConfig);
             }
         }
@@ -1535,36 +1532,36 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 isFirstConnection = true;
 
                 // register the advanced group as the first group
-                this.RegisterGroup(ConfigurationGroups.Advanced, Resources.AdvancedConfigGroup);
+                this.RegisterGroup(HemisphereConfigurationGroups.Advanced, Resources.AdvancedConfigGroup);
 
                 this.Register(new NmeaTalkerConfiguration(LoggerFactory));
                 this.Register(new NmeaStringsConfiguration(LoggerFactory));
-                this.Register(new NmeaPrecisionConfiguration(LoggerFactory), ConfigurationGroups.Advanced);
+                this.Register(new NmeaPrecisionConfiguration(LoggerFactory), HemisphereConfigurationGroups.Advanced);
                 this.Register(new UpdateRateConfiguration(LoggerFactory));
-                this.Register(new MaskAngleConfiguration(LoggerFactory), ConfigurationGroups.Advanced);
+                this.Register(new MaskAngleConfiguration(LoggerFactory), HemisphereConfigurationGroups.Advanced);
 
                 if (InfoCommand.GpsEngine == GpsEngine.DF5r)
                 {
                     PreferredCorrection = CorrectionOption.Auto;
 
-                    this.Register(new CorrectionConfiguration(this, LoggerFactory), ConfigurationGroups.Advanced);
+                    this.Register(new CorrectionConfiguration(this, LoggerFactory), HemisphereConfigurationGroups.Advanced);
                 }
                 else
                 {
                     PreferredCorrection = CorrectionOption.None;
                 }
 
-                this.Register(new SbasConfiguration(), ConfigurationGroups.Advanced);
+                this.Register(new SbasConfiguration(), HemisphereConfigurationGroups.Advanced);
 
-                this.Register(new ModeConfiguration(LoggerFactory), ConfigurationGroups.Advanced);
+                this.Register(new ModeConfiguration(LoggerFactory), HemisphereConfigurationGroups.Advanced);
                 
                 // register configurations that we only want on some receivers
                 if (InfoCommand.GpsEngine == GpsEngine.DF5r)
                 {
-                    this.RegisterGroup(ConfigurationGroups.Manage, Resources.ManageSubscriptions);
-                    this.Register(new HemisphereSubscriptionConfiguration(LoggerFactory), ConfigurationGroups.Manage);
-                    this.Register(new HemisphereSubscriptionApplyCodeConfiguration(LoggerFactory), ConfigurationGroups.Manage);
-                    this.Register(new HemisphereFeatureUpgradeConfiguration(this), ConfigurationGroups.Manage);
+                    this.RegisterGroup(HemisphereConfigurationGroups.Subscriptions, Resources.ManageSubscriptions);
+                    this.Register(new HemisphereSubscriptionConfiguration(LoggerFactory), HemisphereConfigurationGroups.Subscriptions);
+                    this.Register(new HemisphereSubscriptionApplyCodeConfiguration(LoggerFactory), HemisphereConfigurationGroups.Subscriptions);
+                    this.Register(new HemisphereFeatureUpgradeConfiguration(this), HemisphereConfigurationGroups.Subscriptions);
                 }
 
                 // try to read battery levels if supported
@@ -1572,7 +1569,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 try
                 {
                     await SendCommand(batCmd).ConfigureAwait(false);
-                    this.Register(new BatteryReportConfiguration(LoggerFactory), ConfigurationGroups.Advanced);
+                    this.Register(new Ublox.SpireBatteryReportConfiguration(LoggerFactory), HemisphereConfigurationGroups.Advanced);
                 }
                 catch (Exception ex)
                 {
@@ -1593,7 +1590,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             }
             else
             {
-                if (!HasConfiguration(ConfigurationIDs.HEMI_BaudRate) && activeSub?.GetThisPortName() != "PORTU")
+                if (!HasConfiguration(HemisphereConfigurations.BaudRate) && activeSub?.GetThisPortName() != "PORTU")
                 {
                     this.Register(new BuadRateConfiguration(LoggerFactory));
                 }
@@ -1602,10 +1599,10 @@ namespace DorneBex.Gis.Devices.Hemisphere
             // register these configurations the first time only because there should only be one of them each
             if(isFirstConnection)
             {
-                this.Register(new ResetReceiverConfiguration(LoggerFactory), ConfigurationGroups.Advanced);
+                this.Register(new ResetReceiverConfiguration(LoggerFactory), HemisphereConfigurationGroups.Advanced);
                 if (InfoCommand.GpsEngine == GpsEngine.DF5r)
                 {
-                    this.Register(new FirmwareUpdateConfiguration(LoggerFactory), ConfigurationGroups.Advanced);
+                    this.Register(new FirmwareUpdateConfiguration(LoggerFactory), HemisphereConfigurationGroups.Advanced);
                 }
                 this.NtripController.RegisterReceiverConfigurations(this);
             }

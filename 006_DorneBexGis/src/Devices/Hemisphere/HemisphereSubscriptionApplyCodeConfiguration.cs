@@ -8,7 +8,7 @@ internal class HemisphereSubscriptionApplyCodeConfiguration : ReceiverConfigurat
     private readonly StringConfigurationParameter _upgradeSubscriptionKeyParameter;
     private readonly ILoggerFactory _loggerFactory;
 
-    public HemisphereSubscriptionApplyCodeConfiguration(ILoggerFactory loggerFactory) : base((int)ConfigurationId.SubscriptionApplyCode)
+    public HemisphereSubscriptionApplyCodeConfiguration(ILoggerFactory loggerFactory) : base(HemisphereConfigurations.SubscriptionApplyCode)
     {
         _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
         DisplayName = Properties.Resources.HemisphereSubscriptionConfiguration_ApplyCodeName;
@@ -50,10 +50,10 @@ internal class HemisphereSubscriptionApplyCodeConfiguration : ReceiverConfigurat
         // The flag and the Subscription save must come after all codes are sent, so the displayed
         // subscriptions are re-read from the receiver rather than from cached state.
         hemisphere.ForceActiveSubscriptionRefresh = true;
-        await UpdateSubscriptionRelatedConfiguration(hemisphere, (int)ConfigurationId.Subscription).ConfigureAwait(false);
+        await UpdateSubscriptionRelatedConfiguration(hemisphere, HemisphereConfigurations.Subscription).ConfigureAwait(false);
 
         // Trigger apply code configuration refresh
-        receiver.GetConfiguration((int)ConfigurationId.SubscriptionApplyCode).RaiseTriggerRefresh();
+        receiver.GetConfiguration(HemisphereConfigurations.SubscriptionApplyCode).RaiseTriggerRefresh();
 
         if (!atlasActiveBeforeUpgrade)
         {

@@ -18,7 +18,7 @@ internal class HemisphereSubscriptionConfiguration : ReceiverConfiguration
     /// </summary>
     private bool _forceRefresh = true;
 
-    public HemisphereSubscriptionConfiguration(ILoggerFactory loggerFactory) : base((int)ConfigurationId.Subscription)
+    public HemisphereSubscriptionConfiguration(ILoggerFactory loggerFactory) : base(HemisphereConfigurations.Subscription)
     {
         _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
         DisplayName = Resources.HemisphereSubscriptionConfiguration_ActivationsName;
@@ -93,7 +93,8 @@ internal class HemisphereSubscriptionConfiguration : ReceiverConfiguration
         }
 
         // Activations
-        var activations = (expired ? allActive & ~expandableSubs : allActive) & ~SubscriptionFeatures.Demo;
+        // SubscriptionFeatures holds no demo bit, so no demo flag is masked out here.
+        var activations = expired ? allActive & ~expandableSubs : allActive;
         if (activations > 0)
         {
             // Add activations

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using DorneBex.Gis.Devices.Commands;
-using DorneBex.Gis.Devices.NovAtel;
 using Microsoft.Extensions.Logging;
 
 namespace DorneBex.Gis.Devices.Hemisphere

@@ -1,4 +1,3 @@
-using DorneBex.Gis.Devices.Interfaces;
 using Microsoft.Extensions.Logging;
 
 namespace DorneBex.Gis.Devices.Hemisphere;

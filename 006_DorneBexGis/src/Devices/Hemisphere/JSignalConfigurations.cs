@@ -1,4 +1,3 @@
-using DorneBex.Gis.Devices.Hemisphere.Interfaces;
 namespace DorneBex.Gis.Devices.Hemisphere;
 
 /// <summary>

@@ -19,7 +19,7 @@ public class JascCommand : HemispherePortAwareCommand
     /// The sentence name is upper-cased and prefixed with GP, and it is always requested at rate 1.
     /// </summary>
     public JascCommand(HemisphereNmeaSentences nmeaString, ILogger<JascCommand> logger) : base($"JASC,GP{nmeaString.ToString().ToUpperInvariant()}",
-        $"$JASC,GP{nmeaString.ToString().ToUpperInvariant()},1{BaseAsciiCommand.EndOfMessage}", logger)
+        $"$JASC,GP{nmeaString.ToString().ToUpperInvariant()},1{HemisphereAsciiCommand.EndOfMessage}", logger)
     {
         FixedResponse = "$>\r\n";
         Rate = ReceiverUpdateRates.One;
@@ -32,7 +32,7 @@ public class JascCommand : HemispherePortAwareCommand
     /// <param name="nmeaString"> i.e. "1001,1002,1003" for RTCM 3.x or "20" for RTCM 2.3</param>
     /// <param name="logger"></param>
     public JascCommand(string talker, string nmeaString, ILogger<JascCommand> logger) :
-        base($"JASC,{talker}{nmeaString}", $"$JASC,{talker}{nmeaString},1{BaseAsciiCommand.EndOfMessage}", logger)
+        base($"JASC,{talker}{nmeaString}", $"$JASC,{talker}{nmeaString},1{HemisphereAsciiCommand.EndOfMessage}", logger)
     {
         FixedResponse = "$>\r\n";
         Rate = ReceiverUpdateRates.One;

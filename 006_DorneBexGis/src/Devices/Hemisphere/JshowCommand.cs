@@ -115,9 +115,9 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 var baudList = response[JshowType.Baud];
                 JshowResponse value;
 
-                if (!hemisphere.IsConfiguringConnectedPort && baudList.Exists(x => x.Data.Count > 1 && x.Data[1] == Port.OTHER.ToString()))
+                if (!hemisphere.IsConfiguringConnectedPort && baudList.Exists(x => x.Data.Count > 1 && x.Data[1] == "OTHER"))
                 {
-                    value = baudList.First(x => x.Data.Count > 1 && x.Data[1] == Port.OTHER.ToString());
+                    value = baudList.First(x => x.Data.Count > 1 && x.Data[1] == "OTHER");
                     // Text that is not a number gives zero, which is cast to BaudRate as it is.
                     Int32.TryParse(value.Data[0], out int baud);
 

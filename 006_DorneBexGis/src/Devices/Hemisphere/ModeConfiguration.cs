@@ -16,7 +16,7 @@ internal class ModeConfiguration : ReceiverConfiguration
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _logger;
 
-    public ModeConfiguration(ILoggerFactory loggerFactory) : base(ConfigurationMajorIndex.Modes)
+    public ModeConfiguration(ILoggerFactory loggerFactory) : base(HemisphereConfigurations.Mode)
     {
         _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
         _logger = loggerFactory.CreateLogger<ModeConfiguration>();

@@ -1,4 +1,3 @@
-using DorneBex.Common;
 using DorneBex.Gis.Devices.Configurations;
 using DorneBex.Gis.Properties;
 using Microsoft.Extensions.Logging;
@@ -13,7 +12,7 @@ internal class NmeaPrecisionConfiguration : ReceiverConfiguration
 {
     private readonly ILoggerFactory _loggerFactory;
 
-    public NmeaPrecisionConfiguration(ILoggerFactory loggerFactory) : base(ConfigurationMajorIndex.NmeaPrecision)
+    public NmeaPrecisionConfiguration(ILoggerFactory loggerFactory) : base(HemisphereConfigurations.NmeaPrecision)
     {
         _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
         DisplayName = Resources.NmeaPrecisionConfiguration;

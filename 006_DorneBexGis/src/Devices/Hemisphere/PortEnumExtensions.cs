@@ -35,7 +35,7 @@ public static class PortEnumExtensions
     /// <param name="reply">the JSHOW response</param>
     /// <param name="selectedPort">The SELECTED port</param>
     /// <returns>True if the response belongs to the selected port</returns>
-    public static bool IsJshowDataFromSelectedPort(HemisphereReceiver hemisphere, JshowResponse reply, string selectedPort)
+    public static bool IsJshowDataFromSelectedPort(this HemisphereReceiver hemisphere, JshowResponse reply, string selectedPort)
     {
         // Gps only messages on port U via serial won't have a port specified
         // Ensure command is for selected port here to avoid even returning them to be parsed later

@@ -1,4 +1,3 @@
-using DorneBex.Gis.Devices.Interfaces;
 using Microsoft.Extensions.Logging;
 using System.Globalization;
 using System.Text;

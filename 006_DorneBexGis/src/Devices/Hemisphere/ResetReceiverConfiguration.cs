@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using DorneBex.Gis.Devices.Commands;
 using DorneBex.Gis.Devices.Configurations;
-using DorneBex.Gis.GpsReceiver;
 using DorneBex.Gis.Devices.Hemisphere.JSI;
 using DorneBex.Gis.Properties;
 using System.Linq;
@@ -393,7 +392,7 @@ public class ResetReceiverConfiguration : ReceiverConfiguration, IReceiverConfig
 
     public async Task<bool> IsOptimallyConfigured(IGnssReceiver receiver)
     {
-        var config = receiver.GetConfiguration<NmeaStringsConfiguration>();
+        var config = receiver.GetConfiguration(HemisphereConfigurations.NmeaStrings) as NmeaStringsConfiguration;
         // With no NMEA strings configuration there is nothing to judge, so the receiver is
         // reported as optimal and no reset follows.
         if (config == null)

@@ -176,7 +176,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
         {
             var hemisphere = (HemisphereReceiver)receiver;
 
-            var configuration = await hemisphere.GetValidActiveConfiguration(forceRefresh: false)
+            var configuration = await hemisphere.GetValidActiveConfiguration()
                 .ConfigureAwait(false);
 
             double updateRateFromConfiguration;
@@ -269,7 +269,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 parameter.SelectedItem = null;
             }
 
-            await hemisphere.GetValidActiveConfiguration(forceRefresh: false)
+            await hemisphere.GetValidActiveConfiguration()
                 .ConfigureAwait(false);
         }
 
@@ -286,7 +286,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
 
             var updateRateFromConfiguration = 0.0;
 
-            var configuration = await hemisphere.GetValidActiveConfiguration(forceRefresh: false)
+            var configuration = await hemisphere.GetValidActiveConfiguration()
                 .ConfigureAwait(false);
 
             if (configuration != null && configuration.Response != null)

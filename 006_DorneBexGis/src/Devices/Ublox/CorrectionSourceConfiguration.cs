@@ -11,7 +11,7 @@ public class CorrectionSourceConfiguration : ReceiverConfiguration
 {
     private readonly ILoggerFactory _loggerFactory;
 
-    public CorrectionSourceConfiguration(ILoggerFactory loggerFactory) : base(ConfigurationSortHint.Low)
+    public CorrectionSourceConfiguration(ILoggerFactory loggerFactory) : base((int)UbloxConfigurationKeys.CorrectionSource)
     {
         _loggerFactory = loggerFactory;
         DisplayName = Resources.EnabledCorrectionSources;

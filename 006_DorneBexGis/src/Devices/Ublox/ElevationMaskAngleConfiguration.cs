@@ -19,7 +19,7 @@ public class ElevationMaskAngleConfiguration : ReceiverConfiguration
     private const int MaxValue = 60;
     private readonly ILoggerFactory _loggerFactory;
 
-    public ElevationMaskAngleConfiguration(ILoggerFactory loggerFactory) : base(ConfigurationSortHint.Medium)
+    public ElevationMaskAngleConfiguration(ILoggerFactory loggerFactory) : base((int)UbloxConfigurationKeys.ElevationMask)
     {
         _loggerFactory = loggerFactory;
         DisplayName = Resources.ElevationMaskAngle;

@@ -13,7 +13,7 @@ public class NmeaPrecisionConfiguration : ReceiverConfiguration
     public static readonly ConfigurationKey NmeaCompatConfigurationKey = 0x10930003;
     public static readonly ConfigurationKey NmeaHighPrecConfigurationKey = 0x10930006;
 
-    public NmeaPrecisionConfiguration(ILoggerFactory loggerFactory) : base(ConfigurationSortHint.Medium)
+    public NmeaPrecisionConfiguration(ILoggerFactory loggerFactory) : base((int)UbloxConfigurationKeys.NmeaPrecision)
     {
         _loggerFactory = loggerFactory;
         DisplayName = Resources.NmeaPrecisionConfiguration;

@@ -18,7 +18,7 @@ public class NmeaSentenceConfiguration : ReceiverConfiguration
 
     public IReadOnlyDictionary<ConfigurationKey, UbloxNmeaSentenceParameter> UbloxNmeaSentenceParameters { get; }
 
-    public NmeaSentenceConfiguration(UbloxNmeaConfigurationManager nmeaConfigurationManager) : base(ConfigurationSortHint.Low)
+    public NmeaSentenceConfiguration(UbloxNmeaConfigurationManager nmeaConfigurationManager) : base((int)UbloxConfigurationKeys.NmeaSentences)
     {
         _nmeaConfigurationManager = nmeaConfigurationManager;
         DisplayName = Resources.NMEASentences;

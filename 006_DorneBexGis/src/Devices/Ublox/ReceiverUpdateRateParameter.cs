@@ -1,4 +1,5 @@
 using DorneBex.Gis.Devices.Configurations;
+using DorneBex.Gis.Properties;
 using DorneBex.Gis.Devices.Ublox.ConfigurationInterface;
 
 namespace DorneBex.Gis.Devices.Ublox;

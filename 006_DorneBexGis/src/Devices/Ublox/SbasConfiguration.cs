@@ -317,7 +317,7 @@ public class SbasSettingsConfigurationParameter : CheckboxConfigurationParameter
     /// There is no parent. The parameter is attached only through the owning configuration's
     /// Parameters list.
     /// </summary>
-    public SbasSettingsConfigurationParameter(SbasSettingsConfigurationEnum sbasSetting) : base(parent: null, false, "ON", "OFF")
+    public SbasSettingsConfigurationParameter(SbasSettingsConfigurationEnum sbasSetting) : base(null, false, "ON", "OFF")
     {
         SbasSetting = sbasSetting;
         DisplayName = GetDisplayName(sbasSetting);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Juniper.ConversionAndCalculations.Units;
 using DorneBex.Gis.Devices.Commands;
 using DorneBex.Gis.Devices.Ublox.ConfigurationInterface;
 using Microsoft.Extensions.Logging;

@@ -79,7 +79,7 @@ public abstract class UbloxReceiver : GnssReceiver, ICorrectedReceiver, ICapture
         return FixQuality switch
         {
             FixQuality.DGPS => _satelliteCorrectionSource,
-            FixQuality.RtkFloatFix or FixQuality.RtkFixed => CorrectionSourceType.RTCM3,
+            FixQuality.RTKFloat or FixQuality.RTK => CorrectionSourceType.RTCM3,
             _ => CorrectionSourceType.None
         };
     }

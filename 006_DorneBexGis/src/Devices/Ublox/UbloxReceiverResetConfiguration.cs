@@ -88,7 +88,7 @@ public class UbloxReceiverResetConfiguration : ReceiverConfiguration, IReceiverC
             ResetReceiverCommand.ResetType.HardwareResetImmediate,
             LoggerFactory.CreateLogger<ResetReceiverCommand>());
         // Sent without retry, since the device resets immediately and may never acknowledge.
-        await receiver.SendCommand<DeviceCommandResult>(resetCmd).ConfigureAwait(false);
+        await receiver.SendCommand(resetCmd).ConfigureAwait(false);
 
         // delay for device to boot up
         await Task.Delay(2000).ConfigureAwait(false);

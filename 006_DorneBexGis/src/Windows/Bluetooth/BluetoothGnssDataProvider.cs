@@ -8,11 +8,8 @@ using Microsoft.Extensions.Logging;
 using Polly;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
-using DorneBex.Common;
-using DorneBex.Common.Server;
 using DorneBex.Core;
 using DorneBex.Gis.Devices;
-using SystemFeatures = DorneBex.Core.SystemFeatures;
 
 namespace DorneBex.Gis.Windows.Bluetooth;
 
@@ -301,7 +298,7 @@ public sealed class BluetoothGnssDataProvider : IGnssDataProvider
         {
             var error = bluetoothPermission switch
             {
-                BluetoothPermission.Unsupported => "The device does not have bluetooth capabilities",
+                BluetoothPermission.NotAvailable => "The device does not have bluetooth capabilities",
                 BluetoothPermission.Denied => "Bluetooth permissions were denied",
                 _ => $"Bluetooth discovery was not possible due to permission result {bluetoothPermission}"
             };

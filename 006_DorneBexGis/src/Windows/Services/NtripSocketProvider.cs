@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net;
 using DorneBex.Core.IO;
 using DorneBex.Gis.Ntrip;
-using DorneBex.Gis.Ntrip.SocketProvider;
+using static DorneBex.Gis.Ntrip.SocketProvider;
 using Microsoft.Extensions.Logging;
 
 namespace DorneBex.Gis.Windows.Services;

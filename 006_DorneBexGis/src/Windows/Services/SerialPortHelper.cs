@@ -13,7 +13,7 @@ namespace DorneBex.Gis.Windows.Services;
 /// </summary>
 public static class SerialPortHelper
 {
-	public static async Task<IList<SerialPortInfo>> GetSerialPortInfos(ILogger logger, CancellationToken cancellationToken)
+	public static async Task<IList<SerialPortInfo>> GetSerialPortInfos(ILogger logger, CancellationToken cancellationToken = default)
 	{
 		Stopwatch timer = Stopwatch.StartNew();
 

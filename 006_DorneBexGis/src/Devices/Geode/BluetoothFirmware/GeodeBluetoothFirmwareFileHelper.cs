@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using DorneBex.Gis.Devices;
 using DorneBex.Gis.Devices.Hemisphere;
 using DorneBex.Gis.Properties;
-using DorneBex.Common;
 
 namespace DorneBex.Gis.Devices.Geode.BluetoothFirmware;
 

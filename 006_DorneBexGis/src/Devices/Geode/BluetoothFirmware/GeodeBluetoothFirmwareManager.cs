@@ -2,7 +2,6 @@ using DorneBex.Core;
 using DorneBex.Gis.Devices.Geode.BluetoothFirmware.InstalledFirmware;
 using DorneBex.Gis.Devices.Geode.BluetoothFirmware.Installer;
 using DorneBex.Gis.Devices.Hemisphere;
-using DorneBex.Gis.Serialization;
 using Microsoft.Extensions.Logging;
 
 namespace DorneBex.Gis.Devices.Geode.BluetoothFirmware;
@@ -29,7 +28,7 @@ public class GeodeBluetoothFirmwareManager
     ///     Checks for an available update and returns whether or not this was successful.
     ///     <c>True</c> if updated firmware is available; otherwise, <c>false</c>.
     /// </summary>
-    public async Task<bool> CheckForUpdatesAsync(bool tryBluetoothBridge)
+    public async Task<bool> CheckForUpdatesAsync(bool tryBluetoothBridge = false)
     {
         // Installed details are gathered in escalating steps, each tried only while no compatible
         // firmware is found.

@@ -201,7 +201,7 @@ public static class GnssReceiverExtensions
     {
         // Bridging would move the Bluetooth module onto the link in use, so this is rejected
         // before any command is sent.
-        if (connectedPort == Port.BLUETOOTH)
+        if (connectedPort == Port.PORTA)
             throw new Exception("Cannot bridge to Bluetooth port while connected via Bluetooth.");
 
         await receiver.SendCommand(new JConnCommand(connectedPort, Port.PORTA,

@@ -48,6 +48,21 @@ public readonly record struct ConfigurationKey(uint Key)
 		return (ConfigurationStorageSizeEnum)size;
 	}
 
+	/// <summary>CFG-RATE-MEAS: the nominal time between measurements, in ms (U2).</summary>
+	public static readonly ConfigurationKey RateMeasurementPeriodMillis = 0x30210001u;
+
+	/// <summary>CFG-SBAS-USE_TESTMODE (L).</summary>
+	public static readonly ConfigurationKey SbasUseTestMode = 0x10360002u;
+
+	/// <summary>CFG-SBAS-USE_RANGING (L).</summary>
+	public static readonly ConfigurationKey SbasUseRanging = 0x10360003u;
+
+	/// <summary>CFG-SBAS-USE_INTEGRITY (L).</summary>
+	public static readonly ConfigurationKey SbasUseIntegrity = 0x10360005u;
+
+	/// <summary>CFG-SBAS-PRNSCANMASK: bit n enables PRN 120+n (X8).</summary>
+	public static readonly ConfigurationKey SbasPrnScanMask = 0x50360006u;
+
 	/// <inheritdoc />
 	public override string ToString()
 	{

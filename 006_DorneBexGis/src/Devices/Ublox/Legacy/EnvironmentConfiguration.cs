@@ -59,7 +59,7 @@ internal class EnvironmentConfiguration : ReceiverConfiguration
         // Only the platform is supplied; the constructor overload used here takes no other engine
         // settings.
         var cmd = new NavigationEngineSettingsCommand(_loggerFactory.CreateLogger<NavigationEngineSettingsCommand>(),
-            (UbloxPlatform)PickList.SelectedItem.Item);
+            (UbloxPlatform)PickList.SelectedItem.Item, staticHoldDistance: null);
         await receiver.SendCommandWithSilentFailure(cmd)
             .ConfigureAwait(false);
     }

@@ -7,8 +7,8 @@ namespace DorneBex.Gis.Devices.Ublox.Legacy;
 /// </summary>
 public struct GnssSystemConfigBlock
 {
-    public GnssSystemConfigBlock(byte gnssId, byte reservedTrackingChannels, byte maxTrackingChannels, bool enable,
-        byte sigCfgMask)
+    public GnssSystemConfigBlock(byte gnssId, byte reservedTrackingChannels, byte maxTrackingChannels, bool enable = true,
+        byte sigCfgMask = 1)
     {
         // Assigning a default first lets every property be set in the constructor.
         this = new GnssSystemConfigBlock();

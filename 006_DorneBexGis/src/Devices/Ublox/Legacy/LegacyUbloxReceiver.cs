@@ -258,20 +258,20 @@ public class LegacyUbloxReceiver(ILoggerFactory loggerFactory) : GnssReceiver(lo
         if (Configurations == null || TotalConfigurations == 0)
         {
             // Register configuration groups
-            this.RegisterGroup((int)UbloxConfigGroup.NmeaLogging, Resources.NMEALoggingConfigGroup);
-            this.RegisterGroup((int)UbloxConfigGroup.AdvancedSettings, Resources.AdvancedConfigGroup);
+            this.RegisterGroup(UbloxConfigurationKeys.NmeaLoggingGroupKey, Resources.NMEALoggingConfigGroup);
+            this.RegisterGroup(UbloxConfigurationKeys.AdvancedGroupKey, Resources.AdvancedConfigGroup);
 
             // Register configurations
             this.Register(new EnvironmentConfiguration(LoggerFactory));
-            this.Register(new NmeaMessageConfiguration(LoggerFactory), (int)UbloxConfigGroup.NmeaLogging);
-            this.Register(new NmeaTalkerConfiguration(LoggerFactory), (int)UbloxConfigGroup.NmeaLogging);
+            this.Register(new NmeaMessageConfiguration(LoggerFactory), UbloxConfigurationKeys.NmeaLoggingGroupKey);
+            this.Register(new NmeaTalkerConfiguration(LoggerFactory), UbloxConfigurationKeys.NmeaLoggingGroupKey);
             this.Register(new UpdateRateConfiguration(LoggerFactory));
-            this.Register(new ElevationMaskAngleConfiguration(LoggerFactory), (int)UbloxConfigGroup.AdvancedSettings);
-            this.Register(new SbasConfiguration(LoggerFactory), (int)UbloxConfigGroup.AdvancedSettings);
-            this.Register(new SbasUsageConfiguration(LoggerFactory), (int)UbloxConfigGroup.AdvancedSettings);
-            this.Register(new StaticHoldThresholdConfiguration(LoggerFactory), (int)UbloxConfigGroup.AdvancedSettings);
-            this.Register(new ConstellationConfiguration(LoggerFactory), (int)UbloxConfigGroup.AdvancedSettings);
-            this.Register(new ResetReceiverConfiguration(LoggerFactory), (int)UbloxConfigGroup.AdvancedSettings);
+            this.Register(new ElevationMaskAngleConfiguration(LoggerFactory), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(new SbasConfiguration(LoggerFactory), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(new SbasUsageConfiguration(LoggerFactory), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(new StaticHoldThresholdConfiguration(LoggerFactory), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(new ConstellationConfiguration(LoggerFactory), UbloxConfigurationKeys.AdvancedGroupKey);
+            this.Register(new ResetReceiverConfiguration(LoggerFactory), UbloxConfigurationKeys.AdvancedGroupKey);
         }
     }
 }

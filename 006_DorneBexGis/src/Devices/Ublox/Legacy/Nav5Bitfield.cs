@@ -15,5 +15,15 @@ public enum Nav5Bitfield
     StaticHoldMask = 0x0040,
     DgpsMask = 0x0080,
     CnoThreshold = 0x0100,
-    Utc = 0x0400
+    Utc = 0x0400,
+
+    // The names NavigationEngineSettingsCommand sets the mask bits under.
+    AppliedDynModel = DynModel,
+    ApplyMinElevation = MinEl,
+    ApplyFixedAlt = PosFixMode,
+    DisablePositionalAccuracy = PosMask,
+    DisableTimeAccuracy = TimeMask,
+    ApplyStaticHold = StaticHoldMask,
+    EnableTimeOutRtcm = DgpsMask,
+    EnableCnoThreshold = CnoThreshold
 }

@@ -428,7 +428,7 @@ public class NavigationEngineSettingsCommand : ConfigureUbloxCommand
                 30, 1);
             UpdatePayload(payload);
 
-            Mask = value == null ? Mask & ~Nav5Bitfield.EnableCnoThreshold : Mask | Nav5Bitfield.EnableCnoThreshold;
+            Mask = value == null ? Mask & ~Nav5Bitfield.Utc : Mask | Nav5Bitfield.Utc;
         }
     }
 }

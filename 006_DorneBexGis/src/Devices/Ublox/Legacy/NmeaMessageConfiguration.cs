@@ -29,7 +29,7 @@ namespace DorneBex.Gis.Devices.Ublox.Legacy
         /// Creates a new instance of the NmeaMessageConfiguration class
         /// </summary>
         /// <param name="loggerFactory">A logger factory</param>
-        public NmeaMessageConfiguration(ILoggerFactory loggerFactory) : base(Resources.ProtocolMessages)
+        public NmeaMessageConfiguration(ILoggerFactory loggerFactory) : base(UbloxConfigurationKeys.NmeaMessages)
         {
             _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
             _logger = _loggerFactory.CreateLogger<NmeaMessageConfiguration>();

@@ -25,7 +25,7 @@ namespace DorneBex.Gis.Devices.Ublox.Legacy
         /// Instantiates a new instance of the NmeaTalkerConfiguration class
         /// </summary>
         /// <param name="loggerFactory">A factory used to build loggers</param>
-        public NmeaTalkerConfiguration(ILoggerFactory loggerFactory) : base(Resources.MessageTalkerIds)
+        public NmeaTalkerConfiguration(ILoggerFactory loggerFactory) : base(UbloxConfigurationKeys.NmeaTalker)
         {
             _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
             _logger = _loggerFactory.CreateLogger<NmeaTalkerConfiguration>();

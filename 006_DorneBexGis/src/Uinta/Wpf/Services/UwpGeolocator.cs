@@ -77,7 +77,7 @@ public class UwpGeolocator : GeoLocatorBase, IMetaDataGeoLocator
 		HookGeoLocator();
 		// Resets the base position so nothing from an earlier session shows while the last known
 		// location loads.
-		base.SetCurrentPosition(null);
+		base.SetCurrentPosition((GnssPosition?)null);
 
 		SetCurrentPosition(await GetLastKnownLocationAsync());
 		UpdateIsListening();

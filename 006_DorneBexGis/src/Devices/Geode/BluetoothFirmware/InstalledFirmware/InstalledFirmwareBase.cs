@@ -89,7 +89,7 @@ public abstract class InstalledFirmwareBase : IInstalledFirmware
     /// </summary>
     public virtual async Task PopulateInfoAsync()
     {
-        if (GpsEngine == GpsEngine.None)
+        if (GpsEngine == GpsEngine.Unknown)
         {
             var gpsInfoCommand = new JtCommand(LoggerFactory.CreateLogger<JtCommand>());
             var jtSucceeded = await Receiver.SendCommandWithSilentFailure(gpsInfoCommand);

@@ -165,7 +165,7 @@ public class InstalledFirmwareV1 : InstalledFirmwareBase
         var isSerialNumberValid = IsSerialNumberValid();
 
         var needsMoreInfo = false;
-        needsMoreInfo |= Hardware == BluetoothHardwareVersion.None;
+        needsMoreInfo |= Hardware == BluetoothHardwareVersion.Unknown;
         needsMoreInfo |= !isModelNumberValid;
         needsMoreInfo |= !isSerialNumberValid;
         if (!needsMoreInfo)
@@ -185,7 +185,7 @@ public class InstalledFirmwareV1 : InstalledFirmwareBase
             var configDetails = await Receiver.GetAtAbConfigAsync(LoggerFactory, TimeSpan.FromSeconds(5), HardwareTypeConfigKey, ModelNumberConfigKey, SerialNumberConfigKey);
             // A HardwareType string that does not parse to BluetoothHardwareVersion leaves
             // Hardware at None.
-            if (Hardware == BluetoothHardwareVersion.None
+            if (Hardware == BluetoothHardwareVersion.Unknown
                 && configDetails.TryGetValue(HardwareTypeConfigKey, out var hardwareVersionString)
                 && Enum.TryParse<BluetoothHardwareVersion>(hardwareVersionString, out var firmwareType))
             {

@@ -116,7 +116,7 @@ public class InstalledFirmwareV2 : InstalledFirmwareBase
             }
         }
 
-        if (Hardware == BluetoothHardwareVersion.None)
+        if (Hardware == BluetoothHardwareVersion.Unknown)
         {
             var bluetoothHardwareCommand = new JSI.BluetoothHardwareCommand(LoggerFactory.CreateLogger<BluetoothHardwareCommand>())
             {

@@ -40,6 +40,6 @@ public class FirmwareInstallerV1 : FirmwareInstallerBase
         // null.
         return !string.IsNullOrEmpty(InstalledFirmware.ModelNumber) &&
             !string.IsNullOrEmpty(InstalledFirmware.SerialNumber) &&
-            InstalledFirmware.Hardware != HardwareType.Unknown;
+            InstalledFirmware.Hardware != BluetoothHardwareVersion.Unknown;
     }
 }

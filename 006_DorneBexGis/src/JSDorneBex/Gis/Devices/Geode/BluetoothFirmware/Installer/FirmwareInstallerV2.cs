@@ -1,4 +1,4 @@
-namespace JSDorneBex.Gis.Devices.Geode.BluetoothFirmware.Installer
+namespace DorneBex.Gis.Devices.Geode.BluetoothFirmware.Installer
 {
     using global::DorneBex.Gis.Devices;
     using global::DorneBex.Gis.Devices.Geode;
