@@ -100,17 +100,12 @@ public class JuniperRtkLicenseManager
     {
         Exception? ex = null;
         var deviceLimitedLicenses = new List<LicenseAssignment>();
-        // The ranks put Assigned and New first, then Active, then NotViewed and Unassigned, then
-        // every other status. OrderBy is stable, so licenses of equal rank keep the selected-first
-        // order from the caller.
+        // The ranks put Valid (formerly Active) licenses before every other status. OrderBy is
+        // stable, so licenses of equal rank keep the selected-first order from the caller.
         var sortedLicenses = licenseAssignments
             .OrderBy(la => la.Status switch
             {
-                LicenseAssignmentStatus.Assigned => 1,
-                LicenseAssignmentStatus.New => 1,
-                LicenseAssignmentStatus.Active => 2,
-                LicenseAssignmentStatus.NotViewed => 3,
-                LicenseAssignmentStatus.Unassigned => 3,
+                LicenseAssignmentStatus.Valid => 2,
                 _ => 4
             });
 
@@ -245,9 +240,9 @@ public class JuniperRtkLicenseManager
         }
 
         var hadLicenseToken = license.HasLicenseToken;
-        // The refresh is forced even if the current token is still valid. A null result after a
-        // token existed is logged as a revocation.
-        var licenseToken = await LicenseManager.GetValidLicenseToken(license, forceRefresh: true);
+        // The token is refreshed when it is expired or within the refresh window. A null result
+        // after a token existed is logged as a revocation.
+        var licenseToken = await LicenseManager.GetValidLicenseToken(license);
         if (licenseToken == null && hadLicenseToken)
         {
             logger.LogWarning("License token has been revoked");

@@ -7,7 +7,49 @@ using System.Collections.Generic;
 using DorneBex.WebApi.Shared.Models.Dtos;
 using DorneBex.WebApi.Shared.Models.Enums;
 
-public record LicenseAssignment : LicenseAssignmentDetailsDto
+public record LicenseAssignment(
+	string LicenseAssignmentId,
+	TargetProduct TargetProduct,
+	string UserAccountId,
+	UserAccountDto UserAccount,
+	UserInviteDto UserInvite,
+	string LicenseTypeName,
+	int RegisteredDevicesQuantity,
+	int DeviceLimit,
+	string SubscriptionId,
+	string PlanName,
+	string Tier,
+	string LicenseName,
+	DateTime ExpirationDate,
+	DateTime? TrialEndsAt,
+	SubscriptionState State,
+	string OwnerDisplayName,
+	string OwnerEmail,
+	bool IsOwner,
+	string OrganizationName,
+	IReadOnlyList<AvailableSubscriptionAddOnDto> AvailableSubscriptionAddOns,
+	Version? AppMaxVersion) : LicenseAssignmentDetailsDto(
+	LicenseAssignmentId,
+	TargetProduct,
+	UserAccountId,
+	UserAccount,
+	UserInvite,
+	LicenseTypeName,
+	RegisteredDevicesQuantity,
+	DeviceLimit,
+	SubscriptionId,
+	PlanName,
+	Tier,
+	LicenseName,
+	ExpirationDate,
+	TrialEndsAt,
+	State,
+	OwnerDisplayName,
+	OwnerEmail,
+	IsOwner,
+	OrganizationName,
+	AvailableSubscriptionAddOns,
+	AppMaxVersion)
 {
 	public bool IsSelected { get; init; }
 

@@ -174,7 +174,7 @@ public class LicenseManagerService : ILicenseManagerService, IDisposable
         _logger.LogDebug("Checking online status with licensing API");
 
         // create request
-        var request = new HttpRequestMessage(HttpMethod.Get, LicensingAPIEndpoints.Ping);
+        var request = new HttpRequestMessage(HttpMethod.Get, LicensingAPIEndpoints.Liveness);
 
         try
         {

@@ -336,9 +336,9 @@ public partial class AccountManager : IAccountManager
 	/// <inheritdoc />
 	public async Task<LogoutLevel> LogoutUserAsync(UserAccount userAccount)
 	{
-		// Stays Unknown only when an exception outside the filtered types escapes; in that case
+		// Stays Failed only when an exception outside the filtered types escapes; in that case
 		// local logout is skipped as well.
-		var logoutLevel = LogoutLevel.Unknown;
+		var logoutLevel = LogoutLevel.Failed;
 		// Try getting silent user token, returns last token or refreshes if expired
 		try
 		{

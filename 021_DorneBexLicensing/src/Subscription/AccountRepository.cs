@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using DorneBex.Licensing.Authentication.Interfaces;
 using DorneBex.Licensing.Model;
 using Polly;
 using DorneBex.Licensing.Subscription.Interfaces;

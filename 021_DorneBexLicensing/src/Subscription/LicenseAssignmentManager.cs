@@ -46,7 +46,7 @@ public sealed partial class LicenseAssignmentManager : ILicenseAssignmentManager
     public event EventHandler<TokenRefreshSuccededEventArgs>? TokenRefreshSucceeded;
     public TargetProduct TargetProduct { get; }
 
-    public LicenseAssignment? SelectedLicense => _accountManager.ActiveAccount?.SelectedLicenses.GetOrDefault(TargetProduct);
+    public LicenseAssignment? SelectedLicense => _accountManager.ActiveAccount?.SelectedLicenses.GetValueOrDefault(TargetProduct);
 
     internal LicenseAssignmentManager(IAuthenticationService authenticationService,
         ILicenseManagerService licenseManagerService,
@@ -359,7 +359,7 @@ public sealed partial class LicenseAssignmentManager : ILicenseAssignmentManager
                 // the exception, with IsTransient telling them whether a retry may help.
                 if (!returnTokenEvenIfExpired)
                 {
-                    throw new AuthorizationTokenNotAvailableException(isLibraryMissing: false, // the exception name is misleading...
+                    throw new AuthorizationTokenNotAvailableException(userNotLoggedIn: false, // the exception name is misleading...
                         "A valid license token could not be obtained because the expired token could not be refreshed.")
                     { IsTransient = isTransient };
                 }
@@ -389,11 +389,11 @@ public sealed partial class LicenseAssignmentManager : ILicenseAssignmentManager
     {
         var licenseAssignments = await _accountRepository.GetTargetProductLicenseAssignmentsForUser(userAccount, TargetProduct);
 
-        // Only return valid, trialing, or invalid
+        // Only return valid, trial, or perpetual
         return licenseAssignments.Where(static a => a.Status 
             is LicenseAssignmentStatus.Valid 
-            or LicenseAssignmentStatus.Trialing 
-            or LicenseAssignmentStatus.Invalid).ToList();
+            or LicenseAssignmentStatus.Trial 
+            or LicenseAssignmentStatus.Perpetual).ToList();
     }
 
     #endregion
@@ -499,7 +499,7 @@ public sealed partial class LicenseAssignmentManager : ILicenseAssignmentManager
         try
         {
             _logger.LogTrace("getting new license with new token");
-            var refreshedLicenseToken = await _licenseManagerService.RefreshLicenseAsync(localLicenseToken);
+            var refreshedLicenseToken = await _licenseManagerService.RefreshLicenseTokenAsync(userAccount, localLicenseToken, options);
             // The service returning the same token instance is taken as "no new token issued", and
             // null is returned so the caller can remove the local token.
             if (refreshedLicenseToken == localLicenseToken)

@@ -167,11 +167,11 @@ public class LicenseFlowManager : ILicenseFlowManager, IDisposable
 
             if (authenticationSuccessful)
             {
-                progress.ShowSuccess("User Authentication Required", "Authentication Successful!");
+                progress.UpdateStatus("Authentication Successful!");
                 return;
             }
 
-            progress.ShowError("User Authentication Required", "Authentication Failed.  Please Try Again.");
+            progress.UpdateStatus("Authentication Failed.  Please Try Again.");
 
             await _notificationService.ShowWarningAlert("Authentication Failed", "Authentication has failed and this instance of the application is unable to activate a license.");
             await _notificationService.ShowUserAccountMenu();
