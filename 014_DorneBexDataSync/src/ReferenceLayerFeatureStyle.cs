@@ -14,7 +14,7 @@ namespace DorneBex.DataSync
         [property: SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "Record must match JSON format")]
         string Color,
         [property: SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "Record must match JSON format")]
-        Geometry TargetGeometry
+        ReferenceLayerFeatureStyle.Geometry TargetGeometry
     )
     {
         public double? FillOpacity { get; init; }

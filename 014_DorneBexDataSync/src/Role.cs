@@ -12,4 +12,12 @@ public enum Role
     Editor,
     Viewer,
     Writer,
+    /// <summary>
+    /// A user the project no longer lets in; the stored role is looked up again when such a user opens it.
+    /// </summary>
+    Blocked,
+    /// <summary>
+    /// A user invited to a copied project who has not joined it.
+    /// </summary>
+    Invitee,
 }

@@ -23,6 +23,7 @@ namespace DorneBex.DataSync
             Role.Editor => Permissions.ReadAnyRecord | Permissions.WriteAnyRecord,
             Role.Viewer => Permissions.ReadAnyRecord,
             Role.Writer => Permissions.ReadOwnData | Permissions.WriteOwnData,
+            Role.Blocked or Role.Invitee => Permissions.None,
             _ => throw new ArgumentOutOfRangeException(nameof(role), role, null)
         };
 

@@ -4,6 +4,21 @@ namespace DorneBex.DataSync;
 
 public record CloudStorageInfo : LocalStorageInfo
 {
+    /// <summary>
+    /// A cloud project as the portal lists it; the cloud folder path is the project's folder.
+    /// </summary>
+    public CloudStorageInfo(string ProjectId, string ProjectName, string SubscriptionId, Role Role, string Color, int? Icon, string Path,
+        Uri ServiceUri, DateTimeOffset CreatedAt, string? MetaData = null, bool IsMasterTemplate = false, string? MasterTemplateProjectId = null,
+        string? MasterTemplateName = null, string? Location = null)
+        : base(ProjectName, SubscriptionId, ProjectId, false, string.Empty, string.Empty, Color, Icon, Path, ServiceUri, null, MetaData,
+            IsMasterTemplate, MasterTemplateProjectId, MasterTemplateName, null, Location)
+    {
+        this.ProjectName = ProjectName;
+        this.Role = Role;
+        this.Path = Path;
+        this.CreatedAt = CreatedAt;
+    }
+
     public string ProjectName { get; init; }
     public Role Role { get; init; }
     public string Path { get; init; }

@@ -43,7 +43,7 @@ public class DataObjectChangedEventArgs : SimpleAsyncEventArgs
 
             // Categories must both match and not be None, so two uncategorized types never count
             // as related.
-            if (hierarchyType == UintaDataTypeExtensions.GetDataType(t) && hierarchyType != UintaDataType.None)
+            if (hierarchyType == UintaDataTypeExtensions.GetDataType(t) && hierarchyType != UintaDataType.Undefined)
             {
                 return true;
             }
@@ -53,7 +53,7 @@ public class DataObjectChangedEventArgs : SimpleAsyncEventArgs
         // runtime type.
         foreach (IUintaData obj in DataObjects)
         {
-            if (hierarchyType == obj.EntityType && hierarchyType != UintaDataType.None)
+            if (hierarchyType == obj.EntityType && hierarchyType != UintaDataType.Undefined)
             {
                 return true;
             }

@@ -4,7 +4,6 @@ using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
 using Microsoft.Datasync.Client;
-using Microsoft.Datasync.Client.Authentication;
 using Microsoft.Datasync.Client.Offline;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;

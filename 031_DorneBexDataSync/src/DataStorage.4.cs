@@ -1,17 +1,11 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using DorneBex.DataSync.Configuration;
 using DorneBex.DataSync.Exceptions;
-using DorneBex.DataSync.Extension;
-using DorneBex.DataSync.Http;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Attribute;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Util;
-using DorneBex.DataSync.Util.UintaSerializer;
 using Microsoft.Datasync.Client.Query;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;

@@ -2,9 +2,6 @@ using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
-using DorneBex.Security.Authentication.Offline.Stores;
-using DorneBex.Security.Authentication.Offline.Stores.Operations;
-using DorneBex.Security.Authentication.Operations;
 using Microsoft.Datasync.Client;
 using Microsoft.Datasync.Client.Http;
 using Microsoft.Datasync.Client.Offline;
@@ -15,8 +12,6 @@ using Newtonsoft.Json.Linq;
 using Polly;
 using SQLite;
 using System.Diagnostics.CodeAnalysis;
-using TerraFrame;
-using UttBindings.Geometry.Geohash;
 
 namespace DorneBex.DataSync;
 
@@ -156,7 +151,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage, ITransactio
         return setting;
     }
 
-    [return: NotNull]
+    [return: System.Diagnostics.CodeAnalysis.NotNull]
     public async Task<IReadOnlyCollection<Setting>> GetSettings(string key)
     {
         var settings = new List<Setting>();
@@ -358,19 +353,6 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage, ITransactio
     }
 
     /// <summary>
-    /// Determine if the database contains a copy of the specified attachment
-    /// </summary>
-    /// <param name="attachmentId"></param>
-    /// <returns></returns>
-    public async Task<bool> HasAttachment(string attachmentId)
-    {
-        var metadata = await LookupAsync<AttachmentMetadata>(attachmentId);
-
-        // An attachment counts as local only when the flag is set and a data token is present.
-        return metadata?.HasLocalData == true && metadata.DataToken != null;
-    }
-
-    /// <summary>
     /// Deletes all local image attachment data for the specified record
     /// </summary>
     /// <param name="record">Record to delete that attachments from</param>
@@ -438,7 +420,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage, ITransactio
 
         // The table name comes from the first object, so an empty sequence throws here, and all
         // objects must share that entity type. The upsert is started here and awaited later.
-        var batchTask = Store.UpsertAsync(tableName: dataObjects.First().EntityType!, items: dataObjects.Cast<object>().Select(obj => DataSyncClient.Serializer.Serialize(obj)).Cast<JObject>(), options: new PullOptions { PushOperationQueue = updateOperationQueue });
+        var batchTask = Store.UpsertAsync(tableName: dataObjects.First().EntityType.ToTableName(), items: dataObjects.Select(obj => DataSyncClient.Serializer.Serialize(obj.ToEntity())).Cast<JObject>(), options: new PullOptions { PushOperationQueue = updateOperationQueue });
 
         // This first timing only covers building the upsert call, not the write itself.
         stopWatch.Stop();

@@ -1,10 +1,8 @@
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Traits;
 using Microsoft.Datasync.Client;
 using Microsoft.Datasync.Client.Offline.Queue;
-using Microsoft.Datasync.Client.SQLiteStore.Operations;
 using Microsoft.Datasync.Client.Query;
 using System.Collections.Concurrent;
 using System.Data;
@@ -32,9 +30,9 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
             if (!existingUser.Equals(CurrentUser))
             {
                 Logger.LogDebug("Updating current user based on the one stored in the database");
-                // Role.Unknown means the caller did not know the role, so only a known, differing
+                // Role.Unassigned means the caller did not know the role, so only a known, differing
                 // role is reported as a mismatch.
-                if (CurrentUser.Role != Role.Unknown && CurrentUser.Role.ToString() != existingUser.Role)
+                if (CurrentUser.Role != Role.Unassigned && CurrentUser.Role.ToString() != existingUser.Role)
                     Logger.LogError($"Roles don't match between project user ({existingUser.Role}) and supplied user {CurrentUser.Role}");
                 CurrentUser = existingUser;
             }
@@ -43,7 +41,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
         {
             // With no stored user and no known role, the first user of a local project becomes its
             // owner.
-            if (CurrentUser.Role == Role.Unknown)
+            if (CurrentUser.Role == Role.Unassigned)
             {
                 Logger.LogWarning("Local project will auto insert user as owner");
                 CurrentUser = new ProjectUserEntity(CurrentUser.Id, CurrentUser.Name, CurrentUser.Email, Role.Owner.ToString());
@@ -66,6 +64,17 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
         if (StorageInfo != null && !string.IsNullOrEmpty(projectId))
         {
             await UpdateProjectId(projectId);
+        }
+    }
+
+    /// <summary>
+    /// Keeps the cloud project id in the project_id setting, writing it only when it differs.
+    /// </summary>
+    private async Task UpdateProjectId(string projectId)
+    {
+        if (await GetSetting<string?>("project_id") != projectId)
+        {
+            await SaveSettingAsync("project_id", null, projectId);
         }
     }
 
@@ -103,7 +112,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
 
         // SQLite returns EXISTS as 0 or 1 in a single row aliased "exists"; a missing value is
         // treated as not found.
-        return result[0].GetValue("exists")?.Value<bool>() ?? false;
+        return result[0].GetValue("exists")?.ToObject<bool>() ?? false;
     }
     public Task<bool> Exists<T>(string id) where T : UintaObject
         => Exists(UintaDataTypeExtensions.GetDataType<T>(), id);
@@ -202,7 +211,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
         => Cache.TryRemove((uintaEntity.EntityType, uintaEntity.Id), uintaEntity);
 
     internal bool StopTracking(UintaDataType type, string id, bool dispose = true)
-        => Cache.TryRemove((type, id), dispose: dispose);
+        => Cache.TryRemove((type, id), disposeReferences: dispose);
 
     protected async Task UserWasUpdated()
     {
@@ -472,7 +481,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
     {
         // When no record is passed it is looked up through the trait data id; an unknown id ends
         // in the exception below.
-        record ??= (await GetTraitDataById<T>(data.Id)).Record;
+        record ??= (await GetTraitDataById<T>(data.Id)).record;
         if (record == null)
             throw new InvalidOperationException("Failed to find an existing TraitData instance to update with ID " + data.Id);
 

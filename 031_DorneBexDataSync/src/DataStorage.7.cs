@@ -2,13 +2,10 @@
 using Humanizer;
 #endif
 using DorneBex.Data.SQLite;
-using DorneBex.DataSync.Extensions;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Aggregation;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.Template;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
 using Microsoft.Datasync.Client.Offline;
@@ -150,79 +147,40 @@ public partial class DataStorage : IDataStorage
         }
     }
 
+    /// <summary>
+    /// The trait data with the id and the record holding it; see GetTraitDataByIdAsync in
+    /// DataStorage.8.cs, which finds them through the cache and the record table.
+    /// </summary>
     private async Task<(T traitData, Record record)> GetTraitDataById<T>(string id) where T : UintaObject
     {
-        // While traitData entities do not have a relation ship to their records, we can
-        // logically determine where to look based on their name, but doing so takes a connection lock to do so
         if (id == null)
         {
             return default;
         }
 
-        Record existingRecord;
-        T traitData;
-
-        var dataType = UintaDataTypeExtensions.GetDataType<T>();
-        if (dataType.RelatesToRecordType())
-        {
-            var recordTypeTrait = await Cache.CachedRecordTypeTraits.Resolve(new TraitQueryData(id));
-            var name = recordTypeTrait?.ToDescriptor();
-            if (name == null)
-            {
-                var traitDataEntity = await TraitTable.GetItemAsync(id);
-                if (traitDataEntity == null)
-                {
-                    return default;
-                }
-
-                name = traitDataEntity.RecordTypeTraitId;
-            }
-
-            if (!Cache.TryResolveId(name, out var t))
-            {
-                return default;
-            }
-
-            existingRecord = await LookupAsync<Record>(t);
-        }
-        else
-        {
-            var traitDataEntity = await TraitTable.GetItemAsync(id);
-            if (traitDataEntity == null)
-            {
-                return default;
-            }
-
-            var rtt = await Cache.CachedRecordTypeTraits.Resolve(traitDataEntity.RecordTypeTraitId, this);
-            existingRecord = null;
-            existingRecord = await rtt.GetRecord(this);
-        }
-
-        traitData = null!;
-        if (existingRecord != null)
-        {
-            traitData = await FindTraitData(existingRecord, id);
-        }
-
-        return (traitData, existingRecord)!;
-
-        async Task<T> FindTraitData(Record existingRecord, string traitDataId)
-        {
-            var traitDatas = await existingRecord.FetchTraitData(false);
-            foreach (var td in traitDatas.Values)
-            {
-                if (td is T typed && typed.Id == traitDataId)
-                {
-                    return typed;
-                }
-            }
-
-            Logger.LogWarning($"Failed to find trait ID {traitDataId} of type {typeof(T)} on record {existingRecord.Id}");
-            return default!;
-        }
+        return await GetTraitDataByIdAsync<T>(id);
     }
 
-    public async Task Update(TraitDataBase traitData)
+    /// <summary>
+    /// The trait data of type <typeparamref name="T"/> with the id on the record; null, with a
+    /// warning, when the record has none.
+    /// </summary>
+    private async Task<T> TraitData<T>(Record existingRecord, string traitDataId) where T : UintaObject
+    {
+        var traitDatas = await existingRecord.FetchTraitData(false);
+        foreach (var td in traitDatas.Values)
+        {
+            if (td is T typed && typed.Id == traitDataId)
+            {
+                return typed;
+            }
+        }
+
+        Logger.LogWarning($"Failed to find trait ID {traitDataId} of type {typeof(T)} on record {existingRecord.Id}");
+        return default!;
+    }
+
+    public async Task DeleteTraitData(TraitDataBase traitData)
     {
         Logger.LogDebug("Deleting " + traitData.GetType().Name);
 

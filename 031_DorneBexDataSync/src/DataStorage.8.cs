@@ -1,15 +1,6 @@
-using DorneBex.DataSync.Abstractions;
-using DorneBex.DataSync.Common;
-using DorneBex.DataSync.InternalEvents;
-using DorneBex.DataSync.Migrations;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.AutocompleteFilters;
-using DorneBex.DataSync.Model.Collections;
-using DorneBex.DataSync.Model.Collections.Abstractions;
 using DorneBex.DataSync.Model.Entity;
-using DorneBex.DataSync.Model.Entity.Abstractions;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.PropertyTypes;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Template;
 using Microsoft.Datasync.Client;
@@ -28,7 +19,7 @@ namespace DorneBex.DataSync
 {
     public partial class DataStorage : IDataStorage, ITransactionalStorage, ICachedDataStorage, ITemplateStorage, IDisposable, IAsyncDisposable
     {
-        public async Task<IReadOnlyCollection<TemplateData>> GetTemplatesAsync(TemplateDataQuery query)
+        public async Task<IReadOnlyCollection<TemplateData>> GetTemplateData(TemplateDataQuery query)
         {
             var templates = new List<TemplateData>();
             var tableQuery = TemplateDataTable.CreateQuery();
@@ -89,28 +80,6 @@ namespace DorneBex.DataSync
             }
 
             return templates;
-        }
-
-        public async Task<IReadOnlyCollection<Trait>> GetTraitsAsync(TraitQuery queryData)
-        {
-            var traits = new List<Trait>();
-
-            var tableQuery = TraitTable.CreateQuery();
-
-            if (queryData.Index != null) tableQuery = tableQuery.Where(t => t.Index == queryData.Index);
-            if (queryData.Name != null) tableQuery = tableQuery.Where(t => t.Name == queryData.Name);
-
-            await foreach (var traitEntity in tableQuery.ToAsyncEnumerable())
-            {
-                var trait = await Cache.GetOrCreate<Trait, TraitEntity>(traitEntity, this);
-                // HasProperty keeps only traits that carry at least one data entry. Traits with an
-                // empty Data collection are dropped.
-                if (queryData.HasProperty && trait.Data.Count == 0) continue;
-
-                traits.Add(trait);
-            }
-
-            return traits;
         }
 
         /// <summary>

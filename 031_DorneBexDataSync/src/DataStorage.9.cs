@@ -1,13 +1,10 @@
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Migration;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Utility;
 using Microsoft.Datasync.Client;
-using Microsoft.Datasync.Client.Authentication;
 using Microsoft.Datasync.Client.Query;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;
@@ -40,7 +37,7 @@ namespace DorneBex.DataSync
             await foreach (RecordEntity entity in results)
             {
                 // Returns only the first match; later rows with the same name are never read.
-                return await this.Cache.GetOrCreate(entity, this);
+                return await this.Cache.GetOrCreate<Record>(entity, this);
             }
 
             // no matching record data
@@ -64,7 +61,7 @@ namespace DorneBex.DataSync
             return result.FirstOrDefault()?["count(*)"]?.Value<long>() > 0;
         }
 
-        public async Task<bool> HasLogicTraitData(RecordTypeTrait recordTypeTrait)
+        public async Task<bool> HasData(RecordTypeTrait recordTypeTrait)
         {
             // Can short-circuit database usage if trait is of a type that can't have trait data (no need to check it)
             if(recordTypeTrait.Trait.DataType == DataType.Logic)
@@ -82,7 +79,7 @@ namespace DorneBex.DataSync
             // Since we already filtered on trait ID, we just check if this trait in trait data is not flagged as deleted
             await foreach (RecordEntity entity in result)
             {
-                Record record = await this.Cache.GetOrCreate(entity, this);
+                Record record = await this.Cache.GetOrCreate<Record>(entity, this);
                 // Cached object found by a match on the raw JSON text; the key check rules out IDs
                 // that only appeared as a substring elsewhere.
                 if (record.TraitData.ContainsKey(recordTypeTrait.Id)
@@ -109,7 +106,7 @@ namespace DorneBex.DataSync
                 Int64 count = result2.First().Value<Int64>("count(*)");
                 return count > 0;
             }
-            catch (SQLiteException se)
+            catch (Microsoft.Datasync.Client.SQLiteStore.SQLiteException se)
             {
                 string word = $"Failed to perform JSON query to detect deleted trait data:\n{se.SqliteMessage}";
                 Logger.LogError(se, word);
@@ -120,7 +117,7 @@ namespace DorneBex.DataSync
         }
 
         // Perform a query of traits
-        public async Task<IReadOnlyCollection<Trait>> FindTraits(TraitQuery queryData)
+        public async Task<IReadOnlyCollection<Trait>> GetTraits(TraitQuery queryData)
         {
             // Each non-null field adds one more Where; with all fields null every trait is
             // returned.
@@ -161,7 +158,7 @@ namespace DorneBex.DataSync
             {
                 // Entities go through the cache so repeated queries hand back shared Trait
                 // objects.
-                results.Add(await this.Cache.GetOrCreate(entity, this));
+                results.Add(await this.Cache.GetOrCreate<Trait>(entity, this));
             }
 
             return results;

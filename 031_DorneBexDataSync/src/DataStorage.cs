@@ -1,16 +1,11 @@
 using System.Text.Json;
 using DorneBex.Data.SQLite;
-using DorneBex.DataSync.Abstractions;
 using DorneBex.DataSync.Exceptions;
-using DorneBex.DataSync.Extensions;
-using DorneBex.DataSync.Messaging;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Scripting;
-using DorneBex.DataSync.Serialization;
 using DorneBex.DataSync.Template;
 using Microsoft.Datasync.Client;
 using Microsoft.Datasync.Client.Offline;
@@ -50,7 +45,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
     Logger = logger;
     Cache = new DataStorageCache(Logger);
     _savepointHelper = new SavepointHelper(
-      createSavepoint: async () => await Savepoint.Create(this),
+      savePointCreator: async () => await Savepoint.Create(this),
       logger: logger);
 
     // The handler is attached in the constructor, so every completed savepoint transaction is
@@ -137,7 +132,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
   public LocalStorageInfo? StorageInfo { get; private set; }
 
   public int? ProjectSrid { get; private set; }
-  public VerticalDatum? ProjectVerticalDatum { get; private set; }
+  public VerticalDatum ProjectVerticalDatum { get; private set; }
   public GeoidModelReference? ProjectGeoidModel { get; private set; }
 
   public void UpdateStorageInfoLocation(string location)
@@ -178,7 +173,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
     var rootRecordTypes = new List<RecordType>();
     await foreach (var ft in query.ToAsyncEnumerable())
     {
-      rootRecordTypes.Add(await Cache.GetOrCreate(ft, this));
+      rootRecordTypes.Add(await Cache.GetOrCreate<RecordType>(ft, this));
     }
 
     return rootRecordTypes;
@@ -254,7 +249,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
     {
       try
       {
-        results.Add(await Cache.GetOrCreate(ft, this));
+        results.Add(await Cache.GetOrCreate<RecordTypeTrait>(ft, this));
       }
       catch (ArgumentNullException ex)
       {

@@ -140,6 +140,21 @@ namespace DorneBex.DataSync
             return await CreateOrUpdate<T>(entity, storage);
         }
 
+        /// <summary>
+        /// The cached or new domain object of each entity, in order.
+        /// </summary>
+        public async Task<IReadOnlyList<T>> GetOrCreate<T>(IEnumerable<UintaEntityBase> entities, ICachedDataStorage storage)
+            where T : UintaObject
+        {
+            var results = new List<T>();
+            foreach (var entity in entities)
+            {
+                results.Add(await GetOrCreate<T>(entity, storage));
+            }
+
+            return results;
+        }
+
         public bool TrackDomainObject(TraitDataBase traitData, Record record)
         {
             // The parent mapping is recorded before tracking so that the check in the other
@@ -270,7 +285,7 @@ namespace DorneBex.DataSync
                     lock (references)
                     {
                         //if there's an active tracked instance update it and return the existing instance
-                        if (TryGetAndUpdate<T>(references, out _, storage, entity))
+                        if (TryGetAndUpdate<T>(references, out var _, storage, entity))
                         {
                             return references;
                         }

@@ -1,4 +1,3 @@
-using DorneBex.DataSync.Api;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Mutable;
 using DorneBex.DataSync.Template;
@@ -99,7 +98,7 @@ public static class DataStorageExtensions
             {
                 await storage.Upsert(item);
             }
-        });
+        }, CancellationToken.None);
     }
     
     public static async Task Upsert<T>(this IDataStorage storage, IEnumerable<T> data)
@@ -111,7 +110,7 @@ public static class DataStorageExtensions
             {
                 await storage.Upsert(item);
             }
-        });
+        }, CancellationToken.None);
     }
     
     /// <summary>
@@ -144,7 +143,7 @@ public static class DataStorageExtensions
             var name = Path.GetFileName(filepath);
             var info = new LocalStorageInfo(name, "", "", true, filepath, "", "", 0, null, null, "rw");
             await storage.Open(info,
-                new ProjectUser("", "", "", Role.Administrator));
+                new ProjectUser("", "", "", Role.Admin));
         }
 
         // An empty path returns here, after the open has already been attempted.

@@ -1,7 +1,6 @@
 using System.Security;
 using System.Text;
 using DorneBex.DataSync.GeoPackage;
-using DorneBex.DataSync.GeoPackage.Models;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Template;

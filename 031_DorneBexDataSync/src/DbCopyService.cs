@@ -20,11 +20,11 @@ public static partial class DbCopyService
     public static async Task CopyDBAndRecreateTheOperationsQueue(DatabaseCopyInformation copyInformation, int batchSize, ILogger logger, CancellationToken token, Action<DatabaseCopyProgressInformation>? progressUpdate = null)
     {
         var oldStorage = new DataStorage(logger);
-        var oldDBInfo = new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.SourcePath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon);
+        var oldDBInfo = new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.SourcePath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon, Path.GetDirectoryName(copyInformation.SourcePath)!);
         await oldStorage.Open(oldDBInfo, copyInformation.User);
 
         var newStorage = new DataStorage(logger);
-        var newDBInfo = new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.TargetPath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon);
+        var newDBInfo = new LocalStorageInfo(copyInformation.TemplateInfo.Name, "", "", true, copyInformation.TargetPath, copyInformation.User.Id, copyInformation.TemplateInfo.Color, copyInformation.TemplateInfo.Icon, Path.GetDirectoryName(copyInformation.TargetPath)!);
         await newStorage.Create(newDBInfo, copyInformation.User, null, true);
         try
         {
@@ -54,17 +54,33 @@ public static partial class DbCopyService
     }
 
     /// <summary>
-    /// Copies one entity table by reading pages through GetEntityNoTracking and upserting them into
-    /// the destination.
+    /// Copies one entity table by reading pages through FetchEntities and upserting them into
+    /// the destination with their operations queued.
     /// </summary>
     private static async Task MigrateTable<T>(DataStorage source, DataStorage destination, int batchSize, CancellationToken token, Action<DatabaseCopyProgressInformation>? progressUpdate = null) where T : UintaEntityBase
     {
         await GenericMigration<T>(source,
             destination,
-            typeof(T).Name,
+            typeof(T).GetDataType().ToTableName(),
             batchSize,
-            (_, count) => source.GetEntityNoTracking<T>(count),
-            destination.DBUpsert,
+            (skip, take) => source.FetchEntities<T>(skip, take),
+            items => destination.BatchUpsertEntities(items),
+            token,
+            progressUpdate);
+    }
+
+    /// <summary>
+    /// Copies the attachments with their data, a page at a time.
+    /// </summary>
+    private static async Task MigrateAttachments(DataStorage source, DataStorage destination, CancellationToken token, Action<DatabaseCopyProgressInformation>? progressUpdate = null)
+    {
+        const int attachmentBatchSize = 20;
+        await GenericMigration<Attachment>(source,
+            destination,
+            SqlConstants.Tables.Attachment,
+            attachmentBatchSize,
+            (skip, take) => source.GetAttachments(skip, take),
+            attachments => destination.BatchInsert(attachments),
             token,
             progressUpdate);
     }

@@ -77,4 +77,8 @@ public enum StorageType
     UintaV1,
     GeoPackage,
     GenericSqlite,
+    /// <summary>A sync project whose operations queue has the AppKit layout.</summary>
+    AppKit,
+    /// <summary>A sync project made by DataStorage.</summary>
+    DataStorage,
 }

@@ -1,5 +1,6 @@
 using System;
 using DorneBex.DataSync.Model;
+using TraitValueTypes = DorneBex.DataSync.Model.TraitValueTypes;
 
 namespace DorneBex.DataSync;
 
@@ -69,7 +70,7 @@ public static class DisplayValueExtensions
     {
         return type switch
         {
-            TraitValueTypes.AttachmentValueTypes.Default => Properties.Resources.FieldType_Attachments,
+            TraitValueTypes.AttachmentValueTypes.Attachments => Properties.Resources.FieldType_Attachments,
             _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
         };
     }

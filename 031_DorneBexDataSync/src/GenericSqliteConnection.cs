@@ -1,7 +1,7 @@
+using DorneBex.Core;
 using DorneBex.Data.SQLite;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Helpers;
-using DorneBex.DataSync.Model.Sqlite;
 using Microsoft.Datasync.Client.Offline;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;
@@ -167,7 +167,7 @@ public class GenericSqliteConnection : ITransactionalStorage
 
         // The instance is created on first use and kept for the life of the connection. Every call
         // hands the same instance to its delegate.
-        var transactionArgs = _transactionArgs ??= new TransactionArgs();
+        var transactionArgs = _transactionArgs ??= new TransactionArgs(this);
 
         var success = false;
         try
@@ -341,7 +341,7 @@ public class GenericSqliteConnection : ITransactionalStorage
         // before conversion.
         var blob = raw.sqlite3_value_blob(args[0]);
 
-        return _geospatialDataConverter.Convert(blob.ToArray());
+        return _geospatialDataConverter.Convert(blob.ToArray(), null);
     }
 
     private sealed class SavepointTransaction : ISavepoint, IAsyncDisposable
@@ -443,6 +443,16 @@ public class GenericSqliteConnection : ITransactionalStorage
     public class TransactionArgs
     {
         private readonly List<Func<bool, Task>> _continuations = new();
+
+        public TransactionArgs(GenericSqliteConnection connection)
+        {
+            Connection = connection;
+        }
+
+        /// <summary>
+        /// The connection the transaction runs on.
+        /// </summary>
+        public GenericSqliteConnection Connection { get; }
 
         public IReadOnlyList<Func<bool, Task>> Continuations => _continuations;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using DorneBex.DataSync.Abstractions;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.MetaData;
@@ -15,7 +14,7 @@ namespace DorneBex.DataSync;
 
 public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage, Template.ITemplateStorage, ITransactionalStorage, IDisposable, IAsyncDisposable
 {
-    private async Task<Record> ConvertToRecord(JObject row, RecordType recordType, IReadOnlyCollection<RecordTypeTrait> recordTypeTraits)
+    internal virtual async Task<Record> ConvertToRecord(JObject row, RecordType recordType, IReadOnlyCollection<RecordTypeTrait> recordTypeTraits)
     {
         long rowId;
         if (row.TryGetValue(RowIdAlias, out var value))

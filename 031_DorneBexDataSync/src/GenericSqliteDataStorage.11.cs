@@ -1,23 +1,11 @@
 using System.Dynamic;
 using System.Linq.Expressions;
 using Humanizer;
-using DorneBex.DataSync.Abstractions;
-using DorneBex.DataSync.Http;
-using DorneBex.DataSync.Infrastructure;
-using DorneBex.DataSync.Infrastructure.Storage;
-using DorneBex.DataSync.Migrations;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
-using DorneBex.DataSync.Model.Exceptions;
-using DorneBex.DataSync.Model.ProjectMetadata;
 using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.Result;
-using DorneBex.DataSync.Model.Result.Json;
-using DorneBex.DataSync.Model.Tables;
 using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Model.TraitListItems;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Template.Entity;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
@@ -57,9 +45,11 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 
         // A count-only search over this one record type decides the result. Existing rows make a
         // plain insert-or-replace unsuitable.
-        var query = new RecordQuery();
-        query.QueryMetaData = new QueryMetaData { CountOnly = true};
-        query.RecordTypeFilters = new [] { recordType.Id };
+        var query = new RecordQuery
+        {
+            QueryMetaData = new QueryMetaData { CountOnly = true},
+            RecordTypeFilters = new [] { recordType.Id },
+        };
 
         var result = await SearchRecords(query);
         
@@ -141,7 +131,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
         switch (UintaDataTypeExtensions.GetDataType<T>())
         {
             case UintaDataType.ProjectUser:
-                return (T?)(object?)LookupProjectUser(id);
+                return await GetUser(id) is { } user ? (T)(object)new ProjectUser(user) : null;
             case UintaDataType.RecordTypeTrait:
             {
                 var recordTypeTrait = LookupRecordTypeTrait(id);

@@ -1,8 +1,6 @@
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Repositories;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Transactions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System;

@@ -1,10 +1,7 @@
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Attachments;
-using DorneBex.DataSync.Extensions;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Services;
 using DorneBex.DataSync.Template;
 using Humanizer;
 using Microsoft.Datasync.Client.SQLiteStore;
@@ -191,29 +188,9 @@ namespace DorneBex.DataSync
 				yield break;
 			}
 
-			if (!SqlTables!.TryGetValue(tableMap.SqlTableDefinition!, out var sqlTable))
-			{
-				yield break;
-			}
-
-			var entityTable = Connections.EntityTable;
-			// Built record types are read from the shared entity table filtered by record type;
-			// others are read from their own SQL table.
-			var query = recordType.IsBuilt ? entityTable.Where(t => t.EntityType == UintaDataType.Record && t.RecordTypeId == recordType.Id) : sqlTable;
-
-			// All records are converted before the first yield, so the database query has finished
-			// before callers see any results.
-			var records = new List<Record>();
-			foreach (var entity in await query.ToListAsync())
-			{
-				// Entities for which this check returns false are skipped.
-				if (await GetUintaEntityFromMetaData(entity, recordType))
-				{
-					records.Add(await GetConvertedUintaEntity<Record>(entity.EntityType, entity.EntityJson));
-				}
-			}
-
-			foreach (var record in records)
+			// The rows of the record type's table are read and converted by EnumerateRecords
+			// (GenericSqliteDataStorage.10.cs).
+			await foreach (var record in EnumerateRecords(tableMap.RecordType))
 			{
 				yield return record;
 			}
@@ -352,7 +329,7 @@ namespace DorneBex.DataSync
 			return DeleteUintaEntityMetaData(UintaDataType.Setting, id);
 		}
 
-		public async Task<IEnumerable<(T Value, string? Key)>> GetSettings<T>(string primaryKey)
+		public async Task<IEnumerable<(T Value, string? SecondaryKey)>> GetSettings<T>(string primaryKey)
 		{
 			var settings = await GetSettings(primaryKey);
 			var ret = new List<(T Value, string? Key)>();

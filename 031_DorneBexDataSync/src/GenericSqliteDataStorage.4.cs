@@ -1,16 +1,16 @@
 using System.Data;
 using System.Linq.Expressions;
 using System.Text;
-using DorneBex.DataSync.DataStorage.Generic;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Helpers;
+using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Template;
 using Microsoft.Datasync.Client.SQLiteStore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static DorneBex.DataSync.Model.Helpers.StringHelpers;
+//TMP using static DorneBex.DataSync.Model.Helpers.StringHelpers;
 
 namespace DorneBex.DataSync;
 
@@ -94,7 +94,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, ITransaction
         IEnumerable<UintaObject> cached = cachedData.Value.Select(t => { t.TryGetTarget(out UintaObject? result); return result; })
                                                           .Where(i => i != null).Distinct();
 
-        switch (cachedData.Key.type)
+        switch (cachedData.Key.Item1)
         {
           case UintaDataType.RecordType:
             //delete all subform, subsections, and group object record types that use this deleted record type.
@@ -204,9 +204,9 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, ITransaction
 
   protected virtual async Task Initialize(LocalStorageInfo info, IProjectUser currentUser, bool create = false)
   {
-    //we use the Developer role to load the template.
+    //we use the Owner role to load the template.
     //if we're opening an existing template, we should use the user's actual role
-    CurrentUser = currentUser.Role == Role.Unknown ? new ProjectUser(currentUser.Id, currentUser.Name, currentUser.Email, Role.Developer) : currentUser; //the role will be reset based on the template info.
+    CurrentUser = currentUser.Role == Role.Unassigned ? new ProjectUser(currentUser.Id, currentUser.Name, currentUser.Email, Role.Owner) : currentUser; //the role will be reset based on the template info.
     StorageInfo = info;
 
     await OpenStorageConnections(info);
@@ -363,7 +363,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, ITransaction
             continue;
           }
 
-          RecordType recordType = await Cache.GetOrCreate(rt, this);
+          RecordType recordType = await Cache.GetOrCreate<RecordType>(rt, this);
           var RecordTypeTraitData = await FetchRecordTypeTraitInfo(Connections, Array.Empty<TraitInfo>(), recordType);
 
           tableDictionary[recordType.Id] = new TableInfo(recordType, RecordTypeTraitData, recordType.Id);
@@ -490,7 +490,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, ITransaction
     TableInfo CreateDefaultTableInfo()
     {
       // Without an explicit table name, the TableInfo constructor decides which table is used.
-      return new TableInfo(recordType, columns.Select(t => new TraitInfo(t.Trait, t)).ToArray());
+      return new TableInfo(recordType, columns.Select((t, i) => new TraitInfo(t.Trait, ToColumnInfo(t, i), t)).ToArray(), recordType.Id);
     }
   }
 

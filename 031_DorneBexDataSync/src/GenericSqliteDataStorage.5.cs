@@ -1,7 +1,5 @@
 using DorneBex.DataSync.Exceptions;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Analysis;
-using DorneBex.DataSync.Model.ChangeTracking;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.MetaData;
@@ -16,7 +14,6 @@ using SQLite;
 using System.Diagnostics;
 using System.Text;
 using System.Transactions;
-using DorneBex.DataSync.Model.ChangeTracking.Extensions;
 using LinqExpression = System.Linq.Expressions.Expression;
 
 namespace DorneBex.DataSync;
@@ -54,11 +51,11 @@ partial class GenericSqliteDataStorage
 			// table name as both key and id.
 			if (!foundRecordType)
 			{
-				recordType = new RecordType(key: tableName,
+				recordType = new RecordType(name: tableName,
 					style: new StyleMetaData(
-						icon: GetDefaultIcon(columns),
-						color: tableName.GetColor()),
-					parent: null,
+						Icon: GetDefaultIcon(columns),
+						Color: tableName.GetColor()),
+					subsectionParent: null,
 					groupParent: null,
 					id: tableName)
 				{
@@ -183,7 +180,7 @@ partial class GenericSqliteDataStorage
 				dataType = DataType.String;
 			}
 		}
-		return new Trait(key: column.Name, dataType: dataType.Value, id: traitColumnId)
+		return new Trait(name: column.Name, dataType: dataType.Value, id: traitColumnId)
 		{
 			Storage = this,
 			ValueType = valueType,
@@ -213,7 +210,7 @@ partial class GenericSqliteDataStorage
 					await UpsertRecord(sourceRecord.WithTraitDataDeleted(recordTypeTrait));
 					continue;
 				}
-				var convertedData = new LinkTraitData(traitData.Value, recordTypeTrait.Trait, this);
+				var convertedData = new LinkTraitData(traitData.Value, recordTypeTrait.Trait, this, null);
 				// Every occurrence of the target id is removed from a list link, so duplicates
 				// disappear together.
 				string[] modifiedValues = convertedData.Values.Where(s => s != link.TargetRecordId).ToArray();

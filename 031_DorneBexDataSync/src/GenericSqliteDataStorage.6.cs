@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Humanizer;
-using DorneBex.DataSync.Abstractions;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Helpers;
@@ -325,7 +324,7 @@ namespace DorneBex.DataSync
             Logger.LogDebug($"UPDATE RECORD {record.Id}");
             await Connections.ExecuteAsync(sql, parameters.ToArray());
 
-            await InsertExtendedRecordData(record);
+            await UpdateRecordTableColumns(record);
             UpdateTraitDataAfterSave(record);
         }
 
@@ -392,7 +391,7 @@ namespace DorneBex.DataSync
 
                 record.SetId(recordId);
 
-                await InsertExtendedRecordData(record);
+                await UpdateRecordTableColumns(record);
 
                 // track this
                 if (SqlTables?.ContainsKey(SequenceTable) != true)
@@ -412,7 +411,7 @@ namespace DorneBex.DataSync
             var extendedTableName = record.RecordType.GetExtendedRecordTableName();
             if (!SqlTables.ContainsKey(extendedTableName))
             {
-                await CreateExtendedRecordDataTable(record.RecordType, extendedTableName);
+                await CreateExtendedRecordTable(record.RecordType, extendedTableName);
             }
         }
 
@@ -469,6 +468,15 @@ namespace DorneBex.DataSync
             record.Add("oid", 0);
             _extendedRecordTableDefinition = record;
             return record;
+        }
+
+        /// <summary>
+        /// Maps the trait data to its record and refreshes any tracked instance of it.
+        /// </summary>
+        private void EnsureTraitDataIsCached(Record record, string recordTypeTraitId, TraitDataEntity traitData)
+        {
+            Cache.MapTraitDataId(record, traitData.Id);
+            Cache.Update(traitData, this);
         }
 
         private void UpdateTraitDataAfterSave(Record record)

@@ -385,7 +385,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 							{
 								item = JsonConvert.DeserializeObject<GeospatialValue>(geoJsonCandidate, Model.Helpers.JsonSerializeHelper.MetaDataSerializerSettings);
 							}
-							item ??= new GeospatialValue(geoJsonCandidate, geoJsonCandidate);
+							item ??= new GeospatialValue(geoJsonCandidate, geoJsonCandidate, null, null, null, null);
 							return item;
 						}).ToArray();
 

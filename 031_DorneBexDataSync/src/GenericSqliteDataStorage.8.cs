@@ -139,7 +139,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 
 								// If the string was not recognised as serialized JSON, the same
 								// text is used for both constructor arguments.
-								deserialized ??= new GeospatialValue(stringVal, stringVal);
+								deserialized ??= new GeospatialValue(stringVal, stringVal, null, null, null, null);
 
 								return new GeoSpatialTraitData(trait.Trait, deserialized);
 							}
@@ -156,7 +156,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 							var geospatialValues = await GeospatialConverter.Convert(byteVal, (GeoSpatialValueTypes?)trait.Trait.ValueType);
 							// An empty conversion result yields no trait data at all, rather than
 							// a trait that holds an empty value list.
-							return geospatialValues.Length == 0 ? null : new GeoSpatialTraitData(trait.Trait, null, geoSpatialValues: geospatialValues);
+							return geospatialValues.Length == 0 ? null : new GeoSpatialTraitData(trait.Trait, null, null, geospatialValues);
 					}
 				}
 			case DataType.Attachment:
@@ -192,14 +192,14 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 						// A link whose target cannot be found aborts the conversion with an
 						// exception, rather than returning null like the other unreadable values.
 						return new LinkTraitData(trait.Trait, await LookupRecord(linkId) ??
-							throw new InvalidOperationException("Failed to lookup target record: " + linkId), null);
+							throw new InvalidOperationException("Failed to lookup target record: " + linkId), id: null);
 					}
 					else
 					{
 						var linkId = v.Value as string;
 						return new LinkTraitData(trait.Trait, await LookupRecord(linkId ??
 							throw new NullReferenceException("Link data missing value")) ??
-							throw new InvalidOperationException("Failed to lookup target record: " + linkId), null);
+							throw new InvalidOperationException("Failed to lookup target record: " + linkId), id: null);
 					}
 				}
 			default:
@@ -382,7 +382,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 		string Name,
 		string Type,
 		bool NotNull,
-		[JsonProperty("dflt_value")] string DefaultValue,
-		[JsonProperty("pk")] bool PrimaryKey
+		[JsonProperty("dflt_value")] string? DefaultValue = null,
+		[JsonProperty("pk")] bool PrimaryKey = false
 	);
 }

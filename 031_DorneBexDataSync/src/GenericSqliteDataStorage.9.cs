@@ -1,4 +1,3 @@
-using DorneBex.DataSync.DataStorage;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;

@@ -1,7 +1,6 @@
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.Spatial;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
 
@@ -90,7 +89,7 @@ public partial class GenericSqliteDataStorage
     /// <summary>
     /// dispose is false because the caller still holds and uses this instance.
     /// </summary>
-    public bool StopTracking(UintaObject uintaObject) => Cache.TryRemove(uintaObject.ToKey(), uintaObject, dispose: false);
+    public bool StopTracking(UintaObject uintaObject) => Cache.TryRemove(uintaObject.ToKey(), uintaObject, disposeReferences: false);
 
     /// <summary>
     /// This overload disposes by default, since the caller has only an id and no live instance to
@@ -301,7 +300,7 @@ public partial class GenericSqliteDataStorage
         }
         // The cache entry is removed and disposed only after the storage delete returns, so a
         // failed delete leaves the object tracked and raises no event.
-        Cache.TryRemove(data.ToKey(), null, dispose: true);
+        Cache.TryRemove(data.ToKey(), null, disposeReferences: true);
         RaiseDataDeleted(new DataObjectChangedEventArgs(data, ChangeType.Delete));
     }
 
@@ -368,10 +367,10 @@ public partial class GenericSqliteDataStorage
     private async Task<Record?> LookupReservedRecord(string reservedName)
     {
         var queryBuilder = new StringBuilder();
-        foreach (var tableInfo in RecordTables!.Values)
+        foreach (var recordTable in RecordTables!.Values)
         {
-            var extendedRecordTableName = IdConventions.GetExtendedRecordTableName(tableInfo.RecordType);
-            var extendedRecordViewTableName = IdConventions.GetExtendedRecordViewTableName(tableInfo.RecordType);
+            var extendedRecordTableName = IdConventions.GetExtendedRecordTableName(recordTable.RecordType);
+            var extendedRecordViewTableName = IdConventions.GetExtendedRecordViewTableName(recordTable.RecordType);
             if (SqlViews.Contains(extendedRecordViewTableName))
             {
                 if (queryBuilder.Length > 0)
@@ -381,7 +380,7 @@ public partial class GenericSqliteDataStorage
                 // Every branch selects the same four columns, which UNION needs; the reserved name
                 // goes in through the $n parameter, while the table, view and record type names
                 // are written straight into the SQL text.
-                queryBuilder.Append($"select '{extendedRecordViewTableName}' as view_name, '{tableInfo.RecordType.Id}' as record_type, id, oid from {extendedRecordTableName} where reservedName = $n");
+                queryBuilder.Append($"select '{extendedRecordViewTableName}' as view_name, '{recordTable.RecordType.Id}' as record_type, id, oid from {extendedRecordTableName} where reservedName = $n");
             }
         }
         // Only record types whose extended view exists contribute a branch to the UNION, so

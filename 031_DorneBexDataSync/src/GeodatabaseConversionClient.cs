@@ -2,7 +2,6 @@ using System.Web;
 using Azure;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
-using DorneBex.DataSync.Api;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 

@@ -1,5 +1,3 @@
-using DevelopmentInProgress.Humanizer;
-using GenericSqliteDataStorage;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Helpers;
 using System;
@@ -49,7 +47,7 @@ internal static class IdConventions
     /// "Big_Tree_42" gives 42. Throws FormatException when there is no underscore, and long.Parse
     /// throws when the tail is not a number.
     /// </summary>
-    public static long GetRowIdFromRecordId(string recordId)
+    public static long GetRowIdFromRecordId(this string recordId)
     {
         var i = recordId.LastIndexOf('_');
         if (i < 0)
@@ -63,7 +61,7 @@ internal static class IdConventions
     /// <summary>
     /// Mirrors GetRowIdFromRecordId: "Big_Tree_42" gives "Big_Tree".
     /// </summary>
-    public static string GetRecordTypeIdFromRecordId(string recordId)
+    public static string GetRecordTypeIdFromRecordId(this string recordId)
     {
         var i = recordId.LastIndexOf('_');
         if (i < 0)
@@ -83,7 +81,7 @@ internal static class IdConventions
     public static string GetTraitDataId(string recordId, string recordTypeId)
         => $"{recordId}/{recordTypeId}";
 
-    public static string GetTraitDataId(string recordId, RecordTypeTrait recordTypeTrait)
+    public static string GetTraitDataId(this string recordId, RecordTypeTrait recordTypeTrait)
         => GetTraitDataId(recordId, recordTypeTrait.Id);
 
     /// <summary>
@@ -99,7 +97,7 @@ internal static class IdConventions
     /// <summary>
     /// gets the id of the trait from the column name and data type representation
     /// </summary>
-    public static string GetTraitId(this ColumnInfo column)
+    public static string GetTraitId(this GenericSqliteDataStorage.ColumnInfo column)
         => $"{column.Name}_{column.Type}".NormalizeId();
 
     /// <summary>

@@ -21,6 +21,11 @@ namespace DorneBex.DataSync
 		private bool _closed;
 		private bool _drainAttempted;
 		private TaskCompletionSource<bool> _drained;
+
+		public NonQueryExecutingOfflineSQLiteStore(string connectionString, ILogger logger)
+			: base(connectionString, logger)
+		{
+		}
 		
 
 		public void ExecuteNonQuery(string sqlStatement, Dictionary<string, object> parameters = null)

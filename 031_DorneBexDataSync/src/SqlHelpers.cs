@@ -1,7 +1,5 @@
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.DataModel;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.ProjectData;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using Newtonsoft.Json.Linq;
@@ -53,7 +51,7 @@ internal static class SqlHelpers
         // A single-select text Logic trait is stored as a plain TEXT column instead of the JSON
         // column used for other Logic traits. A null MetaData or SelectListOptions does not match
         // this pattern.
-        if (trait is { DataType: DataType.Logic, ValueType: (int)LogicValueType.Text, MetaData.SelectListOptions.IsMultiSelect: false })
+        if (trait is { DataType: DataType.Logic, ValueType: (int)LogicValueTypes.Text, MetaData.SelectListOptions.IsMultiSelect: false })
         {
             // list[string] uses JSON
             return DataType.String.ToSqliteDataType();
@@ -102,7 +100,7 @@ internal static class SqlHelpers
     /// strips the suffix, maps "INTEGER" to Number, then fills the value type from GetListValueType
     /// when the base mapping gave none.
     /// </summary>
-    public static (DataType? DataType, int? ValueType) ToDataType(string type)
+    public static (DataType? DataType, int? ValueType) ToDataType(this string type)
     {
         return type.ToLowerInvariant() switch
                {
@@ -111,13 +109,13 @@ internal static class SqlHelpers
                    "blob" => (DataType.Blob, null),
                    "boolean" or "bit" or "bool" => (DataType.Bool, null),
                    "date" => (DataType.DateTime, null),
-                   "datetime" => (DataType.DateTime, (int)DateTimeValueType.DateTime),
+                   "datetime" => (DataType.DateTime, (int)DateTimeValueTypes.DateAndTime),
                    "geometry" or "geom" => (DataType.GeoSpatial, null),
-                   "polygon" => (DataType.GeoSpatial, (int)(GeoSpatialValueType.Polygon)),
-                   "polyline" or "linestring" => (DataType.GeoSpatial, (int)GeoSpatialValueType.Polyline),
-                   "point" => (DataType.GeoSpatial, (int)GeoSpatialValueType.Point),
-                   "multipoint" or "multipolygon" or "multigeometry" or "multipolyline" or "multilinestring" or "geometrycollection" => (DataType.GeoSpatial, (int)GeoSpatialValueType.Multipart),
-                   "grid" => (DataType.GeoSpatial, (int)(GeoSpatialValueType.Grid)),
+                   "polygon" => (DataType.GeoSpatial, (int)(GeoSpatialValueTypes.Polygon)),
+                   "polyline" or "linestring" => (DataType.GeoSpatial, (int)GeoSpatialValueTypes.Line),
+                   "point" => (DataType.GeoSpatial, (int)GeoSpatialValueTypes.Point),
+                   "multipoint" or "multipolygon" or "multigeometry" or "multipolyline" or "multilinestring" or "geometrycollection" => (DataType.GeoSpatial, (int)GeoSpatialValueTypes.MultiGeometry),
+                   "grid" => (DataType.GeoSpatial, (int)(GeoSpatialValueTypes.Grid)),
                    "varchar" or "string" or "text" => (DataType.String, null),
                    "link" => (DataType.Link, null),
                    _ =>

@@ -119,7 +119,7 @@ public static class StorageExtensions
     internal static async Task<IReadOnlyCollection<RecordType>> GetLeafRecordTypes(this ITemplateStorage storage, RecordType recordType)
     {
         // With no children the record type is its own single leaf.
-        var recordTypeChildren = await storage.GetChildRecordTypes(recordType, includeSubsections: true);
+        var recordTypeChildren = await storage.GetChildRecordTypes(recordType, recurse: true);
         if (recordTypeChildren.Count == 0)
         {
             return [recordType];
@@ -141,10 +141,10 @@ public static class StorageExtensions
 
     internal static async Task<(List<RecordType> relatedRecordTypes, List<RecordTypeTrait> relationships)> GetRelationships(this RecordType recordType, DataStorage storage)
     {
-        // Multiple-choice traits have no related record type, so any record type may hold them and
+        // Link traits with no related record type, so any record type may hold them and
         // they are matched on the record type trait instead.
         var relationshipTraits = storage.TraitTable
-            .Where(t => t.RelatedRecordTypeId != null || t.DataType == Model.DataType.MultipleChoice)
+            .Where(t => t.RelatedRecordTypeId != null || t.Type == Model.DataType.Link)
             .ToAsyncEnumerable();
         var candidateRecordTypeTraits = new List<RecordTypeTraitEntity>();
 

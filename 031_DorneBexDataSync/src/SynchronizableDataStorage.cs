@@ -9,10 +9,8 @@ using System.Text.RegularExpressions;
 using Azure;
 using DorneBex.Core;
 using DorneBex.Core.IO;
-using DorneBex.DataSync.Abstractions;
 using DorneBex.DataSync.CloudSync;
 using DorneBex.DataSync.Exceptions;
-using DorneBex.DataSync.Extentions;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.MetaData;
@@ -438,7 +436,7 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
         }
     }
 
-    public override async Task OnOfflineStoreInitialized(LocalStorageInfo localStorageInfo)
+    protected override async Task OnOfflineStoreInitialized(LocalStorageInfo localStorageInfo)
     {
         await base.OnOfflineStoreInitialized(localStorageInfo);
         // Local-only projects get no cloud clients or attachment count.
@@ -902,6 +900,26 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
         return true;
     }
 
+    /// <summary>
+    /// Pulls one table when the service reports changes for it. Returns false when the table was
+    /// not pulled: the storage is closed or nothing is pending.
+    /// </summary>
+    private async Task<bool> PullTableAsync(IOfflineTable? table, CancellationToken cancellationToken)
+    {
+        if (table == null || DataSyncClient == null)
+        {
+            Logger.LogWarning("Storage has closed, cannot pull table");
+            return false;
+        }
+
+        if (!await ShouldPullTable(table, cancellationToken))
+            return false;
+
+        Logger.LogDebug("Pulling " + table.TableName);
+        await table.PullItemsAsync(cancellationToken);
+        return true;
+    }
+
     public async Task SyncUserTable(CancellationToken token)
     {
         await PullTableAsync(UserTable, token);
@@ -1315,6 +1333,18 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
         return task ?? throw new InvalidOperationException("Storage must be opened before accessing blob storage");
     }
 
+    private Task DeleteAttachmentFromCloud(string id)
+    {
+        var task = _blobStorageClient?.DeleteAttachment(id);
+        return task ?? throw new InvalidOperationException("Storage must be opened before accessing blob storage");
+    }
+
+    public Task<bool> DeleteReferenceLayer(string blobKey, string fileName)
+    {
+        var task = _blobStorageClient?.DeleteReferenceLayer(blobKey, fileName);
+        return task ?? throw new InvalidOperationException("Storage must be opened before accessing blob storage");
+    }
+
     public Task<bool> Upload(string attachmentId, string formTraitId, string recordId, Stream stream)
     {
         var task = _blobStorageClient?.Upload(attachmentId, formTraitId, recordId, stream);
@@ -1418,7 +1448,7 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
                 {
                     Logger.LogError("Failed to upload attachment: missing record");
                     Logger.LogWarning("Marking attachment as uploaded since it is orphaned from record");
-                    await Update(attachment.UpdateWith(isUploaded: true));
+                    await Update(attachment.UpdateWith(uploaded: true));
                     continue;
                 }
 
@@ -1447,7 +1477,7 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
                     else
                     {
                         // Mark as uploaded but keep data for caching/offline access
-                        await Update(attachment.UpdateWith(isUploaded: true));
+                        await Update(attachment.UpdateWith(uploaded: true));
                     }
                 }
                 else
@@ -1616,7 +1646,7 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
     /// Whether this user could have uploaded an attachment to the record in the first place.
     /// </summary>
     private bool CanUploadAttachmentsTo(Record record) => CurrentUser?.Role is { } role
-        && (role.HasPermission(Permissions.AllEdit) || (role.HasPermission(Permissions.OwnedEdit) && record.OwnedById == CurrentUser.Id));
+        && (role.HasPermission(Permissions.WriteAnyRecord) || (role.HasPermission(Permissions.WriteOwnData) && record.OwnedById == CurrentUser.Id));
 
     /// <summary>
     /// How long the uploaded-flag recovery scan may run within a single sync attempt.
@@ -1650,9 +1680,9 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
             if (lastChecked == AttachmentUploadRecoveryFinished)
                 return queued;
 
-            // Users without OwnedEdit skip the scan without saving progress, so it stays pending
+            // Users without WriteOwnData skip the scan without saving progress, so it stays pending
             // for them.
-            if (CurrentUser == null || !CurrentUser.Role.HasPermission(Permissions.OwnedEdit))
+            if (CurrentUser == null || !CurrentUser.Role.HasPermission(Permissions.WriteOwnData))
                 return queued;
 
             var budget = timeBudget ?? AttachmentUploadRecoveryTimeBudget;
@@ -1722,7 +1752,7 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
         // The store is reopened first if the client has closed, because the setting is serialized
         // with the client's serializer.
         await SoftReopenIfClientIsNull();
-        var setting = new Setting(AttachmentUploadRecoveryKey, null, value, null, SettingType.Offline);
+        var setting = new Setting(AttachmentUploadRecoveryKey, null, value, (string?)null, SettingType.Offline);
         // The row is written straight into the offline table. The cached copy is then dropped so
         // the next read loads the new value.
         if (DataSyncClient.Serializer.Serialize(setting.Entity, null) is JObject item)

@@ -118,7 +118,7 @@ public static class UintaDataTypeExtensions
     /// Matching is exact and case-sensitive; any unknown name throws rather than returning
     /// Undefined.
     /// </summary>
-    public static UintaDataType FromTableName(string tableName) => tableName switch
+    public static UintaDataType FromTableName(this string tableName) => tableName switch
     {
         "uinta_user" => UintaDataType.ProjectUser,
         "uinta_record_type" => UintaDataType.RecordType,

@@ -25,7 +25,7 @@ static class UtilityExtensions
             value.Hour, value.Minute, value.Second, value.Offset);
     }
 
-    internal static string? NormalizeId(string? id)
+    internal static string? NormalizeId(this string? id)
     {
         if (id is null)
         {
@@ -38,7 +38,7 @@ static class UtilityExtensions
     }
 
     private static readonly string[] ColorOptions = ["#2196F3", "#F44336", "#4CAF50", "#FFC107", "#673AB7", "#00BCD4", "#27AE60", "#2980B9", "#F39C12"];
-    public static string GetColor(object thing)
+    public static string GetColor(this object thing)
     {
         // Equal objects give equal hashes, so the same thing always gets the same colour within a
         // process.

@@ -5,24 +5,17 @@ namespace DorneBex.DataSync.Georeferencing;
 /// The transformation equations are:
 ///   Longitude = A + B * pixelX + C * pixelY
 ///   Latitude  = D + E * pixelX + F * pixelY
+/// A to F are the coefficients Georeferencing.cs names X0, CrowLon, XwidthLon, Y0, Ycolumn and
+/// YwidthLat; the fit, transforms and control points stand there.
 /// </summary>
-public record AffineTransformParameters(
-    double A,
-    double B,
-    double C,
-    double D,
-    double E,
-    double F)
+public partial record AffineTransformParameters
 {
-    /// <summary>
-    /// Root mean square error of the fit, in degrees.
-    /// </summary>
-    public double RmsError { get; init; }
-
-    /// <summary>
-    /// The control points used to compute this transformation, including per-point residuals.
-    /// </summary>
-    public IReadOnlyList<GroundControlPoint> ControlPoints { get; init; }
+    public double A => X0;
+    public double B => CrowLon;
+    public double C => XwidthLon;
+    public double D => Y0;
+    public double E => Ycolumn;
+    public double F => YwidthLat;
 
     /// <summary>
     /// Approximate rotation angle (degrees) derived from the linear coefficients.

@@ -8,7 +8,7 @@ namespace DorneBex.DataSync.Georeferencing;
 /// Ground Control Point for georeferencing.
 /// Maps a pixel position in an image to a WGS84 Lat/Lon position.
 /// </summary>
-public record GroundControlPoint(
+public partial record GroundControlPoint(
 	/// <summary>
 	/// Pixel X coordinate in the image (0 = left edge).
 	/// </summary>
@@ -48,7 +48,7 @@ public record GroundControlPoint(
 /// <para>This transform maps pixel positions to WGS84 coordinates (Lat/Lon). You can use it to convert
 /// any pixel position to a Lat/Lon, then use CoordinateConverter to convert from Lat/Lon to different CRS (UTM, ENZ, MGRS).</para>
 /// </remarks>
-public record AffineTransformParameters(
+public partial record AffineTransformParameters(
 	/// <summary>
 	/// X offset - longitude of image origin (top-left corner).
 	/// </summary>
@@ -97,63 +97,7 @@ public record AffineTransformParameters(
 	int MaxZoomLevel = 10
 )
 {
-	/// <summary>
-	/// Transforms pixel coordinates to WGS84 coordinates (longitude, latitude).
-	/// </summary>
-	/// <param name="pixelX">Pixel X coordinate</param>
-	/// <param name="pixelY">Pixel Y coordinate</param>
-	/// <returns>Tuple of (longitude, latitude) in WGS84 decimal degrees</returns>
-	public (double longitude, double latitude) Transform(double pixelX, double pixelY)
-	{
-		// Apply affine transformation
-		// Note that X0 is the longitude offset, and Y0 is the latitude offset
-		var x = X0 + CrowLon * pixelX + XwidthLon * pixelY;
-		// Each output depends on both pixel axes, so rotated or skewed images are covered. The
-		// cross terms XwidthLon and Ycolumn are zero only for a north-up image.
-		var y = Y0 + Ycolumn * pixelX + YwidthLat * pixelY;
-
-		return (x, y);
-	}
-
-	/// <summary>
-	/// Transforms WGS84 coordinates (longitude, latitude) to pixel coordinates.
-	/// </summary>
-	/// <param name="longitude">Longitude in WGS84 decimal degrees</param>
-	/// <param name="latitude">Latitude in WGS84 decimal degrees</param>
-	/// <returns>Tuple of (pixelX, pixelY)</returns>
-	/// <exception cref="InvalidOperationException">If the determinant is zero (degenerate transform)</exception>
-	public (double pixelX, double pixelY) InverseTransform(double longitude, double latitude)
-	{
-		// To reverse the transformation, we need to solve:
-		// longitude - X0 = CrowLon * pixelX + XwidthLon * pixelY
-		// latitude - Y0 = Ycolumn * pixelX + YwidthLat * pixelY
-
-		var dx = longitude - X0;
-		var dy = latitude - Y0;
-
-		// Determinant of the transformation matrix
-		//         [CrowLon      XwidthLon]
-		// Shape   [                      ]
-		//         [Ycolumn      YwidthLat]
-		// determinant = |CrowLon       XwidthLon  |
-		//               |                         |
-		//               |Ycolumn       YwidthLat  |
-		var determinant = (CrowLon * YwidthLat) - (XwidthLon * Ycolumn);
-		// The threshold is absolute, not scaled to the coefficients. Per-pixel coefficients in
-		// degrees are small: 1e-5 on each diagonal term gives a determinant of only 1e-10, right
-		// at the cutoff.
-		if (Math.Abs(determinant) < 1e-10)
-		{
-			throw new InvalidOperationException("Cannot invert transformation: determinant is zero (degenerate transform)");
-		}
-		// Solve using Cramer's rule
-		var pixelX = (dx * YwidthLat - dy * XwidthLon) / determinant;
-		// Worked example: CrowLon=2, YwidthLat=3 and zero cross terms give determinant 6. Then
-		// dx=4, dy=9 gives pixel (2, 3).
-		var pixelY = (-dx * Ycolumn + dy * CrowLon) / determinant;
-
-		return (pixelX, pixelY);
-	}
+	// Transform and InverseTransform stand in AffineTransformParameters.cs.
 
 	/// <summary>
 	/// Calculates image bounds in WGS84 coordinates based on the transform and image dimensions.

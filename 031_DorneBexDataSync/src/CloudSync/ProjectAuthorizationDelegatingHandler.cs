@@ -15,7 +15,7 @@ public class ProjectAuthorizationDelegatingHandler : DelegatingHandler
     /// Lighter policy than the provider default: two attempts 500 apart with no timeout or backoff,
     /// so this handler's own 401 retry does not multiply the provider's retries.
     /// </summary>
-    private static readonly ResilienceOptions SyncTokenResilienceOptions = new ResilienceOptions(attempts: 2, pauseDuration: 500, timeout: 0, backoffMultiplier: 0);
+    private static readonly ResilienceOptions SyncTokenResilienceOptions = new ResilienceOptions(2, 500, 0, 0);
 
     public ProjectAuthorizationDelegatingHandler(
         string projectId,

@@ -37,4 +37,20 @@ public record PushConflictDataObject : UintaObject
     public DateTimeOffset? UpdatedAt { get; set; }
 
     public string? Version { get; set; }
+
+    internal override bool AllExistingRelatedObjectsAreActive => true;
+
+    /// <summary>
+    /// Takes the timestamps and version of the stored row.
+    /// </summary>
+    internal override bool OnUpdate(UintaEntityBase entity, ICachedDataStorage storage)
+    {
+        var (localCreated, localUpdated) = entity is UintaEntity owned ? (owned.LocalCreated, owned.LocalUpdated) : (LocalCreated, LocalUpdated);
+        var changed = localCreated != LocalCreated || localUpdated != LocalUpdated || entity.Version != Version || entity.UpdatedAt != UpdatedAt;
+        LocalCreated = localCreated;
+        LocalUpdated = localUpdated;
+        Version = entity.Version;
+        UpdatedAt = entity.UpdatedAt;
+        return changed;
+    }
 }

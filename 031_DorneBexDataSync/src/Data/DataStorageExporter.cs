@@ -1,6 +1,5 @@
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.QueryResults;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
 using Microsoft.Extensions.Logging;
@@ -112,7 +111,7 @@ public class DataStorageExporter
                             continue;
                         }
 
-                        if ((resolvedTrait = await Target.GetRecordTypeTrait(target.RecordType, newTrait)) == null)
+                        if ((resolvedTrait = await Target.GetRecordTypeTrait(target.RecordType, newTrait, 0)) == null)
                         {
                             Target.Logger.LogWarning("Failed find record type trait to add deferred link to record " + newRecordId);
                             continue;

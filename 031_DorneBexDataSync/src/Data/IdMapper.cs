@@ -21,7 +21,7 @@ public class IdMapper
     public static string GetDataSyncCompliantId(string sourceId, bool ensureUnique, bool underscoreCase = false)
     {
         string? newId = ensureUnique
-            ? JsonSerializeHelper.NormalizeId(sourceId, underscoreCase, ensureUnique: true) ?? UintaId.New()
+            ? JsonSerializeHelper.NormalizeId(sourceId, includeSalt: true, underscoreCase: underscoreCase) ?? UintaId.New()
             : JsonSerializeHelper.ValidIdRegex.IsMatch(sourceId)
             ? sourceId
             : JsonSerializeHelper.NormalizeId(sourceId, false, underscoreCase);

@@ -10,6 +10,7 @@ using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.Mutable;
 using DorneBex.DataSync.Model.TraitData;
+using TraitValueTypes = DorneBex.DataSync.Model.TraitValueTypes;
 
 namespace DorneBex.DataSync.GeoPackage;
 
@@ -533,7 +534,7 @@ public class GeoPackageDataStorage : GenericSqliteDataStorage
         public string? Filename { get; set; }
     }
 
-    protected override (DataType? dataType, int? columnType) ConvertColumnTypeToDataType(string tableName, ColumnInfo columnInfo)
+    protected override (DataType? type, int? valueType) ConvertColumnTypeToDataType(string tableName, ColumnInfo columnInfo)
     {
         // Geometry columns listed in gpkg_geometry_columns take precedence over the SQL column
         // type.

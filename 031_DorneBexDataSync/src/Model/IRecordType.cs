@@ -6,7 +6,7 @@ namespace DorneBex.DataSync.Model;
 /// <summary>
 /// RecordType models the template hierarchy node associated with a record
 /// </summary>
-public interface IRecordType : IUintaData
+public partial interface IRecordType : IUintaData
 {
     /// <summary>
     /// Gets the label of this record type

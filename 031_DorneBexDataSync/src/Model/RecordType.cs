@@ -7,16 +7,13 @@ using Newtonsoft.Json;
 
 namespace DorneBex.DataSync.Model;
 
-public interface IRecordType : IUintaData
+/// <summary>
+/// The members IRecordType.cs does not declare (name, parents, metadata and style stand there).
+/// </summary>
+public partial interface IRecordType : IUintaData
 {
-    public string Name { get; }
-    public string Description { get; }
-    public string GroupParentId { get; }
     public string Color { get; } // Hex color value: "#RRGGBB"
     public int Icon { get; }
-    public string SubsectionParentId { get; }
-    public RecordTypeMetaData MetaData { get; }
-	public StyleMetaData Style { get; }
 
 	/// <summary>
     /// Fetch the group parent of this RecordType, returning null if the result does not exist.

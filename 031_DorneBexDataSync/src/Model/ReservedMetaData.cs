@@ -1,4 +1,5 @@
 using DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.DataSync.Model.MetaData;
 using MetaTags = DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.TraitData;
 
@@ -41,8 +42,7 @@ public static class ReservedMetaData
     public static MetaTags.StyleMetaData UpdateIconForGeometry(this MetaTags.StyleMetaData styleMetaData, GeoSpatialValueTypes geometryType)
     {
         // Works on a copy so the caller's style is not changed.
-        var meta = styleMetaData with { };
-        meta.Icon = geometryType switch
+        var meta = styleMetaData with { Icon = geometryType switch
         {
             GeoSpatialValueTypes.Default => 37,
             GeoSpatialValueTypes.Point => 37,
@@ -51,7 +51,7 @@ public static class ReservedMetaData
             GeoSpatialValueTypes.MultiGeometry => 0xa6,
             GeoSpatialValueTypes.Grid => 0xcc,
             _ => 37,
-        };
+        } };
         return meta;
     }
 

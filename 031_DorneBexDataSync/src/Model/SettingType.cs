@@ -13,5 +13,12 @@ public enum SettingType
     [JsonPropertyName("user")]
     User,
     [JsonPropertyName("offline")]
-    Offline
+    Offline,
+    /// <summary>
+    /// Global settings are looked up, with GlobalUser and User, when a setting is read with no type.
+    /// </summary>
+    [JsonPropertyName("global")]
+    Global,
+    [JsonPropertyName("globalUser")]
+    GlobalUser
 }

@@ -15,7 +15,7 @@ namespace DorneBex.DataSync.Model
         /// <param name="trait"></param>
         /// <returns></returns>
         public static bool IsFormCondition(this Trait trait) => trait is not null && trait.DataType == DataType.Logic &&
-                                                                trait.ValueType == (int)LogicValueTypes.Condition;
+                                                                trait.ValueType == (int)LogicValueTypes.ConditionalLogic;
 
         /// <summary>
         /// Checks to see if this Link can be considered a subsection.

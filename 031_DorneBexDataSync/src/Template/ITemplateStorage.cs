@@ -181,7 +181,7 @@ public interface ITemplateStorage
     /// </summary>
     /// <param name="recordType">The RecordType to query</param>
     /// <returns>A tuple containing the relationships</returns>
-    Task<(IReadOnlyList<RecordType> ExternalType, IReadOnlyList<RecordTypeTrait> ExternalTypeTrait)> GetRelationships(RecordType recordType);
+    Task<(IReadOnlyList<RecordType> recordTypes, IReadOnlyList<RecordTypeTrait> relationships)> GetRelationships(RecordType recordType);
 
     /// <summary>
     /// The data storage paired with this template storage. Null when no data storage is attached.

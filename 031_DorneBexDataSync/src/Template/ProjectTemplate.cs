@@ -9,12 +9,6 @@ using Newtonsoft.Json.Serialization;
 
 namespace DorneBex.DataSync.Template;
 
-public enum VerticalDatum
-{
-    Ellipsoidal = 0,
-    Orthometric
-}
-
 public class ProjectTemplate
 {
     public const string Extension = ".json";

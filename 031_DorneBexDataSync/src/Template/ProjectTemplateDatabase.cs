@@ -52,7 +52,7 @@ public class ProjectTemplateDatabase : ITemplateStorage, IDisposable
     /// Used as the storage user for temporary template databases, so its id matches the owner id
     /// the fixups keep.
     /// </summary>
-    internal static ProjectUserEntity TemplateUser { get; } = new(TemplateUserId, "", "", Role.FullUser.ToString());
+    internal static ProjectUserEntity TemplateUser { get; } = new(TemplateUserId, "", "", Role.Owner.ToString());
 
     /// <summary>
     ///     Convenience method for opening and loading a template from disk and into the local storage

@@ -31,6 +31,19 @@ public record SelectListData : Model.TemplateData<Model.MetaData.SelectListItem>
     /// <remarks>IDs are limited to 128 characters</remarks>
     public static bool IsValidId(string param) => ValidIdRegex.IsMatch(param);
 
+    /// <summary>
+    /// A new selectable value of <paramref name="trait"/>, kept under the item's canonical id with
+    /// the item id as its reserved name.
+    /// </summary>
+    public SelectListData(Model.MetaData.SelectListItem item, Model.Trait trait)
+        : this(new Model.TemplateData(Model.TemplateDataType.SelectableValue, null, trait, ToMetaData(item),
+            id: GenerateId(item.Id ?? Model.MetaData.SelectListItem.GenerateSelectListItemId(item.Text), trait.Id))
+        {
+            ReservedName = item.Id,
+        })
+    {
+    }
+
     public SelectListData(Model.TemplateData internalData) : base(internalData)
     {
         // Only selectable-value data may be wrapped; anything else is rejected here instead of

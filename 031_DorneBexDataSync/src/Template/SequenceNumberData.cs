@@ -27,8 +27,8 @@ public record SequenceNumberData : TemplateDataWrapper
         // The value is stored both as Index, which Value reads, and under the "seq" metadata key;
         // Update keeps the two equal.
         _data = new(
-            dataType: TemplateDataType.SequenceNumber,
-            recordType: recordTypeTrait.RecordType,
+            type: TemplateDataType.SequenceNumber,
+            form: recordTypeTrait.RecordType,
             trait: recordTypeTrait.Trait,
             metaData: ToMetaData(value),
             index: value,

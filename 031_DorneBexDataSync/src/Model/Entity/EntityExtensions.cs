@@ -29,6 +29,11 @@ internal static class EntityExtensions
     }
 
     /// <summary>
+    /// A copy of the trait data entity to change before it replaces the original.
+    /// </summary>
+    public static TraitDataEntity Clone(this TraitDataEntity entity) => entity with { };
+
+    /// <summary>
     /// Picks the concrete trait data type from the stored DataType; unknown types fall back to
     /// GenericTraitData instead of failing.
     /// </summary>
@@ -351,8 +356,8 @@ internal static class EntityExtensions
                 // Attachments are returned as stored, with no copy and no stamping.
                 return attachment.Entity;
             case ProjectUser user:
-                // Role.None is stored as null rather than as the text "None".
-                return new ProjectUserEntity(user.Id, user.Name, user.Email, user.Role == Role.None ? null : user.Role.ToString());
+                // Role.Unassigned is stored as null rather than as the text "Unassigned".
+                return new ProjectUserEntity(user.Id, user.Name, user.Email, user.Role == Role.Unassigned ? null : user.Role.ToString());
             default:
                 throw new ArgumentException($"Unexpected data object type {dataObject.GetType()}", nameof(dataObject));
         }

@@ -1,3 +1,5 @@
+using Microsoft.Datasync.Client;
+
 namespace DorneBex.DataSync.Model.Entity;
 
 using UserRole = Role;

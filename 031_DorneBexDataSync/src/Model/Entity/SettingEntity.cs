@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace DorneBex.DataSync.Model.Entity;
 
 
-[DataTable(UintaStrings.Tables.Setting)]
+[DataTable(SqlConstants.Tables.Setting)]
 internal record class SettingEntity(string Key, string? SecondaryKey, object? Value, string OwnedById, int? Type) : UintaEntity(UintaDataType.Setting, OwnedById)
 {
     /// <summary>
@@ -24,6 +24,11 @@ internal record class SettingEntity(string Key, string? SecondaryKey, object? Va
              ? id + '_' + ownerId
              : id + '_' + type;
     }
+
+    /// <summary>
+    /// A setting's id follows from its key, secondary key, type and owner (see CreateId above).
+    /// </summary>
+    protected override string CreateId() => CreateId(Key, SecondaryKey, Type, OwnedById)!;
 
     /// <summary>
     /// Parameterless constructor for deserializers and the local store; fields start empty and are

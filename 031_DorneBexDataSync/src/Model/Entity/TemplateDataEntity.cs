@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace DorneBex.DataSync.Model.Entity;
 
 
-[DataTable(UintaStrings.Tables.TemplateData)]
+[DataTable(Helpers.SqlConstants.Tables.TemplateData)]
 internal record class TemplateDataEntity(int Type, string OwnedById) : UintaEntityWithMetaData<MetaDataBase>(UintaDataType.TemplateData, OwnedById)
 {
     /// <summary>

@@ -41,13 +41,13 @@ internal record class TraitDataEntity : UintaEntityBase, ITraitData
     /// Unix milliseconds; a zero value is left out of the JSON.
     /// </summary>
     [JsonProperty("time", DefaultValueHandling = DefaultValueHandling.Ignore)]
-    public long Updated { get; init; }
+    public long Updated { get; set; }
 
     /// <summary>
     /// JsonStringConverter controls how this JSON string itself is written.
     /// </summary>
     [JsonProperty("values"), JsonConverter(typeof(JsonStringConverter))]
-    public string ValuesArrayJson { get; init; }
+    public string ValuesArrayJson { get; set; }
 
     [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
     public int Version { get; init; }
@@ -56,7 +56,7 @@ internal record class TraitDataEntity : UintaEntityBase, ITraitData
     public bool Deleted { get; init; }
 
     [JsonProperty("text", NullValueHandling = NullValueHandling.Ignore)]
-    public string? DisplayText { get; init; }
+    public string? DisplayText { get; set; }
 
     [JsonIgnore]
     public DataType DataType { get => (DataType)Type; init => Type = (int)value; }

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace DorneBex.DataSync.Model.Entity;
 
 
-[DataTable(UintaStrings.Tables.Trait)]
+[DataTable(Helpers.SqlConstants.Tables.Trait)]
 internal record class TraitEntity(string Name, int DataType, int? ValueType, string OwnedById) : UintaEntityWithMetaData<TraitMetaData>(UintaDataType.Trait, OwnedById)
 {
     /// <summary>

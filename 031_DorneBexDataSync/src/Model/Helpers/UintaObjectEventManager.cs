@@ -16,7 +16,7 @@ internal class UintaObjectEventManager : IEquatable<UintaObjectEventManager>
     /// therefore stays reachable for as long as this manager lives.
     /// </summary>
     private readonly ObjectIDGenerator _sourceIds = new();
-    private readonly WeakEventManager _weakEventManager = new();
+    private readonly WeakEventManager.WeakEventManager _weakEventManager = new();
 
     public int HandlerCount => _weakEventManager.HandlerCount;
 

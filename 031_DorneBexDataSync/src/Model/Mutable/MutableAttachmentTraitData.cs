@@ -1,6 +1,4 @@
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.PickLists;
-using DorneBex.DataSync.Model.Records;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 

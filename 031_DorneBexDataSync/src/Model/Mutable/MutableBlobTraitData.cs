@@ -1,5 +1,3 @@
-using DorneBex.DataSync.Model.PickLists;
-using DorneBex.DataSync.Model.Records;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 

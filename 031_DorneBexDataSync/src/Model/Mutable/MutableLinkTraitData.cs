@@ -1,4 +1,3 @@
-using DorneBex.DataSync.Client;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using System.Text;

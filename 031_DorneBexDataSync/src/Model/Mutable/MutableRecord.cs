@@ -1,11 +1,8 @@
-using DorneBex.DataSync.Model.Abstractions;
 using System.Runtime.CompilerServices;
 using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.TraitData;
 using Microsoft.Extensions.Logging;
-using Line = DorneBex.DataSync.Model.Spatial.Line;
-using Point = DorneBex.DataSync.Model.Spatial.Point;
 
 namespace DorneBex.DataSync.Model.Mutable;
 

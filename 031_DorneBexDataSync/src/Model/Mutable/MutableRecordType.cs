@@ -79,6 +79,21 @@ public record MutableRecordType : MutableUintaData<RecordType>, IRecordType
         set => _subsectionParentId = value;
     }
 
+    public string Color => Style.Color;
+
+    public int Icon => Style.Icon;
+
+    /// <summary>
+    /// The parents and record type traits stored for the record type being edited; a new record
+    /// type has none yet.
+    /// </summary>
+    public Task<RecordType?> FetchGroupParent() => Original?.FetchGroupParent() ?? Task.FromResult<RecordType?>(null);
+
+    public Task<RecordType?> FetchSubsectionParent() => Original?.FetchSubsectionParent() ?? Task.FromResult<RecordType?>(null);
+
+    public Task<IReadOnlyCollection<RecordTypeTrait>> FetchRecordTypeTraits()
+        => Original?.FetchRecordTypeTraits() ?? Task.FromResult<IReadOnlyCollection<RecordTypeTrait>>([]);
+
     public override RecordType ToImmutableObject()
     {
         if (Original != null)

@@ -1,7 +1,6 @@
 using JetBrains.Annotations;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable.Interfaces;
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 

@@ -1,6 +1,5 @@
 using JetBrains.Annotations;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable.Interfaces;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using System;

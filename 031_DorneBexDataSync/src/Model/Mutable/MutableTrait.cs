@@ -1,6 +1,5 @@
 using JetBrains.Annotations;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable.Interfaces;
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 

@@ -1,8 +1,6 @@
 using JetBrains.Annotations;
 using DorneBex.DataSync.Model.Entity;
-using DorneBex.DataSync.Model.Extensions;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Mutable.Interfaces;
 using DorneBex.DataSync.Model.TraitData;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,5 @@
 using JetBrains.Annotations;
 using DorneBex.DataSync.Model.Entity;
-using DorneBex.DataSync.Model.Extensions;
-using DorneBex.DataSync.Model.Mutable.Interfaces;
-using DorneBex.DataSync.Model.Objects.Interfaces;
-using DorneBex.DataSync.Model.Project;
-using DorneBex.DataSync.Model.Record;
 using DorneBex.DataSync.Model.TraitData;
 using System;
 using System.Collections.Generic;

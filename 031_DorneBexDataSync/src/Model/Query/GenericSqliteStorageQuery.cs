@@ -4,7 +4,6 @@ using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.Logic;
 using DorneBex.DataSync.Model.TraitValueTypes;
-using DorneBex.DataSync.Model.Util;
 
 using Microsoft.Extensions.Logging;
 
@@ -35,7 +34,7 @@ internal static class GenericSqliteStorageQuery
 
         // The WHERE group is opened here and left open. Every later filter is appended inside it,
         // and the single ')' near the end closes it.
-        sql.AppendLine($" WHERE (type = {(int)UintaDataSetEntityType.TemplateData}");
+        sql.AppendLine($" WHERE (type = {(int)UintaDataType.TemplateData}");
 
         // True because the WHERE above is already started. Later calls therefore add "AND" clauses
         // instead of opening a second WHERE.
@@ -197,7 +196,7 @@ internal static class GenericSqliteStorageQuery
             if (queryData.Limit != null)
                 sql.AppendLine($" LIMIT {queryData.Limit}");
 
-            var result = await storage.ExecuteQuery(sql.ToString(), parameters, sqlMasterTable: "sqlite_master");
+            var result = await storage.ExecuteQuery(sql.ToString(), parameters, table: "sqlite_master");
 
             // In count mode the per-table counts add up into QueryMetaData.Count across tables. An
             // existing value is added to rather than replaced.

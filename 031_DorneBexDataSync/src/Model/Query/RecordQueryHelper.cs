@@ -6,7 +6,6 @@ using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Utility;
 using Microsoft.Datasync.Client;
 using Microsoft.Datasync.Client.Query;
 using Microsoft.Datasync.Client.SQLiteStore;
@@ -271,7 +270,7 @@ internal static class RecordQueryHelper
             };
         }
 
-        if (queryData.QueryMetaData?.BoundingBoxQueryOptions is BoundingBoxQueryOptions.IncludeBoundingBox or BoundingBoxQueryOptions.BoundingBoxOnly)
+        if (queryData.QueryMetaData?.BoundingBoxQueryOptions is BoundingBoxQueryOptions.BoundingBoxAndRecords or BoundingBoxQueryOptions.BoundingBoxOnly)
         {
             // Rows with coordinates outside the valid range, or that cannot be placed on a map,
             // are left out of the extent. The min bounds are exclusive, so a value of exactly -180
@@ -431,7 +430,7 @@ internal static class RecordQueryHelper
 
                 if (include == true)
                 {
-                    var record = await cache.GetOrCreate(result, storage);
+                    var record = await cache.GetOrCreate<Record>(result, storage);
 
                     // Subsection records without a parent can still slip past the SQL filter, so
                     // they are checked again here by their type.

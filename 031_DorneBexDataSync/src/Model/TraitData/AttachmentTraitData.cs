@@ -43,7 +43,7 @@ namespace DorneBex.DataSync.Model.TraitData
         /// </summary>
         public AttachmentTraitData(Trait trait, string? displayText = null, string? id = null, params AttachmentInfo[] attachmentInfo)
             : base(
-                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, last: 0, trait.DataType, attachmentInfo, displayText, id),
+                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, version: 0, trait.DataType, attachmentInfo, displayText, id),
                     trait)
         {
         }

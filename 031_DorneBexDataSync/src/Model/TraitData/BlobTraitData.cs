@@ -27,7 +27,7 @@ namespace DorneBex.DataSync.Model.TraitData
         /// </summary>
         public BlobTraitData(Trait trait, string? id = null, string? displayText = null, params byte[][] value)
             : base(
-                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, last: 0, trait.DataType, value, displayText, id),
+                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, version: 0, trait.DataType, value, displayText, id),
                     trait)
         {
         }

@@ -24,9 +24,9 @@ namespace DorneBex.DataSync.Model.TraitData
             : base(
                   TraitDataEntity.Create(
                       trait.Id,
-                      DateTimeOffset.Now, last: 0,
+                      DateTimeOffset.Now, version: 0,
                       trait.DataType,
-                      value.Select(d => trait.ValueType == (int)DateTimeValueTypes.Date ? ((DateTimeOffset)d.Date).ToUnixTimeMilliseconds() : d.ToUnixTimeMilliseconds()).ToArray(),
+                      value.Select(d => trait.ValueType == (int)DateTimeValueTypes.Default ? ((DateTimeOffset)d.Date).ToUnixTimeMilliseconds() : d.ToUnixTimeMilliseconds()).ToArray(),
                       displayText,
                       id),
                     trait)

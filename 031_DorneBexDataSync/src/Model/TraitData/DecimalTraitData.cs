@@ -18,7 +18,7 @@ namespace DorneBex.DataSync.Model.TraitData
         /// </summary>
         public DecimalTraitData(Trait trait, string id, string? displayText = null, params double[] value)
             : base(
-                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, last: 0, trait.DataType, value, displayText, id),
+                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, version: 0, trait.DataType, value, displayText, id),
                     trait)
         {
         }

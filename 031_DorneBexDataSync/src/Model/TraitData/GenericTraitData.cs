@@ -17,7 +17,7 @@ namespace DorneBex.DataSync.Model.TraitData
         /// </summary>
         public GenericTraitData(Trait trait, string? displayText = null, params object[] values)
             : base(
-                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, last: 0, trait.DataType, values, displayText),
+                  TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, version: 0, trait.DataType, values, displayText),
                   trait)
         {
         }

@@ -35,12 +35,21 @@ public partial record LinkTraitData : TraitData<string>
     {
     }
 
+    /// <remarks>Constructor for trait value types: the target records' ids are the values.</remarks>
+    public LinkTraitData(Trait trait, string? id, string? displayText, params Record[] targetRecords)
+        : base(TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, 0, trait.DataType, targetRecords.Select(r => r.Id).ToArray(),
+            displayText, id), trait, targetRecords.FirstOrDefault()?.Storage ?? trait.Storage)
+    {
+        _targetRecords = targetRecords;
+        _firstTargetRecord = targetRecords.FirstOrDefault();
+    }
+
     /// <summary>Constructor used for single target record referencing.</summary>
     /// <param name="trait">Trait this data is associated with.</param>
     /// <param name="targetRecord">Record to link as data.</param>
     /// <param name="id">Optional Guid id for the item.</param>
     public LinkTraitData(Trait trait, Record targetRecord, string? id = null)
-        : base(TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, 0, trait.DataType, [targetRecord.Id],
+        : base(TraitDataEntity.Create(trait.Id, DateTimeOffset.Now, 0, trait.DataType, new[] { targetRecord.Id },
             targetRecord.Name, id), trait, targetRecord.Storage ?? trait.Storage)
     {
         _firstTargetRecord = targetRecord;

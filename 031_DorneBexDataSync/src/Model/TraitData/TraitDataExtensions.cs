@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using static DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.DataSync.Model.TraitValueTypes;
 
 namespace DorneBex.DataSync.Model.TraitData;
 

@@ -13,5 +13,9 @@ public enum LinkValueTypes
     Default = 0,
     List = 1,
     Subsection = 2,
-    RelatedTable = 3
+    RelatedTable = 3,
+    /// <summary>
+    /// Links to a feature record, which like a subsection record belongs to the linking record.
+    /// </summary>
+    Feature = 4
 }

@@ -11,5 +11,9 @@ public enum LogicValueTypes
     /// <summary>
     /// 1 is left unused. Stored values must keep this exact number.
     /// </summary>
-    ConditionalLogic = 2
+    ConditionalLogic = 2,
+    /// <summary>
+    /// A logic trait whose value is a text chosen from its select list.
+    /// </summary>
+    Text = 3
 }

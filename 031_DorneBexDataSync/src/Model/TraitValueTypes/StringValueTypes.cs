@@ -21,5 +21,11 @@ public enum StringValueTypes
     ReadonlyText = 9,
     SelectList = 10,
     Checkboxes = 11,
-    NumericText = 12
+    NumericText = 12,
+    /// <summary>
+    /// Lists whose items come from a global list, from key/value pairs or from related records.
+    /// </summary>
+    GlobalList = 13,
+    KeyValueList = 14,
+    RelatedList = 15
 }

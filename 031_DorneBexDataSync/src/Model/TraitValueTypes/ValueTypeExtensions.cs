@@ -50,8 +50,8 @@ namespace DorneBex.DataSync.Model.TraitValueTypes
                     }
                 case DataType.Bool:
                     {
-                        // A null valueType compares unequal, so it gives false.
-                        return valueType == (int)BoolValueTypes.List;
+                        // Bool traits have only the default value type, so they are never lists.
+                        return false;
                     }
                 case DataType.DateTime:
                     {
@@ -92,13 +92,13 @@ namespace DorneBex.DataSync.Model.TraitValueTypes
             DataType.String => (int)StringValueTypes.List,
             DataType.Number => (int)NumberValueTypes.List,
             DataType.Decimal => (int)DecimalValueTypes.List,
-            DataType.Bool => (int)BoolValueTypes.List,
+            DataType.Bool => (int)BoolValueTypes.Default,
             DataType.DateTime => (int)DateTimeValueTypes.List,
-            DataType.Logic => (int)LogicValueTypes.List,
+            DataType.Logic => (int)LogicValueTypes.Default,
             DataType.Link => (int)LinkValueTypes.List,
             DataType.Blob => (int)BlobValueTypes.List,
             DataType.GeoSpatial => (int)GeoSpatialValueTypes.MultiGeometry,
-            DataType.Attachment => (int)AttachmentValueTypes.List,
+            DataType.Attachment => (int)AttachmentValueTypes.Attachments,
             _ => throw new ArgumentOutOfRangeException(nameof(dataType), dataType, null),
         };
     }
