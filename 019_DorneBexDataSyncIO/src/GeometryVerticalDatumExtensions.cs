@@ -21,7 +21,7 @@ public static class GeometryVerticalDatumExtensions
         // A 2D point has no elevation, so NaN is returned and callers drop Z.
         if (point is not Point3D p3)
             return double.NaN;
-        if (datum == VerticalDatum.Ellipsoid)
+        if (datum == VerticalDatum.Ellipsoidal)
         {
             // The ellipsoidal height is used only when present and not NaN; otherwise Z (the geoid
             // height) is the fallback even under Ellipsoid.
@@ -38,7 +38,7 @@ public static class GeometryVerticalDatumExtensions
     public static Geometry? ToNtsGeometryWithVerticalDatum(this GeospatialValue? geoValue, VerticalDatum datum, GeometryFactory? factory = null)
     {
         // Geoid needs no Z rewrite, so null tells the caller to parse the stored GeoJSON instead.
-        if (geoValue is null || datum != VerticalDatum.Ellipsoid)
+        if (geoValue is null || datum != VerticalDatum.Ellipsoidal)
             return null; // Let caller use ToGeoJson() and NTS GeoJsonReader
         factory ??= GeometryFactory.Default;
         IGeometry? geometry = geoValue.DeserializeGeometry();
@@ -60,7 +60,7 @@ public static class GeometryVerticalDatumExtensions
     {
         if (geoValue is null)
             return null;
-        if (datum != VerticalDatum.Ellipsoid)
+        if (datum != VerticalDatum.Ellipsoidal)
             return geoValue.GeoJson;
         try
         {

@@ -1,5 +1,4 @@
 using DorneBex.DataSync.Data;
-using DorneBex.DataSync.Data.IO;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.DataSync.Template;
@@ -44,7 +43,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
         ISpatialReferenceDirectory spatialReferenceDirectory,
         ILoggerFactory loggerFactory,
         CoordinateSystem? targetCoordinateSystem = null,
-        VerticalDatum verticalDatum = VerticalDatum.Geoid)
+        VerticalDatum verticalDatum = VerticalDatum.GeoidModel)
     {
         _logger = loggerFactory.CreateLogger<GeospatialDataConverter>();
         _reader = new WKBReader();
@@ -100,7 +99,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
 
         // A collection is split into one value per member only when the caller asked for
         // GeometryCollection; otherwise it stays a single value.
-        if (valueType == GeoSpatialValueTypes.GeometryCollection
+        if (valueType == GeoSpatialValueTypes.MultiGeometry
             && geometry is GeometryCollection collection)
         {
             return collection
@@ -183,16 +182,16 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
         if (geometries.Count == 1)
         {
             // Single geometry: use exact type only when not collection-type (Geometry or GeometryCollection)
-            if (traitData.ValueType != GeoSpatialValueTypes.GeometryCollection)
+            if (traitData.ValueType != GeoSpatialValueTypes.MultiGeometry)
             {
                 var geom = geometries[0];
-                wkb = StandardGeoPackageBinary.Write(ordinals: ordinates, geometry: ToWkbBody(geom, ordinates), extent: geom.EnvelopeInternal, srsId: geom.SRID);
+                wkb = StandardGeoPackageBinary.Write(ordinates: ordinates, wkb: ToWkbBody(geom, ordinates), envelope: geom.EnvelopeInternal, srid: geom.SRID);
                 return true;
             }
         }
         var collection = new GeometryCollection([.. geometries]);
         collection.SRID = SpatialServices.TargetSrid;
-        wkb = StandardGeoPackageBinary.Write(ordinals: ordinates, geometry: ToWkbBody(collection, ordinates), extent: collection.EnvelopeInternal, srsId: collection.SRID);
+        wkb = StandardGeoPackageBinary.Write(ordinates: ordinates, wkb: ToWkbBody(collection, ordinates), envelope: collection.EnvelopeInternal, srid: collection.SRID);
         return true;
     }
 

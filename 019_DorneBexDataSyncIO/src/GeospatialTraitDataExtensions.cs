@@ -51,7 +51,7 @@ public static class GeospatialTraitDataExtensions
             GeoSpatialValueTypes.Point => geoSpatialData.DeserializePoint(index),
             GeoSpatialValueTypes.Line => geoSpatialData.DeserializeLine(index),
             GeoSpatialValueTypes.Polygon => geoSpatialData.DeserializePolygon(index),
-            GeoSpatialValueTypes.Grid3D => geoSpatialData.DeserializeGrid(index),
+            GeoSpatialValueTypes.Grid => geoSpatialData.DeserializeGrid(index),
             _ => throw new NotSupportedException($"Unsupported geospatial value type {geoSpatialData.GetGeospatialType()}"),
         };
     }
@@ -67,10 +67,10 @@ public static class GeospatialTraitDataExtensions
         // bounding box.
         return value.GetGeospatialType() switch
         {
-            GeoSpatialValueTypes.Unknown or GeoSpatialValueTypes.Point => value.DeserializePoint(),
+            null or GeoSpatialValueTypes.Point => value.DeserializePoint(),
             GeoSpatialValueTypes.Line => value.DeserializeLine(),
             GeoSpatialValueTypes.Polygon => value.DeserializePolygon(),
-            GeoSpatialValueTypes.Grid3D => value.DeserializeGrid(),
+            GeoSpatialValueTypes.Grid => value.DeserializeGrid(),
             _ => throw new ArgumentOutOfRangeException(nameof(value))
         };
     }
@@ -106,8 +106,8 @@ public static class GeospatialTraitDataExtensions
                 (int)GeoSpatialValueTypes.Point => GeoSpatialValueTypes.Point,
                 (int)GeoSpatialValueTypes.Line => GeoSpatialValueTypes.Line,
                 (int)GeoSpatialValueTypes.Polygon => GeoSpatialValueTypes.Polygon,
-                (int)GeoSpatialValueTypes.Grid3D => GeoSpatialValueTypes.Grid3D,
-                (int)GeoSpatialValueTypes.Features => GeoSpatialValueTypes.Features,
+                (int)GeoSpatialValueTypes.Grid => GeoSpatialValueTypes.Grid,
+                (int)GeoSpatialValueTypes.MultiGeometry => GeoSpatialValueTypes.MultiGeometry,
                 _ => null
             };
         }
@@ -141,7 +141,7 @@ public static class GeospatialTraitDataExtensions
             }
             if (geoValue.GeoJson.Contains("grid", StringComparison.OrdinalIgnoreCase))
             {
-                return GeoSpatialValueTypes.Grid3D;
+                return GeoSpatialValueTypes.Grid;
             }
             // The leading quote matches a JSON key or value starting with "line", such as
             // "LineString"; without it any text containing "line" elsewhere would be read as a
@@ -164,7 +164,7 @@ public static class GeospatialTraitDataExtensions
             // first, so only collections naming none of those types land here.
             if (geoValue.GeoJson.Contains("collection", StringComparison.OrdinalIgnoreCase))
             {
-                return GeoSpatialValueTypes.Features;
+                return GeoSpatialValueTypes.MultiGeometry;
             }
         }
 
@@ -287,7 +287,7 @@ public static class GeospatialTraitDataExtensions
             return null;
 
         var geoJson = SerializeToGeoJson(grid);
-        return new GeospatialValue(geoJson);
+        return new GeospatialValue(geoJson, (string?)null, null, null, null, null);
     }
 
     private static Polygon3D DeserializeAsPolygon(string geoJson)

@@ -1,4 +1,3 @@
-using ProjNet.Converters.WellKnownText;
 using ProjNet.CoordinateSystems;
 
 namespace DorneBex.DataSync.IO;

@@ -136,14 +136,14 @@ namespace DorneBex.DataSync.ConditionalLogic
 		{
 			switch (action.Type)
 			{
-				case ConditionalActionType.Style:
-				case ConditionalActionType.Remove_Style:
+				case ConditionalActionType.SetStyle:
+				case ConditionalActionType.ClearStyle:
 					await ExecuteStyleAction(action);
 					break;
 
 				// Required-state actions are accepted but deliberately have no effect here.
-				case ConditionalActionType.Set_Require:
-				case ConditionalActionType.Set_No_Require:
+				case ConditionalActionType.MakeRequired:
+				case ConditionalActionType.MakeUnrequired:
 					_logger.LogDebug($"Action: {action.Type} skipped.");
 					break;
 
@@ -155,7 +155,7 @@ namespace DorneBex.DataSync.ConditionalLogic
 					await ExecuteShowHideAction(action.TargetTraitId, false).ConfigureAwait(false);
 					break;
 
-				case ConditionalActionType.Set_Value:
+				case ConditionalActionType.SetValue:
 					await ExecuteSetValueAction(action.TargetTraitId, action.Data).ConfigureAwait(false);
 					break;
 
@@ -259,12 +259,12 @@ namespace DorneBex.DataSync.ConditionalLogic
 							targetTraitData = new MutableDecimalTraitData(targetTrait, null);
 							break;
 						case DataType.Bool:
-							targetTraitData = new MutableBoolTraitData(targetTrait, null);
+							targetTraitData = new MutableBoolTraitData(targetTrait, null, false);
 							break;
 						case DataType.DateTime:
 							targetTraitData = new MutableDateTimeTraitData(targetTrait, null);
 							break;
-						case DataType.Geospatial:
+						case DataType.GeoSpatial:
 							targetTraitData = new MutableGeospatialTraitData(targetTrait, null);
 							break;
 						case DataType.Attachment:
@@ -306,7 +306,7 @@ namespace DorneBex.DataSync.ConditionalLogic
 			// Clear the current style so that any style will be saved
 			// when no conditions are met.
 			var recordOriginalStyle = _record.Style;
-			if (action.Type == ConditionalActionType.Remove_Style)
+			if (action.Type == ConditionalActionType.ClearStyle)
 			{
 				var originalStyle = _record.Style;
 
@@ -325,13 +325,13 @@ namespace DorneBex.DataSync.ConditionalLogic
 							continue;
 						}
 
-						if (condition.FormConditionMetaData?.ThenActions?.Length > 0 && condition.FormConditionMetaData.ThenActions.Any(a => a.Type == ConditionalActionType.Style) &&
+						if (condition.FormConditionMetaData?.ThenActions?.Length > 0 && condition.FormConditionMetaData.ThenActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
 						    condition.ConditionsRequirementMet)
 						{
 							await condition.OnAllConditionsMetChanged(true);
 						}
 
-						if (condition.FormConditionMetaData?.ElseActions?.Length > 0 && condition.FormConditionMetaData.ElseActions.Any(a => a.Type == ConditionalActionType.Style) &&
+						if (condition.FormConditionMetaData?.ElseActions?.Length > 0 && condition.FormConditionMetaData.ElseActions.Any(a => a.Type == ConditionalActionType.SetStyle) &&
 						    !condition.ConditionsRequirementMet)
 						{
 							await condition.OnAllConditionsMetChanged(false);
@@ -480,7 +480,7 @@ namespace DorneBex.DataSync.ConditionalLogic
 						// show only month, day and two-digit year.
 						Func<DateTimeOffset, DateTimeValueTypes?, string> toStringFunc = (dateTime, dateTimeValueType) =>
 						{
-							if (dateTimeValueType == DateTimeValueTypes.DateTime)
+							if (dateTimeValueType == DateTimeValueTypes.DateAndTime)
 							{
 								return dateTime.LocalDateTime.ToString("g");
 							}
@@ -546,7 +546,7 @@ namespace DorneBex.DataSync.ConditionalLogic
 						{
 							// Select list fields store the option's own text, matched without
 							// case, rather than the raw value; no match clears the field.
-							if (stringTraitData.StringType == StringValueTypes.SelectListOption)
+							if (stringTraitData.StringType == StringValueTypes.SelectList)
 							{
 								var selectListItem = await GetMatchingSelectListItem(traitData.Trait, stringValue);
 								if (selectListItem != null)
@@ -694,7 +694,7 @@ namespace DorneBex.DataSync.ConditionalLogic
 			var selectListSettings = await _storage.GetTemplateData(new TemplateDataQuery
 			{
 				TraitId = trait.Id,
-				Type = TemplateDataType.SelectListSetting,
+				Type = TemplateDataType.SelectableValue,
 				MetaDataContains = rawOptionText
 			});
 

@@ -75,14 +75,12 @@ public static class StandardGeoPackageBinary
         var srid = 4236;
         var ordinates = type switch
         {
-            GeometryType.Point => 1,
-            GeometryType.MultiPoint => 2,
+            GeometryType.Point2D => 1,
+            GeometryType.MultiGeometry => 2,
 
-            GeometryType.LineString => 1,
-            GeometryType.MultiLineString => 2,
+            GeometryType.Line2D => 1,
 
-            GeometryType.Polygon => 1,
-            GeometryType.MultiPolygon => 2,
+            GeometryType.Polygon2D => 1,
 
             _ => 1
         };

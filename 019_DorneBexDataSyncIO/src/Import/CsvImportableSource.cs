@@ -62,7 +62,7 @@ public class CsvImportableSource : ImportableSource
             var fieldCount = new Dictionary<string, int>();
             var index = 0;
             return await AsyncCsvImporter.ReadHeaderAsync(_filePath)
-                .SelectAwait(async h =>
+                .Select(async (string h, CancellationToken _) =>
                 {
                     if (string.IsNullOrEmpty(h))
                     {
@@ -273,7 +273,7 @@ public class CsvImportableSource : ImportableSource
         // Select-list columns store the item id rather than the shown text; values not in the list
         // keep their text.
         if (field.DataType == DataType.String &&
-            field.DataValueType == (int)StringValueTypes.FixedLengthSelectList &&
+            field.DataValueType == (int)StringValueTypes.SelectList &&
             field.MetaData != null)
         {
             stringValue = GetSelectListValueId(field, displayValue);
@@ -342,15 +342,15 @@ public class CsvImportableSource : ImportableSource
     {
         // Dictionary order sets priority: after scanning, the first surviving key wins, so a
         // column of plain integers that also parses as decimal resolves to Number ahead of
-        // DecimalNumber, and String is the last resort.
+        // Decimal, and String is the last resort.
         var typeCandidates = new Dictionary<DataType, List<int>>
         {
-            [DataType.Boolean] = [0],
+            [DataType.Bool] = [0],
             [DataType.Number] = [0],
-            [DataType.DecimalNumber] = [0],
+            [DataType.Decimal] = [0],
             [DataType.GeoSpatial] = [(int)GeoSpatialValueTypes.Point],
             [DataType.DateTime] = [2, 0],
-            [DataType.String] = [(int)StringValueTypes.FixedLengthSelectList],
+            [DataType.String] = [(int)StringValueTypes.SelectList],
         };
         var distinctValues = new Dictionary<string, int>();
         var totalValues = 0;
@@ -422,14 +422,14 @@ public class CsvImportableSource : ImportableSource
             // A column whose only values are empty plus one other passes the Boolean test
             // trivially; Boolean is dropped in favour of the next candidate, or the column becomes
             // a string if nothing else survived.
-            case DataType.Boolean when
+            case DataType.Bool when
                 distinctValues.ContainsKey(string.Empty) && distinctValues.Count <= 2:
                 if (typeCandidates.Count == 1)
                 {
                     return (DataType.String, null, null);
                 }
 
-                typeCandidates.Remove(DataType.Boolean);
+                typeCandidates.Remove(DataType.Bool);
                 first = typeCandidates.First();
                 break;
         }
@@ -437,7 +437,7 @@ public class CsvImportableSource : ImportableSource
         ImportableFieldMetaData? metaData = null;
         switch (first.Key)
         {
-            case DataType.String when first.Value.FirstOrDefault() == (int)StringValueTypes.FixedLengthSelectList:
+            case DataType.String when first.Value.FirstOrDefault() == (int)StringValueTypes.SelectList:
                 // A select list only pays off when values repeat: with 12 distinct values in 20
                 // rows (12 * 2 >= 20), or with fewer than 10 rows, the column stays free text.
                 if (distinctValues.Count * 2 >= totalValues || totalValues < 10)
@@ -474,7 +474,7 @@ public class CsvImportableSource : ImportableSource
     /**
      * Returns the most appropriate GeoSpatialValueType given observed CSV field
      * values. A single consistent geometry type is reported precisely; a mix of
-     * types falls back to Mixed.
+     * types falls back to MultiGeometry.
      */
     private static GeoSpatialValueTypes DetermineGeoSpatialValueType(IEnumerable<string> values, ILogger logger)
     {
@@ -508,7 +508,7 @@ public class CsvImportableSource : ImportableSource
         return found.Count switch
         {
             1 => found.First(),
-            > 1 => GeoSpatialValueTypes.Mixed,
+            > 1 => GeoSpatialValueTypes.MultiGeometry,
             _ => GeoSpatialValueTypes.Point
         };
     }
@@ -538,7 +538,7 @@ public class CsvImportableSource : ImportableSource
             Point => GeoSpatialValueTypes.Point,
             LineString => GeoSpatialValueTypes.Line,
             Polygon => GeoSpatialValueTypes.Polygon,
-            _ => GeoSpatialValueTypes.Mixed
+            _ => GeoSpatialValueTypes.MultiGeometry
         };
     }
 
@@ -575,7 +575,7 @@ public class CsvImportableSource : ImportableSource
         var envelope = geometry.EnvelopeInternal;
         // The box takes latitude (Y) before longitude (X), after the transform has run.
         var geoBox = new GeographicBoundingBox(envelope.MinY, envelope.MinX, envelope.MaxY, envelope.MaxX);
-        var type = isMultiGeometry ? GeoSpatialValueTypes.Mixed : MapGeometryType(geometry);
+        var type = isMultiGeometry ? GeoSpatialValueTypes.MultiGeometry : MapGeometryType(geometry);
         var data = GeoJson.ToGeoJson(geometry);
         return new ImportableGeometry(type, data, geoBox);
     }
@@ -594,7 +594,7 @@ public class CsvImportableSource : ImportableSource
             yield break;
         }
 
-        // Each part of a multi-geometry or collection becomes its own geometry tagged Mixed; empty
+        // Each part of a multi-geometry or collection becomes its own geometry tagged MultiGeometry; empty
         // parts are dropped.
         if (geometry is GeometryCollection collection)
         {
@@ -619,7 +619,7 @@ public class CsvImportableSource : ImportableSource
         switch (dataType)
         {
             case DataType.String:
-                if ((StringValueTypes)valueType == StringValueTypes.FixedLengthSelectList)
+                if ((StringValueTypes)valueType == StringValueTypes.SelectList)
                 {
                     // Ignores the value itself: the select-list candidate survives only while
                     // fewer than 50 distinct values have been seen, and once removed it never
@@ -628,7 +628,7 @@ public class CsvImportableSource : ImportableSource
                 }
 
                 break;
-            case DataType.Boolean:
+            case DataType.Bool:
                 if (string.IsNullOrEmpty(value) || bool.TryParse(value, out _))
                 {
                     return true;
@@ -642,7 +642,7 @@ public class CsvImportableSource : ImportableSource
                 }
 
                 break;
-            case DataType.DecimalNumber:
+            case DataType.Decimal:
                 if (string.IsNullOrEmpty(value) || double.TryParse(value, out _))
                 {
                     return true;

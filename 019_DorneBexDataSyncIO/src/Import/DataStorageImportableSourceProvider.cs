@@ -1,7 +1,5 @@
-using DorneBex.Common;
 using DorneBex.Core.IO;
 using DorneBex.DataSync.GeoPackage;
-using DorneBex.DataSync.GeoPackage.Spatialite;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Template;
 using DorneBex.Gis.CoordinateSystems;
@@ -125,14 +123,14 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
         var path = new FileInfo(FilePath);
         var info = await DataStorageInspector.GetProjectDatabaseInfo(path);
         var info2 = new LocalStorageInfo(path.Name, string.Empty, info.DetectedProjectId, true, FilePath,
-            ProjectUser.LocalUser.Id)
+            ProjectUser.LocalUser.Id, null, null, path.DirectoryName)
         {
             Srid = _spatialServices.TargetSrid
         };
 
         // GeoPackage and plain SQLite files are opened read-only; the native project format keeps
         // the default mode.
-        if (info.DatabaseType is StorageType.GeoPackage or StorageType.Sqlite)
+        if (info.DatabaseType is StorageType.GeoPackage or StorageType.GenericSqlite)
         {
             info2 = info2 with { Mode = "ro" };
         }
@@ -140,12 +138,12 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
         IDataStorage storage;
         switch (info.DatabaseType)
         {
-            case StorageType.Uinta:
+            case StorageType.DataStorage:
                 var dataStorage = new DataStorage(Logger);
                 await dataStorage.Open(info2, ProjectUser.LocalUser);
                 storage = dataStorage;
                 break;
-            case StorageType.UintaSc:
+            case StorageType.UintaV1:
                 throw new NotImplementedException("Cannot import from old Uinta project format");
             case StorageType.GeoPackage:
                 var geoPackage = new GeoPackageDataStorage(Logger, new GeospatialDataConverter(_spatialServices.Directory,
@@ -153,7 +151,7 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
                 await geoPackage.Open(info2, ProjectUser.LocalUser);
                 storage = geoPackage;
                 break;
-            case StorageType.Sqlite:
+            case StorageType.GenericSqlite:
                 var sql = new GenericSqliteDataStorage(Logger, new GeospatialDataConverter(_spatialServices.Directory,
                     _loggerFactory, await GetCoordinateSystem(info2)));
                 await sql.Open(info2, ProjectUser.LocalUser);
@@ -297,7 +295,7 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
     {
         // With no Srid configured, EPSG 4326 is used for the source coordinate system.
         var crsCode = info.Srid ?? 4326;
-        return _spatialServices.Directory.LookupCoordinateSystem(crsCode, SpatialReferenceAuthority.EpsgOrProj);
+        return _spatialServices.Directory.LookupCoordinateSystem(crsCode, SpatialReferenceAuthority.Epsg);
     }
 
     private readonly ImportableDataStorageIdentifierMap _idMap = new ImportableDataStorageIdentifierMap();

@@ -1,11 +1,7 @@
 using System.Collections.Immutable;
-using DorneBex.DataSync.IO.Mapping;
-using DorneBex.DataSync.IO.Mapping.EntityResolution;
-using DorneBex.DataSync.Mapping;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Helpers;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.Records;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.Gis;
 using DorneBex.Mvvm;
@@ -36,10 +32,10 @@ public sealed class GeoJsonImportableSource : ImportableSource
 		{
 			var icon = recordSet.GeometryType switch
 			{
-				GeoSpatialValueTypes.Point => AppIcon.MapMarker,
-				GeoSpatialValueTypes.Route => AppIcon.Route,
-				GeoSpatialValueTypes.Area => AppIcon.MapPolygon,
-				GeoSpatialValueTypes.MotionCapture => AppIcon.MapMarkerPath,
+				GeoSpatialValueTypes.Point => AppIcon.Placemark,
+				GeoSpatialValueTypes.Line => AppIcon.Line,
+				GeoSpatialValueTypes.Polygon => AppIcon.Polygon,
+				GeoSpatialValueTypes.MultiGeometry => AppIcon.MultiGeometry,
 				_ => AppIcon.Map
 			};
 			// A random colour is picked once per source because the Lazy caches it; later GetStyle
@@ -148,7 +144,7 @@ public sealed class GeoJsonImportableSource : ImportableSource
 			}
 			else
 			{
-				fields.Add(new ImportableField(name, name, DataType.Text, null));
+				fields.Add(new ImportableField(name, name, DataType.String, null));
 			}
 		}
 
@@ -223,7 +219,7 @@ public sealed class GeoJsonImportableSource : ImportableSource
 			}
 		}
 
-		const DataType TextType = DataType.Text;
+		const DataType TextType = DataType.String;
 
 		// Every value was null, missing or blank, so there is no evidence for any other type.
 		if (observedCount == 0)
@@ -264,7 +260,7 @@ public sealed class GeoJsonImportableSource : ImportableSource
 
 		if (sawBoolean && !sawNumber && !sawText)
 		{
-			return (DataType.True_False, 0, null);
+			return (DataType.Bool, 0, null);
 		}
 
 		if (sawText && !sawNumber && !sawBoolean)
@@ -563,8 +559,8 @@ public sealed class GeoJsonImportableSource : ImportableSource
 				return Array.Empty<ImportableGeometry>().ToAsyncEnumerable();
 			}
 
-			var geometryType = _source._recordSet.GeometryType == GeoSpatialValueTypes.MotionCapture
-				? GeoSpatialValueTypes.MotionCapture
+			var geometryType = _source._recordSet.GeometryType == GeoSpatialValueTypes.MultiGeometry
+				? GeoSpatialValueTypes.MultiGeometry
 				: _source._recordSet.GeometryType;
 			var importables = ExpandGeometry(geometry, geometryType).ToList();
 			var metadataRaw = GetGnssMetadataRawJson();
@@ -613,13 +609,13 @@ public sealed class GeoJsonImportableSource : ImportableSource
 				case MultiLineString multiLine:
 					foreach (var child in multiLine.Geometries)
 					{
-						yield return BuildImportableGeometry(child, GeoSpatialValueTypes.Route);
+						yield return BuildImportableGeometry(child, GeoSpatialValueTypes.Line);
 					}
 					break;
 				case MultiPolygon multiPolygon:
 					foreach (var child in multiPolygon.Geometries)
 					{
-						yield return BuildImportableGeometry(child, GeoSpatialValueTypes.Area);
+						yield return BuildImportableGeometry(child, GeoSpatialValueTypes.Polygon);
 					}
 					break;
 				case GeometryCollection collection:
@@ -647,9 +643,9 @@ public sealed class GeoJsonImportableSource : ImportableSource
 			return geometry switch
 			{
 				Point or MultiPoint => GeoSpatialValueTypes.Point,
-				LineString or MultiLineString => GeoSpatialValueTypes.Route,
-				Polygon or MultiPolygon => GeoSpatialValueTypes.Area,
-				_ => GeoSpatialValueTypes.MotionCapture
+				LineString or MultiLineString => GeoSpatialValueTypes.Line,
+				Polygon or MultiPolygon => GeoSpatialValueTypes.Polygon,
+				_ => GeoSpatialValueTypes.MultiGeometry
 			};
 		}
 

@@ -49,7 +49,7 @@ namespace DorneBex.DataSync.IO.Import
 
             Options = new ImportOptions
             {
-                Nesting = recordSets.Count > 1 ? ImportNesting.Two : ImportNesting.One,
+                Nesting = recordSets.Count > 1 ? ImportNesting.TopLevelOnly : ImportNesting.None,
             };
         }
 
@@ -364,9 +364,9 @@ namespace DorneBex.DataSync.IO.Import
             {
                 var bucket = byRecordAndGeom[subKey];
                 var (geomType, _) = subKey;
-                // When any member is a Multi* type, the set is shown as generic Geometry. The Id
+                // When any member is a Multi* type, the set is shown as generic MultiGeometry. The Id
                 // and name still use the base classified type.
-                var displayGeom = bucket.MixedGeom ? GeoSpatialValueTypes.Geometry : geomType;
+                var displayGeom = bucket.MixedGeom ? GeoSpatialValueTypes.MultiGeometry : geomType;
                 // The lookup key is lowercased to match how namesPerLabel was keyed. Labels that
                 // differ only in case share one group, and the first-seen OriginalKey spelling is
                 // kept.
@@ -524,7 +524,7 @@ namespace DorneBex.DataSync.IO.Import
             foreach (var geomType in insertionOrder)
             {
                 var geomString = geomType.ToString();
-                var displayGeom = isMulti[geomType] ? GeoSpatialValueTypes.Geometry : geomType;
+                var displayGeom = isMulti[geomType] ? GeoSpatialValueTypes.MultiGeometry : geomType;
                 var bucket = groups[geomType];
 
                 // Cluster by superset/subset so optional attributes coalesce. With a single cluster
@@ -678,7 +678,7 @@ namespace DorneBex.DataSync.IO.Import
             foreach (var geomType in insertionOrder)
             {
                 var geomString = geomType.ToString();
-                var displayGeom = isMulti[geomType] ? GeoSpatialValueTypes.Geometry : geomType;
+                var displayGeom = isMulti[geomType] ? GeoSpatialValueTypes.MultiGeometry : geomType;
                 result.Add(new GeoJsonImportableSource.RecordSet(geomString, geomString, displayGeom, groups[geomType]));
             }
             return result;
@@ -720,12 +720,12 @@ namespace DorneBex.DataSync.IO.Import
                     return (GeoSpatialValueTypes.Polygon, true);
                 case "GeometryCollection":
                     // A GeometryCollection is flagged as multi, so any bucket containing one
-                    // displays as Geometry.
-                    return (GeoSpatialValueTypes.Geometry, true);
+                    // displays as MultiGeometry.
+                    return (GeoSpatialValueTypes.MultiGeometry, true);
                 default:
                     // A missing, null or unrecognized geometry, or a differently cased name other
                     // than "point", falls into the None bucket.
-                    return (GeoSpatialValueTypes.None, false);
+                    return (GeoSpatialValueTypes.Default, false);
             }
         }
     }

@@ -1,4 +1,3 @@
-using DorneBex.DataSync.Template.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,6 +8,7 @@ using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Mutable;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.TraitData;
+using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.DataSync.Template;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
@@ -52,7 +53,7 @@ public sealed class ImportOrchestrator
                 form.Style = form.Style with
                 {
                     Icon = 51,
-                    Color = SelectableColors.GetRandomColor(addHash: false).HexColor
+                    Color = SelectableColors.GetRandomColor().HexColor
                 };
             }
 
@@ -82,7 +83,7 @@ public sealed class ImportOrchestrator
             var form = new AsyncLazy<MutableRecordType>(async cancellationToken =>
             {
                 var mapped = await map.GetMap(p.Name,
-                        parentRecordTypeReservedName: parentForm != null ? (await parentForm.WithCancellation(CancellationToken.None)).ReservedName : null)
+                        parentRecordTypeId: parentForm != null ? (await parentForm.WithCancellation(CancellationToken.None)).ReservedName : null)
                     .ConfigureAwait(false);
                 var formRecord = mapped.RecordType;
                 if (formRecord.Original?.IsActive != true)
@@ -92,7 +93,7 @@ public sealed class ImportOrchestrator
                     formRecord.Style = formRecord.Style with
                     {
                         Icon = 51,
-                        Color = SelectableColors.GetRandomColor(addHash: false).HexColor
+                        Color = SelectableColors.GetRandomColor().HexColor
                     };
                 }
 
@@ -129,7 +130,7 @@ public sealed class ImportOrchestrator
                             // its parent reserved name before records are imported.
                             _ = await map.GetMap(
                                     importableSource.Descriptor.Id,
-                                    parentRecordTypeReservedName: (await parentRecordTypeReservedName.WithCancellation(CancellationToken.None)).ReservedName)
+                                    parentRecordTypeId: (await parentRecordTypeReservedName.WithCancellation(CancellationToken.None)).ReservedName)
                                 .ConfigureAwait(false);
                         }
 
@@ -139,7 +140,7 @@ public sealed class ImportOrchestrator
                             messageCollection.AddError(new ImportMessageIdentifier(importableSource.Descriptor, null), validationError.Message);
                         }
 
-                        await Import(importableSource, map, importOperationOptions, importMessageHelper, source.Notifier, source.CancellationToken).ConfigureAwait(false);
+                        await this.Import(importableSource, map, importOperationOptions, importMessageHelper, source.Notifier, source.CancellationToken).ConfigureAwait(false);
                     }
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
@@ -208,7 +209,7 @@ public sealed class ImportOrchestrator
                     m.RecordType.Style = m.RecordType.Style with { Color = style.Color, Icon = style.Icon };
                     // The immutable conversion result is discarded; only the side effects of the
                     // call matter here.
-                    _ = m.RecordType.ToImmutableObject();
+                    m.RecordType.ToImmutableObject();
                     return m;
                 });
 
@@ -374,10 +375,11 @@ public sealed class ImportOrchestrator
 
     private async Task WriteToStorageIfNecessary(ImportedRecordTypeMap map, ImportMessageHelper importMessageHelper)
     {
-        // NoData imports only build the form definitions, so no record batch is ever written.
-        if (map.ImportedData.ImportBehavior == ImportBehavior.NoData)
+        // Only incremental imports write batches here; BatchOnComplete leaves every record to the
+        // final Complete.
+        if (map.ImportedData.ImportBehavior != ImportOperationBehavior.IncrementalBatch)
         {
-            // There's no operations to be done. All we're doing is retrieving this for the form stuff
+            // The records are written in one batch when the operation completes.
             return;
         }
 
@@ -435,7 +437,7 @@ public sealed class ImportOrchestrator
         // Orders fields so every non-geospatial field is parsed before any geospatial one.
         // Geospatial maps to 1 and everything else to 0, and OrderBy is a stable sort, so the
         // source order holds within each group.
-        var comparer = Comparer<DataType>.Create((a, b) => (a == DataType.Geospatial ? 1 : 0).CompareTo(b == DataType.Geospatial ? 1 : 0));
+        var comparer = Comparer<DataType>.Create((a, b) => (a == DataType.GeoSpatial ? 1 : 0).CompareTo(b == DataType.GeoSpatial ? 1 : 0));
         foreach (var field in fields.OrderBy(x => x.DataType, comparer))
         {
             try
@@ -499,7 +501,7 @@ public sealed class ImportOrchestrator
             case DataType.Link:
                 traitData = await importableRecord.ImportRelationshipData(field, dataMap, messageHelper.AddWarning).ConfigureAwait(false);
                 break;
-            case DataType.Geospatial:
+            case DataType.GeoSpatial:
                 traitData = await importableRecord.ImportGeoTraitData(field, map, messageHelper, _logger).ConfigureAwait(false);
                 break;
             default:
@@ -507,12 +509,12 @@ public sealed class ImportOrchestrator
                 return ParseTraitDataResult.Skipped;
         }
 
-        // Covers both a null result and zero values. Strict mode skips the field outright.
+        // Covers both a null result and zero values. Create mode skips the field outright.
         // Otherwise an empty value aborts the whole record only when an existing form trait marks
         // it as required.
         if (traitData?.ValuesCount is not > 0)
         {
-            if (dataMap.ImportMode == ImportMode.Strict)
+            if (dataMap.ImportMode == ImportMode.Create)
             {
                 return ParseTraitDataResult.Skipped;
             }
@@ -567,7 +569,7 @@ public sealed class ImportOrchestrator
                 DataType.Number => 1,
                 DataType.Decimal => 1,
                 DataType.DateTime => 1,
-                DataType.Geospatial => 4,
+                DataType.GeoSpatial => 4,
                 _ => null
             };
 
@@ -631,6 +633,6 @@ public sealed class ImportOrchestrator
     /// value types do not match.
     /// </summary>
     private bool IsMultiSelectSelectList(Trait trait) => trait.DataType == DataType.String
-                                                        && trait.ValueType == (int)EditableDataValueType.SelectList
+                                                        && trait.ValueType == (int)StringValueTypes.SelectList
                                                         && trait.MetaData?.SelectListOptions?.IsMultiSelect == true;
 }

@@ -115,10 +115,10 @@ namespace DorneBex.DataSync.IO.Import
                 return null;
             }
             // A single geometry keeps its own type. Two or more are always treated as a
-            // GeometryCollection, even when they all share one type, such as two points.
-            var geometryType = geometries.Count == 1 ? geometries[0].GeometryType : GeoSpatialValueTypes.GeometryCollection;
+            // MultiGeometry, even when they all share one type, such as two points.
+            var geometryType = geometries.Count == 1 ? geometries[0].GeometryType : GeoSpatialValueTypes.MultiGeometry;
 
-            if (geometryType == GeoSpatialValueTypes.GeometryCollection)
+            if (geometryType == GeoSpatialValueTypes.MultiGeometry)
             {
                 map.MultiGeometryDetected = true;
             }
@@ -166,13 +166,13 @@ namespace DorneBex.DataSync.IO.Import
                         // cached original.
                         if ((int)geometryType != trait.ValueType)
                         {
-                            // Only an inactive trait may be widened to GeometryCollection. An
+                            // Only an inactive trait may be widened to MultiGeometry. An
                             // active trait of another type, or any mismatch that is not a
                             // collection, rejects the whole field and drops every geometry in it.
-                            if (geometryType == GeoSpatialValueTypes.GeometryCollection && !trait.IsActive)
+                            if (geometryType == GeoSpatialValueTypes.MultiGeometry && !trait.IsActive)
                             {
                                 // upgrade inactive traits as needed
-                                trait = trait with { ValueType = (int)GeoSpatialValueTypes.GeometryCollection };
+                                trait = trait with { ValueType = (int)GeoSpatialValueTypes.MultiGeometry };
                                 map.UpdateTrait(trait);
                             }
                             else
@@ -187,7 +187,7 @@ namespace DorneBex.DataSync.IO.Import
                 }
             }
             var firstTrait = await lazyTrait.WithCancellation(CancellationToken.None);
-            return new GeoSpatialTraitData(firstTrait, MultiGeospatialValue: [.. geoValues]);
+            return new GeoSpatialTraitData(firstTrait, null, null, [.. geoValues]);
 
             GeospatialValue? getGeoValue(ImportableGeometry geometry)
             {
@@ -271,7 +271,7 @@ namespace DorneBex.DataSync.IO.Import
         {
             switch (field.DataType)
             {
-                case DataType.Text:
+                case DataType.String:
                     // Only the first text value is read, and any later values are ignored.
                     var fieldValue = await record.GetString(field.Name).FirstOrDefaultAsync().ConfigureAwait(false);
                     if (string.IsNullOrEmpty(fieldValue?.Value)) { return null; }
@@ -284,7 +284,7 @@ namespace DorneBex.DataSync.IO.Import
                         warn($"The bool value for field {field.Name} could not be interpreted from the value \"{fieldValue.Value}\"");
                         return null;
                     }
-                case DataType.YesNo:
+                case DataType.Bool:
                     return await record.GetBoolean(field.Name).ConfigureAwait(false);
                 default:
                     // An unsupported field type throws instead of warning. The warn callback
@@ -297,7 +297,7 @@ namespace DorneBex.DataSync.IO.Import
         {
             switch (field.DataType)
             {
-                case DataType.Text:
+                case DataType.String:
                     await foreach (var fieldValue in record.GetString(field.Name))
                     {
                         if (!string.IsNullOrEmpty(fieldValue?.Value))
@@ -342,8 +342,7 @@ namespace DorneBex.DataSync.IO.Import
         {
             switch (field.DataType)
             {
-                case DataType.Text:
-                case DataType.Formula:
+                case DataType.String:
                     await foreach (var fieldValue in record.GetString(field.Name))
                     {
                         if (!string.IsNullOrEmpty(fieldValue?.Value))
@@ -383,7 +382,7 @@ namespace DorneBex.DataSync.IO.Import
         {
             switch (field.DataType)
             {
-                case DataType.Text:
+                case DataType.String:
                     await foreach (var fieldValue in record.GetString(field.Name))
                     {
                         if (!string.IsNullOrEmpty(fieldValue?.Value))
@@ -425,15 +424,15 @@ namespace DorneBex.DataSync.IO.Import
         {
             switch (field.DataType)
             {
-                case DataType.Text:
-                case DataType.Formula:
+                case DataType.String:
+                case DataType.Link:
                     await foreach (var value in record.GetString(field.Name))
                     {
                         yield return value;
                     }
                     break;
-                case DataType.YesNo:
-                    // A YesNo field always yields exactly one item, which may be null when the
+                case DataType.Bool:
+                    // A Bool field always yields exactly one item, which may be null when the
                     // value is absent.
                     yield return (await record.GetBoolean(field.Name)).ToStringValue();
                     break;
@@ -455,7 +454,7 @@ namespace DorneBex.DataSync.IO.Import
                         yield return value.ToStringValue();
                     }
                     break;
-                case DataType.Location:
+                case DataType.GeoSpatial:
                     await foreach (var value in record.GetGeometry(field.Name))
                     {
                         yield return value.ToStringValue();
@@ -468,7 +467,7 @@ namespace DorneBex.DataSync.IO.Import
 
         public static async IAsyncEnumerable<ImportableGeometry> GetGeometry(this IParsedFieldImportableRecord record, ImportableField field)
         {
-            if (field.DataType is DataType.Location)
+            if (field.DataType is DataType.GeoSpatial)
             {
                 await foreach (var parsedGeo in record.GetGeometry(field.Name))
                 {

@@ -140,18 +140,16 @@ namespace DorneBex.DataSync.IO.Import
 			{
 				return field.DataValueType;
 			}
-			// Scalar types get None as value type; arrays, geometry, lookups and unknown types
+			// Scalar types get Default as value type; geometry, links and unknown types
 			// have no default.
 			return field.DataType switch
 			{
-				DataType.String => (int)TraitValueType.None,
-				DataType.Boolean => (int)TraitValueType.None,
-				DataType.Number => (int)TraitValueType.None,
-				DataType.DateTime => (int)TraitValueType.None,
-				DataType.TimeSpan => (int)TraitValueType.None,
-				DataType.Array => null,
-				DataType.Geometry => null,
-				DataType.Lookup => null,
+				DataType.String => (int)StringValueTypes.Default,
+				DataType.Bool => (int)BoolValueTypes.Default,
+				DataType.Number => (int)NumberValueTypes.Default,
+				DataType.DateTime => (int)DateTimeValueTypes.Default,
+				DataType.GeoSpatial => null,
+				DataType.Link => null,
 				_ => null,
 			};
 		}
@@ -186,11 +184,11 @@ namespace DorneBex.DataSync.IO.Import
 				throw new InvalidOperationException($"Trait used for importable field should match the source data type ({DataType})");
 			}
 
-			// A Lookup field also accepts a single-line-text trait even when its stated value type
+			// A Link field also accepts a single-line-text trait even when its stated value type
 			// differs.
 			if(this.DataValueType.HasValue && 
 				trait.ValueType != this.DataValueType &&
-				(DataType != DataType.Lookup || trait.ValueType != (int)TraitValueType.SingleLineText))
+				(DataType != DataType.Link || trait.ValueType != (int)StringValueTypes.Default))
 			{
 				throw new InvalidOperationException($"The '{Name}' Trait's value type should match the one specified by the importable field ({DataValueType})");
 			}
@@ -247,14 +245,14 @@ namespace DorneBex.DataSync.IO.Import
 	#region ImportableGeometry
 
 	public record ImportableGeometryField(string Name, string ReservedName, GeoSpatialValueTypes GeometryType, string Description = null) 
-		: ImportableField(Name, ReservedName, DataType.Geometry, DataValueType:(int)GeometryType, Description);
+		: ImportableField(Name, ReservedName, DataType.GeoSpatial, DataValueType:(int)GeometryType, Description);
 
 	#endregion
 
 	#region ImportableRelationshipField
 
 	public record ImportableRelationshipField(string Name, string ReservedName, string RelatedFormName, string Description = null, string RelatedRecordTypeId = null) 
-		: ImportableField(Name, ReservedName, DataType.Lookup, Description: Description)
+		: ImportableField(Name, ReservedName, DataType.Link, Description: Description)
 	{
 		#region Properties
 

@@ -1,3 +1,5 @@
+using DorneBex.DataSync.Model;
+
 namespace DorneBex.DataSync.IO.Import;
 
 /// <include file="../Documentation.xml" path="doc/items[@name='ImportableOriginField']/*" />
@@ -8,11 +10,8 @@ public record ImportableOriginField : ImportableRelationshipField {
   /// </summary>
   public ImportableOriginField(
     string Name,
-    DataType DataType,
-    IEnumerable<string?> Values,
-    DataValueType DataValueType,
     Record Origin
-  ) : base(Name, DataType, Values, DataValueType) {
+  ) : base(Name, Name, Origin.RecordType?.Name, RelatedRecordTypeId: Origin.RecordTypeId) {
     this.Origin = Origin;
   }
 

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using DorneBex.DataSync.Model.TraitValueTypes;
+
 namespace DorneBex.DataSync.IO.Import;
 
 /// <include file="../Documentation.xml" path="doc/items[@name='ImportablePartialGeometry']/*" />

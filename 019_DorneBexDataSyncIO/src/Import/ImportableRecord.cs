@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using DorneBex.Dxf;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.ConditionalLogic;

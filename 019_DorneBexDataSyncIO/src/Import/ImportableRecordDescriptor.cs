@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace DorneBex.DataSync.IO.Import;
 
 /// <include file="../Documentation.xml" path="doc/items[@name='ImportableRecordDescriptor']/*" />

@@ -1,3 +1,6 @@
+using DorneBex.DataSync.Model;
+using Microsoft.Extensions.Logging;
+
 namespace DorneBex.DataSync.IO.Import;
 
 /// <include file="../Documentation.xml" path="doc/items[@name='ImportableRecordTypeFilter']/*" />

@@ -280,7 +280,7 @@ public class ImportableRecordTypeSource(
 
             // Memo strings are joined line by line, e.g. "a" then "b" gives "a" + newline + "b".
             // Other single-value traits cannot merge.
-            if (trait.Trait.DataType == DataType.String && trait.Trait.ValueType == (int)StringValueTypes.Memo)
+            if (trait.Trait.DataType == DataType.String && trait.Trait.ValueType == (int)StringValueTypes.MultilineText)
             {
                 if (existing is MutableStringTraitData existingString && value is MutableStringTraitData valueString)
                 {
@@ -481,8 +481,8 @@ public class ImportableRecordTypeSource(
                         };
                         // Ownership and update ids are copied from the target trait mapping, so
                         // imported options match their trait.
-                        template.OwnedById = targetTraitMapping.OwnedById;
-                        template.UpdatedById = targetTraitMapping.UpdatedById;
+                        template = template with { OwnedById = targetTraitMapping.OwnedById };
+                        template = template with { UpdatedById = targetTraitMapping.UpdatedById };
                         map.ImportedData.AddTemplateData(template);
                     }
                     else

@@ -1,6 +1,7 @@
+using TraitValueTypes = DorneBex.DataSync.Model.TraitValueTypes;
 using System.Runtime.CompilerServices;
 using DorneBex.DataSync.Model;
-using static DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.DataSync.Model.TraitValueTypes;
 
 namespace DorneBex.DataSync.IO.Import
 {
@@ -32,14 +33,10 @@ namespace DorneBex.DataSync.IO.Import
 
             switch (trait.DataType)
             {
-                case DataType.Int8:
-                case DataType.Int16:
-                case DataType.Int32:
-                case DataType.Int64:
+                case DataType.Number:
                 case DataType.DateTime:
-                case DataType.Text:
+                case DataType.String:
                 case DataType.GeoSpatial:
-                case DataType.GUID:
                     return true;
                 default:
                     return false;

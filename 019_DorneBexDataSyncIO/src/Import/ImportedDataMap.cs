@@ -4,7 +4,7 @@ using DorneBex.DataSync.Model.Mutable;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
 using Microsoft.Extensions.Logging;
-using static DorneBex.DataSync.Model.TraitValueTypes;
+using DorneBex.DataSync.Model.TraitValueTypes;
 
 namespace DorneBex.DataSync.IO.Import;
 
@@ -92,11 +92,11 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 		}
 		else
 		{
-			recordType = new RecordType(recordTypeId, DataType.Default, SelectableColors.GetRandomColor(false).HexColor)
+			recordType = new RecordType(recordTypeId, 0, SelectableColors.GetRandomColor(false).HexColor)
 			{
 				GroupParent = parentRecordType
 			};
-			recordType.ReservedName = recordTypeId;
+			recordType = recordType with { ReservedName = recordTypeId };
 			Storage.Logger.LogDebug("Creating record type to represent id: " + recordTypeId + " with new ID " + recordType.Id);
 		}
 
@@ -197,7 +197,7 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 		if (!type.IsActive)
 		{
 			type = type with { Name = descriptor.Name };
-			type.ReservedName = descriptor.Id;
+			type = type with { ReservedName = descriptor.Id };
 		}
 		var recordTypeMap3 = CreateRecordTypeMap(descriptor.Id, type);
 		return recordTypeMap3.RecordType.ToImmutableObject();

@@ -5,7 +5,6 @@ using DorneBex.DataSync.Model.Mutable;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.DataSync.Template;
-using DorneBex.DataSync.Template.Validation;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

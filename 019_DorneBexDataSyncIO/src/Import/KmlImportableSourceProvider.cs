@@ -1,6 +1,6 @@
 using DorneBex.Core.IO;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.DataSync.Model.ReservedTraits;
+using static DorneBex.DataSync.Model.ReservedTraits;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.DataSync.IO;
 using DorneBex.Mvvm;
@@ -332,7 +332,7 @@ public class KmlImportableSourceProvider : IImportableSourceProvider
                 var recordSet = CreateRecordSet(placemark, parent, recordSets);
 
                 ((Feature)placemark).ExtendedData ??= new();
-                ((Feature)placemark).ExtendedData.AddData(new Data { Name = ImportableField.GeneratedName.Name, Value = $"{recordSet.Name} {recordSet.Placemarks.Count + 1}" });
+                ((Feature)placemark).ExtendedData.AddData(new SharpKml.Dom.Data { Name = ImportableField.GeneratedName.Name, Value = $"{recordSet.Name} {recordSet.Placemarks.Count + 1}" });
 
                 recordSet.Placemarks.Add(placemark);
             }
@@ -490,7 +490,7 @@ public class KmlImportableSourceProvider : IImportableSourceProvider
             var metaData = style.GetStyleMetaData(geometryType);
             if (placemark.Geometry is Track)
             {
-                metaData = metaData with { Icon = (int)AppIcon.Vehicle_MapMarker };
+                metaData = metaData with { Icon = (int)AppIcon.Vehicle };
             }
 
             // The cache key is the metadata hash, so placemarks with equal inline styles share one
@@ -511,7 +511,7 @@ public class KmlImportableSourceProvider : IImportableSourceProvider
 
             StyleMetaData CopyRecordStyle()
             {
-                return recordStyle with { Icon = (int)AppIcon.Vehicle_MapMarker };
+                return recordStyle with { Icon = (int)AppIcon.Vehicle };
             }
 
             var pmStyle = string.IsNullOrEmpty(placemark.StyleUrl?.OriginalString) ? placemark.Styles.OfType<Style>().FirstOrDefault()?.GetStyleMetaData(geometryType) : GetStyleByUri(placemark.StyleUrl?.OriginalString);
@@ -523,7 +523,7 @@ public class KmlImportableSourceProvider : IImportableSourceProvider
             {
                 if (pmStyle == null || recordStyle == pmStyle)
                 {
-                    if (recordStyle.Icon != (int)AppIcon.Vehicle_MapMarker)
+                    if (recordStyle.Icon != (int)AppIcon.Vehicle)
                     {
                         pmStyle = CopyRecordStyle();
                     }
@@ -565,12 +565,11 @@ public class KmlImportableSourceProvider : IImportableSourceProvider
             var selectedColor = SelectableColors.GetRandomColor(false).HexColor;
             var icon = geometryType == null ? AppIcon.None : geometryType switch
             {
-                GeoSpatialValueTypes.None => AppIcon.MapMarker_Plain,
-                GeoSpatialValueTypes.Point => AppIcon.MapMarker_Plain,
+                GeoSpatialValueTypes.Default => AppIcon.Placemark,
+                GeoSpatialValueTypes.Point => AppIcon.Placemark,
                 GeoSpatialValueTypes.Line => AppIcon.Line,
                 GeoSpatialValueTypes.Polygon => AppIcon.Polygon,
                 GeoSpatialValueTypes.MultiGeometry => AppIcon.None,
-                GeoSpatialValueTypes.Track => AppIcon.Track,
                 _ => AppIcon.None
             };
 

@@ -70,16 +70,13 @@ public class KmlPlacemarksImportableSource : ImportableSource
             
             // if the first placemark is a track, it should look like a track
             if(_recordSet.Placemarks.FirstOrDefault()?.Geometry is SharpKml.Dom.GX.Track)
-                style = style with { Icon = (int)AppIcon.GpsTrack };// replace it
+                style = style with { Icon = (int)AppIcon.TrackCircle };// replace it
             else if (_recordSet.GeometryType.HasValue)
                 style = style with { Icon = (int)_recordSet.GeometryType.Value switch
                 {
-                    (int)GeoSpatialValueTypes.Point => (int)AppIcon.Marker,
-                    (int)GeoSpatialValueTypes.Polyline => (int)AppIcon.PolyLine,
-                    (int)GeoSpatialValueTypes.Polygon => (int)AppIcon.PolygonFreeDraw,
-                    (int)GeoSpatialValueTypes.Ellipse => (int)AppIcon.Ellipse,
-                    (int)GeoSpatialValueTypes.Arc => (int)AppIcon.Map,
-                    (int)GeoSpatialValueTypes.ExternalSourceVectorData => (int)AppIcon.ExternalSourceVectorData,
+                    (int)GeoSpatialValueTypes.Point => (int)AppIcon.Placemark,
+                    (int)GeoSpatialValueTypes.Line => (int)AppIcon.Line,
+                    (int)GeoSpatialValueTypes.Polygon => (int)AppIcon.Polygon,
                     _ => (int)AppIcon.Map 
                 } };
             
@@ -224,7 +221,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
                     ? ef.displayName 
                     : ef.field, 
                 "Schemaless_" + ef.field, 
-                DataType.TextualData)));
+                DataType.String)));
 
         // geometry field added last
         if (_recordSet.GeometryType.HasValue)
@@ -251,7 +248,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
     
 	private sealed class PlacemarkImportableRecord : ParsedFieldImportableRecord
 	{
-		private readonly IReadOnlyCollection<Data> _data;
+		private readonly IReadOnlyCollection<SharpKml.Dom.Data> _data;
 		private readonly (GeoSpatialValueTypes Type, bool TrueRectangle)? _geometryInfo;
 		private readonly KmlImportableSourceProvider.RecordSet? _parent;
 		private readonly Placemark _placemark;
@@ -266,7 +263,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 		    _parent = parent ?? throw new ArgumentNullException(nameof(parent));
 		    _styles = styles ?? throw new ArgumentNullException(nameof(styles));
 		    _simpleData = placemark.ExtendedData?.SchemaData?.SelectMany(sd => sd.SimpleData) ?? Array.Empty<SimpleData>();
-		    _data = placemark.ExtendedData?.Data ?? Array.Empty<Data>();
+		    _data = placemark.ExtendedData?.Data ?? Array.Empty<SharpKml.Dom.Data>();
 		    _geometryInfo = placemark.Geometry.GetGeometryDetails();
 
 		    Descriptor = new ImportableRecordDescriptor(
@@ -503,7 +500,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 			var geoJson = GeoJson.ToGeoJson(geometry);
 			var envelope = geometry.EnvelopeInternal;
 
-			return new ImportableGeometry(GeoSpatialValueTypes.Polyline, geoJson, new GeographicBoundingBox(envelope.MinY, envelope.MinX, envelope.MaxY, envelope.MaxX));
+			return new ImportableGeometry(GeoSpatialValueTypes.Line, geoJson, new GeographicBoundingBox(envelope.MinY, envelope.MinX, envelope.MaxY, envelope.MaxX));
 		}
 
 		private ImportableGeometry? GetGeometryForPolygon(Polygon polygon)
@@ -626,7 +623,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 			var geometry = coordinates.ToLineString()!;
             TransformGeometry(geometry);
             return new ImportablePartialGeometry(
-				GeoSpatialValueTypes.Polyline,
+				GeoSpatialValueTypes.Line,
 				GeoJson.ToGeoJson(geometry),
 				new GeographicBoundingBox(south, west, north, east),
 				JsonConvert.SerializeObject(gcPoints));

@@ -193,7 +193,7 @@ public class MappedImportablePoint : MappedImportableField
         if (pt != null)
         {
             // The trimmed source text is kept alongside the geometry as its display value.
-            return new ImportablePartialGeometry(GeoSpatialValueTypes.coordinate, GeoJson.ToGeoJson(pt), pt.GetBounds(), value);
+            return new ImportablePartialGeometry(GeoSpatialValueTypes.Point, GeoJson.ToGeoJson(pt), pt.GetBounds(), value);
         }
 
         return null;
@@ -318,7 +318,7 @@ public class MappedImportablePoint : MappedImportableField
             }
 
             var geoJson = GeoJson.ToGeoJson(point);
-            return new ImportableGeometry(GeoSpatialValueTypes.coordinate, geoJson, point.GetBounds());
+            return new ImportableGeometry(GeoSpatialValueTypes.Point, geoJson, point.GetBounds());
         }
 
         if (latitude == null)
@@ -379,6 +379,6 @@ public class MappedImportablePoint : MappedImportableField
             altitude = altitude?.Value
         };
 
-        return new ImportablePartialGeometry(GeoSpatialValueTypes.coordinate, GeoJson.ToGeoJson(pt), pt.GetBounds(), JsonConvert.SerializeObject(coordinateText));
+        return new ImportablePartialGeometry(GeoSpatialValueTypes.Point, GeoJson.ToGeoJson(pt), pt.GetBounds(), JsonConvert.SerializeObject(coordinateText));
     }
 }

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Template;
-using SelectListSchema = DorneBex.DataSync.Model.MetaData.SelectListSchema;
 
 namespace DorneBex.DataSync.IO.Import;
 

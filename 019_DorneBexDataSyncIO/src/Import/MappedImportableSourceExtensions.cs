@@ -29,13 +29,12 @@ public static class MappedImportableSourceExtensions
         MappedImportableField? mappedField = null;
         switch (trait.DataType)
         {
-            case DataType.Boolean:
-            case DataType.Integer:
+            case DataType.Bool:
+            case DataType.Number:
             case DataType.Decimal:
-            case DataType.SimpleText:
-            case DataType.MemoText:
+            case DataType.String:
                 // Handle the case where a select list is mapping to a text (e.g. label) field
-                if (trait.DataType == DataType.Decimal && trait.ValueType == (int?)IntegerValueType.SelectList)
+                if (trait.DataType == DataType.String && trait.ValueType == (int?)StringValueTypes.SelectList)
                 {
                     mappedField = new MappedImportableSelectList(trait, sourceFields, source.Storage);
                 }
@@ -47,13 +46,13 @@ public static class MappedImportableSourceExtensions
             case DataType.DateTime:
                 mappedField = new MappedImportableDateTime(trait, sourceFields);
                 break;
-            case DataType.Geometry:
+            case DataType.GeoSpatial:
                 // Several source fields for a location trait build a point from them; for any
                 // other geometry value type nothing is chosen and the trait ends up unsupported.
                 if (sourceFields.Length > 1)
                 {
                     if (trait.ValueType != null &&
-                        trait.ValueType == (int)GeoSpatialValueTypes.Location &&
+                        trait.ValueType == (int)GeoSpatialValueTypes.Point &&
                         (sourceFields.Length > 1 || sourceFields[0].DataType == DataType.Decimal))
                     {
                         // Handle the case where a location is mapping to a decimals or strings (e.g. label) field
@@ -64,7 +63,7 @@ public static class MappedImportableSourceExtensions
                     sourceFields[0].DataType == DataType.Decimal)
                 {
                     if (trait.ValueType != null &&
-                        trait.ValueType == (int)GeoSpatialValueTypes.Location)
+                        trait.ValueType == (int)GeoSpatialValueTypes.Point)
                     {
                         // Handle the case where a location is mapping to a decimal field
                         mappedField = new MappedImportablePoint(trait, () => source.SpatialServices, sourceFields);
@@ -73,15 +72,15 @@ public static class MappedImportableSourceExtensions
                 else if (sourceFields.Length == 1 &&
                     sourceFields[0] is ImportableGeometryField importableGeometryField &&
                     importableGeometryField.GeometryType == (GeoSpatialValueTypes?)trait.ValueType ||
-                    sourceFields[0].DataType == DataType.Geometry &&
+                    sourceFields[0].DataType == DataType.GeoSpatial &&
                     sourceFields[0].DataValueType == trait.ValueType)
                 {
                     mappedField = new PassThroughMappedImportableField(sourceFields[0], trait);
                 }
                 break;
-            case DataType.Biometric:
+            case DataType.Blob:
                 if (sourceFields.Length == 1 && 
-                    sourceFields[0].DataType == DataType.Biometric &&
+                    sourceFields[0].DataType == DataType.Blob &&
                     sourceFields[0].DataValueType == trait.ValueType)
                 {
                     mappedField = new PassThroughMappedImportableField(sourceFields[0], trait); 

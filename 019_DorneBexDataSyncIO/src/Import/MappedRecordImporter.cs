@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using DorneBex.DataSync.Model.ConstraintData;
 using DorneBex.DataSync.Model.Mutable;
 
 namespace DorneBex.DataSync.IO.Import;

@@ -1,3 +1,4 @@
+using TraitValueTypes = DorneBex.DataSync.Model.TraitValueTypes;
 using System;
 using System.Collections.Frozen;
 using System.Collections.Generic;
@@ -14,8 +15,6 @@ using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.Gis.CoordinateSystems;
-using DorneBex.Gis.CoordinateSystems.Conversion;
-using DorneBex.Gis.CoordinateSystems.Transformation;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
@@ -89,7 +88,7 @@ public sealed class ShapeFileImportableSource : ImportableSource
 			ShapeGeometryType.Polygon or ShapeGeometryType.PolygonZM or ShapeGeometryType.PolygonZ
 				or ShapeGeometryType.PolygonM => TraitValueTypes.GeoSpatialValueTypes.Polygon,
 			ShapeGeometryType.MultiPoint or ShapeGeometryType.MultiPointZM or ShapeGeometryType.MultiPointZ
-				or ShapeGeometryType.MultiPointM => TraitValueTypes.GeoSpatialValueTypes.MultiPoint,
+				or ShapeGeometryType.MultiPointM => TraitValueTypes.GeoSpatialValueTypes.MultiGeometry,
 			_ => throw new ImportException($"The geometry type {reader.ShapeHeader.ShapeType} is not supported")
 		};
 
@@ -282,12 +281,12 @@ public sealed class ShapeFileImportableSource : ImportableSource
 	{
 		if (type == typeof(string))
 		{
-			return DataType.Text;
+			return DataType.String;
 		}
 
 		if (type.IsNumeric())
 		{
-			return type.IsFloatingPoint() ? DataType.Decimal : DataType.Integer;
+			return type.IsFloatingPoint() ? DataType.Decimal : DataType.Number;
 		}
 
 		if (type == typeof(byte[]))
@@ -302,7 +301,7 @@ public sealed class ShapeFileImportableSource : ImportableSource
 
 		if (type == typeof(bool))
 		{
-			return DataType.Boolean;
+			return DataType.Bool;
 		}
 
 		// Column types outside these cases stop field listing with an exception.
@@ -698,7 +697,7 @@ public sealed class ShapeFileImportableSource : ImportableSource
 			}
 
 			return Task.FromResult(new ImportableGeometry(
-				isMultiGeometry ? TraitValueTypes.GeoSpatialValueTypes.MultiPoint : geometryValueType, value, envelope));
+				isMultiGeometry ? TraitValueTypes.GeoSpatialValueTypes.MultiGeometry : geometryValueType, value, envelope));
 		}
 
 		private int GetOrdinal(string name)

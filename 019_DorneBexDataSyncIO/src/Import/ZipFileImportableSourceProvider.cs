@@ -48,7 +48,7 @@ public sealed class ZipFileImportableSourceProvider : IDisposable, IImportableSo
 		Name = filePath.Name;
 		Options = new ImportOptions()
 		{
-			Nesting = Sources.Count > 1 ? ImportNesting.Multiple : ImportNesting.Single
+			Nesting = Sources.Count > 1 ? ImportNesting.TopLevelOnly : ImportNesting.None
 		};
 	}
 

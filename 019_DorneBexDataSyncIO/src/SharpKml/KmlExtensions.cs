@@ -49,7 +49,7 @@ public static class KmlExtensions
     /// Returns the geometry kind and whether it is a multi-geometry with more than one child.
     /// Returns null for unsupported or empty geometry.
     /// </summary>
-    public static (GeoSpatialValueTypes, bool)? GetGeometryDetails(this Geometry geometry)
+    public static (GeoSpatialValueTypes geometryType, bool isMultiGeometry)? GetGeometryDetails(this Geometry geometry)
     {
         switch (geometry)
         {
@@ -100,14 +100,14 @@ public static class KmlExtensions
             case "int":
             case "uint":
             case "short":
-                return DataType.Integer;
+                return DataType.Number;
 
             case "double":
             case "float":
                 return DataType.Decimal;
 
             case "bool":
-                return DataType.Boolean;
+                return DataType.Bool;
 
             // Any other type name, including null, falls back to String.
             default:
@@ -173,14 +173,13 @@ public static class KmlExtensions
         }
 
         var styleData = StyleMetaData.Empty;
-        // With a concrete type, only that type's style is read. Null and FullInherit instead probe
+        // With a concrete type, only that type's style is read. Null and MultiGeometry instead probe
         // icon, line and polygon colours in that order, and the first usable one wins.
-        if (geometryType != null && geometryType != GeoSpatialValueTypes.FullInherit)
+        if (geometryType != null && geometryType != GeoSpatialValueTypes.MultiGeometry)
         {
             switch (geometryType.Value)
             {
                 case GeoSpatialValueTypes.Point:
-                case GeoSpatialValueTypes.MultiPoint:
                     styleData = GetPointStyle(style, styleData);
                     break;
                 case GeoSpatialValueTypes.Line:
@@ -216,7 +215,7 @@ public static class KmlExtensions
                 styleData = GetPolygonStyle(style, styleData);
             }
 
-            if (geometryType == GeoSpatialValueTypes.FullInherit)
+            if (geometryType == GeoSpatialValueTypes.MultiGeometry)
             {
                 styleData = styleData with { Icon = 166 };
             }
@@ -245,7 +244,7 @@ public static class KmlExtensions
 
     private static StyleMetaData GetPolygonStyle(Style style, StyleMetaData styleData)
     {
-        styleData = styleData with { Icon = (int)AppIcon.mdiPolygon };
+        styleData = styleData with { Icon = (int)AppIcon.Polygon };
         if (style.Polygon?.Color.IsNotNullOrBlackOrWhite() ?? false)
         {
             styleData = styleData with { Color = style.Polygon?.Color.ToHex() };
@@ -273,7 +272,7 @@ public static class KmlExtensions
 
     private static StyleMetaData GetLineStyle(Style style, StyleMetaData styleData)
     {
-        styleData = styleData with { Icon = (int)AppIcon.mdiVectorLine };
+        styleData = styleData with { Icon = (int)AppIcon.Line };
         if (style.Line?.Color.IsNotNullOrBlackOrWhite() ?? false)
         {
             // Lines use one colour for both fill and stroke.
@@ -294,7 +293,7 @@ public static class KmlExtensions
 
     private static StyleMetaData GetPointStyle(Style style, StyleMetaData styleData)
     {
-        styleData = styleData with { Icon = (int)AppIcon.mdiMap };
+        styleData = styleData with { Icon = (int)AppIcon.Map };
         if (style.Icon?.Color.IsNotNullOrBlackOrWhite() ?? false)
         {
             styleData = styleData with { Color = style.Icon?.Color.ToHex() };
@@ -332,7 +331,7 @@ public static class KmlExtensions
         };
     }
 
-    public static string? StripHtml(string? value)
+    public static string? StripHtml(this string? value)
     {
         if (string.IsNullOrEmpty(value))
         {

@@ -2,7 +2,6 @@ using System.Text;
 using System.Xml.Linq;
 using DorneBex.Gis;
 using Microsoft.Extensions.Logging;
-using DorneBex.Common;
 namespace DorneBex.DataSync.IO.Import.Dxf;
 
 /// <summary>

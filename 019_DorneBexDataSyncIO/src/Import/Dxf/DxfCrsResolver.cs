@@ -138,7 +138,7 @@ public static class DxfCrsResolver
     {
         // Medium and low confidence return null here so the caller falls through to asking the
         // user.
-        if (detection.Confidence != DxfCrsDetector.DetectionConfidence.High)
+        if (detection.Confidence != DxfCrsDetector.CrsConfidence.High)
         {
             return null;
         }
@@ -171,7 +171,7 @@ public static class DxfCrsResolver
                 var cs = await spatialReferenceServices.Directory
                     .LookupCoordinateSystem(
                         detection.SuggestedEpsg.Value,
-                        SpatialReferenceAuthority.EPSG)
+                        SpatialReferenceAuthority.Epsg)
                     .ConfigureAwait(false);
 
                 if (cs is not null)

@@ -81,7 +81,7 @@ public static class DxfEntityConverter
                 : GeoSpatialValueTypes.Line,
             DxfCircle => GeoSpatialValueTypes.Polygon,
             DxfHatch => GeoSpatialValueTypes.Polygon,
-            DxfMPolygon => GeoSpatialValueTypes.MultiPolygon,
+            DxfMPolygon => GeoSpatialValueTypes.MultiGeometry,
             DxfInsert insert => GetInsertGeometryType(insert),
             DxfSpline => null, // Unsupported
             DxfMText => GeoSpatialValueTypes.Point,
@@ -427,9 +427,9 @@ public static class DxfEntityConverter
 
             var ring = new LinearRing(coordinates.ToArray());
             var polygon = new Polygon(ring);
-            // Each path becomes its own Polygon result but is tagged MultiPolygon, matching
+            // Each path becomes its own Polygon result but is tagged MultiGeometry, matching
             // GetGeometryType.
-            results.Add(CreateImportableGeometry(polygon, GeoSpatialValueTypes.MultiPolygon));
+            results.Add(CreateImportableGeometry(polygon, GeoSpatialValueTypes.MultiGeometry));
         }
         
         return results;
@@ -507,7 +507,7 @@ public static class DxfEntityConverter
             return GetGeometryType(blockEntities[0]) ?? GeoSpatialValueTypes.Point;
 
         // Multi-entity block
-        return GeoSpatialValueTypes.MultiPolygon;
+        return GeoSpatialValueTypes.MultiGeometry;
     }
 
     /// <summary>
@@ -538,7 +538,7 @@ public static class DxfEntityConverter
         var sinR = Math.Sin(angleRad);
 
         // The type is worked out once for the whole insert and put on every result. With several
-        // non-text entities, each line or point from the block is tagged MultiPolygon.
+        // non-text entities, each line or point from the block is tagged MultiGeometry.
         var geometryType = GetInsertGeometryType(insert);
 
         foreach (var entity in blockEntities)

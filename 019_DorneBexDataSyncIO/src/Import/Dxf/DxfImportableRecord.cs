@@ -1,5 +1,4 @@
 using IxMilia.Dxf.Entities;
-using DorneBex.DataSync.Abstractions.MetaData;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.DataSync.IO;
@@ -50,9 +49,10 @@ public class DxfImportableRecord : ParsedFieldImportableRecord
         // The id joins the source id and the index with an underscore, for example "src_7", so it
         // is unique only when indexes are unique within a source.
         Descriptor = new ImportableRecordDescriptor(
-            id: $"{sourceDescriptor.Id}_{index}",
-            name: _recordName,
-            sourceDescriptor: sourceDescriptor
+            Id: $"{sourceDescriptor.Id}_{index}",
+            Name: _recordName,
+            TimeStamp: null,
+            Source: sourceDescriptor
         );
     }
 
@@ -70,10 +70,10 @@ public class DxfImportableRecord : ParsedFieldImportableRecord
 
         AppIcon icon = _geometryType switch
         {
-            GeoSpatialValueTypes.Point => AppIcon.Pin,
-            GeoSpatialValueTypes.LineString => AppIcon.RoutePath,
-            GeoSpatialValueTypes.Polygon => AppIcon.Shape,
-            _ => AppIcon.Pin,
+            GeoSpatialValueTypes.Point => AppIcon.PushPin,
+            GeoSpatialValueTypes.Line => AppIcon.Line,
+            GeoSpatialValueTypes.Polygon => AppIcon.Polygon,
+            _ => AppIcon.PushPin,
         };
 
         // Reaching this point means the colours differ, so the entity colour is used for both the

@@ -2,7 +2,7 @@ using IxMilia.Dxf;
 using IxMilia.Dxf.Entities;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.MetaData;
-using DorneBex.Dxf;
+using DorneBex.DataSync.Model.TraitValueTypes;
 using DorneBex.Gis.CoordinateSystems;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
@@ -41,8 +41,8 @@ public class DxfImportableSource : ImportableSource
         _allLayerNames = allLayerNames ?? [entityGroup.LayerName];
 
         Descriptor = new ImportableSourceDescriptor(
-            sourceId: entityGroup.SourceId,
-            sourceName: entityGroup.SourceName,
+            Id: entityGroup.SourceId,
+            Name: entityGroup.SourceName,
             "DXF layer '" + entityGroup.LayerName + "' with " + entityGroup.GeometryType + " geometry"
         );
     }
@@ -98,11 +98,11 @@ public class DxfImportableSource : ImportableSource
                     // The custom id is derived from the tag, for example "Pipe Size" becomes
                     // "dxf_attr_pipe_size".
                     _fields.Add(new ImportableField(
-                        name: key,
-                        customId: "dxf_attr_" + key.ToLowerInvariant().Replace(" ", "_"),
-                        dataType: DataType.Text,
-                        maximumLength: null,
-                        description: "DXF block attribute: " + key));
+                        Name: key,
+                        ReservedName: "dxf_attr_" + key.ToLowerInvariant().Replace(" ", "_"),
+                        DataType: DataType.String,
+                        DataValueType: null,
+                        Description: "DXF block attribute: " + key));
                 }
             }
         }
@@ -111,22 +111,22 @@ public class DxfImportableSource : ImportableSource
 
         // The Layer field is always added last, after the name, geometry and attribute fields.
         var layerField = new ImportableField(
-            name: "Layer",
-            customId: "dxf_layer",
-            dataType: DataType.Text,
-            maximumLength: 10,
-            description: "DXF source layer")
+            Name: "Layer",
+            ReservedName: "dxf_layer",
+            DataType: DataType.String,
+            DataValueType: (int)StringValueTypes.SelectList,
+            Description: "DXF source layer")
         {
             MetaData = new ImportableFieldMetaData()
             {
-                SelectListOptions = new MetaData.SelectListOptions
+                SelectListOptions = new Model.MetaData.SelectListOptions
                 {
                     UserCanAdd = false,
                 },
                 SelectListItems = allLayerNames
                     .Where(n => !string.IsNullOrEmpty(n))
                     .Distinct()
-                    .Select(n => new MetaData.SelectListItem(n))
+                    .Select(n => new Model.MetaData.SelectListItem(n))
                     .ToArray(),
             },
         };
@@ -209,36 +209,35 @@ public class DxfImportableSource : ImportableSource
         // Text groups take the text icon before any entity-type check.
         if (group.IsText)
         {
-            return AppIcon.font_case;
+            return AppIcon.TextFile;
         }
 
         if (entity is DxfArc)
         {
-            return AppIcon.vector_arc;
+            return AppIcon.Line;
         }
 
         if (entity is DxfCircle)
         {
-            return AppIcon.vector_circle;
+            return AppIcon.CircleOutline;
         }
 
         if (entity is DxfHatch)
         {
-            return AppIcon.polygon;
+            return AppIcon.Polygon;
         }
 
         if (entity is DxfInsert)
         {
-            return AppIcon.blocks;
+            return AppIcon.CadFile;
         }
 
         return group.GeometryType switch
         {
-            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.Line => AppIcon.polyline,
-            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.MultiPoint => AppIcon.dots,
-            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.MultiPolygon => AppIcon.polygon,
-            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.Point => AppIcon.map_pin,
-            _ => AppIcon.polyline,
+            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.Line => AppIcon.Line,
+            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.MultiGeometry => AppIcon.Polygon,
+            DorneBex.DataSync.Model.TraitValueTypes.GeoSpatialValueTypes.Point => AppIcon.Placemark,
+            _ => AppIcon.Line,
         };
     }
 

@@ -1,9 +1,9 @@
+using TraitValueTypes = DorneBex.DataSync.Model.TraitValueTypes;
 using System.Text;
 using DorneBex.DataSync.Model;
 using DorneBex.Gis.CoordinateSystems;
 using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
-using ProjNet.CoordinateTransformations;
 
 namespace DorneBex.DataSync.IO.Import.Dxf;
 

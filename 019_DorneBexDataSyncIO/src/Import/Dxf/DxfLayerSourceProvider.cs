@@ -88,7 +88,7 @@ public class DxfLayerSourceProvider : ImportableSource, IImportableSourceProvide
 
     public override Task<Model.MetaData.StyleMetaData?> GetStyle()
     {
-        var style = new Model.MetaData.StyleMetaData(74, SelectableColors.GetRandomColor(random: false).HexColor);
+        var style = new Model.MetaData.StyleMetaData(74, SelectableColors.GetRandomColor().HexColor);
         return Task.FromResult<Model.MetaData.StyleMetaData?>(style);
     }
 

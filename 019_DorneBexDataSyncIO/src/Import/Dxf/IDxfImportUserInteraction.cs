@@ -1,4 +1,3 @@
-using DorneBex.Dxf.Import;
 using ProjNet.CoordinateSystems;
 
 namespace DorneBex.DataSync.IO.Import.Dxf;

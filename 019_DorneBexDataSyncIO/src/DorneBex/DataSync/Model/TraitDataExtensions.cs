@@ -4,26 +4,23 @@ using DorneBex.Mvvm;
 namespace DorneBex.DataSync.Model;
 
 /// <summary>
-/// Point uses mdiMap, matching the point style icon, while MultiPoint and any unlisted value get
-/// mdiMapMarker.
+/// Point uses Map, matching the point style icon, while any unlisted value gets Placemark.
 /// </summary>
 public static class TraitDataExtensions
 {
     /// <summary>
-    /// The default <see cref="AppIcon"/> for the geometry type.  Default is <see cref="AppIcon.mdiMapMarker"/>.
-    /// When <see cref="GeoSpatialValueTypes.FullInherit"/> is set the default icon is
-    /// <see cref="AppIcon.mdiShape"/>.
+    /// The default <see cref="AppIcon"/> for the geometry type.  Default is <see cref="AppIcon.Placemark"/>.
+    /// When <see cref="GeoSpatialValueTypes.MultiGeometry"/> is set the default icon is
+    /// <see cref="AppIcon.TemplateShape"/>.
     /// </summary>
     /// <param name="valueType">The data's <see cref="GeoSpatialValueTypes"/></param>
     /// <returns>The <see cref="AppIcon"/> val.</returns>
     public static int GetDefaultGeometryIcon(this GeoSpatialValueTypes valueType) => valueType switch
     {
-        GeoSpatialValueTypes.Point => (int)AppIcon.mdiMap,
-        GeoSpatialValueTypes.MultiPoint => (int)AppIcon.mdiMapMarker,
-        GeoSpatialValueTypes.Line => (int)AppIcon.mdiVectorLine,
-        GeoSpatialValueTypes.Polygon => (int)AppIcon.mdiPolygon,
-        GeoSpatialValueTypes.FullInherit => (int)AppIcon.mdiShape,
-        GeoSpatialValueTypes.Internal => (int)AppIcon.mdiToggleSwitchOffOutline,
-        _ => (int)AppIcon.mdiMapMarker
+        GeoSpatialValueTypes.Point => (int)AppIcon.Map,
+        GeoSpatialValueTypes.Line => (int)AppIcon.Line,
+        GeoSpatialValueTypes.Polygon => (int)AppIcon.Polygon,
+        GeoSpatialValueTypes.MultiGeometry => (int)AppIcon.TemplateShape,
+        _ => (int)AppIcon.Placemark
     };
 }
