@@ -1,34 +1,26 @@
 using CommunityToolkit.Mvvm.Messaging;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.Devices.Plugins;
 using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Licensing;
-using ELBELIA.Alta.Maps;
-using ELBELIA.Alta.Maps.SpatialAttributes;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
-using ELBELIA.Alta.Serialization;
-using ELBELIA.Alta.Session;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.ViewModels;
-using ELBELIA.Alta.ViewModels.Dialogs;
 using ELBELIA.Alta.ViewModels.HarvestSetup;
 using ELBELIA.Alta.ViewModels.Licensing;
 using ELBELIA.Alta.ViewModels.Maps;
 using ELBELIA.Alta.ViewModels.NoteTaking;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Alta.ViewModels.Spatial;
-using ELBELIA.Alta.Views.Dialogs.NoteTaking;
 using DorneBex.Core;
 using DorneBex.Licensing.Model.Interfaces;
 using DorneBex.Licensing.Services.Interfaces;
 using DorneBex.Licensing.Subscription;
 using DorneBex.Licensing.Subscription.Interfaces;
-using DorneBex.Mvvm.Messaging;
-using DorneBex.Spatial;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using ELBELIA.Alta.Map;
 
 namespace ELBELIA.Alta;
 
@@ -62,12 +54,18 @@ public static class AltaCoreCompositionRoot
 		serviceCollection.AddSingleton<ITrialManager, InjectableTrialManager>( );
 		serviceCollection.AddSingleton<INotificationService, LicensingNotificationService>( );
 		serviceCollection.AddSingleton<ILicensingSettings, LicensingSettings>( );
+		serviceCollection.AddSingleton<ILicenseChecker, LicenseChecker>( );
 		serviceCollection.AddSingleton<MirusPathsProvider>( );
 		// Consumers of MirusPathsProvider and IMirusPathsProvider get the same instance.
 		serviceCollection.AddSingleton<IMirusPathsProvider>( provider => provider.GetRequiredService<MirusPathsProvider>( ) );
 
 		serviceCollection.AddSingleton<INavigationSoundPlayer>( s => s.GetRequiredService<NavigationSoundPlayer>( ) );
 		serviceCollection.AddSingleton<NavigationSoundPlayer>( );
+
+		// Templates: the lifecycle and the provider are the one template context.
+		serviceCollection.AddSingleton<ITemplateContext, TemplateContext>( );
+		serviceCollection.AddSingleton<ITemplateLifecycle>( s => s.GetRequiredService<ITemplateContext>( ) );
+		serviceCollection.AddSingleton<ITemplateProvider>( s => s.GetRequiredService<ITemplateContext>( ) );
 
 		// Plugins
 		serviceCollection.AddSingleton<IMapButtonProvider>( s => s.GetRequiredService<CompositeMapButtonProvider>( ) );

@@ -15,7 +15,7 @@ public static class AltaInstanceManager
 
     public static ILogger? Logger { get; set; }
 
-    public static bool LockSingleInstance(int timeout)
+    public static bool LockSingleInstance(int timeout = 0)
     {
         try
         {

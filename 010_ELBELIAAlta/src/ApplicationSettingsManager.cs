@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using DorneBex.Core.IO;
-using DorneBex.IO;
 using Microsoft.Extensions.Logging;
 using System;
 

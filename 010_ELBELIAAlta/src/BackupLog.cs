@@ -9,6 +9,7 @@ using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;
+using System.IO;
 
 namespace ELBELIA.Alta
 {

@@ -25,7 +25,7 @@ namespace ELBELIA.Alta
             string id3 = await identifierContext.GetId3Value(plotKey).ConfigureAwait(false);
 
             string rangeRow = await mapStorageAccess.DataExtractor.GetIdentifierValue(
-                new IdentifierDataKey(nameof(DataPosition.RangeRow), plotKey),
+                new IdentifierDataKey("RangeRow", plotKey),
                 StringFilterComparison.IsExactly, string.Empty).ConfigureAwait(false);
             // The stored value is expected as "range,row". "3,12" gives "3" and "12", while a
             // value with no comma or extra commas leaves both display values empty.

@@ -31,7 +31,7 @@ namespace ELBELIA.Alta
         public IAppServiceContainer Ioc { get; }
         public bool IsMainThread => _dispatcher.CheckAccess();
         public ILogger Logger => null;
-        public ApplicationPlatform Platform => ApplicationPlatform.Windows;
+        public ApplicationPlatform Platform => ApplicationPlatform.Wpf;
 
         public void BeginInvokeOnUI(Action action) => _dispatcher.BeginInvoke(action);
         public void InvokeOnUI(Action action) => _dispatcher.Invoke(action);

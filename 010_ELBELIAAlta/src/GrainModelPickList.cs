@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ELBELIA.Devices;
 using DorneBex.Core;
+using DeviceProperties = ELBELIA.Devices.DeviceProperties;
 
 namespace ELBELIA.Alta
 {

@@ -117,7 +117,7 @@ public sealed class MirusMaterialTheme : JuniperMaterialTheme
     /// </summary>
     public MirusMaterialTheme()
     {
-        BaseTheme = BaseTheme.Light;
+        BaseTheme = MaterialDesignThemes.Wpf.BaseTheme.Light;
         PrimaryColor = PrimaryBrush.Color;
         SecondaryColor = SecondaryBrush.Color;
     }

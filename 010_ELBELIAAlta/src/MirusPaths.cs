@@ -35,7 +35,19 @@ public class MirusPaths
         System,
         User,
         UserSettings,
-        UserMaps
+        UserMaps,
+        UserPictures,
+        // Names the plugin host (027) reads these folders under.
+        WorkspacePlugins = Plugins,
+        ManifestPlugins = PluginManifests,
+        BuiltinManifests = PluginManifests,
+        Configuration = Config,
+        ApplicationLogs = Logs,
+        // Names the plugin manager (001) reads them under: installed manifests and packages where the host reads
+        // manifests, plugin files where the host reads plugins.
+        PluginsDirectory = PluginManifests,
+        InstalledPackagesRoot = PluginManifests,
+        InstalledPluginsRoot = Plugins
     }
     
     private const string AllaLixDirectoryName = "AllaLix";
@@ -163,6 +175,7 @@ public class MirusPaths
             SpecialPath.User => PreparePath(UserDirectory, specialPath, _missingPathStrategy),
             SpecialPath.UserSettings => PreparePath(UserDirectory.Combine("Settings"), specialPath, _missingPathStrategy),
             SpecialPath.UserMaps => PreparePath(UserDirectory.Combine("Maps"), specialPath, _missingPathStrategy),
+            SpecialPath.UserPictures => new DirectoryPath(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)),
             _ => throw new ArgumentOutOfRangeException(nameof(specialPath), specialPath, null) 
         };
     }

@@ -18,7 +18,7 @@ public static class ToastNotificationPost
   /// <param name="notificationAction">The action associated with the notification.</param>
   /// <param name="timeout">The duration to wait before automatically hiding the notification or <see langword="null"/> to disable automatic hiding.</param>
   /// <returns>The instance of the constructed <see cref="ToastNotification"/>.</returns>
-  public static ToastNotification Send( string message, string? caption = null, NotificationSeverity severity = NotificationSeverity.Information, NotificationAction? notificationAction = null, TimeSpan? timeout = null )
+  public static ToastNotification Send( string message, string? caption = null, NotificationSeverity severity = NotificationSeverity.Normal, NotificationAction? notificationAction = null, TimeSpan? timeout = null )
   {
     ToastNotification notification = new( message, caption, severity, notificationAction ) { Timeout = timeout };
     Task.Run( () => notification.Show() ).SafeFireAndForget( onException: null );
@@ -26,7 +26,7 @@ public static class ToastNotificationPost
   }
 
   public static ToastNotification SendError( string message, string? caption = null, NotificationAction? notificationAction = null, TimeSpan? timeout = null )
-    => Send( message, caption, NotificationSeverity.Failure, notificationAction, timeout );
+    => Send( message, caption, NotificationSeverity.Error, notificationAction, timeout );
 
   public static ToastNotification SendSuccess( string message, string? caption = null, NotificationAction? notificationAction = null, TimeSpan? timeout = null )
     => Send( message, caption, NotificationSeverity.Success, notificationAction, timeout );

@@ -43,7 +43,7 @@ public static class UserNotificationPost
     /// <param name="actions">The actions to perform when the user selects buttons in the notification.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendError( string message, string caption, params NotificationAction[] actions )
-        => Send( message, caption, NotificationSeverity.Failure, NotificationPriority.Normal, actions );
+        => Send( message, caption, NotificationSeverity.Error, NotificationPriority.Normal, actions );
 
     /// <summary>
     /// Sends a failure notification of the specified priority with the specified message, caption, and actions.
@@ -54,7 +54,7 @@ public static class UserNotificationPost
     /// <param name="actions">The actions to perform when the user selects buttons in the notification.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendError( string message, string caption, NotificationPriority priority, params NotificationAction[] actions )
-        => Send( message, caption, NotificationSeverity.Failure, priority, actions );
+        => Send( message, caption, NotificationSeverity.Error, priority, actions );
 
     /// <summary>
     /// Sends a normal-priority failure notification with the specified message, caption, action, and button text.
@@ -65,7 +65,7 @@ public static class UserNotificationPost
     /// <param name="buttonText">The text to display on the notification's button.  This value defaults to "Ok" if it is not specified.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendError( string message, string caption, Action action, string? buttonText = null )
-        => SendError( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", complete: true ) } );
+        => SendError( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", autoDismiss: true ) } );
 
     /// <summary>
     /// Sends a normal-priority informational notification with the specified message, caption, and actions.
@@ -75,7 +75,7 @@ public static class UserNotificationPost
     /// <param name="actions">The actions to perform when the user selects buttons in the notification.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendNormal( string message, string caption, params NotificationAction[] actions )
-        => Send( message, caption, NotificationSeverity.Information, NotificationPriority.Normal, actions );
+        => Send( message, caption, NotificationSeverity.Normal, NotificationPriority.Normal, actions );
 
     /// <summary>
     /// Sends an informational notification of the specified priority with the specified message, caption, and actions.
@@ -86,7 +86,7 @@ public static class UserNotificationPost
     /// <param name="actions">The actions to perform when the user selects buttons in the notification.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendNormal( string message, string caption, NotificationPriority priority, params NotificationAction[] actions )
-        => Send( message, caption, NotificationSeverity.Information, priority, actions );
+        => Send( message, caption, NotificationSeverity.Normal, priority, actions );
 
     /// <summary>
     /// Sends a normal-priority informational notification with the specified message, caption, action, and button text.
@@ -97,7 +97,7 @@ public static class UserNotificationPost
     /// <param name="buttonText">The text to display on the notification's button.  This value defaults to "Ok" if it is not specified.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendNormal( string message, string caption, Action action, string? buttonText = null )
-        => SendNormal( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", complete: true ) } );
+        => SendNormal( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", autoDismiss: true ) } );
 
     /// <summary>
     /// Sends a normal-priority success notification with the specified message, caption, and actions.
@@ -118,7 +118,7 @@ public static class UserNotificationPost
     /// <param name="buttonText">The text to display on the notification's button.  This value defaults to "Ok" if it is not specified.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendSuccess( string message, string caption, Action action, string? buttonText = null )
-        => SendSuccess( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", complete: true ) } );
+        => SendSuccess( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", autoDismiss: true ) } );
 
     /// <summary>
     /// Sends a success notification of the specified priority with the specified message, caption, and actions.
@@ -161,5 +161,5 @@ public static class UserNotificationPost
     /// <param name="buttonText">The text to display on the notification's button.  This value defaults to "Ok" if it is not specified.</param>
     /// <returns>The instance of the constructed <see cref="UserNotification"/>.</returns>
     public static UserNotification SendWarning( string message, string caption, Action action, string? buttonText = null )
-        => SendWarning( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", complete: true ) } );
+        => SendWarning( message, caption, new[] { NotificationAction.ForAction( action, buttonText ?? "Ok", autoDismiss: true ) } );
 }

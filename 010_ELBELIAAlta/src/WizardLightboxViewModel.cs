@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
+using System.Windows.Input;
 
 namespace ELBELIA.Alta;
 

@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Auth;
 using DorneBex.DataSync;
 
 namespace ELBELIA.Alta.Cloud

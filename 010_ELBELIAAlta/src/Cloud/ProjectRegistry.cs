@@ -7,7 +7,6 @@ using DorneBex.Core.Extensions;
 using DorneBex.Core.IO;
 using DorneBex.DataSync;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Responses;
 using DorneBex.Licensing.Model;
 using DorneBex.Licensing.Subscription.Interfaces;
 using DorneBex.Mvvm.Notification;
@@ -33,7 +32,7 @@ namespace ELBELIA.Alta.Cloud;
 public class ProjectRegistry : IProjectRegistry
 {
     private readonly IAccountManager _accountManager;
-    private readonly ICloudMapProjectManager _cloudProjectManager;
+    private readonly ICloudProjectManager _cloudProjectManager;
     private readonly ILogger _logger;
     private readonly MirusPaths _mirusPaths;
 
@@ -48,12 +47,12 @@ public class ProjectRegistry : IProjectRegistry
     /// </summary>
     /// <param name="mirusPaths">The instance of the <see cref="MirusPaths"/> class to be used.</param>
     /// <param name="accountManager">The instance of the <see cref="IAccountManager"/> class to be used.</param>
-    /// <param name="cloudProjectManager">The instance of the <see cref="ICloudMapProjectManager"/> class to be used.</param>
+    /// <param name="cloudProjectManager">The instance of the <see cref="ICloudProjectManager"/> class to be used.</param>
     /// <param name="logger">The instance of the <see cref="ILogger"/> class to be used.</param>
     public ProjectRegistry(
         MirusPaths mirusPaths,
         IAccountManager accountManager,
-        ICloudMapProjectManager cloudProjectManager,
+        ICloudProjectManager cloudProjectManager,
         ILogger<ProjectRegistry> logger)
     {
         _mirusPaths = mirusPaths.ThrowIfNull();
@@ -137,7 +136,7 @@ public class ProjectRegistry : IProjectRegistry
             await _cloudProjectManager.EditProjectDetails(new EditProjectRequest(
                 localStorageInfo.ProjectId,
                 localStorageInfo.ToCloudProjectInfo(),
-                CloudProjectDetailsEditType.Normal));
+                CloudProjectDetailsEditType.Update));
         }
 
         CloudStorageInfo cloudStorageInfo = localStorageInfo as CloudStorageInfo;
@@ -338,7 +337,7 @@ public class ProjectRegistry : IProjectRegistry
                     var dbInfo = await DataStorageInspector.GetProjectDatabaseInfo(fileInfo);
                     // Only SQLite project databases are registered; other storage types are logged
                     // and ignored.
-                    if (dbInfo.DatabaseType != FileDatabaseType.Sqlite)
+                    if (dbInfo.DatabaseType != FileDatabaseType.DataStorage)
                     {
                         _logger.LogInformation("A local {0} database file ({1}) exists in the projects directory",
                             dbInfo.DatabaseType, fileInfo.Name);

@@ -213,14 +213,14 @@ public class FieldABLine : IEquatable<FieldABLine>
     {
         return Orientation switch
         {
-            ABLineOrientation.OriginNorthwest => ABLineBearing,
-            ABLineOrientation.OriginNortheast => ABLineBearing - 90,
-            ABLineOrientation.OriginSoutheast => ABLineBearing - 180,
-            ABLineOrientation.OriginSouthwest => ABLineBearing - 90,
-            ABLineOrientation.OriginNorthEastNorth => ABLineBearing - 270,
-            ABLineOrientation.OriginNorthEastEast => ABLineBearing - 180,
-            ABLineOrientation.OriginNorthWestNorth => ABLineBearing,
-            ABLineOrientation.OriginNorthWestWest => ABLineBearing - 270,
+            ABLineOrientation.BottomLeftToTopLeft => ABLineBearing,
+            ABLineOrientation.BottomLeftToBottomRight => ABLineBearing - 90,
+            ABLineOrientation.TopLeftToBottomLeft => ABLineBearing - 180,
+            ABLineOrientation.TopLeftToTopRight => ABLineBearing - 90,
+            ABLineOrientation.TopRightToTopLeft => ABLineBearing - 270,
+            ABLineOrientation.TopRightToBottomRight => ABLineBearing - 180,
+            ABLineOrientation.BottomRightToTopRight => ABLineBearing,
+            ABLineOrientation.BottomRightToBottomLeft => ABLineBearing - 270,
             _ => throw new ArgumentOutOfRangeException()
         };
     }
@@ -229,14 +229,14 @@ public class FieldABLine : IEquatable<FieldABLine>
     {
         return Orientation switch
         {
-            ABLineOrientation.OriginNorthwest => ABLineBearing + 90,
-            ABLineOrientation.OriginNortheast => ABLineBearing,
-            ABLineOrientation.OriginSoutheast => ABLineBearing - 90,
-            ABLineOrientation.OriginSouthwest => ABLineBearing,
-            ABLineOrientation.OriginNorthEastNorth => ABLineBearing - 180,
-            ABLineOrientation.OriginNorthEastEast => ABLineBearing - 90,
-            ABLineOrientation.OriginNorthWestNorth => ABLineBearing + 90,
-            ABLineOrientation.OriginNorthWestWest => ABLineBearing - 180,
+            ABLineOrientation.BottomLeftToTopLeft => ABLineBearing + 90,
+            ABLineOrientation.BottomLeftToBottomRight => ABLineBearing,
+            ABLineOrientation.TopLeftToBottomLeft => ABLineBearing - 90,
+            ABLineOrientation.TopLeftToTopRight => ABLineBearing,
+            ABLineOrientation.TopRightToTopLeft => ABLineBearing - 180,
+            ABLineOrientation.TopRightToBottomRight => ABLineBearing - 90,
+            ABLineOrientation.BottomRightToTopRight => ABLineBearing + 90,
+            ABLineOrientation.BottomRightToBottomLeft => ABLineBearing - 180,
             _ => throw new ArgumentOutOfRangeException()
         };
     }
@@ -245,14 +245,14 @@ public class FieldABLine : IEquatable<FieldABLine>
     {
         return Orientation switch
         {
-            ABLineOrientation.OriginNorthwest => ABLineBearing + 270,
-            ABLineOrientation.OriginNortheast => ABLineBearing + 180,
-            ABLineOrientation.OriginSoutheast => ABLineBearing + 90,
-            ABLineOrientation.OriginSouthwest => ABLineBearing + 180,
-            ABLineOrientation.OriginNorthEastNorth => ABLineBearing,
-            ABLineOrientation.OriginNorthEastEast => ABLineBearing + 90,
-            ABLineOrientation.OriginNorthWestNorth => ABLineBearing + 270,
-            ABLineOrientation.OriginNorthWestWest => ABLineBearing,
+            ABLineOrientation.BottomLeftToTopLeft => ABLineBearing + 270,
+            ABLineOrientation.BottomLeftToBottomRight => ABLineBearing + 180,
+            ABLineOrientation.TopLeftToBottomLeft => ABLineBearing + 90,
+            ABLineOrientation.TopLeftToTopRight => ABLineBearing + 180,
+            ABLineOrientation.TopRightToTopLeft => ABLineBearing,
+            ABLineOrientation.TopRightToBottomRight => ABLineBearing + 90,
+            ABLineOrientation.BottomRightToTopRight => ABLineBearing + 270,
+            ABLineOrientation.BottomRightToBottomLeft => ABLineBearing,
             _ => throw new ArgumentOutOfRangeException()
         };
     }
@@ -261,14 +261,14 @@ public class FieldABLine : IEquatable<FieldABLine>
     {
         return Orientation switch
         {
-            ABLineOrientation.OriginNorthwest => ABLineBearing + 180,
-            ABLineOrientation.OriginNortheast => ABLineBearing + 90,
-            ABLineOrientation.OriginSoutheast => ABLineBearing,
-            ABLineOrientation.OriginSouthwest => ABLineBearing + 90,
-            ABLineOrientation.OriginNorthEastNorth => ABLineBearing - 90,
-            ABLineOrientation.OriginNorthEastEast => ABLineBearing,
-            ABLineOrientation.OriginNorthWestNorth => ABLineBearing + 180,
-            ABLineOrientation.OriginNorthWestWest => ABLineBearing - 90,
+            ABLineOrientation.BottomLeftToTopLeft => ABLineBearing + 180,
+            ABLineOrientation.BottomLeftToBottomRight => ABLineBearing + 90,
+            ABLineOrientation.TopLeftToBottomLeft => ABLineBearing,
+            ABLineOrientation.TopLeftToTopRight => ABLineBearing + 90,
+            ABLineOrientation.TopRightToTopLeft => ABLineBearing - 90,
+            ABLineOrientation.TopRightToBottomRight => ABLineBearing,
+            ABLineOrientation.BottomRightToTopRight => ABLineBearing + 180,
+            ABLineOrientation.BottomRightToBottomLeft => ABLineBearing - 90,
             _ => throw new ArgumentOutOfRangeException()
         };
     }

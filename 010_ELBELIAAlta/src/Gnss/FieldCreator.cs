@@ -277,8 +277,8 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
         // corner and walks the edges by width and length to fill the other three.
         switch (referenceABLine.Orientation)
         {
-            case ABLineOrientation.OriginNorthwest:
-            case ABLineOrientation.OriginNortheast:
+            case ABLineOrientation.BottomLeftToTopLeft:
+            case ABLineOrientation.BottomLeftToBottomRight:
                 firstPoint = GeoMath.GetDestinationCoordinate(referenceABLine.PointA, 0.0, 0.0);
                 secondPoint = GeoMath.GetDestinationCoordinate(firstPoint,
                     referenceABLine.LeftToRightBearing, _fieldWidth);
@@ -287,8 +287,8 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
                 fourthPoint = GeoMath.GetDestinationCoordinate(thirdPoint,
                     referenceABLine.LeftToRightBearing, _fieldWidth);
                 break;
-            case ABLineOrientation.OriginNorthWestNorth:
-            case ABLineOrientation.OriginNorthWestWest:
+            case ABLineOrientation.BottomRightToTopRight:
+            case ABLineOrientation.BottomRightToBottomLeft:
                 secondPoint = GeoMath.GetDestinationCoordinate(referenceABLine.PointA, 0.0, 0.0);
                 firstPoint = GeoMath.GetDestinationCoordinate(secondPoint,
                     referenceABLine.RightToLeftBearing, _fieldWidth);
@@ -297,8 +297,8 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
                 fourthPoint = GeoMath.GetDestinationCoordinate(secondPoint,
                     referenceABLine.BottomToTopBearing, _fieldLength);
                 break;
-            case ABLineOrientation.OriginSoutheast:
-            case ABLineOrientation.OriginSouthwest:
+            case ABLineOrientation.TopLeftToBottomLeft:
+            case ABLineOrientation.TopLeftToTopRight:
                 thirdPoint = GeoMath.GetDestinationCoordinate(referenceABLine.PointA, 0.0, 0.0);
                 firstPoint = GeoMath.GetDestinationCoordinate(thirdPoint,
                     referenceABLine.TopToBottomBearing, _fieldLength);
@@ -308,8 +308,8 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
                     referenceABLine.LeftToRightBearing, _fieldWidth);
                 break;
 
-            case ABLineOrientation.OriginNorthEastEast:
-            case ABLineOrientation.OriginNorthEastNorth:
+            case ABLineOrientation.TopRightToBottomRight:
+            case ABLineOrientation.TopRightToTopLeft:
                 secondPoint = GeoMath.GetDestinationCoordinate(referenceABLine.PointA,
                     referenceABLine.TopToBottomBearing, _fieldLength);
                 firstPoint = GeoMath.GetDestinationCoordinate(secondPoint,

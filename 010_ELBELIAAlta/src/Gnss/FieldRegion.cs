@@ -416,29 +416,29 @@ public class FieldRegion
 		// and the others are walked from it by width and height.
 		switch (ABLine.Orientation)
 		{
-			case ABLineOrientation.LeftBottom:
-			case ABLineOrientation.LeftTop:
+			case ABLineOrientation.BottomLeftToTopLeft:
+			case ABLineOrientation.BottomLeftToBottomRight:
 				BottomLeft = ABLine.PointA;
 				BottomRight = GeoMath.GetDestinationCoordinate(BottomLeft, ABLine.LeftToRightBearing, width);
 				TopRight = GeoMath.GetDestinationCoordinate(BottomRight, ABLine.BottomToTopBearing, height);
 				TopLeft = GeoMath.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing, height);
 				break;
-			case ABLineOrientation.RightBottom:
-			case ABLineOrientation.RightTop:
+			case ABLineOrientation.BottomRightToTopRight:
+			case ABLineOrientation.BottomRightToBottomLeft:
 				BottomRight = ABLine.PointA;
 				BottomLeft = GeoMath.GetDestinationCoordinate(BottomRight, ABLine.RightToLeftBearing, width);
 				TopRight = GeoMath.GetDestinationCoordinate(BottomRight, ABLine.BottomToTopBearing, height);
 				TopLeft = GeoMath.GetDestinationCoordinate(BottomLeft, ABLine.BottomToTopBearing, height);
 				break;
-			case ABLineOrientation.BottomLeft:
-			case ABLineOrientation.BottomRight:
+			case ABLineOrientation.TopLeftToBottomLeft:
+			case ABLineOrientation.TopLeftToTopRight:
 				TopLeft = ABLine.PointA;
 				TopRight = GeoMath.GetDestinationCoordinate(TopLeft, ABLine.LeftToRightBearing, width);
 				BottomRight = GeoMath.GetDestinationCoordinate(TopRight, ABLine.TopToBottomBearing, height);
 				BottomLeft = GeoMath.GetDestinationCoordinate(TopLeft, ABLine.TopToBottomBearing, height);
 				break;
-			case ABLineOrientation.TopLeft:
-			case ABLineOrientation.TopRight:
+			case ABLineOrientation.TopRightToBottomRight:
+			case ABLineOrientation.TopRightToTopLeft:
 				TopRight = ABLine.PointA;
 				BottomRight = GeoMath.GetDestinationCoordinate(TopRight, ABLine.TopToBottomBearing, height);
 				BottomLeft = GeoMath.GetDestinationCoordinate(BottomRight, ABLine.RightToLeftBearing, width);

@@ -60,8 +60,8 @@ public class CollectionModeSetupViewProvider : HarvestSetupViewProvider
                 return Devices.CollectionMode.Plot;
             }
 
-            // Any selection that is not plot mode maps to production.
-            return Devices.CollectionMode.Production;
+            // Any selection that is not plot mode maps to strip mode.
+            return Devices.CollectionMode.Strip;
         }
     }
 

@@ -6,6 +6,7 @@ using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf.ViewModels;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;
+using ELBELIA.Alta.ViewModels;
 
 namespace ELBELIA.Alta.Harvest;
 

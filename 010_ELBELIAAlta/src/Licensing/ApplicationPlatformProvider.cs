@@ -10,5 +10,5 @@ public class ApplicationPlatformProvider : IApplicationPlatformProvider
     /// services.
     /// </summary>
     public string ApplicationName => "Mirus";
-    public ApplicationPlatform Platform => ApplicationPlatform.Mirus;
+    public ApplicationPlatform Platform => ApplicationPlatform.Wpf;
 }

@@ -22,6 +22,6 @@ namespace ELBELIA.Alta.Licensing
         /// <returns>
         /// A <see cref="LicenseCheck"/> representing if the users current license supports the required scopes
         /// </returns>
-        public Task<LicenseCheck> CheckLicense(string notificationMessage, LicenseScope[] requiredScopes, NotificationType notificationType = NotificationType.Notification);
+        public Task<LicenseCheck> CheckLicense(string notificationMessage, LicenseScope[] requiredScopes, NotificationType notificationType = NotificationType.User);
     }
 }

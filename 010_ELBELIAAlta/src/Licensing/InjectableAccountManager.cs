@@ -1,4 +1,3 @@
-using DataSyncExtension.Messages;
 using ELBELIA.Devices;
 using DorneBex;
 using DorneBex.Core;

@@ -20,7 +20,7 @@ public class InjectableLicenseFlowManager : LicenseFlowManager
         IAccountManager accountManager,
         IAccountRepository accountRepository,
         ITrialManager trialManager,
-        INotificationService notificationService, ILicensingSettings settings, IAnalytics analytics) : base(accountManager, accountRepository, trialManager, notificationService, logger, settings, analytics)
+        INotificationService notificationService, ILicensingSettings settings, IAnalytics analytics) : base(accountManager, trialManager, notificationService, logger, settings, analytics)
     {
     }
 }

@@ -8,7 +8,7 @@ public static class LicenseCheckerExtensions
     /// <summary>
     /// Passes when the selected license has either the Harvest scope or the All scope.
     /// </summary>
-    public static Task<LicenseCheck> CheckHarvestLicense(this ILicenseChecker licenseChecker, NotificationType notificationType = NotificationType.UserNotification)
+    public static Task<LicenseCheck> CheckHarvestLicense(this ILicenseChecker licenseChecker, NotificationType notificationType = NotificationType.User)
     {
         // The message resource is shown when the check fails, in the notification style the caller
         // picks.

@@ -12,7 +12,7 @@ namespace ELBELIA.Alta.Licensing;
 
 public static class LicenseRequiredNotification
 {
-  public static async Task<Notification?> DetermineAndShow(IApplication application, IAccountManager accountManager, string notificationMessage, LicenseScope[] requiredScopes, IEnumerable<IPluginLicenseValidator> licensablePlugins, NotificationType notificationType = NotificationType.UserNotification)
+  public static async Task<Notification?> DetermineAndShow(IApplication application, IAccountManager accountManager, string notificationMessage, LicenseScope[] requiredScopes, IEnumerable<IPluginLicenseValidator> licensablePlugins, NotificationType notificationType = NotificationType.User)
   {
     // True only when the selected license has none of the required scopes; a missing license or
     // token counts as lacking the scope.
@@ -22,7 +22,7 @@ public static class LicenseRequiredNotification
       {
         // The first plugin reporting a license ends the loop and offers to select another license,
         // since one usable license exists.
-        if (await licensable.HasLicense())
+        if (await HasLicense(licensable))
         {
           return await Show($"{notificationMessage} {Properties.Resource.LicenseRequired_SelectAnotherLicense}",
                             Properties.Resource.LicenseRequired_LicenseMessage_Caption,
@@ -37,22 +37,38 @@ public static class LicenseRequiredNotification
   }
 
   /// <summary>
+  /// A validator that finds no valid license for its plugin throws.
+  /// </summary>
+  private static async Task<bool> HasLicense(IPluginLicenseValidator licensable)
+  {
+    try
+    {
+      await licensable.EnsureValidLicense();
+      return true;
+    }
+    catch (Exception)
+    {
+      return false;
+    }
+  }
+
+  /// <summary>
   /// An action is attached only when action is not null; actionMsg is then its button text.
   /// </summary>
   internal static async Task<Notification> Show(string msg, string caption, NotificationType type, string? actionMsg = null, Func<Task>? action = null)
   {
     switch (type)
     {
-      case NotificationType.ToastNotification:
+      case NotificationType.Toast:
         var toast = await ToastNotification.ShowWarning(msg, caption, action is not null ? NotificationAction.ForAction(action, actionMsg, true) : null);
         return toast;
-      case NotificationType.UserNotification:
+      case NotificationType.User:
         // A dialog with an action also gets a cancel button so the user can decline.
         var userNotification =  action is not null ? await UserNotification.ShowWarning(msg, caption, NotificationAction.ForAction(action, actionMsg, true),  NotificationAction.NoOp(Properties.Resource.Cancel_Button_Text)) : await UserNotification.ShowWarning(msg, caption);
         return userNotification;
-      case NotificationType.BannerNotification:
+      case NotificationType.Banner:
         if (action is not null)
-          return await BannerNotification.ShowWarning(msg, NotificationAction.ForAction(action, actionMsg, true), NotificationAction.NoOp(Properties.Resource.BannerDissmiss), NotificationPriority.High);
+          return await BannerNotification.ShowWarning(msg, NotificationAction.ForAction(action, actionMsg, true), NotificationAction.NoOp(Properties.Resource.BannerDissmiss), priority: NotificationPriority.High);
         // Without an action the banner is built directly, with no buttons, at high priority.
         var banner = new BannerNotification(msg, NotificationSeverity.Warning, null, null, NotificationPriority.High);
          await banner.Show();

@@ -49,11 +49,23 @@ namespace ELBELIA.Alta.Licensing
         }
 
         /// <summary>
-        /// The cancel-selection callback is accepted for the interface but never invoked here.
+        /// Reports true once the device list is shown; the screen itself deactivates the chosen device.
         /// </summary>
-        public async Task ShowDeviceList(LicenseAssignment licenseAssignment, Func<Task>? cancelSelectionAction = null)
+        public async Task<bool> ShowDeviceList(LicenseAssignment licenseAssignment)
         {
             await new SelectDeviceMessage(licenseAssignment).Show();
+            return true;
+        }
+
+        /// <summary>
+        /// The device screen serves one license at a time, so the first of the given licenses is shown.
+        /// </summary>
+        public Task<bool> ShowDeviceList(IReadOnlyList<LicenseAssignment> licenseAssignments)
+            => licenseAssignments.Count > 0 ? ShowDeviceList(licenseAssignments[0]) : Task.FromResult(false);
+
+        public async Task ShowUserAccountMenu()
+        {
+            await new AccountDetailsMessage().Show();
         }
 
         public async Task<IProgressNotification> ShowProgress(string? progressStatus = null, bool isBlocking = true)

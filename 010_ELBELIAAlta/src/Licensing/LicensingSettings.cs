@@ -38,6 +38,11 @@ namespace ELBELIA.Alta.Licensing
         /// </summary>
         public TargetProduct[] SecondaryProducts => Array.Empty<TargetProduct>();
 
+        /// <summary>
+        /// Filled from configuration like the values above; false leaves the choice of license to the user.
+        /// </summary>
+        public bool AutoSelectBestLicense { get; set; }
+
 
     }
 }

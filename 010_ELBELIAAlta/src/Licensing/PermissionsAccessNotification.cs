@@ -12,7 +12,7 @@ public static class PermissionsAccessNotification
     this IProjectUser? user,
     Permissions requiredPermissions,
     string? notificationMessage = null,
-    NotificationType notificationType = NotificationType.UserNotification)
+    NotificationType notificationType = NotificationType.User)
   {
     var msg = notificationMessage ?? Properties.Resource.Account_No_Permissions;
     // A null user always gets the notice; otherwise every bit in requiredPermissions must be

@@ -1,5 +1,6 @@
 using Microsoft.Identity.Client;
 using System.Security.Cryptography;
+using System.IO;
 namespace ELBELIA.Alta.Licensing
 {
     public static class TokenCacheHelper

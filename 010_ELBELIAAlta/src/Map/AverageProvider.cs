@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DorneBex.Core;
-using DorneBex.Core.CollectionModels;
 using DorneBex.Core.Data.Statistics;
 using DorneBex.Core.Units;
 using ELBELIA.Alta.Navigation;

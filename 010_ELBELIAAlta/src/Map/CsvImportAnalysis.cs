@@ -104,6 +104,25 @@ public partial class CsvImportAnalysis
         return int.TryParse(column, NumberStyles.Integer, CultureInfo.CurrentCulture, out integerValue);
     }
 
+    /// <summary>
+    /// The narrowest type the value reads as: a whole number (filler characters allowed), then a
+    /// decimal number, then a date, otherwise text.
+    /// </summary>
+    private static DataType GetDataType(string column)
+    {
+        if (TryParseInteger(column, out _))
+        {
+            return DataType.Int;
+        }
+
+        if (double.TryParse(column, NumberStyles.Float, CultureInfo.CurrentCulture, out _))
+        {
+            return DataType.Float;
+        }
+
+        return DateTime.TryParse(column, CultureInfo.CurrentCulture, DateTimeStyles.None, out _) ? DataType.DateTime : DataType.String;
+    }
+
     public int DetermineIncrement(string column)
     {
         if (string.IsNullOrWhiteSpace(column))

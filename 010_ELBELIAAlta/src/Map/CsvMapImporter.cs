@@ -378,6 +378,49 @@ public partial class CsvMapImporter
         return t;
     }
 
+    /// <summary>
+    /// Stores the value as plot data of the trait named by the header, parsed as the trait's type.
+    /// Empty cells store nothing.
+    /// </summary>
+    async Task ImportTraitData(
+        IMapStorage mapStorage,
+        Plot currentPlot,
+        string currentHeader,
+        string value)
+    {
+        var trait = await GetOrCreateTrait(currentHeader, mapStorage).ConfigureAwait(false);
+        if (trait == null || string.IsNullOrEmpty(value))
+        {
+            return;
+        }
+
+        var dataKey = new TraitDataKey(trait.Name, currentPlot.Key);
+        try
+        {
+            switch (trait.DataType)
+            {
+                case DataType.Int:
+                    await mapStorage.SavePlotData(int.Parse(value, CultureInfo.CurrentCulture), dataKey).ConfigureAwait(false);
+                    break;
+                case DataType.Float:
+                    await mapStorage.SavePlotData(double.Parse(value, CultureInfo.CurrentCulture), dataKey).ConfigureAwait(false);
+                    break;
+                case DataType.DateTime:
+                    await mapStorage.SavePlotData(DateTime.Parse(value, CultureInfo.CurrentCulture), dataKey).ConfigureAwait(false);
+                    break;
+                default:
+                    await mapStorage.SavePlotData(value, dataKey).ConfigureAwait(false);
+                    break;
+            }
+        }
+        catch (FormatException ex)
+        {
+            throw new ImportFormatException(
+                string.Format(Resource.CsvMapImporter_ImportTraitData_Value_for_import___0___not_in_correct_format_for_trait_type__1_, value, trait.DataType),
+                ex);
+        }
+    }
+
     async Task ImportIdentifierData(
         IMapStorage mapStorage,
         Plot currentPlot,

@@ -1,18 +1,11 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Globalization;
-using ELBELIA.Alta.Commands.KeyTap;
-using ELBELIA.Alta.Datasync.Models;
 using ELBELIA.Alta.Logging;
-using ELBELIA.Alta.Models;
-using ELBELIA.Alta.Models.SpatialAttributes;
 using ELBELIA.Alta.Navigation;
-using ELBELIA.Alta.Settings;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
-using ELBELIA.Alta.Storage.Seed;
-using ELBELIA.Alta.Storage.Sqlite;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
@@ -302,7 +295,7 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
             }
             else if (attribute.Name.Contains("_Seq#"))
             {
-                var navName = attribute.Name.DeconstructTraitName().Item1;
+                var navName = TraitExtensions.DeconstructTraitName(attribute.Name).Item1;
                 // Enum.Parse throws when the name left after removing "_Seq#" is not a
                 // NavigationOrder member.
                 var navOrder = (NavigationOrder)(Enum.Parse(typeof(NavigationOrder), navName.Replace("_Seq#", string.Empty)));
@@ -312,10 +305,10 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
             }
             else if (attribute.Name.StartsWith("__QuickNote", StringComparison.Ordinal))
             {
-                // Quick notes are written only on navigation-sample-order rows or other rows,
+                // Quick notes are written only on plot rows or other rows,
                 // which keeps each note from repeating on every cycle line. Other row types get an
                 // empty cell so the columns still line up.
-                if (dataPosition.RowType != RowDataType.NavigationSampleOrder &&
+                if (dataPosition.RowType != RowDataType.Plot &&
                     dataPosition.RowType != RowDataType.Other)
                 {
                     exportLine.Add(string.Empty);
@@ -545,9 +538,9 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
 
     protected virtual async Task<bool> MoveNextPlotRow()
     {
-        // Filler layouts step two rows at a time. The next row always restarts at StartRange.
+        // Four-row layouts step two rows at a time. The next row always restarts at StartRange.
         var nextRow = 1;
-        if (Type is ExportType.TwoRowFiller or ExportType.FourRowFiller)
+        if (Type is ExportType.FourRowData or ExportType.FourRowFiller)
         {
             nextRow = 2;
         }
@@ -647,9 +640,9 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
                 if (key.PlotRange == EndRange && key.PlotRow < EndRow)
                 {
                     key.PlotRow++;
-                    // Moving to a new row skips two rows, except for the TwoRowBuffer export type,
+                    // Moving to a new row skips two rows, except for the AllData export type,
                     // which moves by one.
-                    if (Type != ExportType.TwoRowBuffer)
+                    if (Type != ExportType.AllData)
                     {
                         key.PlotRow++;
                     }

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using ELBELIA.Alta.Interfaces;
 using Microsoft.Extensions.Logging;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Properties;
@@ -168,11 +167,11 @@ namespace ELBELIA.Alta.Map
             {
                 // The unit follows the global display-unit setting. When the unit for the active
                 // system is blank, no suffix is added.
-                if (DevicePropertyFormatter.DisplayUnits == Units.ENGLISH && !string.IsNullOrWhiteSpace(trait.EnglishUnit.ToShortString()))
+                if (DevicePropertyFormatter.DisplayUnits == Units.English && !string.IsNullOrWhiteSpace(trait.EnglishUnit.ToShortString()))
                 {
                     measurementUnitString = " (" + trait.EnglishUnit.ToShortString() + ")";
                 }
-                if (DevicePropertyFormatter.DisplayUnits == Units.METRIC && !string.IsNullOrWhiteSpace(trait.MetricUnit.ToShortString()))
+                if (DevicePropertyFormatter.DisplayUnits == Units.Metric && !string.IsNullOrWhiteSpace(trait.MetricUnit.ToShortString()))
                 {
                     measurementUnitString = " (" + trait.MetricUnit.ToShortString() + ")";
                 }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Alta.Properties;
 using DorneBex.Core.Csv;
-using DorneBex.Core.Progress;
 
 namespace ELBELIA.Alta.Map
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using ELBELIA.Alta.Exceptions;
-using ELBELIA.Alta.Misc;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Storage.Map;
@@ -281,8 +280,8 @@ namespace ELBELIA.Alta.Map
                 #region Horizontal
                     switch(CurrentSelectedMap.LayoutPattern)
                     {
-                        case LayoutPattern.Normal:
-                        case LayoutPattern.Conservation:
+                        case LayoutPattern.Sequential:
+                        case LayoutPattern.Serpentine:
                         #region Normal or Conservation
                         // Ceiling division turns the plot's place in order into its 1-based range.
                         // With 10 rows wide, place 21 gives range 3.
@@ -392,8 +391,8 @@ namespace ELBELIA.Alta.Map
                 #region Vertical
                     switch (CurrentSelectedMap.LayoutPattern)
                     {
-                        case LayoutPattern.Normal:
-                        case LayoutPattern.Conservation:
+                        case LayoutPattern.Sequential:
+                        case LayoutPattern.Serpentine:
                         #region Normal/conservation
                         // Same ceiling division as the horizontal case, with the axes swapped.
                         // Columns of RangesDeep plots are counted per row.
@@ -617,7 +616,7 @@ namespace ELBELIA.Alta.Map
 
             switch(CurrentSelectedMap.LayoutPattern)
             {
-                case LayoutPattern.Normal:
+                case LayoutPattern.Sequential:
                     switch (CurrentSelectedMap.PatternDirection)
                     {
                         case PatternDirection.Horizontal:

@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Factories;
 using ELBELIA.Alta.Properties;
 
 namespace ELBELIA.Alta.Map

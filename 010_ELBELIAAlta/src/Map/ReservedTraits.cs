@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using ELBELIA.Alta.Factories;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;

@@ -18,21 +18,21 @@ public enum CountdownDisplay
     /// <summary>
     /// display ! in the center of the dialog.
     /// </summary>
-    [Display(Description = $"{nameof(Resource.CountdownCycleData)}_{nameof(CountdownDisplay)}_ExclamationPoint", ResourceType = typeof(Resource))]
-    [DisplayGraphic(AppIcon.Exclamation)]
+    [Display(Description = $"{nameof(CountdownCycleData)}_{nameof(CountdownDisplay)}_ExclamationPoint", ResourceType = typeof(Resource))]
+    [DisplayGraphic(AppIcon.Alert)]
     Exclamation = 1,
 
     /// <summary>
     /// Display a stop sign with ! in the center of the dialog.
     /// </summary>
-    [Display(Description = $"{nameof(Resource.CountdownCycleData)}_{nameof(CountdownDisplay)}_ExclamationPointInsideSolidOctagon", ResourceType = typeof(Resource))]
-    [DisplayGraphic(AppIcon.HamburgerMenu)]
+    [Display(Description = $"{nameof(CountdownCycleData)}_{nameof(CountdownDisplay)}_ExclamationPointInsideSolidOctagon", ResourceType = typeof(Resource))]
+    [DisplayGraphic(AppIcon.AlertOctagon)]
     StopExclamationOctagon = 2,
 
     /// <summary>
     /// Displays the stop sign icon.
     /// </summary>
-    [Display(Description = $"{nameof(Resource.CountdownCycleData)}_{nameof(CountdownDisplay)}_ExclamationPointInsideOctagonOutline", ResourceType = typeof(Resource))]
-    [DisplayGraphic(AppIcon.HamburgerMenuOutline)]
+    [Display(Description = $"{nameof(CountdownCycleData)}_{nameof(CountdownDisplay)}_ExclamationPointInsideOctagonOutline", ResourceType = typeof(Resource))]
+    [DisplayGraphic(AppIcon.AlertOctagonOutline)]
     StopExclamationOctagonOutline = 3,
 }

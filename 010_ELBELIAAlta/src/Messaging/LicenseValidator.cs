@@ -43,7 +43,7 @@ namespace ELBELIA.Alta.Messaging
             this Version buildVersion, LicenseAssignment activeLicenseAssignment)
         {
             // A token with the administration scope skips the version check.
-            if (activeLicenseAssignment.LicenseToken?.HasScope(LicenseScope.Administration) ?? false)
+            if (activeLicenseAssignment.LicenseToken?.HasScope(LicenseScope.Admin) ?? false)
             {
                 return true;
             }

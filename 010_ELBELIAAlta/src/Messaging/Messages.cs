@@ -89,9 +89,22 @@ namespace ELBELIA.Alta.Messaging
 
     public class FourRowSetup
     {
+        public FourRowSetup(IMapStorage mapStorage, MapInfo mapInfo)
+        {
+            MapStorage = mapStorage;
+            MapInfo = mapInfo;
+        }
+
         public IMapStorage MapStorage { get; }
 
         public MapInfo MapInfo { get; set; }
+    }
+
+    /// <summary>
+    /// Sent when stored data changed in a way the displays showing it should redraw.
+    /// </summary>
+    public class DisplayRefresh
+    {
     }
 
     public class HarvestExitPendingMessage : AsyncMessage

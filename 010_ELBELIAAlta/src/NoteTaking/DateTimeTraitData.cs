@@ -7,6 +7,11 @@ using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Alta.Views;
+using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Logging;
+using Microsoft.Extensions.Logging;
+using AsyncAwaitBestPractices;
+using ELBELIA.Alta.Properties;
 
 namespace ELBELIA.Alta.NoteTaking;
 

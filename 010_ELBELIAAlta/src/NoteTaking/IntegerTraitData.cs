@@ -1,5 +1,9 @@
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Storage.Map;
+using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Logging;
+using Microsoft.Extensions.Logging;
+using System.Globalization;
 
 namespace ELBELIA.Alta.NoteTaking;
 

@@ -115,7 +115,7 @@ public abstract class DiagnosticViewProvider : IDiagnosticViewProvider, IDisposa
         Action<Exception>? onException = null;
         bool canExecute = false;
         // Null handler: exceptions escaping the task are not reported anywhere here.
-        task.SafeFireAndForget(ref onException, ref canExecute);
+        task.SafeFireAndForget(onException, canExecute);
 
         return view;
     }

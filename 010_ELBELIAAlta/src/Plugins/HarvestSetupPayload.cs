@@ -51,9 +51,9 @@ public class HarvestSetupPayload
         NavigationServiceProvider = navigationService ?? throw new ArgumentNullException("navigationService");
 
         PlotCollector = plotCollector;
-        // Navigation order is fixed at construction from whether a plot collector was given: None
-        // for note-taking, ByContour otherwise.
-        NavigationOrder = PlotCollector is null ? NavigationOrder.None : NavigationOrder.ByContour;
+        // Navigation order is fixed at construction from whether a plot collector was given:
+        // NoteTaking without one, Harvest otherwise.
+        NavigationOrder = PlotCollector is null ? NavigationOrder.NoteTaking : NavigationOrder.Harvest;
         IsResume = isResume;
     }
 

@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Settings;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Wpf;
 using DorneBex.Wpf.ViewModels;

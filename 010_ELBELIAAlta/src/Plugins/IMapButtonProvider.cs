@@ -2,7 +2,6 @@ using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices;
-using ELBELIA.Alta.Settings;
 using DorneBex.Wpf;
 using DorneBex.Wpf.ViewModels;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Settings;
 using ELBELIA.Alta.ViewModels.Maps;
 using DorneBex.Core.IO;
 using System.Threading.Tasks;

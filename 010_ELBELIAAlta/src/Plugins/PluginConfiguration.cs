@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using System.IO;
 
 namespace ELBELIA.Alta.Plugins
 {

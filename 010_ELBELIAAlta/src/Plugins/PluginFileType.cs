@@ -7,6 +7,14 @@ namespace ELBELIA.Alta.Plugins
     {
         Python,
         Dll,
-        BuiltIn
+        BuiltIn,
+        // Names the plugin host (027) and the plugin manager (001) read the values above under;
+        // manifests carry the names above.
+        Script = Python,
+        Assembly = Dll,
+        AssemblyOnDisk = Dll,
+        CSharp = Dll,
+        AssemblyBuiltIn = BuiltIn,
+        Builtin = BuiltIn
     }
 }

@@ -9,6 +9,12 @@ namespace ELBELIA.Alta.Plugins
         Failure,
         Loaded,
         NeedsToActivate,
-        Disposed
+        Disposed,
+        /// <summary>Not loaded: its platform is not licensed here, or it is disabled.</summary>
+        Skipped,
+        // Names the plugin host (027) reads the values above under.
+        Unloaded = NotLoaded,
+        Failed = Failure,
+        Ready = NeedsToActivate
     }
 }

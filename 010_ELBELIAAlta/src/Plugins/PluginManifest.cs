@@ -1,6 +1,4 @@
 using System.IO;
-using DorneBex.Core.Extensions.System;
-using DorneBex.Core.Extensions.System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

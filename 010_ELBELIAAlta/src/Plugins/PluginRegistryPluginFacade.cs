@@ -1,6 +1,5 @@
 using ELBELIA.Devices;
 using DorneBex.Core;
-using DorneBex.Core.Extensions.System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -1,6 +1,7 @@
 #nullable enable
 
 using ELBELIA.Devices;
+using AsyncAwaitBestPractices;
 
 namespace ELBELIA.Alta.Plugins;
 

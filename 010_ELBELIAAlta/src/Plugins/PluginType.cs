@@ -11,6 +11,13 @@ namespace ELBELIA.Alta.Plugins
         PlotCollector,
         ObservationWedge,
         SharedComponent,
-        Service
+        Service,
+        // Names the plugin host (027) reads the values above under; manifests carry the names above.
+        Device = GrainGageAttachment,
+        Attachment = GrainGageAttachment,
+        Printer = StandAloneDevice,
+        Scanner = GrainGage,
+        Python = SharedComponent,
+        Core = SharedComponent
     }
 }

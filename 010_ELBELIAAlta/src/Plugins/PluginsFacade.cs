@@ -1,7 +1,6 @@
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Core;
-using DorneBex.Core.Extensions.System;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Alta.Plugins

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging;
+
 #nullable enable
 
 namespace ELBELIA.Alta.Plugins;

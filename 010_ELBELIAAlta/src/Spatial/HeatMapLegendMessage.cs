@@ -24,7 +24,7 @@ namespace ELBELIA.Alta.Spatial
         /// <inheritdoc />
         public HeatMapLegendMessage(HeatMapLegendViewModel viewModel) : base(viewModel, MirusViewContext.Harvest)
         {
-            Type = ScreenRequestType.Setup;
+            Type = ScreenRequestType.Screen;
         }
 
         private HeatMapLegendMessage(Uri uri) : base(uri)

@@ -61,9 +61,9 @@ namespace ELBELIA.Alta.Spatial
 
             // The decimal places depend on the spread between maximum and minimum in display units
             // against the number of colour bands. For example, with 11 bands, a spread of 150
-            // shows whole numbers, 5 shows "0.##" and 0.5 shows "0.###". A Boolean trait always
+            // shows whole numbers, 5 shows "0.##" and 0.5 shows "0.###". An Int trait always
             // shows whole numbers.
-            string format = _dataType.HasValue && _dataType.Value == DataType.Boolean ? "0" : (DevicePropertyFormatter.GetConvertedValueInDisplayUnits(_units, _styleMaker.Maximum) - DevicePropertyFormatter.GetConvertedValueInDisplayUnits(_units, _styleMaker.Minimum)) switch
+            string format = _dataType.HasValue && _dataType.Value == DataType.Int ? "0" : (DevicePropertyFormatter.GetConvertedValueInDisplayUnits(_units, _styleMaker.Maximum) - DevicePropertyFormatter.GetConvertedValueInDisplayUnits(_units, _styleMaker.Minimum)) switch
             {
                 double dist when dist > ((_styleMaker.ColorDictionary.Count - 1) * 10) => "0",
                 double dist when dist < 0.01 => "0.######",

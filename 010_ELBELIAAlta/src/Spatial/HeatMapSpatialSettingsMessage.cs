@@ -23,7 +23,7 @@ namespace ELBELIA.Alta.Spatial
             : base(viewModel, ViewContext.None)
         {
             // The settings screen opens as a modal screen when it is built from a view model.
-            Type = ScreenRequestType.Modal;
+            Type = ScreenRequestType.Dialog;
         }
 
         /// <inheritdoc/>

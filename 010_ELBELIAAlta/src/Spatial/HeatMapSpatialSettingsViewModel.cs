@@ -1,3 +1,13 @@
+using System.Globalization;
+using DorneBex.Core;
+using DorneBex.Mvvm;
+using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Properties;
+using ELBELIA.Alta.Storage.Map;
+using ELBELIA.Devices;
+using ELBELIA.Devices.DeviceProperties;
+using Microsoft.Extensions.Logging;
+
 namespace ELBELIA.Alta.Spatial;
 
 /// <summary>
@@ -172,7 +182,7 @@ public class HeatMapSpatialSettingsViewModel : SpatialSettingsViewModel<HeatMapS
       _ when trait == ReservedTraits.TestWeightTrait => GrainGageDataUnits.TestWeightDataSourceValidator,
       _ => trait.DataType switch
       {
-        DataType.Integer => new NumericPropertyValueValidator(int.MinValue, int.MaxValue),
+        DataType.Int => new NumericPropertyValueValidator(int.MinValue, int.MaxValue),
         _ => new DecimalPropertyValueValidator(double.MinValue, double.MaxValue, 3)
       }
     });
@@ -213,7 +223,7 @@ public class HeatMapSpatialSettingsViewModel : SpatialSettingsViewModel<HeatMapS
       settings.Add(RepetitiveIds);
     }
     // Bounds exist only for numeric traits; text traits get just the repetition picker or nothing.
-    if (m_trait.DataType is DataType.Integer or DataType.FloatingPoint)
+    if (m_trait.DataType is DataType.Int or DataType.Float)
     {
       // Passes the field m_units rather than Units, so it is null unless Units was read earlier.
       Minimum = new DecimalSpatialSetting(Resource.Minimum, string.Format(Resource.Min__0_, m_trait.Name), m_units,
@@ -245,7 +255,7 @@ public class HeatMapSpatialSettingsViewModel : SpatialSettingsViewModel<HeatMapS
       _ when m_trait == ReservedTraits.TestWeightTrait => GrainGageDataUnits.TestWeightDataSourceFormatter,
       _ => m_trait.DataType switch
       {
-        DataType.Integer => new NumericValueFormatter(),
+        DataType.Int => new NumericValueFormatter(),
         _ => (m_trait.DataSource == TraitDataSource.Device
           ? new DecimalValueFormatter(10, m_trait.Precision)
           {

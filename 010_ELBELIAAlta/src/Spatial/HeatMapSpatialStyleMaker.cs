@@ -1,3 +1,6 @@
+using System.Windows.Media;
+using ELBELIA.Alta.Map;
+
 namespace ELBELIA.Alta.Spatial;
 
 /// <summary>

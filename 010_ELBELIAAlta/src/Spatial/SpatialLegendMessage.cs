@@ -1,5 +1,6 @@
 using DorneBex.Core;
 using DorneBex.Mvvm;
+using ViewModel = DorneBex.Mvvm.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -1,3 +1,5 @@
+using ELBELIA.Alta.Map;
+
 namespace ELBELIA.Alta.Spatial;
 
 public class SpatialPlotInvalidatedEventArgs : EventArgs

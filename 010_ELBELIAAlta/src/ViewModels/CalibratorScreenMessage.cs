@@ -28,7 +28,7 @@ namespace ELBELIA.Alta.ViewModels
             this.Calibrator = calibrator;
             this.PluginInterface = pluginInterface;
             this.StartProc = startProc;
-            this.Type = ScreenRequestType.Navigate;
+            this.Type = ScreenRequestType.Screen;
         }
 
         public string RouteName { get; } = "CalibratorScreen";

@@ -527,6 +527,46 @@ public partial class CalibratorViewModel : ScreenViewModel<CalibratorScreenMessa
         }
     }
 
+    /// <summary>
+    /// Moves the calibration on to the next state. A transition that reports an error keeps the
+    /// current state and shows the error; a transition that runs past MaxTime fails with the
+    /// time-out error.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanExecuteTransition))]
+    private async Task Transition()
+    {
+        Transitioning = true;
+        InvalidateCommands();
+        _tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(MaxTime));
+        try
+        {
+            var transition = await TransitionToNextState(_tokenSource.Token).ConfigureAwait(false);
+            if (transition.Exception is not null || !string.IsNullOrEmpty(transition.ErrorMessage))
+            {
+                Logger.LogError(transition.Exception, "Calibration transition failed: {ErrorMessage}", transition.ErrorMessage);
+                HasError = true;
+                ErrorMessage = transition.ErrorMessage ?? transition.Exception!.Message;
+            }
+            else
+            {
+                UpdateState(transition.NextState);
+            }
+        }
+        catch (OperationCanceledException ex)
+        {
+            Logger.LogError(ex);
+            HasError = true;
+            ErrorMessage = Properties.Resource.TheCalibrationFailedToLoadDueToATimeOut;
+        }
+        finally
+        {
+            _tokenSource.Dispose();
+            _tokenSource = null;
+            Transitioning = false;
+            InvalidateCommands();
+        }
+    }
+
     private async Task<ICalibrationStateTransition> TransitionToNextState(CancellationToken cancellationToken)
     {
         // The state's Transition runs on a worker thread. An asynchronous next state is

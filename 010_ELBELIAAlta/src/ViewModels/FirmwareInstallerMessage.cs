@@ -21,7 +21,7 @@ namespace ELBELIA.Alta.ViewModels
         public FirmwareInstallerMessage()
             : base(MirusViewContext.Setup)
         {
-            this.Type = ScreenRequestType.Navigate;
+            this.Type = ScreenRequestType.Screen;
         }
 
         public string RouteName { get; } = "FirmwareInstaller";

@@ -38,7 +38,7 @@ public class FirmwareUpdatingMessage : ScreenChangeMessage<FirmwareUpdatingViewM
         FirmwarePath = firmwarePath;
         ModulesToUpdate = modulesToUpdate;
         // Opened as a new screen rather than replacing the current one.
-        Type = ScreenRequestType.NewScreen;
+        Type = ScreenRequestType.Screen;
         // Blocks back navigation so the updating screen cannot be left while an update runs.
         IsBackPrevented = true;
     }

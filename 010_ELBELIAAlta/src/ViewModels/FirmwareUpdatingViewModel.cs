@@ -4,20 +4,18 @@ using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
 using DynamicData.Binding;
 using DynamicData.Kernel;
-using ELBELIA.Alta.Messages;
-using ELBELIA.Alta.Models;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Firmware;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
-using DorneBex.Mvvm.UI;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.Text;
+using System.IO;
 
 namespace ELBELIA.Alta.ViewModels
 {
@@ -351,7 +349,7 @@ namespace ELBELIA.Alta.ViewModels
             OverallStatus = e.OverallStatus;
 
             // Done?
-            if (OverallStatus == FirmwareUpdateStatus.Done)
+            if (OverallStatus == FirmwareUpdateStatus.Finished)
             {
                 // If something went wrong, let the user know
                 if (_firmwareInstaller is not null)

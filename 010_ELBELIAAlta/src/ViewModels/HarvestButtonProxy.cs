@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta.Plugins;
 using DorneBex.Mvvm.ViewModel;
+using System.Windows.Input;
 
 namespace ELBELIA.Alta.ViewModels;
 

@@ -36,7 +36,7 @@ namespace ELBELIA.Alta.ViewModels
         public HarvestEnableMessage(HarvestSetupPayload payload) : base(MirusViewContext.Harvest)
         {
             Payload = payload;
-            Type = ScreenRequestType.Navigate;
+            Type = ScreenRequestType.Screen;
         }
         
         public HarvestSetupPayload Payload { get; }

@@ -83,8 +83,8 @@ namespace ELBELIA.Alta.ViewModels
             }
 
             // The licence may be of either the default scope or the Desktop scope. The checker is
-            // given a warning type; when it reports no licence, the screen simply closes.
-            LicenseCheck licenseCheck = await _licenseChecker.CheckLicense(Resource.HarvestEnableViewModel_ActiveLicenseRequired, new[] { default(LicenseScope), LicenseScope.Desktop }, NotificationType.Warning ).ConfigureAwait(false);
+            // given the dialog notification type; when it reports no licence, the screen simply closes.
+            LicenseCheck licenseCheck = await _licenseChecker.CheckLicense(Resource.HarvestEnableViewModel_ActiveLicenseRequired, new[] { default(LicenseScope), LicenseScope.Desktop }, NotificationType.User ).ConfigureAwait(false);
             if ( !licenseCheck.IsLicensed )
             {
                 await Close().ConfigureAwait(false);
@@ -96,7 +96,7 @@ namespace ELBELIA.Alta.ViewModels
                 await EnableHarvest().ConfigureAwait( continueOnCapturedContext: false );
 
                 HarvestMessage screenChangeMessage = new HarvestMessage();
-                _ = await screenChangeMessage.Show().ConfigureAwait( continueOnCapturedContext: false );
+                await screenChangeMessage.Show().ConfigureAwait( continueOnCapturedContext: false );
             }
             catch ( Exception ex )
             {
@@ -106,7 +106,7 @@ namespace ELBELIA.Alta.ViewModels
                 if ( ex.InnerException != null )
                     ex = ex.InnerException;
 
-                _ = await UserNotification.ShowError( errorMessage: ex.Message, title: Resource.HarvestEnableViewModel_HandleHarvestSetupMessage_Error_Enabling_Harvest ).ConfigureAwait( continueOnCapturedContext: false );
+                _ = await UserNotification.ShowError( ex.Message, Resource.HarvestEnableViewModel_HandleHarvestSetupMessage_Error_Enabling_Harvest ).ConfigureAwait( continueOnCapturedContext: false );
             }
             finally
             {
@@ -278,11 +278,11 @@ namespace ELBELIA.Alta.ViewModels
             }
             
             // A grain gage column set is added only when the payload's collector is an
-            // IHMGrainGage. Yield sensor columns are added only in continuous collection mode.
+            // IHMGrainGage. Cycle data columns are added only in strip collection mode.
             IList<string> columns = BackupLog.GetHeaderColumnsFromTemplate(
                 template: template,
-                hasGrainGage : _payload.PlotCollector is IHMGrainGage,
-                hasYieldSensor: _payload.CollectionMode == CollectionMode.Continuous );
+                grainGageConnected : _payload.PlotCollector is IHMGrainGage,
+                hasCycleData: _payload.CollectionMode == CollectionMode.Strip );
 
             // The header is written only when the template gives at least one column.
             if (columns is { Count: > 0 })
@@ -343,7 +343,7 @@ namespace ELBELIA.Alta.ViewModels
             // A setup script is required only when the collector supports scripts. A collector
             // without script support goes straight on to SetupForCollect.
             if ( plotCollector.SupportsScripts &&
-                 ( runner is null || !runner.HasDeviceScript( DeviceScriptType.SetupForCollect ) ) )
+                 ( runner is null || !runner.HasDeviceScript( DeviceScriptType.CollectionSetup ) ) )
             {
                 throw new HarvestException(Resource.HarvestEnableViewModel_RunCollectionSetupScript_The_GrainGage_s_does_not_have_a_setup_script_);
             }

@@ -8,15 +8,12 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
 using DynamicData.Binding;
-using ELBELIA.Alta.Devices;
-using ELBELIA.Alta.Devices.DeviceCapability;
 using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Messaging;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Storage.Map;
-using ELBELIA.Alta.Utilities;
 using ELBELIA.Alta.ViewModels.Setup;
 using DorneBex.Core;
 using DorneBex.Core.Properties;
@@ -26,6 +23,7 @@ using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
 using Microsoft.Extensions.Logging;
 using AsyncAwaitBestPractices;
+using System.Windows.Input;
 using Resource = ELBELIA.Alta.Properties.Resource;
 
 namespace ELBELIA.Alta.ViewModels;
@@ -217,7 +215,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
         IEnumerable<PlotKey> plots = _navigator.CurrentCollectorPiece?.Collectors?.Select(plot => new PlotKey(plot)) ?? [];
         foreach (var plotKey in plots)
         {
-            var hasAny = await _mapStorageAccess.CachedStorage.HasAnyGrainGageData(plotKey);
+            var hasAny = await _mapStorageAccess.CachedStorage.HasAnyGrainGageData(plotKey, RepetitiveId.None);
             if (!hasAny)
             {
                 hasAny = await _mapStorageAccess.CachedStorage.HasAnyGrainGageData(plotKey, RepetitiveId.Today);
@@ -877,7 +875,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
                 Resource.MainWindow_CloseWindowExecuted_What_would_you_like_to_do_,
                 Resource.MainWindow_CloseWindowExecuted_Confirm_Exit,
                 NotificationSeverity.Error,
-                NotificationPriority.NoPriority,
+                NotificationPriority.Normal,
                 NotificationAction.ForAction(() =>
                 {
                     message.Cancel = true;

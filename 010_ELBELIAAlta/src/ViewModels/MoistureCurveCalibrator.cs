@@ -45,28 +45,28 @@ public partial class MoistureCurveCalibrator : ICalibrator
         var chamberInsertsValidator = new NumericPropertyValueValidator(0, 3);
 
         DryMoisturePercentProperty = new DeviceProperty("DryMoisture",
-            Properties.Resource.Moisture, optionsProvider: null,
+            Properties.Resource.Moisture, queryAction: null,
             validator: moistureValidator,
             formatter: GrainGageDataUnits.MoistureDataSourceFormatter,
-            units: GrainGageDataUnits.MoistureDataSourceUnits);
+            devicePropertyUnits: GrainGageDataUnits.MoistureDataSourceUnits);
 
         WetMoisturePercentProperty = new DeviceProperty("WetMoisture",
-            Properties.Resource.Moisture, optionsProvider: null,
+            Properties.Resource.Moisture, queryAction: null,
             validator: moistureValidator,
             formatter: GrainGageDataUnits.MoistureDataSourceFormatter,
-            units: GrainGageDataUnits.MoistureDataSourceUnits);
+            devicePropertyUnits: GrainGageDataUnits.MoistureDataSourceUnits);
 
         CurveNameProperty = new DeviceProperty("CurveName",
-            Properties.Resource.Name, optionsProvider: null,
+            Properties.Resource.Name, queryAction: null,
             validator: new CurveNameValidator(moistureCurveConfigurable.GetAvailableMoistureCurveNames()),
             formatter: new DefaultValueFormatter(),
-            units: DevicePropertyUnits.None);
+            devicePropertyUnits: DevicePropertyUnits.None);
 
         ChamberInsertsProperty = new DeviceProperty("ChamberInserts",
-            Properties.Resource.ChamberInserts, optionsProvider: null,
+            Properties.Resource.ChamberInserts, queryAction: null,
             validator: chamberInsertsValidator,
             formatter: new DefaultValueFormatter(),
-            units: DevicePropertyUnits.None);
+            devicePropertyUnits: DevicePropertyUnits.None);
     }
 
     #region ICalibrator Members
@@ -229,12 +229,12 @@ public partial class MoistureCurveCalibrator : ICalibrator
             SettingProperties.Add(Calibrator.CurveNameProperty);
             // Chamber inserts are offered only on volume test-weight devices that expose
             // MinimumWeightThresholdOverride in the chamber grouping and have no module whose name
-            // contains "BDS". The HarvestVolume check is already implied by the Volume check.
-            if (Calibrator.GrainMeasurer.TestWeightType != TestWeightType.HarvestVolume
-                && Calibrator.GrainMeasurer.TestWeightType == TestWeightType.Volume
-                && Calibrator.GrainMeasurer.FindInfoByPropertyName("MinimumWeightThresholdOverride",
+            // contains "BDS".
+            if (Calibrator.GrainMeasurer.TestWeightType == TestWeightType.Volume
+                && Calibrator.GrainMeasurer is Device device
+                && device.FindInfoByPropertyName("MinimumWeightThresholdOverride",
                     ReservedPropertyGroupings.ChamberInfoGrouping) != null
-                && !Calibrator.GrainMeasurer.DeviceModules.Any(m => m.ModuleName.Contains("BDS")))
+                && !device.DeviceModules.Any(m => m.ModuleName.Contains("BDS")))
             {
                 SettingProperties.Add(Calibrator.ChamberInsertsProperty);
             }

@@ -2,7 +2,6 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core.ViewModels;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using Microsoft.Extensions.Logging;
@@ -14,7 +13,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using static ELBELIA.Calibration.MoistureCurveUtilities;
 
 namespace ELBELIA.Alta.ViewModels;
 
@@ -51,7 +49,7 @@ public class MoistureCurveEditMessage : ScreenChangeMessage<MoistureCurveEditVie
         Configurable = configurable;
         GrainMeasurer = grainMeasurer;
         MoistureCalibrationSamples = moistureCalibrationSamples;
-        Type = ScreenRequestType.Push;
+        Type = ScreenRequestType.Screen;
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DynamicData;
 using DynamicData.Binding;
-using ELBELIA.Alta.ViewModels.Notification;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Calibration;
@@ -31,6 +30,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
+using ELBELIA.Alta.Messaging;
 
 namespace ELBELIA.Alta.ViewModels
 {
@@ -189,13 +189,13 @@ namespace ELBELIA.Alta.ViewModels
             {
                 var weightProperty = _grainMeasurer?.TestWeightDataSource.Dependencies
                     .FirstOrDefault(p => p.Name == "ChamberWeight");
-                return weightProperty.NullableFlatMap1(prop => prop.DevicePropertyUnits.ConvertToDisplayUnitsShort());
+                return ObjectExtensions.NullableFlatMap1(weightProperty, prop => DevicePropertyFormatter.ConvertToDisplayUnitsShort(prop.DevicePropertyUnits));
             }
         }
 
         public string CompensatedChamberVolumeText => $"{CompensatedChamberVolumeUnits} {Properties.Resource.MoistureCurveEditViewModel_EffectiveCupVolumeProperty_Compensated_Chamber_Volume}";
 
-        public string CompensatedChamberVolumeUnits => EffectiveCupVolumeProperty.DevicePropertyUnits.ConvertToDisplayUnitsShort();
+        public string CompensatedChamberVolumeUnits => DevicePropertyFormatter.ConvertToDisplayUnitsShort(EffectiveCupVolumeProperty.DevicePropertyUnits);
 
         public IReadOnlyList<string> Constituents => _constituents;
 
@@ -257,9 +257,9 @@ namespace ELBELIA.Alta.ViewModels
             }
         }
 
-        public string TestWeightUnits => _grainMeasurer.TestWeightDataSource.DevicePropertyUnits.ConvertToDisplayUnitsShort();
+        public string TestWeightUnits => DevicePropertyFormatter.ConvertToDisplayUnitsShort(_grainMeasurer.TestWeightDataSource.DevicePropertyUnits);
 
-        public string WeightUnits => _grainMeasurer.WeightDataSource.DevicePropertyUnits.ConvertToDisplayUnitsShort();
+        public string WeightUnits => DevicePropertyFormatter.ConvertToDisplayUnitsShort(_grainMeasurer.WeightDataSource.DevicePropertyUnits);
 
         protected DeviceProperty CalibrationTempProperty => _calibrationTempProperty ??=
             new(
@@ -344,7 +344,9 @@ namespace ELBELIA.Alta.ViewModels
                 Properties.Resource.ChamberInserts,
                 Properties.Resource.The_number_of_inserts_present_in_the_chamber_Description,
                 null,
-                new NumericPropertyValueValidator(0, 3)
+                new NumericPropertyValueValidator(0, 3),
+                null,
+                null
             );
 
         protected DeviceProperty M2GrainModelProperty { get; private set; }
@@ -356,7 +358,8 @@ namespace ELBELIA.Alta.ViewModels
                 Properties.Resource.MoistureCurveEditViewModel_M2OffsetProperty_The_calibration_factor_used_for_H2_Moisture_2_0_moisture_calculation__Generated_by_the_chamber_calibration_wizard_,
                 null,
                 new DecimalPropertyValueValidator(float.MinValue, float.MaxValue, 3),
-                new DecimalValueFormatter(3, 3)
+                new DecimalValueFormatter(3, 3),
+                null
             );
 
         protected DeviceProperty MinimumWeightThresholdOverride =>
@@ -377,7 +380,8 @@ namespace ELBELIA.Alta.ViewModels
                 Properties.Resource.The_crop_model_to_use_for_SCiO_sensor_scans_,
                 null,
                 new StringPropertyValueValidator(),
-                new StringPickList(Array.Empty<string>())
+                new StringPickList(Array.Empty<string>()),
+                null
             );
 
         protected DeviceProperty TempCompCoefProperty =>
@@ -403,12 +407,12 @@ namespace ELBELIA.Alta.ViewModels
             IEnumerable<GrainTypeInformation> supportedModelTypeInformation;
             if (grainTypeInformationProvider == null)
             {
-                // SkipWhile drops only the leading NotHarvested entries. Any later entries of that
+                // SkipWhile drops only the leading None entries. Any later entries of that
                 // value would be kept.
                 var grainModelValues = Enum.GetValues(typeof(GrainModel)).Cast<GrainModel>();
                 var grainModelNames = grainModelValues.Select(v => v.GetInvariantName());
                 var grainTypeInformation = grainModelValues.Zip(grainModelNames, (value, invariantName) => new { value, invariantName })
-                    .SkipWhile(p => p.value == GrainModel.NotHarvested)
+                    .SkipWhile(p => p.value == GrainModel.None)
                     .Select(p => new GrainTypeInformation(p.value, p.invariantName))
                     .ToList();
                 availableModelTypeInformation = grainTypeInformation;
@@ -432,7 +436,8 @@ namespace ELBELIA.Alta.ViewModels
                     availableModelTypeInformation,
                     true
                 ),
-                new GrainModelPickList(supportedModelTypeInformation)
+                new GrainModelPickList(supportedModelTypeInformation),
+                null
             );
         }
 
@@ -537,15 +542,15 @@ namespace ELBELIA.Alta.ViewModels
             // A NaN offset on the curve is shown as 0 in the editor.
             await M2OffsetProperty.SetValueAsync(float.IsNaN(_currentCurve.M2Offset) ? 0 : _currentCurve.M2Offset).ConfigureAwait(false);
             // A curve is SCiO when it names a crop. Otherwise it is M2 when its grain model is not
-            // NotHarvested, and EM in every other case. Exactly one of these applies.
+            // None, and EM in every other case. Exactly one of these applies.
             _isScio = !string.IsNullOrWhiteSpace(_currentCurve.ScioCrop);
 
-            IsM2 = !_isScio && (GrainModel)M2GrainModelProperty.Value != GrainModel.NotHarvested;
+            IsM2 = !_isScio && (GrainModel)M2GrainModelProperty.Value != GrainModel.None;
             IsEm = !_isScio && !IsM2;
             _isMoistureSensorOptional = _grainMeasurer?.MoistureRequired != MoistureRequirementType.Required;
             // Converting to M2 is offered only for EM curves with a required moisture sensor and a
             // test weight that is not taken from the device.
-            ShowConvertToM2 = IsEm && !_isMoistureSensorOptional && _grainMeasurer != null && _grainMeasurer.TestWeightType != TestWeightType.FromDevice;
+            ShowConvertToM2 = IsEm && !_isMoistureSensorOptional && _grainMeasurer != null && _grainMeasurer.TestWeightType != TestWeightType.None;
 
             // "None" stands for no SCiO crop in the pick list. LoadUserEditedCurve maps it back to
             // an empty crop.
@@ -595,7 +600,7 @@ namespace ELBELIA.Alta.ViewModels
 
             // Exactly one coefficient set is added, chosen by test weight type and device make-up.
             // BDS test weight comes first.
-            if (_grainMeasurer.TestWeightType == TestWeightType.BDS)
+            if (_grainMeasurer.TestWeightType == TestWeightType.EM)
             {
                 _settingsSource.Add(DeviceSettingViewModel.GetViewModel(EmfProperty, loggerFactory: _loggerFactory));
                 _settingsSource.Add(DeviceSettingViewModel.GetViewModel(EmVProperty, loggerFactory: _loggerFactory));
@@ -607,7 +612,7 @@ namespace ELBELIA.Alta.ViewModels
                 _settingsSource.Add(DeviceSettingViewModel.GetViewModel(FullBucketWeightProperty, loggerFactory: _loggerFactory));
                 _settingsSource.Add(DeviceSettingViewModel.GetViewModel(MinimumWeightThresholdOverride, loggerFactory: _loggerFactory));
             }
-            else if (_grainMeasurer.TestWeightType != TestWeightType.FromDevice)
+            else if (_grainMeasurer.TestWeightType != TestWeightType.None)
             {
                 // Chamber settings are added only when no module name contains "BDS".
                 if (_grainMeasurer is IDevice device && device.DeviceModules.All(m => !m.ModuleName.Contains("BDS")))
@@ -844,74 +849,32 @@ namespace ELBELIA.Alta.ViewModels
             Error = string.Empty;
             IsCycling = true;
 
-            using var progressMessage = await ProgressMessage.ShowAsync(Properties.Resource.MoistureCurveEditViewModel_Cycle_Cycling, showCancel: true)
+            await using var progressMessage = await ProgressMessage.ShowAsync(Properties.Resource.MoistureCurveEditViewModel_Cycle_Cycling, cancellationTokenSource: new CancellationTokenSource())
                 .ConfigureAwait(false);
-
-            var ggMeasurementAggregator = new GrainMeasurementAggregator(_grainMeasurer);
-
-            Error = ggMeasurementAggregator.StartOperation();
-            if (!string.IsNullOrEmpty(Error))
-            {
-                IsCycling = false;
-                return;
-            }
 
             try
             {
-                // Capture the volatile device settings before transient values are applied, so
-                // they can be put back after the cycle.
-                DevicePropertyValueCapture volatileDevicePropertyValues = _grainMeasurer.VolatileSettings!.CaptureDevicePropertyValues();
-
-                double OnCyclingProgressChange(Progress progress)
-                {
-                    progressMessage.Progress = progress;
-                    // The cycling phase maps Index/Total onto 0..2. For example, index 1 of 4
-                    // reports 0.5.
-                    return (double)progress.Index * 2d / progress.Total;
-                }
-
-                double OnCalibrationProgressChange(Progress progress)
-                {
-                    progressMessage.Progress = progress;
-                    // The calibration phase is offset by 1. For example, index 1 of 4 reports 1.5,
-                    // so this phase continues from where cycling left off.
-                    return 1d + (double)progress.Index * 2d / progress.Total;
-                }
-
-                ProgressHandler progressHandler = new ProgressHandler(new Progress<Progress>(), OnCyclingProgressChange, OnCalibrationProgressChange, SetIsCycling);
-
-                GrainGageCycleValue result;
+                // The device runs its calibration cycle; the moisture and the blade voltage it
+                // measured are then read back from its moisture and voltage properties.
                 try
                 {
-                    // Transient property values are applied only for the duration of this
-                    // calibration cycle.
-                    _grainMeasurer.VolatileSettings!.ApplyTransientPropertyValues(ApplyTransient.All);
-                    result = await ggMeasurementAggregator.MoistureCalibrationCycleAsync(Message, progressHandler, progressMessage.CancellationTokenSource.Token, CancellationToken.None, true,
-                        true, false);
-                    volatileDevicePropertyValues.Restore();
+                    await _moistureCurveConfigurable.RunCalibrationCycle().WaitAsync(progressMessage.CancellationToken).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException e)
                 {
                     // A cancel coming from the progress dialog's token is user-initiated and only
                     // reported as information. Any other cancellation is reported as an unexpected
                     // warning.
-                    if (progressMessage.CancellationTokenSource.Token.IsCancellationRequested)
+                    if (progressMessage.IsCancelled)
                     {
-                        UserNotificationPost.SendInformation(Properties.Resource.CalibrationWizardViewModel_OnCycleRequest_Cycling_cancelled_);
+                        UserNotificationPost.SendNormal(Properties.Resource.CalibrationWizardViewModel_OnCycleRequest_Cycling_cancelled_, Properties.Resource.MoistureCurveEditViewModel_Cycle_Cycling);
                     }
                     else
                     {
                         UserNotificationPost.SendWarning(string.Format(Properties.Resource.CycleProcessor_ProcessCycleRequest_Unexpected_Operation_Canceled_Exception___0_____1_____2_____, e.Message, e.StackTrace,
-                            e.InnerException?.Message ?? ""));
+                            e.InnerException?.Message ?? ""), Properties.Resource.MoistureCurveEditViewModel_Cycle_Cycling);
                     }
 
-                    Error = string.Empty;
-                    return;
-                }
-                catch (DeviceSafetyException e)
-                {
-                    Logger.LogError(e, "Safety interlock reached when attempting calibration cycle.");
-                    UserNotificationPost.SendError(Properties.Resource.CycleFailure_Safety_Interlock_Reached);
                     Error = string.Empty;
                     return;
                 }
@@ -920,29 +883,20 @@ namespace ELBELIA.Alta.ViewModels
                     Logger.LogError(e, "Unexpected exceptions occurred during Moisture Point Calibration.");
 
                     UserNotificationPost.SendError(
-                        string.Format(Properties.Resource.CycleProcessor_MoistureCalibrationCycle_Unexpected_InvalidOperationExceptions_occurred___0_____1____Stack_Trace______2_, e.Message, e.InnerException?.Message, e.StackTrace));
+                        string.Format(Properties.Resource.CycleProcessor_MoistureCalibrationCycle_Unexpected_InvalidOperationExceptions_occurred___0_____1____Stack_Trace______2_, e.Message, e.InnerException?.Message, e.StackTrace),
+                        Properties.Resource.MoistureCurveEditViewModel_Cycle_Cycling);
                     Error = string.Empty;
                     return;
                 }
-                //Resets Units Back to Volume
-                _grainMeasurer.WeightDataSource.ApplySettings(new UnitsSettings());
-                _grainMeasurer.TestWeightDataSource.ApplySettings(new UnitsSettings());
 
-                // A moisture result at or below -1000 means the point cannot be calibrated. The
-                // point under calibration is then removed, as it is for no weight or a spill.
-                if (result.MoistureResult <= -1000)
+                double moistureResult = Convert.ToDouble(_moistureCurveConfigurable.MoistureDataSource.Value ?? -1000d, System.Globalization.CultureInfo.InvariantCulture);
+                double voltage = Convert.ToDouble(_moistureCurveConfigurable.MoistureVoltageProperty.Value ?? 0d, System.Globalization.CultureInfo.InvariantCulture);
+
+                // A moisture result at or below -1000 (or none) means the point cannot be
+                // calibrated. The point under calibration is then removed.
+                if (moistureResult <= -1000)
                 {
                     Error = Properties.Resource.MoistureCurveEditViewModel_Cycle_Unable_to_calibrate_at_this_point;
-                    MoisturePoints.RemoveAt(SelectedMoisturePointIndex);
-                }
-                else if (result.CalibrationResultState == CalibrationChamberResultState.NoWeight)
-                {
-                    Error = Properties.Resource.MoistureCurveEditViewModel_CannotMeasure_No_weight_detected;
-                    MoisturePoints.RemoveAt(SelectedMoisturePointIndex);
-                }
-                else if (result.CalibrationResultState == CalibrationChamberResultState.Spill)
-                {
-                    Error = Properties.Resource.MoistureCurveEditViewModel_CannotMeasure_Spill_detected;
                     MoisturePoints.RemoveAt(SelectedMoisturePointIndex);
                 }
                 else
@@ -950,15 +904,12 @@ namespace ELBELIA.Alta.ViewModels
                     // A good result replaces the selected point with the measured moisture and
                     // voltage. Cycle therefore works on SelectedMoisturePointIndex, which must
                     // still be in range when the cycle ends.
-                    MoisturePoints[SelectedMoisturePointIndex] = new MoisturePointViewModel(result.MoistureResult, result.Moisture1);
+                    MoisturePoints[SelectedMoisturePointIndex] = new MoisturePointViewModel(moistureResult, voltage);
                 }
             }
             finally
             {
                 IsCycling = false;
-                // Cancelling the progress token here is what closes the progress dialog's wait, on
-                // success and on failure alike.
-                progressMessage.CancellationTokenSource.Cancel();
             }
 
             return;
@@ -1663,9 +1614,6 @@ namespace ELBELIA.Alta.ViewModels
                 {
                     progressMessage = await ProgressMessage.ShowAsync(Properties.Resource.MoistureCurveEditViewModel_SelectOk_Validating_moisture_curve).ConfigureAwait(false);
 
-                    // Voltage mapping is on while validating. It is turned off before the curve is
-                    // stored.
-                    _moistureCurveConfigurable.DoNotMapVoltages = false;
                     double[] x = new double[MoisturePoints!.Count];
                     double[] y = new double[MoisturePoints.Count];
 
@@ -1683,44 +1631,13 @@ namespace ELBELIA.Alta.ViewModels
                             Properties.Resource.MoistureCurveEditViewModel_SelectOk_Missing_Voltage_Classification);
                     }
 
-                    _moistureCurveConfigurable.DoNotMapVoltages = true;
-
-                    // An existing curve is updated in place. The voltage classifier keeps the
-                    // curve it had before the update.
+                    // An existing curve is updated in place.
                     if (_moistureCurveConfigurable.HasCurve(_currentCurve.Name))
                     {
-                        GrainMeasurementActiveCurveClassifier lastVmcc = (GrainMeasurementActiveCurveClassifier)_moistureCurveConfigurable.ActiveVoltageClassifier;
-                        MoistureCurve? lastMoistureCurve = lastVmcc?.MoistureCurve;
-
-                        await UpdateMoistureCurve()
+                        await _moistureCurveConfigurable.UpdateCurve(_currentCurve)
                             .ConfigureAwait(false);
 
-                        UserNotificationPost.SendWarning(Properties.Resource.MoistureCurveEditViewModel_SelectOk_There_is_no_calibration_mapping_from_moisture_blade_voltage_to_moisture_content_for_the_given_entries__The_native_voltage_returned_by_most_moisture_blades_will_be_used,
-                            Properties.Resource.MoistureCurveEditViewModel_SelectOk_Missing_Voltage_Classification);
-                        // Voltage mapping is re-enabled and the curve stored again once a grain
-                        // model valid for this measurer is chosen.
-                        _moistureCurveConfigurable.GrainTypeInformationGrainModelDeviceProperty.ValueChanged += (_, eventArgs) =>
-                        {
-                            // The new grain model value arrives as a byte and is checked as an
-                            // int.
-                            if (_moistureCurveConfigurable.IsValidGrainModelForGrainMeasurer(_grainMeasurer,
-                                    Convert.ToInt32((byte)eventArgs.NewValue, System.Globalization.CultureInfo.CurrentCulture)))
-                            {
-                                _moistureCurveConfigurable.DoNotMapVoltages = false;
-                                UpdateMoistureCurve().SafeFireAndForget();
-                            }
-                        };
-
-                        async Task UpdateMoistureCurve()
-                        {
-                            await _moistureCurveConfigurable.UpdateCurve(_currentCurve)
-                                .ConfigureAwait(false);
-
-                            if (lastMoistureCurve != null)
-                            {
-                                lastVmcc!.MoistureCurve = lastMoistureCurve;
-                            }
-                        }
+                        SetupShowingWarningAgain();
                     }
                     else
                     {
@@ -1734,18 +1651,12 @@ namespace ELBELIA.Alta.ViewModels
                                 Properties.Resource.Unsupported_Grain_Model_Activation_Warning_Caption,
                                 NotificationAction.NoOp(Properties.Resource.Ok));
                         };
-                        // A new curve is added without replacing a same-named curve and is then
-                        // activated on its own.
-                        await _moistureCurveConfigurable.AddCurve(_currentCurve, activate: false, replace: false, insertAhead: false, onlyIfNoDup: true)
+                        // A new curve is stored and then activated on its own.
+                        await _moistureCurveConfigurable.UpdateCurve(_currentCurve)
                             .ConfigureAwait(false);
 
                         await _moistureCurveConfigurable.ActivateCurve(_currentCurve)
                             .ConfigureAwait(false);
-
-                        if (HasInvalidVoltages())
-                        {
-                            SetupShowingWarningAgain();
-                        }
                     }
 
                     WeakReferenceMessenger.Default.Send(new DisplayRefresh());
@@ -1808,7 +1719,7 @@ namespace ELBELIA.Alta.ViewModels
                 return;
             }
 
-            using var message = await ProgressMessage.ShowAsync(Properties.Resource.MoistureCurveEditViewModel_Tare_Taring)
+            await using var message = await ProgressMessage.ShowAsync(Properties.Resource.MoistureCurveEditViewModel_Tare_Taring)
                 .ConfigureAwait(false);
 
             RunningTare = true;

@@ -30,6 +30,19 @@ public sealed partial class MoistureCurveListViewModel : ViewModelBase
    [ObservableProperty]
    private string _toolboxHeader = Resource.MoistureCurveListViewModel__toolboxHeader_Moisture_Curve_List;
 
+   /// <summary>
+   /// Lists the curves the device offers, in its order, and selects its active curve; an active
+   /// curve the list does not hold leaves nothing selected.
+   /// </summary>
+   public void OnCreate(ELBELIA.Devices.IMoistureCurveConfigurable moistureCurveConfigurable)
+   {
+      ArgumentNullException.ThrowIfNull(moistureCurveConfigurable);
+      Curves = moistureCurveConfigurable.GetAvailableMoistureCurveNames()
+         .Select(name => new Setup.MoistureCurveViewModel(moistureCurveConfigurable.GetCurve(name)))
+         .ToList();
+      SelectedItem = Curves.FirstOrDefault(c => c.Name == moistureCurveConfigurable.ActiveCurve?.Name);
+   }
+
    public bool CanDisable()
    {
       return true;

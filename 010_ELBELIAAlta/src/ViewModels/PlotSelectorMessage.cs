@@ -33,7 +33,7 @@ public class PlotSelectorMessage : ScreenChangeMessage<PlotSelectorViewModel>, I
     public PlotSelectorMessage(PlotPosition selectedPlot)
         : base(MirusViewContext.Harvest)
     {
-        Type = ScreenRequestType.ChangeScreen;
+        Type = ScreenRequestType.Screen;
         SelectedPlot = selectedPlot;
     }
 

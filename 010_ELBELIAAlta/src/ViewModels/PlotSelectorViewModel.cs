@@ -122,7 +122,7 @@ public sealed partial class PlotSelectorViewModel(IMapStorageAccess storageAcces
       // The handler is added each time the screen appears, and Dispose removes it only once.
       SpatialScreen.PropertyChanged += WhenSpatialScreenPropertyChanged;
       var createGridMessage = SpatialScreen.CreateScreenMessage();
-      await SpatialScreen.OnAppearing(createGridMessage);
+      await SpatialScreen.OnAppearing((Spatial.SpatialMessage)createGridMessage);
    }
 
    /// <inheritdoc/>
@@ -171,7 +171,7 @@ public sealed partial class PlotSelectorViewModel(IMapStorageAccess storageAcces
       if (attributes is null)
          return false;
 
-      return attributes.Any(item => item.SpatialAttributeType is SpatialAttributeType.Numeric or SpatialAttributeType.Boolean);
+      return attributes.Any(item => item.SpatialAttributeType is SpatialAttributeType.Trait or SpatialAttributeType.Statistic);
    }
 
    [RelayCommand]

@@ -39,7 +39,7 @@ public class QuadScreenMessage : ScreenChangeMessage<QuadScreenViewModel>, IRout
         : base(MirusViewContext.Harvest)
     {
         HarvestConfiguration = harvestConfiguration;
-        Type = ScreenRequestType.ChangeScreen;
+        Type = ScreenRequestType.Screen;
     }
 
     /// <summary>

@@ -16,6 +16,7 @@ using System.Xml;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorneBex.Mvvm.Notification;
 using Microsoft.Extensions.Logging;
+using System.IO;
 using ToastNotification = DorneBex.Mvvm.Notification.ToastNotification;
 
 namespace ELBELIA.Alta.ViewModels

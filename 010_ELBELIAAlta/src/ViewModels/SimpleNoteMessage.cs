@@ -19,7 +19,7 @@ public class SimpleNoteMessage : ScreenChangeMessage<SimpleNoteViewModel>, IRout
     public SimpleNoteMessage()
         : base(ViewContext.None)
     {
-        Type = ScreenRequestType.Login;
+        Type = ScreenRequestType.Screen;
     }
 
     public String Note { get; internal set; }

@@ -21,7 +21,7 @@ public class SpatialAttributeSelectorMessage : ScreenChangeMessage<SpatialAttrib
     /// Used by callers in code; the Uri constructor below is for route navigation and leaves both
     /// properties unset.
     /// </summary>
-    public SpatialAttributeSelectorMessage(Spatial.SpatialAttributeViewModel selectedAttribute, IList<Spatial.SpatialAttributeViewModel> spatialAttributes)
+    public SpatialAttributeSelectorMessage(ELBELIA.Alta.Spatial.SpatialAttributeViewModel selectedAttribute, IList<ELBELIA.Alta.Spatial.SpatialAttributeViewModel> spatialAttributes)
         : base(MirusViewContext.Harvest)
     {
         SelectedAttribute = selectedAttribute;
@@ -31,8 +31,8 @@ public class SpatialAttributeSelectorMessage : ScreenChangeMessage<SpatialAttrib
     /// <summary>
     /// Settable so Ok can write the choice back as the screen hides.
     /// </summary>
-    public Spatial.SpatialAttributeViewModel SelectedAttribute { get; set; }
-    public IList<Spatial.SpatialAttributeViewModel> SpatialAttributes { get; }
+    public ELBELIA.Alta.Spatial.SpatialAttributeViewModel SelectedAttribute { get; set; }
+    public IList<ELBELIA.Alta.Spatial.SpatialAttributeViewModel> SpatialAttributes { get; }
 
     private SpatialAttributeSelectorMessage(Uri uri)
         : base(uri)

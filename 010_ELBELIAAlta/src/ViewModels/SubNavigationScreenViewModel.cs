@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using ELBELIA.Alta.Messaging;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Messaging;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;

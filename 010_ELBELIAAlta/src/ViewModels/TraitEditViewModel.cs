@@ -373,7 +373,7 @@ namespace ELBELIA.Alta.ViewModels
 
                 },
                 Resource.Yes,
-                closeOnClick: true),
+                autoDismiss: true),
               NotificationAction.ForAction(
                 action: async () =>
                 {
@@ -388,7 +388,7 @@ namespace ELBELIA.Alta.ViewModels
                   }
                 },
                 Resource.No,
-                closeOnClick: true)
+                autoDismiss: true)
               );
 
           return default;

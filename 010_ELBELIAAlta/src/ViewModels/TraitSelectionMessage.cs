@@ -40,7 +40,7 @@ public class TraitSelectionMessage : ScreenChangeMessage<TraitSelectionViewModel
             ExistingTraits = existingTraits.ToList();
         }
         // The trait selection is always shown as a popup in the harvest setup context.
-        Type = ScreenRequestType.Popup;
+        Type = ScreenRequestType.Dialog;
     }
 
     public TraitSelectionMessage(

@@ -8,6 +8,7 @@ using System.Linq;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
+using System.Windows.Input;
 
 namespace ELBELIA.Alta.ViewModels;
 

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DynamicData;
-using ELBELIA.Alta.Base.Extensions;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;

@@ -14,7 +14,7 @@ public class YieldSpatialSettingsMessage : ScreenChangeMessage<YieldSpatialSetti
     public YieldSpatialSettingsMessage(YieldSpatialSettingsViewModel viewModel)
         : base(viewModel, ViewContext.None)
     {
-        Type = ScreenRequestType.Change;
+        Type = ScreenRequestType.Screen;
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ public class YieldSpatialSettingsMessage : ScreenChangeMessage<YieldSpatialSetti
     public YieldSpatialSettingsMessage()
         : base(MirusViewContext.Harvest)
     {
-        Type = ScreenRequestType.Change;
+        Type = ScreenRequestType.Screen;
     }
 
     public string RouteName { get; } = "YieldSpatialSettings";

@@ -6,7 +6,6 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Wpf;
 using ELBELIA.Alta.ViewModels;
-using ELBELIA.Alta.ViewModels.Harvest;
 using ELBELIA.Alta.ViewModels.Maps;
 using DorneBex.Mvvm.ViewModel;
 

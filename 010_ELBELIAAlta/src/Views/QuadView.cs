@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ELBELIA.Alta.Loggers;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.ViewModels;
@@ -115,7 +114,7 @@ namespace ELBELIA.Alta.Views
             // reachable only through the view.
             var factory = new WinViewBuilder(viewFactory, locator);
             // We ask for the view and view model using the full creator, so that it initializes them fully
-            (view, _) = await factory.BuildViewWithLifecycle<TView, TViewModel>(context: MirusViewContext.Harvest);
+            (view, _) = await factory.BuildViewWithLifecycle<TView, TViewModel>(viewContext: MirusViewContext.Harvest);
 
             return view;
         }

@@ -121,7 +121,7 @@ public partial class MainViewModel : ViewModelBase
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"{ex.Message}", $"Error Reading Manifest {Path.GetFileName(currentPath)}", MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowError($"{ex.Message}", $"Error Reading Manifest {Path.GetFileName(currentPath)}");
                 // The first unreadable manifest stops the scan, so later packages are not listed,
                 // though earlier ones remain.
                 break;
@@ -130,8 +130,17 @@ public partial class MainViewModel : ViewModelBase
 
         if (Manifests.Count == 0)
         {
-            MessageBox.Show($"No manifest files found under {Path.GetFullPath(_tempDirectory.Directory)}", "No Installation Files Found", MessageBoxButton.OK, MessageBoxImage.Error);
+            ShowError($"No manifest files found under {Path.GetFullPath(_tempDirectory.Directory)}", "No Installation Files Found");
         }
+    }
+
+    /// <summary>
+    /// Kept apart from GatherManifests, so unpacking and reading the archive loads no WPF assembly
+    /// until a message is shown.
+    /// </summary>
+    private static void ShowError(string message, string caption)
+    {
+        MessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
     [RelayCommand(CanExecute = nameof(IsScriptInstallToLocationVisible))]

@@ -78,12 +78,13 @@ public class CellRangeCache(WorksheetAddress range) : ICellRange
 
     public ICellRange SetValue(object? value,
                                float? fontSize = null,
-                               bool? bold = null,
-                               bool? underline = null)
+                               bool? isBold = null,
+                               bool? underline = null,
+                               bool hasTopBorder = false)
     {
         Value = value;
         FontSize = fontSize;
-        Bold = bold;
+        Bold = isBold;
         Underline = underline;
         return this;
     }

@@ -40,15 +40,16 @@ internal class ExcelCellsWrapper(ExcelWorksheet worksheet) : ICellRange
 
     public ICellRange SetValue(object? value,
                                float? fontSize = null,
-                               bool? bold = null,
-                               bool? underline = null)
+                               bool? isBold = null,
+                               bool? underline = null,
+                               bool hasTopBorder = false)
     {
         Value = value;
         FontSize = fontSize;
-        Bold = bold;
+        Bold = isBold;
         Underline = underline;
         // The styling goes to every cell in the worksheet, not to one range.
-        worksheet.Cells.SetValue(value, fontSize, bold, underline);
+        worksheet.Cells.SetValue(value, fontSize, isBold, underline, hasTopBorder);
         return this;
     }
 

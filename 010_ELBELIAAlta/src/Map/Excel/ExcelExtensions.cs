@@ -138,17 +138,20 @@ public static class ExcelExtensions
     /// applied only when given, so a null argument keeps the cell's current size, bold or underline
     /// rather than resetting it.
     /// </summary>
-    public static ExcelRangeBase SetValue(this ExcelRangeBase cell, object? value, float? fontSize = null, bool? bold = null, bool? underline = null)
+    public static ExcelRangeBase SetValue(this ExcelRangeBase cell, object? value, float? fontSize = null, bool? isBold = null, bool? underline = null, bool hasTopBorder = false)
     {
         cell.Value = value;
         if (fontSize.HasValue)
             cell.Style.Font.Size = fontSize.Value;
             
-        if (bold.HasValue)
-            cell.Style.Font.Bold = bold.Value;
+        if (isBold.HasValue)
+            cell.Style.Font.Bold = isBold.Value;
             
         if (underline.HasValue)
             cell.Style.Font.UnderLine = underline.Value;
+
+        if (hasTopBorder)
+            cell.Style.Border.Top.Style = ExcelBorderStyle.Thin;
         
         return cell;
     }

@@ -794,7 +794,7 @@ namespace ELBELIA.Alta.Map.Excel
 		private class SigFigFormatter
 		{
 			private readonly DecimalValueFormatter _formatter =
-				new DecimalValueFormatter(preDecimal: 3, postDecimal: 3) {UseSignificantFigures = true};
+				new DecimalValueFormatter(3, 3) {UseSignificantFigures = true};
 
 			private readonly Units _units;
 

@@ -51,13 +51,13 @@ namespace ELBELIA.Alta.Map.Excel
         /// SetValue extension. A null font size, bold or underline leaves the existing style as it
         /// is.
         /// </summary>
-        public ICellRange SetValue(object value, float? fontSize = null, bool? bold = null, bool? underline = null)
+        public ICellRange SetValue(object value, float? fontSize = null, bool? isBold = null, bool? underline = null, bool hasTopBorder = false)
         {
             Value = value;
             FontSize = fontSize;
-            Bold = bold;
+            Bold = isBold;
             Underline = underline;
-            _range.SetValue(value, fontSize, bold, underline);
+            _range.SetValue(value, fontSize, isBold, underline, hasTopBorder);
             return this;
         }
 

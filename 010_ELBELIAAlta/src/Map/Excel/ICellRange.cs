@@ -104,5 +104,5 @@ public interface ICellRange : IEnumerable<ICellRange>
     /// <param name="bold">Whether the cell should be bolded. If null, the default bold setting for the worksheet is used.</param>
     /// <param name="underline">Whether the cell should be underlined. If null, the default underline setting for the worksheet is used.</param>
     /// <returns>The cell.</returns>
-    ICellRange SetValue(object? value, float? fontSize = null, bool? bold = null, bool? underline = null);
+    ICellRange SetValue(object? value, float? fontSize = null, bool? isBold = null, bool? underline = null, bool hasTopBorder = false);
 }

@@ -6,7 +6,7 @@ using ELBELIA.Alta.Storage.System;
 using ELBELIA.Devices;
 using DorneBex.Core.Caching;
 using DorneBex.Gis.Geometry;
-using DorneBex.WebApi.Shared.Entities;
+using DorneBex.DataSync;
 
 namespace ELBELIA.Alta.Storage.Map;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.GIS.Cloud;
 using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
 using ELBELIA.Devices;

@@ -197,6 +197,10 @@ public sealed class MapDataExtractor : IMapDataExtractor, IDisposable
                 i => string.Compare(descriptorName, i, StringComparison.OrdinalIgnoreCase) == 0),
             StringFilterComparison.Contains => possibleMatches.FirstOrDefault(
                 i => i.Contains(descriptorName, StringComparison.OrdinalIgnoreCase)),
+            StringFilterComparison.GlobWildcard => possibleMatches.FirstOrDefault(
+                i => global::System.Text.RegularExpressions.Regex.IsMatch(i,
+                    "^" + global::System.Text.RegularExpressions.Regex.Escape(descriptorName).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
+                    global::System.Text.RegularExpressions.RegexOptions.IgnoreCase)),
             _ => throw new ArgumentOutOfRangeException(nameof(comparison))
         };
 

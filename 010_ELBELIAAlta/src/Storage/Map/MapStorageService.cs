@@ -13,14 +13,9 @@ using System.Xml.Serialization;
 using ELBELIA.Alta.Storage.System;
 using AsyncAwaitBestPractices;
 using Destructurama.Attributed;
-using ELBELIA.Alta.Anomalies;
-using ELBELIA.Alta.Base;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.Framework.Mapping.Lib.Shapefile;
-using ELBELIA.Alta.GIS;
 using Newtonsoft.Json;
 using Serilog;
-using DorneBex.Common;
 using DorneBex.Gis;
 using ELBELIA.Alta.Gnss;
 using Microsoft.Datasync.Client.SQLiteStore;
@@ -153,7 +148,7 @@ public static class MapStorageExtensions
     /// <param name="transactionalStorage">The <c>ITransactionalStorage</c> object to perform the transaction on.</param>
     /// <param name="action">The action to perform.</param>
     /// <param name="cancellationToken">The cancellation token.</param>
-    public static async ValueTask DoInTransaction(this IMapStorage transactionalStorage, Func<CancellationToken, ValueTask> action, CancellationToken cancellationToken)
+    public static async ValueTask DoInTransaction(this IMapStorage transactionalStorage, Func<CancellationToken, ValueTask> action, CancellationToken cancellationToken = default)
     {
         // SQLiteException is caught first so its SQLite message becomes the StorageException
         // message; every other failure, including cancellation, is wrapped with a generic message.

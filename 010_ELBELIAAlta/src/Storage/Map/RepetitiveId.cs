@@ -107,7 +107,7 @@ public readonly struct RepetitiveId : IComparable<RepetitiveId>, IEquatable<Repe
             return "None";
 
         // Return the value as a date.
-        return Value!.Value.ToString( "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture );
+        return Value!.Value.ToString( "MM/dd/yyyy", global::System.Globalization.CultureInfo.InvariantCulture );
     }
 
     #endregion
@@ -142,38 +142,38 @@ public readonly struct RepetitiveId : IComparable<RepetitiveId>, IEquatable<Repe
         }
 
         // Parse a round-trip formatted string, keeping its DateTime kind.
-        if( DateTime.TryParseExact( repetitiveId, "O", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var result ) )
+        if( DateTime.TryParseExact( repetitiveId, "O", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.RoundtripKind, out var result ) )
         {
             parsedId = new RepetitiveId( result.Date );
             return true;
         }
 
         // Retry the round-trip format with default styles.
-        if( DateTime.TryParseExact( repetitiveId, "O", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result ) )
+        if( DateTime.TryParseExact( repetitiveId, "O", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.None, out result ) )
         {
             parsedId = new RepetitiveId( result.Date );
             return true;
         }
 
         // Try to parse the string as a date.
-        if( DateTime.TryParseExact( repetitiveId, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result ) )
+        if( DateTime.TryParseExact( repetitiveId, "MM/dd/yyyy", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.None, out result ) )
         {
             parsedId = new RepetitiveId( result.Date );
             return true;
         }
         // Single-digit month, as in 3/07/2024.
-        if( DateTime.TryParseExact( repetitiveId, "M/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result ) )
+        if( DateTime.TryParseExact( repetitiveId, "M/dd/yyyy", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.None, out result ) )
         {
             parsedId = new RepetitiveId( result.Date );
             return true;
         }
         // Single-digit day, as in 03/7/2024.
-        if( DateTime.TryParseExact( repetitiveId, "MM/d/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result ) )
+        if( DateTime.TryParseExact( repetitiveId, "MM/d/yyyy", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.None, out result ) )
         {
             parsedId = new RepetitiveId( result.Date );
             return true;
         }
-        if( DateTime.TryParseExact( repetitiveId, "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result ) )
+        if( DateTime.TryParseExact( repetitiveId, "M/d/yyyy", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.None, out result ) )
         {
             parsedId = new RepetitiveId( result.Date );
             return true;

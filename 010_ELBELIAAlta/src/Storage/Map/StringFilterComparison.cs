@@ -9,5 +9,9 @@ public enum StringFilterComparison
 	/// IsExactly matches the whole string; Contains matches a substring.
 	/// </summary>
 	IsExactly,
-	Contains
+	Contains,
+	/// <summary>
+	/// Matches the whole string, where * stands for any run of characters and ? for one.
+	/// </summary>
+	GlobWildcard
 }

@@ -3,14 +3,8 @@ using ELBELIA.Alta.Messaging;
 using DorneBex.Core;
 using DorneBex.Licensing;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Commands;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.WebApi.Shared.Models.Enums;
-using ELBELIA.Alta.Messaging.ParticipatingSetup;
-using ELBELIA.Alta.Domain.Workflow.ParticipatingSetup;
-using ELBELIA.Alta.Domain.Workflow.Harvest;
-using DorneBex.Common;
-using ELBELIA.Alta.Domain.Services;
 
 namespace ELBELIA.Alta.ViewModels.HarvestSetup
 {

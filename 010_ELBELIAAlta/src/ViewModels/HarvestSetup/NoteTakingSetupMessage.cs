@@ -2,8 +2,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using ELBELIA.Alta.ViewModels.HarvestSetup;
-using ELBELIA.Alta.Domain.Readings.Observations;
-using ELBELIA.Alta.Domain.Workflow.Harvest;
 using ELBELIA.Alta.Messaging;
 using DorneBex.Core;
 using DorneBex.Mvvm;
@@ -25,7 +23,7 @@ namespace ELBELIA.Alta.ViewModels.HarvestSetup
         /// </summary>
         public NoteTakingSetupMessage(NoteTakingSetupViewModel viewModel) : base(viewModel, ViewContext.None)
         {
-            Type = ScreenRequestType.Modal;
+            Type = ScreenRequestType.Dialog;
         }
 
         /// <summary>
@@ -33,7 +31,7 @@ namespace ELBELIA.Alta.ViewModels.HarvestSetup
         /// </summary>
         public NoteTakingSetupMessage() : base(MirusViewContext.Harvest)
         {
-            Type = ScreenRequestType.Modal;
+            Type = ScreenRequestType.Dialog;
         }
 
         /// <summary>

@@ -1,19 +1,9 @@
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ELBELIA.Alta.Messaging.Devices;
-using ELBELIA.Alta.Messaging.Licensing;
-using ELBELIA.Alta.Messaging.Parameters;
-using ELBELIA.Alta.Domain;
-using ELBELIA.Alta.Domain.Enums.Sessions;
-using ELBELIA.Alta.Domain.Hardware.Scale;
-using ELBELIA.Alta.Domain.Licensing;
-using ELBELIA.Alta.Domain.Readings.Ratings.Traits;
-using ELBELIA.Alta.Domain.Services.Traits;
 using ELBELIA.Alta.Messaging;
 using DorneBex.Core;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Commands;
 using DorneBex.Mvvm.ViewModel;
 using System.ComponentModel;
 

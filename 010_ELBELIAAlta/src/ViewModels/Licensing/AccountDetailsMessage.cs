@@ -18,8 +18,8 @@ public class AccountDetailsMessage : ScreenChangeMessage<AccountDetailsViewModel
 
     public AccountDetailsMessage() : base(ViewContext.None)
     {
-        Type = ScreenRequestType.SwitchTo;
-        Animation = AnimationType.RightToLeft;
+        Type = ScreenRequestType.Screen;
+        Animation = AnimationType.SlideIn;
     }
 
     private AccountDetailsMessage(Uri uri) : base(uri) { }

@@ -43,7 +43,7 @@ public partial class AccountDetailsViewModel : ScreenViewModel<AccountDetailsMes
     /// converting the UTC value to local time. A null date shows as an empty string.
     /// </summary>
     public string LocalizedExpirationDate => NullableExpirationDate?.ToLocalTime().ToString("g") ?? string.Empty;
-    public LicenseAssignmentStatus SubscriptionState => SubscriptionExpired ? LicenseAssignmentStatus.Expired : LicenseAssignmentStatus.Active;
+    public LicenseAssignmentStatus SubscriptionState => SubscriptionExpired ? LicenseAssignmentStatus.Expired : LicenseAssignmentStatus.Valid;
     public List<string> PluginNames => SelectedLicense?.AddOnTypeNames.ToList() ?? new List<string>();
     /// <summary>
     /// A null licence makes the lifted comparison false, so HasPlugins is false rather than null.
@@ -146,7 +146,7 @@ public partial class AccountDetailsViewModel : ScreenViewModel<AccountDetailsMes
                             await signOutMsg.Hide();
                         }
                     },
-                    Resource.AccountDetailsViewModel_SignOutConfirmationButtonText, primary: true));
+                    Resource.AccountDetailsViewModel_SignOutConfirmationButtonText));
 
             // This waits until the user picks Cancel or confirms. A failure is logged and shown as
             // a toast, and the caller never sees it.
@@ -213,11 +213,12 @@ public partial class AccountDetailsViewModel : ScreenViewModel<AccountDetailsMes
         {
             Logger.LogInformation("Adding additional user account");
 
-            var licenseService = DI.GetInstance<ILicenseService>();
-
-            // forceReselection makes the selection flow show even when a licence is already
-            // chosen, which is how another account gets signed in.
-            await licenseService.ShowLicenseSelection(forceReselection: true);
+            // Signing in another account is followed by the license selection, even when a
+            // licence is already chosen.
+            if (await _accountManager.AuthenticateUserAsync())
+            {
+                await new SelectLicenseMessage().Show();
+            }
 
             await SetUserAccounts().ConfigureAwait(false);
         }

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ELBELIA.Alta.Domain.Uploads.Reports;
 using ELBELIA.Alta.Properties;
 using DorneBex.Licensing.Model;
 using DorneBex.Mvvm.ViewModel;

@@ -1,7 +1,6 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net;
-using ELBELIA.Devices.Model;
 using DorneBex.Core;
 using DorneBex.Licensing.Model;
 using DorneBex.Mvvm;
@@ -21,7 +20,7 @@ public class SelectDeviceMessage : ScreenChangeMessage<SelectDeviceViewModel>, I
         : base(ViewContext.None)
     {
         // Always opens as a fresh screen, sliding in.
-        Type = ScreenRequestType.Fresh;
+        Type = ScreenRequestType.Screen;
         Animation = AnimationType.SlideIn;
         
         LicenseAssignment = licenseAssignment;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ELBELIA.Alta.Models;
 using DorneBex.Core;
 using DorneBex.Licensing.Model;
 using DorneBex.Licensing.Subscription.Interfaces;

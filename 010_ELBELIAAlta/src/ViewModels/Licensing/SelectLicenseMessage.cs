@@ -22,8 +22,8 @@ public class SelectLicenseMessage : ScreenChangeMessage<SelectLicenseViewModel>,
     public SelectLicenseMessage()
         : base(ViewContext.None)
     {
-        Type = ScreenRequestType.Present;
-        Animation = AnimationType.HorizontalInsert;
+        Type = ScreenRequestType.Screen;
+        Animation = AnimationType.SlideIn;
     }
 
     private SelectLicenseMessage(Uri uri)

@@ -19,7 +19,7 @@ using Microsoft.Extensions.Logging;
 namespace ELBELIA.Alta.ViewModels.Licensing;
 
 [Injectable(InjectAs.Transient)]
-public class SelectLicenseViewModel : ScreenViewModel<SelectLicenseMessage>
+public partial class SelectLicenseViewModel : ScreenViewModel<SelectLicenseMessage>
 {
     private readonly IAccountManager _accountManager;
     private readonly IApplication _application;
@@ -179,7 +179,7 @@ public class SelectLicenseViewModel : ScreenViewModel<SelectLicenseMessage>
                     SetLicenseAssignments(account.LicenseAssignments);
                 }
 
-                var licenseAssignments = await _accountManager.PrimaryLicenseManager!.FetchAndMergeLicenseAssignmentsAsync(account);
+                var licenseAssignments = await _accountManager.FetchAndMergeAllLicenseAssignmentsAsync(account, _licensingSettings.PrimaryProduct);
 
                 // Compares the account captured before the fetch with the current active account,
                 // so a sign-in as a different user during the refresh is reported to the user.

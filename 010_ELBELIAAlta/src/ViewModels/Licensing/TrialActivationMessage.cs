@@ -23,7 +23,7 @@ namespace ELBELIA.Alta.ViewModels.Licensing
         /// </summary>
         public TrialActivationMessage(TargetProduct targetProduct) : base(ViewContext.None)
         {
-            Type = ScreenRequestType.Modal;
+            Type = ScreenRequestType.Dialog;
             TargetProduct = targetProduct;
         }
 

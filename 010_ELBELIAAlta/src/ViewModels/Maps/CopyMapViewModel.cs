@@ -22,6 +22,7 @@ using DorneBex.Mvvm.ViewModel;
 using DorneBex.Mvvm.ViewModel.Validation;
 
 using Microsoft.Extensions.Logging;
+using System.IO;
 
 namespace ELBELIA.Alta.ViewModels.Maps;
 
@@ -149,7 +150,7 @@ public partial class CopyMapViewModel : ScreenViewModel<CopyMapMessage>
         using var cts = new CancellationTokenSource();
         var progressMessage =
             await ProgressMessage.ShowAsync(Resource.MapsScreenViewModel_CloseNewMapToolbox_Copying_map_info___, null,
-                                             allowCancel: true, cts);
+                                             cancellationTokenSource: cts);
 
         // Callback handler to copy the given map and all associated data to the new map
         CreateMapRequest CreateRequest(MapInfo mi, Func<IMapStorage, IProgressNotifier, Task> onMapCreated)
@@ -292,11 +293,11 @@ public partial class CopyMapViewModel : ScreenViewModel<CopyMapMessage>
 
                                                                  var oldPlot = await sourceMapAccess.Storage.GetPlot(position);
 
-                                                                 // Only plots with status Saved are recreated. A
+                                                                 // Only plots with status Active are recreated. A
                                                                  // missing plot or one with another status is
                                                                  // skipped, but the identifier data for that position
                                                                  // is still copied below.
-                                                                 if (oldPlot?.Status == PlotStatus.Saved)
+                                                                 if (oldPlot?.Status == PlotStatus.Active)
                                                                  {
                                                                      // This is a clone of the old plot, nothing fancy
                                                                      var newPlot = new Plot(oldPlot.Position, oldPlot.SubPosition)

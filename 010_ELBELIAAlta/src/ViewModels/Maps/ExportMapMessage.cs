@@ -49,7 +49,7 @@ namespace ELBELIA.Alta.ViewModels.Maps
 			Maps = new List<MapInfoViewModel>(maps);
 
 			// A request built from maps always opens a new screen.
-			Type = ScreenRequestType.New;
+			Type = ScreenRequestType.Screen;
 			}
 
 		#endregion

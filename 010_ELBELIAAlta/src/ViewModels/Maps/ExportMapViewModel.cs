@@ -8,12 +8,10 @@ using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using DorneBex.Core;
-using DorneBex.Diagnostics;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Telemetry;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,6 +23,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using System.Diagnostics;
 
 namespace ELBELIA.Alta.ViewModels.Maps;
 
@@ -283,7 +282,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
             throw new InvalidOperationException($"The selected map is missing map info");
         }
 
-        ProgressMessage msg = await ProgressMessage.ShowAsync(isCancelable: true);
+        ProgressMessage msg = await ProgressMessage.ShowAsync(cancellationTokenSource: new CancellationTokenSource());
         try
         {
             List<SpatialAttributeViewModel> identifierAttributes = null;
@@ -558,7 +557,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
         }
     }
 
-    private void WhenProgressChanges(object sender, ProgressChangedEventArgs args)
+    private void WhenProgressChanges(object sender, System.ComponentModel.ProgressChangedEventArgs args)
     {
         ExportProgress = args.ProgressPercentage;
     }

@@ -20,7 +20,7 @@ namespace ELBELIA.Alta.ViewModels.Maps
 		public ExportOptionsMessage(SubMapIdentifier subMapIdentifier) : base(MirusViewContext.Maps)
 		{
 			SubMapIdentifier = subMapIdentifier;
-			Type = ScreenRequestType.ShowReplace;
+			Type = ScreenRequestType.Screen;
 		}
 
 		private ExportOptionsMessage(Uri uri) : base(uri) { }

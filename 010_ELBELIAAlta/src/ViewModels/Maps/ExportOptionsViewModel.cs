@@ -17,6 +17,8 @@ using ELBELIA.Alta.Storage.System;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Win32;
+using System.Diagnostics;
+using DorneBex.Mvvm;
 
 namespace ELBELIA.Alta.ViewModels.Maps;
 
@@ -90,7 +92,7 @@ public sealed partial class ExportOptionsViewModel : ScreenViewModel<ExportOptio
         // Yield is always offered first. Only visible integer or double traits follow, and a null
         // trait list leaves yield as the only choice.
         SelectableAttributes = [new SpatialAttributeViewModel(ReservedStatistics.Yield),
-                                 ..traits?.Where(trait => trait.DataType is DataType.Integer or DataType.Double
+                                 ..traits?.Where(trait => trait.DataType is DataType.Int or DataType.Float
                                                          && trait.Hidden == false)
                                  .Select(trait => new SpatialAttributeViewModel(trait)) ?? []];
     }
@@ -304,7 +306,7 @@ public sealed partial class ExportOptionsViewModel : ScreenViewModel<ExportOptio
 
     public event EventHandler? ExportCancelled;
 
-    private void OnExportProgressChanged(object? sender, ProgressChangedEventArgs e)
+    private void OnExportProgressChanged(object? sender, System.ComponentModel.ProgressChangedEventArgs e)
     {
         // The exporter reports per-sheet progress in percent; scaling it by (_exported + 1) /
         // _totalExports makes the bar grow across the whole run. With 4 attributes and 2 done, 50%

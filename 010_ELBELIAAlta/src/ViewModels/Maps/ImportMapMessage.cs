@@ -28,7 +28,7 @@ namespace ELBELIA.Alta.ViewModels.Maps
         {
             ImportFiles = importFiles;
             UserAccount = userAccount;
-            Type = ScreenRequestType.ModalOk;
+            Type = ScreenRequestType.Dialog;
         }
 
         #endregion

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
-using ELBELIA.Alta.ViewModels.AutoMaps;
 using ELBELIA.Alta.Properties;
 using DorneBex.Core.IO;
 using DorneBex.Mvvm.ViewModel.Validation;

@@ -19,21 +19,12 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Common;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Licensing;
-using ELBELIA.Alta.Models;
 using ELBELIA.Alta.Services;
-using ELBELIA.Alta.Services.Interfaces;
 using ELBELIA.Alta.Storage;
-using ELBELIA.Alta.Storage.Models;
 using ELBELIA.Alta.Storage.System;
-using ELBELIA.Alta.Threading;
-using ELBELIA.Alta.Utility;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Alta.Views;
-using ELBELIA.Alta.Wpf.Extensions;
-using DorneBex.Wpf.ViewContent;
 
 namespace ELBELIA.Alta.ViewModels.Maps;
 
@@ -57,10 +48,10 @@ public partial class MapListViewModel : ViewModelBase, IMapList
     private readonly ISettings _settings;
     
     /// <inheritdoc cref="IMapList.HasSelection"/>
-    public bool HasSingleSelection => SelectionMode == Services.MapSelectionMode.Single && SelectedMap is not null;
+    public bool HasSingleSelection => SelectionMode == MapSelectionMode.Single && SelectedMap is not null;
 
     /// <inheritdoc cref="IMapList.HasSelection"/>
-    public bool HasMultiSelection => SelectionMode == Services.MapSelectionMode.Multiple && SelectedMaps.Count > 0;
+    public bool HasMultiSelection => SelectionMode == MapSelectionMode.Multiple && SelectedMaps.Count > 0;
 
     /// <inheritdoc cref="IMapList.HasSelection"/>
     public bool HasSelection => HasSingleSelection || HasMultiSelection;
@@ -108,9 +99,9 @@ public partial class MapListViewModel : ViewModelBase, IMapList
             OnPropertyChanged();
             OnPropertyChanged(nameof(HasSingleSelection));
             OnPropertyChanged(nameof(HasMultiSelection));
-            OnPropertyChanged(nameof(IMapList.HasSelection));
-            OnPropertyChanged(nameof(IMapList.HasSubmapSelection));
-            OnPropertyChanged(nameof(IMapList.SelectedMapContext));
+            OnPropertyChanged(nameof(HasSelection));
+            OnPropertyChanged(nameof(HasSubmapSelection));
+            OnPropertyChanged(nameof(SelectedMapContext));
         }
     }
 
@@ -146,7 +137,7 @@ public partial class MapListViewModel : ViewModelBase, IMapList
 
     public void RemoveMapSelection(MapInfoViewModel map)
     {
-        if (SelectionMode == Services.MapSelectionMode.Single)
+        if (SelectionMode == MapSelectionMode.Single)
         {
             if (SelectedMap == map)
                 SelectedMap = null;
@@ -162,16 +153,16 @@ public partial class MapListViewModel : ViewModelBase, IMapList
 
     private void NotifySelectionPropertiesChanged()
     {
-        OnPropertyChanged(nameof(IMapList.HasSelection));
+        OnPropertyChanged(nameof(HasSelection));
         OnPropertyChanged(nameof(HasSingleSelection));
         OnPropertyChanged(nameof(HasMultiSelection));
-        OnPropertyChanged(nameof(IMapList.HasSubmapSelection));
+        OnPropertyChanged(nameof(HasSubmapSelection));
     }
 
     /// <inheritdoc cref="IMapList.AddMapSelection"/>
     public async Task AddMapSelection(MapInfoViewModel? map, MapInfoViewModel? previousSelection = null)
     {
-        if (SelectionMode == Services.MapSelectionMode.Single)
+        if (SelectionMode == MapSelectionMode.Single)
         {
             // Only a previous map that differs from the new one is deselected, so selecting the
             // same map again does not clear and re-raise its selection.
@@ -497,7 +488,7 @@ public partial class MapListViewModel : ViewModelBase, IMapList
     /// </summary>
     private async Task Reselect(MapInfoViewModel? previousSelection)
     {
-        if (SelectionMode is Services.MapSelectionMode.Multiple)
+        if (SelectionMode is MapSelectionMode.Multiple)
             return;
         
         MapInfoViewModel? toSelect = null;
@@ -629,11 +620,11 @@ public partial class MapListViewModel : ViewModelBase, IMapList
             if (map.Parent is null && map != SelectedMap)
                 AddMapSelection(map, SelectedMap).SafeFireAndForget();
             else
-                OnPropertyChanged(nameof(IMapList.SelectedMapContext));
+                OnPropertyChanged(nameof(SelectedMapContext));
         }
 
         if (e.PropertyName == nameof(MapInfoViewModel.HasChildren))
-            OnPropertyChanged(nameof(IMapList.HasSubmapSelection));
+            OnPropertyChanged(nameof(HasSubmapSelection));
     }
     
     partial void OnAllowSubMapSelectionChanged(bool value)

@@ -8,6 +8,7 @@ using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
+using ELBELIA.Alta.Storage.System;
 
 namespace ELBELIA.Alta.ViewModels.Maps;
 
@@ -22,7 +23,7 @@ public sealed partial class MapSelectionViewModel : ScreenViewModel<MapSelection
       _mapProjectManager = mapProjectManager ?? throw new ArgumentNullException(nameof(mapProjectManager));
       _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
 
-      MapsList = locator.GetViewModel<MapListViewModel>(MirusViewContext.Maps, enableRouting: true);
+      MapsList = locator.GetViewModel<MapListViewModel>(MirusViewContext.Maps);
       MapsList.SelectionMode = MapSelectionMode.Single;
       // Unsubscribed in Dispose; the list comes from the locator and may outlive this transient
       // view model.
@@ -132,7 +133,7 @@ public sealed partial class MapSelectionViewModel : ScreenViewModel<MapSelection
                var projectIdentifier = mapToSelect.SystemMapInfo.ProjectIdentifier;
                // Opening the project is what brings the map onto the device; the handle is only
                // needed for that and is released at the end of this block.
-               using var projectHandle = await _mapProjectManager.OpenMapProject(projectIdentifier);
+               using var projectHandle = await _mapProjectManager.OpenMapProject(projectIdentifier, SubMapIdentifier.None);
 
                // The list is refreshed so the entry reports as local; the dialog stays open and
                // the user presses OK again to finish.

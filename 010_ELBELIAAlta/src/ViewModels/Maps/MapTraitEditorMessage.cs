@@ -19,7 +19,7 @@ public partial class MapTraitEditorMessage : ScreenChangeMessage<MapTraitEditorV
         : base(MirusViewContext.Maps)
     {
         SelectedTrait = trait;
-        Type = ScreenRequestType.Form;
+        Type = ScreenRequestType.Dialog;
     }
 
     public Trait SelectedTrait { get; }

@@ -182,17 +182,16 @@ public partial class MapsViewModel : ScreenViewModel<MapsMessage>
         // Every plugin service is told about the deletion before the project itself is deleted,
         // while the project still exists. The responses are not looked at, so a plugin cannot stop
         // the delete.
-        foreach (var mapService in _mapManagementServiceFacade.Services)
+        foreach (var mapService in _mapManagementServiceFacade.EnabledServiceInterfaces.OfType<IMapManagementService>())
         {
-            var response = await mapService.Instance.MapDeleted(mapToDelete.SystemMapInfo.ProjectIdentifier);
+            var preventDelete = false;
+            await mapService.OnDeleteMap(mapToDelete, ref preventDelete);
         }
 
-        await _mapProjectManager.DeleteMapProject(mapToDelete.SystemMapInfo.ProjectIdentifier);
-        await MapsListViewModel.ViewModels.Remove(mapToDelete);
-        // After the removal the selection goes to the first remaining map, or to null when the
-        // list is empty.
-        MapsListViewModel.ClearSelection();
-        MapsListViewModel.SelectedMap = MapsListViewModel.ViewModels.FirstOrDefault();
+        await _mapProjectManager.DeleteMap(mapToDelete.SystemMapInfo.ProjectIdentifier);
+        // Refreshing the deleted project drops it from the list; the selection then goes to the
+        // first remaining map, or to null when the list is empty.
+        await MapsListViewModel.RefreshMaps(mapToDelete.SystemMapInfo.ProjectIdentifier);
         // This clears IsBusy after each delete, which re-enables the commands through
         // OnIsBusyChanged.
         IsBusy = false;
@@ -218,13 +217,13 @@ public partial class MapsViewModel : ScreenViewModel<MapsMessage>
                     return;
                 }
                 // Determine the project identifiers to refresh
-                await MapsListViewModel.RefreshMaps([.. message.NewMapProjectIdentifiers.Union(message.NewSubMapIdentifiers.Select(s => s.project))]).ConfigureAwait(false);
+                await MapsListViewModel.RefreshMaps([.. message.NewMapProjectIdentifiers.Union(message.NewSubMapIdentifiers.Select(s => s.MapProject))]).ConfigureAwait(false);
                 // Grab the selected project
                 var selectedProjectIdentifier = MapsListViewModel.SelectedMap?.SystemMapInfo?.ProjectIdentifier;
                 // NewSubMapIdentifiers holds tuples, so FirstOrDefault returns a default tuple
-                // when nothing matches, and its SubIdentifier is then null. That null is what
+                // when nothing matches, and its NewSubMap is then null. That null is what
                 // skips the sub-map selection below.
-                var newSelectSubMap = selectedProjectIdentifier is null ? null : message.NewSubMapIdentifiers.FirstOrDefault(si => si.project == selectedProjectIdentifier).SubIdentifier;
+                var newSelectSubMap = selectedProjectIdentifier is null ? null : message.NewSubMapIdentifiers.FirstOrDefault(si => si.MapProject == selectedProjectIdentifier).NewSubMap;
                 if (newSelectSubMap is not null)
                 {
                     // SelectedMap can become null after the refresh, so the null-coalesce to a
@@ -324,7 +323,7 @@ public partial class MapsViewModel : ScreenViewModel<MapsMessage>
                     if (message.RefreshAllMaps)
                         await MapsListViewModel.RefreshMaps();
                     else
-                        await MapsListViewModel.RefreshMaps([.. message.NewMapProjectIdentifiers.Union(message.NewSubMapIdentifiers.Select(s => s.project))]);
+                        await MapsListViewModel.RefreshMaps([.. message.NewMapProjectIdentifiers.Union(message.NewSubMapIdentifiers.Select(s => s.MapProject))]);
                 }
                 finally
                 {

@@ -2,6 +2,7 @@ using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.System;
 using DorneBex.Licensing.Model;
 using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm;
 
 namespace ELBELIA.Alta.ViewModels.Maps;
 

@@ -1,3 +1,15 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using DorneBex.Core;
+using DorneBex.Licensing.Model;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
+using DorneBex.Mvvm.ViewModel.Validation;
+using ELBELIA.Alta.Map;
+using ELBELIA.Alta.Properties;
+using ELBELIA.Alta.Storage.System;
+using Microsoft.Extensions.Logging;
+
 namespace ELBELIA.Alta.ViewModels.Maps;
 
 /// <summary>
@@ -32,7 +44,7 @@ public partial class NewMapCreateViewModel : ScreenViewModel<NewMapCreateMessage
         {
             AllowMapLayoutSelection = true;
             // Choosing a storage location is only offered when the account has cloud access;
-            // otherwise Next falls back to LocalOnly.
+            // otherwise Next falls back to Local.
             AllowStorageLocationSelection = Message.UserAccount.HasCloudAccess();
             _baseTitle = Resource.NewMapViewModel_ResetNewMap_New_Map;
         }
@@ -173,7 +185,7 @@ public partial class NewMapCreateViewModel : ScreenViewModel<NewMapCreateMessage
         string trimmedMapName = MapName.Trim();
         string trimmedMapDescription = MapDescription?.Trim() ?? string.Empty;
         // Without cloud access, any stored layout choice is ignored and the map stays local only.
-        CreateMapStorageLocation storageLocation = AllowStorageLocationSelection ? NewMapStorageLocation : CreateMapStorageLocation.LocalOnly;
+        CreateMapStorageLocation storageLocation = AllowStorageLocationSelection ? NewMapStorageLocation : CreateMapStorageLocation.Local;
 
         //check if this is for a sub map
         if (NewMapType == CreateMapType.SubMap)

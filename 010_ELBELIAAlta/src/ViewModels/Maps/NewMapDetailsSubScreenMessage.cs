@@ -1,6 +1,5 @@
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.Storage.Core;
 using ELBELIA.Alta.Storage.Map;
 using DorneBex.Licensing.Model;
 using DorneBex.Mvvm;
@@ -72,7 +71,7 @@ public abstract class NewMapDetailsSubScreenMessage<T> : NewMapSubScreenMessage<
     public CreateMapRequest BuildCreateMapRequest(MapInfo mapInfo, IProgressNotifier progressNotifier, Func<IMapStorage, IProgressNotifier, Task>? onMapCreated = null)
     {
         // Local maps need no account or license, so they skip every check below.
-        if (StorageLocation == CreateMapStorageLocation.LocalStorage)
+        if (StorageLocation == CreateMapStorageLocation.Local)
         {
             return new CreateMapRequest(mapInfo, progressNotifier, onMapCreated);
         }

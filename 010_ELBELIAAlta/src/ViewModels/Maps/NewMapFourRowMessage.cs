@@ -1,3 +1,11 @@
+using System.Collections.Specialized;
+using System.ComponentModel;
+using DorneBex.Core;
+using DorneBex.Licensing.Model;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
+using System.Net;
+
 namespace ELBELIA.Alta.ViewModels.Maps;
 
 /// <summary>

@@ -1,14 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.ManageMaps;
-using ELBELIA.Alta.Messages.Maps;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Alta.ViewModels.Maps;
 using DorneBex.Core;
-using DorneBex.Core.IoC.DI;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
@@ -316,7 +313,7 @@ public partial class NewMapFourRowViewModel : ScreenViewModel<NewMapFourRowMessa
 
                 await Message.Close(false);
 
-                await UserNotification.ShowError(Resource.Something_went_wrong_when_creating_the_map);
+                await UserNotification.ShowError(Resource.Something_went_wrong_when_creating_the_map, Resource.Error);
             }
             finally
             {

@@ -74,8 +74,7 @@ public class NewMapMessage : ScreenChangeMessage<NewMapViewModel>, IRoutableScre
         CopyMapProjectIdentifier = copyMapProjectIdentifier;
         CopyMapInfo = copyMapInfo;
         UserAccount = userAccount;
-        // Multiple lets more than one instance of this screen request exist at a time.
-        Type = ScreenRequestType.Multiple;
+        Type = ScreenRequestType.Screen;
     }
 
     /// <summary>

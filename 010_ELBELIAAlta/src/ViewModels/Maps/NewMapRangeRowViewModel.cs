@@ -3,9 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta.Storage.System;
 using DorneBex.Core;
-using DorneBex.Core.Collections;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Input;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Mvvm.ViewModel.Validation;
@@ -113,7 +111,7 @@ public partial class NewMapRangeRowViewModel
 
         try
         {
-            progress = await ProgressMessage.ShowAsync(Properties.Resource.Creating_map_project, cancelSource: cts).ConfigureAwait(false);
+            progress = await ProgressMessage.ShowAsync(Properties.Resource.Creating_map_project, cancellationTokenSource: cts).ConfigureAwait(false);
             // Local function that hands the progress dialog to each request, so the map builder
             // can report progress without knowing about the dialog.
             ELBELIA.Alta.Storage.Map.CreateMapRequest GetRequest(ELBELIA.Alta.Map.MapInfo mi, Func<ELBELIA.Alta.Storage.Map.IMapStorage, IProgressNotifier, Task> f) =>
@@ -149,7 +147,7 @@ public partial class NewMapRangeRowViewModel
             await Message.Close(false);
 
             // Let the user know something went wrong in code (use the localized message)
-            _ = await UserNotification.ShowError(Properties.Resource.Something_went_wrong_when_creating_the_map);
+            _ = await UserNotification.ShowError(Properties.Resource.Something_went_wrong_when_creating_the_map, Properties.Resource.Error);
         }
         finally
         {

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Threading.Tasks;
-using ELBELIA.Alta.Services.Maps.ImportExport;
 using Newtonsoft.Json.Linq;
 using DorneBex.Core;
 using DorneBex.Core.IO;

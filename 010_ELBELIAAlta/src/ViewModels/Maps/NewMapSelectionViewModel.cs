@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Properties;
-using ELBELIA.Alta.Services.Maps.ImportExport;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core;
 using DorneBex.Core.IO;
@@ -22,7 +21,7 @@ public partial class NewMapSelectionViewModel : ScreenViewModel<NewMapSelectionM
 {
     #region Fields
 
-    private readonly MelbevoPaths _melbevoPaths;
+    private readonly MirusPaths _melbevoPaths;
     private readonly ELBELIA.Alta.Plugins.IPluginAccessor _pluginAccessor;
     private readonly ISettings _settings;
 
@@ -30,7 +29,7 @@ public partial class NewMapSelectionViewModel : ScreenViewModel<NewMapSelectionM
 
     #region Constructors
 
-    public NewMapSelectionViewModel(ELBELIA.Alta.Plugins.IPluginAccessor pluginAccessor, MelbevoPaths melbevoPaths, ISettings settings, ILogger<NewMapSelectionViewModel> logger)
+    public NewMapSelectionViewModel(ELBELIA.Alta.Plugins.IPluginAccessor pluginAccessor, MirusPaths melbevoPaths, ISettings settings, ILogger<NewMapSelectionViewModel> logger)
         : base(logger)
     {
         _melbevoPaths = melbevoPaths ?? throw new ArgumentNullException(nameof(melbevoPaths));
@@ -55,7 +54,7 @@ public partial class NewMapSelectionViewModel : ScreenViewModel<NewMapSelectionM
         System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog
         {
             Filter = FileFilter.GetFilterString(fileExtensions),
-            InitialDirectory = _settings.LastMapImportDirectory ?? _melbevoPaths.GetSpecialPath(MelbevoPaths.SpecialPath.Imports),
+            InitialDirectory = _settings.LastMapImportDirectory ?? _melbevoPaths.GetSpecialPath(MirusPaths.SpecialPath.Imports),
             Multiselect = true
         };
 

@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core;
 using DorneBex.Licensing.Model;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Navigation;
 using DorneBex.Mvvm.ViewModel;
 
 namespace ELBELIA.Alta.ViewModels.Maps;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Core;
-using DorneBex.Common;
 using System;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Alta.Storage.System;

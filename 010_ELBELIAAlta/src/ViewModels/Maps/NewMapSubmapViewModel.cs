@@ -177,7 +177,7 @@ namespace ELBELIA.Alta.ViewModels.Maps
                 await Message.Close(false).ConfigureAwait(true);
                 // The error notice is shown after the dialog has closed, so it appears over the
                 // calling screen.
-                _ = await UserNotification.ShowError(Resource.Something_went_wrong_when_creating_the_map).ConfigureAwait(true);
+                _ = await UserNotification.ShowError(Resource.Something_went_wrong_when_creating_the_map, Resource.Error).ConfigureAwait(true);
             }
         }
     }

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using ELBELIA.Alta.Configuration;
 using ELBELIA.Alta.Storage.System;
 using DorneBex.Core;
 using DorneBex.Gis;

@@ -5,7 +5,6 @@ using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
-using DorneBex.Common;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
@@ -22,7 +21,7 @@ namespace ELBELIA.Alta.ViewModels.Maps;
 /// Transient, so each screen gets its own map list subscription and selection handler.
 /// </summary>
 [Injectable(InjectAs.Transient)]
-public class NewSubMapParentSelectionViewModel : ScreenViewModel<NewSubMapParentSelectionMessage>, IMapList
+public partial class NewSubMapParentSelectionViewModel : ScreenViewModel<NewSubMapParentSelectionMessage>, IMapList
 {
     private readonly ReadOnlyObservableCollection<MapInfoViewModel> _filteredMaps;
     private readonly MapListViewModel _mapList;

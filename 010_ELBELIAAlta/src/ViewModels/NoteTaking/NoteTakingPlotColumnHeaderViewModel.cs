@@ -5,12 +5,8 @@ using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.ViewModels.Localization;
-using ELBELIA.Alta.ViewModels.Messages;
-using ELBELIA.Alta.ViewModels.Services;
 using ELBELIA.Alta.Storage.Map;
 using DorneBex.Core;
-using DorneBex.Localization;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
@@ -35,8 +31,8 @@ namespace ELBELIA.Alta.ViewModels.NoteTaking
             IdentifierSelector = new IdentifierSelectionViewModel(
                 identifierContext, 
                 storageAccess, 
-                // We do not set API access here
-                apiNoteTakingProvider: null, 
+                // No navigator is given here
+                navigator: null, 
                 loggerFactory);
         }
         

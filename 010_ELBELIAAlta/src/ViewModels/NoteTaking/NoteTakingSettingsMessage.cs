@@ -27,7 +27,7 @@ public class NoteTakingSettingsMessage
         : base(ViewContext.None)
     {
         PlotPosition = plotPosition;
-        Type = ScreenRequestType.OpenScoped;
+        Type = ScreenRequestType.Screen;
     }
 
     public string RouteName { get; } = "NoteTakingSettings";

@@ -116,7 +116,7 @@ public partial class NoteTakingTraitValueViewModel : ScreenViewModel<NoteTakingT
         // never null below.
         var newTraitData = await _storageAccess.CachedStorage.GetPlotData(TraitDataKey)
                            ??
-                           TraitData.Empty(TraitDataKey.PlotKey, TraitDataKey.TraitName, Trait.DataType, TraitDataKey.RepetitiveId);
+                           ELBELIA.Alta.Map.TraitData.Empty(TraitDataKey.PlotKey, TraitDataKey.TraitName, Trait.DataType, TraitDataKey.RepetitiveId);
 
         // Captured before the editor may be replaced, so the return value can compare against what
         // was shown.

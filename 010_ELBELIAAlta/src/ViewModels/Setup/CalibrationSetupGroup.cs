@@ -1,6 +1,5 @@
 using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Setup;
-using ELBELIA.Alta.Views.Setup.Calibrator;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.DeviceProperties;

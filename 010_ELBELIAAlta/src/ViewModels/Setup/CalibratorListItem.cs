@@ -1,6 +1,5 @@
 using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Setup;
-using ELBELIA.Alta.UI.ViewModels.Controls;
 using ELBELIA.Alta.Views.Controls;
 using ELBELIA.Devices.Calibration;
 using DorneBex.Mvvm;

@@ -53,7 +53,7 @@ public class DecimalSettingViewModel : DeviceSettingViewModel<double>
                     Logger.LogWarning(ex);
                 }
 
-                return _formatter?.GetValueAsString(DisplayValue);
+                return _formatter?.GetValueAsString(DisplayValue, DevicePropertyFormatter.DisplayUnits);
             }
 
             // Invalid text is returned unchanged so the user can keep correcting it.

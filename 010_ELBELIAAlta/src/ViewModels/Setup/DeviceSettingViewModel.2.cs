@@ -7,7 +7,6 @@ using DorneBex.Core;
 using DorneBex.Core.Units;
 using ELBELIA.Alta.Setup;
 using DorneBex.Mvvm.ViewModel;
-using DorneBex.Wpf.Behaviors;
 using Microsoft.Extensions.Logging;
 using DisplayUnitSystem = ELBELIA.Devices.DeviceProperties.Units;
 
@@ -20,9 +19,9 @@ public abstract partial class DeviceSettingViewModel : ViewModelBase, IDeviceSet
     /// Attempts to find a <see cref="DeviceSettingViewModel"/> that can be used with the specified <paramref name="setting"/>.
     /// </summary>
     public static DeviceSettingViewModel GetViewModel(IDeviceSetting? setting,
-                                                      IPersistableSetupList? parent,
-                                                      IDescriptionProvider? descriptionProvider,
-                                                      ILoggerFactory? loggerFactory)
+                                                      IPersistableSetupList? parent = null,
+                                                      IDescriptionProvider? descriptionProvider = null,
+                                                      ILoggerFactory? loggerFactory = null)
     {
         // The pick-list check comes first, so a setting whose formatter is a pick list gets the
         // pick-list editor whatever its validator's value type is.
@@ -183,23 +182,23 @@ public abstract partial class DeviceSettingViewModel : IPersistableSetupItem, IP
         {
             DisplayUnitSystem.Metric => units.MetricUnit,
             DisplayUnitSystem.English => units.EnglishUnit,
-            DisplayUnitSystem.Default => units.DefaultUnit,
-            DisplayUnitSystem.Unknown => Unit.None,
+            DisplayUnitSystem.DeviceDefault => units.DefaultUnit,
+            DisplayUnitSystem.None => Unit.None,
             _ => throw new ArgumentOutOfRangeException()
         }
         : Unit.None;
 
     /// <summary>
     /// Units and ShortUnits return null when the setting has no unit information, but an empty
-    /// string when it does and the display system is Unknown.
+    /// string when it does and the display system is None.
     /// </summary>
     public string? Units => Setting.DevicePropertyUnits is { } units
         ? DevicePropertyFormatter.DisplayUnits switch
         {
             DisplayUnitSystem.Metric => units.MetricUnit.ToLongString(),
             DisplayUnitSystem.English => units.EnglishUnit.ToLongString(),
-            DisplayUnitSystem.Default => units.DefaultUnit.ToLongString(),
-            DisplayUnitSystem.Unknown => string.Empty,
+            DisplayUnitSystem.DeviceDefault => units.DefaultUnit.ToLongString(),
+            DisplayUnitSystem.None => string.Empty,
             _ => throw new ArgumentOutOfRangeException()
         }
         : null;
@@ -209,8 +208,8 @@ public abstract partial class DeviceSettingViewModel : IPersistableSetupItem, IP
         {
             DisplayUnitSystem.Metric => units.MetricUnit.ToShortString(),
             DisplayUnitSystem.English => units.EnglishUnit.ToShortString(),
-            DisplayUnitSystem.Default => units.DefaultUnit.ToShortString(),
-            DisplayUnitSystem.Unknown => string.Empty,
+            DisplayUnitSystem.DeviceDefault => units.DefaultUnit.ToShortString(),
+            DisplayUnitSystem.None => string.Empty,
             _ => throw new ArgumentOutOfRangeException()
         }
         : null;
@@ -271,7 +270,7 @@ public abstract partial class DeviceSettingViewModel : IPersistableSetupItem, IP
     /// </summary>
     protected virtual bool DetermineIfValid()
         => _hasSaveFailure is false &&
-           GetErrors(nameof(Value)).IsEmpty();
+           !GetErrors(nameof(Value)).Any();
 
     public static ValidationResult? ValidateSettingValue(object? value, ValidationContext context)
     {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Alta.Setup;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorneBex.Core;
-using DorneBex.Mvvm.Application;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;
 

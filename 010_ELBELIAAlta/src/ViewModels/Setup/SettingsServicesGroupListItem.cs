@@ -2,7 +2,7 @@ using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Views.Setup;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.Core.NaturalSort;
+using static DorneBex.Core.NaturalSort;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.Logging;

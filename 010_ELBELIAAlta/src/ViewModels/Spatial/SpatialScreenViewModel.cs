@@ -8,12 +8,10 @@ using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
-using ELBELIA.Alta.Events;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.NoteTaking;
 using ELBELIA.Alta.Plugins;
-using ELBELIA.Alta.Server;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices;
@@ -316,14 +314,14 @@ namespace ELBELIA.Alta.ViewModels.Spatial
             // Plots are selectable only under random navigation, unless the navigation order is
             // unknown, in which case they always are.
             IsPlotSelectable = _randomNavigationEnabled = random;
-            if (_navigator.NavigationOrder == NavigationOrder.Unknown)
+            if (!Enum.IsDefined(_navigator.NavigationOrder))
             {
                 IsPlotSelectable = true;
             }
 
             // Collector events only toggle selectability while a collection runs. With an unknown
             // order they are not hooked, so selection stays enabled throughout.
-            if (IsPlotSelectable && _plotCollector != null && _navigator.NavigationOrder != NavigationOrder.Unknown)
+            if (IsPlotSelectable && _plotCollector != null && Enum.IsDefined(_navigator.NavigationOrder))
             {
                 _plotCollector.PlotStarted += ActivePlotCollectorOnPlotStarted;
                 _plotCollector.PlotCompleted += ActivePlotCollectorOnPlotCompleted;
@@ -437,18 +435,19 @@ namespace ELBELIA.Alta.ViewModels.Spatial
 
         private async Task InitializeMapInfo(SubMapContext subMapContext)
         {
-            _mapInfo = await _storageAccess.GetMapInfo(subMapContext);
+            _mapInfo = await _storageAccess.CachedStorage.GetMapInfo();
+            MapContext context = (MapContext?)subMapContext ?? _storageAccess.MapContext;
 
-            // Bounds span SizeX ranges and SizeY rows from the origin, inclusive. For example,
-            // origin range 3 with SizeX 10 gives ranges 3..12 and a change magnitude of 5 (integer
-            // half).
-            MinRange = _mapInfo.Gnss0.Location.Range;
-            MaxRange = _mapInfo.Gnss0.Location.Range + _mapInfo.Gnss0.Location.SizeX - 1;
-            RangeChangeMagnitude = _mapInfo.Gnss0.Location.SizeX / 2;
-            MinRow = _mapInfo.Gnss0.Location.Row;
-            MaxRow = _mapInfo.Gnss0.Location.Row + _mapInfo.Gnss0.Location.SizeY - 1;
-            RowChangeMagnitude = _mapInfo.Gnss0.Location.SizeY / 2;
-            MapSize = _mapInfo.Gnss0.Location;
+            // Bounds span the ranges deep and rows wide of the map or sub-map from its start,
+            // inclusive. For example, start range 3 with 10 ranges deep gives ranges 3..12 and a
+            // change magnitude of 5 (integer half).
+            MinRange = context.MapBounds.StartPosition.Range;
+            MaxRange = context.MapBounds.StartPosition.Range + context.MapSize.RangesDeep - 1;
+            RangeChangeMagnitude = context.MapSize.RangesDeep / 2;
+            MinRow = context.MapBounds.StartPosition.Row;
+            MaxRow = context.MapBounds.StartPosition.Row + context.MapSize.RowsWide - 1;
+            RowChangeMagnitude = context.MapSize.RowsWide / 2;
+            MapSize = context.MapSize;
 
             Logger.LogDebug("Map is {Size}", MapSize);
         }
@@ -810,7 +809,7 @@ namespace ELBELIA.Alta.ViewModels.Spatial
                 return Task.CompletedTask;
             }
 
-            legendMessage.Type = ScreenRequestType.Desktop;
+            legendMessage.Type = ScreenRequestType.Dialog;
             legendMessage.ViewContext = ViewContextHub.CurrentContext;
             legendMessage.TryTokenize(NavigationToken);
             // The callbacks are marshalled through the dispatcher because ShowingLegend drives
@@ -840,7 +839,7 @@ namespace ELBELIA.Alta.ViewModels.Spatial
 
             var spatialAttributeSelector = SpatialAttributeSelectorViewModel.GetScreenMessage(SelectedAttribute, Attributes);
             var now = DateTime.Now;
-            spatialAttributeSelector.Type = ScreenRequestType.Desktop;
+            spatialAttributeSelector.Type = ScreenRequestType.Dialog;
             spatialAttributeSelector.ViewContext = ViewContextHub.CurrentContext;
             spatialAttributeSelector.TryTokenize(NavigationToken);
             // The chosen attribute is matched by name only, with any type. A name shared by
@@ -866,7 +865,7 @@ namespace ELBELIA.Alta.ViewModels.Spatial
 
             settingsMessage.ViewContext = ViewContextHub.CurrentContext;
             settingsMessage.TryTokenize(NavigationToken);
-            settingsMessage.Type = ScreenRequestType.Desktop;
+            settingsMessage.Type = ScreenRequestType.Dialog;
             return settingsMessage.Show();
         }
 

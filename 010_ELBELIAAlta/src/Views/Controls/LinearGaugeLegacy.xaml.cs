@@ -3,10 +3,10 @@ using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using DorneBex.Wpf.Controls.LinearGauge;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
 using DorneBex.Mvvm;
+using DorneBex.Wpf.Controls.LinearGauge;
 
 
 namespace ELBELIA.Alta.Views.Controls;

@@ -1,3 +1,8 @@
+using System.Globalization;
+using System.Windows.Data;
+using System.Reflection;
+using DorneBex.Mvvm;
+
 namespace ELBELIA.Alta.Views.Converters;
 
 /// <summary>

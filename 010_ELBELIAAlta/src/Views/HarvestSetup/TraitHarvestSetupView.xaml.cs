@@ -1,3 +1,12 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using DorneBex.Core;
+using DorneBex.Mvvm;
+using DorneBex.Mvvm.ViewModel;
+using DorneBex.Wpf;
+
 namespace ELBELIA.Alta.Views.HarvestSetup;
 
 /// <summary>

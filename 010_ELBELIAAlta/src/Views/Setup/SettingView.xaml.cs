@@ -9,7 +9,7 @@ namespace ELBELIA.Alta.Views.Setup;
 public partial class SettingView : IWinView<DeviceSettingViewModel>
 {
     /// <summary>
-    /// Its XAML renders DeviceSettingListingViewModel as accent bar plus name.
+    /// Its XAML renders DeviceSettingViewModel as accent bar plus name.
     /// </summary>
     public SettingView()
         => InitializeComponent();

@@ -4,7 +4,6 @@ using ELBELIA.Alta.ViewModels.Setup;
 using DorneBex.Core;
 using DorneBex.Wpf;
 using ELBELIA.Devices;
-using ELBELIA.Devices.Attributes;
 
 namespace ELBELIA.Alta.Views.Setup;
 

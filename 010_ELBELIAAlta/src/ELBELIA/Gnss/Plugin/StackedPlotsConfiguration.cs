@@ -1,6 +1,5 @@
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.Gnss;
 using Newtonsoft.Json;
 
 namespace ELBELIA.Gnss.Plugin;

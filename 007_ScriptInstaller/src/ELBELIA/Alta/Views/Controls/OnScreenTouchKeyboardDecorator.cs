@@ -862,7 +862,7 @@ internal class OnScreenTouchKeyboardDecorator : Decorator
             _currentShift);
         
         // Notify service that keyboard is now showing
-        _keyboardService?.UpdateState(isShowing: true);
+        _keyboardService?.UpdateState(isVisible: true);
         
         // Set this before InvalidateArrange to force arrange on same focused element
         KeyboardShowing = true;
@@ -930,7 +930,7 @@ internal class OnScreenTouchKeyboardDecorator : Decorator
         catch { /* Ignore stack trace errors */ }
 
         // Notify service that keyboard is now hiding
-        _keyboardService?.UpdateState(isShowing: false);
+        _keyboardService?.UpdateState(isVisible: false);
         
         // Set this before InvalidateArrange to force arrange on same focused element
         KeyboardShowing = false;

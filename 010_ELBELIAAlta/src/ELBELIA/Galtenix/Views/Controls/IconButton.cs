@@ -1,6 +1,4 @@
 #nullable enable
-using ELBELIA.Galtenix.Views.Converters;
-using DorneBex.Common;
 using DorneBex.Wpf;
 using DorneBex.Wpf.Converters;
 using System.ComponentModel;
@@ -9,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Globalization;
 using System.Windows.Media;
+using ELBELIA.Alta.Views.Converters;
 
 namespace ELBELIA.Galtenix.Views.Controls;
 
