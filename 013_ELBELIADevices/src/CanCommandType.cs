@@ -16,6 +16,11 @@ namespace ELBELIA.Devices
         NoReply = 1,
 
         /// <summary>
+        /// The name the VCG commands use for <see cref="NoReply"/> (unsolicited-message handlers).
+        /// </summary>
+        Handler = NoReply,
+
+        /// <summary>
         /// Send a command while bypassing checks.
         /// </summary>
         NoRestrict = 2

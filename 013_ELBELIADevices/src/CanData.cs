@@ -57,7 +57,7 @@ public class CanData
     /// <param name="commandId">The command identifier.</param>
     /// <param name="receiver">The receiver.</param>
     /// <param name="data">The data.</param>
-    public CanData(byte commandId, byte receiver, byte[] data)
+    public CanData(byte commandId, byte receiver, params byte[] data)
         : this(commandId, 0, 0, receiver, data)
     {
     }

@@ -249,7 +249,6 @@ public partial class Device
 
 		stopwatch.Start();
 
-		// Held as object so the same instance can be cast to both argument types below.
 		object args = new System.AsyncCancelEventArgs();
 
 		//Give modules a chance to cancel device switch on.
@@ -257,8 +256,9 @@ public partial class Device
 		await RaiseEnabling((System.AsyncCancelEventArgs)args).ConfigureAwait(false);
 
 		// Any Enabling handler that sets Cancel leaves the device disabled and skips every step
-		// below.
-		IsEnabled = !((System.AsyncCancelEventArgs)args).Cancel;
+		// below. Otherwise the concrete device connects before its settings are refreshed, and
+		// counts as enabled only once that has succeeded.
+		IsEnabled = !((System.AsyncCancelEventArgs)args).Cancel && await EnableDevice().ConfigureAwait(false);
 
 		if (IsEnabled)
 		{
@@ -273,9 +273,7 @@ public partial class Device
 
 			await EnableDiagnostics().ConfigureAwait(false);
 
-			// This cast needs the instance created above to also be an EnabledEventArgs; otherwise
-			// it throws after diagnostics are already on.
-			await RaiseDeviceEnabled((EnabledEventArgs)args).ConfigureAwait(false);
+			await RaiseDeviceEnabled(new EnabledEventArgs(this, false)).ConfigureAwait(false);
 
 			Logger.LogDebug(" Model Time: " + stopwatch.Elapsed.TotalMilliseconds + " ms");
 		}

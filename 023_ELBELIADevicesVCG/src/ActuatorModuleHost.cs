@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Commands;
-using ELBELIA.Devices.VCG.Commands.DeviceModules;
 using Microsoft.Extensions.Logging;
 using VCGProperties = ELBELIA.Devices.VCG.Properties;
 
@@ -362,7 +361,7 @@ public sealed class ActuatorModuleHost<T> : IActuatorModuleHost<T>, IAsyncDispos
         {
             _logger.LogError("Failed to connect to all expected actuator modules.");
 
-            expectedModules.Where(module => !module.IsEnabled).ForEach(m => _logger.LogError($"Missing {m.ModuleName}"));
+            expectedModules.Where(module => !module.IsEnabled).ToList().ForEach(m => _logger.LogError($"Missing {m.ModuleName}"));
 
             if (ExpectedModulesCommunicated)
             {

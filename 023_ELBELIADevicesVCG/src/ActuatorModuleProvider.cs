@@ -33,7 +33,7 @@ namespace ELBELIA.Devices.VCG
             {
                 var module = new ActuatorModule(
                     firmwareDevice: _firmwareDevice,
-                    name: string.Format(Properties.Resource.ActuatorModuleNameFormat, moduleNumber),
+                    name: string.Format(ELBELIA.Devices.Properties.Resource.ActuatorModuleNameFormat, moduleNumber),
                     address: moduleAddress,
                     loggerFactory: _loggerFactory);
 

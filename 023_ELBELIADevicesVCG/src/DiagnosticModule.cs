@@ -5,6 +5,7 @@ using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.DeviceProperties;
 using ELBELIA.Devices.VCG.Properties;
+using Resource = ELBELIA.Devices.Properties.Resource;
 
 namespace ELBELIA.Devices.VCG
 {
@@ -277,8 +278,8 @@ namespace ELBELIA.Devices.VCG
 			SetRegistered(EMSupplyVoltage, isEMMoistureType, ReservedPropertyGroupings.MoistureCategory);
 			SetRegistered(OSCFrequency, isEMMoistureType, ReservedPropertyGroupings.MoistureCategory);
 			
-			// Moisture itself stays for every type except SSIInline and SCiO, including EM.
-			if (type == MoistureSensorType.SSIInline || type == MoistureSensorType.SCiO)
+			// Moisture itself stays for every type except SCiO, including EM.
+			if (type == MoistureSensorType.SCiO)
 			{
 				Moisture.UnregisterDiagnostic(ReservedPropertyGroupings.MoistureCategory);
 			}

@@ -24,14 +24,14 @@ public class DspTiltSettings {
 	/// <summary>
 	/// Uncalibrated when |ModuleDx| is below 0.01, or when ModuleDx is negative and ModuleAx is
 	/// within 0.00001 of 1.0. For example Dx = 0.005 gives Uncalibrated, Dx = -2 with Ax = 1.000001
-	/// gives Uncalibrated, and Dx = 3 gives IsCalibrating whatever Ax is.
+	/// gives Uncalibrated, and Dx = 3 gives Calibrated whatever Ax is.
 	/// </summary>
 	public CalibrationStatus MCalibrationStatus => Math.Abs(ModuleDx) < CoefficientDEpsilon
 											? CalibrationStatus.Uncalibrated
 											: ModuleDx <= 0.0 &&
 											  Math.Abs(ModuleAx - 1.0) < CoefficientAbcEpsilon
 												? CalibrationStatus.Uncalibrated
-												: CalibrationStatus.IsCalibrating;
+												: CalibrationStatus.Calibrated;
 
 	public double ModuleAx { get; set; }
 
@@ -65,7 +65,7 @@ public class DspTiltSettings {
 											: PlotWeightD <= 0.0 &&
 											  Math.Abs(PlotWeightA - 1.0) < CoefficientAbcEpsilon
 												? CalibrationStatus.Uncalibrated
-												: CalibrationStatus.IsCalibrating;
+												: CalibrationStatus.Calibrated;
 
 	public double PlotWeightA { get; set; }
 
@@ -83,7 +83,7 @@ public class DspTiltSettings {
 											: TestWeightD <= 0.0 &&
 											  Math.Abs(TestWeightA - 1.0) < CoefficientAbcEpsilon
 												? CalibrationStatus.Uncalibrated
-												: CalibrationStatus.IsCalibrating;
+												: CalibrationStatus.Calibrated;
 
 	public double TestWeightA { get; set; }
 

@@ -1,13 +1,12 @@
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
-using ELBELIA.Devices.Gateway;
 using ELBELIA.Devices.Properties;
 using ELBELIA.Devices.VCG.Commands;
 using Microsoft.Extensions.Logging;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using ErrorEventArgs = ELBELIA.Devices.Gateway.ErrorEventArgs;
+using ErrorEventArgs = ELBELIA.Devices.ErrorEventArgs;
 
 namespace ELBELIA.Devices.VCG
 {
@@ -20,8 +19,8 @@ namespace ELBELIA.Devices.VCG
             ModuleTiltCommands = CommandRegistry.RegisterCommand(new DspModuleTiltCommands(this, parent, loggerFactory) { ReceiverNodeId = gatewayNodeId });
 
 
-            RegisterSetting<bool>(nameof(ResetChassisDspCoefficientsOnEnable), isSystemConfiguration: false);
-            RegisterSetting<bool>(nameof(RestoreChassisDspCoefficientsFromBackupOnEnable), isSystemConfiguration: false);
+            RegisterSetting<bool>(nameof(ResetChassisDspCoefficientsOnEnable));
+            RegisterSetting<bool>(nameof(RestoreChassisDspCoefficientsFromBackupOnEnable));
         }
 
         public DspChassisTiltCommands ChassisTiltCommands{get;}
@@ -284,7 +283,7 @@ namespace ELBELIA.Devices.VCG
                         Logger.LogWarning("Backing up DSP module #{0} coefficients", DspSerialNumber);
                         RaiseWarningOccurred(new WarningEventArgs(ELBELIA.Devices.Properties.Resource.H2Gateway_ValidateTiltCalibrations_DSP_module_coefficients_backup_created_successfully_)
                         {
-                            Severity = Severity.Trivial,
+                            Severity = Severity.Informational,
                         });
                     }
                 }

@@ -231,7 +231,7 @@ namespace ELBELIA.Devices.VCG
             var buildDateTime = ParseBuildDate(match.Groups[2].Captures[0].Value.Trim(), altTime);
 
             // Always marked Official; the header carries no release type.
-            return new FirmwareVersion(firmwareVersion, buildDateTime, FirmwareReleaseType.Official);
+            return new FirmwareVersion(firmwareVersion, buildDateTime, FirmwareReleaseType.Release);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace ELBELIA.Devices.VCG
         /// Highest counter seen so far; MaxOrDefault gives the default when no sample has been
         /// stored yet.
         /// </summary>
-        public int CurrentCounter => _dataMap.MaxOrDefault(m => m.Key);
+        public int CurrentCounter => _dataMap.MaxOrDefault(m => m.Key, 0);
         public GrainGageDataType DataType { get; }
         public int Observer { get; }
 

@@ -9,17 +9,13 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using ELBELIA.Devices.Actuators;
-using ELBELIA.Devices.Emulation;
 using ELBELIA.Devices.Scripting;
 using DorneBex.Core.Timers;
-using ELBELIA.Devices.Connectivity;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Emulator.H2;
-using ELBELIA.Devices.VCG.Grain;
 using ELBELIA.Devices.VCG.Properties;
 using Microsoft.Extensions.Logging;
-using Juniper.Drivers.CAN;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.VCG.Commands;
 
@@ -280,7 +276,7 @@ namespace ELBELIA.Devices.VCG
 
         protected virtual List<ScriptValidationItem> LoadScripts()
         {
-            var helper = new ScriptHelper(new ScriptFilesValidator(), LoggerFactory.CreateLogger<ScriptHelper>());
+            var helper = new ScriptHelper(new ScriptFilesValidator(null), LoggerFactory.CreateLogger<ScriptHelper>());
             // A flush script must contain an uncommented h2.cycle(True) or h2.cycle(False); the
             // lookbehind skips calls directly after a #.
             var cycleFlushScriptRequirement = new ScriptContentRequirement(@"(?<!#)h2.cycle\((?:True|False)\)", true);
@@ -290,7 +286,7 @@ namespace ELBELIA.Devices.VCG
             var singlePlotScriptPath = helper.GetScriptPath(SinglePlotScriptName, ScriptsPath, _defaultScriptsPath, false, out ScriptValidationResult scriptValidation, null);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Plot, 1, singlePlotScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(SinglePlotScriptName, ScriptsPath, scriptValidation));
             }
@@ -298,7 +294,7 @@ namespace ELBELIA.Devices.VCG
             var singleStripScriptPath = helper.GetScriptPath(SingleStripScriptName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Strip, 1, singleStripScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(SingleStripScriptName, ScriptsPath, scriptValidation));
             }
@@ -306,7 +302,7 @@ namespace ELBELIA.Devices.VCG
             var singleFlushScriptPath = helper.GetScriptPath(SingleFlushScriptName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, flushScriptRequirements);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Flush, 1, singleFlushScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(SingleFlushScriptName, ScriptsPath, scriptValidation));
             }
@@ -316,7 +312,7 @@ namespace ELBELIA.Devices.VCG
             // them, so the left scripts take that slot.
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Plot, 1, leftPlotScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(LeftPlotScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -324,7 +320,7 @@ namespace ELBELIA.Devices.VCG
             var leftStripScriptPath = helper.GetScriptPath(LeftStripScriptFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Strip, 1, leftStripScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(LeftStripScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -332,7 +328,7 @@ namespace ELBELIA.Devices.VCG
             var leftFlushScriptPath = helper.GetScriptPath(LeftFlushScriptFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, flushScriptRequirements);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Flush, 1, leftFlushScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(LeftFlushScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -344,7 +340,7 @@ namespace ELBELIA.Devices.VCG
             var rightPlotScriptPath = helper.GetScriptPath(RightPlotScriptFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, rightFlushScriptRequirements);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Plot, 2, rightPlotScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(RightPlotScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -352,7 +348,7 @@ namespace ELBELIA.Devices.VCG
             var rightStripScriptPath = helper.GetScriptPath(RightStripScriptFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Strip, 2, rightStripScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(RightStripScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -367,7 +363,7 @@ namespace ELBELIA.Devices.VCG
             var rightFlushScriptPath = helper.GetScriptPath(RightFlushScriptFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, rightFlushCompleteScriptRequirements);
             ScriptRunner.LoadCycleScriptFromFile(CycleScriptType.Flush, 2, rightFlushScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(RightFlushScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -384,7 +380,7 @@ namespace ELBELIA.Devices.VCG
             var initializeScriptPath = helper.GetScriptPath(InitializationScriptFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
             ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Initialization, initializeScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(InitializationScriptFileName, ScriptsPath, scriptValidation));
             }
@@ -392,15 +388,15 @@ namespace ELBELIA.Devices.VCG
             var collectionSetupScriptPath = helper.GetScriptPath(CollectionSetupFileName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
             ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.CollectionSetup, collectionSetupScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(CollectionSetupFileName, ScriptsPath, scriptValidation));
             }
 
             var calibrationScriptPath = helper.GetScriptPath(CalibrationScriptName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
-            ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Calibrate, calibrationScriptPath);
+            ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Calibration, calibrationScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(CalibrationScriptName, ScriptsPath, scriptValidation));
             }
@@ -408,15 +404,15 @@ namespace ELBELIA.Devices.VCG
             var tareScriptPath = helper.GetScriptPath(TareScriptName, ScriptsPath, _defaultScriptsPath, false, out scriptValidation, null);
             ScriptRunner.LoadDeviceScriptFromFile(DeviceScriptType.Tare, tareScriptPath);
 
-            if (scriptValidation != ScriptValidationResult.Success)
+            if (scriptValidation != ScriptValidationResult.Valid)
             {
                 validationList.Add(new ScriptValidationItem(TareScriptName, ScriptsPath, scriptValidation));
             }
 
             // Glean scripts are optional too; a missing file is only logged. The second lookup
             // overwrites the first's validation result, which neither check uses.
-            var gleanStartScriptPath = helper.GetScriptPath(GleanStartScriptName, ScriptsPath, _defaultScriptsPath, requireScript: true, out scriptValidation, null);
-            var gleanStopScriptPath = helper.GetScriptPath(GleanStopScriptName, ScriptsPath, _defaultScriptsPath, requireScript: true, out scriptValidation, null);
+            var gleanStartScriptPath = helper.GetScriptPath(GleanStartScriptName, ScriptsPath, _defaultScriptsPath, allowMissing: false, out scriptValidation, null);
+            var gleanStopScriptPath = helper.GetScriptPath(GleanStopScriptName, ScriptsPath, _defaultScriptsPath, allowMissing: false, out scriptValidation, null);
 
             if (gleanStartScriptPath != null && File.Exists(gleanStartScriptPath))
             {
@@ -439,16 +435,25 @@ namespace ELBELIA.Devices.VCG
             return validationList;
         }
 
+        /// <summary>
+        /// The countdown script is optional, so nothing runs when none was loaded.
+        /// </summary>
+        private async Task RunCountdownScript()
+        {
+            if (ScriptRunner.HasDeviceScript(DeviceScriptType.Countdown))
+                await RunDeviceScript(DeviceScriptType.Countdown).ConfigureAwait(false);
+        }
+
         protected override Task NotifyCountdownTimerStarted(CollectionMode collectionMode)
         {
             switch (collectionMode)
             {
-                case CollectionMode.Single:
+                case CollectionMode.Plot:
                     // The countdown script runs in the background so the countdown start is not
                     // held up; any exception is logged rather than lost.
                     Task.Run(RunCountdownScript).SafeFireAndForget(Logger);
                     break;
-                case CollectionMode.Split:
+                case CollectionMode.Strip:
                     // In split mode the script runs only when the gage supports countdown; other
                     // modes run nothing.
                     if (SupportsCountdown)
@@ -666,7 +671,7 @@ namespace ELBELIA.Devices.VCG
             // type.
             if (Commands.SystemInfo.MoistureSensorType == MoistureSensorType.None && GrainGageType != GrainGageType.Generic)
             {
-                RaiseWarningOccurred(new WarningEventArgs("No Moisture sensor detected.") { Severity = Severity.Major });
+                RaiseWarningOccurred(new WarningEventArgs("No Moisture sensor detected.") { Severity = Severity.Error });
             }
 
             return Task.CompletedTask;

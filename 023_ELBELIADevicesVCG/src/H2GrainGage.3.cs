@@ -4,10 +4,9 @@ using System.Threading.Tasks;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.Exceptions;
 using ELBELIA.Devices.Scripting;
 using ELBELIA.Devices.VCG.Commands;
-using ELBELIA.Devices.VCG.Commands.Rpdo1Command;
+using static ELBELIA.Devices.VCG.Commands.Rpdo1Command;
 using ELBELIA.Devices.VCG.Properties;
 using Resource = ELBELIA.Devices.Properties.Resource;
 using Rpdo1Commands = ELBELIA.Devices.VCG.Commands.Rpdo1Command.Commands;
@@ -27,7 +26,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         // converted to whole milliseconds, so 1234.6 ms is stored as 1235.
         GrainMeasurementAggregator.AddCycleData(CycleTime, CurrentCycle, observer, Convert.ToInt32(CycleTimer.Elapsed.TotalMilliseconds));
 
-        var subCycleSynchronizer = GetSynchronizer(observer, GrainGageDataType.Subcycle);
+        var subCycleSynchronizer = GetSynchronizer(observer, GrainGageDataType.SubCycle);
         // Sub-cycle completion has to finish before cycle data is awaited, so the last sub-cycle
         // is processed ahead of its cycle. A timeout is only logged and processing carries on.
         var completionComplete =  await subCycleSynchronizer.WaitForCompletion(CompletionWaitTimeout).ConfigureAwait(false);
@@ -49,7 +48,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         {
             // WasCycleMinimumWeightMet returns a nullable result. Only an explicit false warns
             // here, so a cycle with no recorded result raises no warning.
-            if (Commands.Calibration.CalibrationState == CalibrationState.Enable && 
+            if (Commands.Calibration.CalibrationState == CalibrationCommands.State.None && 
                 Commands.H2StateInfo.HarvestModeActive &&
                 !flush &&
                 GrainMeasurementAggregator.WasCycleMinimumWeightMet(observer, CurrentCycle) == false)
@@ -86,12 +85,13 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     protected override async ValueTask OnVCGCycleStart(VCGCycleEventArgs args)
     {
         await base.OnVCGCycleStart(args).ConfigureAwait(false);
+        CycleTimer.Restart();
         
         var (observer, flush) = (args.Observer, args.IsFlush);
         // The cycle number stays where it is while a cycle script, or a flush or plot script for
         // this observer, is still running or queued. Otherwise only observer 1 moves on to the
         // next cycle number, so observers 2 and up report the same cycle as observer 1.
-        var nextCycle = ScriptRunner.HasRunningOrQueuedCycleScript(CycleScriptType.Cycle, observer) ||
+        var nextCycle = ScriptRunner.HasRunningOrQueuedCycleScript(CycleScriptType.Strip, observer) ||
                         ScriptRunner.HasRunningOrQueuedCycleScript(flush ? CycleScriptType.Flush : CycleScriptType.Plot, observer)
             ? CurrentCycle
             : observer == 1
@@ -121,7 +121,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
             }
         }
         //cycle scripts under poll collection mode are ran on harvest
-        if (CollectionMode == CollectionMode.Poll)
+        if (CollectionMode == CollectionMode.Plot)
         {
             // A script of the same type for this observer is never queued twice. A plot start that
             // has already queued one, when LockPlotStart is set, makes this branch return early.
@@ -175,7 +175,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
             // Enumerable.Range(1, CurrentCycle) checks cycles 1 through CurrentCycle. With
             // CurrentCycle at 0 the range is empty, so Any returns false and the warning is
             // raised. Cycles with no recorded result count as not met.
-            if (Commands.Calibration.CalibrationState == CalibrationState.Enable &&
+            if (Commands.Calibration.CalibrationState == CalibrationCommands.State.None &&
                 Commands.H2StateInfo.HarvestModeActive &&
                 !Commands.SystemSettings.OverrideThreshold.Value &&
                 !Enumerable.Range(1, CurrentCycle)
@@ -208,7 +208,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         await base.OnVCGPlotStart(args).ConfigureAwait(false);
         var (observer, flush) = (args.Observer, args.IsFlush);
 
-        if (CollectionMode == CollectionMode.Poll)
+        if (CollectionMode == CollectionMode.Plot)
         {
             // In poll mode the cycle count restarts at every plot start.
             CurrentCycle = 0;
@@ -217,7 +217,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         // This will start at the beginning of the cycle.  We need the actual time that the plot starts.
         _plotTimer.Restart();
 //if the plot start locking property is being used, kick off a script start at the start of the plot to improve responsiveness
-        if (CollectionMode == CollectionMode.Poll && Commands.H2ControlCommands.LockPlotStart)
+        if (CollectionMode == CollectionMode.Plot && Commands.H2ControlCommands.LockPlotStart)
         {
             var scriptType = flush ? CycleScriptType.Flush : CycleScriptType.Plot;
             if (ScriptRunner.HasRunningOrQueuedCycleScript(scriptType, observer))
@@ -248,7 +248,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         var subCycleNumber = CurrentSubCycle;
         GrainMeasurementAggregator.AddSubCycleData(CycleTime, subCycleNumber, observer, Convert.ToInt32(CycleTimer.Elapsed.TotalMilliseconds));
         
-        var subCycleSynchronizer = GetSynchronizer(observer, GrainGageDataType.Subcycle);
+        var subCycleSynchronizer = GetSynchronizer(observer, GrainGageDataType.SubCycle);
         // This waits for the data task started in OnVCGSubCycleStart. A timeout is logged and the
         // event is still raised.
         var dataComplete = await subCycleSynchronizer.WaitForData(DataWaitTimeout).ConfigureAwait(false);
@@ -299,7 +299,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
                                                          subCycle,
                                                          subCycle - 1)).ConfigureAwait(false);
         
-        var subCycleSynchronizer = GetSynchronizer(observer, GrainGageDataType.Subcycle);
+        var subCycleSynchronizer = GetSynchronizer(observer, GrainGageDataType.SubCycle);
         // The synchronizer is reset before the wait task starts, so completion handlers wait on
         // this sub-cycle's data and not on an earlier signal.
         subCycleSynchronizer.Reset();
@@ -307,7 +307,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
                      {
                          try
                          {
-                             await AwaitDataReceived(GrainGageDataType.Subcycle, subCycle, observer, currentPlot, currentCycle).ConfigureAwait(false);
+                             await AwaitDataReceived(GrainGageDataType.SubCycle, subCycle, observer, currentPlot, currentCycle).ConfigureAwait(false);
                          }
                          catch (Exception e)
                          {
@@ -429,9 +429,8 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         {
             // Enable/disable test weight
             case GrainGageType.ELWS:
-            // ELWS and ELS gauges have no test weight data source. ELWS also exposes the minimum
-            // weight threshold override as an alias of FullChamberWeight.
-            case GrainGageType.ELS:
+            // ELWS gauges have no test weight data source, and expose the minimum weight
+            // threshold override as an alias of FullChamberWeight.
                 TestWeightDataSource.IsEnabled = false;
                 if (UnregisterDataSource(TestWeight))
                 {
@@ -443,7 +442,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
                     RegisterAlias<double>("MinimumWeightThresholdOverride",
                                   new(Resource.MinimumWeightThreshold,
                                       Resource.MinimumWeightThreshold_Description,true),
-                                  Commands.WeightSensor.FullChamberWeight)
+                                  Commands.WeightSensor.FullChamberWeight, DevicePropertySyncMode.OneWay)
                        .AsInfo(ReservedPropertyGroupings.ChamberInfoGrouping);
                 }
                 break;
@@ -595,7 +594,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         _plotTimer.Reset();
 
         Log.StartingCollectionOn(Logger, Name);
-        if (Commands.WeightSensor.RealTimeStreamingRate.Value <= 0 && collectionMode == CollectionMode.Poll)
+        if (Commands.WeightSensor.RealTimeStreamingRate.Value <= 0 && collectionMode == CollectionMode.Plot)
         {
             RaiseWarningOccurred(new(Resources
                                          .H2GrainGage_StartCollection_Real_time_streaming_is_disabled_so_weight_tripping_will_be_disabled_));
@@ -607,12 +606,11 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         Commands.H2ControlCommands.TestWeightDisable = !TestWeight.IsEnabled;
         try
         {
-            // Manual collection maps to the Sub gateway mode, and both Poll and any other mode map
-            // to Full.
+            // Strip collection maps to the Strip gateway mode, and Plot to Plot.
             await Commands.H2ControlCommands.Send(Rpdo1Commands.EnterHarvest,
-                                                   collectionMode == CollectionMode.Manual
-                                                       ? GatewayCollectionMode.Sub
-                                                       : GatewayCollectionMode.Full).ConfigureAwait(false);
+                                                   collectionMode == CollectionMode.Strip
+                                                       ? GatewayCollectionMode.Strip
+                                                       : GatewayCollectionMode.Plot).ConfigureAwait(false);
         }
         catch (Exception e)
         {

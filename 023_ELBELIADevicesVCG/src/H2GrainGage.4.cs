@@ -27,7 +27,7 @@ public partial class H2GrainGage
         CciModule.InvalidateCollectionHalt();
         switch (collectionMode)
         {
-            case CollectionMode.Observer:
+            case CollectionMode.Strip:
                 var queuedScriptExecutions = new List<QueuedScriptExecution>();
                 for (var i = 1; i <= TotalObservers; i++)
                 {
@@ -47,7 +47,7 @@ public partial class H2GrainGage
 
                 break;
 
-            case CollectionMode.Global:
+            case CollectionMode.Plot:
                 // flush command can be sent every whenever, but cycle commands are issued over
                 // the same System CAN message channel as the FLUSH, meaning they will both happen
                 // at the same time and the primary node will discard the cycle request if a flush
@@ -89,8 +89,8 @@ public partial class H2GrainGage
 
         return grainGageDataType switch
         {
-            GrainGageDataType.Grain => cached.Item2,
-            GrainGageDataType.Environment => cached.Item1,
+            GrainGageDataType.Cycle => cached.Item2,
+            GrainGageDataType.SubCycle => cached.Item1,
             GrainGageDataType.Plot => cached.Item3,
             _ => throw new ArgumentOutOfRangeException(nameof(grainGageDataType))
         };
@@ -412,7 +412,7 @@ public partial class H2GrainGage
             RaiseWarningOccurred(new WarningEventArgs(Resources
                 .H2GrainGage_WarnIfObsoleteHaltEnabled_Halt_on_Limit_Switch_Warning_functionality_is_obsolete__but_it_has_been_enabled__If_you_would_like_to_disable_this_permanently__contact_AllaLix_support_,
                 Resources.H2GrainGage_WarnIfObsoleteHaltEnabled_Obsolete__Halt_on_Limit_Switch_Warning,
-                WarningCodes.ObsoleteSetting));
+                WarningCodes.LimitSwitchTimeout));
         }
     }
 
@@ -420,7 +420,6 @@ public partial class H2GrainGage
     {
         IsCollectionHalted = e.IsHalted;
         CollectionHaltedMessage = e.Message;
-        RaiseIsCollectionHaltedChanged();
     }
 
     private async void WhenEnabled(object sender, EnabledEventArgs e)
@@ -478,7 +477,7 @@ public partial class H2GrainGage
             {
                 if (actuator is IVCGActuator vcgActuator)
                 {
-                    if (vcgActuator.ActuatorType != ActuatorType.Unavailable)
+                    if (vcgActuator.ActuatorType != ActuatorType.None)
                     {
                         dataDictionary[vcgActuator.Name + " OST"] = vcgActuator.OpenStateTime;
                         dataDictionary[vcgActuator.Name + " OTT"] = vcgActuator.OpenTransitionTime;

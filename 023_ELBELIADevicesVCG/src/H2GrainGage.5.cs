@@ -5,31 +5,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using DotNext.Threading;
-using ELBELIA.Core;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.Calibration;
-using ELBELIA.Devices.Database;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.H2;
-using ELBELIA.Devices.Logging;
-using ELBELIA.Devices.Midas;
-using ELBELIA.Devices.Midas.Actuators;
-using ELBELIA.Devices.Midas.Gleaner.Configuration;
-using ELBELIA.Devices.Modules;
-using ELBELIA.Devices.Network;
 using ELBELIA.Devices.Scripting;
-using ELBELIA.Devices.Scripting.Bindings;
-using ELBELIA.Devices.VCG.Actuators;
-using ELBELIA.Devices.VCG.VcgLaneControl.ObserverProperties;
-using ELBELIA.Devices.VCG.VcgLaneControl.StateMachine;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
-using InfoProvider = ELBELIA.Devices.DeviceProperties.InfoProvider;
-using VcgLaneControl = ELBELIA.Devices.VCG.VcgLaneControl.VcgLaneControl;
-using VcgLaneControlActuatorProvider = ELBELIA.Devices.VCG.VcgLaneControl.VcgLaneControlActuatorProvider;
-using VcgLaneControlConfigurableObserverProperty = ELBELIA.Devices.VCG.VcgLaneControl.VcgLaneControlConfigurableObserverProperty;
-using VcgLaneControlPositionProvider = ELBELIA.Devices.VCG.VcgLaneControl.VcgLaneControlPositionProvider;
 
 namespace ELBELIA.Devices.VCG
 {

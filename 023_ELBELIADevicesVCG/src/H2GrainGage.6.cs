@@ -6,26 +6,7 @@ using System.Reactive.Linq;
 using DotNext.Threading;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.Calibration;
-using ELBELIA.Devices.DataAcquisition.DataServices;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.GrainMeasurement;
-using ELBELIA.Devices.GraphComponents.ArrayTransformers;
-using ELBELIA.Devices.GraphComponents.ArrayTransformers.DelayCompensation;
-using ELBELIA.Devices.GraphComponents.ArrayTransformers.TimeBased;
-using ELBELIA.Devices.Messaging;
-using ELBELIA.Devices.OperatorScript;
-using ELBELIA.Devices.Units;
-using ELBELIA.VCG.Actuator;
-using ELBELIA.VCG.Configurations;
-using ELBELIA.VCG.DeviceConstituents;
-using ELBELIA.VCG.H2;
-using ELBELIA.VCG.H2.DataDescriptors;
-using ELBELIA.VCG.H2.Messaging.FirmwareCommands;
-using ELBELIA.VCG.H2.Messaging.ModuleInformation;
-using ELBELIA.VCG.H2.Messaging.ShellCommands;
-using ELBELIA.VCG.H2.ScriptedHardware;
-using ELBELIA.VCG.VCGResources;
-using ELBELIA.VCG.VCGSystem;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Devices.VCG
@@ -34,34 +15,8 @@ namespace ELBELIA.Devices.VCG
     /// <summary>
     /// GrainGage implementation on a variable cycle gravimeter
     /// </summary>
-    public partial class H2GrainGage(
-        IH2CanModuleAccessor h2CanModuleAccessor,
-        IH2FirmwareCommandAccessor h2FirmwareCommandAccessor,
-        IVcgResources vcgResources,
-        IVcgFirmwareVersioning vcgFirmwareVersioning,
-        IVcgPlotCurveStorage vcgPlotCurveStorage,
-        IActuatorProvider actuatorProvider,
-        IVcgFirmwareProperties firmwareProperties,
-        IVcgShellCommandService shellCommandService,
-        IVcgInitialization initialization,
-        IVcgCommunicationOptions communicationOptions,
-        IOperatorScriptExecutor scriptExecutor,
-        ICalibrationLogger calibrationLogger,
-        ILogger<H2GrainGage> logger)
-        : VCGDevice(nameof(H2GrainGage), h2CanModuleAccessor, h2FirmwareCommandAccessor, vcgResources,
-            vcgFirmwareVersioning, vcgPlotCurveStorage, firmwareProperties, shellCommandService, initialization,
-            communicationOptions, scriptExecutor, calibrationLogger, logger), IH2GrainGage
+    public partial class H2GrainGage
     {
-        /// <summary>
-        /// Holds the scripts waiting to run in the current cycle; the log messages below show that
-        /// starting a plot can find a script already queued here.
-        /// </summary>
-        private QueuedScripts _queuedScripts;
-        /// <summary>
-        /// Kept separately from the primary-constructor parameter so the Log helpers receive the
-        /// typed logger without capturing the parameter in more than one place.
-        /// </summary>
-        private readonly ILogger<H2GrainGage> _logger = logger;
 
         private static partial class Log
         {

@@ -9,14 +9,12 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using ELBELIA.Devices.Buffering;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.Properties;
 using ELBELIA.Devices.Scripting;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.Diagnostics;
 using ELBELIA.Devices.VCG.Emulator.H2;
 using ELBELIA.Devices.VCG.Properties;
 using DorneBex.Core.IO.Ports;
@@ -72,6 +70,8 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
 
     private readonly VCGFirmwareInstaller _vcgFirmwareInstaller;
     private readonly Stopwatch _plotTimer = new Stopwatch();
+    /// <summary>Restarted at each cycle start; cycle and sub-cycle data record its elapsed time.</summary>
+    private Stopwatch CycleTimer { get; } = new Stopwatch();
 
     private readonly ConcurrentDictionary<int, (Synchronizer VcgObserver, Synchronizer SoftwareObserver, Synchronizer HardwareObserver)> _synchronizers = [];
     private string _defaultCurvesPath;
@@ -414,7 +414,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
             case GrainGageType.Unknown:
                 return false;
             case GrainGageType.Classic:
-                return collectionMode == CollectionMode.SingleCycle;
+                return collectionMode == CollectionMode.Plot;
             case GrainGageType.Single:
             case GrainGageType.Triple:
             case GrainGageType.Twin:
@@ -422,7 +422,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
             case GrainGageType.Stationary:
             case GrainGageType.ELWS:
             case GrainGageType.Generic:
-                return collectionMode == CollectionMode.Continuous;
+                return collectionMode == CollectionMode.Strip;
             default:
                 Log.UnknownGrainGageType(Logger, GrainGageType);
                 return false;
@@ -470,8 +470,8 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     /// <inheritdoc/>
     public override TestWeightType TestWeightType => GrainGageType switch
     {
-        GrainGageType.ELWS or GrainGageType.Generic or GrainGageType.Stationary => TestWeightType.Calculated,
-        _ => TestWeightType.Hardware,
+        GrainGageType.ELWS or GrainGageType.Generic or GrainGageType.Stationary => TestWeightType.Volume,
+        _ => TestWeightType.EM,
     };
 
     /// <inheritdoc/>
@@ -503,7 +503,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     public string ScriptsPath { get; protected set; }
 
     /// <inheritdoc/>
-    public override bool MoistureConnected => Commands.SystemInfo.MoistureSensorType != VCGMoistureSensorType.None;
+    public override bool MoistureConnected => Commands.SystemInfo.MoistureSensorType != MoistureSensorType.None;
 
     /// <inheritdoc/>
     public event EventHandler<GrainGageCycleData> DataReceived;
@@ -647,6 +647,9 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     {
         var thisAssembly = Assembly.GetExecutingAssembly();
         ScriptRunner.LoadAssembly(thisAssembly);
+        // The header below reads the device and logger variables, so every script gets them.
+        ScriptRunner.AddVariable(new ScriptVariable(ReservedScriptVariables.Device, this));
+        ScriptRunner.AddVariable(new ScriptVariable(ReservedScriptVariables.Logger, LoggerFactory.CreateScriptLogger()));
         // These header lines go before every device script, so scripts can use h2 and its aliases
         // gateway, actuate and tare without importing them.
         ScriptRunner.Header.Add("from sys import exit");
@@ -725,7 +728,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
 
         // The isolation actuator is reopened only when diagnostics closed it and it is still
         // closed, and only when an isolation type is fitted.
-        if (Actuators.Isolation is not null && (IsolationType)Actuators.Isolation.ActuatorType != IsolationType.None &&
+        if (Actuators.Isolation is not null && Actuators.Isolation.ActuatorType != ActuatorType.None &&
             _diagnosticIsolationClosed && Actuators.Isolation.IsClosed)
         {
             async_diagnostics.Add(Actuators.Isolation.Open());

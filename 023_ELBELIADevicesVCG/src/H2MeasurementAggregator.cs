@@ -381,11 +381,11 @@ public class H2MeasurementAggregator : ISubCycleGrainMeasurementAggregator, IGra
                 : null;
 
             // Enrich the "MinWeightNotSatisfied" dependency with the cycle-level weight satisfied value
-            if (dependencyMap.TryGetValue("MinWeightNotSatisfied", out var minWeightNotSatisfied))
+            if (dependencyMap.TryGetValue((DevicePropertyIdentifier)"MinWeightNotSatisfied", out var minWeightNotSatisfied))
             {
                 // The dependency carries the inverse flag, so a satisfied weight is stored as
                 // false here. An unknown satisfaction stays null.
-                dependencyMap["MinWeightNotSatisfied"] = minWeightNotSatisfied with { Value = weightSatisfied.HasValue ? !weightSatisfied.Value : null };
+                dependencyMap[(DevicePropertyIdentifier)"MinWeightNotSatisfied"] = minWeightNotSatisfied with { Value = weightSatisfied.HasValue ? !weightSatisfied.Value : null };
             }
 
             // Any non-string value must convert to double. Otherwise Convert.ChangeType throws
@@ -440,10 +440,10 @@ public class H2MeasurementAggregator : ISubCycleGrainMeasurementAggregator, IGra
             : null;
 
         // Enrich the "MinWeightNotSatisfied" dependency with the sub-cycle-level weight satisfied value
-        if (dependencyMap.TryGetValue("MinWeightNotSatisfied", out var minWeightNotSatisfied))
+        if (dependencyMap.TryGetValue((DevicePropertyIdentifier)"MinWeightNotSatisfied", out var minWeightNotSatisfied))
         {
             // Same inversion as at cycle level: true means the minimum weight was not met.
-            dependencyMap["MinWeightNotSatisfied"] = minWeightNotSatisfied with { Value = weightSatisfied.HasValue ? !weightSatisfied.Value : null };
+            dependencyMap[(DevicePropertyIdentifier)"MinWeightNotSatisfied"] = minWeightNotSatisfied with { Value = weightSatisfied.HasValue ? !weightSatisfied.Value : null };
         }
 
         // There is no string branch here, so a text sub-cycle value throws during conversion.

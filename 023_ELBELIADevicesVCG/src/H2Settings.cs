@@ -5,14 +5,11 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using ELBELIA.Devices.DeviceProperties;
-using DorneBex.H2Driver;
 using Microsoft.Extensions.Logging;
 using ELBELIA.Devices;
 using Newtonsoft.Json;
 using System.Xml.Linq;
 using System.Globalization;
-using ELBELIA.Devices.VMS;
-using ELBELIA.Devices.Sigma;
 
 namespace ELBELIA.Devices.VCG
 {
@@ -119,7 +116,7 @@ namespace ELBELIA.Devices.VCG
                 }
                 // Values are always written in US customary units, so Load must parse them the
                 // same way.
-                var value = p.Formatter.GetValueAsString(p.Value, Units.Uscu);
+                var value = p.Formatter.GetValueAsString(p.Value, Units.English);
                 ret.Add(new Setting(p.Name, value));
             }
             return new KeyValuePair<string, List<Setting>>(device.ModuleName, ret);
@@ -272,7 +269,7 @@ namespace ELBELIA.Devices.VCG
                         object value = s.Formatter.GetValueFromString(dict[s.Name]);
                         // The result is ignored, so a rejected value leaves the property unchanged
                         // without a log entry.
-                        _ = device.TrySetPropertyValue(s.Name, value, true);
+                        device.TrySetPropertyValue(s.Name, value, true);
                     }
                     catch (Exception ex)
                     {

@@ -103,7 +103,7 @@ namespace ELBELIA.Devices.VCG
       protected override async Task<bool> EnableDevice()
       {
          // Each enable starts with no internal cycle lock held.
-         _internalLocks = CycleLock.NoLock;
+         _internalLocks = CycleLock.None;
          var b = await base.EnableDevice();
          return b;
       }
@@ -200,7 +200,7 @@ namespace ELBELIA.Devices.VCG
 
                   _scioReconnectionState |= ScioReconnectionFlags.AwaitingReconnection;
                   await RaiseDeviceDisabled(
-                    new DisabledEventArgs(_scioEnableable, Resource.H3GrainGage_ScioUsbUnplugged, true)).ConfigureAwait(false);
+                    new DisabledEventArgs(_scioEnableable, Resource.H3GrainGage_ScioUsbUnplugged, true, true)).ConfigureAwait(false);
                }
                else if (e.DeviceAdded)
                {
@@ -219,7 +219,7 @@ namespace ELBELIA.Devices.VCG
                   _scioReconnectionState |= ScioReconnectionFlags.Reconnecting;
                   Logger.LogInformation("Attempting SCiO service reconnection.");
                   await RaiseDeviceDisabled(
-                    new DisabledEventArgs(_scioEnableable, Resource.H3GrainGage_AttemptingToRestoreScioConnection, true)
+                    new DisabledEventArgs(_scioEnableable, Resource.H3GrainGage_AttemptingToRestoreScioConnection, true, true)
                     {
                        Recovering = true
                     }).ConfigureAwait(false);
@@ -232,7 +232,7 @@ namespace ELBELIA.Devices.VCG
 
                   if (ScioModule.IsConnected)
                   {
-                     await RaiseDeviceEnabled(new EnabledEventArgs(_scioEnableable));
+                     await RaiseDeviceEnabled(new EnabledEventArgs(_scioEnableable, false));
                   }
                   else
                   {
@@ -278,7 +278,7 @@ namespace ELBELIA.Devices.VCG
             finally
             {
                Logger.LogDebug("On Data Received Clearing Evac Cycle Lock.");
-               _internalLocks = CycleLock.NoLock;
+               _internalLocks = CycleLock.None;
                _scioScanTask = null;
                await InvalidateCycleLock(_internalLocks);
             }
@@ -322,7 +322,7 @@ namespace ELBELIA.Devices.VCG
                _topGate.VcgActuatorStateChanged += TopGateOnVcgActuatorStateChanged;
 
                Logger.LogDebug("Asserting EVAC lock while executing SCiO scan");
-               _internalLocks = CycleLock.EVAC;
+               _internalLocks = CycleLock.EvacLock;
                await InvalidateCycleLock(_internalLocks).ConfigureAwait(false);
             }
          }
@@ -478,7 +478,7 @@ namespace ELBELIA.Devices.VCG
          // The EVAC lock taken in OnVCGSubCycleStart is released here in every outcome: success, a
          // scan-result warning, or the user choosing Ignore.
          Logger.LogDebug("Removing EVAC lock after completing SCiO scan");
-         _internalLocks = CycleLock.NoLock;
+         _internalLocks = CycleLock.None;
 
          await InvalidateCycleLock(_internalLocks);
       }

@@ -13,7 +13,7 @@ namespace ELBELIA.Devices.VCG;
 /// </summary>
 public interface IActuatorModule : IVCGHardwareModule
 {
-    ActuatorModuleHeartbeatCommand Heartbeat { get; }
+    new ActuatorModuleHeartbeatCommand Heartbeat { get; }
 
     /// <summary>
     /// Kept apart from the CAN Address inherited from IVCGHardwareModule.
@@ -27,4 +27,10 @@ public interface IActuatorModule : IVCGHardwareModule
     ActuatorModuleStateInfoTpdoCommand StateInfo { get; }
 
     DigitalInputDataTpdoCommand DigitalInputData { get; }
+
+    Task<bool> SetDigitalInputMode(VCG.DigitalInputMode digitalInputMode);
+
+    Task<bool> StoreHaltOnLimitSwitchTimeout(bool value);
+
+    Task<bool> QueryHaltOnLimitSwitchTimeout();
 }

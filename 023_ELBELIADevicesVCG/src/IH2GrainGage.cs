@@ -1,7 +1,6 @@
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.Firmware;
-using ELBELIA.Devices.Firmware.WindowsUpdate;
 using ELBELIA.Devices.VCG.Commands;
 using System.ComponentModel.DataAnnotations;
 using System.IO.Ports;

@@ -9,7 +9,7 @@ namespace ELBELIA.Devices.VCG;
 /// Core VCG device contract, combining firmware install, scripting, gleaning, tare and actuator
 /// access.
 /// </summary>
-public interface IVCGDevice : IVCGFirmwareDevice, IScriptedDevice, IHMGleanable, ITarableDevice, IActuatorProvider
+public interface IVCGDevice : IVCGFirmwareDevice, IScriptedDevice, IHMGleanable, ITarableDevice, IActuatorProvider, IPlotCollector
 {
     /// <summary>
     /// Typed as the base hardware module rather than IActuatorModule.

@@ -6,9 +6,11 @@ namespace ELBELIA.Devices.VCG;
 /// <summary>
 /// Firmware and command failure handling shared by VCG devices and modules.
 /// </summary>
-public interface IVCGFirmwareDevice : IVCGModule, IFirmwareInstallable
+public interface IVCGFirmwareDevice : IVCGModule, IFirmwareInstallable, IDevice
 {
     bool IsDeveloperModeActive { get; set; }
+
+    new bool IsEnabled { get; }
 
     bool IsEnabling { get; }
 

@@ -32,4 +32,8 @@ public interface IVCGHardwareModule : IVCGModule
     /// it.
     /// </summary>
     void UnregisterCommands();
+
+    Task Enable();
+
+    Task Disable();
 }

@@ -6,7 +6,7 @@ namespace ELBELIA.Devices.VCG;
 /// <summary>
 /// Property access for a module keyed by member name, filled in by CallerMemberName.
 /// </summary>
-public interface IVCGModule : IDeviceModule
+public interface IVCGModule : IDeviceModule, IVCGCommunication
 {
     bool IsEnabled { get; }
 

@@ -21,7 +21,6 @@ using ELBELIA.Devices.Scripting;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.VCG.Properties;
 using DorneBex.Core;
-using DorneBex.Hardware.CAN;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using DeviceResource = ELBELIA.Devices.Properties.Resource;
@@ -74,9 +73,9 @@ namespace ELBELIA.Devices.VCG
                 await Task.Delay(30).ConfigureAwait(false);
             }
             var ids = VcgCommands.Errors.ErrorIdList;
-            // The gateway may report System_Ok as the first entry; in that case the last entry is
+            // The gateway may report None (system ok) as the first entry; in that case the last entry is
             // taken as the error to handle. An empty list is treated as no error.
-            var firstId = ids.Count > 0 ? (ids.First() == VcgErrors.System_Ok ? ids.Last() : ids.First()) : VcgErrors.None;
+            var firstId = ids.Count > 0 ? (ids.First() == VcgErrors.None ? ids.Last() : ids.First()) : VcgErrors.None;
             if (firstId == VcgErrors.None)
             {
                 if (IgnoredVcgErrors.Count > 0)
@@ -101,10 +100,10 @@ namespace ELBELIA.Devices.VCG
         {
             // A device script, when present, replaces the built-in initialize command sequence
             // entirely.
-            if (ScriptRunner.HasDeviceScript(DeviceScriptType.Initialize))
+            if (ScriptRunner.HasDeviceScript(DeviceScriptType.Initialization))
             {
                 Log.RunningInitializationScript(Logger, GrainGageType);
-                await RunDeviceScript(DeviceScriptType.Initialize).ConfigureAwait(false);
+                await RunDeviceScript(DeviceScriptType.Initialization).ConfigureAwait(false);
                 Log.CompletedInitializationViaScript(Logger);
             }
             else
@@ -143,7 +142,7 @@ namespace ELBELIA.Devices.VCG
             // reloaded. Other property changes are logged and left out of the conflict count.
             EventHandler<DevicePropertyChangedEventArgs> handler = (_, args) =>
             {
-                if (HasSetting(args.Property) || args.Property is IDevicePropertySetting)
+                if ((args.Property is IDeviceSetting setting && HasSetting(setting)) || args.Property is IDevicePropertySetting)
                 {
                     changes.Add(args);
                 }
@@ -231,23 +230,23 @@ namespace ELBELIA.Devices.VCG
             {
                 switch (result.Result)
                 {
-                    case ScriptValidationResult.Success:
-                    case ScriptValidationResult.SuccessWithFilter:
-                    case ScriptValidationResult.SuccessDefaultScripts:
-                    case ScriptValidationResult.SuccessWithCorrection:
-                    case ScriptValidationResult.SuccessUpgraded:
+                    case ScriptValidationResult.Valid:
+                    case ScriptValidationResult.ModifiedScript:
+                    case ScriptValidationResult.MissingScriptFile:
+                    case ScriptValidationResult.PreviousDefaultExists:
+                    case ScriptValidationResult.EmptyContent:
                         break;
-                    case ScriptValidationResult.Invalid:
+                    case ScriptValidationResult.InvalidContent:
                         RaiseWarningOccurred(new(string.Format(
                                 Resources.VCGDevice_NotifyResults__0__contain_issue__invalid_content__and_was_archived_under__Old__,
                                 result.ScriptName)));
                         break;
-                    case ScriptValidationResult.NoMatch:
+                    case ScriptValidationResult.MissingRequiredContent:
                         RaiseWarningOccurred(new(string.Format(
                                 Resources.VCGDevice_NotifyResults__0__contain_issue__missing_required_content__,
                                 result.ScriptName, result.ScriptPath)));
                         break;
-                    case ScriptValidationResult.Empty:
+                    case ScriptValidationResult.EmptyContentReplaced:
                         RaiseWarningOccurred(new(string.Format(
                                 Resources.VCGDevice_NotifyResults__0__contains_issue__empty_content__and_was_replaced_with_default_,
                                 result.ScriptName)));
@@ -540,7 +539,7 @@ namespace ELBELIA.Devices.VCG
             }
             else
             {
-                await SaveTempSettings().ConfigureAwait(false);
+                PersistSettings();
             }
         }
 
@@ -627,7 +626,7 @@ namespace ELBELIA.Devices.VCG
                 // A node that is not operational must show a heartbeat, or enabling fails.
                 if(!NodeState.IsOperational())
                 {
-                    var found = await WaitForHeartBeat(false).ConfigureAwait(false);
+                    var found = await VcgCommands.Heartbeat.AwaitNext(NodeState.Operational).ConfigureAwait(false);
 
                     if (!found)
                     {
@@ -719,7 +718,7 @@ namespace ELBELIA.Devices.VCG
         internal void OnTareCheckComplete()
         {
             _tareWarningDebounce
-                .ForEach(d => d.Value.ResetPlotCounter());
+                .ToList().ForEach(d => d.Value.ResetPlotCounter());
         }
 
         /// <summary>

@@ -9,9 +9,6 @@ using DotNext.Threading;
 using ELBELIA.Devices.CAN;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Commands;
-using DorneBex.Common;
-using ELBELIA.Devices.DataSource;
-using ELBELIA.Devices.Diagnostics;
 using ELBELIA.Devices.Properties;
 using DotNext.Threading.Tasks;
 using IronPython.Runtime;
@@ -219,7 +216,7 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
         await base.EnableDiagnosticsCore().ConfigureAwait(false);
 
         //Clear pervious TareWarningDebounce
-        _tareWarningDebounce.ForEach(d => d.Value.ResetDiagnostics());
+        _tareWarningDebounce.ToList().ForEach(d => d.Value.ResetDiagnostics());
     }
 
     /// <summary>
@@ -230,7 +227,7 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
         await base.DisableDiagnosticsCore().ConfigureAwait(false);
 
         //Clear pervious TareWarningDebounce
-        _tareWarningDebounce.ForEach(d => d.Value.ResetDiagnostics());
+        _tareWarningDebounce.ToList().ForEach(d => d.Value.ResetDiagnostics());
     }
 
     private async void OnVCGSubCycleStart(object sender, VCGCycleEventArgs args) =>
@@ -352,7 +349,7 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
                         await RaiseDeviceDisabled(
                             new DisabledEventArgs(
                                 this, Resource.MP_USBUnplugged,
-                                ApplicationDisabling: true, DeviceIsClosed: true
+                                unexpected: true, recoverable: true
                             )
                         ).ConfigureAwait(false);
                     }
@@ -370,8 +367,8 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
                     Log.AttemptingReconnection(Logger);
                     await RaiseDeviceDisabled(
                         new DisabledEventArgs(
-                            this, Resource.MP_AttemptingToRestoreConnection, ApplicationDisabling: true,
-                            DeviceIsClosed: true
+                            this, Resource.MP_AttemptingToRestoreConnection, unexpected: true,
+                            recoverable: true
                         )
                         {
                             Recovering = true
@@ -404,8 +401,8 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
                         Log.NotEnabledAfterReconnect(Logger, Name);
                         await RaiseDeviceDisabled(
                             new DisabledEventArgs(
-                                this, Resource.MP_ConnectionRetryFailed, ApplicationDisabling: true,
-                                DeviceIsClosed: false
+                                this, Resource.MP_ConnectionRetryFailed, unexpected: true,
+                                recoverable: false
                             )
                         ).ConfigureAwait(false);
                     }

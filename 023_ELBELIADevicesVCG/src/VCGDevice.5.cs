@@ -12,19 +12,10 @@ using DotNext;
 using DotNext.Threading;
 
 using ELBELIA.Devices.Actuators;
-using ELBELIA.Devices.DeviceCommands;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
-using ELBELIA.Devices.PlotData;
-using ELBELIA.Devices.Sensors;
 
-using DorneBex.Common;
-using DorneBex.VCG.Firmware;
-using DorneBex.VCG.MessageTracing;
-using DorneBex.VCG.Modules;
-using DorneBex.VCG.Timing;
 
-using Menees.ClassExtensions;
 
 using Microsoft.Extensions.Logging;
 

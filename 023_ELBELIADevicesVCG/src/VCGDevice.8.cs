@@ -1,6 +1,4 @@
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.DeviceProperties.Info;
-using ELBELIA.Devices.VCG.Exceptions;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -62,7 +60,7 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice {
 	/// </summary>
 	public virtual async Task<bool> ResetScanController(bool sendReset = true) {
 		if (sendReset)
-			await BaseSendCommand(VcgProtocol.GetResetCommand()).ConfigureAwait(false);
+			await DspModule.ResetNode.ResetViaSdo().ConfigureAwait(false);
 
 		// The half second wait runs even when no reset is sent.
 		await Task.Delay(500).ConfigureAwait(false);

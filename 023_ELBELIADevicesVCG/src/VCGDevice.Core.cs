@@ -106,9 +106,8 @@ namespace ELBELIA.Devices.VCG
                 {
                     lastLog = timer.ElapsedMilliseconds;
                     // The 10 second limit uses Elapsed.Seconds, the seconds part of the elapsed
-                    // time, not the total. When collection is Off the message is logged every half
-                    // second whatever the mode check gives.
-                    if (timer.Elapsed.Seconds > 10 && CollectionMode != CollectionMode.Novascan || CollectionMode == CollectionMode.Off)
+                    // time, not the total.
+                    if (timer.Elapsed.Seconds > 10)
                     {
                         Log.StillWaitingForData(Logger, lastData.Name, type, expectedCounter, expectedSyncValue);
                     }
@@ -120,7 +119,7 @@ namespace ELBELIA.Devices.VCG
                     // While the matching state flag is still set, the loop keeps polling with no
                     // timeout, so a plot that never ends keeps the caller waiting. Observer 2
                     // reads the right plot flag and any other observer value reads the left flag.
-                    case GrainGageDataType.Main:
+                    case GrainGageDataType.Plot:
                         var plotState = observer == 2 ? VcgCommands.H2StateInfo.IsRightPlotStarted : VcgCommands.H2StateInfo.IsLeftPlotStarted;
                         // If the plot is still running keep waiting
                         if (plotState)
@@ -129,7 +128,7 @@ namespace ELBELIA.Devices.VCG
                         }
 
                         break;
-                    case GrainGageDataType.VCGCycle:
+                    case GrainGageDataType.Cycle:
                         if (VcgCommands.H2StateInfo.IsCycleStarted)
                         {
                             continue;
@@ -421,7 +420,7 @@ namespace ELBELIA.Devices.VCG
                             // requirement. Either condition alone only logs.
                             if (ActuatorModules.Any(m => m.Address == moduleAddress) && incompatible.Count > 0)
                             {
-                                await ThrowFirmwareActuatorFirmwareUpdate().ConfigureAwait(false);
+                                await GetFirmwareDetectionResults().ConfigureAwait(false);
                             }
                             else
                             {
@@ -449,7 +448,7 @@ namespace ELBELIA.Devices.VCG
                     case VcgErrors.ActuatorModule3Incompatible:
                     case VcgErrors.ActuatorModule4Incompatible:
                     case VcgErrors.ActuatorModule5Incompatible:
-                        await ThrowFirmwareActuatorFirmwareUpdate().ConfigureAwait(false);
+                        await GetFirmwareDetectionResults().ConfigureAwait(false);
                         goto case VcgErrors.InvalidCollectionMode;
                     case VcgErrors.None:
                         return null;
@@ -459,7 +458,7 @@ namespace ELBELIA.Devices.VCG
                         {
                             var warningArgs = new WarningEventArgs(Properties.Resources.VCGDevice_HandleError_EM2_Moisture_Sensor_Not_Connected_)
                             {   
-                                Severity = Severity.Warn, 
+                                Severity = Severity.Warning, 
                                 Caption = Properties.Resources.VCGDevice_HandleError_Missing_Moisture_Sensor_Caption,
                                 WarningCode = 516
                             };
@@ -668,7 +667,7 @@ namespace ELBELIA.Devices.VCG
                     if (module.PreviousStatus == ModuleStatus.Unknown || module.PreviousStatus == ModuleStatus.Timedout)
                     {
                         RaiseWarningOccurred(new WarningEventArgs(string.Format(Properties.Resources.VCGDevice_AddOrCreateActuatorHardwareModule__0__module_status_is___1_, hardwareModule.DisplayName, module.Status), Properties.Resources.VCGDevice_AddOrCreateActuatorHardwareModule_Actuator_Module_Status_Changed)
-                        { Severity = Severity.Notify });
+                        { Severity = Severity.Informational });
                     }
 
                     await hardwareModule.Enable().ConfigureAwait(false);

@@ -10,7 +10,6 @@ using DorneBex.Core.IO.Ports;
 using DorneBex.Core.Timers;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.CAN;
-using ELBELIA.Devices.Content;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.Properties;
@@ -22,7 +21,7 @@ using DevicePropertyValueReceivedEventArgs = ELBELIA.Devices.DeviceProperties.De
 
 namespace ELBELIA.Devices.VCG
 {
-	public abstract partial class VCGDevice : PlotCollector, IVCGDevice
+	public abstract partial class VCGDevice : PlotCollector, IVCGDevice, IGrainMeasurer
 	{
 		protected const string IgnoreErrors = "__Ignore";
 		private const int ModulePingTimeout = 2000;
@@ -56,7 +55,7 @@ namespace ELBELIA.Devices.VCG
 			RegisterSetting<bool>(nameof(SkipFirmwareValidation));
 			RegisterSetting<bool>("SkipInitialization");
 			RegisterSetting<bool>("SkipSettingsRefresh");
-			CanCommunicationTransportSetting = RegisterSetting<CanCommunicationTransport>("CanCommunicationTransport", Resource.CanCommunicationTransport_DisplayName, Resource.CanCommunicationTransport_Description, VCGPropertyGroups.SystemSettings, defaultValueValidator: new ELBELIA.Devices.DeviceProperties.EnumValidator<CanCommunicationTransport>(), defaultValueFormatter: new ELBELIA.Devices.DeviceProperties.EnumPickListValueFormatter<CanCommunicationTransport>(t => t.GetDisplayName()), fireEventIfDefaultValue: true);
+			CanCommunicationTransportSetting = RegisterSetting<CanCommunicationTransport>("CanCommunicationTransport", Resource.CanCommunicationTransport_DisplayName, Resource.CanCommunicationTransport_Description, VCGPropertyGroups.SystemSettings, validator: new ELBELIA.Devices.DeviceProperties.EnumValidator<CanCommunicationTransport>(), formatter: new ELBELIA.Devices.DeviceProperties.EnumPickListValueFormatter<CanCommunicationTransport>(t => t.GetDisplayName()));
 			_serialPortProvider = new VcgSerialPortProvider(serialPortProvider, loggerFactory.CreateLogger<VcgSerialPortProvider>());
 			// Pushes the current transport setting to the serial port provider right away
 			// (StartWith) and again each time a new value is received from the device; the
@@ -214,22 +213,22 @@ namespace ELBELIA.Devices.VCG
 			String msg;
 			switch (e.Error)
 			{
-				case CanError.ReadCommunicationFailure:
+				case CanError.ReadTimeout:
 					msg = Resource.CANReadFailure;
 					break;
-				case CanError.WriteCommunicationFailure:
+				case CanError.WriteTimeout:
 					msg = Resource.MP_DeviceWriteError;
 					break;
-				case CanError.InvalidCanPacket:
+				case CanError.InvalidPacket:
 					msg = Resource.InvalidCANPacket;
 					break;
-				case CanError.UnknownCanError:
+				case CanError.Unknown:
 					msg = Resource.UknownCANError + "\n\n" + e.Exception.Message;
 					break;
-				case CanError.CanPortError:
+				case CanError.PortError:
 					msg = Resource.CANPortError;
 					break;
-				case CanError.PortOpenAfterError:
+				case CanError.SerialReconnect:
 					if (_awaitingReconnection)
 					{
 						Log.ReconnectingAfterSerialReconnect(Logger);
@@ -255,7 +254,7 @@ namespace ELBELIA.Devices.VCG
 					// Returns without logging or raising a warning, since a reopened port is not
 					// an error.
 					return;
-				case CanError.CommunicationUnplugged:
+				case CanError.SerialDisconnect:
 					msg = Resource.MP_USBUnplugged;
 					break;
 				default:
@@ -474,7 +473,7 @@ namespace ELBELIA.Devices.VCG
 
 		public virtual IDataSourceProperty TestWeightDataSource => null;
 
-		public virtual TestWeightType TestWeightType => TestWeightType.OnDemand;
+		public virtual TestWeightType TestWeightType => TestWeightType.None;
 
 		public IDataSourceProperty WeightDataSource => Weight;
 
@@ -483,23 +482,15 @@ namespace ELBELIA.Devices.VCG
 		public Double MinimumWeightThreshold => VcgCommands.WeightSensor.MinimumWeightThreshold.Value;
 
 		/// <summary>
-		/// Membrane and MembraneBin gages require moisture, Classic disables it, any other gage
-		/// type makes it optional.
+		/// Classic gages disable moisture; any other gage type makes it optional.
 		/// </summary>
 		public MoistureRequirementType MoistureRequired
 		{
 			get
 			{
-				if (GrainGageType is
-				    GrainGageType.Membrane or
-				    GrainGageType.MembraneBin)
-				{
-					return MoistureRequirementType.Required;
-				}
-
 				if (GrainGageType is GrainGageType.Classic)
 				{
-					return MoistureRequirementType.Disabled;
+					return MoistureRequirementType.None;
 				}
 
 				return MoistureRequirementType.Optional;
@@ -521,9 +512,9 @@ namespace ELBELIA.Devices.VCG
 			Log.EnteringGleanMode(Logger);
 
 			// A device script, when present, replaces the built-in command entirely.
-			if (ScriptRunner.HasDeviceScript(DeviceScriptType.EnterGlean))
+			if (ScriptRunner.HasDeviceScript(DeviceScriptType.GleanStart))
 			{
-				await RunDeviceScript(DeviceScriptType.EnterGlean).ConfigureAwait(false);
+				await RunDeviceScript(DeviceScriptType.GleanStart).ConfigureAwait(false);
 			}
 			else
 			{
@@ -537,9 +528,9 @@ namespace ELBELIA.Devices.VCG
 		{
 			Log.ExitingGleanMode(Logger);
 
-			if (ScriptRunner.HasDeviceScript(DeviceScriptType.ExitGlean))
+			if (ScriptRunner.HasDeviceScript(DeviceScriptType.GleanStop))
 			{
-				await RunDeviceScript(DeviceScriptType.ExitGlean).ConfigureAwait(false);
+				await RunDeviceScript(DeviceScriptType.GleanStop).ConfigureAwait(false);
 			}
 			else
 			{

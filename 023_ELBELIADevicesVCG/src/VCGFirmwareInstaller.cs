@@ -9,7 +9,7 @@ using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Core.IO.Ports;
 using Microsoft.Extensions.Logging;
-using BuildType = ELBELIA.Devices.Firmware.BuildType;
+using BuildType = ELBELIA.Devices.VCG.BuildType;
 
 namespace ELBELIA.Devices.VCG;
 
@@ -246,9 +246,9 @@ public partial class VCGFirmwareInstaller : FirmwareInstaller
             // CompatibleFirmwareNotFound. It is left out of the batch, while the other modules
             // still get installed.
             ImmutableDictionary<IDeviceModule, FirmwareUpdateProgress> updates = ImmutableDictionary<IDeviceModule, FirmwareUpdateProgress>.Empty
-                                                                                                       .Add(module, new FirmwareUpdateProgress(0, FirmwareUpdateStatus.CompatibleFirmwareNotFound));
+                                                                                                       .Add(module, new FirmwareUpdateProgress(0, FirmwareUpdateStatus.Error));
 
-            await RaiseFirmwareUpdating(new FirmwareUpdatingEventArgs(FirmwareUpdateStatus.UpdatingStarting, updates)).ConfigureAwait(false);
+            await RaiseFirmwareUpdating(new FirmwareUpdatingEventArgs(FirmwareUpdateStatus.Updating, updates)).ConfigureAwait(false);
             _device.NotifyWarningOccurred(new WarningEventArgs(string.Format(Properties.Resources.VCGFirmwareInstaller_Install_Failed_to_find_compatible__0__module_firmware_for__1_, firmware, module.DisplayName)));
         }
 
@@ -565,6 +565,27 @@ public partial class VCGFirmwareInstaller : FirmwareInstaller
               .ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Loads the file as firmware for the target when it has the other module's version and meets
+    /// the minimum requirement; a file that is not valid firmware gives null.
+    /// </summary>
+    private VCGFirmware TryGetFirmware(VCGFirmware otherModuleFirmware, FirmwareModuleTarget target, string file, FirmwareVersion minimumRequirement)
+    {
+        try
+        {
+            var firmware = VCGFirmware.FromFile(file);
+            if (firmware.Module != target || firmware.Version != otherModuleFirmware.Version)
+                return null;
+
+            return minimumRequirement is null || firmware.Version >= minimumRequirement.Version ? firmware : null;
+        }
+        catch (Exception e) when (e is InvalidFirmwareException or IOException or FormatException)
+        {
+            Logger?.LogDebug(e, "Skipping {File}, which is not valid firmware", file);
+            return null;
+        }
+    }
+
     private VCGFirmware TryFindFirmwareInDirectory(VCGFirmware otherModuleFirmware, FirmwareModuleTarget target, string firmwareDirectory, FirmwareVersion minimumRequirement)
     {
         foreach (var file in Directory.GetFiles(firmwareDirectory ?? string.Empty, "*" + FirmwareFileExtension))
@@ -615,7 +636,7 @@ public partial class VCGFirmwareInstaller : FirmwareInstaller
                 continue;
             }
 
-            result = TryGetFirmware(otherModuleFirmware, target, firmwareDirectory, minimumRequirement);
+            result = TryFindFirmwareInDirectory(otherModuleFirmware, target, firmwareDirectory, minimumRequirement);
             return result;
         }
 

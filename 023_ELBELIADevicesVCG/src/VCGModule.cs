@@ -11,7 +11,7 @@ namespace ELBELIA.Devices.VCG;
 /// Base for gateway modules; it keeps its own list of registered commands so they can all be
 /// unregistered on disposal.
 /// </summary>
-public class VCGModule : DeviceModule, IVCGModule
+public class VCGModule : DeviceModule, IVCGModule, IEnableable
 {
     private readonly List<IVCGCommand> _commands = new List<IVCGCommand>();
 
@@ -113,7 +113,7 @@ public class VCGModule : DeviceModule, IVCGModule
     protected override Task RefreshSettingsCore()
     {
         return VCGDevice.RefreshSettings(this, CommandProcessor,
-            LoggerFactory.CreateLogger<VCGDevice>(), NotifyWarningOccurred, throwFatalError: false);
+            LoggerFactory.CreateLogger<VCGDevice>(), NotifyWarningOccurred);
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ public class VCGModule : DeviceModule, IVCGModule
 
         if (raiseDisableEvents)
         {
-            await RaiseDisabled(new DisabledEventArgs(this, string.Empty)).ConfigureAwait(false);
+            await RaiseDisabled(new DisabledEventArgs(this, string.Empty, false, false)).ConfigureAwait(false);
         }
     }
 
@@ -212,7 +212,7 @@ public class VCGModule : DeviceModule, IVCGModule
 
         await EnableModule().ConfigureAwait(false);
         this.IsEnabled = true;
-        await RaiseEnabled(new EnabledEventArgs(this));
+        await RaiseEnabled(new EnabledEventArgs(this, false));
     }
 
     protected virtual Task EnableModule()

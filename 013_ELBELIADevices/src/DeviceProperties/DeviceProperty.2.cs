@@ -383,7 +383,7 @@ namespace ELBELIA.Devices.DeviceProperties
             return String.Format("{0}:{1} {2}", DisplayName, DisplayValue, DisplayUnits);
         }
 
-        public async ValueTask<bool> TrySetValueAsync(object value, bool coerce, bool diagnostic = false)
+        public async ValueTask<bool> TrySetValueAsync(object value, bool coerce = true, bool diagnostic = false)
         {
             try
             {

@@ -14,6 +14,13 @@ namespace ELBELIA.Devices.DeviceProperties
         {
         }
 
+        public DeviceProperty(string name, string displayName, string? description, bool advanced = false, Func<Task>? queryFunc = null,
+            DevicePropertyValueValidator? validator = null, IDevicePropertyValueFormatter? formatter = null, DevicePropertyUnits? units = null, T defaultValue = default)
+            : base(name, displayName, description, queryFunc, validator ?? new DefaultPropertyValueValidator(typeof(T)), formatter ?? ComponentContainer.GetFormatter(validator), units, defaultValue)
+        {
+            Advanced = advanced;
+        }
+
         /// <summary>
         /// Throws when T is a value type and the default is null.
         /// </summary>

@@ -78,7 +78,7 @@ namespace ELBELIA.Devices.VCG.Commands
         public override CanData SendData => throw new InvalidOperationException();
         internal protected IDeviceScriptRunner ScriptRunner => H2.ScriptRunner;
 
-        protected override CanCommandType Type => CanCommandType.SetGet;
+        protected override CanCommandType Type => CanCommandType.Normal;
 
         public IList<IActuator> Actuators { get; private set; }
 
@@ -134,7 +134,7 @@ namespace ELBELIA.Devices.VCG.Commands
             if (H2 is not VCGDevice device)
                 return;
 
-            if (args.Data.PacketType != PacketType.BusReportRespond)
+            if (args.Data.PacketType != PacketType.Nmt)
                 return;
 
             // From here on the reply is claimed even if the module is already known.
@@ -203,7 +203,7 @@ namespace ELBELIA.Devices.VCG.Commands
 
                     if (this.H2 is Device device)
                     {
-                        var reason = string.Format(Properties.Resource.UnexpectedModuleResetFormat, $"{this.H2.Name} (Actuator {movedStatus.Address:X2})");
+                        var reason = string.Format(ELBELIA.Devices.Properties.Resource.UnexpectedModuleResetFormat, $"{this.H2.Name} (Actuator {movedStatus.Address:X2})");
                         var e = new DisabledEventArgs(device, reason, true, false);
                         await device.RaiseDeviceDisabled(e);
                     }

@@ -182,7 +182,7 @@ namespace ELBELIA.Devices.VCG.Commands
             if (role is ActuatorRole.Aux)
                 OverrideAuxRangeChecks();
 
-            if (Role != role && Role is not ActuatorRole.None)
+            if (Role != role && Role is not ActuatorRole.Undefined)
             {
                 Logger.LogInformation("Changed {0} role from {1} ({2}) to {3} ({4})", Name, Role, oldName, role, DisplayName);
             }

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Properties;
-using ELBELIA.Devices.VCG.Commands.Updates;
 using ELBELIA.Devices.VCG.DeviceProperties;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core;
@@ -277,12 +276,12 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
                                                               , units: VCGProperties.Milliseconds
                                                               , defaultValue: _openStateTimeDefault);
 
-    LimitSwitchOnCloseProperty = RegisterSetting(Sdo.ActuatorSettings.LimitSwitchOnClose, "LimitSwitchOnClose" + PropertyNameSuffix
+    LimitSwitchOnCloseProperty = RegisterSetting<bool>(Sdo.ActuatorSettings.LimitSwitchOnClose, "LimitSwitchOnClose" + PropertyNameSuffix
                                                               , Resource.LimitSwitchOnClosePropertyDescription
                                                               , Resource.LimitSwitchOnClose_Description, PropertyGroup
                                                               , formatter: new BooleanValueFormatter());
 
-    LimitSwitchOnOpenProperty = RegisterSetting(Sdo.ActuatorSettings.LimitSwitchOnOpen, "LimitSwitchOnOpen" + PropertyNameSuffix
+    LimitSwitchOnOpenProperty = RegisterSetting<bool>(Sdo.ActuatorSettings.LimitSwitchOnOpen, "LimitSwitchOnOpen" + PropertyNameSuffix
                                                               , Resource.LimitSwitchOnOpenPropertyDescription
                                                               , Resource.LimitSwitchOnOpen_Description, PropertyGroup
                                                               , formatter: new BooleanValueFormatter());
@@ -341,7 +340,7 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
 
     // Only actuator-command packets from a sender whose high nibble is 0x30 with index 10, or 0x40
     // with index 1, get past this guard, and only when no earlier handler has claimed the packet.
-    if (args.Handled || args.Data.PacketType != PacketType.ActuatorCommand ||
+    if (args.Handled || args.Data.PacketType != PacketType.Tpdo4 ||
         !((args.Data.Sender & 0xF0) == 0x30 || (args.Data.Sender & 0xF0) == 0x40) || 
         (!((args.Data.Sender & 0xF0) == 0x30) || args.Data.Index != 10) && (!((args.Data.Sender & 0xF0) == 0x40) || args.Data.Index != 1)) {
       return;
@@ -430,7 +429,7 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
         // The state events fire before the limit-switch properties are updated, so StateChanged
         // handlers still see the previous switch readings.
         RaiseVcgActuatorStateChange(State, fromState);
-        RaiseStateChanged(new ActuatorStateChangedEventArgs(((IActuator) this).State));
+        RaiseStateChanged(new ActuatorStateChangedEventArgs(((IActuator) this).State, null));
       }
 
       // If the open limit switch changed, notify the client.
@@ -721,7 +720,7 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
     }
 
     // A change away from Unknown, the initial role, is not logged.
-    if (Role != role && Role != ActuatorRole.Unknown) {
+    if (Role != role && Role != ActuatorRole.Undefined) {
       Logger.LogInformation("Changed {Name} role from {Role} ({OldDisplayName}) to {NewRole} ({DisplayName})", 
                              Name, Role, oldDisplayName, role, DisplayName);
     }
@@ -823,7 +822,7 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
     }
 
     var canData = CanData.CreateRpdo2Data(buffer.ToArray(), this._moduleNodeId);
-    await Send(false, CanCommandType.Write, canData);
+    await Send(false, CanCommandType.Normal, canData);
   }
 
   private void UnregisterProperties() {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Properties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
 

@@ -102,7 +102,7 @@ public class ActuatorModuleHeartbeatCommand : HeartbeatKernelCommand
 
     public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
     {
-        if (args.Data.PacketType != PacketType.HEARTBEAT ||
+        if (args.Data.PacketType != PacketType.Nmt ||
             args.Data.Sender != Address)
         {
             return;
@@ -193,7 +193,7 @@ public class ActuatorModuleHeartbeatCommand : HeartbeatKernelCommand
 
             if (!_firmwareDevice.IsDeveloperModeActive)
             {
-                _firmwareDevice.NotifyWarningOccurred(new WarningEventArgs(Resource.HeartbeatMessageNotDetected, Module.DisplayName, null) { Severity = Severity.Critical });
+                _firmwareDevice.NotifyWarningOccurred(new WarningEventArgs(Resource.HeartbeatMessageNotDetected, Module.DisplayName, null) { Severity = Severity.Error });
                 await NodeStateProperty.SetValueAsync(NodeState.Unknown).ConfigureAwait(false);
             }
         }
@@ -227,7 +227,7 @@ public class ActuatorModuleHeartbeatCommand : HeartbeatKernelCommand
             timeSinceLastHeartBeat.TotalMilliseconds);
 
         var errorMessage = string.Format(Resource.UnexpectedModuleErrorFormat, Module.DisplayName);
-        var disabledEventArgs = new DisabledEventArgs(_firmwareDevice, errorMessage, isUnexpected:true);
+        var disabledEventArgs = new DisabledEventArgs(_firmwareDevice, errorMessage, unexpected: true, recoverable: false);
 
         await _firmwareDevice.RaiseDeviceDisabled(disabledEventArgs).ConfigureAwait(false);
     }

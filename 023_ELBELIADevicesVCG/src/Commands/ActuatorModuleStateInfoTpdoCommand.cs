@@ -30,7 +30,7 @@ public class ActuatorModuleStateInfoTpdoCommand : TpdoCommand
 
     public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
     {
-        if (args.Data.PacketType != PacketType.SDO_COMM_TX)
+        if (args.Data.PacketType != PacketType.Tpdo1)
         {
             return;
         }

@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Properties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
 using static ELBELIA.Devices.VCG.Properties.Resources;
@@ -26,10 +26,10 @@ public class ActuatorModuleSystemSettingsCommand : SDOCommand<IVCGModule, Actuat
             nameof(HaltOnLimitSwitchTimeout),
             Resource.HaltOnLimitSwitchTimeout,
             Resource.HaltOnLimitSwitchTimeout_Description,
-            SystemSettings,
+            DeviceProperties.VCGPropertyGroups.SystemSettings,
             null,
             true,
-            valueFormatter: new YesNoBooleanFormatter(),
+            formatter: new YesNoBooleanFormatter(),
             defaultValue: false);
     }
 
@@ -41,7 +41,7 @@ public class ActuatorModuleSystemSettingsCommand : SDOCommand<IVCGModule, Actuat
     protected override async ValueTask ProcessSdoReply(CanDataReceivedEventArgs args)
     {
         // Every setting is read as a little-endian 32-bit value from the start of the payload.
-        var value = args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+        var value = EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
 
         var property = (ActuatorModuleSystemSettings)args.Data.SubIndex;
 

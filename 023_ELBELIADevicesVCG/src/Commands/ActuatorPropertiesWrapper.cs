@@ -1,5 +1,4 @@
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.VCG.Actuators;
 using static ELBELIA.Devices.VCG.DeviceProperties.VCGPropertyGroups;
 
 namespace ELBELIA.Devices.VCG.Commands;

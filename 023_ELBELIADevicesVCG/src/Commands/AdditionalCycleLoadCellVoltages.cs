@@ -1,8 +1,5 @@
-using ELBELIA.H2grid.Base;
-using ELBELIA.H2grid.Components;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
-using static ELBELIA.Devices.VCG.GrainData.GrainMeasurementAggregator;
 
 namespace ELBELIA.Devices.VCG.Commands;
 /// <summary>
@@ -15,9 +12,9 @@ namespace ELBELIA.Devices.VCG.Commands;
 /// The structure is the same as the TPDO2 (2B 2703).
 /// </summary>
 public class AdditionalCycleLoadCellVoltages(VCGDevice h2, ILogger<AdditionalCycleLoadCellVoltages> logger)
-    : PlotDataHandler<VCGDevice>(Tpdo2.AdditionalCycleLoadCellVoltages, h2, logger)
+    : PlotDataHandler<VCGDevice>(VCG.Tpdo2.AdditionalCycleLoadCellVoltages, h2, logger)
 {
-    public override GrainGageDataType DataType => GrainGageDataType.LoadCell;
+    public override GrainGageDataType DataType => GrainGageDataType.Cycle;
 
     public override bool Required => true;
 
@@ -27,10 +24,10 @@ public class AdditionalCycleLoadCellVoltages(VCGDevice h2, ILogger<AdditionalCyc
     /// </summary>
     protected override void Parse(CanData data)
     {
-        var volts1 = (int)data.Data.ToInt16(1, Endianness.LittleEndian);
-        var volts2 = (int)data.Data.ToInt16(3, Endianness.LittleEndian);
+        var volts1 = (int)EndianAwareBitConverter.ToInt16(data.Data, 1, Endianness.LittleEndian);
+        var volts2 = (int)EndianAwareBitConverter.ToInt16(data.Data, 3, Endianness.LittleEndian);
 
-        var syncValue = data.Data.ToUInt16(6);
+        var syncValue = EndianAwareBitConverter.ToUInt16(data.Data, 6);
         var observationNumber = data.Data[7];
 
         // Observation 0 with a non-zero sync value is forced to sync 0, so the first cycle after

@@ -30,7 +30,7 @@ public class CalibrationCommands : H2VCGCommand<IVCGDevice>
 
     public override CanData SendData => LastSent;
 
-    protected override CanCommandType Type => CanCommandType.Rpdo3;
+    protected override CanCommandType Type => CanCommandType.Normal;
 
     public async Task AbortChamberCalibration()
     {
@@ -93,7 +93,7 @@ public class CalibrationCommands : H2VCGCommand<IVCGDevice>
 
     public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
     {
-        if (args.Data.PacketType == PacketType.Pdoc3)
+        if (args.Data.PacketType == PacketType.Tpdo3)
         {
             args.Handled = true;
 
@@ -232,7 +232,7 @@ public class CalibrationCommands : H2VCGCommand<IVCGDevice>
 
     private Task SendRpdo3(IEnumerable<byte> data, bool expectReply = true)
     {
-        return Send(false, expectReply ? CanCommandType.Rpdo3 : CanCommandType.Tpdo3,
+        return Send(false, expectReply ? CanCommandType.Normal : CanCommandType.NoReply,
             CanData.CreateRpdo3Data(data.ToArray(), ReceiverNodeId));
     }
 

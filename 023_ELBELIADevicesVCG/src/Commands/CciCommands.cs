@@ -36,7 +36,7 @@ public class CciCommands : VCGCommand
         }
     }
 
-    protected override CanCommandType Type => CanCommandType.Tpdo3;
+    protected override CanCommandType Type => CanCommandType.Normal;
 
     public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
     {
@@ -69,7 +69,7 @@ public class CciCommands : VCGCommand
             byte flags = data.Data[7];
             switch (data.PacketType)
             {
-                case PacketType.Pdoc3:
+                case PacketType.Tpdo3:
                     CciModule.IsChamberCalibrationInProgress = data.Data[4].IsBitSet(1);
                     // Volumes are sent in tenths, so a byte of 25 gives 2.5 and the range is 0 to
                     // 25.5.

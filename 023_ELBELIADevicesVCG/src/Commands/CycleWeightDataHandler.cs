@@ -55,7 +55,7 @@ public class CycleWeightDataHandler : PlotDataHandler<VCGDevice>
         // A warning is raised on every overflow cycle frame. It is not deduplicated.
         if (isOverflowCycle)
         {
-            H2.NotifyWarningOccurred(new WarningEventArgs(Resource.CycleWeightDataHandler_Parse_A_cycle_was_started_due_to_the_overflow_sensor_triggering__You_may_need_to_lower_the_trip_capacity_setting_to_trip_sooner_, Resource.CycleWeightDataHandler_Parse_Overflow_Warning, WarningCodes.MtwOverFlow));
+            H2.NotifyWarningOccurred(new WarningEventArgs(Resource.CycleWeightDataHandler_Parse_A_cycle_was_started_due_to_the_overflow_sensor_triggering__You_may_need_to_lower_the_trip_capacity_setting_to_trip_sooner_, Resource.CycleWeightDataHandler_Parse_Overflow_Warning, WarningCodes.Overflow));
         }
     }
 }

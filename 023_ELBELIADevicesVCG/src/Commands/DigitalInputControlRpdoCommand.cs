@@ -23,7 +23,7 @@ public class DigitalInputControlRpdoCommand : RpdoCommand
         byte receiverNodeId,
         ActuatorModuleStateInfoTpdoCommand actuatorModuleStateInfo,
         ILoggerFactory loggerFactory)
-        : base(CustomCommandsHelper.GetRpdo1CommandKey(receiverNodeId), device, receiverNodeId, sendInterval: SendInterval, replyTimeout: ReplyTimeout, loggerFactory: loggerFactory)
+        : base(CustomCommandsHelper.GetRpdo1CommandKey(receiverNodeId), device, receiverNodeId, pdoIndex: 1, cyclicSendInterval: SendInterval, timeout: ReplyTimeout, loggerFactory: loggerFactory)
     {
         _actuatorModuleStateInfo = actuatorModuleStateInfo;
         _actuatorModuleStateInfo.DigitalInputModeChanged += WhenDigitalInputModeChanged;

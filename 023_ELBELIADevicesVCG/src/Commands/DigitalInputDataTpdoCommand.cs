@@ -44,7 +44,7 @@ public sealed class DigitalInputDataTpdoCommand : TpdoCommand
                 digitalInputSourceName,
                 null,
                 debugProperty,
-                valueFormatter: new DecimalValueFormatter(4, 3),
+                formatter: new DecimalValueFormatter(4, 3),
                 units: new DevicePropertyUnits(Unit.Hertz, Unit.Hertz, Unit.Hertz),
                 defaultValue: 0);
             digitalInputReadingList.Add(digitalInputReading);
@@ -106,7 +106,7 @@ public sealed class DigitalInputDataTpdoCommand : TpdoCommand
             return;
         }
         
-        if (args.Data.PacketType != PacketType.DigitalInputReading)
+        if (args.Data.PacketType != PacketType.Tpdo2)
         {
             return;
         }

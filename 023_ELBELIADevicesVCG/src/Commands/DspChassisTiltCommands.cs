@@ -28,37 +28,37 @@ namespace ELBELIA.Devices.VCG.Commands
 
             // Each property is keyed by its SDO subindex, which is what ProcessSdoReply switches
             // on to find the property for an incoming reply.
-            PlotWeightA = RegisterProperty(VCG.Sdo.ChassisCoefficients.Ap, nameof(PlotWeightA), "PA",
+            PlotWeightA = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Ap, nameof(PlotWeightA), "PA",
                 validator: coeffRange, formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            PlotWeightB = RegisterProperty(VCG.Sdo.ChassisCoefficients.Bp, nameof(PlotWeightB), "PB",
+            PlotWeightB = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Bp, nameof(PlotWeightB), "PB",
                 validator: coeffRange, formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            PlotWeightC = RegisterProperty(VCG.Sdo.ChassisCoefficients.Cp, nameof(PlotWeightC), "PC",
+            PlotWeightC = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Cp, nameof(PlotWeightC), "PC",
                 validator: coeffRange, formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
             // Only D uses the two-decimal formatter; keep it matched with the other D coefficient
             // when changing either.
-            PlotWeightD = RegisterProperty(VCG.Sdo.ChassisCoefficients.Dp, nameof(PlotWeightD), "PD",
+            PlotWeightD = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Dp, nameof(PlotWeightD), "PD",
                 validator: coeffRange, formatter: floatValueFormatter4_2)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            TestWeightA = RegisterProperty(VCG.Sdo.ChassisCoefficients.At, nameof(TestWeightA), "TA",
+            TestWeightA = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.At, nameof(TestWeightA), "TA",
                 validator: coeffRange, formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            TestWeightB = RegisterProperty(VCG.Sdo.ChassisCoefficients.Bt, nameof(TestWeightB), "TB",
+            TestWeightB = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Bt, nameof(TestWeightB), "TB",
                 validator: coeffRange, formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            TestWeightC = RegisterProperty(VCG.Sdo.ChassisCoefficients.Ct, nameof(TestWeightC), "TC",
+            TestWeightC = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Ct, nameof(TestWeightC), "TC",
                 validator: coeffRange, formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            TestWeightD = RegisterProperty(VCG.Sdo.ChassisCoefficients.Dt, nameof(TestWeightD), "TD",
+            TestWeightD = RegisterProperty<double>(VCG.Sdo.ChassisCoefficients.Dt, nameof(TestWeightD), "TD",
                 validator: coeffRange, formatter: floatValueFormatter4_2)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
         }
@@ -115,7 +115,7 @@ namespace ELBELIA.Devices.VCG.Commands
         public async Task SaveAll()
         {
             // Commit the changes.
-            await Send(Sdo.ChassisCoefficients.CommitIndex, new byte[] { }).ConfigureAwait(false);
+            await Write((byte)Sdo.ChassisCoefficients.CommitIndex, new byte[] { }).ConfigureAwait(false);
         }
 
         protected override async ValueTask ProcessSdoReply(CanDataReceivedEventArgs args)

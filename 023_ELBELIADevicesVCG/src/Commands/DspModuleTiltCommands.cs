@@ -27,52 +27,52 @@ namespace ELBELIA.Devices.VCG.Commands
 
             // The subindex passed here is the key ProcessSdoReply uses; a property whose subindex
             // has no case there causes an exception on its reply.
-            ModuleAx = RegisterProperty(VCG.Sdo.ModuleCoefficients.Ax, nameof(ModuleAx), "AX", validator: coeffRange,
+            ModuleAx = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Ax, nameof(ModuleAx), "AX", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleAy = RegisterProperty(VCG.Sdo.ModuleCoefficients.Ay, nameof(ModuleAy), "AY", validator: coeffRange,
+            ModuleAy = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Ay, nameof(ModuleAy), "AY", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleAz = RegisterProperty(VCG.Sdo.ModuleCoefficients.Az, nameof(ModuleAz), "AZ", validator: coeffRange,
+            ModuleAz = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Az, nameof(ModuleAz), "AZ", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleBx = RegisterProperty(VCG.Sdo.ModuleCoefficients.Bx, nameof(ModuleBx), "BX", validator: coeffRange,
+            ModuleBx = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Bx, nameof(ModuleBx), "BX", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleBy = RegisterProperty(VCG.Sdo.ModuleCoefficients.By, nameof(ModuleBy), "BY", validator: coeffRange,
+            ModuleBy = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.By, nameof(ModuleBy), "BY", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleBz = RegisterProperty(VCG.Sdo.ModuleCoefficients.Bz, nameof(ModuleBz), "BZ", validator: coeffRange,
+            ModuleBz = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Bz, nameof(ModuleBz), "BZ", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleCx = RegisterProperty(VCG.Sdo.ModuleCoefficients.Cx, nameof(ModuleCx), "CX", validator: coeffRange,
+            ModuleCx = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Cx, nameof(ModuleCx), "CX", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleCy = RegisterProperty(VCG.Sdo.ModuleCoefficients.Cy, nameof(ModuleCy), "CY", validator: coeffRange,
+            ModuleCy = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Cy, nameof(ModuleCy), "CY", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleCz = RegisterProperty(VCG.Sdo.ModuleCoefficients.Cz, nameof(ModuleCz), "CZ", validator: coeffRange,
+            ModuleCz = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Cz, nameof(ModuleCz), "CZ", validator: coeffRange,
                     formatter: floatValueFormatter4_4)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
             // Dx, Dy and Dz are the only module coefficients using the two-decimal formatter.
-            ModuleDx = RegisterProperty(VCG.Sdo.ModuleCoefficients.Dx, nameof(ModuleDx), "DX", validator: coeffRange,
+            ModuleDx = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Dx, nameof(ModuleDx), "DX", validator: coeffRange,
                     formatter: floatValueFormatter4_2)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleDy = RegisterProperty(VCG.Sdo.ModuleCoefficients.Dy, nameof(ModuleDy), "DY", validator: coeffRange,
+            ModuleDy = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Dy, nameof(ModuleDy), "DY", validator: coeffRange,
                     formatter: floatValueFormatter4_2)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
 
-            ModuleDz = RegisterProperty(VCG.Sdo.ModuleCoefficients.Dz, nameof(ModuleDz), "DZ", validator: coeffRange,
+            ModuleDz = RegisterProperty<double>(VCG.Sdo.ModuleCoefficients.Dz, nameof(ModuleDz), "DZ", validator: coeffRange,
                     formatter: floatValueFormatter4_2)
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
         }
@@ -128,7 +128,7 @@ namespace ELBELIA.Devices.VCG.Commands
         public async Task SaveAll()
         {
             // Commit the changes.
-            await Send(Sdo.ModuleCoefficients.CommitIndex, new byte[] { }).ConfigureAwait(false);
+            await Write((byte)Sdo.ModuleCoefficients.CommitIndex, new byte[] { }).ConfigureAwait(false);
         }
 
         protected override async ValueTask ProcessSdoReply(CanDataReceivedEventArgs args)

@@ -23,8 +23,8 @@ namespace ELBELIA.Devices.VCG.Commands
         {
             // The refresh callback passes no argument, so a refresh reuses a cached version
             // instead of reading the device again.
-            Version = RegisterProperty(Sdo.SoftwareVersion.MajorVersion, "EM2 Version",
-                    Resources.EM2VersionCommands_EM2VersionCommands_EM2_Firmware_Version, refreshInfo: () => RetrieveVersion())
+            Version = RegisterProperty<Version>(Sdo.SoftwareVersion.MajorVersion, "EM2 Version",
+                    Resources.EM2VersionCommands_EM2VersionCommands_EM2_Firmware_Version, queryFunc: () => RetrieveVersion())
                 .AsInfo(ReservedPropertyGroupings.SensorInfo);
         }
 

@@ -45,7 +45,7 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         Version = new DeviceProperty<FirmwareVersion>(nameof(Version),
             Resources.FirmwareInfoKernelCommand_FirmwareInfoKernelCommand_Version, null, false, null,
             null, null, null,
-            new FirmwareVersion(new Version(), FirmwareReleaseType.Invalid));
+            new FirmwareVersion(new Version(), FirmwareReleaseType.Unknown));
     }
 
     /// <summary>
@@ -68,7 +68,7 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
     /// </summary>
     public void InvalidateVersion()
     {
-        Version.SetValue(new FirmwareVersion(new Version(), FirmwareReleaseType.Invalid));
+        Version.SetValue(new FirmwareVersion(new Version(), FirmwareReleaseType.Unknown));
     }
 
     /// <summary>
@@ -82,11 +82,11 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
             case BuildType.None:
                 return FirmwareReleaseType.None;
             case BuildType.ReleaseToManufacturing:
-                return FirmwareReleaseType.Production;
+                return FirmwareReleaseType.Release;
             case BuildType.Debug:
-                return FirmwareReleaseType.Debug;
+                return FirmwareReleaseType.Development;
             case BuildType.NonRelease:
-                return FirmwareReleaseType.Debug;
+                return FirmwareReleaseType.Development;
             case BuildType.AlphaTest:
                 return FirmwareReleaseType.Alpha;
             case BuildType.BetaTest:
@@ -111,8 +111,8 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         // read or write; bit 0x80 of the command id is masked off before comparing.
         if (IsInBootLoader)
             if (canData.IsCanOpen ||
-                ((canData.CommandId & ~0x80) != (byte)LegacyCanOpenCommand.BootLoaderWrite &&
-                 (canData.CommandId & ~0x80) != (byte)LegacyCanOpenCommand.BootLoaderRead))
+                ((canData.CommandId & ~0x80) != KernelCommandIds.UpdateFirmwareDT &&
+                 (canData.CommandId & ~0x80) != KernelCommandIds.UpdateFirmwareCM))
                 IsInBootLoader = false;
 
         await base.ProcessReply(args).ConfigureAwait(false);
@@ -137,7 +137,7 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
     {
         // A version counts as detected once its type is anything but Invalid; forceRefresh sends
         // the requests anyway.
-        if (!forceRefresh && Version.Value.FirmwareType != FirmwareReleaseType.Invalid) return;
+        if (!forceRefresh && Version.Value.ReleaseType != FirmwareReleaseType.Unknown) return;
 
         Logger.LogDebug("Module: {0:X2} Retrieving firmware version", ReceiverNodeId);
         // Sends one read per sub-index in enum order; each reply arrives separately through
@@ -145,8 +145,13 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         foreach (var value in Enum.GetValues<VCG.Sdo.FirmwareInfo>())
         {
             Logger.LogDebug("Loading - Module {0:X2} :: Command 0x{1:X2}", ReceiverNodeId, (byte)value);
-            await Send(false, CanCommandType.Read, (byte)value).ConfigureAwait(false);
+            await Read((byte)value).ConfigureAwait(false);
         }
+
+        // Each reply only records its part, so the version is put together once every part has
+        // been read.
+        await Version.SetValueAsync(new FirmwareVersion(new Version(_pendingMajorVersion, _pendingMinorVersion, _pendingPatchVersion), _pendingBuildType))
+            .ConfigureAwait(false);
     }
 
     /// <summary>
@@ -159,7 +164,7 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         Logger.LogDebug("Retrieving firmware version for module {0:X2} via legacy commands", ReceiverNodeId);
         // Sends the legacy Version1 request; the reply completes the command in ParseBuildNumber
         // because the flag above is set.
-        return Send(false, 0, new CanData((byte)LegacyCanOpenCommand.Version1, ValveControlGateway.HiveGlobal, 0,
+        return Send(false, 0, new CanData(KernelCommandIds.GetBuildNumber, (byte)0xFF, 0,
             ReceiverNodeId));
     }
 
@@ -176,30 +181,30 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         {
             case VCG.Sdo.FirmwareInfo.MajorVersion:
                 _pendingMajorVersion =
-                    args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+                    EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
                 Logger.LogDebug("FirmwareMajorVersion SDO Recieved:{0}", _pendingMajorVersion);
                 break;
             case VCG.Sdo.FirmwareInfo.MinorVersion:
                 _pendingMinorVersion =
-                    args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+                    EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
                 Logger.LogDebug("FirmwareMinorVersion SDO Recieved:{0}", _pendingMinorVersion);
                 break;
             case VCG.Sdo.FirmwareInfo.PatchVersion:
                 _pendingPatchVersion =
-                    args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+                    EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
                 Logger.LogDebug("FirmwarePatchVersion SDO Recieved:{0}", _pendingPatchVersion);
                 break;
             case VCG.Sdo.FirmwareInfo.BuildType:
                 _pendingBuildType =
-                    (FirmwareReleaseType)args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+                    (FirmwareReleaseType)EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
                 Logger.LogDebug("FirmwareBuildTypeSDO Recieved:{0}", _pendingBuildType);
                 break;
             case VCG.Sdo.FirmwareInfo.BuildDate:
-                _pendingBuildDate = args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+                _pendingBuildDate = EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
                 Logger.LogDebug("FirmwareBuildDate SDO Recieved:{0}", _pendingBuildDate);
                 break;
             case VCG.Sdo.FirmwareInfo.BuildTime:
-                _pendingBuildTime = args.Data.Data.ToInt32(0, Endianness.LittleEndian);
+                _pendingBuildTime = EndianAwareBitConverter.ToInt32(args.Data.Data, 0, Endianness.LittleEndian);
                 Logger.LogDebug("FirmwareBuildTime SDO Recieved:{0}", _pendingBuildTime);
                 break;
             default:
@@ -225,13 +230,13 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         // Bit 0x80 of the command id is ignored, so both forms of each legacy command match.
         switch (canData.CommandId & ~0x80)
         {
-            case (byte)LegacyCanOpenCommand.Version1:
+            case KernelCommandIds.GetBuildNumber:
                 await ParseBuildNumber(canData).ConfigureAwait(false);
                 args.Handled = true;
                 break;
 
-            case (byte)LegacyCanOpenCommand.BootLoaderWrite:
-            case (byte)LegacyCanOpenCommand.BootLoaderRead:
+            case KernelCommandIds.UpdateFirmwareDT:
+            case KernelCommandIds.UpdateFirmwareCM:
                 if (!IsInBootLoader)
                     Logger.LogWarning("Module {0:X2} is in bootloader mode", ReceiverNodeId);
 

@@ -68,7 +68,7 @@ public class GatewayErrorPdoCommand : VCGCommand
         // Earlier handlers win; only unhandled CANopen Gateway3 frames are read.
         if (args.Handled) return;
         if (!args.Data.IsCanOpen) return;
-        if (args.Data.PacketType != PacketType.Gateway3) return;
+        if (args.Data.PacketType != PacketType.ErrorPdo) return;
         var canData = args.Data;
         // Byte 0 is the frame's index within one report, byte 1 the gateway's total error count;
         // each frame carries up to three 16-bit error ids at offsets 2, 4 and 6.
@@ -78,7 +78,7 @@ public class GatewayErrorPdoCommand : VCGCommand
         if (errorCount > 0)
             Logger.LogDebug("ErrorPDO {NodeId:X}:{MessageNumber}:{ErrorCount}", ReceiverNodeId, messageNumber, errorCount);
         var errorArray = Enumerable.Range(1, 3).Select(x =>
-                (VcgErrors)canData.Data.ToUInt16(2 * x, Endianness.LittleEndian))
+                (VcgErrors)EndianAwareBitConverter.ToUInt16(canData.Data, 2 * x, Endianness.LittleEndian))
             .Where(errorId => errorId != VcgErrors.None).ToArray();
         foreach (var error in errorArray)
             Logger.LogDebug("Found Error:{Error}", error);

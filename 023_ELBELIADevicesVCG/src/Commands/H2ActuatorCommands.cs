@@ -3,9 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.H2Sensor;
 using ELBELIA.Devices.Properties;
-using ELBELIA.Devices.VCG.Commands.CobusCommands;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Devices.VCG.Commands

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.InteropServices;
 
 using Microsoft.Extensions.Logging;
 

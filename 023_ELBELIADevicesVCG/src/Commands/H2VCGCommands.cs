@@ -1,5 +1,3 @@
-using ELBELIA.Devices.VCG.Comunication;
-using ELBELIA.Devices.VCG.Settings;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using static ELBELIA.Devices.VCG.Properties.Resources;
 using Microsoft.Extensions.Logging;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.EventArguments;
 using ELBELIA.Devices.VCG.DeviceProperties;
 using ELBELIA.Devices.VCG.Properties;
 using Device = ELBELIA.Devices.Device;
@@ -88,7 +87,7 @@ namespace ELBELIA.Devices.VCG.Commands
             }
         }
 
-        protected override CanCommandType Type => CanCommandType.Heartbeat;
+        protected override CanCommandType Type => CanCommandType.Handler;
 
         public async Task<bool> AwaitNext(NodeState expectedState, int timeout = MaxHeartbeatTimeout)
         {
@@ -106,15 +105,15 @@ namespace ELBELIA.Devices.VCG.Commands
 
         public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
         {
-            if (args.Data.PacketType != PacketType.NMT)
+            if (args.Data.PacketType != PacketType.Nmt)
             {
                 return;
             }
 
-            if (!(args.Data.Sender == VCGAddressCodes.DSP1 || args.Data.Sender == VCGAddressCodes.DSP1_BOOT || args.Data.Sender == VCGAddressCodes.DSP2 || args.Data.Sender == VCGAddressCodes.DSP2_BOOT))
+            if (!(args.Data.Sender == VCG.DspNodeId || args.Data.Sender == VCG.GatewayNodeId || args.Data.Sender == VCG.Dsp2NodeId || args.Data.Sender == VCG.Gateway2NodeId))
             {
-                // Actuator addresses form an inclusive range from TIPNSLEEVE to TIP_1_16_.
-                var isActuator = args.Data.Sender >= VCGAddressCodes.TIPNSLEEVE && args.Data.Sender <= VCGAddressCodes.TIP_1_16_;
+                // Actuator addresses form an inclusive range from the first to the third actuator board.
+                var isActuator = args.Data.Sender >= VCG.Actuator1NodeId && args.Data.Sender <= VCG.Actuator3NodeId;
 
                 if (!isActuator)
                 {
@@ -141,7 +140,7 @@ namespace ELBELIA.Devices.VCG.Commands
                 args.Handled = true;
 
                 await thisGG.InvalidateConnectedModules([
-                    new ActuatorModuleStatus((args.Data.Sender.GetLowNibble() + 1), args.Data.Sender, ModuleStatus.Present)
+                    new ActuatorModuleStatus((args.Data.Sender.GetLowNibble() + 1), args.Data.Sender, ModuleStatus.Present, ModuleStatus.Disconnected)
                 ]);
 
                 return;
@@ -239,12 +238,12 @@ namespace ELBELIA.Devices.VCG.Commands
                     {
                         // This runs fire-and-forget so that processing the received frame does not
                         // wait on disabled-event handlers.
-                        _ = Task.Run(async () =>
+                        Task.Run(async () =>
                             {
                                 // This flag is set so that the next Operational heartbeat, handled
                                 // below, raises the restore sequence.
                                 _raisedDisabled = true;
-                                await device.RaiseDeviceDisabled(new DisabledEventArgs(H2, msg, isDeviceError: true, recovering: true));
+                                await device.RaiseDeviceDisabled(new DisabledEventArgs(H2, msg, unexpected: true, recoverable: true));
                             })
                             .SafeFireAndForget(Logger);
                     }
@@ -308,7 +307,7 @@ namespace ELBELIA.Devices.VCG.Commands
                     var wasUnknown = NodeState == NodeState.Unknown;
                     if (!wasUnknown)
                     {
-                        H2.NotifyWarningOccurred(new WarningEventArgs(Resource.HeartbeatMessageNotDetected) { Severity = Severity.Critical });
+                        H2.NotifyWarningOccurred(new WarningEventArgs(Resource.HeartbeatMessageNotDetected) { Severity = Severity.Error });
                         Logger.LogError("Heartbeat timeout after {0} ms", hbDelta.TotalMilliseconds);
                     }
 
@@ -320,7 +319,7 @@ namespace ELBELIA.Devices.VCG.Commands
                     if (hbDelta.TotalMilliseconds > 10000 && wasUnknown && H2 is Device device)
                     {
                         var msg = string.Format(H2.IsCycling ? Resource.UnexpectedModuleErrorDuringCollectionFormat : Resource.UnexpectedModuleErrorFormat, $"{H2.Name} (DSP)");
-                        await device.RaiseDeviceDisabled(new DisabledEventArgs(device, msg, isDeviceError: true, recovering: false));
+                        await device.RaiseDeviceDisabled(new DisabledEventArgs(device, msg, unexpected: true, recoverable: false));
 
                         // allow the ui to change modes and possibly reset the CAN bus before re-enabling
                         await Task.Delay(100);

@@ -45,13 +45,13 @@ namespace ELBELIA.Devices.VCG.Commands
         /// </summary>
         public override CanData SendData => throw new InvalidOperationException();
 
-        protected override CanCommandType Type => CanCommandType.Heartbeat;
+        protected override CanCommandType Type => CanCommandType.Handler;
 
         public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
         {
             // Packets that are not heartbeats, or that come from another node, are left unhandled
             // for other commands.
-            if (args.Data.PacketType != PacketType.Heartbeat || args.Data.Sender != Address)
+            if (args.Data.PacketType != PacketType.Nmt || args.Data.Sender != Address)
             {
                 return;
             }

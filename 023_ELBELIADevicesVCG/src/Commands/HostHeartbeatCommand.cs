@@ -47,7 +47,7 @@ namespace ELBELIA.Devices.VCG.Commands
             }
         }
 
-        protected override CanCommandType Type => CanCommandType.Heartbeat;
+        protected override CanCommandType Type => CanCommandType.Handler;
 
         public override ValueTask ProcessReply(CanDataReceivedEventArgs args)
         {

@@ -1,7 +1,6 @@
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
-using DorneBex.Common;
 using System.Runtime.CompilerServices;
 using ELBELIA.Devices.DeviceProperties;
 

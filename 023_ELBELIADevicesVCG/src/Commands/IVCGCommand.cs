@@ -1,6 +1,4 @@
 using ELBELIA.Devices.VCG;
-using ELBELIA.Diagnostics;
-using DorneBex.Common;
 using System;
 using System.Threading.Tasks;
 

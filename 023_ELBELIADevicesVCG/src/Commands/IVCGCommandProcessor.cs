@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using DorneBex.Common;
 
 
 namespace ELBELIA.Devices.VCG.Commands;
@@ -26,6 +25,8 @@ public interface IVCGCommandProcessor : IAsyncDisposable
 
     Task Enable();
     Task<ErrorEventArgs> NotifyCommandFailed(IVCGCommand vcgCommand);
+
+    Task ProcessCanError(CanErrorReceivedEventArgs e);
 
     /// <summary>
     /// Null data or type means the command's own SendData and default type are used.

@@ -1,4 +1,3 @@
-using DorneBex.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

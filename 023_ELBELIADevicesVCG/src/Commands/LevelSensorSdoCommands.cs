@@ -8,9 +8,9 @@ using Microsoft.Extensions.Logging;
 
 using System;
 using System.Threading.Tasks;
-using DevicePropertyChangedEventArgs = ELBELIA.Devices.DeviceProperties.DevicePropertyChangedEventArgs<ELBELIA.Devices.VCG.GrainGageType>;
+using DevicePropertyChangedEventArgs = ELBELIA.Devices.DevicePropertyChangedEventArgs<ELBELIA.Devices.VCG.GrainGageType>;
 using DeviceProperty = ELBELIA.Devices.DeviceProperties.DeviceProperty<int>;
-using LevelSettings = ELBELIA.Devices.VCG.Sdo.LevelSensor;
+using LevelSettings = ELBELIA.Devices.VCG.VCG.Sdo.LevelSensor;
 
 namespace ELBELIA.Devices.VCG.Commands
 {
@@ -34,14 +34,14 @@ namespace ELBELIA.Devices.VCG.Commands
         }
 
         public LevelSensorSdoCommands(IH2GrainGage grainGageDevice, ILoggerFactory loggerFactory)
-            : base(commandKey: 20787, (byte)0x13, grainGageDevice, loggerFactory)
+            : base(sdoIndex: 20787, (byte)0x13, grainGageDevice, loggerFactory)
         {
             // Thresholds may range from 0 to 2000 counts and tares from 0 to 9000. All three
             // thresholds share one metadata instance.
-            var levelThresholdValidator = new NumericPropertyValueValidator(minNumber: 0, maxNumber: 2000);
-            var levelTareValidator = new NumericPropertyValueValidator(minNumber: 0, maxNumber: 9000);
+            var levelThresholdValidator = new NumericPropertyValueValidator(minimumValue: 0, maximumValue: 2000);
+            var levelTareValidator = new NumericPropertyValueValidator(minimumValue: 0, maximumValue: 9000);
             var levelAverageMetadata = new DevicePropertyValueMetadata(levelThresholdValidator,
-                new DevicePropertyUnits(Units.Unit.Count));
+                new DevicePropertyUnits(DorneBex.Core.Units.Unit.Count));
 
             var levelTriggerFormatter = new EnumPickListValueFormatter<TripTrigger>(ConvertTripTriggerToDisplay, null);
 
@@ -50,33 +50,33 @@ namespace ELBELIA.Devices.VCG.Commands
             Device.Enabling += WhenDeviceIsEnabling;
             Device.Enabled += WhenDeviceIsEnabled;
 
-            LeftLevelThreshold = RegisterSetting(LevelSettings.LeftLevelThreshold, nameof(LeftLevelThreshold),
+            LeftLevelThreshold = RegisterSetting<int>(LevelSettings.LeftLevelThreshold, nameof(LeftLevelThreshold),
                 ReservedPropertyGroupings.LevelSensorGrouping,
                 new DevicePropertyMetadata(
                     Resource.AnalogLeftLevelThresholdPropertyDisplayName,
                     Resource.LeftLevelThreshold_Description),
                 levelAverageMetadata);
 
-            RightLevelThreshold = RegisterSetting(LevelSettings.RightLevelThreshold, nameof(RightLevelThreshold),
+            RightLevelThreshold = RegisterSetting<int>(LevelSettings.RightLevelThreshold, nameof(RightLevelThreshold),
                 ReservedPropertyGroupings.LevelSensorGrouping,
                 new DevicePropertyMetadata(
                     Resource.AnalogRightLevelThresholdPropertyDisplayName,
                     Resource.RightLevelThreshold_Description),
                 levelAverageMetadata);
 
-            Right2LevelThreshold = RegisterSetting(LevelSettings.Right2LevelThreshold,
+            Right2LevelThreshold = RegisterSetting<int>(LevelSettings.Right2LevelThreshold,
                 nameof(Right2LevelThreshold), ReservedPropertyGroupings.LevelSensorGrouping,
                 new DevicePropertyMetadata(displayName: Resource.Right2LevelThresholdDescription,
                     description: Resource.RightLevelThreshold_Description),
                 levelAverageMetadata);
 
-            OverflowSensorEnabled = RegisterSetting(LevelSettings.CapacitiveSensorEnabled,
+            OverflowSensorEnabled = RegisterSetting<bool>(LevelSettings.CapacitiveSensorEnabled,
                 nameof(OverflowSensorEnabled), ReservedPropertyGroupings.LevelSensorGrouping,
                 new DevicePropertyMetadata(Resource.Overflow_Sensor_Enabled_DisplayName,
                     Resource.Enables_the_capacitive_sensor_for_use_in_overflow_detection_Description),
                 new DevicePropertyValueMetadata(new YesNoBooleanFormatter(), true));
 
-            LevelTripSource = RegisterSetting(LevelSettings.LevelTripSource, nameof(LevelTripSource),
+            LevelTripSource = RegisterSetting<TripTrigger>(LevelSettings.LevelTripSource, nameof(LevelTripSource),
                 ReservedPropertyGroupings.LevelSensorGrouping,
                 new DevicePropertyMetadata(Resource.AnalogLevelTripSourcePropertyDisplayName,
                     Resources.LevelSensorSdoCommands_LevelSensorSdoCommands_Level_Trip_source_for_H2_Twin_and_Triple_default_is_Left_or_Right__),
@@ -84,25 +84,25 @@ namespace ELBELIA.Devices.VCG.Commands
 
             LevelTripSource.Advanced = true;
 
-            LeftLevelDetectTare = RegisterProperty(LevelSettings.LeftLevelDetectTare, nameof(LeftLevelDetectTare),
+            LeftLevelDetectTare = RegisterProperty<int>(LevelSettings.LeftLevelDetectTare, nameof(LeftLevelDetectTare),
                     Resource.AnalogLeftLevelTarePropertyDisplayName,
-                    valueValidator: levelTareValidator, valueUnits: levelAverageMetadata.DevicePropertyUnits,
+                    validator: levelTareValidator, units: levelAverageMetadata.DevicePropertyUnits,
                     defaultValue: 0).AsInfo(ReservedPropertyGroupings.SensorInfo)
                 .AsDiagnostic(ReservedPropertyGroupings.LevelCategory);
 
-            RightLevelDetectTare = RegisterProperty(LevelSettings.RightLevelDetectTare, nameof(RightLevelDetectTare),
+            RightLevelDetectTare = RegisterProperty<int>(LevelSettings.RightLevelDetectTare, nameof(RightLevelDetectTare),
                     Resource.AnalogRightLevelTarePropertyDisplayName,
-                    valueValidator: levelTareValidator, valueUnits: levelAverageMetadata.DevicePropertyUnits,
+                    validator: levelTareValidator, units: levelAverageMetadata.DevicePropertyUnits,
                     defaultValue: 0).AsInfo(ReservedPropertyGroupings.SensorInfo)
                 .AsDiagnostic(ReservedPropertyGroupings.LevelCategory);
 
-            Right2LevelDetectTare = RegisterProperty(LevelSettings.Right2LevelDetectTare, nameof(Right2LevelDetectTare),
+            Right2LevelDetectTare = RegisterProperty<int>(LevelSettings.Right2LevelDetectTare, nameof(Right2LevelDetectTare),
                     Resources.LevelSensorSdoCommands_LevelSensorSdoCommands_Right_2_Level_Tare,
-                    valueValidator: levelTareValidator, valueUnits: levelAverageMetadata.DevicePropertyUnits,
+                    validator: levelTareValidator, units: levelAverageMetadata.DevicePropertyUnits,
                     defaultValue: 0).AsInfo(ReservedPropertyGroupings.SensorInfo)
                 .AsDiagnostic(ReservedPropertyGroupings.LevelCategory);
 
-            ClearDelay = RegisterSetting(LevelSettings.ClearDelay, nameof(ClearDelay),
+            ClearDelay = RegisterSetting<int>(LevelSettings.ClearDelay, nameof(ClearDelay),
                 ReservedPropertyGroupings.LevelSensorGrouping,
                 new DevicePropertyMetadata(Resource.AnalogLevelClearDelayPropertyDisplayName,
                     Resource.LevelClearDelay_Description),
@@ -133,7 +133,7 @@ namespace ELBELIA.Devices.VCG.Commands
             Device.Enabled -= WhenDeviceIsEnabled;
         }
 
-        void IGrainGageTypeMonitor.OnGrainGageTypeChanged(IVCGDevice gg, DevicePropertyChangedEventArgs e)
+        void IGrainGageTypeMonitor.OnGrainGageTypeChanged(IVCGDevice gg, DevicePropertyChangedEventArgs<GrainGageType> e)
         {
             // Rebuilds the visible set of level properties whenever the gauge type changes.
             InvalidateLevelSettings(e.NewValue);

@@ -28,7 +28,7 @@ public class ModuleErrorPdoCommand : VCGCommand
 
     protected internal List<VcgModuleErrors> PendingErrorIdList { get; }
 
-    protected override CanCommandType Type => CanCommandType.Kernel;
+    protected override CanCommandType Type => CanCommandType.Normal;
 
     internal List<VcgModuleErrors> ErrorIdList { get; private set; }
 

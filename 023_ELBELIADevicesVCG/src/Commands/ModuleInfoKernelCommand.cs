@@ -1,6 +1,6 @@
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG.Properties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
 
@@ -13,34 +13,34 @@ namespace ELBELIA.Devices.VCG.Commands;
 public class ModuleInfoKernelCommand : SDOCommand<IVCGModule, ModuleInfo>
 {
     public ModuleInfoKernelCommand(IVCGModule module, byte address, ILoggerFactory loggerFactory) : base(
-        (ushort)CanIndex.ModuleInfo, VCG.GetKernelCommandKey(address, (ushort)CanIndex.ModuleInfo), module, loggerFactory)
+        ModuleInfoIndex, VCG.GetKernelCommandKey(address, ModuleInfoIndex), module, loggerFactory)
     {
         ReceiverNodeId = address;
 
         SerialNumberPart1 =
-            RegisterProperty(ModuleInfo.SerialNumberPart1, nameof(SerialNumberPart1),
+            RegisterProperty<string>(ModuleInfo.SerialNumberPart1, nameof(SerialNumberPart1),
                     Resources.ModuleInfoKernelCommand_ModuleInfoKernelCommand_Serial_Number_Part_1,
-                    stringFormatter: new TextValueFormatter())
+                    formatter: new TextValueFormatter())
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
         SerialNumberPart2 =
-            RegisterProperty(ModuleInfo.SerialNumberPart2, nameof(SerialNumberPart2),
+            RegisterProperty<string>(ModuleInfo.SerialNumberPart2, nameof(SerialNumberPart2),
                     Resources.ModuleInfoKernelCommand_ModuleInfoKernelCommand_Serial_Number_Part_2,
-                    stringFormatter: new TextValueFormatter())
+                    formatter: new TextValueFormatter())
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
         PCBRevision =
-            RegisterProperty(ModuleInfo.PcbRevision, nameof(PCBRevision),
+            RegisterProperty<int>(ModuleInfo.PcbRevision, nameof(PCBRevision),
                     Resources.ModuleInfoKernelCommand_ModuleInfoKernelCommand_PCB_Revision,
-                    stringFormatter: new NumericValueFormatter())
+                    formatter: new NumericValueFormatter())
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
         BOMRevision =
-            RegisterProperty(ModuleInfo.BomRevision, nameof(BOMRevision),
+            RegisterProperty<int>(ModuleInfo.BomRevision, nameof(BOMRevision),
                     Resources.ModuleInfoKernelCommand_ModuleInfoKernelCommand_BOM_Revision,
-                    stringFormatter: new NumericValueFormatter())
+                    formatter: new NumericValueFormatter())
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
         NodeId =
-            RegisterProperty(ModuleInfo.NodeId, nameof(NodeId),
+            RegisterProperty<int>(ModuleInfo.NodeId, nameof(NodeId),
                     Resources.ModuleInfoKernelCommand_ModuleInfoKernelCommand_Node_Id,
-                    stringFormatter: new NumericValueFormatter())
+                    formatter: new NumericValueFormatter())
                 .AsInfo(ReservedPropertyGroupings.GatewayInfoGrouping);
     }
 

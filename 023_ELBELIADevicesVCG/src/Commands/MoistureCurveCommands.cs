@@ -5,9 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Properties;
-using ELBELIA.Devices.VCG.Logging;
 using ELBELIA.Devices.VCG.Properties;
-using DorneBex.Common;
 using DorneBex.Core;
 using DorneBex.Core.Units;
 using Microsoft.Extensions.Logging;
@@ -28,23 +26,23 @@ namespace ELBELIA.Devices.VCG.Commands
 				nameof(CalibrationName),
 				Resource.CalibrationName,
 				null,
-				deviceValidator: new StringPropertyValueValidator()) {SortOrder = -5}).AsDiagnostic(ReservedPropertyGroupings.MoistureCategory);
+				validator: new StringPropertyValueValidator()) {SortOrder = -5}).AsDiagnostic(ReservedPropertyGroupings.MoistureCategory);
 			MoistureSensorTypeProperty = H2.RegisterProperty(new DeviceProperty<string>(
 				Resource.MoistureCalibrationType,
 				Resource.MoistureCalibrationType,
 				null,
-				deviceValidator: new StringPropertyValueValidator()) {SortOrder = -4}).AsDiagnostic(ReservedPropertyGroupings.MoistureCategory);
+				validator: new StringPropertyValueValidator()) {SortOrder = -4}).AsDiagnostic(ReservedPropertyGroupings.MoistureCategory);
 			ScioCropProperty = H2.RegisterProperty(new DeviceProperty<string>(
 				"Scio Crop",
 				Resource.SCiO_Crop,
 				null,
-				deviceValidator: new StringPropertyValueValidator()) {SortOrder = -3});
+				validator: new StringPropertyValueValidator()) {SortOrder = -3});
 			M2GrainModelProperty = H2.RegisterProperty(new DeviceProperty<GrainModel>(
 				nameof(M2GrainModel),
 				Resource.ChamberCalibrationStartState_CreateGrainModelProperty_Grain_Model,
 				null,
-				deviceValidator: new NoOpDevicePropertyValueValidator<GrainModel>(),
-				deviceValueFormatter: new GrainModelValueFormatter()));
+				validator: new NoOpDevicePropertyValueValidator<GrainModel>(),
+				formatter: new GrainModelValueFormatter()));
 			ConstituentOffsets = new Dictionary<string, float>();
 			// Each enable detaches and reattaches the handler so repeated enables never stack
 			// subscriptions, and refreshes the formatter once immediately.
@@ -119,12 +117,12 @@ namespace ELBELIA.Devices.VCG.Commands
 					CalibrationNameProperty.TrySetValue(value.Name ?? CalibrationName);
 					ScioCropProperty.TrySetValue(value.ScioCrop ?? string.Empty);
 					// The sensor type follows from the curve: a crop means SCiO, a grain model
-					// other than Other means M2, otherwise EM.
+					// other than None means M2, otherwise EM.
 					if (!string.IsNullOrWhiteSpace(value.ScioCrop))
 					{
 						MoistureSensorTypeProperty.TrySetValue("SCiO");
 					}
-					else if (value.M2GrainModel != GrainModel.Other)
+					else if (value.M2GrainModel != GrainModel.None)
 					{
 						MoistureSensorTypeProperty.TrySetValue("M2");
 					}

@@ -1,6 +1,6 @@
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
 using Microsoft.Extensions.Logging;
 using System;

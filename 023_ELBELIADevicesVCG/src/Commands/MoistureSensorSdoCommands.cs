@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Properties;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using static ELBELIA.Devices.DeviceProperties.ReservedPropertyGroupings;
 
 // ReSharper disable LocalizableElement
@@ -131,7 +131,7 @@ namespace ELBELIA.Devices.VCG.Commands
 		public DeviceProperty<int> MoistureCalibrationVoltageEmpty { get; }
 
 		public override CanData? SendData => LastSent;
-		protected override CanCommandType Type => CanCommandType.PROPERTY;
+		protected override CanCommandType Type => CanCommandType.Normal;
 
 		/// <summary>
 		/// Shows the tare entries only for the EM sensor type and hides them for every other type.
@@ -156,7 +156,7 @@ namespace ELBELIA.Devices.VCG.Commands
 		public Task ResetMoistureSensor()
 		{
 			return Write(0x1234,
-				MoistureSensor.ResetMoisture);
+				MoistureSensor.Reset);
 		}
 
 		/// <summary>
@@ -258,7 +258,7 @@ namespace ELBELIA.Devices.VCG.Commands
 			}
 			catch (Exception exc)
 			{
-				CommandError(exc);
+				await FailCommand(exc).ConfigureAwait(false);
 			}
 		}
 

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.InteropServices;
 
 using DorneBex.Core;
 
@@ -15,7 +14,7 @@ namespace ELBELIA.Devices.VCG.Commands
             : base(VCG.Tpdo2.PlotBulkDensity, h2, logger)
         { }
 
-        public override GrainGageDataType DataType => GrainGageDataType.Default;
+        public override GrainGageDataType DataType => GrainGageDataType.Plot;
         public override bool Required => true;
 
         protected override void Parse(CanData data)

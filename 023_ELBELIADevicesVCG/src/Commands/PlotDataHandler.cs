@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using ELBELIA.Devices.InteropServices;
 
 using DorneBex.Core;
 

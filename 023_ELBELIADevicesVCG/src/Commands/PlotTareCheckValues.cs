@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 
-using ELBELIA.Devices.InteropServices;
 
 using DorneBex.Core;
 
@@ -12,7 +11,7 @@ namespace ELBELIA.Devices.VCG.Commands
             : base(VCG.Tpdo2.PlotTareCheckValues, h2, logger)
         { }
 
-        public override GrainGageDataType DataType => GrainGageDataType.Default;
+        public override GrainGageDataType DataType => GrainGageDataType.Plot;
 
         public override bool Required => false;
 

@@ -13,7 +13,7 @@ namespace ELBELIA.Devices.VCG.Commands
         public PlotUncompensatedWeightDataHandler(VCGDevice h2, ILogger<PlotUncompensatedWeightDataHandler> logger)
             : base(VCG.Tpdo2.PlotUncompensatedWeightData, h2, logger)
         { }
-        public override GrainGageDataType DataType => GrainGageDataType.Default;
+        public override GrainGageDataType DataType => GrainGageDataType.Plot;
         public override bool Required => true;
 
         protected override void Parse(CanData data)

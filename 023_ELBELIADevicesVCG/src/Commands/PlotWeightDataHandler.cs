@@ -10,7 +10,7 @@ namespace ELBELIA.Devices.VCG.Commands
             : base(VCG.Tpdo2.PlotWeightData, h2, logger)
         { }
 
-        public override GrainGageDataType DataType => GrainGageDataType.Default;
+        public override GrainGageDataType DataType => GrainGageDataType.Plot;
         public override bool Required => true;
 
         protected override void Parse(CanData data)

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
-using ELBELIA.Devices.InteropServices;
 
 using DorneBex.Core;
 
@@ -14,7 +13,7 @@ namespace ELBELIA.Devices.VCG.Commands
     {
         private readonly VCGHardwareModule _module;
 
-        public ResetNodeCommand(VCGHardwareModule module, ILoggerFactory loggerFactory) : base(CommandKeys.CanCommand, module, loggerFactory)
+        public ResetNodeCommand(VCGHardwareModule module, ILoggerFactory loggerFactory) : base(VCG.GetKernelCommandKey(module.Address, (short)H2VCGCommandKeys.ResetNode), module, loggerFactory)
         {
             // Allows 4.25 s for the node to restart and report operational.
             Timeout = 4250;
@@ -27,16 +26,21 @@ namespace ELBELIA.Devices.VCG.Commands
         public override CanData SendData
             => CanData.CreateSdoRequest(
                 true,
-                (short)VCG.Sdo.Collective.BaudRate,
-                (byte)VCG.SdoResetBytes.Reset,
-                EndianAwareBitConverter.GetBytes((short)VCG.SdoResetBytes.DataReset), _module.Address);
+                VCG.Sdo.ModuleInfoIndex,
+                (byte)VCG.Sdo.ModuleInfo.Reset,
+                EndianAwareBitConverter.GetBytes(HardResetValue), _module.Address);
+
+        /// <summary>
+        /// The value written to the module's reset sub-index to restart it as from power up.
+        /// </summary>
+        private const int HardResetValue = 0x132E;
         public NodeState? State { get; private set; }
-        protected override CanCommandType Type => CanCommandType.LocalOperation;
+        protected override CanCommandType Type => CanCommandType.Normal;
 
         public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
         {
             var data = args.Data;
-            if (data.PacketType != PacketType.Can) return;
+            if (data.PacketType != PacketType.Nmt) return;
             if (data.Sender != _module.Address) return;
             if (data.Data == null || data.Data.Length == 0) return;
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
 using ELBELIA.Devices.Actuators;
-using DorneBex.Common;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Devices.VCG.Commands;
@@ -88,7 +87,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
 
     protected internal TareCommandType LastTareCommandType { get; private set; }
 
-    protected override CanCommandType Type => CanCommandType.PDO1;
+    protected override CanCommandType Type => CanCommandType.NoReply;
 
     public void AddPending(Commands pending)
     {
@@ -128,16 +127,16 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
                 {
                     case CycleLock.None:
                         break;
-                    case CycleLock.CollectEvac:
+                    case CycleLock.EvacLock:
                         LockEvacuation = lockType.HasFlag(l);
                         break;
-                    case CycleLock.CycleStart:
+                    case CycleLock.CycleStartLock:
                         LockCycleStart = lockType.HasFlag(l);
                         break;
-                    case CycleLock.PlotStart:
+                    case CycleLock.PlotStartLock:
                         LockPlotStart = lockType.HasFlag(l);
                         break;
-                    case CycleLock.CycleEvac:
+                    case CycleLock.CycleEvacLock:
                         LockCycleEvac = lockType.HasFlag(l);
                         break;
                     default:
@@ -152,7 +151,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
 
     public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
     {
-        if (args.Data.PacketType == PacketType.TPDO1 && Pending.Count > 0)
+        if (args.Data.PacketType == PacketType.Tpdo1 && Pending.Count > 0)
         {
             // state machine has begun if the pending state no longer appears as requested
             Tpdo1Command state = H2.VcgCommands.H2StateInfo;
@@ -476,8 +475,8 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
                 // send opposite of Glean (collection will start if previously in harvest mode and not enabled)
                 RequestedCollectionMode = ((IPlotCollector)H2).CollectionMode switch
                 {
-                    CollectionMode.Disabled => GatewayCollectionMode.Disabled,
-                    _ => GatewayCollectionMode.Harvest
+                    CollectionMode.Strip => GatewayCollectionMode.Strip,
+                    _ => GatewayCollectionMode.Plot
                 };
                 break;
             case Commands.SoftwareTrip:
@@ -493,23 +492,23 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
 
         // The command is sent as TPDO2 with the packet built from the flags just set. The
         // PDO1-only enabled check in Send does not apply to it.
-        return Send(false, CanCommandType.TPDO2, SendData, timeout);
+        return Send(false, CanCommandType.NoRestrict, SendData, timeout);
     }
 
     public Task Unlock(CycleLock lockType)
     {
         switch (lockType)
         {
-            case CycleLock.CollectEvac:
+            case CycleLock.EvacLock:
                 LockEvacuation = false;
                 break;
-            case CycleLock.CycleStart:
+            case CycleLock.CycleStartLock:
                 LockCycleStart = false;
                 break;
-            case CycleLock.PlotStart:
+            case CycleLock.PlotStartLock:
                 LockPlotStart = false;
                 break;
-            case CycleLock.CycleEvac:
+            case CycleLock.CycleEvacLock:
                 LockCycleEvac = false;
                 break;
             case CycleLock.None:
@@ -552,7 +551,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
     {
         // PDO1 packets are refused while the module is neither enabled nor enabling. Other command
         // types pass through.
-        if ((H2 as IVCGModule).IsEnabled == false && (H2 as IVCGFirmwareDevice).IsEnabling == false && type == CanCommandType.PDO1)
+        if ((H2 as IVCGModule).IsEnabled == false && (H2 as IVCGFirmwareDevice).IsEnabling == false && type == CanCommandType.NoReply)
         {
             throw new InvalidOperationException($"{H2.Name} is not enabled. Rpdo1Command will not be sent");
         }
@@ -631,8 +630,8 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
                 // send opposite of Glean (collection will start if previously in harvest mode and not enabled)
                 RequestedCollectionMode = ((IPlotCollector)H2).CollectionMode switch
                 {
-                    CollectionMode.Disabled => GatewayCollectionMode.Disabled,
-                    _ => GatewayCollectionMode.Harvest
+                    CollectionMode.Strip => GatewayCollectionMode.Strip,
+                    _ => GatewayCollectionMode.Plot
                 };
                 break;
             case Commands.SoftwareTrip:
@@ -821,7 +820,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
         SoftwareTrip = false;
     }
 
-    private Task SendUpdate() => Send(false, CanCommandType.PDO1, GetCanData());
+    private Task SendUpdate() => Send(false, CanCommandType.NoReply, GetCanData());
 
     protected internal enum TareCommandType
     {

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.VCG.Models;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Devices.VCG.Commands;
@@ -26,7 +25,7 @@ public abstract class RpdoCommand : VCGCommand, IDisposable
 
     #region Overrides of CommandBase
 
-    protected override CanCommandType Type => CanCommandType.RPDO;
+    protected override CanCommandType Type => CanCommandType.NoReply;
 
     #endregion
     #region Overrides of VCGCommand
@@ -57,7 +56,7 @@ public abstract class RpdoCommand : VCGCommand, IDisposable
     {
         // The first frame goes out at once; the cycle is armed only afterwards, so its interval
         // counts from this send.
-        var result = Send(false, CanCommandType.Request, SendData, Timeout);
+        var result = Send(false, CanCommandType.Normal, SendData, Timeout);
         CyclicalSendInterval = OriginalCyclicSendInterval;
         return result;
     }

@@ -21,7 +21,7 @@ public abstract class SDOCommand : VCGCommand
     protected internal short[] SDOIndexes { get; }
     protected byte? PendingSdoSubIndex { get; set; }
     protected virtual byte SdoReceiverNodeId => ReceiverNodeId;
-    protected override CanCommandType Type => CanCommandType.SDO;
+    protected override CanCommandType Type => CanCommandType.Normal;
     public bool SyncWithGrainGageAfterThirdPartyUpdate;
 
     /// <summary>
@@ -31,10 +31,10 @@ public abstract class SDOCommand : VCGCommand
     public override async ValueTask ProcessReply(CanDataReceivedEventArgs args) {
         CanData data = args.Data;
         //Filter stuff
-        if (data.IsCanOpen && data.PacketType == PacketType.SystemToPC &&
+        if (data.IsCanOpen && data.PacketType == PacketType.SdoResponse &&
             (data.Sender == SdoReceiverNodeId || data.Receiver == SdoReceiverNodeId)) {
             //Check the command specifier first
-            if (data.CommandSpecifier == CanOpenSdoCommandSpecifiers.Error && IsPending && data.Index == 0x1000) {
+            if (data.CommandSpecifier == CanOpenSdoCommandSpecifiers.TransferAbortError && IsPending && data.Index == 0x1000) {
                 // An error reply is only treated as this command's error when a request is pending
                 // and the index is 0x1000; otherwise it falls through to the per-index checks.
                 await HandleSdoError(args.Data).ConfigureAwait(false);
@@ -47,9 +47,9 @@ public abstract class SDOCommand : VCGCommand
                         data.Index, data.SubIndex, data.CommandSpecifier, data);
                 }
 
-                if (data.CommandSpecifier == CanOpenSdoCommandSpecifiers.InitiateDownloadResponse) {
+                if (data.CommandSpecifier == CanOpenSdoCommandSpecifiers.WriteSuccessResponse) {
                     await CompleteSdoWriteCommand(args).ConfigureAwait(false);
-                } else if (data.CommandSpecifier == CanOpenSdoCommandSpecifiers.Error) {
+                } else if (data.CommandSpecifier == CanOpenSdoCommandSpecifiers.TransferAbortError) {
                     args.Handled = true;
                     await HandleSdoError(data).ConfigureAwait(false);
                 }

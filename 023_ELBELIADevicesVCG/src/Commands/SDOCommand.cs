@@ -1,5 +1,4 @@
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.VCG.Exceptions;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Devices.VCG.Commands;

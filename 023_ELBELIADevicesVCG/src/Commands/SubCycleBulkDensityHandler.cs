@@ -1,4 +1,3 @@
-using ELBELIA.Devices.VCG.Commands.GetInformation;
 using DorneBex.Core;
 
 namespace ELBELIA.Devices.VCG.Commands;
@@ -6,7 +5,7 @@ namespace ELBELIA.Devices.VCG.Commands;
 public class SubCycleBulkDensityHandler : PlotDataHandler<H2GrainGage> {
     public SubCycleBulkDensityHandler(H2GrainGage h2, ILogger<SubCycleBulkDensityHandler> logger) : base(VCG.Tpdo2.SubCycleBulkDensity, h2, logger) { }
 
-    public override GrainGageDataType DataType => GrainGageDataType.H2;
+    public override GrainGageDataType DataType => GrainGageDataType.SubCycle;
     public override bool Required => true;
 
     /// <summary>

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.VCG.Commands.GetInformation;
 using DorneBex.Core;
 
 namespace ELBELIA.Devices.VCG.Commands;
@@ -6,7 +5,7 @@ namespace ELBELIA.Devices.VCG.Commands;
 public class SubCycleDependencies1Handler : PlotDataHandler<H2GrainGage> {
     public SubCycleDependencies1Handler(H2GrainGage h2, ILogger<SubCycleDependencies1Handler> logger) : base(VCG.Tpdo2.SubCycleDependencies1, h2, logger) { }
 
-    public override GrainGageDataType DataType => GrainGageDataType.H2;
+    public override GrainGageDataType DataType => GrainGageDataType.SubCycle;
     public override bool Required => true;
 
     /// <summary>

@@ -10,7 +10,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleDependencies2Handler : PlotDataHandler<H2GrainGage>
     {
         public SubCycleDependencies2Handler(H2GrainGage h2, ILogger<SubCycleDependencies2Handler> logger)
-            : base(Tpdo2.SubCycleDependencies2, h2, logger)
+            : base(VCG.Tpdo2.SubCycleDependencies2, h2, logger)
         {
         }
 

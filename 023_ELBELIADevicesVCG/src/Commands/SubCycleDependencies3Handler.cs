@@ -6,7 +6,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleDependencies3Handler : PlotDataHandler<H2GrainGage>
     {
         public SubCycleDependencies3Handler(H2GrainGage h2, ILogger<SubCycleDependencies3Handler> logger)
-            : base(Tpdo2.SubCycleDependencies3, h2, logger)
+            : base(VCG.Tpdo2.SubCycleDependencies3, h2, logger)
         {
         }
 
@@ -26,7 +26,7 @@ namespace ELBELIA.Devices.VCG.Commands
             // The high nibble holds only four bits, so it can never carry MoistureSensorCOMMError
             // (0x10).
             var dependencyFlags = (SubCycleDependencyFlags)data.Data[6].GetHighNibble();
-            var moistureStatus = (SubCycleMoistureSensorStatus)data.Data[6].GetLowNibble();
+            var moistureStatus = data.Data[6].GetLowNibble();
             var subCycle = data.Data[7];
 
             // Sub-cycle 0 always reports a sync value of 0.

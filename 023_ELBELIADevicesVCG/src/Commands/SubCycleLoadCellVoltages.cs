@@ -9,7 +9,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleLoadCellVoltages : PlotDataHandler<ELBELIA.Devices.VCG.VCGDevice>
     {
         public SubCycleLoadCellVoltages(ELBELIA.Devices.VCG.VCGDevice h2, ILogger<SubCycleLoadCellVoltages> logger)
-            : base(Tpdo2.SubCycleLoadCellVoltages, h2, logger)
+            : base(VCG.Tpdo2.SubCycleLoadCellVoltages, h2, logger)
         {
         }
 

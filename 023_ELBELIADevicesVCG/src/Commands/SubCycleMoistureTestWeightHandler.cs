@@ -6,7 +6,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleMoistureTestWeightHandler : PlotDataHandler<H2GrainGage>
     {
         public SubCycleMoistureTestWeightHandler(H2GrainGage h2, ILogger<SubCycleMoistureTestWeightHandler> logger)
-            : base(Tpdo2.SubCycleMoistureTestWeight, h2, logger)
+            : base(VCG.Tpdo2.SubCycleMoistureTestWeight, h2, logger)
         {
         }
 
@@ -40,7 +40,7 @@ namespace ELBELIA.Devices.VCG.Commands
             // anywhere.
             if (!((IVcgCommands)H2.Commands).H2ControlCommands.MoistureDisable)
             {
-                H2.GrainMeasurementAggregator.AddSubCycleData(H2.Moisture, (int)subCycle, observer, (float)moistureValue, isFull: chamberFull);
+                H2.GrainMeasurementAggregator.AddSubCycleData(H2.Moisture, (int)subCycle, observer, (float)moistureValue, meetsWeightRequirement: chamberFull);
                 H2.DiagnosticModule.Moisture.TrySetValue(moistureValue);
                 // Only with no secondary grain model does the primary moisture also fill
                 // EmMoisture. A null curve compares unequal to None, so it skips this.
@@ -50,7 +50,7 @@ namespace ELBELIA.Devices.VCG.Commands
                 }
             }
 
-            H2.GrainMeasurementAggregator.AddSubCycleData(H2.TestWeight, (int)subCycle, observer, (float)testWeightValue, isFull: chamberFull);
+            H2.GrainMeasurementAggregator.AddSubCycleData(H2.TestWeight, (int)subCycle, observer, (float)testWeightValue, meetsWeightRequirement: chamberFull);
             H2.DiagnosticModule.TestWeight.TrySetValue(testWeightValue);
 
             // Raised on every frame that carries the bit, so the warning can repeat each

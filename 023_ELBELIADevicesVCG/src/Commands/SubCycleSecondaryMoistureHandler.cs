@@ -10,7 +10,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleSecondaryMoistureHandler : PlotDataHandler<H2GrainGage>
     {
         public SubCycleSecondaryMoistureHandler(H2GrainGage h2, ILogger<SubCycleSecondaryMoistureHandler> logger)
-            : base(Tpdo2.SubCycleSecondaryMoisture, h2, logger)
+            : base(VCG.Tpdo2.SubCycleSecondaryMoisture, h2, logger)
         {
         }
 

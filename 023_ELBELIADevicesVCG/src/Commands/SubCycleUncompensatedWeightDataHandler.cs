@@ -6,7 +6,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleUncompensatedWeightDataHandler : PlotDataHandler<VCGDevice>
     {
         public SubCycleUncompensatedWeightDataHandler(VCGDevice h2, ILogger<SubCycleUncompensatedWeightDataHandler> logger)
-            : base(Tpdo2.SubCycleUncompensatedWeightData, h2, logger)
+            : base(VCG.Tpdo2.SubCycleUncompensatedWeightData, h2, logger)
         {
         }
 

@@ -6,7 +6,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SubCycleWeightData : PlotDataHandler<VCGDevice>
     {
         public SubCycleWeightData(VCGDevice h2, ILogger<SubCycleWeightData> logger)
-            : base(Tpdo2.SubCycleWeightData, h2, logger)
+            : base(VCG.Tpdo2.SubCycleWeightData, h2, logger)
         {
         }
 

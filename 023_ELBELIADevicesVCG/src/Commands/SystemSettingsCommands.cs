@@ -15,7 +15,7 @@ namespace ELBELIA.Devices.VCG.Commands {
     public SystemSettingsCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(20791, 7, grainGageDevice, loggerFactory) {
       // The type is registered with Unknown as its default. ShouldDisplay keeps Unknown out of the
       // pick list.
-      GrainGageType = RegisterSetting<GrainGageType, int>(VCG.Sdo.SystemSettings.GrainGageSystemType, "GrainGageType", Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_GrainGage_Type, Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_The_type_of_GrainGage, DeviceProperties.VCGPropertyGroups.SystemSettings, false, new GrainGageTypeValidator(), new EnumPickListValueFormatter<GrainGageType>(ToDisplay, ShouldDisplay), null, VCG.GrainGageType.Unknown);
+      GrainGageType = RegisterSetting<GrainGageType, int>(VCG.Sdo.SystemSettings.GrainGageSystemType, "GrainGageType", Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_GrainGage_Type, Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_The_type_of_GrainGage, DeviceProperties.VCGPropertyGroups.SystemSettings, false, new GrainGageTypeValidator(), new EnumPickListValueFormatter<GrainGageType>(ToDisplay, ShouldDisplay), null, ELBELIA.Devices.VCG.GrainGageType.Unknown);
       // The rest of this block runs only when registration returned a setting.
       if(GrainGageType != null) {
         GrainGageType.AsDiagnostic(DeviceProperties.VCGPropertyGroups.SystemDiagnosticsGroup);
@@ -23,7 +23,7 @@ namespace ELBELIA.Devices.VCG.Commands {
       }
       // Sub-cycle count accepts 1 to 20 and defaults to 1. It is advanced except on Classic and
       // Single.
-      MaxSubCycleCount = RegisterSetting<int>(VCG.Sdo.SystemSettings.MaxSubCycleCount, "MaxSubCycleCount", Resource.H2Device_Max_SubCycle_Count, Resource.Max_SubCycle_Description, DeviceProperties.VCGPropertyGroups.SystemSettings, null, grainGageDevice.GrainGageType != VCG.GrainGageType.Classic && grainGageDevice.GrainGageType != VCG.GrainGageType.Single, new NumericPropertyValueValidator(1, 20), null, null, 1);
+      MaxSubCycleCount = RegisterSetting<int>(VCG.Sdo.SystemSettings.MaxSubCycleCount, "MaxSubCycleCount", Resource.H2Device_Max_SubCycle_Count, Resource.Max_SubCycle_Description, DeviceProperties.VCGPropertyGroups.SystemSettings, null, grainGageDevice.GrainGageType != ELBELIA.Devices.VCG.GrainGageType.Classic && grainGageDevice.GrainGageType != ELBELIA.Devices.VCG.GrainGageType.Single, new NumericPropertyValueValidator(1, 20), null, null, 1);
       HaltOnTareWarning = RegisterSetting<bool>(VCG.Sdo.SystemSettings.HaltOnTareWarning, "HaltOnTareWarning", Resource.HaltOnTareWarning, Resource.HaltOnTareWarning_Description, DeviceProperties.VCGPropertyGroups.SystemSettings, null, true, null, new YesNoBooleanFormatter());
       HaltOnLimitSwitchTimeout = RegisterSetting<bool>(VCG.Sdo.SystemSettings.HaltOnLimitSwitchTimeout, "HaltOnLimitSwitchTimeout", Resource.HaltOnLimitSwitchTimeout, Resource.HaltOnLimitSwitchTimeout_Description, DeviceProperties.VCGPropertyGroups.SystemSettings, null, true, null, new YesNoBooleanFormatter());
       // InsertCount accepts 0 to 3. Besides being a setting, it is listed as chamber info and as a
@@ -35,10 +35,10 @@ namespace ELBELIA.Devices.VCG.Commands {
       // Isolation gate mode is written to the device as an int through EndianAwareBitConverter.
       // Any value other than the two named modes throws when it is formatted for display.
       IsolationGateMode = RegisterSetting<IsolationGateMode>(VCG.Sdo.SystemSettings.IsolationGateMode, "IsolationGateMode", Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_Isolation_Gate_Mode, Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_Isolation_Gate_Mode_Description, DeviceProperties.VCGPropertyGroups.SystemSettings, v => EndianAwareBitConverter.GetBytes((int)v), false, null, new EnumPickListValueFormatter<IsolationGateMode>(mode => mode switch {
-        VCG.IsolationGateMode.NormallyOpen => Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_Normally_Open,
-        VCG.IsolationGateMode.NormallyClosed => Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_Normally_Closed,
+        ELBELIA.Devices.VCG.IsolationGateMode.NormallyOpen => Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_Normally_Open,
+        ELBELIA.Devices.VCG.IsolationGateMode.NormallyClosed => Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_Normally_Closed,
         _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null)
-      }), null, VCG.IsolationGateMode.NormallyOpen);
+      }), null, ELBELIA.Devices.VCG.IsolationGateMode.NormallyOpen);
       AutoTareCheckDisabled = RegisterSetting<bool>(VCG.Sdo.SystemSettings.AutoTareCheckDisabled, "AutoTareCheckDisabled", Properties.Resources.AutoTareCheckDisabled, Properties.Resources.DisableTheAutoTareCheckThatOccursOnTheModuleWhenExecutingCycleDefaultFalse, DeviceProperties.VCGPropertyGroups.SystemSettings, null, true);
       AutoTareWeightEnabled = RegisterSetting<bool>(VCG.Sdo.SystemSettings.AutoTareWeightEnabled, "AutoTareWeightEnabled", Resource.AutoTareWeight, Resource.WeightAutoTareEnabled_Description, DeviceProperties.VCGPropertyGroups.SystemSettings, null, true);
     }
@@ -63,19 +63,19 @@ namespace ELBELIA.Devices.VCG.Commands {
       ResetGrainGageSettings();
       // Sub-cycle count is an advanced option except on Classic and Single. This is the same rule
       // the constructor applies at registration.
-      MaxSubCycleCount.Advanced = gg.GrainGageType != VCG.GrainGageType.Classic && gg.GrainGageType != VCG.GrainGageType.Single;
+      MaxSubCycleCount.Advanced = gg.GrainGageType != ELBELIA.Devices.VCG.GrainGageType.Classic && gg.GrainGageType != ELBELIA.Devices.VCG.GrainGageType.Single;
       switch (e.NewValue) {
-        case VCG.GrainGageType.Triple:
+        case ELBELIA.Devices.VCG.GrainGageType.Triple:
           settings.UnregisterSetting(HaltOnTareWarning);
           settings.UnregisterSetting(HaltOnLimitSwitchTimeout);
           settings.RegisterSetting(MaxSubCycleCount, DeviceProperties.VCGPropertyGroups.SystemSettings);
           break;
-        case VCG.GrainGageType.ELWS:
+        case ELBELIA.Devices.VCG.GrainGageType.ELWS:
           settings.RegisterSetting(HaltOnLimitSwitchTimeout, DeviceProperties.VCGPropertyGroups.SystemSettings);
           break;
         // Generic drops InsertCount from the diagnostic, info and settings lists alike, so it
         // disappears from every view.
-        case VCG.GrainGageType.Generic:
+        case ELBELIA.Devices.VCG.GrainGageType.Generic:
           settings.UnregisterSetting(HaltOnTareWarning);
           settings.UnregisterSetting(HaltOnLimitSwitchTimeout);
           settings.UnregisterDiagnostic(InsertCount);
@@ -83,7 +83,7 @@ namespace ELBELIA.Devices.VCG.Commands {
           settings.UnregisterSetting(InsertCount);
           break;
         // Stationary keeps only what ResetGrainGageSettings left registered.
-        case VCG.GrainGageType.Stationary:
+        case ELBELIA.Devices.VCG.GrainGageType.Stationary:
           break;
         // Classic, Single, Twin and Unknown all end up here.
         default:
@@ -95,21 +95,21 @@ namespace ELBELIA.Devices.VCG.Commands {
 
     private static string ToDisplay(GrainGageType arg) {
       switch (arg) {
-        case VCG.GrainGageType.Unknown:
+        case ELBELIA.Devices.VCG.GrainGageType.Unknown:
           return arg.ToString();
-        case VCG.GrainGageType.Classic:
+        case ELBELIA.Devices.VCG.GrainGageType.Classic:
           return ELBELIA.Devices.VCG.Properties.Resources.Classic;
-        case VCG.GrainGageType.Single:
+        case ELBELIA.Devices.VCG.GrainGageType.Single:
           return Resource.Single;
-        case VCG.GrainGageType.Twin:
+        case ELBELIA.Devices.VCG.GrainGageType.Twin:
           return Resource.Twin;
-        case VCG.GrainGageType.Triple:
+        case ELBELIA.Devices.VCG.GrainGageType.Triple:
           return Resource.Triple;
-        case VCG.GrainGageType.Stationary:
+        case ELBELIA.Devices.VCG.GrainGageType.Stationary:
           return ELBELIA.Devices.VCG.Properties.Resources.Stationary;
-        case VCG.GrainGageType.ELWS:
+        case ELBELIA.Devices.VCG.GrainGageType.ELWS:
           return ELBELIA.Devices.VCG.Properties.Resources.Entry_Level_Weigh_System;
-        case VCG.GrainGageType.Generic:
+        case ELBELIA.Devices.VCG.GrainGageType.Generic:
           return "Generic";
         default:
           // Any type without a case here throws, so a new GrainGageType value needs a display
@@ -129,12 +129,12 @@ namespace ELBELIA.Devices.VCG.Commands {
       CanData dataFrame = args.Data;
       // Every reply is read as a 32-bit integer at offset 0, whatever the setting's own type.
       // Booleans and enums are derived from that value.
-      var num = dataFrame.Data.ToInt32(0);
+      var num = EndianAwareBitConverter.ToInt32(dataFrame.Data, 0);
       switch (dataFrame.SubIndex) {
         case (byte)VCG.Sdo.SystemSettings.GrainGageSystemType:
           // Unknown counts as unsupported too. Either way an error is reported and the device is
           // disabled, and the reply is left unhandled.
-          if(!Enum.IsDefined(typeof (GrainGageType), num) || num == (int)VCG.GrainGageType.Unknown) {
+          if(!Enum.IsDefined(typeof (GrainGageType), num) || num == (int)ELBELIA.Devices.VCG.GrainGageType.Unknown) {
             Device.NotifyErrorOccurred(new ErrorEventArgs(String.Format(Properties.Resources.GrainGageTypeValidator_ValidateValue_The_GrainGage_type__0__is_currently_not_supported_in_this_version_, Convert.ToInt32(num))));
             await Device.Disable().ConfigureAwait(false);
             return;
@@ -165,7 +165,7 @@ namespace ELBELIA.Devices.VCG.Commands {
           // A DSP board type above 0 on an H2 grain gage that is not Stationary changes what
           // actuators 5 and 6 are. Their connection state is re-read, and then the whole
           // connected-actuator list is.
-          if(DspBoardType.Value > 0 && GrainGageType.Value != VCG.GrainGageType.Stationary && Device is IH2GrainGage) {
+          if(DspBoardType.Value > 0 && GrainGageType.Value != ELBELIA.Devices.VCG.GrainGageType.Stationary && Device is IH2GrainGage) {
             foreach(var c in Device.VcgCommands.ActuatorCommands.Commands.Where(a => a.AbsoluteActuatorNumber == 5 || a.AbsoluteActuatorNumber == 6)) {
               await c.InvalidateConnected(true).ConfigureAwait(false);
             }
@@ -214,7 +214,7 @@ namespace ELBELIA.Devices.VCG.Commands {
       // NotifyErrorOccurred returns. On cancel, the setting is put back to the last known type.
       // Unknown means no earlier type was ever recorded, so nothing is restored then.
       if(evt.Abort) {
-        if(_previousType != VCG.GrainGageType.Unknown) await GrainGageType.SetValueAsync(_previousType).ConfigureAwait(false);
+        if(_previousType != ELBELIA.Devices.VCG.GrainGageType.Unknown) await GrainGageType.SetValueAsync(_previousType).ConfigureAwait(false);
         // A cancelled change still completes the pending command, so the queue isn't left waiting
         // on a write that was never sent.
         await CompleteCommand(false).ConfigureAwait(false);
@@ -222,25 +222,15 @@ namespace ELBELIA.Devices.VCG.Commands {
     }
 
     private async Task ExecuteGrainGageTypeChange(short sdoIndex, byte subIndex, byte[] data, int timeout) {
-      HeartbeatCommands tempHb = null;
-      var cts = new CancellationTokenSource(10000);
-      var d = Device as Device;
-      // A heartbeat that is still running is invalidated before the write, because the reset
-      // interrupts it. It is kept so it can be put back afterwards.
-      if(d != null && d.VcgCommands.HeartbeatCommands is HeartbeatCommands hb && hb.CommandStatus != CommandStatus.Completed) {
-        tempHb = d.VcgCommands.HeartbeatCommands;
-        await tempHb.Invalidate().ConfigureAwait(false);
+      // The heartbeat timeout is suppressed during the write, because the reset interrupts the
+      // heartbeat; it is restored afterwards.
+      var hb = Device.VcgCommands.Heartbeat;
+      hb.SuppressHeartbeatTimeout = true;
+      try {
+        await base.ExecuteSdoWrite(sdoIndex, subIndex, data, timeout).ConfigureAwait(false);
+      } finally {
+        hb.SuppressHeartbeatTimeout = false;
       }
-      await base.ExecuteSdoWrite(sdoIndex, subIndex, data, timeout).ConfigureAwait(false);
-      if(tempHb is not null) {
-        // This waits for the heartbeat to report Completed, for at most the 10 seconds set on cts.
-        // The loop only polls status; it does not yield or sleep.
-        while(d.VcgCommands.HeartbeatCommands.CommandStatus != CommandStatus.Completed) {
-          if(cts.IsCancellationRequested) break;
-        }
-        Device.VcgCommands.HeartbeatCommands = tempHb;
-      }
-      ((ComponentContainer)this.Device).UnSubscribeAndClearRecentValue(this.GrainGageType);
       _previousType = this.GrainGageType.Value;
     }
 
@@ -258,7 +248,7 @@ namespace ELBELIA.Devices.VCG.Commands {
     }
 
     private bool ShouldDisplay(GrainGageType arg) {
-      if(arg == VCG.GrainGageType.Unknown) return false;
+      if(arg == ELBELIA.Devices.VCG.GrainGageType.Unknown) return false;
       return true;
     }
   }

@@ -1,10 +1,8 @@
 using DotNext;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.HmContainers;
 using ELBELIA.Devices.Properties;
-using ELBELIA.Devices.Security;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
 using DorneBex.Core.Units;
 using Microsoft.Extensions.Logging;
@@ -22,26 +20,25 @@ public class TestWeightSensorCommands : SDOCommand<IVCGDevice, Sdo.TestWeightSen
 {
     public TestWeightSensorCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(0x5132, 0x0B, grainGageDevice, loggerFactory)
     {
-        CompensatedChamberVolume = RegisterSetting(Sdo.TestWeightSensor.CupSampleVolume, nameof(CompensatedChamberVolume), Resource.CupSampleVolume,
-            Resource.Volume_of_the_cup_used_for_test_weight_calculation__Value_can_be_adjusted_or_generated_from_Volume_wizard_,
-            validator: new DecimalPropertyValueValidator(0, int.MaxValue),
+        CompensatedChamberVolume = RegisterSetting<double>(Sdo.TestWeightSensor.CupSampleVolume, nameof(CompensatedChamberVolume), Resource.CupSampleVolume,
+            Resource.Volume_of_the_cup_used_for_test_weight_calculation__Value_can_be_adjusted_or_generated_from_Volume_wizard_, ReservedPropertyGroupings.TestWeightSensorGrouping,
+            validator: new DecimalPropertyValueValidator(0, int.MaxValue, 3),
             formatter: new DecimalValueFormatter(3, 3),
             units: new(Unit.CubicCentimeters, Unit.CubicCentimeters, Unit.CubicInches),
             defaultValue: 2400.0);
 
-        LoadCell3Coefficient = RegisterSetting(Sdo.TestWeightSensor.LoadCell3Coefficient, nameof(LoadCell3Coefficient),
+        LoadCell3Coefficient = RegisterSetting<double>(Sdo.TestWeightSensor.LoadCell3Coefficient, nameof(LoadCell3Coefficient),
             Resource.AnalogLoadCell3CoefficientPropertyDisplayName,
-            VCG.Properties.Resources.TestWeightSensorCommands_TestWeightSensorCommands_Load_cell_3__Port_c__Coefficient__calculated_via_actual_weight___measured_weight___current_coefficient_,
+            Properties.Resources.TestWeightSensorCommands_TestWeightSensorCommands_Load_cell_3__Port_c__Coefficient__calculated_via_actual_weight___measured_weight___current_coefficient_,
             ReservedPropertyGroupings.WeightSensorGrouping,
             validator: VCGProperties.DefaultFloatValidator,
             formatter: VCGProperties.DefaultFloatFormatter)
             .AsInfo(ReservedPropertyGroupings.SensorInfo);
 
-        // Held on the wire as an Int32 in tenths, so it gets a custom toNative encoder; query:
-        // false keeps it out of the query set.
-        TestWeightTareWarningThreshold = RegisterSetting(Sdo.TestWeightSensor.TestWeightTareWarningThreshold, nameof(TestWeightTareWarningThreshold),
+        // Held on the wire as an Int32 in tenths, so it gets a custom toNative encoder.
+        TestWeightTareWarningThreshold = RegisterSetting<double>(Sdo.TestWeightSensor.TestWeightTareWarningThreshold, nameof(TestWeightTareWarningThreshold),
             Resource.TestWeightTareWarning, Resource.Margin_of_error_before_test_weight_tare_warning_is_issued_, ReservedPropertyGroupings.TestWeightSensorGrouping,
-            query: false, toNative: ToNativeTestWeight,
+            toNativeValue: ToNativeTestWeight,
             validator: GrainGageDataUnits.TestWeightDataSourceValidator,
             formatter: GrainGageDataUnits.TestWeightDataSourceFormatter,
             units: GrainGageDataUnits.TestWeightDataSourceUnits,
@@ -61,15 +58,15 @@ public class TestWeightSensorCommands : SDOCommand<IVCGDevice, Sdo.TestWeightSen
         var container = (ComponentContainer)Device!;
         switch (e.NewValue)
         {
-            case Commands.GrainGageType.Stationary:
+            case GrainGageType.Stationary:
                 container.UnregisterSetting(TestWeightTareWarningThreshold);
                 container.UnregisterSetting(LoadCell3Coefficient);
                 break;
-            case Commands.GrainGageType.ELWS:
+            case GrainGageType.ELWS:
                 container.UnregisterSetting(TestWeightTareWarningThreshold);
                 container.UnregisterSetting(LoadCell3Coefficient);
                 break;
-            case Commands.GrainGageType.Generic:
+            case GrainGageType.Generic:
                 container.UnregisterSetting(TestWeightTareWarningThreshold);
                 // The coefficient is registered as info in the constructor; on Generic it is
                 // promoted to an editable setting once, guarded so a repeated type change does not
@@ -104,14 +101,14 @@ public class TestWeightSensorCommands : SDOCommand<IVCGDevice, Sdo.TestWeightSen
         switch (message.SubIndex)
         {
             case (byte)Sdo.TestWeightSensor.CupSampleVolume:
-                await CompensatedChamberVolume.TrySetValueAsync(EndianAwareBitConverter.ToSingle(message.Data, 0, Endianness.LittleEndian), readAfterSet: false).ConfigureAwait(false);
+                await CompensatedChamberVolume.TrySetValueAsync(EndianAwareBitConverter.ToSingle(message.Data, 0, Endianness.LittleEndian)).ConfigureAwait(false);
                 break;
             case (byte)Sdo.TestWeightSensor.LoadCell3Coefficient:
-                await LoadCell3Coefficient.TrySetValueAsync(EndianAwareBitConverter.ToSingle(message.Data, 0, Endianness.LittleEndian), readAfterSet: false).ConfigureAwait(false);
+                await LoadCell3Coefficient.TrySetValueAsync(EndianAwareBitConverter.ToSingle(message.Data, 0, Endianness.LittleEndian)).ConfigureAwait(false);
                 break;
             case (byte)Sdo.TestWeightSensor.TestWeightTareWarningThreshold:
                 // The margin arrives in tenths as a little-endian Int32, e.g. 25 gives 2.5.
-                await TestWeightTareWarningThreshold.TrySetValueAsync(EndianAwareBitConverter.ToInt32(message.Data, 0, Endianness.LittleEndian) / 10.0, readAfterSet: false).ConfigureAwait(false);
+                await TestWeightTareWarningThreshold.TrySetValueAsync(EndianAwareBitConverter.ToInt32(message.Data, 0, Endianness.LittleEndian) / 10.0).ConfigureAwait(false);
                 break;
             default:
                 // A sub-index outside the three settings throws before the reply is marked handled

@@ -173,7 +173,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
     protected internal bool ExternalHarvestCyclesExpected { get; set; }
 
     /// <inheritdoc />
-    protected override CanCommandType Type => CanCommandType.TPDO1;
+    protected override CanCommandType Type => CanCommandType.Normal;
 
     /// <inheritdoc />
     public override CanData SendData => throw new InvalidOperationException();
@@ -186,7 +186,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
     {
         // Only TPDO1 frames are decoded here. Other packet types return without setting Handled,
         // so another handler can still take them.
-        if (args.Data.PacketType != PacketType.TPDO1)
+        if (args.Data.PacketType != PacketType.Tpdo1)
         {
             return;
         }
@@ -842,7 +842,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
                 }
 
                 break;
-            case GrainGageDataType.SubSample:
+            case GrainGageDataType.SubCycle:
                 if (e.IsStart)
                 {
                     _subCycleCompleteEvent.Reset();
@@ -927,7 +927,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             return;
         }
         Log.CollectionModeChanged(Logger, H2.Name, CollectionMode, gatewayCollectionMode);
-        _ = await _collectionModeProperty.SetValueAsync(gatewayCollectionMode).ConfigureAwait(false);
+        await _collectionModeProperty.SetValueAsync(gatewayCollectionMode).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -947,7 +947,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Log.CycleHaltedChanged(Logger, H2.Name, CycleHalted, cycleHalted);
-        _ = await CycleHaltedProperty.SetValueAsync(cycleHalted).ConfigureAwait(false);
+        await CycleHaltedProperty.SetValueAsync(cycleHalted).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -963,7 +963,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Log.AwaitingEvacChanged(Logger, H2.Name, EvacHalted, evacHalted);
-        _ = await EvacHaltedProperty.SetValueAsync(evacHalted).ConfigureAwait(false);
+        await EvacHaltedProperty.SetValueAsync(evacHalted).ConfigureAwait(false);
         if (evacHalted)
         {
             ConfirmEventArgs e = new();
@@ -991,7 +991,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             Log.VcgFlushCompleted(Logger, H2.Name);
         }
 
-        _ = await _flushingProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _flushingProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
     }
 
     private async ValueTask UpdateFlushPending(bool isBitSet)
@@ -1013,7 +1013,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             Log.VcgFlushNoLongerPending(Logger, H2.Name);
         }
 
-        _ = await _flushPendingProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _flushPendingProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
     }
 
     private async ValueTask UpdateHarvestModeActive(bool isBitSet)
@@ -1035,7 +1035,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             Log.VcgHarvestModeExited(Logger, H2.Name);
         }
 
-        _ = await _harvestModeActiveProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _harvestModeActiveProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
     }
 
     private async ValueTask UpdateIsCycleStarted(bool isBitSet)
@@ -1048,7 +1048,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             return;
         }
 
-        _ = await _isCycleStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isCycleStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
 
         // An unexpected start is only logged. Start and complete events are still raised below.
         if (!HarvestModeActive || !H2.CollectionEnabled)
@@ -1101,7 +1101,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Log.DeviceInitializingChanged(Logger, H2.Name, IsInitializing, isBitSet);
-        _ = await _isInitializingProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isInitializingProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
         // This reads the property just written. A true value completes the started source, and a
         // false value completes the completion source. Both are no-ops before
         // ResetInitializationCompletion has created them.
@@ -1134,7 +1134,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             Log.VcgMeasurementCompleted(Logger, H2.Name);
         }
 
-        _ = await _isMeasurementStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isMeasurementStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
     }
 
     private async ValueTask UpdateIsPlotStarted(bool isBitSet)
@@ -1149,7 +1149,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
 
         Log.VcgPlotStateChanged(Logger, H2.Name, isBitSet ? "Started" : "Completed");
 
-        _ = await _isPlotStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isPlotStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
 
         //this should only occur when the gateway was not cycling.  This should
         //only occur when the jumper on the gateway is not installed.
@@ -1193,7 +1193,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
         
         Log.IsRightActiveChanged(Logger, H2.Name, IsRightActive, isBitSet);
-        _ = await _isRightActiveProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isRightActiveProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
 
         // These checks only log. No state or event changes when right becomes active without a
         // right plot.
@@ -1217,7 +1217,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             return;
         }
 
-        _ = await _isRightPlotStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isRightPlotStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
 
         if (isBitSet && !HarvestModeActive && !ExternalHarvestCyclesExpected)
         {
@@ -1260,7 +1260,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             return;
         }
 
-        _ = await _isSubCycleStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
+        await _isSubCycleStartedProperty.SetValueAsync(isBitSet).ConfigureAwait(false);
 
         if (!HarvestModeActive && !ExternalHarvestCyclesExpected && isBitSet)
         {
@@ -1279,7 +1279,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             {
                 Log.VcgSubCycleForObserverStarted(Logger, H2.Name, observer);
             }
-            RaiseVCGSubCycleStart(new VCGCycleEventArgs(observer, isFlush, GrainGageDataType.SubSample, true));
+            RaiseVCGSubCycleStart(new VCGCycleEventArgs(observer, isFlush, GrainGageDataType.SubCycle, true));
         }
         else
         {
@@ -1292,7 +1292,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
                 Log.VcgSubCycleForObserverCompleted(Logger, H2.Name, observer);
             }
 
-            RaiseVCGSubCycleComplete(new VCGCycleEventArgs(observer, isFlush, GrainGageDataType.SubSample, false));
+            RaiseVCGSubCycleComplete(new VCGCycleEventArgs(observer, isFlush, GrainGageDataType.SubCycle, false));
         }
     }
 
@@ -1307,7 +1307,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Log.TaringChanged(Logger, H2.Name, IsTareInProgress, taring);
-        _ = await _isTareInProgressProperty.SetValueAsync(taring).ConfigureAwait(false);
+        await _isTareInProgressProperty.SetValueAsync(taring).ConfigureAwait(false);
         // The old value is passed as !taring because the interlock check guarantees a real change.
         await RaiseIsTareInProgressChanged(new DevicePropertyChangedEventArgs<bool>(_isTareInProgressProperty,
             !taring, taring)).ConfigureAwait(false);
@@ -1370,7 +1370,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
 
         Log.AwaitingLimitSwitchConfirm(Logger, H2.Name, HaltedActuator?.AbsoluteActuatorNumber ?? 0,
             limitSwitchHalted);
-        _ = await LimitSwitchHaltedProperty.SetValueAsync(limitSwitchHalted).ConfigureAwait(false);
+        await LimitSwitchHaltedProperty.SetValueAsync(limitSwitchHalted).ConfigureAwait(false);
         if (limitSwitchHalted)
         {
             ErrorEventArgs e = new(
@@ -1404,7 +1404,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Log.PlotHaltedChanged(Logger, H2.Name, PlotHalted, plotHalted);
-        _ = await PlotHaltedProperty.SetValueAsync(plotHalted).ConfigureAwait(false);
+        await PlotHaltedProperty.SetValueAsync(plotHalted).ConfigureAwait(false);
     }
 
     private async ValueTask UpdateStateMachineState(StateMachineState stateMachineState)
@@ -1419,7 +1419,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Log.StateChanged(Logger, H2.Name, State, stateMachineState);
-        _ = await _stateProperty.SetValueAsync(stateMachineState).ConfigureAwait(false);
+        await _stateProperty.SetValueAsync(stateMachineState).ConfigureAwait(false);
     }
 
     private async ValueTask UpdateTareHaltConfirm(bool tareCheckHalted)
@@ -1432,7 +1432,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
             return;
         }
 
-        _ = await TareCheckHaltedProperty.SetValueAsync(tareCheckHalted).ConfigureAwait(false);
+        await TareCheckHaltedProperty.SetValueAsync(tareCheckHalted).ConfigureAwait(false);
 
         if (tareCheckHalted)
         {
@@ -1464,9 +1464,9 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
     {
         await e.HandleAsync(async () =>
         {
-            _ = await _isPlotStartedProperty.SetValueAsync(false).ConfigureAwait(false);
-            _ = await _isCycleStartedProperty.SetValueAsync(false).ConfigureAwait(false);
-            _ = await _isSubCycleStartedProperty.SetValueAsync(false).ConfigureAwait(false);
+            await _isPlotStartedProperty.SetValueAsync(false).ConfigureAwait(false);
+            await _isCycleStartedProperty.SetValueAsync(false).ConfigureAwait(false);
+            await _isSubCycleStartedProperty.SetValueAsync(false).ConfigureAwait(false);
         }).ConfigureAwait(false);
     }
 

@@ -1,3 +1,6 @@
+using ELBELIA.Devices.VCG.DeviceProperties;
+using Resource = ELBELIA.Devices.Properties.Resource;
+
 namespace ELBELIA.Devices.VCG.Commands;
 
 /// <summary>
@@ -251,8 +254,8 @@ public class Tpdo2Command : H2VCGCommand<VCGDevice>, IDisposable, IGrainGageType
         {
             // The cast assumes any device that reports Generic also implements IGrainMeasurer;
             // otherwise it throws InvalidCastException.
-            LoadCell3Volts.AsDependency(((IGrainMeasurer)gg).WeightDataSource);
-            LoadCell4Volts.AsDependency(((IGrainMeasurer)gg).WeightDataSource);
+            LoadCell3Volts.AsDependency((DeviceProperty)((IGrainMeasurer)gg).WeightDataSource);
+            LoadCell4Volts.AsDependency((DeviceProperty)((IGrainMeasurer)gg).WeightDataSource);
         }
     }
 

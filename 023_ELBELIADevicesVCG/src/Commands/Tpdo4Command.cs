@@ -42,7 +42,7 @@ public class Tpdo4Command : H2VCGCommand<VCGDevice>
 
     public override CanData SendData => throw new InvalidOperationException();
 
-    protected override CanCommandType Type => CanCommandType.Gateway;
+    protected override CanCommandType Type => CanCommandType.Normal;
 
     #endregion
 
@@ -54,7 +54,7 @@ public class Tpdo4Command : H2VCGCommand<VCGDevice>
         {
             // Packets already claimed by another handler, or of another PDO type, are left
             // untouched.
-            if (args.Handled || args.Data.PacketType != PacketType.ServerPdo4)
+            if (args.Handled || args.Data.PacketType != PacketType.Tpdo4)
                 return;
 
             var data = args.Data;

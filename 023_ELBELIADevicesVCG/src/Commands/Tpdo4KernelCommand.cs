@@ -87,13 +87,13 @@ namespace ELBELIA.Devices.VCG.Commands
             private set => _module.SetValue(value, nameof(TransmitErrorCount));
         }
 
-        protected override CanCommandType Type => CanCommandType.Sync;
+        protected override CanCommandType Type => CanCommandType.Normal;
 
         public event EventHandler<ModuleDebugStreamDataEventArgs>? DebugStreamDataReceived;
 
         public override async ValueTask ProcessReply(CanDataReceivedEventArgs args)
         {
-            if (!args.Handled && args.Data.PacketType == PacketType.Sync)
+            if (!args.Handled && args.Data.PacketType == PacketType.Tpdo4)
             {
                 var data = args.Data;
                 // Only frames whose first byte has bit 7 set are taken as TPDO4 sub-indices.

@@ -20,7 +20,7 @@ namespace ELBELIA.Devices.VCG.Commands
 
         public override CanData? SendData => null;
 
-        protected override CanCommandType Type => CanCommandType.Sync;
+        protected override CanCommandType Type => CanCommandType.Normal;
 
         public abstract void Dispose();
     }

@@ -10,7 +10,7 @@ using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG.DeviceProperties;
 using DorneBex.Core.Timers;
 using Microsoft.Extensions.Logging;
-using ICanPort = ELBELIA.Devices.Interfaces.ICanPort;
+using ICanPort = ELBELIA.Devices.ICanPort;
 
 namespace ELBELIA.Devices.VCG.Commands;
 
@@ -84,7 +84,7 @@ public class VCGCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
 
     public ValueTask Send(IVCGCommand command, CanData? data = null, CanCommandType? type = null)
     {
-        if (type is not CanCommandType.Broadcast)
+        if (type is not CanCommandType.NoReply)
         {
             // Broadcast sends expect no reply and are not tracked. Any other send is added before
             // the write so a fast reply can find it in the pending list.
@@ -261,6 +261,8 @@ public class VCGCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
         }).ConfigureAwait(false);
     }
         
+    public Task ProcessCanError(CanErrorReceivedEventArgs e) => Parent.ProcessCanError(e);
+
     private async void OnCanErrorReceived(object? sender, CanErrorReceivedEventArgs e)
     {
         Logger.LogWarning("Received a CAN error {0}", e.Error);

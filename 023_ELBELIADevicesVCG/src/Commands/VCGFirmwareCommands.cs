@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using ELBELIA.Devices.CAN;
 using ELBELIA.Devices.Firmware;
 using ELBELIA.Devices.VCG.Properties;
-using DorneBex.Common.Split;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core;
 
@@ -50,7 +49,7 @@ namespace ELBELIA.Devices.VCG.Commands
 
       public override CanData? SendData => null;
 
-      protected override CanCommandType Type => CanCommandType.Response;
+      protected override CanCommandType Type => CanCommandType.Normal;
 
       /// <summary>
       /// For the given firmware update the given module addresses with the matching firmware values.
@@ -172,7 +171,7 @@ namespace ELBELIA.Devices.VCG.Commands
 
          communication.CommandRegistry
             .OfType<HeartbeatKernelCommand>()
-            .ForEach(c =>
+            .ToList().ForEach(c =>
             {
                c.SuppressHeartbeatTimeout = true;
 
@@ -184,7 +183,7 @@ namespace ELBELIA.Devices.VCG.Commands
 
          communication.CommandRegistry
             .OfType<HeartbeatCommands>()
-            .ForEach(c =>
+            .ToList().ForEach(c =>
             {
                c.SuppressHeartbeatTimeout = true;
 
@@ -229,7 +228,7 @@ namespace ELBELIA.Devices.VCG.Commands
             GetInstallationStatus(_moduleProcessors.Values);
 
          await
-            RaiseProgressChanged(FirmwareUpdateStatus.Idle, currentFrame, totalFrames, moduleStatus)
+            RaiseProgressChanged(FirmwareUpdateStatus.Pending, currentFrame, totalFrames, moduleStatus)
                .ConfigureAwait(false);
 
          // Briefly check that all modules have the same exact number of frames.  If not
@@ -254,7 +253,7 @@ namespace ELBELIA.Devices.VCG.Commands
          (moduleStatus, currentFrame, totalFrames) = GetInstallationStatus(_moduleProcessors.Values);
 
          await
-            RaiseProgressChanged(FirmwareUpdateStatus.Busy, currentFrame, totalFrames, moduleStatus)
+            RaiseProgressChanged(FirmwareUpdateStatus.Connecting, currentFrame, totalFrames, moduleStatus)
                .ConfigureAwait(false);
 
          // Each pass sends at most one frame to every module still running and awaits each
@@ -280,7 +279,7 @@ namespace ELBELIA.Devices.VCG.Commands
                (moduleStatus, currentFrame, totalFrames) = GetInstallationStatus(_moduleProcessors.Values);
 
                await
-                  RaiseProgressChanged(FirmwareUpdateStatus.InProgress, currentFrame, totalFrames,
+                  RaiseProgressChanged(FirmwareUpdateStatus.Updating, currentFrame, totalFrames,
                      moduleStatus).ConfigureAwait(false);
             }
          } while (_moduleProcessors.Values.Where(p => p.State is not ModuleState.Complete and not ModuleState.Failed)
@@ -292,7 +291,7 @@ namespace ELBELIA.Devices.VCG.Commands
          // if others completed.
          var status = moduleStatus.Values.Any(s => s.Status == FirmwareUpdateStatus.Error)
             ? FirmwareUpdateStatus.Error
-            : FirmwareUpdateStatus.Complete;
+            : FirmwareUpdateStatus.Finished;
 
          await RaiseProgressChanged(status, currentFrame, totalFrames, moduleStatus).ConfigureAwait(false);
 
@@ -423,13 +422,13 @@ namespace ELBELIA.Devices.VCG.Commands
          {
             FirmwareUpdateStatus status = State switch
             {
-               ModuleState.Unknown => FirmwareUpdateStatus.Idle,
-               ModuleState.AwaitingReady => FirmwareUpdateStatus.Busy,
-               ModuleState.Ready => FirmwareUpdateStatus.InProgress,
-               ModuleState.AwaitingOk => FirmwareUpdateStatus.Busy,
-               ModuleState.Ok => FirmwareUpdateStatus.InProgress,
+               ModuleState.Unknown => FirmwareUpdateStatus.Pending,
+               ModuleState.AwaitingReady => FirmwareUpdateStatus.Connecting,
+               ModuleState.Ready => FirmwareUpdateStatus.Updating,
+               ModuleState.AwaitingOk => FirmwareUpdateStatus.Connecting,
+               ModuleState.Ok => FirmwareUpdateStatus.Updating,
                ModuleState.CrcError => FirmwareUpdateStatus.Error,
-               ModuleState.Complete => FirmwareUpdateStatus.Complete,
+               ModuleState.Complete => FirmwareUpdateStatus.Finished,
                ModuleState.Failed => FirmwareUpdateStatus.Error,
                _ => throw new ArgumentOutOfRangeException()
             };

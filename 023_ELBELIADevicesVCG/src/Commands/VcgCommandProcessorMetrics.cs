@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Diagnostics.Metrics;
-using ELBELIA.Devices.JCR.CANopen;
 
 namespace ELBELIA.Devices.VCG.Commands
 {

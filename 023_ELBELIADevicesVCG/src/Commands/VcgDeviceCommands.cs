@@ -1,4 +1,3 @@
-using ELBELIA.Devices.JCR.CANopen;
 
 using Microsoft.Extensions.Logging;
 

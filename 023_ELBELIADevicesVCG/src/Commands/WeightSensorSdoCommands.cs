@@ -1,8 +1,7 @@
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG.DeviceProperties;
-using ELBELIA.Devices.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
-using DorneBex.Core.Commands.SDO;
 using DorneBex.Core.Extensions;
 using DorneBex.Core.Units;
 using System;
@@ -25,89 +24,89 @@ namespace ELBELIA.Devices.VCG.Commands
             // This is read-only from the user's side. Its update command re-reads it from the
             // device, and it is re-read again after a write to ChamberHeadRoom or
             // FullBucketWeight. The default is 900 in weight units.
-            MinimumWeightThreshold = RegisterProperty<double>(WeightSensor.MinWeightThreshold, nameof(MinimumWeightThreshold), Properties.Resource.MinimumWeightThreshold,
-                Properties.Resource.MinimumWeightThreshold_Description, RetrieveMinimumWeightThreshold, false, GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter, GrainGageDataUnits.WeightDataSourceUnits, 900)
+            MinimumWeightThreshold = RegisterProperty<double>(WeightSensor.MinWeightThreshold, nameof(MinimumWeightThreshold), ELBELIA.Devices.Properties.Resource.MinimumWeightThreshold,
+                ELBELIA.Devices.Properties.Resource.MinimumWeightThreshold_Description, RetrieveMinimumWeightThreshold, false, GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter, GrainGageDataUnits.WeightDataSourceUnits, 900)
                 .AsInfo(ReservedPropertyGroupings.ChamberInfoGrouping);
 
-            FullChamberWeight = RegisterSetting<double, int>(WeightSensor.FullChamberWeight, nameof(FullChamberWeight), Properties.Resource.FullChamberWeightProperty, 
-                Properties.Resource.FullChamberWeightDescription, null, true, GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter, GrainGageDataUnits.WeightDataSourceUnits, 1770)
+            FullChamberWeight = RegisterSetting<double, int>(WeightSensor.FullChamberWeight, nameof(FullChamberWeight), ELBELIA.Devices.Properties.Resource.FullChamberWeightProperty, 
+                ELBELIA.Devices.Properties.Resource.FullChamberWeightDescription, null, true, GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter, GrainGageDataUnits.WeightDataSourceUnits, 1770)
                 .AsInfo(ReservedPropertyGroupings.ChamberInfoGrouping);
 
             // The validator allows 1 to 4 load cells. The property is only offered as a setting
             // for the Generic gauge type.
-            LoadCellCount = RegisterSetting<int>(WeightSensor.LoadCellCount, nameof(LoadCellCount), Properties.Resource.AnalogLoadCellCountPropertyDisplayName, 
+            LoadCellCount = RegisterSetting<int>(WeightSensor.LoadCellCount, nameof(LoadCellCount), ELBELIA.Devices.Properties.Resource.AnalogLoadCellCountPropertyDisplayName, 
                 Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_Number_of_loadcells_included_in_the_weight_total, ReservedPropertyGroupings.WeightSensorGrouping,
                     null, true, new NumericPropertyValueValidator(1, 4), new NumericValueFormatter()).AsInfo(ReservedPropertyGroupings.SensorInfo);
 
             // The base range is 800 to 2500 ms in steps of 100. The Generic gauge type widens the
             // top of this range to 6000 ms.
-            WeighTime = RegisterSetting<int>(WeightSensor.WeighTime, nameof(WeighTime), Properties.Resource.WeighTime, Properties.Resource.WeighTime_Description, ReservedPropertyGroupings.WeightSensorGrouping, null, false,
+            WeighTime = RegisterSetting<int>(WeightSensor.WeighTime, nameof(WeighTime), ELBELIA.Devices.Properties.Resource.WeighTime, ELBELIA.Devices.Properties.Resource.WeighTime_Description, ReservedPropertyGroupings.WeightSensorGrouping, null, false,
                 new NumericPropertyValueValidator(800, 2500) {IncrementSize = 100}, new NumericValueFormatter(), new DevicePropertyUnits(Unit.Milliseconds), 1000);
 
-            SlopeAndMotionCompensationEnabled = RegisterSetting<bool>(WeightSensor.SlopeAndMotionEnabled, nameof(SlopeAndMotionCompensationEnabled), Properties.Resource.AnalogSlopeAndMotionCompensationPropertyDisplayName,
-                Properties.Resource.SlopeAndMotionCompensationEnabled_Description, ReservedPropertyGroupings.WeightSensorGrouping, null, false, null, new EnableDisableBooleanFormatter(), null, true);
+            SlopeAndMotionCompensationEnabled = RegisterSetting<bool>(WeightSensor.SlopeAndMotionEnabled, nameof(SlopeAndMotionCompensationEnabled), ELBELIA.Devices.Properties.Resource.AnalogSlopeAndMotionCompensationPropertyDisplayName,
+                ELBELIA.Devices.Properties.Resource.SlopeAndMotionCompensationEnabled_Description, ReservedPropertyGroupings.WeightSensorGrouping, null, false, null, new EnableDisableBooleanFormatter(), null, true);
 
-            LoadCell1Coefficient = RegisterSetting<double>(WeightSensor.LoadCell1Coefficient, nameof(LoadCell1Coefficient), Properties.Resource.AnalogLoadCell1CoefficientPropertyDisplayName, Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_LoadCell1Coefficient,
+            LoadCell1Coefficient = RegisterSetting<double>(WeightSensor.LoadCell1Coefficient, nameof(LoadCell1Coefficient), ELBELIA.Devices.Properties.Resource.AnalogLoadCell1CoefficientPropertyDisplayName, Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_LoadCell1Coefficient,
                 ReservedPropertyGroupings.WeightSensorGrouping, null, false, VCGProperties.DefaultFloatValidator, VCGProperties.DefaultFloatFormatter).AsInfo(ReservedPropertyGroupings.SensorInfo);
 
-            LoadCell2Coefficient = RegisterSetting<double>(WeightSensor.LoadCell2Coefficient, nameof(LoadCell2Coefficient), Properties.Resource.AnalogLoadCell2CoefficientPropertyDisplayName, Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_LoadCell2Coefficient,
+            LoadCell2Coefficient = RegisterSetting<double>(WeightSensor.LoadCell2Coefficient, nameof(LoadCell2Coefficient), ELBELIA.Devices.Properties.Resource.AnalogLoadCell2CoefficientPropertyDisplayName, Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_LoadCell2Coefficient,
                 ReservedPropertyGroupings.WeightSensorGrouping, null, false, VCGProperties.DefaultFloatValidator, VCGProperties.DefaultFloatFormatter).AsInfo(ReservedPropertyGroupings.SensorInfo);
 
             LoadCell4Coefficient = RegisterSetting<double>(WeightSensor.LoadCell4Coefficient, nameof(LoadCell4Coefficient),
-                Properties.Resource.AnalogLoadCell4CoefficientPropertyDisplayName, Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_LoadCell3Coefficient, ReservedPropertyGroupings.WeightSensorGrouping,
+                ELBELIA.Devices.Properties.Resource.AnalogLoadCell4CoefficientPropertyDisplayName, Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_LoadCell3Coefficient, ReservedPropertyGroupings.WeightSensorGrouping,
                 null, false, VCGProperties.DefaultFloatValidator, VCGProperties.DefaultFloatFormatter);
 
             // The value is stored on the device as an int but shown as a double, with up to 3
             // decimals in the range 0 to 32767.
-            WeightTareWarningThreshold = RegisterSetting<double, int>(WeightSensor.WeightTareWarningThreshold, nameof(WeightTareWarningThreshold), Properties.Resource.AnalogWeightTareWarningPropertyDisplayName,
-                Properties.Resource.WeightTareWarningThreshold_Description, ReservedPropertyGroupings.WeightSensorGrouping,
+            WeightTareWarningThreshold = RegisterSetting<double, int>(WeightSensor.WeightTareWarningThreshold, nameof(WeightTareWarningThreshold), ELBELIA.Devices.Properties.Resource.AnalogWeightTareWarningPropertyDisplayName,
+                ELBELIA.Devices.Properties.Resource.WeightTareWarningThreshold_Description, ReservedPropertyGroupings.WeightSensorGrouping,
                 false, new DecimalPropertyValueValidator(0, 32767, 3), VCGProperties.DefaultFloatFormatter, GrainGageDataUnits.WeightDataSourceUnits, 227);
 
-            RealTimeStreamingRate = RegisterSetting<int>(WeightSensor.RealTimeStreamingRate, nameof(RealTimeStreamingRate), Properties.Resource.RegisterProperties_Real_Time_Streaming_Rate_DisplayName,
-                Properties.Resource.The_rate_at_which_real_time_weight_readings_are_made_during_harvest_Description, VCGPropertyGroups.SystemSettings, null, true,
+            RealTimeStreamingRate = RegisterSetting<int>(WeightSensor.RealTimeStreamingRate, nameof(RealTimeStreamingRate), ELBELIA.Devices.Properties.Resource.RegisterProperties_Real_Time_Streaming_Rate_DisplayName,
+                ELBELIA.Devices.Properties.Resource.The_rate_at_which_real_time_weight_readings_are_made_during_harvest_Description, VCGPropertyGroups.SystemSettings, null, true,
                 new NumericPropertyValueValidator(1, 20), null, new DevicePropertyUnits(Unit.Hertz), 20);
 
             // This validator is replaced on every gauge type change and on every reply for this
             // sub index. It therefore holds only until one of those happens.
-            EvacuationDelay = RegisterSetting<int>(WeightSensor.EvacuationDelay, nameof(EvacuationDelay), Properties.Resource.H2Device_EvacuationTime,
-                Properties.Resource.Evacuation_Time_Description, ReservedPropertyGroupings.WeightSensorGrouping, null, false, new NumericPropertyValueValidator(1000, 30000) {IncrementSize = 100},
+            EvacuationDelay = RegisterSetting<int>(WeightSensor.EvacuationDelay, nameof(EvacuationDelay), ELBELIA.Devices.Properties.Resource.H2Device_EvacuationTime,
+                ELBELIA.Devices.Properties.Resource.Evacuation_Time_Description, ReservedPropertyGroupings.WeightSensorGrouping, null, false, new NumericPropertyValueValidator(1000, 30000) {IncrementSize = 100},
                 units: VCGProperties.Milliseconds , defaultValue: 3000);
 
             // QTarePW is filled from sub index QTare. The raw int is divided by 10000 before it is
             // stored.
-            QTarePW = RegisterProperty<double>(WeightSensor.QTare, nameof(QTarePW), Properties.Resource.AnalogQTarePropertyDescription + " PW", readOnly: true, formatter: VCGProperties.DefaultFloatFormatter).AsInfo(ReservedPropertyGroupings.SensorInfo).AsDiagnostic(ReservedPropertyGroupings.WeightCategory);
+            QTarePW = RegisterProperty<double>(WeightSensor.QTare, nameof(QTarePW), ELBELIA.Devices.Properties.Resource.AnalogQTarePropertyDescription + " PW", formatter: VCGProperties.DefaultFloatFormatter).AsInfo(ReservedPropertyGroupings.SensorInfo).AsDiagnostic(ReservedPropertyGroupings.WeightCategory);
 
-            QTareTW = RegisterProperty<double>(WeightSensor.QTareTW, nameof(QTareTW), Properties.Resource.AnalogQTarePropertyDescription + " TW", readOnly: true, formatter: VCGProperties.DefaultFloatFormatter)
+            QTareTW = RegisterProperty<double>(WeightSensor.QTareTW, nameof(QTareTW), ELBELIA.Devices.Properties.Resource.AnalogQTarePropertyDescription + " TW", formatter: VCGProperties.DefaultFloatFormatter)
                 .AsInfo(ReservedPropertyGroupings.SensorInfo).AsDiagnostic(ReservedPropertyGroupings.TestWeightCategory);
 
-            SlopeAndMotion1GValue = RegisterSetting<double>(WeightSensor.SlopeAndMotion1GValue, nameof(SlopeAndMotion1GValue), Properties.Resource.AnalogSlopeAndMotion1GVoltagePropertyDescription, Properties.Resource.AnalogSlopeAndMotion1GVoltagePropertyDescription,  ReservedPropertyGroupings.WeightSensorGrouping,
+            SlopeAndMotion1GValue = RegisterSetting<double>(WeightSensor.SlopeAndMotion1GValue, nameof(SlopeAndMotion1GValue), ELBELIA.Devices.Properties.Resource.AnalogSlopeAndMotion1GVoltagePropertyDescription, ELBELIA.Devices.Properties.Resource.AnalogSlopeAndMotion1GVoltagePropertyDescription,  ReservedPropertyGroupings.WeightSensorGrouping,
                 null, true, VCGProperties.DefaultFloatValidator, VCGProperties.DefaultFloatFormatter, new DevicePropertyUnits(Unit.Millivolts, Unit.Volts, Unit.Volts)).AsDiagnostic(ReservedPropertyGroupings.WeightCategory).AsInfo(ReservedPropertyGroupings.SensorInfo);
 
-            WeightTare = RegisterProperty<double>(WeightSensor.WeightTare, nameof(WeightTare), Properties.Resource.AnalogWeightTarePropertyDescription,
-                readOnly: true, validator: GrainGageDataUnits.WeightDataSourceValidator, formatter: GrainGageDataUnits.WeightDataSourceFormatter, units: GrainGageDataUnits.WeightDataSourceUnits,
+            WeightTare = RegisterProperty<double>(WeightSensor.WeightTare, nameof(WeightTare), ELBELIA.Devices.Properties.Resource.AnalogWeightTarePropertyDescription,
+                validator: GrainGageDataUnits.WeightDataSourceValidator, formatter: GrainGageDataUnits.WeightDataSourceFormatter, units: GrainGageDataUnits.WeightDataSourceUnits,
                 defaultValue: 0).AsInfo(Device, ReservedPropertyGroupings.SensorInfo).AsDiagnostic(ReservedPropertyGroupings.WeightCategory);
 
-            ChamberHeadRoom = RegisterSetting<int>(WeightSensor.ChamberHeadRoom, nameof(ChamberHeadRoom), Properties.Resource.ChamberHeadRoom,
-                Properties.Resource.ChamberHeadRoomDescription, ReservedPropertyGroupings.WeightSensorGrouping, null, false, new NumericPropertyValueValidator(0, 100) {IncrementSize = 5},
+            ChamberHeadRoom = RegisterSetting<int>(WeightSensor.ChamberHeadRoom, nameof(ChamberHeadRoom), ELBELIA.Devices.Properties.Resource.ChamberHeadRoom,
+                ELBELIA.Devices.Properties.Resource.ChamberHeadRoomDescription, ReservedPropertyGroupings.WeightSensorGrouping, null, false, new NumericPropertyValueValidator(0, 100) {IncrementSize = 5},
                 units: VCGProperties.Percent, defaultValue: 25);
 
             // Trip threshold accepts 0 to 45000 with 2 decimals. Its update command re-reads it
             // from the device, and a write to TripCapacity triggers a re-read as well.
-            WeightTripThreshold = RegisterProperty<double>(WeightSensor.WeightTripThreshold, nameof(WeightTripThreshold), Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_Trip_Weight_Threshold, updateCommand: RetrieveTripWeightThreshold, readOnly: false,
+            WeightTripThreshold = RegisterProperty<double>(WeightSensor.WeightTripThreshold, nameof(WeightTripThreshold), Properties.Resources.WeightSensorSdoCommands_WeightSensorSdoCommands_Trip_Weight_Threshold, queryFunc: RetrieveTripWeightThreshold,
                 validator: new DecimalPropertyValueValidator(0, 45000, 2), formatter: new DecimalValueFormatter(4, 2), units: GrainGageDataUnits.WeightDataSourceUnits).AsInfo(ReservedPropertyGroupings.ChamberInfoGrouping).AsDiagnostic(ReservedPropertyGroupings.LevelCategory);
 
             // The null grouping means this setting is registered without a group.
-            ImpactDelay = RegisterSetting<int>(WeightSensor.ImpactDelay, nameof(ImpactDelay), Properties.Resource.Impact_Delay_DisplayName, Properties.Resource.The_time_after_the_isolation_gate_opens_before_a_weight_trip_is_allowed_to_occur_Discription,
+            ImpactDelay = RegisterSetting<int>(WeightSensor.ImpactDelay, nameof(ImpactDelay), ELBELIA.Devices.Properties.Resource.Impact_Delay_DisplayName, ELBELIA.Devices.Properties.Resource.The_time_after_the_isolation_gate_opens_before_a_weight_trip_is_allowed_to_occur_Discription,
                 null, null, false, new NumericPropertyValueValidator(0, 1500) {IncrementSize = 100}, units: VCGProperties.Milliseconds);
 
-            FullBucketWeight = RegisterSetting<double, int>(WeightSensor.FullBucketWeight, nameof(FullBucketWeight), Properties.Resource.FullBucketWeightProperty, 
-                Properties.Resource.FullBucketWeightDescription, null, true, GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter, GrainGageDataUnits.WeightDataSourceUnits, 9000)
+            FullBucketWeight = RegisterSetting<double, int>(WeightSensor.FullBucketWeight, nameof(FullBucketWeight), ELBELIA.Devices.Properties.Resource.FullBucketWeightProperty, 
+                ELBELIA.Devices.Properties.Resource.FullBucketWeightDescription, null, true, GrainGageDataUnits.WeightDataSourceValidator, GrainGageDataUnits.WeightDataSourceFormatter, GrainGageDataUnits.WeightDataSourceUnits, 9000)
                 .AsInfo(ReservedPropertyGroupings.ChamberInfoGrouping);
 
             // Capacity is a percentage from 10 to 150 in steps of 10. Writing it changes
             // WeightTripThreshold on the device, which is why that value is re-read afterwards.
-            TripCapacity = RegisterSetting<int>(WeightSensor.TripCapacity, nameof(TripCapacity), Properties.Resource.TripCapacity,
-                Properties.Resource.TripCapacityDescription, ReservedPropertyGroupings.WeightSensorGrouping, null, false, new NumericPropertyValueValidator(10, 150) {IncrementSize = 10},
+            TripCapacity = RegisterSetting<int>(WeightSensor.TripCapacity, nameof(TripCapacity), ELBELIA.Devices.Properties.Resource.TripCapacity,
+                ELBELIA.Devices.Properties.Resource.TripCapacityDescription, ReservedPropertyGroupings.WeightSensorGrouping, null, false, new NumericPropertyValueValidator(10, 150) {IncrementSize = 10},
                 units: VCGProperties.Percent, defaultValue: 25).AsInfo(ReservedPropertyGroupings.ChamberInfoGrouping);
         }
 

@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Threading;
 using System.Threading.Tasks;
-using ELBELIA.Devices.VCG.Modules;
-using DorneBex.Connections;
-using DorneBex.Core.Collections;
-using DorneBex.Core.Runtime.CompilerServices;
 using DorneBex.Core.Threading;
 using Microsoft.Extensions.Logging;
 using DorneBex.Core;
@@ -14,7 +10,7 @@ using System.Linq;
 
 namespace ELBELIA.Devices.VCG.Emulator;
 
-public abstract class Emulator : IInterceptableCanPort
+public abstract class Emulator : IInterceptableCanPort, ICanPortControl
 {
     private readonly SemaphoreSlim _lock = new(1, 1);
     private int _disposed;

@@ -27,7 +27,7 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
     where TEmulator : Emulator
 {
     private readonly ITimerProvider _timerProvider;
-    private readonly Dictionary<Type, List<CyclicEvent>> _cyclicActions = new();
+    private readonly ConcurrentDictionary<Type, List<CyclicEvent>> _cyclicActions = new();
     private readonly SemaphoreSlim _runStateLock = new(1, 1);
     private int _disposed;
     private RunState _runState;
@@ -181,33 +181,33 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
 
         switch (data.PacketType)
         {
-            case PacketType.NetworkManagement:
+            case PacketType.Nmt:
                 break;
-            case PacketType.ReceivePdo1:
+            case PacketType.Rpdo1:
                 await HandleRpdo1(data.Data);
                 break;
-            case PacketType.ReceivePdo2:
+            case PacketType.Rpdo2:
                 await HandleRpdo2(data.Data);
                 break;
-            case PacketType.ReceivePdo3:
+            case PacketType.Rpdo3:
                 await HandleRpdo3(data.Data);
                 break;
-            case PacketType.ReceivePdo4:
+            case PacketType.Rpdo4:
                 await HandleRpdo4(data.Data);
                 break;
-            case PacketType.RequestSdo:
+            case PacketType.SdoRequest:
                 try
                 {
                     switch (data.CommandSpecifier)
                     {
-                        case CanOpenSdoCommandSpecifiers.WriteFourBytes:
+                        case CanOpenSdoCommandSpecifiers.WriteRequest:
                         {
                             // The send runs on the thread pool without awaiting it. Packet
                             // processing therefore never waits on the bus, and send failures are
                             // only logged.
                             var self = this;
                             HandleSdoWrite(data.Index, data.SubIndex, data.Data);
-                            var response = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.AcknowledgeSdoWrite,
+                            var response = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.WriteSuccessResponse,
                                                                      data.Index, data.SubIndex, self.Address,
                                                                      data.Sender, null);
                             Task.Run(() => self.Parent.Send(response)).SafeFireAndForget(Logger);
@@ -218,7 +218,7 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
                         {
                             var self = this;
                             var responseData = HandleSdoRead(data.Index, data.SubIndex);
-                            var response = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.ReadResponseFromFourBytes,
+                            var response = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.ReadResponse,
                                                                      data.Index, data.SubIndex, self.Address,
                                                                      data.Sender, responseData);
                             Task.Run(() => self.Parent.Send(response)).SafeFireAndForget(Logger);
@@ -234,7 +234,7 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
                     // 0x06090011 is the CANopen abort for a missing subindex. Every other failure,
                     // including an unknown index or an unsupported type, uses 0x06040043.
                     var error = ex is InvalidSdoSubIndexException ? 0x06090011 : 0x06040043;
-                    var responseData = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.WriteResponseFollowsToRequestDomainDownload, data.Index, data.SubIndex, self.Address, data.Sender, GetBytes(error, Endianness.LittleEndian));
+                    var responseData = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.TransferAbortError, data.Index, data.SubIndex, self.Address, data.Sender, GetBytes(error, Endianness.LittleEndian));
                     Task.Run(() => self.Parent.Send(responseData)).SafeFireAndForget(Logger);
                 }
                 break;
@@ -403,7 +403,7 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
         var eventType = typeof(T);
         // Events are grouped by the type of their key. TriggerCyclicEvent then finds them by type
         // and compares keys with Equals.
-        _cyclicActions.GetOrAdd(eventType, () => new List<CyclicEvent>())
+        _cyclicActions.GetOrAdd(eventType, _ => new List<CyclicEvent>())
                       .Add(new CyclicEvent<T>(_timerProvider, value, action, period, filter));
     }
 
@@ -416,7 +416,7 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
     protected ValueTask SendUnsolicitedSdoReadResponse(int index, int subindex)
     {
         // An unsolicited response goes to the fixed address 48, not to a requester.
-        var response = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.ReadResponseFromFourBytes, (short)index, (byte)subindex, Address, 48, HandleSdoRead(index, subindex));
+        var response = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.ReadResponse, (short)index, (byte)subindex, Address, 48, HandleSdoRead(index, subindex));
         return Parent.Send(response);
     }
 

@@ -87,7 +87,7 @@ public class EmulatorStorageManager
                 // Modules are matched on their Name attribute. A child with no Name attribute
                 // counts as a non-match instead of failing the search.
                 var moduleNode = modulesNode.ChildNodes.OfType<XmlNode>()
-                    .FirstOrDefault(n => n.GetAttributeValueOrNull("Name").NullableFlatMap(val => val == module.Name) ??
+                    .FirstOrDefault(n => ObjectExtensions.NullableFlatMap2(n.GetAttributeValueOrNull("Name"), val => (bool?)(val == module.Name)) ??
                                          false);
                 if (moduleNode != null)
                 {

@@ -187,7 +187,7 @@ public partial class ScioModule : DeviceModule
         _logLevelAllowed ??= codeVersion.SupportsLoggingLevel;
         if (_overrideLogLevel == 0)
         {
-            _overrideLogLevel = ScioLoggingLevel == 0 ? ServerLogLevel.Errors : ScioLoggingLevel;
+            _overrideLogLevel = ScioLoggingLevel == 0 ? ServerLogLevel.Info : ScioLoggingLevel;
         }
 
         // Routed through the setter, so this has no effect when the service does not support
@@ -735,10 +735,10 @@ public partial class ScioModule : DeviceModule
         {
             // During calibration raw readings are used so the calibration is not skewed by its own
             // offsets.
-            case CalibrationCommands.State.Hardware:
+            case CalibrationCommands.State.Busy:
                 return value;
 
-            case CalibrationCommands.State.SensorFile:
+            case CalibrationCommands.State.AwaitingSample:
                 return value;
         }
 
@@ -895,8 +895,8 @@ public partial class ScioModule : DeviceModule
         _scioLoggingLevelProperty = RegisterProperty(() => ScioLoggingLevel,
                 new DevicePropertyMetadata(Resource.ScioModule_SCiO_Logging_Level, true),
                 new DevicePropertyValueMetadata(
-                    new EnumValidator<ServerLogLevel>(ServerLogLevel.None),
-                    new EnumPickListValueFormatter<ServerLogLevel>(l => l.ToString(), l => l != ServerLogLevel.None)))
+                    new EnumValidator<ServerLogLevel>(ServerLogLevel.Unknown),
+                    new EnumPickListValueFormatter<ServerLogLevel>(l => l.ToString(), l => l != ServerLogLevel.Unknown)))
             .AsSetting(VCGPropertyGroups.SystemSettings)
             .AsInfo(ReservedPropertyGroupings.SensorInfo)
             .AsDiagnostic(ReservedPropertyGroupings.MoistureCategory);
@@ -938,7 +938,7 @@ public partial class ScioModule : DeviceModule
         // First mode keeps the first error message of a cycle rather than averaging text.
         _h3.GrainMeasurementAggregator.AddAggregatedProperty( _scioScanResultErrorMsgProperty, AggregationMode.First );
 
-        _scioMoistureAliasProperty = RegisterAlias<double>("ScioMoisture", new DevicePropertyMetadata(Resource.ScioModule_Scio_Moisture, true), _h3.Moisture);
+        _scioMoistureAliasProperty = RegisterAlias<double>("ScioMoisture", new DevicePropertyMetadata(Resource.ScioModule_Scio_Moisture, true), _h3.Moisture, DevicePropertySyncMode.OneWay);
 
         _deviceIdDeviceProperty = RegisterProperty(() => DeviceId, new DevicePropertyMetadata(Resource.ScioModule_SCiO_Sensor_Device_ID), new DevicePropertyValueMetadata())
             .AsInfo(this, ReservedPropertyGroupings.SensorInfo);
@@ -1049,7 +1049,7 @@ public partial class ScioModule : DeviceModule
     {
         // None, or any non-enum value, falls back to Errors so logging is never fully switched
         // off.
-        _overrideLogLevel = e.Value is ServerLogLevel l && l != ServerLogLevel.None ? (ServerLogLevel)e.Value : ServerLogLevel.Errors;
+        _overrideLogLevel = e.Value is ServerLogLevel l && l != ServerLogLevel.Unknown ? (ServerLogLevel)e.Value : ServerLogLevel.Info;
         if (_logLevelAllowed is true)
         {
             // The choice is kept even when not sent, so Initialize can apply it once support is

@@ -359,7 +359,7 @@ namespace ELBELIA.Devices
                 // lock evac gates
                 if (lockEvac)
                 {
-                    ScriptAsyncHelper.ToSynchronous(() => this.Device.VcgCommands.H2ControlCommands.Lock(CycleLock.Evacuation));
+                    ScriptAsyncHelper.ToSynchronous(() => this.Device.VcgCommands.H2ControlCommands.Lock(CycleLock.EvacLock));
                 }
 
                 var sw = Stopwatch.StartNew();
@@ -401,7 +401,7 @@ namespace ELBELIA.Devices
                 if (IsLockAsserted())
                 {
                     Logger.Info("requesting removal of cycle evac lock via script.");
-                    ScriptAsyncHelper.ToSynchronous(() => this.Device.VcgCommands.H2ControlCommands.Unlock(CycleLock.Evacuation));
+                    ScriptAsyncHelper.ToSynchronous(() => this.Device.VcgCommands.H2ControlCommands.Unlock(CycleLock.EvacLock));
                 }
 
                 // Plot completion is only awaited in Plot collection mode. Other modes go straight
@@ -603,7 +603,7 @@ namespace ELBELIA.Devices
                     {
                         // If any actuator command fails, the method returns before the gateway
                         // mode is changed, so the gateway never enters glean with gates half set.
-                        return CommandHandlerWaitResult.WaitNotCompletedCommandSendFailed;
+                        return CommandHandlerWaitResult.Abort;
                     }
                 }
 
@@ -613,11 +613,11 @@ namespace ELBELIA.Devices
                     // completed.
                     ScriptAsyncHelper.ToSynchronous(() => Device.VcgCommands.H2ControlCommands.Send(GatewayCollectionMode.Glean));
 
-                    return CommandHandlerWaitResult.WaitCompleted;
+                    return CommandHandlerWaitResult.Success;
                 }
                 catch
                 {
-                    return CommandHandlerWaitResult.WaitNotCompletedCommandSendFailed;
+                    return CommandHandlerWaitResult.Abort;
                 }
             }
 
@@ -651,7 +651,7 @@ namespace ELBELIA.Devices
                     }
                     catch
                     {
-                        return CommandHandlerWaitResult.WaitNotCompletedCommandSendFailed;
+                        return CommandHandlerWaitResult.Abort;
                     }
                 }
 
@@ -668,11 +668,11 @@ namespace ELBELIA.Devices
                         ScriptAsyncHelper.ToSynchronous(() => Device.VcgCommands.H2ControlCommands.Send(GatewayCollectionMode.Strip));
                     }
 
-                    return CommandHandlerWaitResult.WaitCompleted;
+                    return CommandHandlerWaitResult.Success;
                 }
                 catch
                 {
-                    return CommandHandlerWaitResult.WaitNotCompletedCommandSendFailed;
+                    return CommandHandlerWaitResult.Abort;
                 }
             }
             /// <summary>
@@ -1089,7 +1089,7 @@ namespace ELBELIA.Devices
             if (!has_actautor_module_2(device))
             {
                 // Throws InvalidGrainGageException when no actuator module is at that address.
-                throw new InvalidGrainGageException(Properties.Resource.SecondActuatorRequiredInvalidGrainGageErrorMessage);
+                throw new InvalidGrainGageException(ELBELIA.Devices.Properties.Resource.SecondActuatorRequiredInvalidGrainGageErrorMessage);
             }
         }
         #endregion

@@ -95,7 +95,7 @@ namespace ELBELIA.Devices.VCG.Emulator.ActuatorDevice
 
         CanDataBuilder BuildActuatorStatusUpdate(ActuatorController controller)
         {
-            return CanDataBuilder.CreateTpdo4(sequence: 1, Address)
+            return CanDataBuilder.CreateTpdo4(subindex: 1, Address)
                                  .AddByte((byte)(controller.VCGActuatorId & 0xf))
                                  .AddByte((byte)controller.State)
                                  .AddByte(controller.State switch

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.Legacy;
 
 namespace ELBELIA.Devices.VCG.Emulator.H2;
 

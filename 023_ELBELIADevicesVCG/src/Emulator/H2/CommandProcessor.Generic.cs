@@ -130,6 +130,11 @@ public abstract partial class CommandProcessor<TCommand> : IDisposable
         return WaitAnyCommand(commands, cancellationToken);
     }
 
+    protected Task<TCommand> WaitAnyCommand(TCommand[] commands, CancellationToken cancellationToken)
+    {
+        return WaitCommandWhere(c => Array.IndexOf(commands, c) >= 0, cancellationToken);
+    }
+
     protected Task WaitCommand(TCommand command, CancellationToken cancellationToken)
     {
         return WaitCommandWhere(c => Equals(c, command), cancellationToken);

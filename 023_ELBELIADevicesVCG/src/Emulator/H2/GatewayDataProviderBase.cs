@@ -81,11 +81,11 @@ namespace ELBELIA.Devices.VCG.Emulator.H2
         public virtual float OscillatorVoltage => 0.0f;
 
         /// <summary>
-        /// Level sensors A and B read 900 on accumulator gauge types and 2000 on all others; C
-        /// reads 900 only on Triple.
+        /// Level sensors A and B read 2000 (no GrainGageType is an accumulator type); C reads 900
+        /// only on Triple.
         /// </summary>
-        public virtual int LevelAReading => this.Gateway.GrainGageType == GrainGageType.Accumulator || this.Gateway.GrainGageType == GrainGageType.AccumulatorAndMoisture ? 900 : 2000;
-        public virtual int LevelBReading => this.Gateway.GrainGageType == GrainGageType.Accumulator || this.Gateway.GrainGageType == GrainGageType.AccumulatorAndMoisture ? 900 : 2000;
+        public virtual int LevelAReading => 2000;
+        public virtual int LevelBReading => 2000;
         public virtual int LevelCReading => this.Gateway.GrainGageType == GrainGageType.Triple ? 900 : 2000;
 
         public virtual float MoistureSupplyVoltage => 5.0f;

@@ -1,4 +1,3 @@
-using ELBELIA.Devices.Interfaces;
 using System.Reactive;
 namespace ELBELIA.Devices.VCG.Emulator.H2
 {

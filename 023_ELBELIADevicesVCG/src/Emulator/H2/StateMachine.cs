@@ -5,7 +5,6 @@ namespace ELBELIA.Devices.VCG.Emulator.H2
     using System.Threading.Tasks;
 
     using DorneBex.Core;
-    using DorneBex.Core.AsyncEx;
 
     using Microsoft.Extensions.Logging;
 
