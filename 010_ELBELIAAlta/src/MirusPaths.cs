@@ -77,9 +77,10 @@ public class MirusPaths
     public static readonly DirectoryPath UserDataRoot = new DirectoryPath(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).Combine(AllaLixDirectoryName);
     /// <summary>
     /// Shared data lives at the root of the drive holding the system directory, not in a per-user
-    /// profile.
+    /// profile. A MIRUS_DATA_ROOT environment setting, when present, stands in for that drive root (tests point it
+    /// at a folder of their own).
     /// </summary>
-    public static readonly DirectoryPath AllaLixDataRoot = new DirectoryPath(Path.GetPathRoot(Environment.SystemDirectory)!).Combine(AllaLixDirectoryName);
+    public static readonly DirectoryPath AllaLixDataRoot = new DirectoryPath(Environment.GetEnvironmentVariable("MIRUS_DATA_ROOT") ?? Path.GetPathRoot(Environment.SystemDirectory)!).Combine(AllaLixDirectoryName);
     
     private readonly MissingPathStrategy _missingPathStrategy;
 

@@ -911,18 +911,6 @@ namespace ELBELIA.Alta.ViewModels
             {
                 IsCycling = false;
             }
-
-            return;
-
-            // This runs as the progress handler's callback. It only writes IsCycling on a real
-            // change, because each change re-evaluates every command.
-            void SetIsCycling(bool isCycling)
-            {
-                if (IsCycling != isCycling)
-                {
-                    IsCycling = isCycling;
-                }
-            }
         }
 
         private bool CanCycle()

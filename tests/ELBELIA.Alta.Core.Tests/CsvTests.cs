@@ -1,0 +1,49 @@
+using System.Text;
+using DorneBex.Core.Csv;
+using DorneBex.Mvvm;
+using ELBELIA.Alta.Map;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace ELBELIA.Alta.Core.Tests;
+
+public class CsvTests
+{
+    private static async Task<MemoryStream> Export(IList<string> header, params IReadOnlyList<string>[] rows)
+    {
+        var stream = new MemoryStream();
+        var writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true);
+        await new AsyncCsvExporter(writer).ExportCsvPayload(new AsyncCsvPayload(header, rows.ToAsyncEnumerable()));
+        await writer.FlushAsync();
+        stream.Position = 0;
+        return stream;
+    }
+
+    [Fact]
+    public async Task ExportedMapDataIsImportedBackWithItsTraits()
+    {
+        using var file = await Export(["Range", "Row", "Height", "Notes"], ["1", "1", "1.5", "tall"], ["1", "2", "2.25", "short"]);
+        var analysis = new CsvImportAnalysis(CsvImporter.GetPayload(file), NullLogger<CsvImportAnalysis>.Instance);
+        analysis.RunAnalysis();
+        var map = new MemoryMapStorage();
+
+        await new CsvMapImporter(analysis, NullLogger<CsvMapImporter>.Instance)
+            .Import(map.Storage, "Range", "Row", StandIn.Create<IProgressNotifier>([]), ["Height", "Notes"]);
+
+        Assert.False(analysis.HasDuplicateHeaderColumns);
+        Assert.Equal(DataType.Float, map.Traits["Height"].DataType);
+        Assert.Equal(DataType.String, map.Traits["Notes"].DataType);
+        Assert.Equal([("Height", (object)1.5), ("Notes", "tall"), ("Height", 2.25), ("Notes", "short")], map.PlotData);
+    }
+
+    [Fact]
+    public async Task FileWithARepeatedColumnIsFlagged()
+    {
+        using var file = await Export(["Range", "Row", "Height", "Height"], ["1", "1", "1.5", "2"]);
+        var analysis = new CsvImportAnalysis(CsvImporter.GetPayload(file), NullLogger<CsvImportAnalysis>.Instance);
+
+        analysis.RunAnalysis();
+
+        Assert.True(analysis.HasDuplicateHeaderColumns);
+        Assert.Equal(["Height"], analysis.DuplicateHeaderNames);
+    }
+}
