@@ -93,14 +93,14 @@ namespace ELBELIA.Alta.Storage.Map.SQLite
 
             switch (descriptorType)
             {
-                case DataType.Integer:
-                    return new IdentifierData(key, NumericData, DataType.Integer);
+                case DataType.Int:
+                    return new IdentifierData(key, NumericData, DataType.Int);
 
-                case DataType.Decimal:
-                    return new IdentifierData(key, DecimalData, DataType.Decimal);
+                case DataType.Float:
+                    return new IdentifierData(key, DecimalData, DataType.Float);
 
-                case DataType.Date:
-                    return new IdentifierData(key, DateTimeData, DataType.Date);
+                case DataType.DateTime:
+                    return new IdentifierData(key, DateTimeData, DataType.DateTime);
 
                 case DataType.String:
                     return new IdentifierData(key, StringData, DataType.String);
@@ -119,17 +119,17 @@ namespace ELBELIA.Alta.Storage.Map.SQLite
 
             switch (descriptorType)
             {
-                case DataType.Integer:
+                case DataType.Int:
                     // A missing RepId maps to RepetitiveId.None; otherwise the stored date is cast
                     // to a RepetitiveId.
                     traitData = TraitData.Create(InternalPlot.GetPlotKey(PlotId), DescriptorName, RepId == null ? RepetitiveId.None : (RepetitiveId)RepId, NumericData ?? 0, null);
                     break;
 
-                case DataType.Decimal:
+                case DataType.Float:
                     traitData = TraitData.Create(InternalPlot.GetPlotKey(PlotId), DescriptorName, RepId == null ? RepetitiveId.None : (RepetitiveId)RepId, DecimalData ?? 0, null);
                     break;
 
-                case DataType.Date:
+                case DataType.DateTime:
                     traitData = TraitData.Create(InternalPlot.GetPlotKey(PlotId), DescriptorName, RepId == null ? RepetitiveId.None : (RepetitiveId)RepId, DateTimeData ?? default(DateTime), null);
                     break;
 

@@ -23,6 +23,13 @@ namespace ELBELIA.Alta.Storage.Map.SQLite
         /// </summary>
         public const int TraitType = 0;
 
+        /// <summary>
+        /// Names of the grain gage descriptors, the same as the reserved trait names.
+        /// </summary>
+        public const string Weight = ReservedTraits.Weight;
+        public const string Moisture = ReservedTraits.Moisture;
+        public const string TestWeight = ReservedTraits.TestWeight;
+
         #endregion Constants
 
         #region Auto-Implemented Properties

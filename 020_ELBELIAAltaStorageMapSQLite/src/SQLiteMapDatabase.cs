@@ -8,7 +8,6 @@ using DotNext;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
-using ELBELIA.Alta.Storage.Map.Data;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Devices;
 using ELBELIA.Gnss.Plugin;
@@ -261,19 +260,19 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         if (String.IsNullOrEmpty(filterValue) && comparison == StringFilterComparison.Contains)
             throw new InvalidOperationException("The value cannot be null when using a contains comparison.");
 
-        var descriptorType = await GetDescriptorType(identifierName, IdentifierDescriptor.IdentifierType)
+        var descriptorType = await GetDescriptorType(identifierName, PlotDataDescriptor.IdentifierType)
                 .ConfigureAwait(false);
 
         // Only text identifiers can be filtered by string. An identifier with no descriptor row
-        // also passes, because its type falls back to Char30.
-        if (descriptorType != DataType.Char30)
+        // also passes, because its type falls back to String.
+        if (descriptorType != DataType.String)
             throw new StorageException("The data type does not match the specified identifier.");
 
         var asyncConnection = GetAsyncConnection();
 
         string comparisonClause = comparison switch
         {
-            StringFilterComparison.Equals => "= ?",
+            StringFilterComparison.IsExactly => "= ?",
             StringFilterComparison.Contains => "LIKE ?",
             _ => throw new ArgumentOutOfRangeException(nameof(comparison)),
         };
@@ -317,7 +316,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public async Task<IReadOnlyList<Identifier>> GetAllIdentifiers()
     {
-        var identifierData = await GetAllOrderedAscending<PlotDataDescriptor, int?>(d => d.Type == IdentifierDescriptor.IdentifierType, d => d.SortOrder)
+        var identifierData = await GetAllOrderedAscending<PlotDataDescriptor, int?>(d => d.Type == PlotDataDescriptor.IdentifierType, d => d.SortOrder)
             .ConfigureAwait(false);
 
         return identifierData.Select(d => d.ToIdentifier()).ToList();
@@ -341,7 +340,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public async Task<IReadOnlyList<Trait>> GetAllTraits()
     {
-        var traitDescriptors = await GetAll<PlotDataDescriptor>(d => d.Type == TraitDescriptor.TraitType).ConfigureAwait(false);
+        var traitDescriptors = await GetAll<PlotDataDescriptor>(d => d.Type == PlotDataDescriptor.TraitType).ConfigureAwait(false);
 
         return traitDescriptors.Select(d => d.ToTrait()).ToList();
     }
@@ -432,13 +431,13 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public async Task<Identifier?> GetIdentifier(string identifierName)
     {
-        var identifier = await GetOrNull<PlotDataDescriptor>(d => d.Name == identifierName && d.Type == IdentifierDescriptor.IdentifierType).ConfigureAwait(false);
+        var identifier = await GetOrNull<PlotDataDescriptor>(d => d.Name == identifierName && d.Type == PlotDataDescriptor.IdentifierType).ConfigureAwait(false);
         return identifier?.ToIdentifier();
     }
 
     public async Task<IdentifierData?> GetIdentifierData(IdentifierDataKey identifierDataKey)
     {
-        var descriptorType = await GetDescriptorType(identifierDataKey.IdentifierName, IdentifierDescriptor.IdentifierType)
+        var descriptorType = await GetDescriptorType(identifierDataKey.IdentifierName, PlotDataDescriptor.IdentifierType)
             .ConfigureAwait(false);
 
         return await GetIdentifierData(identifierDataKey, descriptorType).ConfigureAwait(false);
@@ -459,8 +458,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     {
         var key = navigationOrder switch
         {
-            NavigationOrder.NoteTakingOrder => CurrentNoteTakingSequenceNumberKey,
-            NavigationOrder.HarvestOrder => CurrentHarvestSequenceNumberKey,
+            NavigationOrder.NoteTaking => CurrentNoteTakingSequenceNumberKey,
+            NavigationOrder.Harvest => CurrentHarvestSequenceNumberKey,
             _ => throw new ArgumentOutOfRangeException(nameof(navigationOrder)),
         };
 
@@ -509,8 +508,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     {
         var plot = (navigationOrder switch
         {
-            NavigationOrder.NoteTakingOrder => await GetOrNull<InternalPlot>(ip => ip.NoteTakingSequenceNumber == sequenceNumber).ConfigureAwait(false),
-            NavigationOrder.HarvestOrder => await GetOrNull<InternalPlot>(ip => ip.HarvestSequenceNumber == sequenceNumber).ConfigureAwait(false),
+            NavigationOrder.NoteTaking => await GetOrNull<InternalPlot>(ip => ip.NoteTakingSequenceNumber == sequenceNumber).ConfigureAwait(false),
+            NavigationOrder.Harvest => await GetOrNull<InternalPlot>(ip => ip.HarvestSequenceNumber == sequenceNumber).ConfigureAwait(false),
             _ => throw new ArgumentOutOfRangeException(nameof(navigationOrder)),
         });
 
@@ -521,8 +520,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     {
         var plotLocation = (navigationOrder switch
         {
-            NavigationOrder.NoteTakingOrder => await QueryFirstOrDefault<RangeRowResult>("SELECT Range, Row FROM Plot WHERE NoteTakingSequenceNumber = ?", sequenceNumber).ConfigureAwait(false),
-            NavigationOrder.HarvestOrder => await QueryFirstOrDefault<RangeRowResult>("SELECT Range, Row FROM Plot WHERE HarvestSequenceNumber = ?", sequenceNumber).ConfigureAwait(false),
+            NavigationOrder.NoteTaking => await QueryFirstOrDefault<RangeRowResult>("SELECT Range, Row FROM Plot WHERE NoteTakingSequenceNumber = ?", sequenceNumber).ConfigureAwait(false),
+            NavigationOrder.Harvest => await QueryFirstOrDefault<RangeRowResult>("SELECT Range, Row FROM Plot WHERE HarvestSequenceNumber = ?", sequenceNumber).ConfigureAwait(false),
             _ => throw new ArgumentOutOfRangeException(nameof(navigationOrder)),
         });
 
@@ -537,8 +536,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         // left out.
         var result = await(navigationOrder switch
         {
-            NavigationOrder.NoteTakingOrder => asyncConnection.QueryAsync<IntResult>("SELECT Id AS Result FROM Plot WHERE NoteTakingSequenceNumber NOT NULL AND NoteTakingSequenceNumber != 0 ORDER BY NoteTakingSequenceNumber ASC"),
-            NavigationOrder.HarvestOrder => asyncConnection.QueryAsync<IntResult>("SELECT Id AS Result FROM Plot WHERE HarvestSequenceNumber NOT NULL AND HarvestSequenceNumber != 0 ORDER BY HarvestSequenceNumber ASC"),
+            NavigationOrder.NoteTaking => asyncConnection.QueryAsync<IntResult>("SELECT Id AS Result FROM Plot WHERE NoteTakingSequenceNumber NOT NULL AND NoteTakingSequenceNumber != 0 ORDER BY NoteTakingSequenceNumber ASC"),
+            NavigationOrder.Harvest => asyncConnection.QueryAsync<IntResult>("SELECT Id AS Result FROM Plot WHERE HarvestSequenceNumber NOT NULL AND HarvestSequenceNumber != 0 ORDER BY HarvestSequenceNumber ASC"),
             _ => throw new ArgumentOutOfRangeException(nameof(navigationOrder)),
         }).ConfigureAwait(false);
 
@@ -609,8 +608,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         string sequenceFieldName = navigationOrder switch
         {
-            NavigationOrder.NoteTakingOrder => "NoteTakingSequenceNumber",
-            NavigationOrder.HarvestOrder => "HarvestSequenceNumber",
+            NavigationOrder.NoteTaking => "NoteTakingSequenceNumber",
+            NavigationOrder.Harvest => "HarvestSequenceNumber",
             _ => throw new ArgumentOutOfRangeException(nameof(navigationOrder)),
         };
 
@@ -674,14 +673,14 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public async Task<Trait?> GetTrait(string traitName)
     {
-        var trait = await GetOrNull<PlotDataDescriptor>(d => d.Name == traitName && d.Type == TraitDescriptor.TraitType).ConfigureAwait(false);
+        var trait = await GetOrNull<PlotDataDescriptor>(d => d.Name == traitName && d.Type == PlotDataDescriptor.TraitType).ConfigureAwait(false);
 
         return trait?.ToTrait();
     }
 
     public async Task<TraitData?> GetPlotData(TraitDataKey traitDataKey)
     {
-        var descriptorType = await GetDescriptorType(traitDataKey.TraitName, TraitDescriptor.TraitType)
+        var descriptorType = await GetDescriptorType(traitDataKey.TraitName, PlotDataDescriptor.TraitType)
             .ConfigureAwait(false);
 
         return await GetTraitData(traitDataKey, descriptorType).ConfigureAwait(false);
@@ -766,8 +765,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         return navigationOrder switch
         {
-            NavigationOrder.NoteTakingOrder => plot.NoteTakingSequenceNumber,
-            NavigationOrder.HarvestOrder => plot.HarvestSequenceNumber,
+            NavigationOrder.NoteTaking => plot.NoteTakingSequenceNumber,
+            NavigationOrder.Harvest => plot.HarvestSequenceNumber,
             _ => throw new ArgumentOutOfRangeException(nameof(navigationOrder)),
         };
     }
@@ -1265,7 +1264,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
             // No plot exists so insert a new one with the specified observer (repetitive ID is not important).
             var plot = new InternalPlot(plotKey.PlotRange, plotKey.PlotRow)
             {
-                Status = PlotStatus.Saved,
+                Status = PlotStatus.Active,
                 Observer = observer,
             };
 
@@ -1293,7 +1292,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         {
             var plot = new InternalPlot(plotKey.PlotRange, plotKey.PlotRow)
             {
-                Status = PlotStatus.Saved,
+                Status = PlotStatus.Active,
             };
 
             await Insert(plot).ConfigureAwait(false);
@@ -1311,12 +1310,12 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
             switch (navigationOrder)
             {
-                case NavigationOrder.NoteTakingOrder:
+                case NavigationOrder.NoteTaking:
                     connection.Execute("UPDATE Plot SET NoteTakingSequenceNumber = ? WHERE Id = ?", newSequence, plotId);
                     await SetKeyValue(CurrentNoteTakingSequenceNumberKey, newSequence, KeyValueStubs.IntIn).ConfigureAwait(false);
                     break;
 
-                case NavigationOrder.HarvestOrder:
+                case NavigationOrder.Harvest:
                     connection.Execute("UPDATE Plot SET HarvestSequenceNumber = ? WHERE Id = ?", newSequence, plotId);
                     await SetKeyValue(CurrentHarvestSequenceNumberKey, newSequence, KeyValueStubs.IntIn).ConfigureAwait(false);
                     break;
@@ -1498,7 +1497,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
             .ConfigureAwait(false);
 
         // add the device traits and their dependencies...
-        foreach (var deviceTrait in links.Where(t => t.DataSource == TraitDataSource.ExternalDevice))
+        foreach (var deviceTrait in links.Where(t => t.DataSource == TraitDataSource.Device))
         {
             var dependencies = await GetDependencyTraitNames(deviceTrait.Name).ConfigureAwait(false);
 
@@ -1517,7 +1516,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         // Add visible custom traits...
         foreach (var trait in links.Where(t =>
-                     t.DataSource == TraitDataSource.User && t.Hidden is false))
+                     t.DataSource == TraitDataSource.Keyboard && t.Hidden is false))
             template.CustomTraits.Add(trait.ToTrait());
 
         return template;
@@ -1612,7 +1611,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     private async Task<IEnumerable<string>> GetAllCustomTraitDescriptors()
     {
         // The list of user trait names is cached until SaveTrait or DeleteTrait clears it.
-        _customTraitDescriptors ??= (await GetAllTraits().ConfigureAwait(false)).Where(t => t.DataSource == TraitDataSource.User).Select(t => t.Name).ToList();
+        _customTraitDescriptors ??= (await GetAllTraits().ConfigureAwait(false)).Where(t => t.DataSource == TraitDataSource.Keyboard).Select(t => t.Name).ToList();
 
         return _customTraitDescriptors;
     }
@@ -1705,10 +1704,10 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         var descriptor = await GetOrNull<PlotDataDescriptor>(d => d.Name == descriptorName && d.Type == type).ConfigureAwait(false);
 
-        // An unknown descriptor is reported as Char30 and is not cached, so it is looked up again
+        // An unknown descriptor is reported as String and is not cached, so it is looked up again
         // once it gets saved.
         if (descriptor is null)
-            return DataType.Char30;
+            return DataType.String;
 
         _descriptorTypeMap.AddOrUpdate(descriptorName!, _ => descriptor.DataType, (_, _) => descriptor.DataType);
 
@@ -1754,7 +1753,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     private async Task<IdentifierData?> GetIdentifierData(PlotData plotData)
     {
-        var descriptorType = await GetDescriptorType(plotData.DescriptorName, IdentifierDescriptor.IdentifierType)
+        var descriptorType = await GetDescriptorType(plotData.DescriptorName, PlotDataDescriptor.IdentifierType)
             .ConfigureAwait(false);
 
         return plotData.ToIdentifierData(descriptorType);
@@ -1803,7 +1802,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     private async Task<TraitData?> GetTraitData(PlotData plotData)
     {
-        var descriptorType = await GetDescriptorType(plotData.DescriptorName, TraitDescriptor.TraitType)
+        var descriptorType = await GetDescriptorType(plotData.DescriptorName, PlotDataDescriptor.TraitType)
             .ConfigureAwait(false);
 
         return plotData.ToTraitData(descriptorType);
@@ -1936,7 +1935,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         {
             var newPlot = new InternalPlot(dataKey.PlotKey.PlotRange, dataKey.PlotKey.PlotRow)
             {
-                Status = PlotStatus.Saved,
+                Status = PlotStatus.Active,
             };
 
             await Insert(newPlot).ConfigureAwait(false);

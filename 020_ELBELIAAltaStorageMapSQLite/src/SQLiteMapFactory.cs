@@ -25,7 +25,7 @@ public class SQLiteMapFactory
     public async Task<MapProjectIdentifier> CreateMap(CreateMapRequest createMapRequest, ILoggerFactory loggerFactory)
     {
         var filePath = await _projectRegistry.GetProjectFilePath(createMapRequest.ProjectId, createMapRequest.MapInfo.Name);
-        filePath.ChangeExtension(".hmf");
+        filePath = filePath.ChangeExtension(".hmf");
         var mapProjectIdentifier = await CreateMap(createMapRequest, filePath, loggerFactory);
 
         return mapProjectIdentifier;

@@ -130,7 +130,7 @@ public class SqlCeSystemDatabase : SqlCeDatabase, ISystemStorage
         var map = await GetMap(new MapProjectIdentifier(mapName, mapName));
         if (map != null)
         {
-            return new ActiveMapInfo(map.ProjectIdentifier, subMapName);
+            return new ActiveMapInfo(map.ProjectIdentifier, (SubMapIdentifier?)subMapName);
         }
 
         // if we are here, the map isn't in the system storage's maps and

@@ -31,7 +31,7 @@ public class SystemMapTable
         string description = DbDataHandler.GetString(DescriptionOrdinal, record);
         string filePath = DbDataHandler.GetString(PathOrdinal, record);
 
-        return new SystemMapInfo(new MapProjectIdentifier(name, filePath), description, creationDate);
+        return new SystemMapInfo(new MapProjectIdentifier(name, filePath), (MapDescription)description, (MapCreationDate)creationDate);
     }
 
     public void FillRecord(ISettableRecord record, SystemMapInfo mapInfo, string mapFilePath)
@@ -51,7 +51,7 @@ public class SystemMapTable
 
         // truncate it for SqlCE
         creationDate = creationDate.ToNearestSecond(MidpointRounding.ToZero);
-        if (!creationDate.IsValidDateTime())
+        if (!DbDataHandler.IsValidDateTime(creationDate))
         {
             throw new StorageException("The creation date for the map is not valid.");
         }

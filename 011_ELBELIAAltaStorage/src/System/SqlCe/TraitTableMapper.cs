@@ -61,20 +61,20 @@ public class TraitTableMapper
             displayName = name;
         }
 
-        // A default that fails to parse for its type leaves DefaultValue null. Number, Date and
-        // Integer are parsed with the invariant culture. Other types keep the raw string.
+        // A default that fails to parse for its type leaves DefaultValue null. Float, DateTime and
+        // Int are parsed with the invariant culture. Other types keep the raw string.
         object value = null;
         if (!String.IsNullOrEmpty(defaultValue))
         {
             switch (type)
             {
-                case DataType.Number:
+                case DataType.Float:
                     if (float.TryParse(defaultValue, NumberStyles.Float, CultureInfo.InvariantCulture, out float floatValue))
                     {
                         value = floatValue;
                     }
                     break;
-                case DataType.Date:
+                case DataType.DateTime:
                     if (DateTime.TryParse(defaultValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateValue))
                     {
                         // The parsed date is converted to local time. An unspecified-kind value is
@@ -82,7 +82,7 @@ public class TraitTableMapper
                         value = dateValue.ToLocalTime();
                     }
                     break;
-                case DataType.Integer:
+                case DataType.Int:
                     if (int.TryParse(defaultValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intValue))
                     {
                         value = intValue;
