@@ -13,6 +13,7 @@ using ELBELIA.Alta;
 using ELBELIA.Alta.Plugins;
 using DorneBex.Core.IO;
 using DorneBex.Mvvm;
+using ProgressChangedEventArgs = System.ComponentModel.ProgressChangedEventArgs;
 using Microsoft.Extensions.Logging;
 using ELBELIA.PluginManager.Core.Properties;
 
@@ -429,7 +430,7 @@ namespace ELBELIA.PluginManager
             if (bundlePaths == null || bundleFiles.Length == 0) throw new InvalidOperationException("At least 1 bundle must be included in a multi bundle");
             using var tempDirectory = TempDirectory.Create();
 
-            bundleFiles.Select(p => new FilePath(p)).ForEach(p => { p.CopyTo(tempDirectory.Directory, false); });
+            EnumerableExtensions.ForEach(bundleFiles.Select(p => new FilePath(p)), p => { p.CopyTo(tempDirectory.Directory, false); });
 
             if (File.Exists(filepath))
             {

@@ -102,6 +102,87 @@ public partial class PluginManifestHelper : IManifestHelper
         }
     }
 
+    /// <summary>Reads the manifests of the installed plugins (the <c>*.json</c> files directly in the plugins directory).</summary>
+    /// <param name="paths">The paths.</param>
+    /// <param name="logger">The logger; a manifest that cannot be read is logged and skipped.</param>
+    /// <returns>The installed manifests, each with its <see cref="PluginManifest.Path" /> set.</returns>
+    public static IList<PluginManifest> GetInstalledManifests(MirusPaths paths, ILogger<PluginManifestHelper>? logger)
+    {
+        var manifests = new List<PluginManifest>();
+        foreach (var manifestFile in paths.GetSpecialPath(MirusPaths.SpecialPath.PluginsDirectory).GetFiles($"*{PluginManifest.Extension}"))
+        {
+            try
+            {
+                manifests.Add(PluginManifest.FromFile(manifestFile));
+            }
+            catch (Exception ex)
+            {
+                logger?.LogWarning(ex, "Skipping unreadable plugin manifest {Path}", manifestFile);
+            }
+        }
+
+        return manifests;
+    }
+
+    /// <summary>Reads the manifests kept in the uninstall directories, each with the package it can be reinstalled from.</summary>
+    /// <param name="paths">The paths.</param>
+    /// <param name="logger">The logger; a manifest that cannot be read is logged and skipped.</param>
+    /// <returns>The uninstalled manifests and their package paths (null when no package was kept).</returns>
+    public static IEnumerable<(PluginManifest Manifest, string PluginPackagePath)> GetUninstalledManifests(MirusPaths paths, ILogger<PluginManifestHelper>? logger)
+    {
+        var uninstalled = new List<(PluginManifest Manifest, string PluginPackagePath)>();
+        var uninstalledRoot = paths.GetSpecialPath(MirusPaths.SpecialPath.PluginsDirectory).Combine(UninstalledPluginsDirectoryName);
+        foreach (var directory in uninstalledRoot.GetDirectories())
+        {
+            var uninstallDirectory = new DirectoryPath(directory);
+            foreach (var manifestFile in uninstallDirectory.GetFiles($"*{PluginManifest.Extension}"))
+            {
+                try
+                {
+                    var manifest = PluginManifest.FromFile(manifestFile);
+                    var packageFile = uninstallDirectory.GetFiles($"*{MirusPluginPackage.Extension}").FirstOrDefault();
+                    uninstalled.Add((manifest, packageFile));
+                }
+                catch (Exception ex)
+                {
+                    logger?.LogWarning(ex, "Skipping unreadable uninstalled plugin manifest {Path}", manifestFile);
+                }
+            }
+        }
+
+        return uninstalled;
+    }
+
+    /// <summary>
+    /// Uninstalls a plugin: its manifest, its installed package and its image are kept in its uninstall directory (so it can
+    /// be listed and reinstalled), then its installed files, manifest and package are removed.
+    /// </summary>
+    /// <param name="manifest">The manifest of the installed plugin.</param>
+    /// <param name="paths">The paths.</param>
+    /// <param name="logger">The logger.</param>
+    /// <param name="imageSource">The image shown for the plugin, kept with it when it is a file.</param>
+    public static void Uninstall(PluginManifest manifest, MirusPaths paths, ILogger<PluginManifestHelper>? logger, string? imageSource)
+    {
+        var uninstallDirectory = GetUninstallDirectory(manifest, paths).Touch();
+
+        var installedPackage = new FilePath(MirusPluginPackage.GetInstalledPackagePath(manifest, paths));
+        if (installedPackage.Exists)
+        {
+            installedPackage.MoveTo(uninstallDirectory);
+        }
+
+        if (!string.IsNullOrWhiteSpace(imageSource) && File.Exists(imageSource))
+        {
+            new FilePath(imageSource).CopyTo(uninstallDirectory, true);
+        }
+
+        manifest.Save(GetUninstallPath(manifest, uninstallDirectory));
+
+        MirusPluginPackage.RemoveInstalledFiles(manifest, paths);
+        new FilePath(GetInstallPath(manifest, paths)).TryDelete();
+        logger?.LogInformation("Uninstalled plugin {Token}", manifest.PluginToken);
+    }
+
     /// <summary>Gets the installed plugin path to which the given manifest is saved.</summary>
     /// <param name="manifest">The manifest.</param>
     /// <param name="paths">The paths.</param>

@@ -22,7 +22,7 @@ public interface IManifestHelper
 	/// Enumerates the uninstalled manifests and returns them as a tuple with the name.
 	/// </summary>
 	/// <returns></returns>
-	IEnumerable<(PluginManifest manifest, string name)> GetUninstalledManifests();
+	IEnumerable<(PluginManifest Manifest, string PluginPackagePath)> GetUninstalledManifests();
 
 	/// <summary>
 	/// Uninstalls the manifest by writing metadata to the specified location.

@@ -11,6 +11,7 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.PluginManager.Core.Properties;
 using DorneBex.Core;
 using DorneBex.Mvvm;
+using ProgressChangedEventArgs = System.ComponentModel.ProgressChangedEventArgs;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 
@@ -139,6 +140,48 @@ public sealed partial class InstallPluginViewModel : ScreenViewModel<InstallPlug
             AltaInstanceManager.UnlockSingleInstance();
         }
     }
+    // Installs the package under a progress message, tells the user how it went and, once installed, returns to the
+    // plugin list.
+    private async Task InstallPlugin()
+    {
+        _installStarted = true;
+        StartInstallationCommand.InvalidateCanExecute();
+        _tokenSource = new CancellationTokenSource();
+        _pluginPackage!.InstallProgressChanged += OnInstallProgressChanged;
+        _progressMessage = await ProgressMessage.ShowAsync(Resources.Installing, cancellationTokenSource: _tokenSource);
+        RunWorkerCompletedEventArgs? result = null;
+        try
+        {
+            result = await _pluginPackage.InstallAsync(_tokenSource.Token);
+            if (result.Error is not null)
+            {
+                throw result.Error;
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, "Failed to install {Plugin}", PluginName);
+            result = null;
+        }
+        finally
+        {
+            _pluginPackage.InstallProgressChanged -= OnInstallProgressChanged;
+            await _progressMessage.DisposeAsync();
+            _progressMessage = null;
+            CleanupAfterInstall();
+            StartInstallationCommand.InvalidateCanExecute();
+        }
+
+        if (result is null || result.Cancelled || !_pluginPackage.Installed)
+        {
+            await UserNotification.ShowError(string.Format(Resources.InstallFailureMessage, _pluginPackage.Manifests?.Length ?? 1), Resources.Error);
+            return;
+        }
+
+        await UserNotification.ShowSuccess(string.Format(Resources.InstallationSuccessfulFormatMessage, PluginName), Resources.InstallCompleteCaption);
+        await _viewNavigation.NavigateHome();
+    }
+
     private void OnInstallProgressChanged(object? sender, ProgressChangedEventArgs e)
     {
         // Assumes the progress message was created before progress events arrive.

@@ -14,8 +14,7 @@ using ELBELIA.Alta.Messaging;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Services;
 using ELBELIA.Alta.ViewModels;
-using Arguments = ELBELIA.PluginManager.Core.Arguments;
-using DorneBex.Mvvm.Extensions;
+using Arguments = ELBELIA.PluginManager.Arguments;
 
 namespace ELBELIA.PluginManager.ViewModels;
 
@@ -182,20 +181,20 @@ public partial class MainWindowViewModel : ViewModelBase, IViewPresenterAttachab
 
         switch (arg.Action)
         {
-            case ELBELIA.PluginManager.Core.Arguments.StartupAction.Active:
-            case ELBELIA.PluginManager.Core.Arguments.StartupAction.Install:
+            case Arguments.StartupAction.Active:
+            case Arguments.StartupAction.Install:
                 await PreparePluginInstall(arg.ManifestFile);
                 break;
 
-            case ELBELIA.PluginManager.Core.Arguments.StartupAction.Uninstall:
+            case Arguments.StartupAction.Uninstall:
                 UserNotificationPost.SendError("TODO - uninstall.", "TODO");
                 break;
 
-            case ELBELIA.PluginManager.Core.Arguments.StartupAction.Repair:
+            case Arguments.StartupAction.Repair:
                 await PreparePluginInstall(arg.ManifestFile);
                 break;
 
-            case ELBELIA.PluginManager.Core.Arguments.StartupAction.Output:
+            case Arguments.StartupAction.Output:
                 UserNotificationPost.SendWarning("Not sure why we would need this.", "TODO");
                 break;
         }
@@ -368,8 +367,8 @@ public partial class MainWindowViewModel : ViewModelBase, IViewPresenterAttachab
             _homeScreenMessage = new PluginListMessage
             {
                 NewInstance = false,
-                Type = ScreenRequestType.Home,
-                Animation = AnimationType.ForceNone
+                Type = ScreenRequestType.First,
+                Animation = AnimationType.None
             };
         }
         else

@@ -34,7 +34,7 @@ public class PluginActivateLocalMessage : ScreenChangeMessage<PluginActivateLoca
         : base(ViewContext.None)
     {
         RegistrationNumber = registrationNumber;
-        Type = ScreenRequestType.Modal;
+        Type = ScreenRequestType.Dialog;
     }
 
     public string RouteName { get; } = "PluginActivateLocal";

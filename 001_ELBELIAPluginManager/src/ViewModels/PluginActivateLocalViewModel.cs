@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
-using static ELBELIA.PluginManager.Resources.Strings;
+using static ELBELIA.PluginManager.Core.Properties.Resources;
 
 namespace ELBELIA.PluginManager.ViewModels;
 

@@ -34,7 +34,7 @@ public class PluginActivateOnlineMessage : ScreenChangeMessage<PluginActivateOnl
         : base(ViewContext.None)
     {
         MirusSerial = mirusSerial;
-        Type = ScreenRequestType.Modal;
+        Type = ScreenRequestType.Dialog;
     }
 
     public string RouteName { get; } = "PluginActivateOnline";

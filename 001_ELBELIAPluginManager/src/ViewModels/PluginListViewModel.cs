@@ -84,7 +84,7 @@ public partial class PluginListViewModel : ScreenViewModel<PluginListMessage>
 		{
 			e.Clear();
 			e.AddOrUpdate(helper.GetUninstalledManifests()
-				.Select(i => new PluginViewModel(i.manifest, _currentPaths, _loggerFactory, i.path)));
+				.Select(i => new PluginViewModel(i.Manifest, _currentPaths, _loggerFactory, i.PluginPackagePath)));
 		});
 	}
 

@@ -1,11 +1,12 @@
 using Dapplo.Microsoft.Extensions.Hosting.Wpf;
 using ELBELIA.Alta;
 using ELBELIA.PluginManager;
-using ELBELIA.PluginManager.Program;
+using static ELBELIA.PluginManager.Program;
 using ELBELIA.PluginManager.Views;
 using DorneBex.Mvvm;
 using DorneBex.Wpf;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace PluginInstaller;
 
@@ -36,6 +37,8 @@ public static class PluginInstallerCompositionRoot {
         serviceCollection.AddSingleton<IApplication, PluginManagerApplication>();
         serviceCollection.AddSingleton<IAsyncApplicationServiceProvider, ApplicationServiceProvider>();
         serviceCollection.AddSingleton<IWpfService, AppConfigurer>();
+        // The notification hub logs each notification through the application container's ILogger.
+        serviceCollection.AddSingleton<ILogger>(s => s.GetRequiredService<ILoggerFactory>().CreateLogger("PluginManager"));
 
         serviceCollection.AddSingleton<MainWindow>();
         // IWindowView forwards to the MainWindow singleton, so both resolve to the same window.

@@ -15,5 +15,12 @@ public enum ConditionVariables {
     ID2 = 4,
     ID3 = 5,
     IsFlush = 6,
-    CycleCount = 7
+    CycleCount = 7,
+    // Named by the evaluation point and designer checks; a condition evaluates none of these.
+    PlotCount = 8,
+    CompletedCycleCount = 9,
+    PendingCycleCompleteWeight = 10,
+    PendingPlotCompleteWeight = 11,
+    PreExperiment = 12,
+    PostExperiment = 13
 }

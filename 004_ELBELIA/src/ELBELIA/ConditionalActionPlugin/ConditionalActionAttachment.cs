@@ -11,7 +11,6 @@ using AsyncAwaitBestPractices;
 using DotNext.Threading;
 
 using ELBELIA.Alta;
-using ELBELIA.Alta.DataExtensions;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
@@ -185,12 +184,12 @@ namespace ELBELIA.ConditionalActionPlugin
 
 			if (hasPlotStart)
 			{
-				LockAsserted |= CycleLock.PlotStart;
+				LockAsserted |= CycleLock.PlotStartLock;
 			}
 
 			if (hasCycleStart)
 			{
-				LockAsserted |= CycleLock.CycleStart;
+				LockAsserted |= CycleLock.CycleStartLock;
 			}
 
 			return Task.CompletedTask;
@@ -279,10 +278,10 @@ namespace ELBELIA.ConditionalActionPlugin
 
 			// Keeps CycleStart held for the next cycle while any cycle start rule is still active.
 			// PreCycleHook clears it each cycle.
-			if (hasCycleStart && !LockAsserted.HasFlag(CycleLock.CycleStart))
+			if (hasCycleStart && !LockAsserted.HasFlag(CycleLock.CycleStartLock))
 			{
 				Logger.LogDebug("Re-asserting cycle start lock since start conditions are present");
-				LockAsserted |= CycleLock.CycleStart;
+				LockAsserted |= CycleLock.CycleStartLock;
 			}
 		}
 
@@ -328,17 +327,17 @@ namespace ELBELIA.ConditionalActionPlugin
 			// PlotStart is dropped only when no active rule waits on plot start.
 			if (hasPlotStart == false)
 			{
-				LockAsserted &= ~CycleLock.PlotStart;
+				LockAsserted &= ~CycleLock.PlotStartLock;
 			}
-			else if (!LockAsserted.HasFlag(CycleLock.PlotStart))
+			else if (!LockAsserted.HasFlag(CycleLock.PlotStartLock))
 			{
 				Logger.LogDebug("Re-asserting plot start lock when cycle {cycle} observer {observer} completed because a plot start evaluation point exists", currentCycle, observer);
-				LockAsserted |= CycleLock.PlotStart;
+				LockAsserted |= CycleLock.PlotStartLock;
 			}
 
 			// CycleStart is released only after the after-plot rules finish, so the next cycle
 			// cannot start while they are still acting.
-			if (LockAsserted.HasFlag(CycleLock.CycleStart))
+			if (LockAsserted.HasFlag(CycleLock.CycleStartLock))
 			{
 				if (tasks.Count > 0)
 				{
@@ -348,7 +347,7 @@ namespace ELBELIA.ConditionalActionPlugin
 				if (hasCycleStart == false)
 				{
 					Logger.LogDebug("Removing cycle start lock after post plot tasks completed and no start condition was present");
-					LockAsserted &= ~CycleLock.CycleStart;
+					LockAsserted &= ~CycleLock.CycleStartLock;
 				}
 			}
 		}
@@ -380,15 +379,15 @@ namespace ELBELIA.ConditionalActionPlugin
 				if (EvaluationPoint.IsBeforeCycleCompletes(action.EvaluationPoint) || (flush && EvaluationPoint.IsBeforePlotCompletes(action.EvaluationPoint)))
 				{
 					Logger.LogDebug("A conditional action ({Action}) exists with evaluation point {EvaluationPoint} so lock will be asserted", action.Name, action.EvaluationPoint);
-					LockAsserted |= CycleLock.RackPopped;
+					LockAsserted |= CycleLock.CycleEvacLock;
 				}
 			}
 
 			// The cycle start rules have just run, so the lock that held the cycle for them is
 			// released.
-			if (LockAsserted.HasFlag(CycleLock.CycleStart))
+			if (LockAsserted.HasFlag(CycleLock.CycleStartLock))
 			{
-				LockAsserted &= ~CycleLock.CycleStart;
+				LockAsserted &= ~CycleLock.CycleStartLock;
 			}
 		}
 
@@ -411,26 +410,26 @@ namespace ELBELIA.ConditionalActionPlugin
 				// RackPopped and never SubCycle or CycleStart.
 				if (EvaluationPoint.IsBeforeCycleCompletes(action.EvaluationPoint))
 				{
-					LockAsserted |= CycleLock.RackPopped;
+					LockAsserted |= CycleLock.CycleEvacLock;
 					Logger.LogDebug("A conditional action ({Action}) exists with evaluation point {EvaluationPoint} so lock {Lock} will be asserted", action.Name, action.EvaluationPoint, LockAsserted);
 				}
 				else if (EvaluationPoint.IsBeforeSubCycleCompletes(action.EvaluationPoint))
 				{
-					LockAsserted |= CycleLock.SubCycle;
+					LockAsserted |= CycleLock.EvacLock;
 					Logger.LogDebug("A conditional action ({Action}) exists with evaluation point {EvaluationPoint} so lock {Lock} will be asserted", action.Name, action.EvaluationPoint, LockAsserted);
 				}
 				else if (EvaluationPoint.IsOnCycleStart(action.EvaluationPoint))
 				{
-					LockAsserted |= CycleLock.CycleStart;
+					LockAsserted |= CycleLock.CycleStartLock;
 					Logger.LogDebug("A conditional action ({Action}) exists with evaluation point {EvaluationPoint} so lock {Lock} will be asserted", action.Name, action.EvaluationPoint, LockAsserted);
 				}
 			}
 
 			// Plot start rules ran above, so their lock is released for the rest of the plot.
-			if (LockAsserted.HasFlag(CycleLock.PlotStart))
+			if (LockAsserted.HasFlag(CycleLock.PlotStartLock))
 			{
 				Logger.LogDebug("Removing plot start lock");
-				LockAsserted &= ~CycleLock.PlotStart;
+				LockAsserted &= ~CycleLock.PlotStartLock;
 			}
 		}
 
@@ -662,8 +661,8 @@ namespace ELBELIA.ConditionalActionPlugin
 				if (EvaluationPoint.IsBeforePlotCompletes(action.EvaluationPoint))
 				{
 					// The flush flag passed to plot rules is true only for an IHMGrainGage in
-					// Normal mode.
-					bool isGrainGageCollector = AttachedParent is IHMGrainGage gage && gage.CollectionMode == CollectionMode.Normal;
+					// Plot mode.
+					bool isGrainGageCollector = AttachedParent is IHMGrainGage gage && gage.CollectionMode == CollectionMode.Plot;
 					// Passes the total cycle count as both the current and the completed cycle.
 					await action.Run(this, currentObserver, totalCycleCount, totalCycleCount, isGrainGageCollector);
 					removeLock = true;
@@ -680,18 +679,18 @@ namespace ELBELIA.ConditionalActionPlugin
 
 			if (lockPlotStart)
 			{
-				LockAsserted |= CycleLock.PlotStart;
+				LockAsserted |= CycleLock.PlotStartLock;
 			}
 
 			// RackPopped is released only when a before-plot rule actually ran.
 			if (removeLock)
 			{
-				LockAsserted &= ~CycleLock.RackPopped;
+				LockAsserted &= ~CycleLock.CycleEvacLock;
 			}
 
 			if (lockCycleStart)
 			{
-				LockAsserted |= CycleLock.CycleStart;
+				LockAsserted |= CycleLock.CycleStartLock;
 			}
 		}
 
@@ -889,19 +888,19 @@ namespace ELBELIA.ConditionalActionPlugin
 
 				if (hasCycleEnd)
 				{
-					LockAsserted |= CycleLock.CycleStart;
+					LockAsserted |= CycleLock.CycleStartLock;
 				}
 
 				if (hasPlotEnd)
 				{
-					LockAsserted |= CycleLock.PlotStart;
+					LockAsserted |= CycleLock.PlotStartLock;
 				}
 
 				// With several observers, PlotStart is asserted only on observer 1's first cycle.
 				if (hasCycleStart == true && AttachedParent.TotalObservers > 1 && observer == 1 && currentCycle == 1)
 				{
 					Logger.LogDebug("Asserting plot start lock after cycle data retrieved do to existance of plot start conditional action.");
-					LockAsserted |= CycleLock.PlotStart;
+					LockAsserted |= CycleLock.PlotStartLock;
 				}
 				else if (hasCycleStart && AttachedParent.TotalObservers > 1)
 				{
@@ -913,7 +912,7 @@ namespace ELBELIA.ConditionalActionPlugin
 
 			if (removeLock)
 			{
-				LockAsserted &= ~CycleLock.RackPopped;
+				LockAsserted &= ~CycleLock.CycleEvacLock;
 			}
 		}
 
@@ -944,7 +943,7 @@ namespace ELBELIA.ConditionalActionPlugin
 			// the next sub-cycle.
 			if (removeLock)
 			{
-				LockAsserted &= ~CycleLock.SubCycle;
+				LockAsserted &= ~CycleLock.EvacLock;
 				Task.Run(AddSubCycleLockAfterDelay).SafeFireAndForget();
 			}
 		}
@@ -952,7 +951,7 @@ namespace ELBELIA.ConditionalActionPlugin
 		private async Task AddSubCycleLockAfterDelay()
 		{
 			await Task.Delay(500);
-			LockAsserted |= CycleLock.SubCycle;
+			LockAsserted |= CycleLock.EvacLock;
 			Logger.LogDebug("Re-asserted the sub-cycle lock after previously releasig it");
 		}
 

@@ -3,12 +3,10 @@ using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices.DeviceProperties;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Async;
 using DorneBex.Wpf;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 
 namespace ELBELIA.ConditionalActionPlugin;
 

@@ -1,9 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Devices;
 using ELBELIA.ConditionalActionPlugin.ViewModels;
 using ELBELIA.ConditionalActionPlugin.Views;
+using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;

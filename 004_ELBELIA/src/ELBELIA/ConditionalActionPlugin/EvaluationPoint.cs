@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ELBELIA.Devices;
 using System.Windows.Data;
-using ELBELIA.Alta.Core;
 using ELBELIA.Devices.Actuators;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.ConditionalActionPlugin.Properties;

@@ -1,7 +1,5 @@
 namespace ELBELIA.ConditionalActionPlugin;
 
-using ELBELIA.Alta.Core;
-using ELBELIA.Alta.MaterialProperty;
 using ELBELIA.Plugins;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;

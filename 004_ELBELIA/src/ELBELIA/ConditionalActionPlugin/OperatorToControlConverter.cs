@@ -1,7 +1,5 @@
 using System;
 using System.Windows.Data;
-using ELBELIA.Alta.Core;
-using ELBELIA.Alta.Core.Controls;
 
 namespace ELBELIA.ConditionalActionPlugin
 {

@@ -2,12 +2,9 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using AsyncAwaitBestPractices;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Devices;
-using ELBELIA.Devices.Adapters;
-using ELBELIA.Devices.Grains;
 using ELBELIA.Devices.Scripting;
 using ELBELIA.Plugin.ConditionalAction;
 using ELBELIA.Plugins;
@@ -100,8 +97,8 @@ public class PluginCreator : IPluginCreator, IPluginServiceConfigurer
 			// ReSharper disable once InconsistentlySynchronizedField
 			_settingsProvider = new ConditionalActionSettingsProvider(_plugin, _dispatcher, _applicationSettingsProvider,
 				_viewFactory, _viewModelLocator, _loggerFactory);
-			serviceRegistrar.RegisterService<ISettingPanelProvider>(_settingsProvider);
-			serviceRegistrar.RegisterService<ICollectionAware>(_plugin);
+			serviceRegistrar.RegisterService((ISettingPanelProvider)_settingsProvider);
+			serviceRegistrar.RegisterService((ICollectionAware)_plugin);
 		}
 	}
 

@@ -39,6 +39,27 @@ internal sealed class CompositionRootAttribute : Attribute {
 }
 
 /// <summary>
+/// Marks a class for registration with the given lifetime, as itself or (generic form) as TService.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = true, Inherited = false)]
+internal sealed class InjectableAttribute : Attribute {
+    public InjectableAttribute(InjectAs injectionType) {
+        InjectionType = injectionType;
+    }
+
+    public InjectAs InjectionType { get; }
+}
+
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = true, Inherited = false)]
+internal sealed class InjectableAttribute<TService> : Attribute {
+    public InjectableAttribute(InjectAs injectionType) {
+        InjectionType = injectionType;
+    }
+
+    public InjectAs InjectionType { get; }
+}
+
+/// <summary>
 /// The marker attributes below carry no data; their meaning comes only from what reads them.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]

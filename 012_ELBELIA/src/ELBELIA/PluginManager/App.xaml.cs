@@ -1,10 +1,10 @@
+using AsyncAwaitBestPractices;
 using Serilog;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
-using ELBELIA.Alta.Core;
 using Dapplo.Microsoft.Extensions.Hosting.Wpf;
-using DorneBex.Common;
 using System.Globalization;
 
 namespace ELBELIA.PluginManager;
@@ -68,6 +68,17 @@ public partial class App : Application
 
   //-------------------------------------------------------------------------------------------------------------
   #region Event Handlers
+
+  /// <summary>
+  /// Named by App.xaml's Startup: routes the exceptions the handlers below are written for (the
+  /// dispatcher's own are wired in App.xaml).
+  /// </summary>
+  private void OnApplicationStartup(object sender, StartupEventArgs e)
+  {
+    AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
+    TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+    SafeFireAndForgetExtensions.SetDefaultExceptionHandling(HandleSafeFireAndForgetException);
+  }
 
   private void OnApplicationExit(object sender, ExitEventArgs e)
   {

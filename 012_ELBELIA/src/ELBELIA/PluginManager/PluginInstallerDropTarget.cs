@@ -122,7 +122,7 @@ namespace ELBELIA.PluginManager
         }
 
         private bool IsOnPluginListScreen() =>
-            _viewModel.CurrentScreen is PluginListMessage;
+            ((IViewNavigation)_viewModel).CurrentScreen is PluginListMessage;
 
         private bool IsValidPluginDrop(IDropInfo dropInfo)
         {

@@ -82,7 +82,7 @@ namespace ELBELIA.Plugins
             _logger.Information(CsvExporter.GetDelimitedCsvRow(outputRow));
         }
 
-        public DiagnosticLoggerStyle Style => DiagnosticLoggerStyle.File;
+        public DiagnosticLoggerStyle Style => DiagnosticLoggerStyle.Always;
 
         /// <summary>
         /// Only extends the in-memory header; nothing is written until WriteHeader or a LogData

@@ -2,6 +2,7 @@ using ELBELIA.Plugins.Hosting;
 using ELBELIA.Plugins.Listeners;
 using ELBELIA.Plugins.Managers;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace ELBELIA.Plugins;
 
@@ -17,6 +18,9 @@ public static class HmPluginsCompositionRoot
         serviceCollection.AddSingleton<DeviceWarningListener>();
         serviceCollection.AddSingleton<CollectionAwareServiceManager>();
         serviceCollection.AddSingleton<MapDataConsumerManager>();
+        // A program with a view model factory of its own that serves plugin view models registers it
+        // under this interface; otherwise plugins add their factories here.
+        serviceCollection.TryAddSingleton<IPluginHostViewModelFactory, PluginHostViewModelFactory>();
         PluginHostConfigurationComposition.Compose(serviceCollection);
     }
 }

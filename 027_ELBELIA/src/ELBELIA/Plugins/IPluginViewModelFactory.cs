@@ -7,7 +7,7 @@ namespace ELBELIA.Plugins
     /// <summary>
     /// A plugin VM factory.
     /// </summary>
-    [Inject(InjectAs.ForwardSingleton)]
+    [Injectable(InjectAs.ForwardSingleton)]
     public interface IPluginViewModelFactory : IViewModelFactory
     {
         /// <summary>

@@ -261,6 +261,75 @@ public partial class Plugin<T> : IPlugin<T>
 
     public override int GetHashCode() => ((Configuration != null ? Configuration.GetHashCode() : 0) * 397) ^ (Creator != null ? Creator.GetHashCode() : 0);
 
+    /// <summary>
+    /// Creates the plugin interface through the creator. A failure is not thrown: it is kept in
+    /// LoadError and LoadErrorMessage with the state Failed, or Ready when the plugin needs
+    /// activating, together with the repair or activation to offer where there is one.
+    /// </summary>
+    public async Task Load()
+    {
+        ThrowIfDisposed();
+        LoadError = null;
+        LoadErrorMessage = null;
+        RepairFunction = null;
+        RepairMessage = null;
+
+        try
+        {
+            IEnableable? pluginInterface = await Creator.CreatePlugin(_configuration, _serviceProvider);
+            if (pluginInterface is null)
+            {
+                throw new PluginLoadException(Plugins.Properties.Resources.NullInterfaceErrorMessage);
+            }
+
+            if (pluginInterface is not T typedInterface)
+            {
+                throw new PluginLoadException(Plugins.Properties.Resources.InvalidPluginInterfaceErrorMessage);
+            }
+
+            PluginInterface = typedInterface;
+            LoadState = PluginLoadState.Loaded;
+        }
+        catch (ELBELIA.Alta.Plugins.Licensing.PluginNotLicensedException e)
+        {
+            SetLoadFailure(e, Plugins.Properties.Resources.PluginNotActivatedErrorMessage, PluginLoadState.Ready,
+                Plugins.Properties.Resources.PluginActivationRepairMessage, Activate);
+        }
+        catch (PluginCorruptException e)
+        {
+            SetLoadFailure(e, Plugins.Properties.Resources.CorruptPluginErrorMessage, PluginLoadState.Failed,
+                Plugins.Properties.Resources.CorruptPluginRepairMessage, Repair);
+        }
+        catch (PluginMissingDependencyException e)
+        {
+            SetLoadFailure(e, Plugins.Properties.Resources.PluginMissingDependenciesErrorMessage, PluginLoadState.Failed,
+                Plugins.Properties.Resources.CorruptPluginRepairMessage, Repair);
+        }
+        catch (PluginMirusVersionException e)
+        {
+            SetLoadFailure(e, Plugins.Properties.Resources.PluginIncompatibleVersionErrorMessage, PluginLoadState.Failed);
+        }
+        catch (InvalidPluginManifestException e)
+        {
+            SetLoadFailure(e, Plugins.Properties.Resources.InvalidPluginManifestErrorMessage, PluginLoadState.Failed);
+        }
+        catch (Exception e)
+        {
+            SetLoadFailure(e, Plugins.Properties.Resources.PluginLoadFailureErrorMessage, PluginLoadState.Failed);
+        }
+    }
+
+    private void SetLoadFailure(Exception error, string message, PluginLoadState state, string? repairMessage = null,
+        Func<Task<string?>>? repairFunction = null)
+    {
+        _logger.LogError(error, "Plugin {PluginName} failed to load", Name);
+        LoadError = error;
+        LoadErrorMessage = message;
+        RepairMessage = repairMessage;
+        RepairFunction = repairFunction is null ? null : async () => await repairFunction() ?? string.Empty;
+        LoadState = state;
+    }
+
     protected virtual async ValueTask DisposeAsyncCore()
     {
         await Creator.DestroyPlugin();

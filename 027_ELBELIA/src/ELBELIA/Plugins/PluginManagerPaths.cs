@@ -18,11 +18,12 @@ namespace ELBELIA.Plugins
 
         /// <summary>
         /// Root is on the system drive: a system directory of C:\Windows\System32 gives
-        /// C:\AllaLix\PluginInstaller.
+        /// C:\AllaLix\PluginInstaller. A MIRUS_DATA_ROOT environment setting, when present, stands in
+        /// for that drive root (as for MirusPaths).
         /// </summary>
         private static Lazy<PluginManagerPaths> LazyDefault => new(() =>
         {
-            string pathRoot = System.IO.Path.GetPathRoot(Environment.SystemDirectory)!;
+            string pathRoot = Environment.GetEnvironmentVariable("MIRUS_DATA_ROOT") ?? System.IO.Path.GetPathRoot(Environment.SystemDirectory)!;
             DirectoryPath rootPath = new DirectoryPath(pathRoot).Combine("AllaLix").Combine("PluginInstaller");
             return new PluginManagerPaths(rootPath);
         });
@@ -119,7 +120,11 @@ namespace ELBELIA.Plugins
         public enum SpecialPath
         {
             PluginExports,
-            Logs
+            Logs,
+            // The name the plugin manager's start (012) reads the logs folder under.
+            CommonAppDataLocalLogsVendor = Logs,
+            // The name the plugin creator (001) saves its exported packages under.
+            Downloads = PluginExports
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELBELIA.Alta;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.ConditionalActionPlugin.Properties;

@@ -104,12 +104,12 @@ public partial class ConditionViewModel : ViewModelBase
 
         switch (Variable)
         {
-            case ConditionVariables.Weight:
-            case ConditionVariables.Moisture:
-            case ConditionVariables.TestWeight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Moisture:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight:
                 return ValidateGrainGageVariableRanges();
 
-            case ConditionVariables.IsFlush:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.IsFlush:
                 bool temp;
                 // An empty value is accepted for IsFlush. Any other text must parse as "true" or
                 // "false", in any letter case.
@@ -120,16 +120,16 @@ public partial class ConditionViewModel : ViewModelBase
                 }
                 break;
 
-            case ConditionVariables.CycleCount:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.CycleCount:
                 if (!IsValidInt())
                 {
                     _parent.AddError(Properties.Resources.CycleCountNumberError);
                 }
                 break;
 
-            case ConditionVariables.ID1:
-            case ConditionVariables.ID2:
-            case ConditionVariables.ID3:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.ID1:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.ID2:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.ID3:
                 break;
 
             default:
@@ -182,13 +182,13 @@ public partial class ConditionViewModel : ViewModelBase
     {
         switch (Variable)
         {
-            case ConditionVariables.Weight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight:
                 // If parsing fails, weight stays 0, so unparsable text converts as zero rather
                 // than throwing.
                 double.TryParse(value, out double weight);
                 return Convert.ToString(DevicePropertyFormatter.ConvertBackToDeviceUnits(weight, WeightUnits),
                     CultureInfo.InvariantCulture)!;
-            case ConditionVariables.TestWeight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight:
                 double.TryParse(value, out double testWeight);
                 return Convert.ToString(DevicePropertyFormatter.ConvertBackToDeviceUnits(testWeight, TestWeightUnits),
                     CultureInfo.InvariantCulture)!;
@@ -198,24 +198,24 @@ public partial class ConditionViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Gets the display value for a given <see cref="ConditionVariables.Weight" />  or <see cref="ConditionVariables.TestWeight" /> condition using
+    /// Gets the display value for a given <see cref="global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight" />  or <see cref="global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight" /> condition using
     /// the <see cref="DevicePropertyFormatter" />, this method will return the value in the current known user set units.
     /// This method will return the original <see cref="Condition.Value" /> if the <see cref="Condition.Variable" />
-    /// is not <see cref="ConditionVariables.Weight" /> or <see cref="ConditionVariables.TestWeight" />.
+    /// is not <see cref="global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight" /> or <see cref="global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight" />.
     /// </summary>
     /// <param name="condition">The condition to get the display value for.</param>
     private string GetDisplayValue(Condition condition)
     {
         switch (condition.Variable)
         {
-            case ConditionVariables.Weight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight:
                 // A stored value that does not parse shows as the converted form of 0.
                 double.TryParse(condition.Value, out double weight);
                 return Convert.ToString(
                     DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits("0.0#", WeightUnits, weight),
                     CultureInfo.InvariantCulture)!;
 
-            case ConditionVariables.TestWeight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight:
                 double.TryParse(condition.Value, out double testWeight);
                 return Convert.ToString(
                     DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits("0.0#", TestWeightUnits,
@@ -240,9 +240,9 @@ public partial class ConditionViewModel : ViewModelBase
     {
         switch (Variable)
         {
-            case ConditionVariables.Weight:
-            case ConditionVariables.Moisture:
-            case ConditionVariables.TestWeight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Moisture:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight:
                 AvailableOperators = new List<ConditionOperators>(4)
                 {
                     ConditionOperators.GreaterThan, ConditionOperators.GreaterThanOrEqual, ConditionOperators.LessThan,
@@ -250,9 +250,9 @@ public partial class ConditionViewModel : ViewModelBase
                 };
                 break;
 
-            case ConditionVariables.ID1:
-            case ConditionVariables.ID2:
-            case ConditionVariables.ID3:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.ID1:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.ID2:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.ID3:
                 AvailableOperators = new List<ConditionOperators>(7)
                 {
                     ConditionOperators.Equal, ConditionOperators.NotEqual, ConditionOperators.Contains,
@@ -261,14 +261,14 @@ public partial class ConditionViewModel : ViewModelBase
                 };
                 break;
 
-            case ConditionVariables.IsFlush:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.IsFlush:
                 AvailableOperators = new List<ConditionOperators>(2)
                 {
                     ConditionOperators.Equal, ConditionOperators.NotEqual
                 };
                 break;
 
-            case ConditionVariables.CycleCount:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.CycleCount:
                 AvailableOperators = new List<ConditionOperators>(7)
                 {
                     ConditionOperators.Equal, ConditionOperators.NotEqual,
@@ -327,7 +327,7 @@ public partial class ConditionViewModel : ViewModelBase
         _parent.RemoveError(Properties.Resources.InvalidValueForVariableFormat);
         switch (Variable)
         {
-            case ConditionVariables.Weight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight:
                 // The label is the short unit name wrapped in parentheses by unitFormat.
                 ValueUnits = string.Format(unitFormat,
                     DevicePropertyFormatter.ConvertToDisplayUnitsShort(WeightUnits));
@@ -340,7 +340,7 @@ public partial class ConditionViewModel : ViewModelBase
 
                 break;
 
-            case ConditionVariables.Moisture:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Moisture:
                 ValueUnits = string.Format(unitFormat,
                     DevicePropertyFormatter.ConvertToDisplayUnitsShort(
                         new DevicePropertyUnits(DorneBex.Core.Units.Unit.Percent)));
@@ -353,7 +353,7 @@ public partial class ConditionViewModel : ViewModelBase
 
                 break;
 
-            case ConditionVariables.TestWeight:
+            case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.TestWeight:
                 ValueUnits = string.Format(unitFormat,
                     DevicePropertyFormatter.ConvertToDisplayUnitsShort(TestWeightUnits));
                 // Test weight allows a range ten times wider at the top than weight does, 450000

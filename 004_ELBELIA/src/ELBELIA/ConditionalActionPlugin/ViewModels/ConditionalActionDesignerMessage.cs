@@ -22,11 +22,11 @@ namespace ELBELIA.ConditionalActionPlugin.ViewModels
     #region Ctor
 
     /// <summary>
-    /// Opens as a Goto within the Setup view context.
+    /// Opens as a screen within the Setup view context.
     /// </summary>
     public ConditionalActionDesignerMessage() : base(MirusViewContext.Setup)
     {
-      Type = ScreenRequestType.Goto;
+      Type = ScreenRequestType.Screen;
     }
 
     #endregion

@@ -10,7 +10,6 @@ using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
-using DorneBex.Wpf.Interop;
 using Microsoft.Win32;
 using ELBELIA.Alta.Views;
 using ELBELIA.PluginManager.Messaging;
@@ -68,7 +67,7 @@ public partial class MainWindow : MirusWindow, IWpfShell, IWindowView, IWinView<
     {
         try
         {
-            var msg = await ProgressMessage.ShowAsync(contents: "Loading...");
+            var msg = await ProgressMessage.ShowAsync(status: "Loading...");
             // Disposing the message hides the progress pop-up even when Load throws, before the
             // error toast appears.
             await using (msg)

@@ -1,7 +1,6 @@
 using System;
 using DorneBex.Core;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Messages;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
 using System.Windows;

@@ -1,8 +1,6 @@
 using System;
-using ELBELIA.Plugins.Windows.Wpf;
 using DorneBex.Core;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Messages;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Wpf;
 using Microsoft.Win32;

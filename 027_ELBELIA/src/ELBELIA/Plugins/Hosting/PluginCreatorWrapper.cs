@@ -8,7 +8,6 @@ using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Scripting;
 using ELBELIA.Plugins.Scripting;
-using ELBELIA.Plugins.Util;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.DependencyInjection;
@@ -108,16 +107,27 @@ namespace ELBELIA.Plugins.Hosting
                     await this._creatorForPlugin.DestroyPlugin();
                     this._creatorForPlugin = (IPluginCreator)null;
                 }
-                else if (this._scriptPlugin != null)
+                else
                 {
-                    await this._scriptPlugin.TryDisposeAsync();
-                    this._scriptPlugin = (ELBELIA.Plugins.Scripting.ScriptedPlugin)null;
+                    await this.DestroyScriptedPlugin();
                 }
             }
             catch (Exception ex)
             {
                 this._logger.LogError(ex);
             }
+        }
+
+        /// <summary>
+        /// Kept apart from DestroyPlugin (reading the field loads the scripted plugin types, which
+        /// are built on WPF input types), so releasing a plugin of any other kind never loads them.
+        /// </summary>
+        private async Task DestroyScriptedPlugin()
+        {
+            if (this._scriptPlugin == null)
+                return;
+            await this._scriptPlugin.TryDisposeAsync();
+            this._scriptPlugin = (ELBELIA.Plugins.Scripting.ScriptedPlugin)null;
         }
 
         /// <summary>
@@ -135,11 +145,21 @@ namespace ELBELIA.Plugins.Hosting
             }
             else
             {
+                this.RegisterScriptedPluginServices(serviceRegistrar);
+            }
+        }
+
+        /// <summary>
+        /// Kept apart from RegisterServices for the same reason as DestroyScriptedPlugin.
+        /// </summary>
+        private void RegisterScriptedPluginServices(IPluginServiceRegistrar serviceRegistrar)
+        {
+            {
                 if (this._scriptPlugin == null)
                     return;
                 serviceRegistrar.RegisterService((ICollectionAware)this._scriptPlugin);
                 serviceRegistrar.RegisterService((IDataStorer)this._scriptPlugin);
-                serviceRegistrar.RegisterService(this._scriptPlugin);
+                serviceRegistrar.RegisterService((ELBELIA.Devices.DeviceProperties.IDiagnosticsProvider)this._scriptPlugin);
                 serviceRegistrar.RegisterService((ELBELIA.Alta.IKeyHandler)this._scriptPlugin);
                 serviceRegistrar.RegisterService((ELBELIA.Alta.Plugins.ILocalizable)this._scriptPlugin);
                 serviceRegistrar.RegisterService((IMapDataConsumer)this._scriptPlugin);

@@ -58,7 +58,7 @@ namespace ELBELIA.Plugins.Hosting
         }
 
         /// <summary>Loads and discovers plugins.</summary>
-        public virtual Task LoadPlugins() => Task.CompletedTask;
+        public virtual Task LoadPlugins() => this.Loader.LoadPlugins(this.PluginHostConfiguration.PluginLicenseManager);
 
         /// <summary>
         /// The accessor is disposed before the registry it was built on.

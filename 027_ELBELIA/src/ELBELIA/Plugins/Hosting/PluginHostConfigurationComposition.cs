@@ -1,10 +1,12 @@
 using System.Reflection;
 using ELBELIA.Alta;
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Plugins.Licensing;
 using ELBELIA.Plugins.Hosting;
 using DorneBex.Core;
 using DorneBex.Core.IO;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.Plugins.Hosting;
 
@@ -34,5 +36,14 @@ internal static class PluginHostConfigurationComposition
                 configuration.ConfigureHostVersion(Assembly.GetExecutingAssembly().GetMajorMinorPatchVersion());
                 return configuration;
             });
+
+        // The host is built over this same collection, so a plugin that configures services gets
+        // a child container holding the application's registrations. Its registry and accessor
+        // are the ones the application and the plugins resolve.
+        collection.AddSingleton(c => new PluginHost(
+            c.GetRequiredService<PluginHostConfiguration>(), c, collection, c.GetRequiredService<ILoggerFactory>()));
+        collection.AddSingleton<IPluginHost>(c => c.GetRequiredService<PluginHost>());
+        collection.AddSingleton<IPluginRegistry>(c => c.GetRequiredService<PluginHost>().Registry);
+        collection.AddSingleton<IPluginAccessor>(c => c.GetRequiredService<PluginHost>().Accessor);
     }
 }

@@ -80,7 +80,7 @@ public class DeviceErrorListener : IDisposable
 
 	#region Other Members
 
-	private void OnDeviceErrorOccurred(object sender, ErrorEventArgs e)
+	private void OnDeviceErrorOccurred(object sender, ELBELIA.Devices.ErrorEventArgs e)
 	{
 		// Errors raised by a device that has already been disposed are dropped without any prompt.
 		if(sender is Device device && device.IsDisposed)

@@ -67,12 +67,12 @@ public class DeviceWarningListener : IDisposable
 	private static NotificationSeverity GetNotificationSeverity(
 		Severity severity)
 	{
-		// Severities without a mapping are shown as warnings, the same as Standard.
+		// Severities without a mapping are shown as warnings, the same as Warning.
 		return severity switch
 		{
-			Severity.Critical => NotificationSeverity.Error,
-			Severity.Informational => NotificationSeverity.Info,
-			Severity.Standard => NotificationSeverity.Warning,
+			Severity.Error => NotificationSeverity.Error,
+			Severity.Informational => NotificationSeverity.Normal,
+			Severity.Warning => NotificationSeverity.Warning,
 			_ => NotificationSeverity.Warning,
 		};
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using ELBELIA.Alta.Plugins;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Scripting;
 using DorneBex.Mvvm;

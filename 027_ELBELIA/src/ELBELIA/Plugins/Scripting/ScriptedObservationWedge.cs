@@ -104,7 +104,7 @@ namespace ELBELIA.Plugins.Scripting
         ///<param name="data">The new value to set the trait to, whose type should match the data type for the associated trait.</param>
         public WedgeResponse RespondWithData(object data)
         {
-            return new WedgeResponse(WedgeAction.Update, data);
+            return new WedgeResponse(WedgeAction.Auto, data);
         }
 
         protected override void ConfigureEngine()

@@ -14,7 +14,7 @@ using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.Scripting;
-using ELBELIA.Plugins.Scripting.ScriptDataModule;
+using static ELBELIA.Plugins.Scripting.ScriptDataModule;
 using IronPython.Runtime;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
@@ -29,7 +29,7 @@ namespace ELBELIA.Plugins.Scripting
     /// </summary>
     public abstract class ScriptedPlugin : Device, IScriptable, ILocalizable, IMapDataConsumer, ICollectionAware, IKeyHandler, IDataStorer
     {
-        public override string ImagePath => AppIcon.Script.ToString();
+        public override string ImagePath => AppIcon.PythonPlugin.ToString();
 
         [Localizable(false)]
         private readonly List<string> _imageExtensions = new(new[] { "jpg", "jpeg", "png", "bmp", "gif" });
@@ -515,7 +515,7 @@ namespace ELBELIA.Plugins.Scripting
             return Task.FromResult(true);
         }
 
-        protected object ExecuteMethod(string methodName, bool raiseErrorInsteadOfThrowing, params object[] parameters)
+        protected object ExecuteMethod(string methodName, bool raiseErrorInsteadOfThrowing = false, params object[] parameters)
         {
             object returnValue = null;
             WrapExecution(() => returnValue = EngineWrapper.InvokeMember(ScriptInstance, methodName, parameters), raiseErrorInsteadOfThrowing);
@@ -683,7 +683,7 @@ namespace ELBELIA.Plugins.Scripting
             WrapExecution(() => _version = ScriptInstance.version, false);
         }
 
-        protected void WrapExecution(Action action, bool raiseErrorInsteadOfThrowing)
+        protected void WrapExecution(Action action, bool raiseErrorInsteadOfThrowing = false)
         {
             try
             {
