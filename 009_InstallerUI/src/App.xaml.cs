@@ -7,10 +7,6 @@ namespace InstallerUI
     /// </summary>
     public partial class App : Application
     {
-        public App()
-        {
-            // Loads App.xaml, whose x:Class must stay InstallerUI.App.
-            InitializeComponent();
-        }
+        // App.xaml is loaded once, by AppConfigurer, when the host has created the application.
     }
 }

@@ -8,7 +8,8 @@ using DorneBex.Wpf;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using MirusInstaller;
+using static InstallerUI.MirusInstaller;
+using DispatcherApplication = InstallerUI.MirusInstaller.DispatcherApplication;
 using System.Windows;
 
 namespace InstallerUI;
@@ -38,8 +39,7 @@ public static class MirusInstallBootStrapperCompositionRoot
         serviceCollection.AddSingleton<IViewHost>(s => s.GetRequiredService<BootstrapperViewHost>());
         serviceCollection.AddSingleton<BootstrapperViewModelLocator>();
         serviceCollection.AddSingleton<IViewModelLocator>(s => s.GetRequiredService<BootstrapperViewModelLocator>());
-        serviceCollection.AddSingleton<BootstrapperViewNavigator>();
-        serviceCollection.AddSingleton<IViewNavigation>(s => s.GetRequiredService<BootstrapperViewNavigator>());
+        // BootstrapperViewNavigator stays out of the build (see InstallerUI.csproj).
         // Screen view models are transient, so each navigation to a screen gets a fresh instance,
         // and nothing here reuses an old one or its state.
         serviceCollection.AddTransient<ApplyActionViewModel>();

@@ -17,10 +17,10 @@ namespace InstallerUI.ViewModels;
 [Injectable(InjectAs.Transient)]
 public class InstallConfirmationViewModel : InstallViewModelBase<InstallConfirmationMessage>
 {
-    private readonly MelbevoInstaller _installer;
+    private readonly MirusInstaller _installer;
     private readonly ILoggerFactory _loggerFactory;
 
-    public InstallConfirmationViewModel(MelbevoInstaller installer, IInstallationNavigator installationNavigator, ILoggerFactory loggerFactory) : base("Confirm", installationNavigator, loggerFactory)
+    public InstallConfirmationViewModel(MirusInstaller installer, IInstallationNavigator installationNavigator, ILoggerFactory loggerFactory) : base("Confirm", installationNavigator, loggerFactory)
     {
         _installer = installer;
         _loggerFactory = loggerFactory;

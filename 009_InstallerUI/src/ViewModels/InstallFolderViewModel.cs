@@ -14,9 +14,9 @@ namespace InstallerUI.ViewModels;
 [Injectable(InjectAs.Transient)]
 public partial class InstallFolderViewModel : InstallViewModelBase<InstallFolderMessage>
 {
-    private readonly MelbevoInstaller _installer;
+    private readonly MirusInstaller _installer;
 
-    public InstallFolderViewModel(MelbevoInstaller installer, IInstallationNavigator installationNavigator, ILoggerFactory loggerFactory) : base("InstallDirectory", installationNavigator, loggerFactory)
+    public InstallFolderViewModel(MirusInstaller installer, IInstallationNavigator installationNavigator, ILoggerFactory loggerFactory) : base("InstallDirectory", installationNavigator, loggerFactory)
     {
         _installer = installer ?? throw new ArgumentNullException(nameof(installer));
         InstallFolder = _installer.InstallFolder;

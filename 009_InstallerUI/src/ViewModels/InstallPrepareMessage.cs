@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading.Tasks;
 using DorneBex.Core;
 using DorneBex.Mvvm;
+using ViewModel = DorneBex.Mvvm.ViewModel;
 
 namespace InstallerUI.ViewModels;
 

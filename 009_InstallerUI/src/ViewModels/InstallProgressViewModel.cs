@@ -17,10 +17,10 @@ using ExecuteFilesInUseEventArgs = WixToolset.BootstrapperApplicationApi.Execute
 using ExecuteMsiMessageEventArgs = WixToolset.BootstrapperApplicationApi.ExecuteMsiMessageEventArgs;
 using ExecutePackageBeginEventArgs = WixToolset.BootstrapperApplicationApi.ExecutePackageBeginEventArgs;
 using ExecutePackageCompleteEventArgs = WixToolset.BootstrapperApplicationApi.ExecutePackageCompleteEventArgs;
+using LogLevel = WixToolset.BootstrapperApplicationApi.LogLevel;
 using ELBELIA.Alta.Properties;
 using Microsoft.Extensions.Logging;
 using Mirus.Installer.Plans;
-using MsiPackage = InstallerUI.Engine.MsiPackage;
 using Package = InstallerUI.Engine.Package;
 using PlanCompleteEventArgs = WixToolset.BootstrapperApplicationApi.PlanCompleteEventArgs;
 
@@ -32,7 +32,7 @@ namespace InstallerUI.ViewModels;
 /// shuts the application down, depending on the display mode.
 /// </summary>
 [Injectable(InjectAs.Transient)]
-public class InstallProgressViewModel : InstallViewModelBase<InstallProgressMessage>
+public partial class InstallProgressViewModel : InstallViewModelBase<InstallProgressMessage>
 {
     #region Constants and Readonly Fields
 

@@ -76,7 +76,7 @@ public abstract partial class InstallViewModelBase<T> : ScreenViewModel<T>
     /// <param name="errorMessage">The message to display to the user.</param>
     /// <param name="exception">The exception to raise.s</param>
     /// <returns><see cref="Task" />.</returns>
-    protected Task RaiseError(string errorMessage, Exception exception)
+    protected Task RaiseError(string errorMessage, Exception? exception = null)
     {
         // A null exception is accepted. The message is still shown to the user, but nothing is
         // logged.

@@ -10,7 +10,6 @@ using InstallerUI.Messaging;
 using InstallerUI.Properties;
 
 using DorneBex.Core;
-using DorneBex.Mvvm.Factory;
 
 using Microsoft.Extensions.Logging;
 

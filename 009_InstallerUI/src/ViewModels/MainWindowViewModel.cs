@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -10,7 +11,6 @@ using InstallerUI.Messaging;
 
 using DorneBex.Core;
 using DorneBex.Mvvm;
-using DorneBex.Mvvm.Factory;
 using DorneBex.Mvvm.ViewModel;
 
 using Microsoft.Extensions.Logging;

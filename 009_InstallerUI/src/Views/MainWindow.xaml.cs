@@ -63,6 +63,8 @@ namespace InstallerUI.Views
                 {
                     viewModel.Disposed += WhenViewModelDisposed;
                     viewModel.PropertyChanged += WhenViewModelPropertyChanged;
+                    // Screens are shown in the window's view presenter (declared in MainWindow.xaml).
+                    viewModel.AttachViewPresenter((IViewPresenter)FindResource("ViewPresenter"));
                 }
 
                 return;
@@ -77,6 +79,8 @@ namespace InstallerUI.Views
                 {
                     viewModel.Disposed += WhenViewModelDisposed;
                     viewModel.PropertyChanged += WhenViewModelPropertyChanged;
+                    // Screens are shown in the window's view presenter (declared in MainWindow.xaml).
+                    viewModel.AttachViewPresenter((IViewPresenter)FindResource("ViewPresenter"));
                 }
             });
         }
