@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using AsyncAwaitBestPractices;
 using ELBELIA.Alta.Properties;
 using DorneBex.Core.IO;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,7 +19,7 @@ namespace ELBELIA.ServiceApp
 	/// </summary>
 	public partial class App
 	{
-		private ILogger? _logger;
+		private Microsoft.Extensions.Logging.ILogger? _logger;
 		private ILoggerFactory? _loggerFactory;
 
 		/// <summary>
@@ -43,6 +44,17 @@ namespace ELBELIA.ServiceApp
 					.FileName));
 
 			Current.Shutdown();
+		}
+
+		/// <summary>
+		/// Named by App.xaml's Startup: routes the exceptions the handlers below are written for (the
+		/// dispatcher's own are wired in App.xaml).
+		/// </summary>
+		private void OnApplicationStartup(object sender, StartupEventArgs e)
+		{
+			AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
+			TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+			SafeFireAndForgetExtensions.SetDefaultExceptionHandling(HandleSafeFireAndForgetException);
 		}
 
 		private void OnApplicationExit(object sender, ExitEventArgs e)
@@ -93,7 +105,7 @@ namespace ELBELIA.ServiceApp
 			// Flushes Serilog before the modal box blocks, so logged entries are written even if
 			// the process ends while the box is open.
 			Log.CloseAndFlush();
-			MessageBox.Show(string.Format(Resource.App_DisplayErrorAndExit_An_unknown_error_has_occurred___0__will_now_close_, nameof(Mirus)));
+			MessageBox.Show(string.Format(Resource.App_DisplayErrorAndExit_An_unknown_error_has_occurred___0__will_now_close_, "Mirus")); // was nameof(Mirus), a name declared nowhere; same text
 			Shutdown();
 		}
 

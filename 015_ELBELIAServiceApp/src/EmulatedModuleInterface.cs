@@ -64,20 +64,20 @@ public class EmulatedModuleInterface : IModuleInterface
     /// </summary>
     public async Task UpdateFirmwareVersion(string firmwarePath)
     { 
-        await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(0, 10, FirmwareUpdateStatus.Started), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
+        await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(0, 10, FirmwareUpdateStatus.Pending), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
 
 
         for (int i = 0; i < 10; i++)
         {
             await Task.Delay(250);
-            await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(i, 10, FirmwareUpdateStatus.InProgress), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
+            await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(i, 10, FirmwareUpdateStatus.Updating), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
         }
 
         await Task.Delay(250);
-        await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(10, 10, FirmwareUpdateStatus.Complete), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
+        await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(10, 10, FirmwareUpdateStatus.Finished), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
 
         await Task.Delay(250);
-        await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(10, 10, FirmwareUpdateStatus.Idle), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
+        await RaiseFirmwareUpdateProgressChanged(new VcgFirmwareUpdateProgressEventArgs(new VcgFirmwareUpdateProgress(10, 10, FirmwareUpdateStatus.Finished), ImmutableDictionary<byte, VcgFirmwareUpdateProgress>.Empty));
     }
 
 

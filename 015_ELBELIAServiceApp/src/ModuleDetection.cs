@@ -198,7 +198,7 @@ public static class ModuleDetection
         {
             // Conflicts are recognised only by this text in the send error's message, so a change
             // to that text stops conflict detection.
-            if (e.Error == CanError.SendError && e.Exception.Message.Contains("Multiple Modules with ID"))
+            if (e.Error == CanError.InvalidPacket && e.Exception.Message.Contains("Multiple Modules with ID"))
             {
                 ModuleInfo info = GetOrCreateModuleInfo(e.Sender);
                 info.AddressConflict = true;
@@ -212,11 +212,11 @@ public static class ModuleDetection
                 return; // Handle some strange cases - best left ignored
 
             // Ignore boot loader update complete
-            if (args.Data.PacketType == PacketType.EmergencyDataFrame &&
+            if (args.Data.PacketType == PacketType.ErrorPdo &&
                 args.Data.Index == 0x80)
                 return;
 
-            if (args.Data.PacketType != PacketType.EmergencyDataFrame)
+            if (args.Data.PacketType != PacketType.ErrorPdo)
                 _logger.LogDebug("Got detect response: {0}.", args.Data);
 
             await args.HandleAsync(async () =>
@@ -260,10 +260,10 @@ public static class ModuleDetection
                         info.FirmwareVersion = new Version(args.Data.Data[1], args.Data.Data[2]);
                     }
                 }
-                else if (args.Data.PacketType == PacketType.SDOResponseFrame
+                else if (args.Data.PacketType == PacketType.SdoResponse
                     && args.Data.Index == 0x3001
                     && args.Data.SubIndex == 0x02
-                    && args.Data.CommandSpecifier == CanOpenSdoCommandSpecifiers.WriteReply)
+                    && args.Data.CommandSpecifier == CanOpenSdoCommandSpecifiers.ReadResponse)
                 {
                     info.InBootLoader = false;
                     // A patch reply also shows the module is running application firmware, so the

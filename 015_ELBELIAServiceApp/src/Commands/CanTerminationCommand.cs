@@ -1,8 +1,7 @@
 using System.Threading.Tasks;
 using ELBELIA.Devices;
-using ELBELIA.Devices.VCG.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
-using DorneBex.Extensions.LoggingExtensions;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.ServiceApp.Commands;

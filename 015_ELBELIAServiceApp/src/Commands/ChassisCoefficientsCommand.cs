@@ -1,9 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using ELBELIA.Devices;
-using ELBELIA.Devices.VCG.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
-using DorneBex.Extensions.LoggingExtensions;
 using Microsoft.Extensions.Logging;
 using ChassisCoefficientIndex = ELBELIA.Devices.VCG.VCG.Sdo.ChassisCoefficients;
 
@@ -14,7 +13,7 @@ public class ChassisCoefficientsCommand : StandaloneSDOCommand<ChassisCoefficien
     private ChassisCoefficients _pendingCoefficients;
 
     public ChassisCoefficientsCommand(ModuleInterface module, ILoggerFactory loggerFactory)
-        : base(CAN_IndexId.VCG_ChassisCoefficientIndexId, (byte)SubIndex.MaxValue, module, loggerFactory)
+        : base(CAN_IndexId.VCG_ChassisCoefficientIndexId, (byte)ChassisCoefficientIndex.CommitIndex, module, loggerFactory)
     {
         // Addressed to the node two above the module address, the same node the factory reset
         // uses.

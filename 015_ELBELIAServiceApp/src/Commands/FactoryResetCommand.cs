@@ -2,9 +2,8 @@ using System;
 using System.Threading.Tasks;
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG;
-using ELBELIA.Devices.VCG.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
-using DorneBex.Extensions.LoggingExtensions;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.ServiceApp.Commands;
@@ -17,7 +16,7 @@ public class FactoryResetCommand : StandaloneSDOCommand<CanSettings>, IFactoryRe
     private readonly ModuleInterface _module;
 
     public FactoryResetCommand(ModuleInterface module, ILoggerFactory loggerFactory)
-        : base(CAN_IndexId.VCG_CAN_IndexId, (byte)CanSettings.CanNodeAddress, module, loggerFactory)
+        : base(CAN_IndexId.VCG_CAN_IndexId, (byte)CanSettings.NodeId, module, loggerFactory)
     {
         _module = module;
         // SDO requests are always mapped to the device's "main" node.
@@ -30,17 +29,17 @@ public class FactoryResetCommand : StandaloneSDOCommand<CanSettings>, IFactoryRe
     /// <exception cref="TimeoutException"></exception>
     public async Task ExecuteReset()
     {
-        // The reset is requested by writing this fixed value, little-endian, to the CanControl
+        // The reset is requested by writing this fixed value, little-endian, to the RestoreDefaults
         // subindex.
         CanData sdoRequest = CanData.CreateSdoRequest(true, (short)CAN_IndexId.VCG_CAN_IndexId,
-            (byte)CanSettings.CanControl, ReceiverNodeId, EndianAwareBitConverter.GetBytes(8743, Endianness.Little));
+            (byte)CanSettings.RestoreDefaults, ReceiverNodeId, EndianAwareBitConverter.GetBytes(8743, Endianness.Little));
         Logger.LogInformation("Executing factory reset.");
-        await Send(false, CanCommandType.Status, sdoRequest);
+        await Send(false, CanCommandType.Normal, sdoRequest);
 
         const int retryMs = 5000;
-        // Restart is confirmed in two stages: Initializing must be seen within 5 s, then
+        // Restart is confirmed in two stages: BootUp must be seen within 5 s, then
         // Operational within a further 2 s.
-        bool success = await _module.VcgCommands.Heartbeat.AwaitNext(NodeState.Initializing, TimeSpan.FromMilliseconds(retryMs));
+        bool success = await _module.VcgCommands.Heartbeat.AwaitNext(NodeState.BootUp, TimeSpan.FromMilliseconds(retryMs));
         if (!success)
         {
             throw new TimeoutException("Timeout waiting for module to restart after factory reset.");
@@ -54,9 +53,9 @@ public class FactoryResetCommand : StandaloneSDOCommand<CanSettings>, IFactoryRe
 
     protected override ValueTask ProcessSdoReply(CanDataReceivedEventArgs args)
     {
-        // Only the reply on CanControl completes the command; replies on other subindexes stay
+        // Only the reply on RestoreDefaults completes the command; replies on other subindexes stay
         // unhandled.
-        if (args.Data.SubIndex == (byte)CanSettings.CanControl)
+        if (args.Data.SubIndex == (byte)CanSettings.RestoreDefaults)
         {
             args.Handled = true;
             return CompleteCommand();

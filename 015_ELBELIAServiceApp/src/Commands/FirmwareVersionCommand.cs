@@ -2,8 +2,7 @@ using System;
 using System.Threading.Tasks;
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG;
-using ELBELIA.Devices.VCG.VCG.Sdo;
-using DorneBex.Extensions.LoggingExtensions;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using Microsoft.Extensions.Logging;
 
 namespace ELBELIA.ServiceApp.Commands;
@@ -25,7 +24,7 @@ public class FirmwareVersionCommand : ServiceVCGCommand
 
     public Version? Version { get => Module.FirmwareVersion; set => Module.FirmwareVersion = value; }
 
-    protected override CanCommandType Type => CanCommandType.Service;
+    protected override CanCommandType Type => CanCommandType.Normal;
 
     public override ValueTask ProcessReply(CanDataReceivedEventArgs args)
     {
@@ -54,7 +53,7 @@ public class FirmwareVersionCommand : ServiceVCGCommand
             args.Handled = true;
             return CompleteCommand();
         }
-        if (args.Data.PacketType == PacketType.Response && args.Data.Index == (ushort)CAN_IndexId.Generic && args.Data.SubIndex == (byte)GenericSubIndex.FirmwareVersion && args.Data.CommandSpecifier == CanOpenSdoCommandSpecifiers.ReadNormalSdoResponse)
+        if (args.Data.PacketType == PacketType.SdoResponse && args.Data.Index == (ushort)CAN_IndexId.Generic && args.Data.SubIndex == (byte)GenericSubIndex.FirmwareVersion && args.Data.CommandSpecifier == CanOpenSdoCommandSpecifiers.ReadResponse)
         {
             InBootLoader = false;
             // Adds byte 0 as the build number to the version from the legacy reply, which must
@@ -76,13 +75,13 @@ public class FirmwareVersionCommand : ServiceVCGCommand
 
     public async Task RetrieveVersion()
     {
-        await Send(false, CanCommandType.Service, new CanData((byte)VcgCommand.FirmwareVersion, ReceiverNodeId, []));
+        await Send(false, CanCommandType.Normal, new CanData((byte)VcgCommand.FirmwareVersion, ReceiverNodeId, []));
         Logger.LogDebug("Got legacy build version for ({0}): {1}.", ReceiverNodeId, Version);
         
         // Only firmware 7 or later, outside the bootloader, is asked for the build number by SDO.
         if (Version?.Major >= 7 && !InBootLoader)
         {
-            await Send(false, CanCommandType.Service,
+            await Send(false, CanCommandType.Normal,
                 CanData.CreateSdoRequest(false, (short)CAN_IndexId.Generic, (byte)GenericSubIndex.FirmwareVersion, ReceiverNodeId));
         }
     }

@@ -22,7 +22,7 @@ public class GrainGageTypeCommand : StandaloneSDOCommand<ELBELIA.Devices.VCG.VCG
 
     public GrainGageType GrainGageType { get; set; }
 
-    public Task RetrieveType() => Read(ELBELIA.Devices.VCG.VCG.Sdo.SystemSettings.GrainGageType);
+    public Task RetrieveType() => Read(ELBELIA.Devices.VCG.VCG.Sdo.SystemSettings.GrainGageSystemType);
 
     public async Task StoreType(GrainGageType type)
     {
@@ -32,14 +32,14 @@ public class GrainGageTypeCommand : StandaloneSDOCommand<ELBELIA.Devices.VCG.VCG
         var data = CanData.CreateSdoRequest(true, 20791, 0, ReceiverNodeId,
             EndianAwareBitConverter.GetBytes((int)type, Endianness.LittleEndian));
         Logger.LogInformation("Changing GrainGageType to {0}.", type);
-        await Send(false, CanCommandType.Critical, data);
+        await Send(false, CanCommandType.Normal, data);
 
         // A type change restarts the module, so first wait for its heartbeat to leave operation,
         // then for it to return, before trusting any later command.
-        if (!await _module.VcgCommands.Heartbeat.AwaitNext(NodeState.Changing, TimeSpan.FromMilliseconds(5000)))
+        if (!await _module.VcgCommands.Heartbeat.AwaitNext(NodeState.BootUp, TimeSpan.FromMilliseconds(5000)))
             throw new TimeoutException("Timeout waiting for module to restart after GrainGageType change.");
 
-        if (!await _module.VcgCommands.Heartbeat.AwaitNext(NodeState.Operation, TimeSpan.FromMilliseconds(2000)))
+        if (!await _module.VcgCommands.Heartbeat.AwaitNext(NodeState.Operational, TimeSpan.FromMilliseconds(2000)))
             throw new TimeoutException("Timeout waiting for module to restart after GrainGageType change.");
     }
 

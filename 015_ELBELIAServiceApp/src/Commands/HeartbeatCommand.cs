@@ -73,7 +73,7 @@ public class HeartbeatCommand : ServiceVCGCommand
         // is the node state.
         if (args.Data.Sender != ReceiverNodeId)
             return ValueTask.CompletedTask;
-        if (args.Data.PacketType != PacketType.Heartbeat)
+        if (args.Data.PacketType != PacketType.Nmt)
             return ValueTask.CompletedTask;
         if (args.Data.Data.Length < 1)
             return ValueTask.CompletedTask;

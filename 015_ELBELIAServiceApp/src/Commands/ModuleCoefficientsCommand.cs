@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ELBELIA.Devices;
-using ELBELIA.Devices.VCG.VCG.Sdo;
+using static ELBELIA.Devices.VCG.VCG.Sdo;
 using DorneBex.Core;
 using System;
 using System.Threading.Tasks;
@@ -27,18 +27,18 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		// its own sub-index.
 		ModuleCoefficientSubIndex[] array = new ModuleCoefficientSubIndex[12]
 		{
-	ModuleCoefficientSubIndex.ModuleCoefficient0,
-	ModuleCoefficientSubIndex.ModuleCoefficient1,
-	ModuleCoefficientSubIndex.ModuleCoefficient2,
-	ModuleCoefficientSubIndex.ModuleCoefficient3,
-	ModuleCoefficientSubIndex.ModuleCoefficient4,
-	ModuleCoefficientSubIndex.ModuleCoefficient5,
-	ModuleCoefficientSubIndex.ModuleCoefficient6,
-	ModuleCoefficientSubIndex.ModuleCoefficient7,
-	ModuleCoefficientSubIndex.ModuleCoefficient8,
-	ModuleCoefficientSubIndex.ModuleCoefficient9,
-	ModuleCoefficientSubIndex.ModuleCoefficient10,
-	ModuleCoefficientSubIndex.ModuleCoefficient11
+	ModuleCoefficientSubIndex.Ax,
+	ModuleCoefficientSubIndex.Bx,
+	ModuleCoefficientSubIndex.Cx,
+	ModuleCoefficientSubIndex.Dx,
+	ModuleCoefficientSubIndex.Ay,
+	ModuleCoefficientSubIndex.By,
+	ModuleCoefficientSubIndex.Cy,
+	ModuleCoefficientSubIndex.Dy,
+	ModuleCoefficientSubIndex.Az,
+	ModuleCoefficientSubIndex.Bz,
+	ModuleCoefficientSubIndex.Cz,
+	ModuleCoefficientSubIndex.Dz
 		};
 		for (int i = 0; i < array.Length; i++)
 		{
@@ -60,18 +60,18 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		base.Logger.LogInformation("Storing all DSP module tilt coefficients:{0}.", coefficients);
 		(ModuleCoefficientSubIndex, double)[] array = new (ModuleCoefficientSubIndex, double)[12]
 		{
-	(ModuleCoefficientSubIndex.ModuleCoefficient0, _pendingCoefficients.Ax),
-	(ModuleCoefficientSubIndex.ModuleCoefficient1, _pendingCoefficients.Bx),
-	(ModuleCoefficientSubIndex.ModuleCoefficient2, _pendingCoefficients.Cx),
-	(ModuleCoefficientSubIndex.ModuleCoefficient3, _pendingCoefficients.Dx),
-	(ModuleCoefficientSubIndex.ModuleCoefficient4, _pendingCoefficients.Ay),
-	(ModuleCoefficientSubIndex.ModuleCoefficient5, _pendingCoefficients.By),
-	(ModuleCoefficientSubIndex.ModuleCoefficient6, _pendingCoefficients.Cy),
-	(ModuleCoefficientSubIndex.ModuleCoefficient7, _pendingCoefficients.Dy),
-	(ModuleCoefficientSubIndex.ModuleCoefficient8, _pendingCoefficients.Az),
-	(ModuleCoefficientSubIndex.ModuleCoefficient9, _pendingCoefficients.Bz),
-	(ModuleCoefficientSubIndex.ModuleCoefficient10, _pendingCoefficients.Cz),
-	(ModuleCoefficientSubIndex.ModuleCoefficient11, _pendingCoefficients.Dz)
+	(ModuleCoefficientSubIndex.Ax, _pendingCoefficients.Ax),
+	(ModuleCoefficientSubIndex.Bx, _pendingCoefficients.Bx),
+	(ModuleCoefficientSubIndex.Cx, _pendingCoefficients.Cx),
+	(ModuleCoefficientSubIndex.Dx, _pendingCoefficients.Dx),
+	(ModuleCoefficientSubIndex.Ay, _pendingCoefficients.Ay),
+	(ModuleCoefficientSubIndex.By, _pendingCoefficients.By),
+	(ModuleCoefficientSubIndex.Cy, _pendingCoefficients.Cy),
+	(ModuleCoefficientSubIndex.Dy, _pendingCoefficients.Dy),
+	(ModuleCoefficientSubIndex.Az, _pendingCoefficients.Az),
+	(ModuleCoefficientSubIndex.Bz, _pendingCoefficients.Bz),
+	(ModuleCoefficientSubIndex.Cz, _pendingCoefficients.Cz),
+	(ModuleCoefficientSubIndex.Dz, _pendingCoefficients.Dz)
 		};
 		for (int i = 0; i < array.Length; i++)
 		{
@@ -83,7 +83,7 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		}
 		// The save code is sent only after all twelve writes have been awaited, and one failed
 		// write stops the loop before it.
-		await Write(4660, ModuleCoefficientSubIndex.StoreSave);
+		await Write(4660, ModuleCoefficientSubIndex.CommitIndex);
 		base.Logger.LogInformation("Store module tilt complete.");
 	}
 
@@ -99,47 +99,47 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		ModuleCoefficientSubIndex subIndex = (ModuleCoefficientSubIndex)data.SubIndex;
 		switch (subIndex)
 		{
-			case ModuleCoefficientSubIndex.ModuleCoefficient0:
+			case ModuleCoefficientSubIndex.Ax:
 				_pendingCoefficients.Ax = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient1:
+			case ModuleCoefficientSubIndex.Bx:
 				_pendingCoefficients.Bx = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient2:
+			case ModuleCoefficientSubIndex.Cx:
 				_pendingCoefficients.Cx = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient3:
+			case ModuleCoefficientSubIndex.Dx:
 				_pendingCoefficients.Dx = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient4:
+			case ModuleCoefficientSubIndex.Ay:
 				_pendingCoefficients.Ay = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient5:
+			case ModuleCoefficientSubIndex.By:
 				_pendingCoefficients.By = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient6:
+			case ModuleCoefficientSubIndex.Cy:
 				_pendingCoefficients.Cy = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient7:
+			case ModuleCoefficientSubIndex.Dy:
 				_pendingCoefficients.Dy = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient8:
+			case ModuleCoefficientSubIndex.Az:
 				_pendingCoefficients.Az = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient9:
+			case ModuleCoefficientSubIndex.Bz:
 				_pendingCoefficients.Bz = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient10:
+			case ModuleCoefficientSubIndex.Cz:
 				_pendingCoefficients.Cz = num;
 				break;
-			case ModuleCoefficientSubIndex.ModuleCoefficient11:
+			case ModuleCoefficientSubIndex.Dz:
 				_pendingCoefficients.Dz = num;
 				break;
 			default:
 				throw new ArgumentOutOfRangeException();
 			// A reply to the save code carries no coefficient, so it only completes the command
 			// and leaves the pending set unchanged.
-			case ModuleCoefficientSubIndex.StoreSave:
+			case ModuleCoefficientSubIndex.CommitIndex:
 				break;
 		}
 		// Marking the reply handled comes before completion, and completion is done without

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
+using AsyncAwaitBestPractices;
 using ELBELIA.Devices;
 using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Core.Timers;
@@ -93,9 +94,9 @@ public class ModuleCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
 	/// <param name="data">Specific CanData to send if null use the VCGCommand SendData instead.</param>
 	public ValueTask Send(IVCGCommand command, CanData? data = null, CanCommandType? type = null)
 	{
-		// Only the QueueAdOnly type skips tracking; every other send, including a null type, is
+		// Only the NoReply type skips tracking; every other send, including a null type, is
 		// added to the pending list and waits for a reply.
-		if (!type.HasValue || type.Value != CanCommandType.QueueAdOnly)
+		if (!type.HasValue || type.Value != CanCommandType.NoReply)
 		{
 			ImmutableInterlocked.Update(ref _pendingCommands, l => l.Add(command));
 		}
@@ -261,6 +262,15 @@ public class ModuleCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
 				}
 			}
 		});
+	}
+
+	/// <summary>
+	/// Passes a CAN error to the module, which logs it.
+	/// </summary>
+	public Task ProcessCanError(CanErrorReceivedEventArgs e)
+	{
+		Parent.ProcessCanError(e);
+		return Task.CompletedTask;
 	}
 
 	private async void OnCanErrorReceived(object sender, CanErrorReceivedEventArgs e)

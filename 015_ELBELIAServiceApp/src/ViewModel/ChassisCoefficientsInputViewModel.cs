@@ -2,7 +2,6 @@ using System;
 
 using CommunityToolkit.Mvvm.Input;
 
-using ELBELIA.VCG.BarcodeData;
 
 namespace ELBELIA.ServiceApp.ViewModel;
 
@@ -133,7 +132,7 @@ public sealed class ChassisCoefficientsInputViewModel : InputViewModelBase<Chass
         this.OnPropertyChanged(nameof(this.IsUncalibrated));
         // The command's enabled state depends on IsUncalibrated, so it must be re-queried after
         // every edit.
-        _ = this.ResetCommand.InvalidateCanExecute();
+        this.ResetCommand.InvalidateCanExecute();
     }
 
     private void ExecuteReset()

@@ -36,7 +36,7 @@ using static VCGFirmware;
 [Injectable(InjectAs.Transient)]
 public partial class DevicesViewModel : ScreenViewModel<DevicesMessage>
 {
-    private readonly Microsoft.Win32.OpenFileDialog _firmwareDialog;
+    private Microsoft.Win32.OpenFileDialog? _firmwareDialog;
     private readonly ILoggerFactory _loggerFactory;
     private readonly ReadOnlyObservableCollection<ModuleViewModel> _modules;
     private readonly SourceCache<ModuleViewModel, int> _modulesSource;
@@ -83,9 +83,14 @@ public partial class DevicesViewModel : ScreenViewModel<DevicesMessage>
             .SortAndBind(out _modules, SortExpressionComparer<ModuleViewModel>.Ascending(vm => vm.Address))
             .Subscribe()
             .DisposeWith(this);
-
-        _firmwareDialog = new Microsoft.Win32.OpenFileDialog { Filter = "Firmware Files|*.enc" };
     }
+
+    /// <summary>
+    /// The WPF dialog is made on first use, not in the constructor, so the view model can be built
+    /// where no dialog can be shown.
+    /// </summary>
+    private Microsoft.Win32.OpenFileDialog FirmwareDialog =>
+        _firmwareDialog ??= new Microsoft.Win32.OpenFileDialog { Filter = "Firmware Files|*.enc" };
 
     public IReadOnlyList<ModuleViewModel> Modules => _modules;
 
@@ -243,9 +248,9 @@ public partial class DevicesViewModel : ScreenViewModel<DevicesMessage>
         var portHandle = await _portManager.GetPort();
         using var _ = portHandle;
 
-        // This is a single broadcast frame from source 0xFF to destination 0x00, sent to every
+        // This is a single broadcast frame (command 3, data 1, receiver 0xFF), sent to every
         // module at once. The port handle is disposed when the method returns.
-        var data = new CanData(priority: 3, source: 0xFF, destination: 0x00, 0xFF, 1);
+        var data = new CanData(3, 0xFF, 0x00, 0xFF, [1]);
         await portHandle.Port.Write(data);
 
         // Modules need time to reboot into the bootloader before detection can see them in that
@@ -259,7 +264,7 @@ public partial class DevicesViewModel : ScreenViewModel<DevicesMessage>
         _modulesSource.AddOrUpdate(viewModel);
         // The module is added before its refresh so it appears in the list while its details load.
         // Each detected module is refreshed in turn.
-        await viewModel.ExecuteRefresh().ConfigureAwait(false);
+        await viewModel.ExecuteRefresh(false).ConfigureAwait(false);
     }
 
     // ReSharper disable once UnusedMember.Global
@@ -289,7 +294,7 @@ public partial class DevicesViewModel : ScreenViewModel<DevicesMessage>
     {
         if (module is null) return;
         
-        var result = _firmwareDialog.ShowDialog();
+        var result = FirmwareDialog.ShowDialog();
         if (result != true) return;
 
         var firmwarePath = _firmwareDialog.FileName;
@@ -383,7 +388,7 @@ public partial class DevicesViewModel : ScreenViewModel<DevicesMessage>
             "Ensure firmware for all modules is in the same directory " +
             "as the selected file, or update each module individually";
 
-        var result = _firmwareDialog.ShowDialog();
+        var result = FirmwareDialog.ShowDialog();
         if (result != true) return;
 
         var filePath = _firmwareDialog.FileName;

@@ -24,7 +24,7 @@ public partial class DspModuleViewModel : ModuleViewModel
     {
         // Each setting starts from a placeholder default until the first refresh replaces it with
         // the device's value through UpdateSaved.
-        GrainGageTypeViewModel = RegisterSettingViewModel(new EnumInputViewModel<GrainGageType>("GrainGage Type", GrainGageType.LearningRefractance));
+        GrainGageTypeViewModel = RegisterSettingViewModel(new EnumInputViewModel<GrainGageType>("GrainGage Type", GrainGageType.Unknown));
         ModuleCoefficientsViewModel = RegisterSettingViewModel(new ModuleCoefficientsInputViewModel("Module Coefficients", ModuleCoefficients.Default));
         ChassisCoefficientsViewModel = RegisterSettingViewModel(new ChassisCoefficientsInputViewModel("Chassis Coefficients", ChassisCoefficients.Default));
         Module = moduleInterface;

@@ -106,6 +106,15 @@ public abstract partial class InputViewModelBase<T> : ViewModelBase, IInputViewM
     }
 
     /// <summary>
+    /// Marks <see cref="HasChanges"/> as stale.
+    /// </summary>
+    protected void InvalidateHasChanges()
+    {
+        // The value has changes exactly when it differs from the saved value.
+        HasChanges = !EqualityComparer<T>.Default.Equals(Value, SavedValue);
+    }
+
+    /// <summary>
     /// Marks <see cref="IsInvalid"/> as stale.
     /// </summary>
     protected void InvalidateIsInvalid()

@@ -9,7 +9,6 @@ using ELBELIA.Alta.Messaging;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Devices;
 using ELBELIA.Devices.DeviceProperties;
-using ELBELIA.Devices.DeviceProperties.UnitConversion;
 using DorneBex.Core;
 using System.Windows.Input;
 using Keyboard = System.Windows.Input.Keyboard;
@@ -49,7 +48,7 @@ namespace ELBELIA.ServiceApp.ViewModel
             // would only take effect on the next start.
             LoadCommandLineArgs();
             DevicePropertyFormatter.DisplayUnits =
-                _settings.ImperialUnits ? Units.Imperial : Units.Metric;
+                _settings.ImperialUnits ? Units.English : Units.Metric;
 
             // Registered through the default weak messenger, so the subscription alone does not
             // keep this view model alive.
@@ -305,7 +304,7 @@ namespace ELBELIA.ServiceApp.ViewModel
 
                 if (geoMaticPortName != null)
                 {
-                    if (string.Equals(geoMaticPortName, Units.Imperial.ToString(), StringComparison.OrdinalIgnoreCase)
+                    if (string.Equals(geoMaticPortName, Units.English.ToString(), StringComparison.OrdinalIgnoreCase)
                      || string.Equals(geoMaticPortName, "imperial", StringComparison.OrdinalIgnoreCase)
                      || string.Equals(geoMaticPortName, "i", StringComparison.OrdinalIgnoreCase)
                      || string.Equals(geoMaticPortName, "1", StringComparison.OrdinalIgnoreCase)
@@ -352,7 +351,7 @@ namespace ELBELIA.ServiceApp.ViewModel
                 // calls the host first tries to return home, and stops if that is refused.
                 if (_homeScreenMessage == null)
                 {
-                    _homeScreenMessage = new DevicesMessage {NewInstance = false, Type = ScreenRequestType.Push, Animation = AnimationType.None};
+                    _homeScreenMessage = new DevicesMessage {NewInstance = false, Type = ScreenRequestType.Screen, Animation = AnimationType.None};
                 }
                 else
                 {
@@ -397,7 +396,7 @@ namespace ELBELIA.ServiceApp.ViewModel
             if (_viewHost?.CurrentScreen is DevicesMessage)
             {
                 ViewContextHub.ChangeViewContext(this, MirusViewContext.MainMenu);
-                TitleBarMessage.SetTitleBar();
+                TitleBarMessage.SetTitleBar(null);
             }
 
             InvalidateCommands();

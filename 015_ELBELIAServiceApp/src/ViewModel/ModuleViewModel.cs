@@ -293,7 +293,7 @@ namespace ELBELIA.ServiceApp.ViewModel
         protected void ReportError(string message, Exception ex)
         {
             Logger.LogError(ex, message);
-            UserNotificationPost.SendError($"{message} Error: {ex.Message}");
+            UserNotificationPost.SendError($"{message} Error: {ex.Message}", DisplayName);
         }
 
         protected virtual async Task Save()

@@ -25,7 +25,7 @@ namespace ELBELIA.ServiceApp.Views;
 [AutoView(typeof(MainViewModel))]
 [Injectable(InjectAs.Singleton)]
 [Injectable<IWindowView>(InjectAs.ForwardSingleton)]
-public partial class MainWindow : MelbevoWindow, IWpfShell, IView<MainViewModel>, IWindowView, IWinView<MainViewModel>
+public partial class MainWindow : MirusWindow, IWpfShell, IView<MainViewModel>, IWindowView, IWinView<MainViewModel>
 {
     private readonly MainWindowCloseHelper _windowCloseHelper;
     private MainViewModel? _boundViewModel;
@@ -39,6 +39,8 @@ public partial class MainWindow : MelbevoWindow, IWpfShell, IView<MainViewModel>
         // The close helper receives WhenShuttingDown as its shutdown callback, which currently
         // finishes at once.
         _windowCloseHelper = new MainWindowCloseHelper(this, WhenShuttingDown);
+        // Restores the window where it was last closed and stores it again on close.
+        _ = new WindowPlacementHelper(this);
     }
 
     public MainViewModel? ViewModel => _boundViewModel ?? SafeCastDataContext();
@@ -72,6 +74,8 @@ public partial class MainWindow : MelbevoWindow, IWpfShell, IView<MainViewModel>
         {
             viewModel.Disposed += WhenViewModelDisposed;
             viewModel.PropertyChanged += WhenViewModelPropertyChanged;
+            // Screens are shown in the window's view presenter (declared in MainWindow.xaml).
+            viewModel.AttachViewPresenter((IViewPresenter)FindResource("ViewPresenter"));
         }
     }
 
