@@ -156,7 +156,7 @@ public static class NotificationHub
     private static void Log<T>(NotificationEventArgs<T> args)
         where T : Notification
     {
-        var logger = Mvvm.Current.Ioc?.Get<ILogger>();
+        var logger = Mvvm.Current.Ioc?.Get<ILoggerFactory>().CreateLogger(nameof(NotificationHub));
         if (logger != null)
         {
             // informational level for Normal, Success, else Warning
