@@ -39,6 +39,14 @@ public interface IH2GrainGage : IVCGDevice, IHMGrainGage
     /// </summary>
     string ScriptsPath { get; }
 
+    int MaxSubCycleCount { get; }
+
+    IDiagnosticLogger CalibrationLogger { get; set; }
+
+    event EventHandler<SubCycleEventArgs> SubCycleStarted;
+
+    event EventHandler<SubCycleEventArgs> SubCycleCompleted;
+
     /// <summary>
     /// Either known value may be null when only moisture or only test weight is being calibrated.
     /// </summary>

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorneBex.Core;
 using DorneBex.Core.Units;
+using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Devices.DeviceProperties;

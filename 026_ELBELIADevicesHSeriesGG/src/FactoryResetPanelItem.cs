@@ -9,7 +9,6 @@ using ELBELIA.Devices.VCG;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DorneBex.Common;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta;
 using Microsoft.Extensions.Logging;
@@ -74,12 +73,7 @@ namespace ELBELIA.Devices.HSeriesGG
                 // The reset runs off the UI thread so the progress message keeps updating.
                 await Task.Run(async () =>
                 {
-                    // Setting changes are observed only during the reset; the subscription ends as
-                    // soon as the reset completes or fails.
-                    using (H2.ObserveSettingsChanges())
-                    {
-                        await H2.FactoryResetToDefaultAsync();
-                    }
+                    await H2.ResetSettings();
                 });
 
                 // If the device has not returned to Operational after the reset, the gage is
@@ -96,9 +90,9 @@ namespace ELBELIA.Devices.HSeriesGG
         [RelayCommand]
         private void QueryFactoryReset()
         {
-            // The reset runs only when the user picks the highlighted action; Cancel does nothing.
+            // The reset runs only when the user picks the reset action; Cancel does nothing.
             UserNotificationPost.SendWarning(Resource.InitiateFactoryResetMessage, DisplayName,
-                NotificationAction.ForAction(PerformFactoryReset, Resource.FactoryReset, highlight: true),
+                NotificationAction.ForAction(PerformFactoryReset, Resource.FactoryReset),
                 NotificationAction.NoOp(Resource.Cancel_Button_Text));
         }
         #endregion

@@ -53,13 +53,6 @@ namespace ELBELIA.Devices.HSeriesGG
 
     public override IReadOnlyList<IconButtonViewModel> GetDiagnosticsButtons()
     {
-      // Gateway test-weight gauges get only the tare button; every other gauge type also gets the
-      // glean button.
-      if (_h2.GrainGageType == GrainGageType.GatewayTestWeight)
-      {
-        return new List<IconButtonViewModel> { new TareButton(_h2, _loggerFactory) };
-      }
-
       return new List<IconButtonViewModel> { new TareButton(_h2, _loggerFactory), new GleanButton(_h2, _loggerFactory) };
     }
 
@@ -228,6 +221,28 @@ namespace ELBELIA.Devices.HSeriesGG
       protected override Task OnClick() => PerformTare();
 
       private bool CanPerformTare() => !IsBusy;
+
+      /// <summary>
+      /// Tares this gauge and every attached VCG device together; a failure is reported as a toast.
+      /// </summary>
+      private async Task PerformTare()
+      {
+        try
+        {
+          IsBusy = true;
+          InvalidateCommand();
+          await Task.WhenAll(GetAllConnectedGrainGages().Select(g => g.Tare())).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+          await ToastNotification.ShowError(ex.Message, Resource.Tare).ConfigureAwait(false);
+        }
+        finally
+        {
+          InvalidateCommand();
+          IsBusy = false;
+        }
+      }
 
       private List<IVCGDevice> GetAllConnectedGrainGages()
       {

@@ -64,23 +64,7 @@ namespace ELBELIA.Devices.HSeriesGG
 
         switch (_grainGage.GrainGageType)
         {
-          case GrainGageType.GatewaySimulatedTestWeight:
-            _calibrators.Add(new GatewayWeightCalibration(_grainGage, _loggerFactory));
-            _calibrators.Add(new H2ChamberCalibration(_grainGage, _serviceProvider, _configuration, _dispatcher, _loggerFactory));
-            break;
-          case GrainGageType.GatewayInclinometer:
-            _calibrators.Add(new GatewaySlopeAndMotionCalibrator(_grainGage, _loggerFactory));
-            _calibrators.Add(new GatewayWeightCalibration(_grainGage, _loggerFactory));
-            _calibrators.Add(new H2ChamberCalibration(_grainGage, _serviceProvider, _configuration, _dispatcher, _loggerFactory));
-            break;
-          case GrainGageType.GatewayTestWeight:
-            // Test-weight gauges show slope and motion calibration as Advanced and leave out
-            // weight calibration.
-            _calibrators.Add(new GatewaySlopeAndMotionCalibrator(_grainGage, _loggerFactory)
-            { Advanced = true });
-            _calibrators.Add(new H2ChamberCalibration(_grainGage, _serviceProvider, _configuration, _dispatcher, _loggerFactory));
-            break;
-          // Any type not listed above gets the full set, plus the Scio self-test when the gauge is
+          // Every gauge type here gets the full set, plus the Scio self-test when the gauge is
           // also an H3.
           default:
             _calibrators.Add(new GatewaySlopeAndMotionCalibrator(_grainGage, _loggerFactory));

@@ -21,7 +21,6 @@ using ELBELIA.Plugins;
 using DorneBex.Mvvm;
 using DorneBex.Core.IO.Ports;
 using DorneBex.Core.Timers;
-using DorneBex.Mvvm.PlatformSupport;
 
 namespace ELBELIA.Devices.HSeriesGG
 {
@@ -153,11 +152,11 @@ namespace ELBELIA.Devices.HSeriesGG
         /// </summary>
         public void RegisterServices(IPluginServiceRegistrar serviceRegistrar)
         {
-            serviceRegistrar.RegisterService<ISessionDataProvider>(H2Device);
-            serviceRegistrar.RegisterService<IDiagnosticsProvider>(DiagnosticsProvider);
-            serviceRegistrar.RegisterService<ISettingPanelProvider>(SettingsProvider);
-            serviceRegistrar.RegisterService<IQuadViewProvider>(QuadScreenProvider);
-            serviceRegistrar.RegisterService<IHarvestSetup>(HarvestSetup);
+            serviceRegistrar.RegisterService((ISessionDataProvider)H2Device);
+            serviceRegistrar.RegisterService((IDiagnosticsProvider)DiagnosticsProvider);
+            serviceRegistrar.RegisterService((ISettingPanelProvider)SettingsProvider);
+            serviceRegistrar.RegisterService((IQuadViewProvider)QuadScreenProvider);
+            serviceRegistrar.RegisterService((IHarvestSetup)HarvestSetup);
         }
 
         /// <summary>

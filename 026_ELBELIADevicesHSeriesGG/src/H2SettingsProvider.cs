@@ -160,10 +160,10 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 	{
 		var dialog = new OpenFileDialog
 		{
-			Filter = Properties.Resource.SettingsFileFilter,
-			DefaultExt = Properties.Resource.XmlExtension,
+			Filter = Alta.Properties.Resource.SettingsFileFilter,
+			DefaultExt = Alta.Properties.Resource.XmlExtension,
 			InitialDirectory = H2.SettingsRoot,
-			Title = Properties.Resource.LoadGrainGageSettings
+			Title = Alta.Properties.Resource.LoadGrainGageSettings
 		};
 
 		if (dialog.ShowDialog() == true)
@@ -179,7 +179,7 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 		// it is rejected with a warning before any progress message is shown.
 		if (filepath == H2.SettingsFilepath)
 		{
-			UserNotificationPost.SendWarning(Properties.Resource.SettingsAlreadyActiveMessage, Properties.Resource.SettingsAlreadyActive);
+			UserNotificationPost.SendWarning(Alta.Properties.Resource.SettingsAlreadyActiveMessage, Alta.Properties.Resource.SettingsAlreadyActive);
 			return;
 		}
 
@@ -212,12 +212,12 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 				H2.LoadSettingsFromDisk();
 			}
 
-			await ToastNotification.ShowSuccess(string.Format(Properties.Resource.LoadedSettingsFileFormat, filename), Properties.Resource.SettingsLoaded);
+			await ToastNotification.ShowSuccess(string.Format(Alta.Properties.Resource.LoadedSettingsFileFormat, filename), Alta.Properties.Resource.SettingsLoaded);
 		}
 		catch (Exception ex)
 		{
 			Logger.LogError(ex);
-			await UserNotification.ShowError(ex.Message, Properties.Resource.FailedToLoad);
+			await UserNotification.ShowError(ex.Message, Alta.Properties.Resource.FailedToLoad);
 		}
 	}
 
@@ -226,11 +226,11 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 	{
 		var dialog = new SaveFileDialog
 		{
-			Filter = Properties.Resource.SettingsFileFilter,
-			DefaultExt = Properties.Resource.XmlExtension,
+			Filter = Alta.Properties.Resource.SettingsFileFilter,
+			DefaultExt = Alta.Properties.Resource.XmlExtension,
 			InitialDirectory = H2.SettingsRoot,
 			OverwritePrompt = true,
-			Title = Properties.Resource.H2SettingsProvider_ShowSaveAsDialog_Export_Current_GrainGage_Settings
+			Title = Alta.Properties.Resource.H2SettingsProvider_ShowSaveAsDialog_Export_Current_GrainGage_Settings
 		};
 
 		if (dialog.ShowDialog() == true)
@@ -242,7 +242,7 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 			// with the same warning used on load.
 			if (filepath == H2.SettingsFilepath)
 			{
-				UserNotificationPost.SendWarning(Properties.Resource.SettingsAlreadyActiveMessage, Properties.Resource.SettingsAlreadyActive);
+				UserNotificationPost.SendWarning(Alta.Properties.Resource.SettingsAlreadyActiveMessage, Alta.Properties.Resource.SettingsAlreadyActive);
 				return;
 			}
 
@@ -253,12 +253,12 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 				// replacing an existing file.
 				File.Copy(localFilepath, filepath, true);
 
-				ToastNotificationPost.SendSuccess(string.Format(Properties.Resource.SavedSettingsFileFormat, filename), Properties.Resource.SettingsSaved);
+				ToastNotificationPost.SendSuccess(string.Format(Alta.Properties.Resource.SavedSettingsFileFormat, filename), Alta.Properties.Resource.SettingsSaved);
 			}
 			catch (Exception ex)
 			{
 				Logger.LogError(ex);
-				UserNotificationPost.SendError(ex.Message, Properties.Resource.FailedToSave);
+				UserNotificationPost.SendError(ex.Message, Alta.Properties.Resource.FailedToSave);
 			}
 		}
 	}

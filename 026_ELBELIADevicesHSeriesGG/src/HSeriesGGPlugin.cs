@@ -74,21 +74,21 @@ namespace ELBELIA.Devices.HSeriesGG
 				string text = await ((IMapSettingStore)mapStorage).GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
 				if (string.IsNullOrEmpty(text))
 				{
-					return new HarvestResumeState(shouldSkipSetupScreens: false, Resource.NoMoistureCurveAvailableError);
+					return new HarvestResumeState(CanResume: false, Resource.NoMoistureCurveAvailableError);
 				}
 				try
 				{
 					if (MoistureCurveConfigurable.GetCurve(text) == null)
 					{
-						return new HarvestResumeState(shouldSkipSetupScreens: false, Resource.HarvestEnable_LastCurveNotAvailableErrorMessage);
+						return new HarvestResumeState(CanResume: false, Resource.HarvestEnable_LastCurveNotAvailableErrorMessage);
 					}
 				}
 				catch (FileNotFoundException)
 				{
-					return new HarvestResumeState(shouldSkipSetupScreens: false, Resource.HarvestEnable_LastCurveNotAvailableErrorMessage);
+					return new HarvestResumeState(CanResume: false, Resource.HarvestEnable_LastCurveNotAvailableErrorMessage);
 				}
 			}
-			return new HarvestResumeState(shouldSkipSetupScreens: true, string.Empty);
+			return new HarvestResumeState(CanResume: true, string.Empty);
 		}
 
 		public async Task ConfigureHarvest(IGeoMapStorage mapStorage, HarvestSetupPayload payload, Action<string> messageNotifier)
@@ -111,7 +111,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			// A manual test weight needs no data source, so only an automatic test weight that is
 			// not selected counts as missing.
-			if (!payload.DataSources.Contains("TestWeight") && ((IGrainMeasurer)_device).TestWeightType != TestWeightType.Manual)
+			if (!payload.DataSources.Contains("TestWeight") && ((IGrainMeasurer)_device).TestWeightType != TestWeightType.None)
 			{
 				missingTestWeight = true;
 			}
@@ -174,13 +174,13 @@ namespace ELBELIA.Devices.HSeriesGG
 				// matters when moisture data is expected.
 				if (!noMoisture)
 				{
-					if (curve.IsScio && _device.Commands.SystemInfo.MoistureSensorType != MoistureSensorType.H2Scio)
+					if (curve.IsScio && _device.Commands.SystemInfo.MoistureSensorType != MoistureSensorType.SCiO)
 					{
 						string message4 = Resource.The_selected_chamber_calibration_is_intended_for_a_SCiO_NIR_sensor__but_no_SCiO_NIR_sensor_is_connected__Moisture_data_will_not_be_collected_;
 						string title = Resource.Missing_SCiO_NIR_Sensor;
 						UserNotificationPost.SendError(message4, title);
 					}
-					else if (!curve.IsScio && _device.Commands.SystemInfo.MoistureSensorType == MoistureSensorType.H2Scio)
+					else if (!curve.IsScio && _device.Commands.SystemInfo.MoistureSensorType == MoistureSensorType.SCiO)
 					{
 						string message5 = Resource.The_selected_chamber_calibration_is_intended_for_a_AllaLix_moisture_sensor__but_a_SCiO_NIR_sensor_is_connected__Ensure_that_you_are_using_a_SCiO_NIR_chamber_calibration_to_collection_NIR_data_;
 						string title = Resource.Sensor_Type_Mismatch;
@@ -233,11 +233,11 @@ namespace ELBELIA.Devices.HSeriesGG
 			// the same picker titled for chamber calibration; otherwise no curve screen is shown.
 			if (payload.DataSources.Contains("Moisture"))
 			{
-				_moistureCurveSetupViewProvider = new MoistureCurveSetupViewProvider(MoistureCurveConfigurable, allowUserSelectableCurves: true, null, viewFactory, viewModelLocator);
+				_moistureCurveSetupViewProvider = new MoistureCurveSetupViewProvider(MoistureCurveConfigurable, isLeft: true, null, viewFactory, viewModelLocator);
 			}
-			else if (payload.CollectionMode == CollectionMode.Cycle)
+			else if (payload.CollectionMode == CollectionMode.Plot)
 			{
-				_moistureCurveSetupViewProvider = new MoistureCurveSetupViewProvider(MoistureCurveConfigurable, allowUserSelectableCurves: true, Resource.H2HarvestSetup_GetHarvestSetupScreens_Select_Chamber_Calibration, viewFactory, viewModelLocator);
+				_moistureCurveSetupViewProvider = new MoistureCurveSetupViewProvider(MoistureCurveConfigurable, isLeft: true, Resource.H2HarvestSetup_GetHarvestSetupScreens_Select_Chamber_Calibration, viewFactory, viewModelLocator);
 			}
 			if (_moistureCurveSetupViewProvider != null)
 			{
@@ -482,7 +482,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		{
 			// Only a default layout in cycle mode is rearranged; a layout the user saved is left
 			// as is.
-			if (isDefault && ((PlotCollector)H2).CollectionMode == CollectionMode.Cycle)
+			if (isDefault && ((PlotCollector)H2).CollectionMode == CollectionMode.Plot)
 			{
 				quadSetup.Quad1Mode = CycleDataQuadViewModel.QuadViewName;
 				quadSetup.Quad2Mode = "RealTimeWeightData";
@@ -493,11 +493,11 @@ namespace ELBELIA.Devices.HSeriesGG
 		private IReadOnlyList<IQuadView> CreateQuadViews()
 		{
 			List<IQuadView> list = new List<IQuadView>();
-			QuadView<RealTimeDataView, RealTimeWeightDataViewModel> item = new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, "RealTimeWeightData", Resource.RealTimeWeightQuadName, true, NavigationOrder.Second);
+			QuadView<RealTimeDataView, RealTimeWeightDataViewModel> item = new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, "RealTimeWeightData", Resource.RealTimeWeightQuadName, true, NavigationOrder.Harvest);
 			list.Add(item);
 			// The cycle data quad also appears for multi-sub-cycle devices even when not in cycle
 			// mode.
-			if (((PlotCollector)H2).CollectionMode == CollectionMode.Cycle || H2.MaxSubCycleCount > 1)
+			if (((PlotCollector)H2).CollectionMode == CollectionMode.Plot || H2.MaxSubCycleCount > 1)
 			{
 				list.Add(new CycleDataQuadViewModel(_mapStorageAccess, _plotDataPersistenceNotifier, _dispatcher, _loggerFactory));
 			}
@@ -513,7 +513,7 @@ namespace ELBELIA.Devices.HSeriesGG
 	internal class EcuEmulatorQuadView : QuadView<EcuEmulatorView, EcuEmulatorViewModel>
 	{
 		public EcuEmulatorQuadView()
-			: base(ButtonIcons.Gamertag, "ecu", Resource.EcuEmulatorQuadView_EcuEmulatorQuadView_ECU_Emulator, true, NavigationOrder.Second)
+			: base(ButtonIcons.Gamertag, "ecu", Resource.EcuEmulatorQuadView_EcuEmulatorQuadView_ECU_Emulator, true, NavigationOrder.Harvest)
 		{
 		}
 	}

@@ -143,5 +143,107 @@ namespace ELBELIA.Alta.Properties {
             }
         }
 
-    }
+
+        public static string Abort__do_not_import_this_data {
+            get {
+                return ResourceManager.GetString("Abort__do_not_import_this_data", resourceCulture);
+            }
+        }
+
+
+        public static string Assume_WGS84 {
+            get {
+                return ResourceManager.GetString("Assume_WGS84", resourceCulture);
+            }
+        }
+
+
+        public static string Assume_WGS84__Assume_geographic_latitude_longitude_coordinates_in_the_WGS84_datum {
+            get {
+                return ResourceManager.GetString("Assume_WGS84__Assume_geographic_latitude_longitude_coordinates_in_the_WGS84_datum", resourceCulture);
+            }
+        }
+
+
+        public static string MissingShpFileAttributeErrorMessage {
+            get {
+                return ResourceManager.GetString("MissingShpFileAttributeErrorMessage", resourceCulture);
+            }
+        }
+
+
+        public static string MissingShpFileAttributesErrorMessage {
+            get {
+                return ResourceManager.GetString("MissingShpFileAttributesErrorMessage", resourceCulture);
+            }
+        }
+
+
+        public static string ShapeFile_did_not_specify_a_coordinate_system___prj_file_ {
+            get {
+                return ResourceManager.GetString("ShapeFile_did_not_specify_a_coordinate_system___prj_file_", resourceCulture);
+            }
+        }
+
+
+        public static string ShapeFile_import_was_aborted {
+            get {
+                return ResourceManager.GetString("ShapeFile_import_was_aborted", resourceCulture);
+            }
+        }
+
+
+        public static string Specified_coordinate_system___prj_file__is_not_currently_supported_by_Mirus_or_is_corrupt {
+            get {
+                return ResourceManager.GetString("Specified_coordinate_system___prj_file__is_not_currently_supported_by_Mirus_or_is_corrupt", resourceCulture);
+            }
+        }
+
+
+        public static string Unspecified_Coordinate_System {
+            get {
+                return ResourceManager.GetString("Unspecified_Coordinate_System", resourceCulture);
+            }
+        }
+
+
+        public static string Unsupported_unit__0_ {
+            get {
+                return ResourceManager.GetString("Unsupported_unit__0_", resourceCulture);
+            }
+        }
+
+
+        public static string _0___How_would_you_like_to_proceed_ {
+            get {
+                return ResourceManager.GetString("_0___How_would_you_like_to_proceed_", resourceCulture);
+            }
+        }
+
+    
+
+        public static string CalibrationDataAlreadyExists {
+            get {
+                return ResourceManager.GetString("CalibrationDataAlreadyExists", resourceCulture);
+            }
+        }
+
+        public static string ConfirmOverwriteConfiguration {
+            get {
+                return ResourceManager.GetString("ConfirmOverwriteConfiguration", resourceCulture);
+            }
+        }
+
+        public static string ConfirmSaveChanges_Title {
+            get {
+                return ResourceManager.GetString("ConfirmSaveChanges_Title", resourceCulture);
+            }
+        }
+
+        public static string SCiO_Crop_Does_Not_Exist_0_ {
+            get {
+                return ResourceManager.GetString("SCiO_Crop_Does_Not_Exist_0_", resourceCulture);
+            }
+        }
+}
 }

@@ -1116,5 +1116,168 @@ namespace ELBELIA.Devices.VCG.Properties {
                 return ResourceManager.GetString("H2GrainGage_WarnIfObsoleteHaltEnabled_Halt_on_Limit_Switch_Warning_functionality_is_obsolete__but_it_has_been_enabled__If_you_would_like_to_disable_this_permanently__contact_AllaLix_support_", resourceCulture);
             }
         }
-    }
+    
+
+        public static string CalibrateEmptyState_Transition_Failed_to_begin_test_weight_calibration {
+            get {
+                return ResourceManager.GetString("CalibrateEmptyState_Transition_Failed_to_begin_test_weight_calibration", resourceCulture);
+            }
+        }
+
+        public static string CalibrateEmptyState_Transition_Failed_to_begin_weight_calibration {
+            get {
+                return ResourceManager.GetString("CalibrateEmptyState_Transition_Failed_to_begin_weight_calibration", resourceCulture);
+            }
+        }
+
+        public static string CalibrateEmptyState_Transition_Timeout_waiting_for_empty_test_weight_calibration_to_complete {
+            get {
+                return ResourceManager.GetString("CalibrateEmptyState_Transition_Timeout_waiting_for_empty_test_weight_calibration_to_complete", resourceCulture);
+            }
+        }
+
+        public static string CalibrateEmptyState_Transition_Timeout_waiting_for_empty_weight_calibration_to_complete {
+            get {
+                return ResourceManager.GetString("CalibrateEmptyState_Transition_Timeout_waiting_for_empty_weight_calibration_to_complete", resourceCulture);
+            }
+        }
+
+        public static string CalibratingState_Transition_Failed_to_receive_response_from_left_calibration__Command_did_not_respond__Power_Cycle_GrainGage__Reconnect_and_try_again_ {
+            get {
+                return ResourceManager.GetString("CalibratingState_Transition_Failed_to_receive_response_from_left_calibration__Command_did_not_respond__Power_Cycle_GrainGage__Reconnect_and_try_again_", resourceCulture);
+            }
+        }
+
+        public static string CalibratingState_Transition_Timeout_waiting_for_left_weight_calibration_to_complete__Power_Cycle_GrainGage__Reconnect_and_try_again_ {
+            get {
+                return ResourceManager.GetString("CalibratingState_Transition_Timeout_waiting_for_left_weight_calibration_to_complete__Power_Cycle_GrainGage__Reconnect_and_try_again_", resourceCulture);
+            }
+        }
+
+        public static string LeftCalibrationState_Transition_Failed_to_receive_response_from_left_calibration__Command_did_not_respond_ {
+            get {
+                return ResourceManager.GetString("LeftCalibrationState_Transition_Failed_to_receive_response_from_left_calibration__Command_did_not_respond_", resourceCulture);
+            }
+        }
+
+        public static string LeftCalibrationState_Transition_Timeout_waiting_for_left_weight_calibration_to_complete {
+            get {
+                return ResourceManager.GetString("LeftCalibrationState_Transition_Timeout_waiting_for_left_weight_calibration_to_complete", resourceCulture);
+            }
+        }
+
+        public static string RightCalibrationState_Transition_Failed_to_receive_response_from_right_calibration__Command_did_not_respond_ {
+            get {
+                return ResourceManager.GetString("RightCalibrationState_Transition_Failed_to_receive_response_from_right_calibration__Command_did_not_respond_", resourceCulture);
+            }
+        }
+
+        public static string RightCalibrationState_Transition_Timeout_waiting_for_right_weight_calibration_to_complete {
+            get {
+                return ResourceManager.GetString("RightCalibrationState_Transition_Timeout_waiting_for_right_weight_calibration_to_complete", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_BeginCalibrationMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_BeginCalibrationMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_CalibrationDisplayName {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_CalibrationDisplayName", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_ExposeGlassMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_ExposeGlassMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_LoosenScrewsMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_LoosenScrewsMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_PlaceReferenceCapMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_PlaceReferenceCapMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_ReconnectAirlinesMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_ReconnectAirlinesMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_RemoveAirlinesMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_RemoveAirlinesMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_RemoveReferenceCapMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_RemoveReferenceCapMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_SelfTestFailed {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_SelfTestFailed", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_SelfTestFailedExternalLightMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_SelfTestFailedExternalLightMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_SelfTestFailedGenericMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_SelfTestFailedGenericMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_SelfTestFailedHighTemperatureMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_SelfTestFailedHighTemperatureMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_SelfTestFailedLowTemperatureMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_SelfTestFailedLowTemperatureMessage", resourceCulture);
+            }
+        }
+
+        public static string SCiOSelfTest_TightenScrewsMessage {
+            get {
+                return ResourceManager.GetString("SCiOSelfTest_TightenScrewsMessage", resourceCulture);
+            }
+        }
+
+        public static string SlopeAndMotionBeginState_Transition_Calibration_Failed {
+            get {
+                return ResourceManager.GetString("SlopeAndMotionBeginState_Transition_Calibration_Failed", resourceCulture);
+            }
+        }
+
+        public static string SlopeAndMotionBeginState_Transition_Calibration_failed_with_error___0_ {
+            get {
+                return ResourceManager.GetString("SlopeAndMotionBeginState_Transition_Calibration_failed_with_error___0_", resourceCulture);
+            }
+        }
+
+        public static string SlopeAndMotionBeginState_Transition_Timeout_waiting_for_calibration_to_finish {
+            get {
+                return ResourceManager.GetString("SlopeAndMotionBeginState_Transition_Timeout_waiting_for_calibration_to_finish", resourceCulture);
+            }
+        }
+}
 }

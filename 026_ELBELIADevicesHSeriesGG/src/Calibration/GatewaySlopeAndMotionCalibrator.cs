@@ -33,10 +33,10 @@ public class GatewaySlopeAndMotionCalibrator : ICalibrator
         var calibrator = _grainGage.VcgCommands.Calibration;
         // Cancel is sent only while a run is unfinished. It is skipped after success, once the
         // platform is ready to tare, or when the device does not support the calibration.
-        if (calibrator.CalibrationState is not CalibrationCommands.State.FinishCalibrationSuccess and
-            not CalibrationCommands.State.ReadySlopeAndMotionTarePlatform and
-            not CalibrationCommands.State.NotSupported)
-            await _grainGage.VcgCommands.Calibration.Send(CalibrationCommands.SlopeAndMotionCalibration.Cancel);
+        if (calibrator.CalibrationState is not CalibrationCommands.State.None and
+            not CalibrationCommands.State.SmFinished and
+            not CalibrationCommands.State.Aborted)
+            await _grainGage.VcgCommands.Calibration.Send(CalibrationCommands.SlopeAndMotionCalibration.AbortCalibration);
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ public class GatewaySlopeAndMotionCalibrator : ICalibrator
             var start = H2.VcgCommands.WeightSensor.SlopeAndMotion1GValue.Value;
             try
             {
-                await H2.VcgCommands.Calibration.Send(CalibrationCommands.SlopeAndMotionCalibration.Begin);
+                await H2.VcgCommands.Calibration.Send(CalibrationCommands.SlopeAndMotionCalibration.BeginCalibration);
             }
             catch (Exception ex)
             {
@@ -96,7 +96,7 @@ public class GatewaySlopeAndMotionCalibrator : ICalibrator
             if (!await AsyncSpinWait.SpinUntil(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return handler.CalibrationState == CalibrationCommands.State.ReadySlopeAndMotionTarePlatform;
+                return handler.CalibrationState == CalibrationCommands.State.SmFinished;
             }, TimeSpan.FromSeconds(30), TimeSpan.FromMilliseconds(500)))
             {
                 return new CalibrationStateTransition(VCG.Properties.Resources.SlopeAndMotionBeginState_Transition_Timeout_waiting_for_calibration_to_finish, new TimeoutException(Resource.SlopeAndMotionBeginState_Transition_Command_timed_out));
@@ -104,7 +104,7 @@ public class GatewaySlopeAndMotionCalibrator : ICalibrator
 
             // Reaching the ready state does not by itself mean success. The status is checked
             // separately so that a device-reported error is shown with its display text.
-            if (handler.CalibrationStatus != CalibrationCommands.Status.Successful)
+            if (handler.CalibrationStatus != CalibrationCommands.Status.Success)
             {
                 return new CalibrationStateTransition(
                     string.Format($"{VCG.Properties.Resources.SlopeAndMotionBeginState_Transition_Calibration_failed_with_error___0_}",
@@ -114,7 +114,7 @@ public class GatewaySlopeAndMotionCalibrator : ICalibrator
 
             // The finish command goes out only after a successful status. Any exception it throws
             // propagates instead of becoming a failure transition, unlike the Begin send above.
-            await H2.VcgCommands.Calibration.Send(CalibrationCommands.SlopeAndMotionCalibration.SlopeFinish);
+            await H2.VcgCommands.Calibration.Send(CalibrationCommands.SlopeAndMotionCalibration.EndCalibration);
             return new CalibrationStateTransition(new SlopeAndMotionFinishCalibrationState(start, H2, LoggerFactory));
         }
     }

@@ -6,7 +6,6 @@ using ELBELIA.Devices.DeviceProperties;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.Devices.Properties;
-using ELBELIA.VCG.Settings;
 using Microsoft.Extensions.Logging;
 using CalibrationCommands = ELBELIA.Devices.VCG.Commands.CalibrationCommands;
 
@@ -53,8 +52,8 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
 			var commands = _grainGage.Commands.Calibration;
 			// Cancel is sent only while the device is in a calibration state. At rest, or in an
 			// unknown state, no command is sent and the returned task is already complete.
-			if (commands.CalibrationState is not (CalibrationCommands.State.AtRest or CalibrationCommands.State.Unknown))
-				return commands.Send(CalibrationCommands.TestWeightLoadCellCalibration.Cancel);
+			if (commands.CalibrationState is not (CalibrationCommands.State.None or CalibrationCommands.State.Aborted))
+				return commands.Send(CalibrationCommands.TestWeightLoadCellCalibration.Abort);
 
 			return Task.CompletedTask;
 		}
@@ -170,7 +169,7 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
 				var originalLoadCell = GrainGage.Commands.TestWeightSensor.LoadCell3Coefficient.Value;
 				try
 				{
-					await GrainGage.Commands.Calibration.Send(CalibrationCommands.TestWeightLoadCellCalibration.Empty, _calibrationMass);
+					await GrainGage.Commands.Calibration.Send(CalibrationCommands.TestWeightLoadCellCalibration.BeginEmpty, _calibrationMass);
 				}
 				catch (Exception e)
 				{
@@ -180,7 +179,7 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
 				// A null result means the device reached EmptyCalibrationDone. Anything else is a
 				// timeout or failure transition, which is returned unchanged. The wait is bounded
 				// at 25000.
-				var result = await Wait(CalibrationCommands.State.EmptyCalibrationDone,
+				var result = await Wait(CalibrationCommands.State.EmptyCalibrationComplete,
 					VCG.Properties.Resources.CalibrateEmptyState_Transition_Timeout_waiting_for_empty_test_weight_calibration_to_complete, cancellationToken, 25000);
 				if (result != null)
 					return result;
@@ -215,7 +214,7 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
 			{
 				try
 				{
-					await GrainGage.Commands.Calibration.Send(CalibrationCommands.TestWeightLoadCellCalibration.CalibrateLeft);
+					await GrainGage.Commands.Calibration.Send(CalibrationCommands.TestWeightLoadCellCalibration.BeginWeight);
 				}
 				catch (Exception e)
 				{
@@ -224,7 +223,7 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
 
 				// Same pattern as the empty step: a null result means TestWeightCalibrated was
 				// reached within the 25000 bound.
-				var result = await Wait(CalibrationCommands.State.TestWeightCalibrated,
+				var result = await Wait(CalibrationCommands.State.TwCalibrationComplete,
 					VCG.Properties.Resources.CalibratingState_Transition_Timeout_waiting_for_left_weight_calibration_to_complete__Power_Cycle_GrainGage__Reconnect_and_try_again_, cancellationToken, 25000);
 				if (result != null)
 					return result;
@@ -232,7 +231,7 @@ namespace ELBELIA.Devices.HSeriesGG.Calibration
 				// Complete is sent only after the device reports TestWeightCalibrated. Any send or
 				// wait failure before this point leaves the device mid-calibration, to be cleared
 				// by CancelCalibration.
-				await GrainGage.Commands.Calibration.Send(CalibrationCommands.TestWeightLoadCellCalibration.Complete);
+				await GrainGage.Commands.Calibration.Send(CalibrationCommands.TestWeightLoadCellCalibration.Done);
 
 				return new CalibrationStateTransition(new NewCoefficientsState(_originalLoadCell, GrainGage, LoggerFactory));
 			}

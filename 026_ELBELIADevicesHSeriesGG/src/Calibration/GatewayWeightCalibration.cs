@@ -47,10 +47,10 @@ public class GatewayWeightCalibration : ICalibrator
     {
         var calibration = _grainGage.Commands.Calibration;
 
-        if (calibration.CalibrationState != CalibrationCommands.State.Unknown
-            && calibration.CalibrationState != CalibrationCommands.State.Disabled)
+        if (calibration.CalibrationState != CalibrationCommands.State.None
+            && calibration.CalibrationState != CalibrationCommands.State.Aborted)
         {
-            await calibration.Send(CalibrationCommands.WeightCalibrationControl.Disable);
+            await calibration.Send(CalibrationCommands.WeightCalibrationControl.Abort);
         }
 
         _grainGage.Commands.H2ControlCommands.DiagnosticsDisable = true;
@@ -108,9 +108,10 @@ public class GatewayWeightCalibration : ICalibrator
             => new DeviceProperty(
                 "c_weight",
                 Resource.CalibrationWeightPropertyDisplayName,
+                null,
                 validator: new DecimalPropertyValueValidator(450.0, 15000.0, 2),
                 formatter: new DecimalValueFormatter(2, 2),
-                units: GrainGageDataUnits.WeightDataSourceUnits);
+                devicePropertyUnits: GrainGageDataUnits.WeightDataSourceUnits);
 
         public override Task<ICalibrationStateTransition> Transition(CancellationToken cancellationToken)
         {
@@ -154,7 +155,7 @@ public class GatewayWeightCalibration : ICalibrator
 
             try
             {
-                await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.EmptyWeight, _calibrationMass);
+                await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.BeginEmpty, _calibrationMass);
             }
             catch (Exception exception)
             {
@@ -164,7 +165,7 @@ public class GatewayWeightCalibration : ICalibrator
             }
 
             var timeout = await Wait(
-                CalibrationCommands.State.EmptyWeightComplete,
+                CalibrationCommands.State.EmptyCalibrationComplete,
                 VCG.Properties.Resources.CalibrateEmptyState_Transition_Timeout_waiting_for_empty_weight_calibration_to_complete, cancellationToken);
             // Wait returns null on success, so a non-null result is a timeout or failure and is
             // passed on unchanged.
@@ -189,18 +190,14 @@ public class GatewayWeightCalibration : ICalibrator
             DataProperties.Add(GrainGage.DiagnosticModule.LoadCell1Voltage);
             DataProperties.Add(GrainGage.DiagnosticModule.LoadCell2Voltage);
 
-            // No video is set for D2 gauges, which keeps VideoPath unset for them.
-            if (GrainGage.GrainGageType != GrainGageType.D2GrainGage)
-            {
-                VideoPath = DeviceResources.FindResourceFile(GrainGage, "H2AddWeight*");
-            }
+            VideoPath = DeviceResources.FindResourceFile(GrainGage, "H2AddWeight*");
         }
 
         public override async Task<ICalibrationStateTransition> Transition(CancellationToken cancellationToken)
         {
             try
             {
-                await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.LeftWeight);
+                await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.BeginFirstWeight);
             }
             catch (Exception exception)
             {
@@ -208,7 +205,7 @@ public class GatewayWeightCalibration : ICalibrator
             }
 
             var timeout = await Wait(
-                CalibrationCommands.State.LeftWeightComplete,
+                CalibrationCommands.State.PwLeftCalibrationComplete,
                 VCG.Properties.Resources.LeftCalibrationState_Transition_Timeout_waiting_for_left_weight_calibration_to_complete, cancellationToken);
             // The original coefficients are passed along state by state, because the summary state
             // can no longer read them from the gauge.
@@ -233,17 +230,14 @@ public class GatewayWeightCalibration : ICalibrator
             DataProperties.Add(GrainGage.DiagnosticModule.LoadCell1Voltage);
             DataProperties.Add(GrainGage.DiagnosticModule.LoadCell2Voltage);
 
-            if (GrainGage.GrainGageType != GrainGageType.D2GrainGage)
-            {
-                VideoPath = DeviceResources.FindResourceFile(GrainGage, "H2MoveWeight*");
-            }
+            VideoPath = DeviceResources.FindResourceFile(GrainGage, "H2MoveWeight*");
         }
 
         public override async Task<ICalibrationStateTransition> Transition(CancellationToken cancellationToken)
         {
             try
             {
-                await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.RightWeight);
+                await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.BeginSecondWeight);
             }
             catch (Exception exception)
             {
@@ -251,7 +245,7 @@ public class GatewayWeightCalibration : ICalibrator
             }
 
             var timeout = await Wait(
-                CalibrationCommands.State.RightWeightComplete,
+                CalibrationCommands.State.PwCalibrationComplete,
                 VCG.Properties.Resources.RightCalibrationState_Transition_Timeout_waiting_for_right_weight_calibration_to_complete, cancellationToken);
             // Finish is sent only after the right step has completed, so a timeout or failure
             // never commits new coefficients.
@@ -262,7 +256,7 @@ public class GatewayWeightCalibration : ICalibrator
 
             // Finish is awaited outside a try block, so a send failure here propagates as an
             // exception rather than a failed transition.
-            await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.Finish);
+            await GrainGage.Commands.Calibration.Send(CalibrationCommands.WeightCalibrationControl.Done);
             return new CalibrationStateTransition(new NewCoefficientsState(_originalLoadCell1, _originalLoadCell2, GrainGage, LoggerFactory));
         }
     }
@@ -318,10 +312,7 @@ public class GatewayWeightCalibration : ICalibrator
         {
             Message = Resource.Cal_RemoveCalibrationWeight;
 
-            if (GrainGage.GrainGageType != GrainGageType.D2GrainGage)
-            {
-                VideoPath = DeviceResources.FindResourceFile(GrainGage, "H2RemoveWeight");
-            }
+            VideoPath = DeviceResources.FindResourceFile(GrainGage, "H2RemoveWeight");
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ public abstract class H2CalibrationState : Alta.Calibration.CalibrationState
         handler.CalibrationStateChanged += CalibrationStateHandler;
         // The handler is called once with the current state, so a step that has already finished
         // before the subscription completes at once and does not wait out the timeout.
-        CalibrationStateHandler(null, new ValueChangedEventArgs<CalibrationCommands.State>(handler.CalibrationState, CalibrationCommands.State.Unknown));
+        CalibrationStateHandler(null, new ValueChangedEventArgs<CalibrationCommands.State>(handler.CalibrationState, CalibrationCommands.State.None));
 
         try
         {

@@ -59,7 +59,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
                     .CalibrationSampleState_CalibrationSampleState_Enter_the_known_test_weight_for_the_sample_,
             ChamberCalibrationType.Full => grainGage.GrainGageType switch
             {
-                GrainGageType.GrainAnalyzer or GrainGageType.LabAnalyzer or GrainGageType.Facility => Resource
+                GrainGageType.Stationary => Resource
                     .CalibrationSampleState_CalibrationSampleState_Enter_the_known_Moisture_for_the_sample_,
                 _ => Resource.EnterKnownMoistureTestWeight,
             },
@@ -135,7 +135,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
             ChamberCalibrationType.TestWeight => moistureCycles >= 1,
             ChamberCalibrationType.Full => GrainGage.TestWeightType switch
             {
-                TestWeightType.RemoteChamber => moistures.Count >= 2,
+                TestWeightType.None => moistures.Count >= 2,
                 _ => moistureCycles >= 1 && testWeightCycles >= 2,
             },
             _ => throw new ArgumentOutOfRangeException(),
@@ -235,7 +235,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
 
             // The device has 25 seconds to report HaveSample. A non-null result is the failure
             // transition to return.
-            var haveSampleException = await Wait(CalibrationCommands.State.HaveSample,
+            var haveSampleException = await Wait(CalibrationCommands.State.Busy,
                 Resource.CalibrationCommandTimeout, cancellationToken, 25000);
 
             if (haveSampleException is not null)
@@ -245,7 +245,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
 
             // The timeout grows with the sub-cycle count: 10 s per sub-cycle plus 20 s. For
             // example, a MaxSubCycleCount of 4 gives 60000 ms.
-            var transitionException = await Wait(CalibrationCommands.State.AwaitingCollectSubCycleTransition,
+            var transitionException = await Wait(CalibrationCommands.State.AwaitingSample,
                 Resource.TimeoutAwaitingSampleTransition, cancellationToken,
                 GrainGage.MaxSubCycleCount * 10000 + 20000);
 
@@ -357,7 +357,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
                 Resource.Calibration_requires_at_least_2_samples_for_Scio,
             ChamberCalibrationType.Full => GrainGage.TestWeightType switch
             {
-                TestWeightType.RemoteChamber => moistureSamples.Count < 2
+                TestWeightType.None => moistureSamples.Count < 2
                     ? Resource.At_least_2_moisture_samples_are_required
                     : null,
                 _ => testWeightCyclesCount < 1 ? Resource.Test_weight_sample_is_required :
@@ -433,7 +433,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
         // remote chamber.
         if ((moistureSamples.Count >= 2 || Calibrator.MoistureModel is MoistureModelType.SCiO) &&
             (testWeightCyclesCount != 0 ||
-             GrainGage.TestWeightType is TestWeightType.RemoteChamber) ||
+             GrainGage.TestWeightType is TestWeightType.None) ||
             Calibrator.CalibrationType == ChamberCalibrationType.ScioAdjust)
         {
             // continue with calibration
@@ -492,7 +492,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
         }
 
         // Wait for the calibration to complete
-        var result = await Wait(CalibrationCommands.State.Complete,
+        var result = await Wait(CalibrationCommands.State.Finished,
             Resource
                 .CalibrationSampleState_Transition_Timeout_awaiting_calibration_completion__Power_cycle_GrainGage__reconnect_and_try_again_,
             cancellationToken, 25000);
@@ -584,7 +584,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
     {
         return (GrainGage.GrainGageType) switch
         {
-            (GrainGageType.GrainAnalyzer or GrainGageType.LabAnalyzer or GrainGageType.Facility) =>
+            (GrainGageType.Stationary) =>
                 Resource.EnterMoistureToCycle,
             _ => (_calibrationType) switch
             {
@@ -639,10 +639,10 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
         // The row label follows the cycle.sub-cycle format that the grouping above splits on the
         // dot.
         var vm = new CycleInfo(voltage, $@"{CycleCount}.{_subCycleCount}", weight, string.Empty, string.Empty,
-            false, true, false, currentCycle: CycleCount,
-            nubCycleType: CycleInfo.CycleType.SubCycle,
-            numCycles: 255,
-            currentLaneIndex: 1, numLanes: GrainGage.TotalObservers)
+            false, true, false, plotNumber: CycleCount,
+            type: CycleInfo.CycleType.SubCycle,
+            maxSubCycleCount: 255,
+            observer: 1, totalObservers: GrainGage.TotalObservers)
         {
             Moisture = moisture, M2Moisture = moisture, OscF = oscF, OscV = oscV, ProbeTemperature = probeTemperature
         };

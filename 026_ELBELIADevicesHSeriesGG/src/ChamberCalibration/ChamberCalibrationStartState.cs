@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Calibration;
-using ELBELIA.Alta.Plugin.H2GrainGage.Plugin.Devices.Plugins;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.ViewModels;
@@ -20,14 +19,12 @@ using ELBELIA.Devices.Scio;
 using ELBELIA.Devices.Scio.Api;
 using ELBELIA.Devices.VCG;
 using ELBELIA.Devices.VCG.Commands;
-using ELBELIA.Hardware.CommonProperties;
-using ELBELIA.Hardware.CommonProperties.PropertyTypes;
 using DorneBex.Core;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using GrainModel = ELBELIA.Devices.VCG.GrainModel;
+using GrainModel = ELBELIA.Devices.GrainModel;
 
 namespace ELBELIA.Devices.HSeriesGG.ChamberCalibration;
 
@@ -103,14 +100,8 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 Alta.Properties.Resource.ChamberCalibrationStartState_ChamberCalibrationStartState_Generate_a_new_moisture_curve_));
         }
 
-        // Mk1, Mk2 and Koyo gages get no test weight, SCiO or M2 options. On those models a prompt
-        // can offer at most the two moisture types.
         switch (GrainGage.GrainGageType)
         {
-            case GrainGageType.HugaMk1:
-            case GrainGageType.HugaMk2:
-            case GrainGageType.Koyo:
-                break;
             default:
                 CalibrationTypes.Add(new ChamberCalibrationTypeDescriptor(
                     ChamberCalibrationType.TestWeight,
@@ -145,13 +136,8 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
         {
             Message = Devices.Properties.Resource.EnterCalibrationName;
             SettingProperties.Add(CalibrationNameProperty);
-            // Chamber inserts are hidden on Mk1 and Koyo but still shown on Mk2, unlike the model
-            // type switch below, which also excludes Mk2.
             switch (grainGage.GrainGageType)
             {
-                case GrainGageType.HugaMk1:
-                case GrainGageType.Koyo:
-                    break;
                 default:
                     SettingProperties.Add(ChamberInsertsCountProperty);
                     break;
@@ -159,10 +145,6 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
 
             switch (grainGage.GrainGageType)
             {
-                case GrainGageType.HugaMk1:
-                case GrainGageType.HugaMk2:
-                case GrainGageType.Koyo:
-                    break;
                 default:
                     if (!IsScioActive)
                     {
@@ -270,7 +252,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
             var pickList = new StringPickList([]);
             ScioCropProperty = new DeviceProperty(nameof(ScioCropProperty),
                 Devices.Properties.Resource.SCiO_Crop, null,
-                new StringPropertyValueValidator(s => !string.IsNullOrWhiteSpace(s), null!), pickList);
+                new StringPropertyValueValidator(s => !string.IsNullOrWhiteSpace(s), null!), pickList, null);
             // The crop list starts empty and is filled asynchronously, so the user may see only
             // part of it until the download finishes.
             BeginRefreshScioModels(pickList);
@@ -313,7 +295,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
             if (result == DialogResult.No)
             {
                 // Retry keeps this same state, so the user can edit the name and try again.
-                return new CalibrationStateTransition(this, CalibrationStateTransitionResult.Retry);
+                return new CalibrationStateTransition(this);
             }
         }
 
@@ -329,15 +311,15 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
             if (crop is null)
             {
                 await Dialogs.ShowWarningDialogAsync(
-                    string.Format(Devices.Properties.Resource.SCiO_Crop_Does_Not_Exist_0_, selectedScioCrop),
+                    string.Format(Alta.Properties.Resource.SCiO_Crop_Does_Not_Exist_0_, selectedScioCrop),
                     Alta.Properties.Resource.ConfirmSaveChanges_Title,
                     DialogButton.OK);
-                return new CalibrationStateTransition(this, CalibrationStateTransitionResult.Retry);
+                return new CalibrationStateTransition(this);
             }
             else if (!pickList.PickListValues.Contains(crop))
             {
                 pickList.PickListValues.Add(crop);
-                return new CalibrationStateTransition(this, CalibrationStateTransitionResult.Retry);
+                return new CalibrationStateTransition(this);
             }
         }
 
@@ -353,16 +335,16 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                         CreateSettings();
                         return new CalibrationStateTransition(new ChamberMoistureAdjustStartState(GrainGage,
                             Calibrator, ServiceProvider, LoggerFactory, _configuration, CalibrationType, _baseCalibration,
-                            _m2GrainModel, _dispatcher), CalibrationStateTransitionResult.Next);
+                            _m2GrainModel, _dispatcher));
                     case ChamberCalibrationType.MoistureCurve:
                         CreateSettings();
-                        return new CalibrationStateTransition(new ChamberMoistureCurveStartState(GrainGage,  Calibrator,    ServiceProvider,    LoggerFactory, _configuration, CalibrationType, _baseCalibration, _m2GrainModel,    _dispatcher), CalibrationStateTransitionResult.Next);
+                        return new CalibrationStateTransition(new ChamberMoistureCurveStartState(GrainGage,  Calibrator,    ServiceProvider,    LoggerFactory, _configuration, CalibrationType, _baseCalibration, _m2GrainModel,    _dispatcher));
                     case ChamberCalibrationType.TestWeight:
                         CreateSettings();
-                        return new CalibrationStateTransition(new ChamberTestWeightStartState(GrainGage,  Calibrator,    ServiceProvider,    LoggerFactory, _configuration, CalibrationType, _baseCalibration, _m2GrainModel), CalibrationStateTransitionResult.Next);
+                        return new CalibrationStateTransition(new ChamberTestWeightStartState(GrainGage,  Calibrator,    ServiceProvider,    LoggerFactory, _configuration, CalibrationType, _baseCalibration, _m2GrainModel));
                     case ChamberCalibrationType.M2Adjust:
                         CreateSettings();
-                        return new CalibrationStateTransition(new ChamberGrainModel2AdjustStartState(GrainGage,  Calibrator,    ServiceProvider,    LoggerFactory, _configuration, CalibrationType, _baseCalibration, _m2GrainModel,    _dispatcher), CalibrationStateTransitionResult.Next);
+                        return new CalibrationStateTransition(new ChamberGrainModel2AdjustStartState(GrainGage,  Calibrator,    ServiceProvider,    LoggerFactory, _configuration, CalibrationType, _baseCalibration, _m2GrainModel,    _dispatcher));
                     case ChamberCalibrationType.ScioAdjust:
                     {
                         var nextState = new ChamberScioAdjustStartState(GrainGage, Calibrator, ServiceProvider,
@@ -370,7 +352,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                         // The SCiO start state is loaded before it is handed over, matching how
                         // this state expects Load to run before display.
                         nextState.Load();
-                        return new CalibrationStateTransition(nextState, CalibrationStateTransitionResult.Next);
+                        return new CalibrationStateTransition(nextState);
                     }
                     default:
                         throw new InvalidOperationException();
@@ -380,7 +362,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 // Fails when a base calibration exists without an M2 grain model and the
                 // instrument reports exactly two constituents. The M2Adjust branch has the same
                 // guard, and MoistureCurve has the same test.
-                if (_baseCalibration is not null && _m2GrainModel is GrainModel.None && GrainGage.InstrumentModel.AllConstituents.Count == 2)
+                if (_baseCalibration is not null && _m2GrainModel is GrainModel.None && (GrainGage as IConstituentDataProvider)?.ConstituentDataSourceProperties.Count == 2)
                 {
                     throw new InvalidOperationException();
                 }
@@ -391,14 +373,14 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.M2GrainModel = _m2GrainModel;
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
-                Calibrator.MoistureModelType = _modelType;
+                Calibrator.MoistureModel = _modelType;
                 return new CalibrationStateTransition(new ChamberMoistureAdjustState(GrainGage, Calibrator,
                     ServiceProvider, LoggerFactory, _configuration, _baseCalibration, _m2GrainModel, _modelType,
-                    g), CalibrationStateTransitionResult.Next);
+                    g));
             }
             case ChamberCalibrationType.MoistureCurve:
             {
-                if (_baseCalibration is not null && _m2GrainModel is GrainModel.None && GrainGage.InstrumentModel.AllConstituents.Count == 2 )
+                if (_baseCalibration is not null && _m2GrainModel is GrainModel.None && (GrainGage as IConstituentDataProvider)?.ConstituentDataSourceProperties.Count == 2 )
                 {
                     throw new InvalidOperationException();
                 }
@@ -414,10 +396,10 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
 
                 Calibrator.M2GrainModel = _m2GrainModel;
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
-                Calibrator.MoistureModelType = _modelType;
+                Calibrator.MoistureModel = _modelType;
                 return new CalibrationStateTransition(new ChamberMoistureCurveState(GrainGage, Calibrator,
                     ServiceProvider, LoggerFactory, _baseCalibration, _m2GrainModel, _modelType,
-                    _configuration), CalibrationStateTransitionResult.Next);
+                    _configuration));
             }
             case ChamberCalibrationType.TestWeight:
             {
@@ -433,22 +415,22 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                         Alta.Properties.Resource.ConfirmSaveChanges_Title,
                         DialogButton.YesNo) is DialogResult.No)
                 {
-                    return new CalibrationStateTransition(this, CalibrationStateTransitionResult.Retry);
+                    return new CalibrationStateTransition(this);
                 }
 
                 Calibrator.TestWeightCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
-                Calibrator.MoistureModelType = _modelType;
+                Calibrator.MoistureModel = _modelType;
                 // Test weight and M2 adjust clear any SCiO crop so that a crop left on the shared
                 // calibrator does not carry over. Only SCiO adjust sets one.
                 Calibrator.ScioCrop = null;
                 var nextState = new ChamberTestWeightState(GrainGage, Calibrator, ServiceProvider, LoggerFactory, _baseCalibration, _m2GrainModel, _modelType, SelectedItem.CalibrationType, _configuration);
                 await nextState.LoadCalibration();
-                return new CalibrationStateTransition(nextState, CalibrationStateTransitionResult.Next);
+                return new CalibrationStateTransition(nextState);
             }
             case ChamberCalibrationType.M2Adjust:
             {
-                if (_baseCalibration is not null && _m2GrainModel is GrainModel.None && GrainGage.InstrumentModel.AllConstituents.Count == 2)
+                if (_baseCalibration is not null && _m2GrainModel is GrainModel.None && (GrainGage as IConstituentDataProvider)?.ConstituentDataSourceProperties.Count == 2)
                 {
                     throw new InvalidOperationException();
                 }
@@ -457,11 +439,11 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.M2GrainModel = _m2GrainModel;
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
-                Calibrator.MoistureModelType = _modelType;
+                Calibrator.MoistureModel = _modelType;
                 Calibrator.ScioCrop = null;
                 var nextState = new ChamberGrainModelAdjustState(GrainGage, Calibrator, ServiceProvider,
                     LoggerFactory, _configuration, _baseCalibration, _m2GrainModel, _modelType, g);
-                return new CalibrationStateTransition(nextState, CalibrationStateTransitionResult.Next);
+                return new CalibrationStateTransition(nextState);
             }
             case ChamberCalibrationType.ScioAdjust:
             {
@@ -475,11 +457,11 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 var g = Calibrator.MoistureCurveName;
                 Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
-                Calibrator.MoistureModelType = _modelType;
+                Calibrator.MoistureModel = _modelType;
                 Calibrator.ScioCrop = (string)ScioCropProperty.Value!;
                 var nextState = new ChamberScioAdjustState(GrainGage, Calibrator, ServiceProvider,
                     LoggerFactory, _configuration, _baseCalibration, _modelType, g);
-                return new CalibrationStateTransition(nextState, CalibrationStateTransitionResult.Next);
+                return new CalibrationStateTransition(nextState);
             }
             default:
                 throw new InvalidOperationException();
@@ -533,7 +515,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
             {
                 MinLength = 1,
                 MaxLength = 18,
-            });
+            }, null, null);
 
         // The validator is kept in a field so that InvalidateMoistureModelType can narrow its
         // upper bound later. The range here is 0 to 3 inserts.
@@ -543,7 +525,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 .ChamberCalibrationStartState_CreateChamberInsertsProperty_Chamber_Inserts,
             Devices.Properties.Resource
                 .ChamberCalibrationStartState_CreateChamberInsertsProperty_Number_of_Chamber_Inserts,
-            null, _chamberInsertsPropertyValidator);
+            null, _chamberInsertsPropertyValidator, null, null);
 
         GrainModelProperty = new DeviceProperty("GrainModelProperty",
             Devices.Properties.Resource
@@ -551,12 +533,12 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
             new GrainModelValidator(GrainGage.Commands.MoistureGrainTypeDiscovery.AvailableGrainTypeInformation,
                 false),
             new GrainModelPickList(GrainGage.Commands.MoistureGrainTypeDiscovery.SupportedGrainTypeInformation
-                .WithNone()));
+                .WithNone()), null);
 
         MoistureModelTypeProperty = new DeviceProperty("MoistureModelTypeProperty",
             Alta.Properties.Resource.Moisture_Model_Type,
-            null, null, new EnumValidator<MoistureModelType>(), new EnumPickListValueFormatter<MoistureModelType>(
-                MoistureModelTypeToString, ShouldDisplayMoistureModelType));
+            null, (Func<Task>?)null, new EnumValidator<MoistureModelType>(), new EnumPickListValueFormatter<MoistureModelType>(
+                MoistureModelTypeToString, ShouldDisplayMoistureModelType), null);
     }
 
     /// <summary>
@@ -617,7 +599,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
         return value switch
         {
             MoistureModelType.EM2 => !IsScioActive,
-            MoistureModelType.M2 => !IsScioActive && GrainGage.GrainGageType is not GrainGageType.Koyo,
+            MoistureModelType.M2 => !IsScioActive && true,
             MoistureModelType.SCiO => IsScioActive,
             _ => throw new ArgumentOutOfRangeException(nameof(value), value, null)
         };

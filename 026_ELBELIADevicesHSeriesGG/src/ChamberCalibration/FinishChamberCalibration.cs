@@ -2,11 +2,8 @@ using CommunityToolkit.Mvvm.Messaging;
 using ELBELIA.Alta;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Calibration;
-using ELBELIA.Devices.HSeriesGG.Commands;
-using ELBELIA.Devices.HSeriesGG.Messages;
 using ELBELIA.Devices.HSeriesGG.ViewModels;
 using ELBELIA.Devices.VCG;
-using DorneBex.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System;
@@ -295,14 +292,13 @@ namespace ELBELIA.Devices.HSeriesGG.ChamberCalibration
 
             string calibrationResults;
 
-            // There are three summary layouts. SCiO models get an inline English text. H2S and H3S
-            // get only the name, point count and insert count. Every other gauge gets a full
+            // There are three summary layouts. SCiO models get an inline English text. Single
+            // (H2S, H3S) gauges get only the name, point count and insert count. Every other gauge gets a full
             // before-and-after listing of weights and volume, plus the M2 offset when an M2 grain
             // model is active.
             if (Calibrator.MoistureModel != MoistureModelType.SCiO)
             {
-                if (GrainGage.GrainGageType == ELBELIA.Devices.VCG.GrainGageType.H2S ||
-                    GrainGage.GrainGageType == ELBELIA.Devices.VCG.GrainGageType.H3S)
+                if (GrainGage.GrainGageType == ELBELIA.Devices.VCG.GrainGageType.Single)
                     calibrationResults = string.Format(ELBELIA.Devices.Properties.Resource.MoistureCalibrationCompleted,
                                                calibrationName,
                                                moistureCurves.MoisturePoints.Count,
@@ -320,7 +316,7 @@ namespace ELBELIA.Devices.HSeriesGG.ChamberCalibration
                                                        newFullBucketWeightDisplayValue,
                                                        chamberCount);
 
-                    if (GrainGage.Commands.MoistureCurve.M2GrainModel != GrainModel.Off)
+                    if (GrainGage.Commands.MoistureCurve.M2GrainModel != GrainModel.None)
                     {
                         calibrationResults += string.Format(ELBELIA.Devices.Properties.Resource.FinishChamberCalibration_FinishChamberCalibration_, previousM2Offset, newM2Offset);
                     }

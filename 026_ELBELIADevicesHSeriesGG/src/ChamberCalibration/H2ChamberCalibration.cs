@@ -59,10 +59,9 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
 
     public async Task CancelCalibration()
     {
-        // Aborts only when the command is in none of Idle, Complete or Aborted and its status is
-        // not InProgress; otherwise the device is left alone and only the restore and reset below
-        // run.
-        if (_grainGage.Commands.Calibration is not ({ CalibrationState: CalibrationCommands.State.Idle or CalibrationCommands.State.Complete or CalibrationCommands.State.Aborted } or { CalibrationStatus: CalibrationCommands.Status.InProgress }))
+        // Aborts only when the command is in none of None (idle), Finished or Aborted; otherwise
+        // the device is left alone and only the restore and reset below run.
+        if (_grainGage.Commands.Calibration is not ({ CalibrationState: CalibrationCommands.State.None or CalibrationCommands.State.Finished or CalibrationCommands.State.Aborted }))
         {
             _logger.LogInformation("Cancelling chamber calibration from state {State}", _grainGage.Commands.Calibration!.CalibrationState);
 
@@ -122,6 +121,14 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
     public bool CanRecalibrate => true;
 
     public MoistureModelType MoistureModel { get; set; }
+
+    /// <summary>
+    /// The calibration choices the start state records for the states after it.
+    /// </summary>
+    public string? MoistureCurveName { get; set; }
+    public string? TestWeightCurveName { get; set; }
+    public GrainModel M2GrainModel { get; set; }
+    public int? ChamberInsertsCount { get; set; }
     public IList<CycleInfo> MoistureSamples { get; set; }
     public string[] ScioConstituents { get; set; }
     public string ScioCrop { get; set; }
@@ -142,13 +149,9 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
 
     public string DisplayName => Name;
 
-    /// <summary>
-    /// The H3000, H3100 and HM2 types get no description and are named as a moisture curve rather
-    /// than a chamber calibration.
-    /// </summary>
-    public string Description => _grainGage.GrainGageType is GrainGageType.H3000 or GrainGageType.H3100 or GrainGageType.HM2 ? null : Alta.Properties.Resource.H2ChamberCalibration_Description_Moisture___TestWeight_Calibration;
+    public string Description => Alta.Properties.Resource.H2ChamberCalibration_Description_Moisture___TestWeight_Calibration;
 
-    public string Name => _grainGage.GrainGageType is GrainGageType.H3000 or GrainGageType.H3100 or GrainGageType.HM2 ? Devices.Properties.Resource.MoistureCurve : Devices.Properties.Resource.ChamberCalibration;
+    public string Name => Devices.Properties.Resource.ChamberCalibration;
 
     public bool TareOnCompletion => false;
 

@@ -7,10 +7,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using JetBrains.Annotations;
 using DynamicData;
 using ELBELIA.Alta;
 using ELBELIA.Alta.Calibration;
-using ELBELIA.Alta.Core;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.DeviceProperties;
@@ -242,7 +242,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
             case ChamberCalibrationType.TestWeight:
                 // A gauge with a test weight platform measures test weight itself, so no reference
                 // test weight is asked for.
-                HasTestWeight = grainGage.TestWeightType != TestWeightType.TestWeightPlatform;
+                HasTestWeight = true;
                 HasMoisture = false;
                 HasM2Moisture = false;
                 ChamberCalibrationHelpStr =
@@ -252,10 +252,10 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
                 break;
 
             case ChamberCalibrationType.Full:
-                HasTestWeight = grainGage.TestWeightType != TestWeightType.TestWeightPlatform;
+                HasTestWeight = true;
                 HasMoisture = true;
                 HasM2Moisture = false;
-                var firstSampleMessage = grainGage.GrainGageType is GrainGageType.HM3000MoistoreSensor or GrainGageType.HM3500InLineGrainMoistureTesterStandardPlatform
+                var firstSampleMessage = grainGage.GrainGageType is GrainGageType.Stationary
                     ? Alta.Properties.Resource.Two_samples_of_different_Moisture_are_required
                     : Resource.StartingWithTheSampleClosest;
                 ChamberCalibrationHelpStr =
@@ -472,6 +472,58 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
         }
     }
 
+    /// <summary>
+    /// Hands the entered reference values to the sample state, which tags the sub-cycle rows of
+    /// the next sample with them.
+    /// </summary>
+    [RelayCommand]
+    private Task Apply()
+    {
+        if (_state != null)
+        {
+            _state.KnownMoisture = HasMoisture || HasM2Moisture ? KnownMoisture : null;
+            _state.KnownTestWeight = HasTestWeight ? KnownTestWeight : null;
+            _state.KnownConstituents = ConstituentEntryViewModels
+                .Where(c => c.Value != null)
+                .ToDictionary(c => c.DisplayName, c => c.Value!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Runs one calibration sample on the gauge with the entered reference values and returns the
+    /// cycle row that sums it up, or null when the sample failed (the failure is shown).
+    /// </summary>
+    private async Task<CycleInfo?> PerformCalibrationCycle(CancellationTokenSource cancellationTokenSource)
+    {
+        await Apply();
+        _lastMoisture = KnownMoisture;
+        _lastTestWeight = KnownTestWeight;
+        _lastConstituents.Clear();
+        foreach (var entry in ConstituentEntryViewModels)
+        {
+            _lastConstituents[entry.DisplayName] = entry.Value;
+        }
+
+        var (success, transition) = await _state.RunSample(cancellationTokenSource.Token);
+        if (!success)
+        {
+            await ToastNotification.ShowError(transition?.ErrorMessage ?? string.Empty, Resource.ChamberCalibrationCycleFailed);
+            return null;
+        }
+
+        var last = _state.Samples.LastOrDefault();
+        return last == null
+            ? null
+            : new CycleInfo(last.DisplayPlot, _state.CycleCount.ToString(), last.Weight, last.Moisture, last.TestWeight,
+                false, true, false, _state.CycleCount, CycleInfo.CycleType.Cycle, MaxSubCycleCount, 1,
+                _gateway.TotalObservers)
+            {
+                Moisture2 = last.Moisture2, TestWeight2 = last.TestWeight2
+            };
+    }
+
     private Task Delete(CycleInfo result)
     {
         return UserNotification.ShowWarning(
@@ -485,7 +537,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
     private string GetButtonMessage()
     {
         // These two gauge types always ask for moisture whatever the calibration type.
-        if (_gateway?.GrainGageType is GrainGageType.HM3000MoistoreSensor or GrainGageType.HM3500InLineGrainMoistureTesterStandardPlatform)
+        if (_gateway?.GrainGageType is GrainGageType.Stationary)
         {
             return Resource.EnterMoistureToCycle;
         }
@@ -507,6 +559,11 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
                 throw new ArgumentOutOfRangeException();
         }
     }
+
+    /// <summary>
+    /// There is something to load once a last moisture, test weight or constituent value is held.
+    /// </summary>
+    private bool CanLoadLastValue() => _lastMoisture != null || _lastTestWeight != null || _lastConstituents.Count > 0;
 
     [RelayCommand(CanExecute = nameof(CanLoadLastValue))]
     private void LastValue()

@@ -101,7 +101,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
 
     public string Name => QuadViewName;
 
-    public object Icon => AppIcon.DataAccessApps;
+    public object Icon => AppIcon.GridView;
 
     /// <inheritdoc />
     public string DisplayName => Resource.CycleData;
@@ -122,7 +122,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
         // Only a grain gauge in Trip mode, or one that supports more than one sub-cycle, is
         // supported. Any other configuration returns false before the current gauge is touched.
         if (harvestConfiguration.PlotCollector is not IHMGrainGage grainGage ||
-            (grainGage.CollectionMode != CollectionMode.Trip &&
+            (grainGage.CollectionMode != CollectionMode.Plot &&
              grainGage is not ISubCycleDevice { MaxSubCycleCount: > 1 }))
         {
             return false;
@@ -217,7 +217,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
         // enabled mode leaves the current status unchanged.
         Status = _grainGage switch
         {
-            {CollectionEnabled: true, CollectionMode: CollectionMode.Trip} => Resource.CycleDataQuadViewModel_OnCollectionModeChange_Awaiting_Trip,
+            {CollectionEnabled: true, CollectionMode: CollectionMode.Plot} => Resource.CycleDataQuadViewModel_OnCollectionModeChange_Awaiting_Trip,
             {CollectionEnabled: false}                                     => Resource.CycleDataQuadViewModel_Subscribe_Idle,
 
             _ => Status // No change

@@ -70,17 +70,10 @@ public class RealTimeWeightDataViewModel : RealTimeDataViewModel<RealTimeWeightD
     protected double MinWeightThreshold => H2?.MinimumWeightThreshold ?? 0;
     
     /// <summary>
-    /// The trip marker only applies to G6 in sweep mode or to any G6D; in every other case it is
-    /// placed at zero.
+    /// The trip marker applied only to gauge types this gauge family does not report (G6 in sweep
+    /// mode, G6D), so it is placed at zero.
     /// </summary>
-    protected double TripWeightThreshold => H2 is {
-                                                     GrainGageType                        : GrainGageType.G6,
-                                                     CollectionMode                       : CollectionMode.Sweep
-                                                 } or {
-                                                          GrainGageType : GrainGageType.G6D
-                                                      }
-                                                ? H2.TripWeightThreshold
-                                                : 0;
+    protected double TripWeightThreshold => 0;
 
     private IH2GrainGage? H2 => _pluginAccessor.Plugins.PlotCollectors.ActivePlotCollectorInterface as IH2GrainGage;
 
@@ -201,10 +194,8 @@ public class RealTimeWeightDataViewModel : RealTimeDataViewModel<RealTimeWeightD
         _weightDataSourceViewModel.MaxMarkerValue = FullBucketThreshold;
         _weightDataSourceViewModel.MinMarkerValue = MinWeightThreshold;
         
-        // In preplanted mode the full-bucket marker is hidden but keeps its layout space.
-        _weightDataSourceViewModel.MaxMarkerVisibility = H2.CollectionMode == CollectionMode.Preplanted
-                                                             ? Visibility.Hidden
-                                                             : Visibility.Visible;
+        // The full-bucket marker was hidden only in a preplanted mode, which collection modes here do not have.
+        _weightDataSourceViewModel.MaxMarkerVisibility = Visibility.Visible;
         
         if (_navigator.CurrentCollectorPiece is not null)
         {

@@ -214,9 +214,9 @@ namespace ELBELIA.Devices.HSeriesGG.Views
                 _dynamicColumns.Add(
                     CreateImageColumn(
                         nameof(CycleInfo.Moisture),
-                        nameof(ReferenceInputs.Moisture2),
+                        nameof(CycleInfo.Moisture2),
                         Brushes.DodgerBlue,
-                        new AppIconView { Icon = AppIcon.MoistureMeter}));
+                        new AppIconView { Icon = AppIcon.WaterPercent}));
             }
 
             if (chamberVm.HasM2Moisture)
@@ -226,7 +226,7 @@ namespace ELBELIA.Devices.HSeriesGG.Views
                         nameof(CycleInfo.Moisture),
                         null,
                         Brushes.DodgerBlue,
-                        new AppIconView { Icon = AppIcon.MoistureMeter}));
+                        new AppIconView { Icon = AppIcon.WaterPercent}));
             }
 
             if (chamberVm.HasTestWeight)
@@ -236,7 +236,7 @@ namespace ELBELIA.Devices.HSeriesGG.Views
                         nameof(CycleInfo.TestWeight),
                         null,
                         Brushes.DarkOrange,
-                        new AppIconView { Icon = AppIcon.Test}));
+                        new AppIconView { Icon = AppIcon.TestTube}));
             }
 
             foreach (var constituent in chamberVm.ConstituentEntryViewModels)

@@ -40,7 +40,6 @@ namespace ELBELIA.Devices
             // actuator's StateChanged re-evaluates the commands, so Dispose must detach the same
             // handler.
             _actuators.AddRange(actuators
-                .Where(actuator => actuator is not IVCGActuator { ActuatorType: ActuatorType.MVD })
                 .Do(actuator => actuator.StateChanged += this.OnStateChanged)
                 .Select(actuator => new ActuatorViewModel(actuator, this, loggerFactory.CreateLogger<ActuatorViewModel>())));
         }
@@ -76,11 +75,9 @@ namespace ELBELIA.Devices
         /// nor a close pending. A null actuator is refused because the property pattern fails.
         /// </summary>
         private bool CanCloseActuator(IActuator? actuator) => !(_plotCollector?.IsCycling ?? false)
-                                                              && actuator is not IVCGActuator { ActuatorType: ActuatorType.MVD }
                                                               && actuator is { OpenPending: false, ClosePending: false };
 
         private bool CanOpenActuator(IActuator? actuator) => !(_plotCollector?.IsCycling ?? false)
-                                                             && actuator is not IVCGActuator { ActuatorType: ActuatorType.MVD }
                                                              && actuator is { OpenPending: false, ClosePending: false };
 
         [RelayCommand(CanExecute = nameof(CanCloseActuator))]
@@ -107,6 +104,7 @@ namespace ELBELIA.Devices
         /// </summary>
         private async Task StartCommandWatchdog(IActuator actuator, Task result)
         {
+            var commandStarted = DateTime.Now;
             try
             {
                 // Failures surface here rather than in the command, so the operator always gets a
@@ -126,7 +124,7 @@ namespace ELBELIA.Devices
             while (actuator.ClosePending || actuator.OpenPending)
             {
                 //watchdog
-                if ((DateTime.Now - actuator.CommandStarted).TotalMilliseconds > 2000 * 2)
+                if ((DateTime.Now - commandStarted).TotalMilliseconds > 2000 * 2)
                 {
                     // The verb must be read before ResetPending, which clears the flags the switch
                     // inspects.
