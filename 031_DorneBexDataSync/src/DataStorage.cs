@@ -155,6 +155,11 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
 
   public int PendingTransactions => _savepointHelper.PendingTransactions;
 
+  /// <summary>
+  /// True while this async flow runs inside a transaction, whichever storage opened it.
+  /// </summary>
+  protected bool TransactionInProgress => _savepointHelper.TransactionInProgress;
+
   #region Query methods
 
   public async Task<IReadOnlyCollection<RecordType>> GetRootRecordTypes()

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Serialization;
 
 namespace DorneBex.DataSync.Model;
 
-public sealed record RecordTypeTrait : UintaData, IRecordTypeTrait
+public sealed record RecordTypeTrait : UintaData, IRecordTypeTrait, ISupportExpectation
 {
     int? _sortOrder;
     readonly RecordType? _relatedRecordType;
@@ -122,6 +122,8 @@ public sealed record RecordTypeTrait : UintaData, IRecordTypeTrait
     [JsonIgnore] internal RecordType? RelatedRecordType { get => _relatedRecordType; init => _relatedRecordType = value; }
     [JsonIgnore] public bool Required => MetaData?.Required ?? false;
     [JsonIgnore] public bool Hidden => MetaData?.Hidden ?? false;
+    /// <inheritdoc/>
+    [JsonIgnore] public ValueExpectation? Expectation { get; init; }
 
     [JsonIgnore] public Trait Trait => InternalTrait;
     

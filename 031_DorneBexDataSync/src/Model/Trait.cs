@@ -10,7 +10,7 @@ namespace DorneBex.DataSync.Model;
 /// <summary>
 /// Represents a Record Type data point.
 /// </summary>
-public sealed record Trait : UintaData, ITrait
+public sealed record Trait : UintaData, ITrait, ISupportExpectation
 {
     private DataType _dataType;
     private string? _description;
@@ -140,6 +140,10 @@ public sealed record Trait : UintaData, ITrait
             RelatedRecordTypeId = value?.Id;
         }
     }
+
+    /// <inheritdoc/>
+    [JsonIgnore]
+    public ValueExpectation? Expectation { get; init; }
 
     #endregion
     /// <summary>

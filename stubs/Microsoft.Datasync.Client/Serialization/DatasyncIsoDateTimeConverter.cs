@@ -33,7 +33,8 @@ public class DatasyncIsoDateTimeConverter : JsonConverter
             return objectType == type ? Activator.CreateInstance(type) : null;
         }
 
-        return type == typeof(DateTime) ? value.Value.UtcDateTime : value.Value;
+        // Boxed apart: in one conditional the DateTime would be widened back to a DateTimeOffset.
+        return type == typeof(DateTime) ? (object)value.Value.UtcDateTime : value.Value;
     }
 
     public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)

@@ -1,5 +1,5 @@
 using ELBELIA.Alta;
-using ELBELIA.Alta.MirusPaths;
+using static ELBELIA.Alta.MirusPaths;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.System;
 using DorneBex.Core.IO;
@@ -9,7 +9,8 @@ using Microsoft.Extensions.Logging;
 
 namespace DorneBex.DataSync;
 
-public static class DataStorageExtensions {
+// Named apart from DorneBex.DataSync's own DataStorageExtensions, which holds the storage-level helpers.
+public static class StorageInfoExtensions {
     public static MapProjectIdentifier ToMapProjectIdentifier(this LocalStorageInfo localStorageInfo) {
         return new MapProjectIdentifier(localStorageInfo.Name, localStorageInfo.ProjectId);
     }
@@ -55,10 +56,10 @@ public static class DataStorageExtensions {
             return Task.CompletedTask;
         }
         if (
-            !filePath.HasParent(pathsProvider.Current.GetSpecialPath(SpecialPath.MapData))
-            && !filePath.HasParent(pathsProvider.PreviousVersion.GetSpecialPath(SpecialPath.MapData))
-            && !filePath.HasParent(pathsProvider.Current.GetSpecialPath(SpecialPath.AccessDbDbf))
-            && !filePath.HasParent(pathsProvider.PreviousVersion.GetSpecialPath(SpecialPath.AccessDbDbf))
+            !filePath.HasParent(pathsProvider.Current.GetSpecialPath(SpecialPath.UserMaps))
+            && !filePath.HasParent(pathsProvider.PreviousVersion.GetSpecialPath(SpecialPath.UserMaps))
+            && !filePath.HasParent(pathsProvider.Current.GetSpecialPath(SpecialPath.Maps))
+            && !filePath.HasParent(pathsProvider.PreviousVersion.GetSpecialPath(SpecialPath.Maps))
         ) {
             throw new InvalidOperationException("The map file appears to be outside of the expected maps directory. Refusing to delete the file");
         }

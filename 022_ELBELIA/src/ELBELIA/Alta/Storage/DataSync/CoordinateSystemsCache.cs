@@ -41,6 +41,19 @@ internal class CoordinateSystemsCache : ICoordinateSystemsCache, IAsyncDisposabl
         return Task.CompletedTask;
     }
 
+    public Task<IReadOnlyList<CoordinateSystemMatch>?> SearchMatches(string text, bool filterGeographic, bool filterGeocentric = false,
+        bool filterProjected = false, CancellationToken cancellationToken = default) {
+        return Task.FromResult<IReadOnlyList<CoordinateSystemMatch>?>(Array.Empty<CoordinateSystemMatch>());
+    }
+
+    public Task<CrsAreaOfUse?> GetAreaOfUse(long srid) {
+        return Task.FromResult<CrsAreaOfUse?>(null);
+    }
+
+    public CrsDatumShiftParameters? GetDatumShift(long srid) {
+        return null;
+    }
+
     public Task Add(IInfo coordinateSystem, int srid) {
         return Task.CompletedTask;
     }

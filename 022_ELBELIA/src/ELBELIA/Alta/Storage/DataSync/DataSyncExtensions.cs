@@ -27,8 +27,8 @@ using Trait = DorneBex.DataSync.Model.Trait;
 public static class DataSyncExtensions
 {
     /// <summary>
-    /// The value may arrive as the enum itself, when written in memory, or as its name string after
-    /// a JSON round trip; anything else gives null.
+    /// The value may arrive as the enum itself, when written in memory, or as its name string or
+    /// its number (an Int64) after a JSON round trip; anything else gives null.
     /// </summary>
     public static TraitDataSource? GetTraitDataSource(this ITrait trait)
     {
@@ -39,6 +39,8 @@ public static class DataSyncExtensions
                 return source;
             case string svalue when Enum.TryParse(svalue, out TraitDataSource ds):
                 return ds;
+            case long number:
+                return (TraitDataSource)number;
             default:
                 return null;
         }
@@ -86,6 +88,9 @@ public static class DataSyncExtensions
                 return mtValue;
             case string svalue when Enum.TryParse(svalue, out MirusTraitType mtValue):
                 return mtValue;
+            // Same forms as the trait data source above.
+            case long number:
+                return (MirusTraitType)number;
             default:
                 return null;
         }
@@ -159,10 +164,10 @@ public static class DataSyncExtensions
 
     public static DataType ToDataSyncDataType(this Map.DataType dataType) => dataType switch
     {
-        Map.DataType.Number => DorneBex.DataSync.Model.DataType.Number,
-        Map.DataType.Decimal => DorneBex.DataSync.Model.DataType.Float,
-        Map.DataType.Date => DorneBex.DataSync.Model.DataType.Date,
-        Map.DataType.String => DorneBex.DataSync.Model.DataType.Text,
+        Map.DataType.Int => DorneBex.DataSync.Model.DataType.Number,
+        Map.DataType.Float => DorneBex.DataSync.Model.DataType.Decimal,
+        Map.DataType.DateTime => DorneBex.DataSync.Model.DataType.DateTime,
+        Map.DataType.String => DorneBex.DataSync.Model.DataType.String,
         _ => throw new ArgumentOutOfRangeException(nameof(dataType))
     };
 
@@ -172,13 +177,13 @@ public static class DataSyncExtensions
     /// </summary>
     public static Map.DataType? ToMirusDataType(this DataType dataType) => dataType switch
     {
-        DorneBex.DataSync.Model.DataType.Text => Map.DataType.String,
-        DorneBex.DataSync.Model.DataType.Number => Map.DataType.Number,
-        DorneBex.DataSync.Model.DataType.Float => Map.DataType.Decimal,
-        DorneBex.DataSync.Model.DataType.Date => Map.DataType.Date,
-        DorneBex.DataSync.Model.DataType.List or DorneBex.DataSync.Model.DataType.FilePath
-            or DorneBex.DataSync.Model.DataType.FileLink or DorneBex.DataSync.Model.DataType.Geospatial or DorneBex.DataSync.Model.DataType.Image
-            or DorneBex.DataSync.Model.DataType.KeyValuePair => null,
+        DorneBex.DataSync.Model.DataType.String => Map.DataType.String,
+        DorneBex.DataSync.Model.DataType.Number => Map.DataType.Int,
+        DorneBex.DataSync.Model.DataType.Decimal => Map.DataType.Float,
+        DorneBex.DataSync.Model.DataType.DateTime => Map.DataType.DateTime,
+        DorneBex.DataSync.Model.DataType.Bool or DorneBex.DataSync.Model.DataType.Logic
+            or DorneBex.DataSync.Model.DataType.Link or DorneBex.DataSync.Model.DataType.GeoSpatial or DorneBex.DataSync.Model.DataType.Blob
+            or DorneBex.DataSync.Model.DataType.Attachment => null,
         _ => throw new ArgumentOutOfRangeException(nameof(dataType))
     };
 
@@ -267,7 +272,7 @@ public static class DataSyncExtensions
             .NotNull()
             .Cast<Map.Trait>();
 
-    public static Trait ToDataSyncTrait(this Identifier identifier, string[]? templateNames = null, string[]? dependencyNames = null)
+    public static Trait ToDataSyncTrait(this Identifier identifier, MirusTraitType traitType = MirusTraitType.Identifier)
     {
         // The id comes from GenerateIdentifierId, a scheme separate from GenerateTraitId, so an
         // identifier and a trait with the same name get distinct ids.
@@ -278,7 +283,7 @@ public static class DataSyncExtensions
                 CustomMetaData = new Dictionary<string, object?>
                 {
                     { "DisplayName", identifier.DisplayName },
-                    { "MirusTraitType", MirusTraitType.Identifier },
+                    { "MirusTraitType", traitType },
                     { "SortOrder", identifier.SortOrder }
                 }
             }
@@ -287,8 +292,9 @@ public static class DataSyncExtensions
 
     public static Trait ToDataSyncTrait(this Map.Trait trait)
     {
-        Trait dsTrait = new(trait.Name, trait.DataType.ToDataSyncDataType(), default, default, MirusTemplate.GenerateTraitId(trait.Name));
-        dsTrait.MetaData = new TraitMetaData
+        Trait dsTrait = new(trait.Name, trait.DataType.ToDataSyncDataType(), default, default, MirusTemplate.GenerateTraitId(trait.Name))
+        {
+        MetaData = new TraitMetaData
         {
             CustomMetaData = new Dictionary<string, object?>
             {
@@ -309,6 +315,7 @@ public static class DataSyncExtensions
                 DefaultImperialUnit = trait.EnglishUnit?.Name ?? trait.RawUnit?.Name ?? string.Empty,
                 DefaultMetricUnit = trait.MetricUnit?.Name ?? trait.RawUnit?.Name ?? string.Empty
             }
+        }
         };
         return dsTrait;
     }
@@ -323,10 +330,10 @@ public static class DataSyncExtensions
         // and hasVerticalAbLine picks the member of it.
         ABLineOrientation orientation = grid.OriginType switch
         {
-            GridOriginType.BottomLeft => (hasVerticalAbLine ? ABLineOrientation.VerticalPlanting : ABLineOrientation.HorizontalPlanting),
-            GridOriginType.TopLeft => (hasVerticalAbLine ? ABLineOrientation.VerticalNotesAndHarvest : ABLineOrientation.HorizontalNotesAndHarvest),
-            GridOriginType.BottomRight => (hasVerticalAbLine ? ABLineOrientation.VerticalPlanningRightToLeft : ABLineOrientation.HorizontalPlantingRightToLeft),
-            GridOriginType.TopRight => (hasVerticalAbLine ? ABLineOrientation.VerticalNotesAndHarvestBottomToTop : ABLineOrientation.HorizontalNotesAndHarvestBottomToTop),
+            GridOriginType.BottomLeft => (hasVerticalAbLine ? ABLineOrientation.BottomLeftToTopLeft : ABLineOrientation.BottomLeftToBottomRight),
+            GridOriginType.TopLeft => (hasVerticalAbLine ? ABLineOrientation.TopLeftToBottomLeft : ABLineOrientation.TopLeftToTopRight),
+            GridOriginType.BottomRight => (hasVerticalAbLine ? ABLineOrientation.BottomRightToTopRight : ABLineOrientation.BottomRightToBottomLeft),
+            GridOriginType.TopRight => (hasVerticalAbLine ? ABLineOrientation.TopRightToBottomRight : ABLineOrientation.TopRightToTopLeft),
             _ => throw new ArgumentOutOfRangeException(nameof(grid))
         };
         // Rows feed the fourth FieldABLine size argument and Columns the fifth; swapping them
@@ -363,38 +370,38 @@ public static class DataSyncExtensions
         // survive a round trip.
         GridOriginType originType = fieldRegion.ABLine.Orientation switch
         {
-            ABLineOrientation.HorizontalPlanting => GridOriginType.BottomLeft,
-            ABLineOrientation.HorizontalPlantingRightToLeft => GridOriginType.BottomRight,
-            ABLineOrientation.HorizontalNotesAndHarvest => GridOriginType.TopLeft,
-            ABLineOrientation.HorizontalNotesAndHarvestBottomToTop => GridOriginType.TopRight,
-            ABLineOrientation.VerticalPlanting => GridOriginType.BottomLeft,
-            ABLineOrientation.VerticalPlanningRightToLeft => GridOriginType.BottomRight,
-            ABLineOrientation.VerticalNotesAndHarvest => GridOriginType.TopLeft,
-            ABLineOrientation.VerticalNotesAndHarvestBottomToTop => GridOriginType.TopRight,
+            ABLineOrientation.BottomLeftToBottomRight => GridOriginType.BottomLeft,
+            ABLineOrientation.BottomRightToBottomLeft => GridOriginType.BottomRight,
+            ABLineOrientation.TopLeftToTopRight => GridOriginType.TopLeft,
+            ABLineOrientation.TopRightToTopLeft => GridOriginType.TopRight,
+            ABLineOrientation.BottomLeftToTopLeft => GridOriginType.BottomLeft,
+            ABLineOrientation.BottomRightToTopRight => GridOriginType.BottomRight,
+            ABLineOrientation.TopLeftToBottomLeft => GridOriginType.TopLeft,
+            ABLineOrientation.TopRightToBottomRight => GridOriginType.TopRight,
             _ => throw new ArgumentOutOfRangeException(nameof(fieldRegion))
         };
         Point2D rowVector = fieldRegion.ABLine.Orientation switch
         {
-            ABLineOrientation.HorizontalPlanting => columnVector,
-            ABLineOrientation.HorizontalPlantingRightToLeft => columnVector,
-            ABLineOrientation.HorizontalNotesAndHarvest => columnVector,
-            ABLineOrientation.HorizontalNotesAndHarvestBottomToTop => columnVector,
-            ABLineOrientation.VerticalPlanting => fieldRegion.BottomRight - fieldRegion.BottomLeft,
-            ABLineOrientation.VerticalPlanningRightToLeft => fieldRegion.TopRight - fieldRegion.BottomRight,
-            ABLineOrientation.VerticalNotesAndHarvest => fieldRegion.TopRight - fieldRegion.TopLeft,
-            ABLineOrientation.VerticalNotesAndHarvestBottomToTop => fieldRegion.BottomRight - fieldRegion.TopRight,
+            ABLineOrientation.BottomLeftToBottomRight => columnVector,
+            ABLineOrientation.BottomRightToBottomLeft => columnVector,
+            ABLineOrientation.TopLeftToTopRight => columnVector,
+            ABLineOrientation.TopRightToTopLeft => columnVector,
+            ABLineOrientation.BottomLeftToTopLeft => fieldRegion.BottomRight - fieldRegion.BottomLeft,
+            ABLineOrientation.BottomRightToTopRight => fieldRegion.TopRight - fieldRegion.BottomRight,
+            ABLineOrientation.TopLeftToBottomLeft => fieldRegion.TopRight - fieldRegion.TopLeft,
+            ABLineOrientation.TopRightToBottomRight => fieldRegion.BottomRight - fieldRegion.TopRight,
             _ => throw new ArgumentOutOfRangeException(nameof(fieldRegion))
         };
         Point2D columnVector2 = fieldRegion.ABLine.Orientation switch
         {
-            ABLineOrientation.HorizontalPlanting => fieldRegion.TopLeft - fieldRegion.BottomLeft,
-            ABLineOrientation.HorizontalPlantingRightToLeft => fieldRegion.TopRight - fieldRegion.BottomRight,
-            ABLineOrientation.HorizontalNotesAndHarvest => fieldRegion.BottomLeft - fieldRegion.TopLeft,
-            ABLineOrientation.HorizontalNotesAndHarvestBottomToTop => fieldRegion.BottomRight - fieldRegion.TopRight,
-            ABLineOrientation.VerticalPlanting => columnVector,
-            ABLineOrientation.VerticalPlanningRightToLeft => columnVector,
-            ABLineOrientation.VerticalNotesAndHarvest => columnVector,
-            ABLineOrientation.VerticalNotesAndHarvestBottomToTop => columnVector,
+            ABLineOrientation.BottomLeftToBottomRight => fieldRegion.TopLeft - fieldRegion.BottomLeft,
+            ABLineOrientation.BottomRightToBottomLeft => fieldRegion.TopRight - fieldRegion.BottomRight,
+            ABLineOrientation.TopLeftToTopRight => fieldRegion.BottomLeft - fieldRegion.TopLeft,
+            ABLineOrientation.TopRightToTopLeft => fieldRegion.BottomRight - fieldRegion.TopRight,
+            ABLineOrientation.BottomLeftToTopLeft => columnVector,
+            ABLineOrientation.BottomRightToTopRight => columnVector,
+            ABLineOrientation.TopLeftToBottomLeft => columnVector,
+            ABLineOrientation.TopRightToBottomRight => columnVector,
             _ => throw new ArgumentOutOfRangeException(nameof(fieldRegion))
         };
         // The zero passed between row height and row spacing is fixed here, so no value in that
@@ -445,14 +452,14 @@ public static class DataSyncExtensions
         // origin type when the record is read back.
         bool hasVerticalAbLine = fieldRegion.ABLine.Orientation switch
         {
-            ABLineOrientation.VerticalNotesAndHarvest
-                or ABLineOrientation.VerticalNotesAndHarvestBottomToTop
-                or ABLineOrientation.VerticalPlanting
-                or ABLineOrientation.VerticalPlanningRightToLeft => true,
-            ABLineOrientation.HorizontalNotesAndHarvest
-                or ABLineOrientation.HorizontalNotesAndHarvestBottomToTop
-                or ABLineOrientation.HorizontalPlanting
-                or ABLineOrientation.HorizontalPlantingRightToLeft => false,
+            ABLineOrientation.TopLeftToBottomLeft
+                or ABLineOrientation.TopRightToBottomRight
+                or ABLineOrientation.BottomLeftToTopLeft
+                or ABLineOrientation.BottomRightToTopRight => true,
+            ABLineOrientation.TopLeftToTopRight
+                or ABLineOrientation.TopRightToTopLeft
+                or ABLineOrientation.BottomLeftToBottomRight
+                or ABLineOrientation.BottomRightToBottomLeft => false,
             _ => throw new ArgumentOutOfRangeException(nameof(fieldRegion))
         };
         Dictionary<RecordTypeTrait, TraitDataBase> traitData = new();
@@ -557,7 +564,7 @@ public static class DataSyncExtensions
             }
             return new Map.Plot(Convert.ToInt32(range), Convert.ToInt32(row), Convert.ToInt32(subRange), Convert.ToInt32(subRow))
             {
-                Status = Enum.TryParse(plotStatus, true, out PlotStatus status) ? status : PlotStatus.New
+                Status = Enum.TryParse(plotStatus, true, out PlotStatus status) ? status : PlotStatus.Active
             };
         }
         catch (Exception ex)
@@ -686,13 +693,13 @@ public static class DataSyncExtensions
         {
             switch (dataType.GetValueOrDefault())
             {
-                case Map.DataType.Number:
-                    return new IdentifierData(identifierDataKey, Convert.ToInt32(value), Map.DataType.Number);
-                case Map.DataType.Decimal:
-                    return new IdentifierData(identifierDataKey, Convert.ToDouble(value), Map.DataType.Decimal);
-                case Map.DataType.Date:
+                case Map.DataType.Int:
+                    return new IdentifierData(identifierDataKey, Convert.ToInt32(value), Map.DataType.Int);
+                case Map.DataType.Float:
+                    return new IdentifierData(identifierDataKey, Convert.ToDouble(value), Map.DataType.Float);
+                case Map.DataType.DateTime:
                     // Dates are stored as Unix epoch milliseconds and read back as local time.
-                    return new IdentifierData(identifierDataKey, DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(value)).LocalDateTime, Map.DataType.Date);
+                    return new IdentifierData(identifierDataKey, DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(value)).LocalDateTime, Map.DataType.DateTime);
                 case Map.DataType.String:
                     return new IdentifierData(identifierDataKey, value.ToString()!, Map.DataType.String);
             }
@@ -725,13 +732,13 @@ public static class DataSyncExtensions
         {
             switch (dataType.GetValueOrDefault())
             {
-                case Map.DataType.Number:
+                case Map.DataType.Int:
                     result = Map.TraitData.Create(plotKey, traitName, repetitiveId, Convert.ToInt32(value), lastUpdatedUser);
                     break;
-                case Map.DataType.Decimal:
+                case Map.DataType.Float:
                     result = Map.TraitData.Create(plotKey, traitName, repetitiveId, Convert.ToDouble(value), lastUpdatedUser);
                     break;
-                case Map.DataType.Date:
+                case Map.DataType.DateTime:
                     result = Map.TraitData.Create(plotKey, traitName, repetitiveId, DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(value)).LocalDateTime, lastUpdatedUser);
                     break;
                 case Map.DataType.String:

@@ -1,7 +1,7 @@
 using AsyncAwaitBestPractices;
 using ELBELIA.Alta.Exceptions;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.MirusPaths;
+using static ELBELIA.Alta.MirusPaths;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using DorneBex.Core.IO;
@@ -39,7 +39,7 @@ public sealed class DataSyncSystemStorage : ISystemStorage, IDisposable
         _projectRegistry = projectRegistry ?? throw new ArgumentNullException(nameof(projectRegistry));
         _logger = loggerFactory.CreateLogger<DataSyncSystemStorage>();
         TraitStorageDirectory = mirusPathsProvider.Current
-                                                  .GetSpecialPath(SpecialPath.RoamingDataDirectory)
+                                                  .GetSpecialPath(SpecialPath.User)
                                                   .Combine(TraitStorageDirectoryName);
         // The folder must exist before the watcher is built, since FileSystemWatcher throws for a
         // missing path.
@@ -190,14 +190,14 @@ public sealed class DataSyncSystemStorage : ISystemStorage, IDisposable
                 => new SystemCloudMapInfo(new MapProjectIdentifier(match.Name!, match.ProjectId),
                     false,
                     null,
-                    cloudStorageInfo.CreatedAt),
+                    (MapCreationDate)cloudStorageInfo.CreatedAt),
             { IsLocal: false } => new SystemCloudMapInfo(new MapProjectIdentifier(match.Name!, match.ProjectId),
                 true,
                 null,
-                GetFileCreationTime(match) ?? DateTime.Now),
+                (MapCreationDate)(GetFileCreationTime(match) ?? DateTime.Now)),
             _ => new SystemMapInfo(new MapProjectIdentifier(match.Name!, match.ProjectId),
                 null,
-                GetFileCreationTime(match) ?? DateTime.Now)
+                (MapCreationDate)(GetFileCreationTime(match) ?? DateTime.Now))
         };
     }
 

@@ -7,37 +7,19 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using AsyncAwaitBestPractices;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.Core;
-using ELBELIA.Alta.Devices;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Gnss.PropertyDefinitions;
 using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.Map.CustomTraits;
-using ELBELIA.Alta.Map.Enum;
-using ELBELIA.Alta.Map.Tile;
 using ELBELIA.Alta.Navigation;
-using ELBELIA.Alta.Serialization.Protobuf;
 using ELBELIA.Alta.Storage.Map;
-using ELBELIA.Alta.Storage.Map.Tile;
-using ELBELIA.Alta.Storage.Jalvetro;
 using DorneBex.DataSync;
-using DorneBex.DataSync.Dictionary;
-using DorneBex.DataSync.IO.Http;
 using DorneBex.DataSync.Model;
-using DorneBex.DataSync.Model.Conflict;
-using DorneBex.DataSync.Model.CustomField;
-using DorneBex.DataSync.Model.Link;
 using DorneBex.DataSync.Model.Query;
-using DorneBex.DataSync.Model.Trait;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.Gis;
 using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Srs;
 using Microsoft.Extensions.Logging;
-using NetTopologySuite.IO.GeoJSON;
 using Newtonsoft.Json.Linq;
-using GeoCoordinate = DorneBex.Gis.GeometryBase<DorneBex.Gis.Geometry.Coordinate>;
 // ReSharper disable InconsistentNaming
 // ReSharper disable FunctionComplexityOverflow
 
@@ -69,6 +51,12 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
             .NotNull()
             .Cast<PlotKey>()
             .ToList();
+    }
+
+    /// <inheritdoc />
+    public async Task<IReadOnlyList<PlotKey>> GetPlotsInSequenceOrder(NavigationOrder navigationOrder)
+    {
+        return await GetPlotKeysForAllPlots(navigationOrder).ConfigureAwait(false);
     }
 
     /// <summary>

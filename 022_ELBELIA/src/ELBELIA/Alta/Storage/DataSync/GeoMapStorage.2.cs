@@ -3,18 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.Geospatial;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.Math;
-using ELBELIA.Alta.Model;
 using ELBELIA.Alta.Navigation;
-using ELBELIA.Alta.Recommendation;
 using ELBELIA.Alta.Storage.Map;
-using ELBELIA.Alta.Util;
 using ELBELIA.Devices;
-using Juniper.Globalization;
-using Juniper.Text;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using NetTopologySuite.Features;
@@ -22,10 +15,11 @@ using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
 using Point = NetTopologySuite.Geometries.Point;
 using Trait = ELBELIA.Alta.Map.Trait;
+using DataType = ELBELIA.Alta.Map.DataType;
+using DorneBex.DataSync;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
-using DorneBex.DataSync.Sqlite;
 using Polly;
 using static ELBELIA.Alta.Storage.DataSync.MirusTemplate;
 
@@ -271,14 +265,14 @@ public partial class GeoMapStorage : SynchronizableDataStorage, IMapSettingStore
 
     public async Task SaveCycleData(double value, TraitDataKey traitDataKey, int cycleNumber)
     {
-        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Decimal).ConfigureAwait(false);
+        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Float).ConfigureAwait(false);
         var traitData = new DecimalTraitData(trait, null, [value]);
         await SaveCycleTraitData(traitData, traitDataKey, cycleNumber).ConfigureAwait(false);
     }
 
     public async Task SaveCycleData(int value, TraitDataKey traitDataKey, int cycleNumber)
     {
-        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Number).ConfigureAwait(false);
+        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Int).ConfigureAwait(false);
         var traitData = new NumberTraitData(trait, null, [value]);
         await SaveCycleTraitData(traitData, traitDataKey, cycleNumber).ConfigureAwait(false);
     }
@@ -447,14 +441,14 @@ public partial class GeoMapStorage : SynchronizableDataStorage, IMapSettingStore
 
     public async Task SaveSubCycleData(double value, TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Decimal).ConfigureAwait(false);
+        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Float).ConfigureAwait(false);
         var traitData = new DecimalTraitData(trait, null, [value]);
         await SaveSubCycleTraitData(traitData, traitDataKey, cycleNumber, subCycleNumber).ConfigureAwait(false);
     }
 
     public async Task SaveSubCycleData(int value, TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Number).ConfigureAwait(false);
+        var trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Int).ConfigureAwait(false);
         var traitData = new NumberTraitData(trait, null, [value]);
         await SaveSubCycleTraitData(traitData, traitDataKey, cycleNumber, subCycleNumber).ConfigureAwait(false);
     }

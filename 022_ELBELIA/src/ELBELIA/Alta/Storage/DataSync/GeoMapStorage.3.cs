@@ -4,7 +4,6 @@ using NetTopologySuite.Geometries;
 using System.Linq;
 using System.Collections.Immutable;
 using System.Collections.Generic;
-using ELBELIA.Alta.Core;
 using ELBELIA.Devices;
 using DorneBex.DataSync;
 using DorneBex.DataSync.Model;
@@ -35,8 +34,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     {
         // The trait is created with the DateTime type on first use. Later saves reuse it under the
         // same name, so one trait name should always be saved with one value type.
-        DorneBex.DataSync.Model.Trait trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.DateTime).ConfigureAwait(false);
-        DateTimeTraitData traitData = new(trait, values: [value]);
+        DorneBex.DataSync.Model.Trait trait = await GetOrAddTrait(traitDataKey.TraitName, ELBELIA.Alta.Map.DataType.DateTime).ConfigureAwait(false);
+        DateTimeTraitData traitData = new(trait, null, [value]);
         await SavePlotTraitData(traitData, traitDataKey.TraitName, traitDataKey.PlotKey, traitDataKey.RepetitiveId)
             .ConfigureAwait(false);
     }
@@ -44,8 +43,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     /// <inheritdoc />
     public async Task SavePlotData(double value, TraitDataKey traitDataKey)
     {
-        DorneBex.DataSync.Model.Trait trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Double).ConfigureAwait(false);
-        DecimalTraitData traitData = new(trait, values: [value]);
+        DorneBex.DataSync.Model.Trait trait = await GetOrAddTrait(traitDataKey.TraitName, ELBELIA.Alta.Map.DataType.Float).ConfigureAwait(false);
+        DecimalTraitData traitData = new(trait, null, [value]);
         await SavePlotTraitData(traitData, traitDataKey.TraitName, traitDataKey.PlotKey, traitDataKey.RepetitiveId)
             .ConfigureAwait(false);
     }
@@ -53,8 +52,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     /// <inheritdoc />
     public async Task SavePlotData(int value, TraitDataKey traitDataKey)
     {
-        DorneBex.DataSync.Model.Trait trait = await GetOrAddTrait(traitDataKey.TraitName, DataType.Int).ConfigureAwait(false);
-        NumberTraitData traitData = new(trait, values: [value]);
+        DorneBex.DataSync.Model.Trait trait = await GetOrAddTrait(traitDataKey.TraitName, ELBELIA.Alta.Map.DataType.Int).ConfigureAwait(false);
+        NumberTraitData traitData = new(trait, null, [value]);
         await SavePlotTraitData(traitData, traitDataKey.TraitName, traitDataKey.PlotKey, traitDataKey.RepetitiveId)
             .ConfigureAwait(false);
     }
@@ -131,7 +130,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
             return await GetSetting<T>(name).ConfigureAwait(false);
         }
 
-        Setting? setting = await GetSetting(name).ConfigureAwait(false);
+        Setting? setting = await GetSetting(name, null, SettingType.Project).ConfigureAwait(false);
         string? value = setting?.GetValue<string?>();
         // An absent setting and an empty string both give default(T) without calling the
         // converter, so converters never see null or "".
@@ -146,7 +145,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
             return await GetSetting<T>(name).ConfigureAwait(false);
         }
 
-        Setting? setting = await GetSetting(name).ConfigureAwait(false);
+        Setting? setting = await GetSetting(name, null, SettingType.Project).ConfigureAwait(false);
         string? value = setting?.GetValue<string?>();
         // Same rule as the synchronous overload: the converter only runs on a non-empty string,
         // otherwise default(T) is returned.
@@ -156,7 +155,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     /// <inheritdoc />
     public async Task<bool> HasSetting(string name)
     {
-        Setting? setting = await GetSetting(name).ConfigureAwait(false);
+        Setting? setting = await GetSetting(name, null, SettingType.Project).ConfigureAwait(false);
         // A setting that exists but holds a null value counts as missing.
         return setting?.Value is not null;
     }
@@ -354,7 +353,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
             [
                 new TraitFilter(traitName, sequenceNumber)
                 {
-                    Comparison = Comparison.Equals
+                    Comparison = Comparison.Equal
                 }
             ]
         };

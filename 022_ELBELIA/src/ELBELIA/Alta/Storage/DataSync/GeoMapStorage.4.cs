@@ -17,11 +17,8 @@ using DorneBex.DataSync.Model.Logic;
 using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.Gis.Geometry;
-using DorneBex.Gis.Spatial;
-using DorneBex.Gnss;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using ELBELIA.Alta.Storage.System.Json;
 using ELBELIA.Devices;
 using DorneBex.WebApi.Shared;
 using DorneBex.DataSync.IO;
@@ -50,25 +47,25 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 {
                     // All four filters are chained with And and are inclusive, so plots on the
                     // sub-map's start and end range and row are included.
-                    Comparison = Comparison.GreaterThanOrEquals,
+                    Comparison = Comparison.GreaterThanOrEqual,
                     ChainLogic = LogicOperator.And
                 },
                 new TraitFilter(MirusTemplate.GetTemplateTraitId(MirusTemplate.TemplateRecordTypeTrait.Range),
                     subMapInfo.EndPlotPosition.Range)
                 {
-                    Comparison = Comparison.LessThanOrEquals,
+                    Comparison = Comparison.LessThanOrEqual,
                     ChainLogic = LogicOperator.And
                 },
                 new TraitFilter(MirusTemplate.GetTemplateTraitId(MirusTemplate.TemplateRecordTypeTrait.Row),
                     subMapInfo.StartPlotPosition.Row)
                 {
-                    Comparison = Comparison.GreaterThanOrEquals,
+                    Comparison = Comparison.GreaterThanOrEqual,
                     ChainLogic = LogicOperator.And
                 },
                 new TraitFilter(MirusTemplate.GetTemplateTraitId(MirusTemplate.TemplateRecordTypeTrait.Row),
                     subMapInfo.EndPlotPosition.Row)
                 {
-                    Comparison = Comparison.LessThanOrEquals,
+                    Comparison = Comparison.LessThanOrEqual,
                     ChainLogic = LogicOperator.And
                 }
             }
@@ -226,12 +223,12 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
 
     public Task SaveSubMapInfo(SubMapInfo subMapInfo)
     {
-        return WrapInTransaction(() =>
+        return WrapInTransaction(async () =>
         {
-            var record = subMapInfo.ToRecord();
+            var record = await subMapInfo.ToRecord(Template).ConfigureAwait(false);
             // When the sub-map info produces no record, nothing is written, but the transaction
             // still completes normally.
-            return record is null ? Task.CompletedTask : SaveRecord(record);
+            await (record is null ? Task.CompletedTask : this.Upsert(record)).ConfigureAwait(false);
         }, () =>
         {
             return "Saving the sub-map info failed";
@@ -271,7 +268,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         var navigationOrder2 = navigationOrder;
         switch (navigationOrder2)
         {
-            case NavigationOrder.Notetaking:
+            case NavigationOrder.NoteTaking:
                 await SaveNoteTakingSequenceNumber(plotKey, newSequenceNumber, repetitiveId).ConfigureAwait(false);
                 await WrapInTransaction(() =>
                 {
@@ -340,9 +337,9 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
 
     public Task SaveFieldRegion(FieldRegion fieldRegion)
     {
-        return WrapInTransaction(() =>
+        return WrapInTransaction(async () =>
         {
-            return SaveRecord(fieldRegion.ToRecord());
+            await this.Upsert(await fieldRegion.ToRecord(Template).ConfigureAwait(false)).ConfigureAwait(false);
         }, () =>
         {
             return "Saving the field region failed";

@@ -15,6 +15,7 @@ using System.Collections.Immutable;
 using Trait = DorneBex.DataSync.Model.Trait;
 using TraitData = ELBELIA.Alta.Map.TraitData;
 using TraitDataKey = ELBELIA.Alta.Map.TraitDataKey;
+using DataType = ELBELIA.Alta.Map.DataType;
 
 namespace ELBELIA.Alta.Storage.DataSync;
 
@@ -62,7 +63,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
 
     #region Private methods
     /// <summary>
-    /// DateTime falls back to DateTime.Now, Decimal and Number to 0, and String to empty when the
+    /// DateTime falls back to DateTime.Now, Float and Int to 0, and String to empty when the
     /// value is missing. Any other DataType throws.
     /// </summary>
     private TraitDataBase ConvertToTraitData(Trait trait, TraitData traitData)
@@ -70,8 +71,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         return traitData.DataType switch
         {
             DataType.DateTime => new DateTimeTraitData(trait, null, traitData.DateTimeValue ?? DateTime.Now),
-            DataType.Decimal => new DecimalTraitData(trait, null, traitData.DecimalValue.GetValueOrDefault()),
-            DataType.Number => new NumberTraitData(trait, null, traitData.NumericValue.GetValueOrDefault()),
+            DataType.Float => new DecimalTraitData(trait, null, traitData.DecimalValue.GetValueOrDefault()),
+            DataType.Int => new NumberTraitData(trait, null, traitData.NumericValue.GetValueOrDefault()),
             DataType.String => new StringTraitData(trait, null, traitData.StringValue ?? string.Empty),
             _ => throw new InvalidOperationException("Invalid Trait DataType")
         };
@@ -232,7 +233,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     {
         // Only existence of the plot data record is checked, not whether it still holds any trait
         // values.
-        var plotDataRecord = await LookupAsync<PlotDataRecord>(MirusTemplate.GetPlotDataRecordId(plotKey, repetitiveId));
+        var plotDataRecord = await LookupAsync<Record>(MirusTemplate.GetPlotDataRecordId(plotKey, repetitiveId));
         return plotDataRecord != null;
     }
 
@@ -400,7 +401,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
 
             if (plotRecord == null)
             {
-                await SavePlot(new ELBELIA.Alta.Map.Plot(plotKey) { Status = PlotStatus.New }).ConfigureAwait(false);
+                await SavePlot(new ELBELIA.Alta.Map.Plot(plotKey) { Status = PlotStatus.Active }).ConfigureAwait(false);
                 plotRecord = await LookupAsync<Record>(plotRecordId).ConfigureAwait(false);
             }
 

@@ -143,7 +143,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 // The same id is passed as both the first argument and the named id argument.
                 var record = new Record(cycleDataRecordId,
                     await Template.GetTemplateRecordType(MirusTemplate.TemplateRecordType.CycleData).ConfigureAwait(false),
-                    traitDataDictionary: trackRecordDataDictionary, id: cycleDataRecordId);
+                    traitData: trackRecordDataDictionary, id: cycleDataRecordId);
 
 
                 return record;
@@ -190,7 +190,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 var recordId = MirusTemplate.GetSubCycleDataRecordId(plotKey, cycleNumber, subCycleNumber, repetitiveId);
                 var record = new Record(recordId,
                     await Template.GetTemplateRecordType(MirusTemplate.TemplateRecordType.SubCycleData).ConfigureAwait(false),
-                    traitDataDictionary: trackRecordDataDictionary, id: recordId);
+                    traitData: trackRecordDataDictionary, id: recordId);
 
                 return record;
             },

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DorneBex.Common.Mirus;
 using DorneBex.DataSync;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.IO;
 using ELBELIA.Devices;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.Extensions;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;
@@ -38,7 +36,7 @@ namespace ELBELIA.Alta.Storage.DataSync
 				// A missing plot record is created as an empty plot first, because the data record
 				// must link to an existing plot record.
 				await SavePlot(new ELBELIA.Alta.Map.Plot(plotKey) {
-					Status = PlotStatus.Empty
+					Status = PlotStatus.Active
 				}).ConfigureAwait(false);
 				// The lookup is repeated because SavePlot does not return the record it stored.
 				plotRecord = await LookupAsync<Record>(plotRecordId).ConfigureAwait(false);
@@ -63,7 +61,7 @@ namespace ELBELIA.Alta.Storage.DataSync
 			var plotDataToPlotLinkRecordTypeTrait = await Template.GetTemplateRecordTypeTrait(MirusTemplate.TemplateRecordTypeTrait.PlotDataToPlotLink).ConfigureAwait(false);
 			var plotDataToPlotLinkTrait = await Template.GetTemplateTrait(MirusTemplate.TemplateTrait.PlotDataLink).ConfigureAwait(false);
 			
-			plotDataTraitValues.Add(plotDataToPlotLinkRecordTypeTrait, new LinkTraitData(plotDataToPlotLinkTrait, plotRecord, null));
+			plotDataTraitValues.Add(plotDataToPlotLinkRecordTypeTrait, new LinkTraitData(plotDataToPlotLinkTrait, plotRecord, id: null));
 			
 			// Without a repeat date the record carries only the plot link, and its id is built
 			// from the plot key alone.
@@ -91,7 +89,7 @@ namespace ELBELIA.Alta.Storage.DataSync
 			
 			// The id depends on both the plot key and the repeat date, so each repeat of a plot
 			// gets its own data record.
-			var plotDataId = MirusTemplate.GetPlotDataRecordId(plotKey, repetitiveId);
+			var plotDataId = MirusTemplate.GetPlotDataRecordId(plotKey, repetitiveId is { } day ? (RepetitiveId)day : RepetitiveId.None);
 			var plotDataRecordType = await Template.GetTemplateRecordType(MirusTemplate.TemplateRecordType.PlotData).ConfigureAwait(false);
 			// The record is only built here and returned unsaved; the caller is responsible for
 			// storing it.
@@ -102,88 +100,5 @@ namespace ELBELIA.Alta.Storage.DataSync
 		
 		#endregion Private class methods
 		
-		#region IGeoMapStorage Members -------------------------------------------------------------
-		
-		/// <summary>
-		///		Get the identifiers of plots in the plot list of a geo map.
-		/// </summary>
-		/// <param name="identifierName">
-		///		A <see cref="string"/> containing the field identifier name or "__name" for the plot name.
-		/// </param>
-		/// <param name="filterValue">
-		///		An optional <see cref="string"/> containing text to filter plots by.
-		/// </param>
-		/// <param name="comparison">
-		///		A <see cref="StringFilterComparison"/> to apply to filtering.
-		/// </param>
-		public async Task<IReadOnlyList<PlotKey>> GetPlotKeysAsync(string identifierName, string? filterValue, StringFilterComparison comparison)
-		{
-			var identifierTrait = await Template.GetTemplateTrait(identifierName).ConfigureAwait(false);
-			var plotRecordTypeTrait = await Template.GetTemplateRecordTypeTrait(MirusTemplate.TemplateRecordTypeTrait.Plot).ConfigureAwait(false);
-			// Plot records are found by an ordinal prefix match on the partition key, so any
-			// partition whose name starts with the plot record type is included.
-			var plotRecords = await LookupAllInMatchingPartitionsAsync<Record>(partitionKey => partitionKey.StartsWith(MirusTemplate.TemplateRecordType.Plot, StringComparison.Ordinal)).ConfigureAwait(false);
-			
-			var filteredRecords = plotRecords
-				.Where(record => {
-					// With no filter value, every plot record is kept, including those without a
-					// value for the identifier.
-					if (filterValue == null)
-					{
-						return true;
-					}
-					else
-					{
-						var value = record.GetStringValue(plotRecordTypeTrait, identifierTrait);
-						
-						// Once a filter is given, records lacking the identifier value never
-						// match, whatever the comparison.
-						if (value == null)
-						{
-							return false;
-						}
-						
-						// The stored value is trimmed and compared ignoring case, while the filter
-						// value is used as given; " Plot1 " equals "plot1", but a filter of "
-						// plot1" does not match.
-						return comparison switch
-						{
-							StringFilterComparison.Equals => string.Equals(value.Trim(), filterValue, StringComparison.OrdinalIgnoreCase),
-							StringFilterComparison.StartsWith => value.Trim().StartsWith(filterValue, StringComparison.OrdinalIgnoreCase),
-							StringFilterComparison.EndsWith => value.Trim().EndsWith(filterValue, StringComparison.OrdinalIgnoreCase),
-							StringFilterComparison.Contains => value.Trim().Contains(filterValue, StringComparison.OrdinalIgnoreCase),
-							_ => throw new ArgumentOutOfRangeException()
-						};
-					}
-				})
-				.OrderBy(record => record.Id, StringComparer.OrdinalIgnoreCase)
-				.ToList();
-			var plotKeys = filteredRecords
-				.Select(plotRecord => MirusTemplate.ParsePlotRecordId(plotRecord.Id))
-				.ToList();
-			
-			return plotKeys;
-		}
-		
-		#endregion IGeoMapStorage Members
-
-		#region IMapStorage & IIdentifierStorage & ITraitStorage & ICollectionStorage Members ---------
-
-		/// <summary>
-		///		Get the identifiers of plots in the plot list of a map.
-		/// </summary>
-		/// <param name="identifierName">
-		///		A <see cref="string"/> containing the field identifier name or "__name" for the plot name.
-		/// </param>
-		/// <param name="filterValue">
-		///		An optional <see cref="string"/> containing text to filter plots by.
-		/// </param>
-		/// <param name="comparison">
-		///		A <see cref="StringFilterComparison"/> to apply to filtering.
-		/// </param>
-		public ValueTask<IReadOnlyList<PlotKey>> GetPlotKeys(string identifierName, string? filterValue, StringFilterComparison comparison) =>
-			new ValueTask<IReadOnlyList<PlotKey>>(GetPlotKeysAsync(identifierName, filterValue, comparison));
-
-		#endregion IMapStorage & IIdentifierStorage & ITraitStorage & ICollectionStorage Members
 	}
 }

@@ -2,38 +2,24 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Juniper.Globalization;
-using Juniper.Logging;
 using Microsoft.Extensions.Logging;
 using ELBELIA.Alta.Cloud;
-using ELBELIA.Alta.Core;
-using ELBELIA.Alta.Expressions;
 using ELBELIA.Alta.Gnss;
-using ELBELIA.Alta.Inspection;
 using ELBELIA.Alta.Map;
-using ELBELIA.Alta.Models;
 using ELBELIA.Alta.Navigation;
-using ELBELIA.Alta.Platform;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Devices;
 using DorneBex.DataSync;
 using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.Query;
 using DateTime = System.DateTime;
-using Log = Juniper.Logging.Log;
-using TemplateChange = DorneBex.DataSync.Template.TemplateChange;
-using TransactionChange = DorneBex.DataSync.TransactionChange;
-using TransactionContext = DorneBex.DataSync.TransactionContext;
-using ChangeType = ELBELIA.Alta.Storage.Map.ChangeType;
-using DeviceInfo = ELBELIA.Alta.Platform.DeviceInfo;
-using ELBELIA.Alta.Resources;
 
 namespace ELBELIA.Alta.Storage.DataSync;
 
 public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage, IGeoMapStorage, IMapStorage, IIdentifierStorage, ITraitStorage, ICollectionStorage, IDisposable, IMapSettingStore, ISynchronizableDataStorage, IDataStorage, DorneBex.DataSync.Template.ITemplateStorage, ITransactionalStorage
 {
     /// <inheritdoc />
-    public async Task<IReadOnlyList<PlotKey>> GetPlots(string identifierName, string filterValue, StringFilterComparison comparison)
+    public async Task<IReadOnlyList<PlotKey>> FindPlotsByStringIdentifier(string identifierName, string filterValue, StringFilterComparison comparison)
     {
         // Null, empty or whitespace names are rejected before any template lookup.
         if (string.IsNullOrWhiteSpace(identifierName))
@@ -64,8 +50,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                     // search runs.
                     Comparison = comparison switch
                     {
-                        StringFilterComparison.Equals => Comparison.Equal,
-                        StringFilterComparison.Contains => Comparison.Like,
+                        StringFilterComparison.IsExactly => Comparison.Equal,
+                        StringFilterComparison.Contains => Comparison.Contains,
                         _ => throw new ArgumentOutOfRangeException(nameof(comparison))
                     }
                 }
@@ -93,7 +79,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<SubMapInfo>> GetSubMaps()
+    public async Task<IReadOnlyList<SubMapInfo>> GetAllSubMapInfo()
     {
         var subMapRecordResults1 = await SearchRecords(new()
         {
@@ -152,6 +138,6 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         }).ConfigureAwait(false);
         // When rows per plot is unset, one row per plot is assumed when building regions.
         var rowsPerPlot = await GetRowsPerPlot().ConfigureAwait(false) ?? 1;
-        return fieldRegionResults.Select(record => record.ToFieldRegion(rowsPerPlot)).NotNull().Cast<FieldRegion>().ToList();
+        return fieldRegionResults.Select(record => record.ToFieldRegion(rowsPerPlot, _logger)).NotNull().Cast<FieldRegion>().ToList();
     }
 }

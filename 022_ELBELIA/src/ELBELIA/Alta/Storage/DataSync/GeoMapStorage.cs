@@ -369,7 +369,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 {
                     // Only plot-data records holding a value for this trait count towards its
                     // collection dates.
-                    Comparison = Comparison.IsNotNull
+                    Comparison = Comparison.IsNotNullOrEmpty
                 }
             ]
         };

@@ -9,11 +9,11 @@ using DorneBex.DataSync.Model;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.Mvvm;
-using DorneBex.Platform;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;
 using Trait = DorneBex.DataSync.Model.Trait;
 using UnitsMetaData = DorneBex.DataSync.Model.MetaData.UnitsMetaData;
+using DataType = DorneBex.DataSync.Model.DataType;
 
 namespace ELBELIA.Alta.Storage.DataSync;
 
@@ -309,6 +309,14 @@ public sealed partial class MirusTemplate : IDisposable
     public async ValueTask<RecordTypeTrait> GetOrAddRecordTypeTrait(TemplateRecordType recordType, MirusTraitType traitType,
         string traitName)
     {
+        // An existing record type trait is returned first, which also finds one whose full ID is
+        // passed as the name (the template's sequence number and test weight traits are saved that
+        // way); building a new one from such a name would file the data under another ID.
+        if (await GetRecordTypeTrait(recordType, traitType, traitName).ConfigureAwait(false) is { } existing)
+        {
+            return existing;
+        }
+
         // Throws ArgumentException when the trait is neither cached nor in storage.
         if (await GetTraitByName(traitName, traitType).ConfigureAwait(false) is not { } dataSyncTrait)
         {
@@ -343,7 +351,7 @@ public sealed partial class MirusTemplate : IDisposable
         return await OrNullIfExpecting(name, expectedName =>
             _dataStorage.GetOrAdd(recordTypeTrait,
                 rt =>
-                    (rt.Name == expectedName || ((ISupportExpectation)rt).Expectation?.ExpectName(expectedName) ==
+                    (rt.GetTraitName() == expectedName || ((ISupportExpectation)rt).Expectation?.ExpectName(expectedName) ==
                      ValueExpectedResponse.PossibleMatch)
                     && rt.Trait.Id == trait.Id)).ConfigureAwait(false);
 
@@ -414,7 +422,7 @@ public sealed partial class MirusTemplate : IDisposable
                 NameOverride = name
             };
 
-        var recordTypeTrait = new RecordTypeTrait(recordType, trait, ProjectUser.SystemUser,
+        var recordTypeTrait = new RecordTypeTrait(recordType, trait, ProjectUser.LocalUser,
                 GenerateRecordTypeTraitId(recordType, trait, name))
             { MetaData = metaData };
 
@@ -484,7 +492,7 @@ public sealed partial class MirusTemplate : IDisposable
         var trait = await GetTemplateTrait(definition.Trait).ConfigureAwait(false);
 
         var name = string.IsNullOrWhiteSpace(definition.Name) ? trait.Name : definition.Name;
-        return await GetOrAddRecordTypeTrait(recordType, trait, name).ConfigureAwait(false);
+        return await GetOrAddRecordTypeTrait(definition.RecordType, trait, name).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -624,7 +632,7 @@ public sealed partial class MirusTemplate : IDisposable
             throw new InvalidOperationException($"Record type {linkAttribute.Link} is not registered.");
         }
 
-        return new Trait(name, definitionAttribute.DataType, id: traitId, link: linkRecordType) { ValueType = definitionAttribute.ValueType >= 0 ? definitionAttribute.ValueType : null, MetaData = traitMetaData };
+        return new Trait(name, definitionAttribute.DataType, id: traitId, relatedForm: linkRecordType) { ValueType = definitionAttribute.ValueType >= 0 ? definitionAttribute.ValueType : null, MetaData = traitMetaData };
     }
 
     /// <summary>
@@ -991,7 +999,7 @@ public sealed partial class MirusTemplate : IDisposable
     /// <returns>The <see cref="Trait" />.</returns>
     public async ValueTask<Trait> AddOrUpdateTrait(ELBELIA.Alta.Map.Trait trait)
     {
-        var dataSyncTrait = trait.ToDataSyncTrait(this);
+        var dataSyncTrait = trait.ToDataSyncTrait();
         // An existing trait matches by name or a possible name expectation, and also needs the
         // same data source; otherwise the new trait is added.
         var existing = await _dataStorage.GetOrAdd(dataSyncTrait, true,
@@ -1031,16 +1039,16 @@ public sealed partial class MirusTemplate : IDisposable
     /// <returns>The Mirus <see cref="Trait" />.</returns>
     public async ValueTask<Trait> GetOrAddIdentifier(Identifier identifier)
     {
-        // Identifiers not yet cached are created as Reserved; a cached one keeps its existing
-        // type.
-        var traitType = MirusTraitType.Reserved;
+        // Identifiers not yet cached are created as identifiers (a reserved type would keep them
+        // out of the map's identifier list); a cached one keeps its existing type.
+        var traitType = MirusTraitType.Identifier;
         if (_mirusIdentifiers.TryGetValue(identifier.Name, out var cachedTrait) ||
             _reservedTraits.TryGetValue(identifier.Name, out cachedTrait))
         {
-            traitType = cachedTrait.GetMirusTraitType();
+            traitType = cachedTrait.GetMirusTraitType() ?? traitType;
         }
 
-        var existingTrait = identifier.ToDataSyncTrait(this, traitType);
+        var existingTrait = identifier.ToDataSyncTrait(traitType);
         var result =
             await _dataStorage.GetOrAdd(existingTrait, true,
                     (name, trait) => name == trait.Name || trait.Expectation?.ExpectName(name) == ValueExpectedResponse.PossibleMatch)
@@ -1234,6 +1242,27 @@ public sealed partial class MirusTemplate : IDisposable
     }
 
     /// <summary>
+    ///     Compares two plot data records by their sequence number in the specified navigation order. Records with no
+    ///     sequence number sort after the numbered ones.
+    /// </summary>
+    /// <param name="lhs">The first plot data record.</param>
+    /// <param name="rhs">The second plot data record.</param>
+    /// <param name="navigationOrder">The navigation order whose sequence number is compared.</param>
+    /// <returns>A negative number, zero or a positive number as <paramref name="lhs" /> comes first, level or last.</returns>
+    public static int ComparePlotDataRecords(IRecord lhs, IRecord rhs, ELBELIA.Alta.Navigation.NavigationOrder navigationOrder)
+    {
+        var lhsNumber = lhs.GetSequenceNumber(navigationOrder);
+        var rhsNumber = rhs.GetSequenceNumber(navigationOrder);
+        return (lhsNumber, rhsNumber) switch
+        {
+            (null, null) => 0,
+            (null, _) => 1,
+            (_, null) => -1,
+            _ => lhsNumber.Value.CompareTo(rhsNumber.Value)
+        };
+    }
+
+    /// <summary>
     ///     Determines if the specified DataSync trait is a Mirus trait based on it's ID prefix.
     /// </summary>
     /// <param name="traitId">The trait ID.</param>
@@ -1297,7 +1326,7 @@ public sealed partial class MirusTemplate : IDisposable
     {
         // QuickNote is always excluded, so the template's own note trait is not offered for
         // removal.
-        return trait.GetTraitDataSource() is TraitDataSource.Custom &&
+        return trait.GetTraitDataSource() is TraitDataSource.Keyboard &&
                trait.Id != GetTraitId(TemplateTrait.QuickNote);
     }
 
@@ -1319,7 +1348,7 @@ public sealed partial class MirusTemplate : IDisposable
         // All record types are stored before any trait and all traits before any record type
         // trait, because link traits point at record types and record type traits point at both;
         // reordering the loops would store objects whose targets are not yet present.
-        await _dataStorage.DoInTransaction(async _ =>
+        await _dataStorage.DoInTransaction(async t =>
         {
             // Iterate through the created Mirus record types and store the equivalent Mirus DataSync objects.
             foreach (var recordType in recordTypes.Values)
@@ -1420,7 +1449,7 @@ public sealed partial class MirusTemplate : IDisposable
     private void WhenDataUpdated(object? sender, DataObjectChangedEventArgs e)
     {
         // Add all new objects to their dictionaries, if they are the right type.
-        if (e.ChangeType == ChangeType.Add)
+        if (e.ChangeType == ChangeType.Insert)
         {
             foreach (var dataObject in e.DataObjects)
             {
@@ -1485,7 +1514,7 @@ public sealed partial class MirusTemplate : IDisposable
     public bool IsMirusTraitData(ITraitData traitData)
     {
         // Reference data is never treated as Mirus trait data, even if its ID starts with "T_".
-        if (traitData.DataType == DataType.Reference)
+        if (traitData.DataType == DataType.Link)
         {
             return false;
         }
@@ -1524,13 +1553,13 @@ public sealed partial class MirusTemplate : IDisposable
         /// <summary>
         ///     Defines the template for data capture individual plot record.
         /// </summary>
-        [TemplateRecordTypeDefinition(AppIcon.ListChecklist, "#6cc24a")]
+        [TemplateRecordTypeDefinition(AppIcon.Checklist, "#6cc24a")]
         FieldRegion,
 
         /// <summary>
         /// Defines the template for harvest session records.
         /// </summary>
-        [TemplateRecordTypeDefinition(AppIcon.Layer, "#6cc24a")]
+        [TemplateRecordTypeDefinition(AppIcon.Layers, "#6cc24a")]
         HarvestSession,
 
         /// <summary>
@@ -1542,7 +1571,7 @@ public sealed partial class MirusTemplate : IDisposable
         /// <summary>
         ///     Defines the template for data capture individual plot record.
         /// </summary>
-        [TemplateRecordTypeDefinition(AppIcon.ListChecklist, "#6cc24a")]
+        [TemplateRecordTypeDefinition(AppIcon.Checklist, "#6cc24a")]
         Plot,
 
         /// <summary>
@@ -1809,79 +1838,79 @@ public sealed partial class MirusTemplate : IDisposable
         /// <summary>
         ///     Defines the template for an ELBELIA cycle data link to a plot data record.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Reference, ValueType = 0, TraitType = MirusTraitType.Link)]
+        [TemplateTraitDefinition(DataType.Link, ValueType = 0, TraitType = MirusTraitType.Link)]
         [TemplateTraitLink(TemplateRecordType.CycleData)]
         CycleDataLink,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data cycle number.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Number, TraitType = MirusTraitType.Reserved)]
         CycleNumber,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data field region grid.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Polygon, ValueType = 100 /* ZoneMap */, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.GeoSpatial, ValueType = 100 /* ZoneMap */, TraitType = MirusTraitType.Reserved)]
         FieldRegionGrid,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data field region has vertical A-B Line flag.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Boolean, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Bool, TraitType = MirusTraitType.Reserved)]
         FieldRegionHasVerticalAbLine,
 
         /// <summary>
         ///     Defines the template for an ELBELIA cycle data link to a harvest session data record.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Reference, ValueType = 0, TraitType = MirusTraitType.Link)]
+        [TemplateTraitDefinition(DataType.Link, ValueType = 0, TraitType = MirusTraitType.Link)]
         [TemplateTraitLink(TemplateRecordType.HarvestSession)]
         HarvestSessionLink,
 
         /// <summary>
         ///     Defines the template for an ELBELIA cycle data user flush flag.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Boolean, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Bool, TraitType = MirusTraitType.Reserved)]
         IsFlush,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data moisture.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Double, DataSource = TraitDataSource.Auto, RawUnits = "Percent")]
+        [TemplateTraitDefinition(DataType.Decimal, DataSource = TraitDataSource.Device, RawUnits = "Percent")]
         Moisture,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data Sequence Number.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, DataSource = TraitDataSource.Auto,
+        [TemplateTraitDefinition(DataType.Number, DataSource = TraitDataSource.Device,
             TraitType = MirusTraitType.Reserved)]
         SequenceNumber,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data Observer.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, DataSource = TraitDataSource.Auto,
+        [TemplateTraitDefinition(DataType.Number, DataSource = TraitDataSource.Device,
             TraitType = MirusTraitType.Reserved)]
         Observer,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data link to a plot data record.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Reference, ValueType = 0, TraitType = MirusTraitType.Link)]
+        [TemplateTraitDefinition(DataType.Link, ValueType = 0, TraitType = MirusTraitType.Link)]
         [TemplateTraitLink(TemplateRecordType.PlotData)]
         PlotDataLink,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data link to a plot record.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Reference, ValueType = 0, TraitType = MirusTraitType.Link)]
+        [TemplateTraitDefinition(DataType.Link, ValueType = 0, TraitType = MirusTraitType.Link)]
         [TemplateTraitLink(TemplateRecordType.Plot)]
         PlotLink,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data Plot polygon AKA sample area.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Polygon, DataSource = TraitDataSource.Auto, ValueType = 3)]
+        [TemplateTraitDefinition(DataType.GeoSpatial, DataSource = TraitDataSource.Device, ValueType = 3)]
         PlotPolygon,
 
         /// <summary>
@@ -1893,13 +1922,13 @@ public sealed partial class MirusTemplate : IDisposable
         /// <summary>
         ///     Defines the template for an ELBELIA plot data free text note.
         /// </summary>
-        [TemplateTraitDefinition(DataType.String, DataSource = TraitDataSource.Auto)]
+        [TemplateTraitDefinition(DataType.String, DataSource = TraitDataSource.Device)]
         QuickNote,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot range id.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Number, TraitType = MirusTraitType.Reserved)]
         Range,
 
         /// <summary>
@@ -1911,33 +1940,33 @@ public sealed partial class MirusTemplate : IDisposable
         /// <summary>
         ///     Defines the template for an ELBELIA plot row id.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Number, TraitType = MirusTraitType.Reserved)]
         Row,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data sub cycle number.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Number, TraitType = MirusTraitType.Reserved)]
         SubCycleNumber,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data test weight.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Double, DataSource = TraitDataSource.Auto, RawUnits = "KilogramsPerHectoliter",
+        [TemplateTraitDefinition(DataType.Decimal, DataSource = TraitDataSource.Device, RawUnits = "KilogramsPerHectoliter",
             MetricUnits = "KilogramsPerHectoliter", ImperialUnits = "PoundsPerBushel")]
         TestWeight,
 
         /// <summary>
         ///     Defines the template for an ELBELIA plot data weight.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Double, DataSource = TraitDataSource.Auto, RawUnits = "Grams",
+        [TemplateTraitDefinition(DataType.Decimal, DataSource = TraitDataSource.Device, RawUnits = "Grams",
             MetricUnits = "Kilograms", ImperialUnits = "Pounds")]
         Weight,
 
         /// <summary>
         ///     Defines the template for an ELBELIA sub-map information link.
         /// </summary>
-        [TemplateTraitDefinition(DataType.Integer, TraitType = MirusTraitType.Reserved)]
+        [TemplateTraitDefinition(DataType.Number, TraitType = MirusTraitType.Reserved)]
         SubMapType
     }
 

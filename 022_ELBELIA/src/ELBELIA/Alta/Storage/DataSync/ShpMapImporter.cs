@@ -1,4 +1,3 @@
-using ELBELIA.Alta.Devices.Devices;
 using ELBELIA.Alta.Gnss;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;
@@ -20,6 +19,7 @@ using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
 using ProjNet.IO.CoordinateSystems;
 using System.Globalization;
+using Unit = DorneBex.Core.Units.Unit;
 
 namespace ELBELIA.Alta.Storage.DataSync;
 
@@ -137,7 +137,7 @@ public class ShpMapImporter
 
         // The reader is disposed when the method exits, including when cancellation throws partway
         // through.
-        using var shp = new ShapefileDataReader(filePath.FullPath, new GeometryFactory());
+        using var shp = Shapefile.CreateDataReader(filePath.FullPath, new GeometryFactory());
         var header = shp.DbaseHeader;
 
         // Extract the field region rows from the shape file.
@@ -577,20 +577,20 @@ public class ShpMapImporter
         var plotMinRangeMaxRowCorner = plotOrigin.Geometry.BottomRightCorner();
         // The plot length is the left edge of the origin plot, from its bottom-left corner to its
         // top-left corner.
-        var plotLengthMeter = plotMinRangeCorner.GetDistance(plotMinRangeMaxRow).Meters;
+        var plotLengthMeter = GeoMath.GetDistance(plotMinRangeCorner, plotMinRangeMaxRow).Meters;
         GeoDistance plotWidthMeter;
         // With a single row there is no neighbour, so the width is the plot's own bottom edge.
         // Otherwise it is the distance between the bottom-left corners of adjacent rows, which
         // includes any gap between them.
         if (rowCount == 1)
         {
-            plotWidthMeter = plotMinRangeCorner.GetDistance(plotMinRangeMaxRowCorner);
+            plotWidthMeter = GeoMath.GetDistance(plotMinRangeCorner, plotMinRangeMaxRowCorner);
         }
         else
         {
             var plotAdjacentRowOrigin = fieldRegionFeatures.First(feature => GetOptionalRangeValue(feature).Equals(minRange) && GetOptionalRowValue(feature).Equals(minRow + 1));
             var plotAdjacentRowMinRangeCorner = plotAdjacentRowOrigin.Geometry.BottomLeftCorner();
-            plotWidthMeter = plotMinRangeCorner.GetDistance(plotAdjacentRowMinRangeCorner);
+            plotWidthMeter = GeoMath.GetDistance(plotMinRangeCorner, plotAdjacentRowMinRangeCorner);
         }
 
         if (rangeCount == 1)
@@ -647,13 +647,13 @@ public class ShpMapImporter
         var maxPlotRangeMinRowNorthWestCorner = maxPlotOrigin.Geometry.TopLeftCorner();
 
         // The AB line is the line from the start of the first plot to the start of the last plot.
-        var plotBearing = plotMinRangeMinRowSouthWestCorner.GetBearing(maxPlotRangeMinRowNorthWestCorner);
+        var plotBearing = GeoMath.GetBearing(plotMinRangeMinRowSouthWestCorner, maxPlotRangeMinRowNorthWestCorner);
 
         // Calculate the AB points from the bearing so that we add a bit of slack to the AB line, centering it over the field region.
-        var aBPoint = plotMinRangeMinRowSouthWestCorner.GetDestinationCoordinate(plotBearing, -plotDimensions.AlleyLength / 2);
+        var aBPoint = GeoMath.GetDestinationCoordinate(plotMinRangeMinRowSouthWestCorner, plotBearing, -plotDimensions.AlleyLength / 2);
 
         // Create the field AB line.
-        return new FieldABLine(aBPoint, maxPlotRangeMinRowNorthWestCorner, ABLineOrientation.EastWest, minRange, minRow, rangeCount, rowCount);
+        return new FieldABLine(aBPoint, maxPlotRangeMinRowNorthWestCorner, ABLineOrientation.BottomLeftToTopLeft, minRange, minRow, rangeCount, rowCount);
     }
 
     /// <summary>

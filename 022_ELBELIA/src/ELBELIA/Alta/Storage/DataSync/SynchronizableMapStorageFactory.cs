@@ -10,7 +10,6 @@ using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
 using System.Runtime.ExceptionServices;
-using Location = DorneBex.Gis.Model.Location;
 using Progress = DorneBex.Mvvm.Progress;
 
 namespace ELBELIA.Alta.Storage.DataSync;
@@ -25,7 +24,7 @@ public sealed class SynchronizableMapStorageFactory
 
     private ImmutableList<Func<GeoMapStorage, IProgressNotifier, Task>> _creationInterceptors = ImmutableList<Func<GeoMapStorage, IProgressNotifier, Task>>.Empty;
     private ImmutableList<Func<GeoMapStorage, IProgressNotifier, Task>> _openInterceptors = ImmutableList<Func<GeoMapStorage, IProgressNotifier, Task>>.Empty;
-    public SynchronizableMapStorageFactory(IAccountManager accountManager, IAuthorizationTokenProvider authorizationTokenProvider, ICloudMapProjectManager cloudProjectManager, IProjectRegistry projectRegistry, ILoggerFactory loggerFactory)
+    public SynchronizableMapStorageFactory(IAccountManager accountManager, IAuthorizationTokenProvider authorizationTokenProvider, ICloudProjectManager cloudProjectManager, IProjectRegistry projectRegistry, ILoggerFactory loggerFactory)
     {
         _accountManager = accountManager ?? throw new ArgumentNullException(nameof(accountManager));
         _authorizationTokenProvider = authorizationTokenProvider ?? throw new ArgumentNullException(nameof(authorizationTokenProvider));
@@ -37,7 +36,7 @@ public sealed class SynchronizableMapStorageFactory
 
     public async Task<MapProjectIdentifier> CreateMap(CreateMapRequest createMapRequest)
     {
-        IProjectUser user = await _accountManager.GetActiveUserInfo(Role.Pilot);
+        IProjectUser user = await _accountManager.GetActiveUserInfo(Role.Writer);
         FilePath filepath = await _projectRegistry.GetProjectFilePath(createMapRequest.ProjectId, createMapRequest.MapInfo.Name);
         // Map files always carry the .hmdb extension, and the existence check runs on the final
         // name so an existing map is never overwritten.
@@ -66,7 +65,7 @@ public sealed class SynchronizableMapStorageFactory
             LocalStorageInfo mapInfo;
             if (createMapRequest is CreateCloudMapRequest cloudRequest)
             {
-                Model.LicenseAssignment licenseAssignment = await GetActiveLicenseAssignment();
+                DorneBex.Licensing.Model.LicenseAssignment licenseAssignment = await GetActiveLicenseAssignment();
                 mapInfo = new LocalStorageInfo(cloudRequest.MapInfo.Name, licenseAssignment.SubscriptionId, cloudRequest.ProjectId, false, filepath, user.Id, MirusMaterialTheme.PrimaryBrush.Color.ToString(), 249, "/", _authorizationTokenProvider.BackendUri, null);
             }
             else
@@ -88,7 +87,7 @@ public sealed class SynchronizableMapStorageFactory
                 var cloudProject = await _cloudProjectManager.GetProject(createRequest.Id);
                 // The local info is replaced by cloud info once the project exists, so the
                 // registry and the failure cleanup below both see this map as a cloud map.
-                mapInfo = new CloudStorageInfo(createRequest.Id, createRequest.Name, mapInfo.SubscriptionId, Role.Pilot, createRequest.Color, createRequest.Icon, createRequest.Path, _authorizationTokenProvider.BackendUri, cloudProject?.CreatedAt ?? DateTimeOffset.Now, createRequest.MetaData)
+                mapInfo = new CloudStorageInfo(createRequest.Id, createRequest.Name, mapInfo.SubscriptionId, Role.Writer, createRequest.Color, createRequest.Icon, createRequest.Path, _authorizationTokenProvider.BackendUri, cloudProject?.CreatedAt ?? DateTimeOffset.Now, createRequest.MetaData)
                 {
                     Filepath = filepath,
                     UserId = user.Id,
@@ -190,7 +189,7 @@ public sealed class SynchronizableMapStorageFactory
 
     public async Task<IGeoMapStorage> OpenMap(OpenMapRequest openMapRequest)
     {
-        IProjectUser user = await _accountManager.GetActiveUserInfo(Role.Guest);
+        IProjectUser user = await _accountManager.GetActiveUserInfo(Role.Viewer);
         LocalStorageInfo? info = await _projectRegistry.FindProject(openMapRequest.Identifier.Id);
         GeoMapStorage? geoMapStorage = null;
         if (info == null) throw new ArgumentException("The map identifier does not match an existing map");
@@ -224,10 +223,10 @@ public sealed class SynchronizableMapStorageFactory
                 if (filepath.Exists)
                 {
                     // On a failed download the file is deleted only when its database type is not
-                    // StorageType.File, so a file of that type already at this path is left in
+                    // StorageType.Unknown, so a file of that type already at this path is left in
                     // place.
                     var fileInfo = await DataStorageInspector.GetProjectDatabaseInfo(new FileInfo(filepath));
-                    if(fileInfo.DatabaseType != StorageType.File)
+                    if(fileInfo.DatabaseType != StorageType.Unknown)
                     {
                         filepath.TryDelete();
                     }
@@ -260,7 +259,7 @@ public sealed class SynchronizableMapStorageFactory
         }
     }
 
-    private async Task<Model.LicenseAssignment> GetActiveLicenseAssignment()
+    private async Task<DorneBex.Licensing.Model.LicenseAssignment> GetActiveLicenseAssignment()
     {
         var user = await _accountManager.RefreshActiveUserAccount();
         var license = _accountManager.PrimaryLicenseManager.SelectedLicense;
