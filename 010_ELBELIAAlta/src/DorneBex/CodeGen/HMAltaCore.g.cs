@@ -30,5 +30,33 @@ public sealed class HMAltaCoreViewRegisterer : DorneBex.Mvvm.IViewRegisterer
         factory.Register<ELBELIA.Alta.ViewModels.Setup.MoistureCurveSetupScreenViewModel, ELBELIA.Alta.Views.Setup.MoistureCurveSetupScreen>(() => new ELBELIA.Alta.Views.Setup.MoistureCurveSetupScreen());
         factory.Register<ELBELIA.Alta.ViewModels.Setup.SettingsProviderViewModel, ELBELIA.Alta.Views.Setup.SettingsProviderSetupView>(() => new ELBELIA.Alta.Views.Setup.SettingsProviderSetupView());
         factory.Register<ELBELIA.Alta.ViewModels.Setup.DeviceSettingViewModel, ELBELIA.Alta.Views.Setup.SettingView>(() => new ELBELIA.Alta.Views.Setup.SettingView());
+        factory.Register<ELBELIA.Alta.ViewModels.HarvestViewModel, ELBELIA.Alta.Views.Harvest.HarvestView>(() => new ELBELIA.Alta.Views.Harvest.HarvestView());
+        factory.Register<ELBELIA.Alta.ViewModels.HarvestEnableViewModel, ELBELIA.Alta.Views.Harvest.HarvestEnableView>(() => new ELBELIA.Alta.Views.Harvest.HarvestEnableView());
+        factory.Register<ELBELIA.Alta.ViewModels.QuadScreenViewModel, ELBELIA.Alta.Views.Harvest.QuadScreenView>(() => new ELBELIA.Alta.Views.Harvest.QuadScreenView());
+        factory.Register<ELBELIA.Alta.ViewModels.PlotSelectorViewModel, ELBELIA.Alta.Views.Harvest.PlotSelectorView>(() => new ELBELIA.Alta.Views.Harvest.PlotSelectorView());
+        factory.Register<ELBELIA.Alta.ViewModels.IdentifierSelectionViewModel, ELBELIA.Alta.Views.Harvest.IdentifierSelectionView>(() => new ELBELIA.Alta.Views.Harvest.IdentifierSelectionView());
+        factory.Register<ELBELIA.Alta.ViewModels.TraitSelectionViewModel, ELBELIA.Alta.Views.Harvest.TraitSelectionView>(() => new ELBELIA.Alta.Views.Harvest.TraitSelectionView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.MapsViewModel, ELBELIA.Alta.Views.Maps.MapsView>(() => new ELBELIA.Alta.Views.Maps.MapsView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapViewModel, ELBELIA.Alta.Views.Maps.NewMapView>(() => new ELBELIA.Alta.Views.Maps.NewMapView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapSelectionViewModel, ELBELIA.Alta.Views.Maps.NewMapSelectionView>(() => new ELBELIA.Alta.Views.Maps.NewMapSelectionView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapCreateViewModel, ELBELIA.Alta.Views.Maps.NewMapCreateView>(() => new ELBELIA.Alta.Views.Maps.NewMapCreateView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapFourRowViewModel, ELBELIA.Alta.Views.Maps.NewMapFourRowView>(() => new ELBELIA.Alta.Views.Maps.NewMapFourRowView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapRangeRowViewModel, ELBELIA.Alta.Views.Maps.NewMapRangeRowView>(() => new ELBELIA.Alta.Views.Maps.NewMapRangeRowView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapStandardPlotIdViewModel, ELBELIA.Alta.Views.Maps.NewMapStandardPlotIdView>(() => new ELBELIA.Alta.Views.Maps.NewMapStandardPlotIdView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewMapSubmapViewModel, ELBELIA.Alta.Views.Maps.NewMapSubmapView>(() => new ELBELIA.Alta.Views.Maps.NewMapSubmapView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.NewSubMapParentSelectionViewModel, ELBELIA.Alta.Views.Maps.NewSubMapParentSelectionView>(() => new ELBELIA.Alta.Views.Maps.NewSubMapParentSelectionView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.CopyMapViewModel, ELBELIA.Alta.Views.Maps.CopyMapView>(() => new ELBELIA.Alta.Views.Maps.CopyMapView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.ImportMapViewModel, ELBELIA.Alta.Views.Maps.ImportMapView>(() => new ELBELIA.Alta.Views.Maps.ImportMapView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.ExportMapViewModel, ELBELIA.Alta.Views.Maps.ExportMapView>(() => new ELBELIA.Alta.Views.Maps.ExportMapView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.ExportOptionsViewModel, ELBELIA.Alta.Views.Maps.ExportOptionsView>(() => new ELBELIA.Alta.Views.Maps.ExportOptionsView());
+        factory.Register<ELBELIA.Alta.ViewModels.Maps.MapTraitEditorViewModel, ELBELIA.Alta.Views.Maps.MapTraitEditorView>(() => new ELBELIA.Alta.Views.Maps.MapTraitEditorView());
+        factory.Register<ELBELIA.Alta.ViewModels.Spatial.SpatialScreenViewModel, ELBELIA.Alta.Views.Spatial.SpatialScreenView>(() => new ELBELIA.Alta.Views.Spatial.SpatialScreenView());
+        factory.Register<ELBELIA.Alta.ViewModels.NoteTaking.NoteTakingScreenViewModel, ELBELIA.Alta.Views.NoteTaking.NoteTakingScreenView>(() => new ELBELIA.Alta.Views.NoteTaking.NoteTakingScreenView());
+        factory.Register<ELBELIA.Alta.ViewModels.CalibratorViewModel, ELBELIA.Alta.Views.Setup.CalibratorView>(() => new ELBELIA.Alta.Views.Setup.CalibratorView());
+        factory.Register<ELBELIA.Alta.ViewModels.MoistureCurveEditViewModel, ELBELIA.Alta.Views.Setup.MoistureCurveEditView>(() => new ELBELIA.Alta.Views.Setup.MoistureCurveEditView());
+        factory.Register<ELBELIA.Alta.ViewModels.Licensing.TrialActivationViewModel, ELBELIA.Alta.Views.Licensing.TrialActivationView>(() => new ELBELIA.Alta.Views.Licensing.TrialActivationView());
+        factory.Register<ELBELIA.Alta.ViewModels.FirmwareUpdatingViewModel, ELBELIA.Alta.Views.Setup.FirmwareUpdatingView>(() => new ELBELIA.Alta.Views.Setup.FirmwareUpdatingView());
+        factory.Register<ELBELIA.Alta.ViewModels.NoteTaking.NoteTakingSettingsViewModel, ELBELIA.Alta.Views.NoteTaking.NoteTakingSettingsView>(() => new ELBELIA.Alta.Views.NoteTaking.NoteTakingSettingsView());
+        factory.Register<ELBELIA.Alta.ViewModels.SpatialAttributeSelectorViewModel, ELBELIA.Alta.Views.Spatial.SpatialAttributeSelectorView>(() => new ELBELIA.Alta.Views.Spatial.SpatialAttributeSelectorView());
     }
 }
