@@ -1,5 +1,7 @@
 using Dapplo.Microsoft.Extensions.Hosting.Wpf;
 using ELBELIA.Alta;
+using ELBELIA.Alta.Licensing;
+using ELBELIA.Alta.Plugins.Licensing;
 using ELBELIA.PluginManager;
 using static ELBELIA.PluginManager.Program;
 using ELBELIA.PluginManager.Views;
@@ -37,8 +39,10 @@ public static class PluginInstallerCompositionRoot {
         serviceCollection.AddSingleton<IApplication, PluginManagerApplication>();
         serviceCollection.AddSingleton<IAsyncApplicationServiceProvider, ApplicationServiceProvider>();
         serviceCollection.AddSingleton<IWpfService, AppConfigurer>();
-        // The notification hub logs each notification through the application container's ILogger.
+        // A plain ILogger for the services that ask the application container for one.
         serviceCollection.AddSingleton<ILogger>(s => s.GetRequiredService<ILoggerFactory>().CreateLogger("PluginManager"));
+        // The plugin host the composition creates checks plugin licences through this.
+        serviceCollection.AddSingleton<IPluginLicenseManager, PluginLicenseManager>();
 
         serviceCollection.AddSingleton<MainWindow>();
         // IWindowView forwards to the MainWindow singleton, so both resolve to the same window.
