@@ -32,16 +32,21 @@ public sealed class ServiceAppJobsTests
         await devices.OpenModuleCommand.ExecuteAsync(dsp);
         Assert.Same(dsp, Assert.IsType<TestView>(app.Presenter.Content).ViewModel);
 
+        // The type is written first and restarts the module; the coefficient follows the restart.
+        dsp.GrainGageTypeViewModel.Value = GrainGageType.Twin;
         dsp.ChassisCoefficientsViewModel.Ap = 2.5;
         Assert.True(dsp.SaveCommand.CanExecute(null));
         await dsp.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(GrainGageType.Twin, app.Emulator.Gateway.GrainGageType);
         Assert.Equal(2.5f, app.Emulator.Gateway.ChassisCoefficients[0]);
 
         // The emulator answers no serial request, so the serial detection would give is set here;
         // a refresh then reads only the settings.
         dsp.Serial = "EMU00001";
+        app.Emulator.Gateway.GrainGageType = GrainGageType.Triple;
         app.Emulator.Gateway.ChassisCoefficients[0] = 1.25f;
         await dsp.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(GrainGageType.Triple, dsp.GrainGageType);
         Assert.Equal(1.25, dsp.ChassisCoefficients.Ap);
         Assert.False(dsp.HasChanges);
     }

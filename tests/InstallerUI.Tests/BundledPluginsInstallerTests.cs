@@ -5,6 +5,9 @@ using ELBELIA.PluginManager;
 using Microsoft.Extensions.Logging.Abstractions;
 using WixToolset.BootstrapperApplicationApi;
 
+// Every quiet install reads the one bundles folder beside the tests.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public sealed class BundledPluginsInstallerTests : IDisposable
 {
     /// <summary>Plugins land below a temporary data root, set before MirusPaths is first read.</summary>
@@ -44,6 +47,16 @@ public sealed class BundledPluginsInstallerTests : IDisposable
         var plugins = MirusPaths.Current.GetSpecialPath(MirusPaths.SpecialPath.InstalledPluginsRoot);
         Assert.True(File.Exists(Path.Combine(plugins, "Zulu", "Zulu.dll")));
         Assert.True(File.Exists(Path.Combine(plugins, "Alpha", "Alpha.dll")));
+    }
+
+    [Fact]
+    public void QuietInstall_InstallsTheBundledPlugins()
+    {
+        Bundle("Alpha", null);
+
+        QuietBootstrapper.Run(Path.Combine(_work.FullName, "bundle.state"), "/install");
+
+        Assert.Equal("Alpha", Assert.Single(PluginManifestHelper.GetInstalledManifests(MirusPaths.Current, null)).PluginName);
     }
 
     private void Bundle(string name, ComponentDependency? dependency, Guid? id = null)

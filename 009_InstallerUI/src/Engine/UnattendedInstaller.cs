@@ -35,6 +35,12 @@ public class UnattendedInstaller
             var status = await applied.Task.ConfigureAwait(false);
             _logger.LogInformation("Apply complete. Status: {Status}", status);
 
+            // As on the progress screen, bundled plug-ins are added only after a successful Install or Repair.
+            if (status >= 0 && action is LaunchAction.Install or LaunchAction.Repair)
+            {
+                new BundledPluginsInstaller(_bootstrapper.Engine, _logger).InstallDeviceBundles();
+            }
+
             // A negative HRESULT is a failure.
             return status >= 0 ? ActionResult.Success : ActionResult.Failure;
         }

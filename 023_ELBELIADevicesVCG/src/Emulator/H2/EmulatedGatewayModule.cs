@@ -702,6 +702,26 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
         await calibrator.SendCommand(data).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// A grain gauge type write restarts the module, as the device does: after the acknowledgement
+    /// the gateway and its DSP node boot up again.
+    /// </summary>
+    protected override void HandleSdoWrite(int index, int subindex, byte[] data)
+    {
+        base.HandleSdoWrite(index, subindex, data);
+        if (index == Sdo.SystemSettingsIndex && subindex == (int)Sdo.SystemSettings.GrainGageSystemType)
+        {
+            RunDetached(Restart);
+        }
+    }
+
+    private async Task Restart()
+    {
+        await Task.Delay(StepTime).ConfigureAwait(false);
+        await Reset(false).ConfigureAwait(false);
+        await _dspModule.Reset(false).ConfigureAwait(false);
+    }
+
     private ActuatorController? GetGate(Sdo.ActuatorMapping role)
     {
         var number = ActuatorMapping[(int)role];
