@@ -16,6 +16,8 @@ using ELBELIA.Alta.Views;
 using ELBELIA.Devices;
 using ELBELIA.Plugins;
 using ELBELIA.Plugins.Hosting;
+using ELBELIA.Plugins.Listeners;
+using ELBELIA.Plugins.Managers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -241,21 +243,32 @@ public static class Program
     }
 
     /// <summary>
-    /// Creates the plugin host and loads the plugins named by the manifests in its manifest root.
+    /// Creates the plugin host and loads the plugins named by the manifests in its manifest root,
+    /// then creates the listeners and managers that attach to the plugins' devices and services.
     /// </summary>
     internal sealed class PluginLoadService : IHostedService
     {
         private readonly PluginHost _pluginHost;
+        private readonly IServiceProvider _serviceProvider;
 
-        public PluginLoadService(PluginHost pluginHost)
+        public PluginLoadService(PluginHost pluginHost, IServiceProvider serviceProvider)
         {
             _pluginHost = pluginHost;
+            _serviceProvider = serviceProvider;
         }
 
-        public Task StartAsync(CancellationToken cancellationToken) => _pluginHost.LoadPlugins();
+        public async Task StartAsync(CancellationToken cancellationToken)
+        {
+            await _pluginHost.LoadPlugins();
+            _serviceProvider.GetRequiredService<DeviceErrorListener>();
+            _serviceProvider.GetRequiredService<DeviceWarningListener>();
+            _serviceProvider.GetRequiredService<CollectionAwareServiceManager>();
+            _serviceProvider.GetRequiredService<MapDataConsumerManager>();
+        }
 
         /// <summary>
-        /// The host, and the plugins with it, are released with the container.
+        /// The host, the plugins, and the listeners and managers (made after the host, so released
+        /// before it) are released with the container.
         /// </summary>
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }

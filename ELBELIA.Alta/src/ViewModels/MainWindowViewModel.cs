@@ -5,6 +5,7 @@ using DorneBex.Licensing.Subscription.Interfaces;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta.Messaging;
+using ELBELIA.Alta.Plugins;
 using Microsoft.Extensions.Logging;
 using System.Windows.Input;
 
@@ -20,6 +21,7 @@ public partial class MainWindowViewModel : ViewModelBase, IViewPresenterAttachab
     private readonly ILicenseFlowManager _licenseFlowManager;
     private readonly ILoggerFactory _loggerFactory;
     private readonly INotificationService _notificationService;
+    private readonly IPluginAccessor _pluginAccessor;
     private readonly IViewFactory _viewFactory;
     private readonly IViewModelLocator _viewModelLocator;
 
@@ -31,7 +33,7 @@ public partial class MainWindowViewModel : ViewModelBase, IViewPresenterAttachab
     private string? _titleBarText;
 
     public MainWindowViewModel(IViewFactory viewFactory, IViewModelLocator locator, IAccountManager accountManager,
-        ILicenseFlowManager licenseFlowManager, INotificationService notificationService, ILoggerFactory loggerFactory)
+        ILicenseFlowManager licenseFlowManager, INotificationService notificationService, IPluginAccessor pluginAccessor, ILoggerFactory loggerFactory)
         : base(loggerFactory)
     {
         _viewFactory = viewFactory ?? throw new ArgumentNullException(nameof(viewFactory));
@@ -39,6 +41,7 @@ public partial class MainWindowViewModel : ViewModelBase, IViewPresenterAttachab
         _accountManager = accountManager ?? throw new ArgumentNullException(nameof(accountManager));
         _licenseFlowManager = licenseFlowManager ?? throw new ArgumentNullException(nameof(licenseFlowManager));
         _notificationService = notificationService ?? throw new ArgumentNullException(nameof(notificationService));
+        _pluginAccessor = pluginAccessor ?? throw new ArgumentNullException(nameof(pluginAccessor));
         _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
 
         WeakReferenceMessenger.Default.RegisterSafe(this, new MessageHandler<object, TitleBarMessage>(HandleTitleBarMessage));
@@ -52,6 +55,15 @@ public partial class MainWindowViewModel : ViewModelBase, IViewPresenterAttachab
     {
         await ShowHome();
         await RunLicenseStartupFlow();
+    }
+
+    /// <summary>
+    /// Passes a key pressed in the main window to every enabled plugin key handler.
+    /// </summary>
+    public void HandleKeyPress(Key key, ModifierKeys modifierKeys)
+    {
+        foreach (var keyHandler in _pluginAccessor.Plugins.KeyHandlerServices.EnabledServiceInterfaces)
+            keyHandler.HandleKeyPress(key, modifierKeys);
     }
 
     #region IViewNavigation

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Input;
 using Dapplo.Microsoft.Extensions.Hosting.Wpf;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
@@ -26,6 +27,12 @@ public partial class MainWindow : MirusWindow, IWpfShell
     {
         DataContext = viewModel;
         viewModel.AttachViewPresenter((IViewPresenter)FindResource("ViewPresenter"));
+    }
+
+    protected override void OnPreviewKeyDown(KeyEventArgs e)
+    {
+        base.OnPreviewKeyDown(e);
+        ViewModel?.HandleKeyPress(e.Key, Keyboard.Modifiers);
     }
 
     private async void WhenLoaded(object sender, RoutedEventArgs e)

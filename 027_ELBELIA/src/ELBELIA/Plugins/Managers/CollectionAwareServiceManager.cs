@@ -27,6 +27,7 @@ public sealed class CollectionAwareServiceManager :
 
 	private IdentifierConfiguration _currentIdentifierConfiguration;
 	private DataPosition _currentPosition;
+	private INavigator _navigator;
 
 	#endregion
 
@@ -65,10 +66,10 @@ public sealed class CollectionAwareServiceManager :
 		_navigatorManager.NavigatorChanged +=
 			WhenNavigatorChanges;
 
-		// The handler is attached to the navigator that exists at construction time. If
-		// NavigatorChanged replaces it, this subscription stays on the old instance, and Dispose
-		// detaches from whatever instance is current then.
-		_navigatorManager.Navigator.PlotChanged +=
+		// The handler is attached to the navigator that exists at construction time, if any, and
+		// moves to each navigator NavigatorChanged brings.
+		_navigator = _navigatorManager.Navigator;
+		_navigator?.PlotChanged +=
 			WhenPlotChanges;
 	}
 
@@ -116,7 +117,7 @@ public sealed class CollectionAwareServiceManager :
 			_navigatorManager.NavigatorChanged -=
 				WhenNavigatorChanges;
 
-			_navigatorManager.Navigator.PlotChanged -=
+			_navigator?.PlotChanged -=
 				WhenPlotChanges;
 
 		}
@@ -219,6 +220,10 @@ public sealed class CollectionAwareServiceManager :
 
 	private async void WhenNavigatorChanges(object sender, AsyncEventArgs e)
 	{
+		_navigator?.PlotChanged -= WhenPlotChanges;
+		_navigator = _navigatorManager.Navigator;
+		_navigator?.PlotChanged += WhenPlotChanges;
+
 		await e.HandleAsync(async () => await Sync());
 	}
 
