@@ -128,6 +128,7 @@ public static class Program
                 collection.AddViewRegisterer<HMAltaViewRegisterer>();
                 // Plugins are loaded before the window opens, so the first screen finds them.
                 collection.AddHostedService<PluginLoadService>();
+                collection.AddHostedService<ELBELIA.Alta.Storage.ActiveMapLoadService>();
                 collection.AddHostedService<NotificationService>();
                 // The built-in note taking plugin is loaded from its manifest like any other.
                 NoteTakingServicePluginCreator.EnsureManifestExists();

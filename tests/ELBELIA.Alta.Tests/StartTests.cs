@@ -11,6 +11,7 @@ using ELBELIA.Alta.ViewModels.Licensing;
 using ELBELIA.Alta.ViewModels.Maps;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace ELBELIA.Alta.Tests;
 
@@ -47,6 +48,29 @@ public class StartTests
 
         Assert.Empty(failures);
         Assert.Equal("Field", host.Services.GetRequiredService<IMapStorageAccess>().MapContext!.Name);
+    }
+
+    [Fact]
+    public async Task TheMapActiveAtTheLastExitIsActiveAgainAfterTheNextStart()
+    {
+        MapProjectIdentifier map;
+        using (var last = new AltaHost())
+            map = await last.ActivateNewMap("South");
+
+        // A new start reads the saved settings anew; the WPF views' registerers are left out, as the
+        // plugins loaded at start run every registerer.
+        using var host = new AltaHost(services => services.RemoveAll<IViewRegisterer>());
+        await host.Host.StartAsync();
+        try
+        {
+            var active = host.Services.GetRequiredService<IMapProjectManager>().MapAccess?.MapContext;
+            Assert.Equal(map, active?.Identifier);
+            Assert.Null(active!.SubMapContext);
+        }
+        finally
+        {
+            await host.Host.StopAsync();
+        }
     }
 }
 

@@ -4,6 +4,7 @@ using DorneBex.Mvvm;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Plugins;
+using ELBELIA.Alta.Properties;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.ViewModels.Maps;
 using Microsoft.Extensions.Logging;
@@ -32,8 +33,8 @@ public sealed partial class MainMenuViewModel : ScreenViewModel<MainMenuMessage>
 
         MainButtons =
         [
-            new MainMenuButton("Maps", ShowMapsCommand, loggerFactory),
-            new MainMenuButton("Setup", ShowSetupCommand, loggerFactory),
+            new MainMenuButton(Resource.Maps, ShowMapsCommand, loggerFactory),
+            new MainMenuButton(Resource.Setup, ShowSetupCommand, loggerFactory),
             new MainMenuButton("Resume Harvest", ResumeHarvestCommand, loggerFactory),
         ];
     }
