@@ -240,9 +240,9 @@ public class JuniperRtkLicenseManager
         }
 
         var hadLicenseToken = license.HasLicenseToken;
-        // The token is refreshed when it is expired or within the refresh window. A null result
-        // after a token existed is logged as a revocation.
-        var licenseToken = await LicenseManager.GetValidLicenseToken(license);
+        // The refresh is forced even if the current token is still valid. A null result after a
+        // token existed is logged as a revocation.
+        var licenseToken = await LicenseManager.GetValidLicenseToken(license, forceRefresh: true);
         if (licenseToken == null && hadLicenseToken)
         {
             logger.LogWarning("License token has been revoked");

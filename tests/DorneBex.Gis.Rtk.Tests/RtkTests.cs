@@ -39,6 +39,18 @@ public class RtkCredentialTests
     }
 
     [Fact]
+    public async Task RefreshAsksTheLicenceServiceAndGivesNullWhenItRefusesAValidCachedToken()
+    {
+        using var licenceServer = new RefusingLicenceServer();
+        using var client = new LicensingClient(licenceServer.Url);
+        await client.SignedInWithAssignmentAsync(UntrustedTokens.Unexpired("la-1"), TargetProduct.JuniperRtk);
+        var manager = new JuniperRtkLicenseManager(client.AccountManager, client.TokenProvider(TargetProduct.JuniperRtk), client.Notifications, NullLogger<JuniperRtkLicenseManager>.Instance);
+
+        Assert.Null(await manager.RefreshLicenseToken());
+        Assert.Contains("POST /api/licensing/refresh-license-limited", licenceServer.Requests);
+    }
+
+    [Fact]
     public async Task CredentialsForAnImpossibleLocationAreRefusedBeforeAnyLicenceCall()
     {
         using var licenceServer = new RefusingLicenceServer();

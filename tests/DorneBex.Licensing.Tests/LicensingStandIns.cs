@@ -185,17 +185,24 @@ public sealed class LicensingClient : IDisposable
 }
 
 /// <summary>
-/// Tokens for the refusal tests: every one is signed with a key the client never trusts and has expired.
+/// Tokens for the refusal tests: every one is signed with a key the client never trusts.
 /// </summary>
 public static class UntrustedTokens
 {
     private static readonly RSA SigningKey = RSA.Create(2048);
 
-    public static LicenseToken Expired(string licenseAssignmentId) =>
+    public static LicenseToken Expired(string licenseAssignmentId) => Signed(licenseAssignmentId, DateTime.UtcNow.AddHours(-1));
+
+    /// <summary>
+    /// A token valid for another hour, past the refresh window.
+    /// </summary>
+    public static LicenseToken Unexpired(string licenseAssignmentId) => Signed(licenseAssignmentId, DateTime.UtcNow.AddHours(1));
+
+    private static LicenseToken Signed(string licenseAssignmentId, DateTime expires) =>
         new(new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
                 claims: [new Claim("sub", StandInSignIn.UserId), new Claim("scope", "Desktop")],
-                notBefore: DateTime.UtcNow.AddHours(-2),
-                expires: DateTime.UtcNow.AddHours(-1),
+                notBefore: expires.AddHours(-1),
+                expires: expires,
                 signingCredentials: new SigningCredentials(new RsaSecurityKey(SigningKey), SecurityAlgorithms.RsaSha256))),
             "refresh-token", licenseAssignmentId);
 

@@ -1,4 +1,7 @@
 using System.Collections.Immutable;
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using System.Security.Cryptography;
 using DorneBex.Core;
 using DorneBex.Licensing.Model;
 using DorneBex.Licensing.Services.Interfaces;
@@ -10,23 +13,27 @@ using ELBELIA.Alta.Licensing;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
+using ELBELIA.Alta.Plugins.Licensing;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.DeviceProperties;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.IdentityModel.Tokens;
 
 namespace ELBELIA.Alta.Core.Tests;
 
 public class LicenceTests
 {
+    private static LicenseAssignment Assignment() =>
+        new("la-1", TargetProduct.Alta, "user-1", null!, null!, "Standard", 0, 1, "sub-1", "Plan", "Tier", "Licence la-1",
+            DateTime.UtcNow.AddDays(30), null, SubscriptionState.Active, "Owner", "owner@example.test", true, "Org", [], null);
+
     [Fact]
     public async Task HarvestStaysUnlicensedWhenTheLicenceServerRefuses()
     {
-        var assignment = new LicenseAssignment("la-1", TargetProduct.Alta, "user-1", null!, null!, "Standard", 0, 1, "sub-1", "Plan", "Tier", "Licence la-1",
-            DateTime.UtcNow.AddDays(30), null, SubscriptionState.Active, "Owner", "owner@example.test", true, "Org", [], null);
-        using var server = new RefusingLicenceServer(new[] { assignment }.Serialize()!);
+        using var server = new RefusingLicenceServer(new[] { Assignment() }.Serialize()!);
         var settings = new LicensingSettings { LicensingApiUrl = server.Url, AzureAdB2CScopes = [], DefaultExceptionsAllowedBeforeBreaking = 50, DefaultDurationOfBreakInSecond = 1, TokenAutoRefreshWindowMaxInMinutes = 15 };
         using var repository = new AccountRepository(Directory.CreateTempSubdirectory().FullName, NullLogger<AccountRepository>.Instance);
         var signIn = new StandInSignIn(repository);
@@ -46,6 +53,34 @@ public class LicenceTests
         Assert.False(check.IsLicensed);
         Assert.NotNull(check.UserNotification);
         Assert.False(settings.AllowTrialActivation);
+        // The harvest enable screen's scopes: the default (subscription) scope is no licence for a signed-in account.
+        Assert.False((await checker.CheckLicense(null!, [default, LicenseScope.Desktop])).IsLicensed);
+    }
+
+    [Fact]
+    public async Task PluginListedInATokenTheLicenceServiceDidNotSignStaysUnlicensed()
+    {
+        using var server = new RefusingLicenceServer("[]");
+        var settings = new LicensingSettings { LicensingApiUrl = server.Url, AzureAdB2CScopes = [], DefaultExceptionsAllowedBeforeBreaking = 50, DefaultDurationOfBreakInSecond = 1, TokenAutoRefreshWindowMaxInMinutes = 15 };
+        using var repository = new AccountRepository(Directory.CreateTempSubdirectory().FullName, NullLogger<AccountRepository>.Instance);
+        var signIn = new StandInSignIn(repository);
+        using var service = new InjectableLicenseManagerService(settings, NullLogger<ILicenseManagerService>.Instance);
+        var machine = StandIn.Create<IMachineIdProvider>(new() { ["GetMachineId"] = _ => "machine-1" });
+        var accountManager = new InjectableAccountManager(NullLogger<AccountManager>.Instance, repository, signIn, service, machine, new LicensingNotificationService(settings), new ApplicationPlatformProvider(), settings, new Analytics(NullLogger<Analytics>.Instance));
+        using var unknownKey = RSA.Create(2048);
+        var token = new LicenseToken(new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
+            claims: [new Claim("sub", "user-1"), new Claim("applicationSpecificData", "{\"licensedPluginCodes\":[\"MPHS\"]}")],
+            expires: DateTime.UtcNow.AddHours(1), signingCredentials: new SigningCredentials(new RsaSecurityKey(unknownKey), SecurityAlgorithms.RsaSha256))), "refresh-token", "la-1");
+        var account = (await signIn.AuthenticateInteractiveAsync()).Account;
+        account = await repository.AddOrUpdateLicenseAssignmentsPerTargetProductAsync(account, [Assignment()], TargetProduct.Alta);
+        await repository.AddOrUpdateLicenseTokenAsync(account, token);
+        await accountManager.RefreshActiveUserAccount();
+        var plugins = new PluginLicenseManager(accountManager, NullLogger<PluginLicenseManager>.Instance);
+        var manifest = new PluginManifest { PluginToken = "MPHS" };
+
+        Assert.Equal(token, accountManager.PrimaryLicenseManager.SelectedLicense?.LicenseToken);
+        Assert.Null(await plugins.GetLicense(manifest));
+        await Assert.ThrowsAsync<PluginNotLicensedException>(() => plugins.CheckLicenseValidity(manifest));
     }
 }
 

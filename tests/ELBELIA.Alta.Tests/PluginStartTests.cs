@@ -40,8 +40,9 @@ public class PluginStartTests
     public async Task PluginsOfTheManifestRootLoadAtStartAndTheHSeriesPluginReachesTheEmulatedGauge()
     {
         InstallHSeriesPlugin();
-        // The test's own licence answer (the program's licence manager refuses every plugin); the
-        // WPF views' registerers are left out, as plugins run every registerer when they load.
+        // The test's own licence answer (with no signed-in licence the program's licence manager
+        // refuses every plugin); the WPF views' registerers are left out, as plugins run every
+        // registerer when they load.
         using var host = new AltaHost(services =>
         {
             services.AddSingleton<IPluginLicenseManager, LicensedPlugins>();

@@ -1,3 +1,6 @@
+using System.Net;
+using DorneBex.DataSync.CloudSync;
+using DorneBex.Licensing.Subscription.Interfaces;
 using DorneBex.Mvvm.ViewModel;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
@@ -89,6 +92,32 @@ public class NavigationTests
         // Resuming from the menu needs a navigation service, which no plugin here gives.
         await menu.ResumeHarvestCommand.ExecuteAsync(null);
         Assert.True(await host.HasNotification(ELBELIA.Alta.Properties.Resource.MainMenuViewModel_ShowUnableToResumeHarvestMessage_Unable_to_resume_));
+    }
+}
+
+public class SyncTokenTests
+{
+    [Fact]
+    public async Task AnUnauthorizedSyncRequestMarksTheLicenceTokenStale()
+    {
+        var marked = 0;
+        var licenceManager = StandIn.Create<ILicenseAssignmentManager>(new() { ["MarkLicenseTokenAsStale"] = _ => marked++ });
+        var accounts = StandIn.Create<IAccountManager>(new() { ["get_PrimaryLicenseManager"] = _ => licenceManager });
+        var tokens = StandIn.Create<DorneBex.Licensing.Services.Interfaces.IAuthorizationTokenProvider>(new() { ["GetLicensedToken"] = _ => Task.FromResult("licensed-token") });
+        var provider = new DataSyncAuthorizationTokenProvider(tokens, StandIn.Create<ISettings>([]), accounts);
+        using var client = new HttpClient(new ProjectAuthorizationDelegatingHandler("project-1", provider, new UnauthorizedBackend()));
+
+        var response = await client.GetAsync("http://127.0.0.1/tables/plots");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal(1, marked);
+    }
+
+    // The sync backend answering every request with 401.
+    private sealed class UnauthorizedBackend : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized));
     }
 }
 

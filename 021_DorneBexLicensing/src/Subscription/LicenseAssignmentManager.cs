@@ -307,7 +307,7 @@ public sealed partial class LicenseAssignmentManager : ILicenseAssignmentManager
         return isValid;
     }
 
-    public async Task<LicenseToken?> GetValidLicenseToken(LicenseAssignment licenseAssignment, PollyRetryPolicyOptions? options = null, bool returnTokenEvenIfExpired = true)
+    public async Task<LicenseToken?> GetValidLicenseToken(LicenseAssignment licenseAssignment, PollyRetryPolicyOptions? options = null, bool returnTokenEvenIfExpired = true, bool forceRefresh = false)
     {
         if (string.IsNullOrWhiteSpace(licenseAssignment?.LicenseToken?.AccessToken))
         {
@@ -316,6 +316,14 @@ public sealed partial class LicenseAssignmentManager : ILicenseAssignmentManager
         }
 
         var licenseToken = licenseAssignment.LicenseToken;
+
+        // A forced refresh asks the licence service even for a valid token; getting the cached
+        // token back means the service refused.
+        if (forceRefresh)
+        {
+            var refreshedLicenseToken = await GetTokenWithAutoRefreshWindow(licenseToken, licenseAssignment.UserAccountId, options);
+            return refreshedLicenseToken == licenseToken ? null : refreshedLicenseToken;
+        }
 
         // If we know the local token is expired or mid-way in the refresh window, schedule a background refresh
         if (!EvaluateIfRefreshNeedsTriggering(licenseAssignment))

@@ -1,5 +1,6 @@
 using DorneBex.DataSync;
 using DorneBex.Licensing.Ioc;
+using DorneBex.Licensing.Subscription.Interfaces;
 
 namespace ELBELIA.Alta.Storage;
 
@@ -11,11 +12,13 @@ public sealed class DataSyncAuthorizationTokenProvider : IAuthorizationTokenProv
 {
     private readonly ISettings _settings;
     private readonly DorneBex.Licensing.Services.Interfaces.IAuthorizationTokenProvider _tokens;
+    private readonly IAccountManager _accountManager;
 
-    public DataSyncAuthorizationTokenProvider(DorneBex.Licensing.Services.Interfaces.IAuthorizationTokenProvider tokens, ISettings settings)
+    public DataSyncAuthorizationTokenProvider(DorneBex.Licensing.Services.Interfaces.IAuthorizationTokenProvider tokens, ISettings settings, IAccountManager accountManager)
     {
         _tokens = tokens ?? throw new ArgumentNullException(nameof(tokens));
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
+        _accountManager = accountManager ?? throw new ArgumentNullException(nameof(accountManager));
     }
 
     public Uri BackendUri => new(_settings.BackendSettings.Uri);
@@ -31,10 +34,5 @@ public sealed class DataSyncAuthorizationTokenProvider : IAuthorizationTokenProv
 
     public Task<string> GetUnlicensedToken() => _tokens.GetUnlicensedToken();
 
-    /// <summary>
-    /// The licence service checks the token's validity on every request, so there is nothing to mark.
-    /// </summary>
-    public void MarkLicenseTokenAsStale()
-    {
-    }
+    public void MarkLicenseTokenAsStale() => _accountManager.PrimaryLicenseManager.MarkLicenseTokenAsStale();
 }

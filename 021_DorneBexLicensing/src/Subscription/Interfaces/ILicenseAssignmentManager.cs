@@ -36,9 +36,10 @@ public interface ILicenseAssignmentManager : IDisposable
     Task<LicenseToken?> AcquireAndActivateLicense(LicenseAssignment licenseAssignment, Func<LicenseAssignment, Task>? onDeviceLimitReached, bool allowInteractiveSignIn);
     /// <summary>
     /// By default an expired token is still returned, so callers that need a current token must
-    /// pass false or check expiry themselves.
+    /// pass false or check expiry themselves. With forceRefresh the token is fetched from the
+    /// licence service even while the cached one is still valid, and a refusal gives null.
     /// </summary>
-    Task<LicenseToken?> GetValidLicenseToken(LicenseAssignment licenseAssignment, PollyRetryPolicyOptions? options = null, bool returnTokenEvenIfExpired = true);
+    Task<LicenseToken?> GetValidLicenseToken(LicenseAssignment licenseAssignment, PollyRetryPolicyOptions? options = null, bool returnTokenEvenIfExpired = true, bool forceRefresh = false);
     /// <summary>
     /// A null deviceId leaves the device to the implementation rather than naming one.
     /// </summary>
