@@ -4,6 +4,7 @@ using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Licensing;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
+using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.ViewModels;
@@ -13,6 +14,7 @@ using ELBELIA.Alta.ViewModels.Maps;
 using ELBELIA.Alta.ViewModels.NoteTaking;
 using ELBELIA.Alta.ViewModels.Setup;
 using ELBELIA.Alta.ViewModels.Spatial;
+using ELBELIA.Alta.Views.Setup;
 using DorneBex.Core;
 using DorneBex.Licensing.Model.Interfaces;
 using DorneBex.Licensing.Services.Interfaces;
@@ -121,6 +123,10 @@ public static class AltaCoreCompositionRoot
 		serviceCollection.AddTransient<PlotSelectorViewModel>( );
 		serviceCollection.AddTransient<QuadScreenViewModel>( );
 		serviceCollection.AddTransient<LowDiskSpaceSettingsViewModel>( );
+		serviceCollection.AddTransient<SetupScreenViewModel>( );
+		// The setup screen's top-level screens, under the SetupScreens value each shows.
+		serviceCollection.AddKeyedTransient<ISetupViewModel, DevicesSetupViewModel>( SetupScreens.Devices );
+		serviceCollection.AddKeyedTransient<ISetupViewModel, PreferencesSetupViewModel<LowDiskSpaceSettingsView>>( SetupScreens.Preferences );
 		serviceCollection.AddTransient<SimpleNoteViewModel>( );
 		serviceCollection.AddTransient<SpatialAttributeSelectorViewModel>( );
 		// This is a singleton, unlike its neighbours, so every screen shares one instance and its

@@ -4,6 +4,7 @@ using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Licensing;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
+using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.Spatial;
 using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.ViewModels;
@@ -28,7 +29,7 @@ namespace ELBELIA.Alta.Tests;
 /// <summary>
 /// AltaCoreCompositionRoot.Compose as it stands, less its two view models holding WPF values
 /// (QuadScreenViewModel, TenKeyViewModel): their types cannot load without WPF, so Compose itself
-/// cannot run here.
+/// cannot run here. The Preferences setup screen takes the plain test view for its WPF one.
 /// </summary>
 internal static class CoreComposition
 {
@@ -106,6 +107,9 @@ internal static class CoreComposition
         serviceCollection.AddTransient<NoteTakingTraitValueViewModel>( );
         serviceCollection.AddTransient<PlotSelectorViewModel>( );
         serviceCollection.AddTransient<LowDiskSpaceSettingsViewModel>( );
+        serviceCollection.AddTransient<SetupScreenViewModel>( );
+        serviceCollection.AddKeyedTransient<ISetupViewModel, DevicesSetupViewModel>( SetupScreens.Devices );
+        serviceCollection.AddKeyedTransient<ISetupViewModel, PreferencesSetupViewModel<TestView>>( SetupScreens.Preferences );
         serviceCollection.AddTransient<SimpleNoteViewModel>( );
         serviceCollection.AddTransient<SpatialAttributeSelectorViewModel>( );
         serviceCollection.AddSingleton<CustomTraitColorsSettingsViewModel>( );

@@ -68,7 +68,7 @@ public sealed partial class MainMenuViewModel : ScreenViewModel<MainMenuMessage>
     private Task ShowMaps() => new MapsMessage().Show();
 
     [RelayCommand]
-    private Task ShowSetup() => new FirmwareSetupMessage().Show();
+    private Task ShowSetup() => new Setup.SetupScreenMessage(Setup.SetupScreens.Devices).Show();
 
     /// <summary>
     /// Resumes the active map's last harvest through the harvest enable screen; the restarter tells

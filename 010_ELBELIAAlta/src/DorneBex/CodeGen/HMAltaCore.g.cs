@@ -30,6 +30,8 @@ public sealed class HMAltaCoreViewRegisterer : DorneBex.Mvvm.IViewRegisterer
         factory.Register<ELBELIA.Alta.ViewModels.Setup.MoistureCurveSetupScreenViewModel, ELBELIA.Alta.Views.Setup.MoistureCurveSetupScreen>(() => new ELBELIA.Alta.Views.Setup.MoistureCurveSetupScreen());
         factory.Register<ELBELIA.Alta.ViewModels.Setup.SettingsProviderViewModel, ELBELIA.Alta.Views.Setup.SettingsProviderSetupView>(() => new ELBELIA.Alta.Views.Setup.SettingsProviderSetupView());
         factory.Register<ELBELIA.Alta.ViewModels.Setup.DeviceSettingViewModel, ELBELIA.Alta.Views.Setup.SettingView>(() => new ELBELIA.Alta.Views.Setup.SettingView());
+        factory.Register<ELBELIA.Alta.ViewModels.Setup.SetupScreenViewModel, ELBELIA.Alta.Views.Setup.SetupScreenView>(() => new ELBELIA.Alta.Views.Setup.SetupScreenView());
+        factory.Register<ELBELIA.Alta.ViewModels.Setup.LowDiskSpaceSettingsViewModel, ELBELIA.Alta.Views.Setup.LowDiskSpaceSettingsView>(() => new ELBELIA.Alta.Views.Setup.LowDiskSpaceSettingsView());
         factory.Register<ELBELIA.Alta.ViewModels.HarvestViewModel, ELBELIA.Alta.Views.Harvest.HarvestView>(() => new ELBELIA.Alta.Views.Harvest.HarvestView());
         factory.Register<ELBELIA.Alta.ViewModels.HarvestEnableViewModel, ELBELIA.Alta.Views.Harvest.HarvestEnableView>(() => new ELBELIA.Alta.Views.Harvest.HarvestEnableView());
         factory.Register<ELBELIA.Alta.ViewModels.QuadScreenViewModel, ELBELIA.Alta.Views.Harvest.QuadScreenView>(() => new ELBELIA.Alta.Views.Harvest.QuadScreenView());
