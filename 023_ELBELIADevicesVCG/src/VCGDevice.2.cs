@@ -536,6 +536,8 @@ namespace ELBELIA.Devices.VCG
             if (CanPortImplementation is not null)
             {
                 await base.SaveSettingsCore().ConfigureAwait(false);
+                // The settings registered on the device itself are saved after its modules'.
+                await SaveSettings(this, CommandProcessor, Logger, NotifyWarningOccurred).ConfigureAwait(false);
             }
             else
             {

@@ -65,10 +65,15 @@ public sealed class ServiceAppJobsTests
         Assert.Contains("<EvacuationDelay>3000</EvacuationDelay>", backup);
         Assert.Contains("<NodeId>48</NodeId>", backup);
 
-        // The restore reads the file back onto the gauge; what reaches the gauge is the device
-        // library's part (see the report), so this checks the service app's side completes.
+        // Gauge-level and actuator settings changed after the backup are written back by the restore.
+        var gateway = app.Emulator.Gateway;
+        var openStateTime = gateway.ActuatorConfiguration[0].OpenStateTime;
+        gateway.EvacuationDelay = 7777;
+        gateway.ActuatorConfiguration[0].OpenStateTime = openStateTime + 111;
         await using (var stream = File.Open(file, FileMode.Open))
             await dsp.Module.RestoreSettings(stream);
+        Assert.Equal(3000, gateway.EvacuationDelay);
+        Assert.Equal(openStateTime, gateway.ActuatorConfiguration[0].OpenStateTime);
         Assert.Equal(new Version(7, 58, 255), await dsp.Module.RefreshFirmwareVersion());
     }
 

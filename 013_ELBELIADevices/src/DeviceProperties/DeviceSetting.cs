@@ -23,7 +23,7 @@ public class DeviceSetting<T> : DeviceProperty<T>, IDevicePropertySetting
         IDevicePropertyValueFormatter? formatter = null,
         DevicePropertyUnits? units = null,
         T defaultValue = default)
-        : base(name, displayName ?? name, queryFunc, validator ?? new DefaultPropertyValueValidator(typeof(T)), formatter ?? ComponentContainer.GetFormatter(validator), units)
+        : base(name, displayName ?? name, queryFunc, validator ??= new DefaultPropertyValueValidator(typeof(T)), formatter ?? ComponentContainer.GetFormatter(validator), units)
     {
         Description = description;
         PropertyGroup = propertyGroup;
