@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using DorneBex.Core.IO.Ports;
 using DorneBex.Core.Timers;
 using ELBELIA.Devices;
@@ -99,11 +100,14 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
     public async Task ScriptTareWaitsForTheGatewayAndReadsTheNewTare()
     {
         var runner = _device.ScriptRunner;
-        var execution = runner.QueueCustomScript("h2.tare_all()",
+        // A check sent straight after the tare is served, and leaves the tare as it is.
+        var execution = runner.QueueCustomScript("h2.tare_all()\nh2.check_weight()",
             new ScriptVariable(ReservedScriptVariables.Device, _device),
             new ScriptVariable(ReservedScriptVariables.Logger, _loggerFactory.CreateScriptLogger()));
 
+        var watch = Stopwatch.StartNew();
         await execution;
+        Assert.InRange(watch.Elapsed, TimeSpan.Zero, TimeSpan.FromSeconds(20));
 
         // The tare command completes only after the gateway's new tare values were read back.
         Assert.NotEqual(0f, Gateway.WeightTare);

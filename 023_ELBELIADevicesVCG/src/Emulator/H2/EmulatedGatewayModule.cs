@@ -20,7 +20,7 @@ using Microsoft.Extensions.Logging;
 public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
 {
     /// <summary>
-    /// Tare selections; the values are the tare bits of RPDO1 byte 1.
+    /// Tare selections; the values are the tare bits of RPDO1 byte 1, and Check its check bit.
     /// </summary>
     [Flags]
     public enum TareCommand : byte
@@ -29,7 +29,8 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
         TareMoisture = 0x02,
         TareTestWeight = 0x04,
         TareLevelDetect = 0x08,
-        TareAll = TareWeight | TareMoisture | TareTestWeight | TareLevelDetect
+        TareAll = TareWeight | TareMoisture | TareTestWeight | TareLevelDetect,
+        Check = 0x80
     }
 
     private enum CyclicGatewayEvent
@@ -58,7 +59,6 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
     private readonly SemaphoreSlim _cycleLock = new(1, 1);
     private Calibrator? _activeCalibrator;
     private byte _lastRpdo1Control;
-    private byte _lastRpdo1Tare;
 
     public EmulatedGatewayModule(H2GrainGageEmulator parent, EmulatedDspModule dspModule, ITimerProvider timerProvider, ILoggerFactory loggerFactory)
         : base("Gateway", (byte)GatewayNodeId, parent, timerProvider, loggerFactory)
@@ -522,13 +522,17 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
 
     /// <summary>
     /// Tares the selected sensors: the current readings become the zero references and the tare
-    /// check values are cleared.
+    /// check values are cleared. A check leaves the zero references as they are.
     /// </summary>
     public async Task Tare(TareCommand command, CancellationToken cancellationToken)
     {
         TareInProgress = true;
         await SendStatus().ConfigureAwait(false);
         await Task.Delay(RequestHoldTime, cancellationToken).ConfigureAwait(false);
+        if (command.HasFlag(TareCommand.Check))
+        {
+            command = 0;
+        }
 
         if (command.HasFlag(TareCommand.TareWeight))
         {
@@ -616,7 +620,8 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
 
     /// <summary>
     /// RPDO1 carries the host's requests: byte 0 the request bits, byte 1 the tare selection, byte 3
-    /// the collection mode. A request runs on the rising edge of its bit.
+    /// the collection mode. A request runs on the rising edge of its bit; a tare runs whenever one is
+    /// asked for and none is in progress.
     /// </summary>
     protected override ValueTask HandleRpdo1(byte[] data)
     {
@@ -628,9 +633,7 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
         var control = data[0];
         var tare = data[1];
         var risen = (byte)(control & ~_lastRpdo1Control);
-        var tareRisen = (byte)(tare & ~_lastRpdo1Tare);
         _lastRpdo1Control = control;
-        _lastRpdo1Tare = tare;
 
         CollectionMode = (GatewayCollectionMode)data[3];
         IsRightActive = control.IsBitSet(7) && IsDoubleObserverDevice();
@@ -656,10 +659,10 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
             RunDetached(RunCycle);
         }
 
-        if ((tareRisen & (byte)TareCommand.TareAll) != 0)
+        if ((tare & (byte)TareCommand.TareAll) != 0 && !TareInProgress)
         {
             TareInProgress = true;
-            RunDetached(() => Tare((TareCommand)(tare & (byte)TareCommand.TareAll), CancellationToken.None));
+            RunDetached(() => Tare((TareCommand)(tare & (byte)(TareCommand.TareAll | TareCommand.Check)), CancellationToken.None));
         }
 
         return new ValueTask(SendStatus());
