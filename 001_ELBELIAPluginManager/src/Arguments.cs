@@ -48,6 +48,7 @@ public class Arguments
     {
         var argsList = new List<string>(args);
         _flags = [];
+        ArgumentFlag? currentFlag = null;
 
         // Blank or empty tokens are skipped entirely, so they never count as a value and never
         // change which flag the next value binds to.
@@ -64,9 +65,10 @@ public class Arguments
             {
                 // The token is a flag (switch).
                 var flag = ConvertToFlag(argument, logger);
+                currentFlag = flag;
                 // Each flag is recorded once, at its first position. A repeated flag does not move
-                // to the end, so `_flags.Last()` below means the most recent new flag rather than
-                // the most recent token.
+                // to the end of the list, but values that follow still bind to `currentFlag`, the
+                // most recent flag token.
                 if (!_flags.Contains(flag))
                 {
                     _flags.Add(flag);
@@ -145,7 +147,7 @@ public class Arguments
             else
             {
                 // The token is a value belonging to the most-recently seen flag.
-                switch (_flags.Count == 0 ? ArgumentFlag.Manifest : _flags.Last())
+                switch (currentFlag ?? ArgumentFlag.Manifest)
                 {
                     // Values after these flags are joined into the manifest path. Example: "pm.exe
                     // C:\My Plugin.mpb" arrives as two tokens and produces "<full path of C:\My>
