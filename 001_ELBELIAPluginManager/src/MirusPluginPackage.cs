@@ -277,7 +277,8 @@ namespace ELBELIA.PluginManager
 
                 if (installable)
                 {
-                    result = package.Install(token);
+                    var packageResult = package.Install(token);
+                    if (result == null || (result.Error == null && result.Cancelled == false)) result = packageResult;
                     installed.Add(package);
                 }
             }
@@ -298,7 +299,11 @@ namespace ELBELIA.PluginManager
                 throw new DependencyNotInstalledException(string.Format(Resources.MirusPluginPackage_InstallPackages_Failed_to_install__0__packages_because_the_required_dependencies_could_not_be_found, packagesToInstall.Count));
             }
 
-            if (packagesToInstall.Count > 0) result = InstallPackages(packagesToInstall, token);
+            if (packagesToInstall.Count > 0)
+            {
+                var remainingResult = InstallPackages(packagesToInstall, token);
+                if (result == null || (result.Error == null && result.Cancelled == false)) result = remainingResult;
+            }
 
             return result;
         }
@@ -406,11 +411,11 @@ namespace ELBELIA.PluginManager
                 pluginFiles.AddRange(archive.Entries.Select(e => e.Name));
             }
 
-            this.Manifest.PluginDataFiles = pluginFiles.ToArray();
+            this.Manifest.PluginDataFiles = pluginFiles;
             ValidateManifest();
             SavePackageFile(filepath, zippedPluginFiles);
 
-            this.FilePath = filepath;
+            this.FilePath = Path.ChangeExtension(filepath, Extension);
         }
 
         private void ValidateManifest()
