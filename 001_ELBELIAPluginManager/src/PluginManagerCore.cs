@@ -23,7 +23,8 @@ public static class PluginManagerCore
 	}
 	public static string? GetPropertyName<TObject>(Expression<Func<TObject, object>> exp)
 	{
-		return ((MemberExpression?)exp?.Body)?.Member.Name;
+		var body = exp?.Body is UnaryExpression { NodeType: ExpressionType.Convert } u ? u.Operand : exp?.Body;
+		return ((MemberExpression?)body)?.Member.Name;
 	}
 
 	public static void SetLoggerFactory(ILoggerFactory loggerFactory, bool setNewLogger = false)
