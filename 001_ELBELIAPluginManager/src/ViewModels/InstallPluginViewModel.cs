@@ -53,7 +53,8 @@ public sealed partial class InstallPluginViewModel : ScreenViewModel<InstallPlug
         OnPropertyChanged(nameof(PluginName));
 
         // Check if plugin installed            
-        CheckPlugin();
+        if (_pluginPackage is not null)
+            CheckPlugin();
     }
     #endregion
 
