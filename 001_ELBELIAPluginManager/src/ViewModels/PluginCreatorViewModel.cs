@@ -25,6 +25,7 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
 
     #region Properties
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CreatePackageCommand))]
     private string? _assemblyName;
 
     [ObservableProperty]
@@ -40,17 +41,21 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
     private string? _loaderName;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CreatePackageCommand))]
     private string? _minimumMirusVersion;
 
     private IList<MirusPlatform>? _mirusPlatforms;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CreatePackageCommand))]
     private ObservableCollection<PluginFileViewModel>? _pluginFiles;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CreatePackageCommand))]
     private string? _pluginName;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CreatePackageCommand))]
     private string? _pluginToken;
 
     [ObservableProperty]
@@ -59,6 +64,7 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
     private IList<PluginType>? _pluginTypes;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CreatePackageCommand))]
     private string? _pluginVersion;
 
     [ObservableProperty]
@@ -111,7 +117,10 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
         pfvm.RemoveRequested += (sender, args) => 
         { 
             if (sender is PluginFileViewModel toBeRemoved) 
+            {
                 PluginFiles.Remove(toBeRemoved); 
+                CreatePackageCommand.NotifyCanExecuteChanged();
+            }
         };
 
         string extension = Path.GetExtension(filePath);
@@ -127,6 +136,7 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
             PluginName = Path.GetFileNameWithoutExtension(filePath);
 
         PluginFiles.Add(pfvm);
+        CreatePackageCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>
