@@ -200,7 +200,7 @@ namespace DorneBex.Mvvm
       {
          // The dialog hides after the step's Ok task finishes, whether it succeeded, failed or was
          // cancelled, because ContinueWith runs on any outcome.
-         return CurrentStep.OkCommand.ExecuteAsync(null).ContinueWith(_ => Message.Hide());
+         return CurrentStep.OkCommand.ExecuteAsync(null).ContinueWith(async t => { await Message.Hide(); await t; }).Unwrap();
       }
       #endregion
 
@@ -245,12 +245,15 @@ namespace DorneBex.Mvvm
       #region private methods
       partial void OnCurrentStepChanged(TStep? value)
       {
-         // Setting CurrentStep to null adds a null entry, which the ForEach in Dispose would then
-         // dereference.
-         if (!_steps.Contains(value))
+         // A null step is not recorded, since the ForEach in Dispose would then dereference it.
+         if (value != null && !_steps.Contains(value))
          {
             _steps.Add(value);
          }
+
+         OkCommand.NotifyCanExecuteChanged();
+         BackCommand.NotifyCanExecuteChanged();
+         NextCommand.NotifyCanExecuteChanged();
       }
       #endregion
    }
