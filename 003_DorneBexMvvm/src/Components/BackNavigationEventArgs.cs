@@ -38,10 +38,10 @@ public class BackNavigationArgs : EventArgs
 public class AsyncBackNavigationArgs : AsyncEventArgs
 {
     /// <summary>
-    /// Gets a <see cref="BackNavigationArgs" /> instance that signals the attached component to invalidate
+    /// Gets a <see cref="AsyncBackNavigationArgs" /> instance that signals the attached component to invalidate
     /// its canGoBack state and recheck to see if it can go back.
     /// </summary>
-    public static BackNavigationArgs Invalidate { get; } = new();
+    public static AsyncBackNavigationArgs Invalidate { get; } = new();
 
     /// <summary>
     /// Gets or sets a value indicating whether the back navigation has been handled. Setting this to true
