@@ -76,7 +76,7 @@ namespace DorneBex.Mvvm
             MirusIcon,
             MirusLogo,
             StrawWeightIcon,
-
+            MapOutline,
             Weight,
             TestWeight,
             Moisture,
