@@ -83,7 +83,7 @@ public class ViewFactory : IViewFactory
 				foreach (var type in assembly.ExportedTypes)
 				{
 					//- One-time search for prefix match on View
-					if (type.Name.StartsWith(viewName))
+					if (type.Name.StartsWith(viewName) && type.GetInterfaces().Any(x => x == typeof(IView)))
 					{
 						viewType = type;
 						break;
@@ -97,7 +97,7 @@ public class ViewFactory : IViewFactory
 					//- One-time search for Contains match on View
 					foreach (var type in assembly.ExportedTypes)
 					{
-						if (type.Name.Contains(viewName))
+						if (type.Name.Contains(viewName) && type.GetInterfaces().Any(x => x == typeof(IView)))
 						{
 							viewType = type;
 							break;
