@@ -62,14 +62,15 @@ public partial class ViewHost : IViewHost, IViewNavigation
 			}
 			else
 			{
-				// Hiding keeps the handler attached, so later visibility changes still call
-				// UpdateNotification, which shows the content again.
+				// Hiding detaches the handler, so later visibility changes do not show the content
+				// again until notifications are turned back on.
+				_notifications.IsVisibleChanged -= WhenNotificationVisibilityChanges;
 				UpdateNotification(forceHide: true);
 			}
 		}
 	}
 
-	public bool HasDialog => Current != null;
+	public bool HasDialog => _currentDialog != null;
 
 	private ScreenRequest? Current
 	{
