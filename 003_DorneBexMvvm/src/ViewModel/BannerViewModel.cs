@@ -46,7 +46,12 @@ namespace DorneBex.Mvvm.ViewModel
       public BannerNotification? Banner
       {
          get => _banner;
-         private set => SetProperty(ref _banner, value);
+         private set
+         {
+            SetProperty(ref _banner, value);
+            OnPropertyChanged(nameof(HasAction2));
+            OnPropertyChanged(nameof(HasAction3));
+         }
       }
 
       /// <summary>
