@@ -81,6 +81,8 @@ public partial class ProgressViewModel : ScreenViewModel<ProgressMessage>, IProg
     /// </summary>
     protected override void Dispose(bool disposing)
     {
+        var shown = Message;
+
         base.Dispose(disposing);
 
         if (!disposing)
@@ -88,8 +90,8 @@ public partial class ProgressViewModel : ScreenViewModel<ProgressMessage>, IProg
             return;
         }
 
-        // Message must still be set here, so this relies on the base Dispose not clearing it.
-        if (Message is { } message)
+        // Message is read before the base Dispose, which may clear it.
+        if (shown is { } message)
         {
             message.StatusChanged -= WhenStatusChanged;
             message.ProgressChanged -= WhenProgressChanged;
