@@ -57,6 +57,7 @@ public sealed partial class ToastViewModel : ViewModelBase
             return _dismissAction(this);
         }
 
+        userNotification.DismissRequested -= WhenUserNotificationDismissRequested;
         userNotification.DismissRequested += WhenUserNotificationDismissRequested;
         return Task.CompletedTask;
     }
