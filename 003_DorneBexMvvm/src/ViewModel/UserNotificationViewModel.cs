@@ -239,6 +239,9 @@ public partial class UserNotificationViewModel : ViewModelBase
             {
                 LoadMessageData(nextMessage);
             }
+
+            ShowNotificationCount = _notificationCount.Count > 1;
+            OnPropertyChanged(nameof(NotificationCountString));
         }
     }
 
@@ -283,18 +286,18 @@ public partial class UserNotificationViewModel : ViewModelBase
     /// <param name="notification">The notification.</param>
     private void HandleNotification(UserNotification notification)
     {
-        // Add to count
-        _notificationCount.Add(notification, TotalNotificationCount + 1);
-        // Adding a notification that is already counted throws on the dictionary Add above, before
-        // the total changes.
-        TotalNotificationCount += 1;
-
-        // The counter shows only while more than one notification is numbered.
-        ShowNotificationCount = _notificationCount.Count > 1;
-        OnPropertyChanged(nameof(NotificationCountString));
-
         lock (_gate)
         {
+            // Add to count
+            _notificationCount.Add(notification, TotalNotificationCount + 1);
+            // Adding a notification that is already counted throws on the dictionary Add above, before
+            // the total changes.
+            TotalNotificationCount += 1;
+
+            // The counter shows only while more than one notification is numbered.
+            ShowNotificationCount = _notificationCount.Count > 1;
+            OnPropertyChanged(nameof(NotificationCountString));
+
             // Are we currently displaying a notification?
             if (IsVisible)
             {
