@@ -24,7 +24,8 @@ public abstract class BaseValidationAttribute : ValidationAttribute, IValidation
   protected object? [] _errorArgumentsInternal;
 
   /// <summary>
-  /// Delegate built on the first call that uses ErrorMethodName, then reused for later messages.
+  /// Delegate built on the first call that uses ErrorMethodName, then reused for later messages
+  /// when the error method is static.
   /// </summary>
   protected GetErrorMessage _errorMethod;
 
@@ -153,7 +154,9 @@ public abstract class BaseValidationAttribute : ValidationAttribute, IValidation
   {
     if ( !string.IsNullOrWhiteSpace(ErrorMethodName) && _instance is not null )
     {
-      if ( _errorMethod is null )
+      var errorMethod = _errorMethod;
+
+      if ( errorMethod is null )
       {
         var errorMethodInfo = _instance.GetType().GetMethod
         (
@@ -163,13 +166,18 @@ public abstract class BaseValidationAttribute : ValidationAttribute, IValidation
 
         CheckErrorMethod(errorMethodInfo);
 
-        // An instance method is bound to the instance seen on this first call.
-        _errorMethod = errorMethodInfo !.IsStatic
+        // An instance method is bound to the current instance and is not cached.
+        errorMethod = errorMethodInfo !.IsStatic
           ? (GetErrorMessage) errorMethodInfo.CreateDelegate(typeof(GetErrorMessage))
           : (GetErrorMessage) errorMethodInfo.CreateDelegate(typeof(GetErrorMessage), _instance);
+
+        if ( errorMethodInfo.IsStatic )
+        {
+          _errorMethod = errorMethod;
+        }
       }
 
-      var errorMessage = _errorMethod(name);
+      var errorMessage = errorMethod(name);
 
       // Cleared so that a later call without a fresh instance skips the method path.
       ClearInstance();
