@@ -23,7 +23,7 @@ public class RangeAttribute : System.ComponentModel.DataAnnotations.RangeAttribu
   protected object? [] _errorArgumentsInternal;
 
   /// <summary>
-  /// Error-method delegate built on first use and reused after that.
+  /// Static error-method delegate built on first use and reused after that.
   /// </summary>
   protected GetErrorMessage _errorMethod;
 
@@ -165,7 +165,9 @@ public class RangeAttribute : System.ComponentModel.DataAnnotations.RangeAttribu
   {
     if ( !string.IsNullOrWhiteSpace(ErrorMethodName) && _instance is not null )
     {
-      if ( _errorMethod is null )
+      var errorMethod = _errorMethod;
+
+      if ( errorMethod is null )
       {
         var errorMethodInfo = _instance.GetType().GetMethod
         (
@@ -175,13 +177,18 @@ public class RangeAttribute : System.ComponentModel.DataAnnotations.RangeAttribu
 
         CheckErrorMethod(errorMethodInfo);
 
-        // An instance method is bound to the model seen on this first call.
-        _errorMethod = errorMethodInfo !.IsStatic
+        // An instance method is bound to the current model, so only a static method is kept.
+        errorMethod = errorMethodInfo !.IsStatic
           ? (GetErrorMessage) errorMethodInfo.CreateDelegate(typeof(GetErrorMessage))
           : (GetErrorMessage) errorMethodInfo.CreateDelegate(typeof(GetErrorMessage), _instance);
+
+        if ( errorMethodInfo.IsStatic )
+        {
+          _errorMethod = errorMethod;
+        }
       }
 
-      var errorMessage = _errorMethod(name);
+      var errorMessage = errorMethod(name);
 
       // Cleared so the next format needs a new IsValid call to reach the method path.
       ClearInstance();
