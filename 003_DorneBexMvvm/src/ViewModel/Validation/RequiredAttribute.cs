@@ -20,7 +20,7 @@ public class RequiredAttribute : System.ComponentModel.DataAnnotations.RequiredA
   protected object? [] _errorArgumentsInternal;
 
   /// <summary>
-  /// Error-method delegate built on first use and reused after that.
+  /// Error-method delegate for a static error method, built on first use and reused after that.
   /// </summary>
   protected GetErrorMessage _errorMethod;
 
@@ -153,7 +153,9 @@ public class RequiredAttribute : System.ComponentModel.DataAnnotations.RequiredA
   {
     if ( !string.IsNullOrWhiteSpace(ErrorMethodName) && _instance is not null )
     {
-      if ( _errorMethod is null )
+      var errorMethod = _errorMethod;
+
+      if ( errorMethod is null )
       {
         var errorMethodInfo = _instance.GetType().GetMethod
         (
@@ -163,13 +165,18 @@ public class RequiredAttribute : System.ComponentModel.DataAnnotations.RequiredA
 
         CheckErrorMethod(errorMethodInfo);
 
-        // An instance method is bound to the model seen on this first call.
-        _errorMethod = errorMethodInfo !.IsStatic
+        // An instance method is bound to the current model and is not cached.
+        errorMethod = errorMethodInfo !.IsStatic
           ? (GetErrorMessage) errorMethodInfo.CreateDelegate(typeof(GetErrorMessage))
           : (GetErrorMessage) errorMethodInfo.CreateDelegate(typeof(GetErrorMessage), _instance);
+
+        if ( errorMethodInfo.IsStatic )
+        {
+          _errorMethod = errorMethod;
+        }
       }
 
-      var errorMessage = _errorMethod(name);
+      var errorMessage = errorMethod(name);
 
       // Cleared so only a fresh IsValid call re-enables the method path.
       ClearInstance();
