@@ -240,7 +240,7 @@ namespace ELBELIA.ConditionalActionPlugin
 				return;
 			}
 
-			foreach (ConditionalActionStatement action in ConditionalActions)
+			foreach (ConditionalActionStatement action in ActiveConditionalActions)
 			{
 				if (!EvaluationPoint.IsOnEnterPress(action.EvaluationPoint))
 				{
@@ -838,6 +838,8 @@ namespace ELBELIA.ConditionalActionPlugin
 			_cycleActionsCompleteEvent.Reset();
 
 			bool removeLock = false;
+			try
+			{
 			var tcsDataRetrieved = (AttachedParent as HMGrainGage);
 			if (tcsDataRetrieved == null || tcsDataRetrieved.HasRetrievedAllCycleData())
 			{
@@ -907,8 +909,12 @@ namespace ELBELIA.ConditionalActionPlugin
 					Logger.LogDebug("Not Locking because, hasPlotStart:{0} TObs: {1} Obs:{2} currentCycle:{3}.", hasCycleStart, AttachedParent.TotalObservers, observer, currentCycle);
 				}
 			}
-			// Set even when the rules were skipped, so plot handling is never left waiting.
-			_cycleActionsCompleteEvent.Set();
+			}
+			finally
+			{
+				// Set even when the rules were skipped, so plot handling is never left waiting.
+				_cycleActionsCompleteEvent.Set();
+			}
 
 			if (removeLock)
 			{
@@ -922,6 +928,8 @@ namespace ELBELIA.ConditionalActionPlugin
 			_subCycleActionsCompleteEvent.Reset();
 			using IDisposable subCycleLock = await _subCycleLock2.WaitAsyncAsDisposable();
 			bool removeLock = false;
+			try
+			{
 			foreach (ConditionalActionStatement action in ConditionalActions)
 			{
 				if (EvaluationPoint.IsBeforeSubCycleCompletes(action.EvaluationPoint))
@@ -937,7 +945,11 @@ namespace ELBELIA.ConditionalActionPlugin
 					}
 				}
 			}
-			_subCycleActionsCompleteEvent.Set();
+			}
+			finally
+			{
+				_subCycleActionsCompleteEvent.Set();
+			}
 
 			// Releases SubCycle so the collector can go on, then asserts it again 500 ms later for
 			// the next sub-cycle.
