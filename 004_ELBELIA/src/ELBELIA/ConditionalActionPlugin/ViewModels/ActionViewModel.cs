@@ -28,6 +28,7 @@ namespace ELBELIA.ConditionalActionPlugin.ViewModels
     private readonly ConditionalActionDesignerViewModel _parent;
     private ConditionalActionType? _actionType;
     private object _additionalValue1;
+    private string _actuatorNotFoundError;
 
     public ActionViewModel(ConditionalActionDesignerViewModel parent, ILoggerFactory loggerFactory) :
       base(loggerFactory)
@@ -188,12 +189,14 @@ namespace ELBELIA.ConditionalActionPlugin.ViewModels
       {
         if (PrimaryValue != null)
         {
-          _parent.RemoveError(Resources.FailedToFindMatchingActuatorFormat);
+          _parent.RemoveError(_actuatorNotFoundError ?? Resources.FailedToFindMatchingActuatorFormat);
           _parent.RemoveError(Resources.ActuatorMustBeAssignedError);
         }
         else
           _parent.AddError(Resources.ActuatorMustBeAssignedError);
       }
+      else
+        _parent.RemoveError(Resources.ActuatorMustBeAssignedError);
 
       if (ActionType == ConditionalActionType.RunScript)
         if (AvailablePrimaryValues == null || AvailablePrimaryValues.Count == 0)
@@ -347,13 +350,13 @@ namespace ELBELIA.ConditionalActionPlugin.ViewModels
         }
         else if (!findMatch)
         {
-          _parent.AddError(string.Format(Resources.FailedToFindMatchingActuatorFormat, primaryValue));
+          _parent.AddError(_actuatorNotFoundError = string.Format(Resources.FailedToFindMatchingActuatorFormat, primaryValue));
           PrimaryValue = null;
         }
       }
       else
       {
-        _parent.AddError(string.Format(Resources.FailedToFindMatchingActuatorFormat, primaryValue));
+        _parent.AddError(_actuatorNotFoundError = string.Format(Resources.FailedToFindMatchingActuatorFormat, primaryValue));
         PrimaryValue = null;
       }
     }
