@@ -154,6 +154,7 @@ public partial class ConditionViewModel : ViewModelBase
     internal void RemoveErrors()
     {
         _parent.RemoveError(Properties.Resources.InvalidDoubleConditionValue);
+        _parent.RemoveError(string.Format(Properties.Resources.InvalidDoubleConditionValue, Variable));
         _parent.RemoveError(Properties.Resources.CycleCountNumberError);
         _parent.RemoveError(Properties.Resources.InvalidBooleanValue);
     }
@@ -325,6 +326,7 @@ public partial class ConditionViewModel : ViewModelBase
         // Clears any earlier range error before rechecking, so a corrected value no longer leaves
         // that message on the parent.
         _parent.RemoveError(Properties.Resources.InvalidValueForVariableFormat);
+        _parent.RemoveError(string.Format(Properties.Resources.InvalidValueForVariableFormat, Variable));
         switch (Variable)
         {
             case global::ELBELIA.ConditionalActionPlugin.ConditionVariables.Weight:
