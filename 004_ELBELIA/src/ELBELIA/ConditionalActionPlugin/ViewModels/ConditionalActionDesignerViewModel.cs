@@ -39,8 +39,8 @@ namespace ELBELIA.ConditionalActionPlugin.ViewModels
             // points come first.
             evaluationPoints.Sort((p1, p2) =>
             {
-                if (p1.SortOrder == null) return string.Compare(p1.DisplayName, p2.DisplayName);
-                return p1.SortOrder.GetValueOrDefault().CompareTo(p2.SortOrder.GetValueOrDefault(int.MaxValue));
+                if (p1.SortOrder == null && p2.SortOrder == null) return string.Compare(p1.DisplayName, p2.DisplayName);
+                return p1.SortOrder.GetValueOrDefault(int.MaxValue).CompareTo(p2.SortOrder.GetValueOrDefault(int.MaxValue));
             });
 
             EvaluationPoints = evaluationPoints;
