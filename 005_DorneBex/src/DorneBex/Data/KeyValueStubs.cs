@@ -17,7 +17,7 @@ namespace DorneBex.Data
         /// <summary>
         /// Provides a wrapper for converting a string representation of a DateTime in UTC to its <see cref="DateTime"/> representation after retrieving from a key value store.
         /// </summary>
-        public static readonly Func<string, DateTime> DateTimeOut = value => DateTime.ParseExact(value, "o", CultureInfo.InvariantCulture);
+        public static readonly Func<string, DateTime> DateTimeOut = value => DateTime.ParseExact(value, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
         /// <summary>
         /// Provides a wrapper for converting a double to its string representation before storing within a key value store.
