@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -43,9 +44,9 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 
     /// <summary>
     /// Keyed by SRID and authority, so the same number under EPSG and ESRI is stored separately.
-    /// Plain Dictionary with no locking.
+    /// Concurrent dictionary, safe for lookups running at once.
     /// </summary>
-    private readonly Dictionary<CoordinateSystemKey, CoordinateSystem> _cache = new();
+    private readonly ConcurrentDictionary<CoordinateSystemKey, CoordinateSystem> _cache = new();
 
     public SpatialReferenceDirectory(ICoordinateSystemsCache localCache, ILogger<SpatialReferenceDirectory> logger)
     {
@@ -59,7 +60,7 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
         // Built-in definitions are parsed once per instance and registered under EPSG, so these
         // codes resolve without I/O. A malformed entry would make construction throw.
         foreach (var pair in DefaultCoordinateSystemsWkt)
-            _cache.Add(new CoordinateSystemKey(pair.Key, SpatialReferenceAuthority.Epsg), CoordinateSystemFactory.CreateFromWkt(pair.Value));
+            _cache.TryAdd(new CoordinateSystemKey(pair.Key, SpatialReferenceAuthority.Epsg), CoordinateSystemFactory.CreateFromWkt(pair.Value));
     }
 
     static SpatialReferenceDirectory()
@@ -185,6 +186,8 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 
     private async Task<string?> FetchWktFromMapTiler(CoordinateSystemKey key)
     {
+        if (key.Type is SpatialReferenceAuthority.Esri or SpatialReferenceAuthority.UserDefined)
+            return null;
         var onlineDirectoryUrl = $"{MapTilerApiUrl}/{key.Srid}.wkt";
         try
         {
