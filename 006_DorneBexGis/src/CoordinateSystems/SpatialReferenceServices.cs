@@ -175,7 +175,7 @@ namespace DorneBex.Gis.CoordinateSystems
             // A GnssPosition with its own Srid must match the Srid of FromSystem, because the
             // transform always runs from FromSystem; a mismatch, or either side being 0, only logs
             // a warning and leaves the point unchanged.
-            if (sourceSrid is 0 || TargetSrid is 0 || FromSystem!.AuthorityCode != sourceSrid)
+            if (sourceSrid is 0 || TargetSrid is 0 || FromSystem?.AuthorityCode != sourceSrid)
             {
                 Logger.LogWarning("Cannot transform from '{0}' to '{1}'", sourceSrid, TargetSrid);
                 return;
@@ -339,10 +339,12 @@ namespace DorneBex.Gis.CoordinateSystems
             T point)
             where T : Point2D
         {
-            // The cache key is the pair of authority codes, so two systems that share a code, or
-            // both have code 0, share one cached transformation.
+            // The cache key is the pair of authority codes; a cached transformation is reused only
+            // when its systems match the given ones by parameters.
             TransformIds ids = new((int)from.AuthorityCode, (int)to.AuthorityCode);
-            if (!_transformers.TryGetValue(ids, out var transformer))
+            if (!_transformers.TryGetValue(ids, out var transformer)
+                || !from.EqualParams(transformer.SourceCS)
+                || !to.EqualParams(transformer.TargetCS))
             {
                 transformer = CoordinateTransformationFactory.CreateFromCoordinateSystems(from, to);
                 _transformers[ids] = transformer;
