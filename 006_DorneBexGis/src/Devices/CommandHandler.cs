@@ -31,6 +31,8 @@ public partial class CommandHandler: IDisposable
 
         public short Version => _taskSource.Version;
 
+        private readonly object _completeSync = new object();
+
         public ValueTaskSourceStatus GetStatus(short token)
         {
             return _taskSource.GetStatus(token);
@@ -71,7 +73,10 @@ public partial class CommandHandler: IDisposable
         {
             try
             {
-                _taskSource.SetResult(value);
+                lock (_completeSync)
+                {
+                    _taskSource.SetResult(value);
+                }
             }
             catch (InvalidOperationException)
             {
@@ -82,7 +87,10 @@ public partial class CommandHandler: IDisposable
         {
             try
             {
-                _taskSource.SetException(exception);
+                lock (_completeSync)
+                {
+                    _taskSource.SetException(exception);
+                }
             }
             catch (InvalidOperationException)
             {
@@ -110,6 +118,7 @@ public partial class CommandHandler: IDisposable
     private readonly Action<CommandHandler>? _onTimeout;
     private CancellationTokenSource? _cancellationTokenSource;
     private CommandCompletion? _completion;
+    private readonly object _completionSync = new object();
 
     internal CommandHandler(ReceiverCommand command, Action<CommandHandler>? onTimeout, Action<CommandHandler, ReceiverReplyArgs>? handler)
     {
@@ -130,8 +139,11 @@ public partial class CommandHandler: IDisposable
     public void Dispose()
     {
         _cancellationTokenSource?.Dispose();
-        _completion?.Reset();
-        _completion = null;
+        lock (_completionSync)
+        {
+            _completion?.Reset();
+            _completion = null;
+        }
     }
 
     /// <summary>
@@ -157,13 +169,19 @@ public partial class CommandHandler: IDisposable
     public void TryComplete()
     {
         Result.Complete();
-        _completion?.TryComplete(Result);
+        lock (_completionSync)
+        {
+            _completion?.TryComplete(Result);
+        }
     }
 
     public void TrySetException(Exception exception)
     {
         Result?.Complete(exception);
-        _completion?.TrySetException(exception);
+        lock (_completionSync)
+        {
+            _completion?.TrySetException(exception);
+        }
     }
 
     /// <summary>
