@@ -51,14 +51,14 @@ public class ComboBoxConfigurationParameter : StringConfigurationParameter
             return false;
         }
 
-        // With no list, a required entry must contain a character other than whitespace; otherwise
-        // any value is valid, including null.
+        // With no list, a required entry must contain a character other than whitespace, and the
+        // value must pass the validator when one was supplied.
         if (IsEntryRequired)
         {
-            return !string.IsNullOrWhiteSpace(value);
+            return !string.IsNullOrWhiteSpace(value) && (_validator == null || _validator(value));
         }
 
-        return true;
+        return _validator == null || _validator(value);
     }
 
     public override bool Validate()
