@@ -91,10 +91,10 @@ namespace DorneBex.Gis.Devices.Configurations
                 var previous = _configurations.Keys.FirstOrDefault(config => config.Key == configuration.Key);
                 _logger.LogWarning("Configuration {Configuration} already existed in the container previously. Removing previous {Previous} and re-adding {Configuration}.", configuration, previous, configuration);
 
-                // Removes the old entry from the group passed now, not from the group it was
-                // stored under. If the old entry lived in another group, it stays in that group's
-                // list.
-                RemoveConfiguration(configuration, groupKey);
+                // Removes the old entry from the group it was stored under, which may differ from
+                // the group passed now.
+                var previousGroup = _configurations[configuration];
+                RemoveConfiguration(configuration, _groups.First(g => g.Value == previousGroup).Key);
             }
 
             var group = _groups[groupKey];
