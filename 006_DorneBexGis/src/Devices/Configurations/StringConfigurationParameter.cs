@@ -113,7 +113,7 @@ public class StringConfigurationParameter : ConfigurationParameter
 
 	public override bool Validate()
 	{
-		return Validate(Value);
+		return Validate(Value, Units ?? UnitSystem.Metric);
 	}
 
 	internal virtual void RaiseRelatedParameterChanged()
