@@ -152,6 +152,15 @@ public static class GnssReceiverExtensions
                         break;
                 }
 
+                if (cts.Token.IsCancellationRequested && !expectedResponses.All(receivedData.ContainsKey))
+                {
+                    logger.LogWarning(
+                        $"Failed to receive all expected bluetooth responses [{string.Join(", ", expectedResponses)}] in data: [{string.Join(", ", dataRawStrings)}]");
+                    throw new TimeoutException(!string.IsNullOrEmpty(command)
+                        ? $"Timeout waiting for bluetooth command '{command}' to complete"
+                        : "Timeout waiting for bluetooth response");
+                }
+
                 // Completing the reader makes later WriteAsync calls from the handler fail, and
                 // the handler logs that instead of throwing.
                 await rawDataPipe.Reader.CompleteAsync();
