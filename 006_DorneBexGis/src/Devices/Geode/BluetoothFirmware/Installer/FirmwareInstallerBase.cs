@@ -179,7 +179,10 @@ public abstract class FirmwareInstallerBase : IFirmwareInstaller
             throw new Exception("Not enough info to configure new firmware.");
         }
 
-        await newInstalledFirmware.ReconfigureAsync();
+        if (!await newInstalledFirmware.ReconfigureAsync())
+        {
+            throw new Exception("Failed to configure new firmware.");
+        }
 
         Logger.LogInformation("Firmware update completed.");
     }
