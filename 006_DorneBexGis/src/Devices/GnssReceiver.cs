@@ -275,10 +275,10 @@ namespace DorneBex.Gis.Devices
                     this.Logger.LogDebug("No receiver data detected on {ReceiverName}", ReceiverName);
                     this.UnsubscribeDataProvider(dataProvider);
                     this.OnDetectionTimeout();
-                    // A timeout is reported as Success if any data at all arrived during this
+                    // A timeout is reported as Timeout if any data at all arrived during this
                     // attempt. OnDetectionCompleted below still decides whether
                     // DetectionSuccessful ends up true.
-                    result = this.DetectionDataReceived == 0 ? DetectionResult.NoData : DetectionResult.Success;
+                    result = this.DetectionDataReceived == 0 ? DetectionResult.NoData : DetectionResult.Timeout;
                     this.DetectionSuccessful = false;
                 }
             }
@@ -305,7 +305,7 @@ namespace DorneBex.Gis.Devices
                 this.UnsubscribeDataProvider(dataProvider);
                 this.OnDetectionFailed();
 
-                // This keeps a NoData or Success result already set by the timeout path, unless
+                // This keeps a NoData or Timeout result already set by the timeout path, unless
                 // the error limit was reached; reaching the limit always turns the result into
                 // Error. Example with MaxDetectionErrorCount 4: ErrorCount 4 gives Error,
                 // ErrorCount 2 gives Timeout, and zero errors with zero data gives NoData.
@@ -1184,10 +1184,15 @@ namespace DorneBex.Gis.Devices
                 // Check if we have any data detected and error counters haven't hit the limit
                 if (this.DetectionDataReceived == 0 || (this.DetectionDataReceived > 0 && this.ErrorCount < this.MaxDetectionErrorCount))
                 {
-                    // The extra token sources are created and disposed without anything awaiting
-                    // them, so this block adds no waiting time.
+                    // The detection completion gets a further half of DetectionTimeout; if that
+                    // also runs out, the cancellation goes to the caller.
                     using var additionalTimeoutTokenSource = new CancellationTokenSource(this.DetectionTimeout / 2);
-                    using var _ = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, additionalTimeoutTokenSource.Token);
+                    using var additionalLinkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, additionalTimeoutTokenSource.Token);
+                    await (this._detectionDataCompletion?.Task).WithCancellation(additionalLinkedTokenSource.Token);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }
