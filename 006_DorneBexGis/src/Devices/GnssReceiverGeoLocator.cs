@@ -110,9 +110,9 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
                 // Ensure the GPS is enabled
                 if (!IsListening)
                 {
-                    stopListening = true;
-                    // Switch the receiver on only for this request, and remember that so the
-                    // finally block switches it off again. The request's own token is passed, so a
+                    stopListening = !Receiver.IsEnabled;
+                    // Switch the receiver on for this request and, if it was not already enabled,
+                    // remember that so the finally block switches it off again. The request's own token is passed, so a
                     // timeout or cancellation also aborts the start.
                     await StartListeningAsync(TimeSpan.FromSeconds(1), 0, actualToken).ConfigureAwait(false);
                 }
