@@ -185,26 +185,24 @@ public sealed class GnssReceiverHost : IGnssReceiverHost, IAsyncDisposable
         if (receiverTypeHint != null)
         {
             _logger.LogDebug("Detection hint: {0}", receiverTypeHint);
-            // The comparer is not a consistent ordering: when both entries match the hint it still
-            // returns -1, and NmeaGnssReceiver is pushed back only when it is the left operand, so
-            // hinted receivers end up first but the relative order among the rest depends on the
-            // sort's comparison sequence.
+            // Hinted receivers come first, NmeaGnssReceiver is moved last among the unhinted ones,
+            // and ties keep registration order.
             registeredReceivers.Sort((registration, registration2) =>
             {
-                if (ReceiverTypeMatchesHint(registration, receiverTypeHint)) {
-                    return -1;
+                var matches1 = ReceiverTypeMatchesHint(registration, receiverTypeHint);
+                var matches2 = ReceiverTypeMatchesHint(registration2, receiverTypeHint);
+                if (matches1 != matches2) {
+                    return matches1 ? -1 : 1;
                 }
-                else if (ReceiverTypeMatchesHint(registration2, receiverTypeHint)) {
-                    return 1;
-                }
-                else if (registration.GnssReceiverType == typeof(NmeaGnssReceiver)) {
-                    return 1;
+                var generic1 = registration.GnssReceiverType == typeof(NmeaGnssReceiver);
+                var generic2 = registration2.GnssReceiverType == typeof(NmeaGnssReceiver);
+                if (!matches1 && generic1 != generic2) {
+                    return generic1 ? 1 : -1;
                 }
 
-                // IndexOf reads the list being sorted, so these indices reflect its state mid-sort
-                // rather than registration order.
-                var index1 = registeredReceivers.IndexOf(registration);
-                var index2 = registeredReceivers.IndexOf(registration2);
+                // IndexOf reads the registration list, so these indices reflect registration order.
+                var index1 = _registeredReceivers.IndexOf(registration);
+                var index2 = _registeredReceivers.IndexOf(registration2);
                 if (index1 < index2) {
                     return -1;
                 }
