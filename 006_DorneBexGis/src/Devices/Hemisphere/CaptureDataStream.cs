@@ -69,6 +69,11 @@ public class CaptureDataStream
         this.WriteDataFromInput -= this.WriteBinaryDataToLoggingStream;
         this.IsAttemptingToLogData = false;
 
+        while (this._loggerBusy)
+        {
+            await Task.Yield();
+        }
+
         if (this._nmeaWriter != null)
         {
             await this._nmeaWriter.FlushAsync();
@@ -200,9 +205,8 @@ public class CaptureDataStream
 
     private byte[] StringToByteArray(string s)
     {
-        // BitConverter.GetBytes(char) gives two bytes per character, so "$BIN" becomes 8 bytes,
-        // not 4.
-        return s.ToCharArray().SelectMany(BitConverter.GetBytes).ToArray();
+        // One byte per character, so "$BIN" becomes 4 bytes.
+        return Encoding.ASCII.GetBytes(s);
     }
 
     private async void WriteBinaryDataToLoggingStream(object? sender, GnssProcessedDataEventArgs e)
