@@ -336,8 +336,10 @@ public class FirmwareUpdateConfiguration : ReceiverConfiguration, IFirmwareUpdat
         {
             // The manager is dropped after every install attempt, whether it succeeded or failed,
             // so the next refresh or update builds a new one and reloads the installed and latest
-            // versions instead of reusing the state from before the install.
+            // versions instead of reusing the state from before the install. The update button
+            // stays hidden until a refresh has loaded the new manager.
             DisposeFirmwareManager();
+            _updateFirmwareButtonParameter.IsVisible = false;
         }
     }
 
