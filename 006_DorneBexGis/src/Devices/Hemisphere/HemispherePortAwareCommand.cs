@@ -28,6 +28,8 @@ public abstract class HemispherePortAwareCommand : HemisphereAsciiCommand
 
 	public Dictionary<Port, string>? AlternateAsciiCommands { get; private set; }
 
+	private string? _alternateAsciiSource;
+
 	public bool IsForOtherPort { get; protected set; }
 
 	public Port? PortName { get; internal set; }
@@ -155,10 +157,13 @@ public abstract class HemispherePortAwareCommand : HemisphereAsciiCommand
 		{
 			StartTimer();
 			// Regenerate when the cache lacks the target port, so a changed PortToConfigure gets
-			// its own entry.
-			if(AlternateAsciiCommands is null || !AlternateAsciiCommands.ContainsKey(hemReceiver.PortToConfigure))
+			// its own entry, or when the command text changed since the cache was built.
+			if(AlternateAsciiCommands is null
+			   || _alternateAsciiSource != AsciiCommand
+			   || !AlternateAsciiCommands.ContainsKey(hemReceiver.PortToConfigure))
 			{
 				AlternateAsciiCommands = PopulateAlternateAsciiCommands(CommandId, AsciiCommand!);
+				_alternateAsciiSource = AsciiCommand;
 			}
 
             if(AlternateAsciiCommands is null)
