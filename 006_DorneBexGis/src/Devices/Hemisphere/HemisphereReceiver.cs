@@ -1046,7 +1046,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             var actual = jdiff.ActiveCorrectionSource;
 
             // correct requested source if connected to ntrip
-            if (NtripController?.State == NtripState.Connecting || NtripController?.State == NtripState.Disconnected)
+            if (NtripController?.State == NtripState.Connecting)
             {
                 requested = CorrectionSourceType.NTRIP_CONNECTING;
             }
@@ -1497,7 +1497,14 @@ namespace DorneBex.Gis.Devices.Hemisphere
         private async void OnJascD1CommandActivationEvent(object sender, EventArgs e)
         {
             // we have to wait for the BLE session to change before sending the second NUNAV JASC command as it takes a while
-            await SendEnableAtlasCommands();
+            try
+            {
+                await SendEnableAtlasCommands();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning(ex, "Failed to send Atlas commands");
+            }
         }
 
         private async void OnNtripControllerStateChanged(object sender, EventArgs e)
