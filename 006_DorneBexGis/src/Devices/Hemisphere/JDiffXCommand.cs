@@ -15,6 +15,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
 		private const String commandIdBase = "JDIFFX";
 
 		private readonly List<CorrectionSourceType> ExcludeDifferentialTypes = new List<CorrectionSourceType>();
+		public IReadOnlyList<CorrectionSourceType> ExcludedDifferentialTypes => ExcludeDifferentialTypes;
 		public List<CorrectionSourceType> AvailableDifferentialTypes = new List<CorrectionSourceType>();
 		public List<CorrectionSourceType> IncludeDifferentialTypes = new List<CorrectionSourceType>();
 
