@@ -34,7 +34,7 @@ public abstract class JsiAsciiCommand : HemisphereAsciiCommand
     /// skipped; no line ending is appended.
     /// </summary>
     protected internal JsiAsciiCommand(string commandId, byte[] command, ILogger<JsiAsciiCommand> logger)
-        : base($"{ResponsePrefix}{commandId.TrimStart('$')}\r\n",
+        : base($"{ResponsePrefix}{commandId.TrimStart('$')}",
             Encoding.UTF8.GetBytes(Prefix).Concat(command.SkipWhile(b => b == '$')).ToArray(), logger)
     {
         Timeout = TimeSpan.FromSeconds(2);
