@@ -92,7 +92,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             get
             {
                 var builder = new StringBuilder();
-                foreach (var pair in InternalResponseData)
+                foreach (var pair in InternalResponseData ?? new Dictionary<JshowType, List<JshowResponse>>())
                 {
                     foreach (var value in pair.Value)
                     {
