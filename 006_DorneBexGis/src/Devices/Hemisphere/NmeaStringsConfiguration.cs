@@ -154,11 +154,15 @@ public class NmeaStringsConfiguration : ReceiverConfiguration
     /// <returns>List of sentences</returns>
     private async Task<List<HemisphereNmeaSentenceParameter>> GetEnabledSentences(HemisphereReceiver hemisphere)
     {
-        // An invalid cached JSHOW yields null here and Response would throw; Refresh checks for
-        // null first, but Save does not.
-        var jshow = await hemisphere.GetValidActiveConfiguration(false);
-        IReadOnlyDictionary<JshowCommand.JshowType, List<JshowResponse>> response = jshow.Response;
+        // A JSHOW that cannot be read yields null here, and then no sentence is reported as
+        // enabled.
+        var jshow = await hemisphere.GetValidActiveConfiguration(true);
         List<HemisphereNmeaSentenceParameter> enabled = new List<HemisphereNmeaSentenceParameter>();
+        if (jshow is null)
+        {
+            return enabled;
+        }
+        IReadOnlyDictionary<JshowCommand.JshowType, List<JshowResponse>> response = jshow.Response;
 
         // If the user is looking at the non-connected port, we need to translate that
         // to the port opposite the connected port in the JSHOW response since the receiver
