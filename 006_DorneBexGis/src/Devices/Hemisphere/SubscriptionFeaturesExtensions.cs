@@ -149,6 +149,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
 
                 case SubscriptionFeatures.ExpirableSubscriptions:
                 case SubscriptionFeatures.ActivableSubscriptions:
+                case SubscriptionFeatures.AllAtlas:
                     return null;
 
                 default:
