@@ -40,6 +40,8 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 return maxAllowedByMessage;
 
             var hemisphere = (HemisphereReceiver)receiver;
+            if (hemisphere.ActiveSubscription == null)
+                return maxAllowedByMessage;
             var maxSupported = hemisphere.ActiveSubscription.GetMaxUpdateRate(hemisphere);
             // The result is the lower of the message cap and the subscription cap. Example: a
             // request for Twenty on RMC is capped at Ten by the message, and a subscription limit
@@ -180,7 +182,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 .ConfigureAwait(false);
 
             double updateRateFromConfiguration;
-            if (configuration != null)
+            if (configuration != null && configuration.Response != null)
             {
                 updateRateFromConfiguration = GetUpdateRateFromConfiguration(configuration, hemisphere);
             }
