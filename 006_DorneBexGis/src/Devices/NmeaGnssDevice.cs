@@ -42,7 +42,7 @@ public class NmeaGnssDevice : NmeaProcessor, INmeaGnssDevice {
 				return;
 		}
 		Status = GnssPositionStatus.Initializing;
-		await InternalEnable().ConfigureAwait(false);
+		await InternalEnable(cancellationToken).ConfigureAwait(false);
 	}
 
 	protected virtual async Task InternalDisable() {
@@ -69,6 +69,11 @@ public class NmeaGnssDevice : NmeaProcessor, INmeaGnssDevice {
 	}
 
 	protected virtual async Task InternalEnable(CancellationToken? cancellationToken = null) {
+		// Disable removes the provider handlers, so they are attached again here without duplicates.
+		UnsubscribeDataProvider(DataProvider);
+		DataProvider.DataReceived  += WhenDataIsReceived;
+		DataProvider.Error         += WhenErrorIsReceived;
+		DataProvider.PulseReceived += WhenPulseReceived;
 		StartParseThread();
 		try {
 			if ( !DataProvider.IsEnabled ) {
