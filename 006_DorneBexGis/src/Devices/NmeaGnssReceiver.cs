@@ -47,6 +47,12 @@ public class NmeaGnssReceiver : GnssReceiver {
 	#region detection methods
 	protected override Task<bool> OnDetectionCompleted() {
 		_dataDetectBuffer.Clear();
+		if ( !DetectionSuccessful ) {
+			lock ( _detectionDataReceived ) {
+				_detectionDataReceived.ForEach(d => d.Dispose());
+				_detectionDataReceived.Clear();
+			}
+		}
 		return Task.FromResult(DetectionSuccessful);
 	}
 
@@ -66,9 +72,8 @@ public class NmeaGnssReceiver : GnssReceiver {
 		lock ( _detectionDataReceived ) {
 			try {
 				foreach ( var data in _detectionDataReceived ) {
-					// Each buffered item is disposed once after it is processed.
-					using ( data )
-						NmeaProcessor.ProcessRawNmeaData(data);
+					// Each buffered item is disposed once, in the finally block below.
+					NmeaProcessor.ProcessRawNmeaData(data);
 				}
 			} finally {
 				// Disposes all buffered items, including ones not reached if processing throws.
