@@ -124,6 +124,12 @@ public sealed class ReceiverCommandList : IDisposable
             }
         });
         AddHandler(command, handler, insert);
+        var pendingHandler = _handlers.FirstOrDefault(h => h.Command == command);
+        if (pendingHandler != null && pendingHandler != handler)
+        {
+            handler.Dispose();
+            return pendingHandler;
+        }
         return handler;
     }
 
