@@ -332,6 +332,9 @@ public class SynchronizedNmeaGnssDevice : NmeaGnssDevice
 		if (_clockOffsetAverage.Count == 0)
 			UpdateClockOffset(position);
 
+		if (_clockOffsetAverage.Count == 0)
+			return;
+
 		var offsetAverage = _clockOffsetAverage.Average();
 
 		AverageClockOffset = offsetAverage;
