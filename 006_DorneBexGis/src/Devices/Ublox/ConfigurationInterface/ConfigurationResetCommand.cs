@@ -65,8 +65,8 @@ public class ConfigurationResetCommand : UbloxCommand
 		data.AddRange(EndianAwareBitConverter.GetBytes(clearMask, Endianness.Little));
 		data.AddRange(EndianAwareBitConverter.GetBytes(saveMask, Endianness.Little));
 		data.AddRange(EndianAwareBitConverter.GetBytes(loadMask, Endianness.Little));
-		// Only the flash layer is selected, so battery-backed RAM is left out of this reset.
-		LayerFlags layerFlags = LayerFlags.Flash;
+		// Both the battery-backed RAM and flash layers are selected, so the reset covers every stored layer.
+		LayerFlags layerFlags = LayerFlags.All;
 		byte reservedForLayers = (byte)layerFlags;
 		data.Add(reservedForLayers);
 		return data.ToArray();
