@@ -9,7 +9,7 @@ public enum ConfigurationValueDelLayerFlags
     /// <summary>
     /// Flags can be combined; All removes from both layers.
     /// </summary>
-    BatteryBackedRam = 0x01,
-    Flash = 0x02,
+    BatteryBackedRam = 0x02,
+    Flash = 0x04,
     All = BatteryBackedRam | Flash
 }
