@@ -65,9 +65,9 @@ public class GnssSystemConfigurationCommand : ConfigureUbloxCommand
             buffer.Add((byte)0); // fixed
             buffer.Add(block.Enable == true ? (byte)1 : (byte)0);
             buffer.Add((byte)0); // fixed
-            // The mask value is written twice to fill both mask bytes of the block.
+            // The mask value fills the third flags byte; the top flags byte is reserved.
             buffer.Add(block.SigCfgMask);
-            buffer.Add(block.SigCfgMask);
+            buffer.Add((byte)0); // reserved
         }
 
         return buffer.ToArray();
