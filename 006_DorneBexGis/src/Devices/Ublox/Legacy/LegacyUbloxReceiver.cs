@@ -245,7 +245,18 @@ public class LegacyUbloxReceiver(ILoggerFactory loggerFactory) : GnssReceiver(lo
         {
             // SendCommand clears the cache and adds this same command back, so it remains the
             // cached entry.
-            await SendCommand(command);
+            try
+            {
+                await SendCommand(command);
+            }
+            catch
+            {
+                lock (_commandCache)
+                {
+                    _commandCache.Remove(command);
+                }
+                throw;
+            }
         }
 
         return command;
