@@ -78,7 +78,7 @@ public class SpireBatteryReportConfiguration : ReceiverConfiguration
     public override async Task Save(IGnssReceiver receiver)
     {
         // Save the configured value
-        var rate = (this._rateParameter!.SelectedItem.Item as BatteryReportRate?)?.AsHzString() ?? "0";
+        var rate = (this._rateParameter!.SelectedItem?.Item as BatteryReportRate?)?.AsHzString() ?? "0";
 
         // With no selection the rate string falls back to "0", which sends a disable request
         // rather than skipping the save.
