@@ -39,13 +39,18 @@ public class GeodeFirmwareUpdateHost : IDisposable
         _receivedData = new StringBuilder();
         _receiver = receiver;
         // Every byte the receiver sends is buffered here from construction on, so the bootloader
-        // prompt can be matched by text later; the handler is never removed.
+        // prompt can be matched by text later; the handler is removed on dispose.
         _receiver.DataProvider.DataReceived += DataProviderOnDataReceived;
     }
 
     /// <inheritdoc />
     public void Dispose()
     {
+        _receiver.DataProvider?.DataReceived -= DataProviderOnDataReceived;
+        lock (_receivedData)
+        {
+            _receivedData.Clear();
+        }
     }
 
     /// <summary>
@@ -58,12 +63,11 @@ public class GeodeFirmwareUpdateHost : IDisposable
     /// </summary>
     /// <param name="fileName">The path of the file to send.</param>
     /// <returns>A task representing the file transfer.</returns>
-    public Task Update(string fileName)
+    public async Task Update(string fileName)
     {
-        // The stream is opened without a using block, so it stays open after the update task
-        // completes.
-        var stream = File.Open(fileName, FileMode.Open);
-        return Update(stream, fileName);
+        // The stream is closed once the update task completes.
+        using var stream = File.Open(fileName, FileMode.Open);
+        await Update(stream, fileName).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -402,10 +406,9 @@ public class GeodeFirmwareUpdateHost : IDisposable
                 var read = await stream.ReadAsync(data, 0, blockSize);
                 if (read > 0)
                 {
-                    // The whole buffer is passed to BuildPacket, not just the bytes read, so a
-                    // short final read carries stale bytes from the previous block instead of 0x1A
-                    // padding.
-                    var packet = BuildPacket(block, data);
+                    // Only the bytes read are passed to BuildPacket, so a short final read is
+                    // padded with 0x1A.
+                    var packet = BuildPacket(block, data[..read]);
 
                     await SendPacket(packet);
 
@@ -426,7 +429,11 @@ public class GeodeFirmwareUpdateHost : IDisposable
         /// <param name="fileName">The name of the file to be sent.</param>
         /// <returns>A task representing the file transfer.</returns>
         /// <exception cref="IOException">When the file transfer fails.</exception>
-        public Task SendFile(string fileName) => SendFile(File.OpenRead(fileName), Path.GetFileName(fileName));
+        public async Task SendFile(string fileName)
+        {
+            using var stream = File.OpenRead(fileName);
+            await SendFile(stream, Path.GetFileName(fileName));
+        }
 
         private void OnDataReceived(object? sender, GnssDataReceivedEventArgs e)
         {
