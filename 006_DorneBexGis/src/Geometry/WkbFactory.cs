@@ -186,7 +186,7 @@ public static class WkbFactory
         var endianness = wkb[0] == 0 ? Endianness.BigEndian : Endianness.LittleEndian;
         var wkbType = EndianAwareBitConverter.ToInt32(wkb, 1, endianness);
 
-        if (wkbType != 3)
+        if (wkbType != 1003)
         {
             throw new InvalidOperationException("The well-known binary representation is not a 3D polygon.");
         }
@@ -352,7 +352,7 @@ public static class WkbFactory
         using var writer = new BinaryWriter(wkbStream);
 
         writer.Write(GetEndianByte());
-        writer.Write(BitConverter.GetBytes(3u));
+        writer.Write(BitConverter.GetBytes(1003u));
         writer.Write(BitConverter.GetBytes(pointArrays));
 
         for (var ringIndex = 0; ringIndex < pointArrays; ringIndex++)
