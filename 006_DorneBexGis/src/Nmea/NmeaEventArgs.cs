@@ -77,9 +77,10 @@ public sealed class NmeaEventArgs : EventArgs, IDisposable
     public NmeaEventArgs(GnssDataReceivedEventArgs rawData)
     {
         // The event takes ownership, so disposing this event also disposes rawData. NmeaStrings
-        // stays null here.
+        // is empty here.
         _rawGnssData = rawData ?? throw new ArgumentNullException(nameof(rawData));
         RawData = rawData.Data;
+        NmeaStrings = Array.Empty<RawNmeaString>();
     }
 
     /// <summary>Empty event args</summary>
