@@ -126,7 +126,7 @@ public sealed class NmeaStringGsv : NmeaString
         }
 
         // signal ID (if provided)
-        SignalId = last.Data.ParseNmeaIntHex();
+        SignalId = pendingType == 1 ? last.Data.ParseNmeaIntHex() : null;
         foreach (var sat in pendingSats)
         {
             sat.SignalId = SignalId;
