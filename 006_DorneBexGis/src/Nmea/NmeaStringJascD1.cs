@@ -68,8 +68,8 @@ public class NmeaStringJascD1: NmeaString
     /// <inheritdoc />
     protected override void ParseData(in RawNmeaStringComponents nmeaComponents)
     {
-        // The local time is recorded here, although the summary of this property speaks of UTC.
-        LastUpdated = DateTime.Now;
+        // The UTC time is recorded here, as the summary of this property states.
+        LastUpdated = DateTime.UtcNow;
 
         foreach (var item in nmeaComponents.SplitData())
         {
