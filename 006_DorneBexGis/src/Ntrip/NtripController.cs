@@ -244,8 +244,8 @@ public class NtripController : IDisposable
             // stream exists.
             _device.GgaReceived += OnGgaReceived;
 
-            // The loop follows the caller's sendGga flag.
-            if (sendGga && !useDirectIp)
+            // The loop follows the GGA decision made for this connection.
+            if (sendGgaForConnection)
             {
                 // The previous loop's source is disposed before it is replaced. Linking to the
                 // caller's token means that cancelling the connect token also stops the GGA loop.
@@ -253,6 +253,10 @@ public class NtripController : IDisposable
                 _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
                 _cancellationToken = _cancellationTokenSource.Token;
                 StartSendGgaLoop().SafeFireAndForget();
+            }
+            else
+            {
+                _cancellationToken = token;
             }
         }
         catch (Exception ex)
@@ -543,7 +547,7 @@ public class NtripController : IDisposable
 
         CancelGgaLoop();
 
-        State = NtripState.Inactive;
+        State = unexpected ? NtripState.Disconnected : NtripState.Inactive;
         Connected = false;
     }
 
@@ -595,7 +599,7 @@ public class NtripController : IDisposable
             _lastUnexpectedDisconnect.Restart();
             Log(LogLevel.Warn, "NTRIP connection lost, attempting to reconnect.");
 
-            // The waits use the GGA loop's token. If that token is cancelled, the reconnect ends
+            // The waits use the current connection's token. If that token is cancelled, the reconnect ends
             // by throwing, and the stream stays disconnected.
             await Task.Delay(500, _cancellationToken).ConfigureAwait(false);
             for (var numberRetries = 0; numberRetries < MaxReconnectAttempts; numberRetries++)
