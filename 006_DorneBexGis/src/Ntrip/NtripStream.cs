@@ -350,22 +350,22 @@ namespace DorneBex.Gis.Ntrip
         {
             try
             {
-                var watchDog = new Stopwatch();
-                watchDog.Start();
                 while (_socket!.Connected && !_shutdownFlag)
                 {
-                    var bytesRead = await _socket.ReceiveAsync(_recieveBuffer!, _token);
-                    watchDog.Restart();
+                    // A read that waits over a minute for data throws a TimeoutException, which
+                    // ends the loop and reports the disconnect.
+                    var bytesRead = await _socket.ReceiveAsync(_recieveBuffer!, _token).WaitAsync(TimeSpan.FromMinutes(1), _token); // 1 minute timeout
                     // CR and LF are escaped for the trace, and a real newline is kept after each
                     // LF so lines stay readable.
                     _logger.LogTrace("Rx: {Buffer}", NtripUtil.ExtractString(_recieveBuffer!, 0, bytesRead).Replace("\r", "\\r").Replace("\n", "\\n\n"));
 
-                    // A zero-byte read loops again while the socket reports connected and shutdown
-                    // is not requested; it restarts the watchdog, so the one-minute timeout does
-                    // not trigger.
+                    // A zero-byte read means the caster closed the connection, so the loop ends
+                    // and the disconnect is reported.
                     if (bytesRead == 0)
                     {
-                        continue;
+                        _logger.LogWarning("NTRIP stream closed by remote host");
+                        OnDisconnected(unexpected: !_shutdownFlag);
+                        break;
                     }
 
                     // The first bytes are compared with the ICY 200 reply; a match starts a new
@@ -379,14 +379,6 @@ namespace DorneBex.Gis.Ntrip
                     else
                     {
                         await _streamParser!.ProcessNtripData(_recieveBuffer!.AsSpan(0, bytesRead).ToArray());
-                    }
-
-                    // The stopwatch restarts after every read, so this fires only when one read
-                    // took over a minute.
-                    if (watchDog.Elapsed > TimeSpan.FromMinutes(1)) // 1 minute timeout
-                    {
-                        _logger.LogDebug("Timeout waiting for data");
-                        break;
                     }
                 }
             }
