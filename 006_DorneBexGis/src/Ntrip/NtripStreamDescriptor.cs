@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace DorneBex.Gis.Ntrip;
 
@@ -52,7 +53,7 @@ public class NtripStreamDescriptor
             // If field 9 is not numeric, an extra field is taken to sit before latitude and every
             // later index moves by one. For example, a country split over two parts puts latitude
             // at 10.
-            var geoIndexModifier = decimal.TryParse(TryGetPart(parts, 9), out _) ? 0 : 1;
+            var geoIndexModifier = decimal.TryParse(TryGetPart(parts, 9), NumberStyles.Number, CultureInfo.InvariantCulture, out _) ? 0 : 1;
 
             descriptorObj.Latitude = TryGetPart(parts, 9 + geoIndexModifier);
             descriptorObj.Longitude = TryGetPart(parts, 10 + geoIndexModifier);
