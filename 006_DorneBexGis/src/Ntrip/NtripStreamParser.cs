@@ -147,9 +147,7 @@ namespace DorneBex.Gis.Ntrip
             {
                 //check if we have a chunk size
                 if (!_nextBlockSize.HasValue && 
-                    reader.TryReadTo(out ReadOnlySpan<byte> chunkLineData, (byte)13, advancePastDelimiter: true) &&
-                    reader.TryRead(out byte newLineChar0D) && 
-                    newLineChar0D == 10)
+                    reader.TryReadTo(out ReadOnlySpan<byte> chunkLineData, new byte[] { 13, 10 }, advancePastDelimiter: true))
                 {
                     //if yes, we still need to validate that we have a complete chunk size line
                     int chunkExtensionEqualSign = chunkLineData.IndexOf((byte)';'); 
@@ -200,6 +198,7 @@ namespace DorneBex.Gis.Ntrip
                         {
                             _logger.LogWarning("Maximum buffer reached for NTRIP chunk parsing");
                             reader.Advance(reader.Remaining);
+                            _nextBlockSize = null;
                         }
                         else if (isComplete)
                         {
