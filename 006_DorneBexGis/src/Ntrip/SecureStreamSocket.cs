@@ -65,6 +65,7 @@ public class SecureStreamSocket : IStreamSocket
         {
             _logger.LogError(e, "SSL Authentication failed");
             _sslStream?.Close();
+            _sslStream = null;
             _tcpClient?.Close();
             throw;
         }
@@ -96,6 +97,7 @@ public class SecureStreamSocket : IStreamSocket
         {
             _logger.LogWarning(e, "SSL Authentication failed");
             _sslStream?.Close();
+            _sslStream = null;
             _tcpClient?.Close();
             throw;
         }
