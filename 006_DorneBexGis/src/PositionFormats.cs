@@ -29,12 +29,22 @@ public static class PositionFormats
     /// <returns>The <see cref="GeographicPositionFormat" /> value that the string represents.</returns>
     public static GeographicPositionFormat FromString(string format)
     {
-        // The input is upper-cased before matching, so both the pattern strings and the display
-        // texts compare case-insensitively only if the resource texts are themselves upper case.
+        // The input is upper-cased before matching, and so are the display texts that are
+        // checked first, so those compare case-insensitively.
         format = format.ToUpper();
+        if (format == Resources.DecimalDegreesDisplayText.ToUpper())
+        {
+            return GeographicPositionFormat.DecimalDegrees;
+        }
+
+        if (format == Resources.DegreesMinutesDisplayText.ToUpper())
+        {
+            return GeographicPositionFormat.DegreesMinutes;
+        }
+
         // The order of the checks matters: "DD MM SS.SSSSSS" also contains "M", so the seconds
-        // check must come before the minutes check. Any string with an S, for example "DECIMAL
-        // DEGREES", maps to degrees-minutes-seconds.
+        // check must come before the minutes check. Any other string with an S maps to
+        // degrees-minutes-seconds.
         if (format.Contains("S") || format == Resources.DegreesMinutesSecondsDisplayText)
         {
             return GeographicPositionFormat.DegreesMinutesSeconds;
