@@ -381,9 +381,8 @@ namespace DorneBex.Gis.Positioning;
 				_receiveTime = value?.ToUniversalTime();
 				if (value.HasValue)
 				{
-					// The offset is measured from the value as passed in, before it is converted
-					// to UTC.
-					_receiveTimeOffset = now - value.Value;
+					// The offset is measured from the value after it is converted to UTC.
+					_receiveTimeOffset = now - _receiveTime.Value;
 				}
 			}
 		}
@@ -1773,7 +1772,7 @@ namespace DorneBex.Gis.Positioning;
 			double parsedDegrees;
 
 			//convert the degrees string to a number
-			if (!Double.TryParse(degrees, out parsedDegrees))
+			if (!Double.TryParse(degrees, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out parsedDegrees))
 			{
 				point = Double.NaN;
 				return false;
@@ -1782,7 +1781,7 @@ namespace DorneBex.Gis.Positioning;
 			int sign = 1;
 			//special handling required for negative signs; essentially, we want the minutes and seconds components to be the same sign as the degrees, or
 			//you end up with 10' 30' 900'' being the equivalent of -10.66666' using the regular mathematical method.
-			if (parsedDegrees < 0)
+			if (parsedDegrees < 0 || degrees.StartsWith(cultureInfo.NumberFormat.NegativeSign, StringComparison.Ordinal))
 			{
 				// Minutes and seconds take the sign of the degrees, so "-10 30" parses as -10.5,
 				// not -9.5.
@@ -1795,7 +1794,7 @@ namespace DorneBex.Gis.Positioning;
 				double minutesNumber;
 
 				//parse the minutes string into an actual number now.
-				if (!Double.TryParse(minutes, out minutesNumber))
+				if (!Double.TryParse(minutes, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out minutesNumber))
 				{
 					point = Double.NaN;
 					return false;
@@ -1805,7 +1804,7 @@ namespace DorneBex.Gis.Positioning;
 				if (containsSeconds && !String.IsNullOrEmpty(seconds))
 				{
 					double secondsNumber;
-					if (!Double.TryParse(seconds, out secondsNumber))
+					if (!Double.TryParse(seconds, NumberStyles.Float | NumberStyles.AllowThousands, cultureInfo, out secondsNumber))
 					{
 						point = Double.NaN;
 						return false;
