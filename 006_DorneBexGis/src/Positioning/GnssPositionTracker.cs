@@ -282,10 +282,9 @@ namespace DorneBex.Gis.Positioning
 
                     if( itemsInQueue >= 2 )
                     {
-                        // Index 1 is the newest point, so this is the same point as
-                        // LastTrackPosition and not the older one; the two squared distances below
-                        // are measured from the same point.
-                        var lastButOnePosition = _lastTrackPositions.ElementAt( 1 );
+                        // Index 0 is the older point, so this is the point before
+                        // LastTrackPosition.
+                        var lastButOnePosition = _lastTrackPositions.ElementAt( 0 );
 
                         var xDist = (position.Latitude - lastButOnePosition.Latitude);
                         var yDist = (position.Longitude - lastButOnePosition.Longitude);
