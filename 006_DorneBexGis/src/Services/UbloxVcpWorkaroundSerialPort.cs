@@ -105,7 +105,7 @@ namespace DorneBex.Gis.Services
 				// PortName is passed straight to OpenFile, so it must be a path Windows opens as a
 				// file, such as "COM3".
 				_handle = OpenFile(PortName!, out reOpenBuff, style);
-				if (_handle == IntPtr.Zero)
+				if (_handle == IntPtr.Zero || (int)_handle == -1)
 				{
 					throw new IOException("Failed to open port.");
 				}
@@ -127,9 +127,9 @@ namespace DorneBex.Gis.Services
 		/// <inheritdoc />
 		public unsafe ValueTask Write(Memory<byte> data)
 		{
-			// The span is not pinned here; this relies on the memory not moving during the
-			// synchronous WriteFile call.
-			IntPtr ptr = (IntPtr)Unsafe.AsPointer(ref MemoryMarshal.GetReference(data.Span));
+			// The memory is pinned so it cannot move during the synchronous WriteFile call.
+			using MemoryHandle pin = data.Pin();
+			IntPtr ptr = (IntPtr)pin.Pointer;
 			if (!WriteFile(_handle, ptr, data.Length, out int numWritten, IntPtr.Zero))
 			{
 				throw new IOException("Write failed.");
