@@ -122,7 +122,7 @@ public static class NmeaStringSpanExtensions
                         {
                             // A failed slice parse yields zero rather than null from ParseNmeaInt,
                             // so in practice this rejects only empty slices; out-of-range values
-                            // such as hour 25 reach the DateTime constructor and throw.
+                            // such as hour 25 are rejected before the DateTime is built.
                             return null;
                         }
 
@@ -142,13 +142,19 @@ public static class NmeaStringSpanExtensions
                 case 1:
                     if (lc.Data.Length >= 2)
                     {
-                        // The fraction digits are used as a millisecond count unscaled, so ".12"
-                        // gives 12 ms, not 120; a single digit is ignored and leaves 0.
-                        millisecond = lc.Data.ParseNmeaInt() ?? 0;
+                        // The first three fraction digits are scaled to milliseconds, so ".12"
+                        // gives 120 ms; a single digit is ignored and leaves 0.
+                        var fraction = lc.Data.Length > 3 ? lc.Data[..3] : lc.Data;
+                        millisecond = (fraction.ParseNmeaInt() ?? 0) * (fraction.Length == 2 ? 10 : 1);
                     }
 
                     break;
             }
+        }
+
+        if (hour is < 0 or > 23 || minute is < 0 or > 59 || second is < 0 or > 59 || millisecond is < 0 or > 999)
+        {
+            return null;
         }
 
         // Return when done
@@ -257,6 +263,8 @@ public static class NmeaStringSpanExtensions
 
         // Validate ints before assigning
         return year.HasValue && month.HasValue && day.HasValue
+            && month.Value is >= 1 and <= 12
+            && day.Value >= 1 && day.Value <= DateTime.DaysInMonth(year.Value, month.Value)
             ? new(year.Value, month.Value, day.Value)
             : DateTime.MinValue;
     }
