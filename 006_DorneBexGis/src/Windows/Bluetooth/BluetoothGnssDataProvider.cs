@@ -444,9 +444,17 @@ public sealed class BluetoothGnssDataProvider : IGnssDataProvider
                     var owner = MemoryPool<byte>.Shared.Rent(4096);
                     var numReceived = await buffer.ReadAsync(owner.Memory, cancellationToken);
 
-                    // A read that returns zero bytes just loops and reads again.
-                    if (numReceived <= 0)
-                        continue;
+                    // A read that returns zero bytes means the device closed the link, which is
+                    // reported as a disconnect unless this loop's own token was cancelled.
+                    if (numReceived <= 0) {
+                        owner.Dispose();
+                        if (!cancellationToken.IsCancellationRequested) {
+                            _logger.LogWarning("Bluetooth device closed the connection");
+                            Error?.Invoke(this, new GnssDeviceErrorEventArgs(new IOException("Bluetooth device disconnected"), true));
+                            CloseSocket();
+                        }
+                        break;
+                    }
 
                     using var args = GnssDataReceivedEventArgs.Create(owner, numReceived, null);
                     DataReceived?.Invoke(this, args);
