@@ -302,6 +302,10 @@ public class SerialPortGeolocator : GeoLocatorBase, INmeaGeoLocator, IPortInfoGe
 		{
 			// This is OK
 		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+		{
+			Logger.LogDebug(e, "Serial port {0} could not be probed", port.PortName);
+		}
 		finally
 		{
 			await dataProvider.Disable();
@@ -413,14 +417,14 @@ public class SerialPortGeolocator : GeoLocatorBase, INmeaGeoLocator, IPortInfoGe
 			return;
 		}
 
-		// The existing provider is reused when it is on the configured port. Otherwise, when
-		// either is missing, detection runs again.
+		// The existing provider is reused when it is on the configured port. Otherwise
+		// detection runs again.
 		if (dataProvider != null
 		    && PortInfo?.PortName == dataProvider.PortName)
 		{
 			Logger.LogDebug("Data provider {0} existed previously", dataProvider.PortName);
 		}
-		else if (dataProvider == null || PortInfo == null)
+		else
 		{
 			Logger.LogDebug("GNSS dataprovider has not yet been detected");
 
