@@ -137,6 +137,11 @@ public static class SerialPortHelper
 					}
 				}
 			}
+
+			if (hasBluetoothPorts)
+			{
+				PopulateBluetoothFriendlyNames(portInfo, logger);
+			}
 		}, cancellationToken);
 
 		return portInfo;
