@@ -317,7 +317,7 @@ internal class OnScreenTouchKeyboardDecorator : Decorator
 
 
             // Additional constraints
-            var maximumShift = -(location.Y);
+            var maximumShift = _currentShift - location.Y;
 
             // The shift is capped by the element's offset from this decorator's top, so content
             // never moves further up than would bring the element to the top edge. For example,
