@@ -174,8 +174,11 @@ public partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            // Failures are only logged at Debug level. No message box is shown.
-            App.Logger.LogDebug(ex, "Failed to install manifest {Manifest}", SelectedManifest.UniqueName);
+            // Failures are logged and shown to the user. Installed states are rechecked because the
+            // install may have stopped partway.
+            App.Logger.LogError(ex, "Failed to install manifest {Manifest}", SelectedManifest.UniqueName);
+            ShowError(ex.Message, $"Error Installing {SelectedManifest.UniqueName}");
+            Manifests.ForEach(manifest => manifest.UpdateIsInstalled());
         }
         finally
         {
