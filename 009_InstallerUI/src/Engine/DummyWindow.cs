@@ -29,6 +29,11 @@ namespace InstallerUI.Engine
         public IntPtr WindowHandle { get; }
 
         /// <summary>
+        /// Window procedure delegate kept alive for the lifetime of the registered class
+        /// </summary>
+        private static readonly WndProc DefWindowProcDelegate = DefWindowProc;
+
+        /// <summary>
         /// Definition of the window
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
@@ -143,7 +148,7 @@ namespace InstallerUI.Engine
                 cbSize = Marshal.SizeOf(typeof(WNDCLASSEX)),
                 hInstance = Marshal.GetHINSTANCE(typeof(DummyWindow).Module),
                 lpszClassName = "DummyWindow",
-                lpfnWndProc = Marshal.GetFunctionPointerForDelegate<WndProc>(DefWindowProc)
+                lpfnWndProc = Marshal.GetFunctionPointerForDelegate<WndProc>(DefWindowProcDelegate)
             };
 
             // The atom, not the class name, is handed to CreateWindowEx; a zero atom here leads to
