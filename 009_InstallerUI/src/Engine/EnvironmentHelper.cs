@@ -15,16 +15,16 @@ namespace InstallerUI.Engine
         /// <summary>
         /// Determines whether the current operation system is Windows XP 32-bit.
         /// </summary>
-        public static bool IsXp32 => Environment.OSVersion.Version == new Version(5, 1);
+        public static bool IsXp32 => Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor == 1;
 
         /// <summary>
         /// Determines whether the current operation system is Windows XP 64-bit.
         /// </summary>
-        public static bool IsXp64 => Environment.OSVersion.Version == new Version(5, 2);
+        public static bool IsXp64 => Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor == 2;
 
         /// <summary>
         /// Determines whether the current operation system is Windows XP with New Technology File System and Service Pack 3.
         /// </summary>
-        public static bool IsXPWithSP3 => Environment.OSVersion.Version == new Version(5, 1) && Environment.OSVersion.ServicePack == "3";
+        public static bool IsXPWithSP3 => Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor == 1 && Environment.OSVersion.ServicePack == "Service Pack 3";
     }
 }
