@@ -32,8 +32,10 @@ public class InstallConfirmationViewModel : InstallViewModelBase<InstallConfirma
     {
         await base.OnAppearing(message);
 
-        // Each case only appends, so the list grows with one set of choices per OnAppearing call
-        // on this instance.
+        ApplyActions.Clear();
+
+        // Each case only appends; the list is cleared first so it holds one set of choices per
+        // OnAppearing call on this instance.
         switch (_installer.Command.Action)
         {
             case LaunchAction.Uninstall:
