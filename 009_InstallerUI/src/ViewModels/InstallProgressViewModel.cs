@@ -256,7 +256,7 @@ public partial class InstallProgressViewModel : InstallViewModelBase<InstallProg
         // Cleared before any navigation or shutdown, so a shutdown request is no longer held back.
         _busy = false;
 
-        if (Display.Embedded == _installer.Command.Display || Display.Passive == _installer.Command.Display)
+        if (Display.Embedded == _installer.Command.Display || Display.Passive == _installer.Command.Display || Display.Full == _installer.Command.Display)
         {
             ProgressPercent = 100;
 
@@ -278,12 +278,6 @@ public partial class InstallProgressViewModel : InstallViewModelBase<InstallProg
 
                 GoNext().SafeFireAndForget();
             }
-        }
-        else if (Display.Full == _installer.Command.Display)
-        {
-            // In full display mode the application closes straight away instead of navigating.
-            // Shutdown is marshalled to the UI thread because this runs on the engine thread.
-            Application.Current?.Dispatcher?.Invoke(() => Application.Current?.Shutdown());
         }
     }
 
