@@ -6,9 +6,17 @@ namespace WixToolset.BootstrapperApplicationApi
     {
         public static bool TryGetNumericVariable(this IEngine engine, string variableName, out long value)
         {
-            // Always returns true. Exceptions from the engine are not caught here.
-            value = engine.GetVariableNumeric(variableName);
-            return true;
+            // Returns false with a zero value when the engine cannot supply the variable.
+            try
+            {
+                value = engine.GetVariableNumeric(variableName);
+                return true;
+            }
+            catch (Exception)
+            {
+                value = 0;
+                return false;
+            }
         }
 
         public static bool TryGetStringVariable(this IEngine engine, string variableName, out string value)
