@@ -142,15 +142,15 @@ namespace ELBELIA.Alta
             {
                 foreach (var value in data.Weight.DependencyValues)
                 {
-                    // Dictionary.Add throws on a repeated key. A display name shared between the
-                    // weight, moisture and test weight dependencies therefore makes this method
-                    // throw instead of logging.
-                    dependencyValueDictionary.Add(value.Value.Property.DisplayName, value.Value.Property);
+                    // TryAdd keeps the first value for a repeated key. A display name shared
+                    // between the weight, moisture and test weight dependencies is therefore
+                    // logged once, from its first source.
+                    dependencyValueDictionary.TryAdd(value.Value.Property.DisplayName, value.Value.Property);
                 }
 
                 foreach (var value in data.Weight.DependencyValues)
                 {
-                    dependencyValueValueDictionary.Add(value.Value.Property.DisplayName, value.Value.Value);
+                    dependencyValueValueDictionary.TryAdd(value.Value.Property.DisplayName, value.Value.Value);
                 }
             }
 
@@ -158,12 +158,12 @@ namespace ELBELIA.Alta
             {
                 foreach (var value in data.Moisture.DependencyValues)
                 {
-                    dependencyValueDictionary.Add(value.Value.Property.DisplayName, value.Value.Property);
+                    dependencyValueDictionary.TryAdd(value.Value.Property.DisplayName, value.Value.Property);
                 }
 
                 foreach (var value in data.Moisture.DependencyValues)
                 {
-                    dependencyValueValueDictionary.Add(value.Value.Property.DisplayName, value.Value.Value);
+                    dependencyValueValueDictionary.TryAdd(value.Value.Property.DisplayName, value.Value.Value);
                 }
             }
 
@@ -171,13 +171,13 @@ namespace ELBELIA.Alta
             {
                 foreach (var value in data.TestWeight.DependencyValues)
                 {
-                    dependencyValueDictionary.Add(value.Value.Property.DisplayName, value.Value.Property);
+                    dependencyValueDictionary.TryAdd(value.Value.Property.DisplayName, value.Value.Property);
                 }
 
 
                 foreach (var value in data.TestWeight.DependencyValues)
                 {
-                    dependencyValueValueDictionary.Add(value.Value.Property.DisplayName, value.Value.Value);
+                    dependencyValueValueDictionary.TryAdd(value.Value.Property.DisplayName, value.Value.Value);
                 }
             }
 
@@ -614,7 +614,7 @@ namespace ELBELIA.Alta
             CheckInitilization();
 
             // if the header hasn't changed, no need to rewrite it
-            if (HeaderColumns != null && !HeaderColumns.Except(header).Any())
+            if (HeaderColumns != null && !HeaderColumns.Except(header).Any() && !header.Except(HeaderColumns).Any())
             {
                 return;
             }
