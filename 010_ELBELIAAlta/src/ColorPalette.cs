@@ -223,7 +223,7 @@ namespace ELBELIA.Alta
                 return true;
             }
 
-            if (Colors.Length != other.Colors.Length)
+            if (Colors == null || other.Colors == null || Colors.Length != other.Colors.Length)
             {
                 return false;
             }
@@ -271,8 +271,19 @@ namespace ELBELIA.Alta
 
         public override int GetHashCode()
         {
-            // Hashes the array reference, not the color values.
-            return Colors?.GetHashCode() ?? 0;
+            // Hashes the string form of each color, matching how Equals compares palettes.
+            if (Colors == null)
+            {
+                return 0;
+            }
+
+            int hash = 17;
+            foreach (Color color in Colors)
+            {
+                hash = unchecked(hash * 31 + ColorExtensions.ConvertColorToString(color).GetHashCode());
+            }
+
+            return hash;
         }
 
         public void GetObjectData(SerializationInfo info, StreamingContext context)
