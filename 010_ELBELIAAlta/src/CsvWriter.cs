@@ -62,12 +62,13 @@ namespace ELBELIA.Alta
                 _fileSystem.Directory.CreateDirectory(_settings.BackupLogDirectory);
             }
 
-            //Guarantees that the rootDirectory exists.
+            //Guarantees that the parent directory of the file exists.
             //If a rootDirectory is provided in the partial file path, then a directory
             //could be created outside of the desired backupDirectory.
-            if (!_fileSystem.Directory.Exists(rootDirectory))
+            string parentDirectory = Path.GetDirectoryName(_filePath);
+            if (!string.IsNullOrEmpty(parentDirectory) && !_fileSystem.Directory.Exists(parentDirectory))
             {
-                _fileSystem.Directory.CreateDirectory(rootDirectory);
+                _fileSystem.Directory.CreateDirectory(parentDirectory);
             }
 
             // The file is created only when absent, so the UTF-8 preamble is written once at its
