@@ -100,10 +100,10 @@ public class FieldABLine : IEquatable<FieldABLine>
         }
 
         return _orientation == other._orientation
-               && Equals(_pointA.X, other._pointA.X)
-               && Equals(_pointA.Y, other._pointA.Y)
-               && Equals(_pointB.X, other._pointB.X)
-               && Equals(_pointB.Y, other._pointB.Y)
+               && Equals(_pointA?.X, other._pointA?.X)
+               && Equals(_pointA?.Y, other._pointA?.Y)
+               && Equals(_pointB?.X, other._pointB?.X)
+               && Equals(_pointB?.Y, other._pointB?.Y)
                && Equals(Row, other.Row)
                && Equals(Range, other.Range)
                && Equals(RangesDeep, other.RangesDeep)
