@@ -267,9 +267,9 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
             _fieldLength = (mapSize.RangesDeep * (plotDimension.Length + plotDimension.AlleyLength));
         }
 
-        // Only the first line as given, not the row-sorted one, fixes the field corners, and an
+        // The first line in row order fixes the field corners, and an
         // empty array throws here.
-        var referenceABLine = abLines[0];
+        var referenceABLine = abLines.OrderBy(n => n.Row).ToArray()[0];
 
         GnssPosition firstPoint = null, secondPoint = null, thirdPoint = null, fourthPoint = null;
 
