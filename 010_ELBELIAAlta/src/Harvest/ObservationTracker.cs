@@ -11,7 +11,7 @@ public class ObservationTracker : IObservationTracker
     /// <summary>
     /// Stores the instance of the <see cref="INavigator"/>.
     /// </summary>
-    private readonly INavigator _navigator;
+    private INavigator _navigator;
 
     /// <summary>
     /// Stores the instance of the <see cref="INavigatorManager"/>.
@@ -40,8 +40,7 @@ public class ObservationTracker : IObservationTracker
         _navigator = _navigatorManager.Navigator;
 
         _navigatorManager.NavigatorChanged += WhenNavigatorChanges;
-        // The navigator is captured once at construction, so this handler stays attached to that
-        // navigator even after NavigatorChanged fires.
+        // The handler is moved to the new navigator whenever NavigatorChanged fires.
         _navigator.CurrentCollectorPieceChanged += WhenCollectorPieceChanges;
 
         _positions = new List<PlotPosition>();
@@ -114,8 +113,8 @@ public class ObservationTracker : IObservationTracker
         if (disposing)
         {
             _navigatorManager.NavigatorChanged -= WhenNavigatorChanges;
-            // Unsubscribes from the navigator that was captured at construction.
-            _navigator.CurrentCollectorPieceChanged -= WhenCollectorPieceChanges;
+            // Unsubscribes from the current navigator, if any.
+            _navigator?.CurrentCollectorPieceChanged -= WhenCollectorPieceChanges;
             _positions.Clear();
         }
     }
@@ -206,6 +205,10 @@ public class ObservationTracker : IObservationTracker
     /// <param name="e">The async event arguments.</param>
     private void WhenNavigatorChanges(object sender, EventArgs e)
     {
+        _navigator?.CurrentCollectorPieceChanged -= WhenCollectorPieceChanges;
+        _navigator = _navigatorManager.Navigator;
+        _navigator?.CurrentCollectorPieceChanged += WhenCollectorPieceChanges;
+
         // A different navigator means a different plot order, so every queued position is
         // discarded.
         _positions.Clear();
