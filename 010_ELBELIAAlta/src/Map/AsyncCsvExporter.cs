@@ -91,6 +91,8 @@ public class AsyncCsvExporter
             // added.
             encloseInDoubleQuotesRequired = cleanField.Contains(separator)
                 || cleanField.Contains(Environment.NewLine)
+                || cleanField.Contains('\n')
+                || cleanField.Contains('\r')
                 || cleanField[0] == ' '
                 || cleanField[cleanField.Length - 1] == ' ';
         }
