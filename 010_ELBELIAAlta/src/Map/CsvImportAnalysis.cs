@@ -202,7 +202,7 @@ public partial class CsvImportAnalysis
             return 1;
         }
 
-        if (IsPartial)
+        if (IsPartial && _distinctValues.ContainsKey(columnIndex))
         {
             var residualColumnValues = GetSortedValues(columnIndex);
             // When only part of the file was analysed, the size is the span of values seen,
@@ -240,7 +240,7 @@ public partial class CsvImportAnalysis
             return 1;
         }
 
-        var values = GetSortedValues(columnIndex);
+        var values = _distinctValues.ContainsKey(columnIndex) ? GetSortedValues(columnIndex) : null;
         if (values is null || values.Count == 0)
         {
             return 1;
@@ -643,7 +643,7 @@ public partial class CsvImportAnalysis
         // This is the number of values a partner column should hold so that range times partner
         // roughly gives the row count. For example, 100 rows with a range size of 10 expect 10
         // values, and sizes 9 to 11 are accepted.
-        var columnValueCount = rowCount / range;
+        var columnValueCount = rowCount / Math.Max(1, range);
 
         foreach (var column in candidateColumns)
         {
