@@ -497,9 +497,8 @@ public partial class CsvMapImporter
                     // The value is split on both '/' and ':' and read as day/month/year.
                     // "03/04/2021:10:30:00" gives six parts: 3 April 2021 at 10:30:00.
                     var dateTimeParts = value.Split('/', ':');
-                    // More than three parts means a date with a time. Exactly four or five parts
-                    // throws IndexOutOfRangeException, which the FormatException handler does not
-                    // catch.
+                    // More than three parts means a date with a time. Missing minutes or seconds
+                    // are read as zero.
                     if (dateTimeParts.Length > 3)
                     {
                         try
@@ -509,10 +508,10 @@ public partial class CsvMapImporter
                                 Convert.ToInt32(dateTimeParts[1], CultureInfo.CurrentCulture),
                                 Convert.ToInt32(dateTimeParts[0], CultureInfo.CurrentCulture),
                                 Convert.ToInt32(dateTimeParts[3], CultureInfo.CurrentCulture),
-                                Convert.ToInt32(dateTimeParts[4], CultureInfo.CurrentCulture),
-                                Convert.ToInt32(dateTimeParts[5], CultureInfo.CurrentCulture));
+                                dateTimeParts.Length > 4 ? Convert.ToInt32(dateTimeParts[4], CultureInfo.CurrentCulture) : 0,
+                                dateTimeParts.Length > 5 ? Convert.ToInt32(dateTimeParts[5], CultureInfo.CurrentCulture) : 0);
                         }
-                        catch (FormatException)
+                        catch (Exception e) when (e is FormatException or ArgumentOutOfRangeException)
                         {
                             // This is a date in the default date/time for the current culture, which we know
                             // is not dd/MM/yyyy ordering, so parse as-is
@@ -530,7 +529,7 @@ public partial class CsvMapImporter
                                 Convert.ToInt32(dateTimeParts[1], CultureInfo.CurrentCulture),
                                 Convert.ToInt32(dateTimeParts[0], CultureInfo.CurrentCulture));
                         }
-                        catch (FormatException)
+                        catch (Exception e) when (e is FormatException or ArgumentOutOfRangeException)
                         {
                             // This is a date in the default date/time for the current culture, which we know
                             // is not dd/MM/yyyy ordering, so parse as-is
