@@ -679,8 +679,8 @@ namespace ELBELIA.Alta.Map.Excel
 		                         CancellationToken token)
 		{
 
-			// Yield colours always use 9 fixed ranges, unlike the adaptive count in GetColors.
-			SortedDictionary<double, MediaColor> colors = HeatMapColorProvider.CreateColors(minYield, maxYield, 9);
+			// Yield colours use the same adaptive range count as GetColors, matching the legend.
+			SortedDictionary<double, MediaColor> colors = GetColors(minYield, maxYield, _interpolate);
 			var yieldProvider = new YieldProvider(_storage, units, settings);
 			return AddMap(worksheet, startingRow, startingColumn, new Func<ICellRange, PlotPosition, int, int, Task>(
 				              async (cell, physical, _, _) =>
