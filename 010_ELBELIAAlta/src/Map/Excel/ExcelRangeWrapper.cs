@@ -146,7 +146,7 @@ namespace ELBELIA.Alta.Map.Excel
                     // The pattern type is set to solid before the colour is applied, so the colour
                     // fills the cell.
                     _range.Style.Fill.PatternType = ExcelFillStyle.Solid;
-                    _range.Style.Fill.PatternColor.SetColor(value.Value);
+                    _range.Style.Fill.BackgroundColor.SetColor(value.Value);
                 }
             }
         }
