@@ -316,9 +316,9 @@ namespace ELBELIA.Alta.Map
                                         {
                                             range += 3;
                                             bool found = false;
-                                            // Stops one short of RangesDeep, so the last range is
-                                            // not scanned on this path.
-                                            for(;!found && range < CurrentSelectedMap.MapSize.RangesDeep; range++)
+                                            // Runs through RangesDeep, so the last range is also
+                                            // scanned on this path.
+                                            for(;!found && range <= CurrentSelectedMap.MapSize.RangesDeep; range++)
                                             {
                                                 found = FindPlotPositionInRange(standardPlotId, range, ref requestedPlotPosition);
                                             }
@@ -331,12 +331,11 @@ namespace ELBELIA.Alta.Map
                                         else // we looked to the left by 1, now we need to skip left by 2
                                         {
                                             var searchedRange = range;
-                                            // Restarts from range 1, or from 4 when only ranges 2
-                                            // and 3 were tried, and skips the range already
+                                            // Restarts from range 1 and skips the range already
                                             // searched.
-                                            range = searchedRange == 3 ? 4 : 1;
+                                            range = 1;
                                             bool found = false;
-                                            while (!found && range < CurrentSelectedMap.MapSize.RangesDeep)
+                                            while (!found && range <= CurrentSelectedMap.MapSize.RangesDeep)
                                             {
                                                 found = FindPlotPositionInRange(standardPlotId, range, ref requestedPlotPosition);
                                                 if(range + 1== searchedRange)
@@ -425,7 +424,7 @@ namespace ELBELIA.Alta.Map
                                         {
                                             row += 3;
                                             bool found = false;
-                                            for (; !found && row < CurrentSelectedMap.MapSize.RowsWide; row++)
+                                            for (; !found && row <= CurrentSelectedMap.MapSize.RowsWide; row++)
                                             {
                                                 found = FindPlotPositionInRow(standardPlotId, row, ref requestedPlotPosition);
                                             }
@@ -438,9 +437,9 @@ namespace ELBELIA.Alta.Map
                                         else // we looked to the left by 1, now we need to skip left by 2
                                         {
                                             var searchedRow = row;
-                                            row = searchedRow == 3 ? 4 : 1;
+                                            row = 1;
                                             bool found = false;
-                                            // Unlike the matching horizontal loop, this condition
+                                            // Like the matching horizontal loop, this condition
                                             // includes RowsWide.
                                             while (!found && row <= CurrentSelectedMap.MapSize.RowsWide)
                                             {
