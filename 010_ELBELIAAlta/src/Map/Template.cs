@@ -167,9 +167,10 @@ namespace ELBELIA.Alta.Map
 
         protected bool Equals(Template other)
         {
-            // Custom traits must match in order. Data sources are checked only one way, so the
-            // other template may have extra keys and still be equal.
+            // Custom traits must match in order. Data sources must have the same keys and
+            // matching dependencies in both templates.
             return _description == other._description && _name == other._name &&
+                   _dataSourcesAndDependencies.Count == other._dataSourcesAndDependencies.Count &&
                    _customTraits.SequenceEqual(other._customTraits) && _dataSourcesAndDependencies.All(kvp =>
                    {
                        IList<Trait> dependencies;
@@ -180,9 +181,9 @@ namespace ELBELIA.Alta.Map
 
         public override int GetHashCode()
         {
-            // Combines the collection references rather than their contents, so equal templates
-            // with separate lists can give different hashes.
-            return HashCode.Combine(Description, Name, _customTraits, _dataSourcesAndDependencies);
+            // Combines the collection sizes rather than their references, so equal templates
+            // with separate lists give the same hash.
+            return HashCode.Combine(Description, Name, _customTraits.Count, _dataSourcesAndDependencies.Count);
         }
 
         #endregion
