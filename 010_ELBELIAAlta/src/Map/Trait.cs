@@ -635,7 +635,7 @@ namespace ELBELIA.Alta.Map
                 trait = new Trait(dto.Name, dto.DisplayName ?? string.Empty, dto.DataType)
                         {
                             Description = dto.Description ?? string.Empty,
-                            DefaultValue = dto.DefaultValue,
+                            DefaultValue = ReadDefaultValue(dto.DefaultValue, dto.DataType),
                             DataSource = dto.DataSource,
                             RawUnit = TryGetUnit(dto.RawUnit),
                             EnglishUnit = TryGetUnit(dto.EnglishUnit),
@@ -682,6 +682,34 @@ namespace ELBELIA.Alta.Map
             }
 
             return unit;
+        }
+
+        /// <summary>
+        /// Turns a default value read from JSON into a value matching the trait's data type.
+        /// </summary>
+        private static object? ReadDefaultValue(object? value, DataType dataType)
+        {
+            if (value is not JsonElement element)
+            {
+                return value;
+            }
+
+            switch (element.ValueKind)
+            {
+                case JsonValueKind.Null:
+                case JsonValueKind.Undefined:
+                    return null;
+                case JsonValueKind.Number when dataType == DataType.Int && element.TryGetInt32(out var intValue):
+                    return intValue;
+                case JsonValueKind.Number when dataType == DataType.Float && element.TryGetDouble(out var floatValue):
+                    return floatValue;
+                case JsonValueKind.String when dataType == DataType.DateTime && element.TryGetDateTime(out var dateValue):
+                    return dateValue;
+                case JsonValueKind.String:
+                    return element.GetString();
+                default:
+                    return element.ToString();
+            }
         }
 
         // DTO used for serialization
