@@ -99,9 +99,9 @@ namespace ELBELIA.Alta.Navigation
         {
             unchecked
             {
-                // Hashes the list instance while Equals compares contents, so two equal pieces
-                // with different lists can hash differently.
-                int hashCode = ( _collectors != null ? ( (object)_collectors ).GetHashCode() : 0 );
+                // Hashes only the count and flip state, because Equals compares contents without
+                // regard to order or multiplicity.
+                int hashCode = ( _collectors != null ? _collectors.Count : 0 );
                 hashCode = ( hashCode * 397 ) ^ IsFlipped.GetHashCode();
                 return hashCode;
             }
