@@ -121,13 +121,13 @@ public class MapTransformer {
 
                 switch (OriginalSecondary) {
                     case NavigationDirection.Up:
-                        SecondaryTransformation = Transformation.RotatedLeft;
+                        SecondaryTransformation = Transformation.RotatedRight;
                         // Because of the swap above, this reverses the row numbers, not the
                         // ranges.
                         transformedRanges.Reverse();
                         break;
                     case NavigationDirection.Down:
-                        SecondaryTransformation = Transformation.RotatedRight;
+                        SecondaryTransformation = Transformation.RotatedLeft;
                         transformedRows.Reverse();
                         transformedRanges.Reverse();
                         break;
@@ -179,10 +179,12 @@ public class MapTransformer {
                 var actual     = new PlotPosition(r + 1, c + 1);
                 PlotPosition transfomed;
 
-                // Under rotation the lists are swapped, so the row list supplies the range
-                // coordinate and the range list supplies the row coordinate.
+                // Under rotation the lists are swapped, so the row list supplies the actual range
+                // coordinate and the range list supplies the actual row coordinate, while the loop
+                // index gives the transformed position.
                 if (PrimaryTransformation == Transformation.RotatedLeft || PrimaryTransformation == Transformation.RotatedRight) {
-                    transfomed = new PlotPosition(transformedRows[c], transformedRanges[r]);
+                    transfomed = new PlotPosition(r + 1, c + 1);
+                    actual     = new PlotPosition(transformedRows[c], transformedRanges[r]);
                 }
                 else {
                     // Example: primary Down, secondary Right, 3 ranges by 2 rows. The lists are
