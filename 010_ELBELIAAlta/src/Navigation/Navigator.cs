@@ -434,7 +434,10 @@ namespace ELBELIA.Alta.Navigation
 
             var placements = collectorPiece.Collectors.Select(ApplySubMapOffset).ToList();
 
-            return new CollectorPiece(placements, collectorPiece.IsFlipped);
+            return new CollectorPiece(placements, collectorPiece.IsFlipped)
+            {
+                CurrentCollector = ApplySubMapOffset(collectorPiece.CurrentCollector)
+            };
         }
 
         private PlotPosition ApplySubMapOffset(PlotPosition current)
