@@ -190,6 +190,7 @@ public partial class DateTimeTraitData : TraitDataViewModel
         DateValue = _floatingTenKey.ViewModel.ShowDateSelector
             ? _floatingTenKey.ViewModel.SelectedDate
             : DateTime.Now;
+        SetDateValueWithoutMove = false;
 
         // Save and move
         await SaveAndMoveNext();
@@ -232,10 +233,12 @@ public partial class DateTimeTraitData : TraitDataViewModel
             // and move.
             SetDateValueWithoutMove = true;
             DateValue = date;
+            SetDateValueWithoutMove = false;
         }
         else {
             SetDateValueWithoutMove = true;
             DateValue = null;
+            SetDateValueWithoutMove = false;
 
             // Null is a normal clear; any other non-date value is logged and the field is cleared.
             if (value != null)
