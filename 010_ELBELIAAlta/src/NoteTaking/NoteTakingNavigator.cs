@@ -258,7 +258,7 @@ public class NoteTakingNavigator : INoteTakingNavigator
 
     public Task<bool> MoveUp()
     {
-        if (_valueEditors == null || _traitToEditor == null)
+        if (_valueEditors == null || _traitToEditor == null || _valueEditors.Count == 0)
         {
             return Task.FromResult(false);
         }
