@@ -201,8 +201,9 @@ public abstract partial class TraitDataViewModel : ViewModelBase, IDataErrorInfo
 		// saving or moving by itself, so the save and move below happen only once.
 		if (string.IsNullOrEmpty(StringValue))
 		{
-			SetStringValueWithoutMove = true;
-			StringValue = Convert.ToString(Trait.DefaultValue, CultureInfo.CurrentCulture); // SKIP: Set initial string value.
+			var defaultText = Convert.ToString(Trait.DefaultValue, CultureInfo.CurrentCulture);
+			SetStringValueWithoutMove = defaultText != StringValue;
+			StringValue = defaultText; // SKIP: Set initial string value.
 		}
 
 		if (CanSaveValue())
@@ -397,8 +398,9 @@ public abstract partial class TraitDataViewModel : ViewModelBase, IDataErrorInfo
 
 	protected virtual void SetValueWithoutMove(object value)
 	{
-		SetStringValueWithoutMove = true;
-		StringValue = Convert.ToString(value, CultureInfo.CurrentCulture); // SKIP: Set initial string value.
+		var text = Convert.ToString(value, CultureInfo.CurrentCulture);
+		SetStringValueWithoutMove = text != StringValue;
+		StringValue = text; // SKIP: Set initial string value.
 	}
 
 	protected virtual async Task StringValueChanged(string value)
