@@ -11,7 +11,9 @@ public abstract partial class HarvestButton : IconButtonViewModel
     /// <summary>
     /// Backs CanRightClick; the generated property raises change notification.
     /// </summary>
-    [ObservableProperty] private bool _isRightClickable;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(RightClickCommand))]
+    private bool _isRightClickable;
 
     protected HarvestButton(ILoggerFactory loggerFactory) : base(loggerFactory)
     {
@@ -29,7 +31,7 @@ public abstract partial class HarvestButton : IconButtonViewModel
     public abstract bool IsHarvestScreenRequester { get; }
     public abstract string Name { get; }
     /// <summary>
-    /// Changing IsRightClickable does not itself refresh the command's CanExecute state.
+    /// Changing IsRightClickable refreshes the command's CanExecute state.
     /// </summary>
     public virtual bool CanRightClick() => IsRightClickable;
 
