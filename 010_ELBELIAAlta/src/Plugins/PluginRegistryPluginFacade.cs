@@ -58,8 +58,9 @@ namespace ELBELIA.Alta.Plugins
         /// </summary>
         public async ValueTask DisposeAsync()
         {
-            // Only plugins this facade tracked are unhooked and disposed. The PluginAdded
-            // subscription on the registry is left in place.
+            // Only plugins this facade tracked are unhooked. The PluginAdded subscription on the
+            // registry is removed as well.
+            Registry.PluginAdded -= WhenAPluginIsAdded;
             await DisposeAsyncCore();
             GC.SuppressFinalize(this);
         }
@@ -135,15 +136,16 @@ namespace ELBELIA.Alta.Plugins
         /// Performs application-defined tasks associated with freeing, releasing, or resetting unmanaged
         /// resources asynchronously.
         /// </summary>
-        protected virtual async ValueTask DisposeAsyncCore()
+        protected virtual ValueTask DisposeAsyncCore()
         {
-            // Disposes each tracked plugin in turn, so plugins shared with other facades are
-            // disposed here too.
+            // Unhooks each tracked plugin in turn; the plugins belong to the registry and are
+            // left for it to dispose.
             foreach (var plugin in _trackedPlugins)
             {
                 plugin.LoadStateChanged -= WhenPluginLoadStateChanges;
-                await plugin.DisposeAsync();
             }
+
+            return ValueTask.CompletedTask;
         }
 
         /// <summary>
