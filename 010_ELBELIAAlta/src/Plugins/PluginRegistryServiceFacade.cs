@@ -130,14 +130,17 @@ public class PluginRegistryServiceFacade<T> : IPluginRegistryServiceFacade<T> wh
     /// <param name="disposing">Whether managed resources should be disposed.</param>
     protected virtual void Dispose(bool disposing)
     {
-        // Only the handlers on plugin interfaces are detached here; the ServiceAdded subscription
-        // on the registry stays in place.
+        // The handlers on plugin interfaces and the ServiceAdded subscription on the registry are
+        // detached here.
         if (disposing)
+        {
+            _pluginRegistry.ServiceAdded -= WhenANewServiceIsAdded;
             foreach (var enableable in _attachedEnables)
             {
                 enableable.Disabled -= WhenDeviceIsDisabled;
                 enableable.Enabled -= WhenDeviceIsEnabled;
             }
+        }
     }
 
     /// <summary>
