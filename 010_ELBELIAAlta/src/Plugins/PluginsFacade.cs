@@ -151,9 +151,8 @@ namespace ELBELIA.Alta.Plugins
             await ObservationWedges.TryDisposeAsync();
             await PlotCollectors.TryDisposeAsync();
             await CollectionAwareServices.TryDisposeAsync();
-            // The same facade is disposed a second time here, so its disposal must tolerate a
-            // repeat call.
-            await CollectionAwareServices.TryDisposeAsync();
+            // The map import facade is disposed here, before the map data consumers.
+            await MapImportServices.TryDisposeAsync();
             await MapDataConsumerServices.TryDisposeAsync();
             await SettingsProviderServices.TryDisposeAsync();
             await DiagnosticsProviderServices.TryDisposeAsync();
