@@ -225,11 +225,11 @@ public class HeatMapSpatialSettingsViewModel : SpatialSettingsViewModel<HeatMapS
     // Bounds exist only for numeric traits; text traits get just the repetition picker or nothing.
     if (m_trait.DataType is DataType.Int or DataType.Float)
     {
-      // Passes the field m_units rather than Units, so it is null unless Units was read earlier.
-      Minimum = new DecimalSpatialSetting(Resource.Minimum, string.Format(Resource.Min__0_, m_trait.Name), m_units,
+      // Passes Units, so the trait's default units are built on first use if not yet read.
+      Minimum = new DecimalSpatialSetting(Resource.Minimum, string.Format(Resource.Min__0_, m_trait.Name), Units,
         await GetSavedMinimum(m_trait, m_storageAccess.Storage), Validator, Formatter, SaveMinimumSetting,
         m_loggerFactory.CreateLogger<DecimalSpatialSetting>());
-      Maximum = new DecimalSpatialSetting(Resource.Maximum, string.Format(Resource.Max__0_, m_trait.Name), m_units,
+      Maximum = new DecimalSpatialSetting(Resource.Maximum, string.Format(Resource.Max__0_, m_trait.Name), Units,
         await GetSavedMaximum(m_trait, m_storageAccess.Storage), Validator, Formatter, SaveMaximumSetting,
         m_loggerFactory.CreateLogger<DecimalSpatialSetting>());
 
