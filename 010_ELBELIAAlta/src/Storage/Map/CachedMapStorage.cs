@@ -523,9 +523,10 @@ public class CachedMapStorage : IGeoMapStorage
 
     public async Task SavePlotData(PlotKey plotKey, IEnumerable<TraitData> bulkPlotData)
     {
-        // As with the bulk cycle save, the has-data flags for this plot are dropped only once the
-        // store call has finished successfully.
+        // As with the bulk cycle save, the cached trait values and has-data flags for this plot are
+        // dropped only once the store call has finished successfully.
         await _storage.SavePlotData(plotKey, bulkPlotData).ConfigureAwait(continueOnCapturedContext: false);
+        _traitDataCache.Invalidate((TraitDataKey key) => key.PlotKey == plotKey);
         InvalidateHasDataCaches(plotKey);
     }
 
