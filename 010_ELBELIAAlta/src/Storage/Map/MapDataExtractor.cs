@@ -59,7 +59,7 @@ public sealed class MapDataExtractor : IMapDataExtractor, IDisposable
         var identifierData = await _mapStorageAccess.CachedStorage.GetIdentifierData(
             new IdentifierDataKey(identifierName, identifierDataKey.PlotKey)).ConfigureAwait(false);
 
-        return identifierData == null
+        return identifierData?.Value == null
             ? string.Empty
             : GetStringValue(identifierData.Value, DevicePropertyUnits.None,
                 identifierData.IdentifierType, formatString);
@@ -176,7 +176,7 @@ public sealed class MapDataExtractor : IMapDataExtractor, IDisposable
     }
 
     /// <summary>
-    /// Results are cached per (name, comparison), including misses, which are stored as an empty
+    /// Results are cached per (name list, name, comparison), including misses, which are stored as an empty
     /// string, so repeated failed lookups skip the scan until the next reset. An empty candidate
     /// list returns early without caching.
     /// </summary>
@@ -186,7 +186,8 @@ public sealed class MapDataExtractor : IMapDataExtractor, IDisposable
         if (possibleMatches.Count == 0)
             return string.Empty;
 
-        var matchKey = new DescriptorMatch(descriptorName, comparison);
+        var matchKey = new DescriptorMatch(
+            (ReferenceEquals(possibleMatches, _traits) ? "T:" : "I:") + descriptorName, comparison);
 
         if (_matches.TryGetValue(matchKey, out var descriptor))
             return descriptor;
