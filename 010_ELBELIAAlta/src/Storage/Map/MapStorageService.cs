@@ -391,11 +391,11 @@ public record MapBounds(PlotPosition StartPosition, PlotPosition EndPosition)
     
     public static MapBounds ForMap(MapInfo mapInfo)
     {
-        // The end position is the start plus the map size in ranges and rows. With a start at
-        // range 1, row 1 and a size of 10 ranges by 4 rows, the end is range 11, row 5.
+        // The end position is the last plot: the start plus the map size in ranges and rows, less one. With a start at
+        // range 1, row 1 and a size of 10 ranges by 4 rows, the end is range 10, row 4.
         return new MapBounds(mapInfo.StartPlotPosition, new PlotPosition(
-            mapInfo.StartPlotPosition.Range + mapInfo.MapSize.RangesDeep, 
-            mapInfo.StartPlotPosition.Row + mapInfo.MapSize.RowsWide));
+            mapInfo.StartPlotPosition.Range + mapInfo.MapSize.RangesDeep - 1, 
+            mapInfo.StartPlotPosition.Row + mapInfo.MapSize.RowsWide - 1));
     }
 
     /// <summary>
