@@ -60,7 +60,7 @@ public readonly struct RepetitiveId : IComparable<RepetitiveId>, IEquatable<Repe
         if( other.IsNone )
             return 1;
 
-        return DateTime.Compare( Value!.Value, other.Value!.Value );
+        return DateTime.Compare( Value!.Value.Date, other.Value!.Value.Date );
     }
 
     #endregion
