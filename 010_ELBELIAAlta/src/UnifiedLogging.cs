@@ -25,7 +25,7 @@ public static class UnifiedLogging
     public static void ConfigureSerilog( DirectoryPath logDirectory, string logName, bool enableAbridgedLog = false)
     {
         var template = new ExpressionTemplate(
-            "{@t:yyyy-MM-dd hh:mm:ss,fff} {UnifiedLogLevel} [{ThreadId:00}{#if ThreadName is not null}:{ThreadName}{#end}] {#if SourceContext is not null}{SourceContext}: {#end}{@m:lj}\r\n{@x}" );
+            "{@t:yyyy-MM-dd HH:mm:ss,fff} {UnifiedLogLevel} [{ThreadId:00}{#if ThreadName is not null}:{ThreadName}{#end}] {#if SourceContext is not null}{SourceContext}: {#end}{@m:lj}\r\n{@x}" );
         var logFileName = logName + ".txt";
 
         LoggerConfiguration loggerConfiguration = new LoggerConfiguration()
