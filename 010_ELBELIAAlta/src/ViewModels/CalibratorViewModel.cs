@@ -341,7 +341,7 @@ public partial class CalibratorViewModel : ScreenViewModel<CalibratorScreenMessa
         // StartCalibration.
         return Task.Run(
             () => _startProc?.Invoke(_calibrator!) ?? _calibrator!.StartCalibration(),
-            cancellationToken);
+            cancellationToken).WaitAsync(cancellationToken);
     }
 
     /// <summary>
@@ -400,17 +400,18 @@ public partial class CalibratorViewModel : ScreenViewModel<CalibratorScreenMessa
             {
                 var calibrationState = await GetStartCalibrationState(_tokenSource.Token).ConfigureAwait(false);
                 UpdateState(calibrationState);
-                CurrentView = CalibrationVisibleView.Calibration;
+                if (!HasError)
+                {
+                    CurrentView = CalibrationVisibleView.Calibration;
+                }
             }
             finally
             {
-                // Disposed even on failure. The field is cleared only on success, so after a
-                // failure CancelCalibration may still call CancelAsync on a source that is already
-                // disposed.
+                // Disposed and cleared even on failure, so CancelCalibration never calls
+                // CancelAsync on a source that is already disposed.
                 _tokenSource?.Dispose();
+                _tokenSource = null;
             }
-
-            _tokenSource = null;
         }
         catch (OperationCanceledException ex)
         {
@@ -498,6 +499,7 @@ public partial class CalibratorViewModel : ScreenViewModel<CalibratorScreenMessa
             // Cleared in the outer finally, so Close and OnDisappearing are unblocked even if
             // restoring diagnostics throws.
             Taring = false;
+            InvalidateCommands();
             await message.TryHide().ConfigureAwait(false);
         }
     }
