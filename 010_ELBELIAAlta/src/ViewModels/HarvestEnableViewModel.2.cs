@@ -374,7 +374,7 @@ namespace ELBELIA.Alta.ViewModels
                 // A collector reporting -1 observers passes this check no matter what was stored.
                 // A missing collector gives null, which does not equal the stored count, so the
                 // resume is rejected.
-                if (plotCollector?.TotalObservers != originalNavigationData.Observers && plotCollector?.TotalObservers != -1)
+                if (originalNavigationData != null && plotCollector?.TotalObservers != originalNavigationData.Observers && plotCollector?.TotalObservers != -1)
                 {
                     ShowUnableToResumeHarvestMessage(Resource.MainMenuViewModel_ResumeHarvest_The_selected_device_does_not_have_the_right_number_of_observers_);
                     return false;
@@ -395,6 +395,14 @@ namespace ELBELIA.Alta.ViewModels
                 {
                     return false;
                 }
+            }
+
+            // This is reached in the Harvest order when deserialization produced no navigation
+            // data, before the payload, which refuses null navigation data, is built.
+            if (originalNavigationData == null)
+            {
+                ShowUnableToResumeHarvestMessage(Resource.MainMenuViewModel_ResumeHarvest_The_active_navigation_could_not_be_determined_);
+                return false;
             }
 
             var template = await _templateLifecycle.GetCurrentConfigurationTemplate();
@@ -423,14 +431,6 @@ namespace ELBELIA.Alta.ViewModels
                 payload.EnableCustomTrait(trait);
             }
 
-            // This is reached in the Harvest order when deserialization produced no navigation
-            // data.
-            if (payload.NavigationData == null)
-            {
-                ShowUnableToResumeHarvestMessage(Resource.MainMenuViewModel_ResumeHarvest_The_active_navigation_could_not_be_determined_);
-                return false;
-            }
-            
             // The collection order is optional. A missing setting or a value that cannot be parsed
             // is only logged, and the payload keeps its default order.
             try
