@@ -17,6 +17,7 @@ namespace ELBELIA.Alta.ViewModels.HarvestSetup
         private NoteTakingCollectionOrder _noteTakingCollectionOrder;
 
         [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(SelectOkCommand))]
         private int _observerCount;
 
         public NoteTakingSetupViewModel()
