@@ -378,6 +378,8 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
         {
             FloatingButton.Closed -= WhenFloatingButtonCloses;
             FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisiblityChanged;
+            FloatingButton.Close();
+            FloatingButton = null;
         }
 
         DisposeButtonProxies();
