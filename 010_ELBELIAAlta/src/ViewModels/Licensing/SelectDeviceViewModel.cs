@@ -116,11 +116,18 @@ public partial class DeviceInUseOption(SelectDeviceViewModel viewModel, DeviceDe
     private bool _isSelected;
 
     /// <summary>
-    /// Fires for false as well as true, so clearing a tick also makes this option the selection;
-    /// only a non-null selection enables CompleteSelection.
+    /// Fires for false as well as true; a tick makes this option the selection, and clearing the tick
+    /// of the selected option clears the selection. Only a non-null selection enables CompleteSelection.
     /// </summary>
     partial void OnIsSelectedChanged(bool value)
     {
-        ViewModel.SelectedDevice = this;
+        if (value)
+        {
+            ViewModel.SelectedDevice = this;
+        }
+        else if (ReferenceEquals(ViewModel.SelectedDevice, this))
+        {
+            ViewModel.SelectedDevice = null;
+        }
     }
 }
