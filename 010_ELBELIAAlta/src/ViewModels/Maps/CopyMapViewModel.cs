@@ -18,6 +18,7 @@ using DorneBex.Core;
 using DorneBex.Core.IO;
 using DorneBex.Licensing;
 using DorneBex.Mvvm;
+using DorneBex.Mvvm.Notification;
 using DorneBex.Mvvm.ViewModel;
 using DorneBex.Mvvm.ViewModel.Validation;
 
@@ -203,13 +204,21 @@ public partial class CopyMapViewModel : ScreenViewModel<CopyMapMessage>
                 // Close everything and get out of here
                 await Message.Close(false);
             }
+            catch (Exception exception)
+            {
+                // A failed copy has already been deleted, so the screen closes with false and
+                // the user is told.
+                Logger.LogError(exception, "Failed to copy the map");
+                await Message.Close(false);
+                await UserNotification.ShowError(Resource.Something_went_wrong_when_creating_the_map, Resource.Error);
+            }
         }
     }
 
     /// <summary>
     /// Any exception here, including cancellation, is caught below. The catch then tries to delete
     /// "&lt;mapName&gt;.hmf" under the Maps special path, and the folder too if it is empty. The
-    /// exception is not passed on to the caller.
+    /// exception is then passed on to the caller.
     /// </summary>
     private async Task CopyMapData(string mapName, MapProjectIdentifier sourceProjectIdentifier, IGeoMapStorage copiedMapStorage, IProgressNotifier progressMessage)
     {
@@ -399,6 +408,8 @@ public partial class CopyMapViewModel : ScreenViewModel<CopyMapMessage>
                 // A cleanup failure is only logged.
                 Logger.LogError(ex2, "Failed to delete copied map on cancel");
             }
+
+            throw;
         }
     }
 
