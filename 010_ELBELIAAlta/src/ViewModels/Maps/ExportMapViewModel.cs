@@ -106,7 +106,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
                     "TestWeight" => true,
                     _ => false
                 };
-                if( isHidden )
+                if( isHidden && t2.Name is not ("Weight" or "Moisture" or "TestWeight") )
                 {
                     return -1;
                 }
@@ -118,7 +118,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
                     "TestWeight" => true,
                     _ => false
                 };
-                if( isHidden )
+                if( isHidden && t1.Name is not ("Weight" or "Moisture" or "TestWeight") )
                 {
                     return 1;
                 }
@@ -164,7 +164,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
                                                                            // user wants to cancel the export.
                                                                            lock( this )
                                                                            {
-                                                                               _exporter.Cancel();
+                                                                               _exporter?.Cancel();
                                                                            }
                                                                        }, Resource.Yes),
                                                                        NotificationAction.NoOp(Resource.No));
@@ -254,6 +254,10 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
     /// </summary>
     private async Task ConfirmStartExport()
     {
+        lock( this )
+        {
+            _exporter = null;
+        }
         IsExporting = true;
         // The export runs off the UI thread so progress updates and the cancel prompt stay
         // responsive.
@@ -286,6 +290,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
         try
         {
             List<SpatialAttributeViewModel> identifierAttributes = null;
+            bool loadFailed = false;
             try
             {
                 await Task.Run(async () =>
@@ -377,6 +382,7 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
                     {
                         // Errors inside the task are reported and close the screen here, so they
                         // do not reach the outer catch.
+                        loadFailed = true;
                         await UserNotification.ShowError(ex.Message, Resource.ExportOptionsViewModel_SelectOk_The_map_export_was_cancelled);
 
                         // close the dialog so that user can adjust the settings outside the dialog.
@@ -388,6 +394,11 @@ public partial class ExportMapViewModel : ScreenViewModel<ExportMapMessage>
             {
                 await Message.TryHide();
                 await UserNotification.ShowError(ex.Message, Resource.ExportOptionsViewModel_SelectOk_The_map_export_was_cancelled);
+                return;
+            }
+
+            if( loadFailed )
+            {
                 return;
             }
 
