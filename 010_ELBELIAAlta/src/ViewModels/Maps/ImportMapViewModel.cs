@@ -391,7 +391,7 @@ public partial class ImportMapViewModel : ScreenViewModel<ImportMapMessage>, IMa
                 new MapImportArguments(
                     filePath.NameWithoutExtension.Trim(),
                     string.Format(CultureInfo.CurrentCulture, Resource.ImportToolboxViewModel_FillinMapInformation_Imported_from___0_, filePath)))
-            .ConfigureAwait(false);
+            .ConfigureAwait(true);
     }
 
     /// <summary>
