@@ -885,9 +885,9 @@ public partial class MapInfoViewModel : ViewModelBase, ISettingPanelItem, IParen
                 return 1;
             }
 
-            // Newest modification first. When y has no modified time the result is 0, so maps
-            // without a time keep their relative order.
-            return y.LastModifiedTime?.CompareTo(x.LastModifiedTime) ?? 0;
+            // Newest modification first. Maps without a modified time sort after those that have
+            // one, and two maps without a time compare as equal.
+            return Nullable.Compare(y.LastModifiedTime, x.LastModifiedTime);
         }
 
         public string DisplayName => Resource.Updated;
