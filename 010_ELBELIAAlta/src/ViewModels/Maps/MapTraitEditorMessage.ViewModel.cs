@@ -215,11 +215,11 @@ public sealed partial class MapTraitEditorViewModel : ScreenViewModel<MapTraitEd
             }
             
             SelectedTrait.PickListValues = PickListValues.Select(s => s.Value).ToList();
-            // With an empty list MaxBy returns null and the next line throws.
+            // With an empty list MaxBy returns null and the edited length is kept.
             var maxCharLength = SelectedTrait.PickListValues.MaxBy(s => s.Length);
             // Length is taken from the longest pick-list value, e.g. "a", "abc" gives 3,
             // overriding the edited length.
-            Length = maxCharLength.Length;
+            Length = maxCharLength?.Length ?? Length;
         }
         else
         {
