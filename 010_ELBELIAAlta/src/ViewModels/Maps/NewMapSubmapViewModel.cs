@@ -56,9 +56,9 @@ namespace ELBELIA.Alta.ViewModels.Maps
         private uint _startingPlot;
 
         /// <summary>
-        /// Changing the ending range raises a change for StartingRange so the start's upper-bound
-        /// check is shown against the new end; the start does the same for the end, keeping both
-        /// errors in step.
+        /// Changing the ending range raises a change for StartingRange and revalidates it, so the
+        /// start's upper-bound check is shown against the new end; the start does the same for the
+        /// end, keeping both errors in step.
         /// </summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(StartingRange))]
@@ -139,13 +139,29 @@ namespace ELBELIA.Alta.ViewModels.Maps
         /// Every change to the four bounds re-queries CanSelectOk, so OK is enabled only while no
         /// validation error is present.
         /// </summary>
-        partial void OnStartingRangeChanged(uint value) => InvalidateCommands();
+        partial void OnStartingRangeChanged(uint value)
+        {
+            ValidateProperty(EndingRange, nameof(EndingRange));
+            InvalidateCommands();
+        }
 
-        partial void OnStartingPlotChanged(uint value) => InvalidateCommands();
+        partial void OnStartingPlotChanged(uint value)
+        {
+            ValidateProperty(EndingPlot, nameof(EndingPlot));
+            InvalidateCommands();
+        }
 
-        partial void OnEndingRangeChanged(uint value) => InvalidateCommands();
+        partial void OnEndingRangeChanged(uint value)
+        {
+            ValidateProperty(StartingRange, nameof(StartingRange));
+            InvalidateCommands();
+        }
 
-        partial void OnEndingPlotChanged(uint value) => InvalidateCommands();
+        partial void OnEndingPlotChanged(uint value)
+        {
+            ValidateProperty(StartingPlot, nameof(StartingPlot));
+            InvalidateCommands();
+        }
 
         private bool CanSelectOk() => !HasErrors;
 
