@@ -392,6 +392,10 @@ public partial class MoistureCurveCalibrator : ICalibrator
             }
 
             IsValidCurve = isValidCurve;
+            if (!isValidCurve)
+            {
+                OnIsValidCurveChanged(isValidCurve);
+            }
         }
 
         partial void OnIsValidCurveChanged(bool value)
