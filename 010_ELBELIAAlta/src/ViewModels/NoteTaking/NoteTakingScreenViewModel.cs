@@ -233,6 +233,7 @@ public partial class NoteTakingScreenViewModel : SubNavigationScreenViewModel<No
 		TemplateContext.TemplateChanged -= OnTemplateChanged;
 		TemplateContext.SelectedTraitChanged -= OnSelectedTraitChanged;
 		NotesNavigator.CollectionOrderChanged -= OnCollectionOrderChanged;
+		NotesNavigator.CurrentEditorChanged -= WhenNotesNavigatorCurrentEditorChanged;
 		_identifierContext.SelectedIdChanged -= OnSelectedIdsChanged;
 		_storage.SettingChanged -= OnSettingChanged;
 	}
