@@ -197,9 +197,10 @@ public sealed partial class NoteTakingSettingsViewModel : ScreenViewModel<NoteTa
 		int traitsPerPage =
 			await GetTraitsPerPage(_mapStorageAccess.CachedStorage)
 				.ConfigureAwait(false);
-		// Sets the field directly so that loading does not raise a change notification or save the
-		// value again.
+		// Sets the field directly so that loading does not save the value again; the change is
+		// still announced so the view shows the stored value.
 		_traitsPerPage = traitsPerPage;
+		OnPropertyChanged(nameof(TraitsPerPage));
 
 		// Refreshed on every appearance, since the order may have changed while this screen was
 		// hidden.
