@@ -131,7 +131,15 @@ public sealed partial class NoteTakingTraitRowHeaderViewModel
         // the saved values.
         if (Trait is not null && Trait.Equals(e.Trait))
         {
-            Trait = e.Trait;
+            var oldTrait = Trait;
+            OnPropertyChanging(nameof(Trait));
+            _trait = e.Trait;
+            OnTraitChanged(oldTrait, e.Trait);
+            OnPropertyChanged(nameof(Trait));
+            OnPropertyChanged(nameof(DataType));
+            OnPropertyChanged(nameof(Icon));
+            OnPropertyChanged(nameof(Length));
+            OnPropertyChanged(nameof(Name));
         }
     }
 
