@@ -157,10 +157,13 @@ public class DecimalSettingViewModel : DeviceSettingViewModel<double>
 
     public override void Undo()
     {
+        _isInvalidDecimalValue = false;
         base.Undo();
         // After undo, the typed text is rebuilt from the restored value so the two stay
         // consistent.
         _stringValue = Setting.Formatter != null ? Setting.Formatter.GetValueAsString(DisplayValue, DevicePropertyFormatter.DisplayUnits) : DisplayValue.ToString(CultureInfo.CurrentCulture);
+        ValidateProperty(_stringValue, nameof(StringValue));
+        OnPropertyChanged(nameof(StringValue));
     }
 
     protected override object CoerceDisplayValue(object value)
