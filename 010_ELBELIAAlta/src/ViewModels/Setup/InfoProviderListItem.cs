@@ -75,9 +75,9 @@ public sealed class InfoProviderListItem : SettingPanelItem
         }
         else
         {
-            // Reached when Info is null or has zero or several entries; a null Info throws here
-            // even though the branch above tests for null.
-            children = _infoProvider.Info.Select(setting => new InfoCategory(
+            // Reached when Info is null or has zero or several entries; a null Info gives no
+            // children.
+            children = info is null ? Enumerable.Empty<ISettingPanelItem>() : info.Select(setting => new InfoCategory(
                 setting,
                 _descriptionProvider,
                 _settingsContentProvider,
