@@ -92,9 +92,12 @@ namespace ELBELIA.Alta.ViewModels.Setup
         /// <param name="child">The child.</param>
         public void RemoveDirtyChild(IPersistableSetupItem child)
         {
-            // No child check is made on removal; the parent drops this wrapper even if IsDirty is
-            // still true, and the parent's check then throws.
-            Parent.RemoveDirtyChild(this);
+            // No child check is made on removal; the parent drops this wrapper only once IsDirty
+            // is false.
+            if (!IsDirty)
+            {
+                Parent.RemoveDirtyChild(this);
+            }
 
             OnPropertyChanged(nameof(IsDirty));
         }
@@ -105,7 +108,10 @@ namespace ELBELIA.Alta.ViewModels.Setup
         /// <param name="child">The child.</param>
         public void RemoveInvalidChild(IPersistableSetupItem child)
         {
-            Parent.RemoveInvalidChild(this);
+            if (!IsInvalid)
+            {
+                Parent.RemoveInvalidChild(this);
+            }
 
             OnPropertyChanged(nameof(IsInvalid));
         }
