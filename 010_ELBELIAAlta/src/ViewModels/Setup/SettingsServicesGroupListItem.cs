@@ -52,6 +52,7 @@ public class SettingsServicesGroupListItem : PersistableSettingsProviderList
       : base(parent, builder, loggerFactory)
     {
         _settingsProvider = settingsProvider ?? throw new ArgumentNullException(nameof(settingsProvider));
+        _loggerFactory = loggerFactory;
     }
 
     public IDescriptionProvider? DescriptionProvider => SettingsProvider?.DescriptionProvider;
@@ -120,7 +121,7 @@ public class SettingsServicesGroupListItem : PersistableSettingsProviderList
 
         // Items with children come first. Between two SettingPanelItems, a set Order beats a null
         // one only when it is zero or less; two set Orders compare by value. If that decides
-        // nothing, a SettingPropertyGroup on the left sorts first, and otherwise the names compare
+        // nothing, a SettingPropertyGroup sorts before an item of another kind, and otherwise the names compare
         // naturally, ignoring case.
         items.Sort((item1, item2) =>
         {
@@ -153,9 +154,14 @@ public class SettingsServicesGroupListItem : PersistableSettingsProviderList
                         return -1;
                     }
 
-                    if (item1 is SettingPropertyGroup)
+                    if (item1 is SettingPropertyGroup && item2 is not SettingPropertyGroup)
                     {
                         return -1;
+                    }
+
+                    if (item2 is SettingPropertyGroup && item1 is not SettingPropertyGroup)
+                    {
+                        return 1;
                     }
                 }
             }
