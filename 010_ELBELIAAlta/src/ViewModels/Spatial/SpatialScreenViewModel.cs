@@ -290,7 +290,7 @@ namespace ELBELIA.Alta.ViewModels.Spatial
             // At 0.5 and above, zoom shrinks by a quarter, e.g. 4 becomes 3. The setter clamps the
             // result to ZoomMin.
             if (ZoomValue < 0.5)
-                ZoomValue -= -.1;
+                ZoomValue -= .1;
             else
                 ZoomValue *= .75;
         }
