@@ -50,11 +50,13 @@ public sealed class StringSpatialSetting : SpatialSetting
         // false otherwise so callers know nothing was written.
         if ((_saveAction is not null) && (_savedValue != DisplayValue as string))
         {
-            // The baseline is updated before the save runs, so if the save throws, the next save
-            // with the same text is skipped.
-            _savedValue = DisplayValue as string;
+            // The baseline is updated only after the save completes, so if the save throws, the
+            // next save with the same text runs again.
+            var valueToSave = DisplayValue as string;
 
             await _saveAction(this);
+
+            _savedValue = valueToSave;
 
             return true;
         }
