@@ -93,7 +93,7 @@ public sealed partial class SpatialAttributeSelectorViewModel : ScreenViewModel<
     /// </summary>
     private void WhenTemplateChanges(object sender, TemplateChangedEventArgs e)
     {
-        if (e.Template is null)
+        if (e.Template is null || TraitsAndIds is null)
         {
             return;
         }
