@@ -177,7 +177,7 @@ public abstract class SubNavigationScreenViewModel<T> : ScreenViewModel<T>, IVie
 
     private void InvalidateBack()
     {
-        _navigateBackCommand!.InvalidateCanExecute();
+        _navigateBackCommand?.InvalidateCanExecute();
     }
 
     private async Task SubNavigateBack()
