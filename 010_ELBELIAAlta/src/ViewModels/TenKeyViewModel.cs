@@ -221,8 +221,8 @@ namespace ELBELIA.Alta.ViewModels
 			_noteTakingNavigator.CurrentEditorChanged += OnCurrentEditorChanged;
 
 			IsDayChecked = true;
-			SelectedDate = DateTime.Now;
-			UpdateDates(SelectedDate);
+			SelectedDate = default;
+			UpdateDates(DateTime.Now);
 
 			EventManager.RegisterClassHandler(typeof(UIElement),
 				Keyboard.PreviewGotKeyboardFocusEvent,
@@ -581,7 +581,7 @@ namespace ELBELIA.Alta.ViewModels
 
 					// Writes only when the text differs, so the Enter press is not consumed
 					// without a change.
-					if (fe.DataContext is ComboBox combo && combo.IsEditable && combo.Text != CurrentListItem)
+					if (FindParent<ComboBox>(fe) is { } combo && combo.IsEditable && combo.Text != CurrentListItem)
 					{
 						combo.Text = CurrentListItem;
 						return;
@@ -878,9 +878,10 @@ namespace ELBELIA.Alta.ViewModels
 				// around inside the calendar popup.
 				ShowDateSelector = true;
 
-				if (e.NewFocus as DatePickerTextBox is { } dateText && !string.IsNullOrEmpty(dateText.Text))
+				if (e.NewFocus as DatePickerTextBox is { } dateText && !string.IsNullOrEmpty(dateText.Text)
+					&& DateTime.TryParse(dateText.Text, CultureInfo.CurrentUICulture, DateTimeStyles.None, out var typedDate))
 				{
-					UpdateDates(Convert.ToDateTime(dateText.Text, CultureInfo.CurrentUICulture));
+					UpdateDates(typedDate);
 				}
 				else if (e.NewFocus as DatePicker is { } datePick && datePick.SelectedDate is { } dateVal)
 				{
