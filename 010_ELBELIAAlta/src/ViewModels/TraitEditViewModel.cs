@@ -553,8 +553,8 @@ namespace ELBELIA.Alta.ViewModels
         value = string.Empty;
       }
 
-      // Only one blank entry is allowed: if the list already holds one, nothing is added.
-      if (PickListValues.Any(item => string.IsNullOrWhiteSpace(item.Value)))
+      // Only one blank entry is allowed: a blank value is not added if the list already holds one.
+      if (value.Length == 0 && PickListValues.Any(item => string.IsNullOrWhiteSpace(item.Value)))
       {
         return;
       }
