@@ -74,7 +74,7 @@ public sealed partial class TraitSelectionViewModel : ScreenViewModel<TraitSelec
         if (message.EditType == null)
         {
             TraitSelector.SelectedTraits.Clear();
-            message.SelectedTraits.ForEach(t => TraitSelector.SelectedTraits.Add(t));
+            message.SelectedTraits?.ForEach(t => TraitSelector.SelectedTraits.Add(t));
 
             IsExclusiveEdit = false;
             _showAddButton = true;
