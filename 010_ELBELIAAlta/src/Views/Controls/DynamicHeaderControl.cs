@@ -113,8 +113,8 @@ namespace ELBELIA.Alta.Views.Controls
 		public override void OnApplyTemplate()
 		{
 			base.OnApplyTemplate();
-			// The canvas and the middle presenter are required. The left and right presenters are
-			// cast here, and later code uses them without a null check.
+			// The canvas and the middle presenter are required. The left presenter is cast here,
+			// and later code uses it without a null check. The right presenter is optional.
 			_canvas = GetTemplateChild(PartCanvas) as Canvas;
 			_leftContentPresenter = GetTemplateChild(PartLeftContentPresenter) as ContentPresenter;
 			_middleContentPresenter = GetTemplateChild(PartMiddleContentPresenter) as ContentPresenter;
@@ -135,7 +135,10 @@ namespace ELBELIA.Alta.Views.Controls
 			// re-layout.
 			_canvas.SizeChanged += WhenContentSizeChanges;
 			_middleContentPresenter.SizeChanged += WhenContentSizeChanges;
-			_rightContentPresenter.SizeChanged += WhenContentSizeChanges;
+			if (_rightContentPresenter != null)
+			{
+				_rightContentPresenter.SizeChanged += WhenContentSizeChanges;
+			}
 
 			UpdatePositions();
 		}
@@ -213,7 +216,10 @@ namespace ELBELIA.Alta.Views.Controls
 			double availableHeight = Math.Max(0, _canvas.ActualHeight - Padding.Top - Padding.Bottom);
 			_leftContentPresenter.Height = availableHeight;
 			_middleContentPresenter.Height = availableHeight;
-			_rightContentPresenter.Height = availableHeight;
+			if (_rightContentPresenter != null)
+			{
+				_rightContentPresenter.Height = availableHeight;
+			}
 
 			double availableWidth = _canvas.ActualWidth;
 			if (double.IsNaN(availableWidth) || availableWidth <= 0)
