@@ -335,7 +335,7 @@ public partial class LinearGaugeLegacy : IWinView
 
             var maxMarkerBottomMarkerOffsetValue = 0.0;
             // A marker within 1% of the top, or a value of about zero, is treated as unset and
-            // hidden. When hidden, the bottom offset stays 0 for the overlap test further down.
+            // hidden. When hidden, the overlap test further down is skipped.
             if (maxMarkerMarginFromTop < 0.01 || Math.Abs(MaxMarkerValue) < 0.001)
             {
                 MaxLineMarker.Visibility = Visibility.Collapsed;
@@ -393,7 +393,8 @@ public partial class LinearGaugeLegacy : IWinView
                     // When the mid and max lines come within half a marker height of each other,
                     // only one is shown so their labels do not overlap. The max marker wins unless
                     // it sits above the mid marker.
-                    if (Math.Abs(maxMarkerBottomMarkerOffsetValue - bottomMarginValue) <
+                    if (MaxLineMarker.Visibility == Visibility.Visible &&
+                        Math.Abs(maxMarkerBottomMarkerOffsetValue - bottomMarginValue) <
                         Math.Max(midMarkerHeight, maxMarkerHeight))
                     {
                         if (maxMarkerBottomMarkerOffsetValue > bottomMarginValue)
