@@ -11,10 +11,13 @@ namespace ELBELIA.Alta.Views.Converters
 	{
 		/// <summary>
 		/// Holds the exact text the user typed, from the last successful ConvertBack, so the next
-		/// Convert echoes it rather than reformatting the parsed number. This keeps partial input
-		/// like "1." or "2.50" from being rewritten while the user types.
+		/// Convert echoes it, when the value still matches, rather than reformatting the parsed
+		/// number. This keeps partial input like "1." or "2.50" from being rewritten while the user
+		/// types.
 		/// </summary>
 		private string _lastConvertBackString;
+
+		private double _lastConvertBackValue;
 
 		/// <summary>
 		/// Converts a double value to a string with the specified format.
@@ -39,9 +42,12 @@ namespace ELBELIA.Alta.Views.Converters
 				formatString = "0.####";
 			}
 
-			// The echoed text wins over the format only once. It is cleared straight after use, so
-			// any later source change is formatted normally, e.g. 2.5 with "0.####" gives "2.5".
-			string result = _lastConvertBackString ?? doubleValue.ToString(formatString);
+			// The echoed text wins over the format only once, and only if the value equals the
+			// parsed text. It is cleared straight after use, so any later source change is
+			// formatted normally, e.g. 2.5 with "0.####" gives "2.5".
+			string result = _lastConvertBackString != null && doubleValue.Equals(_lastConvertBackValue)
+				? _lastConvertBackString
+				: doubleValue.ToString(formatString);
 			_lastConvertBackString = null;
 			return result;
 		}
@@ -65,6 +71,7 @@ namespace ELBELIA.Alta.Views.Converters
 			if (double.TryParse(stringValue, out double result))
 			{
 				_lastConvertBackString = stringValue;
+				_lastConvertBackValue = result;
 				return result;
 			}
 			return null;
