@@ -219,7 +219,7 @@ namespace ELBELIA.Alta.Views
 
         if (ViewModel?.SelectedMap != null)
         {
-          if (ViewModel.SelectedMap.HasChildren)
+          if (AllowSubMapSelection && ViewModel.SelectedMap.HasChildren)
           {
             // Below one pixel counts as closed; an open panel is left alone.
             if (SubMapListBoxGrid.ActualWidth < 1)
