@@ -275,8 +275,8 @@ public class CanData
     public static CanData CreateRpdoData(byte[] data, byte index, byte receiver)
     {
         // Sender is 0, so GetSlaveCanAddress returns the receiver. GetCommandId adds Index for
-        // RPDO2-4: CreateRpdo2Data(data, 0x05) yields 0x300 + 0 + 2 = 0x302, while RPDO1 ignores
-        // Index and yields 0x200.
+        // RPDO2-4: CreateRpdo2Data(data, 0x05) yields 0x300 + 0x05 + 2 = 0x307, while RPDO1 ignores
+        // Index and yields 0x205.
         return new CanData(index, 0, receiver, data, CanOpen.GetRpdoPacketTypeFromIndex(index));
     }
 
@@ -501,9 +501,10 @@ public class CanData
     /// <returns>System.Int16.</returns>
     public short GetUniversalCommandId()
     {
-        // CANopen ids are derived from PacketType, Sender and Index, so the same inputs always
-        // give the same id. Plain packets return CommandId widened to short.
-        return IsCanOpen ? GetCommandId(PacketType, Sender, Index) : CommandId;
+        // CANopen ids are derived from PacketType, the node (Sender, or Receiver when Sender is 0)
+        // and Index, so the same inputs always give the same id. Plain packets return CommandId
+        // widened to short.
+        return IsCanOpen ? GetCommandId(PacketType, Sender == 0 ? Receiver : Sender, Index) : CommandId;
     }
 
     /// <summary>
