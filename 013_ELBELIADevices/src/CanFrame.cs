@@ -69,7 +69,7 @@ namespace ELBELIA.Devices
 				if (EscapedPacket == null || EscapedPacket.Length < 6)
 					return Array.Empty<byte>();
 
-				int packetDataLength = EscapedPacket.Length - 6;
+				int packetDataLength = Math.Max(0, EscapedPacket.Length - 6 - CrcLength);
 				// Clamping to the bytes actually present keeps SubArray in range when a frame
 				// declares more data than it carries.
 				int dataLenth = Math.Min(DataLength, packetDataLength);
@@ -99,12 +99,12 @@ namespace ELBELIA.Devices
 		/// than the amount specified by the frame. This is common for CAN open frames.
 		/// </summary>
 		public bool HasDataTruncation =>
-			EscapedPacket != null && EscapedPacket.Length >= 6 && EscapedPacket.Length < 6 + DataLength;
+			EscapedPacket != null && EscapedPacket.Length >= 6 && EscapedPacket.Length - CrcLength < 6 + DataLength;
 
 		/// <summary>
 		/// True if the frame represents a CAN open packet
 		/// </summary>
-		public bool IsCanOpen => IsCanOpenPacket(EscapedPacket ?? RawPacket);
+		public bool IsCanOpen => IsCanOpenPacket(RawPacket);
 
 		/// <summary>
 		/// True if the frame is a valid packet
@@ -345,9 +345,13 @@ namespace ELBELIA.Devices
 
 		public override int GetHashCode()
 		{
-			// Hashing uses array identity while Equals compares contents, so two equal frames
-			// built from different arrays can hash differently.
-			return RawPacket?.GetHashCode() ?? 0;
+			// Hashing uses the packet contents, matching Equals.
+			if (RawPacket == null)
+				return 0;
+			var hash = new HashCode();
+			foreach (byte packetByte in RawPacket)
+				hash.Add(packetByte);
+			return hash.ToHashCode();
 		}
 
 		/// <summary>
