@@ -354,18 +354,19 @@ public class CanPacketProcessor : IAsyncDisposable
                     (byte)0xEF,
                     0x00
                 });
+
+            // The timer is started under the lock, before the clear to send is written, and fires
+            // once; a period of -1 ms disables repetition. Each data frame pushes it back by the
+            // full timeout.
+            _receiveMultiPacketTimer = new Timer(WhenReceiveMultiPacketTimerExpires,
+                canFrame,
+                TimeSpan.FromMilliseconds(ReceiveTimeout),
+                TimeSpan.FromMilliseconds(-1));
         }
 
         // The clear to send is written after the lock is released, so replies that arrive
         // meanwhile are not blocked by the port write.
         await _canPort.Write(packetFrame).ConfigureAwait(false);
-
-        // The timer is started only after the clear to send is written and fires once; a period of
-        // -1 ms disables repetition. Each data frame pushes it back by the full timeout.
-        _receiveMultiPacketTimer = new Timer(WhenReceiveMultiPacketTimerExpires,
-            canFrame,
-            TimeSpan.FromMilliseconds(ReceiveTimeout),
-            TimeSpan.FromMilliseconds(-1));
     }
 
     private Task OnSendOperationTimeout(MultiPacketSendOperation operation)
@@ -574,6 +575,11 @@ public class CanPacketProcessor : IAsyncDisposable
             {
                 using (await _lock.WaitAsyncAsDisposable().ConfigureAwait(false))
                 {
+                    if (State != MultiPacketState.Receiving)
+                    {
+                        return;
+                    }
+
                     _logger.LogError("{Processor} timed out waiting for multi packet to complete", this);
                     foreach (var received in _receivedDataPackets)
                     {
