@@ -1561,7 +1561,8 @@ public abstract class ComponentContainer : IComponentContainer, ISettingsProvide
 					// on. If the replacement also fails validation, PreviewCoercion is raised
 					// again. This can recurse for as long as listeners keep supplying values that
 					// fail validation.
-					TrySetPropertyValue( propertyName, e.NewValue, true, diagnostic, out coerced );
+					TrySetPropertyValue( propertyName, e.NewValue, true, diagnostic, out _ );
+					coerced = true;
 					return;
 				}
 
