@@ -63,6 +63,8 @@ namespace ELBELIA.Devices
 			// off while another is still stopping.
 			foreach (var module in modules)
 				module.SetIsDiagnosticsEnabled(false);
+
+			IsDiagnosticsEnabled = false;
 		}
 
 		/// <summary>
