@@ -38,10 +38,9 @@ public class DeviceCommandResult : IDeviceCommandResult
     }
     public int? CommandKey { get; set; }
     /// <summary>
-    /// True only when completed with a result; a cancelled task counts as complete and not faulted,
-    /// so cancellation also reports true here.
+    /// True only when completed with a result; a cancelled or failed command reports false here.
     /// </summary>
-    public bool CompletedSuccessfully => _completion.Task.IsCompleted && !_completion.Task.IsFaulted;
+    public bool CompletedSuccessfully => _completion.Task.IsCompletedSuccessfully;
     public Exception? Exception { get; private set; }
     public bool IsComplete => _completion.Task.IsCompleted;
     public bool IsPending { get; internal set; }
