@@ -89,6 +89,10 @@ public static class CategorizedPropertyContainerExtensions
                 // Re-sorted after each addition so the list stays ordered by SortOrder.
                 containerList1.Sort((a, b) => a.SortOrder.CompareTo(b.SortOrder));
             }
+            else
+            {
+                container.Combine(container2);
+            }
         }
     }
 }
