@@ -200,6 +200,8 @@ public static class DevicePropertyFormatter
             };
         }
 
+        devicePropertyUnits ??= new DevicePropertyUnits(Unit.None);
+
         switch (DisplayUnits)
         {
             case Units.Metric:
