@@ -65,10 +65,9 @@ public class EnumValidator<T> : DevicePropertyValueValidator
 
         if (value is string stringValue)
         {
-            // The TryParse result is ignored. On failure parsedValue is zero, so it is returned
-            // only if zero is a defined member; otherwise control falls through to ChangeType.
-            Enum.TryParse(stringValue, out T parsedValue);
-            if (Enum.IsDefined(typeof(T), parsedValue))
+            // A failed parse, or a parsed value that is not a defined member, falls through to
+            // ChangeType.
+            if (Enum.TryParse(stringValue, out T parsedValue) && Enum.IsDefined(typeof(T), parsedValue))
             {
                 return parsedValue;
             }
