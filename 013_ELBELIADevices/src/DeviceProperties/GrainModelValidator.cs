@@ -78,7 +78,7 @@ public class GrainModelValidator : DevicePropertyValueValidator
                                          ?? (Enum.TryParse(textValue, out GrainModel model)
                                                  ? model
                                                  : GrainModel.Unknown),
-                    IComparable comparableValue => this.AvailableGrainTypeInformation.FirstOrDefault(i => comparableValue.CompareTo((int)i.GrainModel) == 0)
+                    IComparable comparableValue => this.AvailableGrainTypeInformation.FirstOrDefault(i => comparableValue.CompareTo(Convert.ChangeType((int)i.GrainModel, comparableValue.GetType())) == 0)
                                                     ?.GrainModel,
                     _ => (GrainModel)ConvertType(value)!
                 };
