@@ -69,8 +69,10 @@ internal sealed class PropertyQueryListener : IDisposable
         {
             if (_properties.Contains(property))
             {
-                // Unlike the error path, the handlers stay attached here until Dispose.
+                // As on the error path, the handlers are detached here.
                 _properties.Remove(property);
+                property.QueryError -= WhenQueryErrorOccurs;
+                property.ValueReceived -= WhenValueIsReceived;
             }
 
             if (_properties.Count == 0)
