@@ -145,7 +145,7 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
             
             await Task.WhenAll(Actuators.Select(async a =>
             {
-                await Task.WhenAny(a.Open(), Task.FromCanceled(cts.Token)).ConfigureAwait(false);
+                await Task.WhenAny(a.Open(), Task.Delay(Timeout.Infinite, cts.Token)).ConfigureAwait(false);
                 cts.Token.ThrowIfCancellationRequested();
             })).ConfigureAwait(false);
         }
@@ -188,7 +188,7 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
             
             await Task.WhenAll(Actuators.Select(async a =>
             {
-                await Task.WhenAny(a.Close(), Task.FromCanceled(cts.Token)).ConfigureAwait(false);
+                await Task.WhenAny(a.Close(), Task.Delay(Timeout.Infinite, cts.Token)).ConfigureAwait(false);
                 cts.Token.ThrowIfCancellationRequested();
             })).ConfigureAwait(false);
         }
@@ -367,7 +367,7 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
                 }
 
                 var done = await HasRetrievedPlotData().ConfigureAwait(false);
-                if (!done)
+                if (done)
                 {
                     if (!_flushCount.ContainsKey(CurrentObserver))
                     {
@@ -394,7 +394,7 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
                 _flushCount.Add(CurrentObserver, 0);
                 
                 var done = await HasRetrievedPlotData().ConfigureAwait(false);
-                if (!done)
+                if (done)
                 {
                     await NotifyPlotDataReceived().ConfigureAwait(false);
                 }
