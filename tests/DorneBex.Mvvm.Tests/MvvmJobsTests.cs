@@ -46,6 +46,57 @@ public class ScreenNavigationTests
         Assert.Same(first.ViewModel, Assert.IsType<TestView>(host.Presenter.Content).ViewModel);
         Assert.False(await host.ViewHost.GoBack());
     }
+
+    [Fact]
+    public void ViewIsFoundByNameWhenItsViewModelIsDeclaredFirst()
+    {
+        var views = new ViewFactory(Microsoft.Extensions.Logging.Abstractions.NullLogger<ViewFactory>.Instance);
+
+        Assert.IsType<LookupSampleView>(views.GetViewForViewModel<LookupSampleViewModel>());
+    }
+
+    [Fact]
+    public async Task LoadedWizardStepEnablesOkAndAClearedStepDoesNotBreakDispose()
+    {
+        var wizard = new SampleWizardViewModel();
+        var okChanged = false;
+        wizard.OkCommand.CanExecuteChanged += (_, _) => okChanged = true;
+        var step = new SampleWizardStep();
+
+        await wizard.Load(step);
+
+        Assert.True(okChanged);
+        Assert.True(wizard.OkCommand.CanExecute(null));
+
+        wizard.CurrentStep = null;
+        wizard.Dispose();
+
+        Assert.True(step.IsDisposed);
+    }
+}
+
+// Declared before its view, so a name search over the assembly meets the view model first.
+public sealed class LookupSampleViewModel : ViewModelBase
+{
+}
+
+public sealed class LookupSampleView : IView
+{
+    public IViewModel ViewModel { get; private set; } = null!;
+
+    public void BindViewModel(IViewModel viewModel) => ViewModel = viewModel;
+}
+
+public sealed class SampleWizardStep : WizardStep
+{
+    protected override bool CanSelectOk() => true;
+
+    protected override Task<IView?> CreateView() => Task.FromResult<IView?>(new TestView());
+}
+
+public sealed class SampleWizardViewModel : WizardViewModel<SampleScreenMessage, SampleWizardStep>
+{
+    public Task Load(SampleWizardStep step) => LoadStep(step);
 }
 
 public class NotificationTests
@@ -168,6 +219,22 @@ public partial class ValidatedViewModel : ViewModelBase
     private string GetMaximumError(string name) => $"{name} must exceed {Minimum}";
 }
 
+public partial class ErrorMethodViewModel(string label) : ViewModelBase
+{
+    [ObservableProperty, NotifyDataErrorInfo, Required(ErrorMethodName = nameof(GetError))]
+    private string? _name;
+
+    [ObservableProperty, NotifyDataErrorInfo, Range(1, 10, ErrorMethodName = nameof(GetError))]
+    private int _count;
+
+    [ObservableProperty, NotifyDataErrorInfo, GreaterThan(nameof(Count), ErrorMethodName = nameof(GetError))]
+    private int _maximum;
+
+    public void Validate() => ValidateAllProperties();
+
+    private string GetError(string name) => $"{name} fails in {label}";
+}
+
 public class ValidationTests
 {
     [Fact]
@@ -206,6 +273,19 @@ public class ValidationTests
         Assert.Null(attribute.GetValidationResult(2.5, context));
         Assert.NotNull(attribute.GetValidationResult(2L, context));
         Assert.NotNull(attribute.GetValidationResult(null, context));
+    }
+
+    [Fact]
+    public void ErrorMethodMessagesComeFromTheModelBeingValidated()
+    {
+        new ErrorMethodViewModel("first").Validate();
+        var second = new ErrorMethodViewModel("second");
+
+        second.Validate();
+
+        Assert.Equal("Name fails in second", Assert.Single(second.GetErrors(nameof(ErrorMethodViewModel.Name))).ErrorMessage);
+        Assert.Equal("Count fails in second", Assert.Single(second.GetErrors(nameof(ErrorMethodViewModel.Count))).ErrorMessage);
+        Assert.Equal("Maximum fails in second", Assert.Single(second.GetErrors(nameof(ErrorMethodViewModel.Maximum))).ErrorMessage);
     }
 
     private static string[] ErrorProperties(ValidatedViewModel viewModel)
