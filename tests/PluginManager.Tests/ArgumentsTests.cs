@@ -34,6 +34,15 @@ public class ArgumentsTests
     }
 
     [Fact]
+    public void ValuesAfterARepeatedDataDirectorySwitchAreDataDirectories()
+    {
+        var arguments = Parse("-d", "data1", "-i", "My.mpb1", "-d", "data2");
+
+        Assert.Equal(Path.GetFullPath("My.mpb1"), arguments.ManifestFile);
+        Assert.Equal([Path.GetFullPath("data1"), Path.GetFullPath("data2")], arguments.DataFiles);
+    }
+
+    [Fact]
     public void TwoDifferentActionsConflict()
     {
         Assert.Equal(StartupAction.Install, Parse("-i", "-i", "My.mpb1").Action);

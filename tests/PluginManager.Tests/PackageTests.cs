@@ -130,6 +130,33 @@ public class PackageTests
         Assert.Empty(PluginManagerPaths.Current.GetSpecialPath(PluginManagerPaths.SpecialPath.Downloads).GetFiles("bad*"));
     });
 
+    [Fact]
+    public void PackageSavedUnderAnotherExtensionInstallsAndTakesMoreFiles()
+    {
+        TestRoot.Clear();
+        var files = TestRoot.CreateFolder();
+        var script = files.CombineWithFilePath("renamed.py");
+        File.WriteAllText(script, "pass");
+        var manifest = new PluginManifest
+        {
+            PluginId = Guid.NewGuid(),
+            PluginName = "renamed",
+            PluginToken = "renamed",
+            PluginVersion = new Version(1, 0, 0),
+            MinimumMirusVersion = new Version(1, 0),
+            RelativeInstallPath = "renamed",
+            PluginFileType = PluginFileType.Python,
+        };
+        var package = new MirusPluginPackage(manifest, TestRoot.Paths, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance, script);
+
+        package.Save(files.CombineWithFilePath("renamed.zip"));
+
+        Assert.Null(package.Install(CancellationToken.None).Error);
+        Assert.True(TestRoot.Paths.GetSpecialPath(MirusPaths.SpecialPath.Plugins).Combine("renamed").CombineWithFilePath("renamed.py").Exists);
+        package.AddFile(files.CombineWithFilePath("readme.txt"));
+        Assert.Contains("readme.txt", package.Manifest.PluginDataFiles);
+    }
+
     /// <summary>A saved single-plugin package with one Python file, opened as the installer opens it.</summary>
     private static MirusPluginPackage MakePackage(ILoggerFactory loggerFactory, string token, params ComponentDependency[] dependencies)
     {
