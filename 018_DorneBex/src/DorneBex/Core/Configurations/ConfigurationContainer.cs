@@ -66,7 +66,8 @@ namespace DorneBex.Core.Configurations
             {
                 var previous = _configurations.Keys.FirstOrDefault(config => config.Key == configuration.Key);
                 _logger.LogWarning("Configuration {Configuration} already existed in the container previously. Removing previous {Previous} and re-adding {Configuration}.", configuration, previous, configuration);
-                RemoveConfiguration(configuration, groupKey);
+                var previousGroup = _configurations[configuration];
+                RemoveConfiguration(configuration, _groups.First(g => g.Value == previousGroup).Key);
             }
 
             var group = _groups[groupKey];
