@@ -206,6 +206,72 @@ public class GisJobsTests
         Assert.Equal(100.0, average.SeaLevelAltitude, 6);
     }
 
+    [Fact]
+    public async Task NmeaDeviceGivesPositionsAgainAfterDisableAndEnable()
+    {
+        var port = new FakeSerialPort();
+        await using var provider = new SerialPortGnssDataProvider(port, false);
+        using var device = new NmeaGnssDevice(provider, NullLogger<NmeaGnssDevice>.Instance);
+        var positions = new ConcurrentQueue<GnssPosition>();
+        device.GnssPositionReceived += (_, e) => positions.Enqueue(e.Position);
+
+        var start = DateTime.UtcNow.AddSeconds(-10);
+        await device.Enable();
+        await device.Disable();
+        await device.Enable();
+        port.Feed(Epoch(start, "4807.038"));
+        port.Feed(Epoch(start.AddSeconds(1), "4807.100"));
+
+        await WaitUntil(() => !positions.IsEmpty);
+        Assert.Equal(48 + 7.038 / 60, positions.First().Latitude, 9);
+    }
+
+    [Fact]
+    public async Task DetectionCancelledAfterNonNmeaDataIsATimeout()
+    {
+        var port = new FakeSerialPort();
+        await using var provider = new SerialPortGnssDataProvider(port, false);
+        using var receiver = new NmeaGnssReceiver(Logs);
+        using var cancel = new CancellationTokenSource();
+
+        var detection = receiver.Detect(provider, cancel.Token);
+        await port.Opened;
+        port.Feed("garbage without a sentence");
+        await Task.Delay(200);
+        await cancel.CancelAsync();
+
+        Assert.Equal(DetectionResult.Timeout, await detection);
+    }
+
+    [Fact]
+    public void CustomSystemsWithoutAuthorityCodeEachGetTheirOwnTransformation()
+    {
+        var utm31 = ProjectedCoordinateSystem.WGS84_UTM(31, true);
+        var utm32 = ProjectedCoordinateSystem.WGS84_UTM(32, true);
+        var expected = new GnssPosition(DateTime.UtcNow, 52.0, 5.0, 0.0);
+        new SpatialReferenceServices(new TestDirectory(utm32), NullLogger.Instance).Transform(expected, GeographicCoordinateSystem.WGS84, utm32);
+        utm31.AuthorityCode = 0;
+        utm32.AuthorityCode = 0;
+        var services = new SpatialReferenceServices(new TestDirectory(utm31), NullLogger.Instance);
+        var first = new GnssPosition(DateTime.UtcNow, 52.0, 5.0, 0.0);
+        var second = new GnssPosition(DateTime.UtcNow, 52.0, 5.0, 0.0);
+
+        services.Transform(first, GeographicCoordinateSystem.WGS84, utm31);
+        services.Transform(second, GeographicCoordinateSystem.WGS84, utm32);
+
+        Assert.Equal(637294.366, first.X, 0.01);
+        Assert.Equal(expected.X, second.X, 0.01);
+        Assert.Equal(expected.Y, second.Y, 0.01);
+    }
+
+    [Fact]
+    public void SubscriptionWithEveryAtlasLevelReadsAsItsLabels()
+    {
+        var features = Devices.Hemisphere.SubscriptionFeatures.AtlasH10 | Devices.Hemisphere.SubscriptionFeatures.AtlasH30 | Devices.Hemisphere.SubscriptionFeatures.AtlasBasic;
+
+        Assert.Equal("Atlas H10, Atlas H30, Atlas Basic", Devices.Hemisphere.SubscriptionFeaturesExtensions.ToFriendlyString(features));
+    }
+
     private static readonly byte[] SourceTable = Encoding.ASCII.GetBytes(
         "SOURCETABLE 200 OK\r\nServer: TestCaster\r\nContent-Type: text/plain\r\n\r\n" +
         "STR;MOUNT1;Boulder;RTCM 3.2;1004(1),1005(10);2;GPS+GLO;NET1;USA;40.00;-105.00;1;0;sNTRIP;none;B;N;9600;\r\n" +
