@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Subjects;
@@ -7,6 +8,7 @@ using DorneBex.Gis.CoordinateSystems;
 using DorneBex.Gis.Devices;
 using DorneBex.Gis.Devices.Commands;
 using DorneBex.Gis.Devices.Ublox;
+using DorneBex.Gis.Nmea;
 using DorneBex.Gis.Ntrip;
 using DorneBex.Gis.Positioning;
 using DorneBex.Gis.Windows.Services;
@@ -166,6 +168,109 @@ public class GisJobsTests
         Assert.Equal(Properties.Resources.NtripUnauthorized, error.Message);
         Assert.False(controller.Connected);
         Assert.Contains(caster.Requests, r => r.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:wrong"))));
+    }
+
+    [Fact]
+    public async Task NtripCorrectionsArriveWhenAChunkSizeLineIsSplitAfterItsCarriageReturn()
+    {
+        byte[] rtcm = [0xD3, 0x00, 0x04, 0x3E, 0xD0, 0x01, 0x02, 0x11, 0x22, 0x33];
+        await using var caster = new TestCaster(async (request, stream, ct) =>
+        {
+            if (request.StartsWith("GET / "))
+            {
+                await stream.WriteAsync(SourceTable, ct);
+                return;
+            }
+
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nNtrip-Version: Ntrip/2.0\r\nTransfer-Encoding: chunked\r\n\r\n"), ct);
+            // The size line's line feed comes in a later read than its carriage return.
+            await stream.WriteAsync("A\r"u8.ToArray(), ct);
+            await Task.Delay(200, ct);
+            await stream.WriteAsync((byte[])[.. "\n"u8.ToArray(), .. rtcm, .. "\r\n"u8.ToArray()], ct);
+            await Task.Delay(Timeout.Infinite, ct);
+        });
+        var port = new FakeSerialPort();
+        await using var provider = new SerialPortGnssDataProvider(port, false);
+        await provider.Enable();
+        using var receiver = new NmeaGnssReceiver(Logs);
+        using var controller = new NtripController(receiver, provider, new NtripSocketProvider(Logs), Logs);
+
+        await controller.Connect("127.0.0.1", caster.Port, "MOUNT2", NTripAuthenticationType.None, new NetworkCredential("", ""),
+            sendGga: false, useTlsSsl: false, proxyCredentials: null, useDirectIp: false);
+
+        await WaitUntil(() => port.Written.Length >= rtcm.Length);
+        Assert.Equal(rtcm, port.Written);
+        controller.Disconnect();
+    }
+
+    [Fact]
+    public async Task NtripClientReportsTheDropWhenTheCasterClosesTheStream()
+    {
+        await using var caster = new TestCaster(async (request, stream, ct) =>
+        {
+            if (request.StartsWith("GET / "))
+            {
+                await stream.WriteAsync(SourceTable, ct);
+                return;
+            }
+
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nNtrip-Version: Ntrip/2.0\r\nTransfer-Encoding: chunked\r\n\r\n"), ct);
+            await stream.WriteAsync(Chunk([0xD3, 0x00, 0x02, 0x40, 0x50, 0xAA, 0xBB, 0xCC]), ct);
+            // The caster then closes the connection.
+            await Task.Delay(500, ct);
+        });
+        var port = new FakeSerialPort();
+        await using var provider = new SerialPortGnssDataProvider(port, false);
+        using var receiver = new NmeaGnssReceiver(Logs);
+        using var controller = new NtripController(receiver, provider, new NtripSocketProvider(Logs), Logs);
+
+        await controller.Connect("127.0.0.1", caster.Port, "MOUNT2", NTripAuthenticationType.None, new NetworkCredential("", ""),
+            sendGga: false, useTlsSsl: false, proxyCredentials: null, useDirectIp: false);
+
+        await WaitUntil(() => !controller.Connected);
+        Assert.Equal(NtripConnectionState.Disconnected, controller.ConnectionState);
+        // An unexpected drop is told apart from a stop the user asked for.
+        Assert.Equal(NtripState.Disconnected, controller.State);
+    }
+
+    [Fact]
+    public void SourceTableLineIsReadTheSameUnderACommaDecimalCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+        try
+        {
+            var mount = NtripStreamDescriptor.FromString("STR;MOUNT1;Boulder;RTCM 3.2;1004(1),1005(10);2;GPS+GLO;NET1;USA;40.00;-105.00;1;0;sNTRIP;none;B;N;9600;");
+
+            Assert.Equal("40.00", mount.Latitude);
+            Assert.Equal("-105.00", mount.Longitude);
+            Assert.True(mount.NmeaRequired);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void NmeaSentencesWithAFourDigitTimeFractionOrAZeroDateStillParse()
+    {
+        Assert.True(NmeaString.TryParseString<NmeaStringGga>(Nmea("GPGGA,123519.1234,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,").TrimEnd(), out var gga));
+        Assert.Equal(new TimeSpan(0, 12, 35, 19, 123), gga.UtcTime!.Value.TimeOfDay);
+
+        // A receiver without a fix may send an all-zero date.
+        Assert.True(NmeaString.TryParseString<NmeaStringRmc>(Nmea("GPRMC,123519.00,V,,,,,,,000000,,,N").TrimEnd(), out var rmc));
+        Assert.Equal(DateTime.MinValue, rmc.Date);
+    }
+
+    [Fact]
+    public void CoordinatesLessThanOneDegreeWestOrSouthKeepTheirSign()
+    {
+        Assert.True(GnssPosition.TryParse("-0 30", PositionFormats.DegreesMinutes, out var signed, CultureInfo.InvariantCulture));
+        Assert.Equal(-0.5, signed, 9);
+
+        Assert.True(GnssPosition.TryParse("0 30 W", "DD MM SS.SSSSSS I", out var west, CultureInfo.InvariantCulture));
+        Assert.Equal(-0.5, west, 9);
     }
 
     [Fact]
