@@ -85,6 +85,8 @@ namespace DorneBex.Core.Csv
             {
                 modified = (cleanField.Contains(seperator) ||
                             cleanField.Contains(Environment.NewLine) ||
+                            cleanField.Contains('\n') ||
+                            cleanField.Contains('\r') ||
                             cleanField[0] == ' ' ||
                             cleanField[cleanField.Length - 1] == ' ');
             }
