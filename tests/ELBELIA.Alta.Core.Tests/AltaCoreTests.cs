@@ -10,6 +10,7 @@ using DorneBex.Licensing.Utils;
 using DorneBex.Mvvm;
 using DorneBex.WebApi.Shared.Models.Enums;
 using ELBELIA.Alta.Licensing;
+using ELBELIA.Alta.Logging;
 using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
@@ -137,6 +138,39 @@ public class TemplateTests
         Assert.Equal(["Lodging", "Height"], map.Templates[ReservedTemplates.NoteTaking].CustomTraits.Select(t => t.Name));
         Assert.Equal("Height", context.SelectedTrait?.Name);
         Assert.False(context.CanMoveSelectedTraitDown());
+    }
+}
+
+public class TraitTests
+{
+    [Fact]
+    public void StoredTraitDefaultKeepsTheTraitsType()
+    {
+        var lodging = new Trait("Lodging", DataType.Int) { DefaultValue = 5 };
+        var height = new Trait("Height", DataType.Float) { DefaultValue = 2.5 };
+
+        Assert.True(Trait.TryDeserialize(lodging.Serialize(), NullLogger.Instance, out var storedLodging));
+        Assert.True(Trait.TryDeserialize(height.Serialize(), NullLogger.Instance, out var storedHeight));
+
+        Assert.Equal(5, storedLodging!.DefaultValue);
+        Assert.Equal(2.5, storedHeight!.DefaultValue);
+    }
+}
+
+public class BackupLogTests
+{
+    [Fact]
+    public void HeaderWithANewTraitColumnIsWritten()
+    {
+        var written = new List<IList<string>>();
+        var settings = StandIn.Create<ISettings>(new() { ["get_BackupLogDirectory"] = _ => Path.GetTempPath() });
+        var writer = StandIn.Create<ICsvWriter>(new() { ["Write"] = a => { written.Add((IList<string>)a[0]!); return null; } });
+        var log = new BackupLog(StandIn.Create<IPluginLicenseManager>([]), settings, NullLogger<BackupLog>.Instance);
+        log.Initialize("Field", writer);
+
+        log.WriteHeader(log.SortHeader(["Height"]));
+
+        Assert.Contains("Height", Assert.Single(written));
     }
 }
 

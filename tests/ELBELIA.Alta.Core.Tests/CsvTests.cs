@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using DorneBex.Core.Csv;
 using DorneBex.Mvvm;
@@ -33,6 +34,22 @@ public class CsvTests
         Assert.Equal(DataType.Float, map.Traits["Height"].DataType);
         Assert.Equal(DataType.String, map.Traits["Notes"].DataType);
         Assert.Equal([("Height", (object)1.5), ("Notes", "tall"), ("Height", 2.25), ("Notes", "short")], map.PlotData);
+    }
+
+    [Fact]
+    public async Task MonthFirstDateIdentifierIsImported()
+    {
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        using var file = await Export(["Range", "Row", "Planted"], ["1", "1", "04/13/2021"]);
+        var analysis = new CsvImportAnalysis(CsvImporter.GetPayload(file), NullLogger<CsvImportAnalysis>.Instance);
+        analysis.RunAnalysis();
+        var map = new MemoryMapStorage();
+
+        await new CsvMapImporter(analysis, NullLogger<CsvMapImporter>.Instance)
+            .Import(map.Storage, "Range", "Row", StandIn.Create<IProgressNotifier>([]), []);
+
+        Assert.Equal(DataType.DateTime, map.Identifiers.Single(i => i.Name == "Planted").DataType);
+        Assert.Contains(new DateTime(2021, 4, 13), map.IdentifierData);
     }
 
     [Fact]

@@ -60,6 +60,7 @@ public sealed class MemoryMapStorage
     public Dictionary<string, Trait> Traits { get; } = [];
     public List<Plot> Plots { get; } = [];
     public List<Identifier> Identifiers { get; } = [];
+    public List<object> IdentifierData { get; } = [];
     public string? CurrentTemplateName { get; private set; }
 
     public IGeoMapStorage Storage => StandIn.Create<IGeoMapStorage>(new()
@@ -72,6 +73,7 @@ public sealed class MemoryMapStorage
         ["SavePlotData"] = a => { PlotData.Add((((TraitDataKey)a[1]!).TraitName, a[0]!)); return Task.CompletedTask; },
         ["SavePlot"] = a => { Plots.Add((Plot)a[0]!); return Task.CompletedTask; },
         ["SaveIdentifier"] = a => { Identifiers.Add((Identifier)a[0]!); return Task.CompletedTask; },
+        ["SaveIdentifierData"] = a => { IdentifierData.Add(a[0]!); return Task.CompletedTask; },
         ["GetMapInfo"] = _ => Task.FromResult(new MapInfo("Field", new MapSize(4, 4), new PlotPosition(1, 1))),
         ["DoInTransaction"] = a => new ValueTask(((Func<CancellationToken, ValueTask<DorneBex.DataSync.TransactionCompletionBehavior>>)a[0]!)(CancellationToken.None).AsTask()),
     });
