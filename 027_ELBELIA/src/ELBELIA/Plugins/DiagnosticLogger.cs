@@ -70,7 +70,7 @@ namespace ELBELIA.Plugins
                 }
                 else if (headerItem == TIME_HEADER)
                 {
-                    outputRow.Add(DateTime.Now.ToString("hh:mm:ss.ff", CultureInfo.CurrentCulture));
+                    outputRow.Add(DateTime.Now.ToString("HH:mm:ss.ff", CultureInfo.CurrentCulture));
                 }
                 else
                 {
