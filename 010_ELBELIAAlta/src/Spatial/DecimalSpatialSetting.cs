@@ -163,11 +163,10 @@ namespace ELBELIA.Alta.Spatial
                 return false;
             }
 
-            // The saved value is updated before the save action runs, so a failing save still
-            // leaves this as the baseline for Reset.
-            _savedValue = newValue;
-
+            // The saved value is updated only after the save action completes, so a failing save
+            // leaves the old baseline and the next save with the same value runs again.
             await _saveAction(this);
+            _savedValue = newValue;
             return true;
         }
     }
