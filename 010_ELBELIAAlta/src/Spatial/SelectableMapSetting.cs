@@ -59,10 +59,10 @@ public sealed partial class SelectableMapSetting : SpatialSetting, ISelectableMa
             return false;
         }
 
-        // Unlike the numeric setting, SavedValue is set before the save action runs, so it already
-        // holds the new value if the save throws.
-        SavedValue = DisplayValue;
+        // As in the numeric setting, SavedValue is set only after the save action completes, so a
+        // failing save is tried again on the next save.
         await _saveAction(this);
+        SavedValue = DisplayValue;
 
         return true;
     }
@@ -132,8 +132,8 @@ public sealed partial class SelectableMapSetting<T> : SpatialSetting, ISelectabl
             return false;
         }
 
-        SavedValue = DisplayValue;
         await _saveAction(this);
+        SavedValue = DisplayValue;
         return true;
     }
 }
