@@ -15,8 +15,10 @@ using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Navigation;
 using ELBELIA.Alta.Plugins;
 using ELBELIA.Alta.Plugins.Licensing;
+using ELBELIA.Alta.Setup;
 using ELBELIA.Alta.ViewModels;
 using ELBELIA.Alta.ViewModels.Setup;
+using ELBELIA.Alta.ViewModels.Spatial;
 using ELBELIA.Devices;
 using ELBELIA.Devices.Calibration;
 using ELBELIA.Devices.DeviceProperties;
@@ -202,6 +204,21 @@ public class SettingTests
         Assert.True(viewModel.IsInvalid);
         Assert.Equal(before, property.Value);
     }
+
+    [Fact]
+    public async Task UndoOfUnreadableDecimalTextLeavesTheSettingValidAndUnchanged()
+    {
+        var property = new DeviceProperty("Gain", "Gain", null!, new DecimalPropertyValueValidator(0d, 10d, 2), new DecimalValueFormatter(3, 2), DevicePropertyUnits.None);
+        await property.SetValueAsync(2.5);
+        var viewModel = (DecimalSettingViewModel)DeviceSettingViewModel.GetViewModel(property, StandIn.Create<IPersistableSetupList>([]), loggerFactory: NullLoggerFactory.Instance);
+
+        viewModel.StringValue = "abc";
+        Assert.True(viewModel.IsInvalid);
+        viewModel.Undo();
+
+        Assert.False(viewModel.IsInvalid);
+        Assert.False(viewModel.IsDirty);
+    }
 }
 
 public class MoistureCurveTests
@@ -264,5 +281,37 @@ public class MoistureCurveTests
 
         Assert.Same(high, again);
         Assert.Empty(updated);
+    }
+
+    [Fact]
+    public async Task InvalidCurveLetsTheWizardStartAgainAtTheDrySample()
+    {
+        var (calibrator, _) = Calibrator(10, 20);
+        await calibrator.CurveNameProperty.SetValueAsync("Test curve");
+        await calibrator.DryMoisturePercentProperty.SetValueAsync(10d);
+        await calibrator.WetMoisturePercentProperty.SetValueAsync(20d);
+
+        var state = (MoistureCurveCalibrator.GenerationCompleteState)await Next(await Next(await Next(calibrator.StartCalibration())));
+
+        Assert.False(state.IsValidCurve);
+        Assert.True(state.CanTransition);
+        Assert.IsType<MoistureCurveCalibrator.LowSampleState>(await Next(state));
+    }
+}
+
+public class SpatialSettingTests
+{
+    [Fact]
+    public async Task TextIsSavedAgainAfterAFailedSave()
+    {
+        var saves = 0;
+        var setting = new StringSpatialSetting("Label", () => Task.FromResult("old"), _ => ++saves == 1 ? throw new IOException("disk full") : Task.CompletedTask);
+        await setting.Reset();
+        setting.DisplayValue = "new";
+
+        await Assert.ThrowsAsync<IOException>(setting.Save);
+        await setting.Save();
+
+        Assert.Equal(2, saves);
     }
 }

@@ -4,6 +4,7 @@ using ELBELIA.Alta.Storage;
 using ELBELIA.Alta.Storage.Map;
 using ELBELIA.Alta.Storage.System;
 using ELBELIA.Alta.ViewModels.Maps;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ELBELIA.Alta.Core.Tests;
 
@@ -34,5 +35,25 @@ public class NewMapTests
         Assert.Contains(map.Identifiers, i => i.Name == ReservedIdentifiers.RangeRowIdentifier.Name);
         Assert.Equal(4, map.Plots.Count);
         Assert.All(map.Plots, p => Assert.Equal(PlotStatus.Filler, p.Status));
+    }
+
+    [Fact]
+    public void SubMapStartAboveTheEndIsAcceptedOnceTheEndIsRaised()
+    {
+        var projects = StandIn.Create<IMapProjectManager>([]);
+        var viewModel = new NewMapSubmapViewModel(new MapCreate(projects), projects, NullLogger<NewMapSubmapViewModel>.Instance)
+        {
+            ParentMapRangesDeep = 20,
+            ParentMapPlotsWide = 20,
+            EndingRange = 10,
+            EndingPlot = 10,
+        };
+
+        viewModel.StartingRange = 12;
+        Assert.True(viewModel.HasErrors);
+        viewModel.EndingRange = 15;
+
+        Assert.False(viewModel.HasErrors);
+        Assert.True(viewModel.OkCommand.CanExecute(null));
     }
 }
