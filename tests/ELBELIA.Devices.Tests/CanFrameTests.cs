@@ -40,4 +40,15 @@ public class CanFrameTests
         Assert.Equal(data.SubIndex, back.SubIndex);
         Assert.Equal(data.Data, back.Data);
     }
+
+    [Fact]
+    public void TruncatedCanOpenFrameDataLeavesOutTheCrc()
+    {
+        // A TPDO1 frame from node 5 that declares eight data bytes but carries six, then its CRC.
+        var frame = CanFrame.Create(new byte[] { 0x1E, 0, 0, 0x28, 0x0C, 0x80, 8, 1, 2, 3, 4, 5, 6, 0xAA, 0xBB, 0x1E });
+
+        Assert.IsType<CanOpenFrame>(frame);
+        Assert.True(frame.HasDataTruncation);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, frame.Data);
+    }
 }
