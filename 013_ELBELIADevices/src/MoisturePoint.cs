@@ -90,8 +90,9 @@ public class MoisturePoint
     /// <inheritdoc />
     public override int GetHashCode()
     {
-        // ReSharper disable once NonReadonlyMemberInGetHashCode
-        return (Moisture * 397d).GetHashCode() ^ Voltage.GetHashCode();
+        // Equals compares within a tolerance, which is not transitive, so any value-derived hash
+        // could differ for points that compare equal; a constant keeps the two consistent.
+        return 0;
     }
 
     /// <inheritdoc />
