@@ -89,8 +89,7 @@ internal class MultiPacketSendOperation
                     "Received an abort on a multi packet id {CommandId:X2} send to {ModuleId:X2} while awaiting a clear to send.  Retrying request to send",
                     CommandId,
                     ModuleId);
-                await SendRequestToSend(canPort);
-                break;
+                return await SendRequestToSend(canPort);
             case MultiPacketSendState.AwaitingEndOfMessageAcknowledgement:
                 // Not sure how this would happen?
                 _logger.LogWarning(
