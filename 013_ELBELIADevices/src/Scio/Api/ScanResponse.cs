@@ -46,14 +46,14 @@ namespace ELBELIA.Devices.Scio.Api
         public double? Temperature { get; set; }
 
         /// <summary>
-        /// Throws if Results is null, because the loop reads it without a check.
+        /// Treats a null Results as having no model results.
         /// </summary>
         public override string ToString()
         {
             // Each model result goes on its own line, e.g. "protein:12.3" followed by the platform
             // newline. A model with no value prints as "protein:" with nothing after it.
             StringBuilder resultsString = new StringBuilder();
-            foreach (KeyValuePair<string, double?> pair in Results)
+            foreach (KeyValuePair<string, double?> pair in Results ?? new Dictionary<string, double?>())
             {
                 // Unlike the status responses, this formats the number with the current culture,
                 // so the decimal separator depends on the host's locale.
