@@ -14,6 +14,7 @@ namespace ELBELIA.Devices.Scripting
         }
 
         public string id_name => _configuration.Id2Name;
+        public string id2_name => _configuration.Id2Name;
         public string id1_display_name => _configuration.Id1DisplayName;
         public string id1_name => _configuration.Id1Name;
         public string id2_display_name => _configuration.Id2DisplayName;
