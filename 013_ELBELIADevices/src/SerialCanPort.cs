@@ -80,6 +80,14 @@ public partial class SerialCanPort : IInterceptableCanPort, ICanFrameHandler
         {
             throw new ArgumentException(@"Value cannot be null or empty.", nameof(portName));
         }
+
+        if ( _detector.RequiredNodeId.HasValue && !_packetProcessors.ContainsKey(_detector.RequiredNodeId.Value) )
+        {
+            _packetProcessors = _packetProcessors.Add(_detector.RequiredNodeId.Value,
+                                                      new CanPacketProcessor(_canPortControl,
+                                                                             _detector.RequiredNodeId.Value,
+                                                                             loggerFactory));
+        }
     }
 
     private SerialCanPort(INamedSerialPortProvider serialPortProvider, ILoggerFactory loggerFactory, IEnumerable<byte>? moduleAddresses = null)
@@ -356,7 +364,7 @@ public partial class SerialCanPort : IInterceptableCanPort, ICanFrameHandler
                                      TimeSpan.FromMinutes(0),
                                      TimeSpan.FromMinutes(3));
 
-        if ( _moduleAddresses is null && _detector != null )
+        if ( _moduleAddresses.Count == 0 && _detector != null )
         {
             Log.DetectingModules(this.Logger);
 
