@@ -74,6 +74,16 @@ namespace ELBELIA.Devices
 		private int _disposed;
 
 		/// <summary>
+		/// Serializes calls on the pipe writer.
+		/// </summary>
+		private readonly object _writeLock = new();
+
+		/// <summary>
+		/// Number of fallback buffers not yet written into the pipe.
+		/// </summary>
+		private int _pendingFallback;
+
+		/// <summary>
 		/// Construct a new instance.
 		/// </summary>
 		/// <param name="canFrameHandler">
@@ -117,7 +127,11 @@ namespace ELBELIA.Devices
 				                           ForwardRawInput,
 				                           error => this._logger.LogError(error, "Failed to handle packet data"),
 				                           true,
-				                           buffer => buffer.Dispose());
+				                           buffer =>
+				                           {
+					                           buffer.Dispose();
+					                           Interlocked.Decrement(ref this._pendingFallback);
+				                           });
 			// Capacity 1 with drop-oldest merges bursts of flush requests into at most one pending
 			// flush.
 			this._flushChannel = DataChannel.CreateBoundedWithDropOldest<System.Reactive.Unit>(1, FlushPipe);
@@ -189,31 +203,38 @@ namespace ELBELIA.Devices
 			var writer = this._pipeline.Writer;
 			// Once more than 64 KiB is unflushed, or the count cannot be read, the bytes take the
 			// queued copy path instead of the pipe.
-			if (writer is not null && writer.CanGetUnflushedBytes && 
-			    writer.UnflushedBytes <= MaxUnflushedBytesBeforeBackpressure)
+			lock (this._writeLock)
 			{
-				try
+				if (writer is not null && writer.CanGetUnflushedBytes && 
+				    writer.UnflushedBytes <= MaxUnflushedBytesBeforeBackpressure &&
+				    Volatile.Read(ref this._pendingFallback) == 0)
 				{
-					// The data is copied synchronously into the pipe's own memory, so the caller's
-					// span may be reused after this returns.
-					writer.Write(data);
-					this._metrics.ReceiveFastPath();
-					// The flush is requested and not awaited, so this call never blocks on the
-					// parser.
-					this._flushChannel.TryWrite(default);
-				}
-				catch (Exception ex)
-				{
-					Log.PipeWriteError(this._logger, ex);
+					try
+					{
+						// The data is copied synchronously into the pipe's own memory, so the caller's
+						// span may be reused after this returns.
+						writer.Write(data);
+						this._metrics.ReceiveFastPath();
+						// The flush is requested and not awaited, so this call never blocks on the
+						// parser.
+						this._flushChannel.TryWrite(default);
+					}
+					catch (Exception ex)
+					{
+						Log.PipeWriteError(this._logger, ex);
+					}
+
+					return;
 				}
 
-				return;
+				Interlocked.Increment(ref this._pendingFallback);
 			}
 
 			// Fallback: byte account has high bytes
 			var buffer = CanPortDataBuffer.Create(data);
 			if (!this._writer.TryWrite(buffer))
 			{
+				Interlocked.Decrement(ref this._pendingFallback);
 				// A buffer the channel refused is never owned by the channel, so it must be
 				// returned to the pool here.
 				buffer.Dispose();
@@ -243,7 +264,13 @@ namespace ELBELIA.Devices
 
 			try
 			{
-				await writer.FlushAsync(token);
+				ValueTask<FlushResult> flush;
+				lock (this._writeLock)
+				{
+					flush = writer.FlushAsync(token);
+				}
+
+				await flush;
 			}
 			catch (OperationCanceledException)
 			{
@@ -267,8 +294,13 @@ namespace ELBELIA.Devices
 				var writer = this._pipeline.Writer;
 				// WriteAsync copies and flushes in one step, so these bytes need no separate flush
 				// request.
-				await writer.WriteAsync(buffer.Data, token)
-				            .ConfigureAwait(false);
+				ValueTask<FlushResult> write;
+				lock (this._writeLock)
+				{
+					write = writer.WriteAsync(buffer.Data, token);
+				}
+
+				await write.ConfigureAwait(false);
 			}
 			catch (OperationCanceledException)
 			{
@@ -282,6 +314,7 @@ namespace ELBELIA.Devices
 			{
 				// Whatever the outcome, this method owns the buffer and returns it to the pool.
 				buffer.Dispose();
+				Interlocked.Decrement(ref this._pendingFallback);
 			}
 		}
 
