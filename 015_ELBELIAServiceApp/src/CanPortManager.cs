@@ -140,9 +140,9 @@ public class CanPortManager : ICanPortManager
 
         lock (_lock)
         {
-            // Enabled is checked because GetPort may have stopped the timer after Elapsed was
-            // already queued; a stopped timer means the port is back in use.
-            if (_releaseTimer.Enabled && !_outstandingHandles.Any())
+            // Outstanding handles are checked because GetPort may have taken a handle after Elapsed
+            // was already queued; an outstanding handle means the port is back in use.
+            if (!_outstandingHandles.Any())
             {
                 portToRelease = _port;
                 _port = null;
