@@ -80,9 +80,8 @@ public class ChassisCoefficientsCommand : StandaloneSDOCommand<ChassisCoefficien
             Logger.LogDebug("Storing module coefficient: {0} = {1}.", subIndex, value);
             await Write(value, subIndex);
         }
-        // Reassigned from the pending copy, which replies arriving during the writes may have
-        // changed.
-        Coefficients = _pendingCoefficients;
+        // Reassigned from the requested values; write acknowledgements carry no coefficient data.
+        Coefficients = coefficients;
         Logger.LogInformation("Store chassis tilt complete.");
     }
 
