@@ -25,6 +25,7 @@ public class LegacyResetCommand : ServiceVCGCommand
     /// </summary>
     public IDeviceCommandResult AwaitBootup(int timeout = 5000)
     {
+        _expectedNodeID = Module.Address;
         var result = new DeviceCommandResult(CommandKey);
         AddPendingResult(result);
         TimeoutProvider.Start(timeout);
