@@ -17,6 +17,7 @@ public class ModuleCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
 	private ImmutableList<IVCGCommand> _handlers         = ImmutableList<IVCGCommand>.Empty;
 	private ImmutableList<IVCGCommand> _pendingCommands  = ImmutableList<IVCGCommand>.Empty;
 	private PortHandle? _portHandle;
+	private EventHandler<CanErrorReceivedEventArgs>? _canErrorReceived;
 
 	public ModuleCommandProcessor(ModuleInterface parent,
 		ICanPortManager         portManager,
@@ -81,10 +82,10 @@ public class ModuleCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
 
 	public event EventHandler<CanErrorReceivedEventArgs> CanErrorReceived
 	{
-		// Subscribers attach directly to the current port, so they stay with that port if the
-		// handle is later replaced.
-		add => CanPort.CanErrorReceived += value;
-		remove => CanPort.CanErrorReceived -= value;
+		// Subscribers are kept by the processor and called from its own port handler, so they
+		// stay attached if the handle is later replaced.
+		add => _canErrorReceived += value;
+		remove => _canErrorReceived -= value;
 	}
 
 	/// <summary>
@@ -276,6 +277,8 @@ public class ModuleCommandProcessor : IVCGCommandProcessor, IAsyncDisposable
 	private async void OnCanErrorReceived(object sender, CanErrorReceivedEventArgs e)
 	{
 		_logger.LogWarning("Received a CAN error {0}", e.Error);
+
+		_canErrorReceived?.Invoke(sender, e);
 
 		// The CAN error is passed on off the port's event thread so a slow handler does not block
 		// it.
