@@ -38,7 +38,7 @@ public class SerialNumberCommand : ServiceVCGCommand
             byte[] data = args.Data.Data.Where(b => b != 0xFF).ToArray();
             // RawSerial keeps every byte, 0xFF included, so NodeIdCommand can send the serial back
             // unchanged.
-            RawSerial = System.Text.Encoding.ASCII.GetString(args.Data.Data);
+            RawSerial = System.Text.Encoding.Latin1.GetString(args.Data.Data);
             // Trailing NULs and whitespace are trimmed, so a padded serial such as "AB12    "
             // reads back as "AB12".
             Serial = System.Text.Encoding.UTF8.GetString(data, 0, data.Length).Trim('\0').Trim();
