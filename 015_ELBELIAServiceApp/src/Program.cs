@@ -74,7 +74,7 @@ namespace ELBELIA.ServiceApp
                     // The app settings file from the user's settings folder
                     app.AddJsonFile((string)userAppSettings, true, false);
                     // The environment-specific variant of the user's app settings file
-                    app.AddJsonFile((string)userAppSettings.WithName($"{userAppSettings.NameWithoutExtension}.{context.HostingEnvironment.EnvironmentName}"), true, false);
+                    app.AddJsonFile((string)userAppSettings.WithName($"{userAppSettings.NameWithoutExtension}.{context.HostingEnvironment.EnvironmentName}.json"), true, false);
                 })
 				.ConfigureWpf(app =>
 				{
