@@ -5,6 +5,7 @@ using DorneBex.Mvvm;
 using DorneBex.Wpf;
 
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ELBELIA.ServiceApp.Views;
@@ -28,14 +29,15 @@ public sealed class ServiceAppViewNavigator: IViewNavigation
     public ServiceAppViewNavigator(IServiceProvider serviceProvider)
     {
         // Reads MainWindow through the dispatcher when called off the UI thread. If there is no
-        // application or the main window is not a MainWindow, the value is null and every member
-        // below throws NullReferenceException. Lazy caches that null, so later calls fail the same
-        // way.
+        // application or the main window is not a MainWindow, the access throws
+        // InvalidOperationException. That outcome is not cached, so later calls try again.
         _lazyNavigation = new Lazy<IViewNavigation>(() => 
             (((Application.Current?.Dispatcher.CheckAccess() == false)
                     ? Application.Current?.Dispatcher.Invoke(() => Application.Current.MainWindow)
                     : Application.Current?.MainWindow) 
-                as MainWindow)?.ViewModel);
+                as MainWindow)?.ViewModel
+                ?? throw new InvalidOperationException("The main window is not available yet."),
+            LazyThreadSafetyMode.PublicationOnly);
     }
 
     private IViewNavigation ViewNavigation => _lazyNavigation.Value;
