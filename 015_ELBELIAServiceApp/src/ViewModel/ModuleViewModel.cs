@@ -224,6 +224,7 @@ namespace ELBELIA.ServiceApp.ViewModel
 
         protected async Task<bool> PerformIo(string failMessage, Func<Task> action)
         {
+            bool acquired = false;
             try
             {
                 // Checking and setting IsBusy under one lock lets only one bus operation run at a
@@ -236,6 +237,7 @@ namespace ELBELIA.ServiceApp.ViewModel
                     }
 
                     IsBusy = true;
+                    acquired = true;
                 }
                 // The action is awaited outside the lock because a lock cannot span an await.
                 await action();
@@ -248,9 +250,12 @@ namespace ELBELIA.ServiceApp.ViewModel
             }
             finally
             {
-                // IsBusy is reset even when the guard rejected the call, so a rejected second
-                // caller also clears the flag of the operation still running.
-                IsBusy = false;
+                // IsBusy is reset only by the caller that set it, so a rejected second caller
+                // leaves the flag of the operation still running.
+                if (acquired)
+                {
+                    IsBusy = false;
+                }
                 InvalidateCommands();
             }
         }
@@ -408,14 +413,16 @@ namespace ELBELIA.ServiceApp.ViewModel
 
         public async Task ExecuteSave()
         {
-            _ = await PerformIo("Failed to save module info.", async () =>
+            var saved = await PerformIo("Failed to save module info.", async () =>
             {
                 await Save();
                 await Refresh(full: true);
             });
-            // This runs whether or not the save succeeded, so a failed address write is still
-            // marked as saved.
-            AddressInputViewModel.SavedValue = AddressInputViewModel.Value;
+            // This runs only when the save succeeded, so a failed address write stays unsaved.
+            if (saved)
+            {
+                AddressInputViewModel.SavedValue = AddressInputViewModel.Value;
+            }
 
             InvalidateCommands();
         }
