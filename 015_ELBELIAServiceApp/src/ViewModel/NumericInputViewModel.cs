@@ -54,8 +54,8 @@ public sealed partial class NumericInputViewModel : InputViewModelBase<int>
     [RelayCommand(CanExecute = nameof(CanIncrement))]
     public void Increment()
     {
-        // Clamping to MaxValue can land on a value off the step grid, which Validate then rejects.
-        Value = Math.Max(MinValue, Math.Min(MaxValue, Value + Step));
+        // Clamping stops at the last value on the step grid that does not exceed MaxValue.
+        Value = Math.Max(MinValue, Math.Min(MaxValue - (MaxValue - MinValue) % Step, Value + Step));
     }
 
     private bool CanDecrement()
