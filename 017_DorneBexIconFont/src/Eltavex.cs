@@ -40,11 +40,11 @@ namespace DorneBex.IconFont
     public const string Calendar = "\udb80\udc1c";
     public const string Camera = "\udb80\udc1d";
     /// <summary>
-    /// This value is not the next one after its neighbours. Each name is tied to its code point in
+    /// This value is the next one after its neighbours. Each name is tied to its code point in
     /// the font, not to its place in this list. Moving or sorting the lines changes nothing, but
     /// editing a value points the name at a different glyph.
     /// </summary>
-    public const string CanD = "\udb80\udc84";
+    public const string CanD = "\udb80\udc1e";
     public const string CanDPlus = "\udb80\udc1f";
     public const string Casma = "\udb80\udc20";
     public const string Caution = "\udb80\udc21";
