@@ -5,7 +5,7 @@ namespace DorneBex.Core.Caching
 	using System.Linq;
 
 	/// <summary>
-	/// The same LRU cache, but only Get takes a lock, on _cache; all other members run without one.
+	/// The same LRU cache; Get and the members that change the cache take a lock on _cache.
 	/// </summary>
 	public class LruCache<TKey, TValue>
 	{
@@ -45,9 +45,12 @@ namespace DorneBex.Core.Caching
 		{
 			// A key that appears twice in keys is stored once, keeping the value from its last
 			// occurrence.
-			foreach (TKey key in keys)
+			lock (this._cache)
 			{
-				this.UpdateCache(key, valueFunc(key), !this._cache.ContainsKey(key));
+				foreach (TKey key in keys)
+				{
+					this.UpdateCache(key, valueFunc(key), !this._cache.ContainsKey(key));
+				}
 			}
 		}
 
@@ -57,8 +60,7 @@ namespace DorneBex.Core.Caching
 		/// </summary>
 		public TValue Get(TKey key)
 		{
-			// The lock is on the dictionary itself; other members do not take it, so they can run
-			// alongside Get.
+			// The lock is on the dictionary itself; members that change the cache take it too.
 			lock (this._cache)
 			{
 				TValue value;
@@ -81,9 +83,11 @@ namespace DorneBex.Core.Caching
 		/// </summary>
 		public void Invalidate(TKey key)
 		{
-			// No lock is taken here; calling this while Get runs on another thread can corrupt the
-			// cache.
-			this.RemoveKeyFromCache(key);
+			// Takes the same lock as Get.
+			lock (this._cache)
+			{
+				this.RemoveKeyFromCache(key);
+			}
 		}
 
 		/// <summary>
@@ -91,11 +95,14 @@ namespace DorneBex.Core.Caching
 		/// </summary>
 		public void Invalidate(Func<TKey, bool> keyPredicate)
 		{
-			var foundKeys = this._cache.Keys.Where(keyPredicate).ToList();
-
-			foreach (var key in foundKeys)
+			lock (this._cache)
 			{
-				this.RemoveKeyFromCache(key);
+				var foundKeys = this._cache.Keys.Where(keyPredicate).ToList();
+
+				foreach (var key in foundKeys)
+				{
+					this.RemoveKeyFromCache(key);
+				}
 			}
 		}
 
@@ -104,8 +111,11 @@ namespace DorneBex.Core.Caching
 		/// </summary>
 		public void InvalidateAll()
 		{
-			this._cache.Clear();
-			this._lruList.Clear();
+			lock (this._cache)
+			{
+				this._cache.Clear();
+				this._lruList.Clear();
+			}
 		}
 
 		/// <summary>
@@ -113,7 +123,10 @@ namespace DorneBex.Core.Caching
 		/// </summary>
 		public void Override(TKey key, TValue value)
 		{
-			this.UpdateCache(key, value, !this._cache.ContainsKey(key));
+			lock (this._cache)
+			{
+				this.UpdateCache(key, value, !this._cache.ContainsKey(key));
+			}
 		}
 
 		/// <summary>
