@@ -134,8 +134,15 @@ namespace DorneBex.Core.Configurations
 				}
 				
 				// A string that is neither a number nor a known name makes GetValueFromString
-				// return null, and this cast then throws.
-				T enumResult = (T)this.GetValueFromString(temp);
+				// return null, and null is returned.
+				object enumObject = this.GetValueFromString(temp);
+
+				if (enumObject == null)
+				{
+					return null;
+				}
+
+				T enumResult = (T)enumObject;
 				return Convert.ToInt32(enumResult);
 			}
 
