@@ -49,7 +49,7 @@ namespace DorneBex.Core.Csv
 
             _inputStreamReader = inputStreamReader;
             ListSeperator = listSeperator;
-            _splitterRegex = new Regex(string.Format(CSV_REGEX_FORMAT, ListSeperator), RegexOptions.Compiled);
+            _splitterRegex = new Regex(string.Format(CSV_REGEX_FORMAT, Regex.Escape(ListSeperator)), RegexOptions.Compiled);
         }
 
         public string ListSeperator { get; }
@@ -68,12 +68,12 @@ namespace DorneBex.Core.Csv
 
                 //Retrieves our payload
                 var extraction = csvImporter.ExtractCsvPayload();
-                if (extraction.ParseErrors.Any())
+                if (extraction != null && extraction.ParseErrors.Any())
                 {
                     throw new CsvParseException(extraction.ParseErrors.ToArray());
                 }
 
-                return extraction.CsvPayload;
+                return extraction?.CsvPayload;
             }
         }
 
@@ -113,9 +113,15 @@ namespace DorneBex.Core.Csv
             var hasPartialRow = false;
 
             //Extracts all the remaining lines in this file
-            while (!_inputStreamReader.EndOfStream && !string.IsNullOrEmpty(row = _inputStreamReader.ReadLine()))
+            while ((row = _inputStreamReader.ReadLine()) != null)
             {
                 rowsRead++;
+
+                //Blank lines between rows are skipped
+                if (row.Length == 0 && !hasPartialRow)
+                {
+                    continue;
+                }
 
                 //If our row is a continuation of the last row
                 string currentLine;
@@ -265,8 +271,9 @@ namespace DorneBex.Core.Csv
         }
 
         /// <summary>
-        /// A line continues an open quoted field when it holds a quote-then-separator closer with
-        /// no separator-then-quote opener before it, e.g. with ",": abc",x continues.
+        /// A line continues an open quoted field when no separator-then-quote opener comes before
+        /// its closer: a quote-then-separator, else a final quote, else the line end. E.g. with
+        /// ",": abc",x continues.
         /// </summary>
         private bool IsContinuation(string row)
         {
@@ -278,7 +285,7 @@ namespace DorneBex.Core.Csv
 
             if (fieldCloser == -1)
             {
-                return false;
+                fieldCloser = row.Length > 0 && row[row.Length - 1] == DOUBLE_QUOTE ? row.Length - 1 : row.Length;
             }
 
             if (string.IsNullOrEmpty(_fieldOpener))
