@@ -66,7 +66,7 @@ namespace DorneBex.Core
 
         /// <summary>
         /// A null timeout waits without limit for queued items to drain;
-        /// Timeout.InfiniteTimeSpan.Add throws, though, so a null timeout fails.
+        /// no padding is added to Timeout.InfiniteTimeSpan.
         /// </summary>
         public Task Complete(TimeSpan? timeout = default)
         {
@@ -96,11 +96,12 @@ namespace DorneBex.Core
                 if (_completeEvent.IsSet)
                     return;
                 _channel?.Writer.TryComplete();
+                var padded = timeout == Timeout.InfiniteTimeSpan ? timeout : timeout.Add(TimeSpan.FromSeconds(2));
                 try
                 {
                     // Completing the writer lets the loop drain the remaining items and exit; the
                     // extra two seconds pad the caller's budget.
-                    await _readTask.WithTimeout(timeout.Add(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
+                    await _readTask.WithTimeout(padded).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -110,7 +111,7 @@ namespace DorneBex.Core
                         await _cancellationTokenSource.CancelAsync();
                     try
                     {
-                        await _readTask.WithTimeout(timeout.Add(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
+                        await _readTask.WithTimeout(padded).ConfigureAwait(false);
                     }
                     catch
                     {
