@@ -69,9 +69,9 @@ namespace DorneBex.Core.IO
             var allSourceFiles = GetFiles(path, true);
             foreach (var sourceDirectory in allSourceDirectories)
             {
-                // Replace swaps every occurrence of the source path, not just the leading one, so
-                // a path that repeats the source text inside it maps to the wrong target.
-                var destinationDirectory = sourceDirectory.Replace(path, destination);
+                // Only the leading source path is swapped, so a path that repeats the source text
+                // inside it still maps to the right target.
+                var destinationDirectory = destination + sourceDirectory.Substring(path.Length);
                 if (!Directory.Exists(destinationDirectory))
                 {
                     // Directories are created before files are copied, so every file copy finds
@@ -83,7 +83,7 @@ namespace DorneBex.Core.IO
             var file = new FileEx();
             foreach (var sourceFile in allSourceFiles)
             {
-                var destinationFile = sourceFile.Replace(path, destination);
+                var destinationFile = destination + sourceFile.Substring(path.Length);
                 // Without overwrite, existing destination files are skipped rather than raising an
                 // error, so a partial copy can be resumed.
                 if (overwrite || !file.Exists(destinationFile))
