@@ -222,8 +222,8 @@ public static class FilePathExtensions
     public static FilePath WithName(this FilePath filePath, string name)
     {
         // The old extension is kept: "a/data.csv" with "b" gives "a/b.csv". A file with no
-        // extension gives "a/b." with a trailing dot.
-        return filePath.Parent.CombineWithFilePath(name + '.' + filePath.Extension.TrimStart('.'));
+        // extension gives "a/b" with no trailing dot.
+        return filePath.Parent.CombineWithFilePath(string.IsNullOrEmpty(filePath.Extension.TrimStart('.')) ? name : name + '.' + filePath.Extension.TrimStart('.'));
     }
 
     /// <summary>
