@@ -134,9 +134,9 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
 
             // Open the device
             var deviceHandle = OpenDevice();
-            ConfigureDevice(deviceHandle);
-
             _deviceHandle = deviceHandle;
+
+            ConfigureDevice(deviceHandle);
 
             // Reset metrics
             _metrics = new SerialPortMetrics(PortName);
@@ -173,9 +173,14 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
         }
         catch
         {
-            // Cleanup after a failed open needs IsOpen to be true, and IsOpen is set only at the
-            // end of the try, so a failure partway through returns here without closing the handle
-            // or stopping threads that already started.
+            // DisableCore needs IsOpen to be true, and IsOpen is set only at the end of the try,
+            // so after a failure partway through the handle is closed here directly; threads that
+            // already started are not stopped.
+            if (!IsOpen)
+            {
+                CloseDevice();
+            }
+
             try { await DisableCore().ConfigureAwait(continueOnCapturedContext: false); } catch { }
             throw;
         }
@@ -619,11 +624,6 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
             {
                 var iterationTimestamp = new Timestamp();
 
-                // The event is manual-reset, so it must be cleared before notification is
-                // re-armed; otherwise a wake left over from the previous pass would return
-                // immediately and spin the loop.
-                eventWaitHandle.Reset();
-
                 // Note that coming back from this wait, we technically only need to check the modem status if there 
                 // is an error. The principle underpinning this is that the driver only sets the error in the event
                 // mask when there is a change (e.g. the error occurs). The only way the error state could go away
@@ -637,6 +637,10 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
                 // carry no data; this check turns that wake into the OperationCanceledException
                 // that ends the loop quietly.
                 token.ThrowIfCancellationRequested();
+
+                // The event is manual-reset, so it is cleared after each wake and before the
+                // status is read; a wake from data arriving later stays set for the next pass.
+                eventWaitHandle.Reset();
 
                 metrics.RecordReadWake();
 
