@@ -74,6 +74,7 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
         return Task.Run(async () =>
         {
             _disposed = true;
+            _dataReceiver = null;
             if (_portReadCancellationSource == null || _readtask == null)
             {
                 return;
@@ -93,8 +94,12 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
         {
             // The token is taken from the field inside the lambda. A second Enable before Disable
             // replaces the source and the task, and the earlier loop keeps running.
-            _portReadCancellationSource = new CancellationTokenSource();
-            _readtask = Task.Run(() => ReadFromPort(dataReceiver, _portReadCancellationSource.Token));
+            _dataReceiver = dataReceiver;
+            if (!_useTraditionalEvents)
+            {
+                _portReadCancellationSource = new CancellationTokenSource();
+                _readtask = Task.Run(() => ReadFromPort(dataReceiver, _portReadCancellationSource.Token));
+            }
             _disposed = false;
         });
     }
@@ -169,14 +174,14 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
         // Tier 1 retry (no backoff delay)
         if (IsDeviceSuddenlyNotThereError(exception))
         {
-            return false;
+            return errorCount > retryThreshold;
         }
 
         // Tier 2 retry (no backoff delay)
         // Handles scenario: already closed/disposed port
         if (exception is { Message: "Timeout Expired" or "The operation was canceled." or "Object Disposed" })
         {
-            return false;
+            return errorCount > retryThreshold;
         }
 
         // Tier 3 retry for I/O errors
@@ -259,8 +264,8 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
     }
 
     /// <summary>
-    /// After a failed Read, b stays 0 and nothing is passed on. _dataReceiver is never assigned in
-    /// this class, so this path never delivers data.
+    /// After a failed Read, b stays 0 and nothing is passed on. _dataReceiver is assigned by Enable
+    /// and cleared by Disable.
     /// </summary>
     private void WhenDataReceived(object sender, SerialDataReceivedEventArgs e)
     {
