@@ -49,8 +49,17 @@ public class MessageQueue<T> : IDisposable
             }
 
             // Waits outside _lock so that Send can enqueue and set the event.
-            _messageAvailable.Wait(cancellationToken);
-            return Take();
+            while (true)
+            {
+                _messageAvailable.Wait(cancellationToken);
+                lock (_lock)
+                {
+                    if (_messages.Count > 0)
+                    {
+                        return Take();
+                    }
+                }
+            }
         });
     }
 
