@@ -12,7 +12,7 @@ namespace DorneBex.Core
       }
 
       /// <summary>
-      /// Anything that is not a string, including null or another NaturalSortComparable, returns
+      /// Anything that is not a string or another NaturalSortComparable, including null, returns
       /// -1.
       /// </summary>
       public int CompareTo(object? obj)
@@ -20,6 +20,10 @@ namespace DorneBex.Core
          if (obj is string objString)
          {
             return CompareTo(objString);
+         }
+         if (obj is NaturalSortComparable objComparable)
+         {
+            return CompareTo(objComparable._comparable);
          }
          return -1;
       }
