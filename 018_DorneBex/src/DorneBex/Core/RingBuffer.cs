@@ -47,7 +47,13 @@ namespace DorneBex.Core
 							var overflowLength = dataLength + Count - Capacity;
 
 							if (overflowLength > Count)
+							{
+								// Only the newest Capacity items are kept; the leading ones count as written and overwritten.
 								overflowLength = Count;
+								totalInsertedData = dataLength - Capacity;
+								dataLength = Capacity;
+								Count -= totalInsertedData;
+							}
 
 							_tail += overflowLength;
 							Count -= overflowLength;
