@@ -15,9 +15,14 @@ namespace DorneBex.Core.Threading.Tasks
 
         public void Dispose()
         {
-            // Cancels any waiter that is still pending before reset, so nothing stays blocked on
-            // an old version.
+            // Cancels any waiter that is still pending, so nothing stays blocked; a round cancelled
+            // here is neither reset nor reused, so its waiter can still read the cancellation.
+            var pending = _taskSource.GetStatus(_taskSource.Version) == ValueTaskSourceStatus.Pending;
             TrySetCancelled();
+            if (pending)
+            {
+                return;
+            }
 
             // Reset bumps the version, so ValueTasks from before the reset no longer match the
             // source.
@@ -171,8 +176,14 @@ namespace DorneBex.Core.Threading.Tasks
 
         public void Dispose()
         {
-            // Cancels any pending waiter before the reset bumps the version.
+            // Cancels any pending waiter; as above, a round cancelled here is neither reset nor
+            // reused, so its waiter can still read the cancellation.
+            var pending = _taskSource.GetStatus(_taskSource.Version) == ValueTaskSourceStatus.Pending;
             TrySetCancelled();
+            if (pending)
+            {
+                return;
+            }
 
             _taskSource.Reset();
             _signaled = 0;
