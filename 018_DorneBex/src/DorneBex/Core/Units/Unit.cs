@@ -397,7 +397,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 		get {
 			Unit unit = _microvolts;
 			if (unit == null) {
-				unit = Register(CommonResources.ExtensionMethods_ToShortString_mV, CommonResources.ExtensionMethods_ToLongString_microvolts, "Microvolts", UnitConverter.New("Volts", ConvertFromVoltsToMicrovolts, "Microvolts"), UnitConverter.New("Millivolts", ConvertFromMillivoltsToMicrovolts, "Microvolts"));
+				unit = Register(CommonResources.ExtensionMethods_ToShortString_uV, CommonResources.ExtensionMethods_ToLongString_microvolts, "Microvolts", UnitConverter.New("Volts", ConvertFromVoltsToMicrovolts, "Microvolts"), UnitConverter.New("Millivolts", ConvertFromMillivoltsToMicrovolts, "Microvolts"));
 				_microvolts = unit;
 			}
 			return unit;
