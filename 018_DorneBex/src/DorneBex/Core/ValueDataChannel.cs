@@ -61,8 +61,7 @@ namespace DorneBex.Core
         #region Methods
 
         /// <summary>
-        /// A null timeout means Timeout.InfiniteTimeSpan, which then fails when two seconds are
-        /// added to it.
+        /// A null timeout means Timeout.InfiniteTimeSpan, which waits without limit.
         /// </summary>
         public ValueTask Complete(TimeSpan? timeout = default)
         {
@@ -85,6 +84,7 @@ namespace DorneBex.Core
 
         private async ValueTask CompleteRead(TimeSpan timeout)
         {
+            var wait = timeout == Timeout.InfiniteTimeSpan ? timeout : timeout.Add(TimeSpan.FromSeconds(2));
             try
             {
                 if (_readTask == null)
@@ -96,7 +96,7 @@ namespace DorneBex.Core
                 {
                     // Completing the writer lets the loop drain the remaining items and exit; the
                     // extra two seconds pad the caller's budget.
-                    await _readTask.WithTimeout(timeout.Add(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
+                    await _readTask.WithTimeout(wait).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -106,7 +106,7 @@ namespace DorneBex.Core
                         await _cancellationTokenSource.CancelAsync();
                     try
                     {
-                        await _readTask.WithTimeout(timeout.Add(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
+                        await _readTask.WithTimeout(wait).ConfigureAwait(false);
                     }
                     catch
                     {
