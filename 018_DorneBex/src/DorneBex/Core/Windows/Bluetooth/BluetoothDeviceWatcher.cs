@@ -59,13 +59,14 @@ public sealed class BluetoothDeviceWatcher
                 Detected?.Invoke(this, addedDevice);
             }
         };
-        // Removal does not consult the filter, so any removed id is dropped and reported.
+        // Removal does not consult the filter; a removed id that was stored is dropped and reported.
         _watcher.Removed += (_, updatedDevice) =>
         {
-            _devices.TryRemove(updatedDevice.Id, out var _);
-            // Blocks the watcher callback until the device record is fetched again by id; if that
-            // lookup fails, the exception is raised inside the event handler.
-            Removed?.Invoke(this, DeviceInformation.CreateFromIdAsync(updatedDevice.Id).AsTask().Result);
+            // The stored record is reported, since a removed device can no longer be fetched by id.
+            if (_devices.TryRemove(updatedDevice.Id, out var removedDevice))
+            {
+                Removed?.Invoke(this, removedDevice);
+            }
         };
         _watcher.Updated += async (_, updatedDevice) =>
         {
