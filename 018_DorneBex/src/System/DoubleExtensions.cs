@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace System;
 
 public static class DoubleExtensions
@@ -8,9 +10,12 @@ public static class DoubleExtensions
 	/// </summary>
 	public static int Precision(this double value)
 	{
-		var sigDigits = 0;
-		for(;value * Math.Pow(10, sigDigits) != Math.Round(value*Math.Pow(10,sigDigits)); sigDigits++)
-		{}
-		return sigDigits;
+		var text = Math.Abs(value).ToString("R", CultureInfo.InvariantCulture);
+		var e = text.IndexOf('E');
+		var exponent = e < 0 ? 0 : int.Parse(text.Substring(e + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+		var mantissa = e < 0 ? text : text.Substring(0, e);
+		var dot = mantissa.IndexOf('.');
+		var sigDigits = dot < 0 ? 0 : mantissa.Length - dot - 1;
+		return Math.Max(0, sigDigits - exponent);
 	}
 }
