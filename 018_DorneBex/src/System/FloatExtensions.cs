@@ -8,7 +8,12 @@ public static class FloatExtensions
 	public static int Precision(this float value)
 	{
 		var sigDigits = 0;
-		while (value * (float)Math.Pow(10, sigDigits) != (float)Math.Round(value*(float)Math.Pow(10,sigDigits)))
+		if (float.IsNaN(value) || value == Math.Truncate(value))
+		{
+			return sigDigits;
+		}
+		var exact = (decimal)value;
+		while (exact != Math.Round(exact, sigDigits))
 		{
 			sigDigits++;
 		}
