@@ -153,7 +153,7 @@ public static class AsyncSpinWait
                     return true;
             } while (!linkedCancellationTokenSource.Token.IsCancellationRequested);
 
-            return true;
+            return await condition().ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
