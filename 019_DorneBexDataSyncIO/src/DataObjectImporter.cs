@@ -152,7 +152,7 @@ namespace DorneBex.DataSync.IO
                         record.Name = await record.ToImmutableObject().ComputeRecordName(Storage, Logger);
                         // A computed name that is only the type name, or starts with the type name
                         // and " - ", adds nothing, so a field value is tried instead.
-                        if (record.Name == record.RecordType.Name || record.Name.StartsWith(record.RecordType.Name + " - "))
+                        if (record.Name == null || record.Name == record.RecordType.Name || record.Name.StartsWith(record.RecordType.Name + " - "))
                         {
                             //if nothing else, try to glean a name from already-assigned traitdata
                             var bestName = traitData.FirstOrDefault(f => !string.IsNullOrEmpty(f.DisplayText) && f.Trait.Name.ToLowerInvariant().Contains("name"))
