@@ -46,7 +46,9 @@ public static class GeometryVerticalDatumExtensions
         {
             Point3D point => factory.CreatePoint(ToCoordinate(point, datum)),
             Line3D line => factory.CreateLineString(line.Points.Select(p => ToCoordinate(p, datum)).ToArray()),
-            Polygon3D polygon when polygon.Rings?.Count > 0 => factory.CreatePolygon(polygon.Rings[0].Select(p => ToCoordinate(p, datum)).ToArray()),
+            Polygon3D polygon when polygon.Rings?.Count > 0 => factory.CreatePolygon(
+                factory.CreateLinearRing(polygon.Rings[0].Select(p => ToCoordinate(p, datum)).ToArray()),
+                polygon.Rings.Skip(1).Select(r => factory.CreateLinearRing(r.Select(p => ToCoordinate(p, datum)).ToArray())).ToArray()),
             _ => null
         };
     }
