@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Xml.Linq;
 using DorneBex.Gis;
@@ -128,39 +129,44 @@ public class DxfCrsDetector
         // The search is ordinal and not anchored to a line start, so "301\r\n" also matches inside
         // longer codes such as "1301" or inside values; the keyword check below is what rejects
         // such hits. CRLF is tried first, so in a CRLF file the LF form is never reached.
-        var wktCodeIndex = fileContent.IndexOf("301\r\n", search, StringComparison.Ordinal);
-        if (wktCodeIndex < 0)
+        while (search < fileContent.Length)
         {
-            // Only tried when no CRLF form exists anywhere after the marker, so a mixed-ending
-            // file resolves to the first CRLF match even if an LF match comes earlier.
-            wktCodeIndex = fileContent.IndexOf("301\n", search, StringComparison.Ordinal);
+            var wktCodeIndex = fileContent.IndexOf("301\r\n", search, StringComparison.Ordinal);
+            if (wktCodeIndex < 0)
+            {
+                // Only tried when no CRLF form exists anywhere after the marker, so a mixed-ending
+                // file resolves to the first CRLF match even if an LF match comes earlier.
+                wktCodeIndex = fileContent.IndexOf("301\n", search, StringComparison.Ordinal);
+            }
+
+            if (wktCodeIndex < 0)
+            {
+                return null;
+            }
+
+            // Skip past "301" and line ending
+            var valueStart = wktCodeIndex + (fileContent[wktCodeIndex + 3] == '\r' ? 5 : 4);
+            var valueEnd = fileContent.IndexOf('\n', valueStart);
+            if (valueEnd < 0)
+            {
+                valueEnd = fileContent.Length;
+            }
+
+            var wkt = fileContent[valueStart..valueEnd].Trim();
+
+            // StartsWith(string) here is culture-sensitive; the keywords are plain ASCII, so the
+            // result matches an ordinal check for them.
+            if (wkt.StartsWith("PROJCS") || wkt.StartsWith("GEOGCS") || wkt.StartsWith("COMPD_CS") ||
+                wkt.StartsWith("GEOCCS") || wkt.StartsWith("LOCAL_CS"))
+            {
+                return wkt;
+            }
+
+            _logger.LogWarning("Found DXF group code 301 near GEODATA but value did not start with a recognized WKT keyword: {Preview}",
+                wkt.Length > 60 ? wkt[..60] + "..." : wkt);
+            search = wktCodeIndex + 3;
         }
 
-        if (wktCodeIndex < 0)
-        {
-            return null;
-        }
-
-        // Skip past "301" and line ending
-        var valueStart = wktCodeIndex + (fileContent[wktCodeIndex + 3] == '\r' ? 5 : 4);
-        var valueEnd = fileContent.IndexOf('\n', valueStart);
-        if (valueEnd < 0)
-        {
-            valueEnd = fileContent.Length;
-        }
-
-        var wkt = fileContent[valueStart..valueEnd].Trim();
-
-        // StartsWith(string) here is culture-sensitive; the keywords are plain ASCII, so the
-        // result matches an ordinal check for them.
-        if (wkt.StartsWith("PROJCS") || wkt.StartsWith("GEOGCS") || wkt.StartsWith("COMPD_CS") ||
-            wkt.StartsWith("GEOCCS") || wkt.StartsWith("LOCAL_CS"))
-        {
-            return wkt;
-        }
-
-        _logger.LogWarning("Found DXF group code 301 near GEODATA but value did not start with a recognized WKT keyword: {Preview}",
-            wkt.Length > 60 ? wkt[..60] + "..." : wkt);
         return null;
     }
 
@@ -274,19 +280,19 @@ public class DxfCrsDetector
                 }
 
                 // Collect projected coordinates (10, 20) and geographic coordinates (11, 21)
-                if (code == "10" && double.TryParse(value, out var x))
+                if (code == "10" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var x))
                 {
                     projectedX = x;
                 }
-                else if (code == "20" && double.TryParse(value, out var y))
+                else if (code == "20" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                 {
                     projectedY = y;
                 }
-                else if (code == "11" && double.TryParse(value, out var lon))
+                else if (code == "11" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var lon))
                 {
                     geoLon = lon;
                 }
-                else if (code == "21" && double.TryParse(value, out var lat))
+                else if (code == "21" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var lat))
                 {
                     geoLat = lat;
                 }
