@@ -22,7 +22,7 @@ public static class DxfEntityConverter
     /// </summary>
     private const int GeoJsonDimensions = 3; // GeoJSON output dimensions (3D when Z present)
     private static readonly Regex MTextBraceFormatting = new(@"\{\\[^;]*;([^}]*)}", RegexOptions.Compiled);
-    private static readonly Regex MTextInlineFormatting = new(@"\\[A-Za-z][^;]*;", RegexOptions.Compiled);
+    private static readonly Regex MTextInlineFormatting = new(@"\\(?![PNX])[A-Za-z][^;]*;", RegexOptions.Compiled);
     private static readonly Regex MTextWhitespace = new(@"\s+", RegexOptions.Compiled);
 
     /// <summary>
