@@ -49,8 +49,7 @@ namespace DorneBex.DataSync.IO.Import
 
 		private ImportMessageIdentifier GetCurrentIdentifier()
 		{
-			// With no open scope both parts are null, which PrintMembers does not handle for
-			// Source.
+			// With no open scope both parts are null, which PrintMembers handles.
 			return new ImportMessageIdentifier(_sources.FirstOrDefault(), _records.FirstOrDefault());
 		}
 
@@ -69,7 +68,7 @@ namespace DorneBex.DataSync.IO.Import
 		/// </summary>
 		protected virtual bool PrintMembers(System.Text.StringBuilder stringBuilder)
 		{
-			stringBuilder.Append(Source.Name);
+			stringBuilder.Append(Source?.Name);
 			if (Record is not null)
 			{
 				stringBuilder.Append($" -> {Record.Name}");
