@@ -128,17 +128,10 @@ namespace DorneBex.DataSync.IO.Import
             // loop.
             AsyncLazy<Trait> lazyTrait = new((CancellationToken t) => map.GetOrCreateGeoTrait(field, geometryType));
 
-            if (geometries.Count == 1)
-            {
-                var geoValue = getGeoValue(geometries[0]);
-                var trait = await lazyTrait.WithCancellation(CancellationToken.None);
-                return new GeoSpatialTraitData(trait, geoValue);
-            }
-
             // Only the largest east and north extents are checked. The import is rejected only
             // when both exceed the degree ranges, so a value such as east 500000 with north
             // 4000000 is treated as a projected coordinate system and refused. This check runs
-            // only for two or more geometries; a single geometry returns earlier without it.
+            // for any number of geometries.
             double maxEast = geometries.Max(g => g.Bounds.East);
             double maxNorth = geometries.Max(g => g.Bounds.North);
             if (Math.Abs(maxNorth) > 90 && Math.Abs(maxEast) > 180)
@@ -150,6 +143,28 @@ namespace DorneBex.DataSync.IO.Import
                 return null;
             }
 
+            if (geometries.Count == 1)
+            {
+                var geoValue = getGeoValue(geometries[0]);
+                var trait = await lazyTrait.WithCancellation(CancellationToken.None);
+                // A MultiGeometry trait takes a single geometry of any type.
+                if (geoValue is not null && (int)geometryType != trait.ValueType && trait.ValueType != (int)GeoSpatialValueTypes.MultiGeometry)
+                {
+                    if (geometryType == GeoSpatialValueTypes.MultiGeometry && !trait.IsActive)
+                    {
+                        trait = trait with { ValueType = (int)GeoSpatialValueTypes.MultiGeometry };
+                        map.UpdateTrait(trait);
+                    }
+                    else
+                    {
+                        messageHelper.AddError(string.Format(Properties.Resources.Import_GeometryTypeMismatch, field.Name, trait.Name), null);
+                        return null;
+                    }
+                }
+                return new GeoSpatialTraitData(trait, geoValue);
+            }
+
+            Trait? upgradedTrait = null;
             bool firstGeo = false;
             var geoValues = new List<GeospatialValue>();
             foreach (var geometry in geometries)
@@ -162,8 +177,7 @@ namespace DorneBex.DataSync.IO.Import
                         var trait = await lazyTrait.WithCancellation(CancellationToken.None);
                         // The type check runs only on the first convertible geometry, because all
                         // later ones share the same trait. If the trait was upgraded just below,
-                        // the local copy is replaced, but the final return still takes the lazily
-                        // cached original.
+                        // the upgraded trait is kept for the final return.
                         if ((int)geometryType != trait.ValueType)
                         {
                             // Only an inactive trait may be widened to MultiGeometry. An
@@ -174,6 +188,7 @@ namespace DorneBex.DataSync.IO.Import
                                 // upgrade inactive traits as needed
                                 trait = trait with { ValueType = (int)GeoSpatialValueTypes.MultiGeometry };
                                 map.UpdateTrait(trait);
+                                upgradedTrait = trait;
                             }
                             else
                             {
@@ -186,7 +201,7 @@ namespace DorneBex.DataSync.IO.Import
                     geoValues.Add(geoValue);
                 }
             }
-            var firstTrait = await lazyTrait.WithCancellation(CancellationToken.None);
+            var firstTrait = upgradedTrait ?? await lazyTrait.WithCancellation(CancellationToken.None);
             return new GeoSpatialTraitData(firstTrait, null, null, [.. geoValues]);
 
             GeospatialValue? getGeoValue(ImportableGeometry geometry)
