@@ -514,7 +514,7 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 					return false;
 				}
 
-				if (t.RelatedRecordTypeId != null && !recordTypeIds.Contains(t.RelatedRecordTypeId))
+				if (t.RelatedRecordTypeId != null && !recordTypeIds.Contains(t.RelatedRecordTypeId) && t.Trait.RelatedRecordType?.IsActive != true)
 				{
 					Storage.Logger.LogWarning($"Related Record Type id {t.RelatedRecordTypeId} is missing for Record type Trait {t.GetTraitName()}({t.Id})");
 					missingForeignKeys.Add(t);
@@ -581,10 +581,17 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 
 	public void UpdateTrait(Trait trait)
 	{
-		// The key is built from the trait id, not the reserved name, so it may not replace an
-		// entry cached under a column's reserved name.
-		var key = new TraitKey(trait.Id.ToLowerInvariant(), trait.DataType, trait.ValueType);
-		_columnToTrait[key] = trait;
+		// Every entry already cached for this trait id is replaced; only an uncached trait is
+		// added under a key built from its id.
+		var keys = _columnToTrait.Where(p => p.Value.Id == trait.Id).Select(p => p.Key).ToList();
+		if (keys.Count == 0)
+		{
+			keys.Add(new TraitKey(trait.Id.ToLowerInvariant(), trait.DataType, trait.ValueType));
+		}
+		foreach (var key in keys)
+		{
+			_columnToTrait[key] = trait;
+		}
 		if (_geoTraits.ContainsKey(trait.ReservedName ?? trait.Id))
 		{
 			_geoTraits[trait.ReservedName ?? trait.Id] = trait;
