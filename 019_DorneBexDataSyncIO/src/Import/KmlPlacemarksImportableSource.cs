@@ -9,6 +9,7 @@ using NetTopologySuite.Geometries;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -144,8 +145,8 @@ public class KmlPlacemarksImportableSource : ImportableSource
 
 	public override IAsyncEnumerable<IImportableRecord> GetRecords()
 	{
-		// The styles are passed on with the null-forgiving operator, but the record's constructor
-		// throws if they are null.
+		// The styles are passed on with the null-forgiving operator, and the record reports no
+		// style when they are null.
 		return _recordSet.Placemarks
 			.Select(p => new PlacemarkImportableRecord(this, p, _recordSet, _styles!) as IImportableRecord)
 			.ToAsyncEnumerable();
@@ -261,7 +262,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 		    _source = source;
 		    _placemark = placemark ?? throw new ArgumentNullException(nameof(placemark));
 		    _parent = parent ?? throw new ArgumentNullException(nameof(parent));
-		    _styles = styles ?? throw new ArgumentNullException(nameof(styles));
+		    _styles = styles;
 		    _simpleData = placemark.ExtendedData?.SchemaData?.SelectMany(sd => sd.SimpleData) ?? Array.Empty<SimpleData>();
 		    _data = placemark.ExtendedData?.Data ?? Array.Empty<SharpKml.Dom.Data>();
 		    _geometryInfo = placemark.Geometry.GetGeometryDetails();
@@ -288,7 +289,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 				return AsyncEnumerable.ToAsyncEnumerable(Array.Empty<ParsedFieldValue<long>>());
 			
 			// An empty value gives no result, while a non-numeric value fails the record. Decimals
-			// are parsed the same way, with the current culture's format.
+			// are parsed the same way, with the invariant culture's format.
 			if (!long.TryParse(strVal, out var val))
 				throw new ImportException("The value was not a number");
 			
@@ -301,7 +302,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 			if (string.IsNullOrEmpty(strVal)) 
 				return AsyncEnumerable.ToAsyncEnumerable(Array.Empty<ParsedFieldValue<double>>());
 			
-			if (!double.TryParse(strVal, out var val))
+			if (!double.TryParse(strVal, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val))
 			{
 				_source.Logger.LogWarning("The value '{0}' for field '{1}' was not a decimal", strVal, name);
 				throw new ImportException($"The value '{strVal}' for field '{name}' was not a decimal");
@@ -392,7 +393,7 @@ public class KmlPlacemarksImportableSource : ImportableSource
 		/// geometry type, so it can differ from the source-level style.
 		/// </summary>
 		public override Task<StyleMetaData?> GetStyle() => 
-			Task.FromResult(_styles.GetStyleMetaData(_placemark, _parent, _geometryInfo?.Type));
+			Task.FromResult(_styles?.GetStyleMetaData(_placemark, _parent, _geometryInfo?.Type));
 
 		private static GeographicBoundingBox GetBoundingBox(params CoordinateCollection[] points)
 		{
