@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using DorneBex.Core.IO;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DorneBex.DataSync.IO.Import;
 
@@ -17,7 +18,7 @@ public sealed class KmzFileImportableSourceProvider : IDisposable, IImportableSo
 	{
 		FilePath = filePath ?? throw new ArgumentNullException(nameof(filePath));
 		_unzippedDirectory = unzippedDirectory ?? throw new ArgumentNullException(nameof(unzippedDirectory));
-        _loggerFactory = loggerFactory!;
+        _loggerFactory = loggerFactory ?? NullLoggerFactory.Instance;
 		_singleKmlSourceProvider = singleKmlSourceProvider;
 
 		// Only files with a KML extension at the top level of the extracted folder are listed, in
@@ -102,7 +103,7 @@ public sealed class KmzFileImportableSourceProvider : IDisposable, IImportableSo
 			// opened lazily in GetSource.
 			if (kmlFiles.Count == 1)
 			{
-				var provider = await KmlImportableSourceProvider.Create(new FilePath(kmlFiles[0]), loggerFactory.CreateLogger<KmlImportableSourceProvider>(), filePath);
+				var provider = await KmlImportableSourceProvider.Create(new FilePath(kmlFiles[0]), (loggerFactory ?? NullLoggerFactory.Instance).CreateLogger<KmlImportableSourceProvider>(), filePath);
 				return new KmzFileImportableSourceProvider(filePath, directory, loggerFactory, provider);
 			}
 			else
