@@ -26,8 +26,8 @@ public class MappedImportableDateTime : MappedImportableField
 	/// <summary>
 	/// Word boundaries mean "Start Date" and "date_time" match, but "Update" does not.
 	/// </summary>
-	private static readonly Regex DateRegex = new Regex(@"\bdate\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-	private static readonly Regex TimeRegex = new Regex(@"\btime\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+	private static readonly Regex DateRegex = new Regex(@"(?<![\p{L}\p{N}])date(?![\p{L}\p{N}])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+	private static readonly Regex TimeRegex = new Regex(@"(?<![\p{L}\p{N}])time(?![\p{L}\p{N}])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 	/// <summary>
 	/// Returns <see langword="true"/> if a field is one that can usually be parsed as a date and or time value.
