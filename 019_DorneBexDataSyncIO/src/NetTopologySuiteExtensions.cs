@@ -32,7 +32,7 @@ public static class NetTopologySuiteExtensions
 
         // Plain strings must already be JSON text. For example, an attribute with value 42 gives
         // "42", which deserializes to int 42, but a bare word such as abc fails.
-        var byteValue = attribute.ToString()!;
+        var byteValue = attribute is string or null ? attribute.ToString()! : JsonSerializer.Serialize(attribute, attribute.GetType());
 
         // An empty string returns default(T) instead of failing to deserialize.
         if (string.IsNullOrEmpty(byteValue))
