@@ -155,7 +155,7 @@ public static class KmlExtensions
             return name;
         }
 
-        var generatedName = feature.ExtendedData.Data.FirstOrDefault(d => d.Name == ImportableField.GeneratedName.Name);
+        var generatedName = feature.ExtendedData?.Data?.FirstOrDefault(d => d.Name == ImportableField.GeneratedName.Name);
         if (!string.IsNullOrEmpty(generatedName?.Value))
         {
             return generatedName.Value;
