@@ -587,7 +587,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         // MAX over no rows gives one row with a null value. That row reads back as the default
         // DateTime rather than null.
-        var repId = (RepetitiveId?)ids.FirstOrDefault()?.Value;
+        var value = ids.FirstOrDefault()?.Value;
+        var repId = value is null || value.Value == default ? null : (RepetitiveId?)value;
 
         return repId ?? RepetitiveId.None;
     }
@@ -1154,13 +1155,15 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         // the old and the new template.
         var previousTemplate = await GetTemplate(template.Name).ConfigureAwait(false);
 
-        await DoInTransaction(async c =>
+        await DoInTransaction(c =>
         {
             // Existing links are deleted first, so that traits removed from the template do not
             // remain linked.
             c.Execute("DELETE FROM TraitTemplateLink WHERE TemplateName = ?", template.Name);
 
-            await Upsert(InternalTemplate.FromTemplate(template)).ConfigureAwait(false);
+            var internalTemplate = InternalTemplate.FromTemplate(template);
+            if (c.Update(internalTemplate) == 0)
+                c.Insert(internalTemplate);
 
             var traits = new List<TraitTemplateLink>();
             foreach (var trait in template.DataSourcesAndDependencies)
@@ -1194,12 +1197,14 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
             {
                 var localLink = link;
 
-                var existingLink = await GetOrNull<TraitDependency>(td =>
-                    td.DependencyTraitName == localLink.DependencyTraitName && td.TraitName == localLink.TraitName).ConfigureAwait(false);
+                var existingLink = c.Table<TraitDependency>().Where(td =>
+                    td.DependencyTraitName == localLink.DependencyTraitName && td.TraitName == localLink.TraitName).FirstOrDefault();
 
                 if (existingLink == null)
-                    await Insert(link).ConfigureAwait(false);
+                    c.Insert(link);
             }
+
+            return Task.CompletedTask;
         }).ConfigureAwait(false);
 
         await TemplateChanged.InvokeAsync(this, new TemplateChangedEventArgs(template, previousTemplate)).ConfigureAwait(false);
@@ -1301,28 +1306,31 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         //  Repetitive ID ignored till we divine how it's supposed to work with SF logic.
         var newSequence = 0;
 
-        await DoInTransaction(async connection =>
+        await DoInTransaction(connection =>
         {
             // The new number is always the last stored counter plus one. The plot row and the
             // counter are updated inside one savepoint so they stay in step.
-            var sequenceNumber = await GetLastSequenceNumber(navigationOrder).ConfigureAwait(false);
+            var key = navigationOrder == NavigationOrder.Harvest ? CurrentHarvestSequenceNumberKey : CurrentNoteTakingSequenceNumberKey;
+            var sequenceNumber = TryGetKeyValue(connection, key, KeyValueStubs.IntOut).Or(0);
             newSequence = sequenceNumber + 1;
 
             switch (navigationOrder)
             {
                 case NavigationOrder.NoteTaking:
                     connection.Execute("UPDATE Plot SET NoteTakingSequenceNumber = ? WHERE Id = ?", newSequence, plotId);
-                    await SetKeyValue(CurrentNoteTakingSequenceNumberKey, newSequence, KeyValueStubs.IntIn).ConfigureAwait(false);
+                    SetKeyValue(connection, CurrentNoteTakingSequenceNumberKey, KeyValueStubs.IntIn(newSequence));
                     break;
 
                 case NavigationOrder.Harvest:
                     connection.Execute("UPDATE Plot SET HarvestSequenceNumber = ? WHERE Id = ?", newSequence, plotId);
-                    await SetKeyValue(CurrentHarvestSequenceNumberKey, newSequence, KeyValueStubs.IntIn).ConfigureAwait(false);
+                    SetKeyValue(connection, CurrentHarvestSequenceNumberKey, KeyValueStubs.IntIn(newSequence));
                     break;
 
                 default:
                     throw new ArgumentOutOfRangeException(nameof(navigationOrder));
             }
+
+            return Task.CompletedTask;
         }).ConfigureAwait(false);
 
         await SequenceNumberChanged.InvokeAsync(this, new SequenceNumberChangedEventArgs(plotKey, navigationOrder)).ConfigureAwait(false);
@@ -1575,9 +1583,10 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         }
         catch
         {
-            // Any exception from the action rolls back to this savepoint and is not rethrown, so
-            // the caller returns normally.
+            // Any exception from the action rolls back to this savepoint and is rethrown to the
+            // caller.
             lockedConnection.RollbackTo(savePoint);
+            throw;
         }
     }
 
@@ -2000,6 +2009,26 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         var updated = await connection.UpdateAsync(obj).ConfigureAwait(false);
         if (updated == 0)
             await connection.InsertAsync(obj).ConfigureAwait(false);
+    }
+
+    private static Optional<T> TryGetKeyValue<T>(SQLiteConnection connection, string key, Func<string, T?> converter)
+    {
+        var keyValue = connection.Table<KeyValue>().Where(kv => kv.Key == key).FirstOrDefault();
+
+        if ((keyValue == null) || string.IsNullOrEmpty(keyValue.Value))
+            return Optional<T>.None;
+
+        var value = converter(keyValue.Value);
+
+        return value == null ? Optional<T>.None : new Optional<T>(value);
+    }
+
+    private static void SetKeyValue(SQLiteConnection connection, string key, string value)
+    {
+        var keyValue = new KeyValue { Key = key, Value = value };
+
+        if (connection.Update(keyValue) == 0)
+            connection.Insert(keyValue);
     }
 
     #region Utilities
