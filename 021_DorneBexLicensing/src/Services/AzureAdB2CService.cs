@@ -166,9 +166,10 @@ public class AzureAdB2CService : IAuthenticationService
     /// </param>
     public async Task LogoutUserAsync(UserAccount userAccount)
     {
-        // This key uses the sign-in authority setting, unlike the user flow setting used for
-        // lookup in GetTokenSilentAsync.
-        var account = await _authenticationClient.GetAccountAsync(userAccount.UserAccountId + "-" + _appSettings.AzureAdB2CAuthoritySignin.ToLower());
+        // The account is found as in GetTokenSilentAsync, by object id with the user flow; the
+        // identifier that GetAccountAsync takes also holds the tenant id.
+        var accounts = await _authenticationClient.GetAccountsAsync();
+        var account = accounts.FirstOrDefault(a => a.HomeAccountId.ObjectId == userAccount.UserAccountId + "-" + _appSettings.AzureAdB2CUserFlow.ToLower());
         if (account == null)
         {
             return;
