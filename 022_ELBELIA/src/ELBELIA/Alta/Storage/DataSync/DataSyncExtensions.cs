@@ -199,7 +199,7 @@ public static class DataSyncExtensions
             Identifier identifier = new(trait.Name, dataType.Value)
             {
                 DisplayName = trait.MetaData?.CustomMetaData?.GetValueOrDefault("DisplayName")?.ToString(),
-                SortOrder = (int?)(long?)trait.MetaData?.CustomMetaData?.GetValueOrDefault("SortOrder") ?? 0
+                SortOrder = trait.MetaData?.CustomMetaData?.GetValueOrDefault("SortOrder") switch { int ivalue => ivalue, long lvalue => (int)lvalue, _ => 0 }
             };
             return identifier;
         }
