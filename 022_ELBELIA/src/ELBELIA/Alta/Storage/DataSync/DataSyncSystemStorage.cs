@@ -224,6 +224,7 @@ public sealed class DataSyncSystemStorage : ISystemStorage, IDisposable
             await using var writer = new StreamWriter(fileStream);
 
             await writer.WriteAsync(trait.Serialize());
+            await writer.DisposeAsync();
             await _eventManager.InvokeAsync(this, nameof(TraitSaved), new TraitSavedEventArgs(trait));
         }
         catch (Exception ex)
