@@ -27,8 +27,8 @@ namespace ELBELIA.Alta.Storage.DataSync
             // the store is touched.
             List<Alta.Map.Plot> enumeratedPlots = plots.ToList();
 
-            // The transaction gets CancellationToken.None, so the caller's token is checked only
-            // between plots through t; a cancellation there throws and the plots already written
+            // The transaction gets the caller's token, which is checked between plots
+            // through t; a cancellation there throws and the plots already written
             // are not committed.
             await DoInTransaction(async t =>
             {
@@ -53,7 +53,7 @@ namespace ELBELIA.Alta.Storage.DataSync
 
                 // Reached only when every plot was saved without an exception.
                 return TransactionCompletionBehavior.Commit;
-            }, CancellationToken.None).ConfigureAwait(false);
+            }, cancellationToken).ConfigureAwait(false);
         }
 
         #endregion
