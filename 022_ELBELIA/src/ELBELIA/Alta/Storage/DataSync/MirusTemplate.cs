@@ -1314,7 +1314,7 @@ public sealed partial class MirusTemplate : IDisposable
     /// <returns>A collection of custom traits.</returns>
     public IEnumerable<Trait> GetCustomTraits()
     {
-        return _mirusTraits.Values.Where(IsCustomTrait);
+        return _mirusTraits.Values.Where(IsCustomTrait).Distinct();
     }
 
     /// <summary>
