@@ -159,7 +159,7 @@ public class ShpMapImporter
 
                 // Field names are lowercased so they match the lowercase names in the attribute
                 // name lists above.
-                var name = header.Fields[i].Name.ToLower(CultureInfo.CurrentCulture);
+                var name = header.Fields[i].Name.ToLowerInvariant();
                 // Column 0 of ShapefileDataReader is the geometry, so dBase field i is read at i +
                 // 1.
                 var value = shp.GetValue(i + 1);
