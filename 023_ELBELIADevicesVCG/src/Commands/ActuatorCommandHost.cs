@@ -84,10 +84,9 @@ namespace ELBELIA.Devices.VCG.Commands
 
         public IEnumerator<IVCGActuator> GetEnumerator()
         {
-            // Enumeration filters on IsConnected live, whereas Count and the indexer use the last
-            // GateActuators snapshot, so the two can disagree until InvalidateConnectedActuators
-            // runs.
-            return _commands.Where(a => a.IsConnected).Cast<IVCGActuator>().GetEnumerator();
+            // Enumeration uses the same GateActuators snapshot as Count and the indexer, so all
+            // three agree on set and order.
+            return GateActuators.Cast<IVCGActuator>().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -186,8 +185,10 @@ namespace ELBELIA.Devices.VCG.Commands
                 if (connected != actuator.IsConnected)
                 {
                     moved = true;
-                    // When several modules change, only the last one is logged or reported.
-                    movedStatus = status;
+                    // When several modules change, a timed-out one is kept; otherwise only the
+                    // last one is logged or reported.
+                    if (movedStatus is null || !(movedStatus.PreviousStatus is ModuleStatus.Connected && movedStatus.Status is ModuleStatus.Timedout))
+                        movedStatus = status;
                 }
 
                 // Called for every matched command, even when the state did not change.
