@@ -124,8 +124,7 @@ public class ActuatorMappingCommands : SDOCommand<IVCGDevice, ActuatorMapping>
     public ActuatorRole? GetFirmwareRoleAssignment(int absoluteActuatorNumber)
     {
         // Checked in a fixed order, so if two roles report the same actuator number the first
-        // match here wins. Diverter is not checked, so an actuator mapped only as diverter yields
-        // null.
+        // match here wins.
         if( TopGate.Value == absoluteActuatorNumber && HasReceivedMappedAssignment(ActuatorRole.TopGate))
             return ActuatorRole.TopGate;
         if (BottomGate.Value == absoluteActuatorNumber && HasReceivedMappedAssignment(ActuatorRole.BottomGate))
@@ -142,6 +141,8 @@ public class ActuatorMappingCommands : SDOCommand<IVCGDevice, ActuatorMapping>
             return ActuatorRole.LeftHopper;
         if( Isolation.Value == absoluteActuatorNumber && HasReceivedMappedAssignment(ActuatorRole.Isolation))
             return ActuatorRole.Isolation;
+        if( Diverter.Value == absoluteActuatorNumber && HasReceivedMappedAssignment(ActuatorRole.Diverter))
+            return ActuatorRole.Diverter;
         return null;
     }
 
