@@ -87,6 +87,7 @@ public class DiagnosticKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Diagnostic
                 {
                     // Only the first byte is read, even though the property is an int.
                     byte crashTask = args.Data.Data[0];
+                    await CrashTask.TrySetValueAsync(crashTask);
                     
                     if (crashTask > 0 && DiagnosticFlags.Value != DiagnosticFlag.None)
                     {
@@ -97,6 +98,7 @@ public class DiagnosticKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Diagnostic
             case VCG.Sdo.DiagnosticInfo.CrashProgramCounter:
                 {
                     byte crashCounter = args.Data.Data[0];
+                    await CrashProgramCounter.TrySetValueAsync(crashCounter);
                     if (crashCounter > 0 && DiagnosticFlags.Value != DiagnosticFlag.None)
                     {
                         Logger.LogWarning("Crash counter: {Counter}", crashCounter);
