@@ -184,11 +184,12 @@ namespace ELBELIA.Devices.VCG.Commands
             switch (grainGageType)
             {
                 // Cases fall through in order: Triple adds Right2, then Twin, then Single. The
-                // Right2 threshold is never registered again, so only its tare comes back.
+                // Right2 threshold and its tare both come back for Triple.
                 case GrainGageType.Triple:
                 {
                     Right2LevelDetectTare.AsDiagnostic(ReservedPropertyGroupings.LevelCategory);
                     Right2LevelDetectTare.AsInfo(ReservedPropertyGroupings.SensorInfo);
+                    Right2LevelThreshold.AsSetting(ReservedPropertyGroupings.LevelSensorGrouping);
                     goto case GrainGageType.Twin;
                 }
                 case GrainGageType.Twin:
