@@ -130,7 +130,7 @@ namespace ELBELIA.Devices.VCG.Commands
 					{
 						MoistureSensorTypeProperty.TrySetValue("EM");
 					}
-					M2GrainModelProperty?.TrySetValue(M2GrainModel, false);
+					M2GrainModelProperty?.TrySetValue(value.M2GrainModel, false);
 				}
 			}
 		}
