@@ -332,12 +332,12 @@ namespace ELBELIA.Devices.VCG.Commands
 
 		/// <summary>
 		/// Encodes the percent threshold as hundredths in a little-endian int, e.g. 1.25 becomes
-		/// 125. The cast truncates, so a value whose product lands just below a whole number, such
-		/// as 0.29 times 100, can come out one hundredth low.
+		/// 125. The product is rounded, so a value whose product lands just below a whole number, such
+		/// as 0.29 times 100, still comes out as the intended hundredths.
 		/// </summary>
 		private byte[] ToNativeTareWarningThreshold(double tareWarningThreshold)
 		{
-			return EndianAwareBitConverter.GetBytes((int)(tareWarningThreshold * 100), Endianness.LittleEndian);
+			return EndianAwareBitConverter.GetBytes((int)Math.Round(tareWarningThreshold * 100), Endianness.LittleEndian);
 		}
 
 		/// <summary>
