@@ -26,10 +26,10 @@ namespace ELBELIA.Devices.VCG.Commands
             var isTestWeightTareWarning = data.Data[5].IsBitSet(2);
             var isLevelDetectError = data.Data[5].IsBitSet(3);
             var plotNumber = EndianAwareBitConverter.ToUInt16(data.Data, 6, Endianness.LittleEndian);
-            // Out-of-range is tested on the unsigned byte, so any raw value from 125 to 255
-            // counts, including every negative reading.
-            var isMoistureOutOfRange = data.Data[3] >= 125;
-            var isTestWeightOutOfRange = data.Data[4] >= 125;
+            // Out-of-range is tested on the signed byte, so only raw values from 125 to 127
+            // count; negative readings do not.
+            var isMoistureOutOfRange = (sbyte)data.Data[3] >= 125;
+            var isTestWeightOutOfRange = (sbyte)data.Data[4] >= 125;
 
             SyncValue = plotNumber;
             var observer = GetObserver(data);
