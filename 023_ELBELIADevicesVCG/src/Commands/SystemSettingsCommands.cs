@@ -244,7 +244,7 @@ namespace ELBELIA.Devices.VCG.Commands {
       if(Device is not ComponentContainer settings) return;
       settings.UnregisterSetting(MaxSubCycleCount);
       settings.UnregisterSetting(HaltOnLimitSwitchTimeout);
-      settings.UnregisterSetting(InsertCount);
+      InsertCount.AsInfo(ELBELIA.Devices.DeviceProperties.ReservedPropertyGroupings.ChamberInfoGrouping).AsDiagnostic(ELBELIA.Devices.DeviceProperties.ReservedPropertyGroupings.TestWeightCategory);
     }
 
     private bool ShouldDisplay(GrainGageType arg) {
