@@ -61,9 +61,11 @@ public class TimeoutProvider : IDisposable
             Stop();
             _watchdog = new Timer(OnTimeout, timeout, timeout, System.Threading.Timeout.Infinite);
             IsRunning = true;
+            InvalidateIsTimeoutHalted();
         }
         else
         {
+            Stop();
             RaiseTimeoutOccurred();
         }
     }
@@ -71,6 +73,7 @@ public class TimeoutProvider : IDisposable
     public void Stop()
     {
         Dispose();
+        _isTimeoutHalted = false;
     }
 
     private void InvalidateIsTimeoutHalted()
