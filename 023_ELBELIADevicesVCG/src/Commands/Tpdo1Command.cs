@@ -677,7 +677,7 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
     {
         // This returns true at once when no plot is running and no flush is pending, in progress
         // or requested by the device.
-        if (!IsPlotStarted && !FlushPending && !Flushing && !H2.IsFlush)
+        if (!(isRight ? IsRightPlotStarted : IsPlotStarted) && !FlushPending && !Flushing && !H2.IsFlush)
         {
             Log.PlotNotStartedWhenAwaitCompletion(Logger, H2.Name);
             return true;
@@ -1312,12 +1312,15 @@ public partial class Tpdo1Command : H2VCGCommand<IVCGDevice>
         await RaiseIsTareInProgressChanged(new DevicePropertyChangedEventArgs<bool>(_isTareInProgressProperty,
             !taring, taring)).ConfigureAwait(false);
 
-        // Tare completion is announced only on the falling edge, and only when the last tare
-        // command sent was a tare check.
+        // The tare event is reset on the rising edge and set on the falling edge. TareCheckComplete
+        // is raised only when the last tare command sent was a tare check.
         if (taring)
         {
+            _tareEvent.Reset();
             return;
         }
+
+        _tareEvent.Set();
 
         if (H2.VcgCommands.H2ControlCommands.LastTareCommandType != Rpdo1Command.TareCommandType.TareCheck)
         {
