@@ -344,11 +344,11 @@ public abstract class VCGCommand : IVCGCommand {
 
             PendingCommandName = null;
 
-            // A result that is already complete ends the whole loop, not just that entry, so any
-            // results listed after it are left as they are.
+            // A result that is already complete is skipped, and the results listed after it are
+            // still completed.
             foreach ( var result in pendingResults ) {
                 if ( result.IsComplete ) {
-                    return;
+                    continue;
                 }
 
                 // Abort takes precedence over the exception: results are cancelled rather than
