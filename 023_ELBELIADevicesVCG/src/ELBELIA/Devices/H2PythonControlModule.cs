@@ -374,7 +374,10 @@ namespace ELBELIA.Devices
                     ScriptAsyncHelper.ToSynchronous(() => this.Device.VcgCommands.H2ControlCommands.Send(Rpdo1Command.Commands.CycleRequest));
 
                     // wait for the event to complete
-                    _canContinue.WaitOne();
+                    if (!_canContinue.WaitOne(timeout))
+                    {
+                        RaiseScriptTimeout(VCG.Properties.Resources.H2Control_wait_cycle_complete_Script_timed_out_while_waiting_for_cycle_data_);
+                    }
                     // _canContinue is a manual-reset event shared by every H2Control instance, so
                     // it stays signalled until reset. Without this reset the next get_plot_data or
                     // process_calibration_sample call would return straight away.
@@ -445,7 +448,10 @@ namespace ELBELIA.Devices
                     ScriptAsyncHelper.ToSynchronous(() => device.Commands.Calibration.ProcessSample(convertedKnownMoisture, convertedKnownTestWeight));
 
                     // wait for the event to complete
-                    _canContinue.WaitOne();
+                    if (!_canContinue.WaitOne(timeout))
+                    {
+                        RaiseScriptTimeout("Script timed out while waiting for the calibration sample to be processed.");
+                    }
                     // Resets the shared manual-reset event so the next waiter does not pass
                     // through on this signal.
                     _canContinue.Reset();
@@ -1020,7 +1026,7 @@ namespace ELBELIA.Devices
                     Task.Run(() =>
                     {
                         // wait for data received
-                        wait_cycle_data(DefaultTimeout);
+                        wait_cycle_data();
 
                         // set the event vaiting allowing our thread to continue
                         _canContinue.Set();
