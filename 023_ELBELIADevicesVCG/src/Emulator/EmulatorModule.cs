@@ -306,6 +306,8 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
 
     private static byte[] SerializeValue(object value)
     {
+        if (value is uint uintValue)
+            return GetBytes(unchecked((int)uintValue), Endianness.LittleEndian);
         if (value is int or uint or short or ushort or byte)
             return GetBytes(Convert.ToInt32(value), Endianness.LittleEndian);
         if (value is float floatValue)
@@ -574,10 +576,9 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
             var key2 = new Tuple<int, int>(0, subindex);
             if (SdoProperties.ContainsKey(key2))
             {
-                // Here the deserialize step uses PropertyType. A wildcard entry with a distinct
-                // SdoType is therefore deserialized as the property type, unlike the exact-key
-                // path above it.
-                SdoProperties[key2].Set(obj, deserializeProc.Invoke(value, SdoProperties[key2].PropertyType));
+                // Here the deserialize step also uses SdoType, the same as the exact-key path
+                // above it.
+                SdoProperties[key2].Set(obj, deserializeProc.Invoke(value, SdoProperties[key2].SdoType));
                 return;
             }
 
@@ -659,12 +660,12 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
         public override void Set(object obj, object value)
         {
             // SdoType is never null, because the base constructor falls back to the property type.
-            // So this conversion always runs. The (float) cast below needs the boxed value to be a
-            // float, which means multiplied properties must be float-typed.
+            // So this conversion always runs. The multiplier is divided out as a float first, and
+            // the result is then converted to the property type.
+            if (Multiplier.HasValue)
+                value = Convert.ToSingle(value) / Multiplier.Value;
             if (SdoType != null)
                 value = Convert.ChangeType(value, typeof(TProperty));
-            if (Multiplier.HasValue)
-                value = (float)value / Multiplier.Value;
             _set((TParent)obj, (TProperty)value);
         }
 
