@@ -132,9 +132,10 @@ public class EmulatorStorageManager
                 var node = _document.GetElementsByTagName("General")[0];
                 if (node == null)
                 {
-                    // The newly created element is never appended to the document, so settings
-                    // serialized into it are not saved.
+                    // The newly created element is appended under the root element, so settings
+                    // serialized into it are saved.
                     node = _document.CreateElement("General");
+                    _document.DocumentElement.AppendChild(node);
                 }
                 else
                 {
