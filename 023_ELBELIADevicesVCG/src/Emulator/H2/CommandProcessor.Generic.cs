@@ -74,8 +74,12 @@ public abstract partial class CommandProcessor<TCommand> : IDisposable
                 {
                     Logger.LogError(ex, "An emulator control task failed");
                 }
+                finally
+                {
+                    controlSignal.SignalReadiness();
+                }
             });
-            // Start returns only once the control task has registered its first waiters.
+            // Start returns once the control task has registered its first waiters or has ended.
             await controlSignal.WaitForReady(_cancellationTokenSource.Token);
         }
     }
@@ -148,12 +152,19 @@ public abstract partial class CommandProcessor<TCommand> : IDisposable
     protected async Task<TCommand> WaitCommandWhere(Predicate<TCommand> predicate, CancellationToken cancellationToken)
     {
         var completion = new CommandCompletion(predicate);
-        // Cancelling the token cancels this waiter, but it stays in the list until a later command
-        // matches it.
+        // Cancelling the token cancels this waiter, and it is removed from the list when the wait
+        // ends.
         using var cancellationRegistration = cancellationToken.Register(CancelCompletion);
 
         ImmutableInterlocked.Update(ref _completions, l => l.Add(completion));
-        return await completion.Task;
+        try
+        {
+            return await completion.Task;
+        }
+        finally
+        {
+            ImmutableInterlocked.Update(ref _completions, l => l.Remove(completion));
+        }
 
         void CancelCompletion() => completion.TryCancel();
     }
