@@ -376,7 +376,7 @@ public class DataAggregator(EmulatedGatewayModule gateway)
             // bulk-density and moisture averages exclude them.
             plot.WeightSum += Weight;
             plot.UncompensatedWeightSum += UncompensatedWeight;
-            if ((Flags & (CycleFlags.MinimumWeightNotMet | CycleFlags.MinimumWeightNotMet)) == 0)
+            if ((Flags & (CycleFlags.Flush | CycleFlags.Overflow | CycleFlags.MinimumWeightNotMet)) == 0)
             {
                 plot.TestWeightSum += TestWeight;
                 plot.BulkDensitySum += BulkDensity;
