@@ -34,7 +34,7 @@ namespace ELBELIA.Devices.VCG
 
             try
             {
-                return Convert.ChangeType(value, typeof(GrainGageType));
+                return Enum.ToObject(typeof(GrainGageType), value);
             }
             catch (Exception)
             {
