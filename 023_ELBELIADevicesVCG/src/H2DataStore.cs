@@ -164,7 +164,7 @@ namespace ELBELIA.Devices.VCG
                 }
                 else if (property.Name.Equals("MinWeightNotSatisfied"))
 				{
-					return MinimumWeightSatisfied;
+					return !MinimumWeightSatisfied;
 				}
 				_logger.LogDebug("{0} {1} {2} data for observer {3} does not exist", DataType, Counter, property.Name, Observer);
 				return null;
