@@ -99,9 +99,11 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
                 : CurrentCycle;
 
         // Outside Harvest the counter goes up on every cycle start. In Harvest, CurrentCycle is
-        // not changed here.
+        // set to the computed next cycle.
         if (!Commands.H2StateInfo.HarvestModeActive)
             CurrentCycle++;
+        else
+            CurrentCycle = nextCycle;
 
         // This is skipped for the first cycle and for a single observer. From cycle 2 on, observer
         // 1 steps the plot back and the other observers step it forward, so observers that share a
