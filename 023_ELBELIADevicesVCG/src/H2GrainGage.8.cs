@@ -49,7 +49,7 @@ namespace ELBELIA.Devices.VCG {
         /// <exception cref="DeviceEnableException">Always thrown with the given message and inner exception.</exception>
         protected override async Task HandleEnableErrorAsync( string errorMessage, Exception innerException ) {
             try {
-                await base.OnEnableAsync().ConfigureAwait( false );
+                await base.OnDisableAsync().ConfigureAwait( false );
             } catch( Exception ex ) {
                 // This error is only logged, so the exception below always carries the caller's
                 // message and inner exception.
