@@ -254,7 +254,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     {
         Log.RunningCalibrationCycle(Logger);
         // Set before the cycle request so plot completion from the device is treated as an
-        // externally driven harvest cycle; the early return on a failed send leaves it true.
+        // externally driven harvest cycle; it is cleared again when the cycle ends or fails.
         Commands.H2StateInfo.ExternalHarvestCyclesExpected = true;
 
         // Aggregated data is cleared first so the calibration cycle's results are not mixed with
@@ -268,14 +268,20 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         catch (Exception ex)
         {
             Log.CalibrationCycleFailed(Logger, ex);
+            Commands.H2StateInfo.ExternalHarvestCyclesExpected = false;
             return;
         }
 
         // The timeout allows 20 s plus 10 s per sub-cycle, so with MaxSubCycleCount of 3 the wait
         // is 20000 + 30000 = 50000 ms.
-        await Commands.H2StateInfo.AwaitPlotCompletion(20000 + (10000 * MaxSubCycleCount), false).ConfigureAwait(false);
-
-        Commands.H2StateInfo.ExternalHarvestCyclesExpected = false;
+        try
+        {
+            await Commands.H2StateInfo.AwaitPlotCompletion(20000 + (10000 * MaxSubCycleCount), false).ConfigureAwait(false);
+        }
+        finally
+        {
+            Commands.H2StateInfo.ExternalHarvestCyclesExpected = false;
+        }
     }
 
     /// <summary>
