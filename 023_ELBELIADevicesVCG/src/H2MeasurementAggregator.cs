@@ -264,9 +264,10 @@ public class H2MeasurementAggregator : ISubCycleGrainMeasurementAggregator, IGra
         foreach (var property in _aggregatedProperties.Keys)
         {
             var aggregationMode = _aggregatedProperties[property];
-            foreach (var observer in _subCycleData.Keys)
+            KeyValuePair<int, H2DataStore>[] subCycleStores;
+            lock (_subCycleData) subCycleStores = _subCycleData.ToArray();
+            foreach (var (observer, subCycleData) in subCycleStores)
             {
-                var subCycleData = _subCycleData[observer];
 
                 // Counters are assumed to run from 1 to Count without gaps; a reading stored under
                 // a higher counter is never visited. When a sub-cycle has no weight flag (null),
@@ -316,9 +317,10 @@ public class H2MeasurementAggregator : ISubCycleGrainMeasurementAggregator, IGra
         foreach (var property in _aggregatedProperties.Keys)
         {
             var aggregationMode = _aggregatedProperties[property];
-            foreach (var observer in _cycleData.Keys)
+            KeyValuePair<int, H2DataStore>[] cycleStores;
+            lock (_cycleData) cycleStores = _cycleData.ToArray();
+            foreach (var (observer, cycleData) in cycleStores)
             {
-                var cycleData = _cycleData[observer];
 
                 var values = Enumerable.Range(1, cycleData.Count)
                     .Select(i => (Value: cycleData.GetData(property, i), WeightSatisfied: cycleData.MinimumWeightSatisfied(i) ?? true))
