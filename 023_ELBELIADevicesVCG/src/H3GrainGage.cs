@@ -319,6 +319,7 @@ namespace ELBELIA.Devices.VCG
                   // The top gate actuator is looked up once and cached.
                   _topGate = Commands.ActuatorCommands.Get(ActuatorRole.TopGate);
                }
+               _topGate.VcgActuatorStateChanged -= TopGateOnVcgActuatorStateChanged;
                _topGate.VcgActuatorStateChanged += TopGateOnVcgActuatorStateChanged;
 
                Logger.LogDebug("Asserting EVAC lock while executing SCiO scan");
