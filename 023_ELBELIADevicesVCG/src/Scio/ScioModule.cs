@@ -249,7 +249,7 @@ public partial class ScioModule : DeviceModule
             {
                 // Only a timeout aborts the caller; any other failure just logs and lets the
                 // caller's request go ahead.
-                if (connectResponse?.ErrorMessage.Contains("timeout") == true)
+                if (connectResponse?.ErrorMessage?.Contains("timeout") == true)
                 {
                     throw new ScioDeviceException(Resource.ScioModule_SCiO_Scan_Request_Failed_Device_Not_Connected_Message);
                 }
@@ -714,7 +714,7 @@ public partial class ScioModule : DeviceModule
 
             // The missing names are appended to the error text only when the service reported an
             // outlier.
-            if (_scioScanResultErrorMsgProperty.Value.ToString().ToLower().Contains("outlier"))
+            if (_scioScanResultErrorMsgProperty.Value?.ToString().ToLower().Contains("outlier") == true)
             {
                 await _scioScanResultErrorMsgProperty.TrySetValueAsync( _scioScanResultErrorMsgProperty.Value + constituentPropertiesWithoutResults.ToString() ).ConfigureAwait( false );
             }
