@@ -238,6 +238,8 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
 
     #region Connection Management
 
+    private int _reconnectionCycle;
+
     private async Task<bool> WaitForCOMPort(string? portName)
     {
         var timer = Stopwatch.StartNew();
@@ -345,6 +347,7 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
                         // The flag is set before the disabled event is raised, so a second removal
                         // event arriving during the await sees it and returns.
                         _awaitingReconnection = true;
+                        _reconnectionCycle++;
                         Log.CanPortNoLongerConnected(Logger);
                         await RaiseDeviceDisabled(
                             new DisabledEventArgs(
@@ -376,8 +379,9 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
                     ).ConfigureAwait(false);
 
                     // The flag is cleared before the delay and reconnect. A later removal during
-                    // the reconnect can therefore start a new cycle, and a further added event is
-                    // ignored.
+                    // the reconnect can therefore start a new cycle, and its flag is kept for the
+                    // next added event.
+                    var reconnectionCycle = _reconnectionCycle;
                     _awaitingReconnection = false;
 
                     //Wait to ensure port is opened again
@@ -407,7 +411,10 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
                         ).ConfigureAwait(false);
                     }
 
-                    _awaitingReconnection = false;
+                    if (reconnectionCycle == _reconnectionCycle)
+                    {
+                        _awaitingReconnection = false;
+                    }
                 }
             }
         ).ConfigureAwait(false);
