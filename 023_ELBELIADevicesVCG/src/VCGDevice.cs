@@ -199,13 +199,13 @@ namespace ELBELIA.Devices.VCG
 
 		/// <summary>
 		/// Errors are ignored while enabling or while already waiting for reconnection, so a burst
-		/// of failures raises at most one disconnection. Because of this early return, the
-		/// PortOpenAfterError branch below only runs when _awaitingReconnection is false, so in
-		/// practice it re-enables a device that is not enabled.
+		/// of failures raises at most one disconnection. A reopened port is still handled while
+		/// waiting for reconnection, so the SerialReconnect branch below can re-enable the
+		/// device.
 		/// </summary>
 		async Task IVCGFirmwareDevice.ProcessCanError(CanErrorReceivedEventArgs e)
 		{
-			if (IsEnabling || _awaitingReconnection)
+			if (IsEnabling || (_awaitingReconnection && e.Error != CanError.SerialReconnect))
 			{
 				return;
 			}
