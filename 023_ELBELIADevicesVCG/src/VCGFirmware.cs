@@ -213,8 +213,11 @@ public class VCGFirmware : IFirmware {
 		var bytes = new List<byte>();
 		var bytePair = new char[2];
 		// The rest of the file is read as hex text, two characters per byte; a trailing odd
-		// character or a non hex pair makes byte.Parse throw.
-		while (reader.Read(bytePair, 0, 2) > 0) {
+		// character throws InvalidFirmwareException and a non hex pair makes byte.Parse throw.
+		int read;
+		while ((read = reader.Read(bytePair, 0, 2)) > 0) {
+			if (read < 2)
+				throw new InvalidFirmwareException("The firmware data was invalid.");
 			var b = byte.Parse(new string(bytePair), NumberStyles.HexNumber, CultureInfo.CurrentCulture);
 			bytes.Add(b);
 		}
