@@ -248,6 +248,13 @@ public class VCGModule : DeviceModule, IVCGModule, IEnableable
     {
         await Disable();
         UnregisterCommands();
+        foreach (var command in RegisteredCommands)
+        {
+            if (command.IsHandler)
+            {
+                CommandProcessor?.DeactivateCommand(command);
+            }
+        }
         await base.DisposeAsyncCore();
     }
 }
