@@ -174,9 +174,9 @@ namespace DorneBex.Data.SqlCe
                 success = _resultSet.TryGetOrdinal(fieldName, out ordinal);
             }
 
-            // Ordinal 0 is refused along with a failed lookup, so the first column can never be
-            // set by name here.
-            if (!success || ordinal == 0)
+            // A failed lookup or a negative ordinal is refused; the first column (ordinal 0) can
+            // be set by name.
+            if (!success || ordinal < 0)
             {
                 return false;
             }
@@ -188,7 +188,7 @@ namespace DorneBex.Data.SqlCe
         }
 
         /// <summary>
-        /// Same lookup rule as TrySetBoolean: a missing name or ordinal 0 returns false without
+        /// Same lookup rule as TrySetBoolean: a missing name returns false without
         /// writing.
         /// </summary>
         public bool TrySetInt16(string fieldName, short value)
@@ -206,7 +206,7 @@ namespace DorneBex.Data.SqlCe
                 success = _resultSet.TryGetOrdinal(fieldName, out ordinal);
             }
 
-            if (!success || ordinal == 0)
+            if (!success || ordinal < 0)
             {
                 return false;
             }
@@ -236,7 +236,7 @@ namespace DorneBex.Data.SqlCe
                 success = _resultSet.TryGetOrdinal(fieldName, out ordinal);
             }
 
-            if (!success || ordinal == 0)
+            if (!success || ordinal < 0)
             {
                 return false;
             }
