@@ -70,6 +70,10 @@ public abstract class H2CalibrationState : Alta.Calibration.CalibrationState
             Logger.LogWarning("Timeout waiting for calibration state: {State}. Current state: {CalibrationState}", stateToAwait, handler.CalibrationState);
             return new Alta.Calibration.CalibrationStateTransition(timeoutMessage, tex);
         }
+        finally
+        {
+            handler.CalibrationStateChanged -= CalibrationStateHandler;
+        }
 
         void CalibrationStateHandler(object? sender, ValueChangedEventArgs<CalibrationCommands.State> args)
         {
