@@ -588,7 +588,8 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
                 Resource.EnterMoistureToCycle,
             _ => (_calibrationType) switch
             {
-                (ChamberCalibrationType.MoistureCurve or ChamberCalibrationType.MoistureAdjust) => Resource
+                (ChamberCalibrationType.MoistureCurve or ChamberCalibrationType.MoistureAdjust or
+                    ChamberCalibrationType.M2Adjust) => Resource
                     .EnterMoistureToCycle,
                 ChamberCalibrationType.ScioAdjust => Resource.Enter_constituent_values_to_cycle_,
                 ChamberCalibrationType.TestWeight =>
