@@ -148,6 +148,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 default:
                     if (!IsScioActive)
                     {
+                        MoistureModelTypeProperty.SetValue(_modelType);
                         SettingProperties.Add(MoistureModelTypeProperty);
                     }
                     else
@@ -163,6 +164,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
         else
         {
             Message = Alta.Properties.Resource.ChamberCalibrationStartState_ChamberCalibrationStartState_Please_select_a_calibration_type;
+            MoistureModelTypeProperty.SetValue(_modelType);
         }
 
         CreateAndBindCustomView();
@@ -301,7 +303,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
 
         // The cycle view model's changes are applied before any of the checks and hand-offs below.
         await _viewModel!.ApplyCommand.ExecuteAsync(null);
-        if (_modelType is MoistureModelType.SCiO)
+        if (_modelType is MoistureModelType.SCiO && CalibrationType != ChamberCalibrationType.Prompt)
         {
             var pickList = (StringPickList)ScioCropProperty.Formatter!;
             var selectedScioCrop=(string)ScioCropProperty.Value!;
@@ -386,10 +388,10 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 }
 
                 // The trimmed entered name is written only when no curve name is set yet, or when
-                // the current name already equals it while _isExisting is false. Otherwise the
+                // the current name differs from it while _isExisting is false. Otherwise the
                 // calibrator keeps its existing name.
                 if (string.IsNullOrWhiteSpace(Calibrator.MoistureCurveName) ||
-                    !_isExisting && Calibrator.MoistureCurveName == ((string)CalibrationNameProperty.Value!).Trim())
+                    !_isExisting && Calibrator.MoistureCurveName != ((string)CalibrationNameProperty.Value!).Trim())
                 {
                     Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 }
@@ -424,7 +426,7 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                 // Test weight and M2 adjust clear any SCiO crop so that a crop left on the shared
                 // calibrator does not carry over. Only SCiO adjust sets one.
                 Calibrator.ScioCrop = null;
-                var nextState = new ChamberTestWeightState(GrainGage, Calibrator, ServiceProvider, LoggerFactory, _baseCalibration, _m2GrainModel, _modelType, SelectedItem.CalibrationType, _configuration);
+                var nextState = new ChamberTestWeightState(GrainGage, Calibrator, ServiceProvider, LoggerFactory, _baseCalibration, _m2GrainModel, _modelType, SelectedItem?.CalibrationType ?? CalibrationType, _configuration);
                 await nextState.LoadCalibration();
                 return new CalibrationStateTransition(nextState);
             }
