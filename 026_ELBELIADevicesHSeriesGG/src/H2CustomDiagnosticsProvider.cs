@@ -160,24 +160,24 @@ namespace ELBELIA.Devices.HSeriesGG
             {
               // The device call runs on the thread pool so a slow gauge response does not block
               // the UI thread.
-              await Task.Run(() => _gg.EnterGlean()).ConfigureAwait(false);
+              await Task.Run(() => _gg.EnterGlean());
             }
             catch (Exception ex)
             {
               // A failure is reported as a toast and not rethrown, so the finally block still
               // refreshes the label and clears the busy flag.
-              await ToastNotification.ShowError(ex.Message, Alta.Properties.Resource.Failed_to_enter_glean_mode).ConfigureAwait(false);
+              await ToastNotification.ShowError(ex.Message, Alta.Properties.Resource.Failed_to_enter_glean_mode);
             }
           }
           else
           {
             try
             {
-              await Task.Run(() => _gg.ExitGlean()).ConfigureAwait(false);
+              await Task.Run(() => _gg.ExitGlean());
             }
             catch (Exception ex)
             {
-              await ToastNotification.ShowError(ex.Message, Alta.Properties.Resource.Failed_to_exit_glean_mode).ConfigureAwait(false);
+              await ToastNotification.ShowError(ex.Message, Alta.Properties.Resource.Failed_to_exit_glean_mode);
             }
           }
         }
@@ -231,11 +231,11 @@ namespace ELBELIA.Devices.HSeriesGG
         {
           IsBusy = true;
           InvalidateCommand();
-          await Task.WhenAll(GetAllConnectedGrainGages().Select(g => g.Tare())).ConfigureAwait(false);
+          await Task.WhenAll(GetAllConnectedGrainGages().Select(g => g.Tare()));
         }
         catch (Exception ex)
         {
-          await ToastNotification.ShowError(ex.Message, Resource.Tare).ConfigureAwait(false);
+          await ToastNotification.ShowError(ex.Message, Resource.Tare);
         }
         finally
         {
