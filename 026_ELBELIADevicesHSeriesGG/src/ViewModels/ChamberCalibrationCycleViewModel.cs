@@ -79,11 +79,12 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
 
         TestWeightEntryViewModel = new ReferenceValueEntryViewModel(Alta.Properties.Resource.Test_Weight,
             TestWeightDisplayUnits, 1, 200, _loggerFactory.CreateLogger<ReferenceValueEntryViewModel>());
-        // Changes to the entry, such as its value or errors, re-evaluate whether LastValue can
-        // run.
+        // Changes to the entry, such as its value or errors, re-evaluate whether LastValue and
+        // Cycle can run.
         TestWeightEntryViewModel.ObservePropertyChanged().Subscribe(_ =>
         {
             LastValueCommand.InvalidateCanExecute();
+            CycleCommand.InvalidateCanExecute();
         }).DisposeWith(this);
 
         MoistureEntryViewModel = new ReferenceValueEntryViewModel(Alta.Properties.Resource.Moisture, "%", 1, 100,
@@ -91,6 +92,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
         MoistureEntryViewModel.ObservePropertyChanged().Subscribe(_ =>
         {
             LastValueCommand.InvalidateCanExecute();
+            CycleCommand.InvalidateCanExecute();
         }).DisposeWith(this);
 
         _constituentEntryViewModelsSource = new SourceList<ReferenceValueEntryViewModel>();
