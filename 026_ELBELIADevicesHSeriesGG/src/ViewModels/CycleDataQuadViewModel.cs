@@ -257,12 +257,10 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
         
         // A right-side (observer 2) cycle result does not get a row of its own. It fills the
         // second-side columns of the newest cycle row, which assumes the left side has already
-        // saved this cycle. Last throws if there is no cycle row yet.
-        if (e.Observer == 2)
+        // saved this cycle. If there is no cycle row yet, it is added as a row of its own.
+        if (e.Observer == 2 && CycleDataSource.Items.LastOrDefault(p => p.Type == CycleInfo.CycleType.Cycle) is { } subCycle)
         {
-            // This reads CycleData, the UI-bound copy, which is filled through ObserveOnUI. A row
-            // added to the source just before may not be visible here yet.
-            var subCycle = CycleData.Last(p => p.Type == CycleInfo.CycleType.Cycle);
+            // This reads the source list directly, so a row added just before is already visible.
             subCycle.Weight2 = newCycleData.Weight;
             subCycle.Moisture2 = newCycleData.Moisture;
             subCycle.TestWeight2 = newCycleData.TestWeight;
@@ -358,12 +356,11 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
                                             e.Observer,
                                             ((IPlotCollector)_grainGage).TotalObservers);
 
-            // The right-side plot result goes into the newest plot row rather than a new row. Only
+            // The right-side plot result goes into the newest plot row, if one exists, rather than a new row. Only
             // the plot-row branch copies DisplayCycleNumber2, because plot rows use the plot
             // position as their cycle label.
-            if (e.Observer == 2)
+            if (e.Observer == 2 && CycleDataSource.Items.LastOrDefault(info => info.Type == CycleInfo.CycleType.Plot) is { } subCycle)
             {
-                var subCycle = CycleData.Last(info => info.Type == CycleInfo.CycleType.Plot);
                 subCycle.DisplayCycleNumber2 = newPlotData.DisplayCycleNumber;
                 subCycle.Weight2 = newPlotData.Weight;
                 subCycle.Moisture2 = newPlotData.Moisture;
