@@ -124,14 +124,14 @@ public sealed class PluginRegistry(ILoggerFactory loggerFactory) : IPluginRegist
         // a derived or base interface type is not returned.
         List<IPlugin<T>> plugins = [.. (from p in _plugins where p.PluginInterfaceType == typeof(T) select p).Cast<IPlugin<T>>()];
 
-        // When enabled plugins are requested, the loaded filter is not applied, even if
-        // requireLoadedPlugin is also true.
-        if (requireEnabledPlugin)
+        // The loaded filter is applied first, so when both filters are requested, plugins that
+        // are not loaded (and have no interface) are left out before IsEnabled is read.
+        if (requireLoadedPlugin)
         {
-            return [.. from p in plugins where p.PluginInterface.IsEnabled select p];
+            plugins = [.. from p in plugins where p.LoadState == PluginLoadState.Loaded select p ];
         }
 
-        return requireLoadedPlugin ? [.. from p in plugins where p.LoadState == PluginLoadState.Loaded select p ] : plugins;
+        return requireEnabledPlugin ? [.. from p in plugins where p.PluginInterface.IsEnabled select p] : plugins;
     }
 
     /// <summary>
