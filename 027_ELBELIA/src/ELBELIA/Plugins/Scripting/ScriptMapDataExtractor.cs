@@ -117,7 +117,7 @@ namespace ELBELIA.Plugins.Scripting
 				// The command runs on the default scheduler so that blocking with GetResult does
 				// not deadlock on a single-threaded synchronization context. Unwrap flattens the
 				// Task<Task<T>> that StartNew returns.
-				T retVal = ScriptAsyncHelper.Factory.StartNew(
+				Task<T> task = ScriptAsyncHelper.Factory.StartNew(
 					() =>
 					{
 						CultureInfo.CurrentCulture = culture;
@@ -125,8 +125,11 @@ namespace ELBELIA.Plugins.Scripting
 
 						return command();
 					},
-					linkedTokenSource.Token).Unwrap().ConfigureAwait(false).
-					GetAwaiter().GetResult();
+					linkedTokenSource.Token).Unwrap();
+
+				Task.WaitAny(new Task[] { task }, linkedTokenSource.Token);
+
+				T retVal = task.ConfigureAwait(false).GetAwaiter().GetResult();
 				
 				return retVal;
 			}
