@@ -527,8 +527,8 @@ namespace ELBELIA.Plugins.Scripting
             object returnValue = null;
             WrapExecution(() => returnValue = EngineWrapper.InvokeMember(ScriptInstance, methodName, parameters), raiseErrorInsteadOfThrowing);
             // A direct cast, so a script returning a value of another type throws
-            // InvalidCastException here, outside WrapExecution.
-            return (T)returnValue;
+            // InvalidCastException here, outside WrapExecution. A null result gives default(T).
+            return returnValue == null ? default : (T)returnValue;
         }
 
         protected virtual object GetScriptInstance()
@@ -587,10 +587,10 @@ namespace ELBELIA.Plugins.Scripting
 
         protected override async Task SaveSettingsCore()
         {
-            // The store is written before save_settings runs; values changed by the script during
-            // that call are not saved until the next save.
-            _settingsStore.save();
+            // The store is written after save_settings runs, so values written by the script
+            // during that call are saved.
             TryExecuteMethod(SaveSettingMethodName);
+            _settingsStore.save();
             await base.SaveSettingsCore();
         }
 
