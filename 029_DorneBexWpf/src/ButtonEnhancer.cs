@@ -44,7 +44,14 @@ public static class ButtonEnhancer
 
 		ClearBinding(button);
 
-		if (e.NewValue is not (ButtonVisibility visibility and not ButtonVisibility.Default)) return;
+		if (e.NewValue is not (ButtonVisibility visibility and not ButtonVisibility.Default))
+		{
+			if (e.OldValue is ButtonVisibility oldVisibility && oldVisibility != ButtonVisibility.Default)
+			{
+				button.SetCurrentValue(UIElement.VisibilityProperty, Visibility.Visible);
+			}
+			return;
+		}
 
 		var wpfButtonStyleBehavior = new ButtonVisibilityBehavior();
 		// The behavior binds to the button's attached properties instead of copying them, so later
