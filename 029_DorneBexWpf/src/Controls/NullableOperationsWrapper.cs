@@ -33,8 +33,8 @@ public class NullableOperationsWrapper<TNumericFieldOperations> : INumericFieldO
     /// <summary>
     /// Both conversions go through ConvertNullable, so the result is boxed as the nullable form.
     /// </summary>
-    public virtual object Convert(object value) => _operations.ConvertNullable(value);
-    public virtual object? ConvertNullable(object? value) => _operations.ConvertNullable(value!);
+    public virtual object Convert(object value) => value is null ? null! : _operations.ConvertNullable(value);
+    public virtual object? ConvertNullable(object? value) => value is null ? null : _operations.ConvertNullable(value);
 
     public virtual object? TransformParsedInputToValue(object? parsedInput) =>
         _operations.TransformParsedInputToValue(parsedInput!);
