@@ -441,7 +441,9 @@ namespace DorneBex.Wpf.Controls
             {
                 object? GetStep()
                 {
-                    var step = ReadLocalValue(StepProperty);
+                    var step = ReadLocalValue(StepProperty) == DependencyProperty.UnsetValue
+                        ? DependencyProperty.UnsetValue
+                        : Step;
 
                     object? internalStep;
                     switch (step)
@@ -605,6 +607,14 @@ namespace DorneBex.Wpf.Controls
 
         protected void NumericField_Loaded(object sender, RoutedEventArgs e)
         {
+            UnsubscribeEvents();
+            SubscribeEvents();
+            if (_operations == null && TrySetOperations()
+                && ReadLocalValue(ValueProperty) != DependencyProperty.UnsetValue)
+            {
+                HandleValueChanged();
+            }
+
             Evaluate();
             EvaluateButtons();
         }
@@ -612,6 +622,7 @@ namespace DorneBex.Wpf.Controls
         protected void NumericField_Unloaded(object sender, RoutedEventArgs e)
         {
             UnsubscribeEvents();
+            Loaded += NumericField_Loaded;
         }
 
         protected void DecrementButton_Click(object sender, RoutedEventArgs e)
@@ -663,7 +674,7 @@ namespace DorneBex.Wpf.Controls
 
             // A paste is cancelled if any character in it is disallowed. An empty or non-string
             // paste is left alone.
-            if (!text.All(_operations!.IsAllowedCharacter))
+            if (_operations != null && !text.All(_operations.IsAllowedCharacter))
             {
                 e.CancelCommand();
             }
