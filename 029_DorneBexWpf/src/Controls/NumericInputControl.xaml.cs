@@ -523,6 +523,10 @@ public partial class NumericInputControl : UserControl
         if(LastValidValue == original)
         {
             LastValidValue -= _changeMagnitude;
+            if(LastValidValue < MinValue)
+            {
+                LastValidValue = MaxValue;
+            }
         }
 
         // Writing Value runs OnValueChanged, which runs CheckState and raises ValueChanged.
@@ -741,6 +745,10 @@ public partial class NumericInputControl : UserControl
         if(LastValidValue == original)
         {
             LastValidValue += _changeMagnitude;
+            if(LastValidValue > MaxValue)
+            {
+                LastValidValue = MinValue;
+            }
         }
 
         Value = LastValidValue.ToString(CultureInfo.CurrentCulture);
