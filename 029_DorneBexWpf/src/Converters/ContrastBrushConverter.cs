@@ -61,9 +61,8 @@ public class ContrastBrushConverter : IValueConverter
             // If unmatched type, use a default brush.
             if (hexColor == null || string.IsNullOrEmpty(hexColor))
             {
-                // This returns a Color, not a Brush, so a binding to a Brush property receives a
-                // Color here.
-                return ResourceKeys.OnSurfaceColor;
+                // This returns a Brush built from the default on-surface color.
+                return new SolidColorBrush(ResourceKeys.OnSurfaceColor);
             }
             // An unparsable string makes ColorConverter throw; only null and the empty string are
             // guarded against.
