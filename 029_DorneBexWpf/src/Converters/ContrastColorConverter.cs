@@ -80,14 +80,14 @@ public class ContrastColorConverter : IValueConverter
         {
             string? hexColor = value as string;
             // If unmatched type, use a default brush.
-            if (hexColor == null)
+            if (string.IsNullOrEmpty(hexColor))
             {
                 // This fallback is returned without any contrast check, so the colour does not
                 // depend on a background.
                 return ResourceKeys.OnSurfaceColor;
             }
-            // An empty or unparsable string makes ColorConverter throw. The brush converter guards
-            // against the empty string, but this converter does not.
+            // An unparsable string makes ColorConverter throw. The empty string is handled above,
+            // as the brush converter does.
             color = (Color)ColorConverter.ConvertFromString(hexColor);
         }
 
