@@ -62,9 +62,8 @@ public class DateTimeToDateTimeOffsetConverter : IValueConverter
     /// </remarks>
     public object? ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        // The offset applied is the machine's offset at the current moment, not at the given date,
-        // so a date on the other side of a daylight-saving change gets the wrong offset. A
-        // Utc-kind DateTime whose offset is not zero makes this constructor throw.
-        return value is null ? null : new DateTimeOffset((DateTime)value, System.DateTimeOffset.Now.Offset);
+        // The offset applied is the machine's offset at the given date, so daylight-saving
+        // changes are taken into account. A Utc-kind DateTime gets a zero offset.
+        return value is null ? null : new DateTimeOffset((DateTime)value);
     }
 }
