@@ -198,9 +198,9 @@ namespace DorneBex.Wpf.Converters
                 // IgnoreImageCache rereads it so a changed file on the same path is shown fresh.
                 retVal.CacheOption = BitmapCacheOption.OnLoad;
                 retVal.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                // new Uri needs an absolute path here; a relative path that File.Exists accepted
-                // throws UriFormatException.
-                retVal.UriSource = new Uri(path);
+                // new Uri needs an absolute path here, so a relative path that File.Exists accepted
+                // is made absolute first.
+                retVal.UriSource = new Uri(Path.GetFullPath(path));
                 retVal.EndInit();
 
                 return retVal;
