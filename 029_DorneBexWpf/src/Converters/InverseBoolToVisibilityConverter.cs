@@ -58,9 +58,8 @@ namespace DorneBex.Wpf.Converters
                 convertValue = true;
             }
 
-            // The parameter is cast to bool here, so a string parameter as used by Convert throws
-            // InvalidCastException.
-            if (parameter != null && (bool)parameter)
+            // The parameter is parsed as a boolean string, as in Convert; "True" inverts the result.
+            if (parameter != null && Boolean.Parse((string)parameter))
             {
                 convertValue = !convertValue;
             }
