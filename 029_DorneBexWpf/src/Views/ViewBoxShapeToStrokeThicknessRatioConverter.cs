@@ -26,9 +26,10 @@ internal class ViewBoxShapeToStrokeThicknessRatioConverter : IValueConverter
         if (value is double val)
         {
             // Uses the largest of Width and both actual sizes. Width is NaN when unset, and
-            // Math.Max returns NaN if either argument is NaN, so an unset Width makes the result
-            // NaN; a view size of 0 makes the result infinite.
-            var viewSize = Math.Max(_shapeView.Width, Math.Max(_shapeView.ActualWidth, _shapeView.ActualHeight));
+            // Math.Max returns NaN if either argument is NaN, so an unset Width is treated as 0;
+            // a view size of 0 makes the result infinite.
+            var width = double.IsNaN(_shapeView.Width) ? 0.0 : _shapeView.Width;
+            var viewSize = Math.Max(width, Math.Max(_shapeView.ActualWidth, _shapeView.ActualHeight));
             var result = val * (_shapeSize / viewSize);
             return result;
         }
