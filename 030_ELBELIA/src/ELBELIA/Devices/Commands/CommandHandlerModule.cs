@@ -78,6 +78,10 @@ public static class CommandHandlerModule
                 decisionNeeded = true;
                 statuses.Add(COMMAND_ABORT);
             }
+            else
+            {
+                statuses.Add(COMMAND_ABORT);
+            }
         }
 
         // Any failure awaiting a decision turns the whole batch into an abort with no per-command
