@@ -34,8 +34,8 @@ namespace ELBELIA.Devices.Scripting
         /// </summary>
         private ImmutableDictionary<int, ImmutableDictionary<CycleScriptType, int>> _inProcessCycleScripts = ImmutableDictionary<int, ImmutableDictionary<CycleScriptType, int>>.Empty;
         /// <summary>
-        /// This holds one entry per device script type, however many requests of that type are
-        /// queued. The first request of that type to finish or be disposed removes the entry.
+        /// This holds one entry per queued or running device script request. Each request removes
+        /// its own entry once, when it finishes or is disposed.
         /// </summary>
         private ImmutableList<DeviceScriptType> _inProcessDeviceScripts = ImmutableList<DeviceScriptType>.Empty;
         /// <summary>
@@ -915,13 +915,14 @@ namespace ELBELIA.Devices.Scripting
 
         /// <summary>
         /// This runs a compiled device script. Its constructor marks the device type as in process,
-        /// and both the finally block and Dispose clear that mark.
+        /// and whichever of the finally block and Dispose runs first clears that mark.
         /// </summary>
         private sealed class DeviceScriptExecutionRequest : ScriptExecutionRequest
         {
             private readonly CompiledCode _compiledScript;
             private readonly DeviceScriptType _deviceScriptType;
             private readonly ScriptVariable[] _scriptVariables;
+            private int _removed;
 
             public DeviceScriptExecutionRequest(DeviceScriptType deviceScriptType, CompiledCode compiledScript,
                 ScriptVariable[] scriptVariables, DeviceScriptRunner runner) : base(runner)
@@ -929,10 +930,10 @@ namespace ELBELIA.Devices.Scripting
                 _deviceScriptType = deviceScriptType;
                 _compiledScript = compiledScript;
                 _scriptVariables = scriptVariables;
-                // The device type is added only if it is absent, so queuing the same type twice
-                // leaves one entry.
+                // One entry is added per request, so queuing the same type twice leaves two
+                // entries.
                 ImmutableInterlocked.Update(ref runner._inProcessDeviceScripts,
-                    l => !l.Contains(deviceScriptType) ? l.Add(deviceScriptType) : l);
+                    l => l.Add(deviceScriptType));
             }
 
             protected override void Dispose(bool disposing)
@@ -942,8 +943,18 @@ namespace ELBELIA.Devices.Scripting
                 {
                     return;
                 }
-                // Removing a type that is absent leaves the list unchanged, so Dispose after
-                // Execute has no further effect.
+                // Only the first removal takes effect, so Dispose after Execute has no further
+                // effect.
+                RemoveMark();
+            }
+
+            private void RemoveMark()
+            {
+                if (Interlocked.Exchange(ref _removed, 1) != 0)
+                {
+                    return;
+                }
+
                 ImmutableInterlocked.Update(ref Runner._inProcessDeviceScripts, l => l.Remove(_deviceScriptType));
             }
 
@@ -992,9 +1003,9 @@ namespace ELBELIA.Devices.Scripting
                 }
                 finally
                 {
-                    // The entry for the type is cleared when this request finishes, even if
-                    // another request of the same type is still queued.
-                    ImmutableInterlocked.Update(ref Runner._inProcessDeviceScripts, l => l.Remove(_deviceScriptType));
+                    // This request's own entry is cleared when it finishes. Entries of other
+                    // queued requests of the same type remain.
+                    RemoveMark();
                 }
             }
         }
