@@ -208,7 +208,7 @@ namespace DorneBex.DataSync
                 // The first page has no lower bound. Later pages resume after the last id yielded,
                 // which is keyset paging and needs the ORDER BY id below.
                 var andId = !string.IsNullOrWhiteSpace(skip) ? " and id > $after" : "";
-                var query = $"Select * From uinta_attachment where isUploaded is NULL or isUploaded = false{andId} order by id LIMIT {take}";
+                var query = $"Select * From uinta_attachment where (isUploaded is NULL or isUploaded = false){andId} order by id LIMIT {take}";
                 var parameters = !string.IsNullOrWhiteSpace(skip) ? new Dictionary<string, object?> { ["$after"] = skip } : null;
 
                 await foreach(var a in GetAttachments(storage, query, parameters))
