@@ -222,9 +222,9 @@ public class BlobStorageClient : IBlobStorageClient
         // running in the background, still writing into the stream.
         var completedTask = await Task.WhenAny(getDownloadStreamTask, checkForCancelationAndTimeoutTask).ConfigureAwait(false);
 
-        // A cancelled download task is not faulted, so reading Result here would throw an
-        // AggregateException rather than an OperationCanceledException.
-        if (completedTask == getDownloadStreamTask && !getDownloadStreamTask.IsFaulted)
+        // A cancelled download task is not faulted, so it is excluded here as well; reading Result
+        // would throw an AggregateException rather than an OperationCanceledException.
+        if (completedTask == getDownloadStreamTask && !getDownloadStreamTask.IsFaulted && !getDownloadStreamTask.IsCanceled)
         {
             return (getDownloadStreamTask.Result.Item1, getDownloadStreamTask.Result.Item2);
         }
