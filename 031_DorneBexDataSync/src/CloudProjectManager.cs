@@ -9,6 +9,7 @@ using DorneBex.Core;
 using DorneBex.DataSync.Exceptions;
 using Microsoft.Datasync.Client.Http;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using SQLite;
 
@@ -41,7 +42,7 @@ public class CloudProjectManager : ICloudProjectManager
     {
         _httpClient = httpClient;
         _authorizationTokenProvider = authorizationTokenProvider;
-        _logger = logger;
+        _logger = logger ?? NullLogger<CloudProjectManager>.Instance;
     }
 
     private static HttpClient CreateDefaultHttpClient()
@@ -450,11 +451,14 @@ public class CloudProjectManager : ICloudProjectManager
         
         try
         {
-            // The status code is not checked, so an error body that deserializes returns an
-            // entity, and a body that is not valid JSON throws a JsonException instead of the
-            // declared exception.
+            // An error status throws the declared exception, and a success body that is not
+            // valid JSON throws a JsonException instead of the declared exception.
             var response = await _httpClient.SendAsync(request);
             var responseBody = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new CloudAccountCheckException(response.StatusCode, responseBody);
+            }
 
             return JsonConvert.DeserializeObject<AttachmentMigrationEntity>(responseBody);
         }
