@@ -63,7 +63,8 @@ public class SyncError
         catch (Exception e) when (e is SQLiteException || e.InnerException is SQLiteException)
         {
             logger.LogWarning(e, "Failed to discard item being pushed");
-            await ((IDataStorage)Storage).ExecuteQueryAsync(Error.TableName, "ROLLBACK", null);
+            if (transactionActive)
+                await ((IDataStorage)Storage).ExecuteQueryAsync(Error.TableName, "ROLLBACK", null);
             // Cleared before rethrowing so the finally block does not issue a second ROLLBACK.
             transactionActive = false;
             throw;
