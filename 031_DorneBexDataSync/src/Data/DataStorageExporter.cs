@@ -315,7 +315,7 @@ public class DataStorageExporter
     private async Task CopyRecords()
     {
         // Record types are walked in the same topological order, and each one's records are
-        // retried until their subsection parents have been mapped.
+        // retried while a pass still maps some of them; records left after that are skipped.
         foreach (var type in await Source.GetRecordTypesSortedTopologically())
         {
             string newTypeId = _idMap.GetId(type.Id);
@@ -327,6 +327,7 @@ public class DataStorageExporter
             while (true)
             {
                 List<Record> deferredCopy = new();
+                int copiedCount = 0;
                 await foreach (Record record in query)
                 {
                     string? newSubSectionParentId = null;
@@ -351,10 +352,17 @@ public class DataStorageExporter
                     };
                     await Target.Insert(copy);
                     _idMap.MapId(record.Id, copy.Id);
+                    copiedCount++;
                 }
 
                 if (deferredCopy.Count <= 0)
                 {
+                    break;
+                }
+
+                if (copiedCount == 0)
+                {
+                    Target.Logger.LogWarning($"Skipping {deferredCopy.Count} {type.Name} records whose subsection parent was not exported");
                     break;
                 }
 
