@@ -124,6 +124,10 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
         {
             traitData = traitData.Where(t => t.TraitId == queryData.TraitId);
         }
+        if (queryData.TraitDataId is not null)
+        {
+            traitData = traitData.Where(t => t.Id == queryData.TraitDataId);
+        }
         if (queryData.DisplayValueSearchText is not null)
         {
             // Items with no display text are always dropped while a search text is set.
@@ -409,6 +413,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
             Limit = limit,
             RecordTypeFilters = recordTypes.Select(f => f.Id).ToArray(),
             SearchString = searchString,
+            SortOption = sortOption,
             Descending = descending,
             StartDate = startDate,
             EndDate = endDate
