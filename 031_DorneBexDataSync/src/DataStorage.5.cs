@@ -98,9 +98,8 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage, ITransactio
         }
         else
         {
-            // A null value deletes the setting. The delete always uses the default Project type,
-            // whatever type was passed in.
-            await DeleteSetting(primaryKey, secondaryKey);
+            // A null value deletes the setting. The delete uses the type that was passed in.
+            await DeleteSetting(primaryKey, secondaryKey, type);
         }
     }
 
