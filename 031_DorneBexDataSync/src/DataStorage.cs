@@ -201,7 +201,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
     }
 
     var recordTypeTraits = await GetRecordTypeTraits(new RecordTraitQuery(trait.Id, recordType.Id));
-    var sortedTraits = recordTypeTraits.OrderBy(f => f.SortOrder).ToList();
+    var sortedTraits = recordTypeTraits.OrderBy(f => f.SortOrder == null).ThenBy(f => f.SortOrder).ThenBy(f => f.LocalCreated).ToList();
 
     // An index that is negative or past the end gives null, not an exception.
     if (index >= 0 && index < sortedTraits.Count)
