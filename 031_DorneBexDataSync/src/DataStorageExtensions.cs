@@ -34,12 +34,16 @@ public static class DataStorageExtensions
             if (!storage.IsOfflineOnly)
             {
                 // Pending uploads are only counted when the storage syncs; offline-only storage
-                // leaves the flag false, so every attachment is deleted.
+                // treats its attachments as pending, so rows not uploaded are kept.
                 var countResults =
                     await storage.ExecuteQueryAsync("Attachment", "select count(*) from Attachment where IsUploaded = 0");
                 // The count comes back as a JSON object keyed by the literal column text
                 // "count(*)", so that key must match the query exactly.
                 hasPendingAttachments = countResults.First().Value<long>("count(*)") > 0;
+            }
+            else
+            {
+                hasPendingAttachments = true;
             }
         }
         catch (Exception ex)
