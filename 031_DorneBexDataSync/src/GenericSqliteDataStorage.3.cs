@@ -292,6 +292,7 @@ namespace DorneBex.DataSync
 				Limit = limit,
 				RecordTypeFilters = recordTypes.Select(f => f.Id).ToArray(),
 				SearchString = searchString,
+				SortOption = sortOption,
 				Descending = descending,
 				StartDate = startDate,
 				EndDate = endDate
