@@ -208,6 +208,7 @@ partial class GenericSqliteDataStorage
 				if (!recordTypeTrait!.Trait.IsListTrait())
 				{
 					await UpsertRecord(sourceRecord.WithTraitDataDeleted(recordTypeTrait));
+					sourceRecord = await LookupRecord(link.RecordId) ?? sourceRecord;
 					continue;
 				}
 				var convertedData = new LinkTraitData(traitData.Value, recordTypeTrait.Trait, this, null);
@@ -222,6 +223,7 @@ partial class GenericSqliteDataStorage
 				};
 #pragma warning restore IDE0017 // Use object initializers
 				await Update(convertedData, sourceRecord);
+				sourceRecord = await LookupRecord(link.RecordId) ?? sourceRecord;
 			}
 		}
 		else
