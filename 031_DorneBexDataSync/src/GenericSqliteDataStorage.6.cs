@@ -292,9 +292,11 @@ namespace DorneBex.DataSync
         private async Task DeleteTraitEntity(Trait trait)
         {
             if (Connections == null) { throw new InvalidOperationException(); }
-            // Entities whose JSON contains the trait id are deleted too. This is a substring
-            // match, so any id that contains this one also matches.
-            await Connections.EntityTable.Where(t => t.Id == trait.Id || t.EntityJson!.Contains(trait.Id) == true).DeleteAsync();
+            // Record type trait and template data entities whose JSON contains the quoted trait id
+            // are deleted too. Only the whole quoted id matches, so ids that merely contain this
+            // one are kept.
+            var quotedTraitId = "\"" + trait.Id + "\"";
+            await Connections.EntityTable.Where(t => t.Id == trait.Id || ((t.EntityType == UintaDataType.RecordTypeTrait || t.EntityType == UintaDataType.TemplateData) && t.EntityJson!.Contains(quotedTraitId) == true)).DeleteAsync();
             Cache.TryRemove(trait.ToKey());
             trait.Dispose();
         }
