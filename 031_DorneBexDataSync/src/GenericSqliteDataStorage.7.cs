@@ -75,15 +75,13 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 
 	internal virtual object? ConvertTraitDataValueToSqlParameter(Record record, TraitDataEntity value)
 	{
-		if (value.DataType == DataType.GeoSpatial)
+		if (value.DataType == DataType.GeoSpatial && !value.Deleted)
 		{
 			var geoSpatialTraitData = (record.CachedTraitData?.Values.OfType<GeoSpatialTraitData>()
 				.FirstOrDefault(c => c.TraitId == value.TraitId));
-			// A trait is looked up from the cache only when the record has no cached trait data at
-			// all. If cached data exists but has no entry for this trait, no WKB is built and the
-			// value falls through to normal handling.
-			if (((record.CachedTraitData == null)
-				&& (geoSpatialTraitData == null)))
+			// A trait is looked up from the cache when the record has no cached trait data for
+			// this trait.
+			if (geoSpatialTraitData == null)
 			{
 				Trait? trait = Cache.TryGetCacheObject<Trait>(value.TraitId);
 				if (trait != null)
@@ -96,8 +94,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 				return wkb;
 		}
 
-		// Deleted values are stored as NULL. Geospatial data is checked before this, so a deleted
-		// geospatial value that still has WKB is written as that WKB.
+		// Deleted values are stored as NULL, geospatial values included.
 		if (value.Deleted)
 			return null;
 		
@@ -133,7 +130,8 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 
 		if (value.DataType == DataType.Link)
 		{
-			TraitInfo? columnInfo = RecordTables.Values.SelectMany(t => t.Columns).FirstOrDefault(c => c.Trait.Id == value.TraitId);
+			TraitInfo? columnInfo = RecordTables.Values.SelectMany(t => t.Columns).FirstOrDefault(c => c.Trait.Id == value.TraitId
+				&& c.RecordTypeTrait.RecordTypeId == record.RecordTypeId);
 			v = [.. v.OfType<string>().Select(s => GetLinkIdValueToExport(s, columnInfo))];
 		}
 
