@@ -75,11 +75,11 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 							//
 
 							var epoch = v.Value is long l ? l : v.ToObject<long>();
-							// Values above 999_999_999_999 (13 digits) are read as milliseconds,
-							// anything smaller as seconds. For example, 1680012234123 becomes
+							// Values of twelve digits or more are read as milliseconds, anything
+							// smaller as seconds. For example, 1680012234123 and 946684800000 become
 							// FromUnixTimeMilliseconds, while 1680012312 becomes
 							// FromUnixTimeSeconds.
-							var offset = epoch > 999_999_999_999
+							var offset = epoch > 99_999_999_999
 								? DateTimeOffset.FromUnixTimeMilliseconds(epoch)
 								: DateTimeOffset.FromUnixTimeSeconds(epoch);
 							return new DateTimeTraitData(trait.Trait, null, offset);
