@@ -128,6 +128,8 @@ internal static class BatchInsertHelper
         catch
         {
             await store.ExecuteQueryAsync(tableName, "ROLLBACK TO BatchInsertOperations");
+            await store.ExecuteQueryAsync(tableName, "RELEASE BatchInsertOperations");
+            throw;
         }
     }
 
