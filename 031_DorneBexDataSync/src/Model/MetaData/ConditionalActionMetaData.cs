@@ -58,13 +58,19 @@ public record ConditionalActionMetaData
     /// <inheritdoc />
     public override int GetHashCode()
     {
-        // The array hashes below are reference based, so two records that are equal by element can
-        // still get different hash codes; keep that in mind before using these records as
-        // dictionary keys.
-        int hc = base.GetHashCode();
-        hc = (hc * 397) ^ GetHashCodeSafe(ConditionFilters);
-        hc = (hc * 397) ^ GetHashCodeSafe(ThenActions);
-        hc = (hc * 397) ^ GetHashCodeSafe(ElseActions);
+        // The array hashes below are computed element by element, matching Equals.
+        int hc = GetSequenceHashCode(ConditionFilters);
+        hc = (hc * 397) ^ GetSequenceHashCode(ThenActions);
+        hc = (hc * 397) ^ GetSequenceHashCode(ElseActions);
+        return hc;
+    }
+
+    private static int GetSequenceHashCode<T>(T[]? array)
+    {
+        if (array == null) return 0;
+        int hc = 0;
+        foreach (var item in array)
+            hc = (hc * 397) ^ GetHashCodeSafe(item);
         return hc;
     }
 
