@@ -84,6 +84,7 @@ public record RecordTypeMetaData : MetaDataBase, ICustomMetaData
                IsTask == other.IsTask && IsSubsection == other.IsSubsection &&
                Layout == other.Layout && SortOrder == other.SortOrder && Workspace == other.Workspace &&
                StyleOverrideable == other.StyleOverrideable &&
+               DisallowUserCreation == other.DisallowUserCreation && Srid == other.Srid &&
                hiddenTypesMatch();
 
 
@@ -119,8 +120,10 @@ public record RecordTypeMetaData : MetaDataBase, ICustomMetaData
             hashCode = (hashCode * 397) ^ SortOrder.GetHashCode();
             hashCode = (hashCode * 397) ^ Workspace.GetHashCode();
             hashCode = (hashCode * 397) ^ StyleOverrideable.GetHashCode();
-            // A null array contributes 0.
-            hashCode = (hashCode * 397) ^ (HiddenTypes is not null ? HiddenTypes.GetHashCode() : 0);
+            // A null array contributes nothing; each element is folded in order.
+            if (HiddenTypes is not null)
+                foreach (var hiddenType in HiddenTypes)
+                    hashCode = (hashCode * 397) ^ (hiddenType?.GetHashCode() ?? 0);
             return hashCode;
         }
     }
