@@ -176,7 +176,9 @@ public record RecordTypeTraitMetaData : MetaDataBase
             hashCode = (hashCode * 397) ^ Hash(this.Required);
             hashCode = (hashCode * 397) ^ Hash(this.ConditionalLogic);
             hashCode = (hashCode * 397) ^ Hash(this.Icon);
-            hashCode = (hashCode * 397) ^ Hash(this.SelectableValues);
+            if (this.SelectableValues is not null)
+                foreach (var value in this.SelectableValues)
+                    hashCode = (hashCode * 397) ^ Hash(value);
             return hashCode;
         }
     }
