@@ -275,10 +275,23 @@ namespace DorneBex.DataSync.Model.MetaData
                 return obj.GetHashCode();
             }
 
+            int ArrayHashCode<T>(T[] array)
+            {
+                if (array == null) { return 0; }
+
+                int result = 17;
+                foreach (var item in array)
+                {
+                    result = (result * 397) ^ HashCode(item);
+                }
+
+                return result;
+            }
+
             int hashCode = base.GetHashCode();
-            // Arrays hash by reference, so two instances with equal key contents can hash
-            // differently even though Equals treats them as equal.
-            hashCode = (hashCode * 397) ^ HashCode(CustomKeys);
+            // Arrays hash by their contents, in order, so instances that Equals treats as equal
+            // hash alike.
+            hashCode = (hashCode * 397) ^ ArrayHashCode(CustomKeys);
             hashCode = (hashCode * 397) ^ HashCode(DateMetaData);
             hashCode = (hashCode * 397) ^ HashCode(DecimalMetaData);
             hashCode = (hashCode * 397) ^ HashCode(DefaultValue);
@@ -288,8 +301,8 @@ namespace DorneBex.DataSync.Model.MetaData
             hashCode = (hashCode * 397) ^ HashCode(NumericMetaData);
             hashCode = (hashCode * 397) ^ HashCode(RelationshipMetaData);
             hashCode = (hashCode * 397) ^ HashCode(UnitsMetaData);
-            // The same reference hashing applies to the selectable values array.
-            hashCode = (hashCode * 397) ^ HashCode(SelectableValues);
+            // The same content hashing applies to the selectable values array.
+            hashCode = (hashCode * 397) ^ ArrayHashCode(SelectableValues);
             hashCode = (hashCode * 397) ^ HashCode(SelectListOptions);
             hashCode = (hashCode * 397) ^ HashCode(Icon);
             hashCode = (hashCode * 397) ^ HashCode(Abbreviation);
