@@ -1,3 +1,4 @@
+using DorneBex.DataSync.Model.Entity;
 using DorneBex.DataSync.Model.TraitData;
 using System.Text;
 
@@ -21,8 +22,8 @@ public record MutableGenericTraitData : MutableTraitData<GenericTraitData, objec
 
     protected override GenericTraitData CreateNewImmutableObject()
     {
-        // No Id is passed, so the immutable object does not carry this wrapper's Id.
-        return new GenericTraitData(Trait, DisplayText, Values);
+        // The immutable object carries this wrapper's Id.
+        return new GenericTraitData(TraitDataEntity.Create(Trait.Id, DateTimeOffset.Now, 0, Trait.DataType, Values, DisplayText, Id), Trait);
     }
 
     public override string ToString()
