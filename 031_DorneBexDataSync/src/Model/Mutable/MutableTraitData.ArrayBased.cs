@@ -65,8 +65,9 @@ public abstract record MutableTraitData<TData, TValue> : MutableTraitData<TData>
     /// <inheritdoc />
     public override void ClearAndMarkDeleted()
     {
-        // Only clears the content; the Deleted flag is not set here.
+        // Clears the content and sets the Deleted flag.
         Values = [];
+        Deleted = true;
         DisplayText = null;
     }
     /// <summary>
