@@ -233,8 +233,8 @@ internal static class GenericSqliteStorageQuery
     {
         var logger = storage.Logger;
 
-        // Only the context-record filter can start the WHERE clause here. Later filters receive
-        // this flag and build on the WHERE it opened.
+        // The context-record or search-string filter, whichever runs first, starts the WHERE
+        // clause here. Later filters receive this flag and build on the WHERE it opened.
         var isWhereStarted = false;
         if (queryData.RecordId != null)
         {
@@ -247,6 +247,7 @@ internal static class GenericSqliteStorageQuery
         if (!string.IsNullOrEmpty(queryData.SearchString))
         {
             AddSearchStringFilters(storage, queryData, table, sql, isWhereStarted, parameters, hasExtendedData);
+            isWhereStarted = true;
         }
 
         if (queryData.TraitFilters is { Length: > 0 })
@@ -324,8 +325,8 @@ internal static class GenericSqliteStorageQuery
                 }
 
                 // A geospatial filter with no trait becomes one "is not null or empty" test per
-                // geospatial column. The method returns after that expansion, so any filters after
-                // this one in the array are not applied.
+                // geospatial column. Filters after this one in the array are still applied after
+                // that expansion.
                 if (filter.TraitId == null)
                 {
                     var geoFilters = table.Columns.Where(t => t.Trait.DataType == DataType.GeoSpatial).Select(g => filter with
@@ -334,7 +335,8 @@ internal static class GenericSqliteStorageQuery
                         Comparison = Comparison.IsNotNullOrEmpty
                     }).ToArray();
                     await AddTraitFilters(storage, geoFilters, table, sql, isWhereStarted, parameters);
-                    return true;
+                    isWhereStarted = true;
+                    continue;
                 }
             }
 
@@ -343,7 +345,7 @@ internal static class GenericSqliteStorageQuery
                 throw new NotImplementedException("TODO handle generic data type filters?");
             }
 
-            (isWhereStarted, isFilterGroupStared) = AddFilterGroupWhereClause(sql, isWhereStarted, isFilterGroupStared, filter.ChainLogic == LogicOperator.Or ? "OR" : "AND");
+            (isWhereStarted, isFilterGroupStared) = AddFilterGroupWhereClause(sql, isWhereStarted, isFilterGroupStared, isFilterGroupStared && filter.ChainLogic == LogicOperator.Or ? "OR" : "AND");
 
             object? value = filter.Value;
             // Keys are numbered from the dictionary size, so they stay unique across all filter
@@ -510,7 +512,7 @@ internal static class GenericSqliteStorageQuery
             {
                 foundRelationshipColumn = true;
 
-                (isWhereStarted, isFilterGroupStared) = AddFilterGroupWhereClause(sql, isWhereStarted, isFilterGroupStared);
+                (isWhereStarted, isFilterGroupStared) = AddFilterGroupWhereClause(sql, isWhereStarted, isFilterGroupStared, isFilterGroupStared ? "OR" : "AND");
 
                 var rowId = IdConventions.GetRowIdFromRecord(originRecord);
 
