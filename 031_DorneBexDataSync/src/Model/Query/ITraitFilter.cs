@@ -25,7 +25,7 @@ public interface ITraitFilter
     /// <summary>
     /// Comparison uses its own converter, so legacy "comparison:type" strings can still be read.
     /// </summary>
-    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter), new object[] { typeof(Comparison) }), JsonProperty("comparison")]
+    [JsonConverter(typeof(ComparisonSerializationConverter)), JsonProperty("comparison")]
     Comparison Comparison { get; }
     [JsonProperty("value")]
     object Value { get; }
