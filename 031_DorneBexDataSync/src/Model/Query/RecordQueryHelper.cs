@@ -31,13 +31,30 @@ internal static class RecordQueryHelper
     /// <returns>The disjunction of the input expressions.</returns>
     public static Expression<Func<T, bool>> Or<T>(this IEnumerable<Expression<Func<T, bool>>> expressions)
     {
-        // The new parameter is not substituted into the bodies, so the result is only valid when
-        // every input expression is a closed lambda. An empty sequence makes Aggregate throw.
+        // Each input's parameter is replaced with the new parameter in its body. An empty sequence
+        // makes Aggregate throw.
         var p = Expression.Parameter(typeof(T));
         Expression body = expressions
-            .Select(a => a.Body)
+            .Select(a => new ParameterReplacer(a.Parameters[0], p).Visit(a.Body))
             .Aggregate(Expression.OrElse);
         return Expression.Lambda<Func<T, bool>>(body, p);
+    }
+
+    private sealed class ParameterReplacer : ExpressionVisitor
+    {
+        private readonly ParameterExpression _from;
+        private readonly ParameterExpression _to;
+
+        public ParameterReplacer(ParameterExpression from, ParameterExpression to)
+        {
+            _from = from;
+            _to = to;
+        }
+
+        protected override Expression VisitParameter(ParameterExpression node)
+        {
+            return node == _from ? _to : base.VisitParameter(node);
+        }
     }
 
     public static async Task<IReadOnlyList<Record>> Search(this RecordQuery queryData, DataStorage storage, CancellationToken? token)
@@ -181,11 +198,16 @@ internal static class RecordQueryHelper
                 foreach (var formFilter in typeFilters)
                 {
                     // When only tasks are wanted, non-task leaf types are dropped. If every type
-                    // is dropped, Or() receives an empty list and throws.
+                    // is dropped, no records can match.
                     if (queryData.IsTask != true || formFilter.IsTask)
                     {
                         orExpressions.Add(r => r.RecordTypeId == formFilter.Id);
                     }
+                }
+
+                if (orExpressions.Count == 0)
+                {
+                    return Array.Empty<Record>();
                 }
 
                 query = query.Where(orExpressions.Or());
@@ -368,10 +390,9 @@ internal static class RecordQueryHelper
         while (resultsCount == queryData.Limit && results.Count < queryData.Limit)
         {
             storage.Logger.LogWarning($"Multiple queries required to support filter requirements {results.Count} of {totalCount} skip: {skip}");
-            // Skip returns a new query that is thrown away here, so each loop runs the same query
-            // again.
-            query.Skip(limit);
-            var (queryResult, localCount) = await ExecuteQuery(queryData, storage, query, postQueryFilters, token);
+            // Each loop reads the next page by skipping the rows already read.
+            var pageQuery = query.Skip(skip);
+            var (queryResult, localCount) = await ExecuteQuery(queryData, storage, pageQuery, postQueryFilters, token);
             results.AddRange(queryResult);
             totalCount += localCount;
             resultsCount = localCount;
@@ -462,7 +483,7 @@ internal static class RecordQueryHelper
         // Filters with no record type sort first, then by record type id, so filters that target
         // the same record type sit next to each other in the post-query chain.
         traitFilters.Sort((f1, f2) => f1.RecordTypeId == null
-            ? -1
+            ? f2.RecordTypeId == null ? 0 : -1
             : f2.RecordTypeId == null
                 ? 1
                 : f1.RecordTypeId == f2.RecordTypeId
