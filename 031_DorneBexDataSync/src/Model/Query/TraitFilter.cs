@@ -268,7 +268,7 @@ public record TraitFilter(string TraitId, object? Value = null) : ITraitFilter
             // JSON scenario
             T value => value,
             JObject jObject => jObject.Value<T>(),
-            JArray jArray when jArray.Count == 0 => jArray.Value<T>(),
+            JArray jArray => jArray.ToObject<T>(),
             _ => default,
         };
     }
