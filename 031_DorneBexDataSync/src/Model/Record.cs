@@ -285,8 +285,8 @@ public sealed record Record : UintaData, IRecord
         if (_lazyTraitData.CachedTraitData != null && !includeDeleted)
             return _lazyTraitData.CachedTraitData;
 
-        // No JSON returns null rather than an empty dictionary; callers such as FetchRecordData
-        // and RemoveOrphanedOrDeletedTraitData use the result without a null check.
+        // No JSON returns null rather than an empty dictionary; callers such as
+        // RemoveOrphanedOrDeletedTraitData use the result without a null check.
         if (string.IsNullOrEmpty(_lazyTraitData.RawMetaData))
         {
             Storage?.Logger.LogWarning("No trait data found");
@@ -426,7 +426,7 @@ public sealed record Record : UintaData, IRecord
         if (_recordData is not null)
             return _recordData;
 
-        var traitLookup = await FetchTraitData();
+        var traitLookup = await FetchTraitData() ?? new Dictionary<RecordTypeTrait, TraitDataBase>();
 
         var recordData = new List<RecordData>(traitLookup.Count);
 
@@ -488,7 +488,7 @@ public sealed record Record : UintaData, IRecord
         // Storage is cleared on the copy, so FetchTraitData on it throws once the cache is null,
         // and FetchSubsectionParent with only an ID fails; a new event manager keeps the copy's
         // events apart from the original's.
-        return this with { _lazyTraitData = new LazyTraitData(traitDataEntities.Serialize(), traitDataEntities) { CachedTraitData = copiedCachedTraitData }, Storage = null, EventManager = new UintaObjectEventManager() };
+        return this with { _lazyTraitData = new LazyTraitData(traitDataEntities.Serialize(), traitDataEntities) { CachedTraitData = copiedCachedTraitData }, _recordData = null, Storage = null, EventManager = new UintaObjectEventManager() };
     }
 
     public T GetCustomMetaData<T>(string key)
@@ -594,7 +594,7 @@ public sealed record Record : UintaData, IRecord
 
         // CachedTraitData is dropped on the result, so callers must fetch again to see the
         // replaced value as a domain object.
-        return this with {_lazyTraitData = new LazyTraitData(updatedTraitData.Serialize(), updatedTraitData), EventManager = new UintaObjectEventManager()};
+        return this with {_lazyTraitData = new LazyTraitData(updatedTraitData.Serialize(), updatedTraitData), _recordData = null, EventManager = new UintaObjectEventManager()};
     }
 
     protected override UintaObject OnCopy(UintaObject copy)
@@ -693,11 +693,15 @@ public sealed record Record : UintaData, IRecord
             hasChanged = true;
             _subsectionParentId = recordEntity.SubsectionParentId;
 
-            // The parent object is only refreshed from cache when a new ID is set; if the ID
-            // becomes null the previous _subsectionParent object is kept.
+            // The parent object is refreshed from cache when a new ID is set; if the ID
+            // becomes null the previous _subsectionParent object is cleared.
             if (_subsectionParentId != null)
             {
                 _subsectionParent = storage.TryGetFromCache<Record>(_subsectionParentId);
+            }
+            else
+            {
+                _subsectionParent = null;
             }
         }
 
@@ -866,9 +870,9 @@ public sealed record Record : UintaData, IRecord
             if (onConvertTraitData is not null)
             {
                 var dataId = traitDataEntity.Id;
-                // First throws if the cache exists but has no value with this ID; the domain
-                // object is only built from the entity when there is no cache.
-                var original = CachedTraitData?.Values.First(t => t.Id == dataId);
+                // A cached value with this ID is used when present; otherwise the domain
+                // object is built from the entity.
+                var original = CachedTraitData?.Values.FirstOrDefault(t => t.Id == dataId);
                 if (original == null)
                 {
                     original =
@@ -950,7 +954,8 @@ public sealed record Record : UintaData, IRecord
         {
             RecordType = newRecordType, _lazyTraitData =
                 new LazyTraitData(reassignedTraitData.Serialize(),
-                    reassignedTraitData)
+                    reassignedTraitData),
+            _recordData = null
         };
 
         return record;
