@@ -91,8 +91,8 @@ public record RecordType : UintaData, IRecordType, IUintaObject<MutableRecordTyp
         _style = style;
         _groupParent = groupParent;
         _subsectionParent = subsectionParent;
-        GroupParentId = groupParent?.Id;
-        SubsectionParentId = subsectionParent?.Id;
+        _groupParentId = groupParent?.Id;
+        _subsectionParentId = subsectionParent?.Id;
     }
 
     /// <summary>
