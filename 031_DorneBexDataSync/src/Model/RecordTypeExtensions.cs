@@ -219,8 +219,8 @@ public static class RecordTypeExtensions
                     recordDate = (recordTypeTrait, recordType, trait, traitData, traitRenderer);
                 }
             }
-            // A name-like trait overwrites anything collected before, so the last matching trait
-            // wins; this runs only while no label with a value has been seen so far.
+            // Name-like trait values are joined in order with a space; this runs only while no
+            // label with a value has been seen so far.
             if (recordTypeTrait.GetTraitName() is not null && recordTypeTrait.GetTraitName()!.ContainsIgnoreCase(ReservedTraits.NameResource) && !hasLabels)
             {
                 string? temp = GetDisplayValue((recordTypeTrait, recordType, trait, traitData, traitRenderer));
@@ -228,7 +228,7 @@ public static class RecordTypeExtensions
                 result.Clear();
                 if (!string.IsNullOrWhiteSpace(newValue))
                 {
-                    result.Append(temp);
+                    result.Append(newValue.Trim());
                 }
             }
         }
@@ -348,7 +348,6 @@ public static class RecordTypeExtensions
                 }
                 else if (countValid <= 1 && len < 18)
                 {
-                    result.Clear();
                     bool linkAppended = false;
                     if (linkCount == 1)
                     {
