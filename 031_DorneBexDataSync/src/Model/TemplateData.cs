@@ -186,18 +186,15 @@ public sealed record TemplateData : UintaData
             changed = true;
             _recordTypeId = entity.RecordTypeId;
             // The form is taken from the cache only. On a miss it becomes null and FetchForm loads
-            // it from storage later. When the id becomes null, the old _form is kept, and
-            // RecordTypeId keeps reporting its Id.
-            if (_recordTypeId is not null)
-                _form = storage.TryGetFromCache<RecordType>(_recordTypeId);
+            // it from storage later. When the id becomes null, the cached _form is cleared too.
+            _form = _recordTypeId is not null ? storage.TryGetFromCache<RecordType>(_recordTypeId) : null;
         }
 
         if (_traitId != entity.TraitId)
         {
             changed = true;
             _traitId = entity.TraitId;
-            if (_traitId is not null)
-                _trait = storage.TryGetFromCache<Trait>(_traitId);
+            _trait = _traitId is not null ? storage.TryGetFromCache<Trait>(_traitId) : null;
         }
 
         var newMetaData = entity.DeserializeMetaDataDictionary();
