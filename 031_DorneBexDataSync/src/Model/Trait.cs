@@ -157,14 +157,13 @@ public sealed record Trait : UintaData, ITrait, ISupportExpectation
         var changed = false;
 
         // Handles the id first so that the cached form can be refreshed. On a cache miss
-        // _relatedForm becomes null and FetchRelatedForm loads it on demand. A null id keeps the
+        // _relatedForm becomes null and FetchRelatedForm loads it on demand. A null id clears the
         // previous _relatedForm.
         if (_relatedRecordTypeId != local.RelatedRecordTypeId)
         {
             changed = true;
             _relatedRecordTypeId = local.RelatedRecordTypeId;
-            if (_relatedRecordTypeId is not null)
-                _relatedForm = storage.TryGetFromCache<RecordType>(_relatedRecordTypeId);
+            _relatedForm = _relatedRecordTypeId is null ? null : storage.TryGetFromCache<RecordType>(_relatedRecordTypeId);
         }
 
         // The check on _relatedRecordTypeId below always matches, because it was just updated
