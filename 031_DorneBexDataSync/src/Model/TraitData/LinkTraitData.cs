@@ -145,6 +145,16 @@ public partial record LinkTraitData : TraitData<string>
             yield break;
         }
 
+        if (Storage == null)
+        {
+            if (_firstTargetRecord != null)
+            {
+                yield return _firstTargetRecord;
+            }
+
+            yield break;
+        }
+
         // Ids whose lookup returns null are skipped, so fewer records than TargetRecordIds may
         // come back.
         foreach (var targetRecordId in TargetRecordIds)
@@ -170,10 +180,12 @@ public partial record LinkTraitData : TraitData<string>
         // back to storage.
         _targetRecords = null;
         // The cached first target is kept when its id still matches; otherwise it is replaced from
-        // the cache, which may give null.
-        if (_firstTargetRecord?.Id != TargetRecordId && storage?.Cache != null)
+        // the cache, which may give null, or cleared when there is no cache.
+        if (_firstTargetRecord?.Id != TargetRecordId)
         {
-            _firstTargetRecord = storage.TryGetFromCache<Record>(UintaDataType.Record, TargetRecordId);
+            _firstTargetRecord = storage?.Cache != null
+                ? storage.TryGetFromCache<Record>(UintaDataType.Record, TargetRecordId)
+                : null;
         }
     }
 
