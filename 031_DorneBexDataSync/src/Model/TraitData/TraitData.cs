@@ -119,17 +119,20 @@ public abstract record TraitData<T> : TraitDataBase
     /// <inheritdoc />
     public override int GetHashCode()
     {
-        // Uses the field, not Values, so the hash depends on whether values have been parsed yet,
-        // and arrays are compared by reference.
-        return base.GetHashCode() * -1521134295 + EqualityComparer<T?[]>.Default.GetHashCode(_values);
+        // Uses the contents of Values, so the hash does not depend on whether values have been parsed yet.
+        var hash = base.GetHashCode();
+        foreach (var value in Values)
+        {
+            hash = hash * -1521134295 + EqualityComparer<T?>.Default.GetHashCode(value);
+        }
+        return hash;
     }
 
     /// <inheritdoc />
     public virtual bool Equals(TraitData<T>? other)
     {
-        // Arrays are compared by reference; equal contents in separate arrays make two instances
-        // unequal.
-        return (object)this == other || (base.Equals(other) && EqualityComparer<T?[]>.Default.Equals(_values, other._values));
+        // Values are compared by content, whether or not either instance has parsed them yet.
+        return (object)this == other || (base.Equals(other) && Values.SequenceEqual(other.Values));
     }
 
     /// <inheritdoc />
