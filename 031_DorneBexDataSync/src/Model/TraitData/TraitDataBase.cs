@@ -79,7 +79,7 @@ public abstract record TraitDataBase : UintaObject, ITraitData
     /// Related objects count as active only when the trait is, so data for an inactive trait is
     /// treated as inactive.
     /// </summary>
-    internal override bool AllExistingRelatedObjectsAreActive => Trait.IsActive;
+    internal override bool AllExistingRelatedObjectsAreActive => Trait?.IsActive != false;
 
     /// <summary>Whether the trait is skipped.</summary>
     [JsonIgnore]
