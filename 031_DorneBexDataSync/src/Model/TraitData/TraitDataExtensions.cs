@@ -186,10 +186,9 @@ public static class TraitDataExtensions
             {
                 // Positive for past values and negative for future ones.
                 var age = DateTimeOffset.UtcNow - traitData.Value;
-                // TotalDays * 365 > 2 is true for any age over 2/365 days, about 7.9 minutes.
-                // Beyond that a days or years phrase is used; shorter ages use the finer time-ago
-                // text.
-                return age.TotalDays * 365 > 2
+                // Ages over two days use a days or years phrase; shorter ages use the finer
+                // time-ago text.
+                return age.TotalDays > 2
                         ? $"{traitData.Value.ToLocalTime().ToString("g", formatProvider)} ({age.ToDaysOrYearsAgo(null)})"
                         : $"{traitData.Value.ToLocalTime().ToString("g", formatProvider)} ({traitData.Value.GetTimeAgo((IFormatProvider?)null)})";
             }
