@@ -125,7 +125,7 @@ public abstract record UintaData : UintaObject, IDisposable
         if (OwnedById is null)
             return null;
 
-        _ownedBy = await Storage.GetUser(OwnedById);
+        _ownedBy = Storage is null ? null : await Storage.GetUser(OwnedById);
         return _ownedBy;
     }
 
@@ -140,7 +140,7 @@ public abstract record UintaData : UintaObject, IDisposable
             
         // A null result from GetUser is stored as well, so a user that is not found is looked up
         // again on the next call.
-        _updatedBy = UpdatedById is null ? null : await Storage.GetUser(UpdatedById);
+        _updatedBy = UpdatedById is null || Storage is null ? null : await Storage.GetUser(UpdatedById);
         return _updatedBy;
     }
 
