@@ -49,6 +49,7 @@ namespace DorneBex.DataSync
 			}
 
 			_storage.ExecuteNonQuery( "ROLLBACK TO " + QuoteName( Name ) );
+			_storage.ExecuteNonQuery( "RELEASE " + QuoteName( Name ) );
 			return new ValueTask();
 		}
 
