@@ -83,6 +83,33 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task MoistureTareWarningThresholdIsStoredInWholeHundredths()
+    {
+        var setting = _device.Commands.MoistureSensor.MoistureTareWarningThreshold;
+
+        await setting.SetValueAsync(0.57);
+        await setting.StorePropertyValue();
+
+        Assert.Equal(57, Gateway.MoistureTareWarningThreshold);
+    }
+
+    [Fact]
+    public async Task InsertCountComesBackWhenTheGaugeLeavesGeneric()
+    {
+        var settings = _device.Commands.SystemSettings;
+        Gateway.GrainGageType = GrainGageType.Generic;
+        await settings.GrainGageType.QueryPropertyValue();
+        Assert.False(_device.HasInfo(settings.InsertCount));
+
+        Gateway.GrainGageType = GrainGageType.Classic;
+        await settings.GrainGageType.QueryPropertyValue();
+
+        Assert.Equal(GrainGageType.Classic, _device.GrainGageType);
+        Assert.True(_device.HasInfo(settings.InsertCount));
+        Assert.True(_device.HasDiagnostic(settings.InsertCount));
+    }
+
+    [Fact]
     public async Task HarvestCycleDeliversPlotData()
     {
         await _device.StartCollection();
@@ -94,6 +121,16 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
         var moisture = await PollPlotValue(_device.MoistureDataSource);
         Assert.InRange(Convert.ToDouble(moisture.Value), 10, 10.1);
         Assert.False(_device.Commands.H2StateInfo.IsLeftPlotStarted);
+    }
+
+    [Fact]
+    public async Task HarvestCycleAdvancesTheCycleNumber()
+    {
+        await _device.StartCollection();
+        await _device.Cycle();
+
+        await PollPlotValue(_device.WeightDataSource);
+        Assert.Equal(1, _device.CurrentCycle);
     }
 
     [Fact]
@@ -124,6 +161,19 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
 
         await Assert.ThrowsAsync<InvalidFirmwareException>(() => installer.Install(image, _device.GetHardwareModules().ToList(), H2GrainGage.FirmwareVersionRequirement.RequiredVersion));
         Assert.True(_device.IsEnabled);
+    }
+
+    [Fact]
+    public async Task FirmwareImageWithAnOddHexDigitIsRefused()
+    {
+        // A legacy tag fills the first 120 characters; the hex data after it ends in half a byte.
+        var tag = ":INFOTAG:Sun Mar 15 10:20:30 2020PROD:3MAJV:7MINV:58BDATE:Mar 15 2020BTIME:10:20:30BTYPE:1";
+        tag += new string(' ', 120 - 9 - tag.Length) + ":INFOTAG:";
+        var image = Path.Combine(_root, "odd.hex");
+        await File.WriteAllTextAsync(image, tag + "01020");
+        var installer = Assert.IsType<VCGFirmwareInstaller>(Assert.Single(_device.FirmwareInstallers));
+
+        Assert.Throws<InvalidFirmwareException>(() => installer.GetFirmwareVersion(image));
     }
 
     [Fact]
