@@ -69,6 +69,17 @@ public class CsvTests
         Assert.Equal(new[] { "Plot 1", "a, quoted \"note\"", "" }, rows[0]);
         Assert.Equal(new[] { "Plot 2", "", "42" }, rows[1]);
     }
+
+    [Fact]
+    public void RowsAfterABlankLineAreImported()
+    {
+        var stream = new MemoryStream(Encoding.UTF8.GetBytes("Name,Value\nPlot 1,1\n\nPlot 2,2\n"));
+
+        var rows = CsvImporter.GetPayload(stream).Data.ToList();
+
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(new[] { "Plot 2", "2" }, rows[1]);
+    }
 }
 
 public class UnitTests
@@ -79,6 +90,14 @@ public class UnitTests
         var feet = UnitConverter.ConvertValue(2.0, Unit.Meter, Unit.Feet);
         Assert.Equal(6.56168, feet, 4);
         Assert.Equal(2.0, UnitConverter.ConvertValue(feet, Unit.Feet, Unit.Meter), 6);
+    }
+
+    [Fact]
+    public void PrecisionCountsTheDecimalPlacesOfAValue()
+    {
+        Assert.Equal(2, 0.57.Precision());
+        Assert.Equal(2, 1.25.Precision());
+        Assert.Equal(0, 3.0.Precision());
     }
 }
 
@@ -115,6 +134,33 @@ public class DataChannelTests
 
         await channel.Complete(TimeSpan.FromSeconds(5));
         Assert.Equal(new[] { 0, 1, 2, 3, 4 }, received);
+    }
+
+    [Fact]
+    public async Task CompleteWithoutATimeoutWaitsForASlowHandler()
+    {
+        var received = new List<int>();
+        await using var channel = DataChannel.CreateUnbounded<int>(async Task (int v, CancellationToken token) => { await Task.Delay(2500, token); received.Add(v); });
+        await channel.Write(1);
+
+        await channel.Complete();
+
+        Assert.Equal(new[] { 1 }, received);
+    }
+}
+
+public class RingBufferTests
+{
+    [Fact]
+    public void OverwriteKeepsTheNewestItemsWhenOneAddExceedsTheCapacity()
+    {
+        var buffer = new RingBuffer<int>(4, RingBuffer<int>.OverflowBehavior.Overwrite);
+        buffer.Add(new[] { 1, 2 });
+
+        buffer.Add(new[] { 3, 4, 5, 6, 7, 8 });
+
+        Assert.Equal(4, buffer.Count);
+        Assert.Equal(new[] { 5, 6, 7, 8 }, buffer.Remove(4));
     }
 }
 
