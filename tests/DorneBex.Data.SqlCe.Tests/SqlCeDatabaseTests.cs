@@ -44,6 +44,25 @@ public sealed class SqlCeDatabaseTests : IDisposable
         Assert.Equal("Metric", ReadSetting(db, "Units"));
     }
 
+    [Fact]
+    public void FirstColumnIsSetByName()
+    {
+        using var db = CreateDatabase();
+        db.Open();
+        db.ExecuteInTransaction(() =>
+        {
+            using var command = db.GetTableDirectCommand();
+            using var settings = db.GetResultSetForTable(command, SettingsTableMapper.TableName);
+            var record = db.GetUpdatableRecord(settings);
+            Assert.True(record.ToSettableRecord().TrySetString("Name", "Units"));
+            db.InsertUpdatableRecord(settings, record);
+        });
+
+        using var command = db.GetTableDirectCommand();
+        using var settings = db.GetMatchingResultSet(command, SettingsTableMapper.TableName, SettingsTableMapper.PrimaryKey, "Units");
+        Assert.True(settings.Read());
+    }
+
     public void Dispose()
     {
         File.Delete(_file);
