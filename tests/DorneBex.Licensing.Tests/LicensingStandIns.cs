@@ -13,6 +13,7 @@ using DorneBex.Licensing.Subscription;
 using DorneBex.Licensing.Subscription.Interfaces;
 using DorneBex.WebApi.Shared.Models.Enums;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Identity.Client;
 using Microsoft.IdentityModel.Tokens;
 
 namespace DorneBex.Licensing.Tests;
@@ -80,6 +81,24 @@ public sealed class StandInSignIn(IAccountRepository repository) : IAuthenticati
 
     public Task LogoutUserAsync(UserAccount userAccount) { Logouts++; return Task.CompletedTask; }
     public Task LogoutAllUsersAsync() => Task.CompletedTask;
+}
+
+// Identity client stand-in holding a token cache of accounts; GetAccountAsync matches the full identifier, as the identity client does.
+public sealed class StandInTokenCache(params IAccount[] accounts) : IAuthenticationClientApplication
+{
+    public List<IAccount> Accounts { get; } = [.. accounts];
+    public Task<AuthenticationResult> AcquireTokenInteractive(string[] azureAdB2CScopes, string emailLoginHint = null) => throw new NotSupportedException();
+    public Task<AuthenticationResult> AcquireTokenSilent(string[] azureAdB2CScopes, IAccount account) => throw new NotSupportedException();
+    public Task<IEnumerable<IAccount>> GetAccountsAsync() => Task.FromResult<IEnumerable<IAccount>>(Accounts.ToList());
+    public Task<IAccount> GetAccountAsync(string identifier) => Task.FromResult(Accounts.SingleOrDefault(a => a.HomeAccountId.Identifier == identifier));
+    public Task RemoveAsync(IAccount account) { Accounts.Remove(account); return Task.CompletedTask; }
+
+    public sealed record Account(string ObjectId, string TenantId) : IAccount
+    {
+        public string Username => "user@example.test";
+        public string Environment => "login.example.test";
+        public AccountId HomeAccountId => new(ObjectId + "." + TenantId, ObjectId, TenantId);
+    }
 }
 
 public sealed class TestSettings(string url) : ILicensingSettings

@@ -1,5 +1,6 @@
 using DorneBex.Licensing.Exceptions;
 using DorneBex.Licensing.Properties;
+using DorneBex.Licensing.Services;
 using DorneBex.Licensing.Subscription;
 using DorneBex.Licensing.Utils;
 using DorneBex.WebApi.Shared.Models.Enums;
@@ -88,5 +89,21 @@ public class LicenseFlowTests
         await Assert.ThrowsAsync<InvalidSubscriptionException>(() =>
             client.Service.RefreshLicenseTokenAsync(client.AccountManager.ActiveAccount, UntrustedTokens.Expired("la-1"), null));
         Assert.Contains("POST /api/licensing/refresh-license-limited", server.Requests);
+    }
+}
+
+public class SignOutTests
+{
+    [Fact]
+    public async Task LogoutRemovesTheUsersAccountFromTheTokenCache()
+    {
+        using var client = new LicensingClient($"http://127.0.0.1:{RefusingLicenceServer.FreePort()}");
+        var account = (await client.SignIn.AuthenticateInteractiveAsync()).Account;
+        var cache = new StandInTokenCache(new StandInTokenCache.Account(StandInSignIn.UserId + "-b2c_1_signin", "tenant-1"));
+        var service = new AzureAdB2CService(cache, client.Settings, client.Repository, NullLogger<AzureAdB2CService>.Instance);
+
+        await service.LogoutUserAsync(account);
+
+        Assert.Empty(cache.Accounts);
     }
 }
