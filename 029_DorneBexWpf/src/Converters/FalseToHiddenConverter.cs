@@ -56,9 +56,8 @@ namespace DorneBex.Wpf.Converters
                 convertValue = true;
             }
 
-            // Here the parameter is cast to bool, unlike Convert which parses a string, so the
-            // string "True" used there throws InvalidCastException here.
-            if (parameter != null && (bool)parameter)
+            // The parameter is parsed as a boolean string, as in Convert; "True" inverts the result.
+            if (parameter != null && Boolean.Parse((string)parameter))
             {
                 convertValue = !convertValue;
             }
