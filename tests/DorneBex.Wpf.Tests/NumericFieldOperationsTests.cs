@@ -59,4 +59,14 @@ public class NumericFieldOperationsTests
         Assert.Equal(12, operations.Convert(12L));
         Assert.True(operations.IsTypeAssignable(null!));
     }
+
+    [Fact]
+    public void Nullable_field_keeps_an_empty_value_null_when_converting()
+    {
+        INumericFieldOperations operations = new NullableOperationsWrapper<UIntOperations>();
+
+        Assert.Null(operations.Convert(null!));
+        Assert.Null(operations.ConvertNullable(null!));
+        Assert.Equal(7u, operations.ConvertNullable(7));
+    }
 }

@@ -61,6 +61,21 @@ public class PluginHostTests
         Assert.Null(unresolvedPlugin.PluginInterface);
     }
 
+    [Fact]
+    public async Task EnabledAndLoadedFiltersTogetherLeaveOutAPluginThatFailedToLoad()
+    {
+        await using var test = new PluginTestHost();
+        test.WriteManifest(NoteTakingServicePluginCreator.BuiltinManifest);
+        test.WriteManifest(ServiceManifest("Orphan", Guid.NewGuid()));
+        await test.Host.LoadPlugins();
+        var noteTaking = (IPlugin<IServicePlugin>)test.Plugin("NoteTaking");
+        await noteTaking.PluginInterface!.Enable();
+
+        var plugins = test.Registry.GetPlugins<IServicePlugin>(requireEnabledPlugin: true, requireLoadedPlugin: true);
+
+        Assert.Equal([noteTaking], plugins);
+    }
+
     [Theory]
     [InlineData("MPCA.json", typeof(ConditionalActionPlugin.PluginCreator))]
     public void ShippedManifestNamesACreatorItsAssemblyHolds(string manifestFile, Type creatorType)
