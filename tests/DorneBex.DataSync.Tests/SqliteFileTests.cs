@@ -1,5 +1,7 @@
 using DorneBex.DataSync.GeoPackage;
 using DorneBex.DataSync.Model;
+using DorneBex.DataSync.Model.Logic;
+using DorneBex.DataSync.Model.Query;
 using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Model.TraitValueTypes;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -82,5 +84,24 @@ public sealed class SqliteFileTests : IDisposable
         Assert.Equal(["wells"], storage.Contents.Select(c => c.TableName));
         Assert.Equal(["wells: depth=30, fid=1, name=W1"], await ReadRows(storage));
         Assert.Equal(4326, (await storage.GetRecordTypes()).Single().MetaData?.Srid);
+    }
+
+    [Fact]
+    public async Task A_search_with_text_and_a_trait_filter_finds_the_rows_matching_both()
+    {
+        var path = MakeFile("trees.sqlite",
+            "create table trees (name TEXT, height REAL)",
+            "insert into trees values ('oak', 12.5), ('ash', 8), ('elm', 20)");
+        await using var storage = new GenericSqliteDataStorage(NullLogger.Instance, new NoGeometry());
+        await storage.Open(new LocalStorageInfo("trees", "", "", true, path, _user.Id, "#fff", 0, _folder), _user);
+        var height = (await storage.GetRecordTypeTraits((await storage.GetRecordTypes()).Single())).Single(t => t.Trait.Name == "height");
+
+        var found = await storage.SearchRecords(new RecordQuery
+        {
+            SearchString = "a",
+            TraitFilters = [new TraitFilter(height.Trait.Id, 10) { Comparison = Comparison.GreaterThan, ChainLogic = LogicOperator.And }],
+        });
+
+        Assert.Equal(["oak"], found.Select(r => r.Name));
     }
 }
