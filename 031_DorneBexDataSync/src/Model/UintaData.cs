@@ -182,15 +182,14 @@ public abstract record UintaData : UintaObject, IDisposable
         {
             _ownedById = entity.OwnedById;
             // The owner is looked up in the cache only. When the id becomes null, the old _ownedBy
-            // object stays, so FetchOwnedBy still returns it.
-            if (entity.OwnedById is not null)
-                _ownedBy = storage.TryGetFromCache<IProjectUser>(entity.OwnedById);
+            // object is cleared too.
+            _ownedBy = entity.OwnedById is not null ? storage.TryGetFromCache<IProjectUser>(entity.OwnedById) : null;
         }
 
         if (UpdatedById != entity.UpdatedById)
         {
             _updatedById = entity.UpdatedById;
-            // Unlike the owner, the updater object is cleared when the new id is null.
+            // Like the owner, the updater object is cleared when the new id is null.
             _updatedBy = entity.UpdatedById is not null ? storage.TryGetFromCache<IProjectUser>(entity.UpdatedById) : null;
         }
 
