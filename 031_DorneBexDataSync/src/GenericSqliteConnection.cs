@@ -394,9 +394,10 @@ public class GenericSqliteConnection : ITransactionalStorage
                 return;
             }
 
-            // ROLLBACK TO undoes everything done since this savepoint. The Interlocked guard above
-            // makes it a no-op once Commit has run.
+            // ROLLBACK TO undoes everything done since this savepoint, and RELEASE then takes it
+            // off the stack. The Interlocked guard above makes it a no-op once Commit has run.
             await _connection.ExecuteAsync($"ROLLBACK TO {_name}");
+            await _connection.ExecuteAsync($"RELEASE {_name}");
         }
 
         public async ValueTask DisposeAsync()
