@@ -1583,9 +1583,10 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         }
         catch
         {
-            // Any exception from the action rolls back to this savepoint and is rethrown to the
-            // caller.
+            // Any exception from the action rolls back to this savepoint, releases it and is
+            // rethrown to the caller.
             lockedConnection.RollbackTo(savePoint);
+            lockedConnection.Execute("RELEASE " + savePoint);
             throw;
         }
     }
@@ -2116,6 +2117,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
             var connection = _database.GetLockedConnection();
             connection.RollbackTo(Name);
+            connection.Execute("RELEASE " + Name);
             return ValueTask.CompletedTask;
         }
 
