@@ -130,8 +130,8 @@ public class DataStorageExporter
     }
 
     /// <summary>
-    /// Traits pointing at a record type that has no mapped id yet wait for another pass. The loop
-    /// has no pass limit: a related type id that never gets mapped keeps it running forever.
+    /// Traits pointing at a record type that has no mapped id yet wait for another pass. Traits
+    /// left once a pass maps none of them are skipped.
     /// </summary>
     private async Task CopyTraits()
     {
@@ -139,6 +139,7 @@ public class DataStorageExporter
         while (true)
         {
             List<Trait> deferredCopy = new();
+            int copiedCount = 0;
             foreach (var trait in traits)
             {
                 string? newRelatedRecordTypeId = null;
@@ -157,10 +158,17 @@ public class DataStorageExporter
                 await Target.Insert(copy);
 
                 _idMap.MapId(trait.Id, copy.Id);
+                copiedCount++;
             }
 
             if (deferredCopy.Count <= 0)
             {
+                break;
+            }
+
+            if (copiedCount == 0)
+            {
+                Target.Logger.LogWarning($"Skipping {deferredCopy.Count} traits whose related record type was not exported");
                 break;
             }
 
@@ -171,11 +179,12 @@ public class DataStorageExporter
     private async Task CopyRecordTypes()
     {
         // The topological order lets most parents be copied before their children. The retry loop
-        // covers those that still are not, and it never ends if a parent id is never mapped.
+        // covers those that still are not; types left once a pass maps none of them are skipped.
         var recordTypes = await Source.GetRecordTypesSortedTopologically();
         while (true)
         {
             List<RecordType> deferredCopy = new();
+            int copiedCount = 0;
             foreach (var type in recordTypes)
             {
                 string? newSubSectionParentId = null;
@@ -201,10 +210,17 @@ public class DataStorageExporter
                 await Target.Insert(copy);
 
                 _idMap.MapId(type.Id, copy.Id);
+                copiedCount++;
             }
 
             if (deferredCopy.Count <= 0)
             {
+                break;
+            }
+
+            if (copiedCount == 0)
+            {
+                Target.Logger.LogWarning($"Skipping {deferredCopy.Count} record types whose parent record type was not exported");
                 break;
             }
 
@@ -218,6 +234,7 @@ public class DataStorageExporter
         while (true)
         {
             List<RecordTypeTrait> deferredCopy = new();
+            int copiedCount = 0;
             foreach (var trait in traits)
             {
                 string? newRelatedRecordTypeId = null;
@@ -247,10 +264,17 @@ public class DataStorageExporter
                 await Target.Insert(copy);
 
                 _idMap.MapId(trait.Id, copy.Id);
+                copiedCount++;
             }
 
             if (deferredCopy.Count <= 0)
             {
+                break;
+            }
+
+            if (copiedCount == 0)
+            {
+                Target.Logger.LogWarning($"Skipping {deferredCopy.Count} record type traits whose related record type was not exported");
                 break;
             }
 
