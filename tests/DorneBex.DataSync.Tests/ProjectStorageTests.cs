@@ -73,6 +73,55 @@ public sealed class ProjectStorageTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Trait_data_is_found_by_its_own_id()
+    {
+        var shape = new Trait("Shape", DataType.String);
+        await _storage.Insert(shape);
+        await _storage.Insert(new RecordTypeTrait(_site, shape));
+        var traits = await _storage.GetRecordTypeTraits(_site);
+        var colourTrait = traits.Single(t => t.TraitId == _colour.Id);
+        var shapeTrait = traits.Single(t => t.TraitId == shape.Id);
+        var record = new Record("North", _site, new Dictionary<RecordTypeTrait, TraitDataBase>
+        {
+            [colourTrait] = new StringTraitData(colourTrait.Trait, "red", "red"),
+            [shapeTrait] = new StringTraitData(shapeTrait.Trait, "round", "round"),
+        });
+        await _storage.Insert(record);
+
+        var shapeData = (await (await _storage.LookupAsync<Record>(record.Id))!.FetchTraitData(false)).Values.Single(t => t.TraitId == shape.Id);
+
+        var found = await _storage.GetTraitData<StringTraitData>(new TraitDataQuery { TraitDataId = shapeData.Id });
+
+        Assert.Equal(["round"], found.Select(t => t.DisplayText));
+    }
+
+    [Fact]
+    public async Task Writes_after_a_rolled_back_transaction_are_saved_to_the_file()
+    {
+        await _storage.DoInTransaction(async _ =>
+        {
+            await InsertRecord("Scrapped", "grey");
+            return TransactionCompletionBehavior.Rollback;
+        }, CancellationToken.None);
+        await InsertRecord("North", "red");
+
+        using var reader = new SQLite.SQLiteConnection(Path.Combine(_folder, "survey.db"));
+        Assert.Equal(["North"], reader.QueryScalars<string>("select name from uinta_record"));
+    }
+
+    [Fact]
+    public async Task Saving_no_value_deletes_a_user_setting()
+    {
+        await _storage.SaveSettingAsync("unit", null, "metric", SettingType.User);
+        await _storage.SaveSettingAsync("unit", null, "project-wide", SettingType.Project);
+
+        await _storage.SaveSettingAsync<string>("unit", null, null, SettingType.User);
+
+        Assert.Null(await _storage.GetSetting<string>("unit", null, SettingType.User));
+        Assert.Equal("project-wide", await _storage.GetSetting<string>("unit", null, SettingType.Project));
+    }
+
+    [Fact]
     public async Task Attachments_are_stored_with_their_record_and_found_again()
     {
         var record = await InsertRecord("North", "red");
