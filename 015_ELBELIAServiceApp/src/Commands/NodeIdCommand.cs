@@ -55,7 +55,7 @@ public class NodeIdCommand : ServiceVCGCommand
 
         // The serial is padded to eight characters; a longer raw serial is cut to eight bytes by
         // the copy below.
-        var bytes = System.Text.Encoding.ASCII.GetBytes(Module.RawSerial.PadRight(8, ' '));
+        var bytes = System.Text.Encoding.Latin1.GetBytes(Module.RawSerial.PadRight(8, ' '));
 
         byte[] sendData = new byte[9];
         // Send the same serial number first.
