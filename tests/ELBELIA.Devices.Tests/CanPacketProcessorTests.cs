@@ -52,4 +52,28 @@ public class CanPacketProcessorTests
             Assert.DoesNotContain(port.Written, f => f.Data[0] == IsoCanFrame.MultiPacketAbort);
         await port.Processor.DisposeAsync();
     }
+
+    [Fact]
+    public async Task AbortWhileAwaitingClearToSendKeepsTheQueuedSendWaiting()
+    {
+        var port = new FastModulePort();
+        port.Processor = new CanPacketProcessor(port, 0x10, NullLoggerFactory.Instance);
+        // Two multi-packet sends of different lengths; the second waits behind the first.
+        await port.Processor.ProcessSend(new CanData(0x21, 1, 0, 0x10, new byte[10]));
+        await port.Processor.ProcessSend(new CanData(0x22, 2, 0, 0x10, new byte[20]));
+        var firstLength = Assert.Single(port.Written).Data[1];
+
+        // The module aborts before it sends a clear to send: the first request is sent again.
+        var id = new IsoCanFrame.Iso11783ID { Priority = 6, PduFormat = 0xEC, PduSpec = 0, SrcAddr = 0x10 }.ToByteArray();
+        var abort = CanFrame.Create(new byte[] { 0x1E, id[0], id[1], id[2], id[3], 0x80, 8, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0xEC, 0, 0, 0, 0x1E });
+        await port.Processor.ProcessReply(abort);
+
+        lock (port.Written)
+        {
+            var requests = port.Written.Where(f => f.Data[0] == IsoCanFrame.MultiPacketRequestToSend).ToList();
+            Assert.True(requests.Count >= 2);
+            Assert.All(requests, f => Assert.Equal(firstLength, f.Data[1]));
+        }
+        await port.Processor.DisposeAsync();
+    }
 }

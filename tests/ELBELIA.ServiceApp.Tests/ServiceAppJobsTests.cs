@@ -1,5 +1,6 @@
 using DorneBex.Mvvm.Notification;
 using ELBELIA.Devices.VCG;
+using ELBELIA.Devices.VCG.Commands;
 using ELBELIA.ServiceApp.ViewModel;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -122,6 +123,51 @@ public sealed class ServiceAppJobsTests
         Assert.False(nodeId.IsInvalid);
         Assert.True(dsp.SaveCommand.CanExecute(null));
     }
+
+    [Fact]
+    public void IncrementStopsOnTheLastValueOfTheStepGrid()
+    {
+        var input = new NumericInputViewModel("Address", 9) { MinValue = 0, MaxValue = 10, Step = 3 };
+
+        input.Increment();
+
+        Assert.Equal(9, input.Value);
+        Assert.False(input.IsInvalid);
+    }
+
+    [Fact]
+    public async Task AFailedAddressSaveStaysUnsavedAndARefreshMeanwhileLeavesItBusy()
+    {
+        var module = new StalledModule(0x30);
+        var vm = new ModuleViewModel(module, NullLoggerFactory.Instance);
+        vm.AddressInputViewModel.Value = 0x38;
+
+        var save = vm.ExecuteSave();
+        // The save is still writing the address, so the refresh is turned away.
+        await vm.ExecuteRefresh(false);
+        Assert.True(vm.IsBusy);
+
+        module.NodeIdWrite.SetException(new TimeoutException("No reply from the module."));
+        await save;
+        Assert.False(vm.IsBusy);
+        Assert.True(vm.AddressInputViewModel.HasChanges);
+    }
+}
+
+/// <summary>A module whose node id write waits until the test completes or fails it.</summary>
+internal sealed class StalledModule(byte address) : IModuleInterface
+{
+    public TaskCompletionSource NodeIdWrite { get; } = new();
+    public byte Address { get; set; } = address;
+    public Version FirmwareVersion { get; set; } = new(7, 58);
+    public bool InBootLoader { get; set; }
+    public string Serial => "SN000001";
+    public event EventHandler<VcgFirmwareUpdateProgressEventArgs>? FirmwareUpdateProgressChanged { add { } remove { } }
+    public Task<Version> RefreshFirmwareVersion() => Task.FromResult(FirmwareVersion);
+    public Task<string> RefreshSerial() => Task.FromResult(Serial);
+    public Task SetNodeId(byte id) => NodeIdWrite.Task;
+    public Task SetSerial(string serial) => Task.CompletedTask;
+    public Task UpdateFirmwareVersion(string firmwarePath) => Task.CompletedTask;
 }
 
 /// <summary>
