@@ -119,6 +119,24 @@ public class FileImportTests
     }
 
     [Fact]
+    public async Task A_kml_point_after_a_multi_point_placemark_lands_beside_it()
+    {
+        await using var harness = await Imported(h => h.WriteFile("pairs.kml", """
+            <?xml version="1.0" encoding="UTF-8"?>
+            <kml xmlns="http://www.opengis.net/kml/2.2">
+              <Document><name>Pairs</name>
+                <Placemark><name>Pair</name><MultiGeometry>
+                  <Point><coordinates>10.5,45.25</coordinates></Point>
+                  <Point><coordinates>10.75,45.5</coordinates></Point></MultiGeometry></Placemark>
+                <Placemark><name>Single</name><Point><coordinates>10.5,45.25</coordinates></Point></Placemark>
+              </Document>
+            </kml>
+            """));
+
+        AssertAt((await harness.RecordNamed("Single"))["MultiGeometry"], 10.5, 45.25);
+    }
+
+    [Fact]
     public async Task Kmz_is_unpacked_and_its_kml_imported()
     {
         await using var harness = await Imported(h => h.Zip("survey.kmz", ("doc.kml", Kml)));

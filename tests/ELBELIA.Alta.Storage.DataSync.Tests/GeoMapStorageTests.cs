@@ -61,6 +61,15 @@ public sealed class GeoMapStorageTests : IDisposable
 
         Assert.Equal([first, second, unharvested], await map.GetPlotsInSequenceOrder(NavigationOrder.Harvest));
     }
+
+    [Fact]
+    public async Task A_cancelled_plot_save_writes_no_plot()
+    {
+        using var map = await GeoMapStorage.CreateLocal(CloudMap("West"), _user, Tokens.Instance, NullLoggerFactory.Instance);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => map.SaveAsync([new Plot(new PlotKey(1, 1))], new CancellationToken(true)));
+        Assert.Null(await map.GetPlot(new PlotKey(1, 1)));
+    }
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using DorneBex.Core.IO;
 using DorneBex.DataSync;
 using DorneBex.DataSync.Model;
@@ -65,6 +66,25 @@ public sealed class ShpMapImporterTests : IDisposable
         Assert.True(region.ContainsPlot(2, 2));
         Assert.Contains(await map.GetAllIdentifiers(), identifier => identifier.Name == "entry");
         Assert.Equal("E21", (await map.GetIdentifierData(new IdentifierDataKey("entry", new PlotKey(2, 1))))?.Value);
+    }
+
+    [Fact]
+    public async Task Upper_case_field_names_keep_their_letters_under_a_turkish_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+        try
+        {
+            var shapefile = WritePlots(("LINE_ID", "L1"));
+            using var map = await CreateMap();
+            await new ShpMapImporter(NullLogger<ShpMapImporter>.Instance).Import(shapefile, string.Empty, map, new NoOpProgressNotifier(), CancellationToken.None);
+
+            Assert.Contains(await map.GetAllIdentifiers(), identifier => identifier.Name == "line_id");
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -76,6 +76,17 @@ public sealed class SystemStorageTests : IDisposable
     }
 
     [Fact]
+    public async Task A_trait_saved_handler_reads_the_saved_trait_back()
+    {
+        Task<Trait?>? readBack = null;
+        _system.TraitSaved += (_, _) => readBack = _system.GetTrait("Height");
+
+        await _system.SaveTrait(new Trait("Height", DataType.Float));
+
+        Assert.Equal(DataType.Float, (await readBack!)?.DataType);
+    }
+
+    [Fact]
     public async Task Opening_a_map_the_registry_does_not_hold_fails()
     {
         await Assert.ThrowsAsync<ArgumentException>(() => _factory.OpenMap(new OpenMapRequest(new MapProjectIdentifier("Gone", "p-Gone"))));

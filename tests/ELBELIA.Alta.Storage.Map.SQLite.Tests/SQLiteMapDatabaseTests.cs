@@ -60,6 +60,17 @@ public sealed class SQLiteMapDatabaseTests : IDisposable
     }
 
     [Fact]
+    public async Task A_plot_with_only_undated_data_has_no_latest_repetitive_id()
+    {
+        using var map = (SQLiteMapDatabase)await _factory.OpenMap(await CreateMap("North"));
+        var plot = new PlotKey(2, 3);
+        await map.SaveTrait(new Trait("Height", DataType.Float));
+        await map.SavePlotData(12.5, new TraitDataKey("Height", plot));
+
+        Assert.Equal(RepetitiveId.None, await map.GetLatestRepetitiveId(plot));
+    }
+
+    [Fact]
     public async Task A_second_map_of_the_same_name_is_refused()
     {
         await CreateMap("North");
