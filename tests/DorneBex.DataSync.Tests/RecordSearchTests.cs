@@ -13,7 +13,7 @@ namespace DorneBex.DataSync.Tests;
 /// <summary>
 /// Record searches, trait filters and metadata of a local project, as forms and lists use them.
 /// </summary>
-public sealed class ModelMendTests : IAsyncLifetime
+public sealed class RecordSearchTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("datasync").FullName;
     private readonly SynchronizableDataStorage _storage = new(NullLogger.Instance);

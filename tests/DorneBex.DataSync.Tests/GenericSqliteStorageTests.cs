@@ -8,7 +8,7 @@ namespace DorneBex.DataSync.Tests;
 /// <summary>
 /// Plain SQLite files opened as projects, read and written through GenericSqliteDataStorage.
 /// </summary>
-public sealed class StorageMendTests : IDisposable
+public sealed class GenericSqliteStorageTests : IDisposable
 {
     private sealed class NoGeometry : IGeospatialDataConverter
     {
