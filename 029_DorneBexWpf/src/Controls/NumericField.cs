@@ -1198,22 +1198,22 @@ namespace DorneBex.Wpf.Controls
 
         protected double CalculateMinWidth()
         {
-            var adjustedMinimun = AdjustedMinimum!;
+            var adjustedMinimum = AdjustedMinimum!;
             var adjustedMaximum = AdjustedMaximum!;
             // Width is recomputed only when the adjusted limits change. Units, padding and
             // Precision changes do not invalidate this cache.
             if (_minWidthCache != null
-                && adjustedMinimun.Equals(_adjustedMinimumCache)
+                && adjustedMinimum.Equals(_adjustedMinimumCache)
                 && adjustedMaximum.Equals(_adjustedMaximumCache)
             )
             {
                 return _minWidthCache.Value;
             }
 
-            _adjustedMinimumCache = adjustedMinimun;
+            _adjustedMinimumCache = adjustedMinimum;
             _adjustedMaximumCache = adjustedMaximum;
 
-            var minimumFormatted = _operations!.Convert(_operations.ConvertValueToInput(adjustedMinimun));
+            var minimumFormatted = _operations!.Convert(_operations.ConvertValueToInput(adjustedMinimum));
             var maximumFormatted = _operations.Convert(_operations.ConvertValueToInput(adjustedMaximum));
             var minimumWidth = CalculateMinWidthFor(minimumFormatted);
             var maximumWidth = CalculateMinWidthFor(maximumFormatted);

@@ -22,9 +22,9 @@ public class RequiredTextBox : TextBox
         {
             Style = style;
         }
-        else if(TryFindResource(typeof(TextBox)) is Style style1)
+        else if(TryFindResource(typeof(TextBox)) is Style textBoxStyle)
         {
-            Style = style1;
+            Style = textBoxStyle;
         }
     }
 

@@ -143,16 +143,16 @@ namespace DorneBex.Wpf.Controls
         /// </summary>
         private static void OnLeftOptionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var switchBlade = (ToggleSwitch)d;
+            var toggleSwitch = (ToggleSwitch)d;
 
-            switchBlade.HandleLeftOptionSelectionChange(e);
+            toggleSwitch.HandleLeftOptionSelectionChange(e);
         }
 
         private static void OnRightOptionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var switchBlade = (ToggleSwitch)d;
+            var toggleSwitch = (ToggleSwitch)d;
 
-            switchBlade.HandleRightOptionSelectionChange(e);
+            toggleSwitch.HandleRightOptionSelectionChange(e);
         }
 
         private void HandleLeftOptionSelectionChange(DependencyPropertyChangedEventArgs changedArgs)

@@ -134,8 +134,8 @@ namespace DorneBex.Wpf.Converters
                 {
                     if (appIconSpecifier.Color.HasValue)
                     {
-                        var col = appIconSpecifier.Color.Value;
-                        ((AppIconView)control).IconColor = new SolidColorBrush(Color.FromArgb(col.A, col.R, col.G, col.B));
+                        var color = appIconSpecifier.Color.Value;
+                        ((AppIconView)control).IconColor = new SolidColorBrush(Color.FromArgb(color.A, color.R, color.G, color.B));
                     }
                 }
 
@@ -269,9 +269,9 @@ namespace DorneBex.Wpf.Converters
                 iconSpecifier = new AppIconSpecifier(vmAppIcon, null, null);
                 return true;
             }
-            else if (value is IconButtonViewModel vmstr2 && vmstr2.CustomContent is string iconstr)
+            else if (value is IconButtonViewModel textButtonVm && textButtonVm.CustomContent is string iconText)
             {
-                if (AppIconSpecifier.TryParse(iconstr, out iconSpecifier))
+                if (AppIconSpecifier.TryParse(iconText, out iconSpecifier))
                 {
                     return true;
                 }
@@ -317,14 +317,14 @@ namespace DorneBex.Wpf.Converters
             }
             else if (value is IconButtonViewModel ibvm && ibvm.CustomContent != null)
             {
-                if (ibvm.CustomContent is ButtonIcons buttonIcon2)
+                if (ibvm.CustomContent is ButtonIcons customButtonIcon)
                 {
-                    icon = buttonIcon2;
+                    icon = customButtonIcon;
                     return true;
                 }
-                else if (ibvm.CustomContent is string iconStr2)
+                else if (ibvm.CustomContent is string customIconStr)
                 {
-                    if (Enum.TryParse(iconStr2, out ButtonIcons i))
+                    if (Enum.TryParse(customIconStr, out ButtonIcons i))
                     {
                         icon = i;
                         return true;

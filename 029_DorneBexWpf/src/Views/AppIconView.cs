@@ -184,11 +184,11 @@ public class AppIconView : ContentControl, IView
 		}
 
 		(FontFamily family, string glyph) = GetGlyphInfo(iconType);
-		FontIcon obj = (showEllipse ? new CircleFontIcon() : new FontIcon());
-		obj.FontSize = iconSize;
-		obj.Text = glyph;
-		obj.FontFamily = family;
-		return obj;
+		FontIcon fontIcon = (showEllipse ? new CircleFontIcon() : new FontIcon());
+		fontIcon.FontSize = iconSize;
+		fontIcon.Text = glyph;
+		fontIcon.FontFamily = family;
+		return fontIcon;
 	}
 
 	private void OnIconChanged(DependencyPropertyChangedEventArgs e)

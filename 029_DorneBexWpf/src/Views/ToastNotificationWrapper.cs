@@ -40,15 +40,15 @@ internal class ToastNotificationWrapper
             return true;
         }
 
-        if (obj is not ToastNotificationWrapper tostNotificationWrapper)
+        if (obj is not ToastNotificationWrapper toastNotificationWrapper)
         {
             return false;
         }
 
         // The static object Equals handles null captions or messages, treating two nulls as equal.
-        return Equals(Caption, tostNotificationWrapper.Caption) &&
-               Equals(Message, tostNotificationWrapper.Message) &&
-               Priority == tostNotificationWrapper.Priority &&
-               Severity == tostNotificationWrapper.Severity;
+        return Equals(Caption, toastNotificationWrapper.Caption) &&
+               Equals(Message, toastNotificationWrapper.Message) &&
+               Priority == toastNotificationWrapper.Priority &&
+               Severity == toastNotificationWrapper.Severity;
     }
 }
