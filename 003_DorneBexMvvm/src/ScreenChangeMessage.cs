@@ -127,9 +127,9 @@ public abstract partial class ScreenChangeMessage : ObservableObject, IViewNavig
 
     public NameValueCollection GetQueryParameters()
     {
-        var ret = new NameValueCollection();
-        AddQueryParameters(ret);
-        return ret;
+        var queryParameters = new NameValueCollection();
+        AddQueryParameters(queryParameters);
+        return queryParameters;
     }
 
     public async Task Hide()

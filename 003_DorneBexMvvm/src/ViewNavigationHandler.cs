@@ -242,7 +242,7 @@ namespace DorneBex.Mvvm
             if (!DoesRequestMatchToken(e.Request))
                 return;
 
-            async ValueTask _procesing()
+            async ValueTask ProcessHidePreview()
             {
                 CancelEventArgs cancel = new();
                 await InterceptPreviewHide(e.Request, cancel);
@@ -265,7 +265,7 @@ namespace DorneBex.Mvvm
                 }
             }
 
-            await e.HandleAsync(_procesing);
+            await e.HandleAsync(ProcessHidePreview);
         }
 
         private async void WhenHideScreenRequested(object? sender, ScreenRequestEventArgs e)

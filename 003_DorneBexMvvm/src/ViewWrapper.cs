@@ -8,22 +8,22 @@ public class ViewWrapper : IView
     /// <summary>
     /// Found by reflection so any UI framework's view with a DataContext property can be wrapped.
     /// </summary>
-    private readonly PropertyInfo _datacontextProperty;
+    private readonly PropertyInfo _dataContextProperty;
 
     public ViewWrapper(object view)
     {
         View = view;
         // The null-forgiving operator means a view without a DataContext property fails only on
         // first access.
-        _datacontextProperty = view.GetType().GetRuntimeProperty("DataContext")!;
+        _dataContextProperty = view.GetType().GetRuntimeProperty("DataContext")!;
     }
 
     public object View { get; }
 
     public object? DataContext
     {
-        get => _datacontextProperty.GetValue(View);
-        set => _datacontextProperty.SetValue(View, value);
+        get => _dataContextProperty.GetValue(View);
+        set => _dataContextProperty.SetValue(View, value);
     }
 
     /// <summary>
