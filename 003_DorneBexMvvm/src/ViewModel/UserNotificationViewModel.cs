@@ -368,28 +368,22 @@ public partial class UserNotificationViewModel : ViewModelBase
             switch (notification.Actions.Count)
             {
                 case 1:
-                    var action1 = notification.Actions[0];
-                    Button1Action = action1;
+                    Button1Action = notification.Actions[0];
                     Button2Action = null;
                     Button3Action = null;
                     break;
 
                 case 2:
-                    var action3 = notification.Actions[0];
-                    var action4 = notification.Actions[1];
-                    Button1Action = action3;
-                    Button2Action = action4;
+                    Button1Action = notification.Actions[0];
+                    Button2Action = notification.Actions[1];
                     Button3Action = null;
                     break;
 
                 // Actions beyond the third are not shown.
                 case > 2:
-                    var action5 = notification.Actions[0];
-                    var action6 = notification.Actions[1];
-                    var action7 = notification.Actions[2];
-                    Button1Action = action5;
-                    Button2Action = action6;
-                    Button3Action = action7;
+                    Button1Action = notification.Actions[0];
+                    Button2Action = notification.Actions[1];
+                    Button3Action = notification.Actions[2];
                     break;
 
                 // No actions and not processing: a single no-op OK button lets the user dismiss.

@@ -181,8 +181,7 @@ namespace DorneBex.Wpf.VectorImages
                 // ViewModel is set before DataContext, so bindings that update from the
                 // DataContext change see it already assigned.
                 ViewModel = viewModel;
-                var fe = (FrameworkElement) this;
-                fe.DataContext = viewModel;
+                DataContext = viewModel;
             });
         }
 

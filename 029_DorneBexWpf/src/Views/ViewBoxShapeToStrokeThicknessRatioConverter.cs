@@ -30,8 +30,7 @@ internal class ViewBoxShapeToStrokeThicknessRatioConverter : IValueConverter
             // a view size of 0 makes the result infinite.
             var width = double.IsNaN(_shapeView.Width) ? 0.0 : _shapeView.Width;
             var viewSize = Math.Max(width, Math.Max(_shapeView.ActualWidth, _shapeView.ActualHeight));
-            var result = val * (_shapeSize / viewSize);
-            return result;
+            return val * (_shapeSize / viewSize);
         }
 
         // Non-double input passes through unchanged.
