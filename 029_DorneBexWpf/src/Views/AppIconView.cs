@@ -34,13 +34,13 @@ public class AppIconView : ContentControl, IView
 		EltavexFontFamily = new FontFamily(new Uri("pack://application:,,,/DorneBex.Wpf;component/"), "./Resources/#Eltavex");
 		SegoMdlFontFamily = new FontFamily("Segoe MDL2 Assets");
 		WingDingsFontFamily = new FontFamily("WingDings");
-		IconProperty = DependencyProperty.Register("Icon", typeof(AppIcon), typeof(AppIconView), new PropertyMetadata((object)AppIcon.None, OnDependencyPropertyChanged));
-		IconColorProperty = DependencyProperty.Register("IconColor", typeof(Brush), typeof(AppIconView), new PropertyMetadata((object)null, OnDependencyPropertyChanged));
-		ShowBackgroundEllipseProperty = DependencyProperty.Register("ShowBackgroundEllipse", typeof(bool), typeof(AppIconView), new PropertyMetadata((object)false, OnDependencyPropertyChanged));
+		IconProperty = DependencyProperty.Register("Icon", typeof(AppIcon), typeof(AppIconView), new PropertyMetadata(AppIcon.None, OnDependencyPropertyChanged));
+		IconColorProperty = DependencyProperty.Register("IconColor", typeof(Brush), typeof(AppIconView), new PropertyMetadata(null, OnDependencyPropertyChanged));
+		ShowBackgroundEllipseProperty = DependencyProperty.Register("ShowBackgroundEllipse", typeof(bool), typeof(AppIconView), new PropertyMetadata(false, OnDependencyPropertyChanged));
 		// Every property shares one change callback, which dispatches on the property name.
 		// IconColor has no case there because UpdateIcon binds the colour and it flows through
 		// that binding.
-		IconSizeProperty = DependencyProperty.Register("IconSize", typeof(double), typeof(AppIconView), new PropertyMetadata((object)DefaultIconSize, OnDependencyPropertyChanged));
+		IconSizeProperty = DependencyProperty.Register("IconSize", typeof(double), typeof(AppIconView), new PropertyMetadata(DefaultIconSize, OnDependencyPropertyChanged));
 		DefaultStyleKeyProperty.OverrideMetadata(typeof(AppIconView), new FrameworkPropertyMetadata(typeof(AppIconView)));
 	}
 

@@ -11,7 +11,7 @@ public class CircleBackgroundShapeIcon : Control
 	static CircleBackgroundShapeIcon()
 	{
 		// The shape is drawn inside a circle by the default style for this type.
-		ShapeProperty = DependencyProperty.Register("Shape", typeof(SimpleShapeType), typeof(CircleBackgroundShapeIcon), new PropertyMetadata((object)default(SimpleShapeType)));
+		ShapeProperty = DependencyProperty.Register("Shape", typeof(SimpleShapeType), typeof(CircleBackgroundShapeIcon), new PropertyMetadata(default(SimpleShapeType)));
 		DefaultStyleKeyProperty.OverrideMetadata(typeof(CircleBackgroundShapeIcon), new FrameworkPropertyMetadata(typeof(CircleBackgroundShapeIcon)));
 	}
 

@@ -113,26 +113,26 @@ public class LightboxView : ContentControl, IView<IViewModel>, IView, IWinView<I
 
 	static LightboxView()
 	{
-		BackButtonVisibilityProperty = DependencyProperty.Register("BackButtonVisibility", typeof(ButtonVisibility), typeof(LightboxView), new PropertyMetadata((object)ButtonVisibility.Default));
+		BackButtonVisibilityProperty = DependencyProperty.Register("BackButtonVisibility", typeof(ButtonVisibility), typeof(LightboxView), new PropertyMetadata(ButtonVisibility.Default));
 		BackCommandProperty = DependencyProperty.Register("BackCommand", typeof(ICommand), typeof(LightboxView), new PropertyMetadata((object)null));
-		CloseButtonVisibilityProperty = DependencyProperty.Register("CloseButtonVisibility", typeof(ButtonVisibility), typeof(LightboxView), new PropertyMetadata((object)ButtonVisibility.Default));
+		CloseButtonVisibilityProperty = DependencyProperty.Register("CloseButtonVisibility", typeof(ButtonVisibility), typeof(LightboxView), new PropertyMetadata(ButtonVisibility.Default));
 		CloseCommandProperty = DependencyProperty.Register("CloseCommand", typeof(ICommand), typeof(LightboxView), new PropertyMetadata((object)null));
 		FooterContentProperty = DependencyProperty.Register("FooterContent", typeof(object), typeof(LightboxView), new PropertyMetadata((object)null));
 		HeaderContentProperty = DependencyProperty.Register("HeaderContent", typeof(object), typeof(LightboxView), new PropertyMetadata((object)null));
 		MainContentProperty = DependencyProperty.Register("MainContent", typeof(object), typeof(LightboxView), new PropertyMetadata((object)null));
-		OkButtonVisibilityProperty = DependencyProperty.Register("OkButtonVisibility", typeof(ButtonVisibility), typeof(LightboxView), new PropertyMetadata((object)ButtonVisibility.Default));
+		OkButtonVisibilityProperty = DependencyProperty.Register("OkButtonVisibility", typeof(ButtonVisibility), typeof(LightboxView), new PropertyMetadata(ButtonVisibility.Default));
 		OkCommandProperty = DependencyProperty.Register("OkCommand", typeof(ICommand), typeof(LightboxView), new PropertyMetadata((object)null));
-		OkIconProperty = DependencyProperty.Register("OkIcon", typeof(AppIcon), typeof(LightboxView), new PropertyMetadata((object)AppIcon.CheckCircle));
+		OkIconProperty = DependencyProperty.Register("OkIcon", typeof(AppIcon), typeof(LightboxView), new PropertyMetadata(AppIcon.CheckCircle));
 		// ShowFooter binds two-way by default, so a plain binding writes footer changes back to
 		// the source.
-		ShowFooterProperty = DependencyProperty.Register("ShowFooter", typeof(bool), typeof(LightboxView), new FrameworkPropertyMetadata((object)true, FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsRender | FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+		ShowFooterProperty = DependencyProperty.Register("ShowFooter", typeof(bool), typeof(LightboxView), new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsRender | FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 		DefaultStyleKeyProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata(typeof(LightboxView)));
 		// The default background is black at alpha 143 of 255, about 56% opaque, which dims
 		// whatever lies beneath.
-		BackgroundProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata((object)new SolidColorBrush(Color.FromArgb(143, 0, 0, 0))));
+		BackgroundProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromArgb(143, 0, 0, 0))));
 		// Content stretches by default so the overlay layout fills the whole area.
-		HorizontalContentAlignmentProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata((object)HorizontalAlignment.Stretch));
-		VerticalContentAlignmentProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata((object)VerticalAlignment.Stretch));
+		HorizontalContentAlignmentProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata(HorizontalAlignment.Stretch));
+		VerticalContentAlignmentProperty.OverrideMetadata(typeof(LightboxView), new FrameworkPropertyMetadata(VerticalAlignment.Stretch));
 	}
 
 	public void BindViewModel(IViewModel viewModel)
