@@ -255,7 +255,7 @@ public class AppIconView : ContentControl, IView
 			{
 				// Helvetica glyphs are shrunk by the same 0.167 ratio as MaterialMarginRatio and
 				// then rounded up; for example size 20 gives ceil(16.66) = 17.
-				size = Math.Ceiling(IconSize - IconSize * 0.167);
+				size = Math.Ceiling(IconSize - IconSize * MaterialMarginRatio);
 			}
 
 			fontIcon.FontSize = size;
