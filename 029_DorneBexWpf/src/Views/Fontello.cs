@@ -46,7 +46,7 @@ public static class Fontello
 	public static Root Config => _config ?? (_config = LoadConfig());
 
 	public static IReadOnlyDictionary<int, Glyph> Icons =>
-		_icons ?? (_icons = Config.glyphs.ToDictionary((Glyph k) => k.code));
+		_icons ?? (_icons = Config.glyphs.ToDictionary((Glyph glyph) => glyph.code));
 
 	private static Root LoadConfig()
 	{

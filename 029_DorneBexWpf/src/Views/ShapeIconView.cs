@@ -31,7 +31,7 @@ public class ShapeIconView : ContentControl
     private Path? _pentagon;
     private Path? _hexagon;
     private Path? _octagon;
-    private Path? _rhoumbus;
+    private Path? _rhombus;
     private Path? _star4;
     private Path? _diamond2;
     private Path? _squareCircle;
@@ -295,7 +295,7 @@ public class ShapeIconView : ContentControl
                     break;
 
                 case SimpleShapeType.Rhombus:
-                    CurrentShape = _rhoumbus ??= CreatePathShape(Geometry.Parse("M12 2C11.5 2 11 2.19 10.59 2.59L2.59 10.59C1.8 11.37 1.8 12.63 2.59 13.41L10.59 21.41C11.37 22.2 12.63 22.2 13.41 21.41L21.41 13.41C22.2 12.63 22.2 11.37 21.41 10.59L13.41 2.59C13 2.19 12.5 2 12 2Z"));
+                    CurrentShape = _rhombus ??= CreatePathShape(Geometry.Parse("M12 2C11.5 2 11 2.19 10.59 2.59L2.59 10.59C1.8 11.37 1.8 12.63 2.59 13.41L10.59 21.41C11.37 22.2 12.63 22.2 13.41 21.41L21.41 13.41C22.2 12.63 22.2 11.37 21.41 10.59L13.41 2.59C13 2.19 12.5 2 12 2Z"));
                     break;
 
                 case SimpleShapeType.Star4:

@@ -95,13 +95,13 @@ public class WpfViewHost : ContentControl
             bool shouldReturn = false;
             // A progress dialog is removed wherever it sits in the stack; the normal hide below
             // runs only if another view of the same type is still present.
-            if (MainGrid.Children.OfType<FrameworkElement>().FirstOrDefault(e => e.DataContext != null && e.DataContext == request.ViewModel) is FrameworkElement p)
+            if (MainGrid.Children.OfType<FrameworkElement>().FirstOrDefault(e => e.DataContext != null && e.DataContext == request.ViewModel) is FrameworkElement progressView)
             {
-                MainGrid.Children.Remove(p);
+                MainGrid.Children.Remove(progressView);
 
                 foreach (var child in MainGrid.Children)
                 {
-                    if (child.GetType() == p.GetType())
+                    if (child.GetType() == progressView.GetType())
                     {
                         shouldReturn = true;
                     }
@@ -116,7 +116,7 @@ public class WpfViewHost : ContentControl
 
         var last = MainGrid.Children[^1];
         // Hiding a view that is not on top removes it in place with no animation.
-        if (last is FrameworkElement le && le.DataContext is not null && le.DataContext != request.ViewModel)
+        if (last is FrameworkElement lastElement && lastElement.DataContext is not null && lastElement.DataContext != request.ViewModel)
         {
             if (MainGrid.Children.OfType<FrameworkElement>().FirstOrDefault(e => e.DataContext != null && e.DataContext == request.ViewModel) is FrameworkElement e)
                 MainGrid.Children.Remove(e);
