@@ -546,9 +546,9 @@ namespace DorneBex.Wpf.Controls
         {
             get
             {
-                var minValue = ReadLocalValue(TextBoxMinWidthProperty);
+                var localMinWidth = ReadLocalValue(TextBoxMinWidthProperty);
                 // An explicitly set TextBoxMinWidth wins over the width computed from the limits.
-                return minValue != DependencyProperty.UnsetValue
+                return localMinWidth != DependencyProperty.UnsetValue
                     ? TextBoxMinWidth
                     : _operations == null
                         ? 0

@@ -23,14 +23,14 @@ internal class ViewBoxShapeToStrokeThicknessRatioConverter : IValueConverter
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        if (value is double val)
+        if (value is double thickness)
         {
             // Uses the largest of Width and both actual sizes. Width is NaN when unset, and
             // Math.Max returns NaN if either argument is NaN, so an unset Width is treated as 0;
             // a view size of 0 makes the result infinite.
             var width = double.IsNaN(_shapeView.Width) ? 0.0 : _shapeView.Width;
             var viewSize = Math.Max(width, Math.Max(_shapeView.ActualWidth, _shapeView.ActualHeight));
-            return val * (_shapeSize / viewSize);
+            return thickness * (_shapeSize / viewSize);
         }
 
         // Non-double input passes through unchanged.
