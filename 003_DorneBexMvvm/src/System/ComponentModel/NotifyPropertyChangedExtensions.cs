@@ -11,14 +11,14 @@ public static class NotifyPropertyChangedExtensions
 	/// </summary>
 	public static IObservable<PropertyChangedEventArgs> ObservePropertyChanged(this INotifyPropertyChanged notifyPropertyChanged)
 	{
-		return Observable.Create<PropertyChangedEventArgs>(o =>
+		return Observable.Create<PropertyChangedEventArgs>(observer =>
 		{
-			void AnonymousDelegate(object? sender, PropertyChangedEventArgs args) => o.OnNext(args);
-			notifyPropertyChanged.PropertyChanged += AnonymousDelegate;
+			void OnPropertyChanged(object? sender, PropertyChangedEventArgs args) => observer.OnNext(args);
+			notifyPropertyChanged.PropertyChanged += OnPropertyChanged;
 
 			// The same local function instance is removed here, so the unsubscribe matches the
 			// subscribe.
-			return Disposable.Create(() => notifyPropertyChanged.PropertyChanged -= AnonymousDelegate);
+			return Disposable.Create(() => notifyPropertyChanged.PropertyChanged -= OnPropertyChanged);
 		});
 	}
 }

@@ -96,13 +96,13 @@ public static class CommandExtensions
 
 	public static IObservable<Unit> ObserveCanExecuteChanged(this ICommand command)
 	{
-		return Observable.Create<Unit>(obs =>
+		return Observable.Create<Unit>(observer =>
 		{
 			// The sender and event args are dropped, so a subscriber only learns that the state
 			// changed and has to query CanExecute itself.
-			void AnonymousDelegate(object? sender, EventArgs args) => obs.OnNext(Unit.Default);
-			command.CanExecuteChanged += AnonymousDelegate;
-			return Disposable.Create(() => command.CanExecuteChanged -= AnonymousDelegate);
+			void OnCanExecuteChanged(object? sender, EventArgs args) => observer.OnNext(Unit.Default);
+			command.CanExecuteChanged += OnCanExecuteChanged;
+			return Disposable.Create(() => command.CanExecuteChanged -= OnCanExecuteChanged);
 		});
 	}
 
