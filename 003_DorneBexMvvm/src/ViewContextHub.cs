@@ -68,10 +68,10 @@ public static class ViewContextHub
 	/// Handlers receive a null sender; the sender argument of the public methods is never passed
 	/// on.
 	/// </summary>
-	private static async ValueTask RaiseCurrentViewContextChanged(ViewContextChangedEventArgs context) => await EventManager.InvokeAsync(
+	private static async ValueTask RaiseCurrentViewContextChanged(ViewContextChangedEventArgs eventArgs) => await EventManager.InvokeAsync(
 		(object?)null,
 		nameof(CurrentViewContextChanged),
-		context);
+		eventArgs);
 
 
 	private static async ValueTask RaiseViewContextCleaned(ViewContext context) => await EventManager.InvokeAsync(
