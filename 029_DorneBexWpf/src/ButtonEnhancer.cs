@@ -31,11 +31,11 @@ public static class ButtonEnhancer
 	{
 		static void ClearBinding(DependencyObject element)
 		{
-			var x = Interaction.GetBehaviors(element);
-			var oldBehaviors = x.OfType<ButtonVisibilityBehavior>().FirstOrDefault();
-			if (oldBehaviors is not null)
+			var behaviors = Interaction.GetBehaviors(element);
+			var oldBehavior = behaviors.OfType<ButtonVisibilityBehavior>().FirstOrDefault();
+			if (oldBehavior is not null)
 			{
-				x.Remove(oldBehaviors);
+				behaviors.Remove(oldBehavior);
 			}
 		}
 
