@@ -20,10 +20,10 @@ namespace DorneBex.Wpf {
 		/// Divider and alternation colors are white over dark backgrounds and black over light
 		/// ones, at alpha 51 (about 20%) and 22 (about 9%).
 		/// </summary>
-		private static readonly Color DarkDividerBrush = Color.FromArgb(51, 255, 255, 255);
-		private static readonly Color LightDividerBrush = Color.FromArgb(51, 0, 0, 0);
-		private static readonly Color DarkSubtleAlternationBrush = Color.FromArgb(22, 255, 255, 255);
-		private static readonly Color LightSubtleAlternationBrush = Color.FromArgb(22, 0, 0, 0);
+		private static readonly Color DarkDividerColor = Color.FromArgb(51, 255, 255, 255);
+		private static readonly Color LightDividerColor = Color.FromArgb(51, 0, 0, 0);
+		private static readonly Color DarkSubtleAlternationColor = Color.FromArgb(22, 255, 255, 255);
+		private static readonly Color LightSubtleAlternationColor = Color.FromArgb(22, 0, 0, 0);
 		private static readonly Color DarkSuccessColor = Color.FromArgb(255, 39, 174, 96);
 		private static readonly Color LightSuccessColor = Color.FromArgb(255, 0, 200, 83);
 		private static readonly Color DarkErrorColor = Color.FromArgb(255, 207, 102, 121);
@@ -139,8 +139,8 @@ namespace DorneBex.Wpf {
 			SetSolidColorBrush(this, "MaterialDesign.Brush.Success.Light.Subtle", MakeSubtle(LightSuccessColor));
 			SetSolidColorBrush(this, "MaterialDesign.Brush.Success.Light.Subtle.Foreground", BaseThemeColors.Neutral100);
 			SetSolidColorBrush(this, "MaterialDesign.Brush.Success.Light.Foreground", BaseThemeColors.Neutral900);
-			SetSolidColorBrush(this, "MaterialDesign.Brush.Divider.Dark", DarkDividerBrush);
-			SetSolidColorBrush(this, "MaterialDesign.Brush.Divider.Light", LightDividerBrush);
+			SetSolidColorBrush(this, "MaterialDesign.Brush.Divider.Dark", DarkDividerColor);
+			SetSolidColorBrush(this, "MaterialDesign.Brush.Divider.Light", LightDividerColor);
 
 			// An inherited base theme resolves to the system theme.
 			var baseTheme = BaseTheme == MaterialDesignThemes.Wpf.BaseTheme.Inherit ? Theme.GetSystemTheme() : BaseTheme;
@@ -168,9 +168,9 @@ namespace DorneBex.Wpf {
 				// Alternation is the theme background lightened by one step in dark mode and
 				// darkened by one step in light mode; this throws if the background has no color.
 				SetSolidColorBrush(this, "MaterialDesign.Brush.Alternation", theme.Background.Color!.Value.Lighten(1));
-				SetSolidColorBrush(this, "MaterialDesign.Brush.Alternation.Subtle", DarkSubtleAlternationBrush);
+				SetSolidColorBrush(this, "MaterialDesign.Brush.Alternation.Subtle", DarkSubtleAlternationColor);
 
-				SetSolidColorBrush(this, "MaterialDesign.Brush.Divider", DarkDividerBrush);
+				SetSolidColorBrush(this, "MaterialDesign.Brush.Divider", DarkDividerColor);
 			}
 			else {
 				SetSolidColorBrush(this, "MaterialDesign.Brush.Error", LightErrorColor);
@@ -194,9 +194,9 @@ namespace DorneBex.Wpf {
 				SetSolidColorBrush(this, "MaterialDesign.Brush.Success.Foreground", BaseThemeColors.Neutral900);
 
 				SetSolidColorBrush(this, "MaterialDesign.Brush.Alternation", theme.Background.Color!.Value.Darken(1));
-				SetSolidColorBrush(this, "MaterialDesign.Brush.Alternation.Subtle", LightSubtleAlternationBrush);
+				SetSolidColorBrush(this, "MaterialDesign.Brush.Alternation.Subtle", LightSubtleAlternationColor);
 
-				SetSolidColorBrush(this, "MaterialDesign.Brush.Divider", LightDividerBrush);
+				SetSolidColorBrush(this, "MaterialDesign.Brush.Divider", LightDividerColor);
 			}
 
 			#endregion
