@@ -410,13 +410,13 @@ public partial class ViewHost : IViewHost, IViewNavigation
 
 			if (_dialogMessages[screenRequest.Message.Priority].Count > 0)
 			{
-				var check = _dialogMessages[screenRequest.Message.Priority]
+				var matchingRequest = _dialogMessages[screenRequest.Message.Priority]
 					.FirstOrDefault(s => ReferenceEquals(s.Message, screenRequest.Message));
 				_logger.LogWarning(
 					"Found matching screen request message that came via a different screen request");
 				_views.Remove(screenRequest.Message);
 
-				return _dialogMessages[screenRequest.Message.Priority].Remove(check!);
+				return _dialogMessages[screenRequest.Message.Priority].Remove(matchingRequest!);
 			}
 
 			_logger.LogWarning(
