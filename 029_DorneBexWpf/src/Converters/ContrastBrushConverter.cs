@@ -92,16 +92,16 @@ public class ContrastBrushConverter : IValueConverter
     /// </summary>
     private static readonly Lazy<Brush> DarkOnSurfaceAlternateBrush = new Lazy<Brush>(() =>
     {
-        var color = new SolidColorBrush(ResourceKeys.DarkOnSurfaceColor);
-        color.Opacity = 0.6;
-        return color;
+        var brush = new SolidColorBrush(ResourceKeys.DarkOnSurfaceColor);
+        brush.Opacity = 0.6;
+        return brush;
     });
 
     private static readonly Lazy<Brush> LightOnSurfaceAlternateBrush = new Lazy<Brush>(() =>
     {
-        var color = new SolidColorBrush(ResourceKeys.LightOnSurfaceColor);
-        color.Opacity = 0.6;
-        return color;
+        var brush = new SolidColorBrush(ResourceKeys.LightOnSurfaceColor);
+        brush.Opacity = 0.6;
+        return brush;
     });
 
     /// <summary>
