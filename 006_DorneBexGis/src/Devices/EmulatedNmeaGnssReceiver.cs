@@ -32,7 +32,7 @@ public class EmulatedNmeaGnssReceiver : NmeaGnssReceiver, ICorrectedReceiver
 		{
 			// Reflects the provider's current rate in the selector; for any other provider type
 			// the selection is left as it is.
-			if (((INmeaGnssDevice)receiver).DataProvider is EmulatedGnssDataProvider provider)
+			if (receiver.DataProvider is EmulatedGnssDataProvider provider)
 			{
 				Parameter.Select(provider.UpdateRate);
 			}

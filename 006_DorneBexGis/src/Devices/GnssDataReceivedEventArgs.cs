@@ -43,7 +43,7 @@ namespace DorneBex.Gis.Devices
 				{
 					if (Data.Length > 0)
 					{
-						_nmea = Encoding.UTF8.GetString(Data.ToArray(), 0, (int)Data.Length);
+						_nmea = Encoding.UTF8.GetString(Data.ToArray(), 0, Data.Length);
 						return _nmea;
 					}
 				}

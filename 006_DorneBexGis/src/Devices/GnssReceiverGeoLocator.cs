@@ -17,7 +17,7 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
     public GnssReceiverGeoLocator(IGnssReceiver receiver)
     {
         Receiver = receiver;
-        ((IGnssPositionProcessor)receiver).GnssPositionReceived += WhenPositionReceived;
+        receiver.GnssPositionReceived += WhenPositionReceived;
 
         receiver.IsConnectedChanged += WhenIsConnectedChanged;
 
@@ -105,7 +105,7 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
             // can reach this request after it returns.
             using (actualToken.Register(HandleStop))
             {
-                ((IGnssPositionProcessor)Receiver).GnssPositionReceived += HandlePosition;
+                Receiver.GnssPositionReceived += HandlePosition;
 
                 // Ensure the GPS is enabled
                 if (!IsListening)
@@ -123,7 +123,7 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
         finally
         {
             // Remove our handler
-            ((IGnssPositionProcessor)Receiver).GnssPositionReceived -= HandlePosition;
+            Receiver.GnssPositionReceived -= HandlePosition;
             // The token sources are disposed only after the registration that uses their token has
             // been released.
             timeoutTokenSource?.Dispose();
@@ -177,7 +177,7 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
     {
         if (!disposing) { return; } // Nothing to do
 
-        ((IGnssPositionProcessor)Receiver).GnssPositionReceived -= WhenPositionReceived;
+        Receiver.GnssPositionReceived -= WhenPositionReceived;
         Receiver.IsConnectedChanged -= WhenIsConnectedChanged;
         Receiver.TryDispose();
     }
@@ -189,7 +189,7 @@ public sealed class GnssReceiverGeoLocator : GeoLocatorBase, IGnssReceiverGeoLoc
     {
         if (Receiver == null) { return; }
 
-        ((IGnssPositionProcessor)Receiver).GnssPositionReceived -= WhenPositionReceived;
+        Receiver.GnssPositionReceived -= WhenPositionReceived;
         Receiver.IsConnectedChanged -= WhenIsConnectedChanged;
         await Receiver.DisposeAsync();
         IsListening = false;

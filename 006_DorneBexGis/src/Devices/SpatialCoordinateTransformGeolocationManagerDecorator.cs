@@ -53,7 +53,7 @@ namespace DorneBex.Gis.Devices
         {
             // The cast routes the call through the IGeoLocator interface member of the inner
             // manager.
-            return ((IGeoLocator)_geolocationManager).GetPositionAsync(timeout, token);
+            return _geolocationManager.GetPositionAsync(timeout, token);
         }
         /// <summary>
         /// This is the only event not forwarded to the inner manager. It is raised by this class so
@@ -62,7 +62,7 @@ namespace DorneBex.Gis.Devices
         public event EventHandler<GnssPositionReceivedEventArgs>? PositionChanged;
         public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken = default )
         {
-            return ((IGeoLocator)_geolocationManager).StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
+            return _geolocationManager.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
         }
         public Task<bool> StopListeningAsync()
         {

@@ -61,7 +61,7 @@ public sealed class WatchdogGeolocationManagerDecorator : IGeolocationManager, I
 
     public Task<GnssPosition> GetPositionAsync(TimeSpan? timeout = null, CancellationToken cancellationToken = default)
     {
-        return ((IGeoLocator)_geolocationManager).GetPositionAsync(timeout, cancellationToken);
+        return _geolocationManager.GetPositionAsync(timeout, cancellationToken);
     }
 
     /// <summary>
@@ -72,7 +72,7 @@ public sealed class WatchdogGeolocationManagerDecorator : IGeolocationManager, I
 
     public async Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, CancellationToken cancellationToken = default)
     {
-        var result = await ((IGeoLocator)_geolocationManager).StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
+        var result = await _geolocationManager.StartListeningAsync(minimumTime, minimumDistance, cancellationToken);
         if (!result)
         {
             return false;

@@ -450,7 +450,7 @@ public abstract class NmeaString
       // after the comma at 6. Nine characters are read, as in "123519.00". Inputs shorter than 17
       // characters are rejected before slicing.
       var parsed = full.IsEmpty || full.Length < 17 ? (DateTime?)null
-        : ((ReadOnlySpan<char>)full.Slice(7, 9)).ParseNmeaUtcTime();
+        : full.Slice(7, 9).ParseNmeaUtcTime();
       // Both an unparseable time and a missing one report false with DateTime.MinValue.
       if (!parsed.HasValue)
       {

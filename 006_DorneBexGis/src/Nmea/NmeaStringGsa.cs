@@ -93,7 +93,7 @@ namespace DorneBex.Gis.Nmea
             if (satellitePrn == 0)
               continue;
 
-            ((ICollection<int>) SatellitesInUse).Add(satellitePrn.Value);
+            SatellitesInUse.Add(satellitePrn.Value);
             break;
           // 14: PDOP
           case 14:

@@ -2100,7 +2100,7 @@ namespace DorneBex.Gis.Positioning;
 		/// </summary>
 		public RawXyz ToXyz()
 		{
-			return (RawXyz)((Point3D)this);
+			return (RawXyz)this;
 		}
 
 		/// <summary>

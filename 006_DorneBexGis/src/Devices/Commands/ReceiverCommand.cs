@@ -334,8 +334,8 @@ public class ReceiverCommand
 
 	protected internal virtual async Task OnSend(IGnssReceiver receiver, bool originatesAtConfiguration)
 	{
-		// Assumes every receiver passed in is also an INmeaGnssDevice; otherwise the cast throws.
-		var dataProvider = ((INmeaGnssDevice)receiver).DataProvider;
+		// Every IGnssReceiver is an INmeaGnssDevice, so its DataProvider is read directly.
+		var dataProvider = receiver.DataProvider;
 
 		// We're sending a command, so start up the timer since this command won't be
 		// completed until we _know_ it's been processed.

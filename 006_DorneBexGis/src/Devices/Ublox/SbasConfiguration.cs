@@ -109,12 +109,12 @@ public class SbasParameter(ReceiverConfiguration parent) : EnumPickListConfigura
         var description = value switch
         {
             SBAS.Auto => Resources.AutoSBASDescription,
-            SBAS.EGNOS => string.Format(Resources.EgnosDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, (IEnumerable<int>)SbasCluster.Egnos.PrnCodes)),
-            SBAS.GAGAN => string.Format(Resources.GaganDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, (IEnumerable<int>)SbasCluster.Gagan.PrnCodes)),
-            SBAS.MSAS => string.Format(Resources.MsasDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, (IEnumerable<int>)SbasCluster.Msas.PrnCodes)),
-            SBAS.SDCM => string.Format(Resources.SdcmDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, (IEnumerable<int>)SbasCluster.Sdcm.PrnCodes)),
-            SBAS.SouthPAN => string.Format(Resources.SpanDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, (IEnumerable<int>)SbasCluster.Span.PrnCodes)),
-            SBAS.WAAS => string.Format(Resources.WAASDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, (IEnumerable<int>)SbasCluster.Waas.PrnCodes)),
+            SBAS.EGNOS => string.Format(Resources.EgnosDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, SbasCluster.Egnos.PrnCodes)),
+            SBAS.GAGAN => string.Format(Resources.GaganDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, SbasCluster.Gagan.PrnCodes)),
+            SBAS.MSAS => string.Format(Resources.MsasDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, SbasCluster.Msas.PrnCodes)),
+            SBAS.SDCM => string.Format(Resources.SdcmDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, SbasCluster.Sdcm.PrnCodes)),
+            SBAS.SouthPAN => string.Format(Resources.SpanDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, SbasCluster.Span.PrnCodes)),
+            SBAS.WAAS => string.Format(Resources.WAASDescription, string.Join(System.Globalization.CultureInfo.CurrentUICulture.TextInfo.ListSeparator, SbasCluster.Waas.PrnCodes)),
             SBAS.None => Resources.SbasNoneDescription,
             _ => throw new ArgumentOutOfRangeException(nameof(value), value, null),
         };

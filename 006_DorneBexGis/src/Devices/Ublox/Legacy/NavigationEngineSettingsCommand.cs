@@ -213,7 +213,7 @@ public class NavigationEngineSettingsCommand : ConfigureUbloxCommand
             _fixedAltitudeVariation = value;
             var payload = GetPayload();
             Array.Copy(
-                EndianAwareBitConverter.GetBytes((uint)(value ?? 0)),
+                EndianAwareBitConverter.GetBytes(value ?? 0),
                 0,
                 destinationArray: payload,
                 8, 4);
@@ -358,7 +358,7 @@ public class NavigationEngineSettingsCommand : ConfigureUbloxCommand
             _staticHoldThreshold = value;
             var payload = GetPayload();
             // The threshold is a single byte at offset 22, next to the static hold distance at 28.
-            payload[22] = (byte?)value ?? 0;
+            payload[22] = value ?? 0;
             UpdatePayload(payload);
 
             Mask = value == null ? Mask & ~Nav5Bitfield.ApplyStaticHold : Mask | Nav5Bitfield.ApplyStaticHold;
