@@ -139,8 +139,7 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
         var (wasCached, wkt) = await FetchFromLocalCache(key);
         if (wasCached) return wkt;
 
-        var wktFromInternet = await FetchWktFromInternet(key);
-        return wktFromInternet;
+        return await FetchWktFromInternet(key);
     }
 
     internal async Task<string?> FetchWktFromInternet(CoordinateSystemKey key)

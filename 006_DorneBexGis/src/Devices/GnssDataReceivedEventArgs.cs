@@ -81,8 +81,7 @@ namespace DorneBex.Gis.Devices
 		public static GnssDataReceivedEventArgs Create(IMemoryOwner<byte> memory, int length, TimeSpan? receiveTimeOffset = null)
 		{
 			var innerArgs = new InnerArgs(memory, length, receiveTimeOffset);
-			var commitArgs = new GnssDataReceivedEventArgs(innerArgs, true);
-			return commitArgs;
+			return new GnssDataReceivedEventArgs(innerArgs, true);
 		}
 
 		public GnssDataReceivedEventArgs Borrow()

@@ -436,8 +436,7 @@ public static class GisExtensions
             return null;
         }
 
-        var pg = new Polygon( new LinearRing( ls.Coordinates ) );
-        return pg;
+        return new Polygon( new LinearRing( ls.Coordinates ) );
     }
 
     public static double? GetZ( this Point2D point )

@@ -80,8 +80,7 @@ public abstract class SocketProvider : ISocketProvider
             if (_internalSocket?.Client == null)
                 return -1;
 
-            var rx = await _internalSocket.Client.ReceiveAsync(buffer, SocketFlags.None, token);
-            return rx;
+            return await _internalSocket.Client.ReceiveAsync(buffer, SocketFlags.None, token);
         }
 
         /// <inheritdoc/>
@@ -98,8 +97,7 @@ public abstract class SocketProvider : ISocketProvider
 
             // The count returned can be less than the buffer length, because Socket.SendAsync may
             // send only part of it.
-            var tx = await _internalSocket.Client.SendAsync(buffer, SocketFlags.None, token);
-            return tx;
+            return await _internalSocket.Client.SendAsync(buffer, SocketFlags.None, token);
         }
 
         /// <inheritdoc/>

@@ -41,8 +41,7 @@ namespace DorneBex.Gis.Positioning
                     var angleRadians = Math.Atan2(_averageY, _averageX);
                     // Atan2 returns -π to π, so the result runs from -180 to 180 degrees; for
                     // example, averaging 350 and 10 gives about 0, not 180.
-                    var angleDegrees = angleRadians * 57.29577951308232;
-                    return angleDegrees;
+                    return angleRadians * 57.29577951308232;
                 }
 
                 return null;

@@ -187,8 +187,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             }
 
             // The GNS3 receiver does not support the GLOFIX command
-            var gnsModes = modes.Where(x => x != JMode.GloFix).ToList();
-            return gnsModes;
+            return modes.Where(x => x != JMode.GloFix).ToList();
         }
 
         /// <summary>

@@ -163,8 +163,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
 				// arrive from more than one thread.
 				lock (_gate)
 				{
-					var result = HandleBinaryData(ch, args);
-					return result;
+					return HandleBinaryData(ch, args);
 				}
 			}
 			finally

@@ -111,8 +111,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             get
             {
                 int.TryParse(PermanentActivationsCode, NumberStyles.HexNumber, null, out var activations);
-                var retVal = (SubscriptionFeatures)activations;
-                return retVal;
+                return (SubscriptionFeatures)activations;
             }
         }
 

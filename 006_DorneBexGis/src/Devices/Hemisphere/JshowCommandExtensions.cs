@@ -111,8 +111,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
                 return null;
             }
 
-            var data = response[JshowCommand.JshowType.Modes].FirstOrDefault();
-            return data;
+            return response[JshowCommand.JshowType.Modes].FirstOrDefault();
         }
 
         public static string GetThisPortName(this IReadOnlyDictionary<JshowCommand.JshowType, List<JshowResponse>> configurationData)

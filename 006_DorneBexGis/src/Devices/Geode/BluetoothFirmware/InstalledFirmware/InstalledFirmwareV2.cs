@@ -94,8 +94,7 @@ public class InstalledFirmwareV2 : InstalledFirmwareBase
             return false;
         }
 
-        var isConfigured = !string.IsNullOrEmpty(serialCommand.Value) && !string.IsNullOrEmpty(modelCommand.Value);
-        return isConfigured;
+        return !string.IsNullOrEmpty(serialCommand.Value) && !string.IsNullOrEmpty(modelCommand.Value);
     }
 
     /// <summary>
