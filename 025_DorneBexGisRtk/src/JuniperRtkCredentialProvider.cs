@@ -158,9 +158,7 @@ namespace DorneBex.Gis.Rtk
             string token = await _licenseManager.GetBestAvailableToken();
             httpRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-            var response = await _client.SendAsync(httpRequest, cancellationToken);
-
-            return response;
+            return await _client.SendAsync(httpRequest, cancellationToken);
         }
     }
 

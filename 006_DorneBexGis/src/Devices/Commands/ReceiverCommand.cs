@@ -374,9 +374,7 @@ public class ReceiverCommand
 			sb.Append(c);
 		}
 
-		var retVal = sb.ToString();
-
-		return retVal;
+		return sb.ToString();
 	}
 
 	protected virtual void HandleUnprocessedData(char ch, ReceiverReplyArgs args)

@@ -39,9 +39,7 @@ internal class BuadRateConfiguration : ReceiverConfiguration
 
         var output = configurationForPort.Response;
         var hemisphereReceiver = receiver as HemisphereReceiver;
-        var baudRate = JshowCommand.GetBaudRate(output, hemisphereReceiver);
-
-        return baudRate;
+        return JshowCommand.GetBaudRate(output, hemisphereReceiver);
     }
 
     public override async Task Refresh(IGnssReceiver receiver)

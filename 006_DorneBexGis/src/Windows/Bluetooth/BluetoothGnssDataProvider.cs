@@ -348,9 +348,7 @@ public sealed class BluetoothGnssDataProvider : IGnssDataProvider
 
             // Create only checks permission, pairing and that a serial service exists. The
             // connection itself is opened by Enable.
-            var provider = new BluetoothGnssDataProvider(deviceInformation, logger);
-
-            return provider;
+            return new BluetoothGnssDataProvider(deviceInformation, logger);
         }
         catch
         {
