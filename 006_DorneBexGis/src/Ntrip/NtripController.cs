@@ -31,7 +31,7 @@ public class NtripController : IDisposable
     private NtripConnectionState _connectionState;
     private IGnssDataProvider _dataProvider;
     private readonly INmeaGnssDevice _device;
-    private bool _isPermanantDisconnect;
+    private bool _isPermanentDisconnect;
     private int _lastByteCount;
     private readonly Stopwatch _lastByteCountLog = new();
     private readonly Stopwatch _lastUnexpectedDisconnect = new();
@@ -163,7 +163,7 @@ public class NtripController : IDisposable
             State = NtripState.Connecting;
             // The permanent flag is cleared so that drops on this new connection can trigger
             // reconnects again.
-            _isPermanantDisconnect = false;
+            _isPermanentDisconnect = false;
             _subsequentDisconnects = 0;
 
             Log(LogLevel.Info,
@@ -511,7 +511,7 @@ public class NtripController : IDisposable
     {
         if (!isInternal)
         {
-            _isPermanantDisconnect = true;
+            _isPermanentDisconnect = true;
         }
 
         if (_ntripStream is not null)
@@ -554,7 +554,7 @@ public class NtripController : IDisposable
     private async Task HandleDisconnectEvent(NtripStreamDisconnectedEventArgs args)
     {
         // The user asked to stop, so even an unexpected drop is not retried.
-        if (_isPermanantDisconnect)
+        if (_isPermanentDisconnect)
         {
             Disconnect(isInternal: false, args.Unexpected);
             ConnectionState = NtripConnectionState.Disconnected;

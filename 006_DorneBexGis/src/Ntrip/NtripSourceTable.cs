@@ -10,7 +10,7 @@ namespace DorneBex.Gis.Ntrip;
 
 public class NtripSourceTable
 {
-    private const int RecieveBufferSize = 1024 * 16;
+    private const int ReceiveBufferSize = 1024 * 16;
     private const string SourceTableReplyHeader = "200 OK";
 
     /// <summary>
@@ -77,7 +77,7 @@ public class NtripSourceTable
             await socket.ConnectAsync(hostName, port, token);
             await socket.SendAsync(request, token);
 
-            buffer = new byte[RecieveBufferSize];
+            buffer = new byte[ReceiveBufferSize];
             // The first read allows 10 seconds. Later reads allow 1 second each.
             socket.ReceiveTimeout = 10 * 1000;
             receivedBytes = await socket.ReceiveAsync(buffer, token);

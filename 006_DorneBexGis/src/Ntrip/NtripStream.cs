@@ -88,7 +88,7 @@ namespace DorneBex.Gis.Ntrip
 
         private Task? _readTask;
 
-        private byte[]? _recieveBuffer;
+        private byte[]? _receiveBuffer;
         private bool _shutdownFlag;
         private IStreamSocket? _socket;
         private NtripStreamParser? _streamParser;
@@ -323,7 +323,7 @@ namespace DorneBex.Gis.Ntrip
             }
 
             // A new buffer is allocated for each connection.
-            _recieveBuffer = new byte[BufferSize];
+            _receiveBuffer = new byte[BufferSize];
             
             _socket = useTlsSsl ? socketProvider.CreateSecureStream() : socketProvider.CreateStream();
 
@@ -354,10 +354,10 @@ namespace DorneBex.Gis.Ntrip
                 {
                     // A read that waits over a minute for data throws a TimeoutException, which
                     // ends the loop and reports the disconnect.
-                    var bytesRead = await _socket.ReceiveAsync(_recieveBuffer!, _token).WaitAsync(TimeSpan.FromMinutes(1), _token); // 1 minute timeout
+                    var bytesRead = await _socket.ReceiveAsync(_receiveBuffer!, _token).WaitAsync(TimeSpan.FromMinutes(1), _token); // 1 minute timeout
                     // CR and LF are escaped for the trace, and a real newline is kept after each
                     // LF so lines stay readable.
-                    _logger.LogTrace("Rx: {Buffer}", NtripUtil.ExtractString(_recieveBuffer!, 0, bytesRead).Replace("\r", "\\r").Replace("\n", "\\n\n"));
+                    _logger.LogTrace("Rx: {Buffer}", NtripUtil.ExtractString(_receiveBuffer!, 0, bytesRead).Replace("\r", "\\r").Replace("\n", "\\n\n"));
 
                     // A zero-byte read means the caster closed the connection, so the loop ends
                     // and the disconnect is reported.
@@ -370,7 +370,7 @@ namespace DorneBex.Gis.Ntrip
 
                     // The first bytes are compared with the ICY 200 reply; a match starts a new
                     // parser after a 2 s pause, and the bytes of that read go to no parser.
-                    if (String.Compare(Encoding.UTF8.GetString(_recieveBuffer!, 0, ICYResponses.Response200.Length), ICYResponses.Response200) == 0) // servers return 200 OK for correction stream
+                    if (String.Compare(Encoding.UTF8.GetString(_receiveBuffer!, 0, ICYResponses.Response200.Length), ICYResponses.Response200) == 0) // servers return 200 OK for correction stream
                     {
                         await Task.Delay(Icy200WaitTime, _token);
                         _streamParser = new NtripStreamParser(useChunkedEncoding: false, _loggerFactory.CreateLogger<NtripStreamParser>()); // we must declare a new Stream Parser to make sure it has parsed this essage correctly
@@ -378,7 +378,7 @@ namespace DorneBex.Gis.Ntrip
                     }
                     else
                     {
-                        await _streamParser!.ProcessNtripData(_recieveBuffer!.AsSpan(0, bytesRead).ToArray());
+                        await _streamParser!.ProcessNtripData(_receiveBuffer!.AsSpan(0, bytesRead).ToArray());
                     }
                 }
             }

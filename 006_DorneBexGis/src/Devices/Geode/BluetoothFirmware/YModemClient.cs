@@ -233,15 +233,15 @@ public class YModemClient : IDisposable
 
     private async Task<byte> ReadByte()
     {
-        if (_inData.TryDequeue(out var dequed))
-            return dequed;
+        if (_inData.TryDequeue(out var dequeued))
+            return dequeued;
 
         // There may not be any pending incoming data yet.
         // Retry for up to 10 seconds waiting for data to become available
         for (var i = 0; i < 100; i++)
         {
-            if (_inData.TryDequeue(out dequed))
-                return dequed;
+            if (_inData.TryDequeue(out dequeued))
+                return dequeued;
             await Task.Delay(100);
         }
 

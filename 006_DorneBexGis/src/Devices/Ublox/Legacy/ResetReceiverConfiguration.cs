@@ -31,10 +31,10 @@ public class ResetReceiverConfiguration : ReceiverConfiguration
     public async Task ConfigureDefaults(LegacyUbloxReceiver receiver)
     {
         // If the version poll fails the type stays Unknown and falls back to the M8N defaults.
-        var recieverVersionCommand = new PollReceiverVersionCommand(_loggerFactory.CreateLogger<PollReceiverVersionCommand>());
+        var receiverVersionCommand = new PollReceiverVersionCommand(_loggerFactory.CreateLogger<PollReceiverVersionCommand>());
         var receiverType = UbloxReceiverType.Unknown;
-        if (await receiver.SendCommandWithSilentFailure(recieverVersionCommand))
-            receiverType = recieverVersionCommand.ReceiverType;
+        if (await receiver.SendCommandWithSilentFailure(receiverVersionCommand))
+            receiverType = receiverVersionCommand.ReceiverType;
         switch (receiverType)
         {
             case UbloxReceiverType.M8N:
