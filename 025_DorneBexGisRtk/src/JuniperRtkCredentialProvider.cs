@@ -133,9 +133,9 @@ namespace DorneBex.Gis.Rtk
 
             response.EnsureSuccessStatusCode();
 
-            var creds = await response.Content.ReadFromJsonAsync<RTKServiceCoverageResponse>(_jsonSerializerOptions);
+            var coverage = await response.Content.ReadFromJsonAsync<RTKServiceCoverageResponse>(_jsonSerializerOptions);
             // An empty body such as "null" is reported as no service rather than as null.
-            return creds ?? new RTKServiceCoverageResponse(RtkServiceLevel.NoService, double.NaN, null, null);
+            return coverage ?? new RTKServiceCoverageResponse(RtkServiceLevel.NoService, double.NaN, null, null);
         }
 
         private Task<HttpResponseMessage> SendGetRequest(string endpoint) =>

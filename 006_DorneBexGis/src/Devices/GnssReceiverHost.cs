@@ -187,22 +187,22 @@ public sealed class GnssReceiverHost : IGnssReceiverHost, IAsyncDisposable
             _logger.LogDebug("Detection hint: {0}", receiverTypeHint);
             // Hinted receivers come first, NmeaGnssReceiver is moved last among the unhinted ones,
             // and ties keep registration order.
-            registeredReceivers.Sort((registration, registration2) =>
+            registeredReceivers.Sort((registration, otherRegistration) =>
             {
                 var matches1 = ReceiverTypeMatchesHint(registration, receiverTypeHint);
-                var matches2 = ReceiverTypeMatchesHint(registration2, receiverTypeHint);
+                var matches2 = ReceiverTypeMatchesHint(otherRegistration, receiverTypeHint);
                 if (matches1 != matches2) {
                     return matches1 ? -1 : 1;
                 }
                 var generic1 = registration.GnssReceiverType == typeof(NmeaGnssReceiver);
-                var generic2 = registration2.GnssReceiverType == typeof(NmeaGnssReceiver);
+                var generic2 = otherRegistration.GnssReceiverType == typeof(NmeaGnssReceiver);
                 if (!matches1 && generic1 != generic2) {
                     return generic1 ? 1 : -1;
                 }
 
                 // IndexOf reads the registration list, so these indices reflect registration order.
                 var index1 = _registeredReceivers.IndexOf(registration);
-                var index2 = _registeredReceivers.IndexOf(registration2);
+                var index2 = _registeredReceivers.IndexOf(otherRegistration);
                 if (index1 < index2) {
                     return -1;
                 }

@@ -1218,14 +1218,14 @@ namespace DorneBex.Gis.Positioning;
 			// get remaining fractions
 			decimal decimalMinutes = Math.Abs(decimalDegreesSeconds) -
 									 Math.Abs(integerDegreesMinutes);
-			decimal seconds2 = decimalMinutes * 60;
-			seconds2 = Math.Round(seconds2, decimals);
+			decimal secondsValue = decimalMinutes * 60;
+			secondsValue = Math.Round(secondsValue, decimals);
 
 			// these are the whole numbers only (no decimal part)
-			int integerSecondsPlus = (int)seconds2;
+			int integerSecondsPlus = (int)secondsValue;
 
 			// this is the fractional part
-			decimal decimalSecondsFraction = Math.Abs(seconds2) - Math.Abs(integerSecondsPlus);
+			decimal decimalSecondsFraction = Math.Abs(secondsValue) - Math.Abs(integerSecondsPlus);
 
 			// Seconds cannot be shown without minutes, because the seconds value is taken from the
 			// fractional minutes.
@@ -1352,7 +1352,7 @@ namespace DorneBex.Gis.Positioning;
 								}
 								
 								// Assume it is a whole number
-								formatBuilder.Append((Math.Round(seconds2)).ToString(formatProvider));
+								formatBuilder.Append((Math.Round(secondsValue)).ToString(formatProvider));
 								
 								break;
 							case '.':

@@ -17,8 +17,8 @@ namespace DorneBex.Gis.Devices.Hemisphere
         {
             if (response.ContainsKey(JshowCommand.JshowType.Age))
             {
-                var response2 = response[JshowCommand.JshowType.Age].FirstOrDefault();
-                return response2.GetInt(0);
+                var ageResponse = response[JshowCommand.JshowType.Age].FirstOrDefault();
+                return ageResponse.GetInt(0);
             }
 
             return null;
@@ -92,8 +92,8 @@ namespace DorneBex.Gis.Devices.Hemisphere
         {
             if (response.ContainsKey(JshowCommand.JshowType.Mask))
             {
-                var response2 = response[JshowCommand.JshowType.Mask].FirstOrDefault();
-                return response2.GetInt(0);
+                var maskResponse = response[JshowCommand.JshowType.Mask].FirstOrDefault();
+                return maskResponse.GetInt(0);
             }
 
             return null;

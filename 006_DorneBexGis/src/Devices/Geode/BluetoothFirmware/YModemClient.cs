@@ -208,16 +208,16 @@ public class YModemClient : IDisposable
     {
         // The 0x100 marker bit makes the loop run exactly eight times, once per data bit, most
         // significant bit first.
-        var b2 = b | 0x100;
+        var markedByte = b | 0x100;
         do
         {
             crc <<= 1;
-            b2 <<= 1;
-            if ((b2 & 0x100) != 0)
+            markedByte <<= 1;
+            if ((markedByte & 0x100) != 0)
                 ++crc;
             if ((crc & 0x10000) != 0)
                 crc ^= 0x1021;
-        } while ((b2 & 0x10000) == 0);
+        } while ((markedByte & 0x10000) == 0);
 
         return crc & 0xffff;
     }

@@ -97,11 +97,11 @@ namespace DorneBex.Gis.Devices.Ublox.Legacy
 		protected override void SortItems(List<KeyValuePair<string, UbloxPlatform>> displayValues)
 		{
 			// "Pedestrian" should appear first, so handle it separately.
-			displayValues.Sort((pair, pair2) =>
+			displayValues.Sort((pair, otherPair) =>
 			{
 				// Pedestrian sorts before everything else; all other platforms keep their enum
 				// order relative to each other.
-				if (pair.Value == pair2.Value)
+				if (pair.Value == otherPair.Value)
 				{
 					return 0;
 				}
@@ -109,11 +109,11 @@ namespace DorneBex.Gis.Devices.Ublox.Legacy
 				{
 					return -1;
 				}
-				if (pair2.Value == UbloxPlatform.Pedestrian)
+				if (otherPair.Value == UbloxPlatform.Pedestrian)
 				{
 					return 1;
 				}
-				return pair.Value.CompareTo(pair2.Value);
+				return pair.Value.CompareTo(otherPair.Value);
 			});
 		}
 	}
