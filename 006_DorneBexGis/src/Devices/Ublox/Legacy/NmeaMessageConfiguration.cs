@@ -90,7 +90,7 @@ namespace DorneBex.Gis.Devices.Ublox.Legacy
                 {
                     // A message counts as enabled when its rate on the active port is above zero,
                     // for example a rate of 1 gives checked.
-                    parameter.Value.IsChecked = command.PortSendRates[legacyReceiver.ActivePortId ?? 3] > 0;
+                    parameter.Value.IsChecked = command.PortSendRates[legacyReceiver.ActivePortId ?? (byte)UbloxMsgOutPort.Usb] > 0;
                 }
             }
         }
