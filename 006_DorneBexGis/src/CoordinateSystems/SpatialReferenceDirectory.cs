@@ -104,8 +104,8 @@ public class SpatialReferenceDirectory : ISpatialReferenceDirectory
 
     public async Task<CoordinateSystem?> LookupCoordinateSystem(CoordinateSystemKey key)
     {
-        if (_cache.TryGetValue(key, out var rt))
-            return rt;
+        if (_cache.TryGetValue(key, out var cachedCoordinateSystem))
+            return cachedCoordinateSystem;
 
         var wkt = await LookupWkt(key);
 

@@ -119,11 +119,11 @@ public class ResetReceiverConfiguration : ReceiverConfiguration, IReceiverConfig
             var nmeaGgaGlonassCommand = new JNmeaGgaGlonassCommand(true, _loggerFactory.CreateLogger<JNmeaGgaGlonassCommand>());
             await receiver.SendCommandWithSilentFailure(nmeaGgaGlonassCommand).ConfigureAwait(false);
 
-            foreach (string citId in new[] { "GL", "GB", "GA", "GQ" })
+            foreach (string talkerId in new[] { "GL", "GB", "GA", "GQ" })
             {
                 foreach (var port in PortEnumExtensions.PortList)
                 {
-                    var gnGlonassType = new JascCommand(citId, "GSV", _loggerFactory.CreateLogger<JascCommand>());
+                    var gnGlonassType = new JascCommand(talkerId, "GSV", _loggerFactory.CreateLogger<JascCommand>());
                     gnGlonassType.ForPort(port);
                     await receiver.SendCommandWithSilentFailure(gnGlonassType).ConfigureAwait(false);
                 }

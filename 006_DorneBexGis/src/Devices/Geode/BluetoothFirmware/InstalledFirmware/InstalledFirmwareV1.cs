@@ -134,12 +134,12 @@ public class InstalledFirmwareV1 : InstalledFirmwareBase
             await receiver.SetupBluetoothModuleBridgeAsync(connectedPort, LoggerFactory);
 
             var configDetails = await Receiver.GetAtAbConfigAsync(LoggerFactory, null, DeviceNameConfigKey, ModelNumberConfigKey, SerialNumberConfigKey, ProductPlanConfigKey);
-            if (configDetails.TryGetValue(DeviceNameConfigKey, out var geodeDemo) && !string.IsNullOrEmpty(geodeDemo) && geodeDemo != DefaultDeviceName
-                && configDetails.TryGetValue(ModelNumberConfigKey, out var demo) && !string.IsNullOrEmpty(demo) && demo != DefaultModelNumber
-                && configDetails.TryGetValue(SerialNumberConfigKey, out var ampedUp) && !string.IsNullOrEmpty(ampedUp) && ampedUp != DefaultSerialNumber
-                && configDetails.TryGetValue(ProductPlanConfigKey, out var gnsUid))
+            if (configDetails.TryGetValue(DeviceNameConfigKey, out var deviceName) && !string.IsNullOrEmpty(deviceName) && deviceName != DefaultDeviceName
+                && configDetails.TryGetValue(ModelNumberConfigKey, out var modelNumber) && !string.IsNullOrEmpty(modelNumber) && modelNumber != DefaultModelNumber
+                && configDetails.TryGetValue(SerialNumberConfigKey, out var serialNumber) && !string.IsNullOrEmpty(serialNumber) && serialNumber != DefaultSerialNumber
+                && configDetails.TryGetValue(ProductPlanConfigKey, out var productPlanUid))
             {
-                if (gnsUid == Gns2ProductPlanUid || gnsUid == Gns3ProductPlanUid)
+                if (productPlanUid == Gns2ProductPlanUid || productPlanUid == Gns3ProductPlanUid)
                 {
                     isConfigured = true;
                 }

@@ -122,8 +122,8 @@ public class InstalledFirmwareV2 : InstalledFirmwareBase
                 FailSilently = true
             };
 
-            var bluetoohSuccessful = await Receiver.SendCommandWithSilentFailure(bluetoothHardwareCommand);
-            if (bluetoohSuccessful)
+            var bluetoothSuccessful = await Receiver.SendCommandWithSilentFailure(bluetoothHardwareCommand);
+            if (bluetoothSuccessful)
             {
                 Hardware = bluetoothHardwareCommand.Value;
             }
