@@ -678,7 +678,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             if (navType == HemisphereNavMode.NoFix)
             {
                 // handle no position being set
-                using var processedArgs = GetProcessdDataEventArgs($"BIN1-NO FIX {msg.NavMode:X2}\r\n", messageData);
+                using var processedArgs = GetProcessedDataEventArgs($"BIN1-NO FIX {msg.NavMode:X2}\r\n", messageData);
                 RaiseDataProcessed(processedArgs);
                 return;
             }
@@ -736,7 +736,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             }
 
             // Process the binary stream
-            using var processedDataEventArgs = GetProcessdDataEventArgs($"BIN1-{position.Latitude:N7}, {position.Longitude:N7}\r\n", messageData);
+            using var processedDataEventArgs = GetProcessedDataEventArgs($"BIN1-{position.Latitude:N7}, {position.Longitude:N7}\r\n", messageData);
 
             RaiseDataProcessed(processedDataEventArgs);
             RaiseGnssPositionReceived(new GnssPositionReceivedEventArgs(position));
@@ -753,7 +753,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
         {
             // The payload is logged as a hex string with the dashes removed, so 3 bytes appear as
             // 6 hex digits.
-            using var processedDataEventArgs = GetProcessdDataEventArgs($"BIN{header.ID}-{BitConverterCompat.ToString(data, 0).Replace("-", string.Empty)}\r\n", data); 
+            using var processedDataEventArgs = GetProcessedDataEventArgs($"BIN{header.ID}-{BitConverterCompat.ToString(data, 0).Replace("-", string.Empty)}\r\n", data); 
             
             RaiseDataProcessed(processedDataEventArgs);
         }
@@ -1439,7 +1439,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
         /// The rented buffer may be larger than the data, so the real length is passed along. The
         /// event args own the buffer, which is why callers wrap them in using.
         /// </summary>
-        private GnssProcessedDataEventArgs GetProcessdDataEventArgs(string message, ReadOnlySpan<byte> data)
+        private GnssProcessedDataEventArgs GetProcessedDataEventArgs(string message, ReadOnlySpan<byte> data)
         {
             IMemoryOwner<byte> copy = MemoryPool<byte>.Shared.Rent(data.Length);
             data.CopyTo(copy.Memory.Span);
