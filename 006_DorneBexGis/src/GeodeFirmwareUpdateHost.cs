@@ -440,8 +440,7 @@ public class GeodeFirmwareUpdateHost : IDisposable
             var span = e.Data.Span;
             for (var i = 0; i < span.Length; i++)
             {
-                var b = span[i];
-                _inData.Enqueue(b);
+                _inData.Enqueue(span[i]);
             }
 
             _dataReceived.Set();
@@ -471,8 +470,7 @@ public class GeodeFirmwareUpdateHost : IDisposable
 
         private Task SendEOT()
         {
-            var packet = new byte[] { EOT };
-            return SendPacket(packet);
+            return SendPacket(new byte[] { EOT });
         }
 
         private async Task SendPacket(byte[] packet)

@@ -522,8 +522,7 @@ public partial class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IGg
         {
             if (CurrentNmeaStringSet.Gga is null && CurrentNmeaStringSet.Rmc is null && CurrentNmeaStringSet.Gns is null || CurrentNmeaStringSet.Gsa.Count > 2)
             {
-                var satInfo = new GnssSatelliteInfo(CurrentNmeaStringSet.Gsa, CurrentNmeaStringSet.Gsv);
-                SatelliteInfo = satInfo;
+                SatelliteInfo = new GnssSatelliteInfo(CurrentNmeaStringSet.Gsa, CurrentNmeaStringSet.Gsv);
                 if (CurrentNmeaStringSet.TimeStamp is null)
                 {
                     ProcessPosition(CurrentNmeaStringSet);
@@ -566,8 +565,7 @@ public partial class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IGg
                                               s.RawString.GetComponents().Talker.SequenceEqual(gsv.RawString.GetComponents().Talker) &&
                                               s.SignalId == gsv.SignalId))
         {
-            var satInfo = new GnssSatelliteInfo(CurrentNmeaStringSet.Gsa, CurrentNmeaStringSet.Gsv);
-            SatelliteInfo = satInfo;
+            SatelliteInfo = new GnssSatelliteInfo(CurrentNmeaStringSet.Gsa, CurrentNmeaStringSet.Gsv);
             if (CurrentNmeaStringSet.TimeStamp is null)
             {
                 ProcessPosition(CurrentNmeaStringSet);
@@ -842,8 +840,7 @@ public partial class NmeaProcessor : INmeaProcessor, IGnssPositionProcessor, IGg
         {
             if (stringSet.Gsa.Count > 0 || stringSet.Gsv.Count > 0)
             {
-                var satInfo = new GnssSatelliteInfo(stringSet.Gsa, stringSet.Gsv);
-                SatelliteInfo = satInfo;
+                SatelliteInfo = new GnssSatelliteInfo(stringSet.Gsa, stringSet.Gsv);
             }
         }
 

@@ -140,8 +140,7 @@ public static class GisExtensions
             return null;
         }
 
-        var acc = new GeoDistance( position.Accuracy.EstimatedHorizontalError.Value );
-        return acc.ToString( displayUnits );
+        return new GeoDistance( position.Accuracy.EstimatedHorizontalError.Value ).ToString( displayUnits );
     }
 
     public static string ToLatLongDisplayString<T>( this T position, GeographicPositionFormat positionFormat )

@@ -2026,8 +2026,7 @@ namespace DorneBex.Gis.Positioning;
 		{
 			if (_receiveTime.HasValue)
 			{
-				var result = (now - _receiveTime);
-				return result.Value;
+				return (now - _receiveTime).Value;
 			}
 
 			throw new InvalidOperationException("No Receive time set to compute elapsed time");
