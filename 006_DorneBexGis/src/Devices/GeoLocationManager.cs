@@ -428,7 +428,7 @@ namespace DorneBex.Gis.Devices
 			{
 				var key = GetKey(geoLocator);
 
-				if (_providers.TryRemove(key, out IGeoLocator removed))
+				if (_providers.TryRemove(key, out _))
 				{
 					_geoLocationManager.RaiseProviderRemoved(new ProviderEventArgs(geoLocator));
 				}

@@ -229,7 +229,7 @@ namespace DorneBex.Gis.Ntrip
 
             foreach(var part in ipparts)
             {
-                if (!byte.TryParse(part, out byte t))
+                if (!byte.TryParse(part, out _))
                 {
                     return false;
                 }

@@ -1451,7 +1451,7 @@ namespace DorneBex.Gis.Devices.Hemisphere
             // The 4-second timeout gives detection time for a slow first reply. A known GPS engine
             // switches the displayed receiver name.
             JtCommand infoCommand = new JtCommand(LoggerFactory.CreateLogger<JtCommand>()) { Timeout = TimeSpan.FromMilliseconds(4000) };
-            var task = await SendCommand(infoCommand).ConfigureAwait(false);
+            await SendCommand(infoCommand).ConfigureAwait(false);
             if(infoCommand.GpsEngine != GpsEngine.Unknown)
             {
                 _receiverName = Resources.GeodeReceiverName;

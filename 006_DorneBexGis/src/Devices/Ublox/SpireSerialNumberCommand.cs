@@ -39,7 +39,7 @@ public class SpireSerialNumberCommand : SpireConfigCommand
 
         // The number must parse as an unsigned integer, but the original text is kept, so leading
         // zeros are preserved.
-        if (uint.TryParse(value, out var serialNumber))
+        if (uint.TryParse(value, out _))
         {
             this.SerialNumber = value;
             return;
