@@ -149,7 +149,7 @@ public partial class DataStorage : IDataStorage
 
     /// <summary>
     /// The trait data with the id and the record holding it; see GetTraitDataByIdAsync in
-    /// DataStorage.8.cs, which finds them through the cache and the record table.
+    /// DataStorage.TemplateAndTraitDataLookup.cs, which finds them through the cache and the record table.
     /// </summary>
     private async Task<(T traitData, Record record)> GetTraitDataById<T>(string id) where T : UintaObject
     {
