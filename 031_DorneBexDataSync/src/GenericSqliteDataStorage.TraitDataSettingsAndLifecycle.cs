@@ -189,7 +189,7 @@ namespace DorneBex.DataSync
 			}
 
 			// The rows of the record type's table are read and converted by EnumerateRecords
-			// (GenericSqliteDataStorage.10.cs).
+			// (GenericSqliteDataStorage.RecordConversion.cs).
 			await foreach (var record in EnumerateRecords(tableMap.RecordType))
 			{
 				yield return record;
