@@ -99,17 +99,17 @@ namespace DorneBex.DataSync
                 string query = $"select count(*) from {tableName}, json_each({metaDataString}) as 'RecordData' " +
                     "where key = @p1 and json_extract(RecordData.value,'$.deleted') is null";
 
-                IList<JObject> result2 = await Store!.ExecuteQueryAsync(tableName, query,
+                IList<JObject> countRows = await Store!.ExecuteQueryAsync(tableName, query,
                     new Dictionary<string, object> { { "@p1", recordTypeTrait.Id } });
                 // A count(*) query always yields exactly one row, so First() holds; the column is
                 // named by its expression text, "count(*)".
-                Int64 count = result2.First().Value<Int64>("count(*)");
+                Int64 count = countRows.First().Value<Int64>("count(*)");
                 return count > 0;
             }
             catch (Microsoft.Datasync.Client.SQLiteStore.SQLiteException se)
             {
-                string word = $"Failed to perform JSON query to detect deleted trait data:\n{se.SqliteMessage}";
-                Logger.LogError(se, word);
+                string message = $"Failed to perform JSON query to detect deleted trait data:\n{se.SqliteMessage}";
+                Logger.LogError(se, message);
                 // Rethrown after logging so callers see the SQLite failure instead of a false "no
                 // data".
                 throw;

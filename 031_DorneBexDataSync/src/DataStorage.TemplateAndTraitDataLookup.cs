@@ -128,9 +128,9 @@ namespace DorneBex.DataSync
                 // where the id only appears inside other text. That is why each candidate is
                 // checked with TraitData below.
                 var traitDataRecords = RecordTable.Where(r => r.TraitDataJson.Contains(id));
-                await foreach (var record2 in traitDataRecords.ToAsyncEnumerable())
+                await foreach (var recordEntity in traitDataRecords.ToAsyncEnumerable())
                 {
-                    record = await this.Cache.GetOrCreate<Record>(record2, this);
+                    record = await this.Cache.GetOrCreate<Record>(recordEntity, this);
                     data = await TraitData<T>(record, id);
                     // A null result means the substring match was not a real owner, so the scan
                     // moves on to the next record.

@@ -115,15 +115,15 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 				// count alone does not show whether a single value belongs to a list column.
 				if (!(cachedTraitData?.Values.FirstOrDefault(v => v.TraitId == value.TraitId)?.Trait.IsListTrait() is true))
 				{
-					object? val = v.FirstOrDefault();
-					if (value.DataType == DataType.Link && val is string id)
+					object? firstValue = v.FirstOrDefault();
+					if (value.DataType == DataType.Link && firstValue is string id)
 					{
 						return GetLinkIdValueToExport(id,
 							RecordTables.Values.SelectMany(t => t.Columns)
 								.FirstOrDefault(c => c.Trait.Id == value.TraitId
 									&& c.RecordTypeTrait.RecordTypeId == record.RecordTypeId));
 					}
-					return val;
+					return firstValue;
 				}
 			}
 		}

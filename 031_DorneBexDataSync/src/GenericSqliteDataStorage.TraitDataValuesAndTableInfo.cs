@@ -45,8 +45,8 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 				{
 					// Non-long tokens, such as floats or numeric strings, go through Newtonsoft
 					// conversion, which can throw on values it cannot convert.
-					var num = v.Value is long l ? l : v.ToObject<long>();
-					return new NumberTraitData(trait.Trait, null, num);
+					var number = v.Value is long l ? l : v.ToObject<long>();
+					return new NumberTraitData(trait.Trait, null, number);
 				}
 			case DataType.Decimal:
 				{

@@ -850,8 +850,8 @@ public partial class SynchronizableDataStorage : DataStorage, ISynchronizableDat
         }
         else
         {
-            var val = _pullSyncChanges[tableName];
-            _pullSyncChanges[tableName] = new PullSyncInfo(val.TotalPending, val.LocalChangeCount + 1);
+            var pullSyncInfo = _pullSyncChanges[tableName];
+            _pullSyncChanges[tableName] = new PullSyncInfo(pullSyncInfo.TotalPending, pullSyncInfo.LocalChangeCount + 1);
         }
     }
 

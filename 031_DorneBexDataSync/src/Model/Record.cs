@@ -828,10 +828,10 @@ public sealed record Record : UintaData, IRecord
         // cache is cleared so it is rebuilt later.
         if (currentData is TraitDataEntity) // data type mismatch, deleting all trait data
         {
-            var tmp = _lazyTraitData.TraitData.ToDictionary(kv => kv.Key, kv =>
+            var traitData = _lazyTraitData.TraitData.ToDictionary(kv => kv.Key, kv =>
                 kv.Key == toDelete.Id ? kv.Value with { Deleted = true, ValuesArrayJson = null } : kv.Value);
 
-            var lazyTraitData = new LazyTraitData(tmp.Serialize(), tmp);
+            var lazyTraitData = new LazyTraitData(traitData.Serialize(), traitData);
 
             return this with { CachedTraitData = null, _recordData = null, _lazyTraitData = lazyTraitData };
         }

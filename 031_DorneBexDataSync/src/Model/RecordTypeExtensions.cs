@@ -223,8 +223,8 @@ public static class RecordTypeExtensions
             // label with a value has been seen so far.
             if (recordTypeTrait.GetTraitName() is not null && recordTypeTrait.GetTraitName()!.ContainsIgnoreCase(ReservedTraits.NameResource) && !hasLabels)
             {
-                string? temp = GetDisplayValue((recordTypeTrait, recordType, trait, traitData, traitRenderer));
-                string newValue = $"{result} {temp}";
+                string? displayValue = GetDisplayValue((recordTypeTrait, recordType, trait, traitData, traitRenderer));
+                string newValue = $"{result} {displayValue}";
                 result.Clear();
                 if (!string.IsNullOrWhiteSpace(newValue))
                 {

@@ -153,35 +153,35 @@ public sealed record Trait : UintaData, ITrait, ISupportExpectation
 
     internal override bool OnUpdate(UintaEntity entity, ICachedDataStorage storage)
     {
-        var local = (TraitEntity)entity;
+        var traitEntity = (TraitEntity)entity;
         var changed = false;
 
         // Handles the id first so that the cached form can be refreshed. On a cache miss
         // _relatedForm becomes null and FetchRelatedForm loads it on demand. A null id clears the
         // previous _relatedForm.
-        if (_relatedRecordTypeId != local.RelatedRecordTypeId)
+        if (_relatedRecordTypeId != traitEntity.RelatedRecordTypeId)
         {
             changed = true;
-            _relatedRecordTypeId = local.RelatedRecordTypeId;
+            _relatedRecordTypeId = traitEntity.RelatedRecordTypeId;
             _relatedForm = _relatedRecordTypeId is null ? null : storage.TryGetFromCache<RecordType>(_relatedRecordTypeId);
         }
 
         // The check on _relatedRecordTypeId below always matches, because it was just updated
         // above. _metaData is compared with != on the TraitMetaData values, so whether a change is
         // detected depends on how that type defines equality.
-        var newMetaData = local.DeserializeMetaData();
-        if (_name != local.Name ||
-            _valueType != local.ValueType ||
-            _dataType != local.Type ||
-            _description != local.Description ||
-            _relatedRecordTypeId != local.RelatedRecordTypeId ||
+        var newMetaData = traitEntity.DeserializeMetaData();
+        if (_name != traitEntity.Name ||
+            _valueType != traitEntity.ValueType ||
+            _dataType != traitEntity.Type ||
+            _description != traitEntity.Description ||
+            _relatedRecordTypeId != traitEntity.RelatedRecordTypeId ||
             _metaData != newMetaData)
         {
-            _name = local.Name;
-            _valueType = local.ValueType;
-            _dataType = local.Type;
-            _description = local.Description;
-            _relatedRecordTypeId = local.RelatedRecordTypeId;
+            _name = traitEntity.Name;
+            _valueType = traitEntity.ValueType;
+            _dataType = traitEntity.Type;
+            _description = traitEntity.Description;
+            _relatedRecordTypeId = traitEntity.RelatedRecordTypeId;
             _metaData = newMetaData;
             changed = true;
         }

@@ -58,9 +58,9 @@ public class ProjectTemplateCache
                 list.Sort(CompareForms);
                 SortedForms = list;
             }
-            catch (Exception ex2)
+            catch (Exception fallbackException)
             {
-                throw new AggregateException(ex, ex2);
+                throw new AggregateException(ex, fallbackException);
             }
         }
 

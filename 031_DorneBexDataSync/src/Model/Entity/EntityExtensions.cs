@@ -108,22 +108,22 @@ internal static class EntityExtensions
             case LinkEntity linkEntity:
                 return new Link(linkEntity, storage);
             case TraitDataEntity traitDataEntity:
-                var t2 = await storage.LookupAsync<Trait>(traitDataEntity.TraitId) as Trait;
+                var dataTrait = await storage.LookupAsync<Trait>(traitDataEntity.TraitId) as Trait;
 
                 // Trait data is not dropped when its trait is missing: a placeholder trait built
                 // from the TraitId lets the data still be materialized so it can be deleted.
-                if (t2 == null)
+                if (dataTrait == null)
                 {
                     // We couldn't find the trait, so let's just create something so that we can delete the data
                     storage.Logger.LogWarning("Trait data being marked as deleted since trait " + traitDataEntity.Id +
                                               " does not exist");
-                    t2 = new Trait(traitDataEntity.TraitId, traitDataEntity.DataType, null, null,
+                    dataTrait = new Trait(traitDataEntity.TraitId, traitDataEntity.DataType, null, null,
                         traitDataEntity.TraitId);
                     // The placeholder is disposed at once, before it is handed to the trait data.
-                    t2.Dispose();
+                    dataTrait.Dispose();
                 }
 
-                var result = await traitDataEntity.ToStrongType(t2, storage);
+                var result = await traitDataEntity.ToStrongType(dataTrait, storage);
                 return result;
             case ProjectUserEntity projectUserEntity:
                 return new ProjectUser(projectUserEntity);

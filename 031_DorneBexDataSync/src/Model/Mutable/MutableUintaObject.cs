@@ -169,11 +169,11 @@ public abstract record MutableUintaData<T> : MutableUintaObject<T> where T : Uin
     /// <inheritdoc />
     public override int GetHashCode()
     {
-        int num = base.GetHashCode();
+        int baseHash = base.GetHashCode();
         string? reservedName = ReservedName;
-        int num2 = reservedName != null ? reservedName.GetHashCode() : 0;
+        int reservedNameHash = reservedName != null ? reservedName.GetHashCode() : 0;
         // Combines the base hash with the reserved name hash; a null name contributes 0.
-        return (num * -1521134295 + num2);
+        return (baseHash * -1521134295 + reservedNameHash);
     }
 
     /// <inheritdoc />

@@ -799,8 +799,8 @@ internal static class RecordQueryHelper
         {
             var traitFilter = current.NestedFilters[i];
             var nextIndex = i + 1;
-            var next2 = nextIndex >= current.NestedFilters.Count ? null : current.NestedFilters[nextIndex];
-            var postQueryTraitFilter = new PostQueryTraitFilter(record, current, traitFilter, next2, storage);
+            var nextFilter = nextIndex >= current.NestedFilters.Count ? null : current.NestedFilters[nextIndex];
+            var postQueryTraitFilter = new PostQueryTraitFilter(record, current, traitFilter, nextFilter, storage);
             // The first nested filter that gives a definite answer decides the whole nested group.
             if (await MatchesTraitFilter(postQueryTraitFilter) is {} nestedMatch)
             {

@@ -159,9 +159,9 @@ public record TraitFilter(string TraitId, object? Value = null) : ITraitFilter
                 // "trait start-end" with both dates shifted to the anchor.
                 if (NestedFilters?.Count == 1)
                 {
-                    DateTimeOffset time2 = NestedFilters.First().GetRelativeAdjustedTime();
+                    DateTimeOffset endTime = NestedFilters.First().GetRelativeAdjustedTime();
 
-                    return $"{traitName} {time:d}-{time2:d}";
+                    return $"{traitName} {time:d}-{endTime:d}";
                 }
 
                 // Only the two greater-than comparisons read as ">"; every other comparison,

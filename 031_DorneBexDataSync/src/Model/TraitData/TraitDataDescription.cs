@@ -26,11 +26,11 @@ public static class TraitDataDescription
 
         // Null values and values that describe as blank are dropped, so the joined text has no
         // empty ", , " entries.
-        var values2 = values.Where(v => v is not null)
+        var descriptions = values.Where(v => v is not null)
                             .Select(v => DescribeValue(v, valueType))
                             .Where(v => !string.IsNullOrWhiteSpace(v));
 
-        return string.Join(", ", values2);
+        return string.Join(", ", descriptions);
     }
 
     /// <summary>

@@ -265,16 +265,16 @@ public static class TraitDataExtensions
         {
             // The last option labels true and the first labels false. A one-item array labels both
             // the same.
-            if (selectableValues?.LastOrDefault() is string val2)
+            if (selectableValues?.LastOrDefault() is string trueLabel)
             {
-                return val2;
+                return trueLabel;
             }
         }
         else
         {
-            if (selectableValues?.FirstOrDefault() is string val1)
+            if (selectableValues?.FirstOrDefault() is string falseLabel)
             {
-                return val1;
+                return falseLabel;
             }
         }
 

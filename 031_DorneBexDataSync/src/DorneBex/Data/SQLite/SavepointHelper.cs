@@ -120,11 +120,11 @@ internal class SavepointHelper(Func<ValueTask<ISavepoint>> savePointCreator, ILo
                         savepoint.Name, ex.SqliteMessage);
                     try {
                         await savepoint.Rollback();
-                    } catch (SQLiteException ex1) {
-                        _logger.LogWarning(ex1, "Rollback of savepoint {SavePoint} failed due to sqlite error {SqliteError}",
-                            savepoint.Name, ex1.SqliteMessage);
-                    } catch (Exception ex1) {
-                        _logger.LogWarning(ex1, "Rollback of savepoint {SavePoint} failed due to error", savepoint.Name);
+                    } catch (SQLiteException rollbackEx) {
+                        _logger.LogWarning(rollbackEx, "Rollback of savepoint {SavePoint} failed due to sqlite error {SqliteError}",
+                            savepoint.Name, rollbackEx.SqliteMessage);
+                    } catch (Exception rollbackEx) {
+                        _logger.LogWarning(rollbackEx, "Rollback of savepoint {SavePoint} failed due to error", savepoint.Name);
                     }
 
                     // Rollback failures are only logged so the original exception is the one the
@@ -136,11 +136,11 @@ internal class SavepointHelper(Func<ValueTask<ISavepoint>> savePointCreator, ILo
                     _logger.LogWarning(ex, "Rolling back savepoint {Savepoint} due to error", savepoint.Name);
                     try {
                         await savepoint.Rollback();
-                    } catch (SQLiteException ex1) {
-                        _logger.LogWarning(ex1, "Rollback of savepoint {SavePoint} failed due to sqlite error {SqliteError}",
-                            savepoint.Name, ex1.SqliteMessage);
-                    } catch (Exception ex1) {
-                        _logger.LogWarning(ex1, "Rollback of savepoint {SavePoint} failed due to error", savepoint.Name);
+                    } catch (SQLiteException rollbackEx) {
+                        _logger.LogWarning(rollbackEx, "Rollback of savepoint {SavePoint} failed due to sqlite error {SqliteError}",
+                            savepoint.Name, rollbackEx.SqliteMessage);
+                    } catch (Exception rollbackEx) {
+                        _logger.LogWarning(rollbackEx, "Rollback of savepoint {SavePoint} failed due to error", savepoint.Name);
                     }
 
                     throw; // main exception thrown
