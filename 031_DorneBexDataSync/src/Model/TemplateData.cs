@@ -253,13 +253,13 @@ public sealed record TemplateData : UintaData
         builder.Append("DataType = ");
         builder.Append(DataType.ToString());
         builder.Append(", RecordTypeId = ");
-        builder.Append((object?)RecordTypeId);
+        builder.Append(RecordTypeId);
         builder.Append(", Index = ");
         builder.Append(Index.ToString());
         builder.Append(", TraitId = ");
-        builder.Append((object?)TraitId);
+        builder.Append(TraitId);
         builder.Append(", MetaData = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         return true;
     }
 }

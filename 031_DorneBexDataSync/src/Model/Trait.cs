@@ -204,19 +204,19 @@ public sealed record Trait : UintaData, ITrait, ISupportExpectation
             builder.Append(", ");
         }
         builder.Append("Name = ");
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(", DataType = ");
         builder.Append(DataType.ToString());
         builder.Append(", Description = ");
-        builder.Append((object?)Description);
+        builder.Append(Description);
         builder.Append(", MetaData = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         builder.Append(", RelatedRecordTypeId = ");
-        builder.Append((object?)RelatedRecordTypeId);
+        builder.Append(RelatedRecordTypeId);
         builder.Append(", ValueType = ");
         builder.Append(ValueType.ToString());
         builder.Append(", RelatedRecordType = ");
-        builder.Append((object?)RelatedRecordType);
+        builder.Append(RelatedRecordType);
         return true;
     }
     #endregion

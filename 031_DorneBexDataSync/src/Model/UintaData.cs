@@ -229,11 +229,11 @@ public abstract record UintaData : UintaObject, IDisposable
         builder.Append(", LocalUpdated = ");
         builder.Append(LocalUpdated.ToString());
         builder.Append(", ReservedName = ");
-        builder.Append((object?)ReservedName);
+        builder.Append(ReservedName);
         builder.Append(", UpdatedById = ");
-        builder.Append((object?)UpdatedById);
+        builder.Append(UpdatedById);
         builder.Append(", OwnedById = ");
-        builder.Append((object?)OwnedById);
+        builder.Append(OwnedById);
         return true;
     }
     #endregion

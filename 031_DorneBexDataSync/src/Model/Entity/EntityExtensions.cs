@@ -73,8 +73,8 @@ internal static class EntityExtensions
         {
             case RecordTypeTraitEntity recordTypeTraitEntity:
                 var recordType =
-                    await storage.LookupAsync<RecordType>(recordTypeTraitEntity.RecordTypeId) as RecordType;
-                var trait = await storage.LookupAsync<Trait>(recordTypeTraitEntity.TraitId) as Trait;
+                    await storage.LookupAsync<RecordType>(recordTypeTraitEntity.RecordTypeId);
+                var trait = await storage.LookupAsync<Trait>(recordTypeTraitEntity.TraitId);
 
                 // Both keys must resolve; a half-built RecordTypeTrait is never created.
                 if (recordType == null || trait == null)
@@ -92,7 +92,7 @@ internal static class EntityExtensions
             case RecordTypeEntity recordTypeEntity:
                 return new RecordType(recordTypeEntity, storage);
             case RecordEntity recordEntity:
-                var rt = await storage.LookupAsync<RecordType>(recordEntity.RecordTypeId) as RecordType;
+                var rt = await storage.LookupAsync<RecordType>(recordEntity.RecordTypeId);
 
                 if (rt == null)
                 {
@@ -108,7 +108,7 @@ internal static class EntityExtensions
             case LinkEntity linkEntity:
                 return new Link(linkEntity, storage);
             case TraitDataEntity traitDataEntity:
-                var dataTrait = await storage.LookupAsync<Trait>(traitDataEntity.TraitId) as Trait;
+                var dataTrait = await storage.LookupAsync<Trait>(traitDataEntity.TraitId);
 
                 // Trait data is not dropped when its trait is missing: a placeholder trait built
                 // from the TraitId lets the data still be materialized so it can be deleted.

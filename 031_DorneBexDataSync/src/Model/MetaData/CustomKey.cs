@@ -45,7 +45,7 @@ public record CustomKey(string DisplayKey, int? NumericAlias = null, bool? IsRep
     protected virtual bool PrintMembers(StringBuilder builder)
     {
         builder.Append("DisplayKey = ");
-        builder.Append((object?) DisplayKey);
+        builder.Append(DisplayKey);
         builder.Append(", NumericAlias = ");
         // A null alias or flag prints as empty text, not "null".
         builder.Append(NumericAlias.ToString());

@@ -100,11 +100,11 @@ public record RecordMetaData : MetaDataBase, ICustomMetaData
         builder.Append(", LabelOffset = ");
         // The cast picks Append(object), which calls the member's own ToString. Null appends
         // nothing.
-        builder.Append((object?)LabelOffset);
+        builder.Append(LabelOffset);
         builder.Append(", TaskCompletionDate = ");
         builder.Append((TaskCompletionDate).ToString());
         builder.Append(", CustomMetaData = ");
-        builder.Append((object?)CustomMetaData);
+        builder.Append(CustomMetaData);
         return true;
     }
 

@@ -152,7 +152,7 @@ public record RecordTypeMetaData : MetaDataBase, ICustomMetaData
 
         builder.Append("HiddenTypes = ");
         // Append(object) on an array writes its type name, "System.String[]", not its elements.
-        builder.Append((object?)this.HiddenTypes);
+        builder.Append(this.HiddenTypes);
         builder.Append(", IsSubsection = ");
         builder.Append((IsSubsection).ToString());
         builder.Append(", IsTask = ");
@@ -168,7 +168,7 @@ public record RecordTypeMetaData : MetaDataBase, ICustomMetaData
         builder.Append(", DisallowUserCreation = ");
         builder.Append((DisallowUserCreation).ToString());
         builder.Append(", CustomMetaData = ");
-        builder.Append((object?)CustomMetaData);
+        builder.Append(CustomMetaData);
         builder.Append(", Srid = ");
         // A null Srid appends nothing, matching how the other nullables print.
         builder.Append(Srid);

@@ -205,33 +205,33 @@ public record RecordTypeTraitMetaData : MetaDataBase
             builder.Append(", ");
 
         builder.Append("DateMetaData = ");
-        builder.Append((object?)this.DateMetaData);
+        builder.Append(this.DateMetaData);
         builder.Append(", DecimalMetaData = ");
-        builder.Append((object?)this.DecimalMetaData);
+        builder.Append(this.DecimalMetaData);
         builder.Append(", DefaultValue = ");
-        builder.Append((object?)this.DefaultValue);
+        builder.Append(this.DefaultValue);
         builder.Append(", DescriptionOverride = ");
         // Strings go through Append(object), so a null override appends nothing instead of
         // throwing.
-        builder.Append((object?)this.DescriptionOverride);
+        builder.Append(this.DescriptionOverride);
         builder.Append(", ExportNameOverride = ");
-        builder.Append((object?)this.ExportNameOverride);
+        builder.Append(this.ExportNameOverride);
         builder.Append(", Hidden = ");
         builder.Append(this.Hidden.ToString());
         builder.Append(", Label = ");
         builder.Append(this.Label.ToString());
         builder.Append(", NameOverride = ");
-        builder.Append((object?)this.NameOverride);
+        builder.Append(this.NameOverride);
         builder.Append(", NumericMetaData = ");
-        builder.Append((object?)this.NumericMetaData);
+        builder.Append(this.NumericMetaData);
         builder.Append(", RelationshipMetaData = ");
-        builder.Append((object?)this.RelationshipMetaData);
+        builder.Append(this.RelationshipMetaData);
         builder.Append(", UnitsMetaData = ");
-        builder.Append((object?)this.UnitsMetaData);
+        builder.Append(this.UnitsMetaData);
         builder.Append(", Required = ");
         builder.Append(this.Required.ToString());
         builder.Append(", ConditionalLogic = ");
-        builder.Append((object?)this.ConditionalLogic);
+        builder.Append(this.ConditionalLogic);
         builder.Append(", Frozen = ");
         // Frozen is still printed and copied even though it is marked obsolete.
         builder.Append(this.Frozen.ToString());
@@ -239,7 +239,7 @@ public record RecordTypeTraitMetaData : MetaDataBase
         builder.Append(this.Icon.ToString());
         builder.Append(", SelectableValues = ");
         // An array prints as its type name, not as its elements.
-        builder.Append((object?)this.SelectableValues);
+        builder.Append(this.SelectableValues);
         return true;
     }
 

@@ -72,9 +72,9 @@ public record MutableLinkTraitData : MutableTraitData<LinkTraitData, string>
             builder.Append(", ");
         }
         builder.Append("TargetRecordId = ");
-        builder.Append((object?)TargetRecordId);
+        builder.Append(TargetRecordId);
         builder.Append(", TargetRecord = ");
-        builder.Append((object?)TargetRecord);
+        builder.Append(TargetRecord);
         builder.Append(", LinkType = ");
         builder.Append(LinkType.ToString());
         return true;

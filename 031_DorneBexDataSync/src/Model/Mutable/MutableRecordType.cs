@@ -170,17 +170,17 @@ public record MutableRecordType : MutableUintaData<RecordType>, IRecordType
         }
 
         builder.Append("Name = ");
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(", Description = ");
-        builder.Append((object?)Description);
+        builder.Append(Description);
         builder.Append(", GroupParentId = ");
-        builder.Append((object?)GroupParentId);
+        builder.Append(GroupParentId);
         builder.Append(", MetaData = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         builder.Append(", Style = ");
-        builder.Append((object)Style);
+        builder.Append(Style);
         builder.Append(", SubsectionParentId = ");
-        builder.Append((object?)SubsectionParentId);
+        builder.Append(SubsectionParentId);
 
         return true;
     }

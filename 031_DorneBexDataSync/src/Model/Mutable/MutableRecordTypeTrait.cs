@@ -217,25 +217,25 @@ public record MutableRecordTypeTrait : MutableUintaData<RecordTypeTrait>, IRecor
             builder.Append(", ");
         }
         builder.Append("RecordType = ");
-        builder.Append((object?)RecordType);
+        builder.Append(RecordType);
         builder.Append(", RecordTypeId = ");
-        builder.Append((object?)RecordTypeId);
+        builder.Append(RecordTypeId);
         builder.Append(", SortOrder = ");
-        builder.Append((object?)SortOrder);
+        builder.Append(SortOrder);
         builder.Append(", IsLabel = ");
-        builder.Append((object?)IsLabel);
+        builder.Append(IsLabel);
         builder.Append(", MetaData = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         builder.Append(", RelatedRecordTypeId = ");
-        builder.Append((object?)RelatedRecordTypeId);
+        builder.Append(RelatedRecordTypeId);
         builder.Append(", Required = ");
-        builder.Append((object?)Required);
+        builder.Append(Required);
         builder.Append(", Hidden = ");
-        builder.Append((object?)Hidden);
+        builder.Append(Hidden);
         builder.Append(", Trait = ");
-        builder.Append((object?)Trait);
+        builder.Append(Trait);
         builder.Append(", TraitId = ");
-        builder.Append((object?)TraitId);
+        builder.Append(TraitId);
         return true;
     }
     #endregion

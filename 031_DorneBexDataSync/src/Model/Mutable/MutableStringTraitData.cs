@@ -62,7 +62,7 @@ public record MutableStringTraitData : MutableTraitData<StringTraitData, string>
             builder.Append(", ");
         }
         builder.Append("StringType = ");
-        builder.Append((object?) StringType);
+        builder.Append(StringType);
         return true;
     }
 #endregion

@@ -161,17 +161,17 @@ public record MutableTrait : MutableUintaData<Trait>, ITrait, IUintaData, IEquat
             builder.Append(", ");
         }
         builder.Append("Name = ");
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(", DataType = ");
-        builder.Append((object?)DataType);
+        builder.Append(DataType);
         builder.Append(", Description = ");
-        builder.Append((object?)Description);
+        builder.Append(Description);
         builder.Append(", MetaData = ");
-        builder.Append((object?)MetaData);
+        builder.Append(MetaData);
         builder.Append(", RelatedRecordTypeId = ");
-        builder.Append((object?)RelatedRecordTypeId);
+        builder.Append(RelatedRecordTypeId);
         builder.Append(", ValueType = ");
-        builder.Append((object?)ValueType);
+        builder.Append(ValueType);
         return true;
     }
     #endregion

@@ -147,9 +147,9 @@ public abstract record MutableTraitData<TData, TValue> : MutableTraitData<TData>
             builder.Append(", ");
         }
         builder.Append("Value = ");
-        builder.Append((object?)Value);
+        builder.Append(Value);
         builder.Append(", Values = ");
-        builder.Append((object?)Values);
+        builder.Append(Values);
         return true;
     }
     #endregion

@@ -129,25 +129,25 @@ public abstract record MutableTraitData<T> : MutableUintaObject<T>, IMutableTrai
             builder.Append(", ");
         }
         builder.Append("IsSkipped = ");
-        builder.Append((object?) IsSkipped);
+        builder.Append(IsSkipped);
         builder.Append(", Version = ");
-        builder.Append((object?) Version);
+        builder.Append(Version);
         builder.Append(", Deleted = ");
-        builder.Append((object?) Deleted);
+        builder.Append(Deleted);
         builder.Append(", Trait = ");
-        builder.Append((object?) Trait);
+        builder.Append(Trait);
         builder.Append(", TraitId = ");
-        builder.Append((object?) TraitId);
+        builder.Append(TraitId);
         builder.Append(", UpdatedAt = ");
-        builder.Append((object?) UpdatedAt);
+        builder.Append(UpdatedAt);
         builder.Append(", DataType = ");
-        builder.Append((object?) DataType);
+        builder.Append(DataType);
         builder.Append(", Values = ");
-        builder.Append((object?) Values);
+        builder.Append(Values);
         builder.Append(", ValuesCount = ");
-        builder.Append((object?) ValuesCount);
+        builder.Append(ValuesCount);
         builder.Append(", DisplayText = ");
-        builder.Append((object?) DisplayText);
+        builder.Append(DisplayText);
         return true;
     }
 #endregion

@@ -162,7 +162,7 @@ public abstract record MutableUintaData<T> : MutableUintaObject<T> where T : Uin
         if (base.PrintMembers(builder))
             builder.Append(", ");
         builder.Append("ReservedName = ");
-        builder.Append((object?) ReservedName);
+        builder.Append(ReservedName);
         return true;
     }
 

@@ -62,7 +62,7 @@ namespace DorneBex.DataSync.Model.TraitData
                 builder.Append(", ");
             }
             builder.Append("ValueType = ");
-            builder.Append((object?)ValueType);
+            builder.Append(ValueType);
             return true;
         }
 

@@ -187,19 +187,19 @@ public abstract record TraitDataBase : UintaObject, ITraitData
         }
 
         builder.Append($"{nameof(TraitId)} = ");
-        builder.Append((object?)TraitId);
+        builder.Append(TraitId);
         builder.Append($", {nameof(UpdatedAt)} = ");
         builder.Append(UpdatedAt.ToString());
         builder.Append($", {nameof(DataType)} = ");
         builder.Append(DataType.ToString());
         builder.Append($", {nameof(DisplayText)} = ");
-        builder.Append((object?)DisplayText);
+        builder.Append(DisplayText);
         builder.Append($", {nameof(IsSkipped)} = ");
         builder.Append(IsSkipped.ToString());
         builder.Append($", {nameof(ValuesCount)} = ");
         builder.Append(ValuesCount.ToString());
         builder.Append($", {nameof(Trait)} = ");
-        builder.Append((object?)Trait);
+        builder.Append(Trait);
         return true;
     }
 }
