@@ -29,8 +29,7 @@ public partial class DataStorage : ICachedDataStorage, IDataStorage, ITemplateSt
         await foreach (var recordEntity in RecordTable.Where(r => r.Name == name).ToAsyncEnumerable())
         {
             // Only the first name match is used; any further rows with the same name are ignored.
-            var cachedRecord = await Cache.GetOrCreate<Record>(recordEntity, this);
-            return cachedRecord;
+            return await Cache.GetOrCreate<Record>(recordEntity, this);
         }
 
         // Reached only when no local row has this name.

@@ -42,8 +42,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
             return [];
         }
 
-        var recordTypeTraits = await recordType.FetchRecordTypeTraits();
-        return recordTypeTraits;
+        return await recordType.FetchRecordTypeTraits();
 
     }
 
@@ -201,8 +200,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
     {
         // This fetches all records whose trait data mentions the trait ID, then keeps only items
         // whose TraitId matches.
-        var traitData = await GetTraitData<TraitDataBase>(new TraitDataQuery { TraitId = trait.Id });
-        return traitData;
+        return await GetTraitData<TraitDataBase>(new TraitDataQuery { TraitId = trait.Id });
     }
 
 
@@ -338,8 +336,7 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
     /// </summary>
     public async Task<bool> IsDescendent(Record record, string recordTypeId)
     {
-        var result = await IsDescendent(record.RecordType, recordTypeId);
-        return result;
+        return await IsDescendent(record.RecordType, recordTypeId);
     }
 
     public event EventHandler Initialized;

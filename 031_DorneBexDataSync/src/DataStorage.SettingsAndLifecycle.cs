@@ -146,8 +146,7 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage, ITransactio
             return null;
         }
 
-        var setting = await Cache.GetOrCreate<Setting>(entity, this);
-        return setting;
+        return await Cache.GetOrCreate<Setting>(entity, this);
     }
 
     [return: System.Diagnostics.CodeAnalysis.NotNull]

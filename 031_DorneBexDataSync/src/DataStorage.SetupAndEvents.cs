@@ -627,7 +627,6 @@ public partial class DataStorage : IDataStorage, ICachedDataStorage
             Query = "?mode=" + (mode ?? "rwc") // read/write/create
         };
         
-        var result = uriBuilder.Uri.ToString();
-        return result;
+        return uriBuilder.Uri.ToString();
     }
 }

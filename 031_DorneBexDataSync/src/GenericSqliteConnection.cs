@@ -57,8 +57,7 @@ public class GenericSqliteConnection : ITransactionalStorage
         _savepointHelper = new SavepointHelper(
             async () =>
             {
-                var sp = await SavepointTransaction.Create(this);
-                return sp;
+                return await SavepointTransaction.Create(this);
             },
             logger
         );
@@ -128,8 +127,7 @@ public class GenericSqliteConnection : ITransactionalStorage
     public async Task<T?> ExecuteScalarAsync<T>(string sql, params object[] args)
     {
         Logger.LogDebug("SQL: {Sql}", sql);
-        var result = await Connection!.ExecuteScalarAsync<T>(sql, args);
-        return result;
+        return await Connection!.ExecuteScalarAsync<T>(sql, args);
     }
 
     /// <summary>
@@ -240,8 +238,7 @@ public class GenericSqliteConnection : ITransactionalStorage
     public async Task<IList<JObject>> ExecuteQueryAsync(string table, string sqlStatement, IDictionary<string, object> parameters, CancellationToken token)
     {
         Logger.LogDebug("SQL [{Table}]: {Sql}", table, sqlStatement);
-        var result = await Store.ExecuteQueryAsync(table, sqlStatement, parameters, token);
-        return result;
+        return await Store.ExecuteQueryAsync(table, sqlStatement, parameters, token);
     }
 
     public Task InsertOrReplaceAsync(object obj)
@@ -426,8 +423,7 @@ public class GenericSqliteConnection : ITransactionalStorage
         /// <inheritdoc/>
         async ValueTask<ISavepoint> ISavepoint.CreateNestedSavepoint()
         {
-            var sp = await CreateNestedSavepoint();
-            return sp;
+            return await CreateNestedSavepoint();
         }
 
         public Task<SavepointTransaction> CreateNestedSavepoint()

@@ -159,14 +159,12 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
 
     public async Task<IReadOnlyCollection<RecordType>> GetRelatedRecordTypes(RecordType recordType)
     {
-        var relatedRecordTypes = (await GetRelationships(recordType)).recordTypes;
-        return relatedRecordTypes;
+        return (await GetRelationships(recordType)).recordTypes;
     }
 
     public async Task<IReadOnlyCollection<RecordTypeTrait>> GetExternalRelationships(RecordType recordType)
     {
-        var relationships = (await GetRelationships(recordType)).relationships;
-        return relationships;
+        return (await GetRelationships(recordType)).relationships;
     }
 
     /// <summary>
@@ -320,8 +318,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
             return Array.Empty<RecordTypeTrait>();
         }
         var recordType = RecordTables[recordTypeId].RecordType;
-        var result = await GetRecordTypeTraits(recordType);
-        return result;
+        return await GetRecordTypeTraits(recordType);
     }
 
     public async Task<RecordTypeTrait?> GetRecordTypeTrait(RecordType recordType, Trait trait, int index)

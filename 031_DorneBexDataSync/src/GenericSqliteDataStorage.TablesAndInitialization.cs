@@ -517,8 +517,7 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, ITransaction
     string dataType = column.Trait.ToSqliteDataType();
     columnNameOverride ??= IdConventions.ToColumnName(column.Trait);
 
-    string columnName = $"[{columnNameOverride}] {dataType}";
-    return columnName;
+    return $"[{columnNameOverride}] {dataType}";
   }
 
   /// <summary>

@@ -131,7 +131,6 @@ internal static class IdConventions
     /// </summary>
     public static string ToColumnName(string traitId, string dataTypeName)
     {
-        var columnName = traitId.Replace("_" + dataTypeName, string.Empty);
-        return columnName;
+        return traitId.Replace("_" + dataTypeName, string.Empty);
     }
 }

@@ -43,8 +43,7 @@ namespace DorneBex.DataSync
 				return level;
 			}
 
-			var newLogLevel = (LogLevel)Math.Max( intVal - LevelReduction, 0 );
-			return newLogLevel;
+			return (LogLevel)Math.Max( intVal - LevelReduction, 0 );
 		}
 	}
 }

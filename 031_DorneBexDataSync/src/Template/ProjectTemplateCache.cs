@@ -128,8 +128,7 @@ public class ProjectTemplateCache
             {
                 if (f2.GroupParentId == null && f2.SubsectionParentId == null)
                 {
-                    int result = (f1.LocalCreated.CompareTo(f2.LocalCreated) * -1);
-                    return result;
+                    return (f1.LocalCreated.CompareTo(f2.LocalCreated) * -1);
                 }
 
                 return -1;

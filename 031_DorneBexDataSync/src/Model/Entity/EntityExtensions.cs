@@ -123,8 +123,7 @@ internal static class EntityExtensions
                     dataTrait.Dispose();
                 }
 
-                var result = await traitDataEntity.ToStrongType(dataTrait, storage);
-                return result;
+                return await traitDataEntity.ToStrongType(dataTrait, storage);
             case ProjectUserEntity projectUserEntity:
                 return new ProjectUser(projectUserEntity);
 

@@ -17,8 +17,7 @@ public static class UintaId
         var prefix = GetTimePrefix(now);
 
         // Truncate to the desired length and add the time prefix
-        var uintaId = prefix + base64Guid.Substring(0, length - 2);
-        return uintaId;
+        return prefix + base64Guid.Substring(0, length - 2);
     }
 
     /// <summary>
@@ -30,8 +29,7 @@ public static class UintaId
     {
         char monthChar = (char)((now.Year * 12 + now.Month) % 26 + 'a');
         char dayChar = (char)((now.Day * 31 + now.Hour) % 26 + 'A');
-        var prefix = new string(new char[] { monthChar, dayChar });
-        return prefix;
+        return new string(new char[] { monthChar, dayChar });
     }
 
     internal static string New(int length)

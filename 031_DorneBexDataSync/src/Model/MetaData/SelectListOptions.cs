@@ -149,8 +149,7 @@ public record SelectListOptions
     {
         // Throws if index is outside traitData.Values.
         var id = traitData.Values[index];
-        var result = await LookupListItem(storage, id, traitData.TraitId);
-        return result;
+        return await LookupListItem(storage, id, traitData.TraitId);
     }
 
     /// <summary>

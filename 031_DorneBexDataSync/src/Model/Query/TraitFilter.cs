@@ -226,8 +226,7 @@ public record TraitFilter(string TraitId, object? Value = null) : ITraitFilter
                                         Convert.ToInt64(
                                             MetaData?[RelativeDateKey]));
 
-        DateTimeOffset adjustedTime = time.AdjustToRelativeDate(relativeDateTime);
-        return adjustedTime;
+        return time.AdjustToRelativeDate(relativeDateTime);
     }
 
     /// <summary>
