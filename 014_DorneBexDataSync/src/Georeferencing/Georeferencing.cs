@@ -97,7 +97,7 @@ public partial record AffineTransformParameters(
 	int MaxZoomLevel = 10
 )
 {
-	// Transform and InverseTransform stand in AffineTransformParameters.cs.
+	// Transform and InverseTransform are declared in AffineTransformParameters.cs.
 
 	/// <summary>
 	/// Calculates image bounds in WGS84 coordinates based on the transform and image dimensions.
