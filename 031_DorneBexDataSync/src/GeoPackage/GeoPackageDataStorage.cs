@@ -33,7 +33,7 @@ public class GeoPackageDataStorage : GenericSqliteDataStorage
 
     // When a target CRS has been established (either detected from a foreign file or chosen
     // explicitly), features are always exported in that CRS. Otherwise fall back to WGS84.
-    private int ExportSrid => GeospatialConverter.TargetSrid ?? 4326;
+    private int ExportSrid => GeospatialConverter.TargetSrid ?? GeoPackageConstants.Wgs84Srid;
 
     protected override async Task OnInitializeCreate()
     {
@@ -74,7 +74,7 @@ public class GeoPackageDataStorage : GenericSqliteDataStorage
 
         // When the export CRS is not WGS84, also write the projected CRS to gpkg_spatial_ref_sys
         // so any geometry columns are valid per the GeoPackage spec.
-        if (GeospatialConverter.TargetSrid is int targetSrid && targetSrid != 4326)
+        if (GeospatialConverter.TargetSrid is int targetSrid && targetSrid != GeoPackageConstants.Wgs84Srid)
         {
             var crsInfo = await GeospatialConverter.GetTargetSridWkt();
             if (crsInfo is not null)

@@ -70,10 +70,10 @@ internal static class RecordQueryHelper
         else if (queryData.QueryMetaData?.CountOnly != true && queryData.QueryMetaData?.BoundingBoxQueryOptions != BoundingBoxQueryOptions.BoundingBoxOnly)
         {
             storage.Logger.LogDebug("TODO: remove artificial limit on all queries");
-            query = query.Take(1000);
+            query = query.Take(DataStorage.DefaultQueryLimit);
             // The record is copied so the caller's query is not modified, and the later limit
             // checks then see 1000.
-            queryData = queryData with {Limit = 1000};
+            queryData = queryData with {Limit = DataStorage.DefaultQueryLimit};
         }
 
         // Selected ids are joined with OR, because a record can only match one id.
@@ -383,7 +383,7 @@ internal static class RecordQueryHelper
 
 
         var totalCount = resultsCount;
-        var limit = queryData.Limit ?? 1000;
+        var limit = queryData.Limit ?? DataStorage.DefaultQueryLimit;
         var skip = limit;
         // A full page that lost rows to the in-memory filters may have more matches, so another
         // page is read.
