@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 using Newtonsoft.Json.Converters;
-using NewtJSON = Newtonsoft.Json;
 using System.Runtime.Serialization;
 
 namespace DorneBex.DataSync.Model;
@@ -41,12 +40,12 @@ public enum DataType
 }
 
 [ExcludeFromCodeCoverage(Justification = "No need for explicit coverage")]
-internal class DataTypeSerializationConverter : NewtJSON.Converters.StringEnumConverter
+internal class DataTypeSerializationConverter : Newtonsoft.Json.Converters.StringEnumConverter
 {
     /// <summary>
     /// Integer input is not allowed, so reading a bare number throws instead of mapping it to a
     /// DataType by its ordinal value.
     /// </summary>
-    public DataTypeSerializationConverter() : base(new NewtJSON.Serialization.DefaultNamingStrategy() { ProcessDictionaryKeys = false }, allowIntegerValues: false)
+    public DataTypeSerializationConverter() : base(new Newtonsoft.Json.Serialization.DefaultNamingStrategy() { ProcessDictionaryKeys = false }, allowIntegerValues: false)
     { }
 }

@@ -1,8 +1,6 @@
 using System.Text.Json.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using NewtJSON = Newtonsoft.
-    Json;
 
 namespace DorneBex.DataSync.Model.Query;
 
@@ -43,13 +41,13 @@ public enum Comparison
 /// <summary>
 /// Handles the legacy format in upper and lower-case variants.
 /// </summary>
-internal class ComparisonSerializationConverter : NewtJSON.Converters.StringEnumConverter
+internal class ComparisonSerializationConverter : Newtonsoft.Json.Converters.StringEnumConverter
 {
     /// <summary>
     /// Only the naming strategy is set. Integer input stays allowed by the base converter's
     /// default.
     /// </summary>
-    public ComparisonSerializationConverter() : base(namingStrategy: new NewtJSON.Serialization.DefaultNamingStrategy()
+    public ComparisonSerializationConverter() : base(namingStrategy: new Newtonsoft.Json.Serialization.DefaultNamingStrategy()
     {
         ProcessDictionaryKeys = false
     })
