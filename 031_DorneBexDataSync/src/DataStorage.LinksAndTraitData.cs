@@ -10,9 +10,6 @@ using DorneBex.DataSync.Model.TraitData;
 using DorneBex.DataSync.Template;
 using Microsoft.Datasync.Client.Offline;
 using Microsoft.Extensions.Logging;
-using MDEntities = Microsoft.Datasync.Client.SQLiteStore;
-using MDLogging = Microsoft.Extensions.Logging;
-using MDQuery = Microsoft.Datasync.Client.Query;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
@@ -104,7 +101,7 @@ public partial class DataStorage : IDataStorage
                                 Logger.LogDebug("Saving link from '" + record.Name + "' to " + link.TargetRecordId);
                                 await LinkTable.InsertItemAsync(link);
                             }
-                            catch (OfflineStoreException storeEx) when (storeEx.InnerException is MDEntities.SQLiteException ex)
+                            catch (OfflineStoreException storeEx) when (storeEx.InnerException is Microsoft.Datasync.Client.SQLiteStore.SQLiteException ex)
                             {
                                 Logger.LogError(ex, "Failed to update link due to: " + ex.SqliteMessage);
                                 throw;
@@ -267,7 +264,7 @@ public partial class DataStorage : IDataStorage
         {
             await Store.UpsertAsync(tableName, array.Where(t => t != null).Select(JONull), true);
         }
-        catch (MDEntities.SQLiteException ex)
+        catch (Microsoft.Datasync.Client.SQLiteStore.SQLiteException ex)
         {
             Logger.LogWarning(ex, ex.SqliteMessage);
             throw;
