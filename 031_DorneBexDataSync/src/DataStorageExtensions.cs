@@ -87,7 +87,7 @@ public static class DataStorageExtensions
         }
         else
         {
-            await (storage as IDataStorage).Upsert(data.ToImmutableObject());    
+            await storage.Upsert(data.ToImmutableObject());    
         }
     }        
     

@@ -110,7 +110,7 @@ namespace DorneBex.DataSync
                     // Replace the id with the one that's actually used
                     var table = RecordTables.Values.First(t => t.IdBeforeInsert == trait.RelatedRecordTypeId);
                     var tt = trait with { RelatedRecordTypeId = table.RecordType.Id };
-                    ((UintaObject)trait).OnUpdate(tt.ToEntity(), this);
+                    trait.OnUpdate(tt.ToEntity(), this);
                 }
 
                 await InsertOrReplaceUintaEntityMetaData(trait);

@@ -77,7 +77,7 @@ public static class StorageExtensions
     {
         // Returns only the children of recordType that have an external relationship with
         // relatedRecordType, in the order the relationships are listed.
-        var children = (await ((ITemplateStorage)storage).GetChildRecordTypes(recordType)).ToList();
+        var children = (await storage.GetChildRecordTypes(recordType)).ToList();
         if (children.Count == 0)
         {
             storage.Logger.LogInformation($"{recordType.Name} does not have children");

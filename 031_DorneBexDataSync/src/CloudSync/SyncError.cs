@@ -51,12 +51,12 @@ public class SyncError
             logger.LogDebug("Attempting to safely discard " + ItemId + " locally");
             // Explicit BEGIN/COMMIT wraps the discard so a failure part-way can be rolled back as
             // a whole.
-            await ((IDataStorage)Storage).ExecuteQueryAsync(Error.TableName, "BEGIN", null);
+            await Storage.ExecuteQueryAsync(Error.TableName, "BEGIN", null);
             // Set only after BEGIN succeeds, so the finally block never rolls back a transaction
             // that was never opened.
             transactionActive = true;
             await Error.CancelAndDiscardItemAsync();
-            await ((IDataStorage)Storage).ExecuteQueryAsync(Error.TableName, "COMMIT", null);
+            await Storage.ExecuteQueryAsync(Error.TableName, "COMMIT", null);
             transactionActive = false;
             logger.LogWarning("Safely discarded " + Error.TableName + " " + ItemId);
         }
@@ -64,7 +64,7 @@ public class SyncError
         {
             logger.LogWarning(e, "Failed to discard item being pushed");
             if (transactionActive)
-                await ((IDataStorage)Storage).ExecuteQueryAsync(Error.TableName, "ROLLBACK", null);
+                await Storage.ExecuteQueryAsync(Error.TableName, "ROLLBACK", null);
             // Cleared before rethrowing so the finally block does not issue a second ROLLBACK.
             transactionActive = false;
             throw;
@@ -89,7 +89,7 @@ public class SyncError
             if (transactionActive)
             {
                 logger.LogWarning("Rolling back transaction to prevent leaving the database locked");
-                await ((IDataStorage)Storage).ExecuteQueryAsync(Error.TableName, "ROLLBACK", null);
+                await Storage.ExecuteQueryAsync(Error.TableName, "ROLLBACK", null);
             }
         }
     }

@@ -154,7 +154,7 @@ internal static class EntityExtensions
     {
         // Converts through the immutable form so mutable and immutable objects share one entity
         // mapping.
-        var domainObject = (T)mutableData.ToImmutableObject();
+        var domainObject = mutableData.ToImmutableObject();
         return domainObject.ToEntity(currentUserId, changeType);
     }
 

@@ -72,10 +72,10 @@ public record MutableDateTimeTraitData : MutableTraitData<DateTimeTraitData, Dat
     {
         // Equality and hashing are left to the base record; DateType is derived from Trait and
         // adds no state.
-        return this == (object?)other || base.Equals((MutableTraitData<DateTimeTraitData, DateTimeOffset>)other);
+        return this == (object?)other || base.Equals(other);
     }
 
-    protected MutableDateTimeTraitData(MutableDateTimeTraitData original) : base((MutableTraitData<DateTimeTraitData, DateTimeOffset>)original)
+    protected MutableDateTimeTraitData(MutableDateTimeTraitData original) : base(original)
     {
     }
 }

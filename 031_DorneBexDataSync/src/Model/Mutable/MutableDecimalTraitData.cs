@@ -64,10 +64,10 @@ public record MutableDecimalTraitData : MutableTraitData<DecimalTraitData, doubl
 
     public virtual bool Equals(MutableDecimalTraitData? other)
     {
-        return this == (object?)other || base.Equals((MutableTraitData<DecimalTraitData, double>)other);
+        return this == (object?)other || base.Equals(other);
     }
 
-    protected MutableDecimalTraitData(MutableDecimalTraitData original) : base((MutableTraitData<DecimalTraitData, double>)original)
+    protected MutableDecimalTraitData(MutableDecimalTraitData original) : base(original)
     {
     }
 }

@@ -54,10 +54,10 @@ public record MutableGenericTraitData : MutableTraitData<GenericTraitData, objec
     {
         // Compares only base state; object values are compared by whatever the base does with
         // them.
-        return this == (object?)other || base.Equals((MutableTraitData<GenericTraitData, object>)other);
+        return this == (object?)other || base.Equals(other);
     }
 
-    protected MutableGenericTraitData(MutableGenericTraitData original) : base((MutableTraitData<GenericTraitData, object>)original)
+    protected MutableGenericTraitData(MutableGenericTraitData original) : base(original)
     {
     }
 }

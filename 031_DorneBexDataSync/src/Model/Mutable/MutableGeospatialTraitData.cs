@@ -59,10 +59,10 @@ public record MutableGeospatialTraitData : MutableTraitData<GeoSpatialTraitData,
 
     public virtual bool Equals(MutableGeospatialTraitData? other)
     {
-        return this == (object?)other || base.Equals((MutableTraitData<GeoSpatialTraitData, GeospatialValue>)other);
+        return this == (object?)other || base.Equals(other);
     }
 
-    protected MutableGeospatialTraitData(MutableGeospatialTraitData original) : base((MutableTraitData<GeoSpatialTraitData, GeospatialValue>)original)
+    protected MutableGeospatialTraitData(MutableGeospatialTraitData original) : base(original)
     {
     }
 }

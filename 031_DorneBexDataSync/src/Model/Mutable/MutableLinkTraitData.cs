@@ -91,10 +91,10 @@ public record MutableLinkTraitData : MutableTraitData<LinkTraitData, string>
     {
         // Two links are equal only when both the base state and the referenced record objects are
         // equal.
-        return this == (object?)other || base.Equals((MutableTraitData<LinkTraitData, string>)other) && EqualityComparer<Record>.Default.Equals(_targetRecord, other._targetRecord);
+        return this == (object?)other || base.Equals(other) && EqualityComparer<Record>.Default.Equals(_targetRecord, other._targetRecord);
     }
 
-    protected MutableLinkTraitData(MutableLinkTraitData original) : base((MutableTraitData<LinkTraitData, string>)original)
+    protected MutableLinkTraitData(MutableLinkTraitData original) : base(original)
     {
         // Copy constructor used by with-expressions; the record reference is shared, not cloned.
         _targetRecord = original._targetRecord;

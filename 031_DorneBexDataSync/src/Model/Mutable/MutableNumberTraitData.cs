@@ -48,10 +48,10 @@ public record MutableNumberTraitData : MutableTraitData<NumberTraitData, long>
     public virtual bool Equals(MutableNumberTraitData? other)
     {
         // Equality rests entirely on the base record's state.
-        return this == (object?)other || base.Equals((MutableTraitData<NumberTraitData, long>)other);
+        return this == (object?)other || base.Equals(other);
     }
 
-    protected MutableNumberTraitData(MutableNumberTraitData original) : base((MutableTraitData<NumberTraitData, long>)original)
+    protected MutableNumberTraitData(MutableNumberTraitData original) : base(original)
     {
     }
 }

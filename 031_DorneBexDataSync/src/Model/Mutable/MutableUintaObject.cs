@@ -178,5 +178,5 @@ public abstract record MutableUintaData<T> : MutableUintaObject<T> where T : Uin
 
     /// <inheritdoc />
     public virtual bool Equals(MutableUintaData<T>? other)
-        => (ReferenceEquals(this, other) || (base.Equals((MutableUintaObject<T>?) other) && string.Equals(ReservedName, other!.ReservedName)));
+        => (ReferenceEquals(this, other) || (base.Equals(other) && string.Equals(ReservedName, other!.ReservedName)));
 }

@@ -160,7 +160,7 @@ public partial record LinkTraitData : TraitData<string>
         foreach (var targetRecordId in TargetRecordIds)
         {
             // Assumes Storage is an ITemplateStorage; any other storage makes this cast throw.
-            Record? record = await ((ITemplateStorage)Storage).LookupAsync<Record>(targetRecordId);
+            Record? record = await Storage.LookupAsync<Record>(targetRecordId);
             if (record != null)
             {
                 yield return record;
@@ -231,7 +231,7 @@ public partial record LinkTraitData : TraitData<string>
 
         // The lookup result is cached even when it is null, so a missing record is looked up again
         // on the next call.
-        _firstTargetRecord = await ((ITemplateStorage)Storage).LookupAsync<Record>(TargetRecordId);
+        _firstTargetRecord = await Storage.LookupAsync<Record>(TargetRecordId);
         return _firstTargetRecord;
     }
 
@@ -283,7 +283,7 @@ public partial record LinkTraitData : TraitData<string>
     /// <inheritdoc />
     public virtual bool Equals(LinkTraitData? other)
     {
-        return (object)this == other || (base.Equals((TraitData<string>?)other) &&
+        return (object)this == other || (base.Equals(other) &&
                                          EqualityComparer<Record>.Default.Equals(_firstTargetRecord,
                                              other._firstTargetRecord) &&
                                          EqualityComparer<IReadOnlyCollection<Record>?>.Default.Equals(

@@ -73,7 +73,7 @@ public record NumberTraitData : TraitData<long>
     {
         // Compares parsed values only when both sides have already been read from JSON; see
         // TraitData.Equals.
-        return (object)this == other || base.Equals((TraitData<long>?)other);
+        return (object)this == other || base.Equals(other);
     }
 
     /// <inheritdoc />

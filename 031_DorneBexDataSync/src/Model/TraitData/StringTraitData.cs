@@ -78,7 +78,7 @@ public record StringTraitData : TraitData<string>
     public virtual bool Equals(StringTraitData? other)
     {
         // No fields are added here, so equality comes entirely from TraitData<string>.
-        return (object)this == other || base.Equals((TraitData<string>?)other);
+        return (object)this == other || base.Equals(other);
     }
 
     /// <inheritdoc />
