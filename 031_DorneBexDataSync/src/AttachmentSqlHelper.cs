@@ -92,7 +92,7 @@ namespace DorneBex.DataSync
                     // SQLite-net binds arguments by position, so the dictionary values must come
                     // out in the same order as the placeholder names written into the VALUES list.
                     // Both are read from the same dictionary, in the same order.
-                    var result = await connection.ExecuteAsync(query, parameters.Values.ToArray());
+                    await connection.ExecuteAsync(query, parameters.Values.ToArray());
                 }
 
                 await connection.ExecuteAsync("COMMIT TRANSACTION", Array.Empty<object>());

@@ -51,7 +51,7 @@ public sealed record Attachment : UintaObject
         // Only the copy's entity is replaced; this instance keeps its own entity, so callers must
         // use the returned object. Null arguments keep the current value, so a field cannot be
         // cleared to null here.
-        var newEntity = newObj.Entity = Entity with
+        newObj.Entity = Entity with
         {
             Data = data ?? Entity.Data,
             DisplayName = displayName ?? Entity.DisplayName,
