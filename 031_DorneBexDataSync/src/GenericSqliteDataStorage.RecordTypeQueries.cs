@@ -212,10 +212,9 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage
             // no target is always kept.
             if (relationship.RelatedRecordTypeId == null || await IsDescendent(recordType, relationship.RelatedRecordTypeId))
             {
-                var t = relationship;
-                relationships.Add(t);
+                relationships.Add(relationship);
 
-                RecordType? relatedRecordType = t.RecordType;
+                RecordType? relatedRecordType = relationship.RecordType;
                 // A related record type is skipped when a type already in the list is its
                 // ancestor, so only the broadest type shows up; order matters, since an ancestor
                 // added later does not remove its descendants.
