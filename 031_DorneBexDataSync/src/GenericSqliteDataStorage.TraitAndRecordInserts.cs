@@ -109,8 +109,8 @@ namespace DorneBex.DataSync
                 {
                     // Replace the id with the one that's actually used
                     var table = RecordTables.Values.First(t => t.IdBeforeInsert == trait.RelatedRecordTypeId);
-                    var tt = trait with { RelatedRecordTypeId = table.RecordType.Id };
-                    trait.OnUpdate(tt.ToEntity(), this);
+                    var relinkedTrait = trait with { RelatedRecordTypeId = table.RecordType.Id };
+                    trait.OnUpdate(relinkedTrait.ToEntity(), this);
                 }
 
                 await InsertOrReplaceUintaEntityMetaData(trait);

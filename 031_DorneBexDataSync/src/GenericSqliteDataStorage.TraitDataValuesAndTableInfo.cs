@@ -55,8 +55,8 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
 				}
 			case DataType.Bool:
 				{
-					var b = v.Value is bool valBool ? valBool : v.ToObject<bool>();
-					return new BoolTraitData(trait.Trait, null, b);
+					var boolValue = v.Value is bool valBool ? valBool : v.ToObject<bool>();
+					return new BoolTraitData(trait.Trait, null, boolValue);
 				}
 			case DataType.DateTime:
 				{

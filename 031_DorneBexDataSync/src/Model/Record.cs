@@ -776,9 +776,9 @@ public sealed record Record : UintaData, IRecord
     {
         // Builds RecordData of the concrete trait data type at runtime, so the RecordData<T>
         // constructor must accept record, trait, RecordTypeTrait, value and storage in that order.
-        var t = typeof(RecordData<>).MakeGenericType(arg.Value.GetType());
+        var recordDataType = typeof(RecordData<>).MakeGenericType(arg.Value.GetType());
 
-        return (RecordData)Activator.CreateInstance(t, this, arg.Value.Trait, arg.Key, arg.Value, arg.Key.Storage ?? RecordType.Storage);
+        return (RecordData)Activator.CreateInstance(recordDataType, this, arg.Value.Trait, arg.Key, arg.Value, arg.Key.Storage ?? RecordType.Storage);
     }
 
     internal async Task<Record> RemoveOrphanedOrDeletedTraitData()

@@ -197,12 +197,12 @@ public sealed record RecordTypeTrait : UintaData, IRecordTypeTrait, ISupportExpe
         if (Trait is not null && TraitId != typedData.TraitId)
             throw new InvalidOperationException("TraitId cannot be changed on RecordTypeTrait after initialization");
 
-        var t = typedData.DeserializeMetaData();
+        var newMetaData = typedData.DeserializeMetaData();
         // Metadata is a record, so == compares by value rather than by reference.
-        if (t == _metaData && _sortOrder == typedData.SortOrder && _relatedRecordTypeId == typedData.RelatedRecordTypeId)
+        if (newMetaData == _metaData && _sortOrder == typedData.SortOrder && _relatedRecordTypeId == typedData.RelatedRecordTypeId)
             return false;
         _sortOrder = typedData.SortOrder;
-        _metaData = t;
+        _metaData = newMetaData;
         _relatedRecordTypeId = typedData.RelatedRecordTypeId;
         return true;
     }

@@ -379,8 +379,8 @@ internal static class EntityExtensions
             if (traitData.DataType == DataType.GeoSpatial && !traitData.Deleted)
             {
                 hasGeo = true;
-                var gd = ExtractGeospatialData(traitData);
-                foreach (var datum in gd)
+                var geospatialData = ExtractGeospatialData(traitData);
+                foreach (var datum in geospatialData)
                 {
                     if (minX == null || datum.MinX < minX) minX = datum.MinX;
                     if (minY == null || datum.MinY < minY) minY = datum.MinY;

@@ -297,7 +297,7 @@ internal static class RecordQueryHelper
             // Rows with coordinates outside the valid range, or that cannot be placed on a map,
             // are left out of the extent. The min bounds are exclusive, so a value of exactly -180
             // or -90 is left out.
-            var m = await query.Select(r => new
+            var extents = await query.Select(r => new
             {
                 r.MinX,
                 r.MinY,
@@ -316,10 +316,10 @@ internal static class RecordQueryHelper
 
             // When nothing matches, each side falls back to the whole-world bound.
             queryData.QueryMetaData.BoundingBox = new GeoBounds(
-                m.Min(x => x.MinX) ?? -180,
-                m.Min(x => x.MinY) ?? -90,
-                m.Max(x => x.MaxX) ?? 180,
-                m.Max(x => x.MaxY) ?? 90);
+                extents.Min(x => x.MinX) ?? -180,
+                extents.Min(x => x.MinY) ?? -90,
+                extents.Max(x => x.MaxX) ?? 180,
+                extents.Max(x => x.MaxY) ?? 90);
 
             if (queryData.QueryMetaData.BoundingBoxQueryOptions == BoundingBoxQueryOptions.BoundingBoxOnly)
             {
