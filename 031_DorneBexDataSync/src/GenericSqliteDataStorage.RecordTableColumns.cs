@@ -80,16 +80,16 @@ public partial class GenericSqliteDataStorage : ICachedDataStorage, IDataStorage
         // Trait data is blanked so that it is not copied into the extended columns.
         recordMaybeWithoutData = recordMaybeWithoutData with {TraitDataJson = string.Empty};
 
-        var foo = JObject.FromObject(recordMaybeWithoutData);
+        var recordJson = JObject.FromObject(recordMaybeWithoutData);
         
         // Trait data and version are dropped from the JSON, so only plain record fields become
         // columns.
-        foo.Remove("traitData");
-        foo.Remove("version");
+        recordJson.Remove("traitData");
+        recordJson.Remove("version");
         
         try
         {
-            var (columns, values, arguments) = GetColumnValuesSql(foo);
+            var (columns, values, arguments) = GetColumnValuesSql(recordJson);
             // The row id comes from the record, so a later save of the same record replaces its
             // row instead of adding one.
             var sql = $"INSERT OR REPLACE INTO [{tableName}] ([oid],[{columns}]) VALUES ({IdConventions.GetRowIdFromRecord(record)},{values})";
