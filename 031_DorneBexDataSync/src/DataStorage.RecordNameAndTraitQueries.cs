@@ -23,7 +23,7 @@ namespace DorneBex.DataSync
 {
     public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataStorage, IDataStorage, DorneBex.DataSync.Template.ITemplateStorage, ITransactionalStorage
     {
-        // Find trait by name
+        // Find record by name
         public async Task<Record> GetRecord(string name)
         {
             // Execute the query using operator notation
