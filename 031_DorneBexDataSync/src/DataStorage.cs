@@ -375,18 +375,18 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
           throw new ArgumentOutOfRangeException(nameof(entity));
       }
     }
-    catch (SQLiteException sqlite1)
+    catch (SQLiteException sqliteException)
     {
-      Logger.LogWarning(sqlite1, $"Failed to insert {entity.EntityType} {entity.Id} into the store because '{sqlite1.SqliteMessage}'. SQlite error: {sqlite1.SqliteErrorCode}");
+      Logger.LogWarning(sqliteException, $"Failed to insert {entity.EntityType} {entity.Id} into the store because '{sqliteException.SqliteMessage}'. SQlite error: {sqliteException.SqliteErrorCode}");
       throw;
     }
     catch (OfflineStoreException offlineException)
     {
       // Only inner SQLite details are logged here; every offline store exception is rethrown
       // unchanged.
-      if (offlineException.InnerException is SQLiteException sqlite2)
+      if (offlineException.InnerException is SQLiteException innerSqliteException)
       {
-        Logger.LogWarning(sqlite2, $"Failed to insert {entity.EntityType} {entity.Id} into the store because '{sqlite2.SqliteMessage}'. SQlite error: {sqlite2.SqliteErrorCode}");
+        Logger.LogWarning(innerSqliteException, $"Failed to insert {entity.EntityType} {entity.Id} into the store because '{innerSqliteException.SqliteMessage}'. SQlite error: {innerSqliteException.SqliteErrorCode}");
       }
       throw;
     }
