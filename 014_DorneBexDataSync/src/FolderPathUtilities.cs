@@ -44,9 +44,7 @@ public static class FolderPathUtilities
 
     public static string ValidateFolderName(string folderName)
     {
-        var error = folderName.Contains('/') ? "Folder names cannot contain the '/' character." :
+        return folderName.Contains('/') ? "Folder names cannot contain the '/' character." :
             folderName.Trim() != folderName ? "Folder names shouldn't have leading or trailing white spaces" : "";
-
-        return error;
     }
 }

@@ -133,10 +133,9 @@ public static class StorageExtensions
             .Select(t => t.GroupParentId)
             .ToHashSet();
 
-        var leaves = recordTypeTree.Values
+        return recordTypeTree.Values
             .Where(t => !parents.Contains(t.Id))
             .ToList();
-        return leaves;
     }
 
     internal static async Task<(List<RecordType> relatedRecordTypes, List<RecordTypeTrait> relationships)> GetRelationships(this RecordType recordType, DataStorage storage)

@@ -53,8 +53,6 @@ static class UtilityExtensions
         // Example: a hash of 20 with nine colours gives bucket 2, "#4CAF50".
         var bucket = index % ColorOptions.Length;
 
-        var hexColor = ColorOptions[bucket];
-
-        return hexColor;
+        return ColorOptions[bucket];
     }
 }

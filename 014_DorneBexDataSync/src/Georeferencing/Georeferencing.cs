@@ -398,9 +398,7 @@ public static class AffineTransformCalculator
 		}
 
 		// Solve (A^T * A) * x = A^T * b
-		var x = SolveLinearSystem(ATA, ATb);
-
-		return x;
+		return SolveLinearSystem(ATA, ATb);
 	}
 
 	/// <summary>

@@ -383,9 +383,7 @@ public sealed record Record : UintaData, IRecord
         }
         
         storage.Cache.MapTraitDataId(this, traitData.Id);
-        var traitDataBase = await storage.Cache.GetOrCreate<TraitDataBase>(traitData, storage);
-
-        return traitDataBase;
+        return await storage.Cache.GetOrCreate<TraitDataBase>(traitData, storage);
     }
 
     private static async Task<RecordTypeTrait> FallbackRecordTypeTraitLookup(ITemplateStorage storage, string key)
@@ -394,9 +392,8 @@ public sealed record Record : UintaData, IRecord
         // Upper-cases only the first character, for example "location" becomes "Location"; an
         // empty key throws IndexOutOfRangeException.
         var reservedName = char.ToUpperInvariant(key[0]) + key.Substring(1);
-        var recordTypeTrait = await storage.LookupAsync<RecordTypeTrait>(reservedName) ??
+        return await storage.LookupAsync<RecordTypeTrait>(reservedName) ??
                               await storage.LookupReservedAsync<RecordTypeTrait>(key);
-        return recordTypeTrait;
     }
     
     /// <summary>

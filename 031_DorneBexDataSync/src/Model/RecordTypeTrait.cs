@@ -157,9 +157,8 @@ public sealed record RecordTypeTrait : UintaData, IRecordTypeTrait, ISupportExpe
     /// </summary>
     public static RecordTypeTrait CopyTo(RecordTypeTrait recordTypeTrait, RecordType recordType)
     {
-        var copy = recordTypeTrait.Copy(GenerateRecordTypeTraitId(null, recordTypeTrait.Trait))
+        return recordTypeTrait.Copy(GenerateRecordTypeTraitId(null, recordTypeTrait.Trait))
             with { InternalRecordType = recordType, _recordTypeId = recordType.Id};
-        return copy;
     }
 
     public RecordTypeTrait CopyToForm(RecordType recordType)

@@ -125,9 +125,7 @@ public class ProjectTemplate
         // Property names not set explicitly are written in camelCase.
         ignoreNonTemplateResolver.NamingStrategy = new CamelCaseNamingStrategy();
 
-        var settings = GetSerializerSettings(ignoreNonTemplateResolver);
-
-        return settings;
+        return GetSerializerSettings(ignoreNonTemplateResolver);
     }
 
     public async Task ValidateTemplate(ILogger logger)
