@@ -19,7 +19,7 @@ public static class ValidationHelper
 		var fileTypeExtension = Path.GetExtension(fileName);
 		// One MiB in bytes. Every limit below is a multiple of it, so the image tier is 40 *
 		// 1,048,576 = 41,943,040 bytes.
-		var byteCount = 1024 * 1024;
+		var bytesPerMegabyte = 1024 * 1024;
 		// Arms are tried in order. An mbtiles file never reaches the 150 MB default, and the
 		// image-tier check runs before the default. Extensions are matched exactly, so ".TIF" does
 		// not equal ".tif".
@@ -27,13 +27,13 @@ public static class ValidationHelper
 		{
 			// MBTiles are vector
 			// Larger mbtiles files take a very long time on local io to parse so we give them a high limit.
-			".mbtiles" or ".mbtile" => fileSizeInBytes > (330 * byteCount)
+			".mbtiles" or ".mbtile" => fileSizeInBytes > (330 * bytesPerMegabyte)
 				? (false, GetCloudUploadLimitMessage(fileTypeExtension, 300))
 				: (true, string.Empty),
 			// only the tiff or jpeg limit is 40 MB, for anything else use the default limit of 150MB
-			_ when LowTierSizeFileTypes.Contains(fileTypeExtension) && fileSizeInBytes > (40 * byteCount) => (false, GetCloudUploadLimitMessage(fileTypeExtension, 40)),
+			_ when LowTierSizeFileTypes.Contains(fileTypeExtension) && fileSizeInBytes > (40 * bytesPerMegabyte) => (false, GetCloudUploadLimitMessage(fileTypeExtension, 40)),
 			// default limit for all other file types
-			_ when fileSizeInBytes > 150 * byteCount => (false, "File must be less than 150 MB limit"),
+			_ when fileSizeInBytes > 150 * bytesPerMegabyte => (false, "File must be less than 150 MB limit"),
 			// otherwise it was within all the limits
 			_ => (true, string.Empty)
 		};
