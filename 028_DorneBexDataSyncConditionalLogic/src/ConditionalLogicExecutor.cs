@@ -82,10 +82,10 @@ namespace DorneBex.DataSync.ConditionalLogic
 				{
 					// Filters whose trait has no data on the record are skipped rather than
 					// counted as failed.
-					var traitTraitData = recordTraitData.FirstOrDefault(x => x.Key.TraitId == filter.TraitId);
-					if (traitTraitData.Key != null)
+					var matchingTraitEntry = recordTraitData.FirstOrDefault(x => x.Key.TraitId == filter.TraitId);
+					if (matchingTraitEntry.Key != null)
 					{
-						var traitData = recordTraitData[traitTraitData.Key];
+						var traitData = recordTraitData[matchingTraitEntry.Key];
 
 						var evaluator = GetEvaluator(traitData);
 						bool? conditionMet = null;
