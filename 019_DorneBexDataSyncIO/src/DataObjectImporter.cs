@@ -82,8 +82,7 @@ namespace DorneBex.DataSync.IO
         /// </summary>
         private static int GetPercentage(int i, int total)
         {
-            var percent = (int)(((double)i / total) * 100);
-            return percent;
+            return (int)(((double)i / total) * 100);
         }
 
         protected virtual void RaiseProgressChanged(ImportProgressEventArgs e)

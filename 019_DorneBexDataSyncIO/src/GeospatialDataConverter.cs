@@ -214,8 +214,7 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
         var out_south = geometry.Envelope.Coordinates?.Min(c => c.Y);
 
         var geoJson = _writer.Write(geometry);
-        var result = new GeospatialValue(geoJson, null, out_west, out_south, out_east, out_north);
-        return result;
+        return new GeospatialValue(geoJson, null, out_west, out_south, out_east, out_north);
     }
 
     /// <summary>

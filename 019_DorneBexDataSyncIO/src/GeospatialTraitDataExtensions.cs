@@ -293,15 +293,13 @@ public static class GeospatialTraitDataExtensions
     private static Polygon3D DeserializeAsPolygon(string geoJson)
     {
         var geometry = DeserializeJson<Geometry>(geoJson);
-        var polygon = ConvertGeometryToPolygon(geometry);
-        return polygon;
+        return ConvertGeometryToPolygon(geometry);
     }
 
     private static Grid3D DeserializeAsGrid(string geoJson)
     {
         var gridFeature = DeserializeJson<Feature>(geoJson);
-        var grid = ConvertGridFeatureToGrid3D(gridFeature);
-        return grid;
+        return ConvertGridFeatureToGrid3D(gridFeature);
     }
 
     private static string SerializeToGeoJson(Grid3D grid)

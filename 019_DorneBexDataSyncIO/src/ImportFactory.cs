@@ -49,16 +49,14 @@ public abstract class ImportFactory : IImportFactory
         // none of them falls through to NotSupportedException.
         if (FilePickerFilter.Kmz.MatchesExtension(filePath))
         {
-            var provider = await KmzFileImportableSourceProvider.Extract(filePath, _loggerFactory).ConfigureAwait(false);
-            return provider;
+            return await KmzFileImportableSourceProvider.Extract(filePath, _loggerFactory).ConfigureAwait(false);
         }
 
         if (FilePickerFilter.Zip.MatchesExtension(filePath))
         {
             // Passing this factory lets the zip provider call back into CreateImporter for the
             // files it contains.
-            var provider = await ZipFileImportableSourceProvider.Extract(filePath, this, isAutoImport).ConfigureAwait(false);
-            return provider;
+            return await ZipFileImportableSourceProvider.Extract(filePath, this, isAutoImport).ConfigureAwait(false);
         }
 
         if (FilePickerFilter.Csv.MatchesExtension(filePath))
@@ -78,8 +76,7 @@ public abstract class ImportFactory : IImportFactory
 
         if (FilePickerFilter.Kml.MatchesExtension(filePath))
         {
-            var provider = await KmlImportableSourceProvider.Create(filePath, _loggerFactory.CreateLogger<KmlImportableSourceProvider>()).ConfigureAwait(false);
-            return provider;
+            return await KmlImportableSourceProvider.Create(filePath, _loggerFactory.CreateLogger<KmlImportableSourceProvider>()).ConfigureAwait(false);
         }
 
         if (FilePickerFilter.Shp.MatchesExtension(filePath))
@@ -90,16 +87,14 @@ public abstract class ImportFactory : IImportFactory
 
         if (FilePickerFilter.Dxf.MatchesExtension(filePath))
         {
-            var provider = await DxfImportableSourceProvider.Create(filePath, SpatialReferenceServices, _loggerFactory).ConfigureAwait(false);
-            return provider;
+            return await DxfImportableSourceProvider.Create(filePath, SpatialReferenceServices, _loggerFactory).ConfigureAwait(false);
         }
         
         // Project files and GeoPackages are both read through the same storage-backed provider.
         if (FilePickerFilter.ProjectFile.MatchesExtension(filePath) ||
             FilePickerFilter.GeoPackage.MatchesExtension(filePath))
         {
-            var provider = await DataStorageImportableSourceProvider.Create(filePath, _loggerFactory, SpatialReferenceServices).ConfigureAwait(false);
-            return provider;
+            return await DataStorageImportableSourceProvider.Create(filePath, _loggerFactory, SpatialReferenceServices).ConfigureAwait(false);
         }
 
         throw new NotSupportedException("The file type does not have an associated importer");

@@ -192,8 +192,7 @@ public class CsvImportableSource : ImportableSource
 
     public override async Task<int> GetRecordCount()
     {
-        var recordCount = await _recordCount.WithCancellation(CancellationToken.None).ConfigureAwait(false);
-        return recordCount;
+        return await _recordCount.WithCancellation(CancellationToken.None).ConfigureAwait(false);
     }
 
     public override Task<StyleMetaData> GetStyle()

@@ -328,8 +328,7 @@ public sealed class GeoJsonImportableSource : ImportableSource
 			return null;
 		}
 
-		var value = idToken.Value<string>();
-		return value;
+		return idToken.Value<string>();
 	}
 
 	private static bool IsGeneratedId(string? id)

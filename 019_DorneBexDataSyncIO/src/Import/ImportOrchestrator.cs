@@ -465,8 +465,7 @@ public sealed class ImportOrchestrator
             token.ThrowIfCancellationRequested();
         }
 
-        var data = await record.WithCancellation(CancellationToken.None);
-        return data;
+        return await record.WithCancellation(CancellationToken.None);
     }
 
     private async Task<ParseTraitDataResult> ParseFieldsToTraitData(IParsedFieldImportableRecord importableRecord, ImportedDataMap dataMap, ImportedRecordTypeMap map, ImportMessageHelper messageHelper, ImportableField field, AsyncLazy<MutableRecord> record, AsyncLazy<MutableRecordData> traitDataList)

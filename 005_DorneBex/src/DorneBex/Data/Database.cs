@@ -115,8 +115,7 @@ namespace DorneBex.Data
                 return new List<SchemaUpdate>();
             }
 
-            IList<SchemaUpdate> updatePath = availableUpdates.GetUpdatePath(currentVersion);
-            return updatePath;
+            return availableUpdates.GetUpdatePath(currentVersion);
         }
 
         private void RaiseClosed()

@@ -151,8 +151,7 @@ public static class DxfCrsResolver
                 // Embedded WKT takes priority over the EPSG suggestion; a parse failure is logged
                 // and then the EPSG code is tried.
                 var factory = new CoordinateSystemFactory();
-                var cs = factory.CreateFromWkt(detection.Wkt);
-                return cs;
+                return factory.CreateFromWkt(detection.Wkt);
             }
             catch (Exception ex)
             {

@@ -217,8 +217,7 @@ namespace DorneBex.Core.Csv
                 linesForRow.Length = 0;
             }
 
-            var payloadExtraction = new CsvExtraction(payload, parseErrors);
-            return payloadExtraction;
+            return new CsvExtraction(payload, parseErrors);
         }
 
         /// <summary>

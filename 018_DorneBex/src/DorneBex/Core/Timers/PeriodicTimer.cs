@@ -170,8 +170,7 @@ namespace DorneBex.Core.Timers
         {
             try
             {
-                var returnValue = await _timer.WaitForNextTickAsync(token);
-                return returnValue;
+                return await _timer.WaitForNextTickAsync(token);
             }
             catch (OperationCanceledException)
             {

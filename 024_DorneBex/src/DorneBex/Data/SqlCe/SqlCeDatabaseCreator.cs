@@ -21,8 +21,7 @@ namespace DorneBex.Data.SqlCe
 
             // T must have a public constructor taking the file name alone; otherwise Activator
             // throws after the file has already been created.
-            var database = (T)Activator.CreateInstance(typeof(T), fileName);
-            return database;
+            return (T)Activator.CreateInstance(typeof(T), fileName);
         }
 
         /// <summary>
@@ -35,8 +34,7 @@ namespace DorneBex.Data.SqlCe
             CreateDatabaseFile(fileName);
             LoadSchema(fileName, schemaSqlQueries);
 
-            var database = (T)Activator.CreateInstance(typeof(T), fileName);
-            return database;
+            return (T)Activator.CreateInstance(typeof(T), fileName);
         }
 
         public void CreateDatabase(string fileName, IList<string> schemaSqlQueries)
