@@ -353,9 +353,7 @@ public static class GeospatialTraitDataExtensions
         };
 
         var attributesTable = new AttributesTable(attributes);
-        var gridFeature = new Feature(gridCoordinate, attributesTable);
-
-        return gridFeature;
+        return new Feature(gridCoordinate, attributesTable);
     }
 
     private static Grid3D ConvertGridFeatureToGrid3D(Feature gridFeature)

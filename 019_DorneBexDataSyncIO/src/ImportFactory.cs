@@ -68,10 +68,8 @@ public abstract class ImportFactory : IImportFactory
         if (FilePickerFilter.GeoJson.MatchesExtension(filePath) ||
             (FilePickerFilter.Json.MatchesExtension(filePath) && GeoJsonImportableSourceProvider.LooksLikeGeoJson(filePath)))
         {
-            var provider = await GeoJsonImportableSourceProvider.Create(filePath, isAutoImport, _loggerFactory.CreateLogger<GeoJsonImportableSourceProvider>())
+            return await GeoJsonImportableSourceProvider.Create(filePath, isAutoImport, _loggerFactory.CreateLogger<GeoJsonImportableSourceProvider>())
              .ConfigureAwait(false);
-
-            return provider;
         }
 
         if (FilePickerFilter.Kml.MatchesExtension(filePath))

@@ -400,11 +400,9 @@ public static class KmlExtensions
 
         // Longitude is X and latitude is Y. Points with an altitude become CoordinateZ, others
         // stay 2D.
-        var line = new NetTopologySuite.Geometries.LineString(coordinateCollection.Select(c =>
+        return new NetTopologySuite.Geometries.LineString(coordinateCollection.Select(c =>
             c.Altitude == null
                 ? new Coordinate(c.Longitude, c.Latitude)
                 : new CoordinateZ(c.Longitude, c.Latitude, c.Altitude.Value)).ToArray());
-
-        return line;
     }
 }

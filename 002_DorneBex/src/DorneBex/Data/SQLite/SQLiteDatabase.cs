@@ -144,9 +144,7 @@ namespace DorneBex.Data.SQLite
             command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @tableName;";
             command.Parameters.AddWithValue("@tableName", tableName);
 
-            var result = Convert.ToInt32(command.ExecuteScalar()) > 0;
-
-            return result;
+            return Convert.ToInt32(command.ExecuteScalar()) > 0;
         }
 
         /// <summary>

@@ -41,9 +41,7 @@ namespace DorneBex.Data.SQLite
         {
             CreateDatabaseFile(fileName);
             // T needs a public constructor taking only the file name.
-            var result = (T)Activator.CreateInstance(typeof(T), fileName)!;
-
-            return result;
+            return (T)Activator.CreateInstance(typeof(T), fileName)!;
         }
 
         /// <summary>
@@ -57,9 +55,7 @@ namespace DorneBex.Data.SQLite
         {
             CreateDatabaseFile(fileName);
             LoadSchema(fileName, schemaSqlQueries);
-            var result = (T)Activator.CreateInstance(typeof(T), fileName)!;
-
-            return result;
+            return (T)Activator.CreateInstance(typeof(T), fileName)!;
         }
 
         /// <summary>

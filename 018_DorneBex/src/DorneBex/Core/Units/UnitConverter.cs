@@ -108,9 +108,7 @@ namespace DorneBex.Core.Units
 
         public object Convert(object value)
         {
-            var converted = _convert(value);
-
-            return converted;
+            return _convert(value);
         }
 
         private readonly Func<object, object> _convert;

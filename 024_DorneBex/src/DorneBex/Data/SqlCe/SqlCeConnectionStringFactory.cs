@@ -44,16 +44,12 @@ namespace DorneBex.Data.SqlCe
 
         private static string GetStringForSqlCeConnectionParameters(SqlCeConnectionParameters parameters)
         {
-            var str = ParseSqlCeConnectionProperties(parameters, parameters.GetType().GetProperties());
-
-            return str;
+            return ParseSqlCeConnectionProperties(parameters, parameters.GetType().GetProperties());
         }
 
         private static string GetStringForSqlCeCreationParameters(SqlCeCreationParameters parameters)
         {
-            var str = ParseSqlCeConnectionProperties(parameters, parameters.GetType().GetProperties());
-
-            return str;
+            return ParseSqlCeConnectionProperties(parameters, parameters.GetType().GetProperties());
         }
 
         /// <summary>
@@ -62,19 +58,18 @@ namespace DorneBex.Data.SqlCe
         /// </summary>
         private static string GetStringForSqlCeEncryptionMode(SqlCeEncryptionMode encryptionMode)
         {
-            var str = encryptionMode switch
+            return encryptionMode switch
             {
                 SqlCeEncryptionMode.EngineDefault => "Engine Default",
                 SqlCeEncryptionMode.PlatformDefault => "Platform Default",
                 SqlCeEncryptionMode.Ppc2003Compatibility => "PPC2003 Compatibility",
                 _ => string.Empty
             };
-            return str;
         }
 
         private static string GetStringForSqlCeFileMode(SqlCeFileMode fileMode)
         {
-            var str = fileMode switch
+            return fileMode switch
             {
                 SqlCeFileMode.Exclusive => "Exclusive",
                 SqlCeFileMode.ReadWrite => "Read Write",
@@ -82,7 +77,6 @@ namespace DorneBex.Data.SqlCe
                 SqlCeFileMode.ReadOnly => "Read Only",
                 _ => string.Empty
             };
-            return str;
         }
 
         /// <summary>
