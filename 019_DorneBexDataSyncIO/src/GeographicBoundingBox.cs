@@ -161,16 +161,16 @@ public record GeographicBoundingBox(double South, double West, double North, dou
             builder.Append(", ");
         }
         builder.Append("NorthEast = ");
-        builder.Append((object)NorthEast);
+        builder.Append(NorthEast);
         builder.Append(", SouthWest = ");
-        builder.Append((object)SouthWest);
+        builder.Append(SouthWest);
 
         builder.Append(", Width = ");
         builder.Append(Width.ToString());
         builder.Append(", Height = ");
         builder.Append(Height.ToString());
         builder.Append(", Center = ");
-        builder.Append((object)Center);
+        builder.Append(Center);
 
         return true;
     }
