@@ -408,12 +408,12 @@ public static class GeospatialTraitDataExtensions
             {
                 if (HasGnssPositionAttributes(geoValue.MetaDataJson))
                 {
-                    var positions2 = DeserializeJson<GnssPosition[]>(geoValue.MetaDataJson);
+                    var gnssPositions = DeserializeJson<GnssPosition[]>(geoValue.MetaDataJson);
 
-                    var polygon2 = new Line3D(positions2);
-                    geoValue.Cache = new GeospatialValue.GeospatialValueCache(polygon2);
+                    var gnssLine = new Line3D(gnssPositions);
+                    geoValue.Cache = new GeospatialValue.GeospatialValueCache(gnssLine);
 
-                    return polygon2;
+                    return gnssLine;
                 }
             }
             catch (Exception ex)
@@ -428,11 +428,11 @@ public static class GeospatialTraitDataExtensions
         // Longitude and latitude are swapped into GnssPosition the same way as for polygons.
         var positions = geometry.Coordinates.Select(p => new GnssPosition(p.Y, p.X, p.Z)).ToArray();
 
-        var polygon = new Line3D(positions);
+        var line = new Line3D(positions);
 
-        geoValue.Cache = new GeospatialValue.GeospatialValueCache(polygon);
+        geoValue.Cache = new GeospatialValue.GeospatialValueCache(line);
 
-        return polygon;
+        return line;
     }
 
     /// <summary>

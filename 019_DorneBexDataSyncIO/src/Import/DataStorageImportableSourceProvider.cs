@@ -122,7 +122,7 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
     {
         var path = new FileInfo(FilePath);
         var info = await DataStorageInspector.GetProjectDatabaseInfo(path);
-        var info2 = new LocalStorageInfo(path.Name, string.Empty, info.DetectedProjectId, true, FilePath,
+        var storageInfo = new LocalStorageInfo(path.Name, string.Empty, info.DetectedProjectId, true, FilePath,
             ProjectUser.LocalUser.Id, null, null, path.DirectoryName)
         {
             Srid = _spatialServices.TargetSrid
@@ -132,7 +132,7 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
         // the default mode.
         if (info.DatabaseType is StorageType.GeoPackage or StorageType.GenericSqlite)
         {
-            info2 = info2 with { Mode = "ro" };
+            storageInfo = storageInfo with { Mode = "ro" };
         }
 
         IDataStorage storage;
@@ -140,21 +140,21 @@ public class DataStorageImportableSourceProvider : IImportableSourceProvider
         {
             case StorageType.DataStorage:
                 var dataStorage = new DataStorage(Logger);
-                await dataStorage.Open(info2, ProjectUser.LocalUser);
+                await dataStorage.Open(storageInfo, ProjectUser.LocalUser);
                 storage = dataStorage;
                 break;
             case StorageType.UintaV1:
                 throw new NotImplementedException("Cannot import from old Uinta project format");
             case StorageType.GeoPackage:
                 var geoPackage = new GeoPackageDataStorage(Logger, new GeospatialDataConverter(_spatialServices.Directory,
-                    _loggerFactory, await GetCoordinateSystem(info2)));
-                await geoPackage.Open(info2, ProjectUser.LocalUser);
+                    _loggerFactory, await GetCoordinateSystem(storageInfo)));
+                await geoPackage.Open(storageInfo, ProjectUser.LocalUser);
                 storage = geoPackage;
                 break;
             case StorageType.GenericSqlite:
                 var sql = new GenericSqliteDataStorage(Logger, new GeospatialDataConverter(_spatialServices.Directory,
-                    _loggerFactory, await GetCoordinateSystem(info2)));
-                await sql.Open(info2, ProjectUser.LocalUser);
+                    _loggerFactory, await GetCoordinateSystem(storageInfo)));
+                await sql.Open(storageInfo, ProjectUser.LocalUser);
                 storage = sql;
                 break;
             default:

@@ -147,13 +147,13 @@ public class ImportableRecordTypeSource(
             var createNew = recordMappings.MappedFields.Values.All(f => f is PassThroughMappedImportableField or MappedOriginField);
             if (createNew && !_source._idMap.TryGetMappedId(SourceRecord.RecordTypeId, out _))
             {
-                var id2 = _source.GetDataSyncCompliantId(SourceRecord.RecordTypeId, true);
+                var compliantId = _source.GetDataSyncCompliantId(SourceRecord.RecordTypeId, true);
                 // When the normalised id differs, the old id is mapped to the new one before the
                 // map is changed, so earlier references can still be resolved.
-                if (map.RecordType.Id != id2)
+                if (map.RecordType.Id != compliantId)
                 {
-                    _source._idMap.MapId(map.RecordType.Id, id2);
-                    map.RecordType.Id = id2;
+                    _source._idMap.MapId(map.RecordType.Id, compliantId);
+                    map.RecordType.Id = compliantId;
                 }
             }
             var record = await GetRecordToImportInto(map.ImportedData, recordMappings.Descriptor, createNew, SourceRecord, _source._idMap);

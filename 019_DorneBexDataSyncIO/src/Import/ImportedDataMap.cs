@@ -185,9 +185,9 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 		{
 			return recordTypeMap.RecordType.ToImmutableObject();
 		}
-		if (_recordTypeMaps.TryGetValue(descriptor.Name, out var recordTypeMap2))
+		if (_recordTypeMaps.TryGetValue(descriptor.Name, out var recordTypeMapByName))
 		{
-			return recordTypeMap2.RecordType.ToImmutableObject();
+			return recordTypeMapByName.RecordType.ToImmutableObject();
 		}
 
 		Storage.Logger.LogWarning($"Imported record type {descriptor.Name} ({descriptor.Id}) did not exist previously");
@@ -199,8 +199,8 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 			type = type with { Name = descriptor.Name };
 			type = type with { ReservedName = descriptor.Id };
 		}
-		var recordTypeMap3 = CreateRecordTypeMap(descriptor.Id, type);
-		return recordTypeMap3.RecordType.ToImmutableObject();
+		var createdRecordTypeMap = CreateRecordTypeMap(descriptor.Id, type);
+		return createdRecordTypeMap.RecordType.ToImmutableObject();
 	}
 
 	public async Task<Trait> GetOrCreateGeoTrait(ImportableField field, GeoSpatialValueTypes geoType)
@@ -296,10 +296,10 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 		if (ImportMode == ImportMode.Mapped && field.ReservedName != null)
 		{
 			var secondKey = $"{field.ReservedName}_{field.DataType}";
-			var existingTrait2 = await Storage.LookupAsync<Trait>(field.ReservedName!).ConfigureAwait(false)
+			var storedTrait = await Storage.LookupAsync<Trait>(field.ReservedName!).ConfigureAwait(false)
 				?? await Storage.LookupReservedAsync<Trait>(field.ReservedName!).ConfigureAwait(false)
 				?? await Storage.LookupReservedAsync<Trait>(secondKey);
-			trait = existingTrait2;
+			trait = storedTrait;
 		}
 
 		// Didn't find by reserved name/shared name, fallback to using the column header name

@@ -1604,8 +1604,8 @@ public class Unit:IEquatable<Unit>,ISerializable
 				unit.AddConverter(converters);
 				return unit;
 			}
-			var unit2 = new Unit(name,shortDisplay,longDisplay, converters);
-			return RegisterUnit(unit2);
+			var newUnit = new Unit(name,shortDisplay,longDisplay, converters);
+			return RegisterUnit(newUnit);
 		}
 	}
 

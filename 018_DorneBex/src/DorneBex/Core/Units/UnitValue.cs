@@ -49,14 +49,14 @@ namespace DorneBex.Core.Units
                 {
                     // Different but compatible units: convert the other value into this unit
                     // first, e.g. feet into meters, then compare.
-                    var other2 = other.ConvertTo(Units);
+                    var otherConverted = other.ConvertTo(Units);
 
-                    if (other2.Value is null)
+                    if (otherConverted.Value is null)
                     {
                         return Value is null;
                     }
 
-                    return TryCompareSameType(this, other2);
+                    return TryCompareSameType(this, otherConverted);
                 }
                 catch
                 {
