@@ -208,13 +208,13 @@ public class GeospatialDataConverter : IGeospatialDataConverter, ICoordinateSequ
     {
         // Bounds come from the envelope's corner coordinates, giving west/south/east/north in the
         // target coordinate system.
-        var out_east = geometry.Envelope.Coordinates?.Max(c => c.X);
-        var out_north = geometry.Envelope.Coordinates?.Max(c => c.Y);
-        var out_west = geometry.Envelope.Coordinates?.Min(c => c.X);
-        var out_south = geometry.Envelope.Coordinates?.Min(c => c.Y);
+        var east = geometry.Envelope.Coordinates?.Max(c => c.X);
+        var north = geometry.Envelope.Coordinates?.Max(c => c.Y);
+        var west = geometry.Envelope.Coordinates?.Min(c => c.X);
+        var south = geometry.Envelope.Coordinates?.Min(c => c.Y);
 
         var geoJson = _writer.Write(geometry);
-        return new GeospatialValue(geoJson, null, out_west, out_south, out_east, out_north);
+        return new GeospatialValue(geoJson, null, west, south, east, north);
     }
 
     /// <summary>

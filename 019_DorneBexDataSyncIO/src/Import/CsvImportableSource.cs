@@ -71,10 +71,10 @@ public class CsvImportableSource : ImportableSource
                     else
                     {
                         var key = h.ToLowerInvariant();
-                        if (fieldCount.TryGetValue(key, out var num))
+                        if (fieldCount.TryGetValue(key, out var count))
                         {
-                            h = $"{h} {++num}";
-                            fieldCount[key] = num;
+                            h = $"{h} {++count}";
+                            fieldCount[key] = count;
                         }
                         else
                         {

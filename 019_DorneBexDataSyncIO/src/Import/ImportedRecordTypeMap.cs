@@ -118,13 +118,13 @@ namespace DorneBex.DataSync.IO.Import
 			}
 
 			var json = JsonConvert.SerializeObject(metadata, JsonSerializeHelper.MetaDataSerializerSettings);
-			var obj = JsonConvert.DeserializeObject<RecordTypeMetaData>(json);
+			var parsedMetaData = JsonConvert.DeserializeObject<RecordTypeMetaData>(json);
 			// Keys matching RecordTypeMetaData fill it directly; if nothing maps and the result
 			// equals an empty instance, the raw dictionary is kept as CustomMetaData so it is not
 			// lost.
-			if (obj is not null && obj != new RecordTypeMetaData())
+			if (parsedMetaData is not null && parsedMetaData != new RecordTypeMetaData())
 			{
-				RecordType.MetaData = obj;
+				RecordType.MetaData = parsedMetaData;
 			}
 			else if (metadata.Count > 0)
 			{

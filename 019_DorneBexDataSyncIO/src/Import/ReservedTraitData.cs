@@ -30,8 +30,8 @@ internal static class ReservedTraitData
                 var numbers = new long[values.Length];
                 for (var i = 0; i < values.Length; i++)
                 {
-                    if (values[i] is bool flag)
-                        numbers[i] = flag ? 1 : 0;
+                    if (values[i] is bool boolean)
+                        numbers[i] = boolean ? 1 : 0;
                     else if (values[i] is double or float or decimal or int or long)
                         numbers[i] = (long)Convert.ToDouble(values[i], CultureInfo.InvariantCulture);
                     else if (ParsedFieldValue.TryParseNumber(texts[i], out var parsed))

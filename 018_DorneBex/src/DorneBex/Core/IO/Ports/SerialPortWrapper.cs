@@ -264,24 +264,24 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
     }
 
     /// <summary>
-    /// After a failed Read, b stays 0 and nothing is passed on. _dataReceiver is assigned by Enable
+    /// After a failed Read, bytesRead stays 0 and nothing is passed on. _dataReceiver is assigned by Enable
     /// and cleared by Disable.
     /// </summary>
     private void WhenDataReceived(object sender, SerialDataReceivedEventArgs e)
     {
-        var b = 0;
+        var bytesRead = 0;
         try
         {
-            b = Read(_buffer, 0, Math.Min(BytesToRead, _buffer.Length));
+            bytesRead = Read(_buffer, 0, Math.Min(BytesToRead, _buffer.Length));
         }
         catch (Exception)
         {
             RaiseErrorReceived(new SerialPortErrorReceivedEventArgs(SerialError.ReadFail));
         }
 
-        if (_dataReceiver != null && b > 0)
+        if (_dataReceiver != null && bytesRead > 0)
         {
-            _dataReceiver.ReceiveData(new Span<byte>(_buffer, 0, b));
+            _dataReceiver.ReceiveData(new Span<byte>(_buffer, 0, bytesRead));
         }
     }
 
