@@ -7,13 +7,13 @@ namespace DorneBex.Core.IO
     [Injectable<IDirectory>(InjectAs.Singleton)]
     public class DirectoryEx : IDirectory
     {
-        private static DirectoryEx _innerDirectoryEx;
+        private static DirectoryEx _default;
 
         /// <summary>
         /// Lazy creation is not locked, so two threads racing here can each build an instance; the
         /// instances hold no state, so either one works.
         /// </summary>
-        public static DirectoryEx Default => _innerDirectoryEx ?? (_innerDirectoryEx = new DirectoryEx());
+        public static DirectoryEx Default => _default ?? (_default = new DirectoryEx());
 
         /// <summary>
         /// Determines whether the given path refers to an existing directory on disk.

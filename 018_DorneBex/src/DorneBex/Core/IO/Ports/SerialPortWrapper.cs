@@ -16,7 +16,7 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
 
     // Track consecutive errors for backoff
     private int _readErrorCount;
-    private Task? _readtask;
+    private Task? _readTask;
 
     /// <summary>
     /// This constructor never subscribes to DataReceived, so data arrives only through the read
@@ -75,16 +75,16 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
         {
             _disposed = true;
             _dataReceiver = null;
-            if (_portReadCancellationSource == null || _readtask == null)
+            if (_portReadCancellationSource == null || _readTask == null)
             {
                 return;
             }
 
             await _portReadCancellationSource.CancelAsync().ConfigureAwait(false);
-            await _readtask.WaitAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
+            await _readTask.WaitAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
             _portReadCancellationSource.Dispose();
-            _readtask.Dispose();
-            _readtask = null;
+            _readTask.Dispose();
+            _readTask = null;
         });
     }
 
@@ -98,7 +98,7 @@ public sealed partial class SerialPortWrapper : SerialPort, ISerialPort
             if (!_useTraditionalEvents)
             {
                 _portReadCancellationSource = new CancellationTokenSource();
-                _readtask = Task.Run(() => ReadFromPort(dataReceiver, _portReadCancellationSource.Token));
+                _readTask = Task.Run(() => ReadFromPort(dataReceiver, _portReadCancellationSource.Token));
             }
             _disposed = false;
         });
