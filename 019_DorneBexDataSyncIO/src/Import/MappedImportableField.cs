@@ -28,9 +28,8 @@ namespace DorneBex.DataSync.IO.Import
 			}
 			else
 			{
-				var trait2 = trait;
 				// ReservedName takes precedence over Id as the new field's key.
-				TargetField = new ImportableField(trait2.Name, trait2.ReservedName ?? trait2.Id, trait2.DataType, trait2.ValueType, trait2.Description);
+				TargetField = new ImportableField(trait.Name, trait.ReservedName ?? trait.Id, trait.DataType, trait.ValueType, trait.Description);
 				TargetField.SetTrait(trait);
 				// Metadata comes from the first source field that has any, and stays null if none
 				// do.

@@ -712,11 +712,10 @@ public partial class FtdiD2xxPort(ILogger<FtdiD2xxPort> logger) : ISerialPort
                         if (ErrorReceived != null)
                         {
                             // Fire and forget on thread pool thread to avoid deadlock with synchronous event handlers
-                            var error_local = error; // capture for closure
                             // This handler runs on the thread pool so that a slow handler, or one
                             // that calls Disable and waits for the reader, cannot stall or
                             // deadlock this thread.
-                            Task.Run(() => ErrorReceived?.Invoke(this, new SerialPortErrorReceivedEventArgs(error_local)), CancellationToken.None).SafeFireAndForget();
+                            Task.Run(() => ErrorReceived?.Invoke(this, new SerialPortErrorReceivedEventArgs(error)), CancellationToken.None).SafeFireAndForget();
                         }
                     }
                 }
