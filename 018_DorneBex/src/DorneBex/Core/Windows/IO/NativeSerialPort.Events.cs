@@ -133,7 +133,7 @@ public partial class NativeSerialPort
 
                     // The 10 second wait matches ReadTotalTimeoutConstant rounding, so a full
                     // timeout means no read completion came in and the loop faults.
-                    var signal = WaitForMultipleObjectsEx(waitHandles, false, 10_000, true);
+                    var signal = WaitForMultipleObjectsEx(waitHandles, false, ReadTimeoutMilliseconds, true);
                     metrics.RecordReadWake();
 
                     switch (signal)
