@@ -634,11 +634,11 @@ public sealed class ShapeFileImportableSource : ImportableSource
 					}
 				}
 			}
-			catch (Exception ex1)
+			catch (Exception ex)
 			{
 				// The retry serializes as the concrete single type. Any other geometry type
 				// becomes an ImportException.
-				_logger.LogWarning(ex1, "Failed to write geo json value");
+				_logger.LogWarning(ex, "Failed to write geo json value");
 				// This is some type of invalid geometry that is possibly causing a failure
 				using (var sw = new StringWriter())
 				{
@@ -659,7 +659,7 @@ public sealed class ShapeFileImportableSource : ImportableSource
 								value = sw.ToString();
 								break;
 							default:
-								throw new ImportException("The geometry could not be imported", ex1);
+								throw new ImportException("The geometry could not be imported", ex);
 						}
 					}
 				}

@@ -128,9 +128,9 @@ namespace DorneBex.Data.SQLite
                             // exception is the one rethrown.
                             await savepoint.Rollback();
                         }
-                        catch (Exception ex1)
+                        catch (Exception rollbackException)
                         {
-                            _logger.LogWarning(ex1, "Rollback of savepoint {SavePoint} failed due to error", savepoint.Name);
+                            _logger.LogWarning(rollbackException, "Rollback of savepoint {SavePoint} failed due to error", savepoint.Name);
                         }
 
                         throw;
