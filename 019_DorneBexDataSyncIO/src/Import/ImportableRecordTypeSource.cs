@@ -514,12 +514,12 @@ public class ImportableRecordTypeSource(
 
         private async Task ImportAttachment(AttachmentInfo attachment, IDataStorage targetStorage, MutableRecord targetRecord)
         {
-            var orginal = await _source.SourceStorage.LookupAsync<Attachment>(attachment.Id);
-            if (orginal is not null)
+            var original = await _source.SourceStorage.LookupAsync<Attachment>(attachment.Id);
+            if (original is not null)
             {
                 // Only the owning record id is changed, so the copy is attached to the imported
                 // record.
-                var updated = orginal.UpdateWith(null, null, null, false, null, targetRecord.Id);
+                var updated = original.UpdateWith(null, null, null, false, null, targetRecord.Id);
                 await targetStorage.Insert(updated);
             }
         }

@@ -138,9 +138,9 @@ namespace DorneBex.Core.Configurations
         {
             foreach (var configuration in _configurations.Keys)
             {
-                if (configuration is IPersistableConfiguration peristable)
+                if (configuration is IPersistableConfiguration persistable)
                 {
-                    peristable.OnPersistData(settingStore);
+                    persistable.OnPersistData(settingStore);
                 }
             }
         }

@@ -1263,8 +1263,8 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertFromMillivoltsToVolts(object value) {
-		var milivolts = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
-		return milivolts*0.001m;
+		var millivolts = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
+		return millivolts*0.001m;
 	}
 
 	/// <summary>

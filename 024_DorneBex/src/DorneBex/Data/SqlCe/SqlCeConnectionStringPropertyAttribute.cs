@@ -7,10 +7,10 @@ namespace DorneBex.Data.SqlCe
     [AttributeUsage(AttributeTargets.Property)]
     internal sealed class SqlCeConnectionStringPropertyAttribute : Attribute
     {
-        public SqlCeConnectionStringPropertyAttribute(string propertyName, object defaultProperyValue)
+        public SqlCeConnectionStringPropertyAttribute(string propertyName, object defaultPropertyValue)
         {
             PropertyName = propertyName;
-            DefaultPropertyValue = defaultProperyValue;
+            DefaultPropertyValue = defaultPropertyValue;
         }
 
         public object DefaultPropertyValue { get; }

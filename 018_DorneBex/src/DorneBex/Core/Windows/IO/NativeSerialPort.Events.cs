@@ -140,7 +140,7 @@ public partial class NativeSerialPort
                     {
                         case WAIT_EVENT.WAIT_OBJECT_0 + 0 when isMaskChanged: // Mask changed
                         {
-                            CheckError(GetOverlappedResult(handle, waitOverlapped, out var bstc, false), nameof(GetOverlappedResult));
+                            CheckError(GetOverlappedResult(handle, waitOverlapped, out _, false), nameof(GetOverlappedResult));
 
                             var stat = new COMSTAT();
                             CLEAR_COMM_ERROR_FLAGS errors;
