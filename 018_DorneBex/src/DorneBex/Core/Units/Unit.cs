@@ -213,7 +213,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 		get {
 			Unit unit = _feet;
 			if (unit == null) {
-				unit = Register(CommonResources.ExtensionMethods_ToShortString_ft, CommonResources.ExtensionMethods_ToLongString_feet, "Feet", UnitConverter.New("Meter", CovertFromMetersToFeet, "Feet"), UnitConverter.New("Inches", ConvertFromInchesToFeet, "Feet"));
+				unit = Register(CommonResources.ExtensionMethods_ToShortString_ft, CommonResources.ExtensionMethods_ToLongString_feet, "Feet", UnitConverter.New("Meter", ConvertFromMetersToFeet, "Feet"), UnitConverter.New("Inches", ConvertFromInchesToFeet, "Feet"));
 				_feet = unit;
 			}
 			return unit;
@@ -224,7 +224,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 		get {
 			Unit unit = _feetUs;
 			if (unit == null) {
-				unit = Register(CommonResources.ToShortString_FeetUS, CommonResources.ToLongString_FeetUS, "UsFeet", UnitConverter.New("Feet", CovertFromFeetToFeetUS, "UsFeet"), UnitConverter.New("Inches", ConvertFromInchesToUsFeet, "UsFeet"), UnitConverter.New("Meter", CovertFromMetersToFeetUS, "UsFeet"));
+				unit = Register(CommonResources.ToShortString_FeetUS, CommonResources.ToLongString_FeetUS, "UsFeet", UnitConverter.New("Feet", ConvertFromFeetToFeetUS, "UsFeet"), UnitConverter.New("Inches", ConvertFromInchesToUsFeet, "UsFeet"), UnitConverter.New("Meter", ConvertFromMetersToFeetUS, "UsFeet"));
 				_feetUs = unit;
 			}
 			return unit;
@@ -1157,7 +1157,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 		}
 	}
 
-	private static object CovertFromMetersToFeet(object arg) {
+	private static object ConvertFromMetersToFeet(object arg) {
 		if(arg is double)
 		{
 			var meters = (double)arg;
@@ -1174,7 +1174,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 	/// This applies a fixed ratio from international to US survey feet. Example: 1000 ft gives
 	/// 999.998 US ft.
 	/// </summary>
-	private static object CovertFromFeetToFeetUS(object arg) {
+	private static object ConvertFromFeetToFeetUS(object arg) {
 		const double metricConvert = 0.999998;
 		if(arg is double)
 		{
@@ -1188,7 +1188,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 		}
 	}
 
-	private static object CovertFromMetersToFeetUS(object arg) {
+	private static object ConvertFromMetersToFeetUS(object arg) {
 		if(arg is double)
 		{
 			var meters = (double)arg;
