@@ -88,7 +88,7 @@ namespace DorneBex.DataSync.IO.Import
                 return InferredHeaderMapping.NoMatch();
             }
 
-            var ret = new List<ImportableField>();
+            var namedFields = new List<ImportableField>();
 
             foreach ((_, var field) in matches)
             {
@@ -96,11 +96,11 @@ namespace DorneBex.DataSync.IO.Import
                 // therefore be empty while still carrying a confidence other than None.
                 if (!string.IsNullOrEmpty(field.Name))
                 {
-                    ret.Add(field);
+                    namedFields.Add(field);
                 }
             }
 
-            return new InferredHeaderMapping(confidence, ret);
+            return new InferredHeaderMapping(confidence, namedFields);
         }
 
         public IReadOnlyList<ImportableField> FindMappableFields(IReadOnlyList<ImportableField> fields, RecordTypeTrait trait)

@@ -184,20 +184,20 @@ public static class FilePathExtensions
     /// <returns></returns>
     public static bool TryDelete(this FilePath filePath)
     {
-        var res = true;
+        var deleted = true;
         try
         {
             // A missing file counts as deleted and returns true.
-            if (!filePath.Exists) return res;
+            if (!filePath.Exists) return deleted;
             filePath.Delete();
         }
         catch
         {
             // Any failure is swallowed and reported only through the false result.
-            res = false;
+            deleted = false;
         }
 
-        return res;
+        return deleted;
     }
 
     /// <summary>

@@ -150,8 +150,8 @@ namespace DorneBex.Core.Units
 
         public UnitValue ConvertTo(Unit units)
         {
-            var val = units.Convert(Value, Units);
-            return new UnitValue(val, units);
+            var converted = units.Convert(Value, Units);
+            return new UnitValue(converted, units);
         }
 
         /// <summary>
