@@ -287,7 +287,7 @@ public static class GeospatialTraitDataExtensions
             return null;
 
         var geoJson = SerializeToGeoJson(grid);
-        return new GeospatialValue(geoJson, (string?)null, null, null, null, null);
+        return new GeospatialValue(geoJson, null, null, null, null, null);
     }
 
     private static Polygon3D DeserializeAsPolygon(string geoJson)

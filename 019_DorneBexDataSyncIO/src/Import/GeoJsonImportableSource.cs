@@ -149,7 +149,7 @@ public sealed class GeoJsonImportableSource : ImportableSource
 		}
 
 		// The geometry field always comes last, after the property fields.
-		fields.Add((ImportableField)ImportableField.ForGeometry(_recordSet.GeometryType));
+		fields.Add(ImportableField.ForGeometry(_recordSet.GeometryType));
 
 		return fields;
 	}

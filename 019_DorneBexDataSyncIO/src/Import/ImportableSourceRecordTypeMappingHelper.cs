@@ -55,7 +55,7 @@ namespace DorneBex.DataSync.IO.Import
             var criteria = new (HeaderMappingInferenceConfidence, Predicate<ImportableField>)[]
             {
                 (HeaderMappingInferenceConfidence.IsOrigin, field => field is ImportableOriginField),
-                (HeaderMappingInferenceConfidence.MatchesType, field => trait.Trait.DataType == DataType.GeoSpatial && field is ImportableGeometryField geometryField && (TraitValueTypes.GeoSpatialValueTypes)geometryField.GeometryType == (TraitValueTypes.GeoSpatialValueTypes?)trait.Trait.ValueType),
+                (HeaderMappingInferenceConfidence.MatchesType, field => trait.Trait.DataType == DataType.GeoSpatial && field is ImportableGeometryField geometryField && geometryField.GeometryType == (TraitValueTypes.GeoSpatialValueTypes?)trait.Trait.ValueType),
                 (HeaderMappingInferenceConfidence.MatchesName, field => traitName.EqualsIgnoreCase(field.Name)),
                 (HeaderMappingInferenceConfidence.MatchesAlias, field => aliases.Any(a => field.Name.EqualsIgnoreCase(a))),
                 (HeaderMappingInferenceConfidence.PointGeometry, field => trait.Trait.DataType == DataType.GeoSpatial && trait.Trait.ValueType == (int)TraitValueTypes.GeoSpatialValueTypes.Point && MappedImportablePoint.MatchesParseableField(field)),

@@ -359,7 +359,7 @@ internal sealed class ImportedDataMap(IDataStorage dataStorage, ImportMode impor
 				{
 					ReservedName = name,
 					ValueType = field.AsTrait().ValueType ?? ImportableField.GetValueType(field),
-					MetaData = (TraitMetaData?)field.MetaData,
+					MetaData = field.MetaData,
 				};
 				// When the with-copy equals the original, the original instance is kept.
 				if (field.AsTrait() == trait)

@@ -331,8 +331,8 @@ public class KmlImportableSourceProvider : IImportableSourceProvider
             {
                 var recordSet = CreateRecordSet(placemark, parent, recordSets);
 
-                ((Feature)placemark).ExtendedData ??= new();
-                ((Feature)placemark).ExtendedData.AddData(new SharpKml.Dom.Data { Name = ImportableField.GeneratedName.Name, Value = $"{recordSet.Name} {recordSet.Placemarks.Count + 1}" });
+                placemark.ExtendedData ??= new();
+                placemark.ExtendedData.AddData(new SharpKml.Dom.Data { Name = ImportableField.GeneratedName.Name, Value = $"{recordSet.Name} {recordSet.Placemarks.Count + 1}" });
 
                 recordSet.Placemarks.Add(placemark);
             }

@@ -248,7 +248,7 @@ namespace DorneBex.Data
             // Only DBNull maps to null. A plain null goes to Convert.ToInt32, which returns 0.
             if (DBNull.Value == value)
             {
-                return null as int?;
+                return null;
             }
 
             // Convert.ToInt32 rounds fractions to the nearest even number, so 2.5 becomes 2. It

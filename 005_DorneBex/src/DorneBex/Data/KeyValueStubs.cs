@@ -47,7 +47,7 @@ namespace DorneBex.Data
         /// <summary>
         /// Provides a wrapper for converting a string representation of a nullable double to its nullable double representation after retrieving from a key value store.
         /// </summary>
-        public static readonly Func<string, double?> NullableDoubleOut = value => string.IsNullOrEmpty(value) ? null as double? : double.Parse(value, CultureInfo.InvariantCulture);
+        public static readonly Func<string, double?> NullableDoubleOut = value => string.IsNullOrEmpty(value) ? null : double.Parse(value, CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Provides a wrapper for converting a nullable int to its string representation before storing within a key value store.
@@ -57,7 +57,7 @@ namespace DorneBex.Data
         /// <summary>
         /// Provides a wrapper for converting a string representation of a nullable int to its nullable int representation after retrieving from a key value store.
         /// </summary>
-        public static readonly Func<string, int?> NullableIntOut = value => string.IsNullOrEmpty(value) ? null as int? : int.Parse(value, CultureInfo.InvariantCulture);
+        public static readonly Func<string, int?> NullableIntOut = value => string.IsNullOrEmpty(value) ? null : int.Parse(value, CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Provides a wrapper for converting a nullable TimeSpan to its string representation before storing within a key value store.
@@ -67,7 +67,7 @@ namespace DorneBex.Data
         /// <summary>
         /// Provides a wrapper for converting a string representation of a nullable TimeSpan to its nullable TimeSpan representation after retrieving from a key value store.
         /// </summary>
-        public static readonly Func<string, TimeSpan?> NullableTimeSpanOut = value => string.IsNullOrEmpty(value) ? null as TimeSpan? : TimeSpan.Parse(value);
+        public static readonly Func<string, TimeSpan?> NullableTimeSpanOut = value => string.IsNullOrEmpty(value) ? null : TimeSpan.Parse(value);
 
         /// <summary>
         /// Provides a wrapper for converting a string to its representation before storing within a key value store.

@@ -39,7 +39,7 @@ public static class NullableExtensions
 	public static TOut? MapToObject<TIn, TOut>(this Nullable<TIn> val, Func<TIn, TOut> proc) where TIn : struct where TOut : class
 	{
 		if (!val.HasValue)
-			return (TOut?)null;
+			return null;
 		return proc(val.Value);
 	}
 

@@ -293,7 +293,7 @@ public class DxfImportableRecord : ParsedFieldImportableRecord
             var (lon, lat) = _spatialServices!.Transform(c.X, c.Y);
             return !double.IsFinite(c.Z)
                 ? new Coordinate(lon, lat)
-                : (Coordinate)new CoordinateZ(lon, lat, c.Z);
+                : new CoordinateZ(lon, lat, c.Z);
         }).ToArray();
     }
 

@@ -93,11 +93,11 @@ public class Unit:IEquatable<Unit>,ISerializable
 
 	public const int CentimetersPerMeter = 100;
 
-	public const double FeetPerMeter = (double)1/MetersPerInternationalFoot;
+	public const double FeetPerMeter = 1/MetersPerInternationalFoot;
 
 	public const double MetersPerInternationalFoot = 0.3048;
 
-	public const double InternationalFeetPerMeter = (double)1/MetersPerInternationalFoot;
+	public const double InternationalFeetPerMeter = 1/MetersPerInternationalFoot;
 
 	public const double UsSurveyFeetPerMeter = (double)3937/1200;
 
@@ -135,7 +135,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 
 	public const double SquareYardsPerSquareMeter = 1.19599;
 
-	public const double YardsPerMeter = (double)1/MetersPerYard;
+	public const double YardsPerMeter = 1/MetersPerYard;
 
 	public static Unit BushelsPerAcre {
 		get {

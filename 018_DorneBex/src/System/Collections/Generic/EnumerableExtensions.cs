@@ -358,5 +358,5 @@ public static class EnumerableExtensions {
     /// Returns the first element of a sequence, or <see langword="null"/> if the sequence contains no elements.
     /// </summary>
     public static T? FirstOrNullable<T>(this IEnumerable<T> enumerable, Predicate<T> predicate) where T : struct
-        => ((IEnumerable)enumerable).Cast<T?>().FirstOrDefault(v => predicate(v!.Value));
+        => enumerable.Cast<T?>().FirstOrDefault(v => predicate(v!.Value));
 }
