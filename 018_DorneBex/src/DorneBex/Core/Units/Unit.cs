@@ -1032,12 +1032,12 @@ public class Unit:IEquatable<Unit>,ISerializable
 			var ft = (double)arg;
 			// Dividing by feet per meter gives meters, and multiplying by 100 gives centimeters.
 			// Example: 1 ft gives 30.48 cm.
-			return ft/FeetPerMeter*100d;
+			return ft/FeetPerMeter*CentimetersPerMeter;
 		}
 		else
 		{
 			var ft = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-			return ft/3.28083989501312m*100;
+			return ft/3.28083989501312m*CentimetersPerMeter;
 		}
 	}
 
@@ -1148,12 +1148,12 @@ public class Unit:IEquatable<Unit>,ISerializable
 		if(arg is double)
 		{
 			var m = (double)arg;
-			return m*100d;
+			return m*CentimetersPerMeter;
 		}
 		else
 		{
 			var m = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-			return m*100;
+			return m*CentimetersPerMeter;
 		}
 	}
 
@@ -1205,12 +1205,12 @@ public class Unit:IEquatable<Unit>,ISerializable
 		if(arg is double)
 		{
 			var meter = (double)arg;
-			return (meter*100d)/Unit.CentimetersPerInch;
+			return (meter*CentimetersPerMeter)/Unit.CentimetersPerInch;
 		}
 		else
 		{
 			var meter = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-			return (meter*100m)/2.54m;
+			return (meter*CentimetersPerMeter)/2.54m;
 		}
 	}
 
