@@ -1253,13 +1253,13 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertFromMillisecondsToMicroseconds(object value) {
-		var milisecond = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
-		return milisecond*1000;
+		var milliseconds = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
+		return milliseconds*1000;
 	}
 
 	private static object ConvertFromMillivoltsToMicrovolts(object value) {
-		var milisecond = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
-		return milisecond*1000;
+		var millivolts = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
+		return millivolts*1000;
 	}
 
 	private static object ConvertFromMillivoltsToVolts(object value) {
@@ -1328,13 +1328,13 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertFromVoltsToMicrovolts(object value) {
-		var millivolt = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
-		return millivolt*1000000;
+		var volts = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
+		return volts*1000000;
 	}
 
 	private static object ConvertFromVoltsToMillivolts(object value) {
-		var millivolt = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
-		return millivolt*1000;
+		var volts = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
+		return volts*1000;
 	}
 
 	private static object ConvertGallonsPerAcreToLitersPerHectare(object gpa) {
