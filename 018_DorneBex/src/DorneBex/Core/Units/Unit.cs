@@ -913,26 +913,26 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertCentimetersToKilometers(object arg) {
-		var meters = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-		return meters*0.00001m;
+		var centimeters = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
+		return centimeters*0.00001m;
 	}
 
 	private static object ConvertCentimetersToMeters(object arg) {
-		var meters = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-		return meters*0.01m;
+		var centimeters = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
+		return centimeters*0.01m;
 	}
 
 	private static object ConvertCentimetersToMiles(object arg) {
-		var meters = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
+		var centimeters = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
 		// The value passes through feet, at 30.48 cm per foot, before going to miles. Example:
 		// 160934.4 cm is 5280 ft, which gives 1 mi.
-		var feet = meters*(1m/30.48m);
+		var feet = centimeters*(1m/30.48m);
 		return ConvertFeetToMiles(feet);
 	}
 
 	private static object ConvertCentimetersToMillimeters(object value) {
-		var mm = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
-		return mm*10;
+		var centimeters = System.Convert.ToDecimal(value,CultureInfo.InvariantCulture);
+		return centimeters*10;
 	}
 
 	private static object ConvertCentimetersToNauticalMiles(object arg) {
@@ -1140,8 +1140,8 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertFromMetersPerSecondToKilometersPerHour(object arg) {
-		var ft = System.Convert.ToDecimal(arg);
-		return ft*(3600m/1000m);
+		var metersPerSecond = System.Convert.ToDecimal(arg);
+		return metersPerSecond*(3600m/1000m);
 	}
 
 	private static object ConvertFromMetersToCentimeters(object arg) {
@@ -1235,8 +1235,8 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertFromMilesPerHourToKilometersPerHour(object arg) {
-		var ft = System.Convert.ToDecimal(arg);
-		return ft*1.609344m;
+		var milesPerHour = System.Convert.ToDecimal(arg);
+		return milesPerHour*1.609344m;
 	}
 
 	private static object ConvertFromMillimetersToCentimeters(object arg) {
@@ -1394,8 +1394,8 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertMetersPerSecondToMilesPerHour(object arg) {
-		var ft = System.Convert.ToDecimal(arg);
-		return ft*(3600m/1609.344m);
+		var metersPerSecond = System.Convert.ToDecimal(arg);
+		return metersPerSecond*(3600m/1609.344m);
 	}
 
 	private static object ConvertMetersToFeet(object arg) {
@@ -1482,8 +1482,8 @@ public class Unit:IEquatable<Unit>,ISerializable
 	}
 
 	private static object ConvertNauticalMilesToMeters(object arg) {
-		var yards = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-		return yards*1852m;
+		var nauticalMiles = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
+		return nauticalMiles*1852m;
 	}
 
 	private static object ConvertNauticalMilesToMiles(object arg) {
@@ -1757,15 +1757,15 @@ public class Unit:IEquatable<Unit>,ISerializable
 	{
 		if(arg is double)
 		{
-			var sqMeter = (double)arg;
+			var acres = (double)arg;
 			// Dividing acres by acres per square meter gives square meters. 1 acre gives about
 			// 4046.86 m².
-			return sqMeter/Unit.AcresPerSquareMeter;
+			return acres/Unit.AcresPerSquareMeter;
 		}
 		else
 		{
-			var sqMeter = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
-			return sqMeter/0.000247105m;
+			var acres = System.Convert.ToDecimal(arg,CultureInfo.InvariantCulture);
+			return acres/0.000247105m;
 		}
 	}
 
