@@ -71,14 +71,14 @@ namespace ELBELIA.Devices.HSeriesGG
 		{
 			if (payload.DataSources.Contains("Moisture"))
 			{
-				string text = await ((IMapSettingStore)mapStorage).GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
-				if (string.IsNullOrEmpty(text))
+				string lastCurveName = await ((IMapSettingStore)mapStorage).GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
+				if (string.IsNullOrEmpty(lastCurveName))
 				{
 					return new HarvestResumeState(CanResume: false, Resource.NoMoistureCurveAvailableError);
 				}
 				try
 				{
-					if (MoistureCurveConfigurable.GetCurve(text) == null)
+					if (MoistureCurveConfigurable.GetCurve(lastCurveName) == null)
 					{
 						return new HarvestResumeState(CanResume: false, Resource.HarvestEnable_LastCurveNotAvailableErrorMessage);
 					}
@@ -130,15 +130,15 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			else if (noMoistureOnly && moistureOptional)
 			{
-				string message2 = Resource.H2HarvestSetup_ConfigureHarvest_Moisture_data_will_not_be_collected__If_this_was_not_intended_please_exit_Harvest_and_ensure_Moisture_is_selected_for_data_capture_via_Harvest_Setup_;
+				string message = Resource.H2HarvestSetup_ConfigureHarvest_Moisture_data_will_not_be_collected__If_this_was_not_intended_please_exit_Harvest_and_ensure_Moisture_is_selected_for_data_capture_via_Harvest_Setup_;
 				string title = Resource.H2HarvestSetup_ConfigureHarvest_Missing_Data;
-				UserNotificationPost.SendWarning(message2, title);
+				UserNotificationPost.SendWarning(message, title);
 			}
 			else if (noTestWeightOnly || noMoistureNoTestWeight)
 			{
-				string message3 = Resource.H2HarvestSetup_ConfigureHarvest_Test_Weight_data_will_not_be_collected__If_this_was_not_intended_please_exit_Harvest_and_ensure_Test_Weight_is_selected_for_data_capture_via_Harvest_Setup;
+				string message = Resource.H2HarvestSetup_ConfigureHarvest_Test_Weight_data_will_not_be_collected__If_this_was_not_intended_please_exit_Harvest_and_ensure_Test_Weight_is_selected_for_data_capture_via_Harvest_Setup;
 				string title = Resource.H2HarvestSetup_ConfigureHarvest_Missing_Data;
-				UserNotificationPost.SendWarning(message3, title);
+				UserNotificationPost.SendWarning(message, title);
 			}
 			messageNotifier(loadingMessage);
 			string name;
@@ -176,21 +176,21 @@ namespace ELBELIA.Devices.HSeriesGG
 				{
 					if (curve.IsScio && _device.Commands.SystemInfo.MoistureSensorType != MoistureSensorType.SCiO)
 					{
-						string message4 = Resource.The_selected_chamber_calibration_is_intended_for_a_SCiO_NIR_sensor__but_no_SCiO_NIR_sensor_is_connected__Moisture_data_will_not_be_collected_;
+						string message = Resource.The_selected_chamber_calibration_is_intended_for_a_SCiO_NIR_sensor__but_no_SCiO_NIR_sensor_is_connected__Moisture_data_will_not_be_collected_;
 						string title = Resource.Missing_SCiO_NIR_Sensor;
-						UserNotificationPost.SendError(message4, title);
+						UserNotificationPost.SendError(message, title);
 					}
 					else if (!curve.IsScio && _device.Commands.SystemInfo.MoistureSensorType == MoistureSensorType.SCiO)
 					{
-						string message5 = Resource.The_selected_chamber_calibration_is_intended_for_a_AllaLix_moisture_sensor__but_a_SCiO_NIR_sensor_is_connected__Ensure_that_you_are_using_a_SCiO_NIR_chamber_calibration_to_collection_NIR_data_;
+						string message = Resource.The_selected_chamber_calibration_is_intended_for_a_AllaLix_moisture_sensor__but_a_SCiO_NIR_sensor_is_connected__Ensure_that_you_are_using_a_SCiO_NIR_chamber_calibration_to_collection_NIR_data_;
 						string title = Resource.Sensor_Type_Mismatch;
-						UserNotificationPost.SendError(message5, title);
+						UserNotificationPost.SendError(message, title);
 					}
 					else if (!curve.IsScio && curve.M2GrainModel != GrainModel.None && curve.M2Offset == 0f)
 					{
-						string message6 = Resource.H2HarvestSetup_ConfigureHarvest_The_selected_curve_is_configured_to_use_the_H2_Moisture_2_0_model_but_has_not_been_calibrated__Moisture_data_may_be_inaccurate_until_a_calibration_is_performed_;
+						string message = Resource.H2HarvestSetup_ConfigureHarvest_The_selected_curve_is_configured_to_use_the_H2_Moisture_2_0_model_but_has_not_been_calibrated__Moisture_data_may_be_inaccurate_until_a_calibration_is_performed_;
 						string title = Resource.H2HarvestSetup_ConfigureHarvest_Uncalibrated_H2_Moisture_2_0;
-						UserNotificationPost.SendWarning(message6, title);
+						UserNotificationPost.SendWarning(message, title);
 					}
 				}
 				// The unsupported-grain-model handler is attached only for the activation call and
@@ -263,7 +263,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		/// </summary>
 		private static void AppendSettings(ISettingsProvider gg, StringBuilder sb)
 		{
-			List<IDeviceProperty> list = new List<IDeviceProperty>();
+			List<IDeviceProperty> settings = new List<IDeviceProperty>();
 			foreach (CategorizedPropertyContainer<IDeviceSetting> category in gg.Settings)
 			{
 				if (category.CategoryName == "Actuator")
@@ -276,12 +276,12 @@ namespace ELBELIA.Devices.HSeriesGG
 					{
 						foreach (IDeviceSetting property in propertyGroup.Properties)
 						{
-							list.Add(property);
+							settings.Add(property);
 						}
 					}
 				}
 			}
-			foreach (IDeviceProperty setting in list)
+			foreach (IDeviceProperty setting in settings)
 			{
 				sb.AppendFormat("[{0}:{1}] ", setting.Name, DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(setting));
 			}
@@ -323,8 +323,8 @@ namespace ELBELIA.Devices.HSeriesGG
 		/// </summary>
 		private void WriteSettingsToBackupLog(IHMGrainGage gg, string prefix = "SETTINGS -> ")
 		{
-			IBackupLog requiredService = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IBackupLog>(_services);
-			if (requiredService == null || gg == null)
+			IBackupLog backupLog = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IBackupLog>(_services);
+			if (backupLog == null || gg == null)
 			{
 				return;
 			}
@@ -340,7 +340,7 @@ namespace ELBELIA.Devices.HSeriesGG
 					stringBuilder.AppendFormat("[{0} OST:{1} OTT:{2} CTT:{3}] ", vcgActuator.Name, vcgActuator.OpenStateTime, vcgActuator.OpenTransitionTime, vcgActuator.CloseTransitionTime);
 				}
 			}
-			List<IDeviceProperty> list = new List<IDeviceProperty>();
+			List<IDeviceProperty> settings = new List<IDeviceProperty>();
 			// Actuator settings are skipped here because actuator timings were already written
 			// above.
 			foreach (CategorizedPropertyContainer<IDeviceSetting> category in gg.Settings)
@@ -355,12 +355,12 @@ namespace ELBELIA.Devices.HSeriesGG
 					{
 						foreach (IDeviceSetting property in propertyGroup.Properties)
 						{
-							list.Add(property);
+							settings.Add(property);
 						}
 					}
 				}
 			}
-			foreach (IDeviceProperty setting in list)
+			foreach (IDeviceProperty setting in settings)
 			{
 				stringBuilder.AppendFormat("[{0}:{1}] ", setting.Name, DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(setting));
 			}
@@ -416,7 +416,7 @@ namespace ELBELIA.Devices.HSeriesGG
 				string logLine = stringBuilder.ToString();
 				// Only the settings, info and curve line goes to the backup log; attached device
 				// settings below go to the logger alone.
-				requiredService.LogData(new string[1] { logLine });
+				backupLog.LogData(new string[1] { logLine });
 				if (gg.AttachedDevices?.Count > 0)
 				{
 					StringBuilder attachmentsBuilder = new StringBuilder();
@@ -438,9 +438,9 @@ namespace ELBELIA.Devices.HSeriesGG
 
 		internal static void WhenActivatingUnsupportedGrainModelRequestsUserAttention(object sender, ActivatingUnsupportedGrainModelEventArguments args)
 		{
-			string text = string.Format(Resource.Unsupported_Grain_Model_Activation_Warning_Message, args.UnsupportedGrainTypeInformation.Name);
+			string message = string.Format(Resource.Unsupported_Grain_Model_Activation_Warning_Message, args.UnsupportedGrainTypeInformation.Name);
 			string title = Resource.Unsupported_Grain_Model_Activation_Warning_Caption;
-			UserNotificationPost.SendWarning(text, title, NotificationAction.NoOp(Resource.Ok));
+			UserNotificationPost.SendWarning(message, title, NotificationAction.NoOp(Resource.Ok));
 		}
 	}
 	public class H2QuadScreenProvider : IQuadViewProvider, IDisposable
@@ -492,22 +492,22 @@ namespace ELBELIA.Devices.HSeriesGG
 
 		private IReadOnlyList<IQuadView> CreateQuadViews()
 		{
-			List<IQuadView> list = new List<IQuadView>();
+			List<IQuadView> quadViews = new List<IQuadView>();
 			QuadView<RealTimeDataView, RealTimeWeightDataViewModel> item = new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, "RealTimeWeightData", Resource.RealTimeWeightQuadName, true, NavigationOrder.Harvest);
-			list.Add(item);
+			quadViews.Add(item);
 			// The cycle data quad also appears for multi-sub-cycle devices even when not in cycle
 			// mode.
 			if (((PlotCollector)H2).CollectionMode == CollectionMode.Plot || H2.MaxSubCycleCount > 1)
 			{
-				list.Add(new CycleDataQuadViewModel(_mapStorageAccess, _plotDataPersistenceNotifier, _dispatcher, _loggerFactory));
+				quadViews.Add(new CycleDataQuadViewModel(_mapStorageAccess, _plotDataPersistenceNotifier, _dispatcher, _loggerFactory));
 			}
 			// The ECU emulator quad is offered only in developer mode.
 			if (ReservedApplicationSettings.GetDeveloperModeEnabled(_applicationSettingsProvider))
 			{
 				EcuEmulatorQuadView item2 = new EcuEmulatorQuadView();
-				list.Add(item2);
+				quadViews.Add(item2);
 			}
-			return list;
+			return quadViews;
 		}
 	}
 	internal class EcuEmulatorQuadView : QuadView<EcuEmulatorView, EcuEmulatorViewModel>
