@@ -42,7 +42,7 @@ namespace ELBELIA.Devices.HSeriesGG
 
 		private WeightTypeSetupViewProvider _weightTypeSetupViewProvider;
 
-		private IMoistureCurveConfigurable MoistureCurveConfigurable => ((IHMGrainGage)_device).MoistureCurveConfigurable;
+		private IMoistureCurveConfigurable MoistureCurveConfigurable => _device.MoistureCurveConfigurable;
 
 		public H2HarvestSetup(IH2GrainGage device, IServiceProvider services, ILogger<H2HarvestSetup> logger)
 		{
@@ -59,7 +59,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			ViewContextHub.CurrentViewContextChanged -= WhenViewContextChanges;
 			if (_device != null)
 			{
-				((ITarableDevice)_device).Tared -= WhenTared;
+				_device.Tared -= WhenTared;
 			}
 		}
 
@@ -71,7 +71,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		{
 			if (payload.DataSources.Contains("Moisture"))
 			{
-				string lastCurveName = await ((IMapSettingStore)mapStorage).GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
+				string lastCurveName = await mapStorage.GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
 				if (string.IsNullOrEmpty(lastCurveName))
 				{
 					return new HarvestResumeState(CanResume: false, Resource.NoMoistureCurveAvailableError);
@@ -111,11 +111,11 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			// A manual test weight needs no data source, so only an automatic test weight that is
 			// not selected counts as missing.
-			if (!payload.DataSources.Contains("TestWeight") && ((IGrainMeasurer)_device).TestWeightType != TestWeightType.None)
+			if (!payload.DataSources.Contains("TestWeight") && _device.TestWeightType != TestWeightType.None)
 			{
 				missingTestWeight = true;
 			}
-			bool moistureOptional = ((IGrainMeasurer)_device).MoistureRequired == MoistureRequirementType.Optional;
+			bool moistureOptional = _device.MoistureRequired == MoistureRequirementType.Optional;
 			bool noMoistureNoTestWeight = noMoisture && missingTestWeight;
 			bool noMoistureOnly = noMoisture && !missingTestWeight;
 			bool noTestWeightOnly = !noMoisture && missingTestWeight;
@@ -148,7 +148,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			else
 			{
-				string lastCurve = await ((IMapSettingStore)mapStorage).GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
+				string lastCurve = await mapStorage.GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
 				name = lastCurve;
 			}
 			// Without moisture as a data source an empty name is allowed: no curve is activated
@@ -213,7 +213,7 @@ namespace ELBELIA.Devices.HSeriesGG
 				}
 				// The curve is saved as last used only after activation succeeds, so a failed
 				// activation leaves the previous choice for the next resume.
-				await ((IMapSettingStore)mapStorage).SaveSetting("Last_Curve", curve.Name).ConfigureAwait(continueOnCapturedContext: false);
+				await mapStorage.SaveSetting("Last_Curve", curve.Name).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			if (_weightTypeSetupViewProvider != null)
 			{
@@ -245,9 +245,9 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			// The weight-type screen is offered only before the map holds a "Weight" trait, since
 			// the weight type is fixed once weight data exists.
-			if (((IGrainMeasurer)_device).RepetitiveWeightSupported)
+			if (_device.RepetitiveWeightSupported)
 			{
-				Trait weightTrait = await ((ITraitStorage)mapStorage).GetTrait("Weight").ConfigureAwait(continueOnCapturedContext: false);
+				Trait weightTrait = await mapStorage.GetTrait("Weight").ConfigureAwait(continueOnCapturedContext: false);
 				if (weightTrait == null)
 				{
 					_weightTypeSetupViewProvider = new WeightTypeSetupViewProvider(viewFactory, viewModelLocator);
@@ -313,7 +313,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		{
 			if (e.Previous == MirusViewContext.Harvest && _device != null)
 			{
-				((ITarableDevice)_device).Tared -= WhenTared;
+				_device.Tared -= WhenTared;
 			}
 		}
 
@@ -328,8 +328,8 @@ namespace ELBELIA.Devices.HSeriesGG
 			{
 				return;
 			}
-			((ITarableDevice)_device).Tared -= WhenTared;
-			((ITarableDevice)_device).Tared += WhenTared;
+			_device.Tared -= WhenTared;
+			_device.Tared += WhenTared;
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append(prefix);
 			foreach (IActuator actuator in gg.Actuators)
@@ -370,7 +370,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			try
 			{
 				string info = string.Empty;
-				foreach (CategorizedPropertyContainer<IDeviceProperty> infoCategory in (IEnumerable<CategorizedPropertyContainer<IDeviceProperty>>)gg.Info)
+				foreach (CategorizedPropertyContainer<IDeviceProperty> infoCategory in gg.Info)
 				{
 					foreach (DevicePropertyGroup<IDeviceProperty> infoGroup in infoCategory.PropertyGroups)
 					{
@@ -482,7 +482,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		{
 			// Only a default layout in cycle mode is rearranged; a layout the user saved is left
 			// as is.
-			if (isDefault && ((PlotCollector)H2).CollectionMode == CollectionMode.Plot)
+			if (isDefault && H2.CollectionMode == CollectionMode.Plot)
 			{
 				quadSetup.Quad1Mode = CycleDataQuadViewModel.QuadViewName;
 				quadSetup.Quad2Mode = "RealTimeWeightData";
@@ -497,7 +497,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			quadViews.Add(item);
 			// The cycle data quad also appears for multi-sub-cycle devices even when not in cycle
 			// mode.
-			if (((PlotCollector)H2).CollectionMode == CollectionMode.Plot || H2.MaxSubCycleCount > 1)
+			if (H2.CollectionMode == CollectionMode.Plot || H2.MaxSubCycleCount > 1)
 			{
 				quadViews.Add(new CycleDataQuadViewModel(_mapStorageAccess, _plotDataPersistenceNotifier, _dispatcher, _loggerFactory));
 			}

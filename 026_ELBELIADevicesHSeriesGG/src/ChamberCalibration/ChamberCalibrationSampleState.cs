@@ -455,7 +455,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
             // A base calibration from the constructor is used without asking. Otherwise the user
             // picks one, and a null pick returns null from this method.
             if ((_baseCalibration ?? await CalibrationSelectorMessage.SelectCalibration(
-                    ((IHMGrainGage)GrainGage).MoistureCurveConfigurable, message))
+                    GrainGage.MoistureCurveConfigurable, message))
                 is { } selectedCurve)
             {
                 try
@@ -482,7 +482,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
         {
             // The finish command is sent only after all checks pass and any reference curve is
             // loaded.
-            await ((IVcgCommands)GrainGage.Commands).Calibration.FinishChamberCalibration().ConfigureAwait(false);
+            await GrainGage.Commands.Calibration.FinishChamberCalibration().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -631,7 +631,7 @@ public class ChamberCalibrationSampleState : ChamberCalibrationState
 
         // A reading of zero is only logged. The row is still added.
         if (
-            Convert.ToDouble(((IGrainMeasurer)GrainGage).MoistureDataSource.Value) ==
+            Convert.ToDouble(GrainGage.MoistureDataSource.Value) ==
             0)
         {
             Logger.LogError("Calibration moisture sample was 0");

@@ -196,15 +196,15 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
 
         // Get the string value of the data and convert it to the display value
         weightDisplay = cycleData?.Weight != null
-            ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(((IGrainMeasurer)_grainGage).WeightDataSource, 
+            ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(_grainGage.WeightDataSource, 
                                                                               cycleData.Weight.GrainGageValue)
             : string.Empty;
         moistureDisplay = cycleData?.Moisture != null
-            ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(((IGrainMeasurer)_grainGage).MoistureDataSource,
+            ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(_grainGage.MoistureDataSource,
                                                                               cycleData.Moisture.GrainGageValue)
             : string.Empty;
         testWeightDisplay = cycleData?.TestWeight != null
-            ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(((IGrainMeasurer)_grainGage).TestWeightDataSource,
+            ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(_grainGage.TestWeightDataSource,
                                                                               cycleData.TestWeight.GrainGageValue)
             : string.Empty;
 
@@ -253,7 +253,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
                                          CycleInfo.CycleType.Cycle,
                                          MaxSubCycleCount,
                                          e.Observer,
-                                         ((IPlotCollector)_grainGage).TotalObservers);
+                                         _grainGage.TotalObservers);
         
         // A right-side (observer 2) cycle result does not get a row of its own. It fills the
         // second-side columns of the newest cycle row, which assumes the left side has already
@@ -330,15 +330,15 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
         if (e.PlotData is not null)
         {
             PlotWeight = e.PlotData.Weight is not null
-                             ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(((IGrainMeasurer)_grainGage).WeightDataSource,
+                             ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(_grainGage.WeightDataSource,
                                                                                                e.PlotData.Weight.GrainGageValue)
                              : Resource.DiagnosticPropertyViewModel_NotifyDisconnected_N_A;
             PlotMoisture = e.PlotData.Moisture is not null
-                               ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(((IGrainMeasurer)_grainGage).MoistureDataSource,
+                               ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(_grainGage.MoistureDataSource,
                                                                                                  e.PlotData.Moisture.GrainGageValue)
                                : Resource.DiagnosticPropertyViewModel_NotifyDisconnected_N_A;
             PlotTestWeight = e.PlotData.TestWeight is not null
-                                 ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(((IGrainMeasurer)_grainGage).TestWeightDataSource,
+                                 ? DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(_grainGage.TestWeightDataSource,
                                                                                                    e.PlotData.TestWeight.GrainGageValue)
                                  : Resource.DiagnosticPropertyViewModel_NotifyDisconnected_N_A;
 
@@ -354,7 +354,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
                                             CycleInfo.CycleType.Plot,
                                             MaxSubCycleCount,
                                             e.Observer,
-                                            ((IPlotCollector)_grainGage).TotalObservers);
+                                            _grainGage.TotalObservers);
 
             // The right-side plot result goes into the newest plot row, if one exists, rather than a new row. Only
             // the plot-row branch copies DisplayCycleNumber2, because plot rows use the plot
@@ -414,7 +414,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
                                       CycleInfo.CycleType.SubCycle,
                                       MaxSubCycleCount,
                                       e.Observer,
-                                      ((IPlotCollector)_grainGage).TotalObservers);
+                                      _grainGage.TotalObservers);
 
         try
         {
