@@ -216,8 +216,7 @@ public class CanData
     public static CanData CreateNmtData(byte[] data, byte sender)
     {
         // GetUniversalCommandId gives 0x700 + sender, for example 0x705 for sender 0x05.
-        var result = new CanData(0, sender, 0, data, PacketType.Nmt);
-        return result;
+        return new CanData(0, sender, 0, data, PacketType.Nmt);
     }
 
     /// <summary>

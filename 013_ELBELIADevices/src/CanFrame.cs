@@ -184,8 +184,7 @@ namespace ELBELIA.Devices
 
 			if (IsCanOpenPacket(packet))
 			{
-				var canOpenFrame = new CanOpenFrame(packet);
-				return canOpenFrame;
+				return new CanOpenFrame(packet);
 			}
 
 			return new IsoCanFrame(packet);
@@ -200,8 +199,7 @@ namespace ELBELIA.Devices
 		{
 			if (IsCanOpenPacket(canPacket))
 			{
-				var canOpenFrame = new CanOpenFrame(canPacket);
-				return canOpenFrame;
+				return new CanOpenFrame(canPacket);
 			}
 
 			return new IsoCanFrame(canPacket);

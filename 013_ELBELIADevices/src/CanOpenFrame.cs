@@ -208,11 +208,10 @@ namespace ELBELIA.Devices
 			packetBytes.AddRange(GenerateCrc(packetBytes));
 			packetBytes.Add(Etx);
 
-			var result = new CanOpenFrame(packetBytes.ToArray(), data.Sender, data.Receiver)
+			return new CanOpenFrame(packetBytes.ToArray(), data.Sender, data.Receiver)
 			{
 				IsRemoteTransmissionRequest = data.IsRemoteTransmissionRequest
 			};
-			return result;
 		}
 
 		private static int GetPdoIdBase(PacketType packetType)

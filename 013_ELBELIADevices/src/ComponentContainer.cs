@@ -948,8 +948,7 @@ public abstract class ComponentContainer : IComponentContainer, ISettingsProvide
 
 		// GetOrAdd may build the factory's object and then discard it if another thread added the
 		// category first. The returned instance is always the one stored in the dictionary.
-		var cat = ImmutableInterlocked.GetOrAdd( ref categories, categoryName, _ => new CategorizedPropertyContainer<TU>( categoryName, categoryDisplayName, sortOrder ) );
-		return cat;
+		return ImmutableInterlocked.GetOrAdd( ref categories, categoryName, _ => new CategorizedPropertyContainer<TU>( categoryName, categoryDisplayName, sortOrder ) );
 	}
 
 	private static DevicePropertyGroup<TU> FindOrAddGroup<TU>( CategorizedPropertyContainer<TU> container, string groupName, string groupDisplayName, int sortOrder ) where TU : IDeviceProperty

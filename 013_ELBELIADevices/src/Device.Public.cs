@@ -159,8 +159,7 @@ public partial class Device
 
 	public virtual PlotValue GetPlotValue(DeviceProperties.IDataSourceProperty dataSource, int observer, int completedCycles)
 	{
-		var value = new PlotValue(dataSource.Value, dataSource.DevicePropertyUnits, ImmutableDictionary<DeviceProperties.DevicePropertyIdentifier, DeviceProperties.DevicePropertyValueCapture>.Empty);
-		return value;
+		return new PlotValue(dataSource.Value, dataSource.DevicePropertyUnits, ImmutableDictionary<DeviceProperties.DevicePropertyIdentifier, DeviceProperties.DevicePropertyValueCapture>.Empty);
 	}
 
 	/// <summary>

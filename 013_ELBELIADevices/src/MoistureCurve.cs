@@ -612,8 +612,7 @@ public class MoistureCurve
     /// </summary>
     public override int GetHashCode()
     {
-        var result = Name != null ? Name.GetHashCode() : 0;
-        return result;
+        return Name != null ? Name.GetHashCode() : 0;
     }
 
     [Localizable(false)]

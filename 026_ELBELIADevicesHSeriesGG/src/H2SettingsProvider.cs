@@ -116,14 +116,13 @@ public partial class H2SettingsProvider: IOrderedSettingPanelProvider, ISettingP
 
 	protected virtual List<ISettingPanelItem> CreatePanelItems()
 	{
-		var items = new List<ISettingPanelItem>
+		return new List<ISettingPanelItem>
 		{
 			new CalibrationSetupGroup(_calibrationProvider, H2, H2.DescriptionProvider, this, SettingsBuilder.ViewFactory, SettingsBuilder.ViewModelLocator, LoggerFactory, _applicationSettingsProvider),
 			new FirmwareListItem(H2, H2, _viewNavigation, SettingsBuilder.ViewFactory, SettingsBuilder.ViewModelLocator, LoggerFactory),
 			new MoistureCurveSetupItem(H2.MoistureCurveConfigurable, H2, SettingsBuilder.ViewFactory, SettingsBuilder.ViewModelLocator, _dispatcher, LoggerFactory),
 			new FactoryResetPanelItem(H2, SettingsBuilder.ViewFactory, SettingsBuilder.ViewModelLocator, LoggerFactory),
 		};
-		return items;
 	}
 
 	protected virtual void Dispose(bool disposing)

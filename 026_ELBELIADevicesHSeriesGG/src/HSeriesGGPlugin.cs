@@ -148,8 +148,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			else
 			{
-				string lastCurve = await mapStorage.GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
-				name = lastCurve;
+				name = await mapStorage.GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			// Without moisture as a data source an empty name is allowed: no curve is activated
 			// and harvest proceeds on the current chamber state.
@@ -493,8 +492,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		private IReadOnlyList<IQuadView> CreateQuadViews()
 		{
 			List<IQuadView> quadViews = new List<IQuadView>();
-			QuadView<RealTimeDataView, RealTimeWeightDataViewModel> item = new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, "RealTimeWeightData", Resource.RealTimeWeightQuadName, true, NavigationOrder.Harvest);
-			quadViews.Add(item);
+			quadViews.Add(new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, "RealTimeWeightData", Resource.RealTimeWeightQuadName, true, NavigationOrder.Harvest));
 			// The cycle data quad also appears for multi-sub-cycle devices even when not in cycle
 			// mode.
 			if (H2.CollectionMode == CollectionMode.Plot || H2.MaxSubCycleCount > 1)
@@ -504,8 +502,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			// The ECU emulator quad is offered only in developer mode.
 			if (ReservedApplicationSettings.GetDeveloperModeEnabled(_applicationSettingsProvider))
 			{
-				EcuEmulatorQuadView item2 = new EcuEmulatorQuadView();
-				quadViews.Add(item2);
+				quadViews.Add(new EcuEmulatorQuadView());
 			}
 			return quadViews;
 		}

@@ -283,8 +283,7 @@ public static class DevicePropertyFormatter
         {
             try
             {
-                var doubleVal = Convert.ToDouble(convertedValue);
-                return doubleVal;
+                return Convert.ToDouble(convertedValue);
             }
             catch (Exception e)
             {

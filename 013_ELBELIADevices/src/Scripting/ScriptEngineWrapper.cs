@@ -222,8 +222,7 @@ namespace ELBELIA.Devices.Scripting
             if (!string.IsNullOrEmpty(assemblyPath))
             {
                 var uri = new Uri(assemblyPath);
-                var localPath = uri.LocalPath;
-                return localPath;
+                return uri.LocalPath;
             }
 
             return string.Empty;

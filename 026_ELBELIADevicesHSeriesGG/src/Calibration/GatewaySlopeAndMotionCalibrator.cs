@@ -48,8 +48,7 @@ public class GatewaySlopeAndMotionCalibrator : ICalibrator
     public ICalibrationState StartCalibration()
     {
         _logger.LogInformation("Beginning slope and motion calibration");
-        var s = new SlopeAndMotionBeginState(_grainGage, _loggerFactory);
-        return s;
+        return new SlopeAndMotionBeginState(_grainGage, _loggerFactory);
     }
 
     public abstract class SlopeAndMotionCalibrationState : CalibrationState
