@@ -71,7 +71,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		{
 			if (payload.DataSources.Contains("Moisture"))
 			{
-				string lastCurveName = await mapStorage.GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
+				string lastCurveName = await mapStorage.GetSetting(LastCurveKey, (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
 				if (string.IsNullOrEmpty(lastCurveName))
 				{
 					return new HarvestResumeState(CanResume: false, Resource.NoMoistureCurveAvailableError);
@@ -148,7 +148,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			}
 			else
 			{
-				name = await mapStorage.GetSetting("Last_Curve", (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
+				name = await mapStorage.GetSetting(LastCurveKey, (string s) => s).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			// Without moisture as a data source an empty name is allowed: no curve is activated
 			// and harvest proceeds on the current chamber state.
@@ -212,7 +212,7 @@ namespace ELBELIA.Devices.HSeriesGG
 				}
 				// The curve is saved as last used only after activation succeeds, so a failed
 				// activation leaves the previous choice for the next resume.
-				await mapStorage.SaveSetting("Last_Curve", curve.Name).ConfigureAwait(continueOnCapturedContext: false);
+				await mapStorage.SaveSetting(LastCurveKey, curve.Name).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			if (_weightTypeSetupViewProvider != null)
 			{
@@ -333,8 +333,8 @@ namespace ELBELIA.Devices.HSeriesGG
 			stringBuilder.Append(prefix);
 			foreach (IActuator actuator in gg.Actuators)
 			{
-				// Actuators of type 0 are left out of the log.
-				if (actuator is IVCGActuator vcgActuator && vcgActuator.ActuatorType != 0)
+				// Actuators of type None are left out of the log.
+				if (actuator is IVCGActuator vcgActuator && vcgActuator.ActuatorType != ActuatorType.None)
 				{
 					stringBuilder.AppendFormat("[{0} OST:{1} OTT:{2} CTT:{3}] ", vcgActuator.Name, vcgActuator.OpenStateTime, vcgActuator.OpenTransitionTime, vcgActuator.CloseTransitionTime);
 				}
@@ -484,7 +484,7 @@ namespace ELBELIA.Devices.HSeriesGG
 			if (isDefault && H2.CollectionMode == CollectionMode.Plot)
 			{
 				quadSetup.Quad1Mode = CycleDataQuadViewModel.QuadViewName;
-				quadSetup.Quad2Mode = "RealTimeWeightData";
+				quadSetup.Quad2Mode = RealTimeDataQuadName;
 			}
 			return Task.CompletedTask;
 		}
@@ -492,7 +492,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		private IReadOnlyList<IQuadView> CreateQuadViews()
 		{
 			List<IQuadView> quadViews = new List<IQuadView>();
-			quadViews.Add(new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, "RealTimeWeightData", Resource.RealTimeWeightQuadName, true, NavigationOrder.Harvest));
+			quadViews.Add(new QuadView<RealTimeDataView, RealTimeWeightDataViewModel>(ButtonIcons.Monitor, RealTimeDataQuadName, Resource.RealTimeWeightQuadName, true, NavigationOrder.Harvest));
 			// The cycle data quad also appears for multi-sub-cycle devices even when not in cycle
 			// mode.
 			if (H2.CollectionMode == CollectionMode.Plot || H2.MaxSubCycleCount > 1)
@@ -523,10 +523,10 @@ namespace ELBELIA.Devices.HSeriesGG
 
 		protected override ImmutableDictionary<string, object>.Builder ComposeSettingsContent(ImmutableDictionary<string, object>.Builder builder)
 		{
-			builder.Add("Actuator", GetAppIconView((AppIcon)242));
-			builder.Add("Calibration", GetAppIconView((AppIcon)116));
-			builder.Add("Info", GetAppIconView((AppIcon)47));
-			builder.Add("Sensors", GetAppIconView((AppIcon)117));
+			builder.Add("Actuator", GetAppIconView(AppIcon.Actuator));
+			builder.Add("Calibration", GetAppIconView(AppIcon.Cog));
+			builder.Add("Info", GetAppIconView(AppIcon.About));
+			builder.Add("Sensors", GetAppIconView(AppIcon.CrossHairsGps));
 			return builder;
 		}
 	}
