@@ -103,8 +103,8 @@ namespace ELBELIA.Devices.HSeriesGG
         IList<IActuator> actuators = _h2.Actuators.Where(actuator => actuator.Categories.Contains(cat.CategoryName)).ToList();
         if (actuators.Count > 0)
         {
-          ActuatorDiagnosticsViewProvider views1 = new(_h2, actuators, ViewFactory, ViewModelLocator, _loggerFactory);
-          views.Add(views1);
+          ActuatorDiagnosticsViewProvider actuatorViewProvider = new(_h2, actuators, ViewFactory, ViewModelLocator, _loggerFactory);
+          views.Add(actuatorViewProvider);
         }
 
         // If we have at least one view, add it to the returned value

@@ -171,14 +171,14 @@ public class CycleDataBrushConverter : IValueConverter
 				return new Thickness(6.0, 0.0, 6.0, 0.0);
 			case ConversionType.FontSize:
 				// Throws for any CycleType other than Plot, Cycle or SubCycle.
-				int num = cycleInfo.Type switch
+				int fontSize = cycleInfo.Type switch
 				{
 					ViewModels.CycleInfo.CycleType.Plot => 24, 
 					ViewModels.CycleInfo.CycleType.Cycle => 22, 
 					ViewModels.CycleInfo.CycleType.SubCycle => 18, 
 					_ => throw new ArgumentOutOfRangeException(), 
 				};
-				return num;
+				return fontSize;
 			case ConversionType.TwinGridWidth:
 				// The second observer's column takes a star share only when there are at least two
 				// observers; otherwise it collapses to zero pixels.
