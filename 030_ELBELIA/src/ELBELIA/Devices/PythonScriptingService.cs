@@ -31,12 +31,12 @@ public sealed class PythonScriptingService : IScriptingService
     /// </summary>
     public IDeviceScriptRunner CreateScriptRunner()
     {
-        var wrapper = new DeviceScriptRunner();
-        wrapper.LoadAssembly(typeof(PythonScriptingService).Assembly);
-        wrapper.LoadAssembly(typeof(IAppServiceProvider).Assembly);
-        wrapper.LoadAssembly(typeof(IDevice).Assembly);
-        wrapper.LoadAssembly(typeof(IronPython.Modules.Builtin).Assembly);
+        var runner = new DeviceScriptRunner();
+        runner.LoadAssembly(typeof(PythonScriptingService).Assembly);
+        runner.LoadAssembly(typeof(IAppServiceProvider).Assembly);
+        runner.LoadAssembly(typeof(IDevice).Assembly);
+        runner.LoadAssembly(typeof(IronPython.Modules.Builtin).Assembly);
 
-        return wrapper;
+        return runner;
     }
 }
