@@ -371,14 +371,14 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
 
                 // The previous curve name is captured before it is overwritten and passed on, so
                 // the next state can still refer to the old curve.
-                var g = Calibrator.MoistureCurveName;
+                var previousCurveName = Calibrator.MoistureCurveName;
                 Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.M2GrainModel = _m2GrainModel;
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
                 Calibrator.MoistureModel = _modelType;
                 return new CalibrationStateTransition(new ChamberMoistureAdjustState(GrainGage, Calibrator,
                     ServiceProvider, LoggerFactory, _configuration, _baseCalibration, _m2GrainModel, _modelType,
-                    g));
+                    previousCurveName));
             }
             case ChamberCalibrationType.MoistureCurve:
             {
@@ -437,14 +437,14 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                     throw new InvalidOperationException();
                 }
 
-                var g = Calibrator.MoistureCurveName;
+                var previousCurveName = Calibrator.MoistureCurveName;
                 Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.M2GrainModel = _m2GrainModel;
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
                 Calibrator.MoistureModel = _modelType;
                 Calibrator.ScioCrop = null;
                 var nextState = new ChamberGrainModelAdjustState(GrainGage, Calibrator, ServiceProvider,
-                    LoggerFactory, _configuration, _baseCalibration, _m2GrainModel, _modelType, g);
+                    LoggerFactory, _configuration, _baseCalibration, _m2GrainModel, _modelType, previousCurveName);
                 return new CalibrationStateTransition(nextState);
             }
             case ChamberCalibrationType.ScioAdjust:
@@ -456,13 +456,13 @@ public partial class ChamberCalibrationStartState : ChamberCalibrationState
                     throw new InvalidOperationException();
                 }
 
-                var g = Calibrator.MoistureCurveName;
+                var previousCurveName = Calibrator.MoistureCurveName;
                 Calibrator.MoistureCurveName = ((string)CalibrationNameProperty.Value!).Trim();
                 Calibrator.ChamberInsertsCount = (int?)ChamberInsertsCountProperty.Value;
                 Calibrator.MoistureModel = _modelType;
                 Calibrator.ScioCrop = (string)ScioCropProperty.Value!;
                 var nextState = new ChamberScioAdjustState(GrainGage, Calibrator, ServiceProvider,
-                    LoggerFactory, _configuration, _baseCalibration, _modelType, g);
+                    LoggerFactory, _configuration, _baseCalibration, _modelType, previousCurveName);
                 return new CalibrationStateTransition(nextState);
             }
             default:
