@@ -85,8 +85,7 @@ namespace ELBELIA.Devices.DeviceProperties
             DisplayName = displayName;
             DevicePropertyUnits = devicePropertyUnits;
 
-            var commandDevicePropertyPoller = poller;
-            Poller = commandDevicePropertyPoller;
+            Poller = poller;
             QueryFunc = queryAction;
             // Has no effect when the poller is null, because the setter writes only to an existing
             // poller.
@@ -510,9 +509,9 @@ namespace ELBELIA.Devices.DeviceProperties
                     try
                     {
                         var stringValue = Formatter.GetValueAsString(value, DevicePropertyFormatter.DisplayUnits);
-                        var thingValue = Formatter.GetValueFromString(stringValue);
+                        var parsedValue = Formatter.GetValueFromString(stringValue);
 
-                        SetValue(thingValue, diagnostic);
+                        SetValue(parsedValue, diagnostic);
                     }
                     catch
                     {
