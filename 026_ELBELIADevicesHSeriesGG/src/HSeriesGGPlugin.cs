@@ -18,6 +18,7 @@ using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Mvvm;
 using DorneBex.Mvvm.Notification;
 using DorneBex.Wpf;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -322,7 +323,7 @@ namespace ELBELIA.Devices.HSeriesGG
 		/// </summary>
 		private void WriteSettingsToBackupLog(IHMGrainGage gg, string prefix = "SETTINGS -> ")
 		{
-			IBackupLog backupLog = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IBackupLog>(_services);
+			IBackupLog backupLog = _services.GetRequiredService<IBackupLog>();
 			if (backupLog == null || gg == null)
 			{
 				return;
