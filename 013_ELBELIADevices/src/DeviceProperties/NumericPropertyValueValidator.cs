@@ -157,13 +157,13 @@ public class NumericPropertyValueValidator<T> : DevicePropertyValueValidator whe
         // becomes 12L and "1.5" becomes 1.5. Both parses use the current culture.
         if (value is string s)
         {
-            if (long.TryParse(s, out var d))
+            if (long.TryParse(s, out var longValue))
             {
-                value = d;
+                value = longValue;
             }
-            else if (double.TryParse(s, out var d1))
+            else if (double.TryParse(s, out var doubleValue))
             {
-                value = d1;
+                value = doubleValue;
             }
         }
 
