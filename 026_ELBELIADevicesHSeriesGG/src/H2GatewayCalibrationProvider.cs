@@ -43,9 +43,9 @@ namespace ELBELIA.Devices.HSeriesGG
       _loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
       // The type-change event exists only on the concrete H2GrainGage; for other implementations
       // the list is built once and never reset.
-      if (_grainGage is H2GrainGage gg2)
+      if (_grainGage is H2GrainGage h2GrainGage)
       {
-        gg2.GrainGageTypeChanged += OnGrainGageTypeChanged;
+        h2GrainGage.GrainGageTypeChanged += OnGrainGageTypeChanged;
       }
     }
 
