@@ -42,7 +42,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
     private string _chamberCalibrationHelpStr;
 
     [ObservableProperty]
-    private string _cycleColorForeground = "#FFFFFF";
+    private string _cycleColorForeground = ColorConstants.White;
 
     private IH2GrainGage _gateway;
 
@@ -75,7 +75,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
         _loggerFactory = loggerFactory;
         ShowCycleIcon = true;
         Status = Resource.RunSample;
-        CycleColor = "#4CAF50";
+        CycleColor = ColorConstants.MaterialGreen;
 
         TestWeightEntryViewModel = new ReferenceValueEntryViewModel(Alta.Properties.Resource.Test_Weight,
             TestWeightDisplayUnits, 1, 200, _loggerFactory.CreateLogger<ReferenceValueEntryViewModel>());
@@ -316,15 +316,15 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
         // disabling silently.
         if (InvalidMoisture || InvalidTestWeight)
         {
-            CycleColorForeground = "#000000";
-            CycleColor = "#FFC107";
+            CycleColorForeground = ColorConstants.Black;
+            CycleColor = ColorConstants.MaterialAmber;
             Status = GetButtonMessage();
 
             return false;
         }
 
-        CycleColorForeground = "#FFFFFF";
-        CycleColor = "#4CAF50";
+        CycleColorForeground = ColorConstants.White;
+        CycleColor = ColorConstants.MaterialGreen;
         Status = Resource.RunSample;
 
         return true;
@@ -419,7 +419,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
         Logger.LogDebug("Performing chamber calibration cycle");
         ShowCycleBusy = true;
         Status = Resource.Cycling;
-        CycleColor = "#f44336";
+        CycleColor = ColorConstants.MaterialRed;
 
 #pragma warning disable CA1416
         // The cycle is abandoned after two minutes so the busy state cannot hang forever.
@@ -437,7 +437,7 @@ public partial class ChamberCalibrationCycleViewModel : CycleDataQuadViewModel, 
 
             ShowCycleBusy = false;
             ShowCycleIcon = true;
-            CycleColor = "#4CAF50";
+            CycleColor = ColorConstants.MaterialGreen;
             Status = Resource.RunSample;
             CycleCommand.InvalidateCanExecute();
             LastValueCommand.InvalidateCanExecute();

@@ -300,24 +300,24 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
             {
                 if (e.Observer == 1)
                 {
-                    CycleColor = "#f44336";
+                    CycleColor = ColorConstants.MaterialRed;
                     Status = Resource.CycleDataQuadViewModel_OnCycleStarted_Left_Flush_Started;
                 }
                 else
                 {
-                    CycleColor = "#4CAF50";
+                    CycleColor = ColorConstants.MaterialGreen;
                     Status = Resource.CycleDataQuadViewModel_OnCycleStarted_Right_Flush_started;
                 }
             }
             else
             {
-                CycleColor = "#4CAF50";
+                CycleColor = ColorConstants.MaterialGreen;
                 Status = Resource.CycleDataQuadViewModel_OnCycleStarted_Flush_started;
             }
         }
         else
         {
-            CycleColor = "#FFC107";
+            CycleColor = ColorConstants.MaterialAmber;
         }
     }
 
@@ -389,7 +389,7 @@ public partial class CycleDataQuadViewModel : ViewModelBase, IQuadView
         Status = Resource.CycleDataQuadViewModel_OnPlotStarted_Plot_Started;
         ShowCycleIcon = true;
 
-        CycleColor = e.FlushCycle ? "#4CAF50" : "#FFC107";
+        CycleColor = e.FlushCycle ? ColorConstants.MaterialGreen : ColorConstants.MaterialAmber;
     }
 
     private void OnSubCycleDataSaved(object sender, SubCycleDataSavedEventArgs e)
