@@ -118,7 +118,7 @@ namespace ELBELIA.Alta
             _fileSystem.File.AppendAllText(_filePath, finalRow + Environment.NewLine);
         }
 
-        private static string GetCleanCsvField(string field, string seperator)
+        private static string GetCleanCsvField(string field, string separator)
         {
             // A null field becomes an empty, unquoted field, while an empty string becomes "", so
             // ["a", null] gives a, and ["a", ""] gives a,"".
@@ -149,7 +149,7 @@ namespace ELBELIA.Alta
             // A field already quoted because of embedded quotes skips the remaining checks.
             if (!addQuotes)
             {
-                addQuotes = stringToAdd.Contains(seperator) ||
+                addQuotes = stringToAdd.Contains(separator) ||
                     stringToAdd.Contains(Environment.NewLine) ||
                     stringToAdd[0] == ' ' ||
                     stringToAdd[^1] == ' ';
@@ -163,19 +163,19 @@ namespace ELBELIA.Alta
             return stringToAdd;
         }
 
-        private static string GetDelimitedCsvRow(IList<string> data, string seperator)
+        private static string GetDelimitedCsvRow(IList<string> data, string separator)
         {
             StringBuilder sb = new StringBuilder();
             // Stops one short so the separator goes between fields and not after the last. ["a",
             // "b c", "x,y"] with "," gives a,b c,"x,y".
             for (int i = 0; i < data.Count - 1; i++)
             {
-                string cleanField = GetCleanCsvField(data[i], seperator);
+                string cleanField = GetCleanCsvField(data[i], separator);
                 sb.Append(cleanField);
-                sb.Append(seperator);
+                sb.Append(separator);
             }
 
-            string lastField = GetCleanCsvField(data[^1], seperator);
+            string lastField = GetCleanCsvField(data[^1], separator);
             sb.Append(lastField);
             return sb.ToString();
         }

@@ -24,9 +24,9 @@ namespace ELBELIA.Alta.Navigation
 
             // Copying the sequence first means it is enumerated once and later changes to the
             // caller's collection do not affect this piece.
-            var temp = new List<PlotPosition>( positions );
-            if( temp.Count == 0 ) throw new ArgumentOutOfRangeException( "positions", Resource.CollectorPiece_CollectorPiece_positions_must_have_at_least_1_item_ );
-            _collectors = temp;
+            var collectors = new List<PlotPosition>( positions );
+            if( collectors.Count == 0 ) throw new ArgumentOutOfRangeException( "positions", Resource.CollectorPiece_CollectorPiece_positions_must_have_at_least_1_item_ );
+            _collectors = collectors;
             IsFlipped = isFlipped;
         }
 

@@ -14,10 +14,10 @@ public interface IPatternNavigator
     /// <param name="collectionOrder">OUT order the pieces.</param>
     /// <param name="start">The starting position.</param>
     /// <param name="current">The current position.</param>
-    /// <param name="currrentPrimaryCollector">The current primary piece position.</param>
+    /// <param name="currentPrimaryCollector">The current primary piece position.</param>
     /// <param name="rightBoundary">The right boundary.</param>
     /// <param name="leftBoundary">The left boundary.</param>
-    CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, int? leftBoundary, int? rightBoundary);
+    CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, int? leftBoundary, int? rightBoundary);
 
     /// <summary>
     /// Harvest order lists pieces as 1,2,3,4 and note-taking order as 4,3,2,1.
@@ -74,8 +74,8 @@ public interface IPatternNavigator
     /// <param name="collectionOrder">The desired collection order for moving forward through the collectors in the collector piece.</param>
     /// <param name="start">The starting position of the collectors.  This will be the primary collector position.</param>
     /// <param name="current">The current position of the primary collector</param>
-    /// <param name="currrentPrimaryCollector">The current primary collector position.</param>
+    /// <param name="currentPrimaryCollector">The current primary collector position.</param>
     /// <returns>The piece containing the collectors based on the desired pattern</returns>
     /// <remarks>This method using the default right vs bottom for where to place secondary collectors.</remarks>
-    CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector);
+    CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector);
 }

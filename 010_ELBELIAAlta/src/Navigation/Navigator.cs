@@ -32,8 +32,8 @@ namespace ELBELIA.Alta.Navigation
         private int _subMapRangeOffset;
         private int _subMapRowOffset;
 
-        public Navigator(INavigationSoundPlayer navigationSoundsPlayer, MapSize size, NavigationPattern pattern, int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, NavigationDirection startPrimary, NavigationDirection startSecondary)
-            : this(navigationSoundsPlayer, size, pattern, collectors, collectionOrder, start, current, currrentPrimaryCollector, startPrimary, startSecondary, null, null)
+        public Navigator(INavigationSoundPlayer navigationSoundsPlayer, MapSize size, NavigationPattern pattern, int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, NavigationDirection startPrimary, NavigationDirection startSecondary)
+            : this(navigationSoundsPlayer, size, pattern, collectors, collectionOrder, start, current, currentPrimaryCollector, startPrimary, startSecondary, null, null)
         {
         }
 
@@ -41,7 +41,7 @@ namespace ELBELIA.Alta.Navigation
         /// Rejects zero or negative map sizes, zero or negative collector counts, and matching
         /// start directions before the pattern navigator is created.
         /// </summary>
-        public Navigator(INavigationSoundPlayer navigationSoundPlayer, MapSize size, NavigationPattern pattern, int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, NavigationDirection startPrimary, NavigationDirection startSecondary, int? leftBoundary, int? rightBoundary)
+        public Navigator(INavigationSoundPlayer navigationSoundPlayer, MapSize size, NavigationPattern pattern, int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, NavigationDirection startPrimary, NavigationDirection startSecondary, int? leftBoundary, int? rightBoundary)
         {
             if (size.RangesDeep <= 0)
             {
@@ -73,14 +73,14 @@ namespace ELBELIA.Alta.Navigation
             _patternNavigator.MapSize = size;
 
             // Start runs last because it needs the pattern, directions and map size already set.
-            this.Collectors = _patternNavigator.Start(collectors, collectionOrder, start, current, currrentPrimaryCollector, leftBoundary, rightBoundary);
+            this.Collectors = _patternNavigator.Start(collectors, collectionOrder, start, current, currentPrimaryCollector, leftBoundary, rightBoundary);
         }
 
         /// <summary>
         /// The sub-map variant of the constructor. Offsets must be set before any position is
         /// converted, because RemoveSubMapOffset reads them.
         /// </summary>
-        public Navigator(INavigationSoundPlayer navigationSoundPlayer, MapSize size, MapDimensions subMapDimensions, NavigationPattern pattern, int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, NavigationDirection startPrimary, NavigationDirection startSecondary, int? leftBoundary, int? rightBoundary)
+        public Navigator(INavigationSoundPlayer navigationSoundPlayer, MapSize size, MapDimensions subMapDimensions, NavigationPattern pattern, int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, NavigationDirection startPrimary, NavigationDirection startSecondary, int? leftBoundary, int? rightBoundary)
         {
             if (size.RangesDeep <= 0)
             {
@@ -107,7 +107,7 @@ namespace ELBELIA.Alta.Navigation
             _patternNavigator.MapSize = CalculateSubMapSize(subMapDimensions);
             // A null boundary stays null after the subtraction, so an unbounded side stays
             // unbounded.
-            Collectors = _patternNavigator.Start(collectors, collectionOrder, RemoveSubMapOffset(start), RemoveSubMapOffset(current), RemoveSubMapOffset(currrentPrimaryCollector), leftBoundary - _subMapRowOffset, rightBoundary - _subMapRowOffset);
+            Collectors = _patternNavigator.Start(collectors, collectionOrder, RemoveSubMapOffset(start), RemoveSubMapOffset(current), RemoveSubMapOffset(currentPrimaryCollector), leftBoundary - _subMapRowOffset, rightBoundary - _subMapRowOffset);
         }
 
         public event EventHandler<CurrentCollectorPieceChangedEventArgs> CurrentCollectorPieceChanged;
@@ -355,18 +355,18 @@ namespace ELBELIA.Alta.Navigation
             var left = LeftBoundary;
             var right = RightBoundary;
             // Works on a copy so that Collectors itself is not advanced.
-            var tmp = _patternNavigator.MoveNextPosition(new CollectorPiece(Collectors));
+            var nextPiece = _patternNavigator.MoveNextPosition(new CollectorPiece(Collectors));
 
-            if (tmp == null)
+            if (nextPiece == null)
             {
                 _navigationSoundPlayer.Disable = false;
                 return null;
             }
 
-            var position = tmp.CurrentCollector;
+            var position = nextPiece.CurrentCollector;
             // Steps back so the pattern navigator's internal direction state matches the real
             // position again.
-            _patternNavigator.MovePreviousPosition(tmp);
+            _patternNavigator.MovePreviousPosition(nextPiece);
             _navigationSoundPlayer.Disable = false;
             RightBoundary = right;
             LeftBoundary = left;
@@ -384,20 +384,20 @@ namespace ELBELIA.Alta.Navigation
             // taken from Collectors.
             var swap = new CollectorPiece(Collectors.Collectors, Collectors.IsFlipped);
             swap.MoveToLastCollector();
-            var tmp = _patternNavigator.MoveNextPosition(swap);
+            var nextPiece = _patternNavigator.MoveNextPosition(swap);
 
-            if (tmp == null)
+            if (nextPiece == null)
             {
                 _navigationSoundPlayer.Disable = false;
                 return null;
             }
 
-            _patternNavigator.MovePreviousPosition(tmp);
+            _patternNavigator.MovePreviousPosition(nextPiece);
             _navigationSoundPlayer.Disable = false;
             RightBoundary = right;
             LeftBoundary = left;
 
-            return ApplySubMapOffset(tmp);
+            return ApplySubMapOffset(nextPiece);
         }
 
         /// <summary>

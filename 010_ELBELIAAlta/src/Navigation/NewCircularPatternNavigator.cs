@@ -11,10 +11,10 @@ namespace ELBELIA.Alta.Navigation;
 /// </summary>
 public class NewCircularPatternNavigator : SerpentinePatternNavigator, IPatternNavigator
 {
-    CollectorPiece IPatternNavigator.Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector)
-        => Start(collectors, collectionOrder, start, current, currrentPrimaryCollector, null, null);
+    CollectorPiece IPatternNavigator.Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector)
+        => Start(collectors, collectionOrder, start, current, currentPrimaryCollector, null, null);
 
-    public new CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, int? leftBoundary, int? rightBoundary)
+    public new CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, int? leftBoundary, int? rightBoundary)
     {
         if (StartingPrimaryDirection is NavigationDirection.Left or NavigationDirection.Right)
         {
@@ -26,6 +26,6 @@ public class NewCircularPatternNavigator : SerpentinePatternNavigator, IPatternN
             throw new NavigationException(Resource.TheCircularPatternNavigatorDoesNotSupportUpOrDownAsSecondaryDirections);
         }
 
-        return base.Start(collectors, collectionOrder, start, current, currrentPrimaryCollector, leftBoundary, rightBoundary);
+        return base.Start(collectors, collectionOrder, start, current, currentPrimaryCollector, leftBoundary, rightBoundary);
     }
 }

@@ -149,16 +149,16 @@ public class SequentialPatternNavigator : IPatternNavigator
         return undoPiece;
     }
 
-    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector)
+    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector)
     {
-        return Start(collectors, collectionOrder, start, current, currrentPrimaryCollector, null, null);
+        return Start(collectors, collectionOrder, start, current, currentPrimaryCollector, null, null);
     }
 
     /// <summary>
     /// Boundaries are set only after seeking, so MoveToPosition runs with whatever boundaries were
     /// set before; a null argument keeps the previous value.
     /// </summary>
-    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, int? leftBoundary, int? rightBoundary)
+    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, int? leftBoundary, int? rightBoundary)
     {
         CollectionOrder = collectionOrder;
         StartPosition = start;

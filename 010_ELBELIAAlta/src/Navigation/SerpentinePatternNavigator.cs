@@ -171,12 +171,12 @@ public class SerpentinePatternNavigator : IPatternNavigator
         return startPiece;
     }
 
-    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector)
+    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector)
     {
-        return Start(collectors, collectionOrder, start, current, currrentPrimaryCollector, null, null);
+        return Start(collectors, collectionOrder, start, current, currentPrimaryCollector, null, null);
     }
 
-    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currrentPrimaryCollector, int? leftBoundary, int? rightBoundary)
+    public CollectorPiece Start(int collectors, NavigationOrder collectionOrder, PlotPosition start, PlotPosition current, PlotPosition currentPrimaryCollector, int? leftBoundary, int? rightBoundary)
     {
         CollectionOrder = collectionOrder;
         StartPosition = start;

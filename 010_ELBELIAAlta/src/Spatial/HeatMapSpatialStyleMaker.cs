@@ -32,8 +32,8 @@ public class HeatMapSpatialStyleMaker
   /// </summary>
   public static Brush GetTextBrush(double value, double min, double max)
   {
-    var num = (max - min) / 9.0;
-    return value > min + 3.0 * num && value < max - 2.0 * num ? Brushes.Black : Brushes.White;
+    var bandWidth = (max - min) / 9.0;
+    return value > min + 3.0 * bandWidth && value < max - 2.0 * bandWidth ? Brushes.Black : Brushes.White;
   }
 
   public SpatialStyle GetSpatialStyle(double value)

@@ -377,7 +377,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
         if (FloatingButton != null)
         {
             FloatingButton.Closed -= WhenFloatingButtonCloses;
-            FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisiblityChanged;
+            FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisibilityChanged;
             FloatingButton.Close();
             FloatingButton = null;
         }
@@ -422,7 +422,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
     {
         if (FloatingButton is { })
         {
-            FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisiblityChanged;
+            FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisibilityChanged;
             FloatingButton.Closed -= WhenFloatingButtonCloses;
 
             ((IView)FloatingButton)?.BindViewModel(null);
@@ -699,7 +699,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
             if (FloatingButton != null)
             {
                 FloatingButton.Closed -= WhenFloatingButtonCloses;
-                FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisiblityChanged;
+                FloatingButton.IsVisibleChanged -= WhenFloatingButtonVisibilityChanged;
                 FloatingButton.Close();
                 FloatingButton = null;
             }
@@ -714,7 +714,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
                 FloatingButton = (IWindowView)_viewFactory.GetViewForViewModel<FloatingCycleButtonViewModel>();
                 ((IView)FloatingButton).BindViewModel(_floatingViewModel.Value);
                 FloatingButton.Closed += WhenFloatingButtonCloses;
-                FloatingButton.IsVisibleChanged += WhenFloatingButtonVisiblityChanged;
+                FloatingButton.IsVisibleChanged += WhenFloatingButtonVisibilityChanged;
                 FloatingButton.Show();
             }
         }
@@ -798,7 +798,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
         DockCycleButton();
     }
 
-    private void WhenFloatingButtonVisiblityChanged(object? sender, DependencyPropertyChangedEventArgs e)
+    private void WhenFloatingButtonVisibilityChanged(object? sender, DependencyPropertyChangedEventArgs e)
     {
         // Only a change to hidden docks the button; becoming visible is ignored.
         if (FloatingButton == null || FloatingButton.IsVisible)

@@ -273,50 +273,50 @@ namespace ELBELIA.Alta.Map.Excel
 			WorksheetAddress addr = AddMapInfo(worksheet, await GetMapInfo(), await GetMapSize());
 			worksheet.Cells[addr.BottomRight.Row, addr.NextColumn + 1]
 			         .SetValue(Alta.Properties.Resource.YieldUnits, isBold: true);
-			string str;
+			string yieldUnitLabel;
 			Unit unit;
 			if (_units == Units.English)
 			{
 				unit = settings.IsForageYield
 					       ? YieldSettings.ForageEnglishYieldUnits.EnglishUnit
 					       : YieldSettings.EnglishYieldUnits.EnglishUnit;
-				str = unit.ToLongString();
+				yieldUnitLabel = unit.ToLongString();
 			}
 			else
 			{
 				unit = YieldSettings.MetricYieldUnits.MetricUnit;
-				str = unit.ToLongString();
+				yieldUnitLabel = unit.ToLongString();
 			}
 
-			worksheet.Cells[addr.BottomRight.Row, addr.NextColumn + 2].SetValue(str);
+			worksheet.Cells[addr.BottomRight.Row, addr.NextColumn + 2].SetValue(yieldUnitLabel);
 			// Leaves one blank row between the map info block and the settings block.
 			int row = addr.BottomLeft.Row + 2;
 			WorksheetAddress range =
 				worksheet.Cells[row, 1].SetValue(Alta.Properties.Resource.YieldSettings, isBold: true, hasTopBorder: true).Range;
 
-			int row2 = range.NextRow;
-			worksheet.Cells[row2, 1].SetValue(Alta.Properties.Resource.StandardBulkDensity);
-			double num1 = _sigFigFormatter.Convert(settings.GetStandardBulkDensity(_units));
-			worksheet.Cells[row2, 2].SetValue(num1);
-			int num2 = worksheet.Cells[row2, 3].SetValue(
+			int bulkDensityRow = range.NextRow;
+			worksheet.Cells[bulkDensityRow, 1].SetValue(Alta.Properties.Resource.StandardBulkDensity);
+			double standardBulkDensity = _sigFigFormatter.Convert(settings.GetStandardBulkDensity(_units));
+			worksheet.Cells[bulkDensityRow, 2].SetValue(standardBulkDensity);
+			int moistureRow = worksheet.Cells[bulkDensityRow, 3].SetValue(
 				                 _units == Units.English
 					                 ? YieldSettings.BulkDensityUnits.EnglishUnit.ToShortString()
 					                 : YieldSettings.BulkDensityUnits.MetricUnit.ToShortString()).Range.NextRow;
 
-			worksheet.Cells[num2, 1].SetValue(Alta.Properties.Resource.StandardMoisture);
-			int row3 = worksheet.Cells[num2, 2].SetValue(settings.StandardMoisture).Range.NextRow;
+			worksheet.Cells[moistureRow, 1].SetValue(Alta.Properties.Resource.StandardMoisture);
+			int plotWidthRow = worksheet.Cells[moistureRow, 2].SetValue(settings.StandardMoisture).Range.NextRow;
 
-			worksheet.Cells[row3, 1].SetValue(Alta.Properties.Resource.PlotWidth);
-			worksheet.Cells[row3, 2].SetValue(_sigFigFormatter.Convert(settings.GetPlotWidth(_units)));
-			int row4 = worksheet.Cells[row3, 3].SetValue(
+			worksheet.Cells[plotWidthRow, 1].SetValue(Alta.Properties.Resource.PlotWidth);
+			worksheet.Cells[plotWidthRow, 2].SetValue(_sigFigFormatter.Convert(settings.GetPlotWidth(_units)));
+			int plotDepthRow = worksheet.Cells[plotWidthRow, 3].SetValue(
 				                   _units == Units.English
 					                   ? YieldSettings.PlotDimensionsUnits.EnglishUnit.ToShortString()
 					                   : YieldSettings.PlotDimensionsUnits.MetricUnit.ToShortString()).Range
 			                   .NextRow;
 
-			worksheet.Cells[row4, 1].SetValue(Alta.Properties.Resource.PlotDepth);
-			worksheet.Cells[row4, 2].SetValue(_sigFigFormatter.Convert(settings.GetPlotDepth(_units)));
-			int row5 = worksheet.Cells[row4, 3].SetValue(
+			worksheet.Cells[plotDepthRow, 1].SetValue(Alta.Properties.Resource.PlotDepth);
+			worksheet.Cells[plotDepthRow, 2].SetValue(_sigFigFormatter.Convert(settings.GetPlotDepth(_units)));
+			int maximumYieldRow = worksheet.Cells[plotDepthRow, 3].SetValue(
 				                   _units == Units.English
 					                   ? YieldSettings.PlotDimensionsUnits.EnglishUnit.ToShortString()
 					                   : YieldSettings.PlotDimensionsUnits.MetricUnit.ToShortString()).Range
@@ -327,23 +327,23 @@ namespace ELBELIA.Alta.Map.Excel
 			double maximumYield = settings.GetMaximumYield(_units);
 			double minimumYield = settings.GetMinimumYield(_units);
 			
-			worksheet.Cells[row5, 1].SetValue(Alta.Properties.Resource.MaximumYield);
-			worksheet.Cells[row5, 2].SetValue(_sigFigFormatter.Convert(maximumYield));
-			int row6 = worksheet.Cells[row5, 3].SetValue(unit.ToShortString()).Range.NextRow;
+			worksheet.Cells[maximumYieldRow, 1].SetValue(Alta.Properties.Resource.MaximumYield);
+			worksheet.Cells[maximumYieldRow, 2].SetValue(_sigFigFormatter.Convert(maximumYield));
+			int minimumYieldRow = worksheet.Cells[maximumYieldRow, 3].SetValue(unit.ToShortString()).Range.NextRow;
 
-			worksheet.Cells[row6, 1].SetValue(Alta.Properties.Resource.MinimumYield);
-			worksheet.Cells[row6, 2].SetValue(_sigFigFormatter.Convert(minimumYield));
-			int row7 = worksheet.Cells[row6, 3].SetValue(unit.ToShortString()).Range.NextRow;
+			worksheet.Cells[minimumYieldRow, 1].SetValue(Alta.Properties.Resource.MinimumYield);
+			worksheet.Cells[minimumYieldRow, 2].SetValue(_sigFigFormatter.Convert(minimumYield));
+			int settingsEndRow = worksheet.Cells[minimumYieldRow, 3].SetValue(unit.ToShortString()).Range.NextRow;
 
 			DevicePropertyUnits units = GetYieldUnits(_units, settings);
-			double value = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(units, minimumYield);
-			double convertedValueInDisplayUnits =
+			double minimumYieldInDisplayUnits = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(units, minimumYield);
+			double maximumYieldInDisplayUnits =
 				DevicePropertyFormatter.GetConvertedValueInDisplayUnits(units, maximumYield);
 
 			// The legend is written before the map, so a cancellation here leaves only the header
 			// part of the sheet.
 			token.ThrowIfCancellationRequested();
-			AddHeatMapLegend(worksheet, new CellLocation(row7 + 1, 1), value, convertedValueInDisplayUnits);
+			AddHeatMapLegend(worksheet, new CellLocation(settingsEndRow + 1, 1), minimumYieldInDisplayUnits, maximumYieldInDisplayUnits);
 
 			NotifyProgress(10);
 			token.ThrowIfCancellationRequested();

@@ -16,7 +16,7 @@ using Views.Setup;
 /// </summary>
 public class MoistureCurveSetupItem : SettingPanelItem
 {
-    private readonly IMoistureCurveConfigurable _gg;
+    private readonly IMoistureCurveConfigurable _grainGage;
 
     private readonly MoistureCurveSetupScreenViewModel _viewModel;
 
@@ -32,7 +32,7 @@ public class MoistureCurveSetupItem : SettingPanelItem
     public MoistureCurveSetupItem(IMoistureCurveConfigurable hmGrainGage, object pluginInterface, IViewFactory viewFactory, IViewModelLocator viewModelLocator, IAsyncDispatcher dispatcher, ILoggerFactory loggerFactory)
         : base(viewFactory, viewModelLocator, loggerFactory)
     {
-        _gg = hmGrainGage;
+        _grainGage = hmGrainGage;
         // One view model is made per item and shared by every view that OnCreateView creates, so
         // the buttons and the screen act on the same state.
         this._viewModel = new MoistureCurveSetupScreenViewModel(hmGrainGage, pluginInterface, dispatcher, loggerFactory);
@@ -56,16 +56,16 @@ public class MoistureCurveSetupItem : SettingPanelItem
     }
 
     /// <inheritdoc cref="SettingPanelItem.DisplayName" />
-    public override string DisplayName => _gg.DisplayName ?? Resource.MoistureCurves;
+    public override string DisplayName => _grainGage.DisplayName ?? Resource.MoistureCurves;
 
     /// <inheritdoc cref="SettingPanelItem.Name" />
-    public override string Name => _gg.DisplayName ?? Resource.MoistureCurves;
+    public override string Name => _grainGage.DisplayName ?? Resource.MoistureCurves;
 
     /// <inheritdoc cref="ISettingPanelItem.HasChildren" />
     public override bool HasChildren => false;
 
     /// <inheritdoc />
-    public override string SubTitle => _gg.SubTitle;
+    public override string SubTitle => _grainGage.SubTitle;
 
     /// <inheritdoc />
     protected override List<ISettingPanelItem> GetChildren() => null;
