@@ -42,8 +42,7 @@ public static class AccountManagerExtensions
         {
             return ProjectUser.LocalUser;
         }
-        var projectUser = new AuthenticatedProjectUser(user, role);
-        return projectUser;
+        return new AuthenticatedProjectUser(user, role);
     }
 
     /// <summary>

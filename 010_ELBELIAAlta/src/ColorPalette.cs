@@ -314,8 +314,7 @@ namespace ELBELIA.Alta
             }
 
             // The start and end points run the gradient left to right across the brush area.
-            var brush = new LinearGradientBrush(gradientStops, new Point(0d, 0d), new Point(1d, 0d));
-            return brush;
+            return new LinearGradientBrush(gradientStops, new Point(0d, 0d), new Point(1d, 0d));
         }
     }
 }

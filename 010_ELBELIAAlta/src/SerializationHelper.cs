@@ -32,8 +32,7 @@ public static class SerializationHelper
 		{
 			input.CopyTo( deflateStream );
 			deflateStream.Close();
-			var output64String = Convert.ToBase64String( output.ToArray() );
-			return output64String;
+			return Convert.ToBase64String( output.ToArray() );
 		}
 	}
 

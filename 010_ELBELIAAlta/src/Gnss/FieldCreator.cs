@@ -356,7 +356,6 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
     /// </summary>
     private double CalculateFieldLength(MapSize mapSize, int stackAlleyCount, double alleyLength, double plotLength, double stackAlleyLength)
     {
-        var result = (alleyLength + plotLength) * mapSize.RangesDeep + stackAlleyCount * stackAlleyLength;
-        return result;
+        return (alleyLength + plotLength) * mapSize.RangesDeep + stackAlleyCount * stackAlleyLength;
     }
 }

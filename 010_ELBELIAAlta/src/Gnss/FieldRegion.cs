@@ -174,8 +174,7 @@ public class FieldRegion
 		double distanceToRight = GeoMath.GetCrossTrackError(TopLeft, TopRight, point).Meters;
 		double distanceToBottom = GeoMath.GetCrossTrackError(BottomLeft, TopLeft, point).Meters;
 		double distanceToTop = GeoMath.GetCrossTrackError(BottomRight, TopRight, point).Meters;
-		bool containsPoint = distanceToLeft < RegionInclusionEpsilon && distanceToRight > -RegionInclusionEpsilon && distanceToBottom > -RegionInclusionEpsilon && distanceToTop < RegionInclusionEpsilon;
-		return containsPoint;
+		return distanceToLeft < RegionInclusionEpsilon && distanceToRight > -RegionInclusionEpsilon && distanceToBottom > -RegionInclusionEpsilon && distanceToTop < RegionInclusionEpsilon;
 	}
 
 	public bool ContainsTripPoint(Point2D point)

@@ -46,8 +46,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			double converted = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(AlleyLengthUnits, AlleyLength);
-			return converted;
+			return DevicePropertyFormatter.GetConvertedValueInDisplayUnits(AlleyLengthUnits, AlleyLength);
 		}
 	}
 
@@ -58,8 +57,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			string converted = DevicePropertyFormatter.ConvertToDisplayUnitsShort(AlleyLengthUnits);
-			return converted;
+			return DevicePropertyFormatter.ConvertToDisplayUnitsShort(AlleyLengthUnits);
 		}
 	}
 
@@ -71,8 +69,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			double converted = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(PlotLengthUnits, Length);
-			return converted;
+			return DevicePropertyFormatter.GetConvertedValueInDisplayUnits(PlotLengthUnits, Length);
 		}
 	}
 
@@ -83,8 +80,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			string converted = DevicePropertyFormatter.ConvertToDisplayUnitsShort(PlotLengthUnits);
-			return converted;
+			return DevicePropertyFormatter.ConvertToDisplayUnitsShort(PlotLengthUnits);
 		}
 	}
 
@@ -95,8 +91,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			double converted = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(PlotWidthUnits, RowWidth);
-			return converted;
+			return DevicePropertyFormatter.GetConvertedValueInDisplayUnits(PlotWidthUnits, RowWidth);
 		}
 	}
 
@@ -107,8 +102,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			string converted = DevicePropertyFormatter.ConvertToDisplayUnitsShort(PlotWidthUnits);
-			return converted;
+			return DevicePropertyFormatter.ConvertToDisplayUnitsShort(PlotWidthUnits);
 		}
 	}
 
@@ -119,8 +113,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			double converted = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(PlotWidthUnits, Width);
-			return converted;
+			return DevicePropertyFormatter.GetConvertedValueInDisplayUnits(PlotWidthUnits, Width);
 		}
 	}
 
@@ -131,8 +124,7 @@ public struct PlotDimension : IEquatable<PlotDimension>
 	{
 		get
 		{
-			string converted = DevicePropertyFormatter.ConvertToDisplayUnitsShort(PlotWidthUnits);
-			return converted;
+			return DevicePropertyFormatter.ConvertToDisplayUnitsShort(PlotWidthUnits);
 		}
 	}
 

@@ -198,8 +198,7 @@ namespace ELBELIA.Alta.Map
 
             // The map is treated as having moisture exactly when a Moisture trait exists, whether
             // or not any plot has a value.
-            var newProvider = new AverageProvider(units, storageAccess, settings, moistureTrait != null, repetitiveId);
-            return newProvider;
+            return new AverageProvider(units, storageAccess, settings, moistureTrait != null, repetitiveId);
         }
 
         /// <summary>

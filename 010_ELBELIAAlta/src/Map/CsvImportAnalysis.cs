@@ -712,8 +712,7 @@ public partial class CsvImportAnalysis
 
                 var column1 = Payload.Header[item1.Key];
                 var column2 = Payload.Header[item2.Key];
-                Tuple<string, string> pair = new(column1, column2);
-                return pair;
+                return new(column1, column2);
             }
         }
 

@@ -143,9 +143,8 @@ namespace ELBELIA.Alta.Map
             {
                 return 0;
             }
-            int adjustedRange = (physicalRange - 1) * CurrentSelectedMap.RangeIncrement + CurrentSelectedMap.StartPlotPosition.Range;
 
-            return adjustedRange;
+            return (physicalRange - 1) * CurrentSelectedMap.RangeIncrement + CurrentSelectedMap.StartPlotPosition.Range;
         }
 
         public int CalculateDisplayRangePosition(int physicalRange)
@@ -195,8 +194,7 @@ namespace ELBELIA.Alta.Map
                     physicalRow--;
                 }
 
-                var adjustedRow = (physicalRow - 1) * increment / 2 + CurrentSelectedMap.StartPlotPosition.Row;
-                return adjustedRow;
+                return (physicalRow - 1) * increment / 2 + CurrentSelectedMap.StartPlotPosition.Row;
             }
 
 
@@ -510,9 +508,8 @@ namespace ELBELIA.Alta.Map
             // The inverse of the display formula, kept as a double so that values between steps
             // can be detected. With start 101 and increment 2, display 105 gives 3.0 and display
             // 104 gives 2.5.
-            double adjustedRange = (double) (displayRange - adjustBy + denominator) / denominator;
 
-            return adjustedRange; 
+            return (double) (displayRange - adjustBy + denominator) / denominator;
         }
 
         public int CalculatePhysicalRangePosition(int displayRange)
@@ -560,8 +557,7 @@ namespace ELBELIA.Alta.Map
 
             // The row inverse is linear and ignores four-row pairing. Four-row strings are routed
             // elsewhere by the string overload.
-            double adjustedRow = (double) (displayRow - adjustBy + denominator) / denominator;
-            return adjustedRow;
+            return (double) (displayRow - adjustBy + denominator) / denominator;
         }
 
         public int CalculatePhysicalRowPosition(int displayRow)
@@ -683,9 +679,8 @@ namespace ELBELIA.Alta.Map
                     CalculateStandardPlotId(new PlotPosition(1, 1));
                 }
             }
-            var plotId = plotIdGuess - _plotIdError.Value;
 
-            return plotId;
+            return plotIdGuess - _plotIdError.Value;
         }
 
         public PlotPosition FourRowCalculatePhysical(string position)

@@ -52,9 +52,8 @@ namespace ELBELIA.Alta.Map
                 // The value is stored as bool.ToString() by SetRandomNavigation, so
                 // Convert.ToBoolean reads it back; a value saved in another form would fail to
                 // convert.
-                var isEnabled = await storageAccess.CachedStorage.GetSetting(RandomNavigation, Convert.ToBoolean);
 
-                return isEnabled;
+                return await storageAccess.CachedStorage.GetSetting(RandomNavigation, Convert.ToBoolean);
             }
 
             return false;

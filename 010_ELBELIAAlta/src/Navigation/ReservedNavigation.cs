@@ -39,8 +39,7 @@ public static class ReservedNavigation
 		{
 			// A missing or empty setting yields null rather than an empty list; callers must
 			// handle both.
-			var json = await database.GetSetting(ExecutedNavigationsSetting, s => string.IsNullOrEmpty(s) ? null : ExecutedNavigationData.DeserializeList(s));
-			return json;
+			return await database.GetSetting(ExecutedNavigationsSetting, s => string.IsNullOrEmpty(s) ? null : ExecutedNavigationData.DeserializeList(s));
 		}
 		catch (Exception displayException)
 		{

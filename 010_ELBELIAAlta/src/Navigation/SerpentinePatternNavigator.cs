@@ -194,9 +194,8 @@ public class SerpentinePatternNavigator : IPatternNavigator
 
         // If current cannot be found in either order, the navigator begins at the start piece
         // instead of returning null.
-        CollectorPiece result = MoveToPosition(current) ?? GetStartPiece(collectionOrder, collectors, start);
 
-        return result;
+        return MoveToPosition(current) ?? GetStartPiece(collectionOrder, collectors, start);
     }
 
     #endregion

@@ -136,9 +136,8 @@ public class HarvestScreenButton<TView, TViewModel> : HarvestButton
     {
         // CancellationToken.None means a caller cannot abandon the wait; a failure in the view
         // build reaches every caller through this await.
-        var screen = await _lazyScreen.WithCancellation(CancellationToken.None);
 
-        return screen;
+        return await _lazyScreen.WithCancellation(CancellationToken.None);
     }
 
     private void OnScreenHide() => _onHideAction?.Invoke();

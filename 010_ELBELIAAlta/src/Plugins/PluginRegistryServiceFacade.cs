@@ -118,9 +118,8 @@ public class PluginRegistryServiceFacade<T> : IPluginRegistryServiceFacade<T> wh
 
         // Null when the plugin has no service of type T, or when the found object does not
         // implement IPluginService<T>.
-        var pluginService = _pluginRegistry.FindServiceForPlugin<T>(plugin) as IPluginService<T>;
 
-        return pluginService;
+        return _pluginRegistry.FindServiceForPlugin<T>(plugin) as IPluginService<T>;
     }
     #endregion
 

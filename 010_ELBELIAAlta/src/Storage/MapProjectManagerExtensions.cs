@@ -22,7 +22,6 @@ public static class MapProjectManagerExtensions
         // The scope spans the await, so code running inside OpenMapProject reads this notifier; it
         // is cleared once the open completes or throws.
         using var _ = MapProgressContext.EnableProgressContext(progressNotifier);
-        var mapProject = await mapProjectManager.OpenMapProject(mapProjectIdentifier, subMapIdentifier);
-        return mapProject;
+        return await mapProjectManager.OpenMapProject(mapProjectIdentifier, subMapIdentifier);
     }
 }

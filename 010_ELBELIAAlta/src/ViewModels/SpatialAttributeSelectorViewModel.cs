@@ -30,8 +30,7 @@ public sealed partial class SpatialAttributeSelectorViewModel : ScreenViewModel<
 
     public static SpatialAttributeSelectorMessage GetScreenMessage(SpatialAttributeViewModel selected, IList<SpatialAttributeViewModel> traitsAndIds)
     {
-        SpatialAttributeSelectorMessage message = new SpatialAttributeSelectorMessage(selected, traitsAndIds);
-        return message;
+        return new SpatialAttributeSelectorMessage(selected, traitsAndIds);
     }
 
     public override Task OnAppeared(SpatialAttributeSelectorMessage message)

@@ -162,8 +162,7 @@ public static class ExcelExtensions
     /// </summary>
     public static Color ToDrawingColor(this System.Windows.Media.Color color)
     {
-        Color drawingColor = Color.FromArgb(color.A, color.R, color.G, color.B);
 
-        return drawingColor;
+        return Color.FromArgb(color.A, color.R, color.G, color.B);
     }
 }

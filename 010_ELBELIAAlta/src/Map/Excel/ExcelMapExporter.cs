@@ -397,9 +397,7 @@ namespace ELBELIA.Alta.Map.Excel
 				}
 			}
 
-			SortedDictionary<double, MediaColor> data =
-				HeatMapColorProvider.CreateColors(min, max, numRanges);
-			return data;
+			return HeatMapColorProvider.CreateColors(min, max, numRanges);
 		}
 
 		/// <summary>
@@ -457,8 +455,7 @@ namespace ELBELIA.Alta.Map.Excel
 				pkg.Workbook.Worksheets.Add(sheetname);
 				ExcelWorksheet existing = pkg.Workbook.Worksheets[sheetname];
 				existing.Name = sheetname;
-				IWorksheet sheet = new Worksheet(existing);
-				return sheet;
+				return new Worksheet(existing);
 			}
 
 			// With no package the sheet is created on its own, not attached to a workbook.
@@ -485,8 +482,7 @@ namespace ELBELIA.Alta.Map.Excel
 				unit = Unit.BushelsPerAcre;
 			}
 
-			var units1 = new DevicePropertyUnits(unit);
-			return units1;
+			return new DevicePropertyUnits(unit);
 		}
 
 		/// <summary>
@@ -565,8 +561,7 @@ namespace ELBELIA.Alta.Map.Excel
 				currentRow++;
 			}
 
-			var tempRange = new WorksheetAddress {From = legendTopLeft, To = new CellLocation(currentRow, i + 1)};
-			return tempRange;
+			return new WorksheetAddress {From = legendTopLeft, To = new CellLocation(currentRow, i + 1)};
 		}
 
 		/// <summary>

@@ -46,8 +46,7 @@ public class MapCreate
 
         // Project creation runs on a worker thread; after the map is created the callback saves
         // the range/row identifier into its storage.
-        var systemMapInfo = await Task.Run(() => _mapProjectManager.CreateNewMap(mapRequestBuilder(info, (s, _) => ((Storage.Map.IIdentifierStorage)s).SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier))));
-        return systemMapInfo;
+        return await Task.Run(() => _mapProjectManager.CreateNewMap(mapRequestBuilder(info, (s, _) => ((Storage.Map.IIdentifierStorage)s).SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier))));
     }
 
     /// <summary>

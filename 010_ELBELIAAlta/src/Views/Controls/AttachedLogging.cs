@@ -24,8 +24,7 @@ namespace ELBELIA.Alta.Views.Controls
 			ILogger objectLogger = (ILogger)obj.GetValue(LoggerProperty);
 			// Falls back to NullLogger, which discards everything, so logging from an element with
 			// no logger attached is silent rather than an error.
-			ILogger logger = objectLogger ?? NullLogger.Instance;
-			return logger;
+			return objectLogger ?? NullLogger.Instance;
 		}
 
 		public static void SetLogger(DependencyObject obj, ILogger value)

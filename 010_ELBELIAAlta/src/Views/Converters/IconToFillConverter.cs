@@ -40,8 +40,7 @@ namespace ELBELIA.Alta.Views.Converters
 					new GradientStop((Color)ColorConverter.ConvertFromString("#AFF0FFF0"), 1),
 				];
 
-				RadialGradientBrush fillBrush = new RadialGradientBrush(gradientStops);
-				return fillBrush;
+				return new RadialGradientBrush(gradientStops);
 			}
 
 			return null;
