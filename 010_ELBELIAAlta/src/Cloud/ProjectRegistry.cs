@@ -221,7 +221,7 @@ public class ProjectRegistry : IProjectRegistry
     public async Task<FilePath> GetProjectFilePath(string projectId, string projectName)
     {
         var dir = await GetProjectDirectory(projectId);
-        return (FilePath)dir.CombineWithFilePath(GetProjectFileName(projectName));
+        return dir.CombineWithFilePath(GetProjectFileName(projectName));
     }
 
     /// <inheritdoc />

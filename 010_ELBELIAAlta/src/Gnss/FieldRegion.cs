@@ -295,8 +295,8 @@ public class FieldRegion
 		{
 			GnssPosition newPoint = GeoMath.GetDestinationCoordinate(new Point2D(currentX, currentY), ABLine.BottomToTopBearing, rangeFromFront);
 
-			currentX = ((Point2D)newPoint).X;
-			currentY = ((Point2D)newPoint).Y;
+			currentX = newPoint.X;
+			currentY = newPoint.Y;
 
 			// Snaps a near-equal latitude back to the region's bottom-left value so rounding from
 			// the geodesic step does not leave a tiny offset.
@@ -313,8 +313,8 @@ public class FieldRegion
 		{
 			GnssPosition newPoint = GeoMath.GetDestinationCoordinate(new Point2D(currentX, currentY), ABLine.LeftToRightBearing, rowFromLeft);
 
-			currentX = ((Point2D)newPoint).X;
-			currentY = ((Point2D)newPoint).Y;
+			currentX = newPoint.X;
+			currentY = newPoint.Y;
 		}
 
 		// create the rectangle

@@ -124,7 +124,7 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
             return GetStandardPlotIdFromPlotKey(key, displayConverter) ?? string.Empty;
         }
 
-        var identifierData = await ((IIdentifierStorage)mapAccess).GetIdentifierData(
+        var identifierData = await mapAccess.GetIdentifierData(
             new IdentifierDataKey(identifier.Name, key)).ConfigureAwait(false);
         if (identifierData != null)
         {

@@ -154,7 +154,7 @@ namespace ELBELIA.Alta.Map
         {
             // Checks a null position first; a null context then makes both range and row checks
             // return false, so the plot counts as inside.
-            if(plotPosition == (PlotPosition) null)
+            if(plotPosition == null)
                 return true;
 
             if(IsRangeOutsideSubmap(plotPosition.Range, subMapContext))

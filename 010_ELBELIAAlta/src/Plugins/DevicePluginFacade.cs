@@ -77,9 +77,9 @@ public class DevicePluginFacade<T> : PluginRegistryPluginFacade<T>,
     /// Casts each interface to IEnableable; an interface that does not implement it throws
     /// InvalidCastException here.
     /// </summary>
-    public IList<T> EnabledInterfaces => Interfaces.Where(pi => ((IEnableable)pi).IsEnabled).ToList();
+    public IList<T> EnabledInterfaces => Interfaces.Where(pi => pi.IsEnabled).ToList();
 
-    public IList<IPlugin<T>> EnabledPlugins => LoadedPlugins.Where(pi => ((IEnableable)pi.PluginInterface).IsEnabled).ToList();
+    public IList<IPlugin<T>> EnabledPlugins => LoadedPlugins.Where(pi => pi.PluginInterface.IsEnabled).ToList();
 
     #endregion
     #region Private Methods

@@ -82,7 +82,7 @@ public abstract class DiagnosticViewProvider : IDiagnosticViewProvider, IDisposa
         {
             _viewModels.Add(view.ViewModel);
             // The view model must implement IDisposable; otherwise this cast throws.
-            _compositeDisposable.Add((IDisposable)view.ViewModel);
+            _compositeDisposable.Add(view.ViewModel);
         }
 
         // Initialization runs in the background so the view returns at once, possibly before it is

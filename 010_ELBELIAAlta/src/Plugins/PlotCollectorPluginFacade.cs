@@ -174,7 +174,7 @@ public class PlotCollectorPluginFacade :
                 try
                 {
                     // close the attachment
-                    await ((IEnableable)attachment).Disable().ConfigureAwait(false);
+                    await attachment.Disable().ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -205,7 +205,7 @@ public class PlotCollectorPluginFacade :
 
                 try
                 {
-                    await ((IEnableable)attachment).Disable().ConfigureAwait(false);
+                    await attachment.Disable().ConfigureAwait(false);
                 }
                 catch
                 {

@@ -119,7 +119,7 @@ public class PluginRegistryServiceFacade<T> : IPluginRegistryServiceFacade<T> wh
         // Null when the plugin has no service of type T, or when the found object does not
         // implement IPluginService<T>.
 
-        return _pluginRegistry.FindServiceForPlugin<T>(plugin) as IPluginService<T>;
+        return _pluginRegistry.FindServiceForPlugin<T>(plugin);
     }
     #endregion
 

@@ -712,7 +712,7 @@ public partial class HarvestViewModel : ScreenViewModel<HarvestMessage>, IHarves
             if (FloatingButton == null)
             {
                 FloatingButton = (IWindowView)_viewFactory.GetViewForViewModel<FloatingCycleButtonViewModel>();
-                ((IView)FloatingButton).BindViewModel(_floatingViewModel.Value);
+                FloatingButton.BindViewModel(_floatingViewModel.Value);
                 FloatingButton.Closed += WhenFloatingButtonCloses;
                 FloatingButton.IsVisibleChanged += WhenFloatingButtonVisibilityChanged;
                 FloatingButton.Show();

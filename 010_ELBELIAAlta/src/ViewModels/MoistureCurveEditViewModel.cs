@@ -1265,7 +1265,7 @@ namespace ELBELIA.Alta.ViewModels
                 {
                     Error = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                         Properties.Resource.MoistureCurveEditViewModel_LoadMoisturePointArrayAndCheckValidity_Moisture_point_out_of_range___Max_value_is___0_,
-                        (((float)short.MaxValue) / 100f).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture));
+                        (short.MaxValue / 100f).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture));
                     _arePointsInvalid = true;
                 }
                 // The voltage must fit in a short once scaled by 1000. That caps it at 32.767; the
@@ -1274,7 +1274,7 @@ namespace ELBELIA.Alta.ViewModels
                 {
                     Error = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                         Properties.Resource.MoistureCurveEditViewModel_LoadMoisturePointArrayAndCheckValidity_Voltage_point_out_of_range___Max_value_is___0_,
-                        Math.Floor(((float)short.MaxValue) / 1000f).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture));
+                        Math.Floor(short.MaxValue / 1000f).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture));
                     _arePointsInvalid = true;
                 }
                 // Chart points are added only when arrays are passed. CheckMoisturePointValidity

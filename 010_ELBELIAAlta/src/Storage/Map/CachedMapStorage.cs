@@ -43,7 +43,7 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task ClearCollectionInfo()
     {
-        return ((ICollectionStorage)_storage).ClearCollectionInfo();
+        return _storage.ClearCollectionInfo();
     }
 
     /// <summary>
@@ -52,100 +52,100 @@ public class CachedMapStorage : IGeoMapStorage
     /// </summary>
     public event EventHandler<PlotDataChangedEventArgs<IdentifierDataKey>> IdentifierDataChanged
     {
-        add => ((IIdentifierStorage)_storage).IdentifierDataChanged += value;
-        remove => ((IIdentifierStorage)_storage).IdentifierDataChanged -= value;
+        add => _storage.IdentifierDataChanged += value;
+        remove => _storage.IdentifierDataChanged -= value;
     }
 
     public event EventHandler<IdentifierDeletedEventArgs> IdentifierDeleted
     {
-        add => ((IIdentifierStorage)_storage).IdentifierDeleted += value;
-        remove => ((IIdentifierStorage)_storage).IdentifierDeleted -= value;
+        add => _storage.IdentifierDeleted += value;
+        remove => _storage.IdentifierDeleted -= value;
     }
 
     public event EventHandler<IdentifierSavedEventArgs> IdentifierSaved
     {
-        add => ((IIdentifierStorage)_storage).IdentifierSaved += value;
-        remove => ((IIdentifierStorage)_storage).IdentifierSaved -= value;
+        add => _storage.IdentifierSaved += value;
+        remove => _storage.IdentifierSaved -= value;
     }
 
     public Task DeleteIdentifier(string identifierName)
     {
-        return ((IIdentifierStorage)_storage).DeleteIdentifier(identifierName);
+        return _storage.DeleteIdentifier(identifierName);
     }
 
     public Task DeleteIdentifierData(IdentifierDataKey identifierDataKey)
     {
-        return ((IIdentifierStorage)_storage).DeleteIdentifierData(identifierDataKey);
+        return _storage.DeleteIdentifierData(identifierDataKey);
     }
 
     public ValueTask DoInTransaction(Func<CancellationToken, ValueTask<TransactionCompletionBehavior>> action, CancellationToken cancellationToken)
     {
-        return ((IMapStorage)_storage).DoInTransaction(action, cancellationToken);
+        return _storage.DoInTransaction(action, cancellationToken);
     }
 
     public Task DeletePlot(PlotKey plotKey)
     {
-        return ((IMapStorage)_storage).DeletePlot(plotKey);
+        return _storage.DeletePlot(plotKey);
     }
 
     public Task DeleteQuickNote(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).DeleteQuickNote(plotKey, repetitiveId);
+        return _storage.DeleteQuickNote(plotKey, repetitiveId);
     }
 
     public Task DeleteSetting(string name)
     {
-        return ((IMapStorage)_storage).DeleteSetting(name);
+        return _storage.DeleteSetting(name);
     }
 
     public Task DeleteSubMapInfo(SubMapIdentifier name)
     {
-        return ((IMapStorage)_storage).DeleteSubMapInfo(name);
+        return _storage.DeleteSubMapInfo(name);
     }
 
     public Task DeleteTemplate(string templateName)
     {
-        return ((IMapStorage)_storage).DeleteTemplate(templateName);
+        return _storage.DeleteTemplate(templateName);
     }
 
     public event EventHandler<PlotDataChangedEventArgs<TraitDataKey>> TraitDataChanged
     {
-        add => ((ITraitStorage)_storage).TraitDataChanged += value;
-        remove => ((ITraitStorage)_storage).TraitDataChanged -= value;
+        add => _storage.TraitDataChanged += value;
+        remove => _storage.TraitDataChanged -= value;
     }
 
     public event EventHandler<TraitDeletedEventArgs> TraitDeleted
     {
-        add => ((ITraitStorage)_storage).TraitDeleted += value;
-        remove => ((ITraitStorage)_storage).TraitDeleted -= value;
+        add => _storage.TraitDeleted += value;
+        remove => _storage.TraitDeleted -= value;
     }
 
     public event EventHandler<TraitSavedEventArgs> TraitSaved
     {
-        add => ((ITraitStorage)_storage).TraitSaved += value;
-        remove => ((ITraitStorage)_storage).TraitSaved -= value;
+        add => _storage.TraitSaved += value;
+        remove => _storage.TraitSaved -= value;
     }
 
     public event EventHandler<QuickNoteChangedEventArgs> QuickNoteChanged
     {
-        add => ((ITraitStorage)_storage).QuickNoteChanged += value;
-        remove => ((ITraitStorage)_storage).QuickNoteChanged -= value;
+        add => _storage.QuickNoteChanged += value;
+        remove => _storage.QuickNoteChanged -= value;
     }
 
     public event EventHandler<SequenceNumberChangedEventArgs> SequenceNumberChanged
     {
-        add => ((ITraitStorage)_storage).SequenceNumberChanged += value;
-        remove => ((ITraitStorage)_storage).SequenceNumberChanged -= value;
+        add => _storage.SequenceNumberChanged += value;
+        remove => _storage.SequenceNumberChanged -= value;
     }
 
     public Task DeleteTrait(string traitName)
     {
-        return ((ITraitStorage)_storage).DeleteTrait(traitName);
+        return _storage.DeleteTrait(traitName);
     }
 
     public Task DeletePlotData(TraitDataKey traitDataKey)
     {
-        return ((ITraitStorage)_storage).DeletePlotData(traitDataKey);
+        return _storage.DeletePlotData(traitDataKey);
     }
 
     /// <summary>
@@ -160,62 +160,62 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<IReadOnlyList<PlotKey>> FindPlotsByStringIdentifier(string identifierName, string filterValue, StringFilterComparison comparison)
     {
-        return ((IIdentifierStorage)_storage).FindPlotsByStringIdentifier(identifierName, filterValue, comparison);
+        return _storage.FindPlotsByStringIdentifier(identifierName, filterValue, comparison);
     }
 
     public Task<GrainGageData> GetAllGrainGageData(PlotKey plotKey)
     {
-        return ((ITraitStorage)_storage).GetAllGrainGageData(plotKey);
+        return _storage.GetAllGrainGageData(plotKey);
     }
 
     public Task<IReadOnlyList<Identifier>> GetAllIdentifiers()
     {
-        return ((IIdentifierStorage)_storage).GetAllIdentifiers();
+        return _storage.GetAllIdentifiers();
     }
 
     public Task<IReadOnlyList<SubMapInfo>> GetAllSubMapInfo()
     {
-        return ((IMapStorage)_storage).GetAllSubMapInfo();
+        return _storage.GetAllSubMapInfo();
     }
 
     public Task<IReadOnlyList<Template>> GetAllTemplates()
     {
-        return ((IMapStorage)_storage).GetAllTemplates();
+        return _storage.GetAllTemplates();
     }
 
     public Task<IReadOnlyList<Trait>> GetAllTraits()
     {
-        return ((ITraitStorage)_storage).GetAllTraits();
+        return _storage.GetAllTraits();
     }
 
     public Task<CollectionMode?> GetCurrentCollectionMode()
     {
-        return ((ICollectionStorage)_storage).GetCurrentCollectionMode();
+        return _storage.GetCurrentCollectionMode();
     }
 
     public Task<string?> GetCurrentMoistureCurveName()
     {
-        return ((ICollectionStorage)_storage).GetCurrentMoistureCurveName();
+        return _storage.GetCurrentMoistureCurveName();
     }
 
     public Task<Template?> GetCurrentTemplate()
     {
-        return ((ICollectionStorage)_storage).GetCurrentTemplate();
+        return _storage.GetCurrentTemplate();
     }
 
     public Task<CycleCounts> GetCycleCounts(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((IMapStorage)_storage).GetCycleCounts(plotKey, repetitiveId);
+        return _storage.GetCycleCounts(plotKey, repetitiveId);
     }
 
     public Task<TraitData?> GetCycleData(TraitDataKey traitDataKey, int cycle)
     {
-        return ((ITraitStorage)_storage).GetCycleData(traitDataKey, cycle);
+        return _storage.GetCycleData(traitDataKey, cycle);
     }
 
     public Task<Identifier?> GetIdentifier(string identifierName)
     {
-        return ((IIdentifierStorage)_storage).GetIdentifier(identifierName);
+        return _storage.GetIdentifier(identifierName);
     }
 
     public Task<IdentifierData?> GetIdentifierData(IdentifierDataKey identifierDataKey)
@@ -227,7 +227,7 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<IReadOnlyList<IdentifierData>> GetIdentifierDataForPlot(PlotKey plotKey)
     {
-        return ((IIdentifierStorage)_storage).GetIdentifierDataForPlot(plotKey);
+        return _storage.GetIdentifierDataForPlot(plotKey);
     }
 
     /// <summary>
@@ -235,12 +235,12 @@ public class CachedMapStorage : IGeoMapStorage
     /// </summary>
     public Task<int> GetLastSequenceNumber(NavigationOrder navigationOrder)
     {
-        return ((ICollectionStorage)_storage).GetLastSequenceNumber(navigationOrder);
+        return _storage.GetLastSequenceNumber(navigationOrder);
     }
 
     public Task<MapInfo?> GetMapInfo()
     {
-        return ((IMapStorage)_storage).GetMapInfo();
+        return _storage.GetMapInfo();
     }
 
     public async Task<double?> GetMoistureData(PlotKey plotKey, RepetitiveId repetitiveId)
@@ -272,7 +272,7 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<int?> GetObserverForPlot(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).GetObserverForPlot(plotKey, repetitiveId);
+        return _storage.GetObserverForPlot(plotKey, repetitiveId);
     }
 
     public Task<Plot?> GetPlot(PlotKey plotKey)
@@ -282,17 +282,17 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<Plot?> GetPlot(int sequenceNumber, NavigationOrder navigationOrder)
     {
-        return ((IMapStorage)_storage).GetPlot(sequenceNumber, navigationOrder);
+        return _storage.GetPlot(sequenceNumber, navigationOrder);
     }
 
     public Task<PlotKey?> GetPlotKey(int sequenceNumber, NavigationOrder navigationOrder)
     {
-        return ((IMapStorage)_storage).GetPlotKey(sequenceNumber, navigationOrder);
+        return _storage.GetPlotKey(sequenceNumber, navigationOrder);
     }
 
     public Task<IReadOnlyList<PlotKey>> GetPlotsInSequenceOrder(NavigationOrder navigationOrder)
     {
-        return ((IMapStorage)_storage).GetPlotsInSequenceOrder(navigationOrder);
+        return _storage.GetPlotsInSequenceOrder(navigationOrder);
     }
 
     public Task<string?> GetQuickNote(PlotKey plotKey, RepetitiveId repetitiveId)
@@ -302,17 +302,17 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<IReadOnlyList<RepetitiveId>> GetRepetitiveIds(string repetitiveTraitName, bool includeToday)
     {
-        return ((ITraitStorage)_storage).GetRepetitiveIds(repetitiveTraitName, includeToday);
+        return _storage.GetRepetitiveIds(repetitiveTraitName, includeToday);
     }
 
     public Task<IReadOnlyList<RepetitiveId>> GetAllRepetitiveIds()
     {
-        return ((ITraitStorage)_storage).GetAllRepetitiveIds();
+        return _storage.GetAllRepetitiveIds();
     }
 
     public Task<int?> GetLatestSequenceNumber(PlotKey plotKey, NavigationOrder navigationOrder)
     {
-        return ((ITraitStorage)_storage).GetLatestSequenceNumber(plotKey, navigationOrder);
+        return _storage.GetLatestSequenceNumber(plotKey, navigationOrder);
     }
 
     public Task<int?> GetSequenceNumber(PlotKey key, NavigationOrder navigationOrder, RepetitiveId repetitiveId)
@@ -322,33 +322,33 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<IReadOnlyList<int>> GetLatestSequenceNumbersForSubMap(SubMapInfo subMapInfo, NavigationOrder navigationOrder)
     {
-        return ((ITraitStorage)_storage).GetLatestSequenceNumbersForSubMap(subMapInfo, navigationOrder);
+        return _storage.GetLatestSequenceNumbersForSubMap(subMapInfo, navigationOrder);
     }
 
     public event EventHandler<SettingChangedEventArgs> SettingChanged
     {
-        add => ((IMapSettingStore)_storage).SettingChanged += value;
-        remove => ((IMapSettingStore)_storage).SettingChanged -= value;
+        add => _storage.SettingChanged += value;
+        remove => _storage.SettingChanged -= value;
     }
 
     public Task<T?> GetSetting<T>(string name, Func<string, T> converter)
     {
-        return ((IMapSettingStore)_storage).GetSetting(name, converter);
+        return _storage.GetSetting(name, converter);
     }
 
     public Task<T?> GetSetting<T>(string name, Func<string, Task<T>> converter)
     {
-        return ((IMapSettingStore)_storage).GetSetting(name, converter);
+        return _storage.GetSetting(name, converter);
     }
 
     public Task<SubMapInfo?> GetSubMapInfo(SubMapIdentifier subMapName)
     {
-        return ((IMapStorage)_storage).GetSubMapInfo(subMapName);
+        return _storage.GetSubMapInfo(subMapName);
     }
 
     public Task<Template?> GetTemplate(string templateName)
     {
-        return ((IMapStorage)_storage).GetTemplate(templateName);
+        return _storage.GetTemplate(templateName);
     }
 
     /// <summary>
@@ -377,7 +377,7 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<Trait?> GetTrait(string traitName)
     {
-        return ((ITraitStorage)_storage).GetTrait(traitName);
+        return _storage.GetTrait(traitName);
     }
 
     public Task<TraitData?> GetPlotData(TraitDataKey traitDataKey)
@@ -387,12 +387,12 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<TraitData?> GetSubCycleData(TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        return ((ITraitStorage)_storage).GetSubCycleData(traitDataKey, cycleNumber, subCycleNumber);
+        return _storage.GetSubCycleData(traitDataKey, cycleNumber, subCycleNumber);
     }
 
     public Task<IReadOnlyList<TraitData>> GetTraitDataForPlot(PlotKey plotKey)
     {
-        return ((ITraitStorage)_storage).GetTraitDataForPlot(plotKey);
+        return _storage.GetTraitDataForPlot(plotKey);
     }
 
     /// <summary>
@@ -421,7 +421,7 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<bool> HasAllGrainGageData(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).HasAllGrainGageData(plotKey, repetitiveId);
+        return _storage.HasAllGrainGageData(plotKey, repetitiveId);
     }
 
     /// <summary>
@@ -444,22 +444,22 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<bool> HasDataForAllTraits(PlotKey plotKey, RepetitiveId repetitiveId, params string[] traits)
     {
-        return ((ITraitStorage)_storage).HasDataForAllTraits(plotKey, repetitiveId, traits);
+        return _storage.HasDataForAllTraits(plotKey, repetitiveId, traits);
     }
 
     public Task<bool> HasDataForAnyTrait(PlotKey plotKey, RepetitiveId repetitiveId, params string[] traits)
     {
-        return ((ITraitStorage)_storage).HasDataForAnyTrait(plotKey, repetitiveId, traits);
+        return _storage.HasDataForAnyTrait(plotKey, repetitiveId, traits);
     }
 
     public Task<bool> HasDataForTraitsOtherThan(PlotKey plotKey, RepetitiveId repetitiveId, params string[] traits)
     {
-        return ((ITraitStorage)_storage).HasDataForTraitsOtherThan(plotKey, repetitiveId, traits);
+        return _storage.HasDataForTraitsOtherThan(plotKey, repetitiveId, traits);
     }
 
     public Task<bool> HasMoistureData(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).HasMoistureData(plotKey, repetitiveId);
+        return _storage.HasMoistureData(plotKey, repetitiveId);
     }
 
     public Task<bool> HasQuickNote(PlotKey plotKey, RepetitiveId repetitiveId)
@@ -475,7 +475,7 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<bool> HasTestWeightData(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).HasTestWeightData(plotKey, repetitiveId);
+        return _storage.HasTestWeightData(plotKey, repetitiveId);
     }
 
     /// <summary>
@@ -488,27 +488,27 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<bool> HasWeightData(PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).HasWeightData(plotKey, repetitiveId);
+        return _storage.HasWeightData(plotKey, repetitiveId);
     }
 
     public Task SaveCycleData(string value, TraitDataKey traitDataKey, int cycle)
     {
-        return ((ITraitStorage)_storage).SaveCycleData(value, traitDataKey, cycle);
+        return _storage.SaveCycleData(value, traitDataKey, cycle);
     }
 
     public Task SaveCycleData(DateTime value, TraitDataKey traitDataKey, int cycle)
     {
-        return ((ITraitStorage)_storage).SaveCycleData(value, traitDataKey, cycle);
+        return _storage.SaveCycleData(value, traitDataKey, cycle);
     }
 
     public Task SaveCycleData(double value, TraitDataKey traitDataKey, int cycle)
     {
-        return ((ITraitStorage)_storage).SaveCycleData(value, traitDataKey, cycle);
+        return _storage.SaveCycleData(value, traitDataKey, cycle);
     }
 
     public Task SaveCycleData(int value, TraitDataKey traitDataKey, int cycle)
     {
-        return ((ITraitStorage)_storage).SaveCycleData(value, traitDataKey, cycle);
+        return _storage.SaveCycleData(value, traitDataKey, cycle);
     }
 
     public async Task SaveCycleData(PlotKey plotKey, int cycleNumber, IEnumerable<TraitData> bulkCycleData)
@@ -532,62 +532,62 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task SaveIdentifier(Identifier identifier)
     {
-        return ((IIdentifierStorage)_storage).SaveIdentifier(identifier);
+        return _storage.SaveIdentifier(identifier);
     }
 
     public Task SaveIdentifierData(string identifierName, Dictionary<PlotKey, string> values, Action progressHandler)
     {
-        return ((IIdentifierStorage)_storage).SaveIdentifierData(identifierName, values, progressHandler);
+        return _storage.SaveIdentifierData(identifierName, values, progressHandler);
     }
 
     public Task SaveIdentifierData(string value, IdentifierDataKey identifierDataKey)
     {
-        return ((IIdentifierStorage)_storage).SaveIdentifierData(value, identifierDataKey);
+        return _storage.SaveIdentifierData(value, identifierDataKey);
     }
 
     public Task SaveIdentifierData(DateTime value, IdentifierDataKey identifierDataKey)
     {
-        return ((IIdentifierStorage)_storage).SaveIdentifierData(value, identifierDataKey);
+        return _storage.SaveIdentifierData(value, identifierDataKey);
     }
 
     public Task SaveIdentifierData(double value, IdentifierDataKey identifierDataKey)
     {
-        return ((IIdentifierStorage)_storage).SaveIdentifierData(value, identifierDataKey);
+        return _storage.SaveIdentifierData(value, identifierDataKey);
     }
 
     public Task SaveIdentifierData(int value, IdentifierDataKey identifierDataKey)
     {
-        return ((IIdentifierStorage)_storage).SaveIdentifierData(value, identifierDataKey);
+        return _storage.SaveIdentifierData(value, identifierDataKey);
     }
 
     public Task SaveMoistureData(double value, PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).SaveMoistureData(value, plotKey, repetitiveId);
+        return _storage.SaveMoistureData(value, plotKey, repetitiveId);
     }
 
     public Task SaveSubCycleData(string value, TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        return ((ITraitStorage)_storage).SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
+        return _storage.SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
     }
 
     public Task SaveSubCycleData(DateTime value, TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        return ((ITraitStorage)_storage).SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
+        return _storage.SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
     }
 
     public Task SaveSubCycleData(double value, TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        return ((ITraitStorage)_storage).SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
+        return _storage.SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
     }
 
     public Task SaveSubCycleData(int value, TraitDataKey traitDataKey, int cycleNumber, int subCycleNumber)
     {
-        return ((ITraitStorage)_storage).SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
+        return _storage.SaveSubCycleData(value, traitDataKey, cycleNumber, subCycleNumber);
     }
 
     public Task SavePlot(Plot plot)
     {
-        return ((IMapStorage)_storage).SavePlot(plot);
+        return _storage.SavePlot(plot);
     }
 
     /// <summary>
@@ -597,87 +597,87 @@ public class CachedMapStorage : IGeoMapStorage
     public Task SavePlots(IEnumerable<Plot> plots, Action progressHandler)
     {
         IEnumerable<Plot> values = (plots as Plot[]) ?? plots.ToArray();
-        return ((IMapStorage)_storage).SavePlots(values, progressHandler);
+        return _storage.SavePlots(values, progressHandler);
     }
 
     public Task SaveQuickNote(string note, PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).SaveQuickNote(note, plotKey, repetitiveId);
+        return _storage.SaveQuickNote(note, plotKey, repetitiveId);
     }
 
     public Task SaveSetting(string name, string value)
     {
-        return ((IMapSettingStore)_storage).SaveSetting(name, value);
+        return _storage.SaveSetting(name, value);
     }
 
     public Task SaveSubMapInfo(SubMapInfo subMapInfo)
     {
-        return ((IMapStorage)_storage).SaveSubMapInfo(subMapInfo);
+        return _storage.SaveSubMapInfo(subMapInfo);
     }
 
     public Task SaveTemplate(Template template)
     {
-        return ((IMapStorage)_storage).SaveTemplate(template);
+        return _storage.SaveTemplate(template);
     }
 
     public Task SaveTestWeightData(double value, PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).SaveTestWeightData(value, plotKey, repetitiveId);
+        return _storage.SaveTestWeightData(value, plotKey, repetitiveId);
     }
 
     public Task SaveTrait(Trait trait)
     {
-        return ((ITraitStorage)_storage).SaveTrait(trait);
+        return _storage.SaveTrait(trait);
     }
 
     public Task SavePlotData(string value, TraitDataKey traitDataKey)
     {
-        return ((ITraitStorage)_storage).SavePlotData(value, traitDataKey);
+        return _storage.SavePlotData(value, traitDataKey);
     }
 
     public Task SavePlotData(DateTime value, TraitDataKey traitDataKey)
     {
-        return ((ITraitStorage)_storage).SavePlotData(value, traitDataKey);
+        return _storage.SavePlotData(value, traitDataKey);
     }
 
     public Task SavePlotData(double value, TraitDataKey traitDataKey)
     {
-        return ((ITraitStorage)_storage).SavePlotData(value, traitDataKey);
+        return _storage.SavePlotData(value, traitDataKey);
     }
 
     public Task SavePlotData(int value, TraitDataKey traitDataKey)
     {
-        return ((ITraitStorage)_storage).SavePlotData(value, traitDataKey);
+        return _storage.SavePlotData(value, traitDataKey);
     }
 
     public Task SaveWeightData(double value, PlotKey plotKey, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).SaveWeightData(value, plotKey, repetitiveId);
+        return _storage.SaveWeightData(value, plotKey, repetitiveId);
     }
 
     public Task SetCurrentCollectionMode(CollectionMode? collectionMode)
     {
-        return ((ICollectionStorage)_storage).SetCurrentCollectionMode(collectionMode);
+        return _storage.SetCurrentCollectionMode(collectionMode);
     }
 
     public Task SetCurrentMoistureCurveName(string moistureCurveName)
     {
-        return ((ICollectionStorage)_storage).SetCurrentMoistureCurveName(moistureCurveName);
+        return _storage.SetCurrentMoistureCurveName(moistureCurveName);
     }
 
     public Task SetCurrentTemplateName(string templateName)
     {
-        return ((ICollectionStorage)_storage).SetCurrentTemplateName(templateName);
+        return _storage.SetCurrentTemplateName(templateName);
     }
 
     public Task SetObserverForPlot(PlotKey plotKey, int observer, RepetitiveId repetitiveId)
     {
-        return ((ITraitStorage)_storage).SetObserverForPlot(plotKey, observer, repetitiveId);
+        return _storage.SetObserverForPlot(plotKey, observer, repetitiveId);
     }
 
     public async Task<int> SetSequenceNumber(PlotKey plotKey, NavigationOrder navigationOrder, RepetitiveId repetitiveId)
     {
-        int result = await ((ITraitStorage)_storage).SetSequenceNumber(plotKey, navigationOrder, repetitiveId).ConfigureAwait(continueOnCapturedContext: false);
+        int result = await _storage.SetSequenceNumber(plotKey, navigationOrder, repetitiveId).ConfigureAwait(continueOnCapturedContext: false);
         // The entry is dropped after the store call completes. That way the next GetSequenceNumber
         // reloads the value just written rather than the one cached before it. If the store call
         // throws, nothing is invalidated.
@@ -687,59 +687,59 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<RepetitiveId> GetLatestRepetitiveId(PlotKey plotKey)
     {
-        return ((ITraitStorage)_storage).GetLatestRepetitiveId(plotKey);
+        return _storage.GetLatestRepetitiveId(plotKey);
     }
 
     public Task UpdateMapInfo(MapInfo mapInfo)
     {
-        return ((IMapStorage)_storage).UpdateMapInfo(mapInfo);
+        return _storage.UpdateMapInfo(mapInfo);
     }
 
     public Task<IReadOnlyList<ExecutedNavigationData>> GetExecutedNavigations()
     {
-        return ((IMapStorage)_storage).GetExecutedNavigations();
+        return _storage.GetExecutedNavigations();
     }
 
     public event EventHandler<PlotDeletedEventArgs> PlotDeleted
     {
-        add => ((IMapStorage)_storage).PlotDeleted += value;
-        remove => ((IMapStorage)_storage).PlotDeleted -= value;
+        add => _storage.PlotDeleted += value;
+        remove => _storage.PlotDeleted -= value;
     }
 
     public event EventHandler<PlotSavedEventArgs> PlotSaved
     {
-        add => ((IMapStorage)_storage).PlotSaved += value;
-        remove => ((IMapStorage)_storage).PlotSaved -= value;
+        add => _storage.PlotSaved += value;
+        remove => _storage.PlotSaved -= value;
     }
 
     public event EventHandler<MapInfoUpdatedEventArgs> MapInfoUpdated
     {
-        add => ((IMapStorage)_storage).MapInfoUpdated += value;
-        remove => ((IMapStorage)_storage).MapInfoUpdated -= value;
+        add => _storage.MapInfoUpdated += value;
+        remove => _storage.MapInfoUpdated -= value;
     }
 
     public event EventHandler<TemplateChangedEventArgs> TemplateChanged
     {
-        add => ((IMapStorage)_storage).TemplateChanged += value;
-        remove => ((IMapStorage)_storage).TemplateChanged -= value;
+        add => _storage.TemplateChanged += value;
+        remove => _storage.TemplateChanged -= value;
     }
 
     public event EventHandler Disposed
     {
-        add => ((IMapStorage)_storage).Disposed += value;
-        remove => ((IMapStorage)_storage).Disposed -= value;
+        add => _storage.Disposed += value;
+        remove => _storage.Disposed -= value;
     }
 
-    public bool IsDisposed => ((IMapStorage)_storage).IsDisposed;
+    public bool IsDisposed => _storage.IsDisposed;
 
-    public MapProjectIdentifier MapProjectIdentifier => ((IMapStorage)_storage).MapProjectIdentifier;
+    public MapProjectIdentifier MapProjectIdentifier => _storage.MapProjectIdentifier;
 
     public Task AddOrUpdateExecutedNavigations(ExecutedNavigationData executedNavigationData)
     {
-        return ((IMapStorage)_storage).AddOrUpdateExecutedNavigations(executedNavigationData);
+        return _storage.AddOrUpdateExecutedNavigations(executedNavigationData);
     }
 
-    public int PendingTransactions => ((IMapStorage)_storage).PendingTransactions;
+    public int PendingTransactions => _storage.PendingTransactions;
 
     /// <summary>
     /// Clears the trait, identifier, plot, quick note, has-data and sequence number caches. The
@@ -760,43 +760,43 @@ public class CachedMapStorage : IGeoMapStorage
 
     public Task<IReadOnlyList<Trait>> GetTraits()
     {
-        return ((ITraitStorage)_storage).GetAllTraits();
+        return _storage.GetAllTraits();
     }
 
     public Task SetCurrentCollectionMode(CollectionMode collectionMode)
     {
-        return ((ICollectionStorage)_storage).SetCurrentCollectionMode(collectionMode);
+        return _storage.SetCurrentCollectionMode(collectionMode);
     }
 
     public Task UpdateMap(MapInfo mapInfo)
     {
-        return ((IMapStorage)_storage).UpdateMapInfo(mapInfo);
+        return _storage.UpdateMapInfo(mapInfo);
     }
 
     private void AttachStorageNotifications()
     {
-        ((IIdentifierStorage)_storage).IdentifierDataChanged += WhenIdentifierDataChanges;
-        ((IIdentifierStorage)_storage).IdentifierDeleted += WhenIdentifierIsDeleted;
-        ((IMapStorage)_storage).PlotDeleted += WhenPlotIsDeleted;
-        ((IMapStorage)_storage).PlotSaved += WhenPlotIsSaved;
-        ((ITraitStorage)_storage).QuickNoteChanged += WhenQuickNotIsChanged;
-        ((IMapSettingStore)_storage).SettingChanged += WhenSettingChanges;
-        ((ITraitStorage)_storage).TraitDataChanged += WhenTraitDataChanges;
-        ((ITraitStorage)_storage).TraitDeleted += WhenTraitIsDeleted;
-        ((ITraitStorage)_storage).SequenceNumberChanged += WhenSequenceNumberChanges;
+        _storage.IdentifierDataChanged += WhenIdentifierDataChanges;
+        _storage.IdentifierDeleted += WhenIdentifierIsDeleted;
+        _storage.PlotDeleted += WhenPlotIsDeleted;
+        _storage.PlotSaved += WhenPlotIsSaved;
+        _storage.QuickNoteChanged += WhenQuickNotIsChanged;
+        _storage.SettingChanged += WhenSettingChanges;
+        _storage.TraitDataChanged += WhenTraitDataChanges;
+        _storage.TraitDeleted += WhenTraitIsDeleted;
+        _storage.SequenceNumberChanged += WhenSequenceNumberChanges;
     }
 
     private void DetachStorageNotifications()
     {
-        ((IIdentifierStorage)_storage).IdentifierDataChanged -= WhenIdentifierDataChanges;
-        ((IIdentifierStorage)_storage).IdentifierDeleted -= WhenIdentifierIsDeleted;
-        ((IMapStorage)_storage).PlotDeleted -= WhenPlotIsDeleted;
-        ((IMapStorage)_storage).PlotSaved -= WhenPlotIsSaved;
-        ((ITraitStorage)_storage).QuickNoteChanged -= WhenQuickNotIsChanged;
-        ((IMapSettingStore)_storage).SettingChanged -= WhenSettingChanges;
-        ((ITraitStorage)_storage).TraitDataChanged -= WhenTraitDataChanges;
-        ((ITraitStorage)_storage).TraitDeleted -= WhenTraitIsDeleted;
-        ((ITraitStorage)_storage).SequenceNumberChanged -= WhenSequenceNumberChanges;
+        _storage.IdentifierDataChanged -= WhenIdentifierDataChanges;
+        _storage.IdentifierDeleted -= WhenIdentifierIsDeleted;
+        _storage.PlotDeleted -= WhenPlotIsDeleted;
+        _storage.PlotSaved -= WhenPlotIsSaved;
+        _storage.QuickNoteChanged -= WhenQuickNotIsChanged;
+        _storage.SettingChanged -= WhenSettingChanges;
+        _storage.TraitDataChanged -= WhenTraitDataChanges;
+        _storage.TraitDeleted -= WhenTraitIsDeleted;
+        _storage.SequenceNumberChanged -= WhenSequenceNumberChanges;
     }
 
     /// <summary>
@@ -808,18 +808,18 @@ public class CachedMapStorage : IGeoMapStorage
     /// </summary>
     private void InitializeCaches()
     {
-        _traitDataCache = new ConcurrentLruCache<TraitDataKey, AsyncLazy<TraitData>>((TraitDataKey key) => new AsyncLazy<TraitData>((CancellationToken _) => ((ITraitStorage)_storage).GetPlotData(key)), 50000);
-        _identifierDataCache = new ConcurrentLruCache<IdentifierDataKey, AsyncLazy<IdentifierData>>((IdentifierDataKey key) => new AsyncLazy<IdentifierData>((CancellationToken _) => ((IIdentifierStorage)_storage).GetIdentifierData(key)), 10000);
-        _plotCache = new ConcurrentLruCache<PlotKey, AsyncLazy<Plot>>((PlotKey key) => new AsyncLazy<Plot>((CancellationToken _) => ((IMapStorage)_storage).GetPlot(key)), 3000);
-        _quickNoteCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<string>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<string>((CancellationToken _) => ((ITraitStorage)_storage).GetQuickNote(key.Item1, key.Item2)), 1000);
-        _hasAnyDataCache = new ConcurrentLruCache<PlotKey, AsyncLazy<bool>>((PlotKey key) => new AsyncLazy<bool>((CancellationToken _) => ((ITraitStorage)_storage).HasAnyData(key)), 2000);
-        _hasCustomTraitDataCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<bool>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<bool>((CancellationToken _) => ((ITraitStorage)_storage).HasCustomTraitData(key.Item1, key.Item2)), 2000);
-        _hasQuickNoteCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<bool>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<bool>((CancellationToken _) => ((ITraitStorage)_storage).HasQuickNote(key.Item1, key.Item2)), 1000);
-        _hasGrainGageDataCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<bool>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<bool>((CancellationToken _) => ((ITraitStorage)_storage).HasAnyGrainGageData(key.Item1, key.Item2)), 2000);
-        _lastSequenceNumberCache = new ConcurrentLruCache<(PlotKey, NavigationOrder, RepetitiveId), AsyncLazy<int?>>(((PlotKey, NavigationOrder, RepetitiveId) key) => new AsyncLazy<int?>((CancellationToken _) => ((ITraitStorage)_storage).GetSequenceNumber(key.Item1, key.Item2, key.Item3)), 1000);
+        _traitDataCache = new ConcurrentLruCache<TraitDataKey, AsyncLazy<TraitData>>((TraitDataKey key) => new AsyncLazy<TraitData>((CancellationToken _) => _storage.GetPlotData(key)), 50000);
+        _identifierDataCache = new ConcurrentLruCache<IdentifierDataKey, AsyncLazy<IdentifierData>>((IdentifierDataKey key) => new AsyncLazy<IdentifierData>((CancellationToken _) => _storage.GetIdentifierData(key)), 10000);
+        _plotCache = new ConcurrentLruCache<PlotKey, AsyncLazy<Plot>>((PlotKey key) => new AsyncLazy<Plot>((CancellationToken _) => _storage.GetPlot(key)), 3000);
+        _quickNoteCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<string>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<string>((CancellationToken _) => _storage.GetQuickNote(key.Item1, key.Item2)), 1000);
+        _hasAnyDataCache = new ConcurrentLruCache<PlotKey, AsyncLazy<bool>>((PlotKey key) => new AsyncLazy<bool>((CancellationToken _) => _storage.HasAnyData(key)), 2000);
+        _hasCustomTraitDataCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<bool>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<bool>((CancellationToken _) => _storage.HasCustomTraitData(key.Item1, key.Item2)), 2000);
+        _hasQuickNoteCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<bool>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<bool>((CancellationToken _) => _storage.HasQuickNote(key.Item1, key.Item2)), 1000);
+        _hasGrainGageDataCache = new ConcurrentLruCache<(PlotKey, RepetitiveId), AsyncLazy<bool>>(((PlotKey, RepetitiveId) key) => new AsyncLazy<bool>((CancellationToken _) => _storage.HasAnyGrainGageData(key.Item1, key.Item2)), 2000);
+        _lastSequenceNumberCache = new ConcurrentLruCache<(PlotKey, NavigationOrder, RepetitiveId), AsyncLazy<int?>>(((PlotKey, NavigationOrder, RepetitiveId) key) => new AsyncLazy<int?>((CancellationToken _) => _storage.GetSequenceNumber(key.Item1, key.Item2, key.Item3)), 1000);
         // Only 50 setting names are kept. Setting lookups are assumed to use a small, fixed set of
         // names.
-        _hasSettingCache = new ConcurrentLruCache<string, AsyncLazy<bool>>((string settingName) => new AsyncLazy<bool>((CancellationToken _) => ((IMapSettingStore)_storage).HasSetting(settingName)), 50);
+        _hasSettingCache = new ConcurrentLruCache<string, AsyncLazy<bool>>((string settingName) => new AsyncLazy<bool>((CancellationToken _) => _storage.HasSetting(settingName)), 50);
     }
 
     /// <summary>

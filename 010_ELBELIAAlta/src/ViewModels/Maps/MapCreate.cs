@@ -46,7 +46,7 @@ public class MapCreate
 
         // Project creation runs on a worker thread; after the map is created the callback saves
         // the range/row identifier into its storage.
-        return await Task.Run(() => _mapProjectManager.CreateNewMap(mapRequestBuilder(info, (s, _) => ((Storage.Map.IIdentifierStorage)s).SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier))));
+        return await Task.Run(() => _mapProjectManager.CreateNewMap(mapRequestBuilder(info, (s, _) => s.SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier))));
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ public class MapCreate
             {
                 // The identifier is saved before plot records are generated, and generation
                 // receives the creation progress notifier.
-                await ((Storage.Map.IIdentifierStorage)s).SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier);
+                await s.SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier);
                 await FourRowGenerationViewModel.GeneratePlotRecords(new FourRowSetup(s, info), n);
             })));
         return systemMapInfo;
@@ -124,8 +124,8 @@ public class MapCreate
         var systemMapInfo = await Task.Run(() => _mapProjectManager.CreateNewMap(mapRequestBuilder(info, async (s, _) =>
         {
             // Both the range/row and standard plot-id identifiers are saved, in this order.
-            await ((Storage.Map.IIdentifierStorage)s).SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier);
-            await ((Storage.Map.IIdentifierStorage)s).SaveIdentifier(Map.ReservedIdentifiers.StandardPlotIdIdentifier);
+            await s.SaveIdentifier(Map.ReservedIdentifiers.RangeRowIdentifier);
+            await s.SaveIdentifier(Map.ReservedIdentifiers.StandardPlotIdIdentifier);
         })));
         return systemMapInfo;
     }

@@ -63,7 +63,7 @@ public partial class NoteTakingTraitValueViewModel : ScreenViewModel<NoteTakingT
     /// True only when the navigator's current editor wraps this exact instance, compared by
     /// reference.
     /// </summary>
-    public bool IsCurrentEditor => NotesNavigator?.Current != null && (object) NotesNavigator.Current.ViewModel == this;
+    public bool IsCurrentEditor => NotesNavigator?.Current != null && NotesNavigator.Current.ViewModel == this;
 
     public INoteTakingNavigator NotesNavigator { get; private set; }
 

@@ -123,9 +123,9 @@ namespace ELBELIA.Alta.ViewModels.Setup
 
         protected override object OnCreateView()
         {
-            IView view = (IView)ViewFactory.CreateView<TView>();
+            IView view = ViewFactory.CreateView<TView>();
 
-            view.BindViewModel((IViewModel)_viewModel);
+            view.BindViewModel(_viewModel);
 
             return view;
         }

@@ -27,11 +27,11 @@ public partial class LinearGaugeLegacy : IWinView
 
     public static readonly DependencyProperty BarBackgroundProperty =
         DependencyProperty.Register("BarBackground", typeof(Brush), typeof(LinearGaugeLegacy),
-            new PropertyMetadata((Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E6E6E6"))));
+            new PropertyMetadata(new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E6E6E6"))));
 
     public static readonly DependencyProperty BarBorderBrushProperty =
         DependencyProperty.Register("BarBorderBrush", typeof(Brush), typeof(LinearGaugeLegacy),
-            new PropertyMetadata((Brush)Brushes.Black));
+            new PropertyMetadata(Brushes.Black));
 
     public static readonly DependencyProperty ValueProperty =
         DependencyProperty.Register("Value", typeof(double), typeof(LinearGaugeLegacy),
@@ -51,19 +51,19 @@ public partial class LinearGaugeLegacy : IWinView
 
     public static readonly DependencyProperty MaxMarkerLineBrushProperty =
         DependencyProperty.Register("MaxMarkerLineBrush", typeof(Brush), typeof(LinearGaugeLegacy),
-            new PropertyMetadata((Brush)Brushes.Black));
+            new PropertyMetadata(Brushes.Black));
 
     public static readonly DependencyProperty TextBrushProperty =
         DependencyProperty.Register("TextBrush", typeof(Brush), typeof(LinearGaugeLegacy),
-            new PropertyMetadata((Brush)Brushes.Black, PropertyChangedCallback));
+            new PropertyMetadata(Brushes.Black, PropertyChangedCallback));
 
     public static readonly DependencyProperty MidMarkerLineBrushProperty =
         DependencyProperty.Register("MidMarkerLineBrush", typeof(Brush), typeof(LinearGaugeLegacy),
-            new PropertyMetadata((Brush)Brushes.Black));
+            new PropertyMetadata(Brushes.Black));
 
     public static readonly DependencyProperty MinMarkerLineBrushProperty =
         DependencyProperty.Register("MinMarkerLineBrush", typeof(Brush), typeof(LinearGaugeLegacy),
-            new PropertyMetadata((Brush)Brushes.Black));
+            new PropertyMetadata(Brushes.Black));
 
     public static readonly DependencyProperty MinMarkerValueProperty =
         DependencyProperty.Register("MinMarkerValue", typeof(double), typeof(LinearGaugeLegacy),

@@ -44,7 +44,7 @@ public partial class NumericLineMarker
 
     public static readonly DependencyProperty LineBrushProperty =
         DependencyProperty.Register("LineBrush", typeof(Brush), typeof(NumericLineMarker),
-            new PropertyMetadata((Brush)Brushes.Black));
+            new PropertyMetadata(Brushes.Black));
 
     /// <summary>
     /// This reserves at least 20 units for the value and caption so that short labels keep the line
@@ -56,7 +56,7 @@ public partial class NumericLineMarker
 
     public static readonly DependencyProperty TextBrushProperty =
         DependencyProperty.Register("TextBrush", typeof(Brush), typeof(NumericLineMarker),
-            new PropertyMetadata((Brush)Brushes.Black));
+            new PropertyMetadata(Brushes.Black));
 
     #endregion
 

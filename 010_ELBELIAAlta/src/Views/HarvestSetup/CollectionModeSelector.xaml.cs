@@ -59,7 +59,7 @@ namespace ELBELIA.Alta.Views.HarvestSetup
             if (Dispatcher.CheckAccess())
             {
                 _boundViewModel = viewModel;
-                (this as FrameworkElement).DataContext = viewModel;
+                this.DataContext = viewModel;
                 if(viewModel != null)
                 {
                     viewModel.Disposed += WhenViewModelDisposed;
@@ -73,7 +73,7 @@ namespace ELBELIA.Alta.Views.HarvestSetup
                 this.Dispatcher.Invoke(() =>
                 {
                     _boundViewModel = viewModel;
-                    (this as FrameworkElement).DataContext = viewModel;
+                    this.DataContext = viewModel;
                     if (viewModel != null)
                     {
                         viewModel.Disposed += WhenViewModelDisposed;
@@ -90,16 +90,16 @@ namespace ELBELIA.Alta.Views.HarvestSetup
         private CollectionModeSelectorViewModel SafeCastDataContext()
         {
             if (Dispatcher.CheckAccess())
-                return (this as FrameworkElement).DataContext as CollectionModeSelectorViewModel;
+                return this.DataContext as CollectionModeSelectorViewModel;
 
-            return this.Dispatcher.Invoke(() => (this as FrameworkElement).DataContext as CollectionModeSelectorViewModel);
+            return this.Dispatcher.Invoke(() => this.DataContext as CollectionModeSelectorViewModel);
         }
 
         /// <summary>
         /// The cast through object turns an IViewModel into the concrete view model type. Anything
         /// else throws InvalidCastException, while null unbinds.
         /// </summary>
-        void IView.BindViewModel(IViewModel viewModel) => BindViewModel((CollectionModeSelectorViewModel)(object)viewModel);
+        void IView.BindViewModel(IViewModel viewModel) => BindViewModel((CollectionModeSelectorViewModel)viewModel);
 
         /// <summary>
         /// Unhooks only Disposed when the view model is disposed. It stays cached and remains

@@ -57,7 +57,7 @@ namespace ELBELIA.Alta.Views.HarvestSetup
             if (Dispatcher.CheckAccess())
             {
                 _boundViewModel = viewModel;
-                (this as FrameworkElement).DataContext = viewModel;
+                this.DataContext = viewModel;
                 if(viewModel != null)
                 {
                     viewModel.Disposed += WhenViewModelDisposed;
@@ -71,7 +71,7 @@ namespace ELBELIA.Alta.Views.HarvestSetup
                 this.Dispatcher.Invoke(() =>
                 {
                     _boundViewModel = viewModel;
-                    (this as FrameworkElement).DataContext = viewModel;
+                    this.DataContext = viewModel;
                     if (viewModel != null)
                     {
                         viewModel.Disposed += WhenViewModelDisposed;
@@ -88,16 +88,16 @@ namespace ELBELIA.Alta.Views.HarvestSetup
         private MoistureCurveListViewModel SafeCastDataContext()
         {
             if (Dispatcher.CheckAccess())
-                return (this as FrameworkElement).DataContext as MoistureCurveListViewModel;
+                return this.DataContext as MoistureCurveListViewModel;
 
-            return this.Dispatcher.Invoke(() => (this as FrameworkElement).DataContext as MoistureCurveListViewModel);
+            return this.Dispatcher.Invoke(() => this.DataContext as MoistureCurveListViewModel);
         }
 
         /// <summary>
         /// Routes the untyped call to the typed overload. A view model of any other type throws
         /// InvalidCastException, and null unbinds.
         /// </summary>
-        void IView.BindViewModel(IViewModel viewModel) => BindViewModel((MoistureCurveListViewModel)(object)viewModel);
+        void IView.BindViewModel(IViewModel viewModel) => BindViewModel((MoistureCurveListViewModel)viewModel);
 
         /// <summary>
         /// Removes only the Disposed subscription. Clearing the cache and DataContext is left to a

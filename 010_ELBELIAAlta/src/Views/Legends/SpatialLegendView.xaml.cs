@@ -59,7 +59,7 @@ namespace ELBELIA.Alta.Views.Legends
             if (Dispatcher.CheckAccess())
             {
                 _boundViewModel = viewModel;
-                (this as FrameworkElement).DataContext = viewModel;
+                this.DataContext = viewModel;
                 if(viewModel != null)
                 {
                     viewModel.Disposed += WhenViewModelDisposed;
@@ -73,7 +73,7 @@ namespace ELBELIA.Alta.Views.Legends
                 this.Dispatcher.Invoke(() =>
                 {
                     _boundViewModel = viewModel;
-                    (this as FrameworkElement).DataContext = viewModel;
+                    this.DataContext = viewModel;
                     if (viewModel != null)
                     {
                         viewModel.Disposed += WhenViewModelDisposed;
@@ -90,9 +90,9 @@ namespace ELBELIA.Alta.Views.Legends
         private ISpatialLegendViewModel SafeCastDataContext()
         {
             if (Dispatcher.CheckAccess())
-                return (this as FrameworkElement).DataContext as ISpatialLegendViewModel;
+                return this.DataContext as ISpatialLegendViewModel;
 
-            return this.Dispatcher.Invoke(() => (this as FrameworkElement).DataContext as ISpatialLegendViewModel);
+            return this.Dispatcher.Invoke(() => this.DataContext as ISpatialLegendViewModel);
         }
 
         /// <summary>
