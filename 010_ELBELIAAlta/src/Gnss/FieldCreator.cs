@@ -56,7 +56,7 @@ public class FieldCreator : IEnumerable<SpatialPlot>, IEquatable<FieldCreator>
             var regions = Regions;
             // Orientation values 0, 1, 6 and 7 take the first region as bottom-left, the others
             // the last; this depends on the numeric order of the orientation enum.
-            return (int)regions.First().ABLine.Orientation <= 1 || (int)regions.First().ABLine.Orientation >= 6 ? regions.First() : regions.Last();
+            return regions.First().ABLine.Orientation <= ABLineOrientation.BottomLeftToBottomRight || regions.First().ABLine.Orientation >= ABLineOrientation.BottomRightToTopRight ? regions.First() : regions.Last();
         }
     }
 

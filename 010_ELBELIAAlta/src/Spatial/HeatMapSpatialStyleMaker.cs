@@ -14,8 +14,8 @@ public class HeatMapSpatialStyleMaker
   {
     Minimum = min;
     Maximum = max;
-    ColorDictionary = HeatMapColorProvider.ToColorDictionary(HeatMapColorProvider.CreateColors(min, max, 9), false);
-    RangeIncrement = HeatMapColorProvider.GetIncrement(min, max, 9);
+    ColorDictionary = HeatMapColorProvider.ToColorDictionary(HeatMapColorProvider.CreateColors(min, max, HeatMapColorProvider.DEFAULT_COLOR_RANGES), false);
+    RangeIncrement = HeatMapColorProvider.GetIncrement(min, max, HeatMapColorProvider.DEFAULT_COLOR_RANGES);
   }
 
   public HeatMapColorProvider.ColorDictionary ColorDictionary { get; }
@@ -32,7 +32,7 @@ public class HeatMapSpatialStyleMaker
   /// </summary>
   public static Brush GetTextBrush(double value, double min, double max)
   {
-    var bandWidth = (max - min) / 9.0;
+    var bandWidth = (max - min) / COLOR_RANGES;
     return value > min + 3.0 * bandWidth && value < max - 2.0 * bandWidth ? Brushes.Black : Brushes.White;
   }
 

@@ -368,7 +368,7 @@ namespace ELBELIA.Alta.Map.Excel
 
 			double min = Convert.ToDouble(minNumber);
 			double max = Convert.ToDouble(maxNumber);
-			var numRanges = 9;
+			var numRanges = HeatMapColorProvider.DEFAULT_COLOR_RANGES;
 			double increment = HeatMapColorProvider.GetIncrement(min, max, numRanges);
 
 			if (increment < 0.1)
@@ -393,7 +393,7 @@ namespace ELBELIA.Alta.Map.Excel
 					numRanges++;
 
 					// Caps growth at 16 ranges even if each step is still wider than 30.
-					if (numRanges >= 16) break;
+					if (numRanges >= HeatMapColorProvider.MAX_COLOR_RANGES) break;
 				}
 			}
 
@@ -713,7 +713,7 @@ namespace ELBELIA.Alta.Map.Excel
 		{
 			// Uses a 9-range step for the band upper bounds even when GetColors picks a different
 			// count, so band labels may not line up with the next key.
-			double increment = HeatMapColorProvider.GetIncrement(min, max, 9);
+			double increment = HeatMapColorProvider.GetIncrement(min, max, HeatMapColorProvider.DEFAULT_COLOR_RANGES);
 
 			var t = new List<Tuple<Color, string>>();
 			SortedDictionary<double, MediaColor> colors = GetColors(min, max, _interpolate);
