@@ -624,9 +624,9 @@ public partial class CalibratorViewModel : ScreenViewModel<CalibratorScreenMessa
     {
         if (CurrentState?.CustomView is IView { ViewModel: ICustomCalibrationViewModel viewModel })
         {
-            if (viewModel is ViewModelBase base1)
+            if (viewModel is ViewModelBase viewModelBase)
             {
-                base1.PropertyChanged -= OnCustomCalibrationViewModelPropertyChanged;
+                viewModelBase.PropertyChanged -= OnCustomCalibrationViewModelPropertyChanged;
             }
         }
     }
@@ -635,9 +635,9 @@ public partial class CalibratorViewModel : ScreenViewModel<CalibratorScreenMessa
     {
         if (CurrentState?.CustomView is IView { ViewModel: ICustomCalibrationViewModel viewModel })
         {
-            if (viewModel is ViewModelBase base1)
+            if (viewModel is ViewModelBase viewModelBase)
             {
-                base1.PropertyChanged += OnCustomCalibrationViewModelPropertyChanged;
+                viewModelBase.PropertyChanged += OnCustomCalibrationViewModelPropertyChanged;
             }
         }
     }

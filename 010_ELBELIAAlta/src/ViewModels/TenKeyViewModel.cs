@@ -632,8 +632,8 @@ namespace ELBELIA.Alta.ViewModels
 					{
 						if (tb?.DataContext is ITraitEditor)
 						{
-							var e = tb.DataContext as TraitDataViewModel;
-							if (e?.Length < 10)
+							var traitData = tb.DataContext as TraitDataViewModel;
+							if (traitData?.Length < 10)
 							{
 								SendKeyboardEventToCurrentFocus(KeyCode.VcEnter);
 								return;

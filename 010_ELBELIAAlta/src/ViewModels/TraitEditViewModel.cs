@@ -222,13 +222,13 @@ namespace ELBELIA.Alta.ViewModels
           case nameof(IsRatingTrait):
           case nameof(IsDecimalTrait):
             {
-              if (!IsValidLength(out var message1))
+              if (!IsValidLength(out var lengthError))
               {
-                return Error = message1;
+                return Error = lengthError;
               }
-              if (!IsValidDefaultValue(out var message2))
+              if (!IsValidDefaultValue(out var defaultValueError))
               {
-                return Error = message2;
+                return Error = defaultValueError;
               }
               break;
             }

@@ -715,7 +715,7 @@ namespace ELBELIA.Alta.Map.Excel
 			// count, so band labels may not line up with the next key.
 			double increment = HeatMapColorProvider.GetIncrement(min, max, HeatMapColorProvider.DEFAULT_COLOR_RANGES);
 
-			var t = new List<Tuple<Color, string>>();
+			var legendEntries = new List<Tuple<Color, string>>();
 			SortedDictionary<double, MediaColor> colors = GetColors(min, max, _interpolate);
 			foreach (KeyValuePair<double, MediaColor> data in colors)
 			{
@@ -723,12 +723,12 @@ namespace ELBELIA.Alta.Map.Excel
 				// values, and these are shown as "<min" and ">max".
 				if (double.MinValue.Equals(data.Key))
 				{
-					t.Add(new Tuple<Color, string>(HeatMapColorProvider.BelowMinimum.ToDrawingColor(),
+					legendEntries.Add(new Tuple<Color, string>(HeatMapColorProvider.BelowMinimum.ToDrawingColor(),
 					                               "<" + formatter.Convert(min)));
 				}
 				else if (double.MaxValue.Equals(data.Key))
 				{
-					t.Add(new Tuple<Color, string>(HeatMapColorProvider.AboveMaximum.ToDrawingColor(),
+					legendEntries.Add(new Tuple<Color, string>(HeatMapColorProvider.AboveMaximum.ToDrawingColor(),
 					                               ">" + formatter.Convert(max)));
 				}
 				else
@@ -744,7 +744,7 @@ namespace ELBELIA.Alta.Map.Excel
 							key = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(units, key);
 						}
 
-						t.Add(new Tuple<Color, string>(color,
+						legendEntries.Add(new Tuple<Color, string>(color,
 						                               $"{key:N1}"));
 					}
 					else
@@ -756,16 +756,16 @@ namespace ELBELIA.Alta.Map.Excel
 							value = DevicePropertyFormatter.GetConvertedValueInDisplayUnits(units, value);
 						}
 
-						t.Add(new Tuple<Color, string>(color,
+						legendEntries.Add(new Tuple<Color, string>(color,
 						                               $"{key:N1} - {value:N1}"));
 					}
 				}
 			}
 
 			// The keys are ascending, so reversing puts the highest band at the top of the legend.
-			t.Reverse();
+			legendEntries.Reverse();
 
-			return t;
+			return legendEntries;
 		}
 
 		private async Task<MapSize> GetMapSize()

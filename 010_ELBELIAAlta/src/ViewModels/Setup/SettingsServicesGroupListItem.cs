@@ -137,19 +137,19 @@ public class SettingsServicesGroupListItem : PersistableSettingsProviderList
                     return 1;
                 }
 
-                if (item1 is SettingPanelItem t11 && item2 is SettingPanelItem t21)
+                if (item1 is SettingPanelItem firstPanelItem && item2 is SettingPanelItem secondPanelItem)
                 {
-                    if (t11.Order is null && t21.Order <= 0)
+                    if (firstPanelItem.Order is null && secondPanelItem.Order <= 0)
                     {
                         return 1;
                     }
 
-                    if (t11.Order is not null && t21.Order is not null)
+                    if (firstPanelItem.Order is not null && secondPanelItem.Order is not null)
                     {
-                        return t11.Order.Value.CompareTo(t21.Order.Value);
+                        return firstPanelItem.Order.Value.CompareTo(secondPanelItem.Order.Value);
                     }
 
-                    if (t11.Order <= 0 && t21.Order is null)
+                    if (firstPanelItem.Order <= 0 && secondPanelItem.Order is null)
                     {
                         return -1;
                     }
