@@ -72,8 +72,7 @@ namespace ELBELIA.Alta
                 {
                     Trace.TraceInformation("Killing Mirus process from main window");
 
-                    var myself = Process.GetCurrentProcess();
-                    myself.Kill();
+                    Process.GetCurrentProcess().Kill();
                 }
 
             }).SafeFireAndForget();

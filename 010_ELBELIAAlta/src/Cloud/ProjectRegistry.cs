@@ -247,8 +247,7 @@ public class ProjectRegistry : IProjectRegistry
 
         // With a non-empty cache and no forced refresh, the stale list is returned at once and a
         // silent rescan runs in the background, so the next call sees fresh results.
-        var updateTask = Task.Run(() => UpdateUnregisteredProjects(registeredProjects, true));
-        updateTask.SafeFireAndForget();
+        Task.Run(() => UpdateUnregisteredProjects(registeredProjects, true)).SafeFireAndForget();
 
         // Registered projects are filtered out here because the cached list may predate their
         // registration.

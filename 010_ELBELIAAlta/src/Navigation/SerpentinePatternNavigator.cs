@@ -148,8 +148,7 @@ public class SerpentinePatternNavigator : IPatternNavigator
             // position is never reached.
             while (startPiece != null && startPiece.CurrentCollector != position)
             {
-                var result = moveFunc(startPiece);
-                startPiece = result;
+                startPiece = moveFunc(startPiece);
             }
 
             // the position was not found in the user specfied order it must be checked in the reverse
@@ -161,8 +160,7 @@ public class SerpentinePatternNavigator : IPatternNavigator
                 moveFunc = seekDirection == NavigationSequenceDirection.Forward ? MovePreviousPosition : new MoveDelegate(MoveNextPosition);
                 while (startPiece != null && startPiece.CurrentCollector != position)
                 {
-                    var result = moveFunc(startPiece);
-                    startPiece = result;
+                    startPiece = moveFunc(startPiece);
                 }
             }
         }

@@ -224,16 +224,14 @@ namespace ELBELIA.Alta.Views
             // Below one pixel counts as closed; an open panel is left alone.
             if (SubMapListBoxGrid.ActualWidth < 1)
             {
-              var st = CreateStoryBoard(SubMapListBoxGrid.ActualWidth, SubMapListBox.ActualWidth, 0);
-              st.Begin();
+              CreateStoryBoard(SubMapListBoxGrid.ActualWidth, SubMapListBox.ActualWidth, 0).Begin();
             }
           }
           else
           {
             if (SubMapListBoxGrid.ActualWidth > 1)
             {
-              var st = CreateStoryBoard(SubMapListBoxGrid.ActualWidth, 0, 0);
-              st.Begin();
+              CreateStoryBoard(SubMapListBoxGrid.ActualWidth, 0, 0).Begin();
             }
           }
         }
@@ -307,8 +305,7 @@ namespace ELBELIA.Alta.Views
     {
       if (ViewModel?.SelectionMode == MapSelectionMode.Single)
       {
-        var task = ViewModel.SelectMap(ViewModel.SelectedMap);
-        task.SafeFireAndForget();
+        ViewModel.SelectMap(ViewModel.SelectedMap).SafeFireAndForget();
       }
     }
 
