@@ -250,23 +250,23 @@ public class SerpentinePatternNavigator : IPatternNavigator
             isFlipped = true;
         }
 
-        var position = new CollectorPiece(collectorPositions, isFlipped);
+        var startPiece = new CollectorPiece(collectorPositions, isFlipped);
         CollectorPiece result;
         switch (StartingPrimaryDirection)
         {
             case NavigationDirection.Up:
                 // An increment of 0 keeps the first collector on the start plot and only fans out
                 // the others.
-                result = CreateNavigationPiecePrimaryDirectionUp(position, 0);
+                result = CreateNavigationPiecePrimaryDirectionUp(startPiece, 0);
                 break;
             case NavigationDirection.Down:
-                result = CreateNavigationPiecePrimaryDirectionDown(position, 0);
+                result = CreateNavigationPiecePrimaryDirectionDown(startPiece, 0);
                 break;
             case NavigationDirection.Right:
-                result = CreateNavigationPiecePrimaryDirectionRight(position, 0);
+                result = CreateNavigationPiecePrimaryDirectionRight(startPiece, 0);
                 break;
             case NavigationDirection.Left:
-                result = CreateNavigationPiecePrimaryDirectionLeft(position, 0);
+                result = CreateNavigationPiecePrimaryDirectionLeft(startPiece, 0);
                 break;
             default:
                 throw new NavigationException(Resource.UnknownNavigationDirectionError);

@@ -196,8 +196,8 @@ public partial class MapInfoViewModel : ViewModelBase, ISettingPanelItem, IParen
                 var plot = new PlotKey(NavigationData.CurrentPlotPosition);
                 var mapContext = new MapProjectContext(SystemMapInfo, MapInfo, SubMapInfo);
 
-                var position = new PhysicalToDisplayConverter(MapInfo, SubMapInfo);
-                var displayPlot = GridSpatial.GetDisplayPlot(plot, mapContext, position);
+                var displayConverter = new PhysicalToDisplayConverter(MapInfo, SubMapInfo);
+                var displayPlot = GridSpatial.GetDisplayPlot(plot, mapContext, displayConverter);
 
                 // Formats the display coordinates as "first, second". For example, display plot
                 // (3, 12) gives "3, 12".
