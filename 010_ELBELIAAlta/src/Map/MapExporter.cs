@@ -159,10 +159,10 @@ namespace ELBELIA.Alta.Map
             return new SpatialAttribute(new Trait(traitName, displayTraitName, DataType.Int));
         }
 
-        private static string AddMeasurementUnit(SpatialAttribute a)
+        private static string AddMeasurementUnit(SpatialAttribute attribute)
         {
             var measurementUnitString = string.Empty;
-            var trait = a.Attribute as Trait;
+            var trait = attribute.Attribute as Trait;
             if (trait != null)
             {
                 // The unit follows the global display-unit setting. When the unit for the active

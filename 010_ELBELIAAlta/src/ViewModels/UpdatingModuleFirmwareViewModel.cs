@@ -42,20 +42,20 @@ namespace ELBELIA.Alta.ViewModels
         }
 
         // The module has a new progress update
-        public void Update(FirmwareUpdateProgress arg)
+        public void Update(FirmwareUpdateProgress update)
         {
             // Status is set in light of any update
-            Status = arg.Status;
+            Status = update.Status;
 
             // Was there an error?
-            if (arg.Error != null)
+            if (update.Error != null)
             {
                 // Logged with the module name so the failing module can be told apart from the
                 // others.
-                Logger.LogError(arg.Error, Resource.UpdatingModuleFirmwareViewModel_Update_Update_firmware_error_on_module__0_, Name);
+                Logger.LogError(update.Error, Resource.UpdatingModuleFirmwareViewModel_Update_Update_firmware_error_on_module__0_, Name);
 
                 // Display the error
-                ErrorMessage = arg.Error.Message;
+                ErrorMessage = update.Error.Message;
                 HasError = true;
                 // Returning here leaves Progress at its last value. Only updates without an error
                 // reach the progress bar, where a Progress of zero or less shows as indeterminate.
@@ -63,8 +63,8 @@ namespace ELBELIA.Alta.ViewModels
             }
 
             // Update the module progress bar
-            Progress = arg.Progress > 0
-                ? Progress.FromPercentage(arg.Progress)
+            Progress = update.Progress > 0
+                ? Progress.FromPercentage(update.Progress)
                 : Progress.Indeterminate;
         }
 

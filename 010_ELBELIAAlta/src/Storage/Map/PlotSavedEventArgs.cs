@@ -8,9 +8,9 @@ using DorneBex.Mvvm;
 /// </summary>
 public class PlotSavedEventArgs : AsyncEventArgs
 {
-    public PlotSavedEventArgs( Plot p )
+    public PlotSavedEventArgs( Plot plot )
     {
-        Plot = p;
+        Plot = plot;
     }
 
     public Plot Plot { get; }

@@ -8,9 +8,9 @@ using DorneBex.Mvvm;
 /// </summary>
 public class TraitSavedEventArgs : AsyncEventArgs
 {
-    public TraitSavedEventArgs( Trait t )
+    public TraitSavedEventArgs( Trait trait )
     {
-        Trait = t;
+        Trait = trait;
     }
 
     public Trait Trait { get; }
