@@ -112,11 +112,11 @@ public class DspTiltSettings {
 	{
 		// Opens read-only with shared read access, so other readers can open the file at the same
 		// time. Throws if the file does not exist.
-		using var x = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+		using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 		XmlSerializer serializer = new(typeof(DspTiltSettings));
 		// The null-forgiving cast assumes the file holds a DspTiltSettings root in this namespace.
 		// Otherwise the serializer throws.
-		return (DspTiltSettings)serializer.Deserialize(x)!;
+		return (DspTiltSettings)serializer.Deserialize(stream)!;
 	}
 
 	/// <summary>
@@ -195,12 +195,12 @@ public class DspTiltSettings {
 			throw new ArgumentNullException(nameof(filePath));
 
 		// FileMode.Create truncates any existing file before writing.
-		using var x = new FileStream(filePath, FileMode.Create);
+		using var stream = new FileStream(filePath, FileMode.Create);
 		XmlSerializerNamespaces ns = new();
 		// Maps the root namespace to the default prefix, so the XML uses xmlns without a prefix.
 		ns.Add("", "urn:juniper:alta:dsptiltsettings");
 		XmlSerializer serializer = new(typeof(DspTiltSettings));
-		serializer.Serialize(x, dspTiltSettings, ns);
+		serializer.Serialize(stream, dspTiltSettings, ns);
 	}
 
 	public override bool Equals(object? obj)

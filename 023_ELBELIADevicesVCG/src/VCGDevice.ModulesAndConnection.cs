@@ -153,11 +153,11 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
         }
 
         // The DSP module is actually a child of the actuator module, the DSP module just ties either nano 44 to H3 actuator module or vice versa
-        var c = DspModule.Address.GetLowNibble();
+        var dspLowNibble = DspModule.Address.GetLowNibble();
         // Actuator module addresses start at 64 plus the low nibble of the DSP module address, so
         // the bus address range depends on which DSP module this device uses. For example, a DSP
         // low nibble of 3 gives actuator addresses 67 through 74.
-        var actuatorModuleBaseAddress = 64 + c;
+        var actuatorModuleBaseAddress = 64 + dspLowNibble;
         // The range is inclusive and holds eight addresses, from base + 0 to base + 7.
         var actModuleMaxAddress = actuatorModuleBaseAddress + 7;
         Log.InvalidatingCommunicatingModules(Logger);

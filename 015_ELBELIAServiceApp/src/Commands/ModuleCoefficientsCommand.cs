@@ -25,7 +25,7 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		base.Logger.LogInformation("Retrieving all DSP module tilt coefficients.");
 		// The read order fixes the order of requests on the bus, while each reply is matched by
 		// its own sub-index.
-		ModuleCoefficientSubIndex[] array = new ModuleCoefficientSubIndex[12]
+		ModuleCoefficientSubIndex[] subIndices = new ModuleCoefficientSubIndex[12]
 		{
 	ModuleCoefficientSubIndex.Ax,
 	ModuleCoefficientSubIndex.Bx,
@@ -40,9 +40,9 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 	ModuleCoefficientSubIndex.Cz,
 	ModuleCoefficientSubIndex.Dz
 		};
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < subIndices.Length; i++)
 		{
-			ModuleCoefficientSubIndex subIndex = array[i];
+			ModuleCoefficientSubIndex subIndex = subIndices[i];
 			await Read(subIndex);
 		}
 		// Coefficients takes whatever the replies left in the pending set, so a sub-index that
@@ -58,7 +58,7 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		// values before the first write goes out.
 		_pendingCoefficients = coefficients;
 		base.Logger.LogInformation("Storing all DSP module tilt coefficients:{0}.", coefficients);
-		(ModuleCoefficientSubIndex, double)[] array = new (ModuleCoefficientSubIndex, double)[12]
+		(ModuleCoefficientSubIndex, double)[] coefficientWrites = new (ModuleCoefficientSubIndex, double)[12]
 		{
 	(ModuleCoefficientSubIndex.Ax, _pendingCoefficients.Ax),
 	(ModuleCoefficientSubIndex.Bx, _pendingCoefficients.Bx),
@@ -73,9 +73,9 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 	(ModuleCoefficientSubIndex.Cz, _pendingCoefficients.Cz),
 	(ModuleCoefficientSubIndex.Dz, _pendingCoefficients.Dz)
 		};
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < coefficientWrites.Length; i++)
 		{
-			(ModuleCoefficientSubIndex, double) valueTuple = array[i];
+			(ModuleCoefficientSubIndex, double) valueTuple = coefficientWrites[i];
 			double value = valueTuple.Item2;
 			ModuleCoefficientSubIndex coefficient = valueTuple.Item1;
 			base.Logger.LogDebug("Storing module coefficient: {subindex} = {value}", coefficient, value);
@@ -92,48 +92,48 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		ELBELIA.Devices.CanData data = args.Data;
 		// The reply payload is always decoded as a little-endian single starting at byte 0, so a
 		// coefficient written from a double comes back with float precision.
-		float num = EndianAwareBitConverter.ToSingle(data.Data, 0, Endianness.LittleEndian);
-		base.Logger.LogDebug("Module coefficient SDO reply: {0} = {1}.", data.SubIndex, num);
+		float coefficient = EndianAwareBitConverter.ToSingle(data.Data, 0, Endianness.LittleEndian);
+		base.Logger.LogDebug("Module coefficient SDO reply: {0} = {1}.", data.SubIndex, coefficient);
 		// The raw sub-index is cast straight to the enum, and any value not listed below reaches
 		// the default branch and throws.
 		ModuleCoefficientSubIndex subIndex = (ModuleCoefficientSubIndex)data.SubIndex;
 		switch (subIndex)
 		{
 			case ModuleCoefficientSubIndex.Ax:
-				_pendingCoefficients.Ax = num;
+				_pendingCoefficients.Ax = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Bx:
-				_pendingCoefficients.Bx = num;
+				_pendingCoefficients.Bx = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Cx:
-				_pendingCoefficients.Cx = num;
+				_pendingCoefficients.Cx = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Dx:
-				_pendingCoefficients.Dx = num;
+				_pendingCoefficients.Dx = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Ay:
-				_pendingCoefficients.Ay = num;
+				_pendingCoefficients.Ay = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.By:
-				_pendingCoefficients.By = num;
+				_pendingCoefficients.By = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Cy:
-				_pendingCoefficients.Cy = num;
+				_pendingCoefficients.Cy = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Dy:
-				_pendingCoefficients.Dy = num;
+				_pendingCoefficients.Dy = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Az:
-				_pendingCoefficients.Az = num;
+				_pendingCoefficients.Az = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Bz:
-				_pendingCoefficients.Bz = num;
+				_pendingCoefficients.Bz = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Cz:
-				_pendingCoefficients.Cz = num;
+				_pendingCoefficients.Cz = coefficient;
 				break;
 			case ModuleCoefficientSubIndex.Dz:
-				_pendingCoefficients.Dz = num;
+				_pendingCoefficients.Dz = coefficient;
 				break;
 			default:
 				throw new ArgumentOutOfRangeException();

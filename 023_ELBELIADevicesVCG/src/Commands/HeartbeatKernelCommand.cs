@@ -63,11 +63,11 @@ namespace ELBELIA.Devices.VCG.Commands
             var oldNodeState = NodeState;
 
             var data = args.Data;
-            var tmp = args.Data.Data;
+            var payload = args.Data.Data;
             // The first byte carries the node state; any further bytes are ignored.
-            if (tmp is { Length: > 0 })
+            if (payload is { Length: > 0 })
             {
-                var newState = (NodeState)tmp[0];
+                var newState = (NodeState)payload[0];
                 if (newState != oldNodeState)
                 {
                     Logger.LogInformation("Node {Sender:X2} state changed to {State}", data.Sender, newState);
@@ -117,7 +117,7 @@ namespace ELBELIA.Devices.VCG.Commands
                     }
                     default:
                     {
-                        Logger.LogWarning("Unknown module node state received: {Data}", tmp[0]);
+                        Logger.LogWarning("Unknown module node state received: {Data}", payload[0]);
                         NodeState = NodeState.Unknown;
                         break;
                     }

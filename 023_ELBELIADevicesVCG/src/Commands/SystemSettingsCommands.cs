@@ -129,39 +129,39 @@ namespace ELBELIA.Devices.VCG.Commands {
       CanData dataFrame = args.Data;
       // Every reply is read as a 32-bit integer at offset 0, whatever the setting's own type.
       // Booleans and enums are derived from that value.
-      var num = EndianAwareBitConverter.ToInt32(dataFrame.Data, 0);
+      var value = EndianAwareBitConverter.ToInt32(dataFrame.Data, 0);
       switch (dataFrame.SubIndex) {
         case (byte)VCG.Sdo.SystemSettings.GrainGageSystemType:
           // Unknown counts as unsupported too. Either way an error is reported and the device is
           // disabled, and the reply is left unhandled.
-          if(!Enum.IsDefined(typeof (GrainGageType), num) || num == (int)ELBELIA.Devices.VCG.GrainGageType.Unknown) {
-            Device.NotifyErrorOccurred(new ErrorEventArgs(String.Format(Properties.Resources.GrainGageTypeValidator_ValidateValue_The_GrainGage_type__0__is_currently_not_supported_in_this_version_, Convert.ToInt32(num))));
+          if(!Enum.IsDefined(typeof (GrainGageType), value) || value == (int)ELBELIA.Devices.VCG.GrainGageType.Unknown) {
+            Device.NotifyErrorOccurred(new ErrorEventArgs(String.Format(Properties.Resources.GrainGageTypeValidator_ValidateValue_The_GrainGage_type__0__is_currently_not_supported_in_this_version_, Convert.ToInt32(value))));
             await Device.Disable().ConfigureAwait(false);
             return;
           }
           // The two false arguments differ from the true passed for the other settings below.
-          await GrainGageType.TrySetValueAsync((GrainGageType)num, false, false).ConfigureAwait(false);
+          await GrainGageType.TrySetValueAsync((GrainGageType)value, false, false).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.MaxSubCycleCount:
-          await MaxSubCycleCount.TrySetValueAsync(num, true).ConfigureAwait(false);
+          await MaxSubCycleCount.TrySetValueAsync(value, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.HaltOnLimitSwitchTimeout:
           // A value of 1 or more reads as true. For example, 0 gives false and 2 gives true.
-          await HaltOnLimitSwitchTimeout.TrySetValueAsync(num >= (byte)1, true).ConfigureAwait(false);
+          await HaltOnLimitSwitchTimeout.TrySetValueAsync(value >= (byte)1, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.HaltOnTareWarning:
-          await HaltOnTareWarning.TrySetValueAsync(num >= (byte)1, true).ConfigureAwait(false);
+          await HaltOnTareWarning.TrySetValueAsync(value >= (byte)1, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.InsertCount:
-          await InsertCount.TrySetValueAsync(num, true).ConfigureAwait(false);
+          await InsertCount.TrySetValueAsync(value, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.DspBoardType:
-          await DspBoardType.TrySetValueAsync(num, true).ConfigureAwait(false);
+          await DspBoardType.TrySetValueAsync(value, true).ConfigureAwait(false);
           // A DSP board type above 0 on an H2 grain gage that is not Stationary changes what
           // actuators 5 and 6 are. Their connection state is re-read, and then the whole
           // connected-actuator list is.
@@ -174,19 +174,19 @@ namespace ELBELIA.Devices.VCG.Commands {
           break;
 
         case (byte)VCG.Sdo.SystemSettings.OverrideThreshold:
-          await OverrideThreshold.TrySetValueAsync(num != 0, true).ConfigureAwait(false);
+          await OverrideThreshold.TrySetValueAsync(value != 0, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.AutoTareCheckDisabled:
-          await AutoTareCheckDisabled.TrySetValueAsync(num != 0, true).ConfigureAwait(false);
+          await AutoTareCheckDisabled.TrySetValueAsync(value != 0, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.IsolationGateMode:
-          await IsolationGateMode.TrySetValueAsync((IsolationGateMode)num, true).ConfigureAwait(false);
+          await IsolationGateMode.TrySetValueAsync((IsolationGateMode)value, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.AutoTareWeightEnabled:
-          await AutoTareWeightEnabled.TrySetValueAsync(num != 0, true).ConfigureAwait(false);
+          await AutoTareWeightEnabled.TrySetValueAsync(value != 0, true).ConfigureAwait(false);
           break;
 
         default:

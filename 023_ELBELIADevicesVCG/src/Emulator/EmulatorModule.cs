@@ -548,14 +548,14 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
             var prop = MultiIndexSdoProperties.FirstOrDefault(t => index >= t.Item1 && index < t.Item1 + t.Item2);
             if (prop is not null)
             {
-                var value2 = ((Array)prop.Item3.Get(obj))!;
-                var value3 = value2.GetValue(index - prop.Item1);
+                var elements = ((Array)prop.Item3.Get(obj))!;
+                var element = elements.GetValue(index - prop.Item1);
                 // The metadata is keyed by the runtime type of the element. An element whose
                 // runtime type differs from the declared array element type has no entry and
                 // throws KeyNotFoundException. The SDO handler reports that with the general abort
                 // code.
-                var metadata = SubTypeMetadata[value3!.GetType()];
-                return metadata.GetSdoValue(index, subindex, value3);
+                var metadata = SubTypeMetadata[element!.GetType()];
+                return metadata.GetSdoValue(index, subindex, element);
             }
 
             throw new InvalidSdoIndexException(index, subindex);
@@ -598,10 +598,10 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
             var prop = MultiIndexSdoProperties.FirstOrDefault(t => index >= t.Item1 && index < t.Item1 + t.Item2);
             if (prop is not null)
             {
-                var value2 = ((Array)prop.Item3.Get(obj))!;
-                var value3 = value2.GetValue(index - prop.Item1);
-                var metadata = SubTypeMetadata[value3!.GetType()];
-                metadata.SetSdoValue(index, subindex, value3, value, deserializeProc);
+                var elements = ((Array)prop.Item3.Get(obj))!;
+                var element = elements.GetValue(index - prop.Item1);
+                var metadata = SubTypeMetadata[element!.GetType()];
+                metadata.SetSdoValue(index, subindex, element, value, deserializeProc);
                 return;
             }
 

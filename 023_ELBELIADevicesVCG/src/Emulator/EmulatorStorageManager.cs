@@ -246,9 +246,9 @@ public class EmulatorStorageManager
                     }
                     else
                     {
-                        var obj2 = Activator.CreateInstance(property.PropertyType);
-                        DeserializeObject(obj2, childNode);
-                        property.SetValue(obj, obj2);
+                        var child = Activator.CreateInstance(property.PropertyType);
+                        DeserializeObject(child, childNode);
+                        property.SetValue(obj, child);
                     }
                 }
                 else
@@ -262,9 +262,9 @@ public class EmulatorStorageManager
                             return DeserializeValue(n.InnerText, type);
                         }
 
-                        var obj2 = Activator.CreateInstance(type);
-                        DeserializeObject(obj2, n);
-                        return obj2;
+                        var child = Activator.CreateInstance(type);
+                        DeserializeObject(child, n);
+                        return child;
                     }).ToArray();
                     // Array.Copy moves the boxed values into a correctly typed array, for example
                     // object[] into int[].
