@@ -110,7 +110,7 @@ namespace ELBELIA.Devices.VCG
             /// rendered text.
             /// </summary>
             [LoggerMessage(Level = LogLevel.Information, Message = "Exiting glean upon exting diagnostics")]
-            public static partial void ExitingGleanUponExtingDiagnostics(ILogger log);
+            public static partial void ExitingGleanUponExitingDiagnostics(ILogger log);
 
             [LoggerMessage(Level = LogLevel.Warning, Message = "Load was not called on the device prior to enabling")]
             public static partial void LoadNotCalledPriorToEnabling(ILogger log);

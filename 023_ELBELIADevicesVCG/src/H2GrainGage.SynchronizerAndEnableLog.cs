@@ -149,7 +149,7 @@ namespace ELBELIA.Devices.VCG
             /// appears in existing logs and in tools that filter them.
             /// </summary>
             [LoggerMessage(LogLevel.Information, "Exiting glean upon exting diagnostics")]
-            public static partial void ExitingGleanUponExtingDiagnostics(ILogger logger);
+            public static partial void ExitingGleanUponExitingDiagnostics(ILogger logger);
 
             /// <summary>
             /// Warns and does not stop enabling, so enabling carries on even when Load was skipped.

@@ -726,7 +726,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
 
         if (IsGleanModeActive)
         {
-            Log.ExitingGleanUponExtingDiagnostics(Logger);
+            Log.ExitingGleanUponExitingDiagnostics(Logger);
             await ExitGlean().ConfigureAwait(false);
         }
 

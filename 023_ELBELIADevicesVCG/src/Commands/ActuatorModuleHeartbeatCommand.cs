@@ -26,7 +26,7 @@ public class ActuatorModuleHeartbeatCommand : HeartbeatKernelCommand
     /// </summary>
     public const int MaxHeartbeatTimeout = 2_500;
 
-    private readonly SemaphoreSlim _lock2 = new(1, 1);
+    private readonly SemaphoreSlim _heartbeatLock = new(1, 1);
     private readonly IVCGFirmwareDevice _firmwareDevice;
     private readonly Timer _heartbeatTimeoutTimer;
     private NodeState _previousNodeState;
@@ -110,7 +110,7 @@ public class ActuatorModuleHeartbeatCommand : HeartbeatKernelCommand
 
         // Serialises heartbeat handling so the gap is measured and the timestamp updated as one
         // step.
-        using (await _lock2.WaitAsyncAsDisposable().ConfigureAwait(false))
+        using (await _heartbeatLock.WaitAsyncAsDisposable().ConfigureAwait(false))
         {
             // The first heartbeat has no previous timestamp, so it counts as a zero gap and is not
             // logged as a re-detection.
