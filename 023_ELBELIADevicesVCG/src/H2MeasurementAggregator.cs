@@ -78,8 +78,7 @@ public class H2MeasurementAggregator : ISubCycleGrainMeasurementAggregator, IGra
                     return 0;
                 }
 
-                var result = _subCycleData.Max(p => p.Value.CurrentCounter);
-                return result;
+                return _subCycleData.Max(p => p.Value.CurrentCounter);
             }
         }
     }

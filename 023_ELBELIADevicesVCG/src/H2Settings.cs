@@ -290,8 +290,7 @@ namespace ELBELIA.Devices.VCG
                                     select new XElement("group", new XAttribute("name", x.Key),
                                                                  from s in x.Value
                                                                  select new XElement(s.Name, s.Value)));
-            var xmlString = root.ToString();
-            return xmlString;
+            return root.ToString();
         }
 
         /// <summary>

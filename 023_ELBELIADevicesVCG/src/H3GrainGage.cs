@@ -104,8 +104,7 @@ namespace ELBELIA.Devices.VCG
       {
          // Each enable starts with no internal cycle lock held.
          _internalLocks = CycleLock.None;
-         var b = await base.EnableDevice();
-         return b;
+         return await base.EnableDevice();
       }
 
       protected override ICanPort GetCanPort(string portName = null)

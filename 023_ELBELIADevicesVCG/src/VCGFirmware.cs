@@ -340,8 +340,7 @@ public class VCGFirmware : IFirmware {
 
 	private static int ParseProductNumber(string productNumberString) {
 		try {
-			var result = int.Parse(productNumberString, CultureInfo.InvariantCulture);
-			return result;
+			return int.Parse(productNumberString, CultureInfo.InvariantCulture);
 		} catch (FormatException e) {
 			throw new InvalidFirmwareException(Resources.VCGFirmware_ParseProductNumber_The_product_number_is_invalid_,
 				e);
@@ -350,8 +349,7 @@ public class VCGFirmware : IFirmware {
 
 	private static int ParseSubProductNumber(string subProductNumberString) {
 		try {
-			var result = int.Parse(subProductNumberString, CultureInfo.InvariantCulture);
-			return result;
+			return int.Parse(subProductNumberString, CultureInfo.InvariantCulture);
 		} catch (FormatException e) {
 			throw new InvalidFirmwareException(
 				Resources.VCGFirmware_ParseSubProductNumber_The_sub_product_number_is_invalid_, e);

@@ -29,8 +29,7 @@ namespace ELBELIA.Devices.VCG.Scio
       {
 
          // Throws InvalidCastException if the value is not a string; null passes through as null.
-         var v = (string) value;
-         return v;
+         return (string) value;
       }
 
       public override object GetValueFromInt(int value)
