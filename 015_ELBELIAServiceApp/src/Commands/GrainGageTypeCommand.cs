@@ -9,7 +9,7 @@ public class GrainGageTypeCommand : StandaloneSDOCommand<ELBELIA.Devices.VCG.VCG
 {
     private readonly ModuleInterface _module;
 
-    public GrainGageTypeCommand(ModuleInterface module, ILoggerFactory loggerFactory) : base(20791, 7, module,
+    public GrainGageTypeCommand(ModuleInterface module, ILoggerFactory loggerFactory) : base(VCG.Sdo.SystemSettingsIndex, 7, module,
         loggerFactory)
     {
         _module = module;
@@ -29,7 +29,7 @@ public class GrainGageTypeCommand : StandaloneSDOCommand<ELBELIA.Devices.VCG.VCG
         GrainGageType = type;
         // The value is sent as a four-byte little-endian int to sub-index 0 of the same object
         // that reads answer from.
-        var data = CanData.CreateSdoRequest(true, 20791, 0, ReceiverNodeId,
+        var data = CanData.CreateSdoRequest(true, VCG.Sdo.SystemSettingsIndex, 0, ReceiverNodeId,
             EndianAwareBitConverter.GetBytes((int)type, Endianness.LittleEndian));
         Logger.LogInformation("Changing GrainGageType to {0}.", type);
         await Send(false, CanCommandType.Normal, data);

@@ -13,7 +13,7 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 	public ModuleCoefficients Coefficients { get; set; }
 
 	public ModuleCoefficientsCommand(ModuleInterface module, ILoggerFactory loggerFactory)
-		: base(20793, 13, module, loggerFactory)
+		: base(DspModuleCoefficientsIndex, 13, module, loggerFactory)
 	{
 		// Replies are expected from the node two above the module address, for example 7 for a
 		// module at address 5.

@@ -20,7 +20,7 @@ public class ActuatorMappingCommands : SDOCommand<IVCGDevice, ActuatorMapping>
     /// actuator ranges are the same for every role.
     /// </summary>
     public ActuatorMappingCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory)
-        : base(0x5102, 22, grainGageDevice, loggerFactory)
+        : base(Sdo.ActuatorMappingIndex, (int)H2VCGCommandKeys.ActuatorMappings, grainGageDevice, loggerFactory)
     {
         var descriptionTemplate = Resource.ActuatorMappingCommands_ActuatorMappingCommands_Defines_the_actuator_port_assigned_to_control_the__0_;
         var validator = new ActuatorNumberValidator();

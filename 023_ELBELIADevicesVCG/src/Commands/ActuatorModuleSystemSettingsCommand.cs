@@ -17,7 +17,7 @@ public class ActuatorModuleSystemSettingsCommand : SDOCommand<IVCGModule, Actuat
     public ActuatorModuleSystemSettingsCommand(IVCGModule module,
         byte address,
         ILoggerFactory loggerFactory)
-        : base(0x5100, GetKernelCommandKey(address, 0x5100), module, loggerFactory)
+        : base(Sdo.ActuatorModuleSystemSettingsIndex, GetKernelCommandKey(address, Sdo.ActuatorModuleSystemSettingsIndex), module, loggerFactory)
     {
         ReceiverNodeId = address;
 

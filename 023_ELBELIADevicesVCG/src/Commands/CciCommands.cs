@@ -11,7 +11,7 @@ namespace ELBELIA.Devices.VCG.Commands;
 public class CciCommands : VCGCommand
 {
     public CciCommands(CciModule parent, IVCGDevice vcgDevice, ILoggerFactory loggerFactory)
-        : base(8, vcgDevice, loggerFactory)
+        : base((int)H2VCGCommandKeys.Cci, vcgDevice, loggerFactory)
     {
         CciModule = parent;
         vcgDevice.CommandRegistry.RegisterCommand(this);

@@ -11,7 +11,7 @@ namespace ELBELIA.Devices.VCG.Commands
     {
         /// <inheritdoc />
         public DspChassisTiltCommands(IComponentContainer module, IVCGDevice parent, ILoggerFactory loggerFactory)
-            : base(0x5138, 12, parent, loggerFactory)
+            : base(Sdo.DspChassisCoefficentsIndex, (int)H2VCGCommandKeys.DspChassis, parent, loggerFactory)
         {
             // The same container is handed to the base class through the override below, so
             // registered properties land on the module rather than on the parent device.

@@ -11,7 +11,7 @@ namespace ELBELIA.Devices.VCG.Commands
     {
         /// <inheritdoc />
         public DspModuleTiltCommands(IComponentContainer module, IVCGDevice gg, ILoggerFactory loggerFactory)
-            : base(0x5139, 13, gg, loggerFactory)
+            : base(Sdo.DspModuleCoefficientsIndex, (int)H2VCGCommandKeys.DspModule, gg, loggerFactory)
         {
             // Registered properties go to this container through the PropertyContainer override,
             // not to the device passed as gg.

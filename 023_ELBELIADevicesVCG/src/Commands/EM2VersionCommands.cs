@@ -19,7 +19,7 @@ namespace ELBELIA.Devices.VCG.Commands
         private int _pendingPatch;
 
         public EM2VersionCommands(IH2GrainGage grainGage, ILoggerFactory loggerFactory)
-            : base(0x2005, VCG.GetKernelCommandKey(23, 0x2005), grainGage, loggerFactory)
+            : base(Sdo.EM2Info, VCG.GetKernelCommandKey(23, Sdo.EM2Info), grainGage, loggerFactory)
         {
             // The refresh callback passes no argument, so a refresh reuses a cached version
             // instead of reading the device again.

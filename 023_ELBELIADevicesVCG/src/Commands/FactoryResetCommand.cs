@@ -11,14 +11,14 @@ namespace ELBELIA.Devices.VCG.Commands
     {
         /// <inheritdoc />
         public FactoryResetCommand(IVCGModule module, ILoggerFactory loggerFactory)
-            : base(0x5100, 18, module, loggerFactory)
+            : base(Sdo.CanSettingsIndex, (int)H2VCGCommandKeys.FactoryReset, module, loggerFactory)
         {
             // Factory reset requires a longer wait since it's a standalone.
             Timeout = 6000;
         }
 
         /// <inheritdoc />
-        public override CanData SendData => CanData.CreateSdoRequest(true, 0x5100, 3,
+        public override CanData SendData => CanData.CreateSdoRequest(true, Sdo.CanSettingsIndex, 3,
             EndianAwareBitConverter.GetBytes(8743), ReceiverNodeId);
 
         /// <inheritdoc />

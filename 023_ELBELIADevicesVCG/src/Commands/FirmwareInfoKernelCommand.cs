@@ -38,7 +38,7 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
     /// <param name="address"> The address associated with the command. </param>
     /// <param name="loggerFactory"> A logger factory. </param>
     public FirmwareInfoKernelCommand(IVCGModule module, byte address, ILoggerFactory loggerFactory) : base(
-        12289, VCG.GetKernelCommandKey(address, 12289), module,
+        Sdo.FirmwareInfoIndex, VCG.GetKernelCommandKey(address, Sdo.FirmwareInfoIndex), module,
         loggerFactory)
     {
         ReceiverNodeId = address;

@@ -83,7 +83,7 @@ namespace ELBELIA.Devices.VCG.Commands
                     data = NodeState.PreOperational;
                 }
 
-                return CanData.CreateNmtData(new[] { (byte)data }, 0x34);
+                return CanData.CreateNmtData(new[] { (byte)data }, VCG.HostNodeId);
             }
         }
 

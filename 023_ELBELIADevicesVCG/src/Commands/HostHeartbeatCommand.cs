@@ -42,7 +42,7 @@ namespace ELBELIA.Devices.VCG.Commands
                 var data = new[] { (byte)nodeState };
                 // A one-byte NMT payload that holds the node state, in the same layout the modules
                 // use in their heartbeats.
-                return CanData.CreateNmtData(data, (byte)52);
+                return CanData.CreateNmtData(data, VCG.HostNodeId);
             }
         }
 

@@ -34,7 +34,7 @@ namespace ELBELIA.Devices.VCG.Commands
         }
 
         public LevelSensorSdoCommands(IH2GrainGage grainGageDevice, ILoggerFactory loggerFactory)
-            : base(sdoIndex: 20787, (byte)0x13, grainGageDevice, loggerFactory)
+            : base(sdoIndex: Sdo.LevelSensorIndex, (int)H2VCGCommandKeys.LevelSensor, grainGageDevice, loggerFactory)
         {
             // Thresholds may range from 0 to 2000 counts and tares from 0 to 9000. All three
             // thresholds share one metadata instance.

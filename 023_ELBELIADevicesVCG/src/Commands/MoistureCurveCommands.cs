@@ -15,8 +15,8 @@ namespace ELBELIA.Devices.VCG.Commands
 	public class MoistureCurveCommands : SDOCommand, IMoistureCurveProvider
 	{
 		public MoistureCurveCommands(IH2GrainGage grainGageDevice, ILoggerFactory loggerFactory) : base(
-			new short[] {20788, 20789, 20790, 20794, 20736},
-			10,
+			new short[] {Sdo.MoistureCurveParametersIndex, Sdo.MoistureCurvePercentIndex, Sdo.MoistureCurveVoltageIndex, Sdo.ConstituentOffsetsIndex, Sdo.CanSettingsIndex},
+			(int)H2VCGCommandKeys.MoistureCurve,
 			grainGageDevice,
 			loggerFactory)
 		{
@@ -178,7 +178,7 @@ namespace ELBELIA.Devices.VCG.Commands
 			ConstituentOffsets.Clear();
 			_retrievingMoistureCurve = true;
 
-			await Write(1111, (byte) 5, (short) 20736, null).ConfigureAwait(false);
+			await Write(1111, (byte) Sdo.CanSettings.InitiateMoistureCurveTransfer, Sdo.CanSettingsIndex, null).ConfigureAwait(false);
 		}
 
 		public Task ResetMoistureCurve()
@@ -200,7 +200,7 @@ namespace ELBELIA.Devices.VCG.Commands
 				await Write((byte) (2 + i),
 					nameBytes.Skip(i * 4).Take(4).ToArray(),
 					null,
-					(short) 20788);
+					Sdo.MoistureCurveParametersIndex);
 			}
 		}
 
@@ -222,7 +222,7 @@ namespace ELBELIA.Devices.VCG.Commands
 				await Write((byte) (0x0A + i),
 					part,
 					null,
-					(short) 20788);
+					Sdo.MoistureCurveParametersIndex);
 			}
 		}
 
@@ -250,19 +250,19 @@ namespace ELBELIA.Devices.VCG.Commands
 			var canData = args.Data;
 			switch (canData.Index)
 			{
-				case 20788:
+				case Sdo.MoistureCurveParametersIndex:
 					args.Handled = await ParseMoistureCurveParameters(canData);
 					break;
-				case 20789:
+				case Sdo.MoistureCurvePercentIndex:
 					args.Handled = await ParseMoistureCurvePercent(canData);
 					break;
-				case 20790:
+				case Sdo.MoistureCurveVoltageIndex:
 					args.Handled = await ParseMoistureCurveVoltage(canData);
 					break;
-				case 20794:
+				case Sdo.ConstituentOffsetsIndex:
 					args.Handled = ParseConstituentOffset(canData);
 					break;
-				case 20736:
+				case Sdo.CanSettingsIndex:
 					return;
 				default:
 					throw new ArgumentOutOfRangeException(nameof(canData.Index), $"Invalid SDO index {canData.Index:X2}");
@@ -378,15 +378,15 @@ namespace ELBELIA.Devices.VCG.Commands
 				await StoreMoisturePoint(new MoisturePoint(0, 0),  i);
 			}
 
-			await Write((float) moistureCurve.CalibrationTemperature, (byte) 0, (short) 20788, null);
-			await Write((int) moistureCurve.M2GrainModel, (byte) 7, (short) 20788, null);
-			await Write((float) moistureCurve.M2Offset, (byte) 8, (short) 20788, null);
-			await Write(moistureCurve.SampleCount, (byte) 9, (short) 20788, null);
+			await Write((float) moistureCurve.CalibrationTemperature, (byte) Sdo.MoistureParameters.CurveCalibrationTemperature, Sdo.MoistureCurveParametersIndex, null);
+			await Write((int) moistureCurve.M2GrainModel, (byte) Sdo.MoistureParameters.GrainType, Sdo.MoistureCurveParametersIndex, null);
+			await Write((float) moistureCurve.M2Offset, (byte) Sdo.MoistureParameters.Offset, Sdo.MoistureCurveParametersIndex, null);
+			await Write(moistureCurve.SampleCount, (byte) Sdo.MoistureParameters.SampleCount, Sdo.MoistureCurveParametersIndex, null);
 
 			await H2.Commands.SystemSettings.InsertCount.TrySetValueAsync(moistureCurve.ChamberInsertsCount).ConfigureAwait(false);
 			await H2.Commands.SystemSettings.InsertCount.StorePropertyValue();
 
-			await Write((float) moistureCurve.TemperatureCoefficient, (byte) 1, (short) 20788, null);
+			await Write((float) moistureCurve.TemperatureCoefficient, (byte) Sdo.MoistureParameters.CurveTemperatureCoefficient, Sdo.MoistureCurveParametersIndex, null);
 
 			await StoreCurveName(moistureCurve.Name);
 			await StoreScioCrop(moistureCurve.ScioCrop ?? string.Empty);
@@ -704,7 +704,7 @@ namespace ELBELIA.Devices.VCG.Commands
 			// empty name writes only chunk 0.
 			for (var i = 0; i*4 <= nameLen; i++)
 			{
-				await Write((byte) (4 * index + i), nameBytes.Skip(i * 4).Take(4).ToArray(), null, (short) 20794);
+				await Write((byte) (4 * index + i), nameBytes.Skip(i * 4).Take(4).ToArray(), null, Sdo.ConstituentOffsetsIndex);
 			}
 
 			if (!string.IsNullOrEmpty(name))
@@ -712,7 +712,7 @@ namespace ELBELIA.Devices.VCG.Commands
 				var offsetBytes = EndianAwareBitConverter.GetBytes(value, Endianness.DeviceOrder);
 				// Each constituent uses four subindexes: three name chunks, then the offset at 3 +
 				// 4*index.
-				await Write((byte) (3 + 4 * index), offsetBytes, null, (short) 20794);
+				await Write((byte) (3 + 4 * index), offsetBytes, null, Sdo.ConstituentOffsetsIndex);
 			}
 		}
 
@@ -720,8 +720,8 @@ namespace ELBELIA.Devices.VCG.Commands
 		{
 			// Moisture is stored in hundredths of a percent and voltage in millivolts. For
 			// example, 14.5 % becomes 1450 and 2.5 V becomes 2500.
-			await Write(Convert.ToInt32(point.Moisture * 100), (byte) index, (short) 20789, 500);
-			await Write(Convert.ToInt32(UnitConverter.ConvertValue(point.Voltage, Unit.Volts, Unit.Millivolts)), (byte) index, (short) 20790, 500);
+			await Write(Convert.ToInt32(point.Moisture * 100), (byte) index, Sdo.MoistureCurvePercentIndex, 500);
+			await Write(Convert.ToInt32(UnitConverter.ConvertValue(point.Voltage, Unit.Volts, Unit.Millivolts)), (byte) index, Sdo.MoistureCurveVoltageIndex, 500);
 		}
 
 		private void WhenGrainTypeInformationListsChanges(object? sender, EventArgs e)

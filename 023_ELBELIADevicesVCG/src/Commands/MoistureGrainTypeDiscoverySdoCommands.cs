@@ -15,7 +15,7 @@ namespace ELBELIA.Devices.VCG.Commands
     {
         public event EventHandler? GrainTypeInformationListsChanged;
 
-        public MoistureGrainTypeDiscoverySdoCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(0x513B, 0x1A, grainGageDevice, loggerFactory)
+        public MoistureGrainTypeDiscoverySdoCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(Sdo.MoistureGrainTypeDiscoveryIndex, (int)H2VCGCommandKeys.MoistureGrainTypeDiscovery, grainGageDevice, loggerFactory)
         {
             Timeout = 2000;
 

@@ -27,7 +27,7 @@ namespace ELBELIA.Devices.VCG.Commands
 		private readonly NumericPropertyValueValidator<short> _shortPropertyValidator = new NumericPropertyValueValidator<short>(short.MinValue, short.MaxValue);
 
 		public MoistureSensorSdoCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory)
-			: base(0x5131, 6, grainGageDevice, loggerFactory)
+			: base(Sdo.MoistureSensorIndex, (int)H2VCGCommandKeys.MoistureSdo, grainGageDevice, loggerFactory)
 		{
 			// Replies are awaited for up to 2000 before the command is treated as timed out.
 			Timeout = 2000;

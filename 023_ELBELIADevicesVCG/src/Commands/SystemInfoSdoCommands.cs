@@ -12,7 +12,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class SystemInfoSdoCommands : SDOCommand<IVCGDevice, VCG.Sdo.SystemInfo>
     {
         public SystemInfoSdoCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory)
-            : base(0x2010, 4, grainGageDevice, loggerFactory)
+            : base(Sdo.SystemInfoIndex, (int)H2VCGCommandKeys.SystemInfoSdo, grainGageDevice, loggerFactory)
         {
             // Defaults to None until a reply arrives. The property is shown both as sensor info
             // and as a moisture diagnostic.

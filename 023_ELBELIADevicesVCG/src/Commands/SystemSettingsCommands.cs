@@ -12,7 +12,7 @@ namespace ELBELIA.Devices.VCG.Commands {
     private GrainGageType _previousType;
 
     internal bool ConfirmTypeChange { get; set; } = true;
-    public SystemSettingsCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(20791, 7, grainGageDevice, loggerFactory) {
+    public SystemSettingsCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(Sdo.SystemSettingsIndex, (int)H2VCGCommandKeys.SystemSettings, grainGageDevice, loggerFactory) {
       // The type is registered with Unknown as its default. ShouldDisplay keeps Unknown out of the
       // pick list.
       GrainGageType = RegisterSetting<GrainGageType, int>(VCG.Sdo.SystemSettings.GrainGageSystemType, "GrainGageType", Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_GrainGage_Type, Properties.Resources.SystemSettingsCommands_SystemSettingsCommands_The_type_of_GrainGage, DeviceProperties.VCGPropertyGroups.SystemSettings, false, new GrainGageTypeValidator(), new EnumPickListValueFormatter<GrainGageType>(ToDisplay, ShouldDisplay), null, ELBELIA.Devices.VCG.GrainGageType.Unknown);

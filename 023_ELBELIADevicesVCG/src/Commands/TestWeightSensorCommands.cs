@@ -18,7 +18,7 @@ namespace ELBELIA.Devices.VCG.Commands;
 /// </summary>
 public class TestWeightSensorCommands : SDOCommand<IVCGDevice, Sdo.TestWeightSensor>, IGrainGageTypeMonitor
 {
-    public TestWeightSensorCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(0x5132, 0x0B, grainGageDevice, loggerFactory)
+    public TestWeightSensorCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory) : base(Sdo.TestWeightSensorIndex, (int)H2VCGCommandKeys.TestWeightSdo, grainGageDevice, loggerFactory)
     {
         CompensatedChamberVolume = RegisterSetting<double>(Sdo.TestWeightSensor.CupSampleVolume, nameof(CompensatedChamberVolume), Resource.CupSampleVolume,
             Resource.Volume_of_the_cup_used_for_test_weight_calculation__Value_can_be_adjusted_or_generated_from_Volume_wizard_, ReservedPropertyGroupings.TestWeightSensorGrouping,

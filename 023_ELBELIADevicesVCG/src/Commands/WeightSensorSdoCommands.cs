@@ -19,7 +19,7 @@ namespace ELBELIA.Devices.VCG.Commands
     public class WeightSensorSdoCommands: SDOCommand<IVCGDevice, WeightSensor>, IGrainGageTypeMonitor
     {
         public WeightSensorSdoCommands(IVCGDevice grainGageDevice, ILoggerFactory loggerFactory)
-            : base(20784, 5, grainGageDevice, loggerFactory)
+            : base(Sdo.WeightSensorIndex, (int)H2VCGCommandKeys.WeightSdo, grainGageDevice, loggerFactory)
         {
             // This is read-only from the user's side. Its update command re-reads it from the
             // device, and it is re-read again after a write to ChamberHeadRoom or
@@ -218,7 +218,7 @@ namespace ELBELIA.Devices.VCG.Commands
             await base.CompleteSdoWriteCommand(args);
 
             // Writes to any other object index need no dependent refresh.
-            if (args.Data.GetUniversalCommandId() != 20784)
+            if (args.Data.GetUniversalCommandId() != Sdo.WeightSensorIndex)
             {
                 return;
             }
