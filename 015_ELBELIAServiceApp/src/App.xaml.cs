@@ -105,7 +105,7 @@ namespace ELBELIA.ServiceApp
 			// Flushes Serilog before the modal box blocks, so logged entries are written even if
 			// the process ends while the box is open.
 			Log.CloseAndFlush();
-			MessageBox.Show(string.Format(Resource.App_DisplayErrorAndExit_An_unknown_error_has_occurred___0__will_now_close_, "Mirus")); // was nameof(Mirus), a name declared nowhere; same text
+			MessageBox.Show(string.Format(Resource.App_DisplayErrorAndExit_An_unknown_error_has_occurred___0__will_now_close_, "Mirus"));
 			Shutdown();
 		}
 
