@@ -386,7 +386,7 @@ public sealed class ActuatorModuleHost<T> : IActuatorModuleHost<T>, IAsyncDispos
         // passed.
         var modules = ExpectedModulesCommunicated // ReSharper disable once CognitiveComplexity
             ? Modules.Where(module => module.ModuleNumber > ExpectedModuleCount).Cast<IDeviceModule>().ToList()
-            : Modules.Where(m => m.ModuleNumber != (byte)1 && !CommunicatingModuleAddresses.Contains(m.Address)).Cast<IDeviceModule>().ToList();
+            : Modules.Where(m => m.ModuleNumber != 1 && !CommunicatingModuleAddresses.Contains(m.Address)).Cast<IDeviceModule>().ToList();
 
         // The check is handed a fixed timeout value of 2000.
         return _firmwareInstaller.ValidateFirmwareVersionRequirement(modules.ToImmutableList(), 2000);

@@ -208,7 +208,7 @@ namespace ELBELIA.Devices.VCG
 
             // Without local tilt settings nothing can be restored, so a calibrated module is
             // backed up and an uncalibrated one is reported as an error.
-            if (localTiltSettings == (DspTiltSettings)null)
+            if (localTiltSettings == null)
             {
                 //if local does not exist check if the module is calibrated and if so create local.
                 if (dspAlignmentCalibrationData)

@@ -117,7 +117,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
 
         Commands = H2VCGCommands.CreateInstance(this, LoggerFactory);
         VcgCommands = Commands;
-        ((IVcgCommands)Commands).H2ControlCommands.PreviewCommandFailed += RunOnPreviewCommandFailed;
+        Commands.H2ControlCommands.PreviewCommandFailed += RunOnPreviewCommandFailed;
         Commands.SystemInfo.MoistureSensorTypeProperty.ValueReceived += OnMoistureSensorTypeValueReceived;
 
         // Raised once the command objects and their event handlers exist, before the modules are
@@ -157,7 +157,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     /// <summary>
     /// Gets the H2-specific actuator command host.
     /// </summary>
-    public H2ActuatorCommandHost Actuators => ((IVcgCommands)Commands).ActuatorCommands as H2ActuatorCommandHost;
+    public H2ActuatorCommandHost Actuators => Commands.ActuatorCommands as H2ActuatorCommandHost;
 
     /// <inheritdoc/>
     public override DeviceProperty<int> CycleTime { get; protected set; }
@@ -214,9 +214,9 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     /// [9] - Clean Chamber Volume (cuft)
     /// [10] - ADC (counts)
     /// </remarks>
-    public virtual IReadOnlyList<DeviceProperty> ConstituentDataSourceProperties => ((IDeviceProperty)WeightDataSource).Dependencies
-        .Union(((IDeviceProperty)MoistureDataSource).Dependencies)
-        .Union(((IDeviceProperty)TestWeightDataSource).Dependencies)
+    public virtual IReadOnlyList<DeviceProperty> ConstituentDataSourceProperties => WeightDataSource.Dependencies
+        .Union(MoistureDataSource.Dependencies)
+        .Union(TestWeightDataSource.Dependencies)
         .Union(new DeviceProperty[] { Commands.TestWeightSensor.CompensatedChamberVolume, Commands.SystemSettings.InsertCount })
         .Cast<DeviceProperty>()
         .ToList();
@@ -393,7 +393,7 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
     public event EventHandler<SubCycleEventArgs> SubCycleCompleted;
 
     /// <inheritdoc/>
-    public int MaxSubCycleCount => ((IVcgCommands)Commands).SystemSettings.MaxSubCycleCount.Value;
+    public int MaxSubCycleCount => Commands.SystemSettings.MaxSubCycleCount.Value;
 
     /// <inheritdoc/>
     public virtual string SessionProviderName => Name;

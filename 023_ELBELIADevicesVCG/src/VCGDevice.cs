@@ -61,8 +61,8 @@ namespace ELBELIA.Devices.VCG
 			// (StartWith) and again each time a new value is received from the device; the
 			// subscription is released with _disposables.
 			_disposables.Add(Observable.FromEventPattern<DevicePropertyValueReceivedEventArgs>(
-					h => ((DeviceProperty) CanCommunicationTransportSetting).ValueReceived += h,
-					h => ((DeviceProperty) CanCommunicationTransportSetting).ValueReceived -= h)
+					h => CanCommunicationTransportSetting.ValueReceived += h,
+					h => CanCommunicationTransportSetting.ValueReceived -= h)
 				.Select(v => (CanCommunicationTransport) v.EventArgs.Value)
 				.StartWith(CanCommunicationTransportSetting.Value)
 				.Subscribe(v =>

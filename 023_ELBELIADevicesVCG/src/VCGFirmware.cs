@@ -310,8 +310,8 @@ public class VCGFirmware : IFirmware {
 			match.Groups[6].Captures[0].Value.Trim());
 		// Unlike the other groups, these read the group value directly, which is empty rather than
 		// throwing when the group did not match.
-		var productNumber = ParseProductNumber(((Capture)match.Groups[2]).Value.Trim());
-		var subProductNumber = ParseProductNumber(((Capture)match.Groups[3]).Value.Trim());
+		var productNumber = ParseProductNumber(match.Groups[2].Value.Trim());
+		var subProductNumber = ParseProductNumber(match.Groups[3].Value.Trim());
 		var buildDate = ParseBuildDate(match.Groups[7].Captures[0].Value.Trim(), match.Groups[8].Captures[0].Value.Trim());
 		var buildType = ParseBuildType(match.Groups[9].Captures[0].Value.Trim());
 		return new InfoTag(buildType, productNumber, subProductNumber, buildDate, version, compiledDate);
@@ -329,10 +329,10 @@ public class VCGFirmware : IFirmware {
 		var compiledDate = ParseCompiledDate(match.Groups[1].Captures[0].Value.Trim());
 		// The legacy tag has no patch field, so the patch number becomes 0.
 		var version = ParseVersion(match.Groups[3].Captures[0].Value.Trim(), match.Groups[4].Captures[0].Value.Trim());
-		var productNumber = ParseProductNumber(((Capture)match.Groups[2]).Value.Trim());
+		var productNumber = ParseProductNumber(match.Groups[2].Value.Trim());
 		// This reads group 3, the major version, so legacy tags get the major version as the sub
 		// product number.
-		var subProductNumber = ParseProductNumber(((Capture)match.Groups[3]).Value.Trim());
+		var subProductNumber = ParseProductNumber(match.Groups[3].Value.Trim());
 		var buildDate = ParseBuildDate(match.Groups[5].Captures[0].Value.Trim(), match.Groups[6].Captures[0].Value.Trim());
 		var buildType = ParseBuildType(match.Groups[7].Captures[0].Value.Trim());
 		return new InfoTag(buildType, productNumber, subProductNumber, buildDate, version, compiledDate);

@@ -31,7 +31,7 @@ public class FactoryResetCommand : StandaloneSDOCommand<CanSettings>, IFactoryRe
     {
         // The reset is requested by writing this fixed value, little-endian, to the RestoreDefaults
         // subindex.
-        CanData sdoRequest = CanData.CreateSdoRequest(true, (short)CAN_IndexId.VCG_CAN_IndexId,
+        CanData sdoRequest = CanData.CreateSdoRequest(true, CAN_IndexId.VCG_CAN_IndexId,
             (byte)CanSettings.RestoreDefaults, ReceiverNodeId, EndianAwareBitConverter.GetBytes(8743, Endianness.Little));
         Logger.LogInformation("Executing factory reset.");
         await Send(false, CanCommandType.Normal, sdoRequest);

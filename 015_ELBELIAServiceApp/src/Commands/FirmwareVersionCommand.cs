@@ -82,7 +82,7 @@ public class FirmwareVersionCommand : ServiceVCGCommand
         if (Version?.Major >= 7 && !InBootLoader)
         {
             await Send(false, CanCommandType.Normal,
-                CanData.CreateSdoRequest(false, (short)CAN_IndexId.Generic, (byte)GenericSubIndex.FirmwareVersion, ReceiverNodeId));
+                CanData.CreateSdoRequest(false, CAN_IndexId.Generic, (byte)GenericSubIndex.FirmwareVersion, ReceiverNodeId));
         }
     }
 }

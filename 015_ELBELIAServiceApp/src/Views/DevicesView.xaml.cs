@@ -75,7 +75,7 @@ public partial class DevicesView : UserControl, IView<DevicesViewModel>, IWinVie
     {
         return (Dispatcher.CheckAccess() == true)
             ? DataContext as DevicesViewModel
-            : ((DevicesViewModel?)Dispatcher.Invoke(() => DataContext as DevicesViewModel));
+            : Dispatcher.Invoke(() => DataContext as DevicesViewModel);
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ namespace ELBELIA.Devices.VCG.Commands
 
             LoadActuatorScriptVariables();
 
-            await ((IVCGFirmwareDevice)H2).NotifySettingsChanged();
+            await H2.NotifySettingsChanged();
 
             // GateActuators holds an ImmutableList, so this type test does not match and the
             // snapshot is left unsorted here.

@@ -25,10 +25,10 @@ public class CycleDependenciesHandler : PlotDataHandler<VCGDevice>
 
         // This is a 12-bit value: byte 2 plus the low nibble of byte 3. For example, 0x0A, 0x03
         // gives 0x30A = 778, which becomes 0.778.
-        double qValuePw = (int) (data.Data[2] + (data.Data[3].GetLowNibble() << 8)) / 1000.0;
+        double qValuePw = (data.Data[2] + (data.Data[3].GetLowNibble() << 8)) / 1000.0;
         // This is a 12-bit value: the high nibble of byte 3 plus byte 4 shifted up four bits. Its
         // scale is in thousandths, like the value above.
-        double qValueTw = (int) (data.Data[3].GetHighNibble() + (data.Data[4] << 4)) / 1000.0;
+        double qValueTw = (data.Data[3].GetHighNibble() + (data.Data[4] << 4)) / 1000.0;
         int accelEop = data.Data[5];
 
         ushort timestampOffset = EndianAwareBitConverter.ToUInt16(data.Data, 6);

@@ -46,7 +46,7 @@ public class CycleMoistureTestWeightHandler : PlotDataHandler<H2GrainGage>
         SyncValue = timestampOffset;
 
         // This is an edge case where moisture can be disabled while this units commands are connected.
-        if (!((IVcgCommands) H2.Commands).H2ControlCommands.MoistureDisable)
+        if (!H2.Commands.H2ControlCommands.MoistureDisable)
         {
             // For example, a raw 1523 becomes 15.23 %.
             double moisturePercent = moisture / 100.0; // 2 decimals, % wet basis

@@ -164,7 +164,7 @@ public class FirmwareInfoKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Firmware
         Logger.LogDebug("Retrieving firmware version for module {0:X2} via legacy commands", ReceiverNodeId);
         // Sends the legacy Version1 request; the reply completes the command in ParseBuildNumber
         // because the flag above is set.
-        return Send(false, 0, new CanData(KernelCommandIds.GetBuildNumber, (byte)0xFF, 0,
+        return Send(false, 0, new CanData(KernelCommandIds.GetBuildNumber, 0xFF, 0,
             ReceiverNodeId));
     }
 

@@ -43,7 +43,7 @@ namespace ELBELIA.Devices.VCG.Commands
 				new DevicePropertyUnits(Unit.Percent),
 				2.00);
 
-			MoistureTareVoltage = (DeviceProperty<double>)RegisterSetting<double>(MoistureSensor.MoistureTareVoltage,
+			MoistureTareVoltage = RegisterSetting<double>(MoistureSensor.MoistureTareVoltage,
 					nameof(MoistureTareVoltage),
 					Resource.AnalogMoistureTareVoltageDescription,
 					null,

@@ -38,7 +38,7 @@ namespace ELBELIA.Devices.VCG.Commands
             var bytes = data.Data.ToList();
             // Short messages are zero-padded so the 64-bit read below always has eight bytes.
             while (bytes.Count < 8)
-                bytes.Add((byte)0);
+                bytes.Add(0);
 
             // Parse raw data as 64-bit integer for comparison
             var plotNumber = EndianAwareBitConverter.ToInt64(bytes.ToArray(), 0, Endianness.BigEndian);

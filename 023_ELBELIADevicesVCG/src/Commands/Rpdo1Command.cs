@@ -473,7 +473,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
             case Commands.ExitGlean:
                 timeout = 60000;
                 // send opposite of Glean (collection will start if previously in harvest mode and not enabled)
-                RequestedCollectionMode = ((IPlotCollector)H2).CollectionMode switch
+                RequestedCollectionMode = H2.CollectionMode switch
                 {
                     CollectionMode.Strip => GatewayCollectionMode.Strip,
                     _ => GatewayCollectionMode.Plot
@@ -551,7 +551,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
     {
         // PDO1 packets are refused while the module is neither enabled nor enabling. Other command
         // types pass through.
-        if ((H2 as IVCGModule).IsEnabled == false && (H2 as IVCGFirmwareDevice).IsEnabling == false && type == CanCommandType.NoReply)
+        if ((H2 as IVCGModule).IsEnabled == false && H2.IsEnabling == false && type == CanCommandType.NoReply)
         {
             throw new InvalidOperationException($"{H2.Name} is not enabled. Rpdo1Command will not be sent");
         }
@@ -628,7 +628,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
             // mode, so later packets keep sending the matching mode byte.
             case Commands.ExitGlean:
                 // send opposite of Glean (collection will start if previously in harvest mode and not enabled)
-                RequestedCollectionMode = ((IPlotCollector)H2).CollectionMode switch
+                RequestedCollectionMode = H2.CollectionMode switch
                 {
                     CollectionMode.Strip => GatewayCollectionMode.Strip,
                     _ => GatewayCollectionMode.Plot
@@ -720,7 +720,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
     {
         // The requested harvest bit and the device's CollectionEnabled are expected to agree after
         // every send. When they already match, the warning latch is rearmed.
-        if (HarvestModeEnableRequested == ((IPlotCollector)H2).CollectionEnabled)
+        if (HarvestModeEnableRequested == H2.CollectionEnabled)
         {
             _notifiedSyncError = false;
             return;
@@ -733,7 +733,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
         }
 
         Logger.LogDebug("Requested harvest mode ({0}) does not match the collection enable property ({1})",
-            HarvestModeEnableRequested, ((IPlotCollector)H2).CollectionEnabled);
+            HarvestModeEnableRequested, H2.CollectionEnabled);
 
         TaskExtensions.SafeFireAndForget(Task.Run(async () =>
         {
@@ -741,7 +741,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
 
             // CollectionEnabled is polled every 50 ms for up to about 300 ms, so a mismatch ends
             // in roughly 6 or 7 polls.
-            while (HarvestModeEnableRequested != ((IPlotCollector)H2).CollectionEnabled)
+            while (HarvestModeEnableRequested != H2.CollectionEnabled)
             {
                 await Task.Delay(50).ConfigureAwait(false);
 
@@ -753,14 +753,14 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
                 }
             }
 
-            if (HarvestModeEnableRequested == ((IPlotCollector)H2).CollectionEnabled)
+            if (HarvestModeEnableRequested == H2.CollectionEnabled)
             {
                 Logger.LogDebug("It took {0} to synchronize collection mode property with VCG request {1}",
                     timer.ElapsedMilliseconds, HarvestModeEnableRequested);
 
                 _notifiedSyncError = false;
             }
-            else if (HarvestModeEnableRequested && !((IPlotCollector)H2).CollectionEnabled && !_pending.Contains(Commands.EnterHarvest))
+            else if (HarvestModeEnableRequested && !H2.CollectionEnabled && !_pending.Contains(Commands.EnterHarvest))
             {
                 Logger.LogError(
                     "Disabling Harvest Enable request because collection was not enabled on {0} after {1}",
@@ -781,7 +781,7 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
             // This is checked separately from the branch above, because collection can be on while
             // harvest mode is not requested. In that case nothing is changed and only a warning is
             // raised.
-            if (!HarvestModeEnableRequested && ((IPlotCollector)H2).CollectionEnabled && !_pending.Contains(Commands.ExitHarvest))
+            if (!HarvestModeEnableRequested && H2.CollectionEnabled && !_pending.Contains(Commands.ExitHarvest))
             {
                 Logger.LogError("Collection is enabled but harvest mode is not being requested");
 

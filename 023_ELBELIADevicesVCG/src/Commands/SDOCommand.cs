@@ -10,14 +10,14 @@ namespace ELBELIA.Devices.VCG.Commands;
 /// </summary>
 public abstract class SDOCommand<T, T2> : SDOCommand where T : IVCGModule where T2 : struct, IConvertible
 {
-    protected SDOCommand(short sdoIndex, int commandKey, T grainGageDevice, ILoggerFactory loggerFactory) : base(new[]{ sdoIndex }, commandKey, (IVCGCommunication) grainGageDevice, loggerFactory)
+    protected SDOCommand(short sdoIndex, int commandKey, T grainGageDevice, ILoggerFactory loggerFactory) : base(new[]{ sdoIndex }, commandKey, grainGageDevice, loggerFactory)
     {
     }
 
     #region Properties
 
     public new T Device => (T) base.Device;
-    protected virtual IComponentContainer PropertyContainer => (IComponentContainer) this.Device;
+    protected virtual IComponentContainer PropertyContainer => this.Device;
 
     #endregion
     #region Public methods

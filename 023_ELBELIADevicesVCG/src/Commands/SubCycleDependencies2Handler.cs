@@ -35,8 +35,8 @@ namespace ELBELIA.Devices.VCG.Commands
             }
             this.SyncValue = syncValue;
 
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.OSCFrequency, (int)subCycle, observer, oscFrequency);
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.ProbeTemperature, (int)subCycle, observer, physicalTemperature);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.OSCFrequency, subCycle, observer, oscFrequency);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.ProbeTemperature, subCycle, observer, physicalTemperature);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace ELBELIA.Devices.VCG.Commands
             }
             this.SyncValue = syncValue;
 
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.EmSupplyVoltage, (int)subCycle, observer, emSupplyVoltage);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.EmSupplyVoltage, subCycle, observer, emSupplyVoltage);
         }
 
         [Flags]

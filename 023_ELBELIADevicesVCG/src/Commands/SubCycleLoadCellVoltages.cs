@@ -32,7 +32,7 @@ namespace ELBELIA.Devices.VCG.Commands
             var observer = GetObserver(data);
             this.SyncValue = syncValue;
 
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.LoadCell3Volts, (int)subCycle, observer, loadCell3Volts);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.LoadCell3Volts, subCycle, observer, loadCell3Volts);
         }
     }
 }

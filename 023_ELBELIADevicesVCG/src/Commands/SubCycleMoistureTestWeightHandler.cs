@@ -38,9 +38,9 @@ namespace ELBELIA.Devices.VCG.Commands
 
             // With moisture disabled, test weight is still recorded but moisture is not passed on
             // anywhere.
-            if (!((IVcgCommands)H2.Commands).H2ControlCommands.MoistureDisable)
+            if (!H2.Commands.H2ControlCommands.MoistureDisable)
             {
-                H2.GrainMeasurementAggregator.AddSubCycleData(H2.Moisture, (int)subCycle, observer, (float)moistureValue, meetsWeightRequirement: chamberFull);
+                H2.GrainMeasurementAggregator.AddSubCycleData(H2.Moisture, subCycle, observer, (float)moistureValue, meetsWeightRequirement: chamberFull);
                 H2.DiagnosticModule.Moisture.TrySetValue(moistureValue);
                 // Only with no secondary grain model does the primary moisture also fill
                 // EmMoisture. A null curve compares unequal to None, so it skips this.
@@ -50,7 +50,7 @@ namespace ELBELIA.Devices.VCG.Commands
                 }
             }
 
-            H2.GrainMeasurementAggregator.AddSubCycleData(H2.TestWeight, (int)subCycle, observer, (float)testWeightValue, meetsWeightRequirement: chamberFull);
+            H2.GrainMeasurementAggregator.AddSubCycleData(H2.TestWeight, subCycle, observer, (float)testWeightValue, meetsWeightRequirement: chamberFull);
             H2.DiagnosticModule.TestWeight.TrySetValue(testWeightValue);
 
             // Raised on every frame that carries the bit, so the warning can repeat each

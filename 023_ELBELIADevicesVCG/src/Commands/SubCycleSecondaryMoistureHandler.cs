@@ -35,7 +35,7 @@ namespace ELBELIA.Devices.VCG.Commands
             var observer = GetObserver(data);
             // Always recorded here, unlike primary moisture, which the moisture-disable flag can
             // suppress.
-            H2.GrainMeasurementAggregator.AddSubCycleData(H2.EmMoisture, (int)subCycle, observer, emMoistureValue);
+            H2.GrainMeasurementAggregator.AddSubCycleData(H2.EmMoisture, subCycle, observer, emMoistureValue);
             H2.DiagnosticModule.EmMoisture.TrySetValue(emMoistureValue);
         }
     }

@@ -33,9 +33,9 @@ namespace ELBELIA.Devices.VCG.Commands
 
             // Each sample is added under its own key with the same sub-cycle and observer, so the
             // aggregator can group them.
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.UncompensatedWeight, (int)subCycle, observer, (int)uncompensatedWeight);
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.CTWEOP, (int)subCycle, observer, (int)ctweop);
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.UTWEOP, (int)subCycle, observer, (int)utweop);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.UncompensatedWeight, subCycle, observer, (int)uncompensatedWeight);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.CTWEOP, subCycle, observer, (int)ctweop);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.UTWEOP, subCycle, observer, (int)utweop);
         }
     }
 }

@@ -33,9 +33,9 @@ namespace ELBELIA.Devices.VCG.Commands
             this.SyncValue = syncValue;
 
             // Chamber weight is stored twice, under its own key and as the device Weight value.
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.ChamberWeight, (int)subCycle, observer, (int)chamberWeight, chamberFull);
-            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.RemainingWeight, (int)subCycle, observer, remainingWeight, chamberFull);
-            H2.GrainMeasurementAggregator.AddSubCycleData(H2.Weight, (int)subCycle, observer, (int)chamberWeight, chamberFull);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.ChamberWeight, subCycle, observer, (int)chamberWeight, chamberFull);
+            H2.GrainMeasurementAggregator.AddSubCycleData(Tpdo2.RemainingWeight, subCycle, observer, remainingWeight, chamberFull);
+            H2.GrainMeasurementAggregator.AddSubCycleData(H2.Weight, subCycle, observer, (int)chamberWeight, chamberFull);
         }
     }
 }

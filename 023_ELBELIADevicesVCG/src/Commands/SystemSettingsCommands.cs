@@ -149,11 +149,11 @@ namespace ELBELIA.Devices.VCG.Commands {
 
         case (byte)VCG.Sdo.SystemSettings.HaltOnLimitSwitchTimeout:
           // A value of 1 or more reads as true. For example, 0 gives false and 2 gives true.
-          await HaltOnLimitSwitchTimeout.TrySetValueAsync(value >= (byte)1, true).ConfigureAwait(false);
+          await HaltOnLimitSwitchTimeout.TrySetValueAsync(value >= 1, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.HaltOnTareWarning:
-          await HaltOnTareWarning.TrySetValueAsync(value >= (byte)1, true).ConfigureAwait(false);
+          await HaltOnTareWarning.TrySetValueAsync(value >= 1, true).ConfigureAwait(false);
           break;
 
         case (byte)VCG.Sdo.SystemSettings.InsertCount:

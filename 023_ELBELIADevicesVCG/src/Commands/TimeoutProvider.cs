@@ -45,7 +45,7 @@ public class TimeoutProvider : IDisposable
 
     public void AddDependency<T>(DeviceProperty<T> property, Predicate<T> expression)
     {
-        AddDependency(new DevicePropertyTimeoutDependency<T>(property, prop => expression((T)prop.Value!)));
+        AddDependency(new DevicePropertyTimeoutDependency<T>(property, prop => expression(prop.Value!)));
     }
 
     /// <summary>

@@ -278,7 +278,7 @@ namespace ELBELIA.Devices.VCG.Commands
                 {
                     // Splits on LF and drops the delimiter. A line ending CRLF yields the text
                     // with a trailing CR, stripped below.
-                    if (sequenceReader.TryReadTo(out ReadOnlySpan<byte> buffer, (byte)0x0A, true))
+                    if (sequenceReader.TryReadTo(out ReadOnlySpan<byte> buffer, 0x0A, true))
                     {
                         var count = buffer.Length;
                         // ignore null string or empty lines

@@ -325,7 +325,7 @@ namespace ELBELIA.Devices.VCG.Commands
                     // below.
                     if (weightTripThreshold <0)
                     {
-                        ((IVCGCommunication)Device).NotifyWarningOccurred(new WarningEventArgs(Properties.Resources.WeightSensorSdoCommands_ProcessSdoReply_Invalid_trip_weight_threshold__Calibration_required_or_trip_point_percentage_is_invalid_));
+                        Device.NotifyWarningOccurred(new WarningEventArgs(Properties.Resources.WeightSensorSdoCommands_ProcessSdoReply_Invalid_trip_weight_threshold__Calibration_required_or_trip_point_percentage_is_invalid_));
                     }
                     await WeightTripThreshold.TrySetValueAsync(weightTripThreshold).ConfigureAwait(false);
                     break;

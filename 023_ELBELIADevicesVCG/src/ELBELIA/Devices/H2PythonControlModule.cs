@@ -442,8 +442,8 @@ namespace ELBELIA.Devices
                 try
                 {
                     // convert moisture and test weight to known values if not prescribed
-                    double? convertedKnownMoisture = knownMoisture < 0 ? (double?)null : knownMoisture;
-                    double? convertedKnownTestWeight = knownTestWeight < 0 ? (double?)null : knownTestWeight;
+                    double? convertedKnownMoisture = knownMoisture < 0 ? null : knownMoisture;
+                    double? convertedKnownTestWeight = knownTestWeight < 0 ? null : knownTestWeight;
 
                     ScriptAsyncHelper.ToSynchronous(() => device.Commands.Calibration.ProcessSample(convertedKnownMoisture, convertedKnownTestWeight));
 

@@ -160,7 +160,7 @@ public class EmulatedDspModule : BaseActuatorModule<H2GrainGageEmulator>
         bytes[25] = 7;
 
         // Replies as command 0xFE with the request's receiver as the source address.
-        var canData = new CanData((byte)0xFE, data.SequenceNumber, data.Receiver, data.Sender, bytes);
+        var canData = new CanData(0xFE, data.SequenceNumber, data.Receiver, data.Sender, bytes);
 
         return Parent.Send(canData);
     }

@@ -61,7 +61,7 @@ public class EmulatedGatewayModule : EmulatedHardwareModule<H2GrainGageEmulator>
     private byte _lastRpdo1Control;
 
     public EmulatedGatewayModule(H2GrainGageEmulator parent, EmulatedDspModule dspModule, ITimerProvider timerProvider, ILoggerFactory loggerFactory)
-        : base("Gateway", (byte)GatewayNodeId, parent, timerProvider, loggerFactory)
+        : base("Gateway", GatewayNodeId, parent, timerProvider, loggerFactory)
     {
         _dspModule = dspModule ?? throw new ArgumentNullException(nameof(dspModule));
         _loggerFactory = loggerFactory;
