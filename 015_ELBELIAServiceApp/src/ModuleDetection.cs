@@ -208,7 +208,7 @@ public static class ModuleDetection
         private async void ProcessPacket(object? sender, CanDataReceivedEventArgs args)
         {
             byte address = args.Data.Sender;
-            if (address == 50 || address == 51 || address == 58 || address == 59)
+            if (address == (byte)Modules.VCG || address == (byte)Modules.CCI || address == (byte)Modules.VCG_ANS || address == (byte)Modules.CCI_ANS)
                 return; // Handle some strange cases - best left ignored
 
             // Ignore boot loader update complete

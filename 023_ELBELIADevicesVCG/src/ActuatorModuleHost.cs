@@ -46,7 +46,7 @@ public sealed class ActuatorModuleHost<T> : IActuatorModuleHost<T>, IAsyncDispos
                 // Only addresses from 64 to 66 count as actuator modules. Other bus addresses are
                 // filtered out.
                 return _canPortHost.CanPort.CommunicatingAddresses
-                                   .Where(address => address is >= 64 and <= 66)
+                                   .Where(address => address is >= VCG.Actuator1NodeId and <= VCG.Actuator3NodeId)
                                    .ToList();
             }
             catch (InvalidOperationException)

@@ -136,12 +136,12 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         CciModule.CollectionHaltedChanged += WhenCciHaltsCollection;
         Enabled += WhenEnabled;
 
-        // The numbers passed here and to DspModule are fixed values given to each module's
+        // The node IDs passed here and to DspModule are fixed values given to each module's
         // constructor.
-        DspTiltSettingsModule = new DspTiltSettingsModule(this, 50, LoggerFactory);
+        DspTiltSettingsModule = new DspTiltSettingsModule(this, VCG.GatewayNodeId, LoggerFactory);
         AddModuleWithoutEvents(DspTiltSettingsModule);
 
-        DspModule = new VCGHardwareModule(this, Resource.DSP_Module, 48, LoggerFactory);
+        DspModule = new VCGHardwareModule(this, Resource.DSP_Module, VCG.DspNodeId, LoggerFactory);
         AddModuleWithoutEvents(DspModule);
 
         RepetitiveWeightSupported = false;

@@ -157,7 +157,7 @@ public abstract partial class VCGDevice : PlotCollector, IVCGDevice
         // Actuator module addresses start at 64 plus the low nibble of the DSP module address, so
         // the bus address range depends on which DSP module this device uses. For example, a DSP
         // low nibble of 3 gives actuator addresses 67 through 74.
-        var actuatorModuleBaseAddress = 64 + dspLowNibble;
+        var actuatorModuleBaseAddress = VCG.Actuator1NodeId + dspLowNibble;
         // The range is inclusive and holds eight addresses, from base + 0 to base + 7.
         var actModuleMaxAddress = actuatorModuleBaseAddress + 7;
         Log.InvalidatingCommunicatingModules(Logger);

@@ -95,7 +95,7 @@ public partial class VCGFirmwareInstaller : FirmwareInstaller
     private static FirmwareModuleTarget GetFirmwareModuleTarget(IVCGHardwareModule module) => module.Address switch
                                                                                              {
                                                                                                  >= 0x40 and <= 0x4F => FirmwareModuleTarget.Actuator,
-                                                                                                 0x30 or 0x32 or 0x38 or 0x3A => FirmwareModuleTarget.DSP,
+                                                                                                 VCG.DspNodeId or VCG.GatewayNodeId or VCG.Dsp2NodeId or VCG.Gateway2NodeId => FirmwareModuleTarget.DSP,
                                                                                                  _ => FirmwareModuleTarget.Generic
                                                                                              };
 

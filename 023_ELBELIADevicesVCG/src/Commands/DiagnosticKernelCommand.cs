@@ -44,8 +44,8 @@ public class DiagnosticKernelCommand : SDOCommand<IVCGModule, VCG.Sdo.Diagnostic
         // address it is disabled and unregistered from the container.
         switch (address)
         {
-            case 0x30:
-            case 0x38:
+            case VCG.DspNodeId:
+            case VCG.Dsp2NodeId:
                 break;
             default:
                 DebugStreamingEnable.IsEnabled = false;

@@ -27,7 +27,7 @@ public sealed class DigitalInputDataTpdoCommand : TpdoCommand
         _device = device;
 
         // Node 0x40 is board 1, 0x41 is board 2, and so on.
-        int tpsbNumber = senderNodeId - 0x40 + 1;
+        int tpsbNumber = senderNodeId - VCG.Actuator1NodeId + 1;
 
         const int digitalInputReadingCount = 8;
 

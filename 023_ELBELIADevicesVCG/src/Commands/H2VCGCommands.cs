@@ -13,7 +13,7 @@ public class H2VCGCommands : VcgDeviceCommands, IH2VCGCommands {
     /// The constructor is protected so callers go through CreateInstance, which runs Initialize
     /// before the instance is used.
     /// </summary>
-    protected H2VCGCommands(H2GrainGage h2, ILoggerFactory loggerFactory) : base(h2, 48, loggerFactory) {
+    protected H2VCGCommands(H2GrainGage h2, ILoggerFactory loggerFactory) : base(h2, VCG.DspNodeId, loggerFactory) {
         // Keeps the concrete gauge for the PDO factories, while H2Device exposes only the
         // interface.
         H2Device = _h2GrainGage = h2;
@@ -51,13 +51,13 @@ public class H2VCGCommands : VcgDeviceCommands, IH2VCGCommands {
         // Registers one actuator command per key from 0x5110 to 0x5125 inclusive, which is 22
         // commands.
         for (short key = 0x5110; key <= 0x5125; key++) {
-            var command = new H2ActuatorCommands(key, H2Device, 0x32, LoggerFactory);
+            var command = new H2ActuatorCommands(key, H2Device, VCG.GatewayNodeId, LoggerFactory);
 
             result.Add(RegisterCommand<H2ActuatorCommands>(command));
         }
 
         // The host receives the same 0x32 value that each actuator command was built with.
-        return new H2ActuatorCommandHost(this, 0x32, LoggerFactory, result);
+        return new H2ActuatorCommandHost(this, VCG.GatewayNodeId, LoggerFactory, result);
     }
 
     protected override Rpdo1Command GetRpdo1Command() => new H2Rpdo1Command(_h2GrainGage, LoggerFactory);

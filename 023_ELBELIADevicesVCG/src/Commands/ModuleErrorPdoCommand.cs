@@ -10,7 +10,7 @@ namespace ELBELIA.Devices.VCG.Commands;
 /// </summary>
 public class ModuleErrorPdoCommand : VCGCommand
 {
-    public ModuleErrorPdoCommand(IVCGCommunication module, ILoggerFactory loggerFactory, byte address = 50) : base(
+    public ModuleErrorPdoCommand(IVCGCommunication module, ILoggerFactory loggerFactory, byte address = VCG.GatewayNodeId) : base(
         VCG.GetKernelCommandKey(address, 128),
         module, loggerFactory)
     {

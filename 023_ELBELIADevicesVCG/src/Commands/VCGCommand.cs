@@ -51,7 +51,7 @@ public abstract class VCGCommand : IVCGCommand {
     /// <summary>
     ///     Node ID of the destination device
     /// </summary>
-    public byte ReceiverNodeId { get; protected internal set; } = 50;
+    public byte ReceiverNodeId { get; protected internal set; } = VCG.GatewayNodeId;
 
     /// <summary>
     ///     The command timeout, in milliseconds

@@ -24,7 +24,7 @@ namespace ELBELIA.Devices.VCG.Emulator.ActuatorDevice
         }
 
         protected EmulatedActuatorModule(int actuatorModuleNumber, Emulator parent, ITimerProvider timerProvider, ILoggerFactory loggerFactory) :
-            base($"Actuator{actuatorModuleNumber}", (byte)(0x40 + actuatorModuleNumber - 1), parent, 8, timerProvider, loggerFactory)
+            base($"Actuator{actuatorModuleNumber}", (byte)(VCG.Actuator1NodeId + actuatorModuleNumber - 1), parent, 8, timerProvider, loggerFactory)
         {
             // Hooks are attached after the base constructor has run, so each actuator already in
             // Actuators gets a state-change handler.
@@ -46,7 +46,7 @@ namespace ELBELIA.Devices.VCG.Emulator.ActuatorDevice
         {
             // The high nibble is the module number and the low nibble comes from the command;
             // module 2 with data[1] = 3 gives (2 << 4) + 3 = 0x23.
-            var actId = (Address - 0x40 + 1 << 4) + data[1];
+            var actId = (Address - VCG.Actuator1NodeId + 1 << 4) + data[1];
 
             // Byte 0 selects the command, 0x10 open, 0x11 close, 0x12 cycle; any other value
             // throws.

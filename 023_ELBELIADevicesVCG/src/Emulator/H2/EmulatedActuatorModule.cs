@@ -8,7 +8,7 @@ public class EmulatedActuatorModule : BaseActuatorModule<Emulator>
     /// Module address is 64 plus the module number minus one, so module 1 is 64 and module 3 is 66.
     /// </summary>
     public EmulatedActuatorModule(int actuatorModuleNumber, Emulator parent, DorneBex.Core.Timers.ITimerProvider timerProvider, ILoggerFactory loggerFactory)
-        : base($"Actuator{actuatorModuleNumber}", (byte)(64 + actuatorModuleNumber - 1), parent, ActuatorCount, timerProvider, loggerFactory)
+        : base($"Actuator{actuatorModuleNumber}", (byte)(VCG.Actuator1NodeId + actuatorModuleNumber - 1), parent, ActuatorCount, timerProvider, loggerFactory)
     {
 
     }

@@ -1,6 +1,6 @@
 namespace ELBELIA.Devices.VCG.Emulator.H2;
 
-public class EmulatedCciModule(H2GrainGageEmulator parent, DorneBex.Core.Timers.ITimerProvider timerProvider, ILoggerFactory loggerFactory) : EmulatorModule<H2GrainGageEmulator>("CCI", (byte)51, parent, timerProvider, loggerFactory)
+public class EmulatedCciModule(H2GrainGageEmulator parent, DorneBex.Core.Timers.ITimerProvider timerProvider, ILoggerFactory loggerFactory) : EmulatorModule<H2GrainGageEmulator>("CCI", VCG.CCINodeId, parent, timerProvider, loggerFactory)
 {
     private byte _lastFlags;
 

@@ -5,7 +5,7 @@ namespace ELBELIA.Devices.VCG.Emulator.H2;
 public class EmulatedDspModule : BaseActuatorModule<H2GrainGageEmulator>
 {
     public EmulatedDspModule(H2GrainGageEmulator parent, DorneBex.Core.Timers.ITimerProvider timerProvider, ILoggerFactory loggerFactory)
-        : base("DSP", 48, parent, 6, timerProvider, loggerFactory)
+        : base("DSP", VCG.DspNodeId, parent, 6, timerProvider, loggerFactory)
     {
         SuppressHeartbeatBroadcast = true;
     }
