@@ -20,7 +20,7 @@ public class GatewayErrorPdoCommand : VCGCommand
     /// <param name="address"> The address associated with this command. </param>
     public GatewayErrorPdoCommand(IVCGCommunication module, ILoggerFactory loggerFactory, byte address = 0x32)
         : base(
-            VCG.GetKernelCommandKey(address, 128), module, loggerFactory)
+            VCG.GetKernelCommandKey(address, VCG.ErrorPdoBase), module, loggerFactory)
     {
         ReceiverNodeId = address;
         ErrorIdList = new List<VcgErrors>();

@@ -11,7 +11,7 @@ namespace ELBELIA.Devices.VCG.Commands;
 public class ModuleErrorPdoCommand : VCGCommand
 {
     public ModuleErrorPdoCommand(IVCGCommunication module, ILoggerFactory loggerFactory, byte address = VCG.GatewayNodeId) : base(
-        VCG.GetKernelCommandKey(address, 128),
+        VCG.GetKernelCommandKey(address, VCG.ErrorPdoBase),
         module, loggerFactory)
     {
         ReceiverNodeId = address;

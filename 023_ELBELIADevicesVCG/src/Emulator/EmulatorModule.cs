@@ -233,7 +233,7 @@ public abstract class EmulatorModule<TEmulator> : IEmulatorModule, IAsyncDisposa
 
                     // 0x06090011 is the CANopen abort for a missing subindex. Every other failure,
                     // including an unknown index or an unsupported type, uses 0x06040043.
-                    var error = ex is InvalidSdoSubIndexException ? 0x06090011 : 0x06040043;
+                    var error = ex is InvalidSdoSubIndexException ? VCG.SdoBadSubIndex : VCG.SdoBadParameter;
                     var responseData = CanData.CreateSdoResponse(CanOpenSdoCommandSpecifiers.TransferAbortError, data.Index, data.SubIndex, self.Address, data.Sender, GetBytes(error, Endianness.LittleEndian));
                     Task.Run(() => self.Parent.Send(responseData)).SafeFireAndForget(Logger);
                 }
