@@ -75,9 +75,9 @@ public class ModuleCoefficientsCommand : StandaloneSDOCommand<ModuleCoefficientS
 		};
 		for (int i = 0; i < coefficientWrites.Length; i++)
 		{
-			(ModuleCoefficientSubIndex, double) valueTuple = coefficientWrites[i];
-			double value = valueTuple.Item2;
-			ModuleCoefficientSubIndex coefficient = valueTuple.Item1;
+			(ModuleCoefficientSubIndex, double) coefficientWrite = coefficientWrites[i];
+			double value = coefficientWrite.Item2;
+			ModuleCoefficientSubIndex coefficient = coefficientWrite.Item1;
 			base.Logger.LogDebug("Storing module coefficient: {subindex} = {value}", coefficient, value);
 			await Write(value, coefficient);
 		}
