@@ -175,8 +175,8 @@ namespace ELBELIA.Devices.VCG
         /// </summary>
         private static void AppendDifferences(H2Settings other, KeyValuePair<string, List<Setting>> grp, StringBuilder sb)
         {
-            var grps = grp.Value;
-            foreach (var s in grps)
+            var groupSettings = grp.Value;
+            foreach (var s in groupSettings)
             {
                 if (!other.Settings.ContainsKey(grp.Key))
                 {

@@ -50,9 +50,9 @@ public class ActuatorNumberValidator : DevicePropertyValueValidator
     /// <summary>
     /// Both bounds are inclusive, so 6, 17, 24, 33 and 40 are valid.
     /// </summary>
-    private bool IsWithinRange(int value, int p1, int p2)
+    private bool IsWithinRange(int value, int min, int max)
     {
-        if (value >= p1 && value <= p2)
+        if (value >= min && value <= max)
             return true;
         return false;
     }

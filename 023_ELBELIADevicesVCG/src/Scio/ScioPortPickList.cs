@@ -13,8 +13,8 @@ namespace ELBELIA.Devices.VCG.Scio
       {
          // Ports present when the list is built, with "Auto" always last; ports attached later are
          // not offered.
-         var pl = SerialPort.GetPortNames().Append("Auto");
-         _ports = new List<string>(pl);
+         var portNames = SerialPort.GetPortNames().Append("Auto");
+         _ports = new List<string>(portNames);
       }
       #region Implementation of IPickListValueFormatter
 
