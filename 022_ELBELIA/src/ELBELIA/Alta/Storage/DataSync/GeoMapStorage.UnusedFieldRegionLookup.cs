@@ -9,8 +9,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-// The field-region look-up of GeoMapStorage.7.cs, kept out of the build: nothing calls it, and
-// GetFieldRegions (GeoMapStorage.9.cs) does its work.
+// The field-region look-up of GeoMapStorage.CancellablePlotSave.cs, kept out of the build: nothing calls it, and
+// GetFieldRegions (GeoMapStorage.PlotSearchAndFieldRegions.cs) does its work.
 namespace ELBELIA.Alta.Storage.DataSync
 {
     public partial class GeoMapStorage

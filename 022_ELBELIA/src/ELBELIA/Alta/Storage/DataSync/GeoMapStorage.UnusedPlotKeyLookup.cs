@@ -13,8 +13,8 @@ using ELBELIA.Alta.Map;
 using ELBELIA.Alta.Storage.Map;
 using NetTopologySuite.Geometries;
 
-// The plot-key lookups of GeoMapStorage.8.cs, kept out of the build: nothing calls them, and
-// FindPlotsByStringIdentifier (GeoMapStorage.9.cs) does their work.
+// The plot-key lookups of GeoMapStorage.PlotDataRecord.cs, kept out of the build: nothing calls them, and
+// FindPlotsByStringIdentifier (GeoMapStorage.PlotSearchAndFieldRegions.cs) does their work.
 namespace ELBELIA.Alta.Storage.DataSync
 {
 	public partial class GeoMapStorage
