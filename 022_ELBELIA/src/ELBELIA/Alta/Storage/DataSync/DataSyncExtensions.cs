@@ -338,14 +338,14 @@ public static class DataSyncExtensions
         };
         // Rows feed the fourth FieldABLine size argument and Columns the fifth; swapping them
         // transposes the field. Both are forced with ! and throw when either is null.
-        int? field1 = grid.Rows;
-        int? field2 = grid.Columns;
+        int? rows = grid.Rows;
+        int? columns = grid.Columns;
         double plotWidth = grid.ColumnWidth;
         double plotLength = (double)grid.RowHeight;
         double alleyLength = grid.RowSpacing;
         // Throws when the grid has no row or column count; the record-based overload below catches
         // that and returns null.
-        FieldABLine fieldABLine = new((Point2D)roundingPoint, (Point2D)abLinePoint, orientation, startRange, startRow, field1!.Value, field2!.Value);
+        FieldABLine fieldABLine = new((Point2D)roundingPoint, (Point2D)abLinePoint, orientation, startRange, startRow, rows!.Value, columns!.Value);
         PlotDimension plotDimensions = new(rowsPerPlot, plotWidth, plotLength, alleyLength);
         return new FieldRegion(fieldABLine, plotDimensions);
     }
@@ -358,7 +358,7 @@ public static class DataSyncExtensions
         // The A-to-B vector of the AB line becomes the grid's row vector for horizontal
         // orientations and its column vector for vertical ones; the other axis is taken from the
         // corners of the field region.
-        Point2D columnVector = fieldRegion.ABLine.PointB - fieldRegion.ABLine.PointA; // direction of the ab line
+        Point2D abLineVector = fieldRegion.ABLine.PointB - fieldRegion.ABLine.PointA; // direction of the ab line
         Point2D origin = fieldRegion.ABLine.PointA; // start of the ab line
         int numRows = fieldRegion.ABLine.RowsWide;
         int numColumns = fieldRegion.ABLine.RangesDeep;
@@ -382,31 +382,31 @@ public static class DataSyncExtensions
         };
         Point2D rowVector = fieldRegion.ABLine.Orientation switch
         {
-            ABLineOrientation.BottomLeftToBottomRight => columnVector,
-            ABLineOrientation.BottomRightToBottomLeft => columnVector,
-            ABLineOrientation.TopLeftToTopRight => columnVector,
-            ABLineOrientation.TopRightToTopLeft => columnVector,
+            ABLineOrientation.BottomLeftToBottomRight => abLineVector,
+            ABLineOrientation.BottomRightToBottomLeft => abLineVector,
+            ABLineOrientation.TopLeftToTopRight => abLineVector,
+            ABLineOrientation.TopRightToTopLeft => abLineVector,
             ABLineOrientation.BottomLeftToTopLeft => fieldRegion.BottomRight - fieldRegion.BottomLeft,
             ABLineOrientation.BottomRightToTopRight => fieldRegion.TopRight - fieldRegion.BottomRight,
             ABLineOrientation.TopLeftToBottomLeft => fieldRegion.TopRight - fieldRegion.TopLeft,
             ABLineOrientation.TopRightToBottomRight => fieldRegion.BottomRight - fieldRegion.TopRight,
             _ => throw new ArgumentOutOfRangeException(nameof(fieldRegion))
         };
-        Point2D columnVector2 = fieldRegion.ABLine.Orientation switch
+        Point2D columnVector = fieldRegion.ABLine.Orientation switch
         {
             ABLineOrientation.BottomLeftToBottomRight => fieldRegion.TopLeft - fieldRegion.BottomLeft,
             ABLineOrientation.BottomRightToBottomLeft => fieldRegion.TopRight - fieldRegion.BottomRight,
             ABLineOrientation.TopLeftToTopRight => fieldRegion.BottomLeft - fieldRegion.TopLeft,
             ABLineOrientation.TopRightToTopLeft => fieldRegion.BottomRight - fieldRegion.TopRight,
-            ABLineOrientation.BottomLeftToTopLeft => columnVector,
-            ABLineOrientation.BottomRightToTopRight => columnVector,
-            ABLineOrientation.TopLeftToBottomLeft => columnVector,
-            ABLineOrientation.TopRightToBottomRight => columnVector,
+            ABLineOrientation.BottomLeftToTopLeft => abLineVector,
+            ABLineOrientation.BottomRightToTopRight => abLineVector,
+            ABLineOrientation.TopLeftToBottomLeft => abLineVector,
+            ABLineOrientation.TopRightToBottomRight => abLineVector,
             _ => throw new ArgumentOutOfRangeException(nameof(fieldRegion))
         };
         // The zero passed between row height and row spacing is fixed here, so no value in that
         // slot survives a FieldRegion to Grid3D conversion.
-        return new Grid3D(origin.ToPoint3D(), originType, rowVector.ToPoint3D(), columnVector2.ToPoint3D(), numRows, numColumns, columnWidth,
+        return new Grid3D(origin.ToPoint3D(), originType, rowVector.ToPoint3D(), columnVector.ToPoint3D(), numRows, numColumns, columnWidth,
                           rowHeight, 0, rowSpacing);
     }
 

@@ -81,13 +81,13 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     /// <inheritdoc />
     public async Task<IReadOnlyList<SubMapInfo>> GetAllSubMapInfo()
     {
-        var subMapRecordResults1 = await SearchRecords(new()
+        var subMapRecordResults = await SearchRecords(new()
         {
             RecordTypeFilters = new[] { MirusTemplate.GetRecordTypeId(MirusTemplate.TemplateRecordType.SubMapInfo) }
         }).ConfigureAwait(false);
 
         // Records that do not convert to a SubMapInfo are left out of the result.
-        return subMapRecordResults1.Select(record => record.ToSubMapInfo(_logger)).NotNull().Cast<SubMapInfo>().ToList();
+        return subMapRecordResults.Select(record => record.ToSubMapInfo(_logger)).NotNull().Cast<SubMapInfo>().ToList();
     }
 
     /// <inheritdoc />

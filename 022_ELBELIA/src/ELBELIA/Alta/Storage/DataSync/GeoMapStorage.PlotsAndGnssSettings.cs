@@ -263,8 +263,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     /// </summary>
     public async Task<int> SetSequenceNumber(PlotKey plotKey, NavigationOrder navigationOrder, RepetitiveId repetitiveId)
     {
-        int num = await GetLastSequenceNumber(navigationOrder).ConfigureAwait(false);
-        var newSequenceNumber = num + 1;
+        int lastSequenceNumber = await GetLastSequenceNumber(navigationOrder).ConfigureAwait(false);
+        var newSequenceNumber = lastSequenceNumber + 1;
         var navigationOrder2 = navigationOrder;
         switch (navigationOrder2)
         {
@@ -316,9 +316,9 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         // The end position is inclusive. A region starting at range 3 that is 4 ranges deep ends
         // at range 6, and rows work the same way. The record id is built from these corners, so it
         // must match the id used when the region was saved.
-        int num = fieldRegion.StartPlot.Range + fieldRegion.Size.RangesDeep - 1;
+        int endPlotRange = fieldRegion.StartPlot.Range + fieldRegion.Size.RangesDeep - 1;
         int endPlotRow = fieldRegion.StartPlot.Row + fieldRegion.Size.RowsWide - 1;
-        if (await LookupAsync<Record>(MirusTemplate.GetFieldRegionRecordId(new PlotPosition(startPlotRange, startPlotRow), new PlotPosition(num, endPlotRow)))
+        if (await LookupAsync<Record>(MirusTemplate.GetFieldRegionRecordId(new PlotPosition(startPlotRange, startPlotRow), new PlotPosition(endPlotRange, endPlotRow)))
                 .ConfigureAwait(false) is not { } record)
         {
             /// <summary>
@@ -401,10 +401,10 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         // Plot width is stored in centimetres and alley length in millimetres; both are converted
         // to metres. Plot length is passed on as stored. For example, 76 cm becomes 0.76 m and
         // 1500 mm becomes 1.5 m.
-        var alleyLength = UnitConverter.ConvertValue(mapInfo.PlotWidth, Unit.Centimeters, Unit.Meter);
+        var plotWidth = UnitConverter.ConvertValue(mapInfo.PlotWidth, Unit.Centimeters, Unit.Meter);
         var mapInfoPlotLength = mapInfo.PlotLength;
-        var alleyLength2 = UnitConverter.ConvertValue(mapInfo.AlleyLength, Unit.Millimeter, Unit.Meter);
-        return new PlotDimension(rowsPerPlot, alleyLength, mapInfoPlotLength, alleyLength2);
+        var alleyLength = UnitConverter.ConvertValue(mapInfo.AlleyLength, Unit.Millimeter, Unit.Meter);
+        return new PlotDimension(rowsPerPlot, plotWidth, mapInfoPlotLength, alleyLength);
     }
 
     public Task<int?> GetRowsPerPlot()

@@ -56,11 +56,11 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 if (subCycleDataRecord == null)
                 {
                     // Record doesn't exist yet.
-                    var subCycleDataRecord2 =
+                    var newSubCycleDataRecord =
                         (await CreateSubCycleDataRecord(traitDataKey.PlotKey, cycleNumber, subCycleNumber,
                             traitDataKey.RepetitiveId).ConfigureAwait(false)).With(dataRecordTypeTrait, traitData);
 
-                    await Insert(subCycleDataRecord2).ConfigureAwait(false);
+                    await Insert(newSubCycleDataRecord).ConfigureAwait(false);
                     await TraitDataChanged.InvokeAsync(this, new PlotDataChangedEventArgs<TraitDataKey>(traitDataKey))
                         .ConfigureAwait(false);
                     return;
