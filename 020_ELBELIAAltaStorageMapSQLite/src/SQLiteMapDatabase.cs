@@ -348,8 +348,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     public async Task<CollectionMode?> GetCurrentCollectionMode()
     {
         // A stored value that is not a CollectionMode name makes Enum.Parse throw.
-        var r = await TryGetKeyValue(CurrentCollectionModeKey, s => Enum.Parse<CollectionMode>(s)).ConfigureAwait(false);
-        return r.OrNull();
+        var collectionMode = await TryGetKeyValue(CurrentCollectionModeKey, s => Enum.Parse<CollectionMode>(s)).ConfigureAwait(false);
+        return collectionMode.OrNull();
     }
 
     public async Task<string?> GetCurrentMoistureCurveName()
@@ -2318,7 +2318,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public Task SaveDrivenTracks(List<List<Point2D>> points)
     {
-        var s =
+        var serializedTracks =
             JsonConvert.SerializeObject(
                 points,
                 new JsonSerializerSettings
@@ -2326,7 +2326,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
                     ContractResolver = _trackContractResolverInstance,
                 });
 
-        return SaveSetting(DrivenTracksKey, s);
+        return SaveSetting(DrivenTracksKey, serializedTracks);
     }
 
     public Task SaveFieldRegion(FieldRegion fieldRegion)
@@ -2409,8 +2409,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         {
             // Types derived from Point2D are serialized with only Point2D's writable properties,
             // so extra members of a subclass are not written.
-            var type0 = typeof(Point2D).IsAssignableFrom(type) ? typeof(Point2D) : type;
-            return base.CreateProperties(type0, memberSerialization).Where(p => p.Writable).ToList();
+            var serializedType = typeof(Point2D).IsAssignableFrom(type) ? typeof(Point2D) : type;
+            return base.CreateProperties(serializedType, memberSerialization).Where(p => p.Writable).ToList();
         }
     }
 }
