@@ -74,9 +74,9 @@ namespace ELBELIA.Plugins.Hosting
                     if (string.IsNullOrEmpty(path))
                         assemblyName = configuration.PluginManifest.PluginAssemblyName;
                     this._creatorForPlugin = this._pluginAssemblyLoader.GetCreatorFromAssembly(assemblyName, path, configuration.PluginManifest.FullyQualifiedCreatorName);
-                    IPluginServiceConfigurer creatorForPlugin1;
-                    if ((creatorForPlugin1 = this._creatorForPlugin as IPluginServiceConfigurer) != null)
-                        serviceProvider = this.InterceptServiceProvider(configuration, serviceProvider, creatorForPlugin1);
+                    IPluginServiceConfigurer assemblyServiceConfigurer;
+                    if ((assemblyServiceConfigurer = this._creatorForPlugin as IPluginServiceConfigurer) != null)
+                        serviceProvider = this.InterceptServiceProvider(configuration, serviceProvider, assemblyServiceConfigurer);
                     return await this._creatorForPlugin.CreatePlugin(configuration, serviceProvider);
                 case PluginFileType.AssemblyBuiltIn:
                     // The lookup throws when the type is missing and ignores case. Only types in
@@ -85,9 +85,9 @@ namespace ELBELIA.Plugins.Hosting
                     this._creatorForPlugin = Activator.CreateInstance(type) as IPluginCreator;
                     if (this._creatorForPlugin == null)
                         return null;
-                    IPluginServiceConfigurer creatorForPlugin2;
-                    if ((creatorForPlugin2 = this._creatorForPlugin as IPluginServiceConfigurer) != null)
-                        serviceProvider = this.InterceptServiceProvider(configuration, serviceProvider, creatorForPlugin2);
+                    IPluginServiceConfigurer builtInServiceConfigurer;
+                    if ((builtInServiceConfigurer = this._creatorForPlugin as IPluginServiceConfigurer) != null)
+                        serviceProvider = this.InterceptServiceProvider(configuration, serviceProvider, builtInServiceConfigurer);
                     return await this._creatorForPlugin?.CreatePlugin(configuration, serviceProvider);
                 default:
                     throw new ArgumentOutOfRangeException();
