@@ -126,14 +126,14 @@ public partial class InstallationManifestViewModel : ObservableObject
     /// </summary>
     private static string[] GetSourceConditionalActionsFiles(string sourceInstallDirectory)
     {
-        string s = Path.Combine(sourceInstallDirectory, ConditionalActionsSourceInstallDirectory);
-        if (!Directory.Exists(s))
+        string conditionalActionsDirectory = Path.Combine(sourceInstallDirectory, ConditionalActionsSourceInstallDirectory);
+        if (!Directory.Exists(conditionalActionsDirectory))
         {
             return Array.Empty<string>();
         }
 
         // Removes the package directory prefix, then any leading separator left behind.
-        return Directory.EnumerateFiles(s).Select(file => file.Remove(0, sourceInstallDirectory.Length).TrimStart(Path.DirectorySeparatorChar)).ToArray();
+        return Directory.EnumerateFiles(conditionalActionsDirectory).Select(file => file.Remove(0, sourceInstallDirectory.Length).TrimStart(Path.DirectorySeparatorChar)).ToArray();
     }
 
     /// <summary>
