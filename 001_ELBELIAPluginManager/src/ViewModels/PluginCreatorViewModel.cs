@@ -312,10 +312,10 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
                             {
                                 // Data files are looked up under the plugins folder plus the
                                 // manifest's relative install path, not next to the opened file.
-                                string fp = Path.GetFullPath(_currentPaths.GetSpecialPath(MirusPaths.SpecialPath.Plugins).Combine(manifest.RelativeInstallPath).CombineWithFilePath(filename));
+                                string filePath = Path.GetFullPath(_currentPaths.GetSpecialPath(MirusPaths.SpecialPath.Plugins).Combine(manifest.RelativeInstallPath).CombineWithFilePath(filename));
                                 // AddFile can set ImageFilePath from the reloaded files, but it
                                 // leaves PluginName alone because that was already set above.
-                                AddFile(fp);
+                                AddFile(filePath);
                             }
                         }
                     }
