@@ -93,9 +93,7 @@ namespace ELBELIA.Alta.Storage.DataSync
 			var plotDataRecordType = await Template.GetTemplateRecordType(MirusTemplate.TemplateRecordType.PlotData).ConfigureAwait(false);
 			// The record is only built here and returned unsaved; the caller is responsible for
 			// storing it.
-			var plotDataRecord = new Record(plotDataId, plotDataRecordType, plotDataTraitValues, null, plotDataId, null, null);
-
-			return plotDataRecord;
+			return new Record(plotDataId, plotDataRecordType, plotDataTraitValues, null, plotDataId, null, null);
 		}
 		
 		#endregion Private class methods

@@ -265,8 +265,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     {
         int lastSequenceNumber = await GetLastSequenceNumber(navigationOrder).ConfigureAwait(false);
         var newSequenceNumber = lastSequenceNumber + 1;
-        var navigationOrder2 = navigationOrder;
-        switch (navigationOrder2)
+        switch (navigationOrder)
         {
             case NavigationOrder.NoteTaking:
                 await SaveNoteTakingSequenceNumber(plotKey, newSequenceNumber, repetitiveId).ConfigureAwait(false);
@@ -440,8 +439,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     /// </summary>
     public async Task SaveABLines(FieldABLine[] abLines, PlotDimension plotDimensions)
     {
-        FieldABLine[] array = abLines;
-        foreach (FieldABLine abLine in array)
+        foreach (FieldABLine abLine in abLines)
         {
             await SaveFieldRegion(new FieldRegion(abLine, plotDimensions)).ConfigureAwait(false);
         }

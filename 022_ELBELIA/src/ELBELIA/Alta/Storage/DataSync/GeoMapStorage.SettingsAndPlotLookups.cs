@@ -88,8 +88,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
             return null;
         }
 
-        Template template = await GetTemplate(templateName).ConfigureAwait(false);
-        return template;
+        return await GetTemplate(templateName).ConfigureAwait(false);
     }
 
     /// <inheritdoc />
@@ -325,8 +324,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
             return null;
         }
 
-        Plot? plot = await GetPlot(plotKey).ConfigureAwait(false);
-        return plot;
+        return await GetPlot(plotKey).ConfigureAwait(false);
     }
 
     /// <inheritdoc />

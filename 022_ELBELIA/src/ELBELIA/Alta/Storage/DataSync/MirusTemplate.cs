@@ -440,8 +440,7 @@ public sealed partial class MirusTemplate : IDisposable
     {
         // The record type and trait IDs are used as given and only the name is sanitized. For
         // example "Plot", "R_Range" and "Sub Range" give "Plot_R_Range_SubRange".
-        var id = $"{recordTypeId}_{traitId}_{SanitizeId(recordTypeTraitName)}";
-        return id;
+        return $"{recordTypeId}_{traitId}_{SanitizeId(recordTypeTraitName)}";
     }
 
     /// <summary>
@@ -711,8 +710,7 @@ public sealed partial class MirusTemplate : IDisposable
     private static string GetTraitId(TemplateTrait templateTrait)
     {
         var (name, attribute, _) = TemplateTraitDefinitions[templateTrait];
-        var traitId = GetTraitIdByTraitType(name, attribute.TraitType);
-        return traitId;
+        return GetTraitIdByTraitType(name, attribute.TraitType);
     }
 
     /// <summary>
