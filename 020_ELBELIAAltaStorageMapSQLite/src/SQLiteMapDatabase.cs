@@ -333,9 +333,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     {
         var internalTemplates = await GetAll<InternalTemplate>().ConfigureAwait(false);
 
-        var templates = await internalTemplates.ToAsyncEnumerable().SelectAwait(async t => await BuildTemplate(t).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
-
-        return templates;
+        return await internalTemplates.ToAsyncEnumerable().SelectAwait(async t => await BuildTemplate(t).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
     }
 
     public async Task<IReadOnlyList<Trait>> GetAllTraits()
@@ -449,9 +447,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         var plotData = await GetAll<PlotData>(pd => pd.PlotId == plotId && pd.Cycle == 0).ConfigureAwait(false);
 
-        var results = await plotData.ToAsyncEnumerable().SelectAwait(async i => await GetIdentifierData(i).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
-
-        return results;
+        return await plotData.ToAsyncEnumerable().SelectAwait(async i => await GetIdentifierData(i).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
     }
 
     public async Task<int> GetLastSequenceNumber(NavigationOrder navigationOrder)
@@ -573,8 +569,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         var ids = await asyncConnection.QueryAsync<DateTimeResult>("SELECT DISTINCT RepId as Value FROM PlotData ORDER BY RepId ASC").ConfigureAwait(false);
 
         // Rows with no RepId read back as the default DateTime and are reported as None.
-        var repIds = ids.Select(r => r.Value == default ? RepetitiveId.None : (RepetitiveId)r.Value).Distinct().ToList();
-        return repIds;
+        return ids.Select(r => r.Value == default ? RepetitiveId.None : (RepetitiveId)r.Value).Distinct().ToList();
     }
 
     public async Task<RepetitiveId> GetLatestRepetitiveId(PlotKey plotKey)
@@ -660,9 +655,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         if (it is null)
             return null;
 
-        var template = await BuildTemplate(it).ConfigureAwait(false);
-
-        return template;
+        return await BuildTemplate(it).ConfigureAwait(false);
     }
 
     public async Task<double?> GetTestWeightData(PlotKey plotKey, RepetitiveId repetitiveId)
@@ -698,9 +691,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         var plotDatas = await GetAll<PlotData>(pd => pd.PlotId == plotId && pd.Cycle == 0).ConfigureAwait(false);
 
-        var results = await plotDatas.ToAsyncEnumerable().SelectAwait(async p => await GetTraitData(p).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
-
-        return results;
+        return await plotDatas.ToAsyncEnumerable().SelectAwait(async p => await GetTraitData(p).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
     }
 
     public async Task<double?> GetWeightData(PlotKey plotKey, RepetitiveId repetitiveId)
@@ -735,9 +726,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         var plotDatas = await GetAll<PlotData>(pd => pd.PlotId == plotId && pd.Cycle == cycle).ConfigureAwait(false);
 
-        var results = await plotDatas.ToAsyncEnumerable().SelectAwait(async t => await GetTraitData(t).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
-
-        return results;
+        return await plotDatas.ToAsyncEnumerable().SelectAwait(async t => await GetTraitData(t).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
     }
 
     public async Task<int?> GetFlushCount(PlotKey plotKey)
@@ -794,9 +783,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         // out.
         var plotDatas = await GetAll<PlotData>(pd => (pd.Exported == null || pd.Exported == false) && (pd.Cycle == null || pd.Cycle == 0)).ConfigureAwait(false);
 
-        var results = await plotDatas.ToAsyncEnumerable().SelectAwait(async p => await GetTraitData(p).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
-
-        return results;
+        return await plotDatas.ToAsyncEnumerable().SelectAwait(async p => await GetTraitData(p).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
     }
 
     public async Task<IReadOnlyList<TraitData>> GetUnExportedTraitDataForPlot(PlotKey plotKey)
@@ -805,9 +792,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         var plotDatas = await GetAll<PlotData>(pd => pd.PlotId == plotId && (pd.Exported == null || pd.Exported == false) && (pd.Cycle == null || pd.Cycle == 0)).ConfigureAwait(false);
 
-        var results = await plotDatas.ToAsyncEnumerable().SelectAwait(async p => await GetTraitData(p).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
-
-        return results;
+        return await plotDatas.ToAsyncEnumerable().SelectAwait(async p => await GetTraitData(p).ConfigureAwait(false)).ToListAsync().ConfigureAwait(false);
     }
 
     public async Task<double?> GetWeightData(PlotKey plotKey)
@@ -850,18 +835,14 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
     {
         var traitNames = await GetAllCustomTraitDescriptors().ConfigureAwait(false);
 
-        var hasCustomTraitData = await HasDataForAnyDescriptors(plotKey, traitNames).ConfigureAwait(false);
-
-        return hasCustomTraitData;
+        return await HasDataForAnyDescriptors(plotKey, traitNames).ConfigureAwait(false);
     }
 
     public async Task<bool> HasCustomTraitData(PlotKey plotKey, RepetitiveId repetitiveId)
     {
         var traitNames = await GetAllCustomTraitDescriptors().ConfigureAwait(false);
 
-        var hasCustomTraitData = await HasDataForAnyDescriptors(plotKey, traitNames, repetitiveId).ConfigureAwait(false);
-
-        return hasCustomTraitData;
+        return await HasDataForAnyDescriptors(plotKey, traitNames, repetitiveId).ConfigureAwait(false);
     }
 
     public Task<bool> HasDataForAllTraits(PlotKey plotKey, params string[] traits)
@@ -936,9 +917,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public async Task<bool> HasWeightData(PlotKey plotKey)
     {
-        var hasData = await HasPlotData(plotKey, PlotDataDescriptor.Weight).ConfigureAwait(false);
-
-        return hasData;
+        return await HasPlotData(plotKey, PlotDataDescriptor.Weight).ConfigureAwait(false);
     }
 
     public Task<bool> HasWeightData(PlotKey plotKey, RepetitiveId repetitiveId)
@@ -1439,8 +1418,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
         builder.Append(")");
 
-        var result = builder.ToString();
-        return result;
+        return builder.ToString();
     }
 
     /// <summary>
@@ -1595,27 +1573,21 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         where T : class, new()
     {
         var asyncConnection = GetAsyncConnection();
-        var result = await asyncConnection.Table<T>().Where(predicate).FirstOrDefaultAsync().ConfigureAwait(false);
-
-        return result;
+        return await asyncConnection.Table<T>().Where(predicate).FirstOrDefaultAsync().ConfigureAwait(false);
     }
 
     private async Task<IReadOnlyList<T>> GetAll<T>()
         where T : class, new()
     {
         var asyncConnection = GetAsyncConnection();
-        var result = await asyncConnection.Table<T>().ToListAsync().ConfigureAwait(false);
-
-        return result;
+        return await asyncConnection.Table<T>().ToListAsync().ConfigureAwait(false);
     }
 
     private async Task<IReadOnlyList<T>> GetAll<T>(Expression<Func<T, bool>> predicate)
         where T : class, new()
     {
         var asyncConnection = GetAsyncConnection();
-        var result = await asyncConnection.Table<T>().Where(predicate).ToListAsync().ConfigureAwait(false);
-
-        return result;
+        return await asyncConnection.Table<T>().Where(predicate).ToListAsync().ConfigureAwait(false);
     }
 
     private async Task<IEnumerable<string>> GetAllCustomTraitDescriptors()
@@ -1786,17 +1758,13 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         where T : class, new()
     {
         var asyncConnection = GetAsyncConnection();
-        var result = await asyncConnection.Table<T>().Where(predicate).FirstOrDefaultAsync().ConfigureAwait(false);
-
-        return result;
+        return await asyncConnection.Table<T>().Where(predicate).FirstOrDefaultAsync().ConfigureAwait(false);
     }
 
     private async Task<T?> GetScalar<T>(string sql, params object[] args)
     {
         var asyncConnection = GetAsyncConnection();
-        var result = await asyncConnection.ExecuteScalarAsync<T>(sql, args).ConfigureAwait(false);
-
-        return result;
+        return await asyncConnection.ExecuteScalarAsync<T>(sql, args).ConfigureAwait(false);
     }
 
     private async Task<TraitData?> GetTraitData(TraitDataKey traitDataKey, DataType descriptorType, int cycle = 0)

@@ -26,9 +26,7 @@ public class SQLiteMapFactory
     {
         var filePath = await _projectRegistry.GetProjectFilePath(createMapRequest.ProjectId, createMapRequest.MapInfo.Name);
         filePath = filePath.ChangeExtension(".hmf");
-        var mapProjectIdentifier = await CreateMap(createMapRequest, filePath, loggerFactory);
-
-        return mapProjectIdentifier;
+        return await CreateMap(createMapRequest, filePath, loggerFactory);
     }
 
     /// <summary>
@@ -62,7 +60,6 @@ public class SQLiteMapFactory
 
     public async Task<IGeoMapStorage> OpenMap(MapProjectIdentifier projectIdentifier)
     {
-        var storage = await SQLiteMapDatabase.Create(projectIdentifier.Id, _loggerFactory);
-        return storage;
+        return await SQLiteMapDatabase.Create(projectIdentifier.Id, _loggerFactory);
     }
 }
