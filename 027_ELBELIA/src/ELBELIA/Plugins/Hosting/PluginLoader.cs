@@ -92,12 +92,11 @@ namespace ELBELIA.Plugins.Hosting
                 {
                     foreach (var dependency in pluginConfig.PluginManifest.Dependencies)
                     {
-                        var tmpDependency = dependency;
                         // A dependency whose id matches no manifest in the folder is silently left
                         // out, so the plugin then loads as if it had no such dependency. With two
                         // manifests sharing an id, only the first is linked.
                         var config = _pluginConfigurations.FirstOrDefault(m =>
-                            m.PluginManifest.PluginId == tmpDependency.ComponentId);
+                            m.PluginManifest.PluginId == dependency.ComponentId);
                         if (config != null)
                         {
                             pluginConfig.AddDependency(config);
@@ -286,8 +285,7 @@ namespace ELBELIA.Plugins.Hosting
                 }
                 else
                 {
-                    PluginLoadState result = await _completion.Task;
-                    return result;
+                    return await _completion.Task;
                 }
             }
         }
@@ -394,10 +392,7 @@ namespace ELBELIA.Plugins.Hosting
             
                 // GetOrAdd keeps the first operation made for this id, so a later call for the
                 // same plugin reuses it and never runs a second load.
-                PluginLoadOperation loader = _operations.GetOrAdd(configuration.PluginManifest.PluginId, () => new PluginLoadOperation(configuration, _mirusLicenseManager, DeferredLoadOperation));
-
-
-                return loader;
+                return _operations.GetOrAdd(configuration.PluginManifest.PluginId, () => new PluginLoadOperation(configuration, _mirusLicenseManager, DeferredLoadOperation));
             }
 
             private Task<PluginLoadState> LoadOperation(PluginConfiguration configuration,

@@ -45,12 +45,10 @@ namespace ELBELIA.Plugins.Scripting
 			// plus padding.
 			return ScriptAsyncHelper.ToSynchronous(async () =>
 			{
-				string retVal = await _extractor.GetIdentifierValue(
+				return await _extractor.GetIdentifierValue(
 					new IdentifierDataKey(identifier, new PlotKey(range,row)),
 					comparison,
 					format);
-				
-				return retVal;
 			}, 5000);
 		}
 
@@ -78,13 +76,11 @@ namespace ELBELIA.Plugins.Scripting
 			// given.
 			return ScriptAsyncHelper.ToSynchronous(async () =>
 			{
-				string retVal = await _extractor.GetTraitValue(
+				return await _extractor.GetTraitValue(
 					new TraitDataKey(trait, (RepetitiveId?)rep_id ?? RepetitiveId.None, new PlotKey(range,row)),
 					comparison,
 					cycle,
 					format);
-
-				return retVal;
 			}, 5000);
 		}
 
@@ -129,9 +125,7 @@ namespace ELBELIA.Plugins.Scripting
 
 				Task.WaitAny(new Task[] { task }, linkedTokenSource.Token);
 
-				T retVal = task.ConfigureAwait(false).GetAwaiter().GetResult();
-				
-				return retVal;
+				return task.ConfigureAwait(false).GetAwaiter().GetResult();
 			}
 
 			private const Int32 TimeoutPadding = 500;
