@@ -226,8 +226,7 @@ namespace ELBELIA.ConditionalActionPlugin.ViewModels
 
         private ActionViewModel CreateAction(ConditionalAction action)
         {
-            var instance = new ActionViewModel(this, action, _loggerFactory);
-            return instance;
+            return new ActionViewModel(this, action, _loggerFactory);
         }
 
         private ConditionViewModel CreateCondition(Condition condition)
