@@ -27,8 +27,7 @@ namespace InstallerUI.Engine
             // A null or non-Icon value throws here instead of returning null.
             var icon = (Icon)inputValue;
             // Int32Rect.Empty takes the whole icon and empty size options keep its native size.
-            var iconSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-            return iconSource;
+            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
         }
 
         /// <summary>
