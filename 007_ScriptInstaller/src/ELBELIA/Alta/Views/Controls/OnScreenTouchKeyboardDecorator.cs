@@ -345,8 +345,7 @@ internal class OnScreenTouchKeyboardDecorator : Decorator
         if (_occludedRect.Height > 0)
         {
             // Have valid occlusion data, subtract title bar height from Y position
-            var yPosition = _occludedWindow!.ActualHeight - _occludedRect.Height - titleBarHeight;
-            return yPosition;
+            return _occludedWindow!.ActualHeight - _occludedRect.Height - titleBarHeight;
         }
 
         // No occlusion data available, use estimation based on orientation
