@@ -341,11 +341,11 @@ public static class DataSyncExtensions
         int? rows = grid.Rows;
         int? columns = grid.Columns;
         double plotWidth = grid.ColumnWidth;
-        double plotLength = (double)grid.RowHeight;
+        double plotLength = grid.RowHeight;
         double alleyLength = grid.RowSpacing;
         // Throws when the grid has no row or column count; the record-based overload below catches
         // that and returns null.
-        FieldABLine fieldABLine = new((Point2D)roundingPoint, (Point2D)abLinePoint, orientation, startRange, startRow, rows!.Value, columns!.Value);
+        FieldABLine fieldABLine = new(roundingPoint, abLinePoint, orientation, startRange, startRow, rows!.Value, columns!.Value);
         PlotDimension plotDimensions = new(rowsPerPlot, plotWidth, plotLength, alleyLength);
         return new FieldRegion(fieldABLine, plotDimensions);
     }
@@ -626,7 +626,7 @@ public static class DataSyncExtensions
         string? recordId = MirusTemplate.GetSubMapInfoRecordId(subMapInfo.Name);
         // The record name is the sub map's name, and ToSubMapInfo reads that name back, so both
         // sides must keep using it.
-        return new Record((string)subMapInfo.Name, await template.GetTemplateRecordType(MirusTemplate.TemplateRecordType.SubMapInfo).ConfigureAwait(false), traitDataValue,
+        return new Record(subMapInfo.Name, await template.GetTemplateRecordType(MirusTemplate.TemplateRecordType.SubMapInfo).ConfigureAwait(false), traitDataValue,
                           default, recordId);
     }
 
