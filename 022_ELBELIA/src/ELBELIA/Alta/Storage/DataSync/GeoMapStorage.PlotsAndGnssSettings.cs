@@ -320,9 +320,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         if (await LookupAsync<Record>(MirusTemplate.GetFieldRegionRecordId(new PlotPosition(startPlotRange, startPlotRow), new PlotPosition(endPlotRange, endPlotRow)))
                 .ConfigureAwait(false) is not { } record)
         {
-            /// <summary>
-            /// Deleting a region that has no record does nothing and is not an error.
-            /// </summary>
+            // Deleting a region that has no record does nothing and is not an error.
             return;
         }
         await WrapInTransaction(() =>
