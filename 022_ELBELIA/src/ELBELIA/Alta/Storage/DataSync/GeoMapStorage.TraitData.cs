@@ -312,7 +312,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, IMapSettingStore
                     {
                         var dataSyncTrait = await GetOrAddTrait(traitData.TraitName, traitData.DataType).ConfigureAwait(false);
 
-                        var rtt = await Template.GetOrAddRecordTypeTrait(
+                        var recordTypeTrait = await Template.GetOrAddRecordTypeTrait(
                                 TemplateRecordType.CycleData,
                                 MirusTraitType.Trait,
                                 traitData.TraitName)
@@ -322,8 +322,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, IMapSettingStore
                         // resaving the same trait for the same cycle and repetition overwrites the
                         // earlier value instead of duplicating it.
                         cycleDataRecord = cycleDataRecord.TraitData.ContainsKey(traitData.TraitName)
-                            ? cycleDataRecord.ReplaceTraitData(rtt, newTraitData)
-                            : cycleDataRecord.With(rtt, newTraitData);
+                            ? cycleDataRecord.ReplaceTraitData(recordTypeTrait, newTraitData)
+                            : cycleDataRecord.With(recordTypeTrait, newTraitData);
                     }
 
                     // A record created in this attempt is inserted once; one that already existed
@@ -380,7 +380,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, IMapSettingStore
                     {
                         var dataSyncTrait = await GetOrAddTrait(plotData.TraitName, plotData.DataType).ConfigureAwait(false);
 
-                        var rtt = await Template.GetOrAddRecordTypeTrait(
+                        var recordTypeTrait = await Template.GetOrAddRecordTypeTrait(
                                 TemplateRecordType.PlotData,
                                 MirusTraitType.Trait,
                                 plotData.TraitName)
@@ -390,8 +390,8 @@ public partial class GeoMapStorage : SynchronizableDataStorage, IMapSettingStore
                         // record holds at most one entry per trait name and a resave overwrites
                         // the stored value.
                         plotDataRecord = plotDataRecord.TraitData.ContainsKey(plotData.TraitName)
-                            ? plotDataRecord.ReplaceTraitData(rtt, newTraitData)
-                            : plotDataRecord.With(rtt, newTraitData);
+                            ? plotDataRecord.ReplaceTraitData(recordTypeTrait, newTraitData)
+                            : plotDataRecord.With(recordTypeTrait, newTraitData);
                     }
 
                     if (isNew)
