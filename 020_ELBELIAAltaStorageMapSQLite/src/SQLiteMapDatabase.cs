@@ -2250,9 +2250,9 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
 
     public async Task<bool> HasABLines()
     {
-        var has = await HasSetting(ABLines).ConfigureAwait(false);
+        var hasABLines = await HasSetting(ABLines).ConfigureAwait(false);
 
-        return has || (await HasSetting(ABLine).ConfigureAwait(false));
+        return hasABLines || (await HasSetting(ABLine).ConfigureAwait(false));
     }
 
     public Task SaveABLines(FieldABLine[] abLines, PlotDimension plotDimensions)
