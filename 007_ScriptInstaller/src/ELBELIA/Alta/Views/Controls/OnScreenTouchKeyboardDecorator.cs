@@ -1009,9 +1009,9 @@ internal class OnScreenTouchKeyboardDecorator : Decorator
 
             try
             {
-                var mbs = new System.Management.ManagementObjectSearcher("Select Name from Win32_Keyboard");
+                var keyboardSearcher = new System.Management.ManagementObjectSearcher("Select Name from Win32_Keyboard");
 
-                foreach (var managementBaseObject in mbs.Get())
+                foreach (var managementBaseObject in keyboardSearcher.Get())
                 {
                     var attachedKeyboardName = managementBaseObject.GetPropertyValue("Name") as string;
                     // Entries with blank names are not counted.
