@@ -284,8 +284,8 @@ public class SqlCeSystemDatabase : SqlCeDatabase, ISystemStorage
             return null;
         }
 
-        var mapInfo = new global::System.IO.FileInfo(path);
-        return mapInfo.LastWriteTime;
+        var mapFile = new global::System.IO.FileInfo(path);
+        return mapFile.LastWriteTime;
     }
 
     public async Task SetCurrentMap(MapProjectIdentifier mapProjectIdentifier, SubMapIdentifier subMapName)
