@@ -105,7 +105,7 @@ namespace ELBELIA.Plugins.Hosting
                 if (this._creatorForPlugin != null)
                 {
                     await this._creatorForPlugin.DestroyPlugin();
-                    this._creatorForPlugin = (IPluginCreator)null;
+                    this._creatorForPlugin = null;
                 }
                 else
                 {
@@ -127,7 +127,7 @@ namespace ELBELIA.Plugins.Hosting
             if (this._scriptPlugin == null)
                 return;
             await this._scriptPlugin.TryDisposeAsync();
-            this._scriptPlugin = (ELBELIA.Plugins.Scripting.ScriptedPlugin)null;
+            this._scriptPlugin = null;
         }
 
         /// <summary>
@@ -184,10 +184,10 @@ namespace ELBELIA.Plugins.Hosting
             switch (configuration.PluginManifest.PluginType)
             {
                 case PluginType.Attachment:
-                    this._scriptPlugin = (ELBELIA.Plugins.Scripting.ScriptedPlugin)new ScriptedAttachment(configuration, serviceProvider.GetRequiredService<IScriptingService>().CreateScriptEngine(), scriptConfiguration, this._loggerFactory);
+                    this._scriptPlugin = new ScriptedAttachment(configuration, serviceProvider.GetRequiredService<IScriptingService>().CreateScriptEngine(), scriptConfiguration, this._loggerFactory);
                     break;
                 case PluginType.ObservationWedge:
-                    this._scriptPlugin = (ELBELIA.Plugins.Scripting.ScriptedPlugin)new ScriptedObservationWedge(configuration, serviceProvider.GetRequiredService<IScriptingService>().CreateScriptEngine(), scriptConfiguration, this._loggerFactory);
+                    this._scriptPlugin = new ScriptedObservationWedge(configuration, serviceProvider.GetRequiredService<IScriptingService>().CreateScriptEngine(), scriptConfiguration, this._loggerFactory);
                     break;
                 default:
                     throw new NotSupportedException();
@@ -195,20 +195,20 @@ namespace ELBELIA.Plugins.Hosting
             // Collects the preload lists and main assembly names of all dependencies, leaving out
             // empty names and duplicates that differ only in case. For example, "A.dll", "a.dll"
             // and "" give just "A.dll".
-            IEnumerable<string> source = configuration.Dependencies.SelectMany((Func<PluginConfiguration, IEnumerable<string>>)(d => (IEnumerable<string>)d.PluginManifest.AssembliesToPreload)).Concat<string>(configuration.Dependencies.Select<PluginConfiguration, string>((Func<PluginConfiguration, string>)(c => c.PluginManifest.PluginAssemblyName)).Where<string>((Func<string, bool>)(a => !string.IsNullOrEmpty(a)))).Distinct<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
-            source.ForEach<string>((Action<string>)(a =>
+            IEnumerable<string> source = configuration.Dependencies.SelectMany(d => d.PluginManifest.AssembliesToPreload).Concat(configuration.Dependencies.Select(c => c.PluginManifest.PluginAssemblyName).Where(a => !string.IsNullOrEmpty(a))).Distinct(StringComparer.OrdinalIgnoreCase);
+            source.ForEach(a =>
             {
                 // Only assemblies already loaded in the default context are handed to the script
                 // engine. A name that is not loaded is skipped without an error.
-                Assembly assembly = AssemblyLoadContext.Default.Assemblies.FirstOrDefault<Assembly>((Func<Assembly, bool>)(loaded => loaded.GetName().Name.EqualsIgnoreCase(a.Replace(".dll", string.Empty))));
-                if (!(assembly != (Assembly)null))
+                Assembly assembly = AssemblyLoadContext.Default.Assemblies.FirstOrDefault(loaded => loaded.GetName().Name.EqualsIgnoreCase(a.Replace(".dll", string.Empty)));
+                if (assembly == null)
                     return;
                 this._scriptPlugin.EngineWrapper.LoadAssembly(assembly);
-            }));
+            });
             // The plugin is loaded only after the dependency assemblies are in the engine, so the
             // script can import them.
             await this._scriptPlugin.LoadPlugin();
-            return (IEnableable)this._scriptPlugin;
+            return this._scriptPlugin;
         }
 
         /// <summary>
@@ -224,45 +224,45 @@ namespace ELBELIA.Plugins.Hosting
             PluginCreatorWrapper.PluginViewModelFactory vmFactory = new PluginCreatorWrapper.PluginViewModelFactory();
             IPluginHostViewModelFactory hostFactory = serviceProvider.GetRequiredService<IPluginHostViewModelFactory>();
             IViewFactory viewFactory = serviceProvider.GetRequiredService<IViewFactory>();
-            return serviceProvider.CreateChildServiceProvider((IServiceCollection)this._serviceCollection, (Action<IChildServiceCollection>)(cs =>
+            return serviceProvider.CreateChildServiceProvider(this._serviceCollection, (Action<IChildServiceCollection>)(cs =>
            {
                // Plugin registrations go through the decorator so that every implementation of
                // IViewModel is recorded in vmFactory before the child provider is built.
-               IServiceCollection serviceCollection = (IServiceCollection)new PluginCreatorWrapper.PluginServiceCollectionDecorator(cs, vmFactory);
+               IServiceCollection serviceCollection = new PluginCreatorWrapper.PluginServiceCollectionDecorator(cs, vmFactory);
                cs.AddOptions();
                // Open-generic descriptors are copied as they stand, so the child container can
                // close them over types that only the plugin registers.
-               this._serviceCollection.Where<ServiceDescriptor>((Func<ServiceDescriptor, bool>)(d => d.IsOpenGeneric())).ForEach<ServiceDescriptor>(new Action<ServiceDescriptor>(((ICollection<ServiceDescriptor>)cs).Add));
+               this._serviceCollection.Where(d => d.IsOpenGeneric()).ForEach(new Action<ServiceDescriptor>(((ICollection<ServiceDescriptor>)cs).Add));
                // Parent singletons are re-exposed as transients that resolve through the parent
                // provider, so the child hands back the parent's single instance instead of
                // building a second one. Open-generic singletons are left out here because they
                // have no closed type to resolve; they are copied above as descriptors instead.
-               this._serviceCollection.Where<ServiceDescriptor>((Func<ServiceDescriptor, bool>)(d => d.IsSingleton() && !d.IsSingletonOpenGeneric())).ForEach<ServiceDescriptor>((Action<ServiceDescriptor>)(d => cs.AddTransient(d.ServiceType, (Func<IServiceProvider, object>)(_ => serviceProvider.GetService(d.ServiceType)))));
+               this._serviceCollection.Where(d => d.IsSingleton() && !d.IsSingletonOpenGeneric()).ForEach(d => cs.AddTransient(d.ServiceType, _ => serviceProvider.GetService(d.ServiceType)));
                // The plugin configures services after the shared copies are added, so its own
                // registrations of the same service type are added later and win when a single
                // service is resolved.
                configurer.ConfigureServices(configuration, serviceCollection);
                // Added last, so this configuration is the one a single resolve of
                // PluginConfiguration returns, even if the plugin registered one of its own.
-               cs.AddSingleton<PluginConfiguration>(configuration);
+               cs.AddSingleton(configuration);
            }), (Func<IServiceCollection, IServiceProvider>)(cs =>
            {
                ServiceProvider provider = cs.BuildServiceProvider();
                // The factory can only resolve view models once it has the built provider;
                // CreateViewModel before this point has no provider to use.
-               vmFactory.AssignProvider((IServiceProvider)provider);
-               hostFactory.AddPluginFactory((IPluginViewModelFactory)vmFactory);
+               vmFactory.AssignProvider(provider);
+               hostFactory.AddPluginFactory(vmFactory);
                // Views are registered against the child provider, so IViewRegisterer
                // implementations from the plugin itself are picked up as well.
-               provider.GetServices<IViewRegisterer>().ForEach<IViewRegisterer>((Action<IViewRegisterer>)(r => r.RegisterViews(viewFactory)));
-               return (IServiceProvider)provider;
+               provider.GetServices<IViewRegisterer>().ForEach(r => r.RegisterViews(viewFactory));
+               return provider;
            }), (ParentSingletonBehaviour)3);
         }
 
         private void LoadById(string assemblyName)
         {
-            Assembly assembly = AssemblyLoadContext.Default.Assemblies.FirstOrDefault<Assembly>((Func<Assembly, bool>)(loaded => loaded.GetName().Name.EqualsIgnoreCase(assemblyName.Replace(".dll", string.Empty))));
-            if (!(assembly != (Assembly)null))
+            Assembly assembly = AssemblyLoadContext.Default.Assemblies.FirstOrDefault(loaded => loaded.GetName().Name.EqualsIgnoreCase(assemblyName.Replace(".dll", string.Empty)));
+            if (assembly == null)
                 return;
             this._scriptPlugin.EngineWrapper.LoadAssembly(assembly);
         }
@@ -321,7 +321,7 @@ namespace ELBELIA.Plugins.Hosting
             {
                 // Only descriptors given as an implementation type are checked. Factory and
                 // instance registrations are not recorded as view models.
-                if (item?.ImplementationType?.GetInterfaces().Any<Type>((Func<Type, bool>)(i => i == typeof(IViewModel))) ?? false)
+                if (item?.ImplementationType?.GetInterfaces().Any(i => i == typeof(IViewModel)) ?? false)
                     this._factory.AssignType(item.ImplementationType);
                 this._decoratee.Add(item);
             }
