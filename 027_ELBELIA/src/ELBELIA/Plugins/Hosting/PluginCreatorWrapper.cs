@@ -256,7 +256,7 @@ namespace ELBELIA.Plugins.Hosting
                // implementations from the plugin itself are picked up as well.
                provider.GetServices<IViewRegisterer>().ForEach(r => r.RegisterViews(viewFactory));
                return provider;
-           }), (ParentSingletonBehaviour)3);
+           }), ParentSingletonBehaviour.Omit);
         }
 
         private void LoadById(string assemblyName)
