@@ -271,7 +271,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 await SaveNoteTakingSequenceNumber(plotKey, newSequenceNumber, repetitiveId).ConfigureAwait(false);
                 await WrapInTransaction(() =>
                 {
-                    return SaveSettingAsync("CurrentNoteTakingSequenceNumber", (string)null, newSequenceNumber);
+                    return SaveSettingAsync("CurrentNoteTakingSequenceNumber", null, newSequenceNumber);
                 }, () =>
                 {
                     return "Saving the last note taking sequence number setting failed";
@@ -281,7 +281,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
                 await SaveHarvestSequenceNumber(plotKey, newSequenceNumber, repetitiveId).ConfigureAwait(false);
                 await WrapInTransaction(() =>
                 {
-                    return SaveSettingAsync("CurrentHarvestSequenceNumber", (string)null, newSequenceNumber);
+                    return SaveSettingAsync("CurrentHarvestSequenceNumber", null, newSequenceNumber);
                 }, () =>
                 {
                     return "Saving the last harvest sequence number setting failed";
@@ -300,7 +300,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     {
         await WrapInTransaction(() =>
         {
-            return SaveSettingAsync("MapInfo", (string)null, mapInfo);
+            return SaveSettingAsync("MapInfo", null, mapInfo);
         }, () =>
         {
             return "Saving the map info failed";
