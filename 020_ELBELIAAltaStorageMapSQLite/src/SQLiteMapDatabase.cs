@@ -2217,7 +2217,7 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         // Plot width is stored in centimetres and alley length in millimetres, and both are
         // converted to metres. Plot length is used as stored. Rows per plot defaults to 2.
         return new PlotDimension(
-            (await GetRowsPerPlot().ConfigureAwait(false)) ?? 2,
+            (await GetRowsPerPlot().ConfigureAwait(false)) ?? DefaultRowsPerPlot,
             UnitConverter.ConvertValue(mapInfo.PlotWidth, Unit.Centimeters, Unit.Meter),
             mapInfo.PlotLength,
             UnitConverter.ConvertValue(mapInfo.AlleyLength, Unit.Millimeter, Unit.Meter)
@@ -2238,14 +2238,14 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         // Both a missing setting and an empty setting give an unstacked layout with one plot per
         // stack and the default stack alley length.
         if (!hasSetting)
-            return new StackedPlotsConfiguration(false, 1, DefaultStackAlleyLength);
+            return new StackedPlotsConfiguration(DefaultHasStackedPlots, DefaultPlotsPerStack, DefaultStackAlleyLength);
 
         var setting =
             await GetSetting(StackedPlotsKey, x => x).ConfigureAwait(false);
 
         return !string.IsNullOrEmpty(setting)
             ? JsonConvert.DeserializeObject<StackedPlotsConfiguration>(setting)!
-            : new StackedPlotsConfiguration(false, 1, DefaultStackAlleyLength);
+            : new StackedPlotsConfiguration(DefaultHasStackedPlots, DefaultPlotsPerStack, DefaultStackAlleyLength);
     }
 
     public async Task<bool> HasABLines()

@@ -394,7 +394,7 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
     {
         MapInfo mapInfo = await GetMapInfo().ConfigureAwait(false);
         // Two rows per plot is used when the setting has never been saved.
-        var rowsPerPlot = (await GetRowsPerPlot().ConfigureAwait(false)) ?? 2;
+        var rowsPerPlot = (await GetRowsPerPlot().ConfigureAwait(false)) ?? DefaultRowsPerPlot;
         // Plot width is stored in centimetres and alley length in millimetres; both are converted
         // to metres. Plot length is passed on as stored. For example, 76 cm becomes 0.76 m and
         // 1500 mm becomes 1.5 m.
@@ -415,14 +415,14 @@ public partial class GeoMapStorage : SynchronizableDataStorage, ICloudMapStorage
         // Keep both defaults identical.
         if (!await HasSetting("StackedPlots").ConfigureAwait(false))
         {
-            return new ELBELIA.Gnss.Plugin.StackedPlotsConfiguration(false, 1, 0.9144);
+            return new ELBELIA.Gnss.Plugin.StackedPlotsConfiguration(DefaultHasStackedPlots, DefaultPlotsPerStack, DefaultStackAlleyLength);
         }
         var serializedConfiguration = await GetSetting("StackedPlots", (string s) => s).ConfigureAwait(false);
         if (!string.IsNullOrEmpty(serializedConfiguration))
         {
             return JsonConvert.DeserializeObject<ELBELIA.Gnss.Plugin.StackedPlotsConfiguration>(serializedConfiguration);
         }
-        return new ELBELIA.Gnss.Plugin.StackedPlotsConfiguration(false, 1, 0.9144);
+        return new ELBELIA.Gnss.Plugin.StackedPlotsConfiguration(DefaultHasStackedPlots, DefaultPlotsPerStack, DefaultStackAlleyLength);
     }
 
     public async Task<bool> HasABLines()
