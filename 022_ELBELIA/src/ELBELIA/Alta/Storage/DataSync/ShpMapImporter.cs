@@ -545,11 +545,11 @@ public class ShpMapImporter
         var alleyLength = GetFirstAlleyLength(fieldRegionFeatures);
         var plotLength = GetFirstPlotLength(fieldRegionFeatures);
         var plotWidth = GetFirstPlotWidth(fieldRegionFeatures);
-        var rowPerPlots = GetFirstRowsPerPlot(fieldRegionFeatures);
+        var storedRowsPerPlot = GetFirstRowsPerPlot(fieldRegionFeatures);
         var unit = GetFirstUnit(fieldRegionFeatures);
 
         // Override the rows per plot if it was retrieved from the shape file.
-        var rowsPerPlot = rowPerPlots ?? 2;
+        var rowsPerPlot = storedRowsPerPlot ?? 2;
 
         // Stored dimensions are used only when length, width and unit are all present. The alley
         // length is optional and becomes 0 when missing.
