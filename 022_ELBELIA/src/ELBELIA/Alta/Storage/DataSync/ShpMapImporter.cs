@@ -549,7 +549,7 @@ public class ShpMapImporter
         var unit = GetFirstUnit(fieldRegionFeatures);
 
         // Override the rows per plot if it was retrieved from the shape file.
-        var rowsPerPlot = storedRowsPerPlot ?? 2;
+        var rowsPerPlot = storedRowsPerPlot ?? GeoMapStorage.DefaultRowsPerPlot;
 
         // Stored dimensions are used only when length, width and unit are all present. The alley
         // length is optional and becomes 0 when missing.
@@ -617,9 +617,9 @@ public class ShpMapImporter
     private StackedPlotsConfiguration ExtractStackedPlotsConfiguration(IList<IFeature> fieldRegionFeatures)
     {
         var hasStackedPlots = GetFirstHasStackedPlots(fieldRegionFeatures) ?? false;
-        var plotsPerStack = GetFirstPlotsPerStack(fieldRegionFeatures) ?? 1;
+        var plotsPerStack = GetFirstPlotsPerStack(fieldRegionFeatures) ?? GeoMapStorage.DefaultPlotsPerStack;
         // These defaults apply when no feature gives stacked plot values.
-        var stackAlleyLength = GetFirstStackAlleyLength(fieldRegionFeatures) ?? 0.9144;
+        var stackAlleyLength = GetFirstStackAlleyLength(fieldRegionFeatures) ?? GeoMapStorage.DefaultStackAlleyLength;
         return new StackedPlotsConfiguration(hasStackedPlots, plotsPerStack, stackAlleyLength);
     }
 
