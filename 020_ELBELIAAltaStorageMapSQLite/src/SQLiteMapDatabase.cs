@@ -1174,10 +1174,8 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
             // so it is not stored twice.
             foreach (var link in dependencies)
             {
-                var localLink = link;
-
                 var existingLink = c.Table<TraitDependency>().Where(td =>
-                    td.DependencyTraitName == localLink.DependencyTraitName && td.TraitName == localLink.TraitName).FirstOrDefault();
+                    td.DependencyTraitName == link.DependencyTraitName && td.TraitName == link.TraitName).FirstOrDefault();
 
                 if (existingLink == null)
                     c.Insert(link);
