@@ -110,11 +110,11 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
         if (PluginFiles.Any(file => file.FilePath.Equals(filePath)))
             return;
 
-        PluginFileViewModel pfvm = new(filePath);
+        PluginFileViewModel pluginFile = new(filePath);
 
         // The handler captures the PluginFiles property, so it removes from whatever collection is
         // current when the file asks to be removed.
-        pfvm.RemoveRequested += (sender, args) => 
+        pluginFile.RemoveRequested += (sender, args) => 
         { 
             if (sender is PluginFileViewModel toBeRemoved) 
             {
@@ -135,7 +135,7 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
         if (PluginName is null && (extension is ".py" or ".dll"))
             PluginName = Path.GetFileNameWithoutExtension(filePath);
 
-        PluginFiles.Add(pfvm);
+        PluginFiles.Add(pluginFile);
         CreatePackageCommand.NotifyCanExecuteChanged();
     }
 
