@@ -32,22 +32,22 @@ namespace ELBELIA.Alta.Storage.DataSync
             // are not committed.
             await DoInTransaction(async t =>
             {
-                foreach (var p in enumeratedPlots)
+                foreach (var plot in enumeratedPlots)
                 {
                     t.ThrowIfCancellationRequested();
                     // The record id depends only on range and row, so two plots with the same
                     // range and row in one call share a record, and the later one is applied as an
                     // update to it.
-                    string id = MirusTemplate.GetPlotRecordId(p.Key.PlotRange, p.Key.PlotRow);
+                    string id = MirusTemplate.GetPlotRecordId(plot.Key.PlotRange, plot.Key.PlotRow);
                     Record? record = await this.LookupAsync<Record>(id).ConfigureAwait(false);
                     
                     if (record != null)
                     {
-                        await Update(await record.Update(p, Template).ConfigureAwait(false)).ConfigureAwait(false);
+                        await Update(await record.Update(plot, Template).ConfigureAwait(false)).ConfigureAwait(false);
                     }
                     else
                     {
-                        await Insert(await p.ToRecord(Template).ConfigureAwait(false)).ConfigureAwait(false);
+                        await Insert(await plot.ToRecord(Template).ConfigureAwait(false)).ConfigureAwait(false);
                     }
                 }
 
