@@ -2166,19 +2166,19 @@ public class SQLiteMapDatabase : IGeoMapStorage, IMapSettingStore
         if (abLines is null)
             return null;
 
-        foreach (var l in abLines)
+        foreach (var abLine in abLines)
         {
-            if (l.Row < 1)
-                l.Row = 1;
+            if (abLine.Row < 1)
+                abLine.Row = 1;
 
-            if (l.Range < 1)
-                l.Range = 1;
+            if (abLine.Range < 1)
+                abLine.Range = 1;
 
-            if (l.RangesDeep < 1)
-                l.RangesDeep = mapSize.RangesDeep;
+            if (abLine.RangesDeep < 1)
+                abLine.RangesDeep = mapSize.RangesDeep;
 
-            if (l.RowsWide < 1)
-                l.RowsWide = mapSize.RowsWide;
+            if (abLine.RowsWide < 1)
+                abLine.RowsWide = mapSize.RowsWide;
         }
 
         return abLines;
