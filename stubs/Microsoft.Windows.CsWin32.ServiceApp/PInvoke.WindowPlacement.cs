@@ -1,4 +1,4 @@
-// Stand-in for CsWin32-generated output: the window-placement functions and types 015 calls, with the generator's friendly overloads.
+// Stand-in for CsWin32-generated output: the window-placement functions and types ELBELIA.ServiceApp calls, with the generator's friendly overloads.
 using global::System.CodeDom.Compiler;
 using global::System.Diagnostics;
 using global::System.Runtime.InteropServices;

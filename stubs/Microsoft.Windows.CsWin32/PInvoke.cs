@@ -1,4 +1,4 @@
-// Stand-in for the CsWin32-generated PInvoke class: the Win32 functions 018 calls, with the generator's friendly overloads.
+// Stand-in for the CsWin32-generated PInvoke class: the Win32 functions DorneBex.Common calls, with the generator's friendly overloads.
 using global::System.CodeDom.Compiler;
 using global::System.Runtime.InteropServices;
 using global::System.Runtime.Versioning;

@@ -1,4 +1,4 @@
-// Stand-in for CsWin32-generated Win32 enums that 018 uses (values from the Win32 headers).
+// Stand-in for CsWin32-generated Win32 enums that DorneBex.Common uses (values from the Win32 headers).
 using global::System.CodeDom.Compiler;
 
 namespace Windows.Win32.Foundation
