@@ -631,7 +631,8 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
             (var hasData, plot) = await HasExportableData(key).ConfigureAwait(false);
             if (!hasData)
             {
-                // The scan ends only when EndRange is reached on or past EndRow.
+                // The scan ends when EndRange is reached on or past EndRow, or when the next row
+                // lies past EndRow.
                 if (key.PlotRange == EndRange && key.PlotRow >= EndRow)
                 {
                     return false;
@@ -645,6 +646,11 @@ public class MapDataEnumerator : IAsyncEnumerator<IReadOnlyList<string>>
                     if (Type != ExportType.AllData)
                     {
                         key.PlotRow++;
+                    }
+
+                    if (key.PlotRow > EndRow)
+                    {
+                        return false;
                     }
 
                     key.PlotRange = StartRange;
