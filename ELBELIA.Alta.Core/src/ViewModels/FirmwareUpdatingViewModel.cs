@@ -206,8 +206,13 @@ namespace ELBELIA.Alta.ViewModels
             // Fill with modules that are selected
             ImmutableList<FirmwareVersionDetectionResult> modulesToUpdate = message.ModulesToUpdate;
 
-            // An empty module list stops the update here, even though PromptUpdateFirmware offers
-            // a re-flash when the list is empty.
+            // An empty module list is the re-flash PromptUpdateFirmware offers when every module
+            // already has the version, so it covers every enabled module with firmware.
+            if (modulesToUpdate.Count == 0)
+            {
+                modulesToUpdate = [.. _firmwareInstaller.ModulesWithFirmware.Where(m => m.IsEnabled).Select(m => new FirmwareVersionDetectionResult(m, version))];
+            }
+
             if (modulesToUpdate.Count == 0)
             {
                 await UserNotification.ShowError(Resource.FirmwareUpdatingViewModel_OnLightboxLoad_Cannot_determine_modules_to_update, Resource.FirmwareUpdatingViewModel_OnLightboxLoad_Firmware_Update).ConfigureAwait(false);
@@ -220,7 +225,7 @@ namespace ELBELIA.Alta.ViewModels
             _modulesSource.Edit(s =>
             {
                 s.Clear();
-                s.AddOrUpdate(message.ModulesToUpdate.Select(r => new UpdatingModuleFirmwareViewModel(r.Module, _loggerFactory.CreateLogger<UpdatingModuleFirmwareViewModel>())));
+                s.AddOrUpdate(modulesToUpdate.Select(r => new UpdatingModuleFirmwareViewModel(r.Module, _loggerFactory.CreateLogger<UpdatingModuleFirmwareViewModel>())));
             });
 
             // Start the update in the background
