@@ -331,14 +331,14 @@ namespace ELBELIA.Alta.ViewModels
         {
             IPlotCollector? plotCollector = _pluginAccessor.Plugins.PlotCollectors.ActivePlotCollectorInterface;
 
-            // Collectors that are not scripted skip this method entirely, including the
-            // collection-aware services below.
-            if ( plotCollector is not IScriptedDevice device )
+            // Without an active collector there is nothing to set up. A collector that is not
+            // scripted has no script runner.
+            if ( plotCollector is null )
             {
                 return;
             }
 
-            IDeviceScriptRunner? runner = device.ScriptRunner;
+            IDeviceScriptRunner? runner = ( plotCollector as IScriptedDevice )?.ScriptRunner;
 
             // A setup script is required only when the collector supports scripts. A collector
             // without script support goes straight on to SetupForCollect.
