@@ -37,12 +37,12 @@ public abstract class NewMapDetailsSubScreenMessage<T> : NewMapSubScreenMessage<
     }
 
     /// <summary>
-    /// Derived types are expected to build instances through their own static Create method, so
-    /// reaching this base path always throws.
+    /// Derived types reach this through their own static Create method; the map details are then
+    /// not set.
     /// </summary>
     protected NewMapDetailsSubScreenMessage(Uri uri) : base(uri)
     {
-        throw new InvalidOperationException(); // Called from static Create method
+        // Called from static Create method
     }
 
     /// <summary>
