@@ -29,9 +29,7 @@ public abstract class NewMapCopySubScreenMessage<T> : NewMapSubScreenMessage<T> 
 
     protected NewMapCopySubScreenMessage(Uri uri) : base(uri)
     {
-        // Like the details message, URI construction always throws; instances come from the
-        // derived types' Create methods.
-        throw new InvalidOperationException(); // Called from static Create method
+        // Called from static Create method; the map to copy is then not set.
     }
 
     /// <summary>
