@@ -59,7 +59,7 @@ public abstract partial class NewMapSubScreenMessage<T> : ScreenChangeMessage<T>
     /// Triggers the <see cref="CloseRequested"/> event if one has been registered.
     /// </summary>
     /// <param name="refreshAllMaps">Indicates that all of the maps presented should be refreshed.</param>
-    public async ValueTask Close(bool refreshAllMaps = false) => await CloseRequested.InvokeAsync(this, new NewMapAsyncEventArgs());
+    public async ValueTask Close(bool refreshAllMaps = false) => await CloseRequested.InvokeAsync(this, new NewMapAsyncEventArgs { RefreshAllMaps = refreshAllMaps });
 
     /// <summary>
     /// Triggers the <see cref="CloseRequested"/> event if one has been registered.

@@ -163,8 +163,7 @@ public partial class NewMapViewModel : SubNavigationScreenViewModel<NewMapMessag
             {
                 m.NewMapProjectIdentifiers = e.NewMapProjectIdentifiers;
                 m.NewSubMapIdentifiers = e.NewSubMapIdentifiers;
-                // The sub-screen Close overloads never set RefreshAllMaps on the event args, so
-                // this value depends entirely on NewMapAsyncEventArgs.
+                // Only the sub-screen's Close(bool) overload sets RefreshAllMaps on the event args.
                 m.RefreshAllMaps = e.RefreshAllMaps;
             });
         });
