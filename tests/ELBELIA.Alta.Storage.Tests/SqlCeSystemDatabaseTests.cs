@@ -72,6 +72,23 @@ public sealed class SqlCeSystemDatabaseTests : IDisposable
     }
 
     [Fact]
+    public async Task A_version_1_2_database_whose_trait_table_has_a_display_name_is_brought_up_to_date()
+    {
+        var scripts = new[] { DatabaseResource.System1_0, DatabaseResource.System1_1, DatabaseResource.System1_2 }
+            .SelectMany(s => Regex.Split(s, "GO")).Where(q => !string.IsNullOrWhiteSpace(q)).ToList();
+        scripts.Add("ALTER TABLE [Trait] ADD [DisplayName] nvarchar(50) NULL");
+        scripts.Add("CREATE TABLE [SchemaVersion] ([Name] nvarchar(50) NOT NULL PRIMARY KEY, [Version] nvarchar(20) NULL)");
+        scripts.Add("INSERT INTO [SchemaVersion] ([Name], [Version]) VALUES ('ProjectVersion', '1.2')");
+        new SqlCeDatabaseCreator().CreateDatabase(SystemFile, scripts);
+
+        using var db = new SqlCeSystemFactory().OpenSystemData(SystemFile);
+        await db.SaveTrait(new Trait("Moisture", "Grain moisture", DataType.Float));
+
+        Assert.Equal("Grain moisture", (await db.GetTrait("Moisture"))?.DisplayName);
+        Assert.Equal(new DorneBex.Data.Schema.SchemaVersion(1, 4), db.GetSchemaVersion());
+    }
+
+    [Fact]
     public void Opening_a_missing_system_database_fails()
     {
         Assert.Throws<DorneBex.Data.DatabaseFileNotFoundException>(() => new SqlCeSystemFactory().OpenSystemData(SystemFile));

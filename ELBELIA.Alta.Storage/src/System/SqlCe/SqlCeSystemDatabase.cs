@@ -330,18 +330,17 @@ public class SqlCeSystemDatabase : SqlCeDatabase, ISystemStorage
 
     protected override void UpdateSchema(SchemaUpdate update)
     {
-        // Only the 1.3 to 1.4 step is special-cased. Every other update runs its script unchanged.
-        if (update.PreUpdateVersion == new SchemaVersion(1, 3) && update.PostUpdateVersion == new SchemaVersion(1, 4))
+        // Only the 1.2 to 1.3 step is special-cased. Every other update runs its script unchanged.
+        if (update.PreUpdateVersion == new SchemaVersion(1, 2) && update.PostUpdateVersion == new SchemaVersion(1, 3))
         {
             using var cmd = GetTableDirectCommand();
             using var results = GetResultSetForTable(cmd, TraitTableMapper.TableName);
             if (results.TryGetOrdinal("DisplayName", out _))
             {
-                // Databases that already have a DisplayName column on Trait get the 1.4 script
+                // Databases that already have a DisplayName column on Trait get the 1.3 script
                 // with that ALTER removed, so the update does not fail on a duplicate column. The
-                // match is exact text including the CRLF, so editing the script's whitespace
-                // disables this.
-                update = new SchemaUpdate(new SchemaVersion(1, 3), new SchemaVersion(1, 4), DatabaseResource.System1_4.Replace("ALTER TABLE [Trait] ADD [DisplayName] nvarchar(50) NULL;\r\nGO", string.Empty));
+                // match is the exact text of the statement, so editing it disables this.
+                update = new SchemaUpdate(new SchemaVersion(1, 2), new SchemaVersion(1, 3), DatabaseResource.System1_3.Replace("ALTER TABLE [Trait] ADD [DisplayName] nvarchar(50) NULL;", string.Empty));
             }
         }
 
