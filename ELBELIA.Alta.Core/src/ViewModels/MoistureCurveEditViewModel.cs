@@ -1295,6 +1295,10 @@ namespace ELBELIA.Alta.ViewModels
 
         private void LoadUserEditedCurve()
         {
+            // Coefficients are written into _currentCurve first, so the copy below receives them.
+            // The copy takes temperature coefficient and cup values from the properties below.
+            SaveCoefficientSettings();
+
             MoistureCurve editedCurve = MoistureCurve.Copy(_currentCurve);
             editedCurve.MoisturePoints.Clear();
 
@@ -1302,11 +1306,6 @@ namespace ELBELIA.Alta.ViewModels
             {
                 editedCurve.MoisturePoints.Add(point.MoisturePoint);
             }
-
-            // Coefficients are written into _currentCurve first, and the copy above does not
-            // receive them. The copy takes temperature coefficient and cup values from the
-            // properties below.
-            SaveCoefficientSettings();
 
             editedCurve.Name = CurveName;
             editedCurve.CalibrationTemperature = Convert.ToDouble(CalibrationTemp, System.Globalization.CultureInfo.CurrentCulture);
