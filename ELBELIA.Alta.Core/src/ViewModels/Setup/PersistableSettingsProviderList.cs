@@ -80,15 +80,15 @@ namespace ELBELIA.Alta.ViewModels.Setup
                 return;
             }
 
-            // The child is recorded before its IsDirty flag is checked, so a child that throws
-            // here still stays in the list and keeps this node dirty.
-            ImmutableInterlocked.Update(ref _dirtyChildren, list => list.Add(child));
-
             // Callers must set the child's own dirty state before reporting it upward.
             if (!child.IsDirty)
             {
                 throw new System.InvalidOperationException("Child must be marked dirty before adding as a DirtyChild");
             }
+
+            // The child is recorded only after its IsDirty flag is checked, so a child that throws
+            // here is not listed and does not keep this node dirty.
+            ImmutableInterlocked.Update(ref _dirtyChildren, list => list.Add(child));
 
             // ReSharper disable once PossibleNullReferenceException
             Parent?.AddDirtyChild(this);
@@ -111,14 +111,14 @@ namespace ELBELIA.Alta.ViewModels.Setup
                 return;
             }
 
-            // As with dirty children, the child is recorded before its IsInvalid flag is checked,
-            // so a rejected call still leaves it in the list.
-            ImmutableInterlocked.Update(ref _invalidChildren, list => list.Add(child));
-
             if (!child.IsInvalid)
             {
                 throw new System.InvalidOperationException("Child must be marked invalid before adding as an InvalidChild");
             }
+
+            // As with dirty children, the child is recorded only after its IsInvalid flag is
+            // checked, so a rejected call does not leave it in the list.
+            ImmutableInterlocked.Update(ref _invalidChildren, list => list.Add(child));
 
             // ReSharper disable once PossibleNullReferenceException
             Parent?.AddInvalidChild(this);
@@ -132,6 +132,13 @@ namespace ELBELIA.Alta.ViewModels.Setup
         /// <exception cref="System.InvalidOperationException">Child must be marked as not invalid before removing it as an invalid child</exception>
         public void RemoveInvalidChild(IPersistableSetupItem child)
         {
+            // Checked before removal, so a child that is still invalid stays in the list when this
+            // throws.
+            if (child.IsInvalid)
+            {
+                throw new System.InvalidOperationException("Child must be marked as not invalid before removing it as an invalid child");
+            }
+
 #pragma warning disable IDE0059
             // ReSharper disable once JoinDeclarationAndInitializer
             bool removed = false;
@@ -163,13 +170,6 @@ namespace ELBELIA.Alta.ViewModels.Setup
                     Parent.RemoveInvalidChild(this);
                 }
             }
-
-            // Checked after removal, so the child is already gone from the list even when this
-            // throws.
-            if (child.IsInvalid)
-            {
-                throw new System.InvalidOperationException("Child must be marked as not invalid before removing it as an invalid child");
-            }
         }
 
         /// <summary>
@@ -179,6 +179,11 @@ namespace ELBELIA.Alta.ViewModels.Setup
         /// <exception cref="System.InvalidOperationException">Child must be marked as not dirty before removing it as an dirty child</exception>
         public void RemoveDirtyChild(IPersistableSetupItem child)
         {
+            if (child.IsDirty)
+            {
+                throw new System.InvalidOperationException("Child must be marked as not dirty before removing it as an dirty child");
+            }
+
 #pragma warning disable IDE0059
             // ReSharper disable once JoinDeclarationAndInitializer
             bool removed = false;
@@ -207,11 +212,6 @@ namespace ELBELIA.Alta.ViewModels.Setup
                 {
                     Parent.RemoveDirtyChild(this);
                 }
-            }
-
-            if (child.IsDirty)
-            {
-                throw new System.InvalidOperationException("Child must be marked as not dirty before removing it as an dirty child");
             }
         }
 
