@@ -9,7 +9,7 @@ namespace ELBELIA.Devices.DeviceProperties;
 /// </summary>
 public class DevicePropertyValueMetaData<T> : DevicePropertyValueMetadata
 {
-    public new T DefaultValue => (T)Convert.ChangeType(base.DefaultValue, typeof(T));
+    public new T DefaultValue => base.DefaultValue == null ? default : (T)Convert.ChangeType(base.DefaultValue, typeof(T));
 
     public DevicePropertyValueMetaData()
     {
