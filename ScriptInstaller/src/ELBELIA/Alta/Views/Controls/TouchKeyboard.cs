@@ -27,18 +27,28 @@ internal interface ITipInvocation
 internal interface IFrameworkInputPane
 {
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int Advise([InAttribute] IntPtr pWindow, [InAttribute] uint @event, out uint adviseCookie);
+    int Advise([InAttribute] IntPtr pWindow, [InAttribute] IntPtr pHandler, out uint adviseCookie);
+
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int AdviseWithHWND([InAttribute] IntPtr hwnd, [InAttribute] IntPtr pHandler, out uint adviseCookie);
+
     [MethodImpl(MethodImplOptions.PreserveSig)]
     int Unadvise([InAttribute] uint adviseCookie);
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int AdviseWithHresult([InAttribute] IntPtr pWindow, [InAttribute] uint @event, out uint adviseCookie);
+    int GetLocation(out RECT prcInputPane);
+}
 
-    [MethodImpl(MethodImplOptions.PreserveSig)]
-    int UnadviseWithHresult([InAttribute] uint adviseCookie);
-
-    [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetLocation(out Windows.Foundation.Rect prcInputPane);
+/// <summary>
+/// The native screen rectangle in pixels, as edges.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct RECT
+{
+    public int left;
+    public int top;
+    public int right;
+    public int bottom;
 }
 
 /// <summary>
