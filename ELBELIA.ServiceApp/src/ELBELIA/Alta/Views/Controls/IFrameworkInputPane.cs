@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using Windows.Foundation;
+using Windows.Win32.Foundation;
 
 namespace ELBELIA.Alta.Views.Controls
 {
@@ -13,19 +13,17 @@ namespace ELBELIA.Alta.Views.Controls
     interface IFrameworkInputPane
     {
         [PreserveSig]
-        int Advise(nint pWindow, uint @event, out uint adviseCookie);
+        int Advise(nint pWindow, nint pHandler, out uint adviseCookie);
+        [PreserveSig]
+        int AdviseWithHWND(nint hwnd, nint pHandler, out uint adviseCookie);
+
         [PreserveSig]
         int Unadvise(uint adviseCookie);
 
-        [PreserveSig]
-        int AdviseWithHresult(nint pWindow, uint @event, out uint adviseCookie);
-        [PreserveSig]
-        int UnadviseWithHresult(uint adviseCookie);
-
         /// <summary>
-        /// The rectangle comes back in the Rect type from Windows.Foundation, not the WPF one.
+        /// The rectangle comes back as the native RECT of integer edges, not the WPF Rect.
         /// </summary>
         [PreserveSig]
-        int GetLocation(out Rect prcInputPane);
+        int GetLocation(out RECT prcInputPane);
     }
 }
