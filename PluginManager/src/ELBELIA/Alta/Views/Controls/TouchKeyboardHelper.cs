@@ -16,19 +16,28 @@ namespace ELBELIA.Alta.Views.Controls
     internal interface IFrameworkInputPane
     {
         [PreserveSig]
-        int Advise(nint pWindow, uint @event, out uint adviseCookie);
+        int Advise(nint pWindow, nint pHandler, out uint adviseCookie);
+
+        [PreserveSig]
+        int AdviseWithHWND(nint hwnd, nint pHandler, out uint adviseCookie);
 
         [PreserveSig]
         int Unadvise(uint adviseCookie);
 
         [PreserveSig]
-        int AdviseWithHresult(nint pWindow, uint @event, out uint adviseCookie);
+        int GetLocation(out RECT prcInputPane);
+    }
 
-        [PreserveSig]
-        int UnadviseWithHresult(uint adviseCookie);
-
-        [PreserveSig]
-        int GetLocation(out Windows.Foundation.Rect prcInputPane);
+    /// <summary>
+    /// The native screen rectangle in pixels, as edges.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct RECT
+    {
+        public int left;
+        public int top;
+        public int right;
+        public int bottom;
     }
 
     /// <summary>
