@@ -8,12 +8,11 @@ namespace DorneBex.Core.Extensions;
 public static class HelperMethods
 {
     /// <summary>
-    /// The buffer is sized to input.Length, so the input must be seekable. A zero-length input
-    /// gives an empty buffer, and the loop copies nothing.
+    /// The input is copied in fixed-size chunks, so it need not be seekable.
     /// </summary>
     public static void CopyStream(Stream input, Stream output)
     {
-        var buffer = new byte[input.Length];
+        var buffer = new byte[81920];
         int len;
         while ((len = input.Read(buffer, 0, buffer.Length)) > 0)
             output.Write(buffer, 0, len);
