@@ -99,6 +99,15 @@ public class UnitTests
         Assert.Equal(2, 1.25.Precision());
         Assert.Equal(0, 3.0.Precision());
     }
+
+    [Fact]
+    public void InverseConversionWithARatioOfOneKeepsTheValue()
+    {
+        var bins = Unit.Register("bin", "bins", "TestBins");
+        var boxes = Unit.Register("box", "boxes", "TestBoxes", UnitConverter.New("TestBins", "TestBoxes", v => v));
+        Assert.Equal(4.0, bins.Convert(4.0, boxes));
+        Assert.Equal(0m, bins.Convert(0m, boxes));
+    }
 }
 
 public class LruCacheTests

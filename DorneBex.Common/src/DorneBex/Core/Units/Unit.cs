@@ -874,11 +874,9 @@ public class Unit:IEquatable<Unit>,ISerializable
 				double thisDouble = System.Convert.ToDouble(value);
 				double otherConverted = System.Convert.ToDouble(fromUnit.Convert(Single,this));
 				double divided = thisDouble/otherConverted;
-				// When the ratio is exactly 1, the code replaces the division with 1/value. For
-				// Percent or Fahrenheit-like cases this changes the result, so changing this rule
-				// alters behaviour for ratio-1 pairs.
+				// When the ratio is exactly 1, the value passes through unchanged.
 				if(otherConverted.Equals(1.0))
-					divided = 1.0/thisDouble;
+					divided = thisDouble;
 				reversedValue = System.Convert.ToDouble(divided);
 			}
 			else
@@ -887,7 +885,7 @@ public class Unit:IEquatable<Unit>,ISerializable
 				decimal otherConverted = System.Convert.ToDecimal(fromUnit.Convert(Single,this));
 				decimal divided = thisDecimal/otherConverted;
 				if(otherConverted.Equals(1.0m))
-					divided = 1.0m/thisDecimal;
+					divided = thisDecimal;
 				reversedValue = System.Convert.ToDecimal(divided);
 			}
 		}
