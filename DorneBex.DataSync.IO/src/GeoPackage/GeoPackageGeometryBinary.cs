@@ -72,7 +72,7 @@ public static class StandardGeoPackageBinary
             return;
         }
 
-        var srid = 4236;
+        var srid = 4326;
         var ordinates = type switch
         {
             GeometryType.Point2D => 1,
@@ -87,7 +87,7 @@ public static class StandardGeoPackageBinary
 
         // With no value or no bounding box, the extent is written as zeros.
         var bbox = data?.BoundingBox;
-        Write(ordinates, wkb, new Envelope(bbox?.MinX ?? 0, bbox?.MinY ?? 0, bbox?.MaxX ?? 0, bbox?.MaxY ?? 0), srid, stream);
+        Write(ordinates, wkb, new Envelope(bbox?.MinX ?? 0, bbox?.MaxX ?? 0, bbox?.MinY ?? 0, bbox?.MaxY ?? 0), srid, stream);
     }
 
     public static void Write(int ordinates, byte[] wkb, Envelope envelope, int srid, Stream stream)
