@@ -76,6 +76,24 @@ public class FileImportTests
     }
 
     [Fact]
+    public async Task Csv_x_and_y_suffixed_fields_mapped_to_a_location_take_x_as_longitude()
+    {
+        var wells = new RecordType("Wells", 4, "#e53935");
+        var location = new Trait("Location", DataType.GeoSpatial) { ValueType = (int)GeoSpatialValueTypes.Point };
+        await using var harness = await ImportHarness.Create([wells], [location]);
+        var path = harness.WriteFile("wells.csv", "Name,PosX,PosY\nNorth,10.5,45.25\n");
+
+        var provider = await harness.Factory.GetImporter(new FilePath(path), false);
+        var mapped = new MappedImportableSourceProvider(provider, harness.Storage, NullLogger.Instance);
+        var source = await mapped.GetSourceMap(provider.Sources[0], wells);
+        var fields = await source.GetSourceFields();
+        source.MapFieldToTrait(location, fields.Single(f => f.Name == "PosX"), fields.Single(f => f.Name == "PosY"));
+        await (await (await harness.Factory.GetOrchestrator()).CreateOperation(mapped, harness.Storage, new ImportOperationOptions(ImportMode.Mapped))).Complete();
+
+        AssertAt((await harness.Records()).Single().Data["Location"], 10.5, 45.25);
+    }
+
+    [Fact]
     public async Task GeoJson_features_land_with_their_properties_and_points()
     {
         await using var harness = await Imported(h => h.WriteFile("wells.geojson", """

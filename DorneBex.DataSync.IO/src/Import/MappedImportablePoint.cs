@@ -245,13 +245,13 @@ public class MappedImportablePoint : MappedImportableField
             // The fallback heuristics are tried in order, and the first matching rule wins. It is
             // reached only when neither pattern matched any field.
             latitudeField = SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("lat"))
-                            ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith("x"))
-                            ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("x"));
+                            ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith("y"))
+                            ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("y"));
 
             longitudeField = SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("lng"))
                              ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().Contains("long"))
-                             ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith("y"))
-                             ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("y"));
+                             ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().EndsWith("x"))
+                             ?? SourceFields.FirstOrDefault(s => s.Name.ToLowerInvariant().StartsWith("x"));
 
             if (latitudeField == null && longitudeField == null)
             {
