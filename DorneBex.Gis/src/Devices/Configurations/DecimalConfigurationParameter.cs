@@ -9,7 +9,7 @@ namespace DorneBex.Gis.Devices.Configurations
     public class DecimalConfigurationParameter : ConfigurationParameter
     {
         #region Constructors
-        public DecimalConfigurationParameter(double value = 0, string displayName = null, string description = null) : base(ConfigurationParameterType.NumericEntry) {
+        public DecimalConfigurationParameter(double value = 0, string displayName = null, string description = null) : base(ConfigurationParameterType.DecimalEntry) {
             DisplayName = displayName;
             Description = description;
 
