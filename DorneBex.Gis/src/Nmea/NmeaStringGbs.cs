@@ -78,12 +78,13 @@ namespace DorneBex.Gis.Nmea
             // An empty PRN field leaves the value null, meaning no failed satellite was reported.
             PrnOfFailedSatellite = token.Data.ParseNmeaInt();
             break;
-          case 5:
+          case 6:
+            // Field 5, the probability of missed detection, is not kept.
             MeasurementErrorEstimate = token.Data.ParseNmeaDouble();
             break;
-          case 6:
+          case 7:
             StandardDeviationOfPosition = token.Data.ParseNmeaDouble();
-            // Any fields after index 6 are ignored.
+            // Any fields after index 7 are ignored.
             break;
         }
       }
