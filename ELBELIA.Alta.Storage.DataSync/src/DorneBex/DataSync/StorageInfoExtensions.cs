@@ -65,9 +65,21 @@ public static class StorageInfoExtensions {
         }
 
         if (filePath.Parent?.Exists == true) {
-            filePath.Parent.DeleteRecursive();
+            // A file lying directly in a maps directory has no project directory of its own, so only the file is deleted.
+            if (IsMapsDirectory(filePath.Parent, pathsProvider)) {
+                filePath.Delete();
+            } else {
+                filePath.Parent.DeleteRecursive();
+            }
         }
         
         return Task.CompletedTask;
+    }
+
+    private static bool IsMapsDirectory(DirectoryPath directory, IMirusPathsProvider pathsProvider) {
+        return DirectoryPath.IsSamePath(directory, pathsProvider.Current.GetSpecialPath(SpecialPath.UserMaps))
+            || DirectoryPath.IsSamePath(directory, pathsProvider.PreviousVersion.GetSpecialPath(SpecialPath.UserMaps))
+            || DirectoryPath.IsSamePath(directory, pathsProvider.Current.GetSpecialPath(SpecialPath.Maps))
+            || DirectoryPath.IsSamePath(directory, pathsProvider.PreviousVersion.GetSpecialPath(SpecialPath.Maps));
     }
 }
