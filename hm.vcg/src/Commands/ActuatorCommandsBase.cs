@@ -746,7 +746,7 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
   /// A cycle is handled in two legs. When the first leg's direction reaches its final state, the
   /// flags flip to the opposite direction and CyclePending is cleared. The command then completes
   /// when that second leg reaches its final state. A packet in any other state (for example
-  /// Opening) flips the legs right away, because the flip does not wait for the final state.
+  /// Opening) leaves the first leg pending.
   /// </summary>
   private async Task InvalidatePendingCommands(VCGActuatorState state) {
     if (OpenPending || ClosePending || CyclePending) {
@@ -755,11 +755,11 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
           OpenPending = false;
         }
 
-        // A plain open completes only once the Open state arrives. While a cycle is pending, this
-        // completes nothing and instead switches to the close leg.
+        // A plain open completes only once the Open state arrives. While a cycle is pending, the
+        // Open state completes nothing and instead switches to the close leg.
         if (!CyclePending && !OpenPending) {
           await CompleteCommand();
-        } else if (CyclePending) {
+        } else if (CyclePending && !OpenPending) {
           ClosePending = true;
           CyclePending = false;
         }
@@ -770,7 +770,7 @@ public class ActuatorCommandsBase<T>: SDOCommand<T, Sdo.ActuatorSettings>, IVCGA
 
         if (!CyclePending && !ClosePending) {
           await CompleteCommand();
-        } else if (CyclePending) {
+        } else if (CyclePending && !ClosePending) {
           OpenPending = true;
           CyclePending = false;
         }
