@@ -63,7 +63,9 @@ namespace ELBELIA.Devices.VCG.Commands
             };
 
             RawData = rawData;
-            // Replies are not marked handled here, so other handlers still see them.
+            // The reply is marked handled, so the remote enter handler, which shares the id, does
+            // not take it as a press.
+            args.Handled = true;
             return CompleteCommand(false);
         }
     }
