@@ -537,8 +537,9 @@ namespace ELBELIA.Devices.VCG.Commands
          }
 
          /// <summary>
-         /// The state moves to nextState only after the write succeeds. A failed write marks the
-         /// module Failed and captures the exception.
+         /// The state moves to nextState before the write, so a reply that arrives while Write is
+         /// still pending is not overwritten afterwards. A failed write marks the module Failed and
+         /// captures the exception.
          /// </summary>
          private async Task SendUpdateFirmwareCMPacket(
             UpdateFirmwareCMControl control,
@@ -553,8 +554,8 @@ namespace ELBELIA.Devices.VCG.Commands
                   Address,
                   new[] { (byte)control });
 
-               await CanPort.Write(data).ConfigureAwait(false);
                State = nextState;
+               await CanPort.Write(data).ConfigureAwait(false);
             }
             catch (Exception e)
             {
