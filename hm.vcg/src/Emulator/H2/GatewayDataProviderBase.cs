@@ -45,7 +45,7 @@ namespace ELBELIA.Devices.VCG.Emulator.H2
         /// </summary>
         public virtual float LoadCell1Voltage => (this.UncompensatedWeight * this.Gateway.LoadCell1Coefficient) / (this.Gateway.LoadCell1Coefficient + this.Gateway.LoadCell2Coefficient);
         public virtual float LoadCell2Voltage => (this.UncompensatedWeight * this.Gateway.LoadCell2Coefficient) / (this.Gateway.LoadCell1Coefficient + this.Gateway.LoadCell2Coefficient);
-        public virtual float LoadCell4Voltage => (this.UncompensatedWeight * this.Gateway.LoadCell4Coefficient) / (this.Gateway.LoadCell4Coefficient + this.Gateway.LoadCell4Coefficient);
+        public virtual float LoadCell4Voltage => (this.UncompensatedWeight * this.Gateway.LoadCell4Coefficient) / (this.Gateway.LoadCell3Coefficient + this.Gateway.LoadCell4Coefficient);
         public virtual float UPWEOP => 0.0f;
         public virtual float CPWEOP => 0.0f;
         public virtual float AccelerometerEOP => 0.0f;
