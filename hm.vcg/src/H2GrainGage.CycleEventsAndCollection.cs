@@ -387,16 +387,16 @@ public partial class H2GrainGage : VCGDevice, IH2GrainGage
         }
 
         // SkipInitialization is kept across the flag reset and restored afterwards. All the other
-        // skip flags stay cleared.
+        // skip flags stay cleared; SkipSettingsRefresh is read before it is cleared.
         var skipInit = SkipInitialization;
+        var skipSettingsRefresh = SkipSettingsRefresh;
         SkipSettingsRefresh = false;
         SkipFirmwareValidation = false;
         SkipInitialization = false;
         SkipModuleValidation = false;
         
-        // SkipSettingsRefresh was just set to false, so settings are persisted on every call that
-        // gets this far.
-        if (!SkipSettingsRefresh)
+        // Settings are persisted unless the caller asked to skip the settings refresh.
+        if (!skipSettingsRefresh)
         {
             PersistSettings();
         }

@@ -177,6 +177,20 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SkipSettingsRefreshKeepsSettingsFromBeingPersisted()
+    {
+        await using var gage = new PersistCountingGage(Path.Combine(_root, "config2"), Path.Combine(_root, "device"), _loggerFactory)
+        {
+            SkipModuleValidation = true,
+            SkipSettingsRefresh = true
+        };
+
+        await gage.Override();
+
+        Assert.Equal(0, gage.Persisted);
+    }
+
+    [Fact]
     public async Task CommandToAModuleThatDoesNotAnswerTimesOut()
     {
         await Gateway.SetRunState(RunState.Stopped);
@@ -193,6 +207,17 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
 
         Assert.Contains("Sub index does not exist", ex.Message);
         Assert.True(_device.IsEnabled);
+    }
+
+    private sealed class PersistCountingGage(string configurationRoot, string deviceRoot, ILoggerFactory loggerFactory)
+        : H2GrainGage(configurationRoot, deviceRoot, new SerialPortProvider(loggerFactory), new TimerProvider(loggerFactory),
+            new PythonScriptingService().CreateScriptRunner(), loggerFactory)
+    {
+        public int Persisted { get; private set; }
+
+        public Task Override() => OverrideSettings();
+
+        protected override void PersistSettings(bool logChanges = false) => Persisted++;
     }
 
     private async Task<PlotValue> PollPlotValue(IDataSourceProperty dataSource)
