@@ -637,7 +637,10 @@ public partial class VCGFirmwareInstaller : FirmwareInstaller
             }
 
             result = TryFindFirmwareInDirectory(otherModuleFirmware, target, firmwareDirectory, minimumRequirement);
-            return result;
+            if (result != null)
+            {
+                return result;
+            }
         }
 
         return null;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using DorneBex.Core.IO.Ports;
 using DorneBex.Core.Timers;
 using ELBELIA.Devices;
@@ -177,6 +178,26 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
     }
 
     [Fact]
+    public void ModuleFirmwareIsFoundInALaterDirectoryOfTheSameVersion()
+    {
+        var given = Directory.CreateDirectory(Path.Combine(_root, "given")).FullName;
+        var dspOnly = Directory.CreateDirectory(Path.Combine(_root, "dsp-only")).FullName;
+        var withActuator = Directory.CreateDirectory(Path.Combine(_root, "with-actuator")).FullName;
+        WriteFirmware(Path.Combine(given, "dsp.enc"), FirmwareModuleTarget.DSP, 1);
+        WriteFirmware(Path.Combine(dspOnly, "dsp.enc"), FirmwareModuleTarget.DSP, 1);
+        WriteFirmware(Path.Combine(withActuator, "actuator.enc"), FirmwareModuleTarget.Actuator, 2);
+        var installer = Assert.IsType<VCGFirmwareInstaller>(Assert.Single(_device.FirmwareInstallers));
+        installer.AddSearchPath(dspOnly);
+        installer.AddSearchPath(withActuator);
+
+        var dsp = Path.Combine(given, "dsp.enc");
+        var found = typeof(VCGFirmwareInstaller).GetMethod("TryFindMatchingFirmware", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(installer, [dsp, VCGFirmware.FromFile(dsp), FirmwareModuleTarget.Actuator, null]);
+
+        Assert.Equal(FirmwareModuleTarget.Actuator, Assert.IsType<VCGFirmware>(found).Module);
+    }
+
+    [Fact]
     public async Task SkipSettingsRefreshKeepsSettingsFromBeingPersisted()
     {
         await using var gage = new PersistCountingGage(Path.Combine(_root, "config2"), Path.Combine(_root, "device"), _loggerFactory)
@@ -207,6 +228,12 @@ public sealed class EmulatedH2GrainGageTests : IAsyncLifetime
 
         Assert.Contains("Sub index does not exist", ex.Message);
         Assert.True(_device.IsEnabled);
+    }
+
+    private static void WriteFirmware(string path, FirmwareModuleTarget target, int buildType)
+    {
+        var tag = $":INFOTAG:Sun Mar 15 10:20:30 2020PROD:1SUBP:{(int)target}MAJV:7MINV:58PATCHV:0BDATE:Mar 15 2020BTIME:10:20:30BTYPE:{buildType}";
+        File.WriteAllText(path, tag.PadRight(142 - 9) + ":INFOTAG:" + "00020102");
     }
 
     private sealed class PersistCountingGage(string configurationRoot, string deviceRoot, ILoggerFactory loggerFactory)
