@@ -6,6 +6,7 @@ using ELBELIA.Devices.VCG.Commands;
 using DorneBex.Mvvm;
 using Microsoft.Extensions.Logging;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 
 namespace ELBELIA.Devices.HSeriesGG.ChamberCalibration;
 
@@ -26,9 +27,8 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
 
     private bool _isRecalibration;
     /// <summary>
-    /// Insert count captured by StartCalibration; CancelCalibration writes it back.
-    /// StartRecalibration does not capture it, so a cancel there restores whatever value an earlier
-    /// full start left, or zero.
+    /// Insert count captured by StartCalibration and StartRecalibration; CancelCalibration writes it
+    /// back.
     /// </summary>
     private int _systemChamberInsertCountInitial;
 
@@ -59,21 +59,23 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
 
     public async Task CancelCalibration()
     {
+        ExceptionDispatchInfo? abortFailure = null;
         // Aborts only when the command is in none of None (idle), Finished or Aborted; otherwise
         // the device is left alone and only the restore and reset below run.
         if (_grainGage.Commands.Calibration is not ({ CalibrationState: CalibrationCommands.State.None or CalibrationCommands.State.Finished or CalibrationCommands.State.Aborted }))
         {
             _logger.LogInformation("Cancelling chamber calibration from state {State}", _grainGage.Commands.Calibration!.CalibrationState);
 
-            // An exception from the abort is swallowed and logged as a success, so the insert
-            // count restore and plot reset still run.
+            // An exception from the abort is held until the insert count restore and plot reset
+            // have run, then rethrown so the caller knows the device may still be calibrating.
             try
             {
                 await _grainGage.Commands.Calibration.AbortChamberCalibration();
-            }
-            catch
-            {
                 _logger.LogInformation("Successfully aborted chamber calibration");
+            }
+            catch (Exception ex)
+            {
+                abortFailure = ExceptionDispatchInfo.Capture(ex);
             }
         }
 
@@ -81,6 +83,7 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
         await _grainGage.Commands.SystemSettings.InsertCount.TrySetValueAsync(_systemChamberInsertCountInitial, true, false).ConfigureAwait(false);
 
         _grainGage.Commands.H2PlotData.Reset();
+        abortFailure?.Throw();
     }
 
     public async Task CompleteCalibration()
@@ -105,9 +108,10 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
         // Must be read before the run starts so a cancel can restore the value from before
         // calibration.
         _systemChamberInsertCountInitial = _grainGage.Commands.SystemSettings.InsertCount.Value;
-        // Clears any base curve left by an earlier recalibration so a full run does not start from
-        // it.
+        // Clears any base curve and recalibration flag left by an earlier recalibration so a full
+        // run does not start from it and still saves its curve.
         BaseCalibration = null;
+        _isRecalibration = false;
         CalibrationType = ChamberCalibrationType.Full;
         return StartCalibrationInternal();
     }
@@ -135,10 +139,10 @@ public class H2ChamberCalibration : IChamberCalibrator, ICalibrator, IDescriptor
 
     public ICalibrationState StartRecalibration(MoistureCurve baseCalibration)
     {
+        _systemChamberInsertCountInitial = _grainGage.Commands.SystemSettings.InsertCount.Value;
         BaseCalibration = baseCalibration;
         CalibrationType = ChamberCalibrationType.Prompt;
-        // Never reset to false by StartCalibration, so once a recalibration has started, later
-        // full runs on this instance also skip the disk update.
+        // StartCalibration resets it to false, so only recalibration runs skip the disk update.
         _isRecalibration = true;
         return StartCalibrationInternal();
     }
