@@ -41,6 +41,13 @@ namespace ELBELIA.Devices.HSeriesGG.ViewModels
             InvalidateEmulator();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The CCI module outlives this transient view model, so the handler is removed here.
+            _cci.DevicePropertyChanged -= OnPropertyChanged;
+            base.Dispose(disposing);
+        }
+
         private void InvalidateEmulator()
         {
             IsIdle = _cci.IsIdle;
