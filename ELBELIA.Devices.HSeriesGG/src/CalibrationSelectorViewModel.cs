@@ -56,7 +56,7 @@ namespace ELBELIA.Devices.HSeriesGG
         {
             await base.OnAppeared(message);
 
-            CalibrationNames = message.MoistureCurveConfigurable.GetAvailableMoistureCurveNames().ToList();
+            CalibrationNames = message.MoistureCurveConfigurable?.GetAvailableMoistureCurveNames().ToList() ?? new List<string>();
             Reason = message.Reason;
 
             var cals = new List<CalibrationViewModel>();
