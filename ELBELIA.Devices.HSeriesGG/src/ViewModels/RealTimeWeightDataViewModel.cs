@@ -56,7 +56,7 @@ public class RealTimeWeightDataViewModel : RealTimeDataViewModel<RealTimeWeightD
         _navigator.CurrentCollectorPieceChanged += WhenCollectorPieceMoves;
         _storageAccess.SettingChanged        += WhenSettingChanges;
         
-        var converter = new DisplayConverter(H2.WeightDataSource);
+        var converter = new DisplayConverter(H2?.WeightDataSource);
 
         _weightDataSourceViewModel = new RealTimeDataSourceViewModel(converter,
                                                                      loggerFactory.CreateLogger<RealTimeDataSourceViewModel>());
