@@ -29,10 +29,11 @@ namespace ELBELIA.Devices.HSeriesGG.ViewModels
             };
 
             // The value is taken in the property's own units and converted to the user's display
-            // units before formatting.
+            // units before formatting; with no property (no grain gage was active) it is formatted
+            // unconverted.
             return DevicePropertyFormatter.GetConvertedValueAsStringInDisplayUnits(
                 formatter,
-                _property.DevicePropertyUnits,
+                _property?.DevicePropertyUnits,
                 value);
         }
     }
