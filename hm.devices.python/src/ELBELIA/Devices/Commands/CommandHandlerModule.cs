@@ -120,7 +120,6 @@ public static class CommandHandlerModule
         {
             return COMMAND_ABORT;
         }
-        // A failed command still reports success unless wait_for_decision is set.
-        return COMMAND_SUCCESS;
+        return COMMAND_ABORT;
     }
 }
