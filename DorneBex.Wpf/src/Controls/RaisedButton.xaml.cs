@@ -72,9 +72,7 @@ public partial class RaisedButton
     /// <param name="e"></param>
     protected override void OnPreviewMouseRightButtonDown(MouseButtonEventArgs e)
     {
-        // Handling the preview stops right-button events at this button, so neither this button
-        // nor any element under it in the route gets them.
-        e.Handled = true;
+        e.Handled = false;
         base.OnPreviewMouseRightButtonDown(e);
     }
 
@@ -85,7 +83,7 @@ public partial class RaisedButton
     /// <param name="e"></param>
     protected override void OnPreviewMouseRightButtonUp(MouseButtonEventArgs e)
     {
-        e.Handled = true;
+        e.Handled = false;
         base.OnPreviewMouseRightButtonUp(e);
     }
 }
