@@ -91,6 +91,27 @@ public class PackageTests
     });
 
     [Fact]
+    public void AnsweringNoToUninstallReleasesTheSingleInstanceLock() => UiThread.Run(async () =>
+    {
+        TestRoot.Clear();
+        using var host = new ComposedHost();
+        var manifest = TestRoot.InstallManifest("kept");
+        var row = new PluginViewModel(manifest, TestRoot.Paths, host.Services.GetRequiredService<ILoggerFactory>());
+
+        row.UninstallCommand.Execute(null);
+        var confirmation = await host.WaitForNotification(Resources.AreYouSure);
+        await confirmation.Actions[1].ExecuteAsync(null);
+
+        // Another thread, as another instance would, can take the lock again.
+        Assert.True(await Task.Run(() =>
+        {
+            var free = AltaInstanceManager.LockSingleInstance();
+            AltaInstanceManager.UnlockSingleInstance();
+            return free;
+        }));
+    });
+
+    [Fact]
     public void PackageWhoseDependencyIsNotInstalledIsRefused() => UiThread.Run(async () =>
     {
         TestRoot.Clear();

@@ -241,15 +241,15 @@ public partial class PluginViewModel : ScreenViewModel<PluginMessage> {
 
   [RelayCommand(CanExecute = nameof(CanUninstallPlugin))]
   private void Uninstall() {
-    // The instance lock is taken before the confirmation prompt, and StartUninstall releases it in
-    // its finally block; if the user answers No, nothing shown here releases it.
+    // The instance lock is taken before the confirmation prompt; StartUninstall releases it in its
+    // finally block, and answering No releases it at once.
     if (!AltaInstanceManager.LockSingleInstance()) {
       UserNotificationPost.SendError(Resources.Install_MirusNeedsToCloseMessage, Resources.Error);
       return;
     }
 
     UserNotificationPost.SendWarning(string.Format(Resources.UninstallConfirmationFormatMessage, Manifest.PluginName), Resources.AreYouSure,
-      NotificationAction.ForAction(StartUninstall, Resource.Yes, true), NotificationAction.NoOp(Resource.No));
+      NotificationAction.ForAction(StartUninstall, Resource.Yes, true), NotificationAction.ForAction(AltaInstanceManager.UnlockSingleInstance, Resource.No));
   }
 
   partial void OnPluginStateChanged(PluginState value) {
