@@ -545,8 +545,9 @@ namespace DorneBex.DataSync.ConditionalLogic
 						if (stringTraitData.Value != stringValue)
 						{
 							// Select list fields store the option's own text, matched without
-							// case, rather than the raw value; no match clears the field.
-							if (stringTraitData.StringType == StringValueTypes.SelectList)
+							// case, rather than the raw value; no match clears the field. Without
+							// storage there are no options to match, so the raw value is kept.
+							if (stringTraitData.StringType == StringValueTypes.SelectList && _storage != null)
 							{
 								var selectListItem = await GetMatchingSelectListItem(traitData.Trait, stringValue);
 								if (selectListItem != null)

@@ -4,6 +4,7 @@ using DorneBex.DataSync.Model.Logic;
 using DorneBex.DataSync.Model.MetaData;
 using DorneBex.DataSync.Model.Mutable;
 using DorneBex.DataSync.Model.Query;
+using DorneBex.DataSync.Model.TraitValueTypes;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DorneBex.DataSync.IO.Tests;
@@ -102,5 +103,30 @@ public class ConditionalLogicTests
         var deepAndClosed = Executor(Deeper(2, LogicOperator.And), new TraitFilter(_status.Id, "Closed") { Comparison = Comparison.Equal });
         deepAndClosed.EvaluateCondition();
         Assert.True(deepAndClosed.ConditionsRequirementMet);
+    }
+
+    [Fact]
+    public async Task Set_value_on_a_select_list_field_without_storage_keeps_the_value()
+    {
+        var kind = new Trait("Kind", DataType.String) { ValueType = (int)StringValueTypes.SelectList };
+        var kindData = new MutableStringTraitData(kind, "Valve", "Valve");
+        _record.Add(new RecordTypeTrait(_inspection, kind), kindData);
+        var condition = new RecordTypeTrait(_inspection, new Trait("Set kind", DataType.Logic))
+        {
+            MetaData = new RecordTypeTraitMetaData
+            {
+                ConditionalLogic = new ConditionalActionMetaData
+                {
+                    ThenActions = [new ConditionalAction { Type = ConditionalActionType.SetValue, TargetTraitId = kind.Id, Data = "Pump" }],
+                }
+            }
+        };
+        List<ConditionalLogicExecutor> executors = [];
+        executors.Add(new ConditionalLogicExecutor(() => executors, condition, _record, NullLogger.Instance));
+
+        await Run(executors[0]);
+
+        Assert.Equal("Pump", kindData.Value);
+        Assert.Equal("Pump", kindData.DisplayText);
     }
 }
