@@ -737,10 +737,10 @@ public class GeoPackageDataStorage : GenericSqliteDataStorage
         var column = new GeoPackageGeometryColumn()
         {
             SrsId = ExportSrid,
-            Z = true, // By default, allow Z in Geometry
+            Z = 1, // By default, allow Z in Geometry
             ColumnName = IdConventions.ToColumnName(geoColumn.Trait),
             GeometryTypeName = ToGeometryTypeName((TraitValueTypes.GeoSpatialValueTypes?) geoColumn.Trait.ValueType),
-            M = false,
+            M = 0,
             TableName = geoColumn.RecordTypeId,
         };
         if (_gpkgColumns == null)

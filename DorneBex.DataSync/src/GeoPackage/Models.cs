@@ -69,13 +69,13 @@ public class GeoPackageGeometryColumn
     /// 0 = z values prohibited; 1 = z values mandatory; 2 = z values optional
     /// </summary>
     [Column("z")]
-    public bool Z { get; set; }
+    public int Z { get; set; }
 
     /// <summary>
     /// 0 = m values prohibited; 1 = m values mandatory; 2 = m values optional
     /// </summary>
     [Column("m")]
-    public bool M { get; set; }
+    public int M { get; set; }
 }
 
 /// <summary>
