@@ -104,7 +104,13 @@ public class ProjectTemplateCache
             RecordTypeDictionary.Values.ToList(),
             traitDictionary.Values.ToList(),
             linkDictionary.Values.ToList()
-        );
+        )
+        {
+            TemplateData = template.TemplateData == null ? null : templateDataDictionary.Values.ToList(),
+            Srid = template.Srid,
+            VerticalDatum = template.VerticalDatum,
+            GeoidModel = template.GeoidModel
+        };
     }
 
     /// <summary>
