@@ -184,6 +184,21 @@ public class FileImportTests
     }
 
     [Fact]
+    public async Task Reading_a_shapefile_style_first_leaves_its_files_closed()
+    {
+        await using var harness = await ImportHarness.Create();
+        var path = Path.Combine(harness.Folder, "wells.shp");
+        NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(
+            [new Feature(new Point(East, North), new AttributesTable { { "name", "North" } })], path, ImportHarness.Utm33NorthWkt);
+        var provider = await harness.Factory.GetImporter(new FilePath(path), false);
+
+        Assert.NotNull(await (await provider.GetSource(provider.Sources[0])).GetStyle());
+
+        using var shp = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+        using var dbf = new FileStream(Path.ChangeExtension(path, "dbf"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+    }
+
+    [Fact]
     public async Task Dxf_lines_polyline_and_text_land_by_layer_reprojected_from_its_geodata()
     {
         const string dxf = "0\nSECTION\n2\nHEADER\n9\n$EXTMIN\n10\n500000.0\n20\n5000000.0\n9\n$EXTMAX\n10\n510000.0\n20\n5010000.0\n0\nENDSEC\n"

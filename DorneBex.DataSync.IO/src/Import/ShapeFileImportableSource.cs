@@ -145,7 +145,7 @@ public sealed class ShapeFileImportableSource : ImportableSource
 		}
 
 		//open the file so we can determine some of the metadata
-		await OpenForRead().ConfigureAwait(false);
+		using var reader = await OpenForRead().ConfigureAwait(false);
 
 		return _styleMetadata;
 	}
