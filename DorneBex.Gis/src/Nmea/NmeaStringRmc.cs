@@ -57,8 +57,8 @@ public sealed class NmeaStringRmc : NmeaTimeString
     }
 
     /// <summary>
-    /// Index 1 (status) is skipped, as are indexes beyond 9, so a magnetic variation direction is
-    /// not read and the variation's sign is not applied.
+    /// Index 1 (status) is skipped, as are indexes beyond 10. A westerly magnetic variation
+    /// direction at index 10 makes the variation negative.
     /// </summary>
     protected override void ParseData(in RawNmeaStringComponents nmeaComponents)
     {
@@ -96,6 +96,12 @@ public sealed class NmeaStringRmc : NmeaTimeString
                     break;
                 case 9:
                     MagneticVariation = item.Data.ParseNmeaDouble();
+                    break;
+                case 10:
+                    if (item.Data.ParseNmeaDirection() == Direction.West)
+                    {
+                        MagneticVariation *= -1;
+                    }
                     break;
             }
         }
