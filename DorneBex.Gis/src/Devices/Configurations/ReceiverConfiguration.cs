@@ -1,6 +1,7 @@
 using DorneBex.Gis.Devices.Commands;
 using System;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 
 namespace DorneBex.Gis.Devices.Configurations
@@ -87,22 +88,25 @@ namespace DorneBex.Gis.Devices.Configurations
 
         public abstract Task Refresh(IGnssReceiver receiver);
         /// <summary>
-        /// Sends each command in order and swallows any exception. A failed command does not stop
-        /// the rest, and nothing reports the failure to the caller.
+        /// Sends each command in order. A failed command does not stop the rest; the first failure
+        /// is rethrown once all commands have been tried.
         /// </summary>
         public virtual async Task Save(IGnssReceiver receiver) {
             if (this.Commands == null) {
                 return;
             }
 
+            ExceptionDispatchInfo failure = null;
             foreach (var command in this.Commands) {
                 try {
                     var result = await receiver.SendCommand(command).ConfigureAwait(false);
                 }
-                catch {
-
+                catch (Exception e) {
+                    failure ??= ExceptionDispatchInfo.Capture(e);
                 }
             }
+
+            failure?.Throw();
         }
 
         public override string ToString() {
