@@ -490,8 +490,8 @@ public class Rpdo1Command : H2VCGCommand<IVCGDevice>
         // quickly can already complete it.
         AddPending(command);
 
-        // The command is sent as TPDO2 with the packet built from the flags just set. The
-        // PDO1-only enabled check in Send does not apply to it.
+        // The command is sent as RPDO1 with the packet built from the flags just set, and Send
+        // waits until the gateway's status reply confirms it.
         return Send(false, CanCommandType.NoRestrict, SendData, timeout);
     }
 
