@@ -266,6 +266,13 @@ public partial class DataStorage : IDisposable, IAsyncDisposable, ICachedDataSto
       }
     }
 
+    // An index picks one entry, counted in the order GetRecordTypeTrait uses.
+    if (query.Index != null)
+    {
+      var indexed = results.OrderBy(f => f.SortOrder == null).ThenBy(f => f.SortOrder).ThenBy(f => f.LocalCreated).ElementAtOrDefault(query.Index.Value);
+      return indexed != null ? new[] { indexed } : Array.Empty<RecordTypeTrait>();
+    }
+
     // Sort results and cache if this was a full RecordType query
     if (query.RecordTypeId != null && query.TraitId == null && query.Index == null)
     {

@@ -96,6 +96,17 @@ public sealed class ProjectStorageTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_query_with_an_index_gives_only_that_entry_of_a_trait_used_twice()
+    {
+        var second = new RecordTypeTrait(_site, _colour, id: "Colour_2") { SortOrder = 1 };
+        await _storage.Insert(second);
+
+        var found = await _storage.GetRecordTypeTraits(new RecordTraitQuery(_colour.Id, _site.Id, 0));
+
+        Assert.Equal([second.Id], found.Select(t => t.Id));
+    }
+
+    [Fact]
     public async Task Writes_after_a_rolled_back_transaction_are_saved_to_the_file()
     {
         await _storage.DoInTransaction(async _ =>
