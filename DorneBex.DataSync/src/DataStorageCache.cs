@@ -575,7 +575,7 @@ namespace DorneBex.DataSync
                 var trait = recordTypeTraits[i];
 
                 //trait instance document order for newly created record types does not matter since there are not yet records that reference those traits.
-                RecordTraitKey key = new(trait.TraitId, trait.RecordTypeId, i);
+                RecordTraitKey key = new(trait.TraitId, trait.RecordTypeId, recordTypeTraits.Take(i).Count(t => t.TraitId == trait.TraitId));
 
                 _recordTraitCache[key] = trait;
             }

@@ -107,6 +107,19 @@ public sealed class ProjectStorageTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_cached_record_type_counts_the_index_within_the_trait()
+    {
+        var shape = new Trait("Shape", DataType.String);
+        await _storage.Insert(shape);
+        await _storage.Insert(new RecordTypeTrait(_site, shape) { SortOrder = 0 });
+        await _storage.Insert(new RecordTypeTrait(_site, _colour, id: "Colour_2") { SortOrder = 1 });
+        var first = (await _storage.GetRecordTypeTrait(_site, _colour, 0))!.Id;
+        await _storage.GetRecordTypeTraits(_site);
+
+        Assert.NotEqual(first, (await _storage.GetRecordTypeTrait(_site, _colour, 1))!.Id);
+    }
+
+    [Fact]
     public async Task Writes_after_a_rolled_back_transaction_are_saved_to_the_file()
     {
         await _storage.DoInTransaction(async _ =>
