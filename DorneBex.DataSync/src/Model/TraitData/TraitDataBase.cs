@@ -18,7 +18,7 @@ public abstract record TraitDataBase : UintaObject, ITraitData
     /// </summary>
     public static string SkipCharacter = "Ø";
     private TraitDataEntity _entity;
-    private readonly Trait? _trait;
+    private Trait? _trait;
 
     internal TraitDataBase(TraitDataEntity entity, Trait trait, ICachedDataStorage? storage)
         : base(entity, storage)
@@ -148,6 +148,12 @@ public abstract record TraitDataBase : UintaObject, ITraitData
         // so subclasses rebuild their typed values only when needed.
         if (Entity != entity)
         {
+            // A new TraitId takes its Trait from the cache, or none, so Trait never names the old
+            // trait.
+            if (Entity != null && TraitId != traitDataEntity.TraitId)
+            {
+                _trait = storage?.TryGetFromCache<Trait>(UintaDataType.Trait, traitDataEntity.TraitId);
+            }
             _entity = traitDataEntity;
             OnUpdate(traitDataEntity, storage);
             changed = true;
