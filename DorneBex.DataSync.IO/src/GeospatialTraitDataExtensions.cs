@@ -85,11 +85,11 @@ public static class GeospatialTraitDataExtensions
     public static GeoSpatialValueTypes? GetGeospatialType(this GeoSpatialTraitData geoSpatialData)
     {
         // Before anything else, check the singular value:
-        if (geoSpatialData is not null && geoSpatialData.ValuesCount == 1)
+        if (geoSpatialData is not null && geoSpatialData.ValuesCount == 1 && geoSpatialData.GeoValue.GetGeospatialType() is { } valueType)
         {
-            // A single value decides by its own content, overriding any declared value or trait
-            // type.
-            return geoSpatialData.GeoValue.GetGeospatialType();
+            // A single value whose content shows a type decides it, overriding any declared value
+            // or trait type.
+            return valueType;
         }
 
         // Then check the value type:
@@ -134,12 +134,13 @@ public static class GeospatialTraitDataExtensions
         {
             // Substring tests run in order and the first hit wins, so "polygon" is checked first;
             // a MultiPolygon also contains "point"-free text but a grid feature carries "Point"
-            // geometry, which is why "grid" must be tested before "point".
+            // geometry, which is why "grid" or the grid's rowVector attribute must be tested
+            // before "point".
             if (geoValue.GeoJson.Contains("polygon", StringComparison.OrdinalIgnoreCase))
             {
                 return GeoSpatialValueTypes.Polygon;
             }
-            if (geoValue.GeoJson.Contains("grid", StringComparison.OrdinalIgnoreCase))
+            if (geoValue.GeoJson.Contains("grid", StringComparison.OrdinalIgnoreCase) || geoValue.GeoJson.Contains(RowVector, StringComparison.OrdinalIgnoreCase))
             {
                 return GeoSpatialValueTypes.Grid;
             }
