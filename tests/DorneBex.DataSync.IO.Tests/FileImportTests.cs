@@ -199,6 +199,22 @@ public class FileImportTests
     }
 
     [Fact]
+    public async Task A_shapefile_without_a_name_column_names_its_records_by_row_number()
+    {
+        await using var harness = await ImportHarness.Create();
+        var path = Path.Combine(harness.Folder, "wells.shp");
+        NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(
+            [new Feature(new Point(East, North), new AttributesTable { { "depth", 12 } })], path, ImportHarness.Utm33NorthWkt);
+        var provider = await harness.Factory.GetImporter(new FilePath(path), false);
+        var source = await provider.GetSource(provider.Sources[0]);
+
+        await foreach (IParsedFieldImportableRecord record in source.GetRecords())
+        {
+            Assert.Equal("1", Assert.Single(await record.GetString(ImportableField.NameField.Name).ToListAsync()).Value);
+        }
+    }
+
+    [Fact]
     public async Task Dxf_lines_polyline_and_text_land_by_layer_reprojected_from_its_geodata()
     {
         const string dxf = "0\nSECTION\n2\nHEADER\n9\n$EXTMIN\n10\n500000.0\n20\n5000000.0\n9\n$EXTMAX\n10\n510000.0\n20\n5010000.0\n0\nENDSEC\n"

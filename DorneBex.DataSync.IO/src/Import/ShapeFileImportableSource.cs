@@ -190,7 +190,7 @@ public sealed class ShapeFileImportableSource : ImportableSource
 	{
 		if (_ordinals == null || !_ordinals.TryGetValue(name, out var ordinal))
 		{
-			throw new ArgumentException("The ordinal for field " + name + " was unknown");
+			return -1;
 		}
 
 		return ordinal;
