@@ -15,8 +15,8 @@ namespace ELBELIA.Devices
 			// The identifier is read from unescaped offset 2 and shifted right by three to drop
 			// the flag bits below it.
 			Id = EndianAwareBitConverter.ToUInt16(EscapedPacket, 2, Endianness.Little) >> 3;
-			// Flags are read from the raw packet, so an escaped identifier byte moves this offset.
-			byte flags = rawPacket[6];
+			// Flags are read from unescaped offset 4, so an escaped identifier byte does not move them.
+			byte flags = EscapedPacket[4];
 			IsRemoteTransmissionRequest = (flags & RTR) != 0;
 
 			// Clearing the low seven bits leaves the function code, and the remainder is the node

@@ -51,4 +51,14 @@ public class CanFrameTests
         Assert.True(frame.HasDataTruncation);
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, frame.Data);
     }
+
+    [Fact]
+    public void ReceivedCanOpenFrameKeepsItsRemoteTransmissionRequestFlag()
+    {
+        var sent = CanOpenFrame.ToCanOpenFrame(CanData.CreateTdpo4RTRData(null!, 5));
+
+        var received = Assert.IsType<CanOpenFrame>(CanFrame.Create(sent.ToPacket()));
+
+        Assert.True(received.IsRemoteTransmissionRequest);
+    }
 }
