@@ -387,7 +387,8 @@ namespace ELBELIA.Devices
 			bool stxFound = false, etxFound = false, escFound = false;
 			var escapedPacket = new List<byte>();
 
-			ushort crc = 0;
+			ushort crc = 0, byteCrc = 0;
+			var byteCrcs = new List<ushort>();
 			int packetLength = 0;
 
 			//This for-loop over the packet should:
@@ -398,9 +399,11 @@ namespace ELBELIA.Devices
 			for (int i = 0; i < RawPacket.Length; i++)
 			{
 				byte packetByte = RawPacket[i];
-				// Index 0 is the STX and is skipped; only the first 14 unescaped bytes are hashed,
-				// and escape prefixes are fed in too because the CRC runs over the raw bytes.
-				if (i > 0 && packetLength < 14) //Crc does not apply to any bytes *after* the CRC, so ignore anything after 14 bytes.
+				// Index 0 is the STX and is skipped; escape prefixes are fed in too because the CRC
+				// runs over the raw bytes. The CRC so far is kept for each unescaped byte, from before
+				// its escape prefix, so the hash can end where the CRC bytes begin.
+				if (!escFound) byteCrc = crc;
+				if (i > 0)
 				{
 					crc = CalculateCRC(crc, packetByte);
 				}
@@ -417,6 +420,7 @@ namespace ELBELIA.Devices
 				{
 					escFound = false;
 					escapedPacket.Add(packetByte);
+					byteCrcs.Add(byteCrc);
 					packetLength++;
 				}
 				else if (!escFound && packetByte == Etx)
@@ -434,9 +438,14 @@ namespace ELBELIA.Devices
 				else
 				{
 					escapedPacket.Add(packetByte);
+					byteCrcs.Add(byteCrc);
 					packetLength++;
 				}
 			}
+
+			// The CRC does not apply to itself or anything after it, so the hash is taken from before
+			// the last two unescaped bytes, the ones compared below.
+			crc = byteCrcs[packetLength - CrcLength];
 
 			// The same two zero bytes as in GenerateCrc complete the remainder before comparing.
 			crc = CalculateCRC(crc, 0);

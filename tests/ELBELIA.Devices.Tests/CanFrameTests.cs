@@ -61,4 +61,13 @@ public class CanFrameTests
 
         Assert.True(received.IsRemoteTransmissionRequest);
     }
+
+    [Fact]
+    public void TruncatedCanOpenFrameWithItsCrcIsValid()
+    {
+        // The TPDO1 frame above with six of its eight data bytes, closed by the CRC of those bytes.
+        var frame = CanFrame.Create(new byte[] { 0x1E, 0, 0, 0x28, 0x0C, 0x80, 8, 1, 2, 3, 4, 5, 6, 0x85, 0xF9, 0x1E });
+
+        Assert.True(frame.IsValid);
+    }
 }
