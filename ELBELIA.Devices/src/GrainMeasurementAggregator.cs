@@ -239,14 +239,14 @@ public class GrainMeasurementAggregator : IGrainMeasurementAggregator
     }
 
     /// <summary>
-    /// Averages the named dependency across the test-weight cycles and reports the result in weight
-    /// units.
+    /// Averages the named dependency across the test-weight cycles and reports the result in the
+    /// property's own units.
     /// </summary>
     public GrainGagePlotValue? GetAverageDependencyValue(int observer, int flushCount, IDeviceProperty property)
     {
         if (GetDataAverage(observer, flushCount, _testWeightData, property.Name) is { } average)
         {
-            return new GrainGagePlotValue(average, WeightUnits,
+            return new GrainGagePlotValue(average, property.DevicePropertyUnits,
                 ImmutableDictionary<DevicePropertyIdentifier, DevicePropertyValueCapture>.Empty);
         }
         return null;
