@@ -34,11 +34,6 @@ public enum ActuatorRole
     RightHopper,
 
     /// <summary>
-    /// Ordinal values may be stored or sent, so new roles go at the end as RightHopper1 was.
-    /// </summary>
-    Right2Hopper,
-
-    /// <summary>
     /// This is intended only for actuators that cannot take on any of the well-known roles.
     /// Acuators that have the <see cref="Other" /> role cannot be mapped using software
     /// and must be mapped using the mechancial mapper application.
@@ -49,4 +44,9 @@ public enum ActuatorRole
     /// Added after Other, so its value is above Other's.
     /// </summary>
     RightHopper1,
+
+    /// <summary>
+    /// Ordinal values may be stored or sent, so new roles go at the end as RightHopper1 was.
+    /// </summary>
+    Right2Hopper,
 }
