@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using DorneBex.Core;
@@ -79,6 +80,29 @@ public class CsvTests
 
         Assert.Equal(2, rows.Count);
         Assert.Equal(new[] { "Plot 2", "2" }, rows[1]);
+    }
+
+    [Fact]
+    public void AByteOrderMarkIsNotReadIntoTheFirstHeaderName()
+    {
+        var stream = new MemoryStream(Encoding.UTF8.GetBytes("\uFEFFName,Value\nPlot 1,1\n"));
+
+        Assert.Equal("Name", CsvImporter.GetPayload(stream).Header[0]);
+    }
+
+    [Fact]
+    public void AStreamThatCannotSeekIsImported()
+    {
+        var zipped = new MemoryStream();
+        using (var gzip = new GZipStream(zipped, CompressionMode.Compress, true))
+        {
+            gzip.Write(Encoding.UTF8.GetBytes("Name,Value\nPlot 1,1\n"));
+        }
+        zipped.Position = 0;
+
+        var rows = CsvImporter.GetPayload(new GZipStream(zipped, CompressionMode.Decompress)).Data.ToList();
+
+        Assert.Equal(new[] { "Plot 1", "1" }, Assert.Single(rows));
     }
 }
 

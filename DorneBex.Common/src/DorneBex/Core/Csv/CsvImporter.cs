@@ -252,10 +252,15 @@ namespace DorneBex.Core.Csv
 
         /// <summary>
         /// Counts lines by reading to the end, so progress totals include blank lines and lines
-        /// inside quoted fields.
+        /// inside quoted fields. A stream that cannot seek is read only once, and its total is 0.
         /// </summary>
         private int GetLineCount(StreamReader streamReader)
         {
+            if (!streamReader.BaseStream.CanSeek)
+            {
+                return 0;
+            }
+
             streamReader.BaseStream.Seek(0, SeekOrigin.Begin);
             var totalRows = 0;
             while (!_inputStreamReader.EndOfStream)
@@ -265,6 +270,14 @@ namespace DorneBex.Core.Csv
             }
 
             streamReader.BaseStream.Seek(0, SeekOrigin.Begin);
+            streamReader.DiscardBufferedData();
+
+            // The reader skips a byte-order mark on its first read only, so the re-read skips it
+            // here.
+            if (streamReader.Peek() == '\uFEFF')
+            {
+                streamReader.Read();
+            }
 
             return totalRows;
         }
