@@ -47,6 +47,30 @@ public class TimerTests
         await Task.Delay(150);
         Assert.False(fired);
     }
+
+    [Fact]
+    public async Task StartingAStartedPeriodicTimerAgainReturns()
+    {
+        var periodic = new TimerProvider(NullLoggerFactory.Instance).CreatePeriodicTimer(_ => { }, TimeSpan.FromMilliseconds(20));
+        await periodic.Start();
+
+        await periodic.Start().WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.True(periodic.IsRunning);
+        await periodic.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task ANewPeriodReachesARunningPeriodicTimer()
+    {
+        var ticked = new TaskCompletionSource();
+        await using var periodic = new TimerProvider(NullLoggerFactory.Instance).CreatePeriodicTimer(_ => ticked.TrySetResult(), TimeSpan.FromHours(1));
+        await periodic.Start();
+
+        periodic.Period = TimeSpan.FromMilliseconds(20);
+
+        await ticked.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
 }
 
 public class CsvTests

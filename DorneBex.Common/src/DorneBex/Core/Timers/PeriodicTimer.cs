@@ -62,6 +62,8 @@ namespace DorneBex.Core.Timers
                     new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
                 _timerTask = RunTimer();
+
+                IsRunning = true;
             }
             finally
             {
@@ -83,6 +85,8 @@ namespace DorneBex.Core.Timers
                 // Reset while stopping so a synchronous Dispose can block until the loop has fully
                 // exited.
                 _stopManualResetEvent.Reset();
+
+                IsRunning = false;
 
                 // The period is set to infinite before cancelling, so no further tick is produced
                 // while the loop winds down.
