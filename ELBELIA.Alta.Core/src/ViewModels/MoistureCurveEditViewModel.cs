@@ -1710,9 +1710,15 @@ namespace ELBELIA.Alta.ViewModels
                 .ConfigureAwait(false);
 
             RunningTare = true;
-            // Taring runs off the UI thread. RunningTare blocks Ok, cycle and tare while it runs.
-            await Task.Run(tarable.Tare).ConfigureAwait(false);
-            RunningTare = false;
+            try
+            {
+                // Taring runs off the UI thread. RunningTare blocks Ok, cycle and tare while it runs.
+                await Task.Run(tarable.Tare).ConfigureAwait(false);
+            }
+            finally
+            {
+                RunningTare = false;
+            }
         }
 
         [RelayCommand]
