@@ -113,8 +113,8 @@ namespace ELBELIA.Alta.Views.Controls
 		public override void OnApplyTemplate()
 		{
 			base.OnApplyTemplate();
-			// The canvas and the middle presenter are required. The left presenter is cast here,
-			// and later code uses it without a null check. The right presenter is optional.
+			// The canvas and the middle presenter are required. The left and right presenters are
+			// optional.
 			_canvas = GetTemplateChild(PartCanvas) as Canvas;
 			_leftContentPresenter = GetTemplateChild(PartLeftContentPresenter) as ContentPresenter;
 			_middleContentPresenter = GetTemplateChild(PartMiddleContentPresenter) as ContentPresenter;
@@ -214,7 +214,11 @@ namespace ELBELIA.Alta.Views.Controls
 			// Height is applied before the width check, so the presenters still get sized while
 			// the width is zero.
 			double availableHeight = Math.Max(0, _canvas.ActualHeight - Padding.Top - Padding.Bottom);
-			_leftContentPresenter.Height = availableHeight;
+			if (_leftContentPresenter != null)
+			{
+				_leftContentPresenter.Height = availableHeight;
+			}
+
 			_middleContentPresenter.Height = availableHeight;
 			if (_rightContentPresenter != null)
 			{
@@ -250,8 +254,11 @@ namespace ELBELIA.Alta.Views.Controls
 				// is left after the middle and right widths.
 				double targetLeftWidth = Math.Min(leftAvailableWidth, usableWidth - middleWidth - rightWidth);
 				targetLeftWidth = Math.Max(targetLeftWidth, leftMinWidth);
-				_leftContentPresenter.Width = targetLeftWidth;
-				Canvas.SetLeft(_leftContentPresenter, padding.Left);
+				if (_leftContentPresenter != null)
+				{
+					_leftContentPresenter.Width = targetLeftWidth;
+					Canvas.SetLeft(_leftContentPresenter, padding.Left);
+				}
 
 				// When the minimum width wins, the middle follows the left part instead, so left
 				// and middle never overlap, though the middle may then overlap the right content.
@@ -270,8 +277,11 @@ namespace ELBELIA.Alta.Views.Controls
 				// LeftMinWidth is larger, it overlaps the middle while the middle stays centred.
 				double targetLeftWidth = middleDesiredLeft - padding.Left;
 				targetLeftWidth = Math.Max(targetLeftWidth, leftMinWidth);
-				_leftContentPresenter.Width = targetLeftWidth;
-				Canvas.SetLeft(_leftContentPresenter, padding.Left);
+				if (_leftContentPresenter != null)
+				{
+					_leftContentPresenter.Width = targetLeftWidth;
+					Canvas.SetLeft(_leftContentPresenter, padding.Left);
+				}
 
 				middleDesiredLeft = (availableWidth / 2) - middleWidth / 2;
 			}
