@@ -277,8 +277,8 @@ namespace DorneBex.Gis.Services
 					}
 					else
 					{
-						// Any read failure ends the thread silently through the empty catch; the
-						// port still reports open until Disable.
+						// Any read failure ends the thread through the catch, which reports it unless
+						// Disable closed the port; the port still reports open until Disable.
 						ThrowWin32Error();
 					}
 
@@ -292,6 +292,10 @@ namespace DorneBex.Gis.Services
 			}
 			catch (Exception)
 			{
+				if (IsOpen)
+				{
+					RaiseErrorReceived(new SerialPortErrorReceivedEventArgs(SerialError.ReadFail));
+				}
 			}
 		}
 	}
