@@ -420,7 +420,7 @@ namespace ELBELIA.PluginManager
 
         private void ValidateManifest()
         {
-            ValidateManifest(this.Manifest, this._currentPaths);
+            ValidateManifest(this.Manifest, this._currentPaths, this._pluginFiles[this.Manifest]);
         }
 
         #endregion
@@ -479,7 +479,7 @@ namespace ELBELIA.PluginManager
                 .CombineWithFilePath(filename);
         }
 
-        public static void ValidateManifest(PluginManifest manifest, MirusPaths paths)
+        public static void ValidateManifest(PluginManifest manifest, MirusPaths paths, IEnumerable<string> pluginFiles = null)
         {
             if (manifest.PluginId == Guid.Empty)
             {
@@ -538,7 +538,7 @@ namespace ELBELIA.PluginManager
                     else if (extension == ".dll") dll = true;
                     else if (extension == ".zip")
                     {
-                        using var archive = ZipFile.OpenRead(file);
+                        using var archive = ZipFile.OpenRead(pluginFiles?.FirstOrDefault(p => Path.GetFileName(p) == file) ?? file);
 
                         foreach (ZipArchiveEntry entry in archive.Entries)
                         {

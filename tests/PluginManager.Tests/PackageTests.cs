@@ -178,6 +178,33 @@ public class PackageTests
         Assert.Contains("readme.txt", package.Manifest.PluginDataFiles);
     }
 
+    [Fact]
+    public void PackageWhosePythonFilesAreInAZipBesideOtherFilesIsSaved()
+    {
+        TestRoot.Clear();
+        var files = TestRoot.CreateFolder();
+        var scripts = files.CombineWithFilePath("scripts.zip");
+        using (var archive = System.IO.Compression.ZipFile.Open(scripts, System.IO.Compression.ZipArchiveMode.Create))
+            archive.CreateEntry("zipped.py");
+        var readme = files.CombineWithFilePath("readme.txt");
+        File.WriteAllText(readme, "zipped");
+        var manifest = new PluginManifest
+        {
+            PluginId = Guid.NewGuid(),
+            PluginName = "zipped",
+            PluginToken = "zipped",
+            PluginVersion = new Version(1, 0, 0),
+            MinimumMirusVersion = new Version(1, 0),
+            RelativeInstallPath = "zipped",
+            PluginFileType = PluginFileType.Python,
+        };
+        var package = new MirusPluginPackage(manifest, TestRoot.Paths, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance, scripts, readme);
+
+        package.Save(files.CombineWithFilePath("zipped" + MirusPluginPackage.Extension));
+
+        Assert.True(File.Exists(package.FilePath));
+    }
+
     /// <summary>A saved single-plugin package with one Python file, opened as the installer opens it.</summary>
     private static MirusPluginPackage MakePackage(ILoggerFactory loggerFactory, string token, params ComponentDependency[] dependencies)
     {
