@@ -152,6 +152,30 @@ public class PackageTests
     });
 
     [Fact]
+    public void CreatorPackagesAZipAmongThePluginFiles() => UiThread.Run(async () =>
+    {
+        TestRoot.Clear();
+        using var host = new ComposedHost();
+        var files = TestRoot.CreateFolder();
+        File.WriteAllText(files.CombineWithFilePath("packed.py"), "pass");
+        using (var archive = System.IO.Compression.ZipFile.Open(files.CombineWithFilePath("data.zip"), System.IO.Compression.ZipArchiveMode.Create))
+            archive.CreateEntry("data.csv");
+        var creator = host.Services.GetRequiredService<PluginCreatorViewModel>();
+        creator.AddFileCommand.Execute(files.CombineWithFilePath("packed.py").FullPath);
+        creator.AddFileCommand.Execute(files.CombineWithFilePath("data.zip").FullPath);
+        creator.PluginToken = "packed";
+        creator.AssemblyName = "packed";
+        creator.PluginVersion = "1.0.0";
+        creator.MinimumMirusVersion = "1.0";
+        creator.RelativeInstallPath = "Packed";
+
+        await creator.CreatePackageCommand.ExecuteAsync(null);
+
+        Assert.True(PluginManagerPaths.Current.GetSpecialPath(PluginManagerPaths.SpecialPath.Downloads)
+            .CombineWithFilePath("packed-1.0.0" + MirusPluginPackage.Extension).Exists);
+    });
+
+    [Fact]
     public void PackageSavedUnderAnotherExtensionInstallsAndTakesMoreFiles()
     {
         TestRoot.Clear();

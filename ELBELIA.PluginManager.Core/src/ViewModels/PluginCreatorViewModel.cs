@@ -211,7 +211,7 @@ public partial class PluginCreatorViewModel : ScreenViewModel<PluginCreatorMessa
         try
         {
             // Validation errors show up as a notification, and nothing is written to disk.
-            MirusPluginPackage.ValidateManifest(manifest, _currentPaths);
+            MirusPluginPackage.ValidateManifest(manifest, _currentPaths, files);
         }
         catch (Exception ex)
         {
