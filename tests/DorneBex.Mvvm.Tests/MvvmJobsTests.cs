@@ -157,6 +157,36 @@ public class NotificationTests
         low.Dismiss();
         Assert.False(host.ViewHost.IsNotificationVisible);
     }
+
+    [Fact]
+    public async Task TickedCheckBoxSurvivesAChangeOfTheVisibleNotification()
+    {
+        await using var host = new TestHost();
+        var notification = new UserNotification("Sync", "c", NotificationSeverity.Normal, NotificationPriority.Normal, "Don't ask again");
+        await notification.Show();
+        var viewModel = (UserNotificationViewModel)((TestView)host.Presenter.NotificationContent!).ViewModel;
+
+        viewModel.CheckBoxIsChecked = true;
+        notification.Processing = true;
+        notification.Dismiss();
+
+        Assert.True(notification.CheckBoxIsChecked);
+    }
+
+    [Fact]
+    public async Task TickedCheckBoxSurvivesPreemption()
+    {
+        await using var host = new TestHost();
+        var low = new UserNotification("Low", "c", NotificationSeverity.Normal, NotificationPriority.Low, "Don't ask again");
+        await low.Show();
+        var viewModel = (UserNotificationViewModel)((TestView)host.Presenter.NotificationContent!).ViewModel;
+
+        viewModel.CheckBoxIsChecked = true;
+        (await BlockingUserNotification.ShowNormal("High", "c", NotificationPriority.High)).Dismiss();
+        low.Dismiss();
+
+        Assert.True(low.CheckBoxIsChecked);
+    }
 }
 
 public class ProgressTests

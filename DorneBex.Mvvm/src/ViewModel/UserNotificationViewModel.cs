@@ -307,6 +307,7 @@ public partial class UserNotificationViewModel : ViewModelBase
                 {
                     _visibleNotification.DismissRequested -= WhenNotificationDismissalIsRequested;
                     _visibleNotification.Changed -= WhenNotificationChanges;
+                    _visibleNotification.CheckBoxIsChecked = CheckBoxIsChecked;
 
                     // Front insertion keeps the preempted notification ahead of others of its
                     // priority.
@@ -421,7 +422,8 @@ public partial class UserNotificationViewModel : ViewModelBase
             if (sender is UserNotification notification)
             {
                 // Re-maps whichever notification raised the event; only the visible one is
-                // subscribed.
+                // subscribed. The user's checkbox choice is copied back first so the reload keeps it.
+                notification.CheckBoxIsChecked = CheckBoxIsChecked;
                 LoadUserInterfaceProperties(notification);
             }
         }
