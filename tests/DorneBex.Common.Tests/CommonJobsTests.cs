@@ -96,6 +96,23 @@ public class CsvTests
     }
 
     [Fact]
+    public void ACancelWaitingAsTheExportEndsReturnsAtOnce()
+    {
+        var exporter = new CsvExporter(new StreamWriter(new MemoryStream()), ",");
+        using var inLastRow = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        exporter.ProgressChanged += (_, _) => { inLastRow.Set(); release.Wait(); };
+        var export = Task.Run(() => exporter.ExportCsvPayload(new CsvPayload(new[] { "Name" }, new[] { new[] { "Plot 1" } }), true));
+        inLastRow.Wait();
+        var cancel = Task.Run(() => exporter.Cancel(20_000));
+        Thread.Sleep(300);
+        release.Set();
+        export.Wait();
+
+        Assert.True(cancel.Wait(5_000));
+    }
+
+    [Fact]
     public void RowsAfterABlankLineAreImported()
     {
         var stream = new MemoryStream(Encoding.UTF8.GetBytes("Name,Value\nPlot 1,1\n\nPlot 2,2\n"));

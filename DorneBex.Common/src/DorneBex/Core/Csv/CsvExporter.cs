@@ -217,10 +217,12 @@ namespace DorneBex.Core.Csv
             }
             finally
             {
+                // The event is set, not disposed, so a Cancel that raced the end of the export
+                // returns at once; Cancel and the next export dispose it.
                 lock (this)
                 {
                     _exporting = false;
-                    _cancelEvent?.Dispose();
+                    _cancelEvent?.Set();
                 }
             }
         }
