@@ -37,6 +37,23 @@ public class CsvTests
     }
 
     [Fact]
+    public async Task ACancelWaitingAsTheExportEndsReturnsAtOnce()
+    {
+        var exporter = new AsyncCsvExporter(new StreamWriter(new MemoryStream()));
+        using var inLastRow = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        exporter.ProgressChanged += (_, _) => { inLastRow.Set(); release.Wait(); };
+        var export = Task.Run(() => exporter.ExportCsvPayload(new AsyncCsvPayload(["Name"], new[] { new[] { "Plot 1" } }.ToAsyncEnumerable())));
+        inLastRow.Wait();
+        var cancel = Task.Run(() => exporter.Cancel(20_000));
+        Thread.Sleep(300);
+        release.Set();
+        await export;
+
+        Assert.True(cancel.Wait(5_000));
+    }
+
+    [Fact]
     public async Task MonthFirstDateIdentifierIsImported()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;

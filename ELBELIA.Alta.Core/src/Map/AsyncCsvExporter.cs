@@ -234,11 +234,12 @@ public class AsyncCsvExporter
         finally
         {
             // The flag is cleared even on failure, so a later Cancel returns false instead of
-            // waiting.
+            // waiting. The event is set, not disposed, so a Cancel that raced the end of the
+            // export returns at once; Cancel and the next export dispose it.
             lock (_lock)
             {
                 _exporting = false;
-                _cancelEvent?.Dispose();
+                _cancelEvent?.Set();
             }
         }
     }
