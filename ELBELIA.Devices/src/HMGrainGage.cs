@@ -428,9 +428,9 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
 
         var weightTotal = (await GrainMeasurementAggregator.GetTotalWeight(CurrentObserver).ConfigureAwait(false)).GrainGageValue;
         
-        var moistureAvg = (await GrainMeasurementAggregator.GetAverageMoisture(CurrentObserver, flushCount).ConfigureAwait(false)).GrainGageValue;
+        var moistureAvg = (await GrainMeasurementAggregator.GetAverageMoisture(CurrentObserver, flushCount).ConfigureAwait(false))?.GrainGageValue ?? 0;
 
-        var testWeightAvg = (await GrainMeasurementAggregator.GetAverageTestWeight(CurrentObserver, flushCount).ConfigureAwait(false)).GrainGageValue;
+        var testWeightAvg = (await GrainMeasurementAggregator.GetAverageTestWeight(CurrentObserver, flushCount).ConfigureAwait(false))?.GrainGageValue ?? 0;
         
         var cycleCount = GrainMeasurementAggregator.GetTotalCycleCount(CurrentObserver);
         // Totals are always read, but they are only sent when at least one device is attached.
@@ -633,14 +633,14 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
             return false;
         }
 
-        // A cycle is sent only once weight, moisture and test weight are all present, whatever the
-        // enabled flags say.
-        if (!GrainMeasurementAggregator.HasMoisture(observer, cycleNumber))
+        // A cycle is sent only once weight is present, and moisture and test weight too when their
+        // sources are enabled.
+        if (MoistureEnabled && !GrainMeasurementAggregator.HasMoisture(observer, cycleNumber))
         {
             return false;
         }
         
-        if (!GrainMeasurementAggregator.HasTestWeight(observer, cycleNumber))
+        if (TestWeightEnabled && !GrainMeasurementAggregator.HasTestWeight(observer, cycleNumber))
         {
             Logger.LogDebug("Test weight data for cycle has not yet be retrieved");
             return false;
@@ -655,19 +655,19 @@ public abstract partial class HMGrainGage : PlotCollector, IHMGrainGage
         
         var moisture = await GrainMeasurementAggregator.GetMoistureData(observer, cycleNumber).ConfigureAwait(false);
         
-        if (moisture?.Value == null)
+        if (MoistureEnabled && moisture?.Value == null)
         {
             return false;
         }
         
         var testWeight = await GrainMeasurementAggregator.GetTestWeightData(observer, cycleNumber).ConfigureAwait(false);
         
-        if (testWeight?.Value == null)
+        if (TestWeightEnabled && testWeight?.Value == null)
         {
             return false;
         }
         
-        var data = new GrainGageCycleData(weight.GrainGageValue, moisture.GrainGageValue, testWeight.GrainGageValue, observer, isFlush, GrainGageDataType.Cycle, cycleNumber);
+        var data = new GrainGageCycleData(weight.GrainGageValue, moisture?.GrainGageValue, testWeight?.GrainGageValue, observer, isFlush, GrainGageDataType.Cycle, cycleNumber);
             
         Logger.LogDebug("Notifying cycle data received for cycle {0}", cycleNumber);
         

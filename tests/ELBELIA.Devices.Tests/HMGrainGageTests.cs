@@ -16,6 +16,18 @@ public class HMGrainGageTests
             method!.ReturnType == typeof(Task) ? Task.CompletedTask : null;
     }
 
+    /// <summary>An attachment that keeps the data sent to it.</summary>
+    public class RecordingAttachment : DispatchProxy
+    {
+        public List<GrainGageCycleData> Received { get; } = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IGrainGageAttachment.OnDataRetrieved)) Received.Add((GrainGageCycleData)args![0]!);
+            return method.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+        }
+    }
+
     [Fact]
     public async Task GleanModeIsEnteredAndLeftByMovingTheActuators()
     {
@@ -26,6 +38,24 @@ public class HMGrainGageTests
 
         await gage.ExitGlean();
         Assert.False(gage.IsGleanModeActive);
+    }
+
+    [Fact]
+    public async Task CycleDataIsSentToAttachmentsWhenMoistureIsDisabled()
+    {
+        DeviceProperty Source(bool enabled) => new("Source", "Source", null!, new DecimalPropertyValueValidator(0, 100, 2), new DefaultValueFormatter(), DevicePropertyUnits.None) { IsEnabled = enabled };
+        var weight = Source(true);
+        var gage = new ScriptlessGage { WeightSource = weight, MoistureSource = Source(false), TestWeightSource = Source(false) };
+        var attachment = DispatchProxy.Create<IGrainGageAttachment, RecordingAttachment>();
+        await gage.AttachAttachment(attachment);
+        await gage.StartCollection();
+
+        await weight.SetValueAsync(12.5, false);
+
+        var cycle = Assert.Single(((RecordingAttachment)(object)attachment).Received, d => d.DataType == GrainGageDataType.Cycle);
+        Assert.Equal(12.5, cycle.Weight);
+        Assert.Null(cycle.Moisture);
+        Assert.Null(cycle.TestWeight);
     }
 }
 
@@ -43,9 +73,12 @@ public sealed class ScriptlessGage(params IActuator[] actuators)
     public override double MinimumWeightThreshold { get; set; }
     public override IMoistureCurveConfigurable MoistureCurveConfigurable { get; set; } = null!;
     public override IMoistureCurveProvider MoistureCurveProvider => null!;
-    public override IDataSourceProperty MoistureDataSource => null!;
-    public override IDataSourceProperty TestWeightDataSource => null!;
-    public override IDataSourceProperty WeightDataSource => null!;
+    public IDataSourceProperty MoistureSource { get; init; } = null!;
+    public IDataSourceProperty TestWeightSource { get; init; } = null!;
+    public IDataSourceProperty WeightSource { get; init; } = null!;
+    public override IDataSourceProperty MoistureDataSource => MoistureSource;
+    public override IDataSourceProperty TestWeightDataSource => TestWeightSource;
+    public override IDataSourceProperty WeightDataSource => WeightSource;
     public override TestWeightType TestWeightType => default;
     public override bool RepetitiveWeightSupported => false;
     public override bool SkipInitialization { get; set; }
