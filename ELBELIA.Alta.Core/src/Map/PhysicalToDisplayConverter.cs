@@ -268,8 +268,7 @@ namespace ELBELIA.Alta.Map
             var lastPlotIdInThisRep = CurrentSelectedMap.PlotsPerRep * ordinalNumberOfRepWeAreIn;
             var ordinalNumberInRepMap = lastPlotIdInThisRep - (CurrentSelectedMap.PlotsPerRep - plotIdInRep);
 
-            // Returned as it is when the layout or direction matches no case below. Serpentine
-            // layouts take that path.
+            // Returned as it is when the layout or direction matches no case below.
             PlotPosition requestedPlotPosition = new PlotPosition(1, 1); // sane default
 
             switch (CurrentSelectedMap.PatternDirection)
