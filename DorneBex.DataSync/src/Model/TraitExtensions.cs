@@ -10,7 +10,7 @@ namespace DorneBex.DataSync.Model
     public static class TraitExtensions
     {
         /// <summary>
-        /// Helper function that determines if the given trait is a special logic value trait <see cref="LogicValueTypes.Condition"/>.
+        /// Helper function that determines if the given trait is a special logic value trait <see cref="LogicValueTypes.ConditionalLogic"/>.
         /// </summary>
         /// <param name="trait"></param>
         /// <returns></returns>
